@@ -1,0 +1,6 @@
+public enum Camera2DStretchMode
+{
+	None = 0,
+	StretchFit = 1,
+	AspectStretchFit = 2,
+}

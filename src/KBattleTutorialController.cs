@@ -1,0 +1,256 @@
+using UnityEngine;
+
+public class KBattleTutorialController : MonoBehaviour {
+	public KBattleController bc;
+	public static bool enableDrag=false;
+	public int indexCount=0;
+	public GameObject UIFinger;
+	public GameObject UIFingerBG;
+	public GameObject UIFinger2;
+	public GameObject uiFinger;
+	public GameObject uiFingerBg;
+	public bool hasCreateFinger1 = false;
+	public bool enableMoveFinger1 = false;
+	public static int targetRow;
+	public static int targetCol;
+	public float initTime;
+	public Vector3 originalPosition;
+	public Vector3 deltaDistance;
+	public bool passSkillTutorial=false;
+	public KUIBattleSkill battleSkill;
+	public bool hasShowConversation=false;
+	public static bool passDragTutorail=false;
+	public bool haveCreateConversation2=false;
+	public bool finishConversation2=false;
+	public bool haveCreateConversation3=false;
+	public KCharacterController heroZeus;
+	public bool hasPauseSkill=false;
+	public static KBattleTutorialController instance = null;
+	// Use this for initialization
+	void Start () {
+		if(!KBattleTutorial.isBattleTutorial){
+			// Outside the tutorial this object switches itself off, so Update never runs.
+			gameObject.active = false;
+		}
+		bc=KBattleController.GetInstance();
+		passDragTutorail=false;
+		enableDrag=false;
+	}
+	
+	// Update is called once per frame
+	void Update () {
+		if (!KBattleTutorial.isBattleTutorial) {
+			return;	
+		}
+		mustskillTutorial();
+
+		//干扰
+		if(!haveCreateConversation2){
+			// With 90 seconds per wave, this fires about 5 seconds in on the first wave. It
+			// freezes all skills before the dialogue 2 seconds later.
+			if(!hasPauseSkill && bc.battleField.currentWaveIndex == 1 && bc.battleTimer.timeRemaining <= 85.04f && bc.IsBattleRunning()){
+				pauseHeroSkill();
+				hasPauseSkill = true;
+			}
+			// The !isPaused check stops the dialogue from starting while the skill hint or another
+			// pause is active.
+			if(bc.battleField.currentWaveIndex == 1 && bc.battleTimer.timeRemaining <= 83.04f && bc.IsBattleRunning() && !bc.isPaused){
+				haveCreateConversation2 = true;
+				bc.PauseBattle();
+				KMainUI.StartQuestConversation(90000,9002,this,"FinishConversation2");
+			}
+		}
+		
+		//移动教学
+
+		if(finishConversation2){
+			// Two drag steps run in order. indexCount moves forward only after each hero reaches
+			// its target cell.
+			if(indexCount==0){
+				targetRow=0;
+				targetCol=2;
+				fingerTutorial(7f,14,0,1,0,2);
+			}else if(indexCount==1){
+				targetRow=2;
+				targetCol=2;
+				fingerTutorial(7f,5,2,1,2,2);
+			}
+		}
+
+		//结尾对话
+		if(!haveCreateConversation3){
+			if(bc.battleField.currentWaveIndex == 2)
+			{
+				if(heroZeus == null){
+					findHeroZeus();
+				}else if(heroZeus.character.attributes.fury == heroZeus.character.template.GetMaxFury() && bc.IsBattleRunning() && !bc.isPaused){
+					haveCreateConversation3 = true;
+					bc.PauseBattle();
+					KMainUI.StartQuestConversation(90000,9003,this,"FinishConversation3");
+				}
+			}
+		}
+	}
+	
+	public void FinishConversation2(){
+		bc.ResumeBattle();
+		finishConversation2 = true;
+	}
+	
+	public void showTutorialFinger(Vector3 position) {
+		uiFinger = NGUITools.AddChild(bc.uiRoot,UIFinger);
+		uiFingerBg = NGUITools.AddChild(bc.uiRoot,UIFingerBG);
+		Vector3 temp = Camera.main.WorldToScreenPoint(position+new Vector3(0,0,0));
+		uiFinger.transform.position = bc.battleUI.uiCamera.ScreenToWorldPoint(temp);
+		uiFingerBg.transform.position = bc.battleUI.uiCamera.ScreenToWorldPoint(temp);
+	}
+	
+	private bool finishDragPlayer(int templateId,int targetRow, int targetCol){
+		if(bc.battleUI.dragController.CharacterS!=null){
+			if (bc.battleUI.dragController.CharacterS.character.templateId == templateId && bc.battleUI.dragController.CharacterS.row == targetRow && bc.battleUI.dragController.CharacterS.col == targetCol)
+			{
+				return true;
+			}else{
+				return false;
+			}
+		}else{
+			return false;
+		}
+	}
+
+	public void fingerTutorial(float time,int templateId,int originalRow, int originalCol, int targetRow, int targetCol){
+		// time is counted from the 90-second wave start. For example, time 7 triggers at 83
+		// seconds or less.
+		if(bc.battleField.currentWaveIndex == 1 && bc.battleTimer.timeRemaining<=90f-time && bc.IsBattleRunning() && !hasCreateFinger1) {
+			bc.PauseBattle();
+			showTutorialFinger(bc.battleField.grids[originalRow,originalCol]);
+			hasCreateFinger1 = true;
+			originalPosition = uiFinger.transform.position;
+			Vector3 temp = Camera.main.WorldToScreenPoint(bc.battleField.grids[targetRow,targetCol]+new Vector3(0,0,0));
+			deltaDistance = bc.battleUI.uiCamera.ScreenToWorldPoint(temp)-uiFinger.transform.position;
+			enableMoveFinger1 = true;
+			initTime = Time.realtimeSinceStartup;
+			enableDrag=true;
+			bc.battleUI.dragController.tutorialCharacter=templateId;
+		}				
+		
+		if(enableMoveFinger1){
+			// The finger rests for 1 second, then loops from origin to target once a second.
+			// traceTime is tenths of a second wrapped into 0 to 10.
+			if(Time.realtimeSinceStartup-initTime>=1f){
+				// Real time is used so the animation keeps running while the battle is paused.
+				float traceTime=(Time.realtimeSinceStartup-initTime)*10;
+				while(traceTime>=10){
+					traceTime=traceTime-10;
+				}
+				uiFinger.transform.position = originalPosition+(traceTime*deltaDistance/10);
+			}
+			
+			if(finishDragPlayer(templateId,targetRow,targetCol)){
+				enableMoveFinger1=false;
+				bc.ResumeBattle();
+				//destroy
+				Destroy(uiFinger);
+				Destroy(uiFingerBg);
+				enableDrag=false;
+				hasCreateFinger1 = false;
+				
+				indexCount++;
+				
+				// After the second drag, dragging stays on for good and the skills frozen earlier
+				// start again.
+				if(indexCount>1)
+				{
+					enableDrag=true;
+					passDragTutorail = true;
+					continueHeroSkill();
+					hasPauseSkill = false;
+				}
+			}
+		}
+	}
+	
+	public void mustskillTutorial(){
+		//属性教学
+		if(!passSkillTutorial && !hasShowConversation && !hasCreateFinger1){
+			//获取cell
+			battleSkill = KBattleController.GetInstance().battleUI.charaterStatusBar[2].GetComponent<KUIBattleSkill>();
+			KCharacterController hero = bc.friendFormation.characters[battleSkill.id];
+			if(hero.character.attributes.fury >= hero.character.template.GetMaxFury()){
+				bc.PauseBattle();
+				KMainUI.StartQuestConversation(90000,9001,this,"mustSkillFinger");
+				hasShowConversation = true;
+			}
+		}
+	}
+
+	public void mustSkillFinger(){
+		if(!hasCreateFinger1){
+			uiFinger = NGUITools.AddChild(bc.uiRoot,UIFinger2);
+			uiFinger.transform.position = battleSkill.transform.position;
+			hasCreateFinger1 = true;
+			// Clearing this flag lets mustskillTutorial check again, but passSkillTutorial is only
+			// set later by finishMustskillTutorial.
+			hasShowConversation=false;
+		}
+	}
+	
+	public void finishMustskillTutorial(){
+		passSkillTutorial = true;
+		hasCreateFinger1 = false;
+		if(uiFinger!=null){
+			DestroyImmediate(uiFinger.gameObject);
+		}
+		// Sets the flag directly rather than calling ResumeBattle.
+		bc.isPaused=false;
+	}
+	
+	public static KBattleTutorialController getInstance() {
+		if (instance == null){
+			instance = (KBattleTutorialController)GameObject.FindWithTag("battleTutorial").GetComponent<KBattleTutorialController>();
+		}
+		return instance;
+	}
+	
+	
+	public void findHeroZeus(){
+		var list = bc.battleField.EnemyFormation().characters;
+		foreach(KCharacterController temp in list.Values) {
+			if(temp.character.templateId == 27){
+				heroZeus = temp;
+				// The found enemy stays idle until FinishConversation3 lets it act.
+				heroZeus.canAct = false;
+			}
+		}
+		
+	}
+	
+	public void FinishConversation3(){
+		bc.ResumeBattle();
+		heroZeus.canAct = true;
+	}
+	
+	public void pauseHeroSkill(){
+		foreach(KCharacterController temp in bc.battleField.EnemyFormation().characters.Values) {
+			temp.skillPaused = true;
+		}
+		
+		foreach(KCharacterController temp in bc.friendFormation.characters.Values) {
+			temp.skillPaused = true;
+		}
+	}
+	
+	public void continueHeroSkill(){
+		foreach(KCharacterController temp in bc.battleField.EnemyFormation().characters.Values) {
+			temp.skillPaused=false;
+			// Skills are restarted as well as unpaused, so that timers stopped during the tutorial
+			// begin again.
+			temp.RestartSkill();
+		}
+		
+		foreach(KCharacterController temp in bc.friendFormation.characters.Values) {
+			temp.skillPaused=false;
+			temp.RestartSkill();
+		}
+	}
+}

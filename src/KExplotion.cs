@@ -1,0 +1,455 @@
+public class KExplotion : UnityEngine.MonoBehaviour
+{
+	public KSkillLaunch skillLaunch;
+
+	private int effectIndex;
+
+	public KCharacterController targetCharacter;
+
+	public string battleLog;
+
+	public UnityEngine.GameObject missileObject = null;
+
+	public bool isUltimate = false;
+
+	public float lifeTime = 4f;
+
+	private System.Collections.Generic.List< UnityEngine.GameObject > hitEffects = new System.Collections.Generic.List<UnityEngine.GameObject>();
+
+	private void Start()
+	{
+		// Delays accumulate, so each effect fires after the sum of its own and all earlier effect
+		// delays; the lifetime timer below starts after the last one.
+		float delay = 0f;
+		if (!KBattleController.IsBattleEnded())
+		{
+			effectIndex = 0;
+			// Effect 0's targets must already be resolved before the explosion starts; if they are
+			// not, no effect runs and the object only waits out its lifetime.
+			if (skillLaunch.results[0].targetCells != null)
+			{
+				if (UnityEngine.Debug.isDebugBuild)
+				{
+					battleLog = skillLaunch.source.data.charId.ToString() + " launched " + skillLaunch.skill.skillName + ". ";
+				}
+				KSkillEffect[] effects = skillLaunch.skill.effects;
+				for (int i = 0; i < effects.Length; i++)
+				{
+					delay += effects[i].delay;
+					Invoke("ExecuteEffect", delay);
+				}
+				if (UnityEngine.Debug.isDebugBuild)
+				{
+					Invoke("WriteLog", delay);
+				}
+			}
+		}
+		// Scheduled even when the battle has ended, so every explosion object is always removed.
+		Invoke("destroyNow", lifeTime + delay);
+	}
+
+	private void destroyNow()
+	{
+		Destroy(gameObject);
+		destroyHitEffect();
+	}
+
+	public void ExecuteEffect()
+	{
+		// Effect 0 uses the results prepared before launch; later effects resolve their targets
+		// here and stop early if none were found.
+		if (effectIndex > 0)
+		{
+			if (skillLaunch.skill == null)
+			{
+				return;
+			}
+			if (skillLaunch.skill.targetMode == 0)
+			{
+				if (skillLaunch.FindTargetCells(effectIndex) == null)
+				{
+					return;
+				}
+			}
+			else if (skillLaunch.results[effectIndex] == null)
+			{
+				return;
+			}
+		}
+		KActiveSkill skill = skillLaunch.skill;
+		UnityEngine.GameObject hitEffect = null;
+		int effectId = skill.hitEffectId;
+		if (KBattleView.hitEffect.ContainsKey(effectId) && KLocalConfig.Instance().skillEffectOn)
+		{
+			hitEffect = KBattleView.hitEffect[effectId] as UnityEngine.GameObject;
+		}
+		KCharacterController target = null;
+		int aliveHits = 0;
+		// effectIndex is read before the increment at the end, so it still names the effect now
+		// running.
+		if (isUltimate && skill.effects[effectIndex].targetEnemy)
+		{
+			KBattleController.Instance().battleView.shakeCamera();
+		}
+		KSkillEffectResult result = skillLaunch.results[effectIndex];
+		if (skill.targetMode == 0)
+		{
+			for (int i = 0; i < result.targetCells.Length; i++)
+			{
+				target = skillLaunch.EffectTargetFormation(effectIndex).GetCharacter(result.targetCells[i]);
+				if (target != null && target.data.hp.Value > 0)
+				{
+					aliveHits++;
+				}
+				hitATarget(target, hitEffect);
+			}
+		}
+		else if (skill.targetMode == 1)
+		{
+			for (int i = 0; i < result.targetGridCells.Length; i++)
+			{
+				if (result.targetGridCells[i] != null)
+				{
+					KCell cell = KBattleController.Instance().GetCell(skillLaunch.EffectTargetFormation(effectIndex).side, result.targetGridCells[i].r, result.targetGridCells[i].c);
+					// Cells outside the 3x3 grid leave target as it was, which can be the
+					// character found for an earlier cell.
+					if (cell.r >= 0 && cell.r <= 2 && cell.c >= 0 && cell.c <= 2)
+					{
+						target = skillLaunch.EffectTargetFormation(effectIndex).GetCharacter(KFormation.CellIndex(cell.r, cell.c));
+					}
+					if (target != null && target.data.hp.Value > 0)
+					{
+						aliveHits++;
+					}
+					hitATarget(target, hitEffect);
+				}
+			}
+		}
+		else if (skill.targetMode == 2)
+		{
+			for (int i = 0; i < result.targetGridCells.Length; i++)
+			{
+				if (result.targetGridCells[i] != null)
+				{
+					KCell cell = KBattleController.Instance().GetCell(skillLaunch.EffectTargetFormation(effectIndex).side, result.targetGridCells[i].r, result.targetGridCells[i].c);
+					if (cell.r >= 0 && cell.r <= 2 && cell.c >= 0 && cell.c <= 2)
+					{
+						target = skillLaunch.EffectTargetFormation(effectIndex).GetCharacter(KFormation.CellIndex(cell.r, cell.c));
+					}
+					if (target != null && target.data.hp.Value > 0)
+					{
+						// Mode 2 waits until the target stands within 1.25 units of its grid cell,
+						// polling every 0.02 s; effectIndex is never advanced in this mode.
+						float distance = UnityEngine.Vector3.Distance(target.transform.position, KBattleController.Instance().battleField.grids[cell.r, cell.c]);
+						if (distance <= 1.25f)
+						{
+							aliveHits++;
+							hitATarget(target, hitEffect);
+							Invoke("destroyHitEffect", 4f);
+							// Destroying this object cancels its pending Invokes, so the 4 s
+							// effect cleanup scheduled just above does not run on it.
+							Destroy(gameObject);
+							Destroy(missileObject.gameObject);
+						}
+						else
+						{
+							Invoke("ExecuteEffect", 0.02f);
+						}
+					}
+					else
+					{
+						Invoke("ExecuteEffect", 0.02f);
+					}
+				}
+			}
+		}
+		// In raid battles, when no living target was hit on side 1, the hit goes to the character
+		// at cell 8.
+		if (aliveHits == 0 && KPageFormation.battleType == KPageFormation.BattleType.raid && skillLaunch.EffectTargetFormation(effectIndex).side == 1)
+		{
+			hitATarget(skillLaunch.EffectTargetFormation(effectIndex).GetCharacter(8), hitEffect);
+		}
+		if (skill.targetMode != 2)
+		{
+			effectIndex++;
+		}
+	}
+
+	public bool ApplyEffect(KCharacterController target, UnityEngine.GameObject hitEffect)
+	{
+		int damage = 0;
+		int heal = 0;
+		bool hit = false;
+		bool killed = false;
+		bool hurtShown = false;
+		string buffLog = string.Empty;
+		int[] buffTypes = null;
+		int[] buffIds = null;
+		int buffCount = 0;
+		KDamageResult damageResult = new KDamageResult();
+		damageResult.realDmg = 0;
+		damageResult.isKill = false;
+		if (target.data.hp.MaxValue > 0)
+		{
+			KCharacterController source = skillLaunch.source;
+			KActiveSkill skill = skillLaunch.skill;
+			KSkillEffect effect = skill.effects[effectIndex];
+			KSkillEffectResult result = skillLaunch.results[effectIndex];
+			if (skill.canMiss && effect.targetEnemy)
+			{
+				// Only damage or debuff effects aimed at enemies can miss; everything else always
+				// hits.
+				result.hit = skill.CalcHit(effectIndex, source.data, target.data);
+			}
+			else
+			{
+				result.hit = true;
+			}
+			hit = result.hit;
+			if (hit)
+			{
+				if (effect.IsDamage())
+				{
+					result.critical = skill.CalcCritical(effectIndex, source.data, target.data);
+					result.parried = skill.CalcParry(source.data, target.data);
+					damage = skill.CalcDamage(effectIndex, source.data, target.data, result.critical, result.parried, skillLaunch.EffectTargetFormation(effectIndex));
+					RecordMaxDamage(damage, source, target);
+					// The logged damage is realDmg from DamageHp, which can differ from the
+					// computed damage.
+					damageResult = target.DamageHp(skill.damageType, damage, result.critical, result.parried);
+					killed = damageResult.isKill;
+					target.PlayHitFlash();
+					if (target.data.IsStunnedBy(damage))
+					{
+						hurtShown = true;
+						target.PlayHurt();
+					}
+					else
+					{
+						target.PlayHit();
+					}
+					target.data.AddDamageFury(damage);
+				}
+				else if (effect.IsHeal())
+				{
+					heal = skill.CalcHeal(effectIndex, source.data, target.data);
+					target.Heal(heal);
+				}
+				// Skill fury is granted at most once per launch, however many targets or effects
+				// the skill has.
+				if (skill.skillType == 0 && source.data.hp.Value > 0 && !skillLaunch.sourceSkillFuryAdded)
+				{
+					source.data.AddSkillFury();
+					skillLaunch.sourceSkillFuryAdded = true;
+				}
+				if (killed && source.data.hp.Value > 0 && source.side != target.side)
+				{
+					source.data.AddKillFury();
+				}
+				// A killed target gets no buffs.
+				if (!killed && effect.buffs != null)
+				{
+					// One slot per configured buff; a failed roll or refused buff stores type 0,
+					// so indexes line up with effect.buffs.
+					buffTypes = new int[effect.buffs.Length];
+					buffIds = new int[effect.buffs.Length];
+					foreach (KBuff buff in effect.buffs)
+					{
+						if (KProbability.judge(buff.probability) && target.CanAddBuff(buff))
+						{
+							target.AddBuff(buff.CreateInstance(skillLaunch));
+							if (buff.config.buffName != null)
+							{
+								target.view.ShowLabel(KCharacterView.HitLabelType.SkillName, KConfig.GetText(buff.config.buffName), false);
+							}
+							// The hurt animation plays at most once per hit, counting the one
+							// played for a stun.
+							if (!buff.config.silent && !hurtShown)
+							{
+								target.PlayHurt();
+								hurtShown = true;
+							}
+							buffTypes[buffCount] = buff.config.buffType;
+							buffIds[buffCount] = buff.config.id;
+							buffCount++;
+							if (UnityEngine.Debug.isDebugBuild)
+							{
+								buffLog += target.data.charId.ToString() + " got buff " + buff.config.buffName + ", ";
+							}
+						}
+						else
+						{
+							buffTypes[buffCount] = 0;
+							buffCount++;
+						}
+					}
+				}
+				initHitEffect(target, hitEffect, result.critical, skill.soundId);
+			}
+			else if (effect.IsDamage())
+			{
+				// A miss still goes through DamageHp with 0 damage.
+				damageResult = target.DamageHp(skill.damageType, 0, false, false);
+			}
+			// Effect type in the log: 0 damage, 1 heal, 2 other.
+			if (effect.IsDamage())
+			{
+				WriteEffectLog(result, target.data.charId, hit, result.critical, damageResult.realDmg, buffTypes, target.data.hp.Value, target.data.fury.Value, source.data.charId, source.data.fury.Value, 0, buffIds);
+			}
+			else if (effect.IsHeal())
+			{
+				WriteEffectLog(result, target.data.charId, hit, result.critical, heal, buffTypes, target.data.hp.Value, target.data.fury.Value, source.data.charId, source.data.fury.Value, 1, buffIds);
+			}
+			else
+			{
+				WriteEffectLog(result, target.data.charId, hit, result.critical, heal, buffTypes, target.data.hp.Value, target.data.fury.Value, source.data.charId, source.data.fury.Value, 2, buffIds);
+			}
+			if (UnityEngine.Debug.isDebugBuild)
+			{
+				string hitText;
+				string damageText = string.Empty;
+				if (hit)
+				{
+					hitText = "HIT ";
+					damageText = "damage " + damage.ToString();
+				}
+				else
+				{
+					hitText = "MISS ";
+				}
+				battleLog += "[E" + effectIndex.ToString() + "]" + hitText + target.data.charId.ToString() + ", " + damageText + ", " + buffLog + ". ";
+			}
+		}
+		return hit;
+	}
+
+	public void WriteLog()
+	{
+	}
+
+	public void WriteEffectLog(KSkillEffectResult result, int targetId, bool hit, bool critical, int value, int[] buffs, int targetHp, int targetFury, int sourceId, int sourceFury, int effectType, int[] buffIds)
+	{
+		if (KConfig.useWriteLog)
+		{
+			KLogEffectData log = new KLogEffectData(UnityEngine.Time.realtimeSinceStartup, 1);
+			// Exactly one result per log entry; it always takes the first target cell, whichever
+			// target was hit.
+			for (int i = 0; i < 1; i++)
+			{
+				if (buffs != null)
+				{
+					log.results[i] = new KLogSingleResultData(result.targetCells[i], targetId, hit, critical, value, buffs.Length, targetHp, targetFury, sourceId, sourceFury, effectType, skillLaunch.skill.skillId, isUltimate);
+					log.results[i].buffs = buffs;
+					log.results[i].buffId = buffIds;
+				}
+				else
+				{
+					log.results[i] = new KLogSingleResultData(result.targetCells[i], targetId, hit, critical, value, 0, targetHp, targetFury, sourceId, sourceFury, effectType, skillLaunch.skill.skillId, isUltimate);
+				}
+			}
+			KBattleController.Instance().battleLogger.WriteLog(log);
+		}
+	}
+
+	public void initHitEffect(KCharacterController target, UnityEngine.GameObject hitEffect, bool critical, int soundId)
+	{
+		if (hitEffect != null && target != null)
+		{
+			UnityEngine.GameObject effectObject;
+			int direction = 0;
+			if (target.side == 0)
+			{
+				direction = 1;
+			}
+			else
+			{
+				direction = -1;
+			}
+			effectObject = (UnityEngine.GameObject)Instantiate(hitEffect, target.transform.position + new UnityEngine.Vector3(0f, 0.8f, 0f), UnityEngine.Quaternion.identity);
+			if (target.gameObject.collider != null)
+			{
+				effectObject.transform.position = target.gameObject.collider.bounds.center;
+			}
+			effectObject.transform.eulerAngles = new UnityEngine.Vector3(0f, 90f, 0f);
+			// Shifts the effect 0.35 units in x, +x for side 0 and −x for the other side.
+			effectObject.transform.position += new UnityEngine.Vector3(0.35f * direction, 0f, 0f);
+			// Parented to the target so it follows the character.
+			effectObject.transform.parent = target.transform;
+			playHitSound(effectObject, critical, soundId);
+			hitEffects.Add(effectObject);
+		}
+	}
+
+	public void destroyHitEffect()
+	{
+		foreach (UnityEngine.GameObject effectObject in hitEffects)
+		{
+			DestroyImmediate(effectObject.gameObject);
+		}
+	}
+
+	private void hitATarget(KCharacterController target, UnityEngine.GameObject hitEffect)
+	{
+		if (target != null)
+		{
+			// In battle mode 1, no effects are applied once the battlefield is cleared.
+			if (target.battle.battleMode != 1 || !target.battle.battleField.isCleared())
+			{
+				ApplyEffect(target, hitEffect);
+			}
+		}
+	}
+
+	private void playHitSound(UnityEngine.GameObject effectObject, bool critical, int soundId)
+	{
+		if (KLocalConfig.Instance().seOn)
+		{
+			UnityEngine.AudioSource source = effectObject.AddComponent<UnityEngine.AudioSource>();
+			if (KBattleView.soundEffect.ContainsKey(soundId))
+			{
+				source.audio.clip = KBattleView.soundEffect[soundId];
+				source.Play();
+			}
+			else
+			{
+				source.audio.clip = KBattleController.Instance().battleView.generalHitSound;
+				source.Play();
+			}
+			if (critical)
+			{
+				// The critical sound plays on a new, separate GameObject.
+				UnityEngine.AudioSource criticalSource = new UnityEngine.GameObject().AddComponent<UnityEngine.AudioSource>();
+				criticalSource.audio.clip = KBattleController.Instance().battleView.criticalSkillSound;
+				criticalSource.Play();
+			}
+		}
+	}
+
+	public void RecordMaxDamage(int damage, KCharacterController source, KCharacterController target)
+	{
+		KBattleController battle = KBattleController.Instance();
+		// Only side 0 records are kept: best dealt damage, split into ultimate and normal skills,
+		// and worst damage taken.
+		if (source.side == 0)
+		{
+			if (isUltimate)
+			{
+				if (damage > battle.maxUltimateDamage)
+				{
+					battle.maxUltimateDamage = damage;
+					battle.maxUltimateDamageCharId = source.data.charId;
+				}
+			}
+			else if (damage > battle.maxSkillDamage)
+			{
+				battle.maxSkillDamage = damage;
+				battle.maxSkillDamageCharId = source.data.charId;
+			}
+		}
+		if (target.side == 0 && damage > battle.maxTakenDamage)
+		{
+			battle.maxTakenDamage = damage;
+			battle.maxTakenDamageCharId = target.data.charId;
+		}
+	}
+}

@@ -1,0 +1,4 @@
+public interface KFactory
+{
+	KCharacter makeCharacter(int id);
+}

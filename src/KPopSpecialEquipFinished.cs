@@ -1,0 +1,20 @@
+using UnityEngine;
+
+public class KPopSpecialEquipFinished : KUIPopup
+{
+	public UILabel heroLabel;
+	public KUIItemRect rect;
+	public KUIEquipInfo equipInfo;
+
+	public void InitWithEquip(KEquipment eq)
+	{
+		// The hero name is shown in the frame color for the hero's tempLv.
+		KCharacter hero = KPageUpgrade.GetHeroForSpecialEquip (eq.class0.targetClass);
+		heroLabel.text = string.Format (KConfig.ari ("ui_speq_9"), 
+		                                KUtil.ColorToString (KUtil.ColorForFrame (hero.tempLv),
+		                                                     hero.name()),
+		                                eq.class0.eName);
+		rect.InitWithEquip (eq, showQ: false,showNum: false , showLv: true);
+		equipInfo.UpdateWithEquipment (eq);
+	}
+}

@@ -1,0 +1,125 @@
+using UnityEngine;
+using System.Collections.Generic;
+using LitJson;
+
+public class KPopupBuildSuccess : KUIPopup {
+	
+	public KUIItemRect resultIcon;
+	public KUIItemRect paperIcon;
+	public KUIItemRect stoneIcon;
+	
+	public KUIEquipInfo equipInfo;
+	
+	public GameObject equipBtn;
+	public GameObject confirmBtn;
+	
+	private KEquipment equip;
+	private KCharacter hero;
+	private KEquipment originEquip;
+	
+	public void InitWithEquipment(KEquipment equip, KItem paper, KItem stone) {
+		this.equip = equip;
+
+		if(KUIPage.navigator.Peek() is KPageUpgrade) {
+			hero = (KUIPage.navigator.Peek() as KPageUpgrade).hero;
+		}
+		
+		if(hero != null)
+		{
+			equipBtn.gameObject.SetActive(true);
+			// With an equip button present, the confirm button is mirrored to the opposite side.
+			confirmBtn.transform.localPosition = new Vector3(-equipBtn.transform.localPosition.x, confirmBtn.transform.localPosition.y, 0);
+			equipBtn.GetComponent<UIButton>().isEnabled = hero.CanQuip(equip);
+		}
+
+		// The new equipment is added to the player's list here, so this must run only once per
+		// forged item; Dictionary.Add throws on a duplicate id.
+		KPlayer.currentPlayer.equipmentList.Add(equip.serverId, equip);
+		equipInfo.UpdateWithEquipment(equip, null);
+		
+		resultIcon.InitWithEquip(equip, false, false, false);
+		paperIcon.InitWithItem(paper, false, true, true);
+		stoneIcon.InitWithItem(stone, false, true, true);
+		
+		KUIItemRect showSR = null;
+		int trueNum = 0;
+		if(paper == null) {
+			paperIcon.gameObject.SetActive(false);
+			showSR = stoneIcon;
+			trueNum++;
+		} else {
+			int before = KPlayer.currentPlayer.itemList.ContainsKey(paper.serverId) ? 
+				KPlayer.currentPlayer.itemList[paper.serverId].num : 0;
+			// The icon shows how many were gained: the server total minus the count held before
+			// updateItem overwrites it.
+			paperIcon.Count = paper.num - before;
+			KPlayer.currentPlayer.updateItem(paper);
+		} 
+		if(stone == null) {
+			stoneIcon.gameObject.SetActive(false);
+			showSR = paperIcon;
+			trueNum++;
+		} else {
+			int before = KPlayer.currentPlayer.itemList.ContainsKey(stone.serverId) ? 
+				KPlayer.currentPlayer.itemList[stone.serverId].num : 0;
+			stoneIcon.Count = stone.num - before;
+			KPlayer.currentPlayer.updateItem(stone);
+		}
+		// When only one of paper and stone is present, the remaining icon is centred.
+		if(trueNum == 1) {
+			showSR.gameObject.transform.localPosition = new Vector3(
+				0, showSR.gameObject.transform.localPosition.y, 0);
+		}
+		int entryId = 0;
+	}
+	
+	public void ButtonClicked() {
+		KUIPopup.CloseTop();
+		// A forged equipment result also closes the popup beneath this one.
+		if(resultIcon.equip != null) {
+			KUIPopup.CloseTop();
+		}
+	}
+	
+	public void EquipClicked() {
+		foreach(KEquipment eq in hero.equipmentList) {
+			if(eq.category == equip.category) {
+				originEquip = eq;
+				break;
+			}
+		}
+		// Already owned by this hero just leaves; owned by another hero it is taken off first,
+		// with EquipOn called afterwards by name.
+		if(equip.ownerId == hero.serverId && equip.ownerId != 0) {
+			KMainUI.ClearPopups();
+			KUIPage.Back();
+		} else if(equip.ownerId > 0){
+			KCharacter otherHero = KPlayer.currentPlayer.characterList[equip.ownerId];
+			StartCoroutine(otherHero.EquipOff(new List<KEquipment>(){equip}, gameObject, "EquipOn"));
+		} else if(equip.ownerId == 0){
+			EquipOn();
+		}
+	}
+	
+	private void EquipOn() {
+		if(KPageHeroList.instance != null && KPageHeroList.instance.updateMyHeros != null) {
+			KPageHeroList.instance.updateMyHeros.Add(hero.serverId);
+		}
+		StartCoroutine(hero.EquipOn(new List<KEquipment>(){equip}, gameObject, "AfterEquipOn"));
+	}
+	
+	private void AfterEquipOn() {
+		if(originEquip != null) {
+			// The piece previously in the same category is detached only after the server confirms
+			// the new one is on.
+			originEquip.EquipDepart();
+		}
+		KMainUI.ClearPopups();
+		KUIPage.Back();
+	}
+
+	public void InitWithItem(KItem item) {
+		resultIcon.InitWithItem(item, false, false, false);
+		equipInfo.UpdateWithItem(item, false);
+	}
+}

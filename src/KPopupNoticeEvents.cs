@@ -1,0 +1,3 @@
+public delegate void KPopupNoticeCancelEventButtonTouchEvent();
+
+public delegate void KPopupNoticeOkButtonTouchEvent();

@@ -1,0 +1,100 @@
+using LitJson;
+
+public class KPopupPlayerInfo : KUIPopup
+{
+	public UILabel lbName;
+	public UILabel lbLv;
+	public UILabel lbExp;
+    public UILabel lbGuild;
+    public UILabel lbVip;
+	public UILabel lbAch;
+	public UILabel lbMouthCard;
+
+	public KUIPlayerIcon icon;
+
+	//统计
+	public UILabel lbHeroCount;
+	public UILabel lbSagaCount;
+	public UILabel lbQuestCount;
+	public UILabel lbPVPRank;
+
+	EventDelegate onChangeInfoEd;
+
+	public EventDelegate OnChangeInfoEd
+	{
+		set{ onChangeInfoEd = value;}
+	}
+
+	public void Logout()
+	{
+		KMainUI.Instance().Logout();
+	}
+
+	public override void Init()
+	{
+		base.Init();
+		
+		lbName.text = KPlayer.GetInstance().name;
+		lbLv.text = KPlayer.GetInstance().Level.ToString();
+		lbExp.text = KPlayer.GetInstance().exp.ToString() + "/" + KPlayer.GetTotalExp(KPlayer.GetInstance().Level).ToString();
+        if (KConfig.vipEnable)
+        {
+            this.lbVip.text = KPlayer.GetInstance().vipLevel.ToString();
+        }
+        else
+        {
+            this.lbVip.transform.parent.gameObject.SetActive(false);
+        }
+
+		if(!KPurchaseTools.CheckMonthCardIsExpire())
+		{
+			int leftDay = KPurchaseTools.GetMonthCardLeftDay();
+			lbMouthCard.text = KConfig.ari("ui_shop_09") + string.Format(KConfig.ari("ui_shop_48"),leftDay.ToString());
+		}
+		else
+		{
+			lbMouthCard.gameObject.SetActive(false);
+		}
+
+        this.lbGuild.text = (( KPlayer.GetInstance().guildId == 0) ? string.Empty : KPlayer.GetInstance().guild.name);
+
+		icon.SetIcon( KPlayer.GetInstance().iconIndex);
+
+		//统计
+		lbHeroCount.text      = KPlayer.GetInstance().heroGuids.Count.ToString();
+		lbSagaCount.text      = KPlayer.GetInstance().sagaCost.ToString();
+		lbQuestCount.text     = KPlayer.GetInstance().questCost.ToString();
+		lbPVPRank.text        = (KPVPTools.ShareTools().GetSelfMaxRank() <= 0)?"**": KPVPTools.ShareTools().GetSelfMaxRank().ToString();
+		lbAch.text            = (KPlayer.GetInstance().achPoint == -1) ? "**" : KPlayer.GetInstance().achPoint.ToString();
+	}
+
+
+
+
+	public void EditAvatar()
+	{
+		KPopChangeAvatar p = NGUITools.AddChild(KMainUI.UIRoot().gameObject, KPrefabSet.Instance().pfChangeAvatar).GetComponent<KPopChangeAvatar>();
+		p.OnChangeEd = new EventDelegate(this, "OnChangeAvatar");
+		p.Open();
+	}
+
+	public void OnChangeNameClicked()
+	{
+		KMainUI.OpenChangeName (false, gameObject, "OnChangeNameSuccess");
+	}
+
+	public void OnChangeNameSuccess()
+	{
+		lbName.text = KPlayer.GetInstance().name;
+	}
+
+	public void OnChangeAvatar()
+	{
+		icon.SetIcon( KPlayer.GetInstance().iconIndex);
+		onChangeInfoEd.Execute();
+	}
+
+
+
+
+}

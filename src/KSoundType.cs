@@ -1,0 +1,5 @@
+public enum KSoundType
+{
+	release = 0,
+	hit = 1,
+}
