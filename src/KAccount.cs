@@ -39,7 +39,7 @@ public class KAccount
 		name = null;
 		email = null;
 		
-		KPlayer.Instance().Clear();
+		KPlayer.Instance().Logout();
 		
 		KClient.CleanToolsWithLogout();
 	}
@@ -58,7 +58,7 @@ public class KAccount
 		// Warns only a logged-in guest; the popup calls method on target and true tells the caller
 		// to stop.
 		if(id > 0 && IsTourist) {
-			KPopupMessage.Create(string.Empty, KConfig.GetText("ui_login_6"), false, target, method);
+			KPopupMessage.Create(string.Empty, KConfig.Txt("ui_login_6"), false, target, method);
 			return true;
 		}
 		return false;

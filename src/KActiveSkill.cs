@@ -14,6 +14,7 @@ public class KActiveSkill : KSkill {
 	public int hitEffectId; // effect blasted
 	public GameObject releaseEffect;
 	public GameObject missileEffect;
+	public GameObject hitObject;
 	public AudioClip releaseSound;
 	public AudioClip hitSound;
 
@@ -57,8 +58,8 @@ public class KActiveSkill : KSkill {
 	public static KActiveSkill Build(int skillId, int level, int modelId)
 	{
 		KActiveSkill skill = new KActiveSkill();
-		skill.edx = skillId;
-		skill.edy = level;
+		skill.id = skillId;
+		skill.lv = level;
 		string skillKey = skillId.ToString();
 		int paramId = skillId;
 		if (modelId > 0 && paramId > 20000 && paramId < 40000)
@@ -96,7 +97,7 @@ public class KActiveSkill : KSkill {
 	}
 
 	public bool IsHit(int effectIndex, KCharacter attacker, KCharacter target) {
-		float chance = (float)(Mathf.Atan((float)(attacker.ࡎ.ahk() + effects[effectIndex].ࡁ - target.ain.ahk()) / (float)((target.ein + 15) * 40)) / 1.58f + (attacker.ein - target.ein) * 2f * 0.01f + 0.8f);
+		float chance = (float)(Mathf.Atan((float)(attacker.Att_Hit.Total() + effects[effectIndex].addHitRate - target.Att_Dodge.Total()) / (float)((target._heroLvl + 15) * 40)) / 1.58f + (attacker._heroLvl - target._heroLvl) * 2f * 0.01f + 0.8f);
 		if (chance > 0.95f)
 		{
 			chance = 0.95f;
@@ -105,29 +106,29 @@ public class KActiveSkill : KSkill {
 		{
 			chance = 0.15f;
 		}
-		if (attacker.ࢻ != null)
+		if (attacker.battleDebug != null)
 		{
-			KDebug.BattleDebugLog(attacker.akn() + " HIT " + attacker.ࡎ.ahk().ToString() + " launch skill " + this.edx.ToString() + " toward " + target.akn() + " DODGE " + target.ࡎ.ahk().ToString() + " Hit chance " + chance.ToString());
+			KDebug.BattleDebugLog(attacker.Name() + " HIT " + attacker.Att_Hit.Total().ToString() + " launch skill " + this.id.ToString() + " toward " + target.Name() + " DODGE " + target.Att_Hit.Total().ToString() + " Hit chance " + chance.ToString());
 		}
 		return KProbability.judge(chance);
 	}
 
 	public bool IsCritical(int effectIndex, KCharacter attacker, KCharacter target) {
-		float chance = (float)(Mathf.Atan((float)(attacker.aio.ahk() + effects[effectIndex].ࡵ - target.ࡌ.ahk()) / (float)((target.ein + 15) * 80)) / 1.58f + (attacker.ein - target.ein) * 0.8f * 0.01f + 0.03f);
+		float chance = (float)(Mathf.Atan((float)(attacker.Att_Critical.Total() + effects[effectIndex].addCriChance - target.Att_AntiCritical.Total()) / (float)((target._heroLvl + 15) * 80)) / 1.58f + (attacker._heroLvl - target._heroLvl) * 0.8f * 0.01f + 0.03f);
 		if (chance > 0.6f) {
 			chance = 0.6f;
 		}
 		else if (chance < 0.01f) {
 			chance = 0.01f;
 		}
-		if (attacker.ࢻ != null) {
-			KDebug.BattleDebugLog(attacker.akn() + " CRITICAL " + attacker.aio.ahk().ToString() + " launch skill " + this.edx.ToString() + " toward " + target.akn() + " ANTICRITICAL " + target.ࡌ.ahk().ToString() + " Critical chance " + chance.ToString());
+		if (attacker.battleDebug != null) {
+			KDebug.BattleDebugLog(attacker.Name() + " CRITICAL " + attacker.Att_Critical.Total().ToString() + " launch skill " + this.id.ToString() + " toward " + target.Name() + " ANTICRITICAL " + target.Att_AntiCritical.Total().ToString() + " Critical chance " + chance.ToString());
 		}
 		return KProbability.judge(chance);
 	}
 	
 	public bool IsParried(KCharacter attacker, KCharacter target) {
-		float chance = (float)(Mathf.Atan((float)(target.aip.ahk() - attacker.aiq.ahk()) / (float)((attacker.ein + 15) * 100)) / 1.58f + (target.ein - attacker.ein) * 0.6f * 0.01f + 0.03f);
+		float chance = (float)(Mathf.Atan((float)(target.Att_Parry.Total() - attacker.Att_AntiParry.Total()) / (float)((attacker._heroLvl + 15) * 100)) / 1.58f + (target._heroLvl - attacker._heroLvl) * 0.6f * 0.01f + 0.03f);
 		if (chance > 0.4f)
 		{
 			chance = 0.4f;
@@ -136,9 +137,9 @@ public class KActiveSkill : KSkill {
 		{
 			chance = 0f;
 		}
-		if (target.ࢻ != null)
+		if (target.battleDebug != null)
 		{
-			KDebug.BattleDebugLog(attacker.akn() + " ANTIPARRY " + attacker.aiq.ahk().ToString() + " launch skill " + this.edx.ToString() + " toward " + target.akn() + " PARRY " + target.aip.ahk().ToString() + " Parry chance " + chance.ToString());
+			KDebug.BattleDebugLog(attacker.Name() + " ANTIPARRY " + attacker.Att_AntiParry.Total().ToString() + " launch skill " + this.id.ToString() + " toward " + target.Name() + " PARRY " + target.Att_Parry.Total().ToString() + " Parry chance " + chance.ToString());
 		}
 		return KProbability.judge(chance);
 	}
@@ -155,60 +156,60 @@ public class KActiveSkill : KSkill {
 		{
 			value = max;
 		}
-		return value * (modifier.ࢳ.eik) / 1000 + modifier.ࡓ.eik;
+		return value * (modifier.rate.Value) / 1000 + modifier.flat.Value;
 	}
 
 	public static int CalcModifiedValue(int value, KAttributeModifier modifier)
 	{
-		return value * (modifier.ࢳ.eik) / 1000 + modifier.ࡓ.eik;
+		return value * (modifier.rate.Value) / 1000 + modifier.flat.Value;
 	}
 
 	public int CalcDamage(int effectIndex, KCharacter attacker, KCharacter target, bool critical, bool parried, KFormation formation) {
 		int damage, attack, defense;
 		if (damageType == 0)
 		{
-			attack = attacker.ࢅ.ahk();
-			defense = target.aik.ahk();
+			attack = attacker.Att_AD.Total();
+			defense = target.Att_ADefence.Total();
 		}
 		else
 		{
-			attack = attacker.ail.ahk();
-			defense = target.ࡑ.ahk();
+			attack = attacker.Att_MD.Total();
+			defense = target.Att_MDefence.Total();
 		}
-		damage = CalcReducedValue(attack, defense, effects[effectIndex].eet);
-		if (attacker.ࢻ != null) {
+		damage = CalcReducedValue(attack, defense, effects[effectIndex].dmgModifier);
+		if (attacker.battleDebug != null) {
 			KDebug.Log("Base Damage " + damage.ToString());
 		}
 		if (critical) {
-			damage += attacker.air.ahj.ࡓ.eik;
+			damage += attacker.Att_CriticalDamage.modifier.flat.Value;
 		}
 		if (parried) {
-			damage -= target.ais.ahj.ࡓ.eik;
+			damage -= target.Att_ParryDamage.modifier.flat.Value;
 		}
 		if (critical) {
-			damage = damage * (1000 + KProbability.number(50, 60) * 1000 / 100 + attacker.air.ahj.ࢳ.eik) / 1000;
+			damage = damage * (1000 + KProbability.number(50, 60) * 1000 / 100 + attacker.Att_CriticalDamage.modifier.rate.Value) / 1000;
 		}
 		if (parried) {
-			damage = damage * (500 - target.ais.ahj.ࢳ.eik) / 1000;
+			damage = damage * (500 - target.Att_ParryDamage.modifier.rate.Value) / 1000;
 		}
-		damage = damage * (1000 + attacker.ࢫ.ahj.ࢳ.eik + target.ࡽ.ahj.ࢳ.eik) / 1000;
-		if (effects[effectIndex].ࢻ != 0) {
-			foreach (KBuff buff in target.ajd) {
-				if (buff.buffType.id == effects[effectIndex].ࢻ) {
-					damage += (int)((float)damage * effects[effectIndex].een);
+		damage = damage * (1000 + attacker.Att_DamageIncrease.modifier.rate.Value + target.Att_DamageTaken.modifier.rate.Value) / 1000;
+		if (effects[effectIndex].debAddDmg != 0) {
+			foreach (KBuff buff in target.buffs) {
+				if (buff.buffType.id == effects[effectIndex].debAddDmg) {
+					damage += (int)((float)damage * effects[effectIndex].debAddDmgMul);
 				}
 			}
 		}
-		if (effects[effectIndex].eer != null && formation != null)
+		if (effects[effectIndex].eachEnemyMul != null && formation != null)
 		{
 			float bonus = 0f;
-			if (effects[effectIndex].eer[0] == 0f)
+			if (effects[effectIndex].eachEnemyMul[0] == 0f)
 			{
-				bonus = (float)formation.ࡩ() * effects[effectIndex].eer[1];
+				bonus = (float)formation.AliveCount() * effects[effectIndex].eachEnemyMul[1];
 			}
-			else if (effects[effectIndex].eer[0] == 1f)
+			else if (effects[effectIndex].eachEnemyMul[0] == 1f)
 			{
-				bonus = (float)formation.duw() * effects[effectIndex].eer[1];
+				bonus = (float)formation.DeadCount() * effects[effectIndex].eachEnemyMul[1];
 			}
 			damage = (int)((float)damage * (1 + bonus));
 		}
@@ -216,24 +217,24 @@ public class KActiveSkill : KSkill {
 		{
 			damage = 1;
 		}
-		if (attacker.ࢻ != null)
+		if (attacker.battleDebug != null)
 		{
 			KDebug.Log("Damage " + damage.ToString());
 		}
-		return damage + effects[effectIndex].eem;
+		return damage + effects[effectIndex].extraDmg;
 	}
 
 	public int CalcRestore(int effectIndex, KCharacter caster, KCharacter target) {
 		int attack;
 		if (damageType == 0) {
-			attack = caster.ࢅ.ahk();
+			attack = caster.Att_AD.Total();
 		}
 		else {
-			attack = caster.ail.ahk();
+			attack = caster.Att_MD.Total();
 		}
 		int result;
 		int baseValue = attack;
-		result = CalcModifiedValue(baseValue, effects[effectIndex].eeu);
+		result = CalcModifiedValue(baseValue, effects[effectIndex].resModifier);
 		if (result <= 0) {
 			result = 0;
 		}
@@ -327,7 +328,7 @@ public class KActiveSkill : KSkill {
 			effects = new KSkillEffect[skillData["effects"].Count];
 			for (int i = 0; i < skillData["effects"].Count; i++) {
 				effects[i] = new KSkillEffect(damageType);
-				effects[i].ࣃ(skillData["effects"][i], edy);
+				effects[i].ParseJson(skillData["effects"][i], edy);
 			}
 		}
 	}
@@ -342,10 +343,10 @@ public class KActiveSkill : KSkill {
 		}
 	}
 
-	public override void __n2c66b4089e5f7ea0fe61e994(int level) {
-		base.__n2c66b4089e5f7ea0fe61e994(level);
+	public override void SetLv(int level) {
+		base.SetLv(level);
 		foreach (KSkillEffect effect in effects) {
-			effect.eew(level);
+			effect.ApplyLv(level);
 		}
 	}
 
@@ -378,33 +379,33 @@ public class KActiveSkill : KSkill {
 			switch (key)
 			{
 			case "dmginc":
-				text = Math.Abs(effect.eet.ࡓ.eik).ToString();
+				text = Math.Abs(effect.dmgModifier.flat.Value).ToString();
 				break;
 			case "dmgmul":
-				text = (Mathf.Abs(effect.eet.eim) * 100f).ToString() + "%";
+				text = (Mathf.Abs(effect.dmgModifier.Rate) * 100f).ToString() + "%";
 				break;
 			case "extradmg":
-				text = Math.Abs(effect.eem).ToString();
+				text = Math.Abs(effect.extraDmg).ToString();
 				break;
 			case "resinc":
-				text = Math.Abs(effect.eeu.ࡓ.eik).ToString();
+				text = Math.Abs(effect.resModifier.flat.Value).ToString();
 				break;
 			case "resmul":
-				text = (Mathf.Abs(effect.eeu.eim) * 100f).ToString() + "%";
+				text = (Mathf.Abs(effect.resModifier.Rate) * 100f).ToString() + "%";
 				break;
 			}
 			break;
 		case "b":
-			if (effect.ees != null && effect.ees[0] != null && effect.ees[0].modifier != null)
+			if (effect.buffs != null && effect.buffs[0] != null && effect.buffs[0].modifier != null)
 			{
 				key = match.Groups[3].Value.ToLower();
 				switch (key)
 				{
 				case "var":
-					text = Math.Abs(effect.ees[0].modifier.ࡓ.eik).ToString();
+					text = Math.Abs(effect.buffs[0].modifier.flat.Value).ToString();
 					break;
 				case "varmul":
-					text = (Mathf.Abs(effect.ees[0].modifier.eim) * 100f).ToString() + "%";
+					text = (Mathf.Abs(effect.buffs[0].modifier.Rate) * 100f).ToString() + "%";
 					break;
 				}
 			}
@@ -413,7 +414,7 @@ public class KActiveSkill : KSkill {
 		return text;
 	}
 
-	protected override string __ne52d9c508c502347344d8c07(string description)
+	protected override string FormatDescription(string description)
 	{
 		string pattern = "\\$s\\{([e,b])(\\d+):(\\w+)\\}\\$";
 		Regex regex = new Regex(pattern, RegexOptions.IgnoreCase);
@@ -430,12 +431,12 @@ public class KActiveSkill : KSkill {
 		LoadAnimationTime(animationData, paramKey, modelKey);
 	}
 	public override void LvUp(int level) {
-		__n2c66b4089e5f7ea0fe61e994(level);
+		SetLv(level);
 	}
 	private string ValueTxt(Match match) {
 		return FormatValue(match);
 	}
 	protected virtual string FillDescription(string description) {
-		return __ne52d9c508c502347344d8c07(description);
+		return FormatDescription(description);
 	}
 }

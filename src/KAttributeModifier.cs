@@ -9,6 +9,10 @@ public class KAttributeModifier {
 		rate = new KEInt(System.Convert.ToInt32(rateValue * 1000));
 	}
 
+	public KAttributeModifier(KAttributeModifierType type, float value) : this((int)value, 0)
+	{
+	}
+
 	public float Rate {
 		get {
 			return (float)rate.Value / 1000f;

@@ -145,7 +145,7 @@ public class KBackGroudController : MonoBehaviour {
 	
 	public void setRaidBackgroudTexture(){
 		// The indexer throws if the current sagaId is not among the player's sagas.
-		KRaidBoss tBoss = KPlayer.Instance().sagas[KPageFormation.sagaId].boss;
+		KRaidBoss tBoss = KPlayer.Instance().raids[KPageFormation.sagaId].boss;
 		if(tBoss != null){
 			if(KAssetLoader.BGPrefab.ContainsKey(tBoss.bg1)){
 				(BG [0].renderer.material.mainTexture) = KAssetLoader.BGPrefab[tBoss.bg1];
@@ -230,7 +230,7 @@ public class KBackGroudController : MonoBehaviour {
 	public void moveBattleField(){		
 		
 		if(Application.loadedLevelName == "Battle" && KPageFormation.battleType == KPageFormation.BattleType.quest){
-			if (player.isAlive && player.status.isRunning) {
+			if (!player.isDead && player.status.isRunning) {
 				if(!GameObject.Find("UIGameObject").GetComponent<KBattleController>().isPaused){
 					for(int i = 0; i < BG.Length; i++){
 						if(BG[i] != null){

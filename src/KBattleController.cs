@@ -145,6 +145,21 @@ public class KBattleController : MonoBehaviour
     public float normalSpeed = 1f;
     public float fastSpeed = 2f;
 
+    public bool isAuto;
+    public bool canDrag = true;
+    public bool conversationFinished;
+    public bool isButtonActive;
+    public bool enableMove;
+    public bool frontIdle;
+    public bool isToHit;
+    public int waveState;
+    public int enemyCount;
+    public int testBegin_Id;
+    public int backColumn;
+    public GameObject levelUpEffect;
+    public GameObject releaseEffectObject;
+    public Dictionary<int, int> grudgeBuffPosition = new Dictionary<int, int>();
+
     void Awake()
     {
         initUI();
@@ -206,7 +221,7 @@ public class KBattleController : MonoBehaviour
         {
             // The win popup is built early and hidden so hero faces are ready when the result
             // arrives. PvP builds it in OpenResultPopup instead.
-            PreparePopWin(playerFormation.characterList);
+            PreparePopWin(playerFormation.IdCharacterDict);
         }
     }
 
@@ -263,9 +278,9 @@ public class KBattleController : MonoBehaviour
                             battleView.uiCamera.active = false;
                             bossAppeared = true;
                             KCharacterController bossController = null;
-                            if (stage.EnemyFormation().characterList != null)
+                            if (stage.EnemyFormation().IdCharacterDict != null)
                             {
-                                foreach (KCharacterController character in stage.EnemyFormation().characterList.Values)
+                                foreach (KCharacterController character in stage.EnemyFormation().IdCharacterDict.Values)
                                 {
                                     if (character.isBoss)
                                     {
@@ -278,20 +293,20 @@ public class KBattleController : MonoBehaviour
                             {
                                 bossAppear = Instantiate(battleView.bossAppearPrefab.gameObject, bossController.transform.position, bossController.transform.rotation) as GameObject;
                                 bossAppear.GetComponent<KBossAppear>().bossName.text = KPlayer.GetInstance().raids[KPageFormation.sagaId].boss.name;
-                                foreach (KActiveSkill skill in bossController.characterData.activeSkills)
+                                foreach (KActiveSkill skill in bossController.character.activeSkills)
                                 {
-                                    if (skill != null && skill.skillId == KPlayer.GetInstance().raids[KPageFormation.sagaId].boss.appearSkill &&
-                                        KBattleView.releaseEffect.ContainsKey(skill.effectId))
+                                    if (skill != null && skill.id == KPlayer.GetInstance().raids[KPageFormation.sagaId].boss.appearSkill &&
+                                        KBattleView.releaseEffect.ContainsKey(skill.releaseEffectId))
                                     {
-                                        bossSkill = bossController.view.initSkillObject(skill.effectId, 0, false);
-                                        if (skill.releasePoint != 0)
+                                        bossSkill = bossController.characterView.initSkillObject(skill.releaseEffectId, 0, false);
+                                        if (skill.releaseEffectPoint != 0)
                                         {
-                                            string point = "ePoint" + skill.releasePoint.ToString();
-                                            if (bossController.view.ePointObjects.ContainsKey(point))
+                                            string point = "ePoint" + skill.releaseEffectPoint.ToString();
+                                            if (bossController.characterView.ePointObjects.ContainsKey(point))
                                             {
-                                                bossSkill.transform.position = bossController.view.ePointObjects[point].position;
-                                                bossSkill.transform.rotation = bossController.view.ePointObjects[point].rotation;
-                                                bossSkill.transform.parent = bossController.view.ePointObjects[point];
+                                                bossSkill.transform.position = bossController.characterView.ePointObjects[point].position;
+                                                bossSkill.transform.rotation = bossController.characterView.ePointObjects[point].rotation;
+                                                bossSkill.transform.parent = bossController.characterView.ePointObjects[point];
                                             }
                                         }
                                     }
@@ -304,7 +319,7 @@ public class KBattleController : MonoBehaviour
                                     t.gameObject.layer = 13;
                                 }
 
-                                string str = "UI_BossActionC" + bossController.characterData.bossActionType;
+                                string str = "UI_BossActionC" + bossController.character.bossActionType;
                                 if (bossAppear.GetComponent<KBossAppear>().bossCamera.animation[str] != null)
                                 {
                                     bossAppear.GetComponent<KBossAppear>().bossCamera.animation.Play(str);
@@ -452,7 +467,7 @@ public class KBattleController : MonoBehaviour
                 // getLineStatus()[0] == 3 blocks line collapse. An enemy front line 1..2 that is
                 // wiped either pushes the whole grid (when the player has not advanced) or moves
                 // the player lines forward one step.
-                if (enemyFrontLine > 0 && enemyFrontLine <= 2 && stage.EnemyFormation().getLineStatus()[0] != 3 &&
+                if (enemyFrontLine > 0 && enemyFrontLine <= 2 && stage.EnemyFormation().frontEmptyColCount()[0] != 3 &&
                     isLineEmpty(enemyFrontLine, true))
                 {
                     // The player is still at its starting front line, so the grid is shifted
@@ -474,7 +489,7 @@ public class KBattleController : MonoBehaviour
                         // are reapplied, because targets depend on line positions.
                         playerFrontLine++;
                         enemyFrontLine--;
-                        playerFormation.moveLineForward();
+                        playerFormation.pushFormation();
                         updateMoveFormation();
                         playerAdvance++;
                         deployPlayerInMove(false, playerFormation);
@@ -492,7 +507,7 @@ public class KBattleController : MonoBehaviour
 
                 // Mirror of the enemy case: the player's front line is wiped, so either the grid
                 // shifts back or the enemy advances and enemy equipment effects are recomputed.
-                if (playerFrontLine > 0 && playerFrontLine <= 2 && playerFormation.getLineStatus()[0] != 3 &&
+                if (playerFrontLine > 0 && playerFrontLine <= 2 && playerFormation.frontEmptyColCount()[0] != 3 &&
                     isLineEmpty(playerFrontLine, false))
                 {
                     if (enemyFrontLine == 2)
@@ -504,7 +519,7 @@ public class KBattleController : MonoBehaviour
                     {
                         playerFrontLine--;
                         enemyFrontLine++;
-                        stage.EnemyFormation().moveLineForward();
+                        stage.EnemyFormation().pushFormation();
                         enemyAdvance++;
                         stage.deployEnemiesDrag();
                         AdjustEquipmentSkillEffect(false);
@@ -567,25 +582,25 @@ public class KBattleController : MonoBehaviour
         int[,] form = new int[3, 3];
         if (KStage.battllFormationWithHelper != null)
         {
-            form = KStage.battllFormationWithHelper.formation;
+            form = KStage.battllFormationWithHelper.Grids;
         }
         else
         {
-            form = KPlayer.GetInstance().formations[KStage.formationIndex].formation;
+            form = KPlayer.GetInstance().formations[KStage.formationIndex].Grids;
         }
 
-        playerFormation.formation = new int[3, 3];
-        moveFormation.formation = new int[3, 3];
+        playerFormation.Grids = new int[3, 3];
+        moveFormation.Grids = new int[3, 3];
         for (int i = 0; i < 3; i++)
         {
             for (int j = 0; j < 3; j++)
             {
-                playerFormation.formation[j, i] = form[j, i];
-                moveFormation.formation[j, i] = form[j, i];
+                playerFormation.Grids[j, i] = form[j, i];
+                moveFormation.Grids[j, i] = form[j, i];
             }
         }
 
-        playerFormation.currentlyRowMoveFromOrigin = 0;
+        playerFormation.PushCount = 0;
 
         KCharacterController characterController;
         KCharacterController helper = null;
@@ -594,7 +609,7 @@ public class KBattleController : MonoBehaviour
         {
             for (int j = 0; j < 3; j++)
             {
-                if (playerFormation.formation[j, i] != 0)
+                if (playerFormation.Grids[j, i] != 0)
                 {
                     characterController = battleView.instanceHero(playerFormation, j, i).AddComponent<KCharacterController>();
                     characterController.setPlayerSide(true);
@@ -602,14 +617,14 @@ public class KBattleController : MonoBehaviour
                     battleView.initHeroInBattleView(characterController);
                     // Hero ids must be unique across the formation; duplicates throw on Add into
                     // these dictionaries.
-                    playerFormation.characterList.Add(playerFormation.formation[j, i], characterController);
-                    moveFormation.characterList.Add(moveFormation.formation[j, i], characterController);
-                    allCharacters.Add(characterController.characterData.heroId, characterController);
+                    playerFormation.IdCharacterDict.Add(playerFormation.Grids[j, i], characterController);
+                    moveFormation.IdCharacterDict.Add(moveFormation.Grids[j, i], characterController);
+                    allCharacters.Add(characterController.character.heroId, characterController);
 
                     playerHeroCount++;
                     if (!characterController.isHelper)
                     {
-                        battleView.initHeroStatusBar(characterController, barIndex, playerFormation.formation[j, i], j, i, false);
+                        battleView.initHeroStatusBar(characterController, barIndex, playerFormation.Grids[j, i], j, i, false);
                         barIndex++;
                     }
                     else
@@ -622,7 +637,7 @@ public class KBattleController : MonoBehaviour
 
         if (helper != null)
         {
-            battleView.initHeroStatusBar(helper, barIndex, helper.characterData.heroId, helper.characterData.formationCol, helper.characterData.formationLine, true);
+            battleView.initHeroStatusBar(helper, barIndex, helper.character.heroId, helper.character.formationCol, helper.character.formationLine, true);
         }
 
         if (!KBattleTutorial.isBattleTutorial)
@@ -644,24 +659,24 @@ public class KBattleController : MonoBehaviour
     public void initCharacterInBattle(KCharacterController character, KFormation form, int col, int line)
     {
         character.isInBattle = true;
-        character.view = character.gameObject.AddComponent<KCharacterView>();
+        character.characterView = character.gameObject.AddComponent<KCharacterView>();
         if (KBattleTutorial.isBattleTutorial)
         {
-            character.characterData = KBattleTutorial.heros[form.formation[col, line]];
+            character.character = KBattleTutorial.heros[form.Grids[col, line]];
         }
-        else if (KPlayer.GetInstance().knownHeroData.ContainsKey(form.formation[col, line]))
+        else if (KPlayer.GetInstance().heroes.ContainsKey(form.Grids[col, line]))
         {
-            character.characterData = KPlayer.GetInstance().knownHeroData[form.formation[col, line]];
+            character.character = KPlayer.GetInstance().heroes[form.Grids[col, line]];
         }
         else
         {
-            character.characterData = KStage.helperCharacter;
+            character.character = KStage.helperCharacter;
             character.isHelper = true;
         }
         character.currentState = 0;
         character.initController();
-        character.characterData.initBattleAttributes();
-        character.skillData = character.characterData.getSkillData();
+        character.character.initForBattle();
+        character.skillData = character.character.getSkillData();
     }
 
     public void AddPassiveSkillEffects()
@@ -677,7 +692,7 @@ public class KBattleController : MonoBehaviour
     /// </summary>
     public void RemoveInBattleEffects()
     {
-        playerFormation.resetSkills();
+        playerFormation.RemoveAllBuffs();
 
         PassiveSkillEffects(true, false);
         PassiveSkillEffects(false, false);
@@ -687,24 +702,24 @@ public class KBattleController : MonoBehaviour
         if (KPageFormation.battleType != KPageFormation.BattleType.pvp)
         {
             //clear encourage
-            foreach (KeyValuePair<int, KCharacterController> p in instance.playerFormation.characterList)
+            foreach (KeyValuePair<int, KCharacterController> p in instance.playerFormation.IdCharacterDict)
             {
-                KCharacter character = p.Value.characterData;
-                if (KPlayer.GetInstance().knownHeroData.ContainsKey(character.heroId))
+                KCharacter character = p.Value.character;
+                if (KPlayer.GetInstance().heroes.ContainsKey(character.heroId))
                 {
-                    if (KPlayer.GetInstance().cheerBuffs != null)
+                    if (KPlayer.GetInstance().guildLvBuffs != null)
                     {
-                        foreach (KBuff buff in KPlayer.GetInstance().cheerBuffs)
+                        foreach (KBuff buff in KPlayer.GetInstance().guildLvBuffs)
                         {
-                            character.GetAttribute(buff.skillId).modifier.removeEffect(buff.effectId);
+                            character.GetAttrWithIndex(buff.attribute).modifier.Minus(buff.modifier);
                         }
                     }
 
-                    if (KPlayer.GetInstance().guildHonorBuffs != null)
+                    if (KPlayer.GetInstance().guildBuffs != null)
                     {
-                        foreach (KBuff buff in KPlayer.GetInstance().guildHonorBuffs)
+                        foreach (KBuff buff in KPlayer.GetInstance().guildBuffs)
                         {
-                            character.GetAttribute(buff.skillId).modifier.removeEffect(buff.effectId);
+                            character.GetAttrWithIndex(buff.attribute).modifier.Minus(buff.modifier);
                         }
                     }
 
@@ -718,7 +733,7 @@ public class KBattleController : MonoBehaviour
                                 // A null entry ends the raid buff loop; later buffs are not
                                 // removed.
                                 if (buff == null) break;
-                                character.GetAttribute(buff.skillId).modifier.removeEffect(buff.effectId);
+                                character.GetAttrWithIndex(buff.attribute).modifier.Minus(buff.modifier);
                             }
                         }
                     }
@@ -729,17 +744,17 @@ public class KBattleController : MonoBehaviour
 
     public void InitAllCharacterForBattle()
     {
-        foreach (KeyValuePair<int, KCharacterController> p in playerFormation.characterList)
+        foreach (KeyValuePair<int, KCharacterController> p in playerFormation.IdCharacterDict)
         {
-            p.Value.characterData.initBattleAttributes();
+            p.Value.character.initForBattle();
         }
 
-        foreach (KeyValuePair<int, KCharacterController> p in stage.EnemyFormation().characterList)
+        foreach (KeyValuePair<int, KCharacterController> p in stage.EnemyFormation().IdCharacterDict)
         {
-            p.Value.characterData.initBattleAttributes();
+            p.Value.character.initForBattle();
             if (KPageFormation.battleType == KPageFormation.BattleType.raid)
             {
-                p.Value.characterData.hp.Value = KStage.raidBossHp.Value;
+                p.Value.character.hp.Value = KStage.raidBossHp.Value;
                 p.Value.isBoss = true;
             }
         }
@@ -768,12 +783,12 @@ public class KBattleController : MonoBehaviour
 
         if (KPageFormation.battleType == KPageFormation.BattleType.discovery)
         {
-            foreach (KeyValuePair<int, KCharacterController> p in playerFormation.characterList)
+            foreach (KeyValuePair<int, KCharacterController> p in playerFormation.IdCharacterDict)
             {
                 KCharacterController character = p.Value;
-                int id = character.characterData.heroId;
+                int id = character.character.heroId;
                 int consumed = 0;
-                int current = character.characterData.maxHp.GetValue();
+                int current = character.character.Att_Max_Hp.Total();
                 // Both lookups assume a discovery challenge node is set; otherwise consumeHp and
                 // currentHp are still null here.
                 if (consumeHp.ContainsKey(id))
@@ -789,39 +804,39 @@ public class KBattleController : MonoBehaviour
                 // maxHp 1200 becomes hp 840. hp is floored at 1 so a carried-over hero never
                 // starts dead. If consumed + current is 0, rate is NaN.
                 float rate = (float)current / (float)(consumed + current);
-                int hp = (int)(character.characterData.maxHp.GetValue() * rate);
-                character.characterData.hp.Value = Mathf.Max(hp, 1);
+                int hp = (int)(character.character.Att_Max_Hp.Total() * rate);
+                character.character.hp.Value = Mathf.Max(hp, 1);
                 if (fury.ContainsKey(id))
                 {
                     int heroFury = fury[id].Value;
-                    character.characterData.fury.Value = heroFury;
+                    character.character.fury.Value = heroFury;
                 }
             }
 
-            foreach (KeyValuePair<int, KCharacterController> p in stage.EnemyFormation().characterList)
+            foreach (KeyValuePair<int, KCharacterController> p in stage.EnemyFormation().IdCharacterDict)
             {
                 KCharacterController enemy = p.Value;
                 if (node != null)
                 {
-                    if (node.consumeHp != null && node.consumeHp.ContainsKey(enemy.characterData.heroId))
+                    if (node.consumeHp != null && node.consumeHp.ContainsKey(enemy.character.heroId))
                     {
-                        int consumed = node.consumeHp[enemy.characterData.heroId].Value;
+                        int consumed = node.consumeHp[enemy.character.heroId].Value;
                         // A negative consumed value puts the enemy at 1 hp; otherwise it is maxHp
                         // minus consumed, at least 1.
                         if (consumed < 0)
                         {
-                            enemy.characterData.hp.Value = 1;
+                            enemy.character.hp.Value = 1;
                         }
                         else
                         {
-                            enemy.characterData.hp.Value = Mathf.Max(1, enemy.characterData.maxHp.GetValue() - consumed);
+                            enemy.character.hp.Value = Mathf.Max(1, enemy.character.Att_Max_Hp.Total() - consumed);
                         }
                     }
 
-                    if (node.emFury != null && node.emFury.ContainsKey(enemy.characterData.heroId))
+                    if (node.emFury != null && node.emFury.ContainsKey(enemy.character.heroId))
                     {
-                        int enemyFury = node.emFury[enemy.characterData.heroId].Value;
-                        enemy.characterData.fury.Value = enemyFury;
+                        int enemyFury = node.emFury[enemy.character.heroId].Value;
+                        enemy.character.fury.Value = enemyFury;
                     }
                 }
             }
@@ -857,35 +872,35 @@ public class KBattleController : MonoBehaviour
 
         KPassiveSkill skill;
         KAttribute[] attrs;
-        foreach (KeyValuePair<int, KCharacterController> p in form.characterList)
+        foreach (KeyValuePair<int, KCharacterController> p in form.IdCharacterDict)
         {
-            skill = p.Value.characterData.passiveSkills[0];
-            if (skill != null && skill.isPassiveAvailable())
+            skill = p.Value.character.passiveSkills[0];
+            if (skill != null && skill.IsEffective())
             {
-                foreach (int targetType in skill.targetTypes)
+                foreach (int targetType in skill.targets)
                 {
                     attrs = null;
                     if (targetType == 0)
                     {
-                        attrs = new KAttribute[] { p.Value.characterData.GetAttribute(skill.type) };
+                        attrs = new KAttribute[] { p.Value.character.GetAttrWithIndex(skill.attribute) };
                     }
                     else if (targetType == 100) //allies
                     {
-                        attrs = new KAttribute[form.characterList.Count];
+                        attrs = new KAttribute[form.IdCharacterDict.Count];
                         int j = 0;
-                        foreach (KeyValuePair<int, KCharacterController> p2 in form.characterList)
+                        foreach (KeyValuePair<int, KCharacterController> p2 in form.IdCharacterDict)
                         {
-                            attrs[j] = p2.Value.characterData.GetAttribute(skill.type);
+                            attrs[j] = p2.Value.character.GetAttrWithIndex(skill.attribute);
                             j++;
                         }
                     }
                     else if (targetType == -100) //enemies
                     {
-                        attrs = new KAttribute[other.characterList.Count];
+                        attrs = new KAttribute[other.IdCharacterDict.Count];
                         int j = 0;
-                        foreach (KeyValuePair<int, KCharacterController> p2 in other.characterList)
+                        foreach (KeyValuePair<int, KCharacterController> p2 in other.IdCharacterDict)
                         {
-                            attrs[j] = p2.Value.characterData.GetAttribute(skill.type);
+                            attrs[j] = p2.Value.character.GetAttrWithIndex(skill.attribute);
                             j++;
                         }
                     }
@@ -893,13 +908,13 @@ public class KBattleController : MonoBehaviour
                     {
                         // The array is sized for the whole side, but only matching roles are
                         // filled. The remaining slots stay null and are skipped below.
-                        attrs = new KAttribute[form.characterList.Count];
+                        attrs = new KAttribute[form.IdCharacterDict.Count];
                         int j = 0;
-                        foreach (KeyValuePair<int, KCharacterController> p2 in form.characterList)
+                        foreach (KeyValuePair<int, KCharacterController> p2 in form.IdCharacterDict)
                         {
-                            if (p2.Value.characterData.roleType == targetType)
+                            if (p2.Value.character.roleType == targetType)
                             {
-                                attrs[j] = p2.Value.characterData.GetAttribute(skill.type);
+                                attrs[j] = p2.Value.character.GetAttrWithIndex(skill.attribute);
                                 j++;
                             }
                         }
@@ -909,15 +924,15 @@ public class KBattleController : MonoBehaviour
                     {
                         for (int i = 0; i < attrs.Length; i++)
                         {
-                            if (attrs[i] != null && skill.effects != null)
+                            if (attrs[i] != null && skill.modifier != null)
                             {
                                 if (add)
                                 {
-                                    attrs[i].modifier.addEffect(skill.effects);
+                                    attrs[i].modifier.Plus(skill.modifier);
                                 }
                                 else
                                 {
-                                    attrs[i].modifier.removeEffect(skill.effects);
+                                    attrs[i].modifier.Minus(skill.modifier);
                                 }
                             }
                         }
@@ -958,22 +973,22 @@ public class KBattleController : MonoBehaviour
 
         int hero;
         KEquipSkillAttrMod mod;
-        foreach (KeyValuePair<int, KCharacterController> p in form.characterList)
+        foreach (KeyValuePair<int, KCharacterController> p in form.IdCharacterDict)
         {
-            if (p.Value.characterData.hp.Value > 0 && p.Value.characterData.equipSkills != null)
+            if (p.Value.character.hp.Value > 0 && p.Value.character.equipSkills != null)
             {
-                foreach (KEquipSkill equipSkill in p.Value.characterData.equipSkills)
+                foreach (KEquipSkill equipSkill in p.Value.character.equipSkills)
                 {
-                    KDebug.Log("Add equip skill effect for " + p.Value.characterData.nickname());
+                    KDebug.Log("Add equip skill effect for " + p.Value.character.Name());
 
                     if (equipSkill.targetType == 0) //my row
                     {
                         for (int i = 0; i < 3; i++)
                         {
-                            hero = form.formation[i, p.Value.characterData.formationLine];
-                            if (hero != 0 && form.characterList[hero].characterData.hp.Value > 0)
+                            hero = form.Grids[i, p.Value.character.formationLine];
+                            if (hero != 0 && form.IdCharacterDict[hero].character.hp.Value > 0)
                             {
-                                mod = new KEquipSkillAttrMod(form.characterList[hero].characterData.GetAttribute(equipSkill.attrId), equipSkill.mod);
+                                mod = new KEquipSkillAttrMod(form.IdCharacterDict[hero].character.GetAttrWithIndex(equipSkill.attrId), equipSkill.mod);
                                 mod.Add();
                                 if (isPlayer)
                                 {
@@ -990,14 +1005,14 @@ public class KBattleController : MonoBehaviour
                     {
                         for (int i = 0; i < 3; i++)
                         {
-                            hero = form.formation[p.Value.characterData.formationCol, i];
-                            if (hero != 0 && form.characterList[hero].characterData.hp.Value > 0)
+                            hero = form.Grids[p.Value.character.formationCol, i];
+                            if (hero != 0 && form.IdCharacterDict[hero].character.hp.Value > 0)
                             {
-                                KDebug.BattleDebugLog(form.characterList[hero].characterData.nickname());
-                                mod = new KEquipSkillAttrMod(form.characterList[hero].characterData.GetAttribute(equipSkill.attrId), equipSkill.mod);
-                                KDebug.BattleDebugLog("before equip skill" + mod.attr.GetValue().ToString());
+                                KDebug.BattleDebugLog(form.IdCharacterDict[hero].character.Name());
+                                mod = new KEquipSkillAttrMod(form.IdCharacterDict[hero].character.GetAttrWithIndex(equipSkill.attrId), equipSkill.mod);
+                                KDebug.BattleDebugLog("before equip skill" + mod.attr.Total().ToString());
                                 mod.Add();
-                                KDebug.BattleDebugLog("after equip skill" + mod.attr.GetValue().ToString());
+                                KDebug.BattleDebugLog("after equip skill" + mod.attr.Total().ToString());
                                 if (isPlayer)
                                 {
                                     playerEquipSkillMods.Add(mod);
@@ -1011,15 +1026,15 @@ public class KBattleController : MonoBehaviour
                     }
                     else if (equipSkill.targetType == 2) //front
                     {
-                        int[] lineStatus = form.getLineStatus();
+                        int[] lineStatus = form.frontEmptyColCount();
                         for (int i = 0; i < 3; i++)
                         {
                             // The front row index is 2 minus the first line-status value, so it
                             // follows lines that have been wiped out.
-                            hero = form.formation[i, 2 - lineStatus[0]];
-                            if (hero != 0 && form.characterList[hero].characterData.hp.Value > 0)
+                            hero = form.Grids[i, 2 - lineStatus[0]];
+                            if (hero != 0 && form.IdCharacterDict[hero].character.hp.Value > 0)
                             {
-                                mod = new KEquipSkillAttrMod(form.characterList[hero].characterData.GetAttribute(equipSkill.attrId), equipSkill.mod);
+                                mod = new KEquipSkillAttrMod(form.IdCharacterDict[hero].character.GetAttrWithIndex(equipSkill.attrId), equipSkill.mod);
                                 mod.Add();
                                 if (isPlayer)
                                 {
@@ -1038,10 +1053,10 @@ public class KBattleController : MonoBehaviour
                         {
                             // A new random line is drawn for each column, so one skill can hit
                             // different lines.
-                            hero = form.formation[i, form.getRandomLine()];
-                            if (hero != 0 && form.characterList[hero].characterData.hp.Value > 0)
+                            hero = form.Grids[i, form.GetRandomColumn()];
+                            if (hero != 0 && form.IdCharacterDict[hero].character.hp.Value > 0)
                             {
-                                mod = new KEquipSkillAttrMod(form.characterList[hero].characterData.GetAttribute(equipSkill.attrId), equipSkill.mod);
+                                mod = new KEquipSkillAttrMod(form.IdCharacterDict[hero].character.GetAttrWithIndex(equipSkill.attrId), equipSkill.mod);
                                 mod.Add();
                                 if (isPlayer)
                                 {
@@ -1056,11 +1071,11 @@ public class KBattleController : MonoBehaviour
                     }
                     else if (equipSkill.targetType == 4) //all
                     {
-                        foreach (KeyValuePair<int, KCharacterController> p2 in form.characterList)
+                        foreach (KeyValuePair<int, KCharacterController> p2 in form.IdCharacterDict)
                         {
-                            if (p2.Value.characterData.hp.Value > 0)
+                            if (p2.Value.character.hp.Value > 0)
                             {
-                                mod = new KEquipSkillAttrMod(p2.Value.characterData.GetAttribute(equipSkill.attrId), equipSkill.mod);
+                                mod = new KEquipSkillAttrMod(p2.Value.character.GetAttrWithIndex(equipSkill.attrId), equipSkill.mod);
                                 mod.Add();
                                 if (isPlayer)
                                 {
@@ -1145,16 +1160,16 @@ public class KBattleController : MonoBehaviour
         {
             for (int j = 0; j < 3; j++)
             {
-                hero = playerFormation.formation[j, i];
+                hero = playerFormation.Grids[j, i];
                 if (hero > 0)
                 {
-                    character = playerFormation.characterList[hero];
+                    character = playerFormation.IdCharacterDict[hero];
                     if (character != null)
                     {
-                        character.characterData.gridCol = j;
-                        character.characterData.gridLine = i;
-                        character.characterData.formationCol = j;
-                        character.characterData.formationLine = i;
+                        character.character.gridCol = j;
+                        character.character.gridLine = i;
+                        character.character.formationCol = j;
+                        character.character.formationLine = i;
                         character.linePosition = i;
                         character.cellPosition = j;
                     }
@@ -1172,16 +1187,16 @@ public class KBattleController : MonoBehaviour
         {
             for (int j = 0; j < 3; j++)
             {
-                hero = playerFormation.formation[j, i];
+                hero = playerFormation.Grids[j, i];
                 if (hero > 0)
                 {
-                    character = playerFormation.characterList[hero];
+                    character = playerFormation.IdCharacterDict[hero];
                     if (character != null)
                     {
-                        character.characterData.gridCol = j;
-                        character.characterData.gridLine = i;
-                        character.characterData.formationCol = j;
-                        character.characterData.formationLine = i;
+                        character.character.gridCol = j;
+                        character.character.gridLine = i;
+                        character.character.formationCol = j;
+                        character.character.formationLine = i;
                         character.linePosition = i;
                         character.cellPosition = j;
                     }
@@ -1246,7 +1261,7 @@ public class KBattleController : MonoBehaviour
     /// </summary>
     public void updateBattleResult(float t = 0)
     {
-        if (KBattleTutorial.isBattleTutorial && playerFormation.getDeadCount() == 4)
+        if (KBattleTutorial.isBattleTutorial && playerFormation.DeadCount() == 4)
         {
             battleStarted = false;
             timeController.PauseClock();
@@ -1257,11 +1272,11 @@ public class KBattleController : MonoBehaviour
             return;
         }
 
-        if (stage.EnemyFormation().isAllDead())
+        if (stage.EnemyFormation().AllDie())
         {
             battleResult = 1;
         }
-        else if (playerFormation.isAllDead())
+        else if (playerFormation.AllDie())
         {
             battleResult = 2;
         }
@@ -1333,9 +1348,14 @@ public class KBattleController : MonoBehaviour
     /// </summary>
     public void switchPosition(int col1, int line1, int col2, int line2, KFormation form)
     {
-        int temp = playerFormation.formation[col1, line1];
-        form.formation[col1, line1] = playerFormation.formation[col2, line2];
-        form.formation[col2, line2] = temp;
+        int temp = playerFormation.Grids[col1, line1];
+        form.Grids[col1, line1] = playerFormation.Grids[col2, line2];
+        form.Grids[col2, line2] = temp;
+    }
+
+    public void refreshLattice()
+    {
+        stage.stageView.ShowLattice(stage.gridsOriginInbattle, stage.gridsOriginEnemyInBattle);
     }
 
     public void Finish()
@@ -1352,7 +1372,7 @@ public class KBattleController : MonoBehaviour
     {
         if (battleResult == 1)
         {
-            int stars = 3 - playerFormation.getDeadCount();
+            int stars = 3 - playerFormation.DeadCount();
             return stars >= 1 ? stars : 1;
         }
         return 0;
@@ -1388,7 +1408,7 @@ public class KBattleController : MonoBehaviour
             {
                 yield break;
             }
-            KPlayer.GetInstance().UpdateFunStepData(response.data);
+            KPlayer.GetInstance().UpdateGuideStepAndGuideTime(response.data);
             KTutorialController.currentStep = 0;
         }
 
@@ -1421,7 +1441,7 @@ public class KBattleController : MonoBehaviour
                 key = 103;
             }
 
-            KFormation kFormation = KPlayer.GetInstance().formations[KPlayer.GetInstance().GetDataType(key)];
+            KFormation kFormation = KPlayer.GetInstance().formations[KPlayer.GetInstance().GetExsitedFormationIndexWithIndex(key)];
             temp["formationId"] = kFormation.formationId;
 
             Hashtable hash0 = new Hashtable();
@@ -1434,7 +1454,7 @@ public class KBattleController : MonoBehaviour
             {
                 for (int j = 0; j < 3; j++)
                 {
-                    int id = kFormation.formation[j, i];
+                    int id = kFormation.Grids[j, i];
 
                     if (id == 0)
                     {
@@ -1458,10 +1478,10 @@ public class KBattleController : MonoBehaviour
                                 : 0;
                         }
 
-                        KCharacter captain = allCharacters[id].characterData;
+                        KCharacter captain = allCharacters[id].character;
                         // This is the damage taken in this fight: maxHp minus the earlier
                         // consumption minus the remaining hp. Example: 1000 - 200 - 500 = 300.
-                        oldhp = captain.maxHp.GetValue() - oldhp - captain.hp.Value;
+                        oldhp = captain.Att_Max_Hp.Total() - oldhp - captain.hp.Value;
 
                         hash0[id.ToString()] = captain.hp.Value <= 0 ? "dead" : oldhp.ToString();
                         hash1[id.ToString()] = captain.hp.Value;
@@ -1499,14 +1519,14 @@ public class KBattleController : MonoBehaviour
             // node is assumed non-null here; a discovery battle without a challenge node throws.
             foreach (KeyValuePair<int, KCharacter> p in node.GetTaskHeros())
             {
-                bossMaxLv = Mathf.Max(p.Value.level, bossMaxLv);
+                bossMaxLv = Mathf.Max(p.Value._heroLvl, bossMaxLv);
             }
 
             totalDamage = node.GetTaskHerosTotalHp();
 
             for (int i = 0; i <= stage.currentWaveIndex; i++)
             {
-                foreach (KeyValuePair<int, KCharacterController> p in stage.waves[i].characterList)
+                foreach (KeyValuePair<int, KCharacterController> p in stage.waves[i].IdCharacterDict)
                 {
                     int id = p.Key;
                     if (id == 0)
@@ -1520,8 +1540,8 @@ public class KBattleController : MonoBehaviour
                         {
                             oldhp = node.consumeHp[id].Value;
                         }
-                        KCharacter captain = allCharacters[id].characterData;
-                        oldhp = captain.maxHp.GetValue() - oldhp - captain.hp.Value;
+                        KCharacter captain = allCharacters[id].character;
+                        oldhp = captain.Att_Max_Hp.Total() - oldhp - captain.hp.Value;
 
                         hash3[id.ToString()] = captain.hp.Value <= 0 ? "dead" : oldhp.ToString();
                         hash4[id.ToString()] = captain.fury.Value;
@@ -1588,11 +1608,11 @@ public class KBattleController : MonoBehaviour
         if (!raid && !discovery && battleResult == 1)
         {
             KPlayer kp = KPlayer.GetInstance();
-            if (kp.guildBattleAvailable() && kp.questFinishStatus == 3 && kp.questFinishData != null &&
-                KPersist.ContainsKey(kp.questFinishData, "id") &&
-                KPersist.AsInt(kp.questFinishData["id"]) == KStage.quest.id)
+            if (kp.HasPendingGuildTask() && kp.guildTaskType == 3 && kp.guildTaskCondition != null &&
+                KPersist.ContainsKey(kp.guildTaskCondition, "id") &&
+                KPersist.AsInt(kp.guildTaskCondition["id"]) == KStage.quest.id)
             {
-                KPlayer.GetInstance().dailyGuildBattleCount++;
+                KPlayer.GetInstance().guildTaskProgress++;
             }
 
             // Each pair sends a party-tracking event only when this clear is the first clear of
@@ -1624,7 +1644,7 @@ public class KBattleController : MonoBehaviour
             // The stored raid max damage only grows.
             raid1.maxDamage = Mathf.Max(raid1.maxDamage, raidDmg);
 
-            KPlayer.GetInstance().CalculateRaidEnergy(raid1.boss.type != KRaidBoss.RaidType.Union);
+            KPlayer.GetInstance().UpdateRaidHintCount(raid1.boss.type != KRaidBoss.RaidType.Union);
         }
 
         if (battleResult == 1 || raid)
@@ -1637,18 +1657,18 @@ public class KBattleController : MonoBehaviour
                     if (chapter.type == 0)
                     {
                         // Clear progress per difficulty moves only forward.
-                        if (KStage.quest.id > KPlayer.GetInstance().difficulty2ClearStage)
+                        if (KStage.quest.id > KPlayer.GetInstance().maxQuestId)
                         {
-                            KPlayer.GetInstance().difficulty2ClearStage = KStage.quest.id;
+                            KPlayer.GetInstance().maxQuestId = KStage.quest.id;
                         }
                     }
-                    else if (chapter.type == 1 && KStage.quest.id > KPlayer.GetInstance().difficulty3ClearStage)
+                    else if (chapter.type == 1 && KStage.quest.id > KPlayer.GetInstance().maxSecretQuestId)
                     {
-                        KPlayer.GetInstance().difficulty3ClearStage = KStage.quest.id;
+                        KPlayer.GetInstance().maxSecretQuestId = KStage.quest.id;
                     }
                     if (KStage.quest.grade == 0)
                     {
-                        KPlayer.GetInstance().totalQuestUnstarCount_active++;
+                        KPlayer.GetInstance().questFinishCount++;
                     }
                 }
                 if (grade > KStage.quest.grade)
@@ -1656,11 +1676,11 @@ public class KBattleController : MonoBehaviour
                     KStage.quest.grade = grade;
                 }
             }
-            OpenResultPopup(true, raid, false, false, false, response1, grade, playerFormation.characterList);
+            OpenResultPopup(true, raid, false, false, false, response1, grade, playerFormation.IdCharacterDict);
         }
         else
         {
-            OpenResultPopup(false, raid, false, false, false, response1, 0, playerFormation.characterList);
+            OpenResultPopup(false, raid, false, false, false, response1, 0, playerFormation.IdCharacterDict);
         }
     }
 
@@ -1680,7 +1700,7 @@ public class KBattleController : MonoBehaviour
             success = true;
             win = battleResult == 1;
         }
-        OpenResultPopup(success, false, false, true, win, response1, getBattleGrade(), playerFormation.characterList);
+        OpenResultPopup(success, false, false, true, win, response1, getBattleGrade(), playerFormation.IdCharacterDict);
     }
 
     /// <summary>
@@ -1702,24 +1722,24 @@ public class KBattleController : MonoBehaviour
 
             if (raw != null)
             {
-                this.prevPlayerLv = KPlayer.GetInstance().playerLv;
-                this.prevPlayerExp = KPlayer.GetInstance().playerExp;
+                this.prevPlayerLv = KPlayer.GetInstance().level;
+                this.prevPlayerExp = KPlayer.GetInstance().exp;
 
-                int guildHonor = KPlayer.GetInstance().guildHonor;
+                int guildHonor = KPlayer.GetInstance().honorPoint;
 
                 KCharacter character;
                 Dictionary<int, KBattleController.HeroStatus> preStatus = new Dictionary<int, KBattleController.HeroStatus>();
 
                 foreach (KeyValuePair<int, KCharacterController> p in casts)
                 {
-                    character = p.Value.characterData;
+                    character = p.Value.character;
                     // Only owned heroes get a snapshot. The face loop below reads preStatus for
                     // every face, so a helper face would throw.
-                    if (KPlayer.GetInstance().knownHeroData.ContainsKey(character.heroId))
+                    if (KPlayer.GetInstance().heroes.ContainsKey(character.heroId))
                     {
                         KBattleController.HeroStatus hs = new KBattleController.HeroStatus();
-                        hs.lv = character.level;
-                        hs.expRate = (float)character.exp / (float)character.maxExp();
+                        hs.lv = character._heroLvl;
+                        hs.expRate = (float)character.exp / (float)character.getMaxExp();
                         preStatus.Add(character.heroId, hs);
                     }
                 }
@@ -1737,12 +1757,12 @@ public class KBattleController : MonoBehaviour
                     KPlayer.GetInstance().UpdateWithBattleResult(raid ? null : KStage.quest, raw, bonusList, listHeroesFromQuests, listReward);
                 }
 
-                if (this.prevPlayerLv < KPlayer.GetInstance().playerLv)
+                if (this.prevPlayerLv < KPlayer.GetInstance().level)
                 {
                     isPlayerLevelUp = true;
                 }
 
-                popBattleWin.labelLv.text = KPlayer.GetInstance().playerLv.ToString();
+                popBattleWin.labelLv.text = KPlayer.GetInstance().level.ToString();
 
                 if (raid)
                 {
@@ -1752,10 +1772,10 @@ public class KBattleController : MonoBehaviour
 
                     popBattleWin.contributeLabel.text = stage.getTotalRaidDamage().ToString();
 
-                    if (KPlayer.GetInstance().guildHonor > guildHonor)
+                    if (KPlayer.GetInstance().honorPoint > guildHonor)
                     {
                         popBattleWin.guildHonor.gameObject.SetActive(true);
-                        popBattleWin.guildHonor.text = "+" + (KPlayer.GetInstance().guildHonor - guildHonor).ToString();
+                        popBattleWin.guildHonor.text = "+" + (KPlayer.GetInstance().honorPoint - guildHonor).ToString();
                     }
                     else
                     {
@@ -1815,13 +1835,13 @@ public class KBattleController : MonoBehaviour
                 {
                     if (popBattleWin.heroFaces[i] != null)
                     {
-                        character = casts[popBattleWin.heroIds[i]].characterData;
+                        character = casts[popBattleWin.heroIds[i]].character;
                         KCharacter shown = character;
                         if (KPageFormation.battleType == KPageFormation.BattleType.pvp)
                         {
-                            if (KPlayer.GetInstance().knownHeroData.ContainsKey(character.heroId))
+                            if (KPlayer.GetInstance().heroes.ContainsKey(character.heroId))
                             {
-                                shown = KPlayer.GetInstance().knownHeroData[character.heroId];
+                                shown = KPlayer.GetInstance().heroes[character.heroId];
                             }
                             popBattleWin.heroFaces[i].Init(shown, false);
                         }
@@ -1860,13 +1880,13 @@ public class KBattleController : MonoBehaviour
 
                         if (KPageFormation.battleType == KPageFormation.BattleType.pvp)
                         {
-                            popBattleWin.heroFaceLvUps[i].Init(preStatus[character.heroId].lv, shown.level, gainExp,
-                                preStatus[character.heroId].expRate, (float)shown.exp / (float)shown.maxExp());
+                            popBattleWin.heroFaceLvUps[i].Init(preStatus[character.heroId].lv, shown._heroLvl, gainExp,
+                                preStatus[character.heroId].expRate, (float)shown.exp / (float)shown.getMaxExp());
                         }
                         else
                         {
-                            popBattleWin.heroFaceLvUps[i].Init(preStatus[character.heroId].lv, character.level, gainExp,
-                                preStatus[character.heroId].expRate, (float)character.exp / (float)character.maxExp());
+                            popBattleWin.heroFaceLvUps[i].Init(preStatus[character.heroId].lv, character._heroLvl, gainExp,
+                                preStatus[character.heroId].expRate, (float)character.exp / (float)character.getMaxExp());
                         }
                     }
                 }
@@ -1999,7 +2019,7 @@ public class KBattleController : MonoBehaviour
         }
         else
         {
-            KPlayer.GetInstance().dynamicUpdateStamina(KPersist.AsInt(raw.data["stamina"]), KPersist.AsInt(raw.data["staminaUpTime"]));
+            KPlayer.GetInstance().SetStamina(KPersist.AsInt(raw.data["stamina"]), KPersist.AsInt(raw.data["staminaUpTime"]));
 
             if (KStage.quest != null && KStage.quest.grade < 0)
             {
@@ -2070,12 +2090,12 @@ public class KBattleController : MonoBehaviour
         if (KPageFormation.battleType != KPageFormation.BattleType.pvp
             && !KBattleTutorial.isBattleTutorial
             && instance.playerFormation != null
-            && instance.playerFormation.characterList != null)
+            && instance.playerFormation.IdCharacterDict != null)
         {
-            foreach (KeyValuePair<int, KCharacterController> p in instance.playerFormation.characterList)
+            foreach (KeyValuePair<int, KCharacterController> p in instance.playerFormation.IdCharacterDict)
             {
-                p.Value.characterData.refreshData();
-                KDebug.Log("refresh data for hero " + p.Value.characterData.heroId.ToString());
+                p.Value.character.RefreshData();
+                KDebug.Log("refresh data for hero " + p.Value.character.heroId.ToString());
             }
         }
 
@@ -2162,10 +2182,10 @@ public class KBattleController : MonoBehaviour
         {
             for (int j = 0; j < 3; j++)
             {
-                hero = playerFormation.formation[j, i];
+                hero = playerFormation.Grids[j, i];
                 if (hero > 0)
                 {
-                    character = playerFormation.characterList[hero];
+                    character = playerFormation.IdCharacterDict[hero];
                 }
             }
         }
@@ -2180,16 +2200,16 @@ public class KBattleController : MonoBehaviour
         {
             for (int j = 0; j < 3; j++)
             {
-                hero = playerFormation.formation[j, i];
+                hero = playerFormation.Grids[j, i];
                 if (hero > 0)
                 {
-                    character = playerFormation.characterList[hero];
+                    character = playerFormation.IdCharacterDict[hero];
                     if (character != null)
                     {
-                        character.characterData.gridCol = j;
-                        character.characterData.gridLine = i;
-                        character.characterData.formationCol = j;
-                        character.characterData.formationLine = i;
+                        character.character.gridCol = j;
+                        character.character.gridLine = i;
+                        character.character.formationCol = j;
+                        character.character.formationLine = i;
                         character.linePosition = i;
                         character.cellPosition = j;
                         if (character.currentState == 0)
@@ -2215,8 +2235,8 @@ public class KBattleController : MonoBehaviour
         {
             for (int i = 0; i < 3; i++)
             {
-                hero = playerFormation.formation[i, line];
-                if (hero != 0 && playerFormation.characterList[hero].characterData.hp.intValue > 0)
+                hero = playerFormation.Grids[i, line];
+                if (hero != 0 && playerFormation.IdCharacterDict[hero].character.hp.IntValue > 0)
                 {
                     empty = false;
                 }
@@ -2226,8 +2246,8 @@ public class KBattleController : MonoBehaviour
         {
             for (int i = 0; i < 3; i++)
             {
-                hero = stage.EnemyFormation().formation[i, line];
-                if (hero != 0 && stage.EnemyFormation().characterList[hero].characterData.hp.intValue > 0)
+                hero = stage.EnemyFormation().Grids[i, line];
+                if (hero != 0 && stage.EnemyFormation().IdCharacterDict[hero].character.hp.IntValue > 0)
                 {
                     empty = false;
                 }
@@ -2245,10 +2265,10 @@ public class KBattleController : MonoBehaviour
         {
             for (int j = 0; j < 3; j++)
             {
-                hero = form.formation[j, i];
+                hero = form.Grids[j, i];
                 if (hero != 0)
                 {
-                    character = form.characterList[hero];
+                    character = form.IdCharacterDict[hero];
                     if (character != null)
                     {
                         character.isMoving = true;
@@ -2267,13 +2287,13 @@ public class KBattleController : MonoBehaviour
         {
             for (int j = 0; j < 3; j++)
             {
-                hero = form.formation[j, i];
+                hero = form.Grids[j, i];
                 if (hero != 0)
                 {
-                    character = form.characterList[hero];
+                    character = form.IdCharacterDict[hero];
                     if (character != null)
                     {
-                        character.characterData.gridLine += change;
+                        character.character.gridLine += change;
                     }
                 }
             }
@@ -2314,19 +2334,19 @@ public class KBattleController : MonoBehaviour
         {
             for (int j = 0; j < 3; j++)
             {
-                hero = playerFormation.formation[j, i];
+                hero = playerFormation.Grids[j, i];
                 if (hero > 0)
                 {
-                    character = playerFormation.characterList[hero];
+                    character = playerFormation.IdCharacterDict[hero];
                     if (character != null)
                     {
-                        character.characterData.gridCol = j;
+                        character.character.gridCol = j;
                         // Grid line equals the formation line plus the enemy lines cleared, minus
                         // the player's own advances. The same offset appears in FormationToGrid
                         // and isPosAvaliable, so all three must stay in step.
-                        character.characterData.gridLine = i + (2 - enemyFrontLine) - playerAdvance;
-                        character.characterData.formationCol = j;
-                        character.characterData.formationLine = i;
+                        character.character.gridLine = i + (2 - enemyFrontLine) - playerAdvance;
+                        character.character.formationCol = j;
+                        character.character.formationLine = i;
                     }
                 }
             }
@@ -2342,10 +2362,10 @@ public class KBattleController : MonoBehaviour
         {
             for (int j = 0; j < 3; j++)
             {
-                hero = form.formation[j, i];
+                hero = form.Grids[j, i];
                 if (hero > 0)
                 {
-                    character = form.characterList[hero];
+                    character = form.IdCharacterDict[hero];
                     if (character != null)
                     {
                         character.linePosition = i;
@@ -2366,7 +2386,7 @@ public class KBattleController : MonoBehaviour
         {
             for (int j = 0; j < 3; j++)
             {
-                playerFormation.formation[j, i] = moveFormation.formation[j, i];
+                playerFormation.Grids[j, i] = moveFormation.Grids[j, i];
             }
         }
         deployPlayerDrag(false);
@@ -2379,7 +2399,7 @@ public class KBattleController : MonoBehaviour
         {
             for (int j = 0; j < 3; j++)
             {
-                moveFormation.formation[j, i] = playerFormation.formation[j, i];
+                moveFormation.Grids[j, i] = playerFormation.Grids[j, i];
             }
         }
     }
@@ -2399,7 +2419,7 @@ public class KBattleController : MonoBehaviour
     /// </summary>
     public void UILaunchMustSkill(KCharacterController cc, float p)
     {
-        if (cc.characterData.fury.intValue == cc.characterData.maxFury.GetValue())
+        if (cc.character.fury.IntValue == cc.character.Att_Max_Fury.Total())
         {
             if (!isBattleStart())
             {
@@ -2407,13 +2427,13 @@ public class KBattleController : MonoBehaviour
             }
 
             highlightDuration = p;
-            cc.characterData.fury.intValue = 0;
-            cc.view.finishFuryBorderEffect();
-            runHighlight(cc.characterData.heroTypeId);
+            cc.character.fury.IntValue = 0;
+            cc.characterView.finishFuryBorderEffect();
+            runHighlight(cc.character.id);
             cc.skillAttack();
             cc.canAttack = false;
 
-            cc.view.isInHighlight = true;
+            cc.characterView.isInHighlight = true;
             characterHighlightShader(playerFormation, cc);
             characterHighlightShader(stage.EnemyFormation(), cc);
         }
@@ -2433,14 +2453,14 @@ public class KBattleController : MonoBehaviour
         {
             for (int j = 0; j < 3; j++)
             {
-                hero = playerFormation.formation[j, i];
+                hero = playerFormation.Grids[j, i];
                 if (hero > 0)
                 {
-                    character = playerFormation.characterList[hero];
+                    character = playerFormation.IdCharacterDict[hero];
 
                     character.destinationState = 201;
-                    character.characterData.gridCol = character.characterData.formationCol;
-                    character.characterData.gridLine = character.characterData.formationLine;
+                    character.character.gridCol = character.character.formationCol;
+                    character.character.gridLine = character.character.formationLine;
                 }
             }
         }
@@ -2483,27 +2503,27 @@ public class KBattleController : MonoBehaviour
 
     public void initCharacterLog(KCharacterController character)
     {
-        int[] skills = new int[character.characterData.activeSkills.Length + 1];
-        for (int i = 0; i < character.characterData.activeSkills.Length; i++)
+        int[] skills = new int[character.character.activeSkills.Length + 1];
+        for (int i = 0; i < character.character.activeSkills.Length; i++)
         {
-            if (character.characterData.activeSkills[i] != null)
+            if (character.character.activeSkills[i] != null)
             {
-                skills[i] = character.characterData.activeSkills[i].skillId;
+                skills[i] = character.character.activeSkills[i].id;
             }
             else
             {
                 skills[i] = 0;
             }
         }
-        if (character.characterData.leaderSkills[0] != null)
+        if (character.character.leaderSkills[0] != null)
         {
-            skills[character.characterData.activeSkills.Length] = character.characterData.leaderSkills[0].skillId;
+            skills[character.character.activeSkills.Length] = character.character.leaderSkills[0].skillId;
         }
         else
         {
-            skills[character.characterData.activeSkills.Length] = 0;
+            skills[character.character.activeSkills.Length] = 0;
         }
-        WriteCharacterLog(battleLog, character.characterData.heroId, character.characterData.heroTypeId, character.characterData.formationCol, character.characterData.formationLine, skills, character.characterData.hp.Value, character.characterData.fury.Value, character.characterData.maxHp.GetValue(), character.characterData.maxFury.GetValue(), character.currentState, character.characterData.quality, character.characterData.star, character.characterData.evolveLevel, character.characterData.level, character.characterData.exp);
+        WriteCharacterLog(battleLog, character.character.heroId, character.character.id, character.character.formationCol, character.character.formationLine, skills, character.character.hp.Value, character.character.fury.Value, character.character.Att_Max_Hp.Total(), character.character.Att_Max_Fury.Total(), character.currentState, character.character.quality, character.character.star, character.character.evolveLevel, character.character._heroLvl, character.character.exp);
     }
 
     public void WriteResultLog(KBattleLog battleLog, float time, int result)
@@ -2522,18 +2542,18 @@ public class KBattleController : MonoBehaviour
         Hashtable heroStatusArray = new Hashtable();
         if (KConfig.useWriteLog)
         {
-            foreach (KCharacterController character in playerFormation.characterList.Values)
+            foreach (KCharacterController character in playerFormation.IdCharacterDict.Values)
             {
-                Hashtable status = generateHeroLog(character.characterData.heroId, character.characterData.hp.Value, character.characterData.maxHp.GetValue(),
-                    character.characterData.fury.Value, character.characterData.maxFury.GetValue());
-                heroStatusArray[character.characterData.heroId.ToString()] = status;
+                Hashtable status = generateHeroLog(character.character.heroId, character.character.hp.Value, character.character.Att_Max_Hp.Total(),
+                    character.character.fury.Value, character.character.Att_Max_Fury.Total());
+                heroStatusArray[character.character.heroId.ToString()] = status;
             }
 
-            foreach (KCharacterController character in stage.EnemyFormation().characterList.Values)
+            foreach (KCharacterController character in stage.EnemyFormation().IdCharacterDict.Values)
             {
-                Hashtable status = generateHeroLog(character.characterData.heroId, character.characterData.hp.Value, character.characterData.maxHp.GetValue(),
-                    character.characterData.fury.Value, character.characterData.maxFury.GetValue());
-                heroStatusArray[character.characterData.heroId.ToString()] = status;
+                Hashtable status = generateHeroLog(character.character.heroId, character.character.hp.Value, character.character.Att_Max_Hp.Total(),
+                    character.character.fury.Value, character.character.Att_Max_Fury.Total());
+                heroStatusArray[character.character.heroId.ToString()] = status;
             }
         }
         heroLog["heroes"] = heroStatusArray;
@@ -2635,14 +2655,14 @@ public class KBattleController : MonoBehaviour
         {
             for (int j = 0; j < 3; j++)
             {
-                int hero = playerFormation.formation[j, i];
+                int hero = playerFormation.Grids[j, i];
                 if (hero > 0)
                 {
-                    KCharacterController character = playerFormation.characterList[hero];
-                    if (character.characterData.hp.Value > 0)
+                    KCharacterController character = playerFormation.IdCharacterDict[hero];
+                    if (character.character.hp.Value > 0)
                     {
-                        character.restoreHp((int)(character.characterData.maxHp.GetValue() * 0.1f));
-                        character.characterData.restoreFury((int)(character.characterData.maxFury.GetValue() * 0.1f));
+                        character.RestoreHp((int)(character.character.Att_Max_Hp.Total() * 0.1f));
+                        character.character.restoreFury((int)(character.character.Att_Max_Fury.Total() * 0.1f));
 
                         if (KLocalConfig.Instance().skillEffectOn)
                         {
@@ -2669,12 +2689,12 @@ public class KBattleController : MonoBehaviour
         {
             for (int j = 0; j < 3; j++)
             {
-                int hero = playerFormation.formation[j, i];
+                int hero = playerFormation.Grids[j, i];
                 if (hero > 0)
                 {
-                    KCharacterController character = playerFormation.characterList[hero];
-                    character.restoreHp((int)(character.characterData.maxHp.GetValue() * 0.1f));
-                    character.characterData.restoreFury((int)(character.characterData.maxFury.GetValue() * 0.1f));
+                    KCharacterController character = playerFormation.IdCharacterDict[hero];
+                    character.RestoreHp((int)(character.character.Att_Max_Hp.Total() * 0.1f));
+                    character.character.restoreFury((int)(character.character.Att_Max_Fury.Total() * 0.1f));
 
                     if (KLocalConfig.Instance().skillEffectOn)
                     {
@@ -2696,11 +2716,11 @@ public class KBattleController : MonoBehaviour
             {
                 for (int l = 0; l < 3; l++)
                 {
-                    int hero = playerFormation.formation[l, k];
+                    int hero = playerFormation.Grids[l, k];
                     if (hero > 0)
                     {
-                        KCharacterController character = playerFormation.characterList[hero];
-                        character.clearAllBuffs();
+                        KCharacterController character = playerFormation.IdCharacterDict[hero];
+                        character.ClearAllBuffs();
                     }
                 }
             }
@@ -2733,18 +2753,18 @@ public class KBattleController : MonoBehaviour
         {
             for (int j = 0; j < 3; j++)
             {
-                c = form.formation[j, i];
+                c = form.Grids[j, i];
                 if (c != 0)
                 {
-                    KCharacterController temp = form.characterList[c];
-                    if (c != character.characterData.heroId && !temp.view.isInHighlight)
+                    KCharacterController temp = form.IdCharacterDict[c];
+                    if (c != character.character.heroId && !temp.characterView.isInHighlight)
                     {
-                        temp.view.highlightShder();
+                        temp.characterView.highlightShder();
                     }
                     else
                     {
-                        temp.view.resetShader();
-                        temp.view.isInHighlight = true;
+                        temp.characterView.resetShader();
+                        temp.characterView.isInHighlight = true;
                     }
                 }
             }
@@ -2758,12 +2778,12 @@ public class KBattleController : MonoBehaviour
         {
             for (int j = 0; j < 3; j++)
             {
-                c = form.formation[j, i];
+                c = form.Grids[j, i];
                 if (c != 0)
                 {
-                    KCharacterController temp = form.characterList[c];
-                    temp.view.isInHighlight = false;
-                    temp.view.resetShader();
+                    KCharacterController temp = form.IdCharacterDict[c];
+                    temp.characterView.isInHighlight = false;
+                    temp.characterView.resetShader();
                 }
             }
         }
@@ -2838,7 +2858,7 @@ public class KBattleController : MonoBehaviour
                         // grid(pos)[1] is passed as the column to check. A skill fires once for
                         // every listed position that is in range, and each firing pushes startTime
                         // forward again.
-                        if (isPosAvaliable(KFormation.grid(pos)[1], 0))
+                        if (isPosAvaliable(KFormation.PosIndexToRowCol(pos)[1], 0))
                         {
                             mainCharacter.setEmojiSkill(wave.skills[0].skill);
                             mainCharacter.emojiSkip = 1;
@@ -2937,7 +2957,7 @@ public class KBattleController : MonoBehaviour
         {
             for (int k = 0; k < 3; k++)
             {
-                int hero = form.formation[k, i];
+                int hero = form.Grids[k, i];
                 if (hero != 0)
                 {
                     if (j == ran)
@@ -2949,9 +2969,9 @@ public class KBattleController : MonoBehaviour
             }
         }
 
-        if (form.characterList.ContainsKey(re))
+        if (form.IdCharacterDict.ContainsKey(re))
         {
-            return form.characterList[re];
+            return form.IdCharacterDict[re];
         }
 
         return null;
@@ -3003,10 +3023,10 @@ public class KBattleController : MonoBehaviour
         {
             for (int j = 0; j < 3; j++)
             {
-                hero = playerFormation.formation[j, i];
+                hero = playerFormation.Grids[j, i];
                 if (hero != 0)
                 {
-                    character = playerFormation.characterList[hero];
+                    character = playerFormation.IdCharacterDict[hero];
                     if (character.animation["win"] != null && character.animation["win"].length >= time)
                     {
                         time = character.animation["win"].length;

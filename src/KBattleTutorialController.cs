@@ -32,7 +32,7 @@ public class KBattleTutorialController : MonoBehaviour {
 			// Outside the tutorial this object switches itself off, so Update never runs.
 			gameObject.active = false;
 		}
-		bc=KBattleController.GetInstance();
+		bc=KBattleController.getInstance();
 		passDragTutorail=false;
 		enableDrag=false;
 	}
@@ -48,15 +48,15 @@ public class KBattleTutorialController : MonoBehaviour {
 		if(!haveCreateConversation2){
 			// With 90 seconds per wave, this fires about 5 seconds in on the first wave. It
 			// freezes all skills before the dialogue 2 seconds later.
-			if(!hasPauseSkill && bc.battleField.currentWaveIndex == 1 && bc.battleTimer.timeRemaining <= 85.04f && bc.IsBattleRunning()){
+			if(!hasPauseSkill && bc.stage.currentWaveIndex == 1 && bc.timeController.timeRemaining <= 85.04f && bc.isBattleStart()){
 				pauseHeroSkill();
 				hasPauseSkill = true;
 			}
 			// The !isPaused check stops the dialogue from starting while the skill hint or another
 			// pause is active.
-			if(bc.battleField.currentWaveIndex == 1 && bc.battleTimer.timeRemaining <= 83.04f && bc.IsBattleRunning() && !bc.isPaused){
+			if(bc.stage.currentWaveIndex == 1 && bc.timeController.timeRemaining <= 83.04f && bc.isBattleStart() && !bc.isPaused){
 				haveCreateConversation2 = true;
-				bc.PauseBattle();
+				bc.freezeScreen();
 				KMainUI.StartQuestConversation(90000,9002,this,"FinishConversation2");
 			}
 		}
@@ -79,13 +79,13 @@ public class KBattleTutorialController : MonoBehaviour {
 
 		//结尾对话
 		if(!haveCreateConversation3){
-			if(bc.battleField.currentWaveIndex == 2)
+			if(bc.stage.currentWaveIndex == 2)
 			{
 				if(heroZeus == null){
 					findHeroZeus();
-				}else if(heroZeus.character.attributes.fury == heroZeus.character.template.GetMaxFury() && bc.IsBattleRunning() && !bc.isPaused){
+				}else if(heroZeus.character.attributes.fury == heroZeus.character.Att_Max_Fury.Total() && bc.isBattleStart() && !bc.isPaused){
 					haveCreateConversation3 = true;
-					bc.PauseBattle();
+					bc.freezeScreen();
 					KMainUI.StartQuestConversation(90000,9003,this,"FinishConversation3");
 				}
 			}
@@ -93,21 +93,21 @@ public class KBattleTutorialController : MonoBehaviour {
 	}
 	
 	public void FinishConversation2(){
-		bc.ResumeBattle();
+		bc.cancelFreezeScreen();
 		finishConversation2 = true;
 	}
 	
 	public void showTutorialFinger(Vector3 position) {
-		uiFinger = NGUITools.AddChild(bc.uiRoot,UIFinger);
-		uiFingerBg = NGUITools.AddChild(bc.uiRoot,UIFingerBG);
+		uiFinger = NGUITools.AddChild(bc.popupRoot,UIFinger);
+		uiFingerBg = NGUITools.AddChild(bc.popupRoot,UIFingerBG);
 		Vector3 temp = Camera.main.WorldToScreenPoint(position+new Vector3(0,0,0));
-		uiFinger.transform.position = bc.battleUI.uiCamera.ScreenToWorldPoint(temp);
-		uiFingerBg.transform.position = bc.battleUI.uiCamera.ScreenToWorldPoint(temp);
+		uiFinger.transform.position = bc.battleView.uiCamera.ScreenToWorldPoint(temp);
+		uiFingerBg.transform.position = bc.battleView.uiCamera.ScreenToWorldPoint(temp);
 	}
 	
 	private bool finishDragPlayer(int templateId,int targetRow, int targetCol){
-		if(bc.battleUI.dragController.CharacterS!=null){
-			if (bc.battleUI.dragController.CharacterS.character.templateId == templateId && bc.battleUI.dragController.CharacterS.row == targetRow && bc.battleUI.dragController.CharacterS.col == targetCol)
+		if(bc.battleView.dragController.CharacterS!=null){
+			if (bc.battleView.dragController.CharacterS.character.heroId == templateId && bc.battleView.dragController.CharacterS.row == targetRow && bc.battleView.dragController.CharacterS.col == targetCol)
 			{
 				return true;
 			}else{
@@ -121,17 +121,17 @@ public class KBattleTutorialController : MonoBehaviour {
 	public void fingerTutorial(float time,int templateId,int originalRow, int originalCol, int targetRow, int targetCol){
 		// time is counted from the 90-second wave start. For example, time 7 triggers at 83
 		// seconds or less.
-		if(bc.battleField.currentWaveIndex == 1 && bc.battleTimer.timeRemaining<=90f-time && bc.IsBattleRunning() && !hasCreateFinger1) {
-			bc.PauseBattle();
-			showTutorialFinger(bc.battleField.grids[originalRow,originalCol]);
+		if(bc.stage.currentWaveIndex == 1 && bc.timeController.timeRemaining<=90f-time && bc.isBattleStart() && !hasCreateFinger1) {
+			bc.freezeScreen();
+			showTutorialFinger(bc.stage.grids[originalRow,originalCol]);
 			hasCreateFinger1 = true;
 			originalPosition = uiFinger.transform.position;
-			Vector3 temp = Camera.main.WorldToScreenPoint(bc.battleField.grids[targetRow,targetCol]+new Vector3(0,0,0));
-			deltaDistance = bc.battleUI.uiCamera.ScreenToWorldPoint(temp)-uiFinger.transform.position;
+			Vector3 temp = Camera.main.WorldToScreenPoint(bc.stage.grids[targetRow,targetCol]+new Vector3(0,0,0));
+			deltaDistance = bc.battleView.uiCamera.ScreenToWorldPoint(temp)-uiFinger.transform.position;
 			enableMoveFinger1 = true;
 			initTime = Time.realtimeSinceStartup;
 			enableDrag=true;
-			bc.battleUI.dragController.tutorialCharacter=templateId;
+			bc.battleView.dragController.tutorialCharacter=templateId;
 		}				
 		
 		if(enableMoveFinger1){
@@ -148,7 +148,7 @@ public class KBattleTutorialController : MonoBehaviour {
 			
 			if(finishDragPlayer(templateId,targetRow,targetCol)){
 				enableMoveFinger1=false;
-				bc.ResumeBattle();
+				bc.cancelFreezeScreen();
 				//destroy
 				Destroy(uiFinger);
 				Destroy(uiFingerBg);
@@ -174,10 +174,10 @@ public class KBattleTutorialController : MonoBehaviour {
 		//属性教学
 		if(!passSkillTutorial && !hasShowConversation && !hasCreateFinger1){
 			//获取cell
-			battleSkill = KBattleController.GetInstance().battleUI.charaterStatusBar[2].GetComponent<KUIBattleSkill>();
-			KCharacterController hero = bc.friendFormation.characters[battleSkill.id];
-			if(hero.character.attributes.fury >= hero.character.template.GetMaxFury()){
-				bc.PauseBattle();
+			battleSkill = KBattleController.getInstance().battleView.charaterStatusBar[2].GetComponent<KUIBattleSkill>();
+			KCharacterController hero = bc.playerFormation.IdCharacterDict[battleSkill.id];
+			if(hero.character.attributes.fury >= hero.character.Att_Max_Fury.Total()){
+				bc.freezeScreen();
 				KMainUI.StartQuestConversation(90000,9001,this,"mustSkillFinger");
 				hasShowConversation = true;
 			}
@@ -186,7 +186,7 @@ public class KBattleTutorialController : MonoBehaviour {
 
 	public void mustSkillFinger(){
 		if(!hasCreateFinger1){
-			uiFinger = NGUITools.AddChild(bc.uiRoot,UIFinger2);
+			uiFinger = NGUITools.AddChild(bc.popupRoot,UIFinger2);
 			uiFinger.transform.position = battleSkill.transform.position;
 			hasCreateFinger1 = true;
 			// Clearing this flag lets mustskillTutorial check again, but passSkillTutorial is only
@@ -214,9 +214,9 @@ public class KBattleTutorialController : MonoBehaviour {
 	
 	
 	public void findHeroZeus(){
-		var list = bc.battleField.EnemyFormation().characters;
+		var list = bc.stage.EnemyFormation().IdCharacterDict;
 		foreach(KCharacterController temp in list.Values) {
-			if(temp.character.templateId == 27){
+			if(temp.character.heroId == 27){
 				heroZeus = temp;
 				// The found enemy stays idle until FinishConversation3 lets it act.
 				heroZeus.canAct = false;
@@ -226,29 +226,29 @@ public class KBattleTutorialController : MonoBehaviour {
 	}
 	
 	public void FinishConversation3(){
-		bc.ResumeBattle();
+		bc.cancelFreezeScreen();
 		heroZeus.canAct = true;
 	}
 	
 	public void pauseHeroSkill(){
-		foreach(KCharacterController temp in bc.battleField.EnemyFormation().characters.Values) {
+		foreach(KCharacterController temp in bc.stage.EnemyFormation().IdCharacterDict.Values) {
 			temp.skillPaused = true;
 		}
 		
-		foreach(KCharacterController temp in bc.friendFormation.characters.Values) {
+		foreach(KCharacterController temp in bc.playerFormation.IdCharacterDict.Values) {
 			temp.skillPaused = true;
 		}
 	}
 	
 	public void continueHeroSkill(){
-		foreach(KCharacterController temp in bc.battleField.EnemyFormation().characters.Values) {
+		foreach(KCharacterController temp in bc.stage.EnemyFormation().IdCharacterDict.Values) {
 			temp.skillPaused=false;
 			// Skills are restarted as well as unpaused, so that timers stopped during the tutorial
 			// begin again.
 			temp.RestartSkill();
 		}
 		
-		foreach(KCharacterController temp in bc.friendFormation.characters.Values) {
+		foreach(KCharacterController temp in bc.playerFormation.IdCharacterDict.Values) {
 			temp.skillPaused=false;
 			temp.RestartSkill();
 		}

@@ -119,13 +119,13 @@ public class KBattleView : MonoBehaviour
 	{
 		player = GameObject.FindWithTag ("Leader").GetComponent<KCharacterController>();
 		player.controlType = 1;
-		player.character = KCharacter.getLeader();
+		player.character = KCharacter.initPlayerCharacer();
 		player.isLeader = true;
 		leaderInitialPosition = battleController.stage.gridsOrigin;
 		(player).transform.position = leaderInitialPosition;
 		player.isInitialized = true;
 		//全部从左进入战场
-		player.battleController = KBattleController.Instance();
+		player.battleController = KBattleController.getInstance();
 	}
 
 	public GameObject instanceHero(KFormation playerFormation, int row, int col)
@@ -135,29 +135,29 @@ public class KBattleView : MonoBehaviour
 
 		if (KBattleTutorial.isBattleTutorial)
 		{
-			heroGO = KAssetLoader.LoadAsset (KBattleTutorial.heros [playerFormation.grid [row, col]].templateId, KAssetType.Character) as GameObject;
-			if(heroGO == null && EnemyObject.ContainsKey(KBattleTutorial.heros [playerFormation.grid [row, col]].templateId))
+			heroGO = KAssetLoader.LoadAsset (KBattleTutorial.heros [playerFormation.Grids [row, col]].heroId, KAssetType.Character) as GameObject;
+			if(heroGO == null && EnemyObject.ContainsKey(KBattleTutorial.heros [playerFormation.Grids [row, col]].heroId))
 			{
-				heroGO = EnemyObject [KBattleTutorial.heros [playerFormation.grid [row, col]].templateId] as GameObject;
+				heroGO = EnemyObject [KBattleTutorial.heros [playerFormation.Grids [row, col]].heroId] as GameObject;
 			}
 		}
 		else
 		{
-			if (KPlayer.Instance().characters.ContainsKey(playerFormation.grid[row, col]))
+			if (KPlayer.Instance().heroes.ContainsKey(playerFormation.Grids[row, col]))
 			{
-				heroGO = KAssetLoader.LoadAsset (KPlayer.Instance().characters[playerFormation.grid[row, col]].templateId, KAssetType.Character) as GameObject;
-				if(heroGO == null && EnemyObject.ContainsKey(KPlayer.Instance().characters[playerFormation.grid[row, col]].templateId))
+				heroGO = KAssetLoader.LoadAsset (KPlayer.Instance().heroes[playerFormation.Grids[row, col]].templateId, KAssetType.Character) as GameObject;
+				if(heroGO == null && EnemyObject.ContainsKey(KPlayer.Instance().heroes[playerFormation.Grids[row, col]].templateId))
 				{
-					heroGO = EnemyObject [KPlayer.Instance().characters[playerFormation.grid[row, col]].templateId] as GameObject;
+					heroGO = EnemyObject [KPlayer.Instance().heroes[playerFormation.Grids[row, col]].templateId] as GameObject;
 				}
 			}
 			else
 			{
 				//小伙伴协助上阵
-				heroGO = KAssetLoader.LoadAsset (KStage.helperCharacter.templateId, KAssetType.Character) as GameObject;
-				if(EnemyObject.ContainsKey(KStage.helperCharacter.templateId))
+				heroGO = KAssetLoader.LoadAsset (KStage.helperCharacter.heroId, KAssetType.Character) as GameObject;
+				if(EnemyObject.ContainsKey(KStage.helperCharacter.heroId))
 				{
-					heroGO = EnemyObject [KStage.helperCharacter.templateId] as GameObject;
+					heroGO = EnemyObject [KStage.helperCharacter.heroId] as GameObject;
 				}
 			}
 		}
@@ -174,7 +174,7 @@ public class KBattleView : MonoBehaviour
 	{
 		hero.gameObject.layer = 11;
 		hero.transform.eulerAngles = new Vector3 (0, 125, 0);
-		hero.view.OriginalRotation = hero.transform.rotation;
+		hero.characterView.OriginalRotation = hero.transform.rotation;
 	}	
 
 	public void initHeroStatusBar(KCharacterController hero, int index, int id, int row, int col, bool isHelp)
@@ -204,20 +204,20 @@ public class KBattleView : MonoBehaviour
 		}
 			charaterStatusBar [index].transform.localScale = new Vector3 (0.8f, 0.8f, 1f);
 			charaterStatusBar [index].active = true;
-			charaterStatusBar [index].GetComponent<UISprite> ().spriteName = ("UIicon_" + hero.character.templateId.ToString());
+			charaterStatusBar [index].GetComponent<UISprite> ().spriteName = ("UIicon_" + hero.character.heroId.ToString());
 			charaterStatusBar [index].GetComponent<KUIBattleSkill> ().id = id;
-			hero.view.iconStatusBar = charaterStatusBar[index];
-			hero.view.iconHpSlider = charaterStatusBar [index].transform.FindChild ("HpSlider").GetComponent<UISlider>();
-			hero.view.iconFurySlider = charaterStatusBar [index].transform.FindChild ("FurySlider").GetComponent<UISlider>();
-			charaterStatusBar [index].transform.FindChild ("Sprite2").GetComponent<UISprite>().color = KUtil.ColorForFrame (hero.character.rarity);
+			hero.characterView.iconStatusBar = charaterStatusBar[index];
+			hero.characterView.iconHpSlider = charaterStatusBar [index].transform.FindChild ("HpSlider").GetComponent<UISlider>();
+			hero.characterView.iconFurySlider = charaterStatusBar [index].transform.FindChild ("FurySlider").GetComponent<UISlider>();
+			charaterStatusBar [index].transform.FindChild ("Sprite2").GetComponent<UISprite>().color = KUtil.ColorForFrame (hero.character.heroTemplate.rarity);
 
-		if (hero.character.mustSkills != null && hero.character.mustSkills[0] != null)
+		if (hero.character.mustKillSkills != null && hero.character.mustKillSkills[0] != null)
 		{
-			hero.view.mksDescription = charaterStatusBar[index].transform.FindChild("SkillDetail");
-			((UILabel)( hero.view.mksDescription.transform.FindChild ("Skill Name Label")).GetComponent <UILabel>()).text = hero.character.mustSkills[0].name;
-			((UILabel)( hero.view.mksDescription.transform.FindChild ("Skill Type Label")).GetComponent <UILabel>()).text = KConfig.ari("");
-			((UILabel)( hero.view.mksDescription.transform.FindChild ("Skill Detail Label")).GetComponent <UILabel>()).text = hero.character.mustSkills[0].description;
-			((UISprite)( hero.view.mksDescription.transform.FindChild ("Skill Detail Arrow")).GetComponent <UISprite>()).height = ( hero.view.mksDescription.transform.FindChild ("Skill Detail Label")).GetComponent <UILabel>().height + 10 + 30;
+			hero.characterView.mksDescription = charaterStatusBar[index].transform.FindChild("SkillDetail");
+			((UILabel)( hero.characterView.mksDescription.transform.FindChild ("Skill Name Label")).GetComponent <UILabel>()).text = hero.character.mustKillSkills[0].Name;
+			((UILabel)( hero.characterView.mksDescription.transform.FindChild ("Skill Type Label")).GetComponent <UILabel>()).text = KConfig.Txt("");
+			((UILabel)( hero.characterView.mksDescription.transform.FindChild ("Skill Detail Label")).GetComponent <UILabel>()).text = hero.character.mustKillSkills[0].Description;
+			((UISprite)( hero.characterView.mksDescription.transform.FindChild ("Skill Detail Arrow")).GetComponent <UISprite>()).height = ( hero.characterView.mksDescription.transform.FindChild ("Skill Detail Label")).GetComponent <UILabel>().height + 10 + 30;
 		}
 
 		if(isHelp)
@@ -303,16 +303,16 @@ public class KBattleView : MonoBehaviour
 	public void cameraControl(KCharacterController player)
 	{
 		//使用引擎中摄像机动态缩放功能
-		if (battleController.zoomState == 1)
+		if (battleController.cameraState == 1)
 		{
 			zoomCameraToBattleField();
 		}
-		else if(battleController.zoomState == 3)
+		else if(battleController.cameraState == 3)
 		{
 			zoomOut();
 			if(Camera.main.orthographicSize >= 4.46f)
 			{
-				battleController.zoomState = 0;
+				battleController.cameraState = 0;
 			}
 		}
 		
@@ -341,16 +341,16 @@ public class KBattleView : MonoBehaviour
 	public void zoomCameraSmoothly(float startSize, float endSize, float startPY, float endPY)
 	{
 		float deltaTime = Time.deltaTime;
-		battleController.zoomTimeScale += deltaTime;
+		battleController.cameraStateTime += deltaTime;
 
-		if (battleController.zoomTimeScale <= cameraZoomTime) {
-			float currentValue = (float)battleController.zoomTimeScale/(float)cameraZoomTime;
+		if (battleController.cameraStateTime <= cameraZoomTime) {
+			float currentValue = (float)battleController.cameraStateTime/(float)cameraZoomTime;
 			// 视角大小设定
 			Camera.main.orthographicSize 	= Mathf.SmoothStep(startSize, endSize, currentValue);
 			// 视角的位置设定
 			Camera.main.transform.position = new Vector3 (Camera.main.transform.position.x, Mathf.SmoothStep(startPY,endPY, currentValue), Camera.main.transform.position.z);
 		}
-		else if(!battleController.isStart()) {
+		else if(!battleController.isBattleStart()) {
 			float currentValue = (float)1;
 			Camera.main.orthographicSize 	= Mathf.SmoothStep(startSize, endSize, currentValue);
 			Camera.main.transform.position = new Vector3 (Camera.main.transform.position.x, Mathf.SmoothStep(startPY,endPY, currentValue), Camera.main.transform.position.z);
@@ -373,9 +373,9 @@ public class KBattleView : MonoBehaviour
 					loadingProgress = (count / total) * 0.25f;
 					setProgressValue(loadingProgress);
 
-					if (myEnemyFormation.grid [_row, _col] != 0)	// 位置上的怪物
+					if (myEnemyFormation.Grids [_row, _col] != 0)	// 位置上的怪物
 					{
-						int enemyTemplateId = enemies [myEnemyFormation.grid [_row, _col]].templateId;
+						int enemyTemplateId = enemies [myEnemyFormation.Grids [_row, _col]].heroId;
 						if(!EnemyObject.ContainsKey(enemyTemplateId))
 						{
 							GameObject prefabEnemy = KAssetLoader.LoadAsset(enemyTemplateId, KAssetType.Character) as GameObject;
@@ -423,13 +423,13 @@ public class KBattleView : MonoBehaviour
 					loadingProgress = 0.65f + (count / total) * 0.25f;
 					setProgressValue(loadingProgress);
 
-					if (myEnemyFormation.grid [_row, _col] != 0)	// 位置上的怪物技能
+					if (myEnemyFormation.Grids [_row, _col] != 0)	// 位置上的怪物技能
 					{
-						for (int h = 0; h < enemies [myEnemyFormation.grid [_row, _col]].activeSkills.Length; h++)
+						for (int h = 0; h < enemies [myEnemyFormation.Grids [_row, _col]].activeSkills.Length; h++)
 						{
-							if (enemies [myEnemyFormation.grid [_row, _col]].activeSkills [h] != null) 				// 位置上的技能
+							if (enemies [myEnemyFormation.Grids [_row, _col]].activeSkills [h] != null) 				// 位置上的技能
 							{
-								KActiveSkill myActiveSkill = enemies [myEnemyFormation.grid [_row, _col]].activeSkills [h];
+								KActiveSkill myActiveSkill = enemies [myEnemyFormation.Grids [_row, _col]].activeSkills [h];
 
 								yield return StartCoroutine(loadSingleSkillEffect (myActiveSkill.releaseEffectId, 1, KAssetType.SkillRelease));
 
@@ -445,7 +445,7 @@ public class KBattleView : MonoBehaviour
 										{
 											foreach (KBuff _buff in _effect.buffs)
 											{
-												yield return StartCoroutine(loadSingleSkillEffect (_buff.template.effectId, 4, KAssetType.SkillBuff));
+												yield return StartCoroutine(loadSingleSkillEffect (_buff.buffType.effectId, 4, KAssetType.SkillBuff));
 											}
 										}
 									}
@@ -461,13 +461,13 @@ public class KBattleView : MonoBehaviour
 			{
 				for (int _row = 0; _row < 3; _row++) 
 				{
-					if (myEnemyFormation.grid [_row, _col] != 0) 	// 位置上的怪物大招
+					if (myEnemyFormation.Grids [_row, _col] != 0) 	// 位置上的怪物大招
 					{
-						for (int h = 0; h < enemies [myEnemyFormation.grid [_row, _col]].mustSkills.Length; h++)
+						for (int h = 0; h < enemies [myEnemyFormation.Grids [_row, _col]].mustKillSkills.Length; h++)
 						{
-							if (enemies [myEnemyFormation.grid [_row, _col]].mustSkills [h] != null) 	// 位置上的技能
+							if (enemies [myEnemyFormation.Grids [_row, _col]].mustKillSkills [h] != null) 	// 位置上的技能
 							{
-								KActiveSkill myMustSkill = enemies [myEnemyFormation.grid [_row, _col]].mustSkills [h];
+								KActiveSkill myMustSkill = enemies [myEnemyFormation.Grids [_row, _col]].mustKillSkills [h];
 
 								yield return StartCoroutine(loadSingleSkillEffect (myMustSkill.releaseEffectId, 1, KAssetType.SkillRelease));
 								
@@ -483,7 +483,7 @@ public class KBattleView : MonoBehaviour
 										{
 											foreach (KBuff _buff in _effect.buffs)
 											{
-												yield return StartCoroutine(loadSingleSkillEffect (_buff.template.effectId, 4, KAssetType.SkillBuff));
+												yield return StartCoroutine(loadSingleSkillEffect (_buff.buffType.effectId, 4, KAssetType.SkillBuff));
 											}
 										}
 									}
@@ -498,7 +498,7 @@ public class KBattleView : MonoBehaviour
 
 	public IEnumerator AssetInitHeroSkill ()
 	{
-		KFormation playerFormation = KPlayer.Instance().getFormation();
+		KFormation playerFormation = KPlayer.Instance().CurrentFormation();
 		float total = 9;			// 每个英雄最坏3+3+3
 		float count = 0;
 		// 队员技能加载
@@ -510,13 +510,13 @@ public class KBattleView : MonoBehaviour
 				loadingProgress = 0.25f + (count / total) * 0.4f;
 				setProgressValue(loadingProgress);
 
-				if (playerFormation.grid [_row, _col] != 0)				// 位置上的英雄技能
+				if (playerFormation.Grids [_row, _col] != 0)				// 位置上的英雄技能
 				{
-					for (int h = 0; h < KPlayer.Instance().characters [playerFormation.grid [_row, _col]].activeSkills.Length; h++)	//有开放技能数
+					for (int h = 0; h < KPlayer.Instance().heroes [playerFormation.Grids [_row, _col]].activeSkills.Length; h++)	//有开放技能数
 					{
-						if (KPlayer.Instance().characters [playerFormation.grid [_row, _col]].activeSkills [h] != null)				//如果该技能，服务器给的是0，则实际不开放
+						if (KPlayer.Instance().heroes [playerFormation.Grids [_row, _col]].activeSkills [h] != null)				//如果该技能，服务器给的是0，则实际不开放
 						{
-							KActiveSkill myActiveSkill = KPlayer.Instance().characters [playerFormation.grid [_row, _col]].activeSkills [h];
+							KActiveSkill myActiveSkill = KPlayer.Instance().heroes [playerFormation.Grids [_row, _col]].activeSkills [h];
 
 							yield return StartCoroutine(loadSingleSkillEffect (myActiveSkill.releaseEffectId, 1, KAssetType.SkillRelease));
 							
@@ -532,7 +532,7 @@ public class KBattleView : MonoBehaviour
 									{
 										foreach (KBuff _buff in _effect.buffs)
 										{
-											yield return StartCoroutine(loadSingleSkillEffect (_buff.template.effectId, 4, KAssetType.SkillBuff));
+											yield return StartCoroutine(loadSingleSkillEffect (_buff.buffType.effectId, 4, KAssetType.SkillBuff));
 										}
 									}
 								}
@@ -548,13 +548,13 @@ public class KBattleView : MonoBehaviour
 		{
 			for (int _row = 0; _row < 3; _row++)
 			{
-				if (playerFormation.grid [_row, _col] != 0) 
+				if (playerFormation.Grids [_row, _col] != 0) 
 				{
-					for (int h = 0; h < KPlayer.Instance().characters [playerFormation.grid [_row, _col]].mustSkills.Length; h++)
+					for (int h = 0; h < KPlayer.Instance().heroes [playerFormation.Grids [_row, _col]].mustSkills.Length; h++)
 					{
-						if (KPlayer.Instance().characters [playerFormation.grid [_row, _col]].mustSkills [h] != null) 
+						if (KPlayer.Instance().heroes [playerFormation.Grids [_row, _col]].mustSkills [h] != null) 
 						{
-							KActiveSkill myMustSkill = KPlayer.Instance().characters [playerFormation.grid [_row, _col]].mustSkills [h];
+							KActiveSkill myMustSkill = KPlayer.Instance().heroes [playerFormation.Grids [_row, _col]].mustSkills [h];
 
 							yield return StartCoroutine(loadSingleSkillEffect (myMustSkill.releaseEffectId, 1, KAssetType.SkillRelease));
 							
@@ -570,7 +570,7 @@ public class KBattleView : MonoBehaviour
 									{
 										foreach (KBuff _buff in _effect.buffs)
 										{
-											yield return StartCoroutine(loadSingleSkillEffect (_buff.template.effectId, 4, KAssetType.SkillBuff));
+											yield return StartCoroutine(loadSingleSkillEffect (_buff.buffType.effectId, 4, KAssetType.SkillBuff));
 										}
 									}
 								}
@@ -693,10 +693,10 @@ public class KBattleView : MonoBehaviour
 				waves.Add (new KFormation (1));
 			}
 
-			waves [waves.Count-1].grid [row, col] = enemyIndex;
+			waves [waves.Count-1].Grids [row, col] = enemyIndex;
 
 			KCharacter myEnemy = new KCharacter (enemyIndex);
-			myEnemy.loadFromJson(KStage.waveData[i]);
+			myEnemy.InitAsEnemyWithJson(KStage.waveData[i]);
 
 			enemies.Add (enemyIndex, myEnemy);
 			enemyIndex--;
@@ -710,18 +710,18 @@ public class KBattleView : MonoBehaviour
 
 	public void cameraMoveAfterBattle(KBattleController battleController)
 	{
-		if(battleController.cameraMoving == true)
+		if(battleController.isCameraMoving == true)
 		{
-			if(battleController.mainCamera.transform.position == cameraMoveDes)	// 告诫，这里使用MoveTowards得到的值为两位小数，并不是很准确的值(13.2 -> 13.199999）
+			if(battleController.battleView.currentCamera.transform.position == cameraMoveDes)	// 告诫，这里使用MoveTowards得到的值为两位小数，并不是很准确的值(13.2 -> 13.199999）
 			{
-				battleController.cameraMoving = false;
+				battleController.isCameraMoving = false;
 				//当摄像头移动完以后，停止角色动画，这个位置之前在battle Controller Lisenting,
 				//但是在光柱里有个receiveBroadcast改变了send方法的调用顺序，已经不可能在Listenting里改动，所以在这个函数加上，暂时不想其他解决方案
 				battleController.stopCharacterAnimation();
 			}
 			else
 			{
-				battleController.mainCamera.transform.position = Vector3.MoveTowards(battleController.mainCamera.transform.position, cameraMoveDes, Time.deltaTime * 3);
+				battleController.battleView.currentCamera.transform.position = Vector3.MoveTowards(battleController.battleView.currentCamera.transform.position, cameraMoveDes, Time.deltaTime * 3);
 			}
 		}
 	}
@@ -758,13 +758,13 @@ public class KBattleView : MonoBehaviour
 		{
 			for(int row = 0; row < 3; row++)
 			{
-				int characterId = playerFormation.grid [row, col];
+				int characterId = playerFormation.Grids [row, col];
 				if(characterId > 0)
 				{
-					KCharacterController area = playerFormation.controllers [characterId];
-					if ((area != null) && (area.isAlive) && (area.controlType == 0) )
+					KCharacterController area = playerFormation.IdCharacterDict [characterId];
+					if ((area != null) && (!area.isDead) && (area.controlType == 0) )
 					{
-						area.view.resetShader();
+						area.characterView.resetShader();
 					}
 				}
 			}
@@ -897,13 +897,13 @@ public class KBattleView : MonoBehaviour
 
 	public GameObject ShowEquipSkillRange(int type, Vector3 position)
 	{
-		string effectString = KConfig.ari ("ui_attr_" + type.ToString ()) + "↑";
+		string effectString = KConfig.Txt ("ui_attr_" + type.ToString ()) + "↑";
 
 		GameObject prefab = KPrefabSet.Instance().pfEqSkillRange;
-		GameObject go = NGUITools.AddChild(KBattleController.Instance().uiRoot, prefab);	
+		GameObject go = NGUITools.AddChild(KBattleController.getInstance().popupRoot, prefab);	
 		
 		Vector3 screenPos = Camera.main.WorldToScreenPoint (new Vector3(position.x, position.y + 0.2f, position.z));
-		go.transform.position = KBattleController.Instance().battleView.uiCamera.ScreenToWorldPoint (new Vector3(screenPos.x, screenPos.y, 0));
+		go.transform.position = KBattleController.getInstance().battleView.uiCamera.ScreenToWorldPoint (new Vector3(screenPos.x, screenPos.y, 0));
 
 		UILabel label = go.transform.FindChild("number").transform.FindChild("Label").GetComponent<UILabel>();
 		label.text = effectString;

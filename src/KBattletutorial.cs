@@ -43,9 +43,9 @@ public class KBattleTutorial : MonoBehaviour {
 			row = KPersist.AsInt(waveData[i]["row"]) - 1;
 			col = 2-(KPersist.AsInt(waveData[i]["col"]) - 1);
 			heroWave.helperId = 0;
-			heroWave.grid[row, col] = index;
+			heroWave.Grids[row, col] = index;
 			KCharacter hero = new KCharacter(index);
-			hero.init(waveData[i]);
+			hero.InitAsEnemyWithJson(waveData[i]);
 			heros.Add(index,hero);
 			index++;
 		}

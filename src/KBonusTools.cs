@@ -38,12 +38,12 @@ public class KBonusTools
 			{
 				if(item.Key.ToString().CompareTo("gold") == 0)
 				{
-					KPlayer.Instance().AddGold(KPersist.AsLong((JsonData)item.Value));
+					KPlayer.Instance().updateGold(KPersist.AsLong((JsonData)item.Value));
 				}
 
 				else if(item.Key.ToString().CompareTo("soul") == 0)
 				{
-					KPlayer.Instance().AddSoul(KPersist.AsInt((JsonData)item.Value));
+					KPlayer.Instance().updateSoul(KPersist.AsInt((JsonData)item.Value));
 				}
 				else if(item.Key.ToString().CompareTo("exp") == 0)
 				{
@@ -64,7 +64,7 @@ public class KBonusTools
 						}
 						if(KPersist.ContainsKey(tMasterTemp, "maxStamina"))
 						{
-							KPlayer.Instance().maxStamina = KPersist.AsInt(tMasterTemp["maxStamina"]);
+							KPlayer.Instance().staminaMax = KPersist.AsInt(tMasterTemp["maxStamina"]);
 						}
 						// Stamina is set only when both the value and its recovery time are
 						// present.
@@ -91,12 +91,12 @@ public class KBonusTools
 						JsonData tHeroTemp = (JsonData)tHeroInfo.Value;
 						if(tHeroTemp.IsInt || tHeroTemp.IsString ){
 							int tExp = KPersist.AsInt(tHeroTemp);
-							tCharacter.SetLevelAndExp(tCharacter.level, tCharacter.exp + tExp);
+							tCharacter.SetExp(tCharacter._heroLvl, tCharacter.exp + tExp);
 						}
 						else
 						{
 							int tExpTemp = tCharacter.exp;
-							int tLevelTemp = tCharacter.level;
+							int tLevelTemp = tCharacter._heroLvl;
 							if(KPersist.ContainsKey(tHeroTemp, "exp"))
 							{
 								tExpTemp = KPersist.AsInt(tHeroTemp["exp"]);
@@ -110,7 +110,7 @@ public class KBonusTools
 								tCharacter.isMaxLevel = KPersist.AsBool(tHeroTemp["boolMaxLv"]);
 							}
 							// Fields missing from the object keep the hero's current values.
-							tCharacter.SetLevelAndExp(tLevelTemp  , tExpTemp );
+							tCharacter.SetExp(tLevelTemp  , tExpTemp );
 							
 
 						}
@@ -129,7 +129,7 @@ public class KBonusTools
 							tEquipment.isNew = true;
 							// Dictionary.Add throws if an equipment id already exists, so a
 							// duplicate reward fails partway through the rest of the bundle.
-							KPlayer.Instance().equipments.Add(tEquipment.onlyId, tEquipment);
+							KPlayer.Instance().equips.Add(tEquipment.onlyId, tEquipment);
 						}
 						
 					}
@@ -179,7 +179,7 @@ public class KBonusTools
 							// when it is added.
 							if(tOnlyId != 0 && tHeroId != 0){
 								KCharacter tCharacter = KCharacter.SummonWithTemplateId(tHeroId, tLevel, tRank, tRankLv, tClassLevel);
-								tCharacter.onlyId = tOnlyId;
+								tCharacter.id = tOnlyId;
 								KPlayer.Instance().heroes.Add(tOnlyId,tCharacter);
 							}
 						}
@@ -194,8 +194,8 @@ public class KBonusTools
 						// with the current server time.
 						int id = int.Parse(itemDic.Key.ToString());
 						DateTime tCreateDate = KUtil.NowServerDateTime();
-						KItem tItem = KItem.Create (id, tCreateDate.ToString (), int.Parse (itemDic.Value.ToString ()));
-						KPlayer.Instance().AddItem(tItem);
+						KItem tItem = KItem.BuildItem (id, tCreateDate.ToString (), int.Parse (itemDic.Value.ToString ()));
+						KPlayer.Instance().ReceiveItem(tItem);
 						
 					}
 				}
@@ -206,20 +206,20 @@ public class KBonusTools
 					{
 						int id = int.Parse(itemDic.Key.ToString());
 						DateTime tCreateDate = KUtil.NowServerDateTime();
-						KItem tItem = KItem.Create (id, tCreateDate.ToString (), int.Parse (itemDic.Value.ToString ()));
-						KPlayer.Instance().AddItem(tItem);
+						KItem tItem = KItem.BuildItem (id, tCreateDate.ToString (), int.Parse (itemDic.Value.ToString ()));
+						KPlayer.Instance().ReceiveItem(tItem);
 						
 					}
 				}
 				else if(item.Key.ToString().CompareTo("honor") == 0)
 				{
 					int honor = KPersist.AsInt((JsonData)item.Value);
-					KPlayer.Instance().honor += honor;
+					KPlayer.Instance().honorPoint += honor;
 				}
 				else if(item.Key.ToString().CompareTo("pvpHonor") == 0)
 				{
 					int pvpHonor = KPersist.AsInt((JsonData)item.Value);
-					KPlayer.Instance().pvpHonor += pvpHonor;
+					KPlayer.Instance().arenaPoint += pvpHonor;
 				}
 				else if(item.Key.ToString().CompareTo("stamina") == 0)
 				{

@@ -131,6 +131,11 @@ public class KBuff : ICloneable
 	public float frequency;
 	public KAttributeModifier modifier = null;
 	public KSkillLaunch launch;
+	public int stackCount;
+	public float value;
+	public float baseValue;
+	public int expire;
+	public static class Category { public const int Guild = 0; }
 
 	public KBuff(int damageType)
 	{
@@ -146,7 +151,7 @@ public class KBuff : ICloneable
 		remainingTime = duration + TickMargin; //ahead a little
 		tickTimer = frequency;
 		ApplyStart(controller);
-		controller.ࢦ.addBuffEffect(buffType.effectId);
+		controller.characterView.addBuffEffect(buffType.effectId);
 	}
 
 	public bool IsExpired()
@@ -191,27 +196,27 @@ public class KBuff : ICloneable
 		{
 			if (buffType.IsShield())
 			{
-				controller.ࢵ.ࡖ.eik = (int)((controller.ࢵ.ࡔ.eik * (float)modifier.ࢳ.eik / 1000)) + modifier.ࡓ.eik;
-				if (controller.ࢵ.ࡖ.eik < 0)
+				controller.character.shield.Value = (int)((controller.character.hp.Value * (float)modifier.rate.Value / 1000)) + modifier.flat.Value;
+				if (controller.character.shield.Value < 0)
 				{
-					controller.ࢵ.ࡖ.eik = 0;
+					controller.character.shield.Value = 0;
 				}
 				return;
 			}
 			else if (attribute == 24)
 			{
-				controller.ࢵ.aij.eik += (int)((controller.ࢵ.aij.eik * (float)modifier.ࢳ.eik / 1000)) + modifier.ࡓ.eik;
-				if (controller.ࢵ.aij.eik < 0)
+				controller.character.fury.Value += (int)((controller.character.fury.Value * (float)modifier.rate.Value / 1000)) + modifier.flat.Value;
+				if (controller.character.fury.Value < 0)
 				{
-					controller.ࢵ.aij.eik = 0;
+					controller.character.fury.Value = 0;
 				}
 			}
 			else
 			{
-				KAttribute attr = controller.ࢵ.ࠑ(attribute);
+				KAttribute attr = controller.character.GetAttrWithIndex(attribute);
 				if (attr != null && modifier != null)
 				{
-					attr.ahj.ࡖ(modifier);
+					attr.modifier.Plus(modifier);
 				}
 			}
 		}
@@ -227,23 +232,23 @@ public class KBuff : ICloneable
 				int defense;
 				if (damageType == 0)
 				{
-					defense = target.ࢵ.aik.ahk();
+					defense = target.character.Att_ADefence.Total();
 				}
 				else
 				{
-					defense = target.ࢵ.ࡑ.ahk();
+					defense = target.character.Att_MDefence.Total();
 				}
 				damage = KActiveSkill.CalcReducedValue(launch.sourceAtk, defense, modifier);
-				if (target.DamageHp(damageType, damage, false, false).isKill && launch.source.ࢵ.ࡔ.eik > 0 && launch.source.ࠇ != target.ࠇ)
+				if (target.DamageHp(damageType, damage, false, false).isKill && launch.source.character.hp.Value > 0 && launch.source.side != target.side)
 				{
-					launch.source.ࢵ.ajj();
+					launch.source.character.AddFuryWithKill();
 				}
-				WriteBuffLog(Time.realtimeSinceStartup, buffType.effectId, false, 0, launch.source.ࢵ.ahs, target.ࢵ.ahs, damage, target.ࢵ.ࡔ.eik, launch.source.ࢵ.aij.eik);
+				WriteBuffLog(Time.realtimeSinceStartup, buffType.effectId, false, 0, launch.source.character.id, target.character.id, damage, target.character.hp.Value, launch.source.character.fury.Value);
 			}
 			else if (buffType.IsHealOverTime())
 			{
-				target.ࢇ(KActiveSkill.CalcModifiedValue(launch.sourceAtk, modifier));
-				WriteBuffLog(Time.realtimeSinceStartup, buffType.effectId, false, 1, launch.source.ࢵ.ahs, target.ࢵ.ahs, KActiveSkill.CalcModifiedValue(launch.sourceAtk, modifier), target.ࢵ.ࡔ.eik, launch.source.ࢵ.aij.eik);
+				target.RestoreHp(KActiveSkill.CalcModifiedValue(launch.sourceAtk, modifier));
+				WriteBuffLog(Time.realtimeSinceStartup, buffType.effectId, false, 1, launch.source.character.id, target.character.id, KActiveSkill.CalcModifiedValue(launch.sourceAtk, modifier), target.character.hp.Value, launch.source.character.fury.Value);
 			}
 		}
 	}
@@ -252,20 +257,20 @@ public class KBuff : ICloneable
 	{
 		if (buffType.IsShield())
 		{
-			controller.ࢵ.ࡖ.eik = 0;
+			controller.character.shield.Value = 0;
 		}
 		else
 		{
-			KAttribute attr = controller.ࢵ.ࠑ(attribute);
+			KAttribute attr = controller.character.GetAttrWithIndex(attribute);
 			if (attr != null && modifier != null)
 			{
-				attr.ahj.ࢽ(modifier);
+				attr.modifier.Minus(modifier);
 			}
 		}
-		if (!controller.ࢵ.ࣁ(buffType.id, this))
+		if (!controller.character.hasBuffOfTypeExceptOne(buffType.id, this))
 		{
-			WriteBuffLog(Time.realtimeSinceStartup, buffType.effectId, true, 2, launch.source.ࢵ.ahs, controller.ࢵ.ahs, 0, controller.ࢵ.ࡔ.eik, launch.source.ࢵ.aij.eik);
-			controller.ࢦ.removeBuffEffect(buffType.effectId);
+			WriteBuffLog(Time.realtimeSinceStartup, buffType.effectId, true, 2, launch.source.character.id, controller.character.id, 0, controller.character.hp.Value, launch.source.character.fury.Value);
+			controller.characterView.removeBuffEffect(buffType.effectId);
 		}
 	}
 
@@ -342,7 +347,7 @@ public class KBuff : ICloneable
 	public void WriteBuffLog(float time, int effectId, bool isEnd, int logType, int sourceId, int targetId, int value, int targetHp, int sourceSpeed)
 	{
 		KBuffData entry = new KBuffData(time, effectId, isEnd, logType, sourceId, targetId, value, targetHp, sourceSpeed);
-		KBattleController.ࢺ().vl.WriteLog(entry);
+		KBattleController.getInstance().battleLog.WriteLog(entry);
 	}
 
 	public void ParseEachMemberMul(string text)

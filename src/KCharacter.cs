@@ -110,6 +110,21 @@ public class KCharacter
 
 	public KAttribute Att_InitFury;
 
+	// Modifier of the extra damage dealt on a critical hit.
+	public KAttribute Att_CriticalDamage;
+
+	// Modifier of the damage blocked when a hit is parried.
+	public KAttribute Att_ParryDamage;
+
+	// Rate added to all damage this character deals.
+	public KAttribute Att_DamageIncrease;
+
+	// Rate added to all damage this character takes.
+	public KAttribute Att_DamageTaken;
+
+	// Set to any object to write this character's hit, critical and damage rolls to the battle debug log.
+	public object battleDebug;
+
 	public int fortitude;
 
 	public int antiblockFort;
@@ -164,7 +179,7 @@ public class KCharacter
 	{
 		get
 		{
-			return this.level.val;
+			return this.level.Value;
 		}
 	}
 
@@ -172,11 +187,11 @@ public class KCharacter
 	{
 		get
 		{
-			return this.rank.val;
+			return this.rank.Value;
 		}
 		set
 		{
-			this.rank.val = value;
+			this.rank.Value = value;
 		}
 	}
 
@@ -184,11 +199,11 @@ public class KCharacter
 	{
 		get
 		{
-			return this.rankLv.val;
+			return this.rankLv.Value;
 		}
 		set
 		{
-			this.rankLv.val = value;
+			this.rankLv.Value = value;
 		}
 	}
 
@@ -196,11 +211,11 @@ public class KCharacter
 	{
 		get
 		{
-			return this.classLv.val;
+			return this.classLv.Value;
 		}
 		set
 		{
-			this.classLv.val = value;
+			this.classLv.Value = value;
 		}
 	}
 
@@ -208,11 +223,11 @@ public class KCharacter
 	{
 		get
 		{
-			return this.classLvPlus.val;
+			return this.classLvPlus.Value;
 		}
 		set
 		{
-			this.classLvPlus.val = value;
+			this.classLvPlus.Value = value;
 		}
 	}
 
@@ -222,21 +237,21 @@ public class KCharacter
 		{
 			// A positive stored power, e.g. from server data, wins; otherwise power is computed
 			// from current attributes each time.
-			if (this.power.val > 0)
+			if (this.power.Value > 0)
 			{
-				return this.power.val;
+				return this.power.Value;
 			}
 			return this.__claculateHeroPower();
 		}
 		set
 		{
-			this.power.val = value;
+			this.power.Value = value;
 		}
 	}
 
 	public static int GetHeroLvMinForAccountRank()
 	{
-		int playerUnlockHeroRankLv = KPersist.AsInt(KConfig.playerData[KPlayer.Instance().accountRank.ToString()]["heroLvMax"]);
+		int playerUnlockHeroRankLv = KPersist.AsInt(KConfig.playerData[KPlayer.Instance().level.ToString()]["heroLvMax"]);
 		return playerUnlockHeroRankLv;
 	}
 
@@ -245,7 +260,7 @@ public class KCharacter
 		int playerUnlockHeroRankLv = KCharacter.GetHeroLvMinForAccountRank();
 		// Finds the first higher account rank whose heroLvMax exceeds the current one; returns -1
 		// when none does.
-		for (int i = KPlayer.Instance().accountRank + 1; i < KConfig.playerData.Count && i >= 0; i++)
+		for (int i = KPlayer.Instance().level + 1; i < KConfig.playerData.Count && i >= 0; i++)
 		{
 			if (KPersist.ContainsKey(KConfig.playerData, i.ToString()) && KPersist.ContainsKey(KConfig.playerData[i.ToString()], "heroLvMax"))
 			{
@@ -287,6 +302,10 @@ public class KCharacter
 		this.Att_AntiSilence = new KAttribute(0, true);
 		this.Att_Fury = new KAttribute(0, true);
 		this.Att_InitFury = new KAttribute(0, true);
+		this.Att_CriticalDamage = new KAttribute(0, true);
+		this.Att_ParryDamage = new KAttribute(0, true);
+		this.Att_DamageIncrease = new KAttribute(0, true);
+		this.Att_DamageTaken = new KAttribute(0, true);
 	}
 
 	private void Init()
@@ -319,17 +338,17 @@ public class KCharacter
 			key = "skill" + (i + 1).ToString();
 			if (KPersist.ContainsKey(KConfig.heroSkillData, heroIdAndClassID) && KPersist.ContainsKey(KConfig.heroSkillData[heroIdAndClassID], key) && KConfig.heroSkillData[heroIdAndClassID][key].IsInt && this.IsActiveSkillUnlocked(i))
 			{
-				this.activeSkills[i] = KActiveSkill.SummonWithTemplateId(KPersist.AsInt(KConfig.heroSkillData[heroIdAndClassID][key]), defaultSkillLv, this.heroId);
+				this.activeSkills[i] = KActiveSkill.Build(KPersist.AsInt(KConfig.heroSkillData[heroIdAndClassID][key]), defaultSkillLv, this.heroId);
 			}
 		}
 		// Index 4 in the unlock table is the must-kill skill and index 5 the passive skill.
 		if (KPersist.ContainsKey(KConfig.heroSkillData, heroIdAndClassID) && KPersist.ContainsKey(KConfig.heroSkillData[heroIdAndClassID], "mkSkill") && KConfig.heroSkillData[heroIdAndClassID]["mkSkill"].IsInt && this.IsActiveSkillUnlocked(4))
 		{
-			this.mustKillSkills[0] = KActiveSkill.SummonWithTemplateId(KPersist.AsInt(KConfig.heroSkillData[heroIdAndClassID]["mkSkill"]), defaultSkillLv, this.heroId);
+			this.mustKillSkills[0] = KActiveSkill.Build(KPersist.AsInt(KConfig.heroSkillData[heroIdAndClassID]["mkSkill"]), defaultSkillLv, this.heroId);
 		}
 		if (KPersist.ContainsKey(KConfig.heroSkillData, heroIdAndClassID) && KPersist.ContainsKey(KConfig.heroSkillData[heroIdAndClassID], "pSkill") && KConfig.heroSkillData[heroIdAndClassID]["pSkill"].IsInt && this.IsActiveSkillUnlocked(5))
 		{
-			this.passiveSkills[0] = KPassiveSkill.SummonWithTemplateId(KPersist.AsInt(KConfig.heroSkillData[heroIdAndClassID]["pSkill"]), defaultSkillLv, this.heroId);
+			this.passiveSkills[0] = KPassiveSkill.Create(KPersist.AsInt(KConfig.heroSkillData[heroIdAndClassID]["pSkill"]), defaultSkillLv, this.heroId);
 		}
 	}
 
@@ -341,7 +360,7 @@ public class KCharacter
 	{
 		KCharacter hero = new KCharacter();
 		hero.SetHeroTemplate(KConfig.heroTemplates[_templateId]);
-		hero.level.val = _lv;
+		hero.level.Value = _lv;
 		hero._heroRank = _quality;
 		hero._rankLv = _power;
 		hero._classLv = _classLv;
@@ -369,24 +388,24 @@ public class KCharacter
 	{
 		if (KPlayer.Instance().heroes.ContainsKey(this.id))
 		{
-			if (KPlayer.Instance().equipBuffs != null)
+			if (KPlayer.Instance().guildLvBuffs != null)
 			{
-				foreach (KBuff current in KPlayer.Instance().equipBuffs)
+				foreach (KBuff current in KPlayer.Instance().guildLvBuffs)
 				{
-					this.GetAttrWithIndex(current.skillid).change.Add(current.buffValue);
+					this.GetAttrWithIndex(current.attribute).modifier.Add(current.modifier);
 				}
 			}
-			KPlayer.Instance().__updateStargemBuffs();
-			if (KPlayer.Instance().stargemBuffs != null)
+			KPlayer.Instance().CheckGuildBlessBuffExpired();
+			if (KPlayer.Instance().guildBuffs != null)
 			{
-				foreach (KBuff current2 in KPlayer.Instance().stargemBuffs)
+				foreach (KBuff current2 in KPlayer.Instance().guildBuffs)
 				{
-					this.GetAttrWithIndex(current2.skillid).change.Add(current2.buffValue);
+					this.GetAttrWithIndex(current2.attribute).modifier.Add(current2.modifier);
 				}
 			}
 			if (KPageFormation.battleType == KPageFormation.BattleType.raid)
 			{
-				KRaid raid = KPlayer.Instance().raidList[KPageFormation.sagaId];
+				KRaid raid = KPlayer.Instance().raids[KPageFormation.sagaId];
 				if (raid.cheerBuffs != null)
 				{
 					foreach (KBuff current3 in raid.cheerBuffs)
@@ -396,7 +415,7 @@ public class KCharacter
 						{
 							break;
 						}
-						this.GetAttrWithIndex(current3.skillid).change.Add(current3.buffValue);
+						this.GetAttrWithIndex(current3.attribute).modifier.Add(current3.modifier);
 					}
 				}
 			}
@@ -409,14 +428,14 @@ public class KCharacter
 		// of being reset.
 		if (!this.isInitedByData)
 		{
-			this.hp.val = this.Att_Max_Hp.GetCalculatedValue();
+			this.hp.Value = this.Att_Max_Hp.Total();
 			// Server enemies get fury from their own data in InitAsEnemyWithJson, so it is not
 			// overwritten here.
 			if (!this.isEnemyFromServer)
 			{
-				this.fury.val = this.Att_InitFury.GetCalculatedValue();
+				this.fury.Value = this.Att_InitFury.Total();
 			}
-			this.shield.val = 0;
+			this.shield.Value = 0;
 			this.buffs.Clear();
 			this.lockedTargetId = 0;
 			this.nextActiveSkillIdx = 0;
@@ -427,16 +446,16 @@ public class KCharacter
 	{
 		// Incoming HP and fury are capped at the given maxima; this also marks the character so
 		// initForBattle leaves these values alone.
-		this.hp.val = ((hpValue <= maxHp) ? hpValue : maxHp);
-		this.fury.val = ((furyValue <= maxFury) ? furyValue : maxFury);
-		this.Att_Max_Hp.final_value.val = maxHp;
-		this.Att_Max_Fury.final_value.val = maxFury;
+		this.hp.Value = ((hpValue <= maxHp) ? hpValue : maxHp);
+		this.fury.Value = ((furyValue <= maxFury) ? furyValue : maxFury);
+		this.Att_Max_Hp.baseValue.Value = maxHp;
+		this.Att_Max_Fury.baseValue.Value = maxFury;
 		this.isInitedByData = true;
 	}
 
 	public bool isFullFury()
 	{
-		return this.fury.val == this.Att_Max_Fury.GetCalculatedValue();
+		return this.fury.Value == this.Att_Max_Fury.Total();
 	}
 
 	public void AddFuryWithDmg(int _hurtvalue)
@@ -444,7 +463,7 @@ public class KCharacter
 		// Fury gained scales with damage as a share of max HP, 600 for a full bar hit, e.g. 150
 		// damage on 1000 max HP gives 90; result is clamped to 6..600. Max HP of zero would divide
 		// by zero.
-		int increaseValue = 600 * _hurtvalue / this.Att_Max_Hp.GetCalculatedValue();
+		int increaseValue = 600 * _hurtvalue / this.Att_Max_Hp.Total();
 		if (increaseValue > 600)
 		{
 			increaseValue = 600;
@@ -460,9 +479,9 @@ public class KCharacter
 	{
 		// Base fury per cast is 105 plus the flat Att_Fury value, then the Att_Fury modifiers are
 		// applied to that sum.
-		KAttribute att = new KAttribute(105 + this.Att_Fury.final_value.val, true);
-		att.change.Add(this.Att_Fury.change);
-		this.AddFury(att.GetCalculatedValue());
+		KAttribute att = new KAttribute(105 + this.Att_Fury.baseValue.Value, true);
+		att.modifier.Add(this.Att_Fury.modifier);
+		this.AddFury(att.Total());
 	}
 
 	public void AddFuryWithKill()
@@ -472,10 +491,10 @@ public class KCharacter
 
 	private void AddFury(int _increaseValue)
 	{
-		this.fury.val += _increaseValue;
-		if (this.fury.val > this.Att_Max_Fury.GetCalculatedValue())
+		this.fury.Value += _increaseValue;
+		if (this.fury.Value > this.Att_Max_Fury.Total())
 		{
-			this.fury.val = this.Att_Max_Fury.GetCalculatedValue();
+			this.fury.Value = this.Att_Max_Fury.Total();
 		}
 	}
 
@@ -485,24 +504,24 @@ public class KCharacter
 		// Zero or negative damage leaves HP and shield untouched and is returned as is.
 		if (damageValue > 0)
 		{
-			if (this.shield.val > 0)
+			if (this.shield.Value > 0)
 			{
 				// Shield absorbs first; only the remainder reaches HP, and HP floors at 0.
-				if (this.shield.val >= damageValue)
+				if (this.shield.Value >= damageValue)
 				{
 					hurtResultValue = 0;
-					this.shield.val -= damageValue;
+					this.shield.Value -= damageValue;
 				}
 				else
 				{
-					hurtResultValue = damageValue - this.shield.val;
-					this.shield.val = 0;
+					hurtResultValue = damageValue - this.shield.Value;
+					this.shield.Value = 0;
 				}
 			}
-			this.hp.val -= hurtResultValue;
-			if (this.hp.val <= 0)
+			this.hp.Value -= hurtResultValue;
+			if (this.hp.Value <= 0)
 			{
-				this.hp.val = 0;
+				this.hp.Value = 0;
 			}
 		}
 		return hurtResultValue;
@@ -512,10 +531,10 @@ public class KCharacter
 	{
 		if (incValue > 0)
 		{
-			this.hp.val += incValue;
-			if (this.hp.val > this.Att_Max_Hp.GetCalculatedValue())
+			this.hp.Value += incValue;
+			if (this.hp.Value > this.Att_Max_Hp.Total())
 			{
-				this.hp.val = this.Att_Max_Hp.GetCalculatedValue();
+				this.hp.Value = this.Att_Max_Hp.Total();
 			}
 		}
 	}
@@ -531,17 +550,17 @@ public class KCharacter
 		{
 			increaseValue = value;
 		}
-		this.shield.val += increaseValue;
+		this.shield.Value += increaseValue;
 	}
 
 	public void restoreFury(int incValue)
 	{
 		if (incValue > 0)
 		{
-			this.fury.val += incValue;
-			if (this.fury.val > this.Att_Max_Fury.GetCalculatedValue())
+			this.fury.Value += incValue;
+			if (this.fury.Value > this.Att_Max_Fury.Total())
 			{
-				this.fury.val = this.Att_Max_Fury.GetCalculatedValue();
+				this.fury.Value = this.Att_Max_Fury.Total();
 			}
 		}
 	}
@@ -575,7 +594,7 @@ public class KCharacter
 			}
 			// atkSeq values index activeSkills, so every entry must be 0..3.
 			castSkill = this.activeSkills[this.atkSeq[this.nextActiveSkillIdx]];
-			if (castSkill != null && castSkill.IsUnlockedForBattle())
+			if (castSkill != null && castSkill.IsUsable())
 			{
 				this.nextActiveSkillIdx++;
 				break;
@@ -589,7 +608,7 @@ public class KCharacter
 
 	public KActiveSkill getNextMustKillSkill()
 	{
-		if (this.mustKillSkills[0].IsUnlockedForBattle())
+		if (this.mustKillSkills[0].IsUsable())
 		{
 			return this.mustKillSkills[0];
 		}
@@ -601,7 +620,7 @@ public class KCharacter
 		bool __returnValue = true;
 		foreach (KBuff current in this.buffs)
 		{
-			if (!current.buffTemplate.canSELF)
+			if (!current.buffType.canAction)
 			{
 				__returnValue = false;
 				break;
@@ -614,7 +633,7 @@ public class KCharacter
 	{
 		foreach (KBuff current in this.buffs)
 		{
-			if (current.buffTemplate.type == _type && !current.IsFinished())
+			if (current.buffType.id == _type && !current.IsExpired())
 			{
 				return current;
 			}
@@ -629,7 +648,7 @@ public class KCharacter
 		{
 			foreach (KBuff current in this.buffs)
 			{
-				if (current != buffException && current.buffTemplate.type == _type)
+				if (current != buffException && current.buffType.id == _type)
 				{
 					isFound = true;
 				}
@@ -664,7 +683,7 @@ public class KCharacter
 		}
 		if (_heroJson["level"] != null)
 		{
-			this.level.val = KPersist.AsInt(_heroJson["level"]);
+			this.level.Value = KPersist.AsInt(_heroJson["level"]);
 		}
 		if (_heroJson["exp"] != null)
 		{
@@ -706,18 +725,18 @@ public class KCharacter
 				int lv = KPersist.AsInt(_heroJson[key2]);
 				if (i == 0)
 				{
-					lv = this.level.val;
+					lv = this.level.Value;
 				}
-				this.activeSkills[i] = KActiveSkill.SummonWithTemplateId(KPersist.AsInt(KConfig.heroSkillData[heroIdAndClassID][key]), lv, this.heroId);
+				this.activeSkills[i] = KActiveSkill.Build(KPersist.AsInt(KConfig.heroSkillData[heroIdAndClassID][key]), lv, this.heroId);
 			}
 		}
 		if (KPersist.ContainsKey(KConfig.heroSkillData, heroIdAndClassID) && KPersist.ContainsKey(KConfig.heroSkillData[heroIdAndClassID], "mkSkill") && KConfig.heroSkillData[heroIdAndClassID]["mkSkill"].IsInt && this.IsActiveSkillUnlocked(4))
 		{
-			this.mustKillSkills[0] = KActiveSkill.SummonWithTemplateId(KPersist.AsInt(KConfig.heroSkillData[heroIdAndClassID]["mkSkill"]), KPersist.AsInt(_heroJson["mkskillLv"]), this.heroId);
+			this.mustKillSkills[0] = KActiveSkill.Build(KPersist.AsInt(KConfig.heroSkillData[heroIdAndClassID]["mkSkill"]), KPersist.AsInt(_heroJson["mkskillLv"]), this.heroId);
 		}
 		if (KPersist.ContainsKey(KConfig.heroSkillData, heroIdAndClassID) && KPersist.ContainsKey(KConfig.heroSkillData[heroIdAndClassID], "pSkill") && KConfig.heroSkillData[heroIdAndClassID]["pSkill"].IsInt && this.IsActiveSkillUnlocked(5))
 		{
-			this.passiveSkills[0] = KPassiveSkill.SummonWithTemplateId(KPersist.AsInt(KConfig.heroSkillData[heroIdAndClassID]["pSkill"]), KPersist.AsInt(_heroJson["pskillLv"]), this.heroId);
+			this.passiveSkills[0] = KPassiveSkill.Create(KPersist.AsInt(KConfig.heroSkillData[heroIdAndClassID]["pSkill"]), KPersist.AsInt(_heroJson["pskillLv"]), this.heroId);
 		}
 		// Crystal slots pos1..pos10 fill CRSTL_NUM; zero or missing values leave the slot as it
 		// was.
@@ -745,7 +764,7 @@ public class KCharacter
 		}
 		if (KPersist.ContainsKey(otherHeroJson, "level") && otherHeroJson["level"] != null)
 		{
-			this.level.val = KPersist.AsInt(otherHeroJson["level"]);
+			this.level.Value = KPersist.AsInt(otherHeroJson["level"]);
 		}
 		if (KPersist.ContainsKey(otherHeroJson, "rank") && otherHeroJson["rank"] != null)
 		{
@@ -789,50 +808,50 @@ public class KCharacter
 		}
 		if (((IDictionary)characterJson).Contains("lv"))
 		{
-			this.level.val = KPersist.AsInt(characterJson["lv"]);
+			this.level.Value = KPersist.AsInt(characterJson["lv"]);
 		}
 		if (((IDictionary)characterJson).Contains("rank"))
 		{
-			this.rank.val = KPersist.AsInt(characterJson["rank"]);
+			this.rank.Value = KPersist.AsInt(characterJson["rank"]);
 		}
 		if (((IDictionary)characterJson).Contains("rankLv"))
 		{
-			this.rankLv.val = KPersist.AsInt(characterJson["rankLv"]);
+			this.rankLv.Value = KPersist.AsInt(characterJson["rankLv"]);
 		}
 		if (((IDictionary)characterJson).Contains("classLv"))
 		{
-			this.classLv.val = KPersist.AsInt(characterJson["classLv"]);
+			this.classLv.Value = KPersist.AsInt(characterJson["classLv"]);
 		}
 		else
 		{
-			this.classLv.val = 1;
+			this.classLv.Value = 1;
 		}
 		if (KPersist.ContainsKey(characterJson, "classLvPlus") && characterJson["classLvPlus"] != null)
 		{
 			this._classLvPlus = KPersist.AsInt(characterJson["classLvPlus"]);
 		}
-		this.Att_Max_Hp.final_value.val = KPersist.AsInt(characterJson["maxHp"]);
-		this.Att_Max_Fury.final_value.val = 1000;
+		this.Att_Max_Hp.baseValue.Value = KPersist.AsInt(characterJson["maxHp"]);
+		this.Att_Max_Fury.baseValue.Value = 1000;
 		if (((IDictionary)characterJson).Contains("fury"))
 		{
-			this.fury.val = KPersist.AsInt(characterJson["fury"]);
+			this.fury.Value = KPersist.AsInt(characterJson["fury"]);
 		}
-		this.Att_AD.final_value.val = KPersist.AsInt(characterJson["physicalAttack"]);
-		this.Att_ADefence.final_value.val = KPersist.AsInt(characterJson["physicalDefence"]);
-		this.Att_MD.final_value.val = KPersist.AsInt(characterJson["magicalAttack"]);
-		this.Att_MDefence.final_value.val = KPersist.AsInt(characterJson["magicalDefence"]);
-		this.Att_Speed.final_value.val = (int)(KPersist.AsFloat(characterJson["speed"]) * 100f);
-		this.Att_Hit.final_value.val = KPersist.AsInt(characterJson["hit"]);
-		this.Att_Critical.final_value.val = KPersist.AsInt(characterJson["critical"]);
-		this.Att_Dodge.final_value.val = KPersist.AsInt(characterJson["dodge"]);
-		this.Att_Parry.final_value.val = KPersist.AsInt(characterJson["parry"]);
+		this.Att_AD.baseValue.Value = KPersist.AsInt(characterJson["physicalAttack"]);
+		this.Att_ADefence.baseValue.Value = KPersist.AsInt(characterJson["physicalDefence"]);
+		this.Att_MD.baseValue.Value = KPersist.AsInt(characterJson["magicalAttack"]);
+		this.Att_MDefence.baseValue.Value = KPersist.AsInt(characterJson["magicalDefence"]);
+		this.Att_Speed.baseValue.Value = (int)(KPersist.AsFloat(characterJson["speed"]) * 100f);
+		this.Att_Hit.baseValue.Value = KPersist.AsInt(characterJson["hit"]);
+		this.Att_Critical.baseValue.Value = KPersist.AsInt(characterJson["critical"]);
+		this.Att_Dodge.baseValue.Value = KPersist.AsInt(characterJson["dodge"]);
+		this.Att_Parry.baseValue.Value = KPersist.AsInt(characterJson["parry"]);
 		if (((IDictionary)characterJson).Contains("antiCritical"))
 		{
-			this.Att_AntiCritical.final_value.val = KPersist.AsInt(characterJson["antiCritical"]);
+			this.Att_AntiCritical.baseValue.Value = KPersist.AsInt(characterJson["antiCritical"]);
 		}
 		if (((IDictionary)characterJson).Contains("antiParry"))
 		{
-			this.Att_AntiParry.final_value.val = KPersist.AsInt(characterJson["antiParry"]);
+			this.Att_AntiParry.baseValue.Value = KPersist.AsInt(characterJson["antiParry"]);
 		}
 		LitJson.JsonData monsterJson;
 		// Ids below 1000 are hero templates reused as enemies with class 1 skills; others come
@@ -898,37 +917,37 @@ public class KCharacter
 			// A skill is created only when both the config id and the server level are positive.
 			if (monsterJson[key] != null && KPersist.AsInt(monsterJson[key]) > 0 && characterJson[key + "Lv"] != null && KPersist.AsInt(characterJson[key + "Lv"]) > 0)
 			{
-				this.activeSkills[k] = KActiveSkill.SummonWithTemplateId(KPersist.AsInt(monsterJson[key]), KPersist.AsInt(characterJson[key + "Lv"]), this.heroId);
+				this.activeSkills[k] = KActiveSkill.Build(KPersist.AsInt(monsterJson[key]), KPersist.AsInt(characterJson[key + "Lv"]), this.heroId);
 			}
 		}
 		if (monsterJson["mkSkill"] != null && KPersist.AsInt(monsterJson["mkSkill"]) > 0 && characterJson["mkSkillLv"] != null && KPersist.AsInt(characterJson["mkSkillLv"]) > 0)
 		{
-			this.mustKillSkills[0] = KActiveSkill.SummonWithTemplateId(KPersist.AsInt(monsterJson["mkSkill"]), KPersist.AsInt(characterJson["mkSkillLv"]), this.heroId);
+			this.mustKillSkills[0] = KActiveSkill.Build(KPersist.AsInt(monsterJson["mkSkill"]), KPersist.AsInt(characterJson["mkSkillLv"]), this.heroId);
 		}
 		if (monsterJson["pSkill"] != null && KPersist.AsInt(monsterJson["pSkill"]) > 0 && characterJson["pSkillLv"] != null && KPersist.AsInt(characterJson["pSkillLv"]) > 0)
 		{
-			this.passiveSkills[0] = KPassiveSkill.SummonWithTemplateId(KPersist.AsInt(monsterJson["pSkill"]), KPersist.AsInt(characterJson["pSkillLv"]), this.heroId);
+			this.passiveSkills[0] = KPassiveSkill.Create(KPersist.AsInt(monsterJson["pSkill"]), KPersist.AsInt(characterJson["pSkillLv"]), this.heroId);
 		}
 	}
 
 	private void UpdatePrimaryAttrsBase()
 	{
-		if (KConfig.HeroTemplates().ContainsKey(this.heroId) && KConfig.HeroTemplates()[this.heroId].growthValues.ContainsKey(this._classLv))
+		if (KConfig.HeroTemplates().ContainsKey(this.heroId) && KConfig.HeroTemplates()[this.heroId].heroAttrs.ContainsKey(this._classLv))
 		{
-			KHeroTempAttrs growthValue = KConfig.HeroTemplates()[this.heroId].growthValues[this._classLv];
-			this.Att_Str.final_value.val = growthValue.Strength(this._heroLvl);
-			this.Att_Con.final_value.val = growthValue.Constitution(this._heroLvl);
-			this.Att_Dex.final_value.val = growthValue.Dexterity(this._heroLvl);
-			this.Att_Int.final_value.val = growthValue.Intelligence(this._heroLvl);
+			KHeroTempAttrs growthValue = KConfig.HeroTemplates()[this.heroId].heroAttrs[this._classLv];
+			this.Att_Str.baseValue.Value = growthValue.Strength(this._heroLvl);
+			this.Att_Con.baseValue.Value = growthValue.Constitution(this._heroLvl);
+			this.Att_Dex.baseValue.Value = growthValue.Dexterity(this._heroLvl);
+			this.Att_Int.baseValue.Value = growthValue.Intelligence(this._heroLvl);
 			// Each class plus step adds a flat amount to all four primary stats, e.g. 3 steps at
 			// ratio 2.5 add 7.5; the modifier replaces any previous change.
 			if (this._classLvPlus > 0)
 			{
 				float extraValue = (float)this._classLvPlus * this.heroTemplate.plusGrowthRatio;
-				this.Att_Str.change = new KAttributeModifier(KAttributeModifierType.KAMT_VALUE, extraValue);
-				this.Att_Con.change = new KAttributeModifier(KAttributeModifierType.KAMT_VALUE, extraValue);
-				this.Att_Dex.change = new KAttributeModifier(KAttributeModifierType.KAMT_VALUE, extraValue);
-				this.Att_Int.change = new KAttributeModifier(KAttributeModifierType.KAMT_VALUE, extraValue);
+				this.Att_Str.modifier = new KAttributeModifier(KAttributeModifierType.KAMT_VALUE, extraValue);
+				this.Att_Con.modifier = new KAttributeModifier(KAttributeModifierType.KAMT_VALUE, extraValue);
+				this.Att_Dex.modifier = new KAttributeModifier(KAttributeModifierType.KAMT_VALUE, extraValue);
+				this.Att_Int.modifier = new KAttributeModifier(KAttributeModifierType.KAMT_VALUE, extraValue);
 			}
 		}
 	}
@@ -937,24 +956,24 @@ public class KCharacter
 	{
 		// Max HP is 20 per constitution plus 20 per template quality plus 10 per level above 1,
 		// with 40 extra for types 1, 2 and 11.
-		this.Att_Max_Hp.final_value.val = this.Att_Con.GetCalculatedValue() * 20 + (this.heroTemplate.quality * 20 + (this._heroLvl - 1) * 10);
+		this.Att_Max_Hp.baseValue.Value = this.Att_Con.Total() * 20 + (this.heroTemplate.quality * 20 + (this._heroLvl - 1) * 10);
 		if (this.heroTemplate.type == 1 || this.heroTemplate.type == 2 || this.heroTemplate.type == 11)
 		{
-			this.Att_Max_Hp.final_value.val += 40;
+			this.Att_Max_Hp.baseValue.Value += 40;
 		}
-		this.Att_Max_Fury.final_value.val = 1000;
-		this.Att_Fury.final_value.val = 0;
-		this.Att_AD.final_value.val = this.Att_Str.GetCalculatedValue() * 4;
-		this.Att_ADefence.final_value.val = this.Att_Str.GetCalculatedValue() + this.Att_Dex.GetCalculatedValue() + this.Att_Con.GetCalculatedValue();
-		this.Att_MD.final_value.val = this.Att_Int.GetCalculatedValue() * 4;
-		this.Att_MDefence.final_value.val = this.Att_Int.GetCalculatedValue() + this.Att_Dex.GetCalculatedValue() + this.Att_Con.GetCalculatedValue();
-		this.Att_Speed.final_value.val = 220;
-		this.Att_Hit.final_value.val = this.Att_Dex.GetCalculatedValue() * 4;
-		this.Att_Dodge.final_value.val = this.Att_Dex.GetCalculatedValue() * 4;
-		this.Att_Critical.final_value.val = 0;
-		this.Att_Parry.final_value.val = 0;
-		this.Att_AntiCritical.final_value.val = 0;
-		this.Att_AntiParry.final_value.val = 0;
+		this.Att_Max_Fury.baseValue.Value = 1000;
+		this.Att_Fury.baseValue.Value = 0;
+		this.Att_AD.baseValue.Value = this.Att_Str.Total() * 4;
+		this.Att_ADefence.baseValue.Value = this.Att_Str.Total() + this.Att_Dex.Total() + this.Att_Con.Total();
+		this.Att_MD.baseValue.Value = this.Att_Int.Total() * 4;
+		this.Att_MDefence.baseValue.Value = this.Att_Int.Total() + this.Att_Dex.Total() + this.Att_Con.Total();
+		this.Att_Speed.baseValue.Value = 220;
+		this.Att_Hit.baseValue.Value = this.Att_Dex.Total() * 4;
+		this.Att_Dodge.baseValue.Value = this.Att_Dex.Total() * 4;
+		this.Att_Critical.baseValue.Value = 0;
+		this.Att_Parry.baseValue.Value = 0;
+		this.Att_AntiCritical.baseValue.Value = 0;
+		this.Att_AntiParry.baseValue.Value = 0;
 		JsonData templateAttributeData = KConfig.heroRankData;
 		// Rank bonuses are applied on top of the base values set above, so this must stay after
 		// them; calling it twice without resetting the bases would stack bonuses.
@@ -978,8 +997,8 @@ public class KCharacter
 					if (templateAttributeData[jsonKey][crystalJsonKey] != null && KPersist.AsInt(templateAttributeData[jsonKey][crystalJsonKey]) > 0)
 					{
 						int crystalItemId = KPersist.AsInt(templateAttributeData[jsonKey][crystalJsonKey]);
-						KItemCrystal crystalItem = (KItemCrystal)KItem.getItemWithTemplateId(crystalItemId, null, 0);
-						if (crystalItem != null && crystalItem.type == KItem.ItemType.Crystal)
+						KItemCrystal crystalItem = (KItemCrystal)KItem.BuildItem(crystalItemId, null, 0);
+						if (crystalItem != null && crystalItem.itemType == KItem.ItemType.Crystal)
 						{
 							if (crystalItem.attrDict != null)
 							{
@@ -990,8 +1009,8 @@ public class KCharacter
 									// each step multiplies once.
 									int rankCrystalAttrModifierValue = (!rankCrystalAttrModifierValues.ContainsKey(attrItemRaw.Key)) ? 0 : rankCrystalAttrModifierValues[attrItemRaw.Key];
 									int rankCrystalAttrModifierRatio = (!rankCrystalAttrModifierRatios.ContainsKey(attrItemRaw.Key)) ? 0 : rankCrystalAttrModifierRatios[attrItemRaw.Key];
-									rankCrystalAttrModifierValues[attrItemRaw.Key] = attrItemRaw.Value.deltaValue.val + rankCrystalAttrModifierValue;
-									rankCrystalAttrModifierRatios[attrItemRaw.Key] = attrItemRaw.Value.addPercent.val + rankCrystalAttrModifierRatio;
+									rankCrystalAttrModifierValues[attrItemRaw.Key] = attrItemRaw.Value.flat.Value + rankCrystalAttrModifierValue;
+									rankCrystalAttrModifierRatios[attrItemRaw.Key] = attrItemRaw.Value.rate.Value + rankCrystalAttrModifierRatio;
 								}
 							}
 						}
@@ -1002,14 +1021,14 @@ public class KCharacter
 					KAttribute attrItem = this.GetAttrWithIndex(rankCrystalAttrModifierValue2.Key);
 					// Crystal flat bonuses are scaled by 1.1 and truncated, e.g. a summed delta of
 					// 15 adds 16.
-					attrItem.final_value.val += (int)((float)rankCrystalAttrModifierValue2.Value * 1.1f);
+					attrItem.baseValue.Value += (int)((float)rankCrystalAttrModifierValue2.Value * 1.1f);
 				}
 				foreach (KeyValuePair<int, int> rankCrystalAttrModifierRatio2 in rankCrystalAttrModifierRatios)
 				{
 					KAttribute attrItem2 = this.GetAttrWithIndex(rankCrystalAttrModifierRatio2.Key);
 					// The ratio is in thousandths and also scaled by 1.1, e.g. 50 turns 2000 into
 					// 2000*(1000+55)/1000 = 2110.
-					attrItem2.final_value.val = (int)((float)attrItem2.final_value.val * (1000f + (float)rankCrystalAttrModifierRatio2.Value * 1.1f) / 1000f);
+					attrItem2.baseValue.Value = (int)((float)attrItem2.baseValue.Value * (1000f + (float)rankCrystalAttrModifierRatio2.Value * 1.1f) / 1000f);
 				}
 				csNum++;
 			}
@@ -1041,17 +1060,17 @@ public class KCharacter
 	{
 		// Attributes are recomputed only when the level rises; the first skill follows the level
 		// upward but never down.
-		bool isLevelUp = this.level.val < newLevel;
-		this.level.val = newLevel;
+		bool isLevelUp = this.level.Value < newLevel;
+		this.level.Value = newLevel;
 		this.exp = _exp;
 		if (isLevelUp)
 		{
 			this.UpdatePrimaryAttrsBase();
 			this.UpdateSecondaryAttrsBase();
 		}
-		if (this.activeSkills[0] != null && this.activeSkills[0].IsUnlockedForBattle() && this.activeSkills[0].skillLevel < newLevel)
+		if (this.activeSkills[0] != null && this.activeSkills[0].IsUsable() && this.activeSkills[0].lv < newLevel)
 		{
-			this.activeSkills[0].SetSkillLevel(newLevel);
+			this.activeSkills[0].LvUp(newLevel);
 		}
 	}
 
@@ -1131,24 +1150,24 @@ public class KCharacter
 		// attributes.
 		if (Att_Index == 25)
 		{
-			return this.hp.val;
+			return this.hp.Value;
 		}
 		if (Att_Index == 20)
 		{
-			return this.Att_Max_Hp.GetCalculatedValue() - this.hp.val;
+			return this.Att_Max_Hp.Total() - this.hp.Value;
 		}
 		if (Att_Index == 23)
 		{
-			return this.shield.val;
+			return this.shield.Value;
 		}
 		if (Att_Index == 24)
 		{
-			return this.fury.val;
+			return this.fury.Value;
 		}
 		KAttribute fmodAttribute = this.GetAttrWithIndex(Att_Index);
 		if (fmodAttribute != null)
 		{
-			return fmodAttribute.GetCalculatedValue();
+			return fmodAttribute.Total();
 		}
 		return 0;
 	}
@@ -1160,7 +1179,7 @@ public class KCharacter
 		{
 			return null;
 		}
-		skill.SetSkillLevel(newLv);
+		skill.LvUp(newLv);
 		return skill;
 	}
 
@@ -1168,16 +1187,16 @@ public class KCharacter
 	{
 		for (int i = 0; i < this.activeSkills.Length; i++)
 		{
-			if (this.activeSkills[i] != null && this.activeSkills[i].templateId == _id)
+			if (this.activeSkills[i] != null && this.activeSkills[i].id == _id)
 			{
 				return this.activeSkills[i];
 			}
 		}
-		if (this.mustKillSkills[0] != null && this.mustKillSkills[0].templateId == _id)
+		if (this.mustKillSkills[0] != null && this.mustKillSkills[0].id == _id)
 		{
 			return this.mustKillSkills[0];
 		}
-		if (this.passiveSkills[0] != null && this.passiveSkills[0].templateId == _id)
+		if (this.passiveSkills[0] != null && this.passiveSkills[0].id == _id)
 		{
 			return this.passiveSkills[0];
 		}
@@ -1206,7 +1225,7 @@ public class KCharacter
 
 	public int GetAliveLockedTarget(KFormation formation)
 	{
-		if (this.lockedTargetId != 0 && formation.members.ContainsKey(this.lockedTargetId) && formation.members[this.lockedTargetId].character.hp.val > 0)
+		if (this.lockedTargetId != 0 && formation.IdCharacterDict.ContainsKey(this.lockedTargetId) && formation.IdCharacterDict[this.lockedTargetId].character.hp.Value > 0)
 		{
 			return this.lockedTargetId;
 		}
@@ -1297,13 +1316,13 @@ public class KCharacter
 			{
 				continue;
 			}
-			KItemCrystal itcs = (KItemCrystal)KItem.getItemWithTemplateId(csid, null, 0);
+			KItemCrystal itcs = (KItemCrystal)KItem.BuildItem(csid, null, 0);
 			if (itcs.attrDict != null)
 			{
 				foreach (KeyValuePair<int, KAttributeModifier> attrItemRaw in itcs.attrDict)
 				{
 					KAttribute attrItem = this.GetAttrWithIndex(attrItemRaw.Key);
-					attrItem.change.Add(attrItemRaw.Value);
+					attrItem.modifier.Add(attrItemRaw.Value);
 				}
 			}
 		}
@@ -1350,28 +1369,28 @@ public class KCharacter
 		float powerValue = 0f;
 		if (this.heroTemplate.attackType == 0)
 		{
-			powerValue += (float)this.Att_AD.GetCalculatedValue();
+			powerValue += (float)this.Att_AD.Total();
 		}
 		else
 		{
-			powerValue += (float)this.Att_MD.GetCalculatedValue();
+			powerValue += (float)this.Att_MD.Total();
 		}
-		powerValue += (float)this._heroLvl * 5f + (float)this.Att_ADefence.GetCalculatedValue() + (float)this.Att_MDefence.GetCalculatedValue() + (float)this.Att_Max_Hp.GetCalculatedValue() * 0.15f + (float)this.Att_Critical.GetCalculatedValue() * 0.35f + (float)this.Att_Parry.GetCalculatedValue() * 0.35f + (float)this.Att_Hit.GetCalculatedValue() * 0.35f + (float)this.Att_Dodge.GetCalculatedValue() * 0.35f + (float)this.Att_AntiCritical.GetCalculatedValue() * 0.35f + (float)this.Att_AntiParry.GetCalculatedValue() * 0.35f + (float)this.Att_InitFury.GetCalculatedValue() * 1.6f + (float)this.Att_Fury.GetCalculatedValue() * 13f;
+		powerValue += (float)this._heroLvl * 5f + (float)this.Att_ADefence.Total() + (float)this.Att_MDefence.Total() + (float)this.Att_Max_Hp.Total() * 0.15f + (float)this.Att_Critical.Total() * 0.35f + (float)this.Att_Parry.Total() * 0.35f + (float)this.Att_Hit.Total() * 0.35f + (float)this.Att_Dodge.Total() * 0.35f + (float)this.Att_AntiCritical.Total() * 0.35f + (float)this.Att_AntiParry.Total() * 0.35f + (float)this.Att_InitFury.Total() * 1.6f + (float)this.Att_Fury.Total() * 13f;
 		// Slot 0 is excluded from skill power; slots 1..3 add 4.5 per level.
 		for (int index = 1; index < 4; index++)
 		{
-			if (this.activeSkills[index] != null && this.activeSkills[index].IsUnlockedForBattle())
+			if (this.activeSkills[index] != null && this.activeSkills[index].IsUsable())
 			{
-				powerValue += (float)this.activeSkills[index].skillLevel * 4.5f;
+				powerValue += (float)this.activeSkills[index].lv * 4.5f;
 			}
 		}
-		if (this.mustKillSkills[0] != null && this.mustKillSkills[0].IsUnlockedForBattle())
+		if (this.mustKillSkills[0] != null && this.mustKillSkills[0].IsUsable())
 		{
-			powerValue += (float)this.mustKillSkills[0].skillLevel * 5f;
+			powerValue += (float)this.mustKillSkills[0].lv * 5f;
 		}
-		if (this.passiveSkills[0] != null && this.passiveSkills[0].HasPassiveEffectEnabled())
+		if (this.passiveSkills[0] != null && this.passiveSkills[0].IsEffective())
 		{
-			powerValue += (float)this.passiveSkills[0].skillLevel * 5f;
+			powerValue += (float)this.passiveSkills[0].lv * 5f;
 		}
 		return (int)powerValue;
 	}
@@ -1384,11 +1403,11 @@ public class KCharacter
 	public bool isDodge(int characterAttAtkHit)
 	{
 		bool isSucceed = false;
-		if (characterAttAtkHit > this.Att_Max_Hp.GetCalculatedValue() * 0.02f)
+		if (characterAttAtkHit > this.Att_Max_Hp.Total() * 0.02f)
 		{
 			// Chance grows with the hit value beyond 2% of max HP, divided by 25% of max HP, never
 			// below 0.2; e.g. max HP 1000, hit 70 gives (70-20)/250 = 0.2.
-			float finalrate = this.ClampMin((characterAttAtkHit - this.Att_Max_Hp.GetCalculatedValue() * 0.02f) / (this.Att_Max_Hp.GetCalculatedValue() * 0.25f), 0.2f);
+			float finalrate = this.ClampMin((characterAttAtkHit - this.Att_Max_Hp.Total() * 0.02f) / (this.Att_Max_Hp.Total() * 0.25f), 0.2f);
 			isSucceed = KProbability.judge(finalrate);
 		}
 		return isSucceed;
@@ -1411,7 +1430,7 @@ public class KCharacter
 	public bool isAttackType()
 	{
 		bool isSucceed = true;
-		if (this.activeSkills[1] != null && this.activeSkills[1].eft_group == 1)
+		if (this.activeSkills[1] != null && this.activeSkills[1].effectType == 1)
 		{
 			isSucceed = false;
 		}
@@ -1434,7 +1453,7 @@ public class KCharacter
 	public bool isCanSpawn()
 	{
 		bool isCan = false;
-		if (this.mustKillSkills != null && this.mustKillSkills[0] != null && this.mustKillSkills[0].IsUnlockedForBattle())
+		if (this.mustKillSkills != null && this.mustKillSkills[0] != null && this.mustKillSkills[0].IsUsable())
 		{
 			isCan = true;
 		}
@@ -1443,32 +1462,32 @@ public class KCharacter
 
 	public void setPlayerAttribute()
 	{
-		this.Att_Str.final_value.val = 1;
-		this.Att_Con.final_value.val = 1;
-		this.Att_Dex.final_value.val = 1;
-		this.Att_Int.final_value.val = 1;
-		this.Att_Max_Hp.final_value.val = 1;
-		this.hp.val = 1;
-		this.shield.val = 1;
-		this.Att_Max_Fury.final_value.val = 1;
-		this.fury.val = 1;
-		this.Att_AD.final_value.val = 1;
-		this.Att_ADefence.final_value.val = 1;
-		this.Att_MD.final_value.val = 1;
-		this.Att_MDefence.final_value.val = 1;
-		this.Att_Speed.final_value.val = 1;
-		this.Att_Hit.final_value.val = 1;
-		this.Att_Critical.final_value.val = 0;
-		this.Att_Dodge.final_value.val = 1;
-		this.Att_Parry.final_value.val = 1;
-		this.Att_Stun.final_value.val = 1;
-		this.Att_AntiCritical.final_value.val = 1;
-		this.Att_AntiParry.final_value.val = 1;
-		this.Att_AntiStun.final_value.val = 1;
-		this.Att_Silence.final_value.val = 1;
-		this.Att_AntiSilence.final_value.val = 1;
-		this.Att_Fury.final_value.val = 1;
-		this.Att_InitFury.final_value.val = 1;
+		this.Att_Str.baseValue.Value = 1;
+		this.Att_Con.baseValue.Value = 1;
+		this.Att_Dex.baseValue.Value = 1;
+		this.Att_Int.baseValue.Value = 1;
+		this.Att_Max_Hp.baseValue.Value = 1;
+		this.hp.Value = 1;
+		this.shield.Value = 1;
+		this.Att_Max_Fury.baseValue.Value = 1;
+		this.fury.Value = 1;
+		this.Att_AD.baseValue.Value = 1;
+		this.Att_ADefence.baseValue.Value = 1;
+		this.Att_MD.baseValue.Value = 1;
+		this.Att_MDefence.baseValue.Value = 1;
+		this.Att_Speed.baseValue.Value = 1;
+		this.Att_Hit.baseValue.Value = 1;
+		this.Att_Critical.baseValue.Value = 0;
+		this.Att_Dodge.baseValue.Value = 1;
+		this.Att_Parry.baseValue.Value = 1;
+		this.Att_Stun.baseValue.Value = 1;
+		this.Att_AntiCritical.baseValue.Value = 1;
+		this.Att_AntiParry.baseValue.Value = 1;
+		this.Att_AntiStun.baseValue.Value = 1;
+		this.Att_Silence.baseValue.Value = 1;
+		this.Att_AntiSilence.baseValue.Value = 1;
+		this.Att_Fury.baseValue.Value = 1;
+		this.Att_InitFury.baseValue.Value = 1;
 	}
 
 	public static KCharacter initPlayerCharacer()
@@ -1507,9 +1526,9 @@ public class KCharacter
 				lv = 1;
 				if (this.activeSkills[i] != null)
 				{
-					lv = this.activeSkills[i].skillLevel;
+					lv = this.activeSkills[i].lv;
 				}
-				this.activeSkills[i] = KActiveSkill.SummonWithTemplateId(KPersist.AsInt(KConfig.heroSkillData[key][jsonKey]), lv, this.heroId);
+				this.activeSkills[i] = KActiveSkill.Build(KPersist.AsInt(KConfig.heroSkillData[key][jsonKey]), lv, this.heroId);
 			}
 		}
 		if (KPersist.ContainsKey(KConfig.heroSkillData, key) && KPersist.ContainsKey(KConfig.heroSkillData[key], "mkSkill") && KConfig.heroSkillData[key]["mkSkill"].IsInt && this.IsActiveSkillUnlocked(4))
@@ -1517,18 +1536,18 @@ public class KCharacter
 			lv = 1;
 			if (this.mustKillSkills[0] != null)
 			{
-				lv = this.mustKillSkills[0].skillLevel;
+				lv = this.mustKillSkills[0].lv;
 			}
-			this.mustKillSkills[0] = KActiveSkill.SummonWithTemplateId(KPersist.AsInt(KConfig.heroSkillData[key]["mkSkill"]), lv, this.heroId);
+			this.mustKillSkills[0] = KActiveSkill.Build(KPersist.AsInt(KConfig.heroSkillData[key]["mkSkill"]), lv, this.heroId);
 		}
 		if (KPersist.ContainsKey(KConfig.heroSkillData, key) && KPersist.ContainsKey(KConfig.heroSkillData[key], "pSkill") && KConfig.heroSkillData[key]["pSkill"].IsInt && this.IsActiveSkillUnlocked(5))
 		{
 			lv = 1;
 			if (this.passiveSkills[0] != null)
 			{
-				lv = this.passiveSkills[0].skillLevel;
+				lv = this.passiveSkills[0].lv;
 			}
-			this.passiveSkills[0] = KPassiveSkill.SummonWithTemplateId(KPersist.AsInt(KConfig.heroSkillData[key]["pSkill"]), lv, this.heroId);
+			this.passiveSkills[0] = KPassiveSkill.Create(KPersist.AsInt(KConfig.heroSkillData[key]["pSkill"]), lv, this.heroId);
 		}
 	}
 
@@ -1567,31 +1586,31 @@ public class KCharacter
 	{
 		// Starts from the base max HP with its own modifiers, then adds only buffs that target
 		// index 4 (max HP).
-		KAttribute maxHp = new KAttribute(this.Att_Max_Hp.final_value.val, true);
-		maxHp.change.Add(this.GetAttrWithIndex(4).change);
+		KAttribute maxHp = new KAttribute(this.Att_Max_Hp.baseValue.Value, true);
+		maxHp.modifier.Add(this.GetAttrWithIndex(4).modifier);
 		KPlayer player = KPlayer.Instance();
-		if (player.equipBuffs != null)
+		if (player.guildLvBuffs != null)
 		{
-			foreach (KBuff buff in player.equipBuffs)
+			foreach (KBuff buff in player.guildLvBuffs)
 			{
-				if (buff.skillid == 4)
+				if (buff.attribute == 4)
 				{
-					maxHp.change.Add(buff.buffValue);
+					maxHp.modifier.Add(buff.modifier);
 				}
 			}
 		}
-		KPlayer.Instance().__updateStargemBuffs();
-		if (KPlayer.Instance().stargemBuffs != null)
+		KPlayer.Instance().CheckGuildBlessBuffExpired();
+		if (KPlayer.Instance().guildBuffs != null)
 		{
-			foreach (KBuff buff2 in KPlayer.Instance().stargemBuffs)
+			foreach (KBuff buff2 in KPlayer.Instance().guildBuffs)
 			{
-				if (buff2.skillid == 4)
+				if (buff2.attribute == 4)
 				{
-					maxHp.change.Add(buff2.buffValue);
+					maxHp.modifier.Add(buff2.modifier);
 				}
 			}
 		}
-		return maxHp.GetCalculatedValue();
+		return maxHp.Total();
 	}
 
 	public bool isCanClassLvPlusUp()

@@ -125,7 +125,7 @@ public class KCharacterController : MonoBehaviour {
 	 *  函数功能：初始化属性
 	 */
     public void initAttribute() {
-        battleController = KBattleController.Instance();
+        battleController = KBattleController.getInstance();
         // Virtual units get a view added at run time, because their object carries none.
         if (isVirtual) {
             characterView = this.gameObject.AddComponent<KCharacterView>();
@@ -133,7 +133,7 @@ public class KCharacterController : MonoBehaviour {
     }
 
     public void init() {
-        character.init();
+        character.InitAsEnemyWithJson();
     }
 
     void OnMouseDown() {
@@ -145,7 +145,7 @@ public class KCharacterController : MonoBehaviour {
                     transform.animation.CrossFade("win");
                 }
 
-                Talk(TalkPlace.Home, KMainUI.Instance().pgHome.gameObject, KConfig.getTalkDesc(character.cid, 3), KMainUI.Instance().homeHeroCamera, false, new Vector2(0, 1f));
+                Talk(TalkPlace.Home, KMainUI.Instance().pgHome.gameObject, KConfig.HeroSay(character.id, 3), KMainUI.Instance().homeHeroCamera, false, new Vector2(0, 1f));
             }
 
             if (KMainUI.CurrentPageIs(typeof(KPageHero)) && !KPageHero.HasPopupOnPageHero() || KMainUI.CurrentPageIs(typeof(KPageSummonResult))) {
@@ -177,7 +177,7 @@ public class KCharacterController : MonoBehaviour {
                 }
                 // Only heroes the player owns speak on the hero page.
                 if (character != null && KPlayer.Instance().heroes.ContainsKey(character.id)) {
-                    Talk(TalkPlace.Hero, KUIPage.navigator.Peek().gameObject, KConfig.getTalkDesc(character.cid, 3), KMainUI.Instance().heroCamera.GetComponent<Camera>(), false, new Vector2(0, 1f));
+                    Talk(TalkPlace.Hero, KUIPage.navigator.Peek().gameObject, KConfig.HeroSay(character.id, 3), KMainUI.Instance().heroCamera.GetComponent<Camera>(), false, new Vector2(0, 1f));
                 }
             }
         }
@@ -188,11 +188,11 @@ public class KCharacterController : MonoBehaviour {
         // its lock released, so it picks a new target after a move.
         for (int j = 0; j < 3; j++) {
             for (int i = 0; i < 3; i++) {
-                int ctarget = getOpponentFormation().grids[i, j];
+                int ctarget = getOpponentFormation().Grids[i, j];
                 if (ctarget > 0) {
-                    KCharacterController target = getOpponentFormation().characters[ctarget];
-                    if (target.character.getLockedTargetId() == character.id) {
-                        target.character.releaseLockedTarget();
+                    KCharacterController target = getOpponentFormation().IdCharacterDict[ctarget];
+                    if (target.character.GetLockedTarget() == character.id) {
+                        target.character.ClearLockedTarget();
                     }
                 }
             }
@@ -205,7 +205,7 @@ public class KCharacterController : MonoBehaviour {
     public void breakSkill() {
         // A skill can only be interrupted during a fight, when breakResist is zero, and while the
         // unit is not being moved. Moving units keep their current casting state.
-        if (battleController.isFighting() && character.breakResist == 0 && !isChangePosition && !isMoving) {
+        if (battleController.isBattleStart() && character.breakResist == 0 && !isChangePosition && !isMoving) {
             // When no skill is actually running, only the flags and the pose are cleared.
             // lastAttackTime is left alone, so the attack timer is not pushed back.
             if (castingState == CHARACTER_SUB_STATE_NULL || castingState == CHARACTER_SUB_STATE_WAIT_CAST) {
@@ -237,12 +237,12 @@ public class KCharacterController : MonoBehaviour {
     public void characterMoveClose() {
         // This applies only to the player's melee units that are not already in the front column,
         // and only when the front column has a free row.
-        if (character.isMelee() && side == 0 && character.formationColumn != battleController.frontColumn) {
-            int row = findEmptyRow(character.formationRow, battleController.frontColumn, battleController.MyFormation);
+        if (character.isAttackType() && side == 0 && character.formationColumn != battleController.playerFrontLine) {
+            int row = findEmptyRow(character.formationRow, battleController.playerFrontLine, battleController.playerFormation);
             if (row != -1) {
-                battleController.battleUI.dragController.setDragCharacter(this, character.formationRow, character.formationColumn, row, battleController.frontColumn);
-                battleController.switchPosition(gridRow, gridColumn, row, battleController.frontColumn, battleController.myDragFormation);
-                battleController.resetGridState(false, battleController.myDragFormation);
+                battleController.battleView.dragController.setDragCharacter(this, character.formationRow, character.formationColumn, row, battleController.playerFrontLine);
+                battleController.switchPosition(gridRow, gridColumn, row, battleController.playerFrontLine, battleController.playerFormation);
+                battleController.resetGridState(false, battleController.playerFormation);
                 battleController.refreshLattice();
                 // The order matters: positions are swapped, the grid state is refreshed, the
                 // lattice is redrawn, and only then is the death check run on the new layout.
@@ -257,24 +257,24 @@ public class KCharacterController : MonoBehaviour {
         // 0 then 2, and 2 tries 1 then 0. The method returns -1 when the column is full. Rows
         // outside 0..2 only check their own cell.
         int emptyRow = -1;
-        if (formation.grids[row, column] == 0) {
+        if (formation.Grids[row, column] == 0) {
             emptyRow = row;
         } else if (row == 0) {
-            if (formation.grids[1, column] == 0) {
+            if (formation.Grids[1, column] == 0) {
                 emptyRow = 1;
-            } else if (formation.grids[2, column] == 0) {
+            } else if (formation.Grids[2, column] == 0) {
                 emptyRow = 2;
             }
         } else if (row == 1) {
-            if (formation.grids[0, column] == 0) {
+            if (formation.Grids[0, column] == 0) {
                 emptyRow = 0;
-            } else if (formation.grids[2, column] == 0) {
+            } else if (formation.Grids[2, column] == 0) {
                 emptyRow = 2;
             }
         } else if (row == 2) {
-            if (formation.grids[1, column] == 0) {
+            if (formation.Grids[1, column] == 0) {
                 emptyRow = 1;
-            } else if (formation.grids[0, column] == 0) {
+            } else if (formation.Grids[0, column] == 0) {
                 emptyRow = 0;
             }
         }
@@ -289,7 +289,7 @@ public class KCharacterController : MonoBehaviour {
         // A value of zero or less counts as a miss. It shows "Miss" and returns realDmg 0 without
         // touching HP.
         if (damageValues > 0) {
-            int damages = character.damageHp(damageType, damageValues);
+            int damages = character.decreaseHp(damageType, damageValues);
             if (hasCriticalDamage) {
                 characterView.ShowLabel(KCharacterView.HitLabelType.CriticalDamage, damages.ToString(), restoreHp);
             } else {
@@ -299,7 +299,7 @@ public class KCharacterController : MonoBehaviour {
 
             // When a hit clip exists, death is delayed by 0.15 s so the hit reaction shows first.
             // isKill is still reported as true straight away.
-            if (character.hp.CurrentValue <= 0) {
+            if (character.hp.Value <= 0) {
                 if (base.animation["hit"] != null) {
                     base.animation.Play("hit");
                     Invoke("die", 0.15f);
@@ -326,40 +326,40 @@ public class KCharacterController : MonoBehaviour {
     }
 
     public void addBuff(KBuff buff) {
-        KBuff oldBuff = character.findBuff(buff.data.id);
+        KBuff oldBuff = character.hasBuffOfType(buff.buffType.id);
         if (oldBuff != null) {
             // Buffs that stack only when stackRate is below 1. A rate of 0 adds the full base
             // value each time. Otherwise each new stack adds base * rate^stackCount. For example,
             // base 10 with rate 0.5 adds 5, then 2.5, then 1.25. Any other repeat replaces the old
             // buff.
-            if (buff.data.stackable && buff.data.stackRate < 1f) {
+            if (buff.buffType.canAccumulate && buff.buffType.accumulateMethod < 1f) {
                 oldBuff.stackCount++;
-                if (buff.data.stackRate == 0f) {
+                if (buff.buffType.accumulateMethod == 0f) {
                     oldBuff.value += buff.baseValue;
                 } else {
                     float addValue = buff.baseValue;
                     for (int i = 0; i < oldBuff.stackCount; i++) {
-                        addValue *= buff.data.stackRate;
+                        addValue *= buff.buffType.accumulateMethod;
                     }
                     oldBuff.value += addValue;
                 }
             } else {
                 // The old buff is removed before the new one is applied, so its effect is taken
                 // away before the new one is added.
-                character.buffList.Remove(oldBuff);
+                character.buffs.Remove(oldBuff);
                 oldBuff.Remove(this);
-                character.buffList.Add(buff);
-                if (!buff.data.notBreakSkill) {
+                character.buffs.Add(buff);
+                if (!buff.buffType.canAction) {
                     breakSkill();
                 }
-                buff.Apply(this);
+                buff.Start(this);
             }
         } else {
-            character.buffList.Add(buff);
-            if (!buff.data.notBreakSkill) {
+            character.buffs.Add(buff);
+            if (!buff.buffType.canAction) {
                 breakSkill();
             }
-            buff.Apply(this);
+            buff.Start(this);
         }
     }
 
@@ -372,7 +372,7 @@ public class KCharacterController : MonoBehaviour {
                 canAdd = false;
             } else {
                 foreach (int buffId in character.immuneBuffIds) {
-                    if (buff.data.id == buffId) {
+                    if (buff.buffType.id == buffId) {
                         canAdd = false;
                     }
                 }
@@ -385,15 +385,15 @@ public class KCharacterController : MonoBehaviour {
         // Buffs to remove are collected first and removed after the loop, so buffList is not
         // changed while it is being enumerated.
         ArrayList removedBuffs = new ArrayList();
-        foreach (KBuff buff in character.buffList) {
-            if (buff.updateTime(deltaTime)) {
+        foreach (KBuff buff in character.buffs) {
+            if (buff.CountDown(deltaTime)) {
                 removedBuffs.Add(buff);
             }
-            if (buff.data.isShieldBuff() && character.shield.CurrentValue <= 0) {
+            if (buff.buffType.IsShield() && character.shield.Value <= 0) {
                 removedBuffs.Add(buff);
             }
-            if (buff.isTick(deltaTime)) {
-                buff.onTick(this);
+            if (buff.CheckTick(deltaTime)) {
+                buff.ApplyPeriodic(this);
             }
             // If a tick kills the character, the method stops at once. Expired buffs are then not
             // removed, because die has already cleared the whole list.
@@ -402,16 +402,16 @@ public class KCharacterController : MonoBehaviour {
             }
         }
         foreach (KBuff buff in removedBuffs) {
-            character.buffList.Remove(buff);
+            character.buffs.Remove(buff);
             buff.Remove(this);
         }
     }
 
     public void ClearAllBuffs() {
-        foreach (KBuff buff in character.buffList) {
+        foreach (KBuff buff in character.buffs) {
             buff.Remove(this);
         }
-        character.buffList.Clear();
+        character.buffs.Clear();
     }
 
     public void die() {
@@ -425,11 +425,11 @@ public class KCharacterController : MonoBehaviour {
             // Outside PvP, the win check and the defeat line run only once the enemy formation is
             // empty and the whole battle is cleared.
             if (KPageFormation.battleType != KPageFormation.BattleType.pvp) {
-                if (battleController.battleFormation.EnemyFormation().isAllDead()) {
-                    if (battleController.battleFormation.isCleared()) {
-                        battleController.BattleWin();
+                if (battleController.stage.EnemyFormation().AllDie()) {
+                    if (battleController.stage.isCleared()) {
+                        battleController.winBattle();
                     }
-                } else if (battleController.MyFormation.isAllDead() && side == 0) {
+                } else if (battleController.playerFormation.AllDie() && side == 0) {
                     characterTalkInBattle(2);
                 }
             }
@@ -437,8 +437,8 @@ public class KCharacterController : MonoBehaviour {
             // A unit that dies mid-drag frees both of its drag cells. Otherwise they would stay
             // locked for other units.
             if (isDragged) {
-                battleController.battleUI.dragController.enablePosition[gridDragFromRow, gridDragFromColumn] = true;
-                battleController.battleUI.dragController.enablePosition[gridDragToRow, gridDragToColumn] = true;
+                battleController.battleView.dragController.enablePosition[gridDragFromRow, gridDragFromColumn] = true;
+                battleController.battleView.dragController.enablePosition[gridDragToRow, gridDragToColumn] = true;
             }
 
             characterView.dieAnimation(this);
@@ -455,7 +455,7 @@ public class KCharacterController : MonoBehaviour {
             battleController.deadCheck(true);
             battleController.deadCheck(false);
 
-            battleController.deadTimeOut(deadTimeOut);
+            battleController.updateBattleResult(deadTimeOut);
         }
     }
 
@@ -498,7 +498,7 @@ public class KCharacterController : MonoBehaviour {
         }
 
         // A time stop freezes every unit, except during the battle tutorial.
-        if (battleController.isTimeStop && KBattleTutorial.isBattleTutorial == false) {
+        if (battleController.isScreenFrozen && KBattleTutorial.isBattleTutorial == false) {
             return;
         }
 
@@ -507,7 +507,7 @@ public class KCharacterController : MonoBehaviour {
                 {
                     // Units start running only in battle step 102, once the game has started and
                     // the formation has been fully created.
-                    if (battleController.battleStep == 102 && battleController.isGameStart && battleController.battleFormation.finishCreate) {
+                    if (battleController.battleState == 102 && battleController.isBattleStart() && battleController.stage.finishCreate) {
                         isInFight = false;
                         characterState = CHARACTER_STATE_RUN;
                     }
@@ -526,16 +526,16 @@ public class KCharacterController : MonoBehaviour {
                     // reaches its cell.
                     if (!isWalking && !isVirtual) {
                         battleController.WriteForwardLog(battleController.battleLog, character.id, Time.realtimeSinceStartup,
-                                                     side, battleController.battleFormation.grids[gridRow, gridColumn].x,
-                                                     battleController.battleFormation.gridsOriginInbattle.x, battleController.battleFormation.gridsOriginEnemyInBattle.x);
+                                                     side, battleController.stage.grids[gridRow, gridColumn].x,
+                                                     battleController.stage.gridsOriginInbattle.x, battleController.stage.gridsOriginEnemyInBattle.x);
                         isWalking = true;
                     }
 
                     if (characterView.reachPosition()) {
                         isWalking = false;
                         if (side == 0 && !isVirtual) {
-                            if (battleController.battleUI.alwaysShowGrids) {
-                                battleController.battleFormation.stageView.ShowLattice(battleController.battleFormation.gridsOriginInbattle, battleController.battleFormation.gridsOriginEnemyInBattle);
+                            if (battleController.battleView.alwaysShowGrids) {
+                                battleController.stage.stageView.ShowLattice(battleController.stage.gridsOriginInbattle, battleController.stage.gridsOriginEnemyInBattle);
                             }
                             isFirstSkill = true;
                             battleController.frontIdle = true;
@@ -555,7 +555,7 @@ public class KCharacterController : MonoBehaviour {
             case CHARACTER_STATE_BORN:
                 {
                     characterView.idle();
-                    if (battleController.isFighting()) {
+                    if (battleController.isBattleStart()) {
                         characterState = CHARACTER_STATE_ATTACK;
                         isInFight = true;
                         isMoveToNewGrid = true;
@@ -566,7 +566,7 @@ public class KCharacterController : MonoBehaviour {
             case CHARACTER_STATE_ATTACK:
                 {
                     // 战斗结束且不在移动时，回到等待状态
-                    if (!battleController.isFighting() && !isMoving && !isDragged && !isMoveToNewGrid) {
+                    if (!battleController.isBattleStart() && !isMoving && !isDragged && !isMoveToNewGrid) {
                         characterState = CHARACTER_STATE_IDLE;
                         EndWeaponTrail();
                     }
@@ -576,28 +576,28 @@ public class KCharacterController : MonoBehaviour {
                         updateBuffs(Time.deltaTime);
 
                         // 怒气已满时释放必杀技
-                        if (character.canAttack() && battleController.isFighting() && canUseMustSkill && character.fury.Value == character.furyLimit.Get()) {
-                            if (side == 0 && battleController.isAuto && !battleController.isSkillShowing) {
-                                KActiveSkill mustSkill = character.getMustSkill();
+                        if (character.canSelfAction() && battleController.isBattleStart() && canUseMustSkill && character.fury.Value == character.Att_Max_Fury.Total()) {
+                            if (side == 0 && battleController.isAuto && !battleController.isInHighlight) {
+                                KActiveSkill mustSkill = character.getNextMustKillSkill();
                                 if (mustSkill != null) {
                                     // The show time is capped at 1 s. Skills whose hit comes
                                     // earlier use their own hitTime.
-                                    if (mustSkill.hitTime < 1f) {
-                                        battleController.UseManualShow(this, mustSkill.hitTime);
+                                    if (mustSkill.releaseTime < 1f) {
+                                        battleController.UILaunchMustSkill(this, mustSkill.releaseTime);
                                     }
                                     else {
-                                        battleController.UseManualShow(this, 1f);
+                                        battleController.UILaunchMustSkill(this, 1f);
                                     }
                                 }
                             }
-                            else if (side == 1 && !battleController.isSkillShowing && isStarted && !isMoving && !isCasting && !isChangePosition && !isSkillAnimating) {
-                                KActiveSkill mustSkill = character.getMustSkill();
+                            else if (side == 1 && !battleController.isInHighlight && isStarted && !isMoving && !isCasting && !isChangePosition && !isSkillAnimating) {
+                                KActiveSkill mustSkill = character.getNextMustKillSkill();
                                 if (mustSkill != null) {
-                                    if (mustSkill.hitTime < 1f) {
-                                        battleController.UseManualShow(this, mustSkill.hitTime);
+                                    if (mustSkill.releaseTime < 1f) {
+                                        battleController.UILaunchMustSkill(this, mustSkill.releaseTime);
                                     }
                                     else {
-                                        battleController.UseManualShow(this, 1f);
+                                        battleController.UILaunchMustSkill(this, 1f);
                                     }
                                 }
                             }
@@ -611,19 +611,19 @@ public class KCharacterController : MonoBehaviour {
                                 characterView.walkToGrid(gridRow, gridColumn, latticeMoveSpeed);
                                 if (!isWalking) {
                                     battleController.WriteForwardLog(battleController.battleLog, character.id, Time.realtimeSinceStartup,
-                                                                 side, battleController.battleFormation.grids[gridRow, gridColumn].x,
-                                                                 battleController.battleFormation.gridsOriginInbattle.x, battleController.battleFormation.gridsOriginEnemyInBattle.x);
+                                                                 side, battleController.stage.grids[gridRow, gridColumn].x,
+                                                                 battleController.stage.gridsOriginInbattle.x, battleController.stage.gridsOriginEnemyInBattle.x);
                                     isWalking = true;
                                 }
                                 if (characterView.reachPosition()) {
                                     isWalking = false;
-                                    if (character.hp.CurrentValue > 0) {
+                                    if (character.hp.Value > 0) {
                                         characterView.idle();
                                     }
                                     isMoving = false;
                                     isMoveToNewGrid = false;
-                                    if (battleController.battleUI.alwaysShowGrids) {
-                                        battleController.battleFormation.stageView.ShowLattice(battleController.battleFormation.gridsOriginInbattle, battleController.battleFormation.gridsOriginEnemyInBattle);
+                                    if (battleController.battleView.alwaysShowGrids) {
+                                        battleController.stage.stageView.ShowLattice(battleController.stage.gridsOriginInbattle, battleController.stage.gridsOriginEnemyInBattle);
                                     }
                                 }
                             }
@@ -636,16 +636,16 @@ public class KCharacterController : MonoBehaviour {
                                 if (characterView.reachPosition()) {
                                     // After a drag, locks both to and from this unit are dropped,
                                     // because the old cell no longer matches.
-                                    character.releaseLockedTarget();
+                                    character.ClearLockedTarget();
                                     clearOpponentLockedTarget();
-                                    if (character.hp.CurrentValue > 0) {
+                                    if (character.hp.Value > 0) {
                                         characterView.idle();
                                     }
                                     characterView.rotateToForward();
                                     isChangePosition = false;
                                     isDragged = false;
-                                    battleController.battleUI.dragController.enablePosition[gridDragFromRow, gridDragFromColumn] = true;
-                                    battleController.battleUI.dragController.enablePosition[gridDragToRow, gridDragToColumn] = true;
+                                    battleController.battleView.dragController.enablePosition[gridDragFromRow, gridDragFromColumn] = true;
+                                    battleController.battleView.dragController.enablePosition[gridDragToRow, gridDragToColumn] = true;
                                 }
                             }
 
@@ -654,13 +654,13 @@ public class KCharacterController : MonoBehaviour {
                             }
 
                             if (!isMoving && !isChangePosition) {
-                                if (!base.animation.isPlaying && character.hp.CurrentValue > 0) {
+                                if (!base.animation.isPlaying && character.hp.Value > 0) {
                                     characterView.idle();
                                 }
 
                                 // The return leaves Update early, so it skips the attack handling
                                 // below for units that cannot attack.
-                                if (character.canAttack() == false) {
+                                if (character.canSelfAction() == false) {
                                     return;
                                 }
 
@@ -671,7 +671,7 @@ public class KCharacterController : MonoBehaviour {
                                 }
 
                                 // 处理攻击
-                                if (!isMoving && battleController.isFighting()) {
+                                if (!isMoving && battleController.isBattleStart()) {
                                     if (isVirtual || character.hp.Value > 0) {
                                         float timeCurrentInBattle = Time.time;
                                         if (KConfig.useSkillAnimationTime) {
@@ -705,12 +705,12 @@ public class KCharacterController : MonoBehaviour {
                                 characterView.rotateToForward();
                                 isChangePosition = false;
                                 isDragged = false;
-                                battleController.battleUI.dragController.enablePosition[gridDragFromRow, gridDragFromColumn] = true;
-                                battleController.battleUI.dragController.enablePosition[gridDragToRow, gridDragToColumn] = true;
+                                battleController.battleView.dragController.enablePosition[gridDragFromRow, gridDragFromColumn] = true;
+                                battleController.battleView.dragController.enablePosition[gridDragToRow, gridDragToColumn] = true;
                             }
                         }
                     }
-                    else if (battleController.waveState == 1 && !battleController.battleFormation.isCleared()) {
+                    else if (battleController.waveState == 1 && !battleController.stage.isCleared()) {
                         characterState = CHARACTER_STATE_RESET;
                     }
 
@@ -747,18 +747,18 @@ public class KCharacterController : MonoBehaviour {
                 characterView.updateStatusBar(this, character.hp.Value, character.fury.Value);
                 // The fury border effect is added once, when the player's unit first reaches full
                 // fury. hasFuryBorderEffect stops it from being added again.
-                if (side == 0 && character.fury.Value == character.furyLimit.Get() && !hasFuryBorderEffect) {
+                if (side == 0 && character.fury.Value == character.Att_Max_Fury.Total() && !hasFuryBorderEffect) {
                     characterView.initFuryBorderEffect();
                     hasFuryBorderEffect = true;
                 }
             }
             // The result pose waits until the skill clips have finished. The win animation plays
             // only once.
-            if (battleController.isBattleOver && !base.animation.IsPlaying(skillNameDeclaimed) && !base.animation.IsPlaying(skillNameHit)) {
-                if (!battleController.isWin) {
+            if (battleController.isBattleFinished && !base.animation.IsPlaying(skillNameDeclaimed) && !base.animation.IsPlaying(skillNameHit)) {
+                if (battleController.battleResult != 1) {
                     characterView.idle();
                 }
-                else if (battleController.isWin && !isWinPlayed) {
+                else if (battleController.battleResult == 1 && !isWinPlayed) {
                     characterView.lookatCamera();
                     characterView.AnimationWin();
                     isWinPlayed = true;
@@ -775,16 +775,16 @@ public class KCharacterController : MonoBehaviour {
     /// </summary>
     public KFormation getOpponentFormation() {
         if (side == 0) {
-            return battleController.battleFormation.EnemyFormation();
+            return battleController.stage.EnemyFormation();
         } else {
-            return battleController.MyFormation;
+            return battleController.playerFormation;
         }
     }
     public KFormation GetOwnFormation() {
         if (side == 0) {
-            return battleController.MyFormation;
+            return battleController.playerFormation;
         } else {
-            return battleController.battleFormation.EnemyFormation();
+            return battleController.stage.EnemyFormation();
         }
     }
     public KFormation GetTargetFormation(bool isEnemy) {
@@ -876,21 +876,21 @@ public class KCharacterController : MonoBehaviour {
                     // finishing skill, the state drops to WAIT_CAST and the normal timer takes
                     // over again.
                     if (mustKill) {
-                        triggeredActiveSkill = character.getMustSkill();
+                        triggeredActiveSkill = character.getNextMustKillSkill();
                         if (triggeredActiveSkill != null) {
-                            characterView.ShowLabel(KCharacterView.HitLabelType.MustSkillName, triggeredActiveSkill.skillName, false);
+                            characterView.ShowLabel(KCharacterView.HitLabelType.MustSkillName, triggeredActiveSkill.Name, false);
                         }
                         characterView.playMustSkillSound(characterView.audio);
                         skillDuration = 0f;
                         skillHitDuration = 0f;
                         if (triggeredActiveSkill != null) {
                             if (KConfig.useRealSkillData) {
-                                skillBroadcast = triggeredActiveSkill.castTime;
-                                skillHitStart = triggeredActiveSkill.hitTime;
-                                skillNameDeclaimed = "sing" + triggeredActiveSkill.actionType.ToString();
-                                skillNameHit = "attack" + triggeredActiveSkill.actionId.ToString();
+                                skillBroadcast = triggeredActiveSkill.singTime;
+                                skillHitStart = triggeredActiveSkill.releaseTime;
+                                skillNameDeclaimed = "sing" + triggeredActiveSkill.singAnimation.ToString();
+                                skillNameHit = "attack" + triggeredActiveSkill.attackAnimation.ToString();
                             } else {
-                                configKCharacterController(character.cid);
+                                configKCharacterController(character.id);
                             }
                             castingState = CHARACTER_SUB_PREPARE_SKILL;
                             StartWeaponTrail();
@@ -902,18 +902,18 @@ public class KCharacterController : MonoBehaviour {
                     else if (isFirstSkill) {
                         // The first attack of a wave waits firstSkillDelay plus attackDelay.
                         // attackDelay is used once and then reset to zero.
-                        if (elapsed - lastAttackTime >= character.firstSkillDelay + attackDelay && character.canAttack()) {
+                        if (elapsed - lastAttackTime >= character.firstSkillDelay + attackDelay && character.canSelfAction()) {
                             attackDelay = 0f;
                             isFirstSkill = false;
-                            triggeredActiveSkill = character.getActiveSkill();
+                            triggeredActiveSkill = character.GetNextActiveSkill();
                             if (triggeredActiveSkill != null) {
                                 if (KConfig.useRealSkillData) {
-                                    skillBroadcast = triggeredActiveSkill.castTime;
-                                    skillHitStart = triggeredActiveSkill.hitTime;
-                                    skillNameDeclaimed = "sing" + triggeredActiveSkill.actionType.ToString();
-                                    skillNameHit = "attack" + triggeredActiveSkill.actionId.ToString();
+                                    skillBroadcast = triggeredActiveSkill.singTime;
+                                    skillHitStart = triggeredActiveSkill.releaseTime;
+                                    skillNameDeclaimed = "sing" + triggeredActiveSkill.singAnimation.ToString();
+                                    skillNameHit = "attack" + triggeredActiveSkill.attackAnimation.ToString();
                                 } else {
-                                    configKCharacterController(character.cid);
+                                    configKCharacterController(character.id);
                                 }
                                 castingState = CHARACTER_SUB_PREPARE_SKILL;
                                 StartWeaponTrail();
@@ -923,17 +923,17 @@ public class KCharacterController : MonoBehaviour {
                             }
                         }
                     }
-                    else if (elapsed - lastAttackTime >= character.attackInterval.Get() / 100 + attackDelay && character.canAttack()) {
+                    else if (elapsed - lastAttackTime >= character.attackInterval.Get() / 100 + attackDelay && character.canSelfAction()) {
                         attackDelay = 0f;
-                        triggeredActiveSkill = character.getActiveSkill();
+                        triggeredActiveSkill = character.GetNextActiveSkill();
                         if (triggeredActiveSkill != null) {
                             if (KConfig.useRealSkillData) {
-                                skillBroadcast = triggeredActiveSkill.castTime;
-                                skillHitStart = triggeredActiveSkill.hitTime;
-                                skillNameDeclaimed = "sing" + triggeredActiveSkill.actionType.ToString();
-                                skillNameHit = "attack" + triggeredActiveSkill.actionId.ToString();
+                                skillBroadcast = triggeredActiveSkill.singTime;
+                                skillHitStart = triggeredActiveSkill.releaseTime;
+                                skillNameDeclaimed = "sing" + triggeredActiveSkill.singAnimation.ToString();
+                                skillNameHit = "attack" + triggeredActiveSkill.attackAnimation.ToString();
                             } else {
-                                configKCharacterController(character.cid);
+                                configKCharacterController(character.id);
                             }
                             castingState = CHARACTER_SUB_PREPARE_SKILL;
                             StartWeaponTrail();
@@ -958,11 +958,11 @@ public class KCharacterController : MonoBehaviour {
                         // here.
                         if (targetCells != null) {
                             WriteSkillLog(battleController.battleLog, Time.realtimeSinceStartup, character.id, triggeredActiveSkill.id, targetCells[0],
-                                      character.getLockedTargetId(), 0, mustKill);
-                            int[] targetXY = KFormation.convertCellIndexToXY(targetCells[0]);
+                                      character.GetLockedTarget(), 0, mustKill);
+                            int[] targetXY = KFormation.PosIndexToRowCol(targetCells[0]);
                             // The projectiles array must have at least one entry here. That holds
                             // whenever PrepareMissile got past its early return.
-                            if (targetXY != null && triggeredActiveSkill.projectiles[0].flag) {
+                            if (targetXY != null && triggeredActiveSkill.effects[0].opponentTarget) {
                                 characterView.rotateToTarget(this, targetXY);
                             }
                             // Stopping every clip lets the sing state drive the animation by
@@ -979,11 +979,11 @@ public class KCharacterController : MonoBehaviour {
                         PrepareMissile(triggeredActiveSkill);
                         if (targetCells != null) {
                             WriteSkillLog(battleController.battleLog, Time.realtimeSinceStartup, character.id, triggeredActiveSkill.id, targetCells[0],
-                                      character.getLockedTargetId(), 0, mustKill);
+                                      character.GetLockedTarget(), 0, mustKill);
                             isCasting = true;
                             isSkillAnimating = true;
-                            int[] targetXY = KFormation.convertCellIndexToXY(targetCells[0]);
-                            if (targetXY != null && triggeredActiveSkill.projectiles[0].flag) {
+                            int[] targetXY = KFormation.PosIndexToRowCol(targetCells[0]);
+                            if (targetXY != null && triggeredActiveSkill.effects[0].opponentTarget) {
                                 characterView.rotateToTarget(this, targetXY);
                             }
                             // Normal skills go through MOVE, which starts the sing clip. Finishing
@@ -1017,7 +1017,7 @@ public class KCharacterController : MonoBehaviour {
                         // battleSpeed, not on Time.deltaTime. The animation is scrubbed by hand
                         // through state.time, so it keeps moving even if Time.timeScale is changed
                         // while the skill is being shown.
-                        float timeElapsed = (Time.realtimeSinceStartup - skillStartAt) * battleController.battleSpeed;
+                        float timeElapsed = (Time.realtimeSinceStartup - skillStartAt) * battleController.gameSpeed;
                         AnimationState state = base.animation[skillNameDeclaimed];
                         if (state != null) {
                             state.enabled = true;
@@ -1027,13 +1027,13 @@ public class KCharacterController : MonoBehaviour {
                                 // skillStartAt is reset here so the hit phase measures its own
                                 // elapsed time from zero, the same way the sing phase did.
                                 skillStartAt = Time.realtimeSinceStartup;
-                                GameObject castEffect = characterView.initSkillObject(triggeredActiveSkill.castEffectId, 0, mustKill);
+                                GameObject castEffect = characterView.initSkillObject(triggeredActiveSkill.releaseEffectId, 0, mustKill);
                                 characterView.playSound(characterView.characterAudio, triggeredActiveSkill.releaseSound, KSoundType.release);
                                 if (castEffect == null) {
                                     castEffect = new GameObject();
                                 }
-                                if (triggeredActiveSkill.castPointIndex != 0) {
-                                    string ePointName = "ePoint" + triggeredActiveSkill.castPointIndex.ToString();
+                                if (triggeredActiveSkill.releaseEffectPoint != 0) {
+                                    string ePointName = "ePoint" + triggeredActiveSkill.releaseEffectPoint.ToString();
                                     if (characterView.ePointObjects.ContainsKey(ePointName)) {
                                         castEffect.transform.position = characterView.ePointObjects[ePointName].position;
                                         castEffect.transform.rotation = characterView.ePointObjects[ePointName].rotation;
@@ -1050,13 +1050,13 @@ public class KCharacterController : MonoBehaviour {
                         }
                         else if (timeElapsed >= skillBroadcast) {
                             skillStartAt = Time.realtimeSinceStartup;
-                            GameObject castEffect = characterView.initSkillObject(triggeredActiveSkill.castEffectId, 0, mustKill);
+                            GameObject castEffect = characterView.initSkillObject(triggeredActiveSkill.releaseEffectId, 0, mustKill);
                             characterView.playSound(characterView.characterAudio, triggeredActiveSkill.releaseSound, KSoundType.release);
                             if (castEffect == null) {
                                 castEffect = new GameObject();
                             }
-                            if (triggeredActiveSkill.castPointIndex != 0) {
-                                string ePointName = "ePoint" + triggeredActiveSkill.castPointIndex.ToString();
+                            if (triggeredActiveSkill.releaseEffectPoint != 0) {
+                                string ePointName = "ePoint" + triggeredActiveSkill.releaseEffectPoint.ToString();
                                 if (characterView.ePointObjects.ContainsKey(ePointName)) {
                                     castEffect.transform.position = characterView.ePointObjects[ePointName].position;
                                     castEffect.transform.rotation = characterView.ePointObjects[ePointName].rotation;
@@ -1077,13 +1077,13 @@ public class KCharacterController : MonoBehaviour {
                         skillDuration += Time.deltaTime;
                         if (skillDuration >= skillBroadcast) {
                             characterView.playSkillAnimation(skillNameHit);
-                            GameObject castEffect = characterView.initSkillObject(triggeredActiveSkill.castEffectId, 0, mustKill);
+                            GameObject castEffect = characterView.initSkillObject(triggeredActiveSkill.releaseEffectId, 0, mustKill);
                             characterView.playSound(characterView.characterAudio, triggeredActiveSkill.releaseSound, KSoundType.release);
                             if (castEffect == null) {
                                 castEffect = new GameObject();
                             }
-                            if (triggeredActiveSkill.castPointIndex != 0) {
-                                string ePointName = "ePoint" + triggeredActiveSkill.castPointIndex.ToString();
+                            if (triggeredActiveSkill.releaseEffectPoint != 0) {
+                                string ePointName = "ePoint" + triggeredActiveSkill.releaseEffectPoint.ToString();
                                 if (characterView.ePointObjects.ContainsKey(ePointName)) {
                                     castEffect.transform.position = characterView.ePointObjects[ePointName].position;
                                     castEffect.transform.rotation = characterView.ePointObjects[ePointName].rotation;
@@ -1102,7 +1102,7 @@ public class KCharacterController : MonoBehaviour {
             case CHARACTER_SUB_STATE_HIT:
                 {
                     if (mustKill) {
-                        float timeElapsed = (Time.realtimeSinceStartup - skillStartAt) * battleController.battleSpeed;
+                        float timeElapsed = (Time.realtimeSinceStartup - skillStartAt) * battleController.gameSpeed;
                         AnimationState state = base.animation[skillNameHit];
                         if (state != null) {
                             state.enabled = true;
@@ -1113,7 +1113,7 @@ public class KCharacterController : MonoBehaviour {
                                     launchSkill(triggeredActiveSkill);
                                     isMissileLaunched = true;
                                 }
-                                else if (state.time >= state.length && !battleController.IsPauseBattle) {
+                                else if (state.time >= state.length && !battleController.isScreenFrozen) {
                                     castingState = CHARACTER_SUB_STATE_END;
                                     lastAttackTime = Time.time;
                                     base.animation.Stop();
@@ -1128,7 +1128,7 @@ public class KCharacterController : MonoBehaviour {
                                 launchSkill(triggeredActiveSkill);
                                 isMissileLaunched = true;
                             }
-                            else if (!battleController.IsPauseBattle) {
+                            else if (!battleController.isScreenFrozen) {
                                 castingState = CHARACTER_SUB_STATE_END;
                                 lastAttackTime = Time.time;
                                 base.animation.Stop();
@@ -1201,21 +1201,21 @@ public class KCharacterController : MonoBehaviour {
             case CHARACTER_SUB_STATE_NULL:
                 {
                     if (mustKill) {
-                        triggeredActiveSkill = character.getMustSkill();
+                        triggeredActiveSkill = character.getNextMustKillSkill();
                         if (triggeredActiveSkill != null) {
-                            characterView.ShowLabel(KCharacterView.HitLabelType.MustSkillName, triggeredActiveSkill.skillName, false);
+                            characterView.ShowLabel(KCharacterView.HitLabelType.MustSkillName, triggeredActiveSkill.Name, false);
                         }
                         characterView.playMustSkillSound(characterView.audio);
                         skillDuration = 0f;
                         skillHitDuration = 0f;
                         if (triggeredActiveSkill != null) {
                             if (KConfig.useRealSkillData) {
-                                skillBroadcast = triggeredActiveSkill.castTime;
-                                skillHitStart = triggeredActiveSkill.hitTime;
-                                skillNameDeclaimed = "sing" + triggeredActiveSkill.actionType.ToString();
-                                skillNameHit = "attack" + triggeredActiveSkill.actionId.ToString();
+                                skillBroadcast = triggeredActiveSkill.singTime;
+                                skillHitStart = triggeredActiveSkill.releaseTime;
+                                skillNameDeclaimed = "sing" + triggeredActiveSkill.singAnimation.ToString();
+                                skillNameHit = "attack" + triggeredActiveSkill.attackAnimation.ToString();
                             } else {
-                                configKCharacterController(character.cid);
+                                configKCharacterController(character.id);
                             }
                             castingState = CHARACTER_SUB_PREPARE_SKILL;
                             StartWeaponTrail();
@@ -1225,22 +1225,22 @@ public class KCharacterController : MonoBehaviour {
                         }
                     }
                     else if (isFirstSkill) {
-                        if (elapsed - lastAttackTime >= character.firstSkillDelay + attackDelay && character.canAttack()) {
+                        if (elapsed - lastAttackTime >= character.firstSkillDelay + attackDelay && character.canSelfAction()) {
                             attackDelay = 0f;
                             isFirstSkill = false;
-                            triggeredActiveSkill = character.getActiveSkill();
+                            triggeredActiveSkill = character.GetNextActiveSkill();
                             if (triggeredActiveSkill != null) {
                                 if (KConfig.useRealSkillData) {
-                                    skillBroadcast = triggeredActiveSkill.eventCastTime;
-                                    skillHitStart = triggeredActiveSkill.hitTime;
-                                    skillNameDeclaimed = "sing" + triggeredActiveSkill.actionType.ToString();
-                                    skillNameHit = "attack" + triggeredActiveSkill.actionId.ToString();
+                                    skillBroadcast = triggeredActiveSkill.animSingTime;
+                                    skillHitStart = triggeredActiveSkill.releaseTime;
+                                    skillNameDeclaimed = "sing" + triggeredActiveSkill.singAnimation.ToString();
+                                    skillNameHit = "attack" + triggeredActiveSkill.attackAnimation.ToString();
                                     // lastAttackTime is set when the skill is picked, not when it
                                     // hits. Cooldown here counts from the start of the cast. The
                                     // mustKill branch in this method does not set it.
                                     lastAttackTime = Time.time;
                                 } else {
-                                    configKCharacterController(character.cid);
+                                    configKCharacterController(character.id);
                                 }
                                 castingState = CHARACTER_SUB_PREPARE_SKILL;
                                 StartWeaponTrail();
@@ -1250,18 +1250,18 @@ public class KCharacterController : MonoBehaviour {
                             }
                         }
                     }
-                    else if (elapsed - lastAttackTime >= triggeredActiveSkill.cooldown + 0.2f && character.canAttack()) {
+                    else if (elapsed - lastAttackTime >= triggeredActiveSkill.animTotalTime + 0.2f && character.canSelfAction()) {
                         attackDelay = 0f;
-                        triggeredActiveSkill = character.getActiveSkill();
+                        triggeredActiveSkill = character.GetNextActiveSkill();
                         if (triggeredActiveSkill != null) {
                             if (KConfig.useRealSkillData) {
-                                skillBroadcast = triggeredActiveSkill.eventCastTime;
-                                skillHitStart = triggeredActiveSkill.hitTime;
-                                skillNameDeclaimed = "sing" + triggeredActiveSkill.actionType.ToString();
-                                skillNameHit = "attack" + triggeredActiveSkill.actionId.ToString();
+                                skillBroadcast = triggeredActiveSkill.animSingTime;
+                                skillHitStart = triggeredActiveSkill.releaseTime;
+                                skillNameDeclaimed = "sing" + triggeredActiveSkill.singAnimation.ToString();
+                                skillNameHit = "attack" + triggeredActiveSkill.attackAnimation.ToString();
                                 lastAttackTime = Time.time;
                             } else {
-                                configKCharacterController(character.cid);
+                                configKCharacterController(character.id);
                             }
                             castingState = CHARACTER_SUB_PREPARE_SKILL;
                             StartWeaponTrail();
@@ -1280,9 +1280,9 @@ public class KCharacterController : MonoBehaviour {
                         PrepareMissile(triggeredActiveSkill);
                         if (targetCells != null) {
                             WriteSkillLog(battleController.battleLog, Time.realtimeSinceStartup, character.id, triggeredActiveSkill.id, targetCells[0],
-                                      character.getLockedTargetId(), 0, mustKill);
-                            int[] targetXY = KFormation.convertCellIndexToXY(targetCells[0]);
-                            if (targetXY != null && triggeredActiveSkill.projectiles[0].flag) {
+                                      character.GetLockedTarget(), 0, mustKill);
+                            int[] targetXY = KFormation.PosIndexToRowCol(targetCells[0]);
+                            if (targetXY != null && triggeredActiveSkill.effects[0].opponentTarget) {
                                 characterView.rotateToTarget(this, targetXY);
                             }
                             base.animation.Stop();
@@ -1297,11 +1297,11 @@ public class KCharacterController : MonoBehaviour {
                         PrepareMissile(triggeredActiveSkill);
                         if (targetCells != null) {
                             WriteSkillLog(battleController.battleLog, Time.realtimeSinceStartup, character.id, triggeredActiveSkill.id, targetCells[0],
-                                      character.getLockedTargetId(), 0, mustKill);
+                                      character.GetLockedTarget(), 0, mustKill);
                             isCasting = true;
                             isSkillAnimating = true;
-                            int[] targetXY = KFormation.convertCellIndexToXY(targetCells[0]);
-                            if (targetXY != null && triggeredActiveSkill.projectiles[0].flag) {
+                            int[] targetXY = KFormation.PosIndexToRowCol(targetCells[0]);
+                            if (targetXY != null && triggeredActiveSkill.effects[0].opponentTarget) {
                                 characterView.rotateToTarget(this, targetXY);
                             }
                             castingState = CHARACTER_SUB_STATE_MOVE;
@@ -1327,7 +1327,7 @@ public class KCharacterController : MonoBehaviour {
             case CHARACTER_SUB_STATE_SING:
                 {
                     if (mustKill) {
-                        float timeElapsed = (Time.realtimeSinceStartup - skillStartAt) * battleController.battleSpeed;
+                        float timeElapsed = (Time.realtimeSinceStartup - skillStartAt) * battleController.gameSpeed;
                         AnimationState state = base.animation[skillNameDeclaimed];
                         if (state != null) {
                             state.enabled = true;
@@ -1335,13 +1335,13 @@ public class KCharacterController : MonoBehaviour {
                             state.time = timeElapsed;
                             if (timeElapsed >= skillBroadcast) {
                                 skillStartAt = Time.realtimeSinceStartup;
-                                GameObject castEffect = characterView.initSkillObject(triggeredActiveSkill.castEffectId, 0, mustKill);
+                                GameObject castEffect = characterView.initSkillObject(triggeredActiveSkill.releaseEffectId, 0, mustKill);
                                 characterView.playSound(characterView.characterAudio, triggeredActiveSkill.releaseSound, KSoundType.release);
                                 if (castEffect == null) {
                                     castEffect = new GameObject();
                                 }
-                                if (triggeredActiveSkill.castPointIndex != 0) {
-                                    string ePointName = "ePoint" + triggeredActiveSkill.castPointIndex.ToString();
+                                if (triggeredActiveSkill.releaseEffectPoint != 0) {
+                                    string ePointName = "ePoint" + triggeredActiveSkill.releaseEffectPoint.ToString();
                                     if (characterView.ePointObjects.ContainsKey(ePointName)) {
                                         castEffect.transform.position = characterView.ePointObjects[ePointName].position;
                                         castEffect.transform.rotation = characterView.ePointObjects[ePointName].rotation;
@@ -1358,13 +1358,13 @@ public class KCharacterController : MonoBehaviour {
                         }
                         else if (timeElapsed >= skillBroadcast) {
                             skillStartAt = Time.realtimeSinceStartup;
-                            GameObject castEffect = characterView.initSkillObject(triggeredActiveSkill.castEffectId, 0, mustKill);
+                            GameObject castEffect = characterView.initSkillObject(triggeredActiveSkill.releaseEffectId, 0, mustKill);
                             characterView.playSound(characterView.characterAudio, triggeredActiveSkill.releaseSound, KSoundType.release);
                             if (castEffect == null) {
                                 castEffect = new GameObject();
                             }
-                            if (triggeredActiveSkill.castPointIndex != 0) {
-                                string ePointName = "ePoint" + triggeredActiveSkill.castPointIndex.ToString();
+                            if (triggeredActiveSkill.releaseEffectPoint != 0) {
+                                string ePointName = "ePoint" + triggeredActiveSkill.releaseEffectPoint.ToString();
                                 if (characterView.ePointObjects.ContainsKey(ePointName)) {
                                     castEffect.transform.position = characterView.ePointObjects[ePointName].position;
                                     castEffect.transform.rotation = characterView.ePointObjects[ePointName].rotation;
@@ -1383,13 +1383,13 @@ public class KCharacterController : MonoBehaviour {
                         skillDuration += Time.deltaTime;
                         if (skillDuration >= skillBroadcast) {
                             characterView.playSkillAnimation(skillNameHit);
-                            GameObject castEffect = characterView.initSkillObject(triggeredActiveSkill.castEffectId, 0, mustKill);
+                            GameObject castEffect = characterView.initSkillObject(triggeredActiveSkill.releaseEffectId, 0, mustKill);
                             characterView.playSound(characterView.characterAudio, triggeredActiveSkill.releaseSound, KSoundType.release);
                             if (castEffect == null) {
                                 castEffect = new GameObject();
                             }
-                            if (triggeredActiveSkill.castPointIndex != 0) {
-                                string ePointName = "ePoint" + triggeredActiveSkill.castPointIndex.ToString();
+                            if (triggeredActiveSkill.releaseEffectPoint != 0) {
+                                string ePointName = "ePoint" + triggeredActiveSkill.releaseEffectPoint.ToString();
                                 if (characterView.ePointObjects.ContainsKey(ePointName)) {
                                     castEffect.transform.position = characterView.ePointObjects[ePointName].position;
                                     castEffect.transform.rotation = characterView.ePointObjects[ePointName].rotation;
@@ -1408,7 +1408,7 @@ public class KCharacterController : MonoBehaviour {
             case CHARACTER_SUB_STATE_HIT:
                 {
                     if (mustKill) {
-                        float timeElapsed = (Time.realtimeSinceStartup - skillStartAt) * battleController.battleSpeed;
+                        float timeElapsed = (Time.realtimeSinceStartup - skillStartAt) * battleController.gameSpeed;
                         AnimationState state = base.animation[skillNameHit];
                         if (state != null) {
                             state.enabled = true;
@@ -1419,7 +1419,7 @@ public class KCharacterController : MonoBehaviour {
                                     launchSkill(triggeredActiveSkill);
                                     isMissileLaunched = true;
                                 }
-                                else if (state.time >= state.length && !battleController.IsPauseBattle) {
+                                else if (state.time >= state.length && !battleController.isScreenFrozen) {
                                     castingState = CHARACTER_SUB_STATE_END;
                                     lastAttackTime = Time.time;
                                     base.animation.Stop();
@@ -1431,7 +1431,7 @@ public class KCharacterController : MonoBehaviour {
                                 launchSkill(triggeredActiveSkill);
                                 isMissileLaunched = true;
                             }
-                            else if (!battleController.IsPauseBattle) {
+                            else if (!battleController.isScreenFrozen) {
                                 castingState = CHARACTER_SUB_STATE_END;
                                 lastAttackTime = Time.time;
                                 base.animation.Stop();
@@ -1487,21 +1487,21 @@ public class KCharacterController : MonoBehaviour {
 	 *  函数功能：准备技能导弹，查找攻击目标
 	 */
     public void PrepareMissile(KActiveSkill skill) {
-        if (skill == null || skill.projectiles == null || skill.projectiles.Length == 0) {
+        if (skill == null || skill.effects == null || skill.effects.Length == 0) {
             return;
         }
         mainTargetCharacter = null;
         skillLaunch = new KSkillLaunch(this, skill, GetOwnFormation(), getOpponentFormation());
         targetCells = skillLaunch.FindTargetCells(0);
         if (isVirtual) {
-            for (int i = 0; i < skillLaunch.skill.projectiles.Length; i++) {
+            for (int i = 0; i < skillLaunch.skill.effects.Length; i++) {
                 skillLaunch.FindTargetCells(i);
             }
         }
         if (targetCells == null) {
             return;
         }
-        mainTargetCharacter = skillLaunch.MissileTargetFormation().findCharacterByCell(skillLaunch.results[0].targetCells[0]);
+        mainTargetCharacter = skillLaunch.MissileTargetFormation().GetCharacterWithPosIndex(skillLaunch.results[0].targetCells[0]);
         characterView.prepareMissilePrefab(skill, mustKill);
     }
 
@@ -1527,9 +1527,9 @@ public class KCharacterController : MonoBehaviour {
         // Each missile is scheduled with Invoke, spaced missileInterval apart. For example, 3
         // missiles with a 0.2 s interval fire at 0, 0.2 and 0.4 s. Every invocation reads
         // triggeredActiveSkill, targetCells and mustKill when it fires, not when it was scheduled.
-        for (int j = 0; j < triggeredActiveSkill.missileCount; j++) {
+        for (int j = 0; j < triggeredActiveSkill.attackCount; j++) {
             Invoke("LaunchAMissile", timeInDelay);
-            timeInDelay += triggeredActiveSkill.missileInterval;
+            timeInDelay += triggeredActiveSkill.attackInterval;
         }
     }
     #endregion
@@ -1550,23 +1550,23 @@ public class KCharacterController : MonoBehaviour {
         // skillTargetCell on gridsCopy. Mode 2 aims at skillTargetCell on the live grid and also
         // forces every result onto skillTargetRow and skillTargetColumn.
         if (skillReleaseMode == 0) {
-            targetInDefaultDirection = calcSkillTargetCell(battleController.battleFormation.grids, targetCells[0], 0);
-            targetInReverseDirection = calcSkillTargetCell(battleController.battleFormation.grids, targetCells[0], 1);
+            targetInDefaultDirection = calcSkillTargetCell(battleController.stage.grids, targetCells[0], 0);
+            targetInReverseDirection = calcSkillTargetCell(battleController.stage.grids, targetCells[0], 1);
         }
         else if (skillReleaseMode == 1) {
-            targetInDefaultDirection = calcSkillTargetCell(battleController.battleFormation.gridsCopy, skillTargetCell, 0);
-            targetInReverseDirection = calcSkillTargetCell(battleController.battleFormation.gridsCopy, skillTargetCell, 1);
+            targetInDefaultDirection = calcSkillTargetCell(battleController.stage.gridsCopy, skillTargetCell, 0);
+            targetInReverseDirection = calcSkillTargetCell(battleController.stage.gridsCopy, skillTargetCell, 1);
             if (isVirtual && skillLaunch != null && skillLaunch.results != null) {
                 foreach (KSkillEffectResult result in skillLaunch.results) {
                     if (result != null) {
-                        result.SetGridCells(KFormation.convertCellIndexToXY(skillTargetCell)[0], KFormation.convertCellIndexToXY(skillTargetCell)[1]);
+                        result.SetGridCells(KFormation.PosIndexToRowCol(skillTargetCell)[0], KFormation.PosIndexToRowCol(skillTargetCell)[1]);
                     }
                 }
             }
         }
         else if (skillReleaseMode == 2) {
-            targetInDefaultDirection = calcSkillTargetCell(battleController.battleFormation.grids, skillTargetCell, 0);
-            targetInReverseDirection = calcSkillTargetCell(battleController.battleFormation.grids, skillTargetCell, 1);
+            targetInDefaultDirection = calcSkillTargetCell(battleController.stage.grids, skillTargetCell, 0);
+            targetInReverseDirection = calcSkillTargetCell(battleController.stage.grids, skillTargetCell, 1);
             if (skillLaunch != null && skillLaunch.results != null) {
                 foreach (KSkillEffectResult result in skillLaunch.results) {
                     if (result != null) {
@@ -1579,9 +1579,9 @@ public class KCharacterController : MonoBehaviour {
         // Release type 0 starts at the caster: at the ePoint if one is named, otherwise lifted by
         // distanceBetweenCharacterModelAndGround. Type 1 starts at a point along the level width
         // set by the wave index. Type 2 starts at the target side.
-        if (triggeredActiveSkill.releaseType == 0) {
-            if (triggeredActiveSkill.originType != 0) {
-                string ePointName = "ePoint" + triggeredActiveSkill.originType.ToString();
+        if (triggeredActiveSkill.missileCurve == 0) {
+            if (triggeredActiveSkill.missileEffectPoint != 0) {
+                string ePointName = "ePoint" + triggeredActiveSkill.missileEffectPoint.ToString();
                 if (characterView.ePointObjects.ContainsKey(ePointName)) {
                     originSkillPos = characterView.ePointObjects[ePointName].position;
                 }
@@ -1593,27 +1593,27 @@ public class KCharacterController : MonoBehaviour {
                 originSkillPos = new Vector3(base.transform.position.x, base.transform.position.y, base.transform.position.z);
             }
         }
-        else if (triggeredActiveSkill.releaseType == 1) {
+        else if (triggeredActiveSkill.missileCurve == 1) {
             // The x position is half the level width times the current wave index, with y and z at
             // 0. For example, width 20 at wave 2 gives x = 20.
-            originSkillPos = new Vector3(battleController.battleFormation.levelWidthX / 2f * battleController.battleFormation.currentWaveIndex, 0f, 0f);
+            originSkillPos = new Vector3(battleController.stage.levelWidthX / 2f * battleController.stage.currentWaveIndex, 0f, 0f);
         }
-        else if (triggeredActiveSkill.releaseType == 2) {
-            if (triggeredActiveSkill.projectiles[0].type == 3 ||
-                triggeredActiveSkill.projectiles[0].type == 4) // 整排的技能
+        else if (triggeredActiveSkill.missileCurve == 2) {
+            if (triggeredActiveSkill.effects[0].targetType == 3 ||
+                triggeredActiveSkill.effects[0].targetType == 4) // 整排的技能
 				{
 				// flag combined with side picks which half of the field the row effect starts
 				// from. The same flag with the opposite side gives the opposite half.
-				if (triggeredActiveSkill.projectiles[0].flag && side == 0 ||
-				                    !triggeredActiveSkill.projectiles[0].flag && side == 1) {
-					originSkillPos = calcFullRowTargetPosition(battleController.battleFormation.grids, targetCells[0], 1);
+				if (triggeredActiveSkill.effects[0].opponentTarget && side == 0 ||
+				                    !triggeredActiveSkill.effects[0].opponentTarget && side == 1) {
+					originSkillPos = calcFullRowTargetPosition(battleController.stage.grids, targetCells[0], 1);
 				}
 				else {
-					originSkillPos = calcFullRowTargetPosition(battleController.battleFormation.grids, targetCells[0], 0);
+					originSkillPos = calcFullRowTargetPosition(battleController.stage.grids, targetCells[0], 0);
 				}
 			}
-			else if (triggeredActiveSkill.projectiles[0].flag && side == 0 ||
-                    !triggeredActiveSkill.projectiles[0].flag && side == 1) {
+			else if (triggeredActiveSkill.effects[0].opponentTarget && side == 0 ||
+                    !triggeredActiveSkill.effects[0].opponentTarget && side == 1) {
                 originSkillPos = targetInReverseDirection;
             }
             else {
@@ -1621,7 +1621,7 @@ public class KCharacterController : MonoBehaviour {
             }
         }
 
-        skillObject = characterView.initSkillObject(triggeredActiveSkill.effectId, 1, mustKill);
+        skillObject = characterView.initSkillObject(triggeredActiveSkill.missileEffectId, 1, mustKill);
 
         if (skillObject == null) {
             skillObject = new GameObject();
@@ -1629,51 +1629,51 @@ public class KCharacterController : MonoBehaviour {
         skillObject.transform.position = originSkillPos;	//设置技能出生地
 
         KMissile missileView = skillObject.AddComponent<KMissile>();
-        missileView.energyTransferType = triggeredActiveSkill.releaseType;
-        missileView.hitCount = triggeredActiveSkill.hitTimes;
+        missileView.missileType = triggeredActiveSkill.missileCurve;
+        missileView.maxHitCount = triggeredActiveSkill.attackCount;
         missileView.skillLaunch = this.skillLaunch;
-        missileView.energyReleaseOffsetTarget = new Vector3(triggeredActiveSkill.energyReleaseOffsetTargetX, 0f, 0f);
-        if (triggeredActiveSkill.releaseType == 0) {
+        missileView.endOffset = new Vector3(triggeredActiveSkill.hitOffset, 0f, 0f);
+        if (triggeredActiveSkill.missileCurve == 0) {
             if (mainTargetCharacter != null) {
                 if (mainTargetCharacter.gameObject.collider) {
                     // Aiming at the collider's centre hits the body instead of the feet. Without a
                     // collider, a 1-unit lift is used in its place.
-                    missileView.skillEnergyReleaseTargetPos = mainTargetCharacter.gameObject.collider.bounds.center;
+                    missileView.targetPosition = mainTargetCharacter.gameObject.collider.bounds.center;
                 }
                 else {
-                    missileView.skillEnergyReleaseTargetPos = mainTargetCharacter.transform.position + new Vector3(0f, 1f, 0f);
+                    missileView.targetPosition = mainTargetCharacter.transform.position + new Vector3(0f, 1f, 0f);
                 }
             }
-            else if (!triggeredActiveSkill.projectiles[0].flag && side == 0 || triggeredActiveSkill.projectiles[0].flag && side == 1) {
-                missileView.skillEnergyReleaseTargetPos = targetInReverseDirection + new Vector3(0f, 0.6f, 0f);
+            else if (!triggeredActiveSkill.effects[0].opponentTarget && side == 0 || triggeredActiveSkill.effects[0].opponentTarget && side == 1) {
+                missileView.targetPosition = targetInReverseDirection + new Vector3(0f, 0.6f, 0f);
             }
             else {
-                missileView.skillEnergyReleaseTargetPos = targetInDefaultDirection + new Vector3(0f, 0.6f, 0f);
+                missileView.targetPosition = targetInDefaultDirection + new Vector3(0f, 0.6f, 0f);
             }
 
-            missileView.transform.LookAt(missileView.skillEnergyReleaseTargetPos);
+            missileView.transform.LookAt(missileView.targetPosition);
         }
-        else if (triggeredActiveSkill.releaseType == 2 && side == 1) {
+        else if (triggeredActiveSkill.missileCurve == 2 && side == 1) {
             missileView.transform.eulerAngles = new Vector3(0, 180, 0);
         }
 
-        missileView.hitTime = triggeredActiveSkill.interval;
-        missileView.maxHitCount = triggeredActiveSkill.hitTimes;
-        missileView.lifeTimeToEnd = triggeredActiveSkill.lifetimeToend;
+        missileView.explodeDelay = triggeredActiveSkill.attackInterval;
+        missileView.maxHitCount = triggeredActiveSkill.attackCount;
+        missileView.lifeTimeToEnd = triggeredActiveSkill.missileTime;
         // originTargetPos is copied after the target has been chosen. For release types other than
         // 0 it keeps whatever default KMissile has.
-        missileView.originTargetPos = missileView.skillEnergyReleaseTargetPos;
-        missileView.hitCountPerMissile = 0;
+        missileView.targetPosition = missileView.targetPosition;
+        missileView.hitIndex = 0;
 
         if (mustKill) {
-            missileView.isMustKill = true;
+            missileView.isUltimate = true;
         }
     }
     #endregion
 
     #region 计算技能影响的列范围
     public Vector3 calcSkillTargetCell(Vector3[,] grids, int targetCell, int enemyFlag) {
-        int[] pos = KFormation.convertCellIndexToXY(targetCell);
+        int[] pos = KFormation.PosIndexToRowCol(targetCell);
         Vector3 targetinfo = Vector3.zero;
         if (enemyFlag == 0) {
             targetinfo = new Vector3(grids[pos[0], pos[1]].x, grids[pos[0], pos[1]].y, grids[pos[0], pos[1]].z);
@@ -1691,10 +1691,10 @@ public class KCharacterController : MonoBehaviour {
     #region 计算打到整排目标时候的起始位置
     // enemyOrNot:0代表我方，1代表敌方
     public Vector3 calcFullRowTargetPosition(Vector3[,] grids, int targetCell, int enemyOrNot) {
-        int[] pos = KFormation.convertCellIndexToXY(targetCell);
+        int[] pos = KFormation.PosIndexToRowCol(targetCell);
         Vector3 targetinfo = Vector3.zero;
         if (enemyOrNot == 0) {
-            int[] frontColumn = battleController.MyFormation.getFrontColumn();
+            int[] frontColumn = battleController.playerFormation.frontEmptyColCount();
             if (frontColumn[0] >= 0 && frontColumn[0] <= 2) {
                 // The row's start point is the midpoint between own column 0 and the front-most
                 // occupied own column, counted as 2 - frontColumn[0]. For example, with
@@ -1708,7 +1708,7 @@ public class KCharacterController : MonoBehaviour {
             targetinfo /= 2f;
         }
         else if (enemyOrNot == 1) {
-            int[] frontColumn = battleController.battleFormation.EnemyFormation().getFrontColumn();
+            int[] frontColumn = battleController.stage.EnemyFormation().frontEmptyColCount();
             if (frontColumn[0] >= 0 && frontColumn[0] <= 2) {
                 // On the enemy side the midpoint runs from column 5 to column 3 + frontColumn[0].
                 // For example, with frontColumn[0] = 0 the midpoint is between columns 5 and 3. An
@@ -1727,39 +1727,39 @@ public class KCharacterController : MonoBehaviour {
     #region 计算靠近目标时的位置
     public Vector3 calcClosePosition(KCharacterController attacker, KCharacterController target) {
         int direction = 0;
-        Vector3 position = battleController.battleFormation.grids[attacker.gridRow, attacker.gridColumn];
+        Vector3 position = battleController.stage.grids[attacker.gridRow, attacker.gridColumn];
         // Only a front-column attacker facing a back-column target steps forward: +1 in x for side
         // 0 and -1 for side 1. A melee target draws it 0.6 closer, otherwise 1.2. A row difference
         // of ±1 shifts z by ∓1. Other row gaps keep the cell position.
-        if (side == 0 && target.character.formationColumn == battleController.backColumn && character.formationColumn == battleController.frontColumn) {
+        if (side == 0 && target.character.formationColumn == battleController.backColumn && character.formationColumn == battleController.playerFrontLine) {
             direction = 1;
         }
-        else if (side == 1 && target.character.formationColumn == battleController.frontColumn && character.formationColumn == battleController.backColumn) {
+        else if (side == 1 && target.character.formationColumn == battleController.playerFrontLine && character.formationColumn == battleController.backColumn) {
             direction = -1;
         }
         else {
             direction = 0;
         }
-        if (direction != 0 && attacker.character.isMelee()) {
-            if (target.character.isMelee()) {
+        if (direction != 0 && attacker.character.isAttackType()) {
+            if (target.character.isAttackType()) {
                 if (target.gridRow - attacker.gridRow == 0) {
-                    position = battleController.battleFormation.grids[attacker.gridRow, attacker.gridColumn] + new Vector3(0.6f * direction, 0f, 0f);
+                    position = battleController.stage.grids[attacker.gridRow, attacker.gridColumn] + new Vector3(0.6f * direction, 0f, 0f);
                 }
                 else if (target.gridRow - attacker.gridRow == 1) {
-                    position = battleController.battleFormation.grids[attacker.gridRow, attacker.gridColumn] + new Vector3(0.6f * direction, 0f, -1f);
+                    position = battleController.stage.grids[attacker.gridRow, attacker.gridColumn] + new Vector3(0.6f * direction, 0f, -1f);
                 }
                 else if (target.gridRow - attacker.gridRow == -1) {
-                    position = battleController.battleFormation.grids[attacker.gridRow, attacker.gridColumn] + new Vector3(0.6f * direction, 0f, 1f);
+                    position = battleController.stage.grids[attacker.gridRow, attacker.gridColumn] + new Vector3(0.6f * direction, 0f, 1f);
                 }
             }
             else if (target.gridRow - attacker.gridRow == 0) {
-                position = battleController.battleFormation.grids[attacker.gridRow, attacker.gridColumn] + new Vector3(0.6f * direction * 2f, 0f, 0f);
+                position = battleController.stage.grids[attacker.gridRow, attacker.gridColumn] + new Vector3(0.6f * direction * 2f, 0f, 0f);
             }
             else if (target.gridRow - attacker.gridRow == 1) {
-                position = battleController.battleFormation.grids[attacker.gridRow, attacker.gridColumn] + new Vector3(0.6f * direction * 2f, 0f, -1f);
+                position = battleController.stage.grids[attacker.gridRow, attacker.gridColumn] + new Vector3(0.6f * direction * 2f, 0f, -1f);
             }
             else if (target.gridRow - attacker.gridRow == -1) {
-                position = battleController.battleFormation.grids[attacker.gridRow, attacker.gridColumn] + new Vector3(0.6f * direction * 2f, 0f, 1f);
+                position = battleController.stage.grids[attacker.gridRow, attacker.gridColumn] + new Vector3(0.6f * direction * 2f, 0f, 1f);
             }
         }
         return position;
@@ -1793,10 +1793,10 @@ public class KCharacterController : MonoBehaviour {
     public void setQsReleaseEffect(KActiveSkill skill, int cell) {
         // This does nothing when the skill has no release effect. The new object is stored on the
         // battle controller.
-        if (KBattleView.releaseEffect.ContainsKey(skill.castEffectId)) {
-            int[] pos = KFormation.convertCellIndexToXY(cell);
-            GameObject effect = Instantiate(KBattleView.releaseEffect[skill.castEffectId], KBattleController.Instance().battleFormation.gridsCopy[pos[0], pos[1]], Quaternion.identity) as GameObject;
-            KBattleController.Instance().releaseEffectObject = effect;
+        if (KBattleView.releaseEffect.ContainsKey(skill.releaseEffectId)) {
+            int[] pos = KFormation.PosIndexToRowCol(cell);
+            GameObject effect = Instantiate(KBattleView.releaseEffect[skill.releaseEffectId], KBattleController.getInstance().stage.gridsCopy[pos[0], pos[1]], Quaternion.identity) as GameObject;
+            KBattleController.getInstance().releaseEffectObject = effect;
         }
     }
     #endregion
@@ -1858,7 +1858,7 @@ public class KCharacterController : MonoBehaviour {
             }
             KCharaTalk talk = NGUITools.AddChild(parent, KPrefabSet.Instance().pfPopTalk).GetComponent<KCharaTalk>();
             if (place == TalkPlace.Battle) {
-                talk.Set(text, camera, battleController.battleUI.uiCamera, isBattle, this, offset, duration);
+                talk.Set(text, camera, battleController.battleView.uiCamera, isBattle, this, offset, duration);
             } else {
                 talk.Set(text, camera, KMainUI.Instance().uiCamera, isBattle, this, offset, duration);
             }
@@ -1866,7 +1866,7 @@ public class KCharacterController : MonoBehaviour {
     }
 
     public void characterTalkInBattle(int talkType) {
-        Talk(TalkPlace.Battle, GameObject.FindWithTag("UIRoot"), KConfig.getTalkDesc(character.cid, talkType), Camera.main, true, new Vector2(0f, 3.2f));
+        Talk(TalkPlace.Battle, GameObject.FindWithTag("UIRoot"), KConfig.HeroSay(character.id, talkType), Camera.main, true, new Vector2(0f, 3.2f));
     }
 
     /// <summary>

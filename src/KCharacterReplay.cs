@@ -77,7 +77,7 @@ public class KCharacterReplay : MonoBehaviour
 	private void Update()
 	{
 		// While paused or dead, nothing updates, including the status bar position.
-		if (KBattleController.Instance().isPaused)
+		if (KBattleController.getInstance().isPaused)
 		{
 			return;
 		}
@@ -87,12 +87,12 @@ public class KCharacterReplay : MonoBehaviour
 		}
 		if (characterController != null)
 		{
-			characterController.view.updateStatusBarPosition(characterController);
+			characterController.characterView.updateStatusBarPosition(characterController);
 		}
 		switch (caseReplay)
 		{
 		case 0:
-			characterController.view.idle();
+			characterController.characterView.idle();
 			break;
 		case 1:
 			if (enableReplaySkill)
@@ -105,7 +105,7 @@ public class KCharacterReplay : MonoBehaviour
 			{
 				// Arrival is checked before walking. After the first arrival, later walks use
 				// moveSpeed instead of firstMoveSpeed.
-				if (characterController.view.reachPosition())
+				if (characterController.characterView.reachPosition())
 				{
 					enableReplayForward = false;
 					caseReplay = 0;
@@ -113,11 +113,11 @@ public class KCharacterReplay : MonoBehaviour
 				}
 				if (firstMove)
 				{
-					characterController.view.walkToPosition(forwardDest, characterController.firstMoveSpeed);
+					characterController.characterView.walkToPosition(forwardDest, characterController.firstMoveSpeed);
 				}
 				else
 				{
-					characterController.view.walkToPosition(forwardDest, characterController.moveSpeed);
+					characterController.characterView.walkToPosition(forwardDest, characterController.moveSpeed);
 				}
 			}
 			break;
@@ -129,7 +129,7 @@ public class KCharacterReplay : MonoBehaviour
 		// Any frame with no clip playing falls back to idle.
 		if (!GetComponent<Animation>().isPlaying)
 		{
-			characterController.view.idle();
+			characterController.characterView.idle();
 		}
 	}
 
@@ -187,7 +187,7 @@ public class KCharacterReplay : MonoBehaviour
 			{
 				if (!_isMustSkill)
 				{
-					characterController.view.playSkillAnimation(animationName);
+					characterController.characterView.playSkillAnimation(animationName);
 				}
 				else
 				{
@@ -204,14 +204,14 @@ public class KCharacterReplay : MonoBehaviour
 			if (_isMustSkill)
 			{
 				timeCountSing += Time.deltaTime;
-				characterController.view.ShowLabel(KCharacterView.HitLabelType.MustSkillName, skill.skillName, false);
+				characterController.characterView.ShowLabel(KCharacterView.HitLabelType.MustSkillName, skill.Name, false);
 				if (_singTime != 0f)
 				{
 					float realtimeSinceStartup = Time.realtimeSinceStartup;
 					// Must-skill sing is scrubbed by real time scaled by replaySpeed, not by
 					// Time.deltaTime, so it ignores Time.timeScale. For example, 0.5 s of real
 					// time at replaySpeed 2 puts the clip at 1.0 s.
-					float singElapsed = (realtimeSinceStartup - lastRealTime) * KBattleController.Instance().replaySpeed;
+					float singElapsed = (realtimeSinceStartup - lastRealTime) * KBattleController.getInstance().gameSpeed;
 					string singName = "sing" + _actSing_id;
 					AnimationState singState = GetComponent<Animation>()[singName];
 					if (singState != null)
@@ -227,7 +227,7 @@ public class KCharacterReplay : MonoBehaviour
 							// from zero.
 							lastRealTime = Time.realtimeSinceStartup;
 							singElapsed = 0f;
-							AttackEffect = characterController.view.initSkillObject(_releaseEId, 0, enableMustSkill);
+							AttackEffect = characterController.characterView.initSkillObject(_releaseEId, 0, enableMustSkill);
 							// A point index of 0 leaves the effect where initSkillObject placed
 							// it. An unknown name falls back to 'height' above the character's
 							// origin.
@@ -275,9 +275,9 @@ public class KCharacterReplay : MonoBehaviour
 					// created.
 					if (_releaseTime != 0f)
 					{
-						characterController.view.playSkillAnimation(attackName);
+						characterController.characterView.playSkillAnimation(attackName);
 					}
-					AttackEffect = characterController.view.initSkillObject(_releaseEId, 0, enableMustSkill);
+					AttackEffect = characterController.characterView.initSkillObject(_releaseEId, 0, enableMustSkill);
 					if (AttackEffect != null && _releaseEPoint != 0)
 					{
 						string releasePointName = "ePoint" + _releaseEPoint;
@@ -302,7 +302,7 @@ public class KCharacterReplay : MonoBehaviour
 			if (_isMustSkill)
 			{
 				float realtimeSinceStartup = Time.realtimeSinceStartup;
-				float attackElapsed = (realtimeSinceStartup - lastRealTime) * KBattleController.Instance().replaySpeed;
+				float attackElapsed = (realtimeSinceStartup - lastRealTime) * KBattleController.getInstance().gameSpeed;
 				string attackName = "attack" + _actAtk_id;
 				AnimationState attackState = GetComponent<Animation>()[attackName];
 				if (attackState != null)
@@ -404,22 +404,22 @@ public class KCharacterReplay : MonoBehaviour
 			// the zero start position and identity rotation.
 			startPosition = hitPosition;
 		}
-		missileObject = characterController.view.initSkillObject(_missileEId, 1, enableMustSkill);
+		missileObject = characterController.characterView.initSkillObject(_missileEId, 1, enableMustSkill);
 		missileObject.transform.position = startPosition;
 		KMissile missile = missileObject.AddComponent<KMissile>();
-		missile.curve = _curve;
+		missile.moveType = _curve;
 		if (KBattleView.hitEffect.ContainsKey(_hitEId))
 		{
 			GameObject go = KBattleView.hitEffect[_hitEId] as GameObject;
-			missile.hitEffect = go;
+			missile.explosionPrefab = go;
 		}
 		missile.targetPosition = hitPosition;
 		missile.skillLaunch = skillLaunch;
 		missile.speed = _speed;
-		missile.offset = new Vector3(_offset, 0f, 0f);
-		missile.destination = hitPosition;
+		missile.startOffset = new Vector3(_offset, 0f, 0f);
+		missile.targetPosition = hitPosition;
 		missile.skillLaunch = new KSkillLaunch(gameObject.GetComponent<KCharacterController>());
-		missile.flyTime = _missileTime;
+		missile.explodeDelay = _missileTime;
 		missile.hitIndex = 0;
 		missile.isReplay = true;
 		if (_curve == 0)
@@ -455,8 +455,8 @@ public class KCharacterReplay : MonoBehaviour
 		// A hit only interrupts idle1, and only while hp is above 0 and a "hit" clip exists.
 		if (!isDead && GetComponent<Animation>().IsPlaying("idle1"))
 		{
-			KCharacterModel kCharacterModel = gameObject.GetComponent<KCharacterController>().model;
-			if (kCharacterModel.attributes.hp > 0 && base.transform.GetComponent<Animation>()["hit"] != null)
+			KCharacter kCharacterModel = gameObject.GetComponent<KCharacterController>().character;
+			if (kCharacterModel.hp.Value > 0 && base.transform.GetComponent<Animation>()["hit"] != null)
 			{
 				GetComponent<Animation>().Play("hit");
 			}

@@ -264,10 +264,10 @@ public class KCharacterSimulator : MonoBehaviour
 
         KMissile km = obj.AddComponent<KMissile>();
 
-        km.curve = _curve;
+        km.moveType = _curve;
 
         GameObject hit = KAssetLoader.LoadAssetSkill(_hitEId, 3, KAssetType.SkillHit) as GameObject;
-        km.hitEffect = hit;
+        km.explosionPrefab = hit;
 
         // Aims at the centre of the target's collider bounds, so the target needs a collider.
         km.targetPosition = _target.gameObject.collider.bounds.center;
@@ -281,15 +281,15 @@ public class KCharacterSimulator : MonoBehaviour
 
         km.speed = _speed;
         // Same X-only offset as targetPos, kept as a vector for KMissile.
-        km.offset = new Vector3(_offset, 0, 0);
-        km.targetCenter = _target.gameObject.collider.bounds.center;
+        km.startOffset = new Vector3(_offset, 0, 0);
+        km.targetPosition = _target.gameObject.collider.bounds.center;
         // This assignment replaces the one made above, so the missile holds a fresh launch object
         // built from this character's controller.
         km.skillLaunch = new KSkillLaunch(this.gameObject.GetComponent<KCharacterController>());
-        km.missileTime = _missileTime;
-        km.step = 0;
+        km.explodeDelay = _missileTime;
+        km.hitIndex = 0;
 
-        km.target = _target;
+        km.simulatorTarget = _target;
     }
 
     /// <summary>

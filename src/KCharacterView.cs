@@ -87,7 +87,7 @@ public class KCharacterView : MonoBehaviour {
 		if(Application.loadedLevelName!="Battle")
 				return;
 		
-		battleController= KBattleController.Instance();
+		battleController= KBattleController.getInstance();
 	}
 	void Start(){
 		if(Application.loadedLevelName!="Battle")
@@ -108,7 +108,7 @@ public class KCharacterView : MonoBehaviour {
 		characterAudio.playOnAwake=false;
 		
 		//Drag skill initial
-		if(KBattleController.isDragDisabled()){
+		if(KBattleController.isPvpReplay()){
 		
 		}
 		else{
@@ -133,18 +133,18 @@ public class KCharacterView : MonoBehaviour {
 				// The boss reuses the single bar placed in the scene instead of a new instance,
 				// and its name and icon come from the current saga.
 				if(_characterController.isBoss){
-					statusBar=battleController.battleScene.bossStatusBar;
+					statusBar=battleController.battleView.bossStatusBar;
 					statusBar.active=true;
 					hpSlider=statusBar.transform.FindChild("BossHp").GetComponent<UISlider>();
 					furySlider=statusBar.transform.FindChild("BossFury").GetComponent<UISlider>();	
 					hpSliderPercent=hpSlider.transform.FindChild("Percent").GetComponent<UILabel>();
 					
-					statusBar.transform.FindChild("BossName").GetChild(0).GetComponent<UILabel>().text = KPlayer.Instance().sagas[KPageFormation.sagaId].boss.name;
-					statusBar.transform.FindChild("BOSSIcon").GetComponent<UISprite>().spriteName = KPlayer.Instance().sagas[KPageFormation.sagaId].boss.IconSpriteName();
+					statusBar.transform.FindChild("BossName").GetChild(0).GetComponent<UILabel>().text = KPlayer.Instance().raids[KPageFormation.sagaId].boss.name;
+					statusBar.transform.FindChild("BOSSIcon").GetComponent<UISprite>().spriteName = KPlayer.Instance().raids[KPageFormation.sagaId].boss.IconSpriteName();
 				}
 				else{
 					statusBar=Instantiate(
-						battleController.battleScene.statusBarPrefab[_characterController.myType],
+						battleController.battleView.statusBarPrefab[_characterController.myType],
 						transform.position,
 						Quaternion.identity) as GameObject;
 					hpSlider=statusBar.transform.GetChild(1).GetComponent<UISlider>();
@@ -169,7 +169,7 @@ public class KCharacterView : MonoBehaviour {
 		// space through the main camera, then back into the UI camera's world.
 		Vector3 statusBarPosition =  Camera.main.WorldToScreenPoint(new Vector3(transform.position.x, transform.position.y+height+0.3f, transform.position.z));
 		if(statusBar!=null){
-			statusBar.transform.position = battleController.battleScene.uiCamera.ScreenToWorldPoint(statusBarPosition);
+			statusBar.transform.position = battleController.battleView.uiCamera.ScreenToWorldPoint(statusBarPosition);
 		}
 	}
 	//update status bar
@@ -182,7 +182,7 @@ public class KCharacterView : MonoBehaviour {
 		if(!_characterController.isBoss){
 			Vector3 statusBarPosition =  Camera.main.WorldToScreenPoint(new Vector3(transform.position.x, transform.position.y+height+0.3f, transform.position.z));
 			if(statusBar!=null){
-				statusBar.transform.position = battleController.battleScene.uiCamera.ScreenToWorldPoint(statusBarPosition);
+				statusBar.transform.position = battleController.battleView.uiCamera.ScreenToWorldPoint(statusBarPosition);
 			}
 		}
 		
@@ -198,7 +198,7 @@ public class KCharacterView : MonoBehaviour {
 			{
 				// The ratio assumes maxHp is above zero. A zero max would give Infinity or NaN in
 				// the slider.
-				float totalHp1 = (float) currentHp/(float)_characterController.attribute.maxHp.getValue();
+				float totalHp1 = (float) currentHp/(float)_characterController.character.Att_Max_Hp.Total();
 				hpSlider.value=totalHp1;
 				if(hpSliderPercent!=null){
 					// Rounds the ratio to two decimals of a percent. For example, 0.12345 becomes
@@ -208,16 +208,16 @@ public class KCharacterView : MonoBehaviour {
 				}
 			}
 			if(currentFury>=0){
-				furySlider.value= (float) currentFury/(float)_characterController.attribute.maxFury.getValue();
+				furySlider.value= (float) currentFury/(float)_characterController.character.Att_Max_Fury.Total();
 			}
 		}
 		//enemy hp
 		else if(_characterController.myType==0){
 			if(currentHp>=0){
-				hpSlider.value = (float)currentHp/(float)_characterController.attribute.maxHp.getValue();
+				hpSlider.value = (float)currentHp/(float)_characterController.character.Att_Max_Hp.Total();
 			}
 			if(currentFury>=0){
-				furySlider.value=  (float) currentFury/(float)_characterController.attribute.maxFury.getValue();
+				furySlider.value=  (float) currentFury/(float)_characterController.character.Att_Max_Fury.Total();
 			}
 		}
 		//Battle ICON status hp
@@ -226,28 +226,28 @@ public class KCharacterView : MonoBehaviour {
 			// otherwise. Outside pvp they always follow side 0.
 			if(KReplay.beChallenged && _characterController.myType==1){
 				if(currentHp>=0){
-					iconHpSlider.value = (float)currentHp/(float)_characterController.attribute.maxHp.getValue();
+					iconHpSlider.value = (float)currentHp/(float)_characterController.character.Att_Max_Hp.Total();
 				}
 				if(currentFury>=0){
-					iconFurySlider.value=  (float) currentFury/(float)_characterController.attribute.maxFury.getValue();
+					iconFurySlider.value=  (float) currentFury/(float)_characterController.character.Att_Max_Fury.Total();
 				}
 			}
 			else if(!KReplay.beChallenged && _characterController.myType==0){
 				if(currentHp>=0){
-					iconHpSlider.value = (float)currentHp/(float)_characterController.attribute.maxHp.getValue();
+					iconHpSlider.value = (float)currentHp/(float)_characterController.character.Att_Max_Hp.Total();
 				}
 				if(currentFury>=0){
-					iconFurySlider.value=  (float) currentFury/(float)_characterController.attribute.maxFury.getValue();
+					iconFurySlider.value=  (float) currentFury/(float)_characterController.character.Att_Max_Fury.Total();
 				}
 			}
 		}
 		else{
 			if(_characterController.myType==0){
 				if(currentHp>=0){
-					iconHpSlider.value = (float)currentHp/(float)_characterController.attribute.maxHp.getValue();
+					iconHpSlider.value = (float)currentHp/(float)_characterController.character.Att_Max_Hp.Total();
 				}
 				if(currentFury>=0){
-					iconFurySlider.value=  (float) currentFury/(float)_characterController.attribute.maxFury.getValue();
+					iconFurySlider.value=  (float) currentFury/(float)_characterController.character.Att_Max_Fury.Total();
 				}
 			}
 		}		
@@ -271,7 +271,7 @@ public class KCharacterView : MonoBehaviour {
 	
 	//dieAnimation
 	public void dieAnimation(KCharacterController characterController){
-		if(KPageFormation.battleType==KPageFormation.BattleType.story || KPageFormation.battleType==KPageFormation.BattleType.discovery){
+		if(KPageFormation.battleType==KPageFormation.BattleType.quest || KPageFormation.battleType==KPageFormation.BattleType.discovery){
 			if(characterController.myType==1){
 				statusBar.SetActive(false);
 			
@@ -295,8 +295,8 @@ public class KCharacterView : MonoBehaviour {
 		}
 		else{
 			if(KLocalConfig.Instance().skillEffectOn){
-				if(characterController.attribute.deadEffectName!=null){
-					GameObject deadEffect=Resources.Load("DeadEffect/"+characterController.attribute.deadEffectName, typeof(GameObject)) as GameObject;
+				if(characterController.character.deadEffectName!=null){
+					GameObject deadEffect=Resources.Load("DeadEffect/"+characterController.character.deadEffectName, typeof(GameObject)) as GameObject;
 					if(deadEffect!=null){
 						GameObject deadEffectInsance=Instantiate(deadEffect,transform.position, Quaternion.identity) as GameObject;
 					}
@@ -329,13 +329,13 @@ public class KCharacterView : MonoBehaviour {
 		int de=0;
 		switch(dropType){
 		case 0://gold
-			dropPrefab=battleController.battleScene.dropGold;
-			dropUI=battleController.battleScene.uiCamera.WorldToScreenPoint(GameObject.FindWithTag("UIGold").transform.position);
+			dropPrefab=battleController.battleView.dropGold;
+			dropUI=battleController.battleView.uiCamera.WorldToScreenPoint(GameObject.FindWithTag("UIGold").transform.position);
 			de=1;
 		break;
 		case 1://treasure
-			dropPrefab=battleController.battleScene.dropTreasure;
-			dropUI=battleController.battleScene.uiCamera.WorldToScreenPoint(GameObject.FindWithTag("UITreasure").transform.position);
+			dropPrefab=battleController.battleView.dropTreasure;
+			dropUI=battleController.battleView.uiCamera.WorldToScreenPoint(GameObject.FindWithTag("UITreasure").transform.position);
 			de=1;
 		break;
 		}
@@ -365,7 +365,7 @@ public class KCharacterView : MonoBehaviour {
 				}
 				// The object flies toward the HUD gold or treasure icon, converted from UI space
 				// into world space.
-				Vector3 to=battleController.battleScene.uiCamera.ScreenToWorldPoint(dropUI);
+				Vector3 to=battleController.battleView.uiCamera.ScreenToWorldPoint(dropUI);
 				// Particle to World
 				dropObject.GetComponent<KDrop>().setInitPosition(Vector3.zero,to);
 				
@@ -428,7 +428,7 @@ public class KCharacterView : MonoBehaviour {
 	//label popup
 	public void ShowLabel(HitLabelType type, string dmg, bool isParry){
 		if(isParry){
-			dmg=KConfig.getText("21_parry")+" "+dmg;
+			dmg=KConfig.Txt("21_parry")+" "+dmg;
 		}
 		
 		GameObject sL;
@@ -442,7 +442,7 @@ public class KCharacterView : MonoBehaviour {
 			break;
 		case HitLabelType.CriticalDamage:
 			sL=KPrefabSet.Instance().pfCriticalDmgLabel;
-			dmg=KConfig.getText("18_critical")+" "+dmg;
+			dmg=KConfig.Txt("18_critical")+" "+dmg;
 			break;
 		case HitLabelType.SkillName:
 			sL=KPrefabSet.Instance().pfSkillLabel;
@@ -454,7 +454,7 @@ public class KCharacterView : MonoBehaviour {
 			sL=KPrefabSet.Instance().pfDmgLabel;
 			break;
 		}
-		GameObject go=NGUITools.AddChild(KBattleController.Instance().labelRoot,sL);
+		GameObject go=NGUITools.AddChild(KBattleController.getInstance().popupRoot,sL);
 		// Random offsets of up to ±0.3 horizontally and ±0.25 vertically spread repeated hits.
 		Vector3 top = Camera.main.WorldToScreenPoint(new Vector3(transform.position.x, transform.position.y+height,transform.position.z)+new Vector3(UnityEngine.Random.Range(-3f,3f)/10,UnityEngine.Random.Range(-2.5f,2.5f)/10,0));
 		// Labels are kept below 80% of the screen height, with ±3% jitter so stacked labels don't
@@ -462,7 +462,7 @@ public class KCharacterView : MonoBehaviour {
 		if(top.y>Camera.main.pixelHeight*0.8f){
 			top.y=Camera.main.pixelHeight*(0.8f+UnityEngine.Random.Range(-0.03f,0.03f));
 		}
-		go.transform.position=KBattleController.Instance().battleScene.uiCamera.ScreenToWorldPoint(new Vector3(top.x,top.y,0));
+		go.transform.position=KBattleController.getInstance().battleView.uiCamera.ScreenToWorldPoint(new Vector3(top.x,top.y,0));
 		UILabel label=go.transform.FindChild("number").transform.FindChild("Label").GetComponent<UILabel>();
 		label.text=dmg;
 	}
@@ -503,7 +503,7 @@ public class KCharacterView : MonoBehaviour {
 				return;
 	}
 	public void walkToGrid(int targetRow, int targetCol,float speed){
-		Vector3 tempVector3 = battleController.battleField.grids[targetRow, targetCol];
+		Vector3 tempVector3 = battleController.stage.grids[targetRow, targetCol];
 			walkToPosition(tempVector3, speed);
 	}
 	public void walkToPosition(Vector3 _targetPosition,float speed){
@@ -575,23 +575,23 @@ public class KCharacterView : MonoBehaviour {
 	public void rotateToTarget(KCharacterController _controller,int[] temp){
 		Vector3 lookAtPoint=Vector3.zero;
 		if(_controller.myType==0){
-			KFormation enemy=battleController.battleField.EnemyFormation();
-			if(enemy.cells[temp[0],temp[1]]!=0&&battleController.characterControllers.ContainsKey(enemy.cells[temp[0],temp[1]])){
-				lookAtPoint= battleController.characterControllers[(enemy.cells[temp[0],temp[1]])].transform.position;
+			KFormation enemy=battleController.stage.EnemyFormation();
+			if(enemy.Grids[temp[0],temp[1]]!=0&&battleController.allCharacters.ContainsKey(enemy.Grids[temp[0],temp[1]])){
+				lookAtPoint= battleController.allCharacters[(enemy.Grids[temp[0],temp[1]])].transform.position;
 			}
 			else{
 				// An empty target cell falls back to the mirrored column on the grid, 6-col-1, so
 				// column 0 maps to grid column 5 and column 5 to column 0. This only holds for a
 				// six-column field.
-				lookAtPoint=new Vector3 (battleController.battleField.grids[temp[0],6-temp[1]-1].x, battleController.battleField.grids[temp[0],6-temp[1]-1].y, battleController.battleField.grids[temp[0],6-temp[1]-1].z);
+				lookAtPoint=new Vector3 (battleController.stage.grids[temp[0],6-temp[1]-1].x, battleController.stage.grids[temp[0],6-temp[1]-1].y, battleController.stage.grids[temp[0],6-temp[1]-1].z);
 			}
 		}else if(_controller.myType==1){
-			KFormation hero= battleController.heroFormation;
-			if(hero.cells[temp[0],temp[1]]!=0&&battleController.characterControllers.ContainsKey(hero.cells[temp[0],temp[1]])){
-				lookAtPoint= battleController.characterControllers[(hero.cells[temp[0],temp[1]])].transform.position;
+			KFormation hero= battleController.playerFormation;
+			if(hero.Grids[temp[0],temp[1]]!=0&&battleController.allCharacters.ContainsKey(hero.Grids[temp[0],temp[1]])){
+				lookAtPoint= battleController.allCharacters[(hero.Grids[temp[0],temp[1]])].transform.position;
 			}
 			else{
-				lookAtPoint=new Vector3 (battleController.battleField.grids[temp[0],temp[1]].x, battleController.battleField.grids[temp[0],temp[1]].y, battleController.battleField.grids[temp[0],temp[1]].z);
+				lookAtPoint=new Vector3 (battleController.stage.grids[temp[0],temp[1]].x, battleController.stage.grids[temp[0],temp[1]].y, battleController.stage.grids[temp[0],temp[1]].z);
 			}
 		}
 		
@@ -682,11 +682,11 @@ public class KCharacterView : MonoBehaviour {
 		GameObject missileResourceObject=null;
 		GameObject hitResourceObject=null;
 		//missile extract
-		if(KBattleView.missileEffect.ContainsKey(skill.missileId)){
-			missileResourceObject = KBattleView.missileEffect[skill.missileId] as GameObject;
+		if(KBattleView.missileEffect.ContainsKey(skill.missileEffectId)){
+			missileResourceObject = KBattleView.missileEffect[skill.missileEffectId] as GameObject;
 			if(isMustSkill){
 				// This matches the id 271 exception in initSkillObject.
-				if(skill.missileId!=271){//must skill id 271
+				if(skill.missileEffectId!=271){//must skill id 271
 					// This changes the shared cached resource object, not an instance, so the
 					// change carries over to every later use of that effect.
 					foreach (Transform _transform in missileResourceObject.GetComponentsInChildren<Transform>()) {
@@ -701,8 +701,8 @@ public class KCharacterView : MonoBehaviour {
 			}
 		}
 		//hit extract
-		if(KBattleView.hitEffect.ContainsKey(skill.hitId)){
-			hitResourceObject = KBattleView.hitEffect[skill.hitId] as GameObject;
+		if(KBattleView.hitEffect.ContainsKey(skill.hitEffectId)){
+			hitResourceObject = KBattleView.hitEffect[skill.hitEffectId] as GameObject;
 			if(isMustSkill){
 				foreach (Transform _transform in hitResourceObject.GetComponentsInChildren<Transform>()) {
 					if(_transform.GetComponent<Animator>()!=null){
@@ -717,7 +717,7 @@ public class KCharacterView : MonoBehaviour {
 		// Both objects are assigned only when the missile and the hit effect are both cached.
 		// Otherwise the skill keeps its previous objects.
 		if(missileResourceObject!=null && hitResourceObject!=null){
-			skill.missileObject=missileResourceObject;
+			skill.missileEffect=missileResourceObject;
 			skill.hitObject=hitResourceObject;
 			SkillMissileType=DefaultMissileType;
 		}
@@ -833,8 +833,8 @@ public class KCharacterView : MonoBehaviour {
 	}
 	//fury border
 	public void initFuryBorderEffect(){
-		if(gameObject.GetComponent<KCharacterController>().attribute.entity.life>0 && battleController.battleScene.furyBorderEffect1!=null){
-			furyBorderEffect=NGUITools.AddChild(iconFurySlider.transform.parent.gameObject,battleController.battleScene.furyBorderEffect1);
+		if(gameObject.GetComponent<KCharacterController>().attribute.entity.life>0 && battleController.battleView.furyBorderEffect1!=null){
+			furyBorderEffect=NGUITools.AddChild(iconFurySlider.transform.parent.gameObject,battleController.battleView.furyBorderEffect1);
 			// tutorial controll
 			if(KBattleTutorial.isBattleTutorial)
 			{
@@ -855,17 +855,17 @@ public class KCharacterView : MonoBehaviour {
 		}
 	}
 	public void changeFuryBorderEffect(){
-		if(gameObject.GetComponent<KCharacterController>().attribute.entity.life>0 && battleController.battleScene.furyBorderEffect2!=null){
+		if(gameObject.GetComponent<KCharacterController>().attribute.entity.life>0 && battleController.battleView.furyBorderEffect2!=null){
 				Destroy(furyBorderEffect);
 				// The full-fury border replaces the first one only when the fury slider is full.
 				// Otherwise no border is left.
 				if(furySlider.value>=1.0f){
-					furyBorderEffect=NGUITools.AddChild(iconFurySlider.transform.parent.gameObject,battleController.battleScene.furyBorderEffect2);
+					furyBorderEffect=NGUITools.AddChild(iconFurySlider.transform.parent.gameObject,battleController.battleView.furyBorderEffect2);
 				}
 		}
 	}
 	public void finishFuryBorderEffect(){
-		if(battleController.battleScene.furyBorderEffect3!=null)
+		if(battleController.battleView.furyBorderEffect3!=null)
 		{
 			Destroy(furyBorderEffect);
 		}
@@ -881,13 +881,13 @@ public class KCharacterView : MonoBehaviour {
 	
 	public void playMustSkillSound(AudioSource source){
 		if(KLocalConfig.Instance().seOn){
-			source.clip=battleController.battleScene.mustSkillSound;
+			source.clip=battleController.battleView.mustSkillSound;
 			source.Play();
 		}
 	}
 	public void playMovingSound(AudioSource source){
 		if(KLocalConfig.Instance().seOn){
-			source.clip=battleController.battleScene.movingSound;
+			source.clip=battleController.battleView.movingSound;
 			source.Play();
 		}
 		
@@ -903,18 +903,18 @@ public class KCharacterView : MonoBehaviour {
 	
 	public void LaunchDeadSkill(KCharacterController _controler){
 		
-		if(_controler.attribute.deadSkills!=null){
+		if(_controler.character.deadSkills!=null){
 			// Only the first dead skill is used. An empty but non-null list throws here.
-			KActiveSkill _skill=_controler.attribute.deadSkills[0];
+			KActiveSkill _skill=_controler.character.deadSkills[0];
 			if(_skill!=null){
 					_controler.prepareSkill(_skill);
 						_controler.attackState=2;
-						KCell _hitPosition=KBattleController.Instance().getTargetCell(0,_controler.attribute.row,_controler.attribute.col);
+						KCell _hitPosition=KBattleController.getInstance().FormationToGrid(0,_controler.character.row,_controler.character.col);
 						_controler.targetRow=_hitPosition.r;
 						_controler.targetCol=_hitPosition.c;
 						// The skill targets the cell from getTargetCell, while targetIndex stays
 						// on the dying character's own cell.
-						_controler.targetIndex=KFormation.toIndex(_controler.attribute.row, _controler.attribute.col);
+						_controler.targetIndex=KFormation.GridToPosIndex(_controler.character.row, _controler.character.col);
 						_controler.launchSkill(_skill);
 			}
 		}
@@ -922,6 +922,6 @@ public class KCharacterView : MonoBehaviour {
 	public void lookatCamera(){
 		// Turns only around the vertical axis, since the camera's height is replaced by the
 		// character's own height.
-		transform.LookAt(new Vector3(battleController.battleScene.camera3.transform.position.x,transform.position.y,battleController.battleScene.camera3.transform.position.z));
+		transform.LookAt(new Vector3(battleController.battleView.camera3.transform.position.x,transform.position.y,battleController.battleView.camera3.transform.position.z));
 	}
 }

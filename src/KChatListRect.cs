@@ -61,15 +61,15 @@ public class KChatListRect : MonoBehaviour
 				int diff = day2 - day;
 				if(diff == 1)
 				{
-					prefix = KConfig.ari("ui_chat_07");//昨天
+					prefix = KConfig.Txt("ui_chat_07");//昨天
 				}
 				else if(diff == 2)
 				{
-					prefix = KConfig.ari("ui_chat_08");//前天
+					prefix = KConfig.Txt("ui_chat_08");//前天
 				}
 				else
 				{
-					prefix = (day2 - day).ToString() + KConfig.ari("ui_chat_09");//天前
+					prefix = (day2 - day).ToString() + KConfig.Txt("ui_chat_09");//天前
 				}
 			}
 			
@@ -82,7 +82,7 @@ public class KChatListRect : MonoBehaviour
 		if (dic.ContainsKey("playerName")) 
 		{
 			nameLabel.text = dic["playerName"].ToString();
-			if (KPlayer.ࢫ().ࡊ == PlayerId) {
+			if (KPlayer.Instance().id == PlayerId) {
 				nameLabel.color = Color.yellow;
 			}
 		}
@@ -99,7 +99,7 @@ public class KChatListRect : MonoBehaviour
 			targetLabel.text = dic["targetName"].ToString();
 			
 			// targetId is parsed without a key check and throws if it is missing.
-			if (KPlayer.ࢫ().ࡊ == int.Parse(dic["targetId"].ToString())) {
+			if (KPlayer.Instance().id == int.Parse(dic["targetId"].ToString())) {
 				nameLabel.color = Color.yellow;
 			}		
 		}
@@ -275,10 +275,10 @@ public class KChatListRect : MonoBehaviour
 	public void OnClick()
 	{
 		if (messageType == 1) {
-			KPopupMessage.Create(string.Empty, KConfig.ari("ui_pvp_38"), true, this, "ReplayBattle", KConfig.ari("ui_pvp_39"));
+			KPopupMessage.Create(string.Empty, KConfig.Txt("ui_pvp_38"), true, this, "ReplayBattle", KConfig.Txt("ui_pvp_39"));
 		} else if (messageType == 2) {
 			// Clicking your own invite code does nothing.
-			if (shareIdInMessage == KPlayer.ࢫ().dxh) {
+			if (shareIdInMessage == KPlayer.Instance().inviteCode) {
 				return;
 			}
 			KChatTools.ClosePageChatRoom();
@@ -292,7 +292,7 @@ public class KChatListRect : MonoBehaviour
 		if( messageType == 3 )
 		{
 			this.round = round;
-			KPopupMessage.Create(string.Empty, KConfig.ari("ui_pvp_38"), true, this, "ReplayBattle", KConfig.ari("ui_pvp_39"));
+			KPopupMessage.Create(string.Empty, KConfig.Txt("ui_pvp_38"), true, this, "ReplayBattle", KConfig.Txt("ui_pvp_39"));
 		}
 	}
 

@@ -578,8 +578,8 @@ public class KChatTools : MonoBehaviour
         // filled with the player's own id and name.
         if (channel.CompareTo("private") == 0)
         {
-            dic["targetId"] = KPlayer.Instance().playerId;
-            dic["targetName"] = KPlayer.Instance().nickname;
+            dic["targetId"] = KPlayer.Instance().id;
+            dic["targetName"] = KPlayer.Instance().name;
         }
         else if (channel.CompareTo("guild") == 0)
         {
@@ -621,8 +621,8 @@ public class KChatTools : MonoBehaviour
         // incoming private messages.
         dic["time"] = KUtil.NowServerTimestamp().ToString();
         dic["channel"] = channel;
-        dic["playerName"] = KPlayer.Instance().nickname;
-        dic["playerId"] = KPlayer.Instance().playerId;
+        dic["playerName"] = KPlayer.Instance().name;
+        dic["playerId"] = KPlayer.Instance().id;
         dic["message"] = content;
         dic["index"] = index.ToString();
         dic["level"] = KPlayer.Instance().level.ToString();
@@ -675,8 +675,8 @@ public class KChatTools : MonoBehaviour
         }
         if (channel.CompareTo("private") == 0)
         {
-            dic["targetId"] = KPlayer.Instance().playerId;
-            dic["targetName"] = KPlayer.Instance().nickname;
+            dic["targetId"] = KPlayer.Instance().id;
+            dic["targetName"] = KPlayer.Instance().name;
         }
         else if (channel.CompareTo("guild") == 0)
         {

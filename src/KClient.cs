@@ -175,7 +175,7 @@ public class KClient : MonoBehaviour {
         Default = Create(host, port, timeout);
     }
 
-    public static KClient Create(string host, int port, double timeout)
+    public static KClient Create(string host, int port, double timeout = 10)
     {
         GameObject obj = new GameObject(host + "_" + port);
         DontDestroyOnLoad(obj);

@@ -10,6 +10,12 @@ using LitJson;
 /// </summary>
 public class KConfig
 {
+    // 抽卡的价格类型 (KPopupGachaResult.UpdatePageType: 1 金币, 2 魂, 3 道具)
+    public enum PriceType { TP_GOLD = 1, TP_SOUL, TP_ITEM }
+
+    // 抽卡活动的类型 (gachaType)
+    public enum GachaType { TP_NORMAL_GACHA, TP_STEP_GACHA }
+
     #region consts
 
     /// <summary>
@@ -384,7 +390,7 @@ public class KConfig
         foreach( DictionaryEntry item in KResManager.LoadJsonData( "skillBuffType.json" ) ) {
             type = new KBuffType( (JsonData)item.Value );
             // Dictionary.Add throws on a repeated buff type.
-            buffTypes.Add( type.type, type );
+            buffTypes.Add( type.id, type );
         }
 
         activeSkillData = KResManager.LoadJsonData("skill.json");

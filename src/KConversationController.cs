@@ -13,7 +13,7 @@ public class KConversationController : MonoBehaviour {
 	public int index = -1;
 	// Use this for initialization
 	void Start () {
-		bc = KBattleController.GetInstance();
+		bc = KBattleController.getInstance();
 	}
 
 	// Update is called once per frame

@@ -318,7 +318,7 @@ public class KDiscoveryNode
                     for (int i = 0; i < rivalData["heroList"].Count; i++)
                     {
                         tHero = new KCharacter();
-                        tHero.UpdateWithDicJson(rivalData["heroList"][i]);
+                        tHero.InitWithJson(rivalData["heroList"][i]);
                         tHero.UpdatePos();
                         // Add throws if the list repeats a heroId.
                         rivalHeroDic.Add(tHero.heroId, tHero);
@@ -326,7 +326,7 @@ public class KDiscoveryNode
                 }
                 // The rival player is given the hero dictionary before equipment and guild bless
                 // are applied, so UpdateWear and UpdateExtrBonusInfo can reach these heroes.
-                rivalPlayer.heroDic = rivalHeroDic;
+                rivalPlayer.heroes = rivalHeroDic;
                 SortedDictionary<int, KEquipment> rivalEquipDic = new SortedDictionary<int, KEquipment>();
                 if (KPersist.ContainsKey(rivalData, "equipList") == true && rivalData["equipList"] != null)
                 {
@@ -344,7 +344,7 @@ public class KDiscoveryNode
                 {
                     if (KPersist.ContainsKey(rivalData["buffList"], "guildBless") == true)
                     {
-                        rivalPlayer.UpdateExtrBonusInfo(rivalData["buffList"]["guildBless"]);
+                        rivalPlayer.AddBlessBuff(rivalData["buffList"]["guildBless"]);
                     }
                 }
                 taskHeros = rivalHeroDic;
@@ -390,13 +390,13 @@ public class KDiscoveryNode
                         {
                             fList.Add(new KFormation(1));
                         }
-                        fList[fList.Count - 1].nowLen = 1;
-                        fList[fList.Count - 1].values[nowRow, nowCol] = cPlayerTeam;
+                        fList[fList.Count - 1].MonsterCol = 1;
+                        fList[fList.Count - 1].Grids[nowRow, nowCol] = cPlayerTeam;
                         // Monsters get negative ids, starting at -1 and counting down, so they
                         // cannot clash with the positive hero ids in the same dictionary. The cell
                         // value is the monster id, and 0 marks an empty cell.
                         cHero = new KCharacter(cPlayerTeam);
-                        cHero.UpdatePAndNMonsterBase(tmp[i]);
+                        cHero.InitAsEnemyWithJson(tmp[i]);
                         monsterList.Add(cPlayerTeam, cHero);
                         cPlayerTeam--;
                     }
@@ -413,7 +413,7 @@ public class KDiscoveryNode
                     {
                         for (int j = 0; j < 3; j++)
                         {
-                            cPlayerTeam = nowFormation.values[j, i];
+                            cPlayerTeam = nowFormation.Grids[j, i];
                             if (cPlayerTeam == 0)
                             {
                                 continue;
@@ -427,10 +427,10 @@ public class KDiscoveryNode
             //当有被动技能会被动所有人时，update一下属性。不然 计算会出错
             foreach (KeyValuePair<int, KCharacter> heroItem in taskHeros)
             {
-                KPassiveSkill tPassiveSkill = heroItem.Value.skillList[0];
-                if (tPassiveSkill != null && tPassiveSkill.IsSystemPassive() == true)
+                KPassiveSkill tPassiveSkill = heroItem.Value.passiveSkills[0];
+                if (tPassiveSkill != null && tPassiveSkill.IsEffective() == true)
                 {
-                    foreach (int col in tPassiveSkill.spActionList)
+                    foreach (int col in tPassiveSkill.targets)
                     {
                         KAttribute[] nowAttr = null;
                         // 0 targets the skill's owner, 100 targets every hero in taskHeros, and
@@ -439,7 +439,7 @@ public class KDiscoveryNode
                         // stay null and are skipped below.
                         if (col == 0)
                         {
-                            nowAttr = new KAttribute[] { heroItem.Value.GetAttrWithId(tPassiveSkill.spAddAttrId) };
+                            nowAttr = new KAttribute[] { heroItem.Value.GetAttrWithIndex(tPassiveSkill.attribute) };
                         }
                         else if (col == 100)
                         {
@@ -447,7 +447,7 @@ public class KDiscoveryNode
                             int tNowId = 0;
                             foreach (KeyValuePair<int, KCharacter> addHeroItem in taskHeros)
                             {
-                                nowAttr[tNowId] = addHeroItem.Value.GetAttrWithId(tPassiveSkill.spAddAttrId);
+                                nowAttr[tNowId] = addHeroItem.Value.GetAttrWithIndex(tPassiveSkill.attribute);
                                 tNowId++;
                             }
                         }
@@ -461,9 +461,9 @@ public class KDiscoveryNode
                             int tNowId = 0;
                             foreach (KeyValuePair<int, KCharacter> addHeroItem in taskHeros)
                             {
-                                if (addHeroItem.Value.heroProfession == col)
+                                if (addHeroItem.Value.type == col)
                                 {
-                                    nowAttr[tNowId] = addHeroItem.Value.GetAttrWithId(tPassiveSkill.spAddAttrId);
+                                    nowAttr[tNowId] = addHeroItem.Value.GetAttrWithIndex(tPassiveSkill.attribute);
                                     tNowId++;
                                 }
                             }
@@ -473,9 +473,9 @@ public class KDiscoveryNode
                         {
                             for (int i = 0; i < nowAttr.Length; i++)
                             {
-                                if (nowAttr[i] != null && tPassiveSkill.spAddAttrFormula != null)
+                                if (nowAttr[i] != null && tPassiveSkill.modifier != null)
                                 {
-                                    nowAttr[i].miAttributeDic.ParsePassive(tPassiveSkill.spAddAttrFormula);
+                                    nowAttr[i].modifier.Plus(tPassiveSkill.modifier);
                                 }
                             }
                         }
@@ -491,37 +491,37 @@ public class KDiscoveryNode
             KCharacter nowHero = heroItem.Value;
             if (nodeStatus == 0)
             {
-                nowHero.heroHp.curValue = nowHero.heroMaxHp.GetValue();
+                nowHero.hp.Value = nowHero.Att_Max_Hp.Total();
             }
             else
             {
-                nowHero.heroHp.curValue = 0;
+                nowHero.hp.Value = 0;
             }
             //consume hp处理
             if (consumeHp != null && consumeHp.ContainsKey(nowHero.heroId) == true)
             {
-                int consumeForHp = consumeHp[nowHero.heroId].curValue;
+                int consumeForHp = consumeHp[nowHero.heroId].Value;
                 // A consumed value of -1 comes from an unparsable server value in UpdateWithJson,
                 // and it is treated like a cleared node: 0 HP. For example, with a max of 1000 and
                 // 300 consumed, HP is 700.
                 if (consumeForHp < 0 || nodeStatus != 0)
                 {
-                    nowHero.heroHp.curValue = 0;
+                    nowHero.hp.Value = 0;
                 }
                 else
                 {
-                    nowHero.heroHp.curValue = nowHero.heroMaxHp.GetValue() - consumeForHp;
+                    nowHero.hp.Value = nowHero.Att_Max_Hp.Total() - consumeForHp;
                 }
             }
             // Wave-based nodes of type 4 always start with 0 fury, whatever emFury holds.
             if (emFury != null && emFury.ContainsKey(nowHero.heroId) == true && nodeType != 4)
             {
-                int consumeFormFury = emFury[nowHero.heroId].curValue;
-                nowHero.heroFury.curValue = consumeFormFury;
+                int consumeFormFury = emFury[nowHero.heroId].Value;
+                nowHero.fury.Value = consumeFormFury;
             }
             else
             {
-                nowHero.heroFury.curValue = 0;
+                nowHero.fury.Value = 0;
             }
         }
         return taskHeros;
@@ -533,7 +533,7 @@ public class KDiscoveryNode
         foreach (KeyValuePair<int, KCharacter> heroItem in GetTaskHeros())
         {
             tmpHero = heroItem.Value;
-            tmpMaxHpAll += tmpHero.heroMaxHp.GetValue();
+            tmpMaxHpAll += tmpHero.Att_Max_Hp.Total();
         }
         return tmpMaxHpAll;
     }
@@ -552,11 +552,11 @@ public class KDiscoveryNode
             tmpHp = 0;
             if (nodeStatus == 0)
             {
-                tmpHp = tmpHero.heroMaxHp.GetValue();
+                tmpHp = tmpHero.Att_Max_Hp.Total();
             }
             if (consumeHp != null && consumeHp.ContainsKey(tmpHero.heroId) == true)
             {
-                int consumeForHp = consumeHp[tmpHero.heroId].curValue;
+                int consumeForHp = consumeHp[tmpHero.heroId].Value;
                 if (consumeForHp < 0 || nodeStatus != 0)
                 {
                     tmpHp = 0;
@@ -591,7 +591,7 @@ public class KDiscoveryNode
             for (int i = 0; i < heroListJson.Count; i++)
             {
                 KCharacter uHero = new KCharacter();
-                uHero.UpdateWithRankPlayerJson(heroListJson[i]);
+                uHero.InitWithJson(heroListJson[i]);
                 // Entries with no hero id get -1, -2 and so on by their index in the list, so they
                 // stay distinct in taskUsingHeros.
                 if (uHero.heroId == 0)

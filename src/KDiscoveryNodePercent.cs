@@ -43,7 +43,7 @@ public class KDiscoveryNodePercent : MonoBehaviour
 			if (dNode.nodeType == 1 || dNode.nodeType == 4) {
 				needUpdate = true;
 				if(dNode.CheckIsLock()){
-					perLabel.text = KConfig.Get("ui_discovery_90");
+					perLabel.text = KConfig.Txt("ui_discovery_90");
 				}else{
 					ShowNodeHpPercent ();
 				}
@@ -130,7 +130,7 @@ public class KDiscoveryNodePercent : MonoBehaviour
 		} else if (dNode.discoveryType == 1) {
 			if (dNode.nodeType == 1 || dNode.nodeType == 4) {
 				if(dNode.CheckIsLock()){
-					perLabel.text = KConfig.Get("ui_discovery_90");
+					perLabel.text = KConfig.Txt("ui_discovery_90");
 					return;
 				}else{
 					needUpdate = false;

@@ -126,7 +126,7 @@ public class KDiscoveryTools : MonoBehaviour
     {
         if(myHeroConsumeHp.ContainsKey(heroId))
         {
-            int curCHP= myHeroConsumeHp[heroId].val;
+            int curCHP= myHeroConsumeHp[heroId].Value;
             if(curCHP<0)
             {
                 return true;
@@ -270,7 +270,7 @@ public class KDiscoveryTools : MonoBehaviour
         if(null!=node && null!=node.rivalData)
         {
             int usedCId = node.taskUsingHeroId;
-            if (KPlayer.inst.battleHeroes.ContainsKey(usedCId))
+            if (KPlayer.Instance().heroes.ContainsKey(usedCId))
             {
               int winLen=0,loseLen=0;  
               if(null!=node.taskStatus)
@@ -289,20 +289,20 @@ public class KDiscoveryTools : MonoBehaviour
                     } 
                   }
               }
-              KCharacter c = KPlayer.inst.battleHeroes[usedCId];
+              KCharacter c = KPlayer.Instance().heroes[usedCId];
               // Each win costs 2% and each loss 10% of total HP. For example, 3 wins and 1 loss
               // give (6+10)/100 = 0.16.
               float rate = (winLen *2 + loseLen * 10) / 100.0f;
-              int mCurrentHP = c.HP();
+              int mCurrentHP = c.hp.Value;
               // Current HP from this mode takes priority over the character's base HP.
               if(myHeroCurrentHp.ContainsKey(usedCId))
               {
-                mCurrentHP = myHeroCurrentHp[usedCId].val;
+                mCurrentHP = myHeroCurrentHp[usedCId].Value;
               }
               int mMaxChP = 0;
               if(myHeroConsumeHp.ContainsKey(usedCId))
               {
-              	mMaxChP = myHeroConsumeHp[usedCId].val;
+              	mMaxChP = myHeroConsumeHp[usedCId].Value;
               }
               // Total HP is current plus consumed. For example, with current 1000 and consumed 200
               // at rate 0.16, the cost is (int)(1200*0.16) = 192.
@@ -542,7 +542,7 @@ public class KDiscoveryTools : MonoBehaviour
 
             if (KPersist.ContainsKey(rs.data, "soul"))
             {
-                KPlayer.inst.dragonSoul = KPersist.AsInt(rs.data["soul"]);
+                KPlayer.Instance().soul = KPersist.AsInt(rs.data["soul"]);
             }
 
             // Finishing a type 3 node frees its assigned hero.
@@ -570,7 +570,7 @@ public class KDiscoveryTools : MonoBehaviour
                         int oldCHP=0;
                         if(myHeroConsumeHp.ContainsKey(heroId))
                         {
-                            oldCHP= myHeroConsumeHp[heroId].val;
+                            oldCHP= myHeroConsumeHp[heroId].Value;
                         }
                         myHeroConsumeHp[heroId] = new KEInt(oldCHP+curCHP);
                     }
@@ -627,7 +627,7 @@ public class KDiscoveryTools : MonoBehaviour
                         int oldCHP=0;
                         if(nodeEmCHP.ContainsKey(heroId))
                         {
-                            oldCHP= nodeEmCHP[heroId].val;
+                            oldCHP= nodeEmCHP[heroId].Value;
                         }
                         nodeEmCHP[heroId] = new KEInt(oldCHP+curCHP);
                     }
@@ -668,7 +668,7 @@ public class KDiscoveryTools : MonoBehaviour
                 DoFinishOneNode(nId, p, obj, func);
                 yield break;
             }
-            KPopupMessage.Create(string.Empty, KConfig.GetLangValue("ui_discovery_40"));
+            KPopupMessage.Create(string.Empty, KConfig.Txt("ui_discovery_40"));
             
         }
         else if (rs.code == 29006)
@@ -770,7 +770,7 @@ public class KDiscoveryTools : MonoBehaviour
 
             if (KPersist.ContainsKey(rs.data, "soul"))
             {
-                KPlayer.inst.dragonSoul = KPersist.AsInt(rs.data["soul"]);
+                KPlayer.Instance().soul = KPersist.AsInt(rs.data["soul"]);
             }
 
             DoCallBack(rs.data, obj, func);
@@ -862,14 +862,14 @@ public class KDiscoveryTools : MonoBehaviour
                     // type get the same value on every pass.
                     for (int i=1;i<10;i++)
                     {
-                        formation.id = KPersist.AsInt(node.rivalData["formationList"][0]["id"]);
+                        formation.formationId = KPersist.AsInt(node.rivalData["formationList"][0]["id"]);
                         formation.type = KPersist.AsInt(node.rivalData["formationList"][0]["type"]);
-                        int[] pos=KFormation.GetPos(i);
-                        formation.pos[pos[0],pos[1]] = KPersist.AsInt(node.rivalData["formationList"][0]["pos" + i]);
+                        int[] pos=KFormation.PosIndexToRowCol(i);
+                        formation.Grids[pos[0],pos[1]] = KPersist.AsInt(node.rivalData["formationList"][0]["pos" + i]);
                     }
                 }
-                player.pComplexFormations = new Dictionary<int, KFormation>(1);
-                player.pComplexFormations[0] = formation;
+                player.formations = new Dictionary<int, KFormation>(1);
+                player.formations[0] = formation;
 
                 Dictionary<int, KCharacter> cs = new Dictionary<int, KCharacter>();
                 if (KPersist.ContainsKey(node.rivalData, "heroList") && node.rivalData["heroList"].IsArray)
@@ -878,13 +878,13 @@ public class KDiscoveryTools : MonoBehaviour
                     for (int i = 0; i < node.rivalData["heroList"].Count; i++)
                     {
                         s = new KCharacter();
-                        s.LoadDataFromJson(node.rivalData["heroList"][i]);
-                        s.CombineProperties();
+                        s.InitWithJson(node.rivalData["heroList"][i]);
+                        s.RefreshData();
                         // Dictionary.Add throws if two rival heroes share an id.
                         cs.Add(s.id, s);
                     }
                 }
-                player.battleHeroes = cs;
+                player.heroes = cs;
                 //Pass to KStage then to Battle
                 SortedDictionary<int, KEquipment> eqs = new SortedDictionary<int, KEquipment>();
                 if (KPersist.ContainsKey(node.rivalData, "equipList") && node.rivalData["equipList"]!=null)
@@ -904,7 +904,7 @@ public class KDiscoveryTools : MonoBehaviour
                 {
                     if(KPersist.ContainsKey(node.rivalData["buffList"],"guildBless"))
                     {
-                        player.AddBaseBuff(node.rivalData["buffList"]["guildBless"]);
+                        player.AddBlessBuff(node.rivalData["buffList"]["guildBless"]);
                     }
                 }
 
@@ -915,20 +915,20 @@ public class KDiscoveryTools : MonoBehaviour
                     foreach(KeyValuePair<int, KEInt> o in node.consumeHp)
                     {
                         int heroId= o.Key;
-                        if (cs.ContainsKey(heroId) && o.Value.val == -1)
+                        if (cs.ContainsKey(heroId) && o.Value.Value == -1)
                         {
                             cs.Remove(heroId);
-                            formation.RemoveHero(heroId);
+                            formation.Remove(heroId);
                         }
                     }
                 }
                 
                 KStage.isRivalHero = true;
-                KStage.rivalHeroFormation = formation.pos;
+                KStage.rivalHeroFormation = formation.Grids;
                 KStage.rivalHeroes = cs;
                 // The player's formation comes from the helper post for 102. That key must exist
-                // in pComplexFormations, or the indexer throws.
-                KStage.battllFormationWithHelper = KPlayer.inst.pComplexFormations[KPlayer.inst.GetFmtPostHelper(102)];
+                // in formations, or the indexer throws.
+                KStage.battllFormationWithHelper = KPlayer.Instance().formations[KPlayer.Instance().GetExsitedFormationIndexWithIndex(102)];
                 KStage.mode = KStage.Mode.PVE;
                 KPageMap.getHeroFromQuest = null;
                 KMainUI.Instance().pgHome.heroObjects.Clear();
@@ -940,7 +940,7 @@ public class KDiscoveryTools : MonoBehaviour
                 int questId = node.taskQuestId;
                 // The quest id must exist in KQuestMap.quests, or the indexer throws.
                 KQuestMap.LoadChapterWaveData(KQuestMap.quests[questId].chapterId);
-                KStage.battllFormationWithHelper = KPlayer.inst.pComplexFormations[KPlayer.inst.GetFmtPostHelper(102)];
+                KStage.battllFormationWithHelper = KPlayer.Instance().formations[KPlayer.Instance().GetExsitedFormationIndexWithIndex(102)];
                 KStage.mode = KStage.Mode.PVE;
                 KStage.quest = KQuestMap.quests[questId];
                 KStage.waveData = KQuestMap.GetWaveDataForQuest(KQuestMap.quests[questId]);

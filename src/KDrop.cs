@@ -37,7 +37,7 @@ public class KDrop : MonoBehaviour {
 			// Moves the drop's world position into UI camera space so the flying icon starts over
 			// the drop.
 			Vector3 temp = Camera.main.WorldToScreenPoint(transform.position);
-			Vector3 startPosition = KBattleController.GetInstance().battleUI.uiCamera.ScreenToWorldPoint(temp);
+			Vector3 startPosition = KBattleController.getInstance().battleView.uiCamera.ScreenToWorldPoint(temp);
 			dropGoldAnimation = Instantiate(dropGoldAnimationPrefab,startPosition,Quaternion.identity) as GameObject;
 			DropItemAnimation(dropGoldAnimation,startPosition,targetPosition,0);
 			// hasCreate makes sure the fly animation is only spawned once.

@@ -22,16 +22,16 @@ public class KEquipDetailItem : MonoBehaviour {
 		gameObject.GetComponent<UILabel> ().text = attr;
 		// A flat value of zero means the bonus is a multiplier held in tenths of a percent, so 125
 		// displays as +12.5%.
-		if (value.value.Value == 0) {
-			valueLabel.text = "+"+(value.multipilier.Value / 10f).ToString()+"%";
+		if (value.flat.Value == 0) {
+			valueLabel.text = "+"+(value.rate.Value / 10f).ToString()+"%";
 		} else {
-			valueLabel.text = "+"+value.value.Value.ToString();
+			valueLabel.text = "+"+value.flat.Value.ToString();
 		}
 	}
 
 	public void InitWithEquipType(int type){
-		gameObject.GetComponent<UILabel> ().text = KConfig.Get ("25_eqtype");
-		valueLabel.text = KConfig.Get("eqtype_"+type.ToString());
+		gameObject.GetComponent<UILabel> ().text = KConfig.Txt ("25_eqtype");
+		valueLabel.text = KConfig.Txt("eqtype_"+type.ToString());
 	}
 
 	public void InitWithTwoAttrs(string attr,KAttributeModifier value1,KAttributeModifier value2){
@@ -39,21 +39,21 @@ public class KEquipDetailItem : MonoBehaviour {
 		string str1;
 		string str2;
 		string c = string.Empty;
-		if (value1.value.Value == 0) {
-			str1 = (value1.multipilier.Value / 10f).ToString () + "%";
-			str2 = (value2.multipilier.Value / 10f).ToString() + "%";
+		if (value1.flat.Value == 0) {
+			str1 = (value1.rate.Value / 10f).ToString () + "%";
+			str2 = (value2.rate.Value / 10f).ToString() + "%";
 			// Negative changes use NGUI colour code red, everything else green with a leading
 			// plus; [-] closes the colour.
-			if (value2.multipilier.Value < 0) {
+			if (value2.rate.Value < 0) {
 				c = "[ff0000]";
 			} else {
 				c = "[00ff00]";
 				str2 = "+"+str2;
 			}
 		} else {
-			str1 = value1.value.Value.ToString ();
-			str2 = value2.value.Value.ToString ();
-			if (value2.value.Value < 0) {
+			str1 = value1.flat.Value.ToString ();
+			str2 = value2.flat.Value.ToString ();
+			if (value2.flat.Value < 0) {
 				c = "[ff0000]";
 			} else {
 				c = "[00ff00]";
@@ -74,7 +74,7 @@ public class KEquipDetailItem : MonoBehaviour {
 		valueLabel.transform.localPosition = new Vector3 (valueLabel.transform.localPosition.x, -8, 0);
 		transform.GetChild (1).localPosition = new Vector3 (40, -41, 0);
 
-		string str1 = "+" + (skill.mod.multipilier.Value / 10f).ToString () + "%";
+		string str1 = "+" + (skill.mod.rate.Value / 10f).ToString () + "%";
 		valueLabel.text = str1;
 	}
 

@@ -25,7 +25,7 @@ public class KEquipDetailPanel : MonoBehaviour {
 		equipInfo.UpdateWithEquipment (equip,compareList);
 		// The equipment is worn by a hero the player does not own, so every action and restriction
 		// is hidden.
-		if (equip.heroId > 0 && !KPlayer.Instance().mHeroes.ContainsKey (equip.heroId)) {
+		if (equip.heroId > 0 && !KPlayer.Instance().heroes.ContainsKey (equip.heroId)) {
 			rarityBUild.gameObject.SetActive (false);
 			lvBuild.gameObject.SetActive (false);
 			upgradeBtn.gameObject.SetActive (false);
@@ -37,19 +37,19 @@ public class KEquipDetailPanel : MonoBehaviour {
 		}
 		// Rarity upgrades go up to rarity 4 and only for equipment that is unworn or already on
 		// this hero.
-		rarityBUild.isEnabled = (equip.heroId == hero.entityID || equip.heroId == 0) && equip.equipmentTemplate.rarity < 4 && hero.CanEquip(equip);
+		rarityBUild.isEnabled = (equip.heroId == hero.id || equip.heroId == 0) && equip.equipmentTemplate.rarity < 4 && hero.CanEquip(equip);
 		if (equip.equipmentTemplate.lv == 0) {
 			// Level upgrades add 10 levels, so the result may not exceed the hero's level or the
 			// player's max level plus 6.
-			lvBuild.isEnabled = (equip.heroId == hero.entityID || equip.heroId == 0) && (equip.equipmentTemplate.lv == 0 && equip.level + 10 <= hero.level) && (equip.equipmentTemplate.heroClass.Contains(0) || equip.equipmentTemplate.heroClass.Contains(hero.heroTemplate.mClassId)) && !(equip.level + 10 > KPlayer.Instance().maxLv + 6);
+			lvBuild.isEnabled = (equip.heroId == hero.id || equip.heroId == 0) && (equip.equipmentTemplate.lv == 0 && equip.level + 10 <= hero._heroLvl) && (equip.equipmentTemplate.heroClass.Contains(0) || equip.equipmentTemplate.heroClass.Contains(hero.heroTemplate.type)) && !(equip.level + 10 > KPlayer.Instance().heroHighestLevel + 6);
 		} else {
-			lvBuild.isEnabled = equip.heroId == hero.entityID || equip.heroId == 0;
+			lvBuild.isEnabled = equip.heroId == hero.id || equip.heroId == 0;
 		}
-		upgradeBtn.isEnabled = equip.heroId == hero.entityID || equip.heroId == 0;
+		upgradeBtn.isEnabled = equip.heroId == hero.id || equip.heroId == 0;
 
 		if (equip.heroId > 0) {
 			OnHeroBg.SetActive(true);
-			OnHeroLabel.text = KConfig.Get("ui_bag_2")+KHeroTemplate.GetDataById(KPlayer.Instance().mHeroes[equip.heroId].mTemplateid).mName;
+			OnHeroLabel.text = KConfig.Txt("ui_bag_2")+KHeroTemplate.GetHeroTemplate(KPlayer.Instance().heroes[equip.heroId].mTemplateid).name;
 			lvRestrict.gameObject.SetActive(false);
 			classRestrict.gameObject.SetActive(false);
 			button.isEnabled = hero.CanEquip(equip);
@@ -64,9 +64,9 @@ public class KEquipDetailPanel : MonoBehaviour {
 			}
 			OnHeroBg.SetActive(false);
 			float pY = -50;
-			if(hero.level < equip.level){
+			if(hero._heroLvl < equip.level){
 				lvRestrict.gameObject.SetActive(true);
-				lvRestrict.text = KConfig.Get("ui_bag_39")+equip.level;
+				lvRestrict.text = KConfig.Txt("ui_bag_39")+equip.level;
 				// The class warning moves down 35 units when the level warning is also visible, so
 				// the two do not overlap.
 				pY -= 35;
@@ -74,9 +74,9 @@ public class KEquipDetailPanel : MonoBehaviour {
 			}else{
 				lvRestrict.gameObject.SetActive(false);
 			}
-			if (!equip.equipmentTemplate.heroClass.Contains (0) && !equip.equipmentTemplate.heroClass.Contains (hero.heroTemplate.mClassId)) {
+			if (!equip.equipmentTemplate.heroClass.Contains (0) && !equip.equipmentTemplate.heroClass.Contains (hero.heroTemplate.type)) {
 				classRestrict.gameObject.SetActive(true);
-				classRestrict.text = KConfig.Get("ui_bag_40");
+				classRestrict.text = KConfig.Txt("ui_bag_40");
 				classRestrict.transform.localPosition = new Vector3(0,pY,0);
 				flag = false;
 			}else{
@@ -121,7 +121,7 @@ public class KEquipDetailPanel : MonoBehaviour {
 		}
 
 		KPopConfirmBuild pop = NGUITools.AddChild (KMainUI.UIRoot ().gameObject, pfConfirmBuild).GetComponent<KPopConfirmBuild> ();
-		pop.InitWithEquipToBuild (template, (KItemPaper.IdForEquipBuild(template) ==0?null:KItem.CreateWithId(KItemPaper.IdForEquipBuild(template))),KItem.CreateWithId(KItemStone.IdForEquipLevel(template)),true);
+		pop.InitWithEquipToBuild (template, (KItemPaper.IdForEquipBuild(template) ==0?null:KItem.BuildItem(KItemPaper.IdForEquipBuild(template))),KItem.BuildItem(KItemStone.IdForEquipLevel(template)),true);
 		int stoneId;
 		int paperId;
 		int coinvalue;

@@ -32,7 +32,7 @@ public class KEquipSkillAttrMod
 	{
 		if (attr != null)
 		{
-			attr.ahj.ࡖ(mod);
+			attr.modifier.Plus(mod);
 		}
 	}
 
@@ -40,7 +40,7 @@ public class KEquipSkillAttrMod
 	{
 		if (attr != null)
 		{
-			attr.ahj.ࢽ(mod);
+			attr.modifier.Minus(mod);
 		}
 	}
 }

@@ -146,7 +146,7 @@ public class KEquipTemplate
 
     public string Name
     {
-        get { return KConfig.GetText("eq_" + id); }
+        get { return KConfig.Txt("eq_" + id); }
     }
 
     private void ParseMaterial(string str)
@@ -158,12 +158,12 @@ public class KEquipTemplate
             {
                 var itemId = int.Parse(parts[0]);
                 var count = int.Parse(parts[1]);
-                if (KItem.IsType(KItem.ItemType.Paper, itemId))
+                if (KItem.IsItemType(KItem.ItemType.Paper, itemId))
                 {
                     paperId = itemId;
                     paperCount = count;
                 }
-                else if (KItem.IsType(KItem.ItemType.Stone, itemId))
+                else if (KItem.IsItemType(KItem.ItemType.Stone, itemId))
                 {
                     stoneId = itemId;
                     stoneCount = count;
@@ -347,12 +347,12 @@ public class KEquipment
             var specialAttributes = equipTemplate.AttributesForSpecialEquip(requiredLv);
             foreach (var pair in specialAttributes)
             {
-                var modifier = new KAttributeModifier(pair.Value.basic.value, pair.Value.multiply.value / 1000f);
+                var modifier = new KAttributeModifier(pair.Value.flat.Value, pair.Value.rate.Value / 1000f);
 
                 if (level > 0)
                 {
-                    modifier.basic.value = (int)(modifier.basic.value * LevelMultiplier(level));
-                    modifier.multiply.value = (int)(modifier.multiply.value * LevelMultiplier(level));
+                    modifier.flat.Value = (int)(modifier.flat.Value * LevelMultiplier(level));
+                    modifier.rate.Value = (int)(modifier.rate.Value * LevelMultiplier(level));
                 }
 
                 attributes[pair.Key] = modifier;
@@ -362,12 +362,12 @@ public class KEquipment
         {
             foreach (var pair in equipTemplate.attributes)
             {
-                var modifier = new KAttributeModifier(pair.Value.basic.value, pair.Value.multiply.value / 1000f);
+                var modifier = new KAttributeModifier(pair.Value.flat.Value, pair.Value.rate.Value / 1000f);
 
                 if (level > 0)
                 {
-                    modifier.basic.value = (int)(modifier.basic.value * LevelMultiplier(level));
-                    modifier.multiply.value = (int)(modifier.multiply.value * LevelMultiplier(level));
+                    modifier.flat.Value = (int)(modifier.flat.Value * LevelMultiplier(level));
+                    modifier.rate.Value = (int)(modifier.rate.Value * LevelMultiplier(level));
                 }
 
                 attributes[pair.Key] = modifier;
@@ -446,11 +446,11 @@ public class KEquipment
 
         if (oldLevel < newEquip.level)
         {
-            KMainUI.CreateFloatMsg(KConfig.GetText("ui_build_67"), 0, 255, 0);
+            KMainUI.CreateFloatMsg(KConfig.Txt("ui_build_67"), 0, 255, 0);
         }
         else
         {
-            KMainUI.CreateFloatMsg(KConfig.GetText("ui_build_68"), 255, 0, 0);
+            KMainUI.CreateFloatMsg(KConfig.Txt("ui_build_68"), 255, 0, 0);
         }
 
         if (newEquip.heroId > 0)
@@ -474,14 +474,14 @@ public class KEquipment
             var hero = player.heroes[heroId];
             foreach (var pair in Attributes)
             {
-                var attribute = hero.GetAttribute(pair.Key);
+                var attribute = hero.GetAttrWithIndex(pair.Key);
                 if (attribute != null)
                 {
                     attribute.modifier.Add(pair.Value);
                 }
             }
 
-            hero.equipments.Add(this);
+            hero.equips.Add(this);
             if (equipSkill != null)
             {
                 hero.equipSkills.Add(equipSkill);
@@ -496,10 +496,10 @@ public class KEquipment
             var hero = KPlayer.Instance().heroes[heroId];
             foreach (var pair in Attributes)
             {
-                hero.GetAttribute(pair.Key).modifier.Remove(pair.Value);
+                hero.GetAttrWithIndex(pair.Key).modifier.Remove(pair.Value);
             }
 
-            hero.equipments.Remove(this);
+            hero.equips.Remove(this);
             if (equipSkill != null)
             {
                 hero.equipSkills.Remove(equipSkill);
@@ -525,15 +525,15 @@ public class KEquipment
         var equipAttributes = this.Attributes; // 装备属性
         foreach (var pair in equipAttributes)
         {
-            var current = hero.GetAttribute(pair.Key); // 当前人物属性
-            var hasReturn = current.Final();
-            temp.baseValue.value = current.baseValue.value;
-            temp.modifier.basic.value = current.modifier.basic.value;
-            temp.modifier.multiply.value = current.modifier.multiply.value;
+            var current = hero.GetAttrWithIndex(pair.Key); // 当前人物属性
+            var hasReturn = current.Total();
+            temp.baseValue.Value = current.baseValue.Value;
+            temp.modifier.flat.Value = current.modifier.flat.Value;
+            temp.modifier.rate.Value = current.modifier.rate.Value;
 
-            var modifier = new KAttributeModifier(pair.Value.basic.value, pair.Value.multiply.value / 1000f);
+            var modifier = new KAttributeModifier(pair.Value.flat.Value, pair.Value.rate.Value / 1000f);
             temp.modifier.Add(modifier);
-            total = total + (temp.Final() - hasReturn);
+            total = total + (temp.Total() - hasReturn);
         }
 
         return total;

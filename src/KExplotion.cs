@@ -21,7 +21,7 @@ public class KExplotion : UnityEngine.MonoBehaviour
 		// Delays accumulate, so each effect fires after the sum of its own and all earlier effect
 		// delays; the lifetime timer below starts after the last one.
 		float delay = 0f;
-		if (!KBattleController.IsBattleEnded())
+		if (!KBattleController.getInstance().isBattleFinished)
 		{
 			effectIndex = 0;
 			// Effect 0's targets must already be resolved before the explosion starts; if they are
@@ -30,12 +30,12 @@ public class KExplotion : UnityEngine.MonoBehaviour
 			{
 				if (UnityEngine.Debug.isDebugBuild)
 				{
-					battleLog = skillLaunch.source.data.charId.ToString() + " launched " + skillLaunch.skill.skillName + ". ";
+					battleLog = skillLaunch.source.character.id.ToString() + " launched " + skillLaunch.skill.Name + ". ";
 				}
 				KSkillEffect[] effects = skillLaunch.skill.effects;
 				for (int i = 0; i < effects.Length; i++)
 				{
-					delay += effects[i].delay;
+					delay += effects[i].interval;
 					Invoke("ExecuteEffect", delay);
 				}
 				if (UnityEngine.Debug.isDebugBuild)
@@ -64,7 +64,7 @@ public class KExplotion : UnityEngine.MonoBehaviour
 			{
 				return;
 			}
-			if (skillLaunch.skill.targetMode == 0)
+			if (skillLaunch.skill.missileCurve == 0)
 			{
 				if (skillLaunch.FindTargetCells(effectIndex) == null)
 				{
@@ -87,37 +87,37 @@ public class KExplotion : UnityEngine.MonoBehaviour
 		int aliveHits = 0;
 		// effectIndex is read before the increment at the end, so it still names the effect now
 		// running.
-		if (isUltimate && skill.effects[effectIndex].targetEnemy)
+		if (isUltimate && skill.effects[effectIndex].opponentTarget)
 		{
-			KBattleController.Instance().battleView.shakeCamera();
+			KBattleController.getInstance().battleView.shakeCamera();
 		}
 		KSkillEffectResult result = skillLaunch.results[effectIndex];
-		if (skill.targetMode == 0)
+		if (skill.missileCurve == 0)
 		{
 			for (int i = 0; i < result.targetCells.Length; i++)
 			{
-				target = skillLaunch.EffectTargetFormation(effectIndex).GetCharacter(result.targetCells[i]);
-				if (target != null && target.data.hp.Value > 0)
+				target = skillLaunch.EffectTargetFormation(effectIndex).GetCharacterWithPosIndex(result.targetCells[i]);
+				if (target != null && target.character.hp.Value > 0)
 				{
 					aliveHits++;
 				}
 				hitATarget(target, hitEffect);
 			}
 		}
-		else if (skill.targetMode == 1)
+		else if (skill.missileCurve == 1)
 		{
 			for (int i = 0; i < result.targetGridCells.Length; i++)
 			{
 				if (result.targetGridCells[i] != null)
 				{
-					KCell cell = KBattleController.Instance().GetCell(skillLaunch.EffectTargetFormation(effectIndex).side, result.targetGridCells[i].r, result.targetGridCells[i].c);
+					KCell cell = KBattleController.getInstance().FormationToGrid(skillLaunch.EffectTargetFormation(effectIndex).SideIndex, result.targetGridCells[i].r, result.targetGridCells[i].c);
 					// Cells outside the 3x3 grid leave target as it was, which can be the
 					// character found for an earlier cell.
 					if (cell.r >= 0 && cell.r <= 2 && cell.c >= 0 && cell.c <= 2)
 					{
-						target = skillLaunch.EffectTargetFormation(effectIndex).GetCharacter(KFormation.CellIndex(cell.r, cell.c));
+						target = skillLaunch.EffectTargetFormation(effectIndex).GetCharacterWithPosIndex(KFormation.GridToPosIndex(cell.r, cell.c));
 					}
-					if (target != null && target.data.hp.Value > 0)
+					if (target != null && target.character.hp.Value > 0)
 					{
 						aliveHits++;
 					}
@@ -125,22 +125,22 @@ public class KExplotion : UnityEngine.MonoBehaviour
 				}
 			}
 		}
-		else if (skill.targetMode == 2)
+		else if (skill.missileCurve == 2)
 		{
 			for (int i = 0; i < result.targetGridCells.Length; i++)
 			{
 				if (result.targetGridCells[i] != null)
 				{
-					KCell cell = KBattleController.Instance().GetCell(skillLaunch.EffectTargetFormation(effectIndex).side, result.targetGridCells[i].r, result.targetGridCells[i].c);
+					KCell cell = KBattleController.getInstance().FormationToGrid(skillLaunch.EffectTargetFormation(effectIndex).SideIndex, result.targetGridCells[i].r, result.targetGridCells[i].c);
 					if (cell.r >= 0 && cell.r <= 2 && cell.c >= 0 && cell.c <= 2)
 					{
-						target = skillLaunch.EffectTargetFormation(effectIndex).GetCharacter(KFormation.CellIndex(cell.r, cell.c));
+						target = skillLaunch.EffectTargetFormation(effectIndex).GetCharacterWithPosIndex(KFormation.GridToPosIndex(cell.r, cell.c));
 					}
-					if (target != null && target.data.hp.Value > 0)
+					if (target != null && target.character.hp.Value > 0)
 					{
 						// Mode 2 waits until the target stands within 1.25 units of its grid cell,
 						// polling every 0.02 s; effectIndex is never advanced in this mode.
-						float distance = UnityEngine.Vector3.Distance(target.transform.position, KBattleController.Instance().battleField.grids[cell.r, cell.c]);
+						float distance = UnityEngine.Vector3.Distance(target.transform.position, KBattleController.getInstance().stage.grids[cell.r, cell.c]);
 						if (distance <= 1.25f)
 						{
 							aliveHits++;
@@ -165,11 +165,11 @@ public class KExplotion : UnityEngine.MonoBehaviour
 		}
 		// In raid battles, when no living target was hit on side 1, the hit goes to the character
 		// at cell 8.
-		if (aliveHits == 0 && KPageFormation.battleType == KPageFormation.BattleType.raid && skillLaunch.EffectTargetFormation(effectIndex).side == 1)
+		if (aliveHits == 0 && KPageFormation.battleType == KPageFormation.BattleType.raid && skillLaunch.EffectTargetFormation(effectIndex).SideIndex == 1)
 		{
-			hitATarget(skillLaunch.EffectTargetFormation(effectIndex).GetCharacter(8), hitEffect);
+			hitATarget(skillLaunch.EffectTargetFormation(effectIndex).GetCharacterWithPosIndex(8), hitEffect);
 		}
-		if (skill.targetMode != 2)
+		if (skill.missileCurve != 2)
 		{
 			effectIndex++;
 		}
@@ -189,17 +189,17 @@ public class KExplotion : UnityEngine.MonoBehaviour
 		KDamageResult damageResult = new KDamageResult();
 		damageResult.realDmg = 0;
 		damageResult.isKill = false;
-		if (target.data.hp.MaxValue > 0)
+		if (target.character.hp.Value > 0)
 		{
 			KCharacterController source = skillLaunch.source;
 			KActiveSkill skill = skillLaunch.skill;
 			KSkillEffect effect = skill.effects[effectIndex];
 			KSkillEffectResult result = skillLaunch.results[effectIndex];
-			if (skill.canMiss && effect.targetEnemy)
+			if (skill.judgeHit && effect.opponentTarget)
 			{
 				// Only damage or debuff effects aimed at enemies can miss; everything else always
 				// hits.
-				result.hit = skill.CalcHit(effectIndex, source.data, target.data);
+				result.hit = skill.IsHit(effectIndex, source.character, target.character);
 			}
 			else
 			{
@@ -208,18 +208,18 @@ public class KExplotion : UnityEngine.MonoBehaviour
 			hit = result.hit;
 			if (hit)
 			{
-				if (effect.IsDamage())
+				if (effect.HasDamageModifier())
 				{
-					result.critical = skill.CalcCritical(effectIndex, source.data, target.data);
-					result.parried = skill.CalcParry(source.data, target.data);
-					damage = skill.CalcDamage(effectIndex, source.data, target.data, result.critical, result.parried, skillLaunch.EffectTargetFormation(effectIndex));
+					result.critical = skill.IsCritical(effectIndex, source.character, target.character);
+					result.parried = skill.IsParried(source.character, target.character);
+					damage = skill.CalcDamage(effectIndex, source.character, target.character, result.critical, result.parried, skillLaunch.EffectTargetFormation(effectIndex));
 					RecordMaxDamage(damage, source, target);
 					// The logged damage is realDmg from DamageHp, which can differ from the
 					// computed damage.
 					damageResult = target.DamageHp(skill.damageType, damage, result.critical, result.parried);
 					killed = damageResult.isKill;
 					target.PlayHitFlash();
-					if (target.data.IsStunnedBy(damage))
+					if (target.character.IsStunnedBy(damage))
 					{
 						hurtShown = true;
 						target.PlayHurt();
@@ -228,23 +228,23 @@ public class KExplotion : UnityEngine.MonoBehaviour
 					{
 						target.PlayHit();
 					}
-					target.data.AddDamageFury(damage);
+					target.character.AddFuryWithDmg(damage);
 				}
-				else if (effect.IsHeal())
+				else if (effect.HasResistModifier())
 				{
-					heal = skill.CalcHeal(effectIndex, source.data, target.data);
-					target.Heal(heal);
+					heal = skill.CalcRestore(effectIndex, source.character, target.character);
+					target.RestoreHp(heal);
 				}
 				// Skill fury is granted at most once per launch, however many targets or effects
 				// the skill has.
-				if (skill.skillType == 0 && source.data.hp.Value > 0 && !skillLaunch.sourceSkillFuryAdded)
+				if (skill.effectType == 0 && source.character.hp.Value > 0 && !skillLaunch.sourceSkillFuryAdded)
 				{
-					source.data.AddSkillFury();
+					source.character.AddFuryWithSkillLaunch();
 					skillLaunch.sourceSkillFuryAdded = true;
 				}
-				if (killed && source.data.hp.Value > 0 && source.side != target.side)
+				if (killed && source.character.hp.Value > 0 && source.side != target.side)
 				{
-					source.data.AddKillFury();
+					source.character.AddFuryWithKill();
 				}
 				// A killed target gets no buffs.
 				if (!killed && effect.buffs != null)
@@ -255,26 +255,26 @@ public class KExplotion : UnityEngine.MonoBehaviour
 					buffIds = new int[effect.buffs.Length];
 					foreach (KBuff buff in effect.buffs)
 					{
-						if (KProbability.judge(buff.probability) && target.CanAddBuff(buff))
+						if (KProbability.judge(buff.chance) && target.canAddBuff(buff))
 						{
-							target.AddBuff(buff.CreateInstance(skillLaunch));
-							if (buff.config.buffName != null)
+							target.addBuff(buff.CopyFor(skillLaunch));
+							if (buff.buffType.name != null)
 							{
-								target.view.ShowLabel(KCharacterView.HitLabelType.SkillName, KConfig.GetText(buff.config.buffName), false);
+								target.characterView.ShowLabel(KCharacterView.HitLabelType.SkillName, KConfig.Txt(buff.buffType.name), false);
 							}
 							// The hurt animation plays at most once per hit, counting the one
 							// played for a stun.
-							if (!buff.config.silent && !hurtShown)
+							if (!buff.buffType.targetFriend && !hurtShown)
 							{
 								target.PlayHurt();
 								hurtShown = true;
 							}
-							buffTypes[buffCount] = buff.config.buffType;
-							buffIds[buffCount] = buff.config.id;
+							buffTypes[buffCount] = buff.buffType.id;
+							buffIds[buffCount] = buff.buffType.id;
 							buffCount++;
 							if (UnityEngine.Debug.isDebugBuild)
 							{
-								buffLog += target.data.charId.ToString() + " got buff " + buff.config.buffName + ", ";
+								buffLog += target.character.id.ToString() + " got buff " + buff.buffType.name + ", ";
 							}
 						}
 						else
@@ -284,25 +284,25 @@ public class KExplotion : UnityEngine.MonoBehaviour
 						}
 					}
 				}
-				initHitEffect(target, hitEffect, result.critical, skill.soundId);
+				initHitEffect(target, hitEffect, result.critical, skill.hitSkillId);
 			}
-			else if (effect.IsDamage())
+			else if (effect.HasDamageModifier())
 			{
 				// A miss still goes through DamageHp with 0 damage.
 				damageResult = target.DamageHp(skill.damageType, 0, false, false);
 			}
 			// Effect type in the log: 0 damage, 1 heal, 2 other.
-			if (effect.IsDamage())
+			if (effect.HasDamageModifier())
 			{
-				WriteEffectLog(result, target.data.charId, hit, result.critical, damageResult.realDmg, buffTypes, target.data.hp.Value, target.data.fury.Value, source.data.charId, source.data.fury.Value, 0, buffIds);
+				WriteEffectLog(result, target.character.id, hit, result.critical, damageResult.realDmg, buffTypes, target.character.hp.Value, target.character.fury.Value, source.character.id, source.character.fury.Value, 0, buffIds);
 			}
-			else if (effect.IsHeal())
+			else if (effect.HasResistModifier())
 			{
-				WriteEffectLog(result, target.data.charId, hit, result.critical, heal, buffTypes, target.data.hp.Value, target.data.fury.Value, source.data.charId, source.data.fury.Value, 1, buffIds);
+				WriteEffectLog(result, target.character.id, hit, result.critical, heal, buffTypes, target.character.hp.Value, target.character.fury.Value, source.character.id, source.character.fury.Value, 1, buffIds);
 			}
 			else
 			{
-				WriteEffectLog(result, target.data.charId, hit, result.critical, heal, buffTypes, target.data.hp.Value, target.data.fury.Value, source.data.charId, source.data.fury.Value, 2, buffIds);
+				WriteEffectLog(result, target.character.id, hit, result.critical, heal, buffTypes, target.character.hp.Value, target.character.fury.Value, source.character.id, source.character.fury.Value, 2, buffIds);
 			}
 			if (UnityEngine.Debug.isDebugBuild)
 			{
@@ -317,7 +317,7 @@ public class KExplotion : UnityEngine.MonoBehaviour
 				{
 					hitText = "MISS ";
 				}
-				battleLog += "[E" + effectIndex.ToString() + "]" + hitText + target.data.charId.ToString() + ", " + damageText + ", " + buffLog + ". ";
+				battleLog += "[E" + effectIndex.ToString() + "]" + hitText + target.character.id.ToString() + ", " + damageText + ", " + buffLog + ". ";
 			}
 		}
 		return hit;
@@ -338,16 +338,16 @@ public class KExplotion : UnityEngine.MonoBehaviour
 			{
 				if (buffs != null)
 				{
-					log.results[i] = new KLogSingleResultData(result.targetCells[i], targetId, hit, critical, value, buffs.Length, targetHp, targetFury, sourceId, sourceFury, effectType, skillLaunch.skill.skillId, isUltimate);
+					log.results[i] = new KLogSingleResultData(result.targetCells[i], targetId, hit, critical, value, buffs.Length, targetHp, targetFury, sourceId, sourceFury, effectType, skillLaunch.skill.id, isUltimate);
 					log.results[i].buffs = buffs;
 					log.results[i].buffId = buffIds;
 				}
 				else
 				{
-					log.results[i] = new KLogSingleResultData(result.targetCells[i], targetId, hit, critical, value, 0, targetHp, targetFury, sourceId, sourceFury, effectType, skillLaunch.skill.skillId, isUltimate);
+					log.results[i] = new KLogSingleResultData(result.targetCells[i], targetId, hit, critical, value, 0, targetHp, targetFury, sourceId, sourceFury, effectType, skillLaunch.skill.id, isUltimate);
 				}
 			}
-			KBattleController.Instance().battleLogger.WriteLog(log);
+			KBattleController.getInstance().battleLog.WriteLog(log);
 		}
 	}
 
@@ -412,14 +412,14 @@ public class KExplotion : UnityEngine.MonoBehaviour
 			}
 			else
 			{
-				source.audio.clip = KBattleController.Instance().battleView.generalHitSound;
+				source.audio.clip = KBattleController.getInstance().battleView.generalHitSound;
 				source.Play();
 			}
 			if (critical)
 			{
 				// The critical sound plays on a new, separate GameObject.
 				UnityEngine.AudioSource criticalSource = new UnityEngine.GameObject().AddComponent<UnityEngine.AudioSource>();
-				criticalSource.audio.clip = KBattleController.Instance().battleView.criticalSkillSound;
+				criticalSource.audio.clip = KBattleController.getInstance().battleView.criticalSkillSound;
 				criticalSource.Play();
 			}
 		}
@@ -427,29 +427,29 @@ public class KExplotion : UnityEngine.MonoBehaviour
 
 	public void RecordMaxDamage(int damage, KCharacterController source, KCharacterController target)
 	{
-		KBattleController battle = KBattleController.Instance();
+		KBattleController battle = KBattleController.getInstance();
 		// Only side 0 records are kept: best dealt damage, split into ultimate and normal skills,
 		// and worst damage taken.
 		if (source.side == 0)
 		{
 			if (isUltimate)
 			{
-				if (damage > battle.maxUltimateDamage)
+				if (damage > battle.maxDamage1)
 				{
-					battle.maxUltimateDamage = damage;
-					battle.maxUltimateDamageCharId = source.data.charId;
+					battle.maxDamage1 = damage;
+					battle.maxDamageHero1 = source.character.id;
 				}
 			}
-			else if (damage > battle.maxSkillDamage)
+			else if (damage > battle.maxDamage2)
 			{
-				battle.maxSkillDamage = damage;
-				battle.maxSkillDamageCharId = source.data.charId;
+				battle.maxDamage2 = damage;
+				battle.maxDamageHero2 = source.character.id;
 			}
 		}
-		if (target.side == 0 && damage > battle.maxTakenDamage)
+		if (target.side == 0 && damage > battle.maxDamage3)
 		{
-			battle.maxTakenDamage = damage;
-			battle.maxTakenDamageCharId = target.data.charId;
+			battle.maxDamage3 = damage;
+			battle.maxDamageHero3 = target.character.id;
 		}
 	}
 }

@@ -4,6 +4,9 @@ using UnityEngine;
 
 public class KFormation
 {
+	// 阵型类型, 即阵型的id (KPageFormation.fId)
+	public enum FormationType { kAttack = 100, kPVPAttack, kDiscovery, kGuildDiscovery }
+
 	/// <summary>
 	/// The grid is square: ColCount is used for both dimensions, and RowCount is never read here.
 	/// </summary>
@@ -25,6 +28,10 @@ public class KFormation
 	/// this dictionary without checking first.
 	/// </summary>
 	public Dictionary<int, KCharacterController> IdCharacterDict;
+
+	public int formationId;
+	public int type;
+	public int helperId;
 
 	public KFormation(int isPlayer)
 	{
@@ -56,9 +63,9 @@ public class KFormation
 				col = Grids [index, row]; 
 				if (col != 0) {
 					KCharacterController characterController = IdCharacterDict [col]; 
-					if (characterController != null && characterController.ࢵ.ࡔ.eil > 0) {
+					if (characterController != null && characterController.character.hp.IntValue > 0) {
 						isEmptyCharacter = false;
-						posIndex = characterController.ࢵ.aix;
+						posIndex = characterController.character.posx;
 						break;
 					}
 				}
@@ -79,6 +86,21 @@ public class KFormation
 		return result;
 	}
 
+	public int GetRandomColumn()
+	{
+		return Random.Range(0, ColCount);
+	}
+
+	public static bool IsDiscoveryCategory(int type)
+	{
+		return type == (int)FormationType.kDiscovery;
+	}
+
+	public static bool IsGuildDiscoveryCategory(int type)
+	{
+		return type == (int)FormationType.kGuildDiscovery;
+	}
+
 	/// <summary>
 	/// Returns the rank of the rearmost living character, scanning upward from rank 0. It returns 0
 	/// both when rank 0 is occupied and when nobody is alive.
@@ -91,7 +113,7 @@ public class KFormation
 			for (int index = 0; index < ColCount; index++) {
 				if (Grids [index, row] != 0) {
 					KCharacterController characterController = IdCharacterDict [Grids [index, row]]; 
-					if (characterController != null && characterController.ࢵ.ࡔ.eil > 0) {
+					if (characterController != null && characterController.character.hp.IntValue > 0) {
 						isEmptyCharacter = false;
 						backIndex = row;
 						break;
@@ -124,7 +146,7 @@ public class KFormation
 		bool isAllDie = true;
 		foreach (var kv in IdCharacterDict) {
 
-			if (kv.Value.ࢵ.ࡔ.eik > 0) {
+			if (kv.Value.character.hp.Value > 0) {
 				isAllDie = false;
 				break;
 			}
@@ -137,7 +159,7 @@ public class KFormation
 		int restNum = 0;
 		foreach (var kv in IdCharacterDict) {
 			
-			if (kv.Value.ࢵ.ࡔ.eik <= 0) {
+			if (kv.Value.character.hp.Value <= 0) {
 				restNum++;
 			}
 		}
@@ -149,7 +171,7 @@ public class KFormation
 		int hitNum = 0;
 		foreach (var kv in IdCharacterDict) {
 			
-			if (kv.Value.ࢵ.ࡔ.eik > 0) {
+			if (kv.Value.character.hp.Value > 0) {
 				hitNum++;
 			}
 		}
@@ -165,7 +187,7 @@ public class KFormation
 		KCharacterController[] targets = new KCharacterController[ColCount];
 		for (int row = 0; row < ColCount; row++) {
 			int targetId = Grids [row, posIndex];
-			if (targetId!=0 && IdCharacterDict [targetId].ࢵ.ࡔ.eil > 0) {
+			if (targetId!=0 && IdCharacterDict [targetId].character.hp.IntValue > 0) {
 				targets [row] = IdCharacterDict [targetId];
 			}
 		}
@@ -195,7 +217,7 @@ public class KFormation
 
 		int index = 0;
 		foreach (var kv in IdCharacterDict) {
-			if (index < 9 && kv.Value.ࢵ.ࡔ.eil > 0) {
+			if (index < 9 && kv.Value.character.hp.IntValue > 0) {
 				targetsAll [index] = kv.Value;
 				index++;
 			}
@@ -230,7 +252,7 @@ public class KFormation
 	{
 		KCharacterController[] targets = new KCharacterController[ColCount];
 		for (int colIndex = 0; colIndex < ColCount; colIndex++) {
-			if (Grids [row, colIndex] != 0 && IdCharacterDict[Grids [row, colIndex]].ࢵ.ࡔ.eil > 0 ) {
+			if (Grids [row, colIndex] != 0 && IdCharacterDict[Grids [row, colIndex]].character.hp.IntValue > 0 ) {
 				targets [colIndex] = IdCharacterDict [Grids [row, colIndex]];
 			}
 		}
@@ -262,9 +284,9 @@ public class KFormation
 				targetId = Grids [index, row];
 				if (targetId > 0) {
 					KCharacterController targetController = IdCharacterDict [targetId];
-					if (targetController != null && targetController.ࢵ.ࡔ.eil > 0) {
+					if (targetController != null && targetController.character.hp.IntValue > 0) {
 
-						posIndex = targetController.ࢵ.aix;
+						posIndex = targetController.character.posx;
 						return posIndex;
 					}
 				}
@@ -328,7 +350,7 @@ public class KFormation
 	{
 		int row;
 		int n = 2;
-		if (!characterData.akm()){
+		if (!characterData.isAttackType()){
 			n = 1; 
 		}
 		 
@@ -342,7 +364,7 @@ public class KFormation
 				}
 				row = Grids[col1, col];
 				if (row == 0) {
-					Grids [col1,col] = characterData.ahs;
+					Grids [col1,col] = characterData.id;
 					return new int[2]{col1,col};
 
 				}
@@ -374,8 +396,8 @@ public class KFormation
 		for (int col = 2; col >= 0; col--) {
 			for (int row = 0; row < 3; row++) {
 				charactorId = Grids [row, col];
-				if (charactorId > 0 && KPlayer.ࢫ().dxs.ContainsKey(charactorId)) {
-					ids.Add (KPlayer.ࢫ().dxs [charactorId].ࢵ);
+				if (charactorId > 0 && KPlayer.Instance().heroes.ContainsKey(charactorId)) {
+					ids.Add (KPlayer.Instance().heroes [charactorId].ࢵ);
 				}
 			}
         }
@@ -460,7 +482,7 @@ public class KFormation
 		// Throws if posIndex is outside 1–9, because PosIndexToRowCol then returns null.
 		int[] rowCol = PosIndexToRowCol(posIndex);
 		rowCol = FormationPosToGridPos(rowCol[0], rowCol[1]);
-		return KBattleController.ࢺ().ࢯ.grids[rowCol[0], rowCol[1]];
+		return KBattleController.getInstance().stage.grids[rowCol[0], rowCol[1]];
 	}
 
 	//通过index找到character
@@ -471,7 +493,7 @@ public class KFormation
 		if (rowCol != null && Grids [rowCol [0], rowCol [1]] != 0 && IdCharacterDict.ContainsKey(Grids [rowCol [0], rowCol [1]])) {
 			KCharacterController character = IdCharacterDict [Grids [rowCol [0], rowCol [1]]];
 
-			if (character.ࢵ.ࡔ.eil > 0) {
+			if (character.character.hp.IntValue > 0) {
 				return character;
 			}
 		}
@@ -487,8 +509,8 @@ public class KFormation
 				if (Grids [row, col] != 0) {
 					int id = Grids [row, col];
 					// Every id in the grid must exist in dxs, or the indexer throws.
-					KCharacter characterData = KPlayer.ࢫ().dxs [id];
-					formationPower [id.ToString()] = characterData.eiq;
+					KCharacter characterData = KPlayer.Instance().heroes [id];
+					formationPower [id.ToString()] = characterData._heroPower;
 				}
 			}
 		}
@@ -515,7 +537,7 @@ public class KFormation
 				if (charactorId != 0) {
 					characterController = IdCharacterDict [charactorId];
 					if (characterController != null) {
-						if (characterController.ࢵ.ࡔ.eik > 0) {
+						if (characterController.character.hp.Value > 0) {
 							isAlive = true;
 							break;
 						}
@@ -530,7 +552,7 @@ public class KFormation
 	public void RemoveAllBuffs()
 	{
 		foreach (var controller in IdCharacterDict) {
-			controller.Value.aoc();
+			controller.Value.ClearAllBuffs();
 		}
 	}
 

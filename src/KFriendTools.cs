@@ -85,7 +85,7 @@ public class KFriendTools : MonoBehaviour
 	public static int GetMaxFriendCount()
 	{
 		int lvLimit = KPlayer.Instance().level;
-		int vip = KPlayer.Instance().vip;
+		int vip = KPlayer.Instance().vipLv;
 
 		// Level is clamped to the range 10..50 before the VIP bonus of two slots per VIP level is
 		// added. For example, level 5 with VIP 3 gives min(max(5,10),50) + 6 = 16, and level 60
@@ -416,7 +416,7 @@ public class KFriendTools : MonoBehaviour
 		// accepted.
 		if (rs.code == 200)
 		{
-			KMainUI.CreateFloatMsg(KConfig.Get("ui_friend_24"));
+			KMainUI.CreateFloatMsg(KConfig.Txt("ui_friend_24"));
 		}
 	}
 
@@ -455,7 +455,7 @@ public class KFriendTools : MonoBehaviour
 				_acceptFriendIds.Remove(friendId);
 			}
 			UpdatePageFriendList();
-			KMainUI.CreateFloatMsg(KConfig.Get("ui_friend_21"));
+			KMainUI.CreateFloatMsg(KConfig.Txt("ui_friend_21"));
 		}
 	}
 	
@@ -493,19 +493,19 @@ public class KFriendTools : MonoBehaviour
 			_deleteApplyIds.Add(friendId);
 			SetApplyCount(GetApplyCount() - 1);
 			UpdatePageFriendList();
-			KMainUI.CreateFloatMsg(KConfig.Get("ui_friend_22"));
+			KMainUI.CreateFloatMsg(KConfig.Txt("ui_friend_22"));
 		}
 		else if (rs.code == 10000)
 		{
-			KMainUI.CreateFloatMsg(KConfig.Get("ui_friend_30"));
+			KMainUI.CreateFloatMsg(KConfig.Txt("ui_friend_30"));
 		}
         else if (rs.code == 10003)
         {
-            KMainUI.CreateFloatMsg(KConfig.Get("ui_friend_32"));
+            KMainUI.CreateFloatMsg(KConfig.Txt("ui_friend_32"));
         }
         else if (rs.code == 10002)
         {
-            KMainUI.CreateFloatMsg(KConfig.Get("ui_friend_31"));
+            KMainUI.CreateFloatMsg(KConfig.Txt("ui_friend_31"));
         } 
 	}
 
@@ -533,7 +533,7 @@ public class KFriendTools : MonoBehaviour
 			_deleteApplyIds.Add(friendId);
 			SetApplyCount(GetApplyCount() - 1);
 			UpdatePageFriendList();
-			KMainUI.CreateFloatMsg(KConfig.Get("ui_friend_23"));
+			KMainUI.CreateFloatMsg(KConfig.Txt("ui_friend_23"));
 		}
 	}
 
@@ -1073,7 +1073,7 @@ public class KFriendTools : MonoBehaviour
 		}
 		else if(rs.code == 4000)
 		{
-            KPopupMessage.Create(string.Empty, KConfig.Get("ui_friend_19"));
+            KPopupMessage.Create(string.Empty, KConfig.Txt("ui_friend_19"));
 		}
 	}
 

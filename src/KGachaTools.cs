@@ -463,12 +463,12 @@ public class KGachaTools : MonoBehaviour {
 				int soulCount = KPersist.AsInt(rs.data["soul"]);
 				// The server's totals replace local balances rather than being subtracted from
 				// them.
-				KPlayer.Main().mPlayerSoul = soulCount;
+				KPlayer.Instance().soul = soulCount;
 			}
 
 			if (KPersist.ContainsKey(rs.data,"gold")) {
 				long goldCount = KPersist.AsLong(rs.data["gold"]);
-				KPlayer.Main().mPlayerGold = goldCount;
+				KPlayer.Instance().gold = goldCount;
 			}
 
 
@@ -530,12 +530,12 @@ public class KGachaTools : MonoBehaviour {
 			
 			if (KPersist.ContainsKey(rs.data,"soul")) {
 				int soulCount = KPersist.AsInt(rs.data["soul"]);
-				KPlayer.Main().mPlayerSoul = soulCount;
+				KPlayer.Instance().soul = soulCount;
 			}
 			
 			if (KPersist.ContainsKey(rs.data,"gold")) {
 				long goldCount = KPersist.AsLong(rs.data["gold"]);
-				KPlayer.Main().mPlayerGold = goldCount;
+				KPlayer.Instance().gold = goldCount;
 			}
 			
 			DoCallBack(rs.data, obj, func);

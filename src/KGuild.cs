@@ -168,14 +168,14 @@ public class KGuild
 
         player.guildId = KPersist.ContainsKey(json, "guildId") ? KPersist.AsInt(json["guildId"]) : 0;
         player.guildPosition = KPersist.ContainsKey(json, "privileges") ? KPersist.AsInt(json["privileges"]) : 0;
-        player.guildHonor = KPersist.AsInt(json["honor"]);
-        player.lastGuildCountributeTime = KPersist.AsInt(json["lastContributeTime"]);
-        player.dayGuildCountributeTimes = KPersist.AsLong(json["todayContributeCount"]);
-        player.lastGuildTaskFinishTime = KPersist.AsInt(json["lastFinishTaskTime"])+2; // 这里加2秒是为了要让客户端判断刷新的时候漏过这两秒
+        player.honorPoint = KPersist.AsInt(json["honor"]);
+        player.resetSerialTime = KPersist.AsInt(json["lastContributeTime"]);
+        player.serialCount = KPersist.AsLong(json["todayContributeCount"]);
+        player.guildTaskStartTime = KPersist.AsInt(json["lastFinishTaskTime"])+2; // 这里加2秒是为了要让客户端判断刷新的时候漏过这两秒
 
         if (KPersist.ContainsKey(json, "currentTask"))
         {
-            player.guildTaskCurrent = KPersist.AsInt(json["currentTask"]);
+            player.guildTaskType = KPersist.AsInt(json["currentTask"]);
         }
         if (KPersist.ContainsKey(json, "currentTaskGrade"))
         {
@@ -183,20 +183,20 @@ public class KGuild
         }
         if (KPersist.ContainsKey(json, "currentTaskParams") && json["currentTaskParams"] != null && json["currentTaskParams"].IsString && json["currentTaskParams"].ToString() != "null")
         {
-            player.guildTaskValues = KPersist.ToObject(json["currentTaskParams"].ToString());
+            player.guildTaskCondition = KPersist.ToObject(json["currentTaskParams"].ToString());
         }
         if (KPersist.ContainsKey(json, "currentTaskSt"))
         {
-            player.guildTaskCollect = KPersist.AsInt(json["currentTaskSt"]);
+            player.guildTaskProgress = KPersist.AsInt(json["currentTaskSt"]);
         }
         if (KPersist.ContainsKey(json, "currentTaskStatus"))
         {
             player.guildTaskStatus = KPersist.AsInt(json["currentTaskStatus"]);
         }
-        player.lastClearCDTime = KPersist.AsInt(json["lastClearCDTime"]);
-        player.todayClearCDCount = KPersist.AsInt(json["todayClearCDCount"]);
-        player.lastGuildTaskRefreshTime = KPersist.AsInt(json["lastTaskRefreshTime"]);
-        player.todayGuildTaskRefreshCount = KPersist.AsInt(json["todayTaskRefreshCount"]);
+        player.resetDiscountTime = KPersist.AsInt(json["lastClearCDTime"]);
+        player.discountCount = KPersist.AsInt(json["todayClearCDCount"]);
+        player.resetCollectTime = KPersist.AsInt(json["lastTaskRefreshTime"]);
+        player.collectCount = KPersist.AsInt(json["todayTaskRefreshCount"]);
         player.guildLastBlessTime = KPersist.AsInt(json["lastBlessTime"]);
         player.lastGetOutTime = KPersist.AsInt(json["lastGetOutTime"]);
     }
@@ -206,13 +206,13 @@ public class KGuild
         switch (role)
         {
             case 1:
-                return KConfig.GetText("guilPos_1");
+                return KConfig.Txt("guilPos_1");
             case 2:
-                return KConfig.GetText("guilPos_2");
+                return KConfig.Txt("guilPos_2");
             case 3:
-                return KConfig.GetText("guilPos_3");
+                return KConfig.Txt("guilPos_3");
             case 4:
-                return KConfig.GetText("guilPos_4");
+                return KConfig.Txt("guilPos_4");
 
             default:
                 return string.Empty;
@@ -241,7 +241,7 @@ public class KGuild
 
             if (value > _lv)
             {
-                KPlayer.Instance().updataGuildBuff(value);
+                KPlayer.Instance().UpdateGuildLvBuff(value);
             }
             _lv = value;
         }
@@ -306,7 +306,7 @@ public class KGuild
 
         if (KPersist.ContainsKey(rs.data, "nextDayTime"))
         {
-            KPlayer.Instance().todayEndTime = KPersist.AsInt(rs.data["nextDayTime"]);
+            KPlayer.Instance().lastRefreshTime = KPersist.AsInt(rs.data["nextDayTime"]);
         }
 
 
@@ -334,7 +334,7 @@ public class KGuild
             }
 
             if (isInit || id != guildId) {
-                KPlayer.Instance().updataGuildBuff(guildLv);
+                KPlayer.Instance().UpdateGuildLvBuff(guildLv);
             }
         } else if (id != 0) {
             KPlayer.Instance().guild = null;
@@ -351,8 +351,8 @@ public class KGuild
 
     public static void RemoveGuildBuff()
     {
-        KPlayer.Instance().currentattribute_eatingBuff = null;
-        KPlayer.Instance().currentseasoning_attributeEffectDic = null;
+        KPlayer.Instance().guildBuffs = null;
+        KPlayer.Instance().guildLvBuffs = null;
     }
 
 
@@ -415,12 +415,12 @@ public class KGuild
 
     public static int RefreshTaskGold()
     {
-        return (int)Math.Pow((int)(1 + KPlayer.Instance().guildGoldTaskGrade / 3.0f), 1.5) * 100;
+        return (int)Math.Pow((int)(1 + KPlayer.Instance().collectDays / 3.0f), 1.5) * 100;
     }
 
     public static int RefreshTaskSoul()
     {
-        return (int)Math.Pow((int)(1 + KPlayer.Instance().guildSoulTaskGrade / 3.0f), 1.3) * 20;
+        return (int)Math.Pow((int)(1 + KPlayer.Instance().discountDays / 3.0f), 1.3) * 20;
     }
 
     public static string RequirementsString(int thresholdLv)
@@ -428,11 +428,11 @@ public class KGuild
         string result = null;
         if (thresholdLv == 0)
         {
-            result = KConfig.GetText("ui_guild_26") + "\n" + KConfig.GetText("ui_guild_24");
+            result = KConfig.Txt("ui_guild_26") + "\n" + KConfig.Txt("ui_guild_24");
         }
         else
         {
-            result = KConfig.GetText("ui_guild_26") + "\n" + string.Format(KConfig.GetText("ui_guild_28"), thresholdLv);
+            result = KConfig.Txt("ui_guild_26") + "\n" + string.Format(KConfig.Txt("ui_guild_28"), thresholdLv);
         }
         return result;
     }
@@ -447,14 +447,14 @@ public class KGuild
         if (personNumber < guildBattle.joinNeedMemberCount)
         {
             if (floatMsg) {
-                KMainUI.CreateFloatMsg(string.Format(KConfig.GetText("ui_guildbt_28"), guildBattle.joinNeedMemberCount), 0, 0, 0);
+                KMainUI.CreateFloatMsg(string.Format(KConfig.Txt("ui_guildbt_28"), guildBattle.joinNeedMemberCount), 0, 0, 0);
             }
             return false;
         }
         if (!KGuild.PlayerHaveAuthority(KGuild.Authority.SignInBattle))
         {
             if (floatMsg) {
-                KMainUI.CreateFloatMsg(KConfig.GetText("ui_guild_21"), 0, 0, 0);
+                KMainUI.CreateFloatMsg(KConfig.Txt("ui_guild_21"), 0, 0, 0);
             }
             return false;
         }

@@ -5,6 +5,17 @@ using LitJson;
 
 public class KGuildBattle
 {
+    /// <summary>
+    /// Values of statusType: 0 (join) and 4 (execute) show the live battle, 3 (schedule) the fixed
+    /// formations before it.
+    /// </summary>
+    public static class GBStatus
+    {
+        public const int join = 0;
+        public const int schedule = 3;
+        public const int execute = 4;
+    }
+
     // 站位起始id
     public const int FormationStartId = 301;
 
@@ -270,7 +281,7 @@ public class KGuildBattle
     /// </summary>
     public void BattleInfoToDict(Dictionary<int, Dictionary<int, JsonData>> dic, JsonData data, ref int guildId1, ref int guildId2)
     {
-        int myGuildId = KPlayer.Instance().guildInfo.id;
+        int myGuildId = KPlayer.Instance().guild.id;
         for (int i = 0; i < data.Count; i++)
         {
             int nowLoop = KPersist.AsInt(data[i]["loopId"]);
@@ -422,17 +433,17 @@ public class KGuildBattle
 
         bool replayWin = true;
         bool isMine = false;
-        if (KPersist.AsInt(liveData[liveLoop][liveLine]["playerId1"]) == KPlayer.Instance().playerId)
+        if (KPersist.AsInt(liveData[liveLoop][liveLine]["playerId1"]) == KPlayer.Instance().id)
         {
             isMine = true;
-            if (KPersist.AsInt(liveData[liveLoop][liveLine]["winnerGuildId"]) != KPlayer.Instance().guildInfo.id)
+            if (KPersist.AsInt(liveData[liveLoop][liveLine]["winnerGuildId"]) != KPlayer.Instance().guild.id)
             {
                 replayWin = false;
             }
         }
         // When the viewer's guild is side 1 of this match, any battle its guild lost is shown as a
         // loss, even if the viewer did not fight it.
-        if (liveGuildId1 == KPlayer.Instance().guildInfo.id && KPersist.AsInt(liveData[liveLoop][liveLine]["winnerGuildId"]) != KPlayer.Instance().guildInfo.id)
+        if (liveGuildId1 == KPlayer.Instance().guild.id && KPersist.AsInt(liveData[liveLoop][liveLine]["winnerGuildId"]) != KPlayer.Instance().guild.id)
         {
             replayWin = false;
         }
@@ -1133,10 +1144,10 @@ public class KGuildBattle
     {
         // Only the viewer's own guild, outside its final round, is saved to local config; anything
         // else goes to finalStatus in memory, with -1 meaning watched to the end.
-        if (this.liveGuildId1 == KPlayer.Instance().guildInfo.id && this.liveFinalMatchRoundId != this.liveRound)
+        if (this.liveGuildId1 == KPlayer.Instance().guild.id && this.liveFinalMatchRoundId != this.liveRound)
         {
             KLocalConfig config = KLocalConfig.Instance();
-            config.guildBattleGuildId = KPlayer.Instance().guildInfo.id;
+            config.guildBattleGuildId = KPlayer.Instance().guild.id;
             config.guildBattleId = this.scheduleId;
             this.liveRoundFinished = config.currentRoundFinished = finished;
             config.guildBattleLoop = liveLoop;
@@ -1194,7 +1205,7 @@ public class KGuildBattle
         }
         if (KPersist.AsInt(this.rewardInfo["status"]) == 0)
         {
-            return KPlayer.Instance().guildLevel <= 2 ? 3 : 2;
+            return KPlayer.Instance().guild.lv <= 2 ? 3 : 2;
         }
         else
         {
@@ -1213,13 +1224,13 @@ public class KGuildBattle
         {
             if (rs.code == 31014)
             {
-                KMainUI.CreateFloatMsg(KConfig.ari("ui_guildbt_113"), 0, 0, 0);
+                KMainUI.CreateFloatMsg(KConfig.Txt("ui_guildbt_113"), 0, 0, 0);
             }
             yield break;
         }
         if (KPersist.ContainsKey(rs.data, "curGuildGold"))
         {
-            KPlayer.Instance().guildInfo.gold = KPersist.AsInt(rs.data["curGuildGold"]);
+            KPlayer.Instance().guild.gold = KPersist.AsInt(rs.data["curGuildGold"]);
         }
         // After a successful claim the reward is marked claimed locally with the returned bonus
         // list, so RewardStatus gives 1 without another status request.

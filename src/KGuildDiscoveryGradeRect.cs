@@ -22,8 +22,8 @@ public class KGuildDiscoveryGradeRect : MonoBehaviour
 	public void UpdateWithGrade (int g)
 	{
 		grade = g;
-		gradeLabel.text = string.Format(KConfig.Get ("ui_discovery_44"), KGuildDiscoveryTools.GetNameForGrade (g));
-		desLabel.text = KConfig.Get ("ui_guildMaze_des" + g.ToString ());
+		gradeLabel.text = string.Format(KConfig.Txt ("ui_discovery_44"), KGuildDiscoveryTools.GetNameForGrade (g));
+		desLabel.text = KConfig.Txt ("ui_guildMaze_des" + g.ToString ());
 		int cost = KGuildDiscoveryTools.GetCostForGrade (g);
 		costLabel.text = "-" + cost.ToString ();
 
@@ -34,7 +34,7 @@ public class KGuildDiscoveryGradeRect : MonoBehaviour
 			// frame.
 			Update ();
 			statusLabel.gameObject.SetActive (true);
-			statusLabel.text = KConfig.Get ("ui_discovery_45");
+			statusLabel.text = KConfig.Txt ("ui_discovery_45");
 			rewardLabel.gameObject.SetActive (true);
 			rewardSprite.gameObject.SetActive (false);
 		} else {
@@ -107,7 +107,7 @@ public class KGuildDiscoveryGradeRect : MonoBehaviour
 
 		bool isClearAll = (clearCount >= childCount - boxCount);
 		if (isClearAll) {
-			statusLabel.text = KConfig.Get ("CLEAR");
+			statusLabel.text = KConfig.Txt ("CLEAR");
 		}
 	}
 
@@ -151,10 +151,10 @@ public class KGuildDiscoveryGradeRect : MonoBehaviour
 				}else{
 					str = string.Format ("{0:D0}:{1:D2}:{2:D2}", hour, minute, sencond);
 				}
-				leftTimeLabel.text = string.Format (KConfig.Get ("ui_discovery_52"),str);
+				leftTimeLabel.text = string.Format (KConfig.Txt ("ui_discovery_52"),str);
 			}
 			else{
-				leftTimeLabel.text = KConfig.Get ("ui_discovery_85");
+				leftTimeLabel.text = KConfig.Txt ("ui_discovery_85");
 				// Once expired the row is disabled and its status hidden, which repeats every
 				// frame while the timer label stays active.
 				GetComponent<UIButton> ().isEnabled = false;

@@ -257,7 +257,7 @@ public class KGuildDiscoveryTools : MonoBehaviour {
 	}
 
 	public static string GetNameForGrade(int grade){
-		return KConfig.GetText("ui_guildMaze_grade" + grade);
+		return KConfig.Txt("ui_guildMaze_grade" + grade);
 	}
 
 	/// <summary>
@@ -311,7 +311,7 @@ public class KGuildDiscoveryTools : MonoBehaviour {
 			}
 			else{
 				// A receiver id of 0 means no assigned receiver, so it must not match.
-				if((dNode.guildBoxReceiverId != 0) && (dNode.guildBoxReceiverId == KPlayer.Instance().playerId)){
+				if((dNode.guildBoxReceiverId != 0) && (dNode.guildBoxReceiverId == KPlayer.Instance().id)){
 					return true;
 				}
 				else if(CheckHasJoinNode(nId)){
@@ -505,7 +505,7 @@ public class KGuildDiscoveryTools : MonoBehaviour {
 	/// </summary>
 	public static bool CheckHeroIdDead(int heroId){
 		if(guildHeroConsumeHp.ContainsKey(heroId)){
-			int consumeHp = guildHeroConsumeHp[heroId].value;
+			int consumeHp = guildHeroConsumeHp[heroId].Value;
 			if(consumeHp < 0){
 				if(consumeHp == -1){
 					return true;
@@ -611,7 +611,7 @@ public class KGuildDiscoveryTools : MonoBehaviour {
 	}
 
 	public static void GuildDiscoveryIsNotOpenCallback(){
-		KPopupMessage.Create(string.Empty, KConfig.GetText("ui_discovery_85"), false, ShareTools(), "DoGuildDiscoveryIsNotOpenCallback", null);
+		KPopupMessage.Create(string.Empty, KConfig.Txt("ui_discovery_85"), false, ShareTools(), "DoGuildDiscoveryIsNotOpenCallback", null);
 	}
 
 	/// <summary>
@@ -636,14 +636,14 @@ public class KGuildDiscoveryTools : MonoBehaviour {
 				int heroId = heroInUse[nodeId][i];
 				// heroes must contain every id in heroInUse, or the indexer throws.
 				KCharacter ka = KPlayer.Instance().heroes[heroId];
-				int birthHP = ka.GetMaxHp();
+				int birthHP = ka.GetMaxHpWithBuffs();
 				if(guildHeroCurrentHp.ContainsKey(heroId)){
-					birthHP = guildHeroCurrentHp[heroId].value;
+					birthHP = guildHeroCurrentHp[heroId].Value;
 				}
 
 				int heHP = 0;
 				if(guildHeroConsumeHp.ContainsKey(heroId)){
-					heHP = guildHeroConsumeHp[heroId].value;
+					heHP = guildHeroConsumeHp[heroId].Value;
 				}
 
 				cHp[heroId.ToString()] = 0;
@@ -905,17 +905,17 @@ public class KGuildDiscoveryTools : MonoBehaviour {
 		}
 		else if(rs.code == 29017){
 			KPopupGuildDiscoveryQuest.HeroSlotNotEnoughCallback();
-			KMainUI.CreateFloatMsg(KConfig.GetText("ui_discovery_86"),0 , 0, 0);
+			KMainUI.CreateFloatMsg(KConfig.Txt("ui_discovery_86"),0 , 0, 0);
 
 		}
 		else if(rs.code == 29007){
 			KPopupGuildDiscoveryQuest.HeroSlotNotEnoughCallback();
-			KMainUI.CreateFloatMsg(KConfig.GetText("ui_discovery_86"),0 , 0, 0);
+			KMainUI.CreateFloatMsg(KConfig.Txt("ui_discovery_86"),0 , 0, 0);
 
 		}
 		else if(rs.code == 29006){
 			KPopupGuildDiscoveryQuest.HeroSlotNotEnoughCallback();
-			KMainUI.CreateFloatMsg(KConfig.GetText("ui_discovery_86"),0 , 0, 0);
+			KMainUI.CreateFloatMsg(KConfig.Txt("ui_discovery_86"),0 , 0, 0);
 		}
 	}
 				
@@ -1000,7 +1000,7 @@ public class KGuildDiscoveryTools : MonoBehaviour {
 					else{
 						int oldCHP = 0;
 						if(guildHeroConsumeHp.ContainsKey(heroId)){
-							oldCHP = guildHeroConsumeHp[heroId].value;
+							oldCHP = guildHeroConsumeHp[heroId].Value;
 						}
 						guildHeroConsumeHp[heroId] = new KEInt(oldCHP + curCHP);
 					}
@@ -1046,7 +1046,7 @@ public class KGuildDiscoveryTools : MonoBehaviour {
 					else{
 						int oldCHP = 0;
 						if(nodeEmCHP.ContainsKey(heroId)){
-							oldCHP = nodeEmCHP[heroId].value;
+							oldCHP = nodeEmCHP[heroId].Value;
 						}
 						nodeEmCHP[heroId] = new KEInt(oldCHP + curCHP);
 					}
@@ -1095,7 +1095,7 @@ public class KGuildDiscoveryTools : MonoBehaviour {
 				yield break;
 			}
 			else{
-				KPopupMessage.Create(string.Empty, KConfig.GetText("ui_discovery_40"), false);
+				KPopupMessage.Create(string.Empty, KConfig.Txt("ui_discovery_40"), false);
 			}
 
 		}
@@ -1161,16 +1161,16 @@ public class KGuildDiscoveryTools : MonoBehaviour {
 			DoCallBack(rs.data, obj, func);
 		}
 		else if(rs.code == 29015){
-			KMainUI.CreateFloatMsg(KConfig.GetText("ui_discovery_83"),0 , 0, 0);
+			KMainUI.CreateFloatMsg(KConfig.Txt("ui_discovery_83"),0 , 0, 0);
 			// Each failure code shows its own message and closes the grade popup as out of date.
 			KPopupGuildDiscoveryGrade.ClosePopupWhenDataOutDate();
 		}
 		else if(rs.code == 29016){
-			KMainUI.CreateFloatMsg(KConfig.GetText("ui_discovery_84"),0 , 0, 0);
+			KMainUI.CreateFloatMsg(KConfig.Txt("ui_discovery_84"),0 , 0, 0);
 			KPopupGuildDiscoveryGrade.ClosePopupWhenDataOutDate();
 		}
 		else if(rs.code == 29024){
-			KMainUI.CreateFloatMsg(KConfig.GetText("ui_discovery_97"), 0, 0, 0);
+			KMainUI.CreateFloatMsg(KConfig.Txt("ui_discovery_97"), 0, 0, 0);
 			KPopupGuildDiscoveryGrade.ClosePopupWhenDataOutDate();
 		}
 
@@ -1506,7 +1506,7 @@ public class KGuildDiscoveryTools : MonoBehaviour {
 				}
 
 
-				KStage.battllFormationWithHelper = KPlayer.Instance().formations[KPlayer.Instance().GetFormationIndex(103)];
+				KStage.battllFormationWithHelper = KPlayer.Instance().formations[KPlayer.Instance().GetExsitedFormationIndexWithIndex(103)];
 				KStage.mode = KStage.Mode.PVE;
 				KStage.quest = quest;
 				KStage.waveData = waveData;
@@ -1565,12 +1565,12 @@ public class KGuildDiscoveryTools : MonoBehaviour {
 	#region popupLogic
 	private void DiscoveryBattleOutOfDate(){
 		//强制退出战斗页面
-		KPopupMessage.Create(string.Empty, KConfig.GetText("ui_discovery_70"), false, this, "QuitFromBattle", null);
+		KPopupMessage.Create(string.Empty, KConfig.Txt("ui_discovery_70"), false, this, "QuitFromBattle", null);
 	}
 
 	private void QuitFromBattle(){
-		if(KBattleController.IsInBattle()){
-			KBattleController.Instance().QuitBattle();
+		if(KBattleController.isInBattleScene()){
+			KBattleController.getInstance().Quit();
 		}
 	}
 
@@ -1581,10 +1581,10 @@ public class KGuildDiscoveryTools : MonoBehaviour {
 	private void DoGuildDiscoveryIsNotOpenCallback(){
 
 		CleanWithLogout();
-		if(KBattleController.IsInBattle()){
+		if(KBattleController.isInBattleScene()){
 			KPageFormation.battleType = KPageFormation.BattleType.quest;
 			KPageGuild.NeedRestoreGuild = true;
-			KBattleController.instance.QuitBattle();
+			KBattleController.instance.Quit();
 		}
 		else{
 			while(KUIPopup.popupStack.Count > 0){

@@ -18,6 +18,7 @@ public class KItem
 	public int effectValue;
 	public int price;
 	public int recordTime;
+	public int usedCountFromBag;
 
 	public KItem(int itemId, string recordStr = null, int count = 0)
 	{
@@ -38,7 +39,7 @@ public class KItem
 
 		// ari appears to echo the key back when no text exists, in which case the description is
 		// left empty.
-		this.itemMsg = (key == KConfig.ari(key)) ? string.Empty : KConfig.ari(key);
+		this.itemMsg = (key == KConfig.Txt(key)) ? string.Empty : KConfig.Txt(key);
 		if (((IDictionary)KConfig.itemData).Contains (itemId.ToString()) && KConfig.itemData[itemId.ToString()] != null) {
 			JsonData item = KConfig.itemData [itemId.ToString()];
 			if (KPersist.ContainsKey (item, "price") && item ["price"] != null) {
@@ -120,7 +121,7 @@ public class KItem
 
 	public static string ItemName(int itemId)
 	{
-		return KConfig.ari ("item_" + itemId.ToString ());
+		return KConfig.Txt ("item_" + itemId.ToString ());
 	}
 
 	public int AddCount(int count)
@@ -155,7 +156,7 @@ public class KItem
 		int divisor = (int)Math.Pow (5.0, (double)(count - 1));
 
 		int value = 0;
-		Dictionary<int, KItem> items = KPlayer.ࢫ ().ࠏ;
+		Dictionary<int, KItem> items = KPlayer.Instance ().items;
 		for (int n = 1; n < count; n++) {
 			value += (items.ContainsKey (id - diff * n) ? items [id - diff * n].itemCount : 0) * (int)Math.Pow (5.0, (double)(count - 1 - n));
 		}
@@ -169,7 +170,7 @@ public class KItem
 	protected static Dictionary<int, int> MergeMaterialForId(int id, int needCount, int diff, int count)
 	{
 		Dictionary<int, int> result = new Dictionary<int, int> ();
-		Dictionary<int, KItem> items = KPlayer.ࢫ ().ࠏ;
+		Dictionary<int, KItem> items = KPlayer.Instance ().items;
 		for (int n = count - 1; n > 0; n--) {
 			needCount = 5 * needCount;
 			id = id - diff;
@@ -193,11 +194,11 @@ public class KItem
 		atlas = null;
 		if (IsItemType (KItem.ItemType.Fragment, item) && KConfig.heroTemplates.ContainsKey (item - 1000)) {
 			KHeroTemplate hero = KConfig.heroTemplates [item - 1000];
-			if (hero.apk == 3) {
+			if (hero.rarity == 3) {
 				spriteName = "Icon_stoneCapper";
-			}  else if (hero.apk == 4) {
+			}  else if (hero.rarity == 4) {
 				spriteName = "Icon_stoneSilver";
-			} else if (hero.apk == 5) {
+			} else if (hero.rarity == 5) {
 				spriteName = "Icon_stoneGold";
 			}
 			atlas = KPrefabSet.Instance ().pfFragBgAtlas;
@@ -329,7 +330,7 @@ public class KItem
 						yield break;
 				}
 				long gold = KPersist.AsLong(res.data["gold"]);
-				KPlayer.ࢫ().dxr = gold;
+				KPlayer.Instance().gold = gold;
 				this.itemCount -= n;
 		}
 

@@ -19,11 +19,11 @@ public class KItemEquipFlag : MonoBehaviour
 
     public void SetTextForCanCombine()
     {
-        UpdateFlagText(KConfig.Get("ui_hero_22"));
+        UpdateFlagText(KConfig.Txt("ui_hero_22"));
     }
 
     public void SetTextForCanEquip()
     {
-        UpdateFlagText(KConfig.Get("ui_hero_34"));
+        UpdateFlagText(KConfig.Txt("ui_hero_34"));
     }
 }

@@ -23,20 +23,20 @@ public class KItemPotion : KItem
 		base.UseEffect (res, heroId);
 
 		if (((IDictionary)res.data).Contains ("curLevel")) {
-			KPlayer.ࢫ ().dxk = KPersist.AsInt (res.data ["curLevel"]);
+			KPlayer.Instance ().level = KPersist.AsInt (res.data ["curLevel"]);
 		}
 		if (((IDictionary)res.data).Contains ("curExp")) {
-			KPlayer.ࢫ ().dxn = KPersist.AsInt (res.data ["curExp"]);
+			KPlayer.Instance ().exp = KPersist.AsInt (res.data ["curExp"]);
 		}
 		if (((IDictionary)res.data).Contains ("stamina")) {
-			KPlayer.ࢫ ().dzi (KPersist.AsInt (res.data ["stamina"]), KPersist.AsInt (res.data ["staminaUpTime"]));
+			KPlayer.Instance ().SetStamina (KPersist.AsInt (res.data ["stamina"]), KPersist.AsInt (res.data ["staminaUpTime"]));
 		}
 		// The hero's level and exp are updated only when both keys are present, and heroId must
 		// then be a key in dxs.
 		if (KPersist.ContainsKey (res.data, "level")
 			&& KPersist.ContainsKey (res.data, "exp")) {
-			KCharacter characterData = KPlayer.ࢫ ().dxs [heroId];
-			characterData.ajx(KPersist.AsInt (res.data ["level"]),KPersist.AsInt (res.data ["exp"]));
+			KCharacter characterData = KPlayer.Instance ().heroes [heroId];
+			characterData.SetExp(KPersist.AsInt (res.data ["level"]),KPersist.AsInt (res.data ["exp"]));
 		}
 	}
 }

@@ -41,7 +41,7 @@ public class KLoading : MonoBehaviour
     /// </summary>
     private void SetTip()
     {
-        string tip = KConfig.getRecommendTip();
+        string tip = KConfig.GetOneTip();
 
         if (tip != null && tip != string.Empty)
         {
@@ -63,7 +63,7 @@ public class KLoading : MonoBehaviour
                 //战斗过渡
                 if (KBattleTutorial.isBattleTutorial)
                 {
-                    yield return StartCoroutine(KConfig.getApi(progressSlider));
+                    yield return StartCoroutine(KConfig.LoadConfigForStartup(progressSlider));
                     setProgressValue(0.45f);
                     yield return StartCoroutine(preLoad.InitPlayer());
                     setProgressValue(0.47f);
@@ -97,7 +97,7 @@ public class KLoading : MonoBehaviour
                 // 加载背景
                 if (KPageFormation.battleType == KPageFormation.BattleType.raid)
                 {
-                    yield return StartCoroutine(KAssetLoader.loadAllRaidBg(KPlayer.Instance().raid[KPageFormation.sagaId].boss));
+                    yield return StartCoroutine(KAssetLoader.loadAllRaidBg(KPlayer.Instance().raids[KPageFormation.sagaId].boss));
                 }
                 else// 普通关卡
                 {
@@ -142,7 +142,7 @@ public class KLoading : MonoBehaviour
         {
             if (KMainUI.isStartUp)
             {
-                yield return StartCoroutine(KConfig.getApi(progressSlider));
+                yield return StartCoroutine(KConfig.LoadConfigForStartup(progressSlider));
                 setProgressValue(0.45f);
                 yield return StartCoroutine(preLoad.InitPlayer());
                 setProgressValue(0.475f);

@@ -56,7 +56,7 @@ public class KLocalConfig {
 		if (enterPageRecord == null) {
 			enterPageRecord = new Dictionary<string, List<int>> ();
 		}
-		string roleId = KPlayer.Instance ().PlayerId.ToString ();
+		string roleId = KPlayer.Instance ().id.ToString ();
 		if (!enterPageRecord.ContainsKey (roleId)) {
 			enterPageRecord[roleId] = new List<int>();
 		}
@@ -78,7 +78,7 @@ public class KLocalConfig {
 
 		// Both values go in one number as guildId times 1000 plus level, so guild 12 at level 5 is
 		// stored as 12005; a level of 1000 or more would run into the guild id.
-		playerGuildLv [KPlayer.Instance ().PlayerId.ToString ()] = (guildId * 1000 + lv).ToString();
+		playerGuildLv [KPlayer.Instance ().id.ToString ()] = (guildId * 1000 + lv).ToString();
 		Save ();
 	}
 
@@ -88,13 +88,13 @@ public class KLocalConfig {
 			return 0;
 		}
 		
-		if (!playerGuildLv.ContainsKey (KPlayer.Instance ().PlayerId.ToString ())) {
+		if (!playerGuildLv.ContainsKey (KPlayer.Instance ().id.ToString ())) {
 			return 0;
 		}
 
 		// Splits the packed value back apart and returns 0 when the player has since changed
 		// guild.
-		long temp = long.Parse (playerGuildLv [KPlayer.Instance ().PlayerId.ToString ()]);
+		long temp = long.Parse (playerGuildLv [KPlayer.Instance ().id.ToString ()]);
 		long lv = temp % 1000;
 		long gId = temp / 1000;
 		if (gId != guildId) {

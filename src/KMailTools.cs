@@ -227,7 +227,7 @@ public class KMailTools : MonoBehaviour
             // callback receives the string "5003".
             GetHasDeleteList().Add(readMailId);
             DoCallBack(5003.ToString(), obj, func);
-            KPopupMessage.Create(string.Empty, KConfig.GetString("ui_mail_19"));
+            KPopupMessage.Create(string.Empty, KConfig.Txt("ui_mail_19"));
         }
         else
         {

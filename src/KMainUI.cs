@@ -102,9 +102,9 @@ public class KMainUI : MonoBehaviour
 			if (isStartUp)
 			{//login
 				isStartUp = false;
-				LitJson.JsonData player = (JsonData)KPlayer.Instance().initData["playerInfo"];
-				KPlayer.Instance().UpdatePlayerInfo(player);
-				KPlayer.Instance().initData = null;
+				LitJson.JsonData player = (JsonData)KPlayer.Instance().json["playerInfo"];
+				KPlayer.Instance().UpdateGuideStepAndGuideTime(player);
+				KPlayer.Instance().json = null;
 				
 				pgHome.Open();//login to home
 				return;
@@ -256,7 +256,7 @@ public class KMainUI : MonoBehaviour
 		GameObject pageHero = NGUITools.AddChild(_uiRoot.gameObject, KPrefabSet.Instance().pfPageHero);
 		KPageHero page = pageHero.GetComponent<KPageHero>();
 		
-		KHeroTemplate ht = KHeroTemplate.GetTemplate(tId);
+		KHeroTemplate ht = KHeroTemplate.GetHeroTemplate(tId);
 		KCharacter cha = KCharacter.SummonWithTemplateId(tId, ht.initStar, ht.initLevel, ht.initSkillLevel, ht.initAwaken);
 		cha.heroId = -1;
 		page.pageShowHero = cha;	
@@ -318,7 +318,7 @@ public class KMainUI : MonoBehaviour
 	/// <summary>
 	/// Open building page.
 	/// </summary>
-	public static void OpenBuild(KPageUpgrade.UpgradeType type = KPageUpgrade.UpgradeType.Batch, KCharacter hero = null, int slot = 5, int upgradeEqId = 0)
+	public static void OpenBuild(KPageUpgrade.UpgradeType type = KPageUpgrade.UpgradeType.UpgradeEquipment, KCharacter hero = null, int slot = 5, int upgradeEqId = 0)
 	{
 		if (!KUnlock.CheckUnlock(KUnlock.UnlockStatus.UnlockBuild))
 			return;
@@ -377,7 +377,7 @@ public class KMainUI : MonoBehaviour
 		popup.cancelEvent = cancelEvent;
 	}
 	
-	public static void OpenReward(KPageReward.RewardType type = KPageReward.RewardType.NoReward) {
+	public static void OpenReward(KPageReward.RewardType type = KPageReward.RewardType.RewardDaily) {
 		if (!KUnlock.CheckUnlock(KUnlock.UnlockStatus.UnlockReward))
 			return;
 		
@@ -626,7 +626,7 @@ public class KMainUI : MonoBehaviour
 	
 	public static void NetworkAPICodeErrorPopup(int code)
 	{
-		KPopupMessage msg = KPopupMessage.Create("Error", "Error Code " + code + ": " + KConfig.GetErrorText(code.ToString()));
+		KPopupMessage msg = KPopupMessage.Create("Error", "Error Code " + code + ": " + KConfig.Msg(code.ToString()));
 		
 		msg.AddConfirmButton(new EventDelegate(null, null));
 		
@@ -639,7 +639,7 @@ public class KMainUI : MonoBehaviour
 	
 	public static void SessionExpiredPopup()
 	{
-		KPopupMessage msg = KPopupMessage.Create(KConfig.GetText("internal_7"), KConfig.GetText("ui_msg_1"));
+		KPopupMessage msg = KPopupMessage.Create(KConfig.Txt("internal_7"), KConfig.Txt("ui_msg_1"));
 		
 		// The confirm button calls Logout on this instance by method name, so renaming Logout
 		// breaks it.
@@ -654,7 +654,7 @@ public class KMainUI : MonoBehaviour
 	
 	public static KPopupMessage MaintenancePopup()
 	{
-		KPopupMessage msg = KPopupMessage.Create(KConfig.GetText("internal_34"), KConfig.GetText("internal_35"));
+		KPopupMessage msg = KPopupMessage.Create(KConfig.Txt("internal_34"), KConfig.Txt("internal_35"));
 		
 		msg.AddConfirmButton(new EventDelegate(null, null));
 		
@@ -669,7 +669,7 @@ public class KMainUI : MonoBehaviour
 	
 	public static void RemindMaintenacePopup()
 	{
-		KPopupMessage msg = KPopupMessage.Create(KConfig.GetText("internal_34"), KConfig.GetText("internal_35"));
+		KPopupMessage msg = KPopupMessage.Create(KConfig.Txt("internal_34"), KConfig.Txt("internal_35"));
 		
 		msg.AddConfirmButton(new EventDelegate(_instance, "Logout"));
 		
@@ -736,15 +736,15 @@ public class KMainUI : MonoBehaviour
 		// with the server time of the response.
 		int todayRemainTimes = KPersist.AsInt(rs.data["todayRemainTimes"]);
 		
-		if (KPlayer.Instance().staminaQuota == null)
+		if (KPlayer.Instance().savedQuota == null)
 		{
 			KQuota q = new KQuota(-1);
 			q.SetQuota(todayRemainTimes, rs.serverTime);
-			KPlayer.Instance().staminaQuota = q;
+			KPlayer.Instance().savedQuota = q;
 		}
 		else
 		{
-			KPlayer.Instance().staminaQuota.SetQuota(todayRemainTimes, rs.serverTime);
+			KPlayer.Instance().savedQuota.SetQuota(todayRemainTimes, rs.serverTime);
 		}
 			
 		KPlayer.Instance().staminaNeedSoul = KPersist.AsInt(rs.data["needSoul"]);
@@ -754,14 +754,14 @@ public class KMainUI : MonoBehaviour
 		// VIP values further down are not taken from this response.
 		if (pop && todayRemainTimes == 0)
 		{
-			KPopupMessage.Create(KConfig.GetText("ui_hero_18"), KConfig.GetText("ui_player_10"), false);
+			KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_player_10"), false);
 			yield break;
 		}
 		
 		KPlayer.Instance().soul = KPersist.AsInt(rs.data["soul"]);//服务器这个 告诉双10000
 		KPlayer.Instance().SetStamina(KPersist.AsInt(rs.data["stamina"]), KPersist.AsInt(rs.data["staminaUpTime"]));
 		
-		KPlayer.Instance().vipLevel = KPersist.AsInt(rs.data["vipLv"]);
+		KPlayer.Instance().vipLv = KPersist.AsInt(rs.data["vipLv"]);
 		int todayBuyTimes = KPersist.AsInt(rs.data["todayBuyTimes"]);
 		
 		if (pop)
@@ -779,9 +779,9 @@ public class KMainUI : MonoBehaviour
 		if(rs.code != 200)
 			yield break;
 		
-		if (KPlayer.Instance().goldQuotas == null)
+		if (KPlayer.Instance().savedQuotas == null)
 		{
-			KPlayer.Instance().goldQuotas = new KQuota[4];
+			KPlayer.Instance().savedQuotas = new KQuota[4];
 		}
 		
 		if (rs.data != null && rs.data.IsObject)
@@ -792,10 +792,10 @@ public class KMainUI : MonoBehaviour
 				// index 0; a key outside 1..4 or one that is not a number throws here and ends the
 				// coroutine before the popup is filled.
 				int i = int.Parse(de.Key.ToString()) - 1;
-				if (KPlayer.Instance().goldQuotas[i] == null)
-					KPlayer.Instance().goldQuotas[i] = new KQuota(-1);
+				if (KPlayer.Instance().savedQuotas[i] == null)
+					KPlayer.Instance().savedQuotas[i] = new KQuota(-1);
 				LitJson.JsonData valueData = (LitJson.JsonData)de.Value;
-				KPlayer.Instance().goldQuotas[i].SetQuota(KPersist.AsInt(valueData["todayRemainBuyCount"]), rs.serverTime);
+				KPlayer.Instance().savedQuotas[i].SetQuota(KPersist.AsInt(valueData["todayRemainBuyCount"]), rs.serverTime);
 			}
 			KPlayer.Instance().goldBuyParams = rs.data;
 		}
@@ -806,7 +806,7 @@ public class KMainUI : MonoBehaviour
 			pop.Open();
 		}
 		
-		pop.UpdateWithNeedSoul(KPlayer.Instance().goldBuyParams, KPlayer.Instance().goldQuotas);
+		pop.UpdateWithNeedSoul(KPlayer.Instance().goldBuyParams, KPlayer.Instance().savedQuotas);
 		
 	}
 	
@@ -815,7 +815,7 @@ public class KMainUI : MonoBehaviour
 		KPurchaseTools.CheckMonthCardIsExpire();
 		// No quota yet, or one reporting -1, means the buy parameters must be fetched first;
 		// otherwise the cached soul cost, restore amount and remaining count are shown directly.
-		if (KPlayer.Instance().staminaQuota == null || KPlayer.Instance().staminaQuota.Quota() == -1)
+		if (KPlayer.Instance().savedQuota == null || KPlayer.Instance().savedQuota.Quota() == -1)
 		{
 			
 			_instance.StartCoroutine(RequestBuyStaminaParams());
@@ -823,7 +823,7 @@ public class KMainUI : MonoBehaviour
 		else
 		{
 			KPlayer p = KPlayer.Instance();
-			KPopupBuyStamina.Create(p.staminaNeedSoul, p.staminaRestoreAmount, p.staminaQuota.Quota());
+			KPopupBuyStamina.Create(p.staminaNeedSoul, p.staminaRestoreAmount, p.savedQuota.Quota());
 		}
 	}
 	
@@ -831,21 +831,21 @@ public class KMainUI : MonoBehaviour
 	{
 		KPurchaseTools.CheckMonthCardIsExpire();
 		//判断是否过期，过期的话清零
-		if (KPlayer.Instance().goldQuotas != null)
+		if (KPlayer.Instance().savedQuotas != null)
 		{
-			for (int i = 0; i < KPlayer.Instance().goldQuotas.Length; i++)
+			for (int i = 0; i < KPlayer.Instance().savedQuotas.Length; i++)
 			{
 				// A quota reporting -1 makes the whole cached gold quota set stale, so it is
 				// dropped and refetched from the server instead of showing old remaining counts.
-				if (KPlayer.Instance().goldQuotas[i] != null && KPlayer.Instance().goldQuotas[i].Quota() == -1)
+				if (KPlayer.Instance().savedQuotas[i] != null && KPlayer.Instance().savedQuotas[i].Quota() == -1)
 				{
-					KPlayer.Instance().goldQuotas = null;
+					KPlayer.Instance().savedQuotas = null;
 					break;
 				}
 			}
 		}
 		
-		if (KPlayer.Instance().goldQuotas == null)
+		if (KPlayer.Instance().savedQuotas == null)
 		{
 			_instance.StartCoroutine(RequestBuyGoldParams(null));
 		}
@@ -854,7 +854,7 @@ public class KMainUI : MonoBehaviour
 			KPlayer p = KPlayer.Instance();
 			KPopupBuyGold buyPage = NGUITools.AddChild(_uiRoot.gameObject, KPrefabSet.Instance().pfBuyGold).GetComponent<KPopupBuyGold>();
 			buyPage.Open();
-			buyPage.UpdateWithNeedSoul(KPlayer.Instance().goldBuyParams, KPlayer.Instance().goldQuotas);
+			buyPage.UpdateWithNeedSoul(KPlayer.Instance().goldBuyParams, KPlayer.Instance().savedQuotas);
 		}
 	}
 	
@@ -1024,7 +1024,7 @@ public class KMainUI : MonoBehaviour
 	/// <summary>
 	/// Opens the guild.
 	/// </summary>
-	public static void OpenGuild(KPageGuild.ShowType type = KPageGuild.ShowType.Nil)
+	public static void OpenGuild(KPageGuild.ShowType type = KPageGuild.ShowType.Index)
 	{
 		if(!KUnlock.CheckUnlock(KUnlock.UnlockStatus.UnlockGuid))
 			return;
@@ -1089,7 +1089,7 @@ public class KMainUI : MonoBehaviour
 		if (KPlayer.Instance().soul < need)
 		{
 			// The confirm button of this message calls OpenPurchase on this instance by name.
-			KPopupMessage.Create(KConfig.GetText("ui_hero_18"), KConfig.GetText("ui_player_5"), true, Instance(), "OpenPurchase");
+			KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_player_5"), true, Instance(), "OpenPurchase");
 			return false;
 		}
 		return true;
@@ -1097,9 +1097,9 @@ public class KMainUI : MonoBehaviour
 	
 	public static bool CheckPvpHonorIsEnough(int need)
 	{
-		if (KPlayer.Instance().pvpHonor < need)
+		if (KPlayer.Instance().arenaPoint < need)
 		{
-			KPopupMessage.Create(KConfig.GetText("ui_hero_18"), KConfig.GetText("ui_player_7"), false);
+			KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_player_7"), false);
 			return false;
 		}
 		return true;
@@ -1107,9 +1107,9 @@ public class KMainUI : MonoBehaviour
 	
 	public static bool CheckHonorIsEnough(int need)
 	{
-		if (KPlayer.Instance().honor < need)
+		if (KPlayer.Instance().honorPoint < need)
 		{
-			KPopupMessage.Create(KConfig.GetText("ui_hero_18"), KConfig.GetText("ui_player_8"), false);
+			KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_player_8"), false);
 			return false;
 		}
 		return true;
@@ -1148,16 +1148,16 @@ public class KMainUI : MonoBehaviour
 
 	public static void OpenMailApp()
 	{
-		string subject = KUtil.MyEscapeURL(KConfig.GetText("internal_30"));
+		string subject = KUtil.MyEscapeURL(KConfig.Txt("internal_30"));
 		string accountName = string.Empty;
 		if (KAccount.Instance().name != null)
 			accountName = KAccount.Instance().name;
-		string worldId = KPlayer.hasWorld ? KPlayer.worldId.ToString() : string.Empty;
-		string body = KUtil.MyEscapeURL(KConfig.GetText("internal_31").Replace("{0}", accountName) + "\n" + 
+		string worldId = KPlayer.inited ? KPlayer.worldId.ToString() : string.Empty;
+		string body = KUtil.MyEscapeURL(KConfig.Txt("internal_31").Replace("{0}", accountName) + "\n" + 
 		                                "Account ID: " + KAccount.Instance().id + "\n" + 
 		                                "World ID: " + worldId + "\n" + 
-		                                "Player Name: " + KPlayer.Instance().playerName + "\n" + 
-		                                "Player Unique ID: " + KPlayer.Instance().playerUniqueId + "\n" + 
+		                                "Player Name: " + KPlayer.Instance().name + "\n" + 
+		                                "Player Unique ID: " + KPlayer.Instance().id + "\n" + 
 		                                SystemInfo.deviceModel + "\n" + SystemInfo.operatingSystem + "\n");
 		// Subject and body are URL-escaped for the mailto link; the name is empty when the account
 		// has none and the world ID is empty without a world.
@@ -1244,7 +1244,7 @@ public class KMainUI : MonoBehaviour
 	{
 		if (auto)
 		{
-			if (!KPlayer.Instance().ShouldRemindReview())
+			if (!KPlayer.Instance().ShouldShowReview())
 				return;
 		}
 		
@@ -1255,7 +1255,7 @@ public class KMainUI : MonoBehaviour
 	
 	public static void OpenPopUpdateApp()
 	{
-		KPopupMessage msg = KPopupMessage.Create(string.Empty, KConfig.GetText("internal_37"));
+		KPopupMessage msg = KPopupMessage.Create(string.Empty, KConfig.Txt("internal_37"));
 		
 		msg.AddConfirmButton(new EventDelegate(_instance, "GoToAppStore"), null, false);
 		
@@ -1278,8 +1278,8 @@ public class KMainUI : MonoBehaviour
 	//主要是在Battle backtostate的时候至少发一次呃。。。
 	public void HasKickFromGuildInBattle()
 	{
-		if (KBattleController.HasInstance())
-			KBattleController.Instance().SendHeartbeat();
+		if (KBattleController.isInBattleScene())
+			KBattleController.getInstance().SendHeartbeat();
 	}
 	
 	public static void ShowPageTitle()

@@ -39,7 +39,7 @@ public class KMenu : MonoBehaviour
             return;
         }
 
-        if (!bc.IsFighting())
+        if (!bc.isBattleStart())
         {
             return;
         }
@@ -58,9 +58,9 @@ public class KMenu : MonoBehaviour
 
         // Starts only once the controller reports ready and no fight is running, so repeated
         // presses are ignored.
-        if (bc.isstartok && !bc.IsFighting())
+        if (bc.battleReady && !bc.isBattleStart())
         {
-            bc.StartBattle();
+            bc.startBattle();
             TimeController.StartCount();
         }
 
@@ -72,7 +72,7 @@ public class KMenu : MonoBehaviour
         bc = GameObject.FindWithTag("UICore").GetComponent<KBattleController>();
 		
 		bc.EndMoveTime();
-		bc.battlePrefab.buttonGo.SetActive(false);
+		bc.battleView.buttonGo.SetActive(false);
 
     }
 }

@@ -32,6 +32,14 @@ public class KMissile : UnityEngine.MonoBehaviour
 
 	public UnityEngine.GameObject simulatorTarget;
 
+	public int maxHitCount;
+
+	public int hitIndex;
+
+	public float lifeTimeToEnd;
+
+	public bool isReplay;
+
 	private bool movingRight = true;
 
 	public float arriveDistance = 0.2f;
@@ -113,13 +121,13 @@ public class KMissile : UnityEngine.MonoBehaviour
 				simulatorTarget.animation.Play("hit");
 			}
 		}
-		else if (!KBattleController.IsBattleEnded())
+		else if (!KBattleController.getInstance().isBattleFinished)
 		{
 			KExplotion explosion = new UnityEngine.GameObject().AddComponent<KExplotion>();
 			explosion.skillLaunch = skillLaunch;
 			explosion.isUltimate = isUltimate;
 			// Target mode 2 needs the missile, so the explosion can destroy it once it hits.
-			if (skillLaunch.skill.targetMode == 2)
+			if (skillLaunch.skill.missileCurve == 2)
 			{
 				explosion.missileObject = gameObject;
 			}

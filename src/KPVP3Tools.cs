@@ -1,5 +1,4 @@
 using UnityEngine;
-using ObriRio;
 using LitJson;
 using System.Collections;
 
@@ -107,17 +106,17 @@ public class KPVP3Tools : KPVPTools
 			KPagePVP.lastBattleWin = isWin;
 			KPagePVP.lastIsPvp3 = true;
 
-			if (KPlayer.ࢫ().ࢥ())
+			if (KPlayer.Instance().HasEvent())
 			{
-				if (KPlayer.ࢫ().dyo == 2)
+				if (KPlayer.Instance().eventStatus == 2)
 				{
-					KPlayer.ࢫ().dze += 1;
+					KPlayer.Instance().eventCount += 1;
 				}
-				else if (KPlayer.ࢫ().dyo == 1)
+				else if (KPlayer.Instance().eventStatus == 1)
 				{
 					if (_lastBattleIsWin)
 					{
-						KPlayer.ࢫ().dze += 1;
+						KPlayer.Instance().eventCount += 1;
 					}
 				}
 			}
@@ -181,7 +180,7 @@ public class KPVP3Tools : KPVPTools
 		KPageFormation.battleType = KPageFormation.BattleType.pvp;
 		KPageFormation.needAddFriendData = KPagePVP.selectPlayerData;
 		// The confirm callback reaches DoChallengePlayer by its method name.
-		OpenFormationWithCallback(page, true, new EventDelegate(this, "DoChallengePlayer"), KConfig.ari("ui_form_8"));
+		OpenFormationWithCallback(page, true, new EventDelegate(this, "DoChallengePlayer"), KConfig.Txt("ui_form_8"));
 	}
 
 	/// <summary>
@@ -279,19 +278,19 @@ public class KPVP3Tools : KPVPTools
         mReplayMsg += winFlag;
         mReplayMsg += "[";
 
-        mReplayMsg += KConfig.ari("ui_pvp_41") + " ";
-        string selfName = KPlayer.ࢫ().dxi;
+        mReplayMsg += KConfig.Txt("ui_pvp_41") + " ";
+        string selfName = KPlayer.Instance().name;
         string targetName = tName;
         if (winFlag == 1)
         {
             selfName += "(";
-            selfName += KConfig.ari("36_wn");
+            selfName += KConfig.Txt("36_wn");
             selfName += ")";
         }
         else
         {
             targetName += "(";
-            targetName += KConfig.ari("36_wn");
+            targetName += KConfig.Txt("36_wn");
             targetName += ")";
         }
         // When defending, the rival's name comes first, so the attacker is always on the left.
@@ -307,7 +306,7 @@ public class KPVP3Tools : KPVPTools
 		// One clickable link per round, 1 to 3, with url values "1", "2" and "3".
 		for (int round = 1; round <= 3; round++)
         {
-			mReplayMsg += "  [u][EDC06D][url=" + round + "]" + KConfig.ari("ui_pvp_46").Replace("{0}", "" + round) + "[/url][-][/u]";
+			mReplayMsg += "  [u][EDC06D][url=" + round + "]" + KConfig.Txt("ui_pvp_46").Replace("{0}", "" + round) + "[/url][-][/u]";
 		}
        
         if (content != null)

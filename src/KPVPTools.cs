@@ -1,5 +1,4 @@
 using UnityEngine;
-using ObriRio;
 using LitJson;
 using System.Collections;
 using System.Collections.Generic;
@@ -178,7 +177,7 @@ public class KPVPTools : MonoBehaviour
 	}
 	public int GetHonorPoint()
 	{
-		return KPlayer.ࢫ().dya;
+		return KPlayer.Instance().arenaPoint;
 	}
 
 	public JsonData GetTodayBonus()
@@ -267,7 +266,7 @@ public class KPVPTools : MonoBehaviour
 			if (KPersist.ContainsKey(response.data, "soul"))
 			{
 				int tempSoul = KPersist.AsInt(response.data["soul"]);
-				KPlayer.ࢫ().ࡰ = (tempSoul);
+				KPlayer.Instance().soul = (tempSoul);
 			}
 			if (KPersist.ContainsKey(response.data, "refreshRank"))
             {
@@ -336,12 +335,12 @@ public class KPVPTools : MonoBehaviour
 				}
 
 				// Keeps the player's current honor points when the response lacks pvpHonor.
-				int pvpPoint = KPlayer.ࢫ().dya;
+				int pvpPoint = KPlayer.Instance().arenaPoint;
 				if (KPersist.ContainsKey(response.data, "pvpHonor"))
 				{
 					pvpPoint = KPersist.AsInt(response.data["pvpHonor"]);
 				}
-				KPlayer.ࢫ().dya = (pvpPoint);
+				KPlayer.Instance().arenaPoint = (pvpPoint);
 
 				if (KPersist.ContainsKey(response.data, "challengeTimes"))
 				{
@@ -486,17 +485,17 @@ public class KPVPTools : MonoBehaviour
 			KPagePVP.lastBattleWin = isWin;
 			KPagePVP.lastIsPvp3 = false;
 
-			if (KPlayer.ࢫ().ࢥ())
+			if (KPlayer.Instance().HasEvent())
 			{
-				if (KPlayer.ࢫ().dyo == 2)
+				if (KPlayer.Instance().eventStatus == 2)
 				{
-					KPlayer.ࢫ().dze += 1;
+					KPlayer.Instance().eventCount += 1;
 				}
-				else if (KPlayer.ࢫ().dyo == 1)
+				else if (KPlayer.Instance().eventStatus == 1)
 				{
 					if (_lastBattleIsWin)
 					{
-						KPlayer.ࢫ().dze += 1;
+						KPlayer.Instance().eventCount += 1;
 					}
 				}
 			}
@@ -544,7 +543,7 @@ public class KPVPTools : MonoBehaviour
 			}
 			if (KPersist.ContainsKey(response.data, "soul") && KPersist.AsInt(response.data["soul"]) >= 0)
 			{
-				KPlayer.ࢫ().ࡰ = KPersist.AsInt(response.data["soul"]);
+				KPlayer.Instance().soul = KPersist.AsInt(response.data["soul"]);
 			}
 			DoCallBack(response.data, obj, func);
 		}
@@ -682,19 +681,19 @@ public class KPVPTools : MonoBehaviour
 		mReplayMsg += winFlag;
 		mReplayMsg += "[";
 
-		mReplayMsg += KConfig.ari("ui_pvp_01") + " ";
-		string selfName = KPlayer.ࢫ().dxi;
+		mReplayMsg += KConfig.Txt("ui_pvp_01") + " ";
+		string selfName = KPlayer.Instance().name;
 		string targetName = tName;
 		if (winFlag == 1)
 		{
 			selfName += "(";
-			selfName += KConfig.ari("36_wn");
+			selfName += KConfig.Txt("36_wn");
 			selfName += ")";
 		}
 		else
 		{
 			targetName += "(";
-			targetName += KConfig.ari("36_wn");
+			targetName += KConfig.Txt("36_wn");
 			targetName += ")";
 		}
 		if (isAttack == 0)
@@ -719,7 +718,7 @@ public class KPVPTools : MonoBehaviour
 
 	private void ShareReplayCallback()
 	{
-		KMainUI.CreateFloatMsg(KConfig.ari("ui_pvp_40"));
+		KMainUI.CreateFloatMsg(KConfig.Txt("ui_pvp_40"));
 	}
 
 	/// <summary>

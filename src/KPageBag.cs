@@ -126,7 +126,7 @@ public class KPageBag : KUIPage
 
 	private void UpdateNewEquipCount()
 	{
-		int count = KPlayer.Self().NewEquipCount();
+		int count = KPlayer.Instance().NewEquipCount();
 		if (count == 0)
 		{
 			((Component)newEqCountLabel).gameObject.SetActive(false);
@@ -209,7 +209,7 @@ public class KPageBag : KUIPage
 				UnityEngine.Object.Destroy((UnityEngine.Object)((Component)child).gameObject);
 			}
 			bags = new List<KUIItemRect>(28);
-			allEquips = new List<KEquipment>(KPlayer.Self().equips.Count);
+			allEquips = new List<KEquipment>(KPlayer.Instance().equips.Count);
 			ActivateItemView();
 			initCompleted = true;
 			UpdateNewEquipCount();
@@ -603,7 +603,7 @@ public class KPageBag : KUIPage
 			return;
 		}
 		allItems.Clear();
-		foreach (KeyValuePair<int, KItem> pair in KPlayer.Self().items)
+		foreach (KeyValuePair<int, KItem> pair in KPlayer.Instance().items)
 		{
 			KItem.ItemType[] array = types;
 			for (int i = 0; i < array.Length; i++)
@@ -611,7 +611,7 @@ public class KPageBag : KUIPage
 				KItem.ItemType itemType = array[i];
 				// Items with count 0 stay in the player's dictionary but are never listed. The
 				// break stops an item being added twice when several types are passed.
-				if (pair.Value.type == itemType && pair.Value.count > 0)
+				if (pair.Value.itemType == itemType && pair.Value.itemCount > 0)
 				{
 					allItems.Add(pair.Value);
 					break;
@@ -635,7 +635,7 @@ public class KPageBag : KUIPage
 		}
 		ClearSelectedItem();
 		allEquips.Clear();
-		foreach (KeyValuePair<int, KEquipment> pair in KPlayer.Self().equips)
+		foreach (KeyValuePair<int, KEquipment> pair in KPlayer.Instance().equips)
 		{
 			KEquipment.EquipType[] array = types;
 			for (int i = 0; i < array.Length; i++)
@@ -665,18 +665,18 @@ public class KPageBag : KUIPage
 		sellContainer.SetActive(true);
 		decomposeContainer.SetActive(false);
 		// These types have no use action from the bag, so the use button is hidden.
-		if (item.type == KItem.ItemType.Skip || item.type == KItem.ItemType.Summon || item.type == KItem.ItemType.Fragment || item.type == KItem.ItemType.RareStone)
+		if (item.itemType == KItem.ItemType.Skip || item.itemType == KItem.ItemType.Summon || item.itemType == KItem.ItemType.Fragment || item.itemType == KItem.ItemType.RareStone)
 		{
 			useButton.SetActive(false);
 			return;
 		}
 		useButton.SetActive(true);
-		if (item.type == KItem.ItemType.Potion)
+		if (item.itemType == KItem.ItemType.Potion)
 		{
-			((Component)useButton.transform.GetChild(0)).gameObject.GetComponent<UILabel>().text = KConfig.Get("ui_bag_3");
+			((Component)useButton.transform.GetChild(0)).gameObject.GetComponent<UILabel>().text = KConfig.Txt("ui_bag_3");
 			return;
 		}
-		((Component)useButton.transform.GetChild(0)).gameObject.GetComponent<UILabel>().text = KConfig.Get("30_cb");
+		((Component)useButton.transform.GetChild(0)).gameObject.GetComponent<UILabel>().text = KConfig.Txt("30_cb");
 	}
 
 	private void UpdateEquipHero(KEquipment eq)
@@ -685,13 +685,13 @@ public class KPageBag : KUIPage
 		if (eq.heroId > 0)
 		{
 			equipHeroBg.SetActive(true);
-			equipHeroLabel.text = KConfig.Get("ui_bag_2") + KHeroTemplate.GetTemplateById(KPlayer.Self().heroes[eq.heroId].templateId).name;
-			equipUseLabel.text = KConfig.Get("ui_bag_4");
+			equipHeroLabel.text = KConfig.Txt("ui_bag_2") + KHeroTemplate.GetHeroTemplate(KPlayer.Instance().heroes[eq.heroId].heroId).name;
+			equipUseLabel.text = KConfig.Txt("ui_bag_4");
 		}
 		else
 		{
 			equipHeroBg.SetActive(false);
-			equipUseLabel.text = KConfig.Get("ui_bag_5");
+			equipUseLabel.text = KConfig.Txt("ui_bag_5");
 		}
 	}
 
@@ -704,11 +704,11 @@ public class KPageBag : KUIPage
 		equipInfo.UpdateWithEquipment(eq, null);
 		if (eq.heroId > 0)
 		{
-			equipUseLabel.text = KConfig.Get("ui_bag_4");
+			equipUseLabel.text = KConfig.Txt("ui_bag_4");
 		}
 		else
 		{
-			equipUseLabel.text = KConfig.Get("ui_bag_5");
+			equipUseLabel.text = KConfig.Txt("ui_bag_5");
 		}
 		// Only equipment whose template rank is 0 can be broken down.
 		decomposeContainer.SetActive(eq.template.rank == 0);
@@ -784,7 +784,7 @@ public class KPageBag : KUIPage
 		// Sold equipment is always removed from the list, and so is an item whose count reaches 0.
 		// Otherwise only the displayed counts are refreshed, including the count in an open hero
 		// popup.
-		if (showingEquipment || item.count == 0)
+		if (showingEquipment || item.itemCount == 0)
 		{
 			RemoveItemFromBag();
 			ToggleDetailPanel(null);
@@ -799,7 +799,7 @@ public class KPageBag : KUIPage
 		if ((UnityEngine.Object)popup != (UnityEngine.Object)null)
 		{
 			KPopupSelectHero selectHero = popup.GetComponent<KPopupSelectHero>();
-			selectHero.updateCount(item.count);
+			selectHero.updateCount(item.itemCount);
 		}
 	}
 
@@ -828,7 +828,7 @@ public class KPageBag : KUIPage
 
 	private void PopConfirmSell()
 	{
-		KPopupMessage.Create(KConfig.Get("ui_hero_18"), KConfig.Get("ui_bag_6"), true, this, "ConfirmSell", null);
+		KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_bag_6"), true, this, "ConfirmSell", null);
 	}
 
 	public void SellWithCount(int count)
@@ -845,7 +845,7 @@ public class KPageBag : KUIPage
 			return;
 		}
 		// Equipment and single items skip the quantity popup and sell exactly 1.
-		if (showingEquipment || (!showingEquipment && itemRect.item.count == 1))
+		if (showingEquipment || (!showingEquipment && itemRect.item.itemCount == 1))
 		{
 			sellCount = 1;
 			PopConfirmSell();
@@ -862,7 +862,7 @@ public class KPageBag : KUIPage
 		// isRequesting drops any use that arrives while an earlier request is still running.
 		if (!isRequesting)
 		{
-			if (itemRect.item != null && itemRect.item.count > 0)
+			if (itemRect.item != null && itemRect.item.itemCount > 0)
 			{
 				isRequesting = true;
 				int lvBefore = 0;
@@ -870,11 +870,11 @@ public class KPageBag : KUIPage
 				KCharacter hero = null;
 				// Only items of rank 3 or lower target a hero. UseClicked passes heroId -1 for
 				// rank 4 and above, so the hero lookup must stay behind this check.
-				if (itemRect.item.rank <= 3)
+				if (itemRect.item.itemId <= 3)
 				{
-					hero = KPlayer.Self().heroes[heroId];
-					lvBefore = hero.level;
-					expRateBefore = (float)hero.exp / (float)hero.GetMaxExp();
+					hero = KPlayer.Instance().heroes[heroId];
+					lvBefore = hero._heroLvl;
+					expRateBefore = (float)hero.exp / (float)hero.getMaxExp();
 				}
 				yield return base.StartCoroutine(itemRect.item.Use(count, heroId));
 				isRequesting = false;
@@ -884,7 +884,7 @@ public class KPageBag : KUIPage
 					// from before the request are compared with the hero's values after it.
 					if (count == 1)
 					{
-						rect.ShowEffect(lvBefore, hero.level, itemRect.item.hitPoint, expRateBefore, (float)hero.exp / (float)hero.GetMaxExp());
+						rect.ShowEffect(lvBefore, hero._heroLvl, itemRect.item.effectValue, expRateBefore, (float)hero.exp / (float)hero.getMaxExp());
 					}
 					rect.UpdateValues();
 				}
@@ -892,7 +892,7 @@ public class KPageBag : KUIPage
 			}
 			else
 			{
-				KPopupMessage.Create(KConfig.Get("ui_hero_18"), KConfig.Get("ui_bag_7"), false, null, null, null);
+				KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_bag_7"), false, null, null, null);
 			}
 		}
 	}
@@ -915,9 +915,9 @@ public class KPageBag : KUIPage
 				upgradeView.onSuccess = OnUpgradeSuccess;
 			}
 		}
-		else if (item.type == KItem.ItemType.Potion)
+		else if (item.itemType == KItem.ItemType.Potion)
 		{
-			if (item.rank >= 4)
+			if (item.itemId >= 4)
 			{
 				base.StartCoroutine(UseItem(1, -1, null));
 			}
@@ -929,18 +929,18 @@ public class KPageBag : KUIPage
 				selectHero.Open();
 			}
 		}
-		else if (item.type == KItem.ItemType.Crystal || item.type == KItem.ItemType.Paper || item.type == KItem.ItemType.Stone)
+		else if (item.itemType == KItem.ItemType.Crystal || item.itemType == KItem.ItemType.Paper || item.itemType == KItem.ItemType.Stone)
 		{
 			KPageUpgrade.UpgradeType upgradeType = KPageUpgrade.UpgradeType.UpgradeEquipment;
-			if (item.type == KItem.ItemType.Crystal)
+			if (item.itemType == KItem.ItemType.Crystal)
 			{
 				upgradeType = KPageUpgrade.UpgradeType.UpgradeCrystal;
 			}
-			else if (item.type == KItem.ItemType.Paper)
+			else if (item.itemType == KItem.ItemType.Paper)
 			{
 				upgradeType = KPageUpgrade.UpgradeType.UpgradeDesignPaper;
 			}
-			else if (item.type == KItem.ItemType.Stone)
+			else if (item.itemType == KItem.ItemType.Stone)
 			{
 				upgradeType = KPageUpgrade.UpgradeType.UpgradeStone;
 			}
@@ -953,7 +953,7 @@ public class KPageBag : KUIPage
 
 	private IEnumerator EquipOn(int heroId)
 	{
-		yield return base.StartCoroutine(KPlayer.Self().heroes[heroId].EquipOn(new List<KEquipment>
+		yield return base.StartCoroutine(KPlayer.Instance().heroes[heroId].EquipOn(new List<KEquipment>
 		{
 			itemRect.equip
 		}, base.gameObject, "EquipOnSuccess", null));
@@ -962,7 +962,7 @@ public class KPageBag : KUIPage
 	private void EquipOnSuccess()
 	{
 		KEquipment equip = itemRect.equip;
-		foreach (KeyValuePair<int, KEquipment> pair in KPlayer.Self().equips)
+		foreach (KeyValuePair<int, KEquipment> pair in KPlayer.Instance().equips)
 		{
 			// After the server equips the item, the other equipment this hero had in the same slot
 			// is released locally. Only the first match is released.
@@ -991,19 +991,19 @@ public class KPageBag : KUIPage
 	public void EquipOnHero(int heroId, int count, KUIHeroUseItemRect rect = null)
 	{
 		// A hero who fails the equip requirements is rejected before any request is sent.
-		if (!KPlayer.Self().heroes[heroId].EquipRequirePassed(itemRect.equip))
+		if (!KPlayer.Instance().heroes[heroId].CanEquip(itemRect.equip))
 		{
-			KPopupMessage.Create(KConfig.Get("ui_hero_18"), KConfig.Get("ui_bag_8"), false, null, null, null);
+			KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_bag_8"), false, null, null, null);
 			return;
 		}
 		// If the slot is already taken, the player is asked first; the hero id is stored in
 		// replaceId so that ConfirmReplace can use it.
-		foreach (KEquipment equip in KPlayer.Self().heroes[heroId].equips)
+		foreach (KEquipment equip in KPlayer.Instance().heroes[heroId].equips)
 		{
 			if (equip.template.slot == itemRect.equip.template.slot)
 			{
 				replaceId = heroId;
-				KPopupMessage.Create(KConfig.Get("ui_hero_18"), KConfig.Get("ui_bag_9"), true, this, "ConfirmReplace", KConfig.Get("ui_bag_10"));
+				KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_bag_9"), true, this, "ConfirmReplace", KConfig.Txt("ui_bag_10"));
 				return;
 			}
 		}
@@ -1018,7 +1018,7 @@ public class KPageBag : KUIPage
 	private IEnumerator EquipOff()
 	{
 		// Called only when heroId > 0 (see EquipClicked), so the hero lookup has a key to use.
-		yield return base.StartCoroutine(KPlayer.Self().heroes[itemRect.equip.heroId].EquipOff(new List<KEquipment>
+		yield return base.StartCoroutine(KPlayer.Instance().heroes[itemRect.equip.heroId].EquipOff(new List<KEquipment>
 		{
 			itemRect.equip
 		}, null, null, null));
@@ -1055,7 +1055,7 @@ public class KPageBag : KUIPage
 	{
 		equipDropDownList.CloseList();
 		ClearSelectedItem();
-		equipDropDownList.title.text = KConfig.Get("ui_bag_34");
+		equipDropDownList.title.text = KConfig.Txt("ui_bag_34");
 		// The "equip" and "item" suffixes keep the two views apart, since both set the same title
 		// text for "all".
 		string listType = equipDropDownList.title.text + "equip";
@@ -1065,7 +1065,7 @@ public class KPageBag : KUIPage
 			return;
 		}
 		allEquips.Clear();
-		allEquips.AddRange(KPlayer.Self().equips.Values);
+		allEquips.AddRange(KPlayer.Instance().equips.Values);
 		UpdateEquipList();
 		currentListType = listType;
 	}
@@ -1074,7 +1074,7 @@ public class KPageBag : KUIPage
 	{
 		itemsDropDownList.CloseList();
 		ClearSelectedItem();
-		itemsDropDownList.title.text = KConfig.Get("ui_bag_34");
+		itemsDropDownList.title.text = KConfig.Txt("ui_bag_34");
 		string listType = itemsDropDownList.title.text + "item";
 		if (listType == currentListType)
 		{
@@ -1085,15 +1085,15 @@ public class KPageBag : KUIPage
 		// before any other code fills the list.
 		if (allItems == null)
 		{
-			allItems = new List<KItem>(KPlayer.Self().items.Count);
+			allItems = new List<KItem>(KPlayer.Instance().items.Count);
 		}
 		else
 		{
 			allItems.Clear();
 		}
-		foreach (KeyValuePair<int, KItem> pair in KPlayer.Self().items)
+		foreach (KeyValuePair<int, KItem> pair in KPlayer.Instance().items)
 		{
-			if (pair.Value.count > 0)
+			if (pair.Value.itemCount > 0)
 			{
 				allItems.Add(pair.Value);
 			}
@@ -1101,7 +1101,7 @@ public class KPageBag : KUIPage
 		// Higher rareType comes first.
 		allItems.Sort(delegate(KItem x, KItem y)
 		{
-			if (x.rareType > y.rareType)
+			if (x.itemType > y.itemType)
 			{
 				return -1;
 			}
@@ -1135,7 +1135,7 @@ public class KPageBag : KUIPage
 
 	public void ListCrystalClicked()
 	{
-		OnlyShowType(KConfig.Get("ui_bag_25"), new KItem.ItemType[]
+		OnlyShowType(KConfig.Txt("ui_bag_25"), new KItem.ItemType[]
 		{
 			KItem.ItemType.Crystal
 		});
@@ -1143,7 +1143,7 @@ public class KPageBag : KUIPage
 
 	public void ListFragmentClicked()
 	{
-		OnlyShowType(KConfig.Get("ui_bag_26"), new KItem.ItemType[]
+		OnlyShowType(KConfig.Txt("ui_bag_26"), new KItem.ItemType[]
 		{
 			KItem.ItemType.Fragment
 		});
@@ -1151,7 +1151,7 @@ public class KPageBag : KUIPage
 
 	public void ListMaterialClicked()
 	{
-		OnlyShowType(KConfig.Get("ui_bag_44"), new KItem.ItemType[]
+		OnlyShowType(KConfig.Txt("ui_bag_44"), new KItem.ItemType[]
 		{
 			KItem.ItemType.Paper,
 			KItem.ItemType.Stone
@@ -1160,7 +1160,7 @@ public class KPageBag : KUIPage
 
 	public void ListOthersClicked()
 	{
-		OnlyShowType(KConfig.Get("ui_bag_27"), new KItem.ItemType[]
+		OnlyShowType(KConfig.Txt("ui_bag_27"), new KItem.ItemType[]
 		{
 			KItem.ItemType.Potion,
 			KItem.ItemType.Skip,
@@ -1172,7 +1172,7 @@ public class KPageBag : KUIPage
 
 	public void ListHelmetClicked()
 	{
-		OnlyShowType(KConfig.Get("ui_bag_28"), new KEquipment.EquipType[]
+		OnlyShowType(KConfig.Txt("ui_bag_28"), new KEquipment.EquipType[]
 		{
 			KEquipment.EquipType.Helmet
 		});
@@ -1180,7 +1180,7 @@ public class KPageBag : KUIPage
 
 	public void ListWeaponClicked()
 	{
-		OnlyShowType(KConfig.Get("ui_bag_29"), new KEquipment.EquipType[]
+		OnlyShowType(KConfig.Txt("ui_bag_29"), new KEquipment.EquipType[]
 		{
 			KEquipment.EquipType.Weapon
 		});
@@ -1188,7 +1188,7 @@ public class KPageBag : KUIPage
 
 	public void ListNecklaceClicked()
 	{
-		OnlyShowType(KConfig.Get("ui_bag_30"), new KEquipment.EquipType[]
+		OnlyShowType(KConfig.Txt("ui_bag_30"), new KEquipment.EquipType[]
 		{
 			KEquipment.EquipType.Necklace
 		});
@@ -1196,7 +1196,7 @@ public class KPageBag : KUIPage
 
 	public void ListRingClicked()
 	{
-		OnlyShowType(KConfig.Get("ui_bag_31"), new KEquipment.EquipType[]
+		OnlyShowType(KConfig.Txt("ui_bag_31"), new KEquipment.EquipType[]
 		{
 			KEquipment.EquipType.Ring
 		});
@@ -1204,7 +1204,7 @@ public class KPageBag : KUIPage
 
 	public void ListShoeClicked()
 	{
-		OnlyShowType(KConfig.Get("ui_bag_32"), new KEquipment.EquipType[]
+		OnlyShowType(KConfig.Txt("ui_bag_32"), new KEquipment.EquipType[]
 		{
 			KEquipment.EquipType.Shoes
 		});
@@ -1212,7 +1212,7 @@ public class KPageBag : KUIPage
 
 	public void ListArmourClicked()
 	{
-		OnlyShowType(KConfig.Get("ui_bag_33"), new KEquipment.EquipType[]
+		OnlyShowType(KConfig.Txt("ui_bag_33"), new KEquipment.EquipType[]
 		{
 			KEquipment.EquipType.Armour
 		});
@@ -1242,7 +1242,7 @@ public class KPageBag : KUIPage
 		// Equipment worn by a hero needs a confirmation before it is broken down.
 		if (selectedItemRect.equip.heroId > 0)
 		{
-			KPopupMessage.Create(KConfig.Get("ui_hero_18"), KConfig.Get("ui_bag_49"), true, this, "DecomposeConfirmed", null);
+			KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_bag_49"), true, this, "DecomposeConfirmed", null);
 		}
 		else
 		{

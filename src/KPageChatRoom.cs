@@ -47,14 +47,14 @@ public class KPageChatRoom : KUIPopup
 	public override void Init()
 	{
 		base.Init();
-		chatInput.defaultText = KConfig.ari("ui_chat_06"); // 短文本
+		chatInput.defaultText = KConfig.Txt("ui_chat_06"); // 短文本
 		chatInput.onChange.Add(new EventDelegate(this, "InputOnChange"));
 
-		worldButtonLabel.text = KConfig.ari("ui_chat_01");
-		guildButtonLabel.text = KConfig.ari("ui_chat_02");
-		privateButtonLabel.text = KConfig.ari("ui_chat_03");
+		worldButtonLabel.text = KConfig.Txt("ui_chat_01");
+		guildButtonLabel.text = KConfig.Txt("ui_chat_02");
+		privateButtonLabel.text = KConfig.Txt("ui_chat_03");
 
-		sendButtonLabel.text = KConfig.ari("ui_chat_05");
+		sendButtonLabel.text = KConfig.Txt("ui_chat_05");
 	}
 
 	public void OpenWithTabIndex(int tabIndex = 1)
@@ -66,7 +66,7 @@ public class KPageChatRoom : KUIPopup
 		KChatTools.OpenPageChatRoom(this.gameObject);
 		SwitchToTab(tabIndex);
 		chatInput.characterLimit = 50;
-		targetLabel.text = KConfig.ari("ui_chat_04");
+		targetLabel.text = KConfig.Txt("ui_chat_04");
 	}
 
 	public override void Close()
@@ -121,7 +121,7 @@ public class KPageChatRoom : KUIPopup
 					}
 				}
 				else{
-					priceLabel.text = KConfig.ari("ui_gacha_07") + KConfig.ari("ui_mail_11") + KChatTools.freeChatCount.ToString() + KConfig.ari("ui_mail_12");
+					priceLabel.text = KConfig.Txt("ui_gacha_07") + KConfig.Txt("ui_mail_11") + KChatTools.freeChatCount.ToString() + KConfig.Txt("ui_mail_12");
 					if(cSp != null){
 						cSp.transform.localScale = new Vector3(0f,1f,1f);
 					}
@@ -289,7 +289,7 @@ public class KPageChatRoom : KUIPopup
 			targetLabel.text = selectTargetName;
 		}
 		else{
-			targetLabel.text = KConfig.ari("ui_chat_04");
+			targetLabel.text = KConfig.Txt("ui_chat_04");
 		}
 	}
 
@@ -307,7 +307,7 @@ public class KPageChatRoom : KUIPopup
 	{
 		if(curType == 2 && KChatTools.joinGuildChannel == false){
 			KDebug.Log("no guild");
-			KMainUI.CreateFloatMsg(KConfig.ari("ui_guild_138"));
+			KMainUI.CreateFloatMsg(KConfig.Txt("ui_guild_138"));
 			return;
 		}
 
@@ -368,7 +368,7 @@ public class KPageChatRoom : KUIPopup
 		// Both the current and the previous length must reach 50, so the warning appears on a
 		// further edit at the limit rather than on the keystroke that reaches it.
 		if(chatInput.text.Length >= 50 && lastInputCount >= 50){
-			KPopupMessage.Create("", KConfig.ari("ui_chat_06"));
+			KPopupMessage.Create("", KConfig.Txt("ui_chat_06"));
 			chatInput.RemoveFocus();
 		}
 		lastInputCount = chatInput.text.Length;

@@ -149,8 +149,8 @@ public class KPageConfig : KUIPage{
 
 			// The format arguments go in the order total, pSoul, soul, which must match the
 			// placeholders in ui_shop_53.
-			var text = string.Format(KConfig.ari("ui_shop_53"), tSoul, pSoul, fSoul);
-			var popup = KPopupMessage.Create("", text, false, null, null, KConfig.ari("ui_shop_56"));
+			var text = string.Format(KConfig.Txt("ui_shop_53"), tSoul, pSoul, fSoul);
+			var popup = KPopupMessage.Create("", text, false, null, null, KConfig.Txt("ui_shop_56"));
 			popup.labelContent.alignment = NGUIText.Alignment.Center;
 		}
 	}

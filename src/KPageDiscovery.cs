@@ -42,7 +42,7 @@ public class KPageDiscovery : KUIPage
         discoveryMap.transform.parent.gameObject.SetActive(true);
         discoveryMap.gameObject.SetActive(true);
 
-        lbTitle.text = KConfig.ari("ui_discovery_1");
+        lbTitle.text = KConfig.Txt("ui_discovery_1");
 
 
         UpdateDiscoveryMap();
@@ -116,8 +116,8 @@ public class KPageDiscovery : KUIPage
     public void ResetDiscoveryButtonClicked()
     {
         // On confirmation, ResetDiscoveryConfirmPopupOk is called by name.
-        KPopupMessage pop = KPopupMessage.Create(KConfig.ari("ui_discovery_2"), KConfig.ari("ui_discovery_34")
-            ,true, this, "ResetDiscoveryConfirmPopupOk",KConfig.ari("ui_quest_11"));
+        KPopupMessage pop = KPopupMessage.Create(KConfig.Txt("ui_discovery_2"), KConfig.Txt("ui_discovery_34")
+            ,true, this, "ResetDiscoveryConfirmPopupOk",KConfig.Txt("ui_quest_11"));
     }
     
     public void ResetDiscoveryConfirmPopupOk()
@@ -481,7 +481,7 @@ public class KPageDiscovery : KUIPage
 
         UILabel resetTrans = lbDiscoveryReset.GetComponent<UILabel>();
 
-        string initString = KConfig.ari("ui_discovery_4");//免费重置剩余格数
+        string initString = KConfig.Txt("ui_discovery_4");//免费重置剩余格数
         int resetCount = KDiscoveryTools.discoveryCanResetQuota.Quota();
         resetTrans.text = initString + resetCount.ToString();
 
@@ -495,7 +495,7 @@ public class KPageDiscovery : KUIPage
             btnDiscoveryReset.GetComponent<UIButton>().isEnabled = true;
         }
 
-        lbDiscoveryStamina.GetComponent<UILabel>().text = KConfig.ari("ui_discovery_3") + KDiscoveryTools.discoveryStamina.ToString();
+        lbDiscoveryStamina.GetComponent<UILabel>().text = KConfig.Txt("ui_discovery_3") + KDiscoveryTools.discoveryStamina.ToString();
 
     }
 
@@ -557,14 +557,14 @@ public class KPageDiscovery : KUIPage
     #region DiscoveryQuestUnableClicked
     public void DiscoveryQuestUnableClicked(string questId)
     {
-        KMainUI.CreateFloatMsg(KConfig.ari("ui_discovery_30"));
+        KMainUI.CreateFloatMsg(KConfig.Txt("ui_discovery_30"));
     }
     #endregion
 
     //开启宝箱
     public void OpenBoxCallback(JsonData bData)
     {
-        KMainUI.CreateFloatMsg(KConfig.ari("ui_discovery_31"));
+        KMainUI.CreateFloatMsg(KConfig.Txt("ui_discovery_31"));
         //弹窗
         if(KPersist.ContainsKey(bData,"bonusList"))
         {

@@ -143,9 +143,9 @@ public class KPageFormation : KUIPage {
 		// Type 200 and the elite or senior quest types only save, so the button gets the save
 		// text.
 		if (fType == 200 || KFormation.IsPVEEliteQuestShowWithFormaionType (fType) || KFormation.IsSeniorQuestShowWithFormaionType (fType)) {
-			okButtonLabel.text = KConfig.GetUIText ("ui_form_10");
+			okButtonLabel.text = KConfig.Txt ("ui_form_10");
 		} else {
-			okButtonLabel.text = KConfig.GetUIText ("ui_form_8");
+			okButtonLabel.text = KConfig.Txt ("ui_form_8");
 		}
         Vector3 pos = okButton.transform.localPosition;
         okButton.transform.localPosition = new Vector3(pos.x, -237f, pos.z);
@@ -159,7 +159,7 @@ public class KPageFormation : KUIPage {
 			tabGuildButton.gameObject.SetActive (false);
 			if (fType == 101) {
 				okButton.transform.localPosition = new Vector3 (pos.x, -267f, pos.z);
-				skipPvpLabel.text = KConfig.GetUIText ("ui_pvp_35");
+				skipPvpLabel.text = KConfig.Txt ("ui_pvp_35");
 				skipPvpLabel.gameObject.SetActive (true);
 				skipPvpLabel.GetComponent<UIToggle> ().value = !KLocalConfig.Instance ().skipPvp;
 			}
@@ -184,7 +184,7 @@ public class KPageFormation : KUIPage {
 				tabGuildButton.gameObject.SetActive (true);
                 // The guild tab works only when the guild feature is unlocked and the player is in
                 // a guild.
-                if (KUnlock.CheckUnlock(KUnlock.UnlockStatus.UnlockGuid, false) && KPlayer.GetPlayer().guildId != 0)
+                if (KUnlock.CheckUnlock(KUnlock.UnlockStatus.UnlockGuid, false) && KPlayer.Instance().guildId != 0)
                 {
                     tabGuildButton.isEnabled = true;
                 }
@@ -203,7 +203,7 @@ public class KPageFormation : KUIPage {
 		KUIFormationToggle sw;
 		UIDragScrollView dragScroll;
 		int index = 0;
-		var characters = KPlayer.GetPlayer().characters;
+		var characters = KPlayer.Instance().heroes;
         List<KCharacter> sortCharacters = new List<KCharacter>();
 		foreach (KeyValuePair<int, KCharacter> kv in characters)
 		{
@@ -240,7 +240,7 @@ public class KPageFormation : KUIPage {
 			}
 			dragScroll.scrollView = listScroll;
 			sw.id = hero.id;
-			if (tempForm != null && tempForm.IsHeroInFormation (hero.id)) {
+			if (tempForm != null && tempForm.ContainsId (hero.id)) {
 				face.SetSelected (true);
 			} else {
 				face.SetSelected (false);
@@ -252,7 +252,7 @@ public class KPageFormation : KUIPage {
 			if (battleType == BattleType.discovery) {
 				int canBattle = CheckCanBattleInDiscovery (hero.id);
 				if (canBattle == 1) {
-					face.SetUnabelForUse (false, KConfig.GetUIText ("ui_discovery_36"));
+					face.SetUnabelForUse (false, KConfig.Txt ("ui_discovery_36"));
 					face.SetStatus (true, 0, 0);
 					sw.canAdd = false;
 				} else {
@@ -271,13 +271,13 @@ public class KPageFormation : KUIPage {
 					if (canBattle == 0) {
 						face.SetUnabelForUse (true, null);
 					} else if (canBattle == 2) {
-						face.SetUnabelForUse (false, KConfig.GetUIText ("ui_discovery_36"));
+						face.SetUnabelForUse (false, KConfig.Txt ("ui_discovery_36"));
 						sw.canAdd = false;
 					}
 				}
 			} else if (battleType == BattleType.pvp3) {
 				face.SetStatus (false, 0, 0);
-				int otherFormationId = KPlayer.GetPlayer ().CheckHeroHasUsedInOtherFormationWithType (hero.id, fId);
+				int otherFormationId = KPlayer.Instance ().FindHeroInOtherFormation (hero.id, fId);
 				if (otherFormationId != 0) {
 					// Teams for this mode are numbered from formation id 201, so id 203 shows Team
 					// 3.
@@ -286,7 +286,7 @@ public class KPageFormation : KUIPage {
 				}
 			} else if (battleType == BattleType.guildBattle) {
                 face.SetStatus(false, 0, 0);
-                int otherFormationId = KPlayer.GetPlayer().CheckHeroHasUsedInOtherFormationWithType(hero.id, fId);
+                int otherFormationId = KPlayer.Instance().FindHeroInOtherFormation(hero.id, fId);
                 if (otherFormationId != 0)
                 {
                     // Guild battle teams start at formation id 301, so 301 shows Team 1.
@@ -354,7 +354,7 @@ public class KPageFormation : KUIPage {
                         else
                         {
                             hero = new KCharacter();
-                            hero.UpdateWithData(heroData ["hInfo"]);
+                            hero.InitWithJson(heroData ["hInfo"]);
                             otherHeros[heroId] = hero;
                         }
                         cleraKeys.Add(heroId);
@@ -391,7 +391,7 @@ public class KPageFormation : KUIPage {
                     }
                     dragScroll.scrollView = listScroll;
                     sw.id = hero.id;
-                    if (tempForm != null && tempForm.IsHeroInFormation (hero.id))
+                    if (tempForm != null && tempForm.ContainsId (hero.id))
                     {
                         face.SetSelected (true);
                     }
@@ -488,7 +488,7 @@ public class KPageFormation : KUIPage {
                     else
                     {
                         hero = new KCharacter();
-                        hero.UpdateWithData(heroData["hInfo"]);
+                        hero.InitWithJson(heroData["hInfo"]);
                         guildHeros[heroId] = hero;
                     }
                     cleraKeys.Add(heroId);
@@ -525,7 +525,7 @@ public class KPageFormation : KUIPage {
                 }
                 dragScroll.scrollView = listScroll;
                 sw.id = hero.id;
-                if (tempForm != null && tempForm.IsHeroInFormation(hero.id))
+                if (tempForm != null && tempForm.ContainsId(hero.id))
                 {
                     face.SetSelected(true);
                 }
@@ -591,20 +591,20 @@ public class KPageFormation : KUIPage {
 	{
 		fId = index;
 		tempForm = new KFormation (0);
-		KFormation form = KPlayer.GetPlayer ().GetFormationWithIndex (fId);
+		KFormation form = KPlayer.Instance ().GetFormation (fId);
 		tempForm.formationId = form.formationId;
-		tempForm.idx = form.idx;
+		tempForm.type = form.type;
 		// The slots are cloned so edits on this page leave the player's stored formation untouched
 		// until it is saved.
-		tempForm.slots = (int[,])form.slots.Clone ();
+		tempForm.Grids = (int[,])form.Grids.Clone ();
 		for (int col = 0; col < 3; col++) {
 			for (int row = 0; row < 3; row++)
 			{
-				int cid = tempForm.slots[row, col];
+				int cid = tempForm.Grids[row, col];
 				// In discovery, heroes that cannot fight on this node are removed from the working
 				// copy before the scene is built, so they are neither highlighted nor spawned.
 				if (battleType == BattleType.discovery && CheckCanBattleInDiscovery (cid) != 0) {
-					tempForm.RemoveHero (cid);
+					tempForm.Remove (cid);
 				} else if (cid > 0) {
 					ShowSelectedInList (cid, true);
 				}	
@@ -618,7 +618,7 @@ public class KPageFormation : KUIPage {
 		{
 			for (int row = 0; row < 3; row++)
 			{
-				int cid = tempForm.slots[row, col];
+				int cid = tempForm.Grids[row, col];
 				if (cid > 0)
 				{
 					yield return StartCoroutine (ShowHeroInPos(cid, row, col));
@@ -644,7 +644,7 @@ public class KPageFormation : KUIPage {
 		fakeHero.transform.parent = TempObjects ();
 		DisplayHeroCallback (fakeHero, heroId, row, col);
 
-		int objid = KPlayer.GetPlayer ().characters [heroId].objId;
+		int objid = KPlayer.Instance ().heroes [heroId].objId;
 		
 		EventDelegate ed = new EventDelegate(this, "DisplayHeroCallback");
 		ed.parameters[1] = new EventDelegate.Parameter(heroId);
@@ -659,12 +659,12 @@ public class KPageFormation : KUIPage {
 		{
 			// The load may finish after the hero was removed from the formation; in that case
 			// nothing is spawned.
-			if (!tempForm.IsHeroInFormation(heroId)) {
+			if (!tempForm.ContainsId(heroId)) {
 				return;
 			}
 			KCharacterController hero = (Instantiate(prefabHero) as GameObject).AddComponent<KCharacterController>();
 			hero.SetRunAI(false);
-			hero.character = KPlayer.GetPlayer().characters[heroId];
+			hero.character = KPlayer.Instance().heroes[heroId];
 			// If a model for this hero already exists, including the placeholder, it is destroyed
 			// so only one model per hero stays in the scene.
 			if (showHeroObjects.ContainsKey(heroId))
@@ -690,10 +690,10 @@ public class KPageFormation : KUIPage {
         hero.gameObject.transform.LookAt(new Vector3(hero.gameObject.transform.position.x + 1, hero.gameObject.transform.position.y, hero.gameObject.transform.position.z - 1));
 		hero.formationRow = row;
 		hero.formationCol = col;
-		if (tempForm.heroesDict.ContainsKey(hero.character.id)) {
-			tempForm.heroesDict[hero.character.id] = hero;
+		if (tempForm.IdCharacterDict.ContainsKey(hero.character.id)) {
+			tempForm.IdCharacterDict[hero.character.id] = hero;
 		} else {
-			tempForm.heroesDict.Add(hero.character.id, hero);
+			tempForm.IdCharacterDict.Add(hero.character.id, hero);
 		}
 		if (hero.gameObject.transform.animation != null && hero.gameObject.transform.animation["idle1"])
 		{
@@ -732,7 +732,7 @@ public class KPageFormation : KUIPage {
             KPopupMultiFormations multiFormations = uiFormationUnit.GetComponentInParent<KPopupMultiFormations>();
             if (multiFormations != null)
             {
-                multiFormations.UpdateFormationUnit(uiFormationUnit, KPlayer.GetPlayer().formations[fId]);
+                multiFormations.UpdateFormationUnit(uiFormationUnit, KPlayer.Instance().formations[fId]);
                 multiFormations.UpdateTotalPower();
             }
         }
@@ -742,7 +742,7 @@ public class KPageFormation : KUIPage {
 	{
 		// Removing a helper frees its slot in useOtherFriendIds and clears any pending add-friend
 		// data tied to it.
-		if (tempForm.IsHeroInFormation (heroId)) { //The hero is in formation
+		if (tempForm.ContainsId (heroId)) { //The hero is in formation
 			if (otherHeros.ContainsKey (heroId)
 				|| guildHeros.ContainsKey (heroId)) {
 				int pId = GetFriendIdWithHeroId (heroId);
@@ -752,7 +752,7 @@ public class KPageFormation : KUIPage {
 				}
 			}
 			ShowSelectedInList(heroId, false);
-			tempForm.RemoveHero(heroId);
+			tempForm.Remove(heroId);
 			if (showHeroObjects.ContainsKey(heroId))
 			{
                 Destroy(showHeroObjects[heroId].gameObject);
@@ -760,8 +760,8 @@ public class KPageFormation : KUIPage {
 			}
 			RemoveHeroLabel(heroId);
 			UpdateSummary();
-		} else if (tempForm.GetCountOfHeroInFormation() >= KPlayer.heroNumberLimit) {
-			KMainUI.CreateFloatMsg (KConfig.GetUIText ("ui_form_11"), 0, 0, 0);
+		} else if (tempForm.CharacterCount() >= KPlayer.reserveCount) {
+			KMainUI.CreateFloatMsg (KConfig.Txt ("ui_form_11"), 0, 0, 0);
 		} else {//The hero is not in formation
             KCharacter hc = GetCharacterWithHeroId(heroId);
             if (hc == null)
@@ -774,16 +774,16 @@ public class KPageFormation : KUIPage {
                 // Only useOtherMax helpers may be in a formation at once; the default allows one.
                 if (useOtherFriendIds.Count >= useOtherMax)
                 {
-                    KMainUI.CreateFloatMsg(KConfig.GetUIText("ui_form_12"), 0, 0, 0);
+                    KMainUI.CreateFloatMsg(KConfig.Txt("ui_form_12"), 0, 0, 0);
                     return;
                 }
             }
             // Two heroes with the same model objId but different ids cannot be placed together.
             if (CheckHasSameHero(hc)) {
-				KMainUI.CreateFloatMsg (KConfig.GetUIText ("ui_form_13"), 0, 0, 0);
+				KMainUI.CreateFloatMsg (KConfig.Txt ("ui_form_13"), 0, 0, 0);
 				return;
 			}
-			int[] location = tempForm.GetEmptyPlaceOfFormation (hc);
+			int[] location = tempForm.Add (hc);
             ShowSelectedInList(heroId, true);
             if (otherHeros.ContainsKey(heroId)
                 || guildHeros.ContainsKey(heroId))
@@ -801,7 +801,7 @@ public class KPageFormation : KUIPage {
 			ed.parameters[1] = new EventDelegate.Parameter(hc);
 			ed.parameters[2] = new EventDelegate.Parameter(location[0]);
 			ed.parameters[3] = new EventDelegate.Parameter(location[1]);
-            KAssetLoader.LoadCharacter(hc.objId, ed, 0.05f);
+            KAssetLoader.LoadCharacter(hc.heroId, ed, 0.05f);
 		}
 		KTutorialController.CheckAndShowTutorial ();
 	}
@@ -810,7 +810,7 @@ public class KPageFormation : KUIPage {
 	{
 		if (prefabHero != null)
 		{
-			if (!tempForm.IsHeroInFormation(hc.id)) {
+			if (!tempForm.ContainsId(hc.id)) {
 				return;
 			}
 			KCharacterController hero = (Instantiate(prefabHero) as GameObject).AddComponent<KCharacterController>();
@@ -870,29 +870,29 @@ public class KPageFormation : KUIPage {
 			child = labelObject.transform.GetChild(i).gameObject;
 			if (child.name == "Label Name") {
 				UILabel namePlate = child.GetComponent<UILabel>();
-				namePlate.text = hero.character.GetName();
-				namePlate.color = KUtil.ColorForRarity(hero.character.rarity);
+				namePlate.text = hero.character.Name();
+				namePlate.color = KUtil.ColorForRarity(hero.character.heroTemplate.rarity);
 				
 			} else if (child.name == "Label Lv") {
-				child.GetComponent<UILabel>().text = "Lv " + hero.character.level.ToString() + " " + KConfig.GetUIText ("hct_" + hero.character.GetCharacterType ().ToString ());
+				child.GetComponent<UILabel>().text = "Lv " + hero.character._heroLvl.ToString() + " " + KConfig.Txt ("hct_" + hero.character.type.ToString ());
 				
 			} else if (child.name == "Label Power") {
-				child.GetComponent<UILabel>().text = hero.character.power.ToString();
+				child.GetComponent<UILabel>().text = hero.character._heroPower.ToString();
 				
 			} else if (child.name == "Label Hint") {
 				string strFrmHint = string.Empty;
 				// Heroes that must be brought show a red hint and warning icon when not in the
 				// formation, green otherwise.
 				if (hero.character.IsNeedToBring()) {
-					if (tempForm.IsHeroIDInFormation(hero.character.id)) {
+					if (tempForm.ContainsId(hero.character.id)) {
 						strFrmHint += "[00FF00]";
 					} else {
 						strFrmHint += "[FF0000]";
 						needToBeing = true;
 					}
-					strFrmHint += KConfig.GetUIText("ui_form_14") + "[-]";
+					strFrmHint += KConfig.Txt("ui_form_14") + "[-]";
 				} else {
-					strFrmHint += "[00FF00]" + KConfig.GetUIText("ui_form_15") + "[-]";
+					strFrmHint += "[00FF00]" + KConfig.Txt("ui_form_15") + "[-]";
 				}
 				child.GetComponent<UILabel>().text = strFrmHint;
 				
@@ -921,30 +921,30 @@ public class KPageFormation : KUIPage {
 	
 	public IEnumerator SaveFormation(int index, bool close, bool startBattle, bool sweep, bool buy)
 	{
-		int saveIndex = KPlayer.GetPlayer().GetExsitedFormationIndexWithIndex(index);
+		int saveIndex = KPlayer.Instance().GetExsitedFormationIndexWithIndex(index);
 		KFormation newForm = new KFormation(0);
 		newForm.formationId = tempForm.formationId;
-		newForm.idx = tempForm.idx;
-		newForm.slots = (int[,])tempForm.slots.Clone ();
+		newForm.type = tempForm.type;
+		newForm.Grids = (int[,])tempForm.Grids.Clone ();
 		// Borrowed heroes are stripped from the copy that is saved, so the stored formation only
 		// ever holds the player's own heroes; the helper is sent separately as helperIds.
 		if (useOtherFriendIds.Count > 0) {
 			for (int i = 0; i < useOtherFriendIds.Count; i++) {
 				int pId = useOtherFriendIds[i];
 				int hId = GetHeroIdWithFriendId(pId);
-				if (newForm.IsHeroInFormation(hId)) {
-					newForm.RemoveHero(hId);
+				if (newForm.ContainsId(hId)) {
+					newForm.Remove(hId);
 				}
 			}
 		}
 		if (!(saveIndex >= 0 && 
-             KPlayer.GetPlayer().formations[saveIndex] != null && 
-            KPlayer.GetPlayer().formations[saveIndex].ContainsAsInitial (newForm)
+             KPlayer.Instance().formations[saveIndex] != null && 
+            KPlayer.Instance().formations[saveIndex].SameAs (newForm)
             )) {
 			Hashtable ht = new Hashtable ();
-			ht["type"] = newForm.idx;
-			ht ["formation"] = newForm.GetAllHeroIdJsonDataForApi ();
-            ht["power"] = newForm.GetAllHeroPowerForUpload();
+			ht["type"] = newForm.type;
+			ht ["formation"] = newForm.ToHash ();
+            ht["power"] = newForm.GetFormationPower();
             KConnectorApi api = new KConnectorApi();        
             yield return api.Request ("logic.playerHandler.saveFormation", ht);
 			KDebug.Log("Save formation");
@@ -955,15 +955,15 @@ public class KPageFormation : KUIPage {
 				// 0, -3 becomes 2. The server is called only when the stored formation differs, so
 				// an unchanged formation skips the save request.
 				saveIndex = (saveIndex < 0) ? (-1 * (saveIndex + 1)) : saveIndex;
-				KPlayer.GetPlayer().formations[saveIndex] = newForm;
+				KPlayer.Instance().formations[saveIndex] = newForm;
                 if (newForm.formationId == 0 && res.data != null && res.data != null)
                 {
-                    KPlayer.GetPlayer().formations[saveIndex].formationId = KPersist.AsInt(res.data);
+                    KPlayer.Instance().formations[saveIndex].formationId = KPersist.AsInt(res.data);
                 }
 
 				if (!startBattle)
 				{
-					KMainUI.CreateFloatMsg(KConfig.GetUIText("ui_form_17"), 0, 0, 0);
+					KMainUI.CreateFloatMsg(KConfig.Txt("ui_form_17"), 0, 0, 0);
 				}
 			}
 			else
@@ -996,7 +996,7 @@ public class KPageFormation : KUIPage {
 				JsonData helperData = resHelper.data[pId.ToString()];
 				JsonData heroList = helperData["heroList"];
 				JsonData heroInfo = heroList[0];
-				helper.UpdateWithFighterData(heroInfo);
+				helper.InitWithJson(heroInfo);
 				if (otherHeros.ContainsKey(pId)) {
 					otherHeros[pId] = helper;
 				} else if (guildHeros.ContainsKey(pId)) {
@@ -1009,9 +1009,9 @@ public class KPageFormation : KUIPage {
 						// Only equipment worn by a hero (heroId > 0) adds its modifiers.
 						if (equip.heroId > 0) {
 							foreach (KeyValuePair<int, KAttributeModifier> kv in equip.modifiers) {
-								helper.GetAttribute(kv.Key).attribute.AddModifier(kv.Value);
+								helper.GetAttrWithIndex(kv.Key).modifier.Plus(kv.Value);
 							}
-							helper.equipments.Add(equip);
+							helper.equips.Add(equip);
 						}
 					}
 				}
@@ -1036,7 +1036,7 @@ public class KPageFormation : KUIPage {
 			if (battleType == BattleType.quest) {
 				ht1["questId"] = questId;
 				ht1["mopUp"] = 0;
-				ht1 ["formationId"] = KPlayer.GetPlayer ().formations [saveIndex].formationId;
+				ht1 ["formationId"] = KPlayer.Instance ().formations [saveIndex].formationId;
 				if (useOtherFriendIds.Count > 0) {
 					ht1["helperIds"] = useOtherFriendIds;
 				}
@@ -1047,15 +1047,15 @@ public class KPageFormation : KUIPage {
                 // goes back instead of sending startSaga.
                 yield return StartCoroutine(KPageFormation.requireRaidInfo());
                 KDebug.Log("request raidinfo done");
-				if (KPlayer.GetPlayer().raids[KPageFormation.sagaId].status != 0)
+				if (KPlayer.Instance().raids[KPageFormation.sagaId].status != 0)
 				{
                     formationCamera.gameObject.SetActive(false);
 					KUIPage.Back();
 					yield break;
 				}
 				ht1["sagaId"] = KPageFormation.sagaId;
-				ht1["formationId"] = KPlayer.GetPlayer ().formations [saveIndex].formationId;
-                KDebug.Log("out formation id *****************" + KPlayer.GetPlayer().formations[saveIndex].formationId);
+				ht1["formationId"] = KPlayer.Instance ().formations [saveIndex].formationId;
+                KDebug.Log("out formation id *****************" + KPlayer.Instance().formations[saveIndex].formationId);
 				ht1["hasHelper"] = 0;
                 if (useOtherFriendIds.Count > 0)
                 {
@@ -1068,7 +1068,7 @@ public class KPageFormation : KUIPage {
 			{
 				// PvP and discovery start through their own tools and return here without reading
 				// api1's response.
-				ChallengePlayer(KPagePVP.selectPlayerId, KPlayer.GetPlayer().formations[saveIndex].formationId);
+				ChallengePlayer(KPagePVP.selectPlayerId, KPlayer.Instance().formations[saveIndex].formationId);
 				yield break;
 			}
             else if (battleType == BattleType.discovery)
@@ -1085,7 +1085,7 @@ public class KPageFormation : KUIPage {
 				KUIPage.Back();
 				if (KUIPage.navigator.Peek() is KPageRaidDetail)
 				{
-					(KUIPage.navigator.Peek() as KPageRaidDetail).InitWithRaid(KPlayer.GetPlayer().raids[KPageFormation.sagaId], false);
+					(KUIPage.navigator.Peek() as KPageRaidDetail).InitWithRaid(KPlayer.Instance().raids[KPageFormation.sagaId], false);
 				}
 				yield break;
 			}
@@ -1093,7 +1093,7 @@ public class KPageFormation : KUIPage {
 			{
 				yield break;
 			} else {
-				KPlayer.GetPlayer().UpdateStamina(KPersist.AsInt(res1.data["stamina"]), KPersist.AsInt(res1.data["staminaUpTime"]));
+				KPlayer.Instance().SetStamina(KPersist.AsInt(res1.data["stamina"]), KPersist.AsInt(res1.data["staminaUpTime"]));
 				KStage.battleId = KPersist.AsInt(res1.data["battleId"]);
                 KDebug.Log("SAGA ID***********"+ KStage.battleId);
 				if ( ((IDictionary)res1.data).Contains ("waveDrop")) {
@@ -1140,7 +1140,7 @@ public class KPageFormation : KUIPage {
 				else if (battleType == BattleType.raid)
 				{
 					KStage.mode = KStage.Mode.RAID;
-					KRaid raid = KPlayer.GetPlayer().raids [KPageFormation.sagaId];
+					KRaid raid = KPlayer.Instance().raids [KPageFormation.sagaId];
 					KStage.waveData = raid.boss.BattleJson();
 					if (KPersist.ContainsKey(res1.data, "attackMagic")) {
 						raid.attackMagic = KPersist.AsInt(res1.data["attackMagic"]);
@@ -1155,7 +1155,7 @@ public class KPageFormation : KUIPage {
 					isRepeatRaid = false;
 				}
 				KMainUI.Instance().pgHome.heroObjects.Clear();
-				KPlayer.GetPlayer().numRuns++;
+				KPlayer.Instance().reviewProgress++;
 				KMainUI.LoadBattle();
 			}
 		}
@@ -1198,13 +1198,13 @@ public class KPageFormation : KUIPage {
 		for (int col = 2; col >= 0; col--) {
 			for (int row = 0; row < 3; row++)
 			{
-				int cid = tempForm.slots[row, col];
+				int cid = tempForm.Grids[row, col];
 				if (cid != 0)
 				{
 					KCharacter hc = GetCharacterWithHeroId(cid);
 					if (hc != null) {
 						sumNum ++;
-						sumForce += hc.power;
+						sumForce += hc._heroPower;
 					}
 					if (showHeroObjects.ContainsKey(cid)) {
 						UpdateHeroLabel(showHeroObjects[cid]);
@@ -1212,7 +1212,7 @@ public class KPageFormation : KUIPage {
 				}
 			}
 		}
-		lbCount.text = sumNum.ToString() + "/" + KPlayer.heroNumberLimit;
+		lbCount.text = sumNum.ToString() + "/" + KPlayer.reserveCount;
 		lbPower.text = sumForce.ToString();
 		// OK needs at least one own hero: with one helper and no own hero, sumNum -
 		// useOtherFriendIds.Count is 0 and the button stays disabled.
@@ -1370,7 +1370,7 @@ public class KPageFormation : KUIPage {
 	public void DestroyShowHeroObjects ()
 	{
         // tempFid is computed but not used.
-        int tempFid = KPlayer.GetPlayer().GetExsitedFormationIndexWithIndex(100);
+        int tempFid = KPlayer.Instance().GetExsitedFormationIndexWithIndex(100);
         foreach (KeyValuePair<int, KCharacterController> kv in showHeroObjects)
         {
 			Destroy (kv.Value.gameObject);
@@ -1483,9 +1483,9 @@ public class KPageFormation : KUIPage {
 	
 	public KCharacter GetCharacterWithHeroId (int heroId)
 	{
-        if (KPlayer.GetPlayer().characters.ContainsKey(heroId))
+        if (KPlayer.Instance().heroes.ContainsKey(heroId))
         {
-            return KPlayer.GetPlayer().characters[heroId];
+            return KPlayer.Instance().heroes[heroId];
 		} else if (otherHeros.ContainsKey (heroId)) {
 			return otherHeros [heroId];
 		} else if (guildHeros.ContainsKey (heroId)) {
@@ -1583,7 +1583,7 @@ public class KPageFormation : KUIPage {
 	{
 		foreach (KeyValuePair<int, KCharacterController> kv in showHeroObjects) {
 			KCharacter ct2 = GetCharacterWithHeroId(kv.Key);
-			if (ct2 != null && ct2.objId == ct.objId && ct2.id != ct.id) {
+			if (ct2 != null && ct2.heroId == ct.heroId && ct2.id != ct.id) {
 				return true;
 			}
 		}
@@ -1596,8 +1596,8 @@ public class KPageFormation : KUIPage {
 		foreach( KUIHeroFace face in tabFaceList )
 		{
 			// A face whose hero is not in the current tab's source is hidden whatever the filter.
-			if ( curTabIndex==0 && KPlayer.GetPlayer().characters.ContainsKey( face.id )){
-				ct = KPlayer.GetPlayer().characters[face.id];
+			if ( curTabIndex==0 && KPlayer.Instance().heroes.ContainsKey( face.id )){
+				ct = KPlayer.Instance().heroes[face.id];
 			} else if ( curTabIndex==1 && otherHeros.ContainsKey( face.id ) ){
 				ct = otherHeros[face.id];
 			} else if (curTabIndex == 2 && guildHeros.ContainsKey(face.id))
@@ -1606,7 +1606,7 @@ public class KPageFormation : KUIPage {
             }
 			if (ct != null) {
 				// classType 0 shows all; 1 to 4 match the hero's character type.
-				if (classType == 0 || ct.GetCharacterType () == classType) {
+				if (classType == 0 || ct.type == classType) {
 					face.gameObject.SetActive(true);
 				} else {
 					face.gameObject.SetActive(false);
@@ -1735,11 +1735,11 @@ public class KPageFormation : KUIPage {
 	{
 		if (KDiscoveryTools.challengeNodeId != null) {
 			if (KDiscoveryTools.myHeroConsumeHp.ContainsKey (heroId)) {
-				return KDiscoveryTools.myHeroConsumeHp [heroId].value;
+				return KDiscoveryTools.myHeroConsumeHp [heroId].Value;
 			}
 		} else if (KGuildDiscoveryTools.challengeNodeId != null && KGuildDiscoveryTools.guildHeroConsumeHp.ContainsKey(heroId))
         {
-            return KGuildDiscoveryTools.guildHeroConsumeHp[heroId].value;
+            return KGuildDiscoveryTools.guildHeroConsumeHp[heroId].Value;
         }
 		return 0;
 	}
@@ -1747,8 +1747,8 @@ public class KPageFormation : KUIPage {
 	public int GetCurrentHpInDiscovery (int heroId)
 	{
 		KCharacter hero = null;
-		if (KPlayer.GetPlayer ().characters.ContainsKey (heroId)) {
-			hero = KPlayer.GetPlayer ().characters [heroId];
+		if (KPlayer.Instance ().heroes.ContainsKey (heroId)) {
+			hero = KPlayer.Instance ().heroes [heroId];
 		} else {
 			// Heroes not owned by the player count as having 1 health so the ratio stays defined.
 			return 1;
@@ -1756,24 +1756,24 @@ public class KPageFormation : KUIPage {
 		
 		if (KDiscoveryTools.challengeNodeId != null) {
 			if (KDiscoveryTools.myHeroCurrentHp.ContainsKey (hero.id)) {
-				return KDiscoveryTools.myHeroCurrentHp [hero.id].value;
+				return KDiscoveryTools.myHeroCurrentHp [hero.id].Value;
 			}
 		} else if (KGuildDiscoveryTools.challengeNodeId != null && KGuildDiscoveryTools.guildHeroCurrentHp.ContainsKey(hero.id))
         {
-            return KGuildDiscoveryTools.guildHeroCurrentHp[hero.id].value;
+            return KGuildDiscoveryTools.guildHeroCurrentHp[hero.id].Value;
         }
-		return hero.GetHealthPoint ();
+		return hero.hp.Value;
 	}
 
 	public int GetCurrentFuryInDiscovery (int heroId)
 	{
 		if (KDiscoveryTools.challengeNodeId != null) {
 			if (KDiscoveryTools.myHeroFury.ContainsKey (heroId)) {
-				return KDiscoveryTools.myHeroFury [heroId].value;
+				return KDiscoveryTools.myHeroFury [heroId].Value;
 			}
 		} else if (KGuildDiscoveryTools.challengeNodeId != null && KGuildDiscoveryTools.guildHeroFury.ContainsKey(heroId))
         {
-            return KGuildDiscoveryTools.guildHeroFury[heroId].value;
+            return KGuildDiscoveryTools.guildHeroFury[heroId].Value;
         }
 		return 0;
 	}
@@ -1786,13 +1786,13 @@ public class KPageFormation : KUIPage {
 			// shown only once.
 			if (distance <= 0) {
 				leftTimeLabel.gameObject.SetActive (false);
-				KPopupMessage.Create (string.Empty, KConfig.GetUIText ("ui_discovery_68"), false, this, "SelectTimeOut");
+				KPopupMessage.Create (string.Empty, KConfig.Txt ("ui_discovery_68"), false, this, "SelectTimeOut");
 			} else {
 				int m = distance / 60;
 				int s = distance % 60;
 				// Minutes and seconds with two-digit seconds: 125 seconds shows as 2:05.
 				string timeStr = string.Format ("{0:D0}:{1:D2}", m, s);
-				leftTimeLabel.text = string.Format (KConfig.GetUIText ("ui_discovery_67"), timeStr);
+				leftTimeLabel.text = string.Format (KConfig.Txt ("ui_discovery_67"), timeStr);
 			}
 		}
 	}

@@ -64,16 +64,16 @@ public class KPageFriendList : KUIPage
 	}
 
 	public void UpdateUITexts(){
-		assistTitle.text = KConfig.GetText ("ui_friend_01", false);
-		friendAssistTitle.text = KConfig.GetText ("ui_friend_02", false);
-		guildAssistTitle.text = KConfig.GetText ("ui_friend_03", false);
-		friendAssistSuf.text = KConfig.GetText ("ui_pvp_20", false);
-		guildAssistSuf.text = KConfig.GetText ("ui_pvp_20", false);
-		selfIdTitle.text = KConfig.GetText ("ui_friend_04", false);
-		searchIdTitle.text = KConfig.GetText ("ui_friend_05", false);
-		friendCountTitle.text = KConfig.GetText ("ui_friend_06", false);
-		friendTabLabel.text = KConfig.GetText ("ui_friend_07", false);
-		applyTabLabel.text = KConfig.GetText ("ui_friend_08", false);
+		assistTitle.text = KConfig.Txt ("ui_friend_01");
+		friendAssistTitle.text = KConfig.Txt ("ui_friend_02");
+		guildAssistTitle.text = KConfig.Txt ("ui_friend_03");
+		friendAssistSuf.text = KConfig.Txt ("ui_pvp_20");
+		guildAssistSuf.text = KConfig.Txt ("ui_pvp_20");
+		selfIdTitle.text = KConfig.Txt ("ui_friend_04");
+		searchIdTitle.text = KConfig.Txt ("ui_friend_05");
+		friendCountTitle.text = KConfig.Txt ("ui_friend_06");
+		friendTabLabel.text = KConfig.Txt ("ui_friend_07");
+		applyTabLabel.text = KConfig.Txt ("ui_friend_08");
 	}
 
 	public void UpdateSelfInfo(){
@@ -82,8 +82,8 @@ public class KPageFriendList : KUIPage
 
 		// When the assist character id is not among the player's characters, the face is not
 		// created or updated.
-		if (KPlayer.Instance ().characters.ContainsKey (KPlayer.Instance ().assistCharacterId)) {
-			KCharacter selfShip = KPlayer.Instance ().characters [KPlayer.Instance ().assistCharacterId];
+		if (KPlayer.Instance ().heroes.ContainsKey (KPlayer.Instance ().ghostId)) {
+			KCharacter selfShip = KPlayer.Instance ().heroes [KPlayer.Instance ().ghostId];
 			// The assist face is built once under selfInfoBox and then re-initialised on each
 			// call; its frame sends clicks back to this page by method name, so renaming
 			// ChangeAssistButtonClicked breaks that link.
@@ -275,7 +275,7 @@ public class KPageFriendList : KUIPage
 	public void CopySelfIDButtonClicked(){
 		KUITools.ShareTools ().CopyTotClipboard (selfIDInput.label.text);
 
-		KPopupMessage.Create (string.Empty, KConfig.GetText ("ui_friend_15", false), false);
+		KPopupMessage.Create (string.Empty, KConfig.Txt ("ui_friend_15"), false);
 	}
 	
 	public void SearchFriendButtonClicked(){
@@ -284,12 +284,12 @@ public class KPageFriendList : KUIPage
 		// The checks run in this order: empty, own code, then format, so an empty field or the
 		// player's own code gets its own message instead of the format error.
 		if(searchID.Equals(string.Empty)){
-			KPopupMessage.Create(string.Empty, KConfig.GetText("ui_friend_16", false), false);
+			KPopupMessage.Create(string.Empty, KConfig.Txt("ui_friend_16"), false);
 			return;
 		}
 
 		if (searchID.Equals (KPlayer.Instance().inviteCode)) {
-			KPopupMessage.Create(string.Empty, KConfig.GetText("ui_friend_17", false), false);
+			KPopupMessage.Create(string.Empty, KConfig.Txt("ui_friend_17"), false);
 			return;
 		}
 
@@ -309,7 +309,7 @@ public class KPageFriendList : KUIPage
 			}
 		}
 		if (charError){
-			KPopupMessage.Create(string.Empty, KConfig.GetText("ui_friend_18", false), false);
+			KPopupMessage.Create(string.Empty, KConfig.Txt("ui_friend_18"), false);
 			return;
 		}
 		

@@ -115,21 +115,21 @@ public class KPageGacha : KUIPage
 	
 	public void UpdateGachaInfo()
 	{
-		topGoldTitle.text = KConfig.ari("ui_gacha_01");
-		topSoulTitle.text = KConfig.ari("ui_gacha_02");
+		topGoldTitle.text = KConfig.Txt("ui_gacha_01");
+		topSoulTitle.text = KConfig.Txt("ui_gacha_02");
 		
-		topSoulDescriptionLabel.text = KConfig.ari("ui_gacha_27");
+		topSoulDescriptionLabel.text = KConfig.Txt("ui_gacha_27");
 		
-		oneGoldButtonLabel.text = KConfig.ari("ui_gacha_05");
-		tenGoldButtonLabel.text = KConfig.ari("ui_gacha_06");
-		oneSoulButtonLabel.text = KConfig.ari("ui_gacha_05");
-		tenSoulButtonLabel.text = KConfig.ari("ui_gacha_06");
+		oneGoldButtonLabel.text = KConfig.Txt("ui_gacha_05");
+		tenGoldButtonLabel.text = KConfig.Txt("ui_gacha_06");
+		oneSoulButtonLabel.text = KConfig.Txt("ui_gacha_05");
+		tenSoulButtonLabel.text = KConfig.Txt("ui_gacha_06");
 		
-		topGoldFreeCountTitle.text = KConfig.ari("ui_gacha_08");
-		topGoldFreeTimeTitle.text = KConfig.ari("ui_gacha_10");
-		topGoldFreeLabel.text = KConfig.ari("ui_gacha_11");
-		topSoulFreeTimeTitle.text = KConfig.ari("ui_gacha_10");
-		topSoulFreeLabel.text = KConfig.ari("ui_gacha_09");
+		topGoldFreeCountTitle.text = KConfig.Txt("ui_gacha_08");
+		topGoldFreeTimeTitle.text = KConfig.Txt("ui_gacha_10");
+		topGoldFreeLabel.text = KConfig.Txt("ui_gacha_11");
+		topSoulFreeTimeTitle.text = KConfig.Txt("ui_gacha_10");
+		topSoulFreeLabel.text = KConfig.Txt("ui_gacha_09");
 		
 		oneGoldPriceIcon.spriteName = "UI_Gold coin";
 		tenGoldPriceIcon.spriteName = "UI_Gold coin";
@@ -331,28 +331,28 @@ public class KPageGacha : KUIPage
 		{
 			if (gCount > 1)
 			{
-				message += KConfig.ari("ui_gacha_18");
+				message += KConfig.Txt("ui_gacha_18");
 			}
 			else
 			{
-				message += KConfig.ari("ui_gacha_17");
+				message += KConfig.Txt("ui_gacha_17");
 			}
 		}
 		else if (gType == 2)
 		{
 			if (gCount > 1)
 			{
-				message += KConfig.ari("ui_gacha_16");
+				message += KConfig.Txt("ui_gacha_16");
 			}
 			else
 			{
-				message += KConfig.ari("ui_gacha_15");
+				message += KConfig.Txt("ui_gacha_15");
 			}
 		}
 		
-		message += KConfig.ari("ui_gacha_19");
+		message += KConfig.Txt("ui_gacha_19");
 		
-		KPopupMessage m = KPopupMessage.Create("", message, true, okCallback, okFunc, KConfig.ari("ui_gacha_20"));
+		KPopupMessage m = KPopupMessage.Create("", message, true, okCallback, okFunc, KConfig.Txt("ui_gacha_20"));
 	}
 	
 	public void ConfirmToGacha()
@@ -392,13 +392,13 @@ public class KPageGacha : KUIPage
 		// from the type and count.
 		if (selectedGachaCount > 1)
 		{
-			retryText = KConfig.ari("ui_gacha_06");
-			retryButton = KConfig.ari("ui_gacha_06");
+			retryText = KConfig.Txt("ui_gacha_06");
+			retryButton = KConfig.Txt("ui_gacha_06");
 		}
 		else
 		{
-			retryText = KConfig.ari("ui_gacha_05");
-			retryButton = KConfig.ari("ui_gacha_05");
+			retryText = KConfig.Txt("ui_gacha_05");
+			retryButton = KConfig.Txt("ui_gacha_05");
 		}
 		
 		int gachaType = selectedGachaType;
@@ -481,7 +481,7 @@ public class KPageGacha : KUIPage
 		{
 			if (KGachaTools.nGoldLeftDoCount != null)
 			{
-				topGoldDescriptionLabel.text = string.Format(KConfig.ari("ui_gacha_23"), KGachaTools.nGoldLeftDoCount.Quota(), KGachaTools.nGoldLeftDoCount.MaxQuota);
+				topGoldDescriptionLabel.text = string.Format(KConfig.Txt("ui_gacha_23"), KGachaTools.nGoldLeftDoCount.Quota(), KGachaTools.nGoldLeftDoCount.MaxQuota);
 			}
 		}
 
@@ -503,7 +503,7 @@ public class KPageGacha : KUIPage
 				topGoldFreeCountLabel.text = KGachaTools.freeGoldCount.ToString() + "/" + KGachaTools.maxFreeGoldCount.ToString();
 				
 				oneGoldPriceLabel.text = "0";
-				oneGoldButtonLabel.text = KConfig.ari("ui_gacha_07");
+				oneGoldButtonLabel.text = KConfig.Txt("ui_gacha_07");
 				
 				oneGoldFreeEffect.SetActive(true);
 			}
@@ -525,7 +525,7 @@ public class KPageGacha : KUIPage
 				
 				topGoldFreeTimeLabel.text = string.Format("{0:D0}:{1:D2}:{2:D2}", nextFreeGoldCountHour, nextFreeGoldCountMin, nextFreeGoldCountSec);
 				oneGoldPriceLabel.text = KGachaTools.priceGold1.ToString();
-				oneGoldButtonLabel.text = KConfig.ari("ui_gacha_05");
+				oneGoldButtonLabel.text = KConfig.Txt("ui_gacha_05");
 
 				oneGoldFreeEffect.SetActive(false);
 			}
@@ -539,7 +539,7 @@ public class KPageGacha : KUIPage
 			topGoldFreeTimeLabel.transform.gameObject.SetActive(false);
 			
 			oneGoldPriceLabel.text = KGachaTools.priceGold1.ToString();
-			oneGoldButtonLabel.text = KConfig.ari("ui_gacha_05");
+			oneGoldButtonLabel.text = KConfig.Txt("ui_gacha_05");
 			
 			oneGoldFreeEffect.SetActive(false);
 		}
@@ -556,7 +556,7 @@ public class KPageGacha : KUIPage
 			topSoulFreeTimeLabel.transform.gameObject.SetActive(false);
 			
 			oneSoulPriceLabel.text = "0";
-			oneSoulButtonLabel.text = KConfig.ari("ui_gacha_07");
+			oneSoulButtonLabel.text = KConfig.Txt("ui_gacha_07");
 			
 			oneSoulFreeEffect.SetActive(true);
 		}
@@ -576,7 +576,7 @@ public class KPageGacha : KUIPage
 			
 			topSoulFreeTimeLabel.text = string.Format("{0:D0}:{1:D2}:{2:D2}", nextFreeSoulCountHour, nextFreeSoulCountMin, nextFreeSoulCountSec);
 			oneSoulPriceLabel.text = KGachaTools.priceSoul1.ToString();
-			oneSoulButtonLabel.text = KConfig.ari("ui_gacha_05");
+			oneSoulButtonLabel.text = KConfig.Txt("ui_gacha_05");
 			
 			oneSoulFreeEffect.SetActive(false);
 		}
@@ -622,7 +622,7 @@ public class KPageGacha : KUIPage
 		// Only gold has a daily limit, so no notice is shown for other types.
 		if (type == 1)
 		{
-			KPopupMessage popup = KPopupMessage.Create("", string.Format(KConfig.ari("ui_gacha_24"), KGachaTools.nGoldLeftDoCount.Quota()));
+			KPopupMessage popup = KPopupMessage.Create("", string.Format(KConfig.Txt("ui_gacha_24"), KGachaTools.nGoldLeftDoCount.Quota()));
 		}
 	}
 	

@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System;
 using LitJson;
-using JsonFx.Json;
-using KSNet;
 
 public class KPageGuild : KUIPage
 {
@@ -190,10 +188,10 @@ public class KPageGuild : KUIPage
 	/// </summary>
 	public void InitPage(ShowType type = ShowType.Index) {
 		if (type == ShowType.GuildBattle && KGuildBattle.isPlayingVideo && KGuildBattle.replaySceduleId != 0) {
-			if (KPlayer.Player.myGuild.guildBattle != null && KPlayer.Player.myGuild.guildBattle.scheduleId == KGuildBattle.replaySceduleId) {
-				restoreBattleArea = KPlayer.Player.myGuild.guildBattle.enterAreaId;
-			}else if (KPlayer.Player.myGuild.lastGuildBattle != null && KPlayer.Player.myGuild.lastGuildBattle.scheduleId == KGuildBattle.replaySceduleId) {
-				restoreBattleArea = KPlayer.Player.myGuild.lastGuildBattle.enterAreaId;
+			if (KPlayer.Instance().guild.guildBattle != null && KPlayer.Instance().guild.guildBattle.scheduleId == KGuildBattle.replaySceduleId) {
+				restoreBattleArea = KPlayer.Instance().guild.guildBattle.enterAreaId;
+			}else if (KPlayer.Instance().guild.lastGuildBattle != null && KPlayer.Instance().guild.lastGuildBattle.scheduleId == KGuildBattle.replaySceduleId) {
+				restoreBattleArea = KPlayer.Instance().guild.lastGuildBattle.enterAreaId;
 			}
 		}
 		
@@ -205,7 +203,7 @@ public class KPageGuild : KUIPage
 					CheckAndPopLvUp();
 				}
 
-				if (KPlayer.Player.guildId != 0) {
+				if (KPlayer.Instance().guildId != 0) {
 					KGuildDiscoveryTools.GetDiscoveryInfo(null, null, null, false);
 				}
 			// Forced, so a reload always rebuilds the view even when the same type is already
@@ -217,9 +215,9 @@ public class KPageGuild : KUIPage
 	public void OpenCreateContainer() {
 		// Players must wait 21600 seconds (6 hours) after lastGuildTime before creating a guild.
 		// For example, leaving 100 seconds ago leaves 21500 seconds on the countdown.
-		int timeLast = KPlayer.Player.lastGuildTime + 21600 - KUtil.NowServerTimestamp();
+		int timeLast = KPlayer.Instance().lastGetOutTime + 21600 - KUtil.NowServerTimestamp();
 		if (timeLast > 0) {
-			KPopupMessage.Create(KConfig.GetCaption("ui_hero_18"), KUtil.CountDownString(timeLast, true) + KConfig.GetCaption("ui_guild_1"));
+			KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KUtil.CountDownString(timeLast, true) + KConfig.Txt("ui_guild_1"));
 			return;
 		}
 		
@@ -234,7 +232,7 @@ public class KPageGuild : KUIPage
 		
 		createCostLabel.text = "×" + CreateCost.ToString();
 		createConfrimBtn.isEnabled = true;
-		createCostLabel.color = KPlayer.Player.soul >= CreateCost ? Color.white : Color.red;
+		createCostLabel.color = KPlayer.Instance().soul >= CreateCost ? Color.white : Color.red;
 	}
 	
 	public void OpenJoinContainer() {
@@ -251,8 +249,8 @@ public class KPageGuild : KUIPage
 	/// </summary>
 	void OnEnable() {
 		if (createConfrimBtn != null && createConfrimBtn.gameObject.activeInHierarchy) {
-			createConfrimBtn.isEnabled = KPlayer.Player.soul >= CreateCost;
-			createCostLabel.color = KPlayer.Player.soul >= CreateCost ? Color.white : Color.red;
+			createConfrimBtn.isEnabled = KPlayer.Instance().soul >= CreateCost;
+			createCostLabel.color = KPlayer.Instance().soul >= CreateCost ? Color.white : Color.red;
 		}
 
 	}
@@ -269,7 +267,7 @@ public class KPageGuild : KUIPage
 	
 	public void EditClicked() {
 		KPopEditNotice popEdit = NGUITools.AddChild(KMainUI.UIRoot().gameObject, pfEditNotice).GetComponent<KPopEditNotice>();
-		popEdit.SetText(KPlayer.Player.myGuild.noticeContent);
+		popEdit.SetText(KPlayer.Instance().guild.noticeContent);
 		popEdit.Open();
 	}
 	
@@ -293,7 +291,7 @@ public class KPageGuild : KUIPage
 	}
 	
 	public void UpdateIndexInfo() {
-		if (KPlayer.Player.guildId == 0) {
+		if (KPlayer.Instance().guildId == 0) {
 			joinedContainer.SetActive(false);
 			
 			unjoinContainer.SetActive(true);
@@ -301,36 +299,36 @@ public class KPageGuild : KUIPage
 			createContainer.SetActive(false);
 			joinContainer.SetActive(false);
 			
-			createBtnLabel.text = KConfig.GetCaption("ui_guild_3");
-			joinBtnLabel.text = KConfig.GetCaption("ui_guild_4");
-			createConfrimBtn.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.GetCaption("23_confirm");
-			createCancelBtn.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.GetCaption("24_cancel");
-			chooseIconLabel.text = KConfig.GetCaption("ui_guild_5");
-			guildNameInput.defaultText = KConfig.GetCaption("ui_guild_6");
-			searchGuildInput.defaultText = KConfig.GetCaption("ui_guild_7");
+			createBtnLabel.text = KConfig.Txt("ui_guild_3");
+			joinBtnLabel.text = KConfig.Txt("ui_guild_4");
+			createConfrimBtn.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("23_confirm");
+			createCancelBtn.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("24_cancel");
+			chooseIconLabel.text = KConfig.Txt("ui_guild_5");
+			guildNameInput.defaultText = KConfig.Txt("ui_guild_6");
+			searchGuildInput.defaultText = KConfig.Txt("ui_guild_7");
 			
-			unjoinIndexTab.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.GetCaption("ui_guild_4");
-			unjoinTopTab.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.GetCaption("ui_guild_137");
+			unjoinIndexTab.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_4");
+			unjoinTopTab.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_137");
 			
 			CreateOrJoinClicked();
 		}else {
 			unjoinContainer.SetActive(false);
 			joinedContainer.SetActive(true);
 			
-			manageButton.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.GetCaption("ui_guild_8");
-			logButton.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.GetCaption("ui_guild_9");
-			memButton.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.GetCaption("ui_guild_10");
-			donateButton.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.GetCaption("ui_guild_155");
-			lvUpButton.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.GetCaption("ui_guild_12");
-			raidButton.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.GetCaption("ui_guild_13");
-			questButton.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.GetCaption("ui_guild_14");
-			shopButton.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.GetCaption("ui_guild_15");
-			blessButton.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.GetCaption("ui_discovery_41");
-			battleButton.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.GetCaption("ui_guildbt_8");
-			editButton.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.GetCaption("ui_guild_17");
-			otherGuildButton.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.GetCaption("ui_guild_137");
+			manageButton.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_8");
+			logButton.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_9");
+			memButton.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_10");
+			donateButton.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_155");
+			lvUpButton.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_12");
+			raidButton.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_13");
+			questButton.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_14");
+			shopButton.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_15");
+			blessButton.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_discovery_41");
+			battleButton.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guildbt_8");
+			editButton.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_17");
+			otherGuildButton.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_137");
 			
-			var guild = KPlayer.Player.myGuild;
+			var guild = KPlayer.Instance().guild;
 			guildAvatarSp.spriteName = "guildIcon_" + guild.avatar.ToString();
 			nameLabel.text = guild.name + "(LV" + guild.lv.ToString() + ")";
 			idLabel.text = guild.codeId;
@@ -338,9 +336,9 @@ public class KPageGuild : KUIPage
 			memCountLabel.text = guild.personNumber.ToString() + "/" + 50.ToString();
 			
 			UpdateMoneyLabel();
-			announceTxtLabel.text = KConfig.GetCaption("ui_guild_20");
+			announceTxtLabel.text = KConfig.Txt("ui_guild_20");
 			announceLabel.text = guild.noticeContent;
-			chairmanLabel.text = guild.chairmanId == KPlayer.Player.uniqid ? KPlayer.Player.uniqname :  guild.chairmanName;
+			chairmanLabel.text = guild.chairmanId == KPlayer.Instance().id ? KPlayer.Instance().name :  guild.chairmanName;
 			requireLabel.text = KGuild.RequirementsString(guild.thresholdLv);
 			
 			editButton.gameObject.SetActive(KGuild.PlayerHaveAuthority(KGuild.Authority.EditNotice));
@@ -355,7 +353,7 @@ public class KPageGuild : KUIPage
 
 	#region 	公会-升级
 	void UpdateLvUpContainer() {
-		KGuild guild = KPlayer.Player.myGuild;
+		KGuild guild = KPlayer.Instance().guild;
 		if (guild.lvUpStartTime != 0) {
 			ShowProgressContainer();
 		}
@@ -366,8 +364,8 @@ public class KPageGuild : KUIPage
 	
 	public void UpdateMoneyLabel() {
 		// Shown in red once gold reaches the cap, otherwise green.
-		unionMoneyLabel.text = KConfig.GetCaption("ui_guild_22") + (KPlayer.Player.myGuild.gold >= KPlayer.Player.myGuild.guildMaxGold ? " [ff0000]" : " [00d000]") +
-			KPlayer.Player.myGuild.gold.ToString() + "[-][00d000]/" + KPlayer.Player.myGuild.guildMaxGold.ToString() + "[-]";
+		unionMoneyLabel.text = KConfig.Txt("ui_guild_22") + (KPlayer.Instance().guild.gold >= KPlayer.Instance().guild.guildMaxGold ? " [ff0000]" : " [00d000]") +
+			KPlayer.Instance().guild.gold.ToString() + "[-][00d000]/" + KPlayer.Instance().guild.guildMaxGold.ToString() + "[-]";
 	}
 	#endregion
 
@@ -464,19 +462,19 @@ public class KPageGuild : KUIPage
 		// then length. A name must be 2 to 10 characters.
 		if (avatarId == 0) {
 			//choose avatar
-			KPopupMessage.Create(KConfig.GetCaption("ui_hero_18"), KConfig.GetCaption("ui_guild_29"));
+			KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_guild_29"));
 			return;
 		}
 		if (guildNameInput.value == null || guildNameInput.value == string.Empty) {
 			//rename
-			KPopupMessage.Create(KConfig.GetCaption("ui_hero_18"), KConfig.GetCaption("ui_guild_30"));
+			KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_guild_30"));
 			return;
 		}
 		
 		if (guildNameInput.value.IndexOfAny(nameFilters) != -1 ||
 			guildNameInput.value.Length > 10 || guildNameInput.value.Length < 2) {
 			//invalid name
-			KPopupMessage.Create(KConfig.GetCaption("ui_hero_18"), KConfig.GetCaption("ui_guild_140"));
+			KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_guild_140"));
 			return;
 		}
 		
@@ -499,7 +497,7 @@ public class KPageGuild : KUIPage
 		// 22001 asks for another name. 22000 reloads the page, and soul is only updated on 200.
 		if (rs.code == 22001) {
 			//rename
-			KPopupMessage.Create(KConfig.GetCaption("ui_hero_18"), KConfig.GetCaption("ui_guild_31"));
+			KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_guild_31"));
 			yield break;
 		}
 		if (rs.code == 22000) {
@@ -511,7 +509,7 @@ public class KPageGuild : KUIPage
 			yield break;
 		}
 		
-		KPlayer.Player.soul = KPersist.AsInt(rs.data["soul"]);
+		KPlayer.Instance().soul = KPersist.AsInt(rs.data["soul"]);
 		
 		InitPage(ShowType.Index);
 	}
@@ -609,7 +607,7 @@ public class KPageGuild : KUIPage
 
 	public void ShowMembers() {
 		//按钮:公会成员
-		StartCoroutine(KPlayer.Player.myGuild.SearchMember(delegate(JsonData obj) {
+		StartCoroutine(KPlayer.Instance().guild.SearchMember(delegate(JsonData obj) {
 			SwitchShowType(ShowType.Member, obj);
 		}));
 	}
@@ -633,7 +631,7 @@ public class KPageGuild : KUIPage
 		if (showingType == type && !force) {
 			return;
 		}else {
-			if (KPlayer.Player.guildId == 0) {
+			if (KPlayer.Instance().guildId == 0) {
 				type = ShowType.Index;
 			}
 			
@@ -711,13 +709,13 @@ public class KPageGuild : KUIPage
 			}
 
 			SelectTab(tab);
-			if (KPlayer.Player.guildId > 0) {
+			if (KPlayer.Instance().guildId > 0) {
 				// tab is null for any type without a case, such as Max, and the else branch would
 				// then throw. Only the types handled above are safe to pass here.
 				guildTitleLabel.text = tab == indexButton ?
-					KConfig.GetCaption("ui_guild_40") : tab.transform.GetChild(0).GetComponent<UILabel>().text;
+					KConfig.Txt("ui_guild_40") : tab.transform.GetChild(0).GetComponent<UILabel>().text;
 			}else {
-				guildTitleLabel.text = KConfig.GetCaption("ui_menu_12");
+				guildTitleLabel.text = KConfig.Txt("ui_menu_12");
 			}
 		}
 	}
@@ -767,16 +765,16 @@ public class KPageGuild : KUIPage
 		notinprogressContainer.SetActive(false);
 		inprogressContainer.SetActive(true);
 		
-		KGuild guild = KPlayer.Player.myGuild;
+		KGuild guild = KPlayer.Instance().guild;
 			
-		lvUpText.text = string.Format(KConfig.GetCaption("ui_guild_32"), guild.lv + 1);
+		lvUpText.text = string.Format(KConfig.Txt("ui_guild_32"), guild.lv + 1);
 			
 		// Cached here for FixedUpdate. It is only recomputed when the progress view is shown
 		// again.
 		totalProgress = guild.TotalProcessForGuild();
 			
-		staminaBtn.transform.GetChild(0).gameObject.GetComponent<UILabel>().text = KConfig.GetCaption("ui_guild_33");
-		crystalBtn.transform.GetChild(0).gameObject.GetComponent<UILabel>().text = KConfig.GetCaption("ui_guild_34");
+		staminaBtn.transform.GetChild(0).gameObject.GetComponent<UILabel>().text = KConfig.Txt("ui_guild_33");
+		crystalBtn.transform.GetChild(0).gameObject.GetComponent<UILabel>().text = KConfig.Txt("ui_guild_34");
 	}
 	
 	/// <summary>
@@ -785,7 +783,7 @@ public class KPageGuild : KUIPage
 	/// </summary>
 	void FixedUpdate() {
 		if (showingType == ShowType.LvUp && inprogressContainer.activeSelf && !waitForFinish) {
-			KGuild guild = KPlayer.Player.myGuild;
+			KGuild guild = KPlayer.Instance().guild;
 			
 			// Clamped so the bar never goes above 1. A totalProgress of 0 would divide by zero
 			// here.
@@ -799,11 +797,11 @@ public class KPageGuild : KUIPage
 			// time, and is floored at 0 so the finish request fires once the end time passes.
 			int totalSec = Math.Max(0, (int)(guild.lvUpEndTime - DateTime.Now).TotalSeconds);
 			
-			accText.text = KConfig.GetCaption("ui_guild_130") + ":" + NumColor + guild.lvUpProgress.ToString() + "[-]";
-			totalCountdownLabel.text = KConfig.GetCaption("ui_guild_129") + KUtil.CountDownDayString(totalSec, NumColor);
+			accText.text = KConfig.Txt("ui_guild_130") + ":" + NumColor + guild.lvUpProgress.ToString() + "[-]";
+			totalCountdownLabel.text = KConfig.Txt("ui_guild_129") + KUtil.CountDownDayString(totalSec, NumColor);
 			// Shows only the seconds part of the remaining time. For example, 125 seconds left
 			// shows 5.
-			nextCountdownLabel.text = KConfig.GetCaption("ui_guild_128") + NumColor + (totalSec % 60) + "[-]";
+			nextCountdownLabel.text = KConfig.Txt("ui_guild_128") + NumColor + (totalSec % 60) + "[-]";
 			
 			if(totalSec == 0) {
 				waitForFinish = true;
@@ -821,7 +819,7 @@ public class KPageGuild : KUIPage
 			yield break;
 		}
 		
-		KGuild guild = KPlayer.Player.myGuild;
+		KGuild guild = KPlayer.Instance().guild;
 		
 		guild.guildMaxGold = KPersist.AsInt(res.data["guildMaxGold"]);
 		guild.lv = KPersist.AsInt(res.data["level"]);
@@ -849,13 +847,13 @@ public class KPageGuild : KUIPage
 		if (KGuild.PlayerHaveAuthority(KGuild.Authority.LvUp)) {
 			StartCoroutine(StartLvUp());
 		}else {
-			KPopupMessage.Create(KConfig.GetCaption("ui_hero_18"), KConfig.GetCaption("ui_guild_21"));
+			KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_guild_21"));
 		}
 	}
 	
 	public void StaminaSpeedUp() {
 		// Stamina speed-up (type 0) needs 10 stamina. Soul speed-up (type 1) needs 10 soul.
-		if (KPlayer.Player.GetStamina() < 10) {
+		if (KPlayer.Instance().curStamina() < 10) {
 			KMainUI.OpenAddStamina();
 		}else {
 			StartCoroutine(SpeedUp(0));
@@ -881,32 +879,32 @@ public class KPageGuild : KUIPage
 		
 		// Level, gold and honor are saved before the bonus is applied, so the float message can
 		// show the gain.
-		int originLv = KPlayer.Player.level;
-		long originGold = KPlayer.Player.gold;
-		int originHonor = KPlayer.Player.honor;
+		int originLv = KPlayer.Instance().level;
+		long originGold = KPlayer.Instance().gold;
+		int originHonor = KPlayer.Instance().honorPoint;
 		
 		if (KPersist.ContainsKey(res.data, "bonusList")) {
 			KBonusTools.GetBonusWithBonusListJson(res.data["bonusList"]);
 		}
 		if (KPersist.ContainsKey(res.data, "stamina")) {
-			KPlayer.Player.SetStamina(KPersist.AsInt(res.data["stamina"]), KPersist.AsInt(res.data["staminaUpTime"]));
+			KPlayer.Instance().SetStamina(KPersist.AsInt(res.data["stamina"]), KPersist.AsInt(res.data["staminaUpTime"]));
 		}
 		if (KPersist.ContainsKey(res.data, "soul")) {
-			KPlayer.Player.soul = KPersist.AsInt(res.data["soul"]);
+			KPlayer.Instance().soul = KPersist.AsInt(res.data["soul"]);
 		}
 		
-		KPlayer.Player.myGuild.SetLvUpStartTimeAndProgress(KPersist.AsInt(res.data["lvUpStartTime"]), KPersist.AsInt(res.data["lvUpProcess"]));
-		KPlayer.Player.myGuild.lv = KPersist.AsInt(res.data["level"]);
-		KPlayer.Player.myGuild.guildMaxGold = KPersist.AsInt(res.data["guildMaxGold"]);
+		KPlayer.Instance().guild.SetLvUpStartTimeAndProgress(KPersist.AsInt(res.data["lvUpStartTime"]), KPersist.AsInt(res.data["lvUpProcess"]));
+		KPlayer.Instance().guild.lv = KPersist.AsInt(res.data["level"]);
+		KPlayer.Instance().guild.guildMaxGold = KPersist.AsInt(res.data["guildMaxGold"]);
 		
 		UpdateMoneyLabel();
-		if (KPlayer.Player.myGuild.lvUpStartTime == 0) {
+		if (KPlayer.Instance().guild.lvUpStartTime == 0) {
 			CheckAndPopLvUp();
 			ShowLvUpContainer();
 		}
 		
 		KFloatMsg fmsg = NGUITools.AddChild(KMainUI.UIRoot().gameObject, KPrefabSet.Instance().pfFloatMsg).GetComponent<KFloatMsg>();
-		fmsg.label.text = KConfig.GetCaption("ui_guild_131") + "1 " ;
+		fmsg.label.text = KConfig.Txt("ui_guild_131") + "1 " ;
 		//等级
 		if (type == 0) {
 			fmsg.AppendSprite(KPrefabSet.Instance().pfIconAtlas, "UI_Font_EXP");
@@ -915,14 +913,14 @@ public class KPageGuild : KUIPage
 			fmsg.AppendLabel("+" + ((int)(19.5 + originLv * 0.5)).ToString() + " ");
 		}
 		
-		if (originGold < KPlayer.Player.gold) {
+		if (originGold < KPlayer.Instance().gold) {
 			fmsg.AppendSprite(KPrefabSet.Instance().pfIconAtlas, "UI_Gold coin");
-			fmsg.AppendLabel("+" + (KPlayer.Player.gold - originGold).ToString() + " ");
+			fmsg.AppendLabel("+" + (KPlayer.Instance().gold - originGold).ToString() + " ");
 		}
 		
-		if (originHonor < KPlayer.Player.honor) {
+		if (originHonor < KPlayer.Instance().honorPoint) {
 			fmsg.AppendSprite(KPrefabSet.Instance().pfIconAtlas, "UI_Gold_2 coin");
-			fmsg.AppendLabel("+" + (KPlayer.Player.honor - originHonor).ToString() + " ");
+			fmsg.AppendLabel("+" + (KPlayer.Instance().honorPoint - originHonor).ToString() + " ");
 		}
 		
 		fmsg.transform.GetChild(1).GetComponent<UISprite>().width = fmsg.getLabelWidth() + 200;
@@ -935,7 +933,7 @@ public class KPageGuild : KUIPage
 		KResponse<JsonData> res = api.LastResponse();
 		// 22005 shows a message and reloads straight into the level-up view to resync state.
 		if (res.code == 22005) {
-			KMainUI.CreateFloatMsg(KConfig.GetCaption("ui_guild_126"), 0, 0, 0);
+			KMainUI.CreateFloatMsg(KConfig.Txt("ui_guild_126"), 0, 0, 0);
 			
 			InitPage(ShowType.LvUp);
 			
@@ -946,8 +944,8 @@ public class KPageGuild : KUIPage
 			yield break;
 		}
 		
-		KPlayer.Player.myGuild.gold = KPersist.AsInt(res.data["guildGold"]);
-		KPlayer.Player.myGuild.SetLvUpStartTimeAndProgress(KPersist.AsInt(res.data["lvUpStartTime"]), KPersist.AsInt(res.data["lvUpProcess"]));
+		KPlayer.Instance().guild.gold = KPersist.AsInt(res.data["guildGold"]);
+		KPlayer.Instance().guild.SetLvUpStartTimeAndProgress(KPersist.AsInt(res.data["lvUpStartTime"]), KPersist.AsInt(res.data["lvUpProcess"]));
 		
 		UpdateMoneyLabel();
 		
@@ -958,14 +956,14 @@ public class KPageGuild : KUIPage
 		notinprogressContainer.SetActive(true);
 		inprogressContainer.SetActive(false);
 		
-		KGuild guild = KPlayer.Player.myGuild;
+		KGuild guild = KPlayer.Instance().guild;
 		int maxLv = KConfig.guildLvUpData.Count;
-		KConfig.GetGuildGoldCon();
+		KConfig.LoadRaid();
 		
-		lvText.text = KConfig.GetCaption("ui_guild_36");
-		lvLabel.text = "LV" + guild.lv.ToString() + (guild.lv >= maxLv ? KConfig.GetCaption("ui_guild_132") :("      LV" + (guild.lv + 1).ToString() ));
+		lvText.text = KConfig.Txt("ui_guild_36");
+		lvLabel.text = "LV" + guild.lv.ToString() + (guild.lv >= maxLv ? KConfig.Txt("ui_guild_132") :("      LV" + (guild.lv + 1).ToString() ));
 		lvLabel.transform.GetChild(0).gameObject.SetActive(guild.lv < maxLv);
-		costText.text = KConfig.GetCaption("ui_guild_37");
+		costText.text = KConfig.Txt("ui_guild_37");
 		
 		float cx = 25;
 		// Children are detached before Destroy so childCount drops right away. Without that the
@@ -983,10 +981,10 @@ public class KPageGuild : KUIPage
 		}
 		
 		bool canConfirm = true;
-		if (KPlayer.Player.myGuild.lv >= maxLv) {
+		if (KPlayer.Instance().guild.lv >= maxLv) {
 			noneLabel.gameObject.SetActive(true);
 			canConfirm = false;
-			costNumLabel.text = KConfig.GetCaption("ui_guild_22") + " --";
+			costNumLabel.text = KConfig.Txt("ui_guild_22") + " --";
 		}
 		else {
 			noneLabel.gameObject.SetActive(false);
@@ -997,7 +995,7 @@ public class KPageGuild : KUIPage
 			}else {
 				color = "[ffffff]";
 			}
-			costNumLabel.text = KConfig.GetCaption("ui_guild_22") + " " + color + guild.LvUpCostGold().ToString() + "[-]";
+			costNumLabel.text = KConfig.Txt("ui_guild_22") + " " + color + guild.LvUpCostGold().ToString() + "[-]";
 		}
 		
 		float maxChildX = 0;
@@ -1008,7 +1006,7 @@ public class KPageGuild : KUIPage
 		// Raid boss ids run from 1001 for RaidCount entries. At max level every required count is
 		// 0, so no requirement icons are added.
 		for (int id = 1001; id < 1001 + KGuild.RaidCount; ++ id) {
-			int count = KPlayer.Player.myGuild.lv >= maxLv? 0 : guild.LvUpCountForRaid(id);
+			int count = KPlayer.Instance().guild.lv >= maxLv? 0 : guild.LvUpCountForRaid(id);
 			if (count > 0) {
 				//show counts
 				KUICountRewardItem item = NGUITools.AddChild(needContainer, pfCountItem).GetComponent<KUICountRewardItem>();
@@ -1059,8 +1057,8 @@ public class KPageGuild : KUIPage
 		ownContainer.Reposition();
 		UpdateMoneyLabel();
 		
-		raidIconText.text = KConfig.GetCaption("ui_guild_38");
-		confirmBtn.transform.GetChild(0).gameObject.GetComponent<UILabel>().text = KConfig.GetCaption("ui_guild_39");
+		raidIconText.text = KConfig.Txt("ui_guild_38");
+		confirmBtn.transform.GetChild(0).gameObject.GetComponent<UILabel>().text = KConfig.Txt("ui_guild_39");
 		confirmBtn.isEnabled = canConfirm;
 	}
 	#endregion
@@ -1122,24 +1120,24 @@ public class KPageGuild : KUIPage
 	}
 	
 	void CheckAndPopLvUp() {
-		if (KPlayer.Player.guildId != 0 && KPlayer.Player.myGuild != null) {
+		if (KPlayer.Instance().guildId != 0 && KPlayer.Instance().guild != null) {
 			//check local
-			int lastGuildLv = KLocalConfig.Instance().PlayerLastGuildLv(KPlayer.Player.guildId);
+			int lastGuildLv = KLocalConfig.Instance().PlayerLastGuildLv(KPlayer.Instance().guildId);
 			//have level up, pops
-			if (lastGuildLv != 0 && lastGuildLv < KPlayer.Player.myGuild.lv) {
+			if (lastGuildLv != 0 && lastGuildLv < KPlayer.Instance().guild.lv) {
 				NGUITools.AddChild(gameObject, pfGuildLvUp).GetComponent<KPopGuildLvUp>().Open();
 			}
-			KLocalConfig.Instance().SaveGuildLv(KPlayer.Player.myGuild.lv, KPlayer.Player.guildId);
+			KLocalConfig.Instance().SaveGuildLv(KPlayer.Instance().guild.lv, KPlayer.Instance().guildId);
 		}
 	}
 	
 	//hints
 	
 	public void UpdateHint() {
-		sagaHint.gameObject.SetActive(KPlayer.Player.citytalkBraveScore > 0);
-		questHint.gameObject.SetActive(KPlayer.Player.killedMonNum > 0);
+		sagaHint.gameObject.SetActive(KPlayer.Instance().raidCountMixed > 0);
+		questHint.gameObject.SetActive(KPlayer.Instance().GuildTaskTip > 0);
 		discoveryHint.gameObject.SetActive(KGuildDiscoveryTools.discoveryGrade != 0);
-		guildBattleHint.gameObject.SetActive(KPlayer.Player.guildBattleScoreAdd > 0);
+		guildBattleHint.gameObject.SetActive(KPlayer.Instance().InGuildBattleButtonTip > 0);
 	}
 	
 	public override void Show ()
@@ -1182,7 +1180,7 @@ public class KPageGuild : KUIPage
 	
 	public void OpenGuildBattlePage() {
 		if (!KConfig.enableGuildBattle) {
-			KMainUI.CreateFloatMsg(KConfig.GetCaption("ui_guildbt_117"), 0, 0, 0);
+			KMainUI.CreateFloatMsg(KConfig.Txt("ui_guildbt_117"), 0, 0, 0);
 			return;
 		}
 		KPageGuildBattleMap page = NGUITools.AddChild(KMainUI.UIRoot().gameObject, KPrefabSet.Instance().pfPageGuildBattleMap).GetComponent<KPageGuildBattleMap>();

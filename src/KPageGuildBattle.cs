@@ -141,7 +141,7 @@ public class KPageGuildBattle : KUIPage
         RepositionBench(bench1Container);
         RepositionBench(bench2Container);
 
-        titleLabel.text = KConfig.Get("ui_guildbt_8");
+        titleLabel.text = KConfig.Txt("ui_guildbt_8");
         //fight
         FightButtonClicked();
 
@@ -498,12 +498,12 @@ public class KPageGuildBattle : KUIPage
         HideWinLoseLabel();
 
         if (battle.liveGuildId1 != 0)
-            myGuildSp.gameObject.SetActive(battle.liveGuildId1 == KPlayer.Me().guild.id);
+            myGuildSp.gameObject.SetActive(battle.liveGuildId1 == KPlayer.Instance().guild.id);
 
         if (battle.statusType == KGuildBattle.GBStatus.schedule)
             myGuildSp.gameObject.SetActive(true);
-        guild1NameLabel.text = areaId == battle.joinedAreaId ? KPlayer.Me().guild.name : battle.liveGuildInfo[battle.liveGuildId1.ToString()]["name"].ToString();
-        guild1Icon.spriteName = "guildIcon_" + KPlayer.Me().guild.avatar;
+        guild1NameLabel.text = areaId == battle.joinedAreaId ? KPlayer.Instance().guild.name : battle.liveGuildInfo[battle.liveGuildId1.ToString()]["name"].ToString();
+        guild1Icon.spriteName = "guildIcon_" + KPlayer.Instance().guild.avatar;
         guild1Icon.gameObject.SetActive(true);
 
         guild2NameLabel.text = string.Empty;
@@ -642,13 +642,13 @@ public class KPageGuildBattle : KUIPage
         }
         else
         {
-            viewAllButton.gameObject.SetActive(battle.liveGuildId1 == KPlayer.Me().guild.id);
+            viewAllButton.gameObject.SetActive(battle.liveGuildId1 == KPlayer.Instance().guild.id);
             if (battle.statusType == KGuildBattle.GBStatus.schedule)
             {
                 DateTime statusBegin = battle.NextStatusBeginDateTime;
                 // Day-of-week labels are config keys 56 to 62, counting from Sunday at 0.
-                oppTipLabel.text = string.Format(KConfig.Get("ui_guildbt_38"), KConfig.Get("ui_guildbt_" + (56 + (int)statusBegin.DayOfWeek)), statusBegin.Hour, statusBegin.Minute);
-                fightTipLabel.text = string.Format(KConfig.Get("ui_guildbt_66"), 1);
+                oppTipLabel.text = string.Format(KConfig.Txt("ui_guildbt_38"), KConfig.Txt("ui_guildbt_" + (56 + (int)statusBegin.DayOfWeek)), statusBegin.Hour, statusBegin.Minute);
+                fightTipLabel.text = string.Format(KConfig.Txt("ui_guildbt_66"), 1);
                 roundLabel.text = string.Empty;
                 rankTab.gameObject.SetActive(false);
                 historyTab.gameObject.SetActive(false);
@@ -690,13 +690,13 @@ public class KPageGuildBattle : KUIPage
                 {
                     historyTab.gameObject.SetActive(false);
                     rankTab.gameObject.SetActive(false);
-                    roundLabel.text = KConfig.Get("ui_guildbt_109");
+                    roundLabel.text = KConfig.Txt("ui_guildbt_109");
                 }
                 else
                 {
                     historyTab.gameObject.SetActive(true);
                     rankTab.gameObject.SetActive(true);
-                    roundLabel.text = battle.liveRound == battle.liveFinalMatchRoundId ? KConfig.Get("ui_guildbt_109") : string.Format(KConfig.Get("ui_guildbt_108"), battle.liveRound);
+                    roundLabel.text = battle.liveRound == battle.liveFinalMatchRoundId ? KConfig.Txt("ui_guildbt_109") : string.Format(KConfig.Txt("ui_guildbt_108"), battle.liveRound);
                 }
             }
 
@@ -749,7 +749,7 @@ public class KPageGuildBattle : KUIPage
         if (battle.liveGuildId1 != 0)
         {
             guild1NameLabel.text = battle.liveGuildInfo[battle.liveGuildId1.ToString()]["name"].ToString();
-            myGuildSp.gameObject.SetActive(battle.liveGuildId1 == KPlayer.Me().guild.id);
+            myGuildSp.gameObject.SetActive(battle.liveGuildId1 == KPlayer.Instance().guild.id);
             guild1Icon.spriteName = "guildIcon_" + battle.liveGuildInfo[battle.liveGuildId1.ToString()]["avatar"].ToString();
             guild1Icon.gameObject.SetActive(true);
         }
@@ -988,12 +988,12 @@ public class KPageGuildBattle : KUIPage
                 SetFinalStatus();
                 if (winner)
                 {
-                    fightTipLabel.text = string.Format(KConfig.Get("ui_guildbt_66"), battle.liveRound + 1);
-                    oppTipLabel.text = KConfig.Get("ui_guildbt_39");
+                    fightTipLabel.text = string.Format(KConfig.Txt("ui_guildbt_66"), battle.liveRound + 1);
+                    oppTipLabel.text = KConfig.Txt("ui_guildbt_39");
                 }
                 else
                 {
-                    fightTipLabel.text = string.Format(KConfig.Get("ui_guildbt_97"));
+                    fightTipLabel.text = string.Format(KConfig.Txt("ui_guildbt_97"));
                     oppTipLabel.text = string.Empty;
                 }
 
@@ -1014,13 +1014,13 @@ public class KPageGuildBattle : KUIPage
             {
                 bool nextStatus = battle.liveRound <= battle.liveFinalMatchRoundId && battle.CanStartRound(battle.liveRound + 1);
                 canSkip = nextStatus;
-                fightTipLabel.text = nextStatus ? KConfig.Get("ui_guildbt_75") : string.Format(KConfig.Get("ui_guildbt_74"), battle.liveRound);
+                fightTipLabel.text = nextStatus ? KConfig.Txt("ui_guildbt_75") : string.Format(KConfig.Txt("ui_guildbt_74"), battle.liveRound);
                 oppTipLabel.text = string.Empty;
             }
             else
             {
                 canSkip = battle.CanStartRound(battle.liveFinalMatchRoundId + 1);
-                fightTipLabel.text = KConfig.Get("ui_guildbt_75");
+                fightTipLabel.text = KConfig.Txt("ui_guildbt_75");
                 oppTipLabel.text = string.Empty;
             }
             // Each unfinished line takes 3 seconds, plus 1 for the start tick. For example, two
@@ -1086,7 +1086,7 @@ public class KPageGuildBattle : KUIPage
             {
                 int timer = battle.statusEnd - KUtil.NowServerTimestamp();
                 timeLabel.gameObject.SetActive(true);
-                timeLabel.text = KConfig.Get("ui_guildbt_63") + " " + KUtil.CountDownString(Math.Max(timer, 0), true);
+                timeLabel.text = KConfig.Txt("ui_guildbt_63") + " " + KUtil.CountDownString(Math.Max(timer, 0), true);
                 // This waits for the timer to fall to -1 or below rather than 0, which leaves a
                 // second of slack for server clock skew before refreshing.
                 if (timer < -1)
@@ -1106,7 +1106,7 @@ public class KPageGuildBattle : KUIPage
             {
                 KPageGuildBattleMap map = tempPages[i] as KPageGuildBattleMap;
                 isRequesting = true;
-                StartCoroutine(KPlayer.Me().guild.RequireBattleIndex(0, delegate(JsonData result, bool isOpen)
+                StartCoroutine(KPlayer.Instance().guild.RequireBattleIndex(0, delegate(JsonData result, bool isOpen)
                 {
                     map.RequireIndexInfoDone(result, isOpen);
                     UpdateStatus();
@@ -1143,7 +1143,7 @@ public class KPageGuildBattle : KUIPage
 	{
         if (!canSkip)
         {
-            KMainUI.CreateFloatMsg(KConfig.Get("ui_guildbt_102"));
+            KMainUI.CreateFloatMsg(KConfig.Txt("ui_guildbt_102"));
             return;
         }
         skipClicked = true;
@@ -1874,11 +1874,11 @@ public class KPageGuildBattle : KUIPage
             popReplay = true;
             replayLine = line;
             replayWin = true;
-            if (battle.liveData[battle.liveLoop][line]["playerId1"].AsInt() == KPlayer.Me().id && battle.liveData[battle.liveLoop][line]["winnerGuildId"].AsInt() != KPlayer.Me().guild.id)
+            if (battle.liveData[battle.liveLoop][line]["playerId1"].AsInt() == KPlayer.Instance().id && battle.liveData[battle.liveLoop][line]["winnerGuildId"].AsInt() != KPlayer.Instance().guild.id)
                 replayWin = false;
-            else if (battle.liveGuildId1 == KPlayer.Me().guild.id && battle.liveData[battle.liveLoop][line]["winnerGuildId"].AsInt() != KPlayer.Me().guild.id)
+            else if (battle.liveGuildId1 == KPlayer.Instance().guild.id && battle.liveData[battle.liveLoop][line]["winnerGuildId"].AsInt() != KPlayer.Instance().guild.id)
                 replayWin = false;
-            KPopupMessage message = KPopupMessage.Create(string.Empty, KConfig.Get("ui_pvp_38"), true, this, "ReplayBattle", KConfig.Get("ui_pvp_39"));
+            KPopupMessage message = KPopupMessage.Create(string.Empty, KConfig.Txt("ui_pvp_38"), true, this, "ReplayBattle", KConfig.Txt("ui_pvp_39"));
             message.buttonContainer.transform.GetChild(0).GetComponent<UIButton>().onClick.Add(new EventDelegate(this, "CancelReplay"));
         }
     }
@@ -1962,7 +1962,7 @@ public class KPageGuildBattle : KUIPage
             {
                 KGuildBattle.PlayReplay(obj, isWin, isMine);
             }
-        }, replayWin, battle.liveData[battle.liveLoop][replayLine]["playerId1"].AsInt() == KPlayer.Me().id));
+        }, replayWin, battle.liveData[battle.liveLoop][replayLine]["playerId1"].AsInt() == KPlayer.Instance().id));
     }
 
     public void Line1Clicked()
@@ -2069,7 +2069,7 @@ public class KPageGuildBattle : KUIPage
 		if(status > 1)
 		{
 			if(status == 2)
-				KMainUI.CreateFloatMsg(KConfig.Get("ui_guildbt_51"));
+				KMainUI.CreateFloatMsg(KConfig.Txt("ui_guildbt_51"));
 			else
 				StartCoroutine(battle.GetReward(GetRewardDone));
 		}

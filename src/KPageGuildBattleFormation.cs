@@ -40,21 +40,21 @@ public class KPageGuildBattleFormation : KUIPage
         transform.localPosition = new Vector3(999999.0f, 999999.0f, 0.0f);
         myGrid = scrollMine.transform.GetChild(0).GetComponent<UIGrid>();
         guildGrid = scrollGuild.transform.GetChild(0).GetComponent<UIGrid>();
-        nameLabel.text = KPlayer.D().nm;
-        lvLabel.text = "LV " + KPlayer.D().lv.ToString();
-        guildNameLabel.text = KPlayer.D().guild.name;
-        roleLabel.text = KGuild.StringForRole(KPlayer.D().role);
+        nameLabel.text = KPlayer.Instance().name;
+        lvLabel.text = "LV " + KPlayer.Instance().level.ToString();
+        guildNameLabel.text = KPlayer.Instance().guild.name;
+        roleLabel.text = KGuild.StringForRole(KPlayer.Instance().guildPosition);
         this.battle = battle;
         // Status 1 to 3 reads registration data from the server list; status 0 and 4 and above
         // read the live battle data instead, with editing and refreshing switched off.
         if (battle.statusType < 4 && battle.statusType != 0)
         {
-            StartCoroutine(KPlayer.D().guild.guildBattle.ListFormationInfo(-1, -1, ListFormationDone));
-            titleLabel.text = KConfig.Get("ui_guildbt_27");
+            StartCoroutine(KPlayer.Instance().guild.guildBattle.ListFormationInfo(-1, -1, ListFormationDone));
+            titleLabel.text = KConfig.Txt("ui_guildbt_27");
         }
         else
         {
-            titleLabel.text = KConfig.Get("ui_guildbt_90");
+            titleLabel.text = KConfig.Txt("ui_guildbt_90");
             editButton.isEnabled = false;
             refreshButton.isEnabled = false;
             // Called directly with null so the page opens at once from live data without a
@@ -108,7 +108,7 @@ public class KPageGuildBattleFormation : KUIPage
                 }
                 timeEnd = true;
             }
-            leftTimeLabel.text = KConfig.Get("ui_guildbt_2") + " " + KUtil.CountDownString(leftTime);
+            leftTimeLabel.text = KConfig.Txt("ui_guildbt_2") + " " + KUtil.CountDownString(leftTime);
         }
     }
 
@@ -135,9 +135,9 @@ public class KPageGuildBattleFormation : KUIPage
             KFormation formation = null;
             // A lineup with a score of zero or less counts as empty and is shown as not
             // registered.
-            if (KPlayer.D().formations.ContainsKey(301 + type) && KPlayer.D().formations[301 + type].GetScore() > 0)
+            if (KPlayer.Instance().formations.ContainsKey(301 + type) && KPlayer.Instance().formations[301 + type].CharacterCount() > 0)
             {
-                formation = KPlayer.D().formations[301 + type];
+                formation = KPlayer.Instance().formations[301 + type];
             }
             Transform trans = myGrid.GetChild(type);
             int seqId = 0;
@@ -147,11 +147,11 @@ public class KPageGuildBattleFormation : KUIPage
                 {
                     // A seqId of 0 means not registered; a missing key or a null entry, which
                     // RemoveFormation writes, both give 0.
-                    seqId = KPersist.ContainsKey(battle.myFormations, formation.id.ToString()) && battle.myFormations[formation.id.ToString()] != null ? KPersist.AsInt(battle.myFormations[formation.id.ToString()]["seqId"]) : 0;
+                    seqId = KPersist.ContainsKey(battle.myFormations, formation.formationId.ToString()) && battle.myFormations[formation.formationId.ToString()] != null ? KPersist.AsInt(battle.myFormations[formation.formationId.ToString()]["seqId"]) : 0;
                 }
                 else
                 {
-                    seqId = battle.liveFormData.ContainsKey(formation.id) ? KPersist.AsInt(battle.liveFormData[formation.id]["seqId"]) : 0;
+                    seqId = battle.liveFormData.ContainsKey(formation.formationId) ? KPersist.AsInt(battle.liveFormData[formation.formationId]["seqId"]) : 0;
                 }
             }
             // Rows are reused on every redraw, so the click handlers are bound only once per row
@@ -193,11 +193,11 @@ public class KPageGuildBattleFormation : KUIPage
                 {
                     for (int i = 0; i < 3; i++)
                     {
-                        int id = formation.formId[i, j];
-                        if (id > 0 && KPlayer.D().soldiers.ContainsKey(id))
+                        int id = formation.Grids[i, j];
+                        if (id > 0 && KPlayer.Instance().heroes.ContainsKey(id))
                         {
                             trans.GetChild(1).GetChild(cid).gameObject.SetActive(true);
-                            trans.GetChild(1).GetChild(cid).GetComponent<KUIHeroFace>().Init(KPlayer.D().soldiers[id]);
+                            trans.GetChild(1).GetChild(cid).GetComponent<KUIHeroFace>().Init(KPlayer.Instance().heroes[id]);
                             trans.GetChild(4).GetChild(cid).gameObject.SetActive(false);
                             ++cid;
                         }
@@ -235,7 +235,7 @@ public class KPageGuildBattleFormation : KUIPage
         }
         else
         {
-            forms = KPersist.ContainsKey(battle.liveFormRawData, KPlayer.D().guild.id.ToString()) ? battle.liveFormRawData[KPlayer.D().guild.id.ToString()] : null;
+            forms = KPersist.ContainsKey(battle.liveFormRawData, KPlayer.Instance().guild.id.ToString()) ? battle.liveFormRawData[KPlayer.Instance().guild.id.ToString()] : null;
             playerInfos = battle.livePlayerData;
             guildFormationCount = forms != null ? forms.Count : 0;
         }
@@ -259,7 +259,7 @@ public class KPageGuildBattleFormation : KUIPage
         }
         // The cap is members times lineups per member; for example 20 members with a limit of 3
         // shows "/60".
-        formationCountLabel.text = KConfig.Get("ui_guildbt_52") + guildFormationCount + "/" + KPlayer.D().guild.personNumber * battle.formationCountLimit;
+        formationCountLabel.text = KConfig.Txt("ui_guildbt_52") + guildFormationCount + "/" + KPlayer.Instance().guild.personNumber * battle.formationCountLimit;
         guildGrid.Reposition();
         scrollGuild.ResetPosition();
     }
@@ -272,7 +272,7 @@ public class KPageGuildBattleFormation : KUIPage
         {
             return;
         }
-        StartCoroutine(KPlayer.D().guild.guildBattle.ListFormationInfo(-1, -1, ListFormationDone));
+        StartCoroutine(KPlayer.Instance().guild.guildBattle.ListFormationInfo(-1, -1, ListFormationDone));
     }
 
     void AddFormationClicked(object obj)
@@ -296,8 +296,8 @@ public class KPageGuildBattleFormation : KUIPage
         info["seqId"] = seqId;
         // The local entry is written before the list reload, so the row shows its seqId even if
         // the reload fails.
-        battle.myFormations[KPlayer.D().formations[KPlayer.D().GetFormationType(type)].id.ToString()] = info;
-        StartCoroutine(KPlayer.D().guild.guildBattle.ListFormationInfo(-1, -1, ListFormationDone));
+        battle.myFormations[KPlayer.Instance().formations[KPlayer.Instance().GetExsitedFormationIndexWithIndex(type)].id.ToString()] = info;
+        StartCoroutine(KPlayer.Instance().guild.guildBattle.ListFormationInfo(-1, -1, ListFormationDone));
     }
 
     void RemoveFormationClicked(object obj)
@@ -317,8 +317,8 @@ public class KPageGuildBattleFormation : KUIPage
             yield break;
         }
         // Null marks the lineup as withdrawn; UpdateMyFormation reads a null entry as seqId 0.
-        battle.myFormations[KPlayer.D().formations[KPlayer.D().GetFormationType(type)].id.ToString()] = null;
-        StartCoroutine(KPlayer.D().guild.guildBattle.ListFormationInfo(-1, -1, ListFormationDone));
+        battle.myFormations[KPlayer.Instance().formations[KPlayer.Instance().GetExsitedFormationIndexWithIndex(type)].id.ToString()] = null;
+        StartCoroutine(KPlayer.Instance().guild.guildBattle.ListFormationInfo(-1, -1, ListFormationDone));
     }
 
     public void EditClicked()

@@ -39,7 +39,7 @@ public class KPageGuildBattleMap : KUIPage
 
     public void InitMap(bool requireInfo)
     {
-        tipLabel.text = KConfig.Get("ui_guildbt_104");
+        tipLabel.text = KConfig.Txt("ui_guildbt_104");
         // The background sprite is sized from the label: 4 wider, 10 taller and at least 80 high.
         tipLabel.transform.GetChild(0).GetComponent<UISprite>().SetDimensions(tipLabel.width + 4, Mathf.Max(tipLabel.height + 10, 80));
         showHeaderBar = false;
@@ -65,7 +65,7 @@ public class KPageGuildBattleMap : KUIPage
         {
             transform.localPosition = new Vector3(999999.0f, 999999.0f, 0.0f);
             // Stays off screen until RequireIndexInfoDone has data and calls Open.
-            StartCoroutine(KPlayer.D().guild.RequireBattleIndex(0, RequireIndexInfoDone, showingLast));
+            StartCoroutine(KPlayer.Instance().guild.RequireBattleIndex(0, RequireIndexInfoDone, showingLast));
         }
         else
         {
@@ -94,24 +94,24 @@ public class KPageGuildBattleMap : KUIPage
         {
             //显示上次的
             showingLast = true;
-            StartCoroutine(KPlayer.D().guild.RequireBattleIndex(1, RequireIndexInfoDone, true));
+            StartCoroutine(KPlayer.Instance().guild.RequireBattleIndex(1, RequireIndexInfoDone, true));
             return;
         }
         if (showingLast)
         {
-            if (KPlayer.D().guild.lastGuildBattle == null)
+            if (KPlayer.Instance().guild.lastGuildBattle == null)
             {
-                KPlayer.D().guild.lastGuildBattle = new KGuildBattle();
+                KPlayer.Instance().guild.lastGuildBattle = new KGuildBattle();
             }
-            KPlayer.D().guild.lastGuildBattle.UpdataWithJson(data);
+            KPlayer.Instance().guild.lastGuildBattle.UpdataWithJson(data);
         }
         else
         {
-            if (KPlayer.D().guild.guildBattle == null)
+            if (KPlayer.Instance().guild.guildBattle == null)
             {
-                KPlayer.D().guild.guildBattle = new KGuildBattle();
+                KPlayer.Instance().guild.guildBattle = new KGuildBattle();
             }
-            KPlayer.D().guild.guildBattle.UpdataWithJson(data);
+            KPlayer.Instance().guild.guildBattle.UpdataWithJson(data);
         }
         if (!popEnd)
         {
@@ -122,40 +122,40 @@ public class KPageGuildBattleMap : KUIPage
 
     public void UpdateStatus()
     {
-        KGuildBattle battle = showingLast ? KPlayer.D().guild.lastGuildBattle : KPlayer.D().guild.guildBattle;
+        KGuildBattle battle = showingLast ? KPlayer.Instance().guild.lastGuildBattle : KPlayer.Instance().guild.guildBattle;
         DateTime timeBegin = KUtil.UnixTimestampToDateTime(battle.timeRangeStart - KUtil.GetServerTimezoneOffset());
         DateTime timeEnd = KUtil.UnixTimestampToDateTime(battle.timeRangeEnd - KUtil.GetServerTimezoneOffset());
         if (battle.scheduleNumber != 0)
         {
-            titleLabel.text = string.Format(KConfig.Get("ui_guildbt_12"), battle.scheduleNumber, timeBegin.Month, timeBegin.Day, timeEnd.Month, timeEnd.Day);
+            titleLabel.text = string.Format(KConfig.Txt("ui_guildbt_12"), battle.scheduleNumber, timeBegin.Month, timeBegin.Day, timeEnd.Month, timeEnd.Day);
         }
         else
         {
-            titleLabel.text = KConfig.Get("ui_guildbt_116");
+            titleLabel.text = KConfig.Txt("ui_guildbt_116");
         }
 
         if (battle.isClosed)
         {
-            statusLabel.text = KConfig.Get("ui_guildbt_11");
+            statusLabel.text = KConfig.Txt("ui_guildbt_11");
             descriptionLabel.text = string.Empty;
         }
         else if (battle.statusType == 1)
         {
-            statusLabel.text = KConfig.Get("ui_guildbt_3");
-            descriptionLabel.text = string.Format(KConfig.Get("ui_guildbt_5"), battle.joinNeedMemberCount);
+            statusLabel.text = KConfig.Txt("ui_guildbt_3");
+            descriptionLabel.text = string.Format(KConfig.Txt("ui_guildbt_5"), battle.joinNeedMemberCount);
         }
         else if (battle.statusType == 2)
         {
-            statusLabel.text = KConfig.Get("ui_guildbt_4");
-            descriptionLabel.text = KConfig.Get("ui_guildbt_6");
+            statusLabel.text = KConfig.Txt("ui_guildbt_4");
+            descriptionLabel.text = KConfig.Txt("ui_guildbt_6");
         }
         else if (battle.statusType == 3)
         {
-            statusLabel.text = KConfig.Get("ui_guildbt_54");
+            statusLabel.text = KConfig.Txt("ui_guildbt_54");
             DateTime formTime = battle.NextStatusBeginDateTime;
             // The weekday label key is 56 plus the DayOfWeek value, where Sunday is 0; for example
             // Wednesday reads "ui_guildbt_59".
-            descriptionLabel.text = string.Format(KConfig.Get("ui_guildbt_55"), KConfig.Get("ui_guildbt_" + (56 + (int)formTime.DayOfWeek)), formTime.Hour, formTime.Minute);
+            descriptionLabel.text = string.Format(KConfig.Txt("ui_guildbt_55"), KConfig.Txt("ui_guildbt_" + (56 + (int)formTime.DayOfWeek)), formTime.Hour, formTime.Minute);
             if (battle.guildFormations == null)
             {
                 StartCoroutine(battle.ListFormationInfo(-1, -1, null));
@@ -165,18 +165,18 @@ public class KPageGuildBattleMap : KUIPage
         {
             if (!battle.liveEnd)
             {
-                statusLabel.text = KConfig.Get("ui_guildbt_64");
+                statusLabel.text = KConfig.Txt("ui_guildbt_64");
             }
             else
             {
-                statusLabel.text = KConfig.Get("ui_guildbt_114");
+                statusLabel.text = KConfig.Txt("ui_guildbt_114");
             }
-            descriptionLabel.text = KConfig.Get("ui_guildbt_65");
+            descriptionLabel.text = KConfig.Txt("ui_guildbt_65");
         }
         else if (battle.statusType == 0)
         {
-            statusLabel.text = KConfig.Get("ui_guildbt_114");
-            descriptionLabel.text = KConfig.Get("ui_guildbt_65");
+            statusLabel.text = KConfig.Txt("ui_guildbt_114");
+            descriptionLabel.text = KConfig.Txt("ui_guildbt_65");
         }
 
         currentButton.pressedSprite = currentButton.normalSprite = currentButton.hoverSprite = showingLast ? "UI_Button_07_line_2" : "UI_Button";
@@ -201,12 +201,12 @@ public class KPageGuildBattleMap : KUIPage
         // to the previous battle, the view switches there first and this runs again.
         if (restoreArea != 0)
         {
-            if (KPlayer.D().guild.guildBattle != null && KGuildBattle.replaySceduleId == KPlayer.D().guild.guildBattle.scheduleId)
+            if (KPlayer.Instance().guild.guildBattle != null && KGuildBattle.replaySceduleId == KPlayer.Instance().guild.guildBattle.scheduleId)
             {
                 BattleClicked(restoreArea);
                 restoreArea = 0;
             }
-            else if (KGuildBattle.replaySceduleId == KPlayer.D().guild.lastGuildBattle.scheduleId)
+            else if (KGuildBattle.replaySceduleId == KPlayer.Instance().guild.lastGuildBattle.scheduleId)
             {
                 if (!showingLast)
                 {
@@ -228,7 +228,7 @@ public class KPageGuildBattleMap : KUIPage
         {
             return;
         }
-        KGuildBattle battle = showingLast ? KPlayer.D().guild.lastGuildBattle : KPlayer.D().guild.guildBattle;
+        KGuildBattle battle = showingLast ? KPlayer.Instance().guild.lastGuildBattle : KPlayer.Instance().guild.guildBattle;
         if (battle == null)
         {
             return;
@@ -242,15 +242,15 @@ public class KPageGuildBattleMap : KUIPage
         string leftTimeString = KUtil.CountDownString(Math.Max(leftTime, 0));
         if (battle.statusType == 1)
         {
-            leftTimeLabel.text = KConfig.Get("ui_guildbt_1") + " " + leftTimeString;
+            leftTimeLabel.text = KConfig.Txt("ui_guildbt_1") + " " + leftTimeString;
         }
         else if (battle.statusType == 2)
         {
-            leftTimeLabel.text = KConfig.Get("ui_guildbt_2") + " " + leftTimeString;
+            leftTimeLabel.text = KConfig.Txt("ui_guildbt_2") + " " + leftTimeString;
         }
         else if (battle.statusType == 3)
         {
-            leftTimeLabel.text = KConfig.Get("ui_guildbt_63") + " " + leftTimeString;
+            leftTimeLabel.text = KConfig.Txt("ui_guildbt_63") + " " + leftTimeString;
         }
         else if (battle.statusType == 4)
         {
@@ -280,7 +280,7 @@ public class KPageGuildBattleMap : KUIPage
                 }
                 if (allEnd)
                 {
-                    statusLabel.text = statusLabel.text = KConfig.Get("ui_guildbt_114");
+                    statusLabel.text = statusLabel.text = KConfig.Txt("ui_guildbt_114");
                     battle.liveEnd = true;
                 }
             }
@@ -293,7 +293,7 @@ public class KPageGuildBattleMap : KUIPage
             bool tmp = showingLast;
             showingLast = false;
             stopUpdate = true;
-            StartCoroutine(KPlayer.D().guild.RequireBattleIndex(0, RequireIndexInfoDone, tmp));
+            StartCoroutine(KPlayer.Instance().guild.RequireBattleIndex(0, RequireIndexInfoDone, tmp));
         }
     }
 
@@ -301,17 +301,17 @@ public class KPageGuildBattleMap : KUIPage
     {
         if (showingLast)
         {
-            if (KPlayer.D().guild.guildBattle == null)
+            if (KPlayer.Instance().guild.guildBattle == null)
             {
-                KMainUI.CreateFloatMsg(KConfig.Get("ui_guildbt_105"));
+                KMainUI.CreateFloatMsg(KConfig.Txt("ui_guildbt_105"));
                 return;
             }
             showingLast = false;
             // After the current battle's time range the data may be stale, so it is requested
             // again instead of redrawn.
-            if (KUtil.NowServerTimestamp() > KPlayer.D().guild.guildBattle.timeRangeEnd)
+            if (KUtil.NowServerTimestamp() > KPlayer.Instance().guild.guildBattle.timeRangeEnd)
             {
-                StartCoroutine(KPlayer.D().guild.RequireBattleIndex(0, RequireIndexInfoDone, true));
+                StartCoroutine(KPlayer.Instance().guild.RequireBattleIndex(0, RequireIndexInfoDone, true));
             }
             else
             {
@@ -324,11 +324,11 @@ public class KPageGuildBattleMap : KUIPage
     {
         if (!showingLast)
         {
-            KGuild guild = KPlayer.D().guild;
+            KGuild guild = KPlayer.Instance().guild;
             // A schedule number of 1 or less means there is no earlier battle to show.
             if (guild.guildBattle.scheduleNumber <= 1)
             {
-                KMainUI.CreateFloatMsg(KConfig.Get("ui_guildbt_10"));
+                KMainUI.CreateFloatMsg(KConfig.Txt("ui_guildbt_10"));
                 return;
             }
             showingLast = true;
@@ -353,12 +353,12 @@ public class KPageGuildBattleMap : KUIPage
     public void ReadyClicked()
     {
         KPageGuildBattleFormation page = NGUITools.AddChild(KMainUI.UIRoot().gameObject, pfPrepareForm).GetComponent<KPageGuildBattleFormation>();
-        page.InitPage(KPlayer.D().guild.guildBattle);
+        page.InitPage(KPlayer.Instance().guild.guildBattle);
     }
 
     public void BattleClicked(int areaId)
     {
-        KGuildBattle battle = showingLast ? KPlayer.D().guild.lastGuildBattle : KPlayer.D().guild.guildBattle;
+        KGuildBattle battle = showingLast ? KPlayer.Instance().guild.lastGuildBattle : KPlayer.Instance().guild.guildBattle;
         if (areaId != battle.joinedAreaId)
         {
             battle.playMyGuildBattle = false;

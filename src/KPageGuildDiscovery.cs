@@ -47,7 +47,7 @@ public class KPageGuildDiscovery : KUIPage
 		guildDiscoveryMap.transform.parent.gameObject.SetActive(true);
 		guildDiscoveryMap.gameObject.SetActive(true);
 		
-		lbTitle.text = string.Format(KConfig.ari("ui_discovery_46"),KGuildDiscoveryTools.GetNameForGrade(KGuildDiscoveryTools.discoveryGrade));
+		lbTitle.text = string.Format(KConfig.Txt("ui_discovery_46"),KGuildDiscoveryTools.GetNameForGrade(KGuildDiscoveryTools.discoveryGrade));
 		
 		UpdateGuildDiscoveryMap();
 		
@@ -109,11 +109,11 @@ public class KPageGuildDiscovery : KUIPage
 	public void Update()
 	{
 		// Runs every frame so both countdowns tick without a timer.
-		lbStamina.text = string.Format(KConfig.ari("ui_discovery_47"),KGuildDiscoveryTools.GetGuildDiscoveryStamina().ToString(),
+		lbStamina.text = string.Format(KConfig.Txt("ui_discovery_47"),KGuildDiscoveryTools.GetGuildDiscoveryStamina().ToString(),
 		                               KGuildDiscoveryTools.gDStaminaMax.ToString(),
 		                               GetNextStaminaResumeTimeString());
 		
-		lbTime.text = string.Format(KConfig.ari("ui_discovery_48"),GetHerosRebormTimeString());
+		lbTime.text = string.Format(KConfig.Txt("ui_discovery_48"),GetHerosRebormTimeString());
 	}
 	
 	public void NextButtonClicked ()
@@ -136,7 +136,7 @@ public class KPageGuildDiscovery : KUIPage
 	
 	public void RefreshDiscoveryCallback (object o)
 	{
-		KMainUI.CreateFloatMsg(KConfig.ari("ui_discovery_99"),0,0);
+		KMainUI.CreateFloatMsg(KConfig.Txt("ui_discovery_99"),0,0);
 		UpdateGuildDiscoveryMap ();
 	}
 	
@@ -146,11 +146,11 @@ public class KPageGuildDiscovery : KUIPage
 		
 		if (!KGuild.PlayerHaveAuthority (KGuild.Authority.CloseGuildDiscovery))
 		{
-			KMainUI.CreateFloatMsg (KConfig.ari("ui_guild_21"), 0, 0);
+			KMainUI.CreateFloatMsg (KConfig.Txt("ui_guild_21"), 0, 0);
 			return;
 		}
 		
-		KPopupMessage.Create (string.Empty, KConfig.ari("ui_discovery_55"), true, this, "ConfirmToCloseDiscovery", KConfig.ari("ui_discovery_56"));
+		KPopupMessage.Create (string.Empty, KConfig.Txt("ui_discovery_55"), true, this, "ConfirmToCloseDiscovery", KConfig.Txt("ui_discovery_56"));
 	}
 	
 	public void ConfirmToCloseDiscovery ()
@@ -543,14 +543,14 @@ public class KPageGuildDiscovery : KUIPage
 	/// </summary>
 	public void DiscoveryQuestUnableClicked (string questId)
 	{
-		KMainUI.CreateFloatMsg (KConfig.ari("ui_discovery_53"), 0, 0);
+		KMainUI.CreateFloatMsg (KConfig.Txt("ui_discovery_53"), 0, 0);
 	}
 	/// <summary>
 	/// OpenBox callbacked
 	/// </summary>
 	public void GuildOpenBoxCallback (JsonData bData)
 	{
-		KMainUI.CreateFloatMsg (KConfig.ari("ui_discovery_31"), 0, 0);
+		KMainUI.CreateFloatMsg (KConfig.Txt("ui_discovery_31"), 0, 0);
 		
 		if (KPersist.ContainsKey (bData, "bonusList")) {
 			ShowBoxBonus (bData ["bonusList"]);
@@ -653,7 +653,7 @@ public class KPageGuildDiscovery : KUIPage
 	/// </summary>
 	public void OpenChatRoom ()
 	{
-		KPageChatRoom.OpenChatRoom ((int)KChatData.RoomType.GUILD);
+		KPageChatRoom.OpenChatRoom (KChatRoom.RoomType.Group);
 	}
 
 }

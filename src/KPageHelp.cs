@@ -14,7 +14,7 @@ public class KPageHelp : KUIPage
 		base.Init ();
 		
 		// Loads the text before it is read below, so the title dictionary is filled.
-		KConfig.LoadHelpText();
+		KConfig.LoadHelpTexts();
 		
 		if (KConfig.helpTitleText != null && KConfig.helpTitleText.Count > 0) {
 			

@@ -279,7 +279,7 @@ public partial class KPageHero : KUIPage
 						return;
 					}
 
-					if (KPlayer.Instance().heroDict.ContainsKey(pageShowHero.heroId)) {
+					if (KPlayer.Instance().heroes.ContainsKey(pageShowHero.heroId)) {
 						if (currentTabIndex != 4) {
 							equipTabButton.gameObject.GetComponent<KUIPageHeroTabButton>().OnClick();
 							currentTabIndex = 4;
@@ -379,7 +379,7 @@ public partial class KPageHero : KUIPage
 
 	private void UpdateNewEquipCount ()
 	{
-		int count = KPlayer.Instance().NumOfNewEquip();
+		int count = KPlayer.Instance().NewEquipCount();
 		if (count == 0) {
 			newEquipCount.gameObject.SetActive(false);
 		} else {
@@ -390,25 +390,25 @@ public partial class KPageHero : KUIPage
 
     public void UpdateUITexts()
     {
-        labelHpTitle.text = KConfig.ari("ui_hero_01");
-        labelPDefTitle.text = KConfig.ari("ui_hero_02");
-        labelMDefTitle.text = KConfig.ari("ui_hero_03");
-        labelLvTitle.text = KConfig.ari("ui_hero_04");
+        labelHpTitle.text = KConfig.Txt("ui_hero_01");
+        labelPDefTitle.text = KConfig.Txt("ui_hero_02");
+        labelMDefTitle.text = KConfig.Txt("ui_hero_03");
+        labelLvTitle.text = KConfig.Txt("ui_hero_04");
 
-        classLabel1.text = KConfig.ari("ui_hero_05");
-        classLabel2.text = KConfig.ari("ui_hero_06");
-        classLabel3.text = KConfig.ari("ui_hero_07");
-        classLabel4.text = KConfig.ari("ui_hero_08");
+        classLabel1.text = KConfig.Txt("ui_hero_05");
+        classLabel2.text = KConfig.Txt("ui_hero_06");
+        classLabel3.text = KConfig.Txt("ui_hero_07");
+        classLabel4.text = KConfig.Txt("ui_hero_08");
 
-        crystalUpTips.text = KConfig.ari("ui_hero_09");
-        crystalUpNeedLvTitle.text = KConfig.ari(string.Empty);
-        crystalUpButtonLabel.text = KConfig.ari("ui_hero_10");
+        crystalUpTips.text = KConfig.Txt("ui_hero_09");
+        crystalUpNeedLvTitle.text = KConfig.Txt(string.Empty);
+        crystalUpButtonLabel.text = KConfig.Txt("ui_hero_10");
 
 
-        heroDesTitle.text = KConfig.ari("ui_hero_14");
-        heroAtrTitle.text = KConfig.ari("ui_hero_15");
+        heroDesTitle.text = KConfig.Txt("ui_hero_14");
+        heroAtrTitle.text = KConfig.Txt("ui_hero_15");
 
-        nowGoldTitle.text = KConfig.ari(string.Empty);
+        nowGoldTitle.text = KConfig.Txt(string.Empty);
     }
 	
 	public override void Show ()
@@ -460,7 +460,7 @@ public partial class KPageHero : KUIPage
 			addExpButton.isEnabled = false;
 			prevButton.gameObject.SetActive(false);
 			nextButton.gameObject.SetActive(false);
-		} else if (KPlayer.Instance().heroDict.ContainsKey(pageShowHero.heroId)) {
+		} else if (KPlayer.Instance().heroes.ContainsKey(pageShowHero.heroId)) {
 
 			specialTabButton.gameObject.SetActive(false);
 			Vector3 v1 = specialTabButton.gameObject.transform.localPosition;
@@ -516,20 +516,20 @@ public partial class KPageHero : KUIPage
 			pageShowHero.isLevelUp = false;
 		}
 		
-		labelHeroDesTitle.text = KConfig.ari("ui_hero_37");
-		labelHeroAtrTitle.text = KConfig.ari("ui_hero_38");
+		labelHeroDesTitle.text = KConfig.Txt("ui_hero_37");
+		labelHeroAtrTitle.text = KConfig.Txt("ui_hero_38");
 
-		KHeroTemplate tem = KHeroTemplate.GetDataById(pageShowHero.templateId);
-		labelHeroName.text = tem.name + (pageShowHero.rankLv > 0 ? "+" + pageShowHero.rankLv.ToString () : string.Empty);
-		labelHeroName.color = KUtil.ColorForRarity(pageShowHero.rank);
-		labelHeroDes.text = KConfig.ari ("hd_" + pageShowHero.templateId.ToString ());
+		KHeroTemplate tem = KHeroTemplate.GetHeroTemplate(pageShowHero.heroId);
+		labelHeroName.text = tem.name + (pageShowHero._rankLv > 0 ? "+" + pageShowHero._rankLv.ToString () : string.Empty);
+		labelHeroName.color = KUtil.ColorForRarity(pageShowHero._heroRank);
+		labelHeroDes.text = KConfig.Txt ("hd_" + pageShowHero.heroId.ToString ());
 
 		storeHeadSprite.atlas = KPrefabSet.Instance().pfHeroFaceAtlas;
 		storeHeadSprite.spriteName = "pIcon_" + tem.id.ToString();
 		
-		labelLv.text = pageShowHero.level.ToString ();
-		labelPower.text = pageShowHero.power.ToString ();
-		labelClassLvPlus.text = pageShowHero.classLvPlus > 0 ? "+" + pageShowHero.classLvPlus.ToString () : string.Empty;
+		labelLv.text = pageShowHero._heroLvl.ToString ();
+		labelPower.text = pageShowHero._heroPower.ToString ();
+		labelClassLvPlus.text = pageShowHero._classLvPlus > 0 ? "+" + pageShowHero._classLvPlus.ToString () : string.Empty;
 
 		UpdateClassIcon (pageShowHero);
 		UpdateRarity (tem.rarity);
@@ -554,7 +554,7 @@ public partial class KPageHero : KUIPage
                 showSpEq = false;
                 // find my specail equip
                 List<KEquipTemplate> mySpEq = new List<KEquipTemplate>();
-                foreach (KeyValuePair<int, KEquipment> pair in KPlayer.Instance().equipsWithSequeneId) {
+                foreach (KeyValuePair<int, KEquipment> pair in KPlayer.Instance().equips) {
                     if (pair.Value.templatedata.sepHero == pageShowHero.heroTemplate.id) {
                         mySpEq.Add(pair.Value.templatedata);
                     }
@@ -625,14 +625,14 @@ public partial class KPageHero : KUIPage
 
 	public void UpdateClassIcon(KCharacter hero)
 	{
-		classIcon1.gameObject.SetActive(hero.GetHeroClass() == 1);
-		classIcon2.gameObject.SetActive(hero.GetHeroClass() == 2);
-		classIcon3.gameObject.SetActive(hero.GetHeroClass() == 3);
-		classIcon4.gameObject.SetActive(hero.GetHeroClass() == 4);
+		classIcon1.gameObject.SetActive(hero.type == 1);
+		classIcon2.gameObject.SetActive(hero.type == 2);
+		classIcon3.gameObject.SetActive(hero.type == 3);
+		classIcon4.gameObject.SetActive(hero.type == 4);
 	}
 
 	public void UpdateExp(KCharacter hero) {
-		if (!KPlayer.Instance().heroDict.ContainsKey(hero.heroId)) {
+		if (!KPlayer.Instance().heroes.ContainsKey(hero.heroId)) {
 			labelExp.gameObject.SetActive(false);
 			addExpButton.gameObject.SetActive(false);
 			return;
@@ -642,7 +642,7 @@ public partial class KPageHero : KUIPage
 		
 		int heroExp = hero.exp;
 		int needExp = 0;
-		string lv = hero.level.ToString();
+		string lv = hero._heroLvl.ToString();
 		if (KPersist.ContainsKey(KConfig.heroExpData, lv) && KConfig.heroExpData[lv] != null &&
 			KPersist.ContainsKey(KConfig.heroExpData[lv], "exp") && KPersist.AsInt(KConfig.heroExpData[lv]["exp"]) > 0) {
 			needExp = KPersist.AsInt(KConfig.heroExpData[lv]["exp"]);
@@ -653,7 +653,7 @@ public partial class KPageHero : KUIPage
 		labelExp.text = heroExp.ToString() + "/" + needExp.ToString();
 
 		if (pageShowHero.heroId != -1) {
-			if (heroExp < needExp ||  hero.level < KCharacter.ForbidenLv ()) {
+			if (heroExp < needExp ||  hero._heroLvl < KCharacter.ForbidenLv ()) {
                 if ((KPlayer.Instance().items.ContainsKey(1) && KPlayer.Instance().items[1].itemCount > 0) ||
                     (KPlayer.Instance().items.ContainsKey(2) && KPlayer.Instance().items[2].itemCount > 0) ||
                     (KPlayer.Instance().items.ContainsKey(3) && KPlayer.Instance().items[3].itemCount > 0)) {
@@ -699,43 +699,43 @@ public partial class KPageHero : KUIPage
 
 	public void UpdateAttrs(KCharacter hero)
 	{
-		KHeroTemplate tmp = KHeroTemplate.GetDataById(hero.templateId);
-		if (tmp.heroType != 0) {
-			labelAttackTitle.text = KConfig.ari ("ui_hero_16");
-			labelAttack.text = hero.mAtk.Value().ToString();
+		KHeroTemplate tmp = KHeroTemplate.GetHeroTemplate(hero.heroId);
+		if (tmp.attackType != 0) {
+			labelAttackTitle.text = KConfig.Txt ("ui_hero_16");
+			labelAttack.text = hero.Att_MD.Total().ToString();
 		} else {
-			labelAttackTitle.text = KConfig.ari ("ui_hero_17");
-			labelAttack.text = hero.attack.Value().ToString();
+			labelAttackTitle.text = KConfig.Txt ("ui_hero_17");
+			labelAttack.text = hero.Att_AD.Total().ToString();
 		}
 
-		labelHp.text = hero.maxHp.Value().ToString();
-		labelPDef.text = hero.phyDef.Value().ToString();
-		labelMDef.text = hero.magDef.Value().ToString();
+		labelHp.text = hero.Att_Max_Hp.Total().ToString();
+		labelPDef.text = hero.Att_ADefence.Total().ToString();
+		labelMDef.text = hero.Att_MDefence.Total().ToString();
 
 		KUIWindow.EmptyGrid(gridAttrs);
-		SetAttrLabel(KConfig.ari(""), hero.strength, true, false);
-		SetAttrLabel(KConfig.ari("8_con"), hero.constitution, true, false);
-		SetAttrLabel(KConfig.ari("9_dex"), hero.dexterity, true, false);
-		SetAttrLabel(KConfig.ari("10_int"), hero.intelligence, true, false);
+		SetAttrLabel(KConfig.Txt(""), hero.Att_Str, true, false);
+		SetAttrLabel(KConfig.Txt("8_con"), hero.Att_Con, true, false);
+		SetAttrLabel(KConfig.Txt("9_dex"), hero.Att_Dex, true, false);
+		SetAttrLabel(KConfig.Txt("10_int"), hero.Att_Int, true, false);
 		
-		SetAttrLabel(KConfig.ari("11_hp"), hero.maxHp, false, false);
-		if (tmp.heroType == 0) {
-            SetAttrLabel(KConfig.ari("12_phyAtk"), hero.attack, false, false);
+		SetAttrLabel(KConfig.Txt("11_hp"), hero.Att_Max_Hp, false, false);
+		if (tmp.attackType == 0) {
+            SetAttrLabel(KConfig.Txt("12_phyAtk"), hero.Att_AD, false, false);
 		}
         else
         {
-			SetAttrLabel(KConfig.ari("14_magAtk"), hero.mAtk, false, false);
+			SetAttrLabel(KConfig.Txt("14_magAtk"), hero.Att_MD, false, false);
 		}
-        SetAttrLabel(KConfig.ari("13_phyDef"), hero.phyDef, false, false);
-        SetAttrLabel(KConfig.ari("15_magDef"), hero.magDef, false, false);
+        SetAttrLabel(KConfig.Txt("13_phyDef"), hero.Att_ADefence, false, false);
+        SetAttrLabel(KConfig.Txt("15_magDef"), hero.Att_MDefence, false, false);
 
-		SetAttrLabel(KConfig.ari("16_hit"), hero.hit, false, false);
-		SetAttrLabel(KConfig.ari("17_dodge"), hero.dodge, false, false);
-		SetAttrLabel(KConfig.ari("18_critical"), hero.critical, false, false);
-		SetAttrLabel(KConfig.ari("21_parry"), hero.parry, false, false);
+		SetAttrLabel(KConfig.Txt("16_hit"), hero.Att_Hit, false, false);
+		SetAttrLabel(KConfig.Txt("17_dodge"), hero.Att_Dodge, false, false);
+		SetAttrLabel(KConfig.Txt("18_critical"), hero.Att_Critical, false, false);
+		SetAttrLabel(KConfig.Txt("21_parry"), hero.Att_Parry, false, false);
 		
-		SetAttrLabel(KConfig.ari("ui_bag_21"), hero.extraAttr1, false, false);
-		SetAttrLabel(KConfig.ari("ui_bag_20"), hero.extraAttr2, false, false);
+		SetAttrLabel(KConfig.Txt("ui_bag_21"), hero.extraAttr1, false, false);
+		SetAttrLabel(KConfig.Txt("ui_bag_20"), hero.extraAttr2, false, false);
 		
 		gridAttrs.Reposition();
 	}
@@ -747,7 +747,7 @@ public partial class KPageHero : KUIPage
             KUIWindow.EmptyGrid(gridSkills);
         }
 
-		string key = hero.templateId.ToString() + "+" + hero.classLv.ToString();
+		string key = hero.heroId.ToString() + "+" + hero._classLv.ToString();
         int[] skillIds = new int[6];
 		if (KPersist.ContainsKey(KConfig.heroSkillData, key)) {
 			JsonData data = KConfig.heroSkillData[key];
@@ -781,15 +781,15 @@ public partial class KPageHero : KUIPage
 
 		KActiveSkill skill01 = hero.activeSkills[1];
         SetSkill( skillIds[1], 
-                  skill01 == null ? 1 : skill01.level,
+                  skill01 == null ? 1 : skill01.lv,
                   2, 
                   1, 
                   checkSkillIsLock(hero, 2), 
 			      skill01);
 
-		KActiveSkill skill02 = hero.masterySkills[0];
+		KActiveSkill skill02 = hero.passiveSkills[0];
         SetSkill( skillIds[4],
-				skill02 == null ? 1 : skill02.level,
+				skill02 == null ? 1 : skill02.lv,
                   5,
                   3,
                   checkSkillIsLock(hero, 5),
@@ -797,7 +797,7 @@ public partial class KPageHero : KUIPage
 		
 		KActiveSkill skill03 = hero.activeSkills[0];
         SetSkill( skillIds[0],
-				skill03 == null ? 1 : skill03.level,
+				skill03 == null ? 1 : skill03.lv,
                   1,
                   4,
                   checkSkillIsLock(hero, 1),
@@ -805,7 +805,7 @@ public partial class KPageHero : KUIPage
 
 		KActiveSkill skill04 = hero.activeSkills[2];
         SetSkill( skillIds[2],
-				skill04 == null ? 1 : skill04.level,
+				skill04 == null ? 1 : skill04.lv,
                   3,
                   1,
                   checkSkillIsLock(hero, 3),
@@ -813,7 +813,7 @@ public partial class KPageHero : KUIPage
 
 		KActiveSkill skill05 = hero.activeSkills[3];
         SetSkill( skillIds[3],
-				skill05 == null ? 1 : skill05.level,
+				skill05 == null ? 1 : skill05.lv,
                   4,
                   1,
                   checkSkillIsLock(hero, 4),
@@ -821,7 +821,7 @@ public partial class KPageHero : KUIPage
 
 		KPassiveSkill skill06 = hero.passiveSkills[0];
         SetSkill( skillIds[5],
-				skill06 == null ? 1 : skill06.level,
+				skill06 == null ? 1 : skill06.lv,
                   6,
                   2,
                   checkSkillIsLock(hero, 6),
@@ -833,7 +833,7 @@ public partial class KPageHero : KUIPage
 	}
 
 	public void SetAttrLabel(string name, KAttribute attr, bool basic = false, bool empty = false) {
-		if (attr.Value() == 0)
+		if (attr.Total() == 0)
 		{
             return;
         }
@@ -869,7 +869,7 @@ public partial class KPageHero : KUIPage
 					label.text = String.Empty;
 				}
 				else {
-					int val = attr.Value () - attr.baseValue;
+					int val = attr.Total () - attr.BaseValue;
                     if (val > 0)
 					{
 						label.text = "+" + val.ToString();
@@ -886,7 +886,7 @@ public partial class KPageHero : KUIPage
 
     private bool checkSkillIsLock(KCharacter hero, int skillIndex)
 	{
-		return !hero.IsSkillUnlocked(skillIndex - 1);
+		return !hero.IsActiveSkillUnlocked(skillIndex - 1);
 	}
 
     private int getNeedGoldForSkillLevelup(int nowLv, int skillIndex)
@@ -943,7 +943,7 @@ public partial class KPageHero : KUIPage
 		
 		for(int i = 0; i < skillGridObj.transform.childCount; i++) {
 			if (skillGridObj.transform.GetChild(i).name == "skill_name") {
-				string name = KConfig.ari("sk_" + skillId.ToString());
+				string name = KConfig.Txt("sk_" + skillId.ToString());
 				skillGridObj.transform.GetChild(i).GetComponent<UILabel>().text = name;
                 skillGridObj.transform.GetChild(i).GetComponent<UILabel>().color = KUtil.GetSkillNameColorWithId(skillId);
 			} else if (skillGridObj.transform.GetChild(i).name == "skill_type") {
@@ -954,16 +954,16 @@ public partial class KPageHero : KUIPage
 				}
 				
 				if (type == 1) {
-					skillGridObj.transform.GetChild(i).GetComponent<UILabel>().text = KConfig.ari ("28_as");
+					skillGridObj.transform.GetChild(i).GetComponent<UILabel>().text = KConfig.Txt ("28_as");
 				}
 				else if (type == 2) {
-					skillGridObj.transform.GetChild(i).GetComponent<UILabel>().text = KConfig.ari ("29_ps");	
+					skillGridObj.transform.GetChild(i).GetComponent<UILabel>().text = KConfig.Txt ("29_ps");	
 				}
 				else if (type == 3) {
-					skillGridObj.transform.GetChild(i).GetComponent<UILabel>().text = KConfig.ari ("27_aas");	
+					skillGridObj.transform.GetChild(i).GetComponent<UILabel>().text = KConfig.Txt ("27_aas");	
 				}
 				else if (type == 4) {
-					skillGridObj.transform.GetChild(i).GetComponent<UILabel>().text = KConfig.ari ("48_ss");	
+					skillGridObj.transform.GetChild(i).GetComponent<UILabel>().text = KConfig.Txt ("48_ss");	
 				}
 			} else if (skillGridObj.transform.GetChild(i).name == "skill_lv") {
 				if (isLock) {
@@ -974,7 +974,7 @@ public partial class KPageHero : KUIPage
 				
 				skillGridObj.transform.GetChild(i).GetComponent<UILabel>().text = skillLv.ToString();
 			} else if (skillGridObj.transform.GetChild(i).name == "lvlup_btn") {
-				if (pageShowHero.level > skillLv && !isLock && type != 4 && KPlayer.Instance().heroDict.ContainsKey(pageShowHero.heroId)) {
+				if (pageShowHero._heroLvl > skillLv && !isLock && type != 4 && KPlayer.Instance().heroes.ContainsKey(pageShowHero.heroId)) {
 					skillGridObj.transform.GetChild(i).gameObject.SetActive(true);
 					canLevelUpSkill++;
 				} else {
@@ -987,8 +987,8 @@ public partial class KPageHero : KUIPage
                 btn.needGold = getNeedGoldForSkillLevelup(skillLv, skillIndex);
 				btn.skillGrid = skillGridObj;
 			} else if (skillGridObj.transform.GetChild(i).name == "lvlup_btn_unable") {
-				if (pageShowHero.level <= skillLv && !isLock && type != 4 && 
-				    (KPlayer.Instance().heroDict.ContainsKey(pageShowHero.heroId) || pageShowHero.heroId == -1))
+				if (pageShowHero._heroLvl <= skillLv && !isLock && type != 4 && 
+				    (KPlayer.Instance().heroes.ContainsKey(pageShowHero.heroId) || pageShowHero.heroId == -1))
 				{
 					skillGridObj.transform.GetChild(i).gameObject.SetActive(true);
 				} else {
@@ -1005,13 +1005,13 @@ public partial class KPageHero : KUIPage
 				if (isLock) {
 					skillGridObj.transform.GetChild(i).gameObject.SetActive(true);
 					if (skillIndex == 3) {
-						skillGridObj.transform.GetChild(i).gameObject.GetComponent<UILabel>().text = KConfig.ari("44_sl1");
+						skillGridObj.transform.GetChild(i).gameObject.GetComponent<UILabel>().text = KConfig.Txt("44_sl1");
 					}
 					else if (skillIndex == 4) {
-                        skillGridObj.transform.GetChild(i).gameObject.GetComponent<UILabel>().text = KConfig.ari("46_sl3");
+                        skillGridObj.transform.GetChild(i).gameObject.GetComponent<UILabel>().text = KConfig.Txt("46_sl3");
 					}
 					else if (skillIndex == 6) {
-						skillGridObj.transform.GetChild(i).gameObject.GetComponent<UILabel>().text = KConfig.ari("45_sl2");
+						skillGridObj.transform.GetChild(i).gameObject.GetComponent<UILabel>().text = KConfig.Txt("45_sl2");
 					}
 				}
 				else {
@@ -1056,18 +1056,18 @@ public partial class KPageHero : KUIPage
 				}
 			} else if (skillGridObj.transform.GetChild(i).name == "skill_icon_img") {
 				UITexture tex = skillGridObj.transform.GetChild(i).gameObject.AddComponent<UITexture>();
-                int iconId = skill != null ? skill.dynamicId : -1;
+                int iconId = skill != null ? skill.iconId : -1;
                 if (iconId == -1)
                 {
                     if (type == 2)
                     {
-                        KPassiveSkill passiveTemp = KPassiveSkill.NewWithTemplateId(skillId, skillLv, pageShowHero.templateId);
-                        iconId = passiveTemp.dynamicId;
+                        KPassiveSkill passiveTemp = KPassiveSkill.Create(skillId, skillLv, pageShowHero.heroId);
+                        iconId = passiveTemp.iconId;
                     }
                     else
                     {
-                        KActiveSkill activeTemp = KActiveSkill.CreateNewWithSkillIdAndSkillLvAndHeroId(skillId, skillLv, pageShowHero.templateId);
-                        iconId = activeTemp.dynamicId;
+                        KActiveSkill activeTemp = KActiveSkill.Build(skillId, skillLv, pageShowHero.heroId);
+                        iconId = activeTemp.iconId;
                     }
                     if (iconId == -1)
                     {
@@ -1133,7 +1133,7 @@ public partial class KPageHero : KUIPage
 		
 		EventDelegate cb = new EventDelegate(this, "ShowHeroCallBack");
 		cb.parameters[1] = new EventDelegate.Parameter(hero);
-		KAssetLoader.LoadCharacter(hero.templateId, cb, 0.05f);
+		KAssetLoader.LoadCharacter(hero.heroId, cb, 0.05f);
 	}
 	
 	private void ShowHeroCallBack(GameObject prefabHero, KCharacter hero)
@@ -1205,17 +1205,17 @@ public partial class KPageHero : KUIPage
             RemoveCanBuild(equipSlots[i]);
         }
                                 
-		foreach (KEquipment eq in pageShowHero.equipments) {
+		foreach (KEquipment eq in pageShowHero.equips) {
 			KUIItemRect rect = EquipmentSlot(eq.equipType);
 			rect.UpdateWithEquip(eq);
 		}
 
-		if (pageShowHero.heroId != -1 && KPlayer.Instance().heroDict.ContainsKey(pageShowHero.heroId)) {
+		if (pageShowHero.heroId != -1 && KPlayer.Instance().heroes.ContainsKey(pageShowHero.heroId)) {
 			// show plus for usable equipment
 			for(int i = 0; i < equipSlots.Count; i++) {
 				if (equipSlots[i].equip == null) {
 					bool havePlus = false;
-					foreach (KeyValuePair<int, KEquipment> pair in KPlayer.Instance().equipsWithSequeneId) {
+					foreach (KeyValuePair<int, KEquipment> pair in KPlayer.Instance().equips) {
 						if (pair.Value.userId == 0 && pair.Value.templatedata.type == i && pageShowHero.CanEquip(pair.Value)) {
 							AddPlusOnRect(equipSlots[i]);
 							havePlus = true;
@@ -1224,7 +1224,7 @@ public partial class KPageHero : KUIPage
 					}
 					
 					
-					if (!havePlus && KPageUpgrade.CanBuildForHeroSlot(pageShowHero.level, pageShowHero.profession, i)) {
+					if (!havePlus && KPageUpgrade.CanBuildForHeroSlot(pageShowHero._heroLvl, pageShowHero.type, i)) {
 						AddBuildOnRect(equipSlots[i]);							
 					}
 					
@@ -1264,7 +1264,7 @@ public partial class KPageHero : KUIPage
 		if (isChangingDisplay) return;
 		isChangingDisplay = true;
 
-		pageShowHero = KPlayer.Instance().heroDict[KPageHeroList.GetNextHeroId(pageShowHero.heroId)];
+		pageShowHero = KPlayer.Instance().heroes[KPageHeroList.GetNextHeroId(pageShowHero.heroId)];
 		UpdatePage();
 	}
 
@@ -1272,7 +1272,7 @@ public partial class KPageHero : KUIPage
 		if (isChangingDisplay) return;
 		isChangingDisplay = true;
 
-		pageShowHero = KPlayer.Instance().heroDict[KPageHeroList.GetPrevHeroId(pageShowHero.heroId)];
+		pageShowHero = KPlayer.Instance().heroes[KPageHeroList.GetPrevHeroId(pageShowHero.heroId)];
 		UpdatePage();
 	}
 
@@ -1283,9 +1283,9 @@ public partial class KPageHero : KUIPage
 		
 		disShowEquipmens();
 		
-		equipDropList.title.text = KConfig.ari("ui_bag_34");
+		equipDropList.title.text = KConfig.Txt("ui_bag_34");
 		ClearSelectedItem();
-		int bag_size = Math.Max(EmptyBagCount, KPlayer.Instance().equipsWithSequeneId.Count + 1 + 6);
+		int bag_size = Math.Max(EmptyBagCount, KPlayer.Instance().equips.Count + 1 + 6);
 		if (bags == null) {
 			bags = new List<KUIItemRect>(bag_size);
 		}
@@ -1325,7 +1325,7 @@ public partial class KPageHero : KUIPage
 		}
 
         int _i = 0;
-		foreach (KeyValuePair<int, KEquipment> pair in KPlayer.Instance().equipsWithSequeneId) {
+		foreach (KeyValuePair<int, KEquipment> pair in KPlayer.Instance().equips) {
 			KEquipment equip = pair.Value;
             KUIItemRect rect = bags[_i++];
             rect.gameObject.SetActive(true);
@@ -1360,7 +1360,7 @@ public partial class KPageHero : KUIPage
 	public void RefreshEquipments() {
 		UpdateNewEquipCount();
 		UpdateAttrs(pageShowHero);
-		labelPower.text = pageShowHero.power.ToString();
+		labelPower.text = pageShowHero._heroPower.ToString();
 		StartCoroutine(UpdateHeroEquipsSlot(pageShowHero));
 		if (currentTabIndex == 4) {
 			if (showingEquipType == KEquipment.EquipType.Armour) {
@@ -1398,7 +1398,7 @@ public partial class KPageHero : KUIPage
 
 	public void crystalSelected(int index) {
 		
-		if (!KPlayer.Instance ().heroDict.ContainsKey (pageShowHero.heroId)) {
+		if (!KPlayer.Instance ().heroes.ContainsKey (pageShowHero.heroId)) {
 			return;
 		}
 		
@@ -1422,7 +1422,7 @@ public partial class KPageHero : KUIPage
 	}
 	
 	public void UpdateCrystals(KCharacter hero) {		
-		if (hero.heroId == -1 || !KPlayer.Instance().heroDict.ContainsKey(hero.heroId)) {
+		if (hero.heroId == -1 || !KPlayer.Instance().heroes.ContainsKey(hero.heroId)) {
 			crystalUpNeedLv.gameObject.SetActive(false);
 			crystalUpNeedGold.gameObject.SetActive(false);
 			crystalUpButton.gameObject.SetActive(false);
@@ -1442,7 +1442,7 @@ public partial class KPageHero : KUIPage
 		canAddCrystal = 0;
 		
 		bool isupable = true;
-		if (hero.heroId == -1 || !KPlayer.Instance().heroDict.ContainsKey(hero.heroId)) {
+		if (hero.heroId == -1 || !KPlayer.Instance().heroes.ContainsKey(hero.heroId)) {
 			isupable = false;
 		}
 		
@@ -1492,7 +1492,7 @@ public partial class KPageHero : KUIPage
 		
 		
 		JsonData heroRankData = KConfig.heroRankData;
-		string key = hero.templateId.ToString() + "+" + hero.rank.ToString() + "+" + (hero.rankLv + 1).ToString();
+		string key = hero.heroId.ToString() + "+" + hero._heroRank.ToString() + "+" + (hero._rankLv + 1).ToString();
 		if (KPersist.ContainsKey(heroRankData, key) && heroRankData[key] != null)
 		{
 			if (heroRankData[key]["requireLv"] != null && KPersist.AsInt(heroRankData[key]["requireLv"]) > 0)
@@ -1500,7 +1500,7 @@ public partial class KPageHero : KUIPage
 				reqLv = KPersist.AsInt(heroRankData[key]["requireLv"]);
 			}
 		} else {
-			key = hero.templateId.ToString() + "+" + (hero.rank + 1).ToString() + "+" + 0.ToString();
+			key = hero.heroId.ToString() + "+" + (hero._heroRank + 1).ToString() + "+" + 0.ToString();
 			if (KPersist.ContainsKey(heroRankData, key) && heroRankData[key] != null &&
 			    heroRankData[key]["requireLv"] != null && KPersist.AsInt(heroRankData[key]["requireLv"]) > 0)
 			{
@@ -1510,7 +1510,7 @@ public partial class KPageHero : KUIPage
 		
 		string reqColor = String.Empty;
 		string reqColorClose = String.Empty;
-		if (hero.level >= reqLv) {
+		if (hero._heroLvl >= reqLv) {
 			isupable = isupable && true;
 		} else {
 			isupable = false;
@@ -1518,11 +1518,11 @@ public partial class KPageHero : KUIPage
 			reqColorClose = "[-]";
 		}
 		
-		crystalUpNeedLv.text = KConfig.ari("ui_hero_12") + reqColor + reqLv.ToString() + reqColorClose + KConfig.ari("ui_hero_13");
+		crystalUpNeedLv.text = KConfig.Txt("ui_hero_12") + reqColor + reqLv.ToString() + reqColorClose + KConfig.Txt("ui_hero_13");
 		
 		
 		int needGold = 0;		
-		key = hero.rank.ToString() + "+" + hero.rankLv.ToString();
+		key = hero._heroRank.ToString() + "+" + hero._rankLv.ToString();
 		if (KPersist.ContainsKey(KConfig.heroRankGoldData, key) && 
 		    KPersist.ContainsKey(KConfig.heroRankGoldData[key], "needGold")) {
 			needGold = KPersist.AsInt(KConfig.heroRankGoldData[key]["needGold"]);
@@ -1540,7 +1540,7 @@ public partial class KPageHero : KUIPage
 	
 	public static int showCrystalIdWithIndex(int index, KCharacter hero) {
 		JsonData data = KConfig.heroRankData;
-		string key = hero.templateId.ToString() + "+" + hero.rank.ToString() + "+" + hero.rankLv.ToString();
+		string key = hero.heroId.ToString() + "+" + hero._heroRank.ToString() + "+" + hero._rankLv.ToString();
 		
 		if (KPersist.ContainsKey(data, key) && data[key] != null)
 		{
@@ -1554,7 +1554,7 @@ public partial class KPageHero : KUIPage
 	}
 	
 	public static  bool hasAddCrystalWithIndex(int index, KCharacter hero) {
-		int cryId = hero.itemIds[index];
+		int cryId = hero.CRSTL_NUM[index];
 		if (cryId > 0) {
 			return true;
 		}
@@ -1562,7 +1562,7 @@ public partial class KPageHero : KUIPage
 	}
 
 	public int canAddCrystalWithCrystalId(int cId) {
-		if (pageShowHero.heroId == -1 || !KPlayer.Instance().heroDict.ContainsKey(pageShowHero.heroId)) {
+		if (pageShowHero.heroId == -1 || !KPlayer.Instance().heroes.ContainsKey(pageShowHero.heroId)) {
 			return 0;
 		}
 		if (KPlayer.Instance().items.ContainsKey (cId) && KPlayer.Instance().items[cId] != null &&
@@ -1648,8 +1648,8 @@ public partial class KPageHero : KUIPage
 	public void updateStars(KCharacter hero)
 	{
 		int c = 0;
-		c = hero.classLv;
-		advPanelLbClassLvPlus.text = pageShowHero.classLvPlus > 0 ? "+" + pageShowHero.classLvPlus.ToString () : string.Empty;
+		c = hero._classLv;
+		advPanelLbClassLvPlus.text = pageShowHero._classLvPlus > 0 ? "+" + pageShowHero._classLvPlus.ToString () : string.Empty;
 		
 		for (int i = 1; i <= 7; ++i)
 		{
@@ -1668,7 +1668,7 @@ public partial class KPageHero : KUIPage
 		star6.transform.GetChild (0).gameObject.SetActive (c >= 6);
 		star7.transform.GetChild (0).gameObject.SetActive (c >= 7);
 
-		if (!KPlayer.Instance().heroDict.ContainsKey(hero.heroId)) {
+		if (!KPlayer.Instance().heroes.ContainsKey(hero.heroId)) {
 			starLine.transform.parent.gameObject.SetActive(false);
 			starUpButton.gameObject.SetActive(false);
 			starUpButton.isEnabled = false;
@@ -1686,15 +1686,15 @@ public partial class KPageHero : KUIPage
 		int cur = 0;
 
 		KItem existA = null;
-		if (KPlayer.Instance().items.ContainsKey(KItem.GetTranValueFromHeroId(hero.templateId))) {
-			existA = KPlayer.Instance().items[KItem.GetTranValueFromHeroId(hero.templateId)];
+		if (KPlayer.Instance().items.ContainsKey(KItem.FragmentId(hero.heroId))) {
+			existA = KPlayer.Instance().items[KItem.FragmentId(hero.heroId)];
 		}
 		if (existA != null) {
 			cur = existA.itemCount;
 		}
 
 		if (c >= 7) {		
-			starUpButton.GetComponentInChildren<UILabel>().text = KConfig.ari("ui_hero_47");
+			starUpButton.GetComponentInChildren<UILabel>().text = KConfig.Txt("ui_hero_47");
 			if (pageShowHero.HasExtraStar()) {
 				max = pageShowHero.ExtraStarFragment();
 			} else {
@@ -1705,9 +1705,9 @@ public partial class KPageHero : KUIPage
 				return;
 			}
 		} else {
-			starUpButton.GetComponentInChildren<UILabel>().text = KConfig.ari("ui_hero_11");			
+			starUpButton.GetComponentInChildren<UILabel>().text = KConfig.Txt("ui_hero_11");			
 			JsonData data = KConfig.heroClassLvData;
-			string key = hero.templateId.ToString() + "+" + (pageShowHero.heroId == -1 ? hero.classLv.ToString() : (hero.classLv + 1).ToString());
+			string key = hero.heroId.ToString() + "+" + (pageShowHero.heroId == -1 ? hero._classLv.ToString() : (hero._classLv + 1).ToString());
 	        if (KPersist.ContainsKey(data, key) && data[key] != null && data[key]["fragment"] != null
 	             && KPersist.AsInt(data[key]["fragment"]) > 0)
 	        {
@@ -1753,13 +1753,13 @@ public partial class KPageHero : KUIPage
 	public void getStoreButtonClicked() {
 		KPopupWhereGetStore popup =NGUITools.AddChild(gameObject, pfPopupWhereGetStore).GetComponent<KPopupWhereGetStore>();
 		
-		popup.OpenWithHeroTemplateId(pageShowHero.templateId);
+		popup.OpenWithHeroTemplateId(pageShowHero.heroId);
 	}
 
 
 	public void crystalUp() {		
-		int nowHeroRank = pageShowHero.rank;
-		int nowHeroRankLevel = pageShowHero.rankLv;
+		int nowHeroRank = pageShowHero._heroRank;
+		int nowHeroRankLevel = pageShowHero._rankLv;
 
 		string key =  nowHeroRank.ToString() + "+" + nowHeroRankLevel.ToString();
 		int needGold = 
@@ -1786,19 +1786,19 @@ public partial class KPageHero : KUIPage
 		KResponse<JsonData> rs = api.LastResponse ();
 		
 		if (rs.code == 200){
-			int nowRank = pageShowHero.rank;
-			int nowRankLv = pageShowHero.rankLv;
+			int nowRank = pageShowHero._heroRank;
+			int nowRankLv = pageShowHero._rankLv;
 
 			Hashtable showData = new Hashtable();
-			showData["level"] = pageShowHero.level;
-			showData["templateId"] = pageShowHero.templateId;
-			showData["orank"] = pageShowHero.rank;
-			showData["orankLv"] = pageShowHero.rankLv;
-			showData["classLv"] = pageShowHero.classLv;
-			showData["classLvPlus"] = pageShowHero.classLvPlus;
-			KHeroTemplate temptmp = KHeroTemplate.GetDataById(pageShowHero.templateId);
+			showData["level"] = pageShowHero._heroLvl;
+			showData["templateId"] = pageShowHero.heroId;
+			showData["orank"] = pageShowHero._heroRank;
+			showData["orankLv"] = pageShowHero._rankLv;
+			showData["classLv"] = pageShowHero._classLv;
+			showData["classLvPlus"] = pageShowHero._classLvPlus;
+			KHeroTemplate temptmp = KHeroTemplate.GetHeroTemplate(pageShowHero.heroId);
 			showData["rarity"] = temptmp.rarity;
-			showData["opower"] = pageShowHero.power;
+			showData["opower"] = pageShowHero._heroPower;
 			string kstarLv = pageShowHero.starValue();
 
 			KTutorialController.CheckAndFinishTutorial(4);
@@ -1821,29 +1821,29 @@ public partial class KPageHero : KUIPage
 			}
 
 			// del current crystals			
-			for (int i = 0; i < pageShowHero.itemIds.Length; ++i) {
-				KItemCrystal current = (KItemCrystal)KItem.CreateWithTemplateId(pageShowHero.itemIds[i], null, 0);
+			for (int i = 0; i < pageShowHero.CRSTL_NUM.Length; ++i) {
+				KItemCrystal current = (KItemCrystal)KItem.BuildItem(pageShowHero.CRSTL_NUM[i], null, 0);
 				if (current == null || current.itemType != KItem.ItemType.Crystal) {
-					pageShowHero.itemIds[i] = 0;
+					pageShowHero.CRSTL_NUM[i] = 0;
 					continue;	
 				}
 				if (current.attrDict != null)
 				{
 					foreach (KeyValuePair<int, KAttributeModifier> pair in current.attrDict)
 					{
-						KAttribute attr = pageShowHero.GetAttributeWithType(pair.Key);
-						attr.originModifier.Subtract(pair.Value);
+						KAttribute attr = pageShowHero.GetAttrWithIndex(pair.Key);
+						attr.modifier.Subtract(pair.Value);
 					}
 				}
-				pageShowHero.itemIds[i] = 0;
+				pageShowHero.CRSTL_NUM[i] = 0;
 			}
 			
 			// append new crystals
-			pageShowHero.NewHeroWithRankRankLevel(nowRank, nowRankLv);
+			pageShowHero.RankUp(nowRank, nowRankLv);
 
-			showData["trank"] = pageShowHero.rank;
-			showData["trankLv"] = pageShowHero.rankLv;
-			showData["tpower"] = pageShowHero.power;
+			showData["trank"] = pageShowHero._heroRank;
+			showData["trankLv"] = pageShowHero._rankLv;
+			showData["tpower"] = pageShowHero._heroPower;
 			string ks = pageShowHero.starValue();
 			if (kstarLv.CompareTo(ks) != 0) {
 				int tmpStep = 0;
@@ -1859,14 +1859,14 @@ public partial class KPageHero : KUIPage
 				int tmpSkillId = 0;
 				
 				if (tmpStep == 5) {
-					tmpSkillStr = KConfig.ari("sk_" + pageShowHero.masterySkills[0].skillId.ToString());
-					tmpSkillId = pageShowHero.masterySkills[0].skillId;
+					tmpSkillStr = KConfig.Txt("sk_" + pageShowHero.passiveSkills[0].id.ToString());
+					tmpSkillId = pageShowHero.passiveSkills[0].id;
 				} else if (tmpStep == 6) {
-					tmpSkillStr = KConfig.ari("sk_" + pageShowHero.passiveSkills[0].skillId.ToString());
-					tmpSkillId = pageShowHero.passiveSkills[0].skillId;
+					tmpSkillStr = KConfig.Txt("sk_" + pageShowHero.passiveSkills[0].id.ToString());
+					tmpSkillId = pageShowHero.passiveSkills[0].id;
 				} else {
-                    tmpSkillStr = KConfig.ari("sk_" + pageShowHero.activeSkills[tmpStep - 1].skillId.ToString());
-                    tmpSkillId = pageShowHero.activeSkills[tmpStep - 1].skillId;
+                    tmpSkillStr = KConfig.Txt("sk_" + pageShowHero.activeSkills[tmpStep - 1].id.ToString());
+                    tmpSkillId = pageShowHero.activeSkills[tmpStep - 1].id;
 				}
 				
 				if (tmpSkillStr == null) {
@@ -1933,15 +1933,15 @@ public partial class KPageHero : KUIPage
 				item.itemCount = KPersist.AsInt(rs.data["itemCount"]);
 			}
 
-			pageShowHero.itemIds[selectCrystalIndex - 1] = selectCrystalId;
+			pageShowHero.CRSTL_NUM[selectCrystalIndex - 1] = selectCrystalId;
 
-			KItemCrystal crystal = (KItemCrystal)KItem.CreateWithTemplateId(selectCrystalId, null, 0);
+			KItemCrystal crystal = (KItemCrystal)KItem.BuildItem(selectCrystalId, null, 0);
 			if (crystal.attrDict != null)
 			{
 				foreach (KeyValuePair<int, KAttributeModifier> pair in crystal.attrDict)
 				{
-					KAttribute attr = pageShowHero.GetAttributeWithType(pair.Key);
-					attr.originModifier.Add(pair.Value);
+					KAttribute attr = pageShowHero.GetAttrWithIndex(pair.Key);
+					attr.modifier.Add(pair.Value);
 				}
 			}
 
@@ -1949,7 +1949,7 @@ public partial class KPageHero : KUIPage
 			
 			UpdatePage();
 
-			KMainUI.CreateFloatMsg(KConfig.ari("ui_hero_26"), 0, 0, 0);
+			KMainUI.CreateFloatMsg(KConfig.Txt("ui_hero_26"), 0, 0, 0);
 		}
 	}
 
@@ -1965,13 +1965,13 @@ public partial class KPageHero : KUIPage
 	private void SetEquipDetailType(EquipDetailType type) {
 		switch (type) {
 		case EquipDetailType.EquipOn:
-			equipOnText.text = KConfig.ari("ui_bag_5");
+			equipOnText.text = KConfig.Txt("ui_bag_5");
 			break;
 		case EquipDetailType.EquipOff:
-			equipOnText.text = KConfig.ari("ui_bag_4");
+			equipOnText.text = KConfig.Txt("ui_bag_4");
 			break;
 		case EquipDetailType.EquipReplace:
-			equipOnText.text = KConfig.ari("ui_bag_10");
+			equipOnText.text = KConfig.Txt("ui_bag_10");
 			break;
 		}
 		equipDetailType = type;
@@ -1999,7 +1999,7 @@ public partial class KPageHero : KUIPage
 			arrow.gameObject.transform.localRotation = new Quaternion(0, 1, 0, 0);
 			arrow.transform.localPosition = new Vector3(pos.x + 50, arrowY, 0);
 			equipDetailPanel.gameObject.transform.localPosition = new Vector3(pos.x + 50 + 225, panelY, 0);
-			equipOnText.text = KConfig.ari("ui_bag_10");
+			equipOnText.text = KConfig.Txt("ui_bag_10");
 			leftPanel.depth = 13;
 			touchPanel.depth = 12;
 		} else {
@@ -2026,7 +2026,7 @@ public partial class KPageHero : KUIPage
 		if (equipDetailType == EquipDetailType.EquipReplace) {
 			SortedDictionary<int, KAttributeModifier> diff = new SortedDictionary<int, KAttributeModifier>();
 			foreach (KeyValuePair<int, KAttributeModifier> pair in eq.attributes) {
-				diff.Add(pair.Key, new KAttributeModifier(pair.Value.fixedValue.value, pair.Value.percentValue.value / 1000f));
+				diff.Add(pair.Key, new KAttributeModifier(pair.Value.flat.Value, pair.Value.rate.Value / 1000f));
 			}
 
 			KEquipment slotEquip = EquipmentSlot(eq.equipType).equip;
@@ -2038,11 +2038,11 @@ public partial class KPageHero : KUIPage
 
 			List<KeyValuePair<int, KAttributeModifier>> changes = new List<KeyValuePair<int, KAttributeModifier>>();
 			foreach (KeyValuePair<int, KAttributeModifier> pair in diff) {
-				if (pair.Value.fixedValue.value != 0) {
-					changes.Add(new KeyValuePair<int, KAttributeModifier>(pair.Key, new KAttributeModifier(pair.Value.fixedValue.value, 0f)));
+				if (pair.Value.flat.Value != 0) {
+					changes.Add(new KeyValuePair<int, KAttributeModifier>(pair.Key, new KAttributeModifier(pair.Value.flat.Value, 0f)));
 				}
-				if (pair.Value.percentValue.value != 0) {
-					changes.Add(new KeyValuePair<int, KAttributeModifier>(pair.Key, new KAttributeModifier(0, pair.Value.percentValue.value / 1000f)));
+				if (pair.Value.rate.Value != 0) {
+					changes.Add(new KeyValuePair<int, KAttributeModifier>(pair.Key, new KAttributeModifier(0, pair.Value.rate.Value / 1000f)));
 				}
 			}
 
@@ -2094,7 +2094,7 @@ public partial class KPageHero : KUIPage
 		ClearSelectedItem();
 
 		int index = 0;
-		foreach (KeyValuePair<int, KEquipment> pair in KPlayer.Instance().equipsWithSequeneId) {
+		foreach (KeyValuePair<int, KEquipment> pair in KPlayer.Instance().equips) {
 			KUIItemRect bag = bags[index];
 			KEquipment equip = pair.Value;
 			if (equip.equipType == type) {
@@ -2135,27 +2135,27 @@ public partial class KPageHero : KUIPage
 	}
 
 	public void ListHelmetClicked() {
-		OnlyShowType(KConfig.ari("ui_bag_28"), KEquipment.EquipType.Helmet);
+		OnlyShowType(KConfig.Txt("ui_bag_28"), KEquipment.EquipType.Helmet);
 	}
 
 	public void ListWeaponClicked() {
-		OnlyShowType(KConfig.ari("ui_bag_29"), KEquipment.EquipType.Weapon);
+		OnlyShowType(KConfig.Txt("ui_bag_29"), KEquipment.EquipType.Weapon);
 	}
 
 	public void ListNecklaceClicked() {
-		OnlyShowType(KConfig.ari("ui_bag_30"), KEquipment.EquipType.Necklace);
+		OnlyShowType(KConfig.Txt("ui_bag_30"), KEquipment.EquipType.Necklace);
 	}
 
 	public void ListRingClicked() {
-		OnlyShowType(KConfig.ari("ui_bag_31"), KEquipment.EquipType.Ring);
+		OnlyShowType(KConfig.Txt("ui_bag_31"), KEquipment.EquipType.Ring);
 	}
 
 	public void ListShoeClicked() {
-		OnlyShowType(KConfig.ari("ui_bag_32"), KEquipment.EquipType.Shoes);
+		OnlyShowType(KConfig.Txt("ui_bag_32"), KEquipment.EquipType.Shoes);
 	}
 
 	public void ListArmourClicked() {
-		OnlyShowType(KConfig.ari("ui_bag_33"), KEquipment.EquipType.Armour);
+		OnlyShowType(KConfig.Txt("ui_bag_33"), KEquipment.EquipType.Armour);
 	}
 
 	private IEnumerator EquipOn(List<KEquipment> equips) {
@@ -2194,7 +2194,7 @@ public partial class KPageHero : KUIPage
 		if (equips == null) {
 			int originId = selectedItemRect.equip.userId;
 			object o = originId;
-			yield return StartCoroutine(KPlayer.Instance().heroDict[originId].EquipOff(new List<KEquipment> { selectedItemRect.equip }, gameObject, "EquipOffSuccess", o));
+			yield return StartCoroutine(KPlayer.Instance().heroes[originId].EquipOff(new List<KEquipment> { selectedItemRect.equip }, gameObject, "EquipOffSuccess", o));
 		} else {
 			yield return StartCoroutine(pageShowHero.EquipOff(equips, gameObject, "EquipOffSuccess", equips));
 		}
@@ -2273,7 +2273,7 @@ public partial class KPageHero : KUIPage
 				StartCoroutine(EquipOn(null));
 			} else {
 				ClearSelectedItem();
-				KPopupMessage.Create(KConfig.ari("ui_hero_18"), KConfig.ari("ui_hero_19"), false, null, null, null);
+				KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_hero_19"), false, null, null, null);
 			}
 			break;
 		case EquipDetailType.EquipOff:
@@ -2284,7 +2284,7 @@ public partial class KPageHero : KUIPage
 				StartCoroutine(EquipReplace());
 			} else {
 				ClearSelectedItem();
-				KPopupMessage.Create(KConfig.ari("ui_hero_18"), KConfig.ari("ui_hero_19"), false, null, null, null);
+				KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_hero_19"), false, null, null, null);
 			}
 			break;
 		}
@@ -2292,7 +2292,7 @@ public partial class KPageHero : KUIPage
 
 	public void AutoEquipOffClicked() {
 		List<KEquipment> equips = new List<KEquipment>(6);
-		foreach (KeyValuePair<int, KEquipment> pair in KPlayer.Instance().equipsWithSequeneId) {
+		foreach (KeyValuePair<int, KEquipment> pair in KPlayer.Instance().equips) {
 			if (pair.Value.userId == pageShowHero.heroId) {
 				equips.Add(pair.Value);
 			}
@@ -2308,10 +2308,10 @@ public partial class KPageHero : KUIPage
 		for (KEquipment.EquipType type = KEquipment.EquipType.Helmet; (int)type < 6; type++) {
 			candidates.Add(type, null);
 		}
-		foreach (KEquipment eq in pageShowHero.equipments) {
+		foreach (KEquipment eq in pageShowHero.equips) {
 			candidates.Remove(eq.equipType);
 		}
-		foreach (KeyValuePair<int, KEquipment> pair in KPlayer.Instance().equipsWithSequeneId) {
+		foreach (KeyValuePair<int, KEquipment> pair in KPlayer.Instance().equips) {
 			if (pair.Value.userId == 0 && candidates.ContainsKey(pair.Value.equipType) && pageShowHero.CanEquip(pair.Value)) {
 				int score = pair.Value.ScoreForHero(pageShowHero);
 				if (bestScores[(int)pair.Value.equipType] <= score) {
@@ -2358,15 +2358,15 @@ public partial class KPageHero : KUIPage
 		if (rs.code == 200) {
 			if (skillIndex == 6) {
 				KPassiveSkill psk = pageShowHero.passiveSkills[0];
-				psk.SetLevel(KPersist.AsInt(rs.data["newLv"]));
+				psk.LvUp(KPersist.AsInt(rs.data["newLv"]));
 			} else if (skillIndex == 5) {
-				KActiveSkill mksk = pageShowHero.masterySkills[0];
-				mksk.SetLevel(KPersist.AsInt(rs.data["newLv"]));
+				KActiveSkill mksk = pageShowHero.passiveSkills[0];
+				mksk.LvUp(KPersist.AsInt(rs.data["newLv"]));
 			} else {
 				for (int i = 0; i < pageShowHero.activeSkills.Length; i++) {
 					KActiveSkill ask = pageShowHero.activeSkills[i];
-					if (ask != null && ask.skillId == skillId) {
-						ask.SetLevel(KPersist.AsInt(rs.data["newLv"]));
+					if (ask != null && ask.id == skillId) {
+						ask.LvUp(KPersist.AsInt(rs.data["newLv"]));
 						break;
 					}
 				}
@@ -2380,7 +2380,7 @@ public partial class KPageHero : KUIPage
 
 		UpdateSkills(pageShowHero);
 		SkillLvUpEffect(grid);
-		labelPower.text = pageShowHero.power.ToString();
+		labelPower.text = pageShowHero._heroPower.ToString();
 		KTutorialController.CheckAndShowTutorial();
 		isBeingLevelUpSkill = false;
 	}
@@ -2400,7 +2400,7 @@ public partial class KPageHero : KUIPage
 	}
 
 	public void showSkillDetail(KSkill skill, int sIndex, float pY) {
-		skillDetailLabel.text = skill.description;
+		skillDetailLabel.text = skill.Description;
 		int height = skillDetailLabel.height + 10 + 30;
 		skillDetailArrow.height = height;
 		skillDetailArrow.gameObject.SetActive(true);
@@ -2414,18 +2414,18 @@ public partial class KPageHero : KUIPage
 				bgSprite = child.GetComponent<UISprite>();
 			} else if (child.name == "Skill Name Label") {
 				nameLabel = child.GetComponent<UILabel>();
-				nameLabel.text = skill.skillName;
-				nameLabel.color = KUtil.GetSkillNameColorWithId(skill.skillId);
+				nameLabel.text = skill.Name;
+				nameLabel.color = KUtil.GetSkillNameColorWithId(skill.id);
 			} else if (child.name == "Skill Type Label") {
 				typeLabel = child.GetComponent<UILabel>();
 				if (sIndex == 2 || sIndex == 3 || sIndex == 4) {
-					typeLabel.text = KConfig.ari("28_as");
+					typeLabel.text = KConfig.Txt("28_as");
 				} else if (sIndex == 6) {
-					typeLabel.text = KConfig.ari("29_ps");
+					typeLabel.text = KConfig.Txt("29_ps");
 				} else if (sIndex == 5) {
-					typeLabel.text = KConfig.ari("");
+					typeLabel.text = KConfig.Txt("");
 				} else if (sIndex == 1) {
-					typeLabel.text = KConfig.ari("48_ss");
+					typeLabel.text = KConfig.Txt("48_ss");
 				} else {
 					typeLabel.text = string.Empty;
 				}
@@ -2477,7 +2477,7 @@ public partial class KPageHero : KUIPage
 		case 1:
 			containerCrystal.transform.localPosition = new Vector3(0, 0, 0);
 			crystalTabButton.onSelected();
-			if (KPlayer.Instance().heroDict.ContainsKey(pageShowHero.heroId)) {
+			if (KPlayer.Instance().heroes.ContainsKey(pageShowHero.heroId)) {
 				nowGoldTitle.gameObject.SetActive(true);
 				nowGoldLabel.text = KPlayer.Instance().gold.ToString();
 			}
@@ -2489,7 +2489,7 @@ public partial class KPageHero : KUIPage
 		case 3:
 			containerSkill.transform.localPosition = new Vector3(0, 0, 0);
 			skillTabButton.onSelected();
-			if (KPlayer.Instance().heroDict.ContainsKey(pageShowHero.heroId)) {
+			if (KPlayer.Instance().heroes.ContainsKey(pageShowHero.heroId)) {
 				nowGoldTitle.gameObject.SetActive(true);
 				nowGoldLabel.text = KPlayer.Instance().gold.ToString();
 			}
@@ -2548,7 +2548,7 @@ public partial class KPageHero : KUIPage
 			EquipmentSlot(eq.equipType).UpdateWithEquip(eq);
 		}
 		UpdateAttrs(pageShowHero);
-		labelPower.text = pageShowHero.power.ToString();
+		labelPower.text = pageShowHero._heroPower.ToString();
 	}
 	
 	private void GrayEquipsBag()
@@ -2570,7 +2570,7 @@ public partial class KPageHero : KUIPage
 			where.ShowHeroDescription();
 		}
 		
-		where.UpdateListWithHeroTemplateId(pageShowHero.templateId);
+		where.UpdateListWithHeroTemplateId(pageShowHero.heroId);
 	}
 	
 	public void DisShowContainerWhereGetStore() {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using KSimpleJSON;
 
 public class KPageHeroList : KUIPage
 {
@@ -130,9 +129,9 @@ public class KPageHeroList : KUIPage
 		// Index 0 is the all-classes option and has its own label text instead of an "hct_" key.
 		if (selClassIndex == 0)
 		{
-			return KConfig.GetTextByLanguage("ui_heroes_5");
+			return KConfig.Txt("ui_heroes_5");
 		}
-		return KConfig.GetTextByLanguage("hct_" + SelClass());
+		return KConfig.Txt("hct_" + SelClass());
 	}
 
 	public void NextSelClass()
@@ -165,7 +164,7 @@ public class KPageHeroList : KUIPage
 		{
 			if (KPlayer.Instance().heroes.ContainsKey(ro.id))
 			{
-				if (SelClass() == 0 || KPlayer.Instance().heroes[ro.id].GetHeroClass() == SelClass())
+				if (SelClass() == 0 || KPlayer.Instance().heroes[ro.id].type == SelClass())
 				{
 					ro.gameObject.SetActive(true);
 				}
@@ -183,7 +182,7 @@ public class KPageHeroList : KUIPage
 		{
 			if (KConfig.heroTemplates.ContainsKey(ro.id))
 			{
-				if (SelClass() == 0 || KHeroTemplate.GetClass(KConfig.heroTemplates[ro.id].Type) == SelClass())
+				if (SelClass() == 0 || KHeroTemplate.GetClassCategory(KConfig.heroTemplates[ro.id].type) == SelClass())
 				{
 					ro.gameObject.SetActive(true);
 				}
@@ -219,7 +218,7 @@ public class KPageHeroList : KUIPage
 		Dictionary<int, bool> listedIds = new Dictionary<int, bool>();
 		foreach (KeyValuePair<int, KCharacter> hero in KPlayer.Instance().heroes)
 		{
-			listedIds[hero.Value.Id] = true;
+			listedIds[hero.Value.id] = true;
 		}
 
 		KUIHeroListRect rect;
@@ -257,7 +256,7 @@ public class KPageHeroList : KUIPage
 	public void ShowTabMyHeroes()
 	{
 		mode = Mode.My;
-		title.text = KConfig.GetTextByLanguage("ui_heroes_1");
+		title.text = KConfig.Txt("ui_heroes_1");
 		labelSort.transform.parent.GetComponent<UIButton>().isEnabled = true;
 
 		tabButtonMy.normalSprite = "UI_Button_09";
@@ -280,7 +279,7 @@ public class KPageHeroList : KUIPage
 	public void ShowTabOtherHeroes()
 	{
 		mode = Mode.Others;
-		title.text = KConfig.GetTextByLanguage("ui_heroes_2");
+		title.text = KConfig.Txt("ui_heroes_2");
 		// The sort button is disabled on this tab because NextSort does nothing in Others mode.
 		// The other list always uses the summonable order.
 		labelSort.transform.parent.GetComponent<UIButton>().isEnabled = false;
@@ -307,8 +306,8 @@ public class KPageHeroList : KUIPage
 	{
 		KCharacter a = KPlayer.Instance().heroes[rect1.id];
 		KCharacter b = KPlayer.Instance().heroes[rect2.id];
-		int x = a.hero.rarity;
-		int y = b.hero.rarity;
+		int x = a.heroTemplate.rarity;
+		int y = b.heroTemplate.rarity;
 		if (x == y)
 		{
 			x = a.star;
@@ -316,15 +315,15 @@ public class KPageHeroList : KUIPage
 		}
 		if (x == y)
 		{
-			x = a.Level;
-			y = b.Level;
+			x = a._heroLvl;
+			y = b._heroLvl;
 		}
 		if (x == y)
 		{
 			// x and y are swapped on purpose: once the list is reversed, heroes that tie on
 			// everything else show in ascending id order.
-			y = a.hero.id;
-			x = b.hero.id;
+			y = a.heroTemplate.id;
+			x = b.heroTemplate.id;
 		}
 		return x.CompareTo(y);
 	}
@@ -332,8 +331,8 @@ public class KPageHeroList : KUIPage
 	{
 		KCharacter a = KPlayer.Instance().heroes[rect1.id];
 		KCharacter b = KPlayer.Instance().heroes[rect2.id];
-		int x = a.Level;
-		int y = b.Level;
+		int x = a._heroLvl;
+		int y = b._heroLvl;
 		if (x == y)
 		{
 			x = a.star;
@@ -341,13 +340,13 @@ public class KPageHeroList : KUIPage
 		}
 		if (x == y)
 		{
-			x = a.hero.rarity;
-			y = b.hero.rarity;
+			x = a.heroTemplate.rarity;
+			y = b.heroTemplate.rarity;
 		}
 		if (x == y)
 		{
-			y = a.hero.id;
-			x = b.hero.id;
+			y = a.heroTemplate.id;
+			x = b.heroTemplate.id;
 		}
 		return x.CompareTo(y);
 	}
@@ -359,18 +358,18 @@ public class KPageHeroList : KUIPage
 		int y = b.star;
 		if (x == y)
 		{
-			x = a.Level;
-			y = b.Level;
+			x = a._heroLvl;
+			y = b._heroLvl;
 		}
 		if (x == y)
 		{
-			x = a.hero.rarity;
-			y = b.hero.rarity;
+			x = a.heroTemplate.rarity;
+			y = b.heroTemplate.rarity;
 		}
 		if (x == y)
 		{
-			y = a.hero.id;
-			x = b.hero.id;
+			y = a.heroTemplate.id;
+			x = b.heroTemplate.id;
 		}
 		return x.CompareTo(y);
 	}
@@ -382,8 +381,8 @@ public class KPageHeroList : KUIPage
 		int y = b.record;
 		if (x == y)
 		{
-			y = a.hero.id;
-			x = b.hero.id;
+			y = a.heroTemplate.id;
+			x = b.heroTemplate.id;
 		}
 		return x.CompareTo(y);
 	}
@@ -433,7 +432,7 @@ public class KPageHeroList : KUIPage
 			rect.transform.name = (1000 + i).ToString();
 			i++;
 		}
-		labelSort.text = KConfig.GetTextByLanguage("ui_heroes_9");
+		labelSort.text = KConfig.Txt("ui_heroes_9");
 	}
 
 	public int CompareOtherHeros(KUIHeroListRect rect1, KUIHeroListRect rect2)
@@ -443,7 +442,7 @@ public class KPageHeroList : KUIPage
 
 		// Both halves look up the fragment item by the template id, so the comparison depends only
 		// on the player's current item counts.
-		int heroItemId = KItem.GetHeroItemId(h1.id);
+		int heroItemId = KItem.FragmentId(h1.id);
 		int heroItemCount = 0;
 		// With no "+1" entry for the hero, 10 fragments count as enough for sorting, while
 		// UpdateCanSummonCount uses 999 for the same case, so the sort order and the badge count
@@ -451,19 +450,19 @@ public class KPageHeroList : KUIPage
 		int suitableItemCount1 = 10;
 		if (KPlayer.Instance().items.ContainsKey(heroItemId))
 		{
-			heroItemCount = KPlayer.Instance().items[heroItemId].count;
+			heroItemCount = KPlayer.Instance().items[heroItemId].itemCount;
 		}
 		if (((System.Collections.IDictionary)KConfig.heroClassLvData).Contains(h1.id + "+1"))
 		{
 			suitableItemCount1 = KPersist.AsInt(KConfig.heroClassLvData[h1.id + "+1"]["fragment"]);
 		}
 
-		int heroItemId2 = KItem.GetHeroItemId(h2.id);
+		int heroItemId2 = KItem.FragmentId(h2.id);
 		int heroItemCount2 = 0;
 		int suitableItemCount2 = 10;
 		if (KPlayer.Instance().items.ContainsKey(heroItemId2))
 		{
-			heroItemCount2 = KPlayer.Instance().items[heroItemId2].count;
+			heroItemCount2 = KPlayer.Instance().items[heroItemId2].itemCount;
 		}
 		if (((System.Collections.IDictionary)KConfig.heroClassLvData).Contains(h2.id + "+1"))
 		{
@@ -519,16 +518,16 @@ public class KPageHeroList : KUIPage
 		switch (st)
 		{
 		case SortType.Power:
-			txt = KConfig.GetTextByLanguage("ui_heroes_7");
+			txt = KConfig.Txt("ui_heroes_7");
 			break;
 		case SortType.Rarity:
-			txt = KConfig.GetTextByLanguage("ui_heroes_8");
+			txt = KConfig.Txt("ui_heroes_8");
 			break;
 		case SortType.Lv:
-			txt = KConfig.GetTextByLanguage("ui_heroes_6");
+			txt = KConfig.Txt("ui_heroes_6");
 			break;
 		case SortType.RecordTime:
-			txt = KConfig.GetTextByLanguage("ui_heroes_10");
+			txt = KConfig.Txt("ui_heroes_10");
 			break;
 		default:
 			txt = "N/A";
@@ -565,7 +564,7 @@ public class KPageHeroList : KUIPage
 					// rect is detached and removed from the list so it is not shown twice.
 					for (int i = 0; i < otherHeroRects.Count; i++)
 					{
-						if (otherHeroRects[i].id == hero.Id) {
+						if (otherHeroRects[i].id == hero.id) {
 							otherHeroRects[i].gameObject.SetActive(false);
 							otherHeroRects[i].transform.parent = null;
 							UnityEngine.Object.Destroy(otherHeroRects[i]);
@@ -633,7 +632,7 @@ public class KPageHeroList : KUIPage
 			id = rect.id;
 			// Skips heroes that the current class filter hides, so browsing follows the visible
 			// list. Every rect id must be an owned hero or the indexer throws.
-			if (instance.SelClass() != 0 && KPlayer.Instance().heroes[rect.id].GetHeroClass() != instance.SelClass()) continue;
+			if (instance.SelClass() != 0 && KPlayer.Instance().heroes[rect.id].type != instance.SelClass()) continue;
 			if (updatedIdList.Contains(rect.id))
 			{
 				updatedIdList.Remove(rect.id);
@@ -672,7 +671,7 @@ public class KPageHeroList : KUIPage
 		foreach (var rectObj in instance.myRectList)
 		{
 			rect = rectObj;
-			if (instance.SelClass() != 0 && KPlayer.Instance().heroes[rect.id].GetHeroClass() != instance.SelClass()) continue;
+			if (instance.SelClass() != 0 && KPlayer.Instance().heroes[rect.id].type != instance.SelClass()) continue;
 			if (updatedIdList.Contains(rect.id))
 			{
 				updatedIdList.Remove(rect.id);
@@ -709,7 +708,7 @@ public class KPageHeroList : KUIPage
 		Dictionary<int, bool> listedIds = new Dictionary<int, bool>();
 		foreach (KeyValuePair<int, KCharacter> hero in KPlayer.Instance().heroes)
 		{
-			listedIds[hero.Value.Id] = true;
+			listedIds[hero.Value.id] = true;
 		}
 		
 		foreach (KeyValuePair<int, KHeroTemplate> heroTemplate in KConfig.HeroTemplates())
@@ -723,10 +722,10 @@ public class KPageHeroList : KUIPage
 				continue;
 			}
 			int haveCount = 0;
-			if (KPlayer.Instance().items.ContainsKey(KItem.GetHeroItemId(heroTemplate.Value.id)))
+			if (KPlayer.Instance().items.ContainsKey(KItem.FragmentId(heroTemplate.Value.id)))
 			{
-				KItem item = KPlayer.Instance().items[KItem.GetHeroItemId(heroTemplate.Value.id)];
-				haveCount = item.count;
+				KItem item = KPlayer.Instance().items[KItem.FragmentId(heroTemplate.Value.id)];
+				haveCount = item.itemCount;
 			}
 			// Only heroes that are not owned and have at least one fragment are checked against
 			// the cost.

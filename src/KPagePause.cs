@@ -1,6 +1,5 @@
 using UnityEngine;
 using LitJson;
-using AssemblyCSharp;
 
 /// <summary>
 /// Pause popup shown during battle; lets the player move hero health bars and quit the battle.
@@ -20,11 +19,11 @@ public class KPagePause : KUIPopup
 
     public void CancelFreezeScreen()
     {
-        KBattleController.Instance().UnFreezeScreen();
+        KBattleController.getInstance().cancelFreezeScreen();
         // Health bars are re-laid out only when the position was changed while paused.
         if (dirty)
         {
-            KBattleController.Instance().tp.repositionHeroStatusBar();
+            KBattleController.getInstance().battleView.repositionHeroStatusBar();
         }
     }
     public void Quit()
@@ -34,7 +33,7 @@ public class KPagePause : KUIPopup
         {
             KGuildDiscoveryTools.ReleaseNodeLock(KGuildDiscoveryTools.challengeNodeId, null, null);
         }
-        KBattleController.Instance().FinishBattle();
+        KBattleController.getInstance().Quit();
         this.gameObject.active = false;
     }
 

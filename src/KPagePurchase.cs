@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using LitJson;
-using AssemblyCSharp;
 
 /// <summary>
 /// Shop page that switches between the product list and the membership-tier benefits view.
@@ -93,7 +92,7 @@ public class KPagePurchase : KUIPage
         // Tiers are indexed from 0, so the highest tier is the dictionary count minus one.
         int maxLv = KVipBenefits.Instance().vipDict.Count - 1;
 
-        vipLvLabel.text = KConfig.ari("ui_shop_25") + (vipLv == -1 ? "0" : vipLv.ToString());
+        vipLvLabel.text = KConfig.Txt("ui_shop_25") + (vipLv == -1 ? "0" : vipLv.ToString());
 
         // A tier of -1 is treated as tier 0 both for the label and for the lookups below.
         if (vipLv == -1)
@@ -114,7 +113,7 @@ public class KPagePurchase : KUIPage
         {
             this.nextLvParentLabel.gameObject.SetActive(true);
             this.nextLvNumLabel.text = (lvNeeds - purchased).ToString();
-            this.nextLvNameLabel.text = KConfig.ari("ui_shop_26") + (vipLv + 1).ToString();
+            this.nextLvNameLabel.text = KConfig.Txt("ui_shop_26") + (vipLv + 1).ToString();
         }
         else
         {
@@ -158,13 +157,13 @@ public class KPagePurchase : KUIPage
 
         if (inPurchase)
         {
-            buttonLabel.text = KConfig.ari("ui_shop_27");
+            buttonLabel.text = KConfig.Txt("ui_shop_27");
             vipContainer.SetActive(false);
             purchaseContainer.SetActive(true);
         }
         else
         {
-            buttonLabel.text = KConfig.ari("ui_menu_16");
+            buttonLabel.text = KConfig.Txt("ui_menu_16");
             vipContainer.SetActive(true);
             purchaseContainer.SetActive(false);
 
@@ -224,17 +223,17 @@ public class KPagePurchase : KUIPage
 
             // For tiers above 1, the first row names the previous tier whose benefits are
             // included.
-            AddLabel(KConfig.ari("ui_shop_28") + (lv-1).ToString() + KConfig.ari("ui_shop_29"));
+            AddLabel(KConfig.Txt("ui_shop_28") + (lv-1).ToString() + KConfig.Txt("ui_shop_29"));
 
             prevInfo = KVipBenefits.Instance().vipDict[lv - 1];
         }
 
-        prevLvLabel.text = KConfig.ari("ui_shop_25") + (lv - 1).ToString();
-        nextLvLabel.text = KConfig.ari("ui_shop_25") + (lv + 1).ToString();
-        titleLabel.text = KConfig.ari("ui_shop_25") + lv.ToString() + KConfig.ari("ui_shop_30");
+        prevLvLabel.text = KConfig.Txt("ui_shop_25") + (lv - 1).ToString();
+        nextLvLabel.text = KConfig.Txt("ui_shop_25") + (lv + 1).ToString();
+        titleLabel.text = KConfig.Txt("ui_shop_25") + lv.ToString() + KConfig.Txt("ui_shop_30");
 
         List<int> info = KVipBenefits.Instance().vipDict[lv];
-        for (KVipBenefits.Benefit b = KVipBenefits.Benefit.DailyReward; b < KVipBenefits.Benefit.Count; b++)
+        for (KVipBenefits.Benefit b = KVipBenefits.Benefit.DailyReward; b < KVipBenefits.Benefit.BenefitMax; b++)
         {
             // Only benefits whose value differs from the previous tier and is non-zero are listed.
             if (prevInfo == null || prevInfo[(int)b] != info[(int)b])
@@ -279,7 +278,7 @@ public class KPagePurchase : KUIPage
             return;
         }
 
-        Transform pUIRoot = KMainUI.UIRoot();
+        Transform pUIRoot = KMainUI.UIRoot().transform;
         KPopupPurchaseSelectAge popup = NGUITools.AddChild(pUIRoot.gameObject, KPrefabSet.Instance().pfPopupSelectAge).GetComponent<KPopupPurchaseSelectAge>();
         popup.pagePurchase = this;
         popup.Show(withClose);
@@ -288,14 +287,14 @@ public class KPagePurchase : KUIPage
     public void PurchaseNotice1Clicked()
     {
         KPopupPurchaseNotice popup = NGUITools.AddChild(gameObject, pfPopupPurchaseNotice).GetComponent<KPopupPurchaseNotice>();
-        popup.ShowWithTitleAndDetail(KConfig.ari("ui_shop_42"), KConfig.ari("ui_shop_44"));
+        popup.ShowWithTitleAndDetail(KConfig.Txt("ui_shop_42"), KConfig.Txt("ui_shop_44"));
 
     }
 
     public void PurchaseNotice2Clicked()
     {
         KPopupPurchaseNotice popup = NGUITools.AddChild(gameObject, pfPopupPurchaseNotice).GetComponent<KPopupPurchaseNotice>();
-        popup.ShowWithTitleAndDetail(KConfig.ari("ui_shop_43"), KConfig.ari("ui_shop_45"));
+        popup.ShowWithTitleAndDetail(KConfig.Txt("ui_shop_43"), KConfig.Txt("ui_shop_45"));
     }
 
     public override void Close()

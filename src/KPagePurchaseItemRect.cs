@@ -1,5 +1,4 @@
 using UnityEngine;
-using AssemblyCSharp;
 using LitJson;
 
 /// <summary>

@@ -3,9 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using LitJson;
-using AssemblyCSharp;
-using NDMiniJSON;
-using GuildDiscoveryData = AssemblyCSharp.KGuildDiscoveryTools.KGuildDiscoveryResourceData;
 
 /// <summary>
 /// Quest detail popup: start the quest, auto-clear it, and buy extra attempts.
@@ -74,7 +71,7 @@ public class KPageQuest : KUIPopup
         }
         else
         {
-            labelBrief.text = KConfig.ari("ui_quest_16");
+            labelBrief.text = KConfig.Txt("ui_quest_16");
             btnGo.isEnabled = false;
         }
         labelStamina.text = "-" + quest.stamina.ToString();
@@ -99,7 +96,7 @@ public class KPageQuest : KUIPopup
             if (itemId == 0)
                 continue;
 
-            KItem item = KItem.GenerateByType(itemId,null,1);
+            KItem item = KItem.BuildItem(itemId,null,1);
             KUIItemRect uiItem = NGUITools.AddChild(gridDrop.gameObject, KPrefabSet.Instance().pfItemIcon).GetComponent<KUIItemRect>();
             uiItem.InitWithItem(item, false, false,true);
         }
@@ -114,7 +111,7 @@ public class KPageQuest : KUIPopup
     private bool Check(int times)
     {
         // Needs stamina for every run, e.g. 10 runs of a 6-stamina quest need 60.
-        if (KPlayer.Instance().stamina < times * KQuestMap.quests[id].stamina)
+        if (KPlayer.Instance().curStamina() < times * KQuestMap.quests[id].stamina)
         {
             KMainUI.OpenAddStamina();
             return false;
@@ -128,7 +125,7 @@ public class KPageQuest : KUIPopup
         {
             if (c.quota.Quota() <= 0)
             {
-                KPopupMessage.Create(string.Empty, KConfig.ari("ui_quest_17"));
+                KPopupMessage.Create(string.Empty, KConfig.Txt("ui_quest_17"));
                 return false;
             }
         }
@@ -140,7 +137,7 @@ public class KPageQuest : KUIPopup
 			if (quest.resetQuota != null && quest.resetQuota.Quota() > 0){
 				CheckAndResetQuota();
 			}else{
-	            KPopupMessage.Create(string.Empty, KConfig.ari("ui_quest_18"));
+	            KPopupMessage.Create(string.Empty, KConfig.Txt("ui_quest_18"));
 			}
             return false;
         }
@@ -187,7 +184,7 @@ public class KPageQuest : KUIPopup
         // Auto-clear needs three stars.
         if (quest.grade < 3)
         {
-            KMainUI.CreateFloatMsg(KConfig.ari("ui_quest_27"), 0, 0, 0);
+            KMainUI.CreateFloatMsg(KConfig.Txt("ui_quest_27"), 0, 0, 0);
             return;
         }
 
@@ -199,21 +196,21 @@ public class KPageQuest : KUIPopup
 
         // Runs not covered by passes must be bought; e.g. 10 runs with 3 passes buys 7.
         int realPurchase = 0;
-        if (KPlayer.Instance().questInvitation_item == null)
+        if (KPlayer.Instance().MopUpItem() == null)
         {
             realPurchase = times;
         }
         else
         {
-            if (KPlayer.Instance().questInvitation_item.count < times)
+            if (KPlayer.Instance().MopUpItem().itemCount < times)
             {
-                realPurchase = times - KPlayer.Instance().questInvitation_item.count;
+                realPurchase = times - KPlayer.Instance().MopUpItem().itemCount;
             }
         }
 
         if (realPurchase > 0)
         {
-            KPopupMessage pop = KPopupMessage.Create(string.Empty, KConfig.ari("ui_quest_19").Replace("{0}", (realPurchase * KConfig.questMopUpPrice).ToString()));
+            KPopupMessage pop = KPopupMessage.Create(string.Empty, KConfig.Txt("ui_quest_19").Replace("{0}", (realPurchase * KConfig.questMopUpPrice).ToString()));
             EventDelegate cb = new EventDelegate(this, "MopUpWithBuy");
             // The two parameters bind to MopUpWithBuy(times, buyTimes) in order.
             cb.parameters[0] = new EventDelegate.Parameter(times);
@@ -235,9 +232,9 @@ public class KPageQuest : KUIPopup
     /// </summary>
     public void MopUpWithBuy(int times, int buyTimes)
     {
-        if (KPlayer.Instance().goldIngot < buyTimes * KConfig.questMopUpPrice)
+        if (KPlayer.Instance().soul < buyTimes * KConfig.questMopUpPrice)
         {
-            KPopupMessage pop = KPopupMessage.Create(string.Empty, KConfig.ari("ui_player_5"));
+            KPopupMessage pop = KPopupMessage.Create(string.Empty, KConfig.Txt("ui_player_5"));
             EventDelegate cb = new EventDelegate(this, "OpenCharge");
             pop.AddCancelButton();
             pop.AddConfirmButton(cb);
@@ -262,25 +259,25 @@ public class KPageQuest : KUIPopup
         args["mopUp"] = times;
         // The server gets only a flag for buying; the number bought is not sent.
         args["buy"] = buyTimes > 0 ? 1 : 0;
-        args["formationId"] = KPlayer.Instance().formations[KPlayer.Instance().GetDeployFormationIndex(100)].id;
+        args["formationId"] = KPlayer.Instance().formations[KPlayer.Instance().GetExsitedFormationIndexWithIndex(100)].id;
         yield return api.Request("logic.questHandler.startInstance", args);
         KResponse<JsonData> rs = api.LastResponse();
         if (rs.code != 200) yield break;
 
-        if (KPlayer.Instance().questInvitation_item != null)
+        if (KPlayer.Instance().MopUpItem() != null)
         {
-            KItem item = KPlayer.Instance().questInvitation_item;
+            KItem item = KPlayer.Instance().MopUpItem();
             // Passes spent are the runs not bought; clamped at 0 in case the local count is stale.
-            item.count -= times - buyTimes;
-            if (item.count < 0)
-                item.count = 0;
+            item.itemCount -= times - buyTimes;
+            if (item.itemCount < 0)
+                item.itemCount = 0;
         }
 
         KPopMopUp pop = NGUITools.AddChild(KMainUI.UIRoot().gameObject, pfMopUp).GetComponent<KPopMopUp>();
         // Level and max stamina are read before the battle result is applied, so the popup can
         // show the change.
         pop.preLv = KPlayer.Instance().level;
-        pop.preMaxSta = KPlayer.Instance().maxStamina;
+        pop.preMaxSta = KPlayer.Instance().staminaMax;
         KPlayer.Instance().UpdateWithBattleResult(quest, rs);
         pop.pageQuest = this;
         pop.bonusDetails = rs.data["bonusListDetails"];
@@ -293,19 +290,19 @@ public class KPageQuest : KUIPopup
         KPlayer player = KPlayer.Instance();
         // Counts these runs toward guild discovery progress only when the current node is this
         // quest.
-        if (player.isGuildDiscoveryOn() && player.guildDiscoveryCurrentNodeType ==  (int)KGuildDiscoveryNodeType.quest && player.guildDiscoveryCurrentNodeResource != null
-            && KPersist.ContainsKey(player.guildDiscoveryCurrentNodeResource, "id") && KPersist.AsInt(player.guildDiscoveryCurrentNodeResource["id"]) == this.id)
+        if (player.HasPendingGuildTask() && player.guildTaskType ==  (int)KGuildDiscoveryNodeType.quest && player.guildTaskCondition != null
+            && KPersist.ContainsKey(player.guildTaskCondition, "id") && KPersist.AsInt(player.guildTaskCondition["id"]) == this.id)
         {
-            player.guildDiscoveryCurrentGuildQuestProgress += times;
+            player.guildTaskProgress += times;
         }
     }
 
 	public void UpdateExecuteInfo()
 	{
 		int mopNum = 0;
-		if( KPlayer.Instance().questInvitation_item != null)
+		if( KPlayer.Instance().MopUpItem() != null)
 		{
-			mopNum = KPlayer.Instance().questInvitation_item.count;
+			mopNum = KPlayer.Instance().MopUpItem().itemCount;
 		}
 
         
@@ -346,7 +343,7 @@ public class KPageQuest : KUIPopup
 			boxQuota.gameObject.SetActive(false);
 		}
 
-        btnMultiMopUp.GetComponentInChildren<UILabel>().text = KConfig.ari("ui_quest_8").Replace("<d>", lowerBound.ToString());
+        btnMultiMopUp.GetComponentInChildren<UILabel>().text = KConfig.Txt("ui_quest_8").Replace("<d>", lowerBound.ToString());
 
         // Buttons stay enabled even when greyed out, so MopUpWithoutBuy can show its message.
         if (quest.grade < 3 || lowerBound < 1)
@@ -371,13 +368,13 @@ public class KPageQuest : KUIPopup
 	public void CheckAndResetQuota(){
 		if (quest.quota != null && quest.quota.HasLimit() && quest.quota.Quota() == 0 && quest.resetQuota != null ){
 			if (quest.resetQuota.Quota() <= 0){
-				KMainUI.CreateFloatMsg(KConfig.ari("ui_quest_26"), 0, 0, 0);
+				KMainUI.CreateFloatMsg(KConfig.Txt("ui_quest_26"), 0, 0, 0);
 				return ;
 			}
 			
 			int price = ResetQuestQuotaPrice();
 			
-			KPopupMessage pop = KPopupMessage.Create(string.Empty, KConfig.ari("ui_quest_20").Replace("{0}", price.ToString()));
+			KPopupMessage pop = KPopupMessage.Create(string.Empty, KConfig.Txt("ui_quest_20").Replace("{0}", price.ToString()));
 			EventDelegate cb = new EventDelegate(this, "StartResetQuota");
 			pop.AddCancelButton();
 			pop.AddConfirmButton(cb);
@@ -400,13 +397,13 @@ public class KPageQuest : KUIPopup
         // Conditions are checked again because they may have changed while the popup was open.
         if (quest.quota != null && quest.quota.HasLimit() && quest.quota.Quota() == 0 && quest.resetQuota != null && quest.resetQuota.Quota() > 0)
         {
-            if (KPlayer.Instance().goldIngot >= ResetQuestQuotaPrice())
+            if (KPlayer.Instance().soul >= ResetQuestQuotaPrice())
             {
                 StartCoroutine(ResetQuota());
             }
             else
             {
-                KPopupMessage pop = KPopupMessage.Create(string.Empty, KConfig.ari("ui_player_5"));
+                KPopupMessage pop = KPopupMessage.Create(string.Empty, KConfig.Txt("ui_player_5"));
                 EventDelegate cb = new EventDelegate(this, "OpenCharge");
                 pop.AddCancelButton();
                 pop.AddConfirmButton(cb);
@@ -430,7 +427,7 @@ public class KPageQuest : KUIPopup
 		quest.resetQuota.SetQuota(KPersist.AsInt(rs.data["resetTimes"]), rs.serverTime);
 		quest.quota.SetQuota(KPersist.AsInt(rs.data["challengeTimes"]), rs.serverTime);
 		
-		KPlayer.Instance().goldIngot = KPersist.AsInt(rs.data["soul"]);
+		KPlayer.Instance().soul = KPersist.AsInt(rs.data["soul"]);
 		
 		UpdateExecuteInfo();
 	}

@@ -63,8 +63,8 @@ public class KPageRaid : KUIPage
         // Moves the page off screen until it is shown.
         transform.localPosition = new Vector3(0, 2000, 0);
 
-        KConfig.TryInit();
-        myJoinLabel.text = type == KRaidBoss.RaidType.Union ? KConfig.GetGlobalLangValue("ui_raid_52") : KConfig.GetGlobalLangValue("ui_raid_6");
+        KConfig.LoadRaid();
+        myJoinLabel.text = type == KRaidBoss.RaidType.Union ? KConfig.Txt("ui_raid_52") : KConfig.Txt("ui_raid_6");
         if (requestImmediate)
         {
             ShowJoin();
@@ -135,21 +135,21 @@ public class KPageRaid : KUIPage
 
                 sagaIds.Add(sagaId);
 
-                if (KPlayer.Self().raids.ContainsKey(sagaId))
+                if (KPlayer.Instance().raids.ContainsKey(sagaId))
                 {
-                    KPlayer.Self().raids[sagaId].UpdateWithJson(resp.data["sagaList"][i]);
+                    KPlayer.Instance().raids[sagaId].UpdateWithJson(resp.data["sagaList"][i]);
                 }
                 else
                 {
                     KRaid r = new KRaid(resp.data["sagaList"][i]);
-                    KPlayer.Self().raids.Add(r.sagaId, r);
+                    KPlayer.Instance().raids.Add(r.sagaId, r);
                 }
             }
         }
 
         // Remove those local Raids that's not in sagaIds
         List<int> removes = new List<int>();
-        foreach (var raid in KPlayer.Self().raids)
+        foreach (var raid in KPlayer.Instance().raids)
         {
             if (!sagaIds.Contains(raid.Value.sagaId))
             {
@@ -158,12 +158,12 @@ public class KPageRaid : KUIPage
         }
         foreach (int sagaId in removes)
         {
-            KPlayer.Self().raids.Remove(sagaId);
+            KPlayer.Instance().raids.Remove(sagaId);
         }
 
         // Called after the cache matches the server, passing true for normal raids and false for
         // union raids.
-        KPlayer.Self().InitSpecialRaids(currentShowType == KRaidBoss.RaidType.Union ? false : true);
+        KPlayer.Instance().UpdateRaidHintCount(currentShowType == KRaidBoss.RaidType.Union ? false : true);
 
         // Before Init has run the page is only opened; Init then builds the table itself.
         if (popEnd == false)
@@ -206,7 +206,7 @@ public class KPageRaid : KUIPage
     void UpdateTable()
     {
         // First open with no raids at all lands on the summon tab instead of an empty list.
-        if (!popEnd && KPlayer.Self().raids.Count == 0)
+        if (!popEnd && KPlayer.Instance().raids.Count == 0)
         {
             SummonTabClicked();
             return;
@@ -242,7 +242,7 @@ public class KPageRaid : KUIPage
             // Moves the joined header back under the table in case it was moved elsewhere.
             joinedLabel.gameObject.transform.parent = raidTable.transform;
 
-            foreach (var r in KPlayer.Self().raids)
+            foreach (var r in KPlayer.Instance().raids)
             {
                 if (r.Value.boss.groupCount > 0 && r.Value.group != null && !r.Value.IsLastInGroup())
                 {
@@ -260,17 +260,17 @@ public class KPageRaid : KUIPage
             {
                 bool xWin = x.HasWinInGroup();
                 bool yWin = y.HasWinInGroup();
-                if (x.status == KRaidStatus.Done || xWin)
+                if (x.status == KRaid.RaidStat.Over || xWin)
                 {
-                    if (y.status == KRaidStatus.Done || yWin)
+                    if (y.status == KRaid.RaidStat.Over || yWin)
                         return x.isGetBonusInGroup() == y.isGetBonusInGroup() ? 0 : (x.isGetBonusInGroup() ? 1 : -1);
                 }
-                if (x.status == KRaidStatus.Done || xWin)
+                if (x.status == KRaid.RaidStat.Over || xWin)
                 {
                     if (!x.isGetBonusInGroup())
                         return -1;
                 }
-                if (y.status == KRaidStatus.Done || yWin)
+                if (y.status == KRaid.RaidStat.Over || yWin)
                 {
                     if (!y.isGetBonusInGroup())
                         return 1;
@@ -291,16 +291,16 @@ public class KPageRaid : KUIPage
                 if (!y.CanShowDetail)
                     return 1;
 
-                if (x.status == KRaidStatus.Rewarded || x.isGetBonusInGroup())
+                if (x.status == KRaid.RaidStat.Rewarded || x.isGetBonusInGroup())
                 {
-                    if (y.status == KRaidStatus.Rewarded || y.isGetBonusInGroup())
+                    if (y.status == KRaid.RaidStat.Rewarded || y.isGetBonusInGroup())
                         return 0;
                 }
-                if (y.status == KRaidStatus.Rewarded || y.isGetBonusInGroup())
+                if (y.status == KRaid.RaidStat.Rewarded || y.isGetBonusInGroup())
                 {
                     return -1;
                 }
-                if (x.status == KRaidStatus.Rewarded || x.isGetBonusInGroup())
+                if (x.status == KRaid.RaidStat.Rewarded || x.isGetBonusInGroup())
                 {
                     return 1;
                 }
@@ -322,7 +322,7 @@ public class KPageRaid : KUIPage
             }
 
             // Based on the whole cache, not on the filtered list.
-            tipJoin.gameObject.SetActive(KPlayer.Self().raids.Count == 0);
+            tipJoin.gameObject.SetActive(KPlayer.Instance().raids.Count == 0);
             toJoinLabel.gameObject.SetActive(false);
 
             raidTable.GetComponent<UITable>().Reposition();
@@ -343,12 +343,12 @@ public class KPageRaid : KUIPage
 
             //if regular saga already active, keep show join.
             HashSet<int> activeGroupCount = new HashSet<int>();
-            foreach (var r in KPlayer.Self().raids)
+            foreach (var r in KPlayer.Instance().raids)
             {
                 if (r.Value.boss.groupCount > 0 && r.Value.joined)
                     activeGroupCount.Add(r.Value.groupId);
             }
-            foreach (var r in KPlayer.Self().raids)
+            foreach (var r in KPlayer.Instance().raids)
             {
                 // For grouped bosses only the last raid of a group is listed, so each group shows
                 // up once.
@@ -373,17 +373,17 @@ public class KPageRaid : KUIPage
             originalDesList.Sort(
             (KRaid x, KRaid y) =>
             {
-                if (x.status == KRaidStatus.Done || x.HasWinInGroup())
+                if (x.status == KRaid.RaidStat.Over || x.HasWinInGroup())
                 {
-                    if (y.status == KRaidStatus.Done || y.HasWinInGroup())
+                    if (y.status == KRaid.RaidStat.Over || y.HasWinInGroup())
                         return x.isGetBonusInGroup() == y.isGetBonusInGroup() ? 0 : (x.isGetBonusInGroup() ? 1 : -1);
                 }
-                if (x.status == KRaidStatus.Done || x.HasWinInGroup())
+                if (x.status == KRaid.RaidStat.Over || x.HasWinInGroup())
                 {
                     if (!x.isGetBonusInGroup())
                         return -1;
                 }
-                if (y.status == KRaidStatus.Done || y.HasWinInGroup())
+                if (y.status == KRaid.RaidStat.Over || y.HasWinInGroup())
                 {
                     if (!y.isGetBonusInGroup())
                         return 1;
@@ -400,16 +400,16 @@ public class KPageRaid : KUIPage
                 if (!y.CanShowDetail)
                     return 1;
 
-                if (x.status == KRaidStatus.Rewarded || x.isGetBonusInGroup())
+                if (x.status == KRaid.RaidStat.Rewarded || x.isGetBonusInGroup())
                 {
-                    if (y.status == KRaidStatus.Rewarded || y.isGetBonusInGroup())
+                    if (y.status == KRaid.RaidStat.Rewarded || y.isGetBonusInGroup())
                         return 0;
                 }
-                if (y.status == KRaidStatus.Rewarded || y.isGetBonusInGroup())
+                if (y.status == KRaid.RaidStat.Rewarded || y.isGetBonusInGroup())
                 {
                     return -1;
                 }
-                if (x.status == KRaidStatus.Rewarded || x.isGetBonusInGroup())
+                if (x.status == KRaid.RaidStat.Rewarded || x.isGetBonusInGroup())
                 {
                     return 1;
                 }
@@ -449,7 +449,7 @@ public class KPageRaid : KUIPage
         {
             // Gold shows in red once it has reached the guild maximum and green below it, e.g.
             // 500/500 in red, 300/500 in green.
-            guildGoldLabel.text = KConfig.GetGlobalLangValue("ui_guild_22") + (KPlayer.Self().guild.gold >= KPlayer.Self().guild.guildMaxGold ? " [ff0000]" : " [00d000]") + KPlayer.Self().guild.gold + "[-][00d000]/" + KPlayer.Self().guild.guildMaxGold + "[-]";
+            guildGoldLabel.text = KConfig.Txt("ui_guild_22") + (KPlayer.Instance().guild.gold >= KPlayer.Instance().guild.guildMaxGold ? " [ff0000]" : " [00d000]") + KPlayer.Instance().guild.gold + "[-][00d000]/" + KPlayer.Instance().guild.guildMaxGold + "[-]";
         }
         else
         {
@@ -512,9 +512,9 @@ public class KPageRaid : KUIPage
     public void SummonClicked(KUIRaidBossItem item)
     {
         // 如果已经召唤这个Boss
-        if (KPlayer.Self().raids != null)
+        if (KPlayer.Instance().raids != null)
         {
-            foreach (var r in KPlayer.Self().raids)
+            foreach (var r in KPlayer.Instance().raids)
             {
                 if (item.boss.groupCount > 0)
                 {
@@ -549,7 +549,7 @@ public class KPageRaid : KUIPage
         {
             if (!KGuild.PlayerHaveAuthority(KGuild.Authority.SummonRaid))
             {
-                KMainUI.CreateFloatMsg(KConfig.GetGlobalLangValue("ui_guild_21"));
+                KMainUI.CreateFloatMsg(KConfig.Txt("ui_guild_21"));
                 return;
             }
         }
@@ -568,7 +568,7 @@ public class KPageRaid : KUIPage
     {
         if (currentShowType == KRaidBoss.RaidType.Union)
         {
-            guildGoldLabel.text = KConfig.GetGlobalLangValue("ui_guild_22") + (KPlayer.Self().guild.gold >= KPlayer.Self().guild.guildMaxGold ? " [ff0000]" : " [00d000]") + KPlayer.Self().guild.gold + "[-][00d000]/" + KPlayer.Self().guild.guildMaxGold + "[-]";
+            guildGoldLabel.text = KConfig.Txt("ui_guild_22") + (KPlayer.Instance().guild.gold >= KPlayer.Instance().guild.guildMaxGold ? " [ff0000]" : " [00d000]") + KPlayer.Instance().guild.gold + "[-][00d000]/" + KPlayer.Instance().guild.guildMaxGold + "[-]";
         }
         KMainUI.OpenRaidDetail(r);
 

@@ -107,7 +107,7 @@ public class KPageRaidDetail : KUIPage
 			finder.gameObject.SetActive(false);
 			chatButton.gameObject.SetActive(true);
 		}else{
-			finder.text = KConfig.ari("ui_raid_22") + " " + raid.summonPlayerName;
+			finder.text = KConfig.Txt("ui_raid_22") + " " + raid.summonPlayerName;
 			chatButton.gameObject.SetActive(false);
 		}
 		nameLabel.text = raid.boss.name;
@@ -139,7 +139,7 @@ public class KPageRaidDetail : KUIPage
 		{
 			KUIItemRect box = NGUITools.AddChild (dropContainer, pfItemIcon).GetComponent<KUIItemRect>();
 
-			KItem item = KItem.Create (raid.boss.dropOverview [i], null, 0);
+			KItem item = KItem.BuildItem (raid.boss.dropOverview [i], null, 0);
 			box.InitWithItem(item, false, false, true);
 			box.gameObject.transform.localPosition = new Vector3 (-123 + 100 * i, -21, 0);
 			box.gameObject.transform.localScale = new Vector3 (0.8f, 0.8f, 0);
@@ -160,7 +160,7 @@ public class KPageRaidDetail : KUIPage
 		}
 		// The summon button is only for the summoner of a live raid that is not shut down or
 		// calculating. RequireRaidInfos hides it again for Union raids.
-		summonButton.gameObject.SetActive (!isOver && raid.status != KRaid.RaidStat.Shutdowned && raid.status != KRaid.RaidStat.Calculating && raid.summonPlayerId == KPlayer.KPlayerInfo.pid);
+		summonButton.gameObject.SetActive (!isOver && raid.status != KRaid.RaidStat.Shutdowned && raid.status != KRaid.RaidStat.Calculating && raid.summonPlayerId == KPlayer.Instance().id);
 		// Chain raids, ended raids and raids with time left all request fresh info. Only a
 		// standalone raid past its time, not yet marked over, updates its status from cached data.
 		if (raid.boss.groupCount > 0 || isOver || raid.TimeLeft >= 0) {
@@ -174,7 +174,7 @@ public class KPageRaidDetail : KUIPage
 	private void UpdateArrow(){
 		if (raid.boss.groupCount > 0) {
 			groupIndex.gameObject.SetActive(true);
-			groupIndex.text = KConfig.ari("ui_raid_65") + raid.boss.groupIndex.ToString() + "/" + raid.boss.groupCount.ToString();
+			groupIndex.text = KConfig.Txt("ui_raid_65") + raid.boss.groupIndex.ToString() + "/" + raid.boss.groupCount.ToString();
 			leftArrow.SetActive (raid.boss.groupIndex != 1);
 			bool showRight = true;
 			// The right arrow is shown when any later slot in the group is already loaded.
@@ -241,7 +241,7 @@ public class KPageRaidDetail : KUIPage
 				raid.timeEnd = KPersist.AsInt (res ["infoSaga"] ["deadLine"]);
 				raid.joinedCount = KPersist.AsInt (res ["infoSaga"] ["joinedCount"]);
 				raid.summonFriendStatus = KPersist.AsInt (res ["infoSaga"] ["summonFriendStatus"]);
-				raid.status = (KRaid.RaidStat)KPersist.AsInt (res ["infoSaga"] ["status"]);
+				raid.status = KPersist.AsInt (res ["infoSaga"] ["status"]);
 				raid.win = KPersist.AsBool (res ["infoSaga"] ["win"]);
 				if (KPersist.ContainsKey (res ["infoSaga"], "attackMagic")) {
 					raid.attackMagic = KPersist.AsInt (res ["infoSaga"] ["attackMagic"]);
@@ -298,9 +298,9 @@ public class KPageRaidDetail : KUIPage
 			if (raid.boss.groupCount > 0) {
 				// Chain raids the player summoned or joined are registered in the player's raid
 				// table so the group and join checks can find them.
-				if (raid.summonPlayerId == KPlayer.KPlayerInfo.pid || raid.joined) {
-					if (!KPlayer.KPlayerInfo.raids.ContainsKey(raid.sagaId)) {
-						KPlayer.KPlayerInfo.raids[raid.sagaId] = raid;
+				if (raid.summonPlayerId == KPlayer.Instance().id || raid.joined) {
+					if (!KPlayer.Instance().raids.ContainsKey(raid.sagaId)) {
+						KPlayer.Instance().raids[raid.sagaId] = raid;
 					}
 				}
 			}
@@ -319,7 +319,7 @@ public class KPageRaidDetail : KUIPage
 
 
 		// Persist with the flag set only for non-Union raids.
-		KPlayer.KPlayerInfo.PersistSaveAsync (raid.boss.type != KRaidBoss.RaidType.Union);
+		KPlayer.Instance().UpdateRaidHintCount (raid.boss.type != KRaidBoss.RaidType.Union);
 		// InitWithRaid moves the page off-screen to y = 2000. popEnd starts true in Init, so this
 		// Open runs only if something else has cleared popEnd.
 		if (!popEnd) {
@@ -343,11 +343,11 @@ public class KPageRaidDetail : KUIPage
 	}
 
 	private void UpdateMyInfo(){
-		myRank.text = raid.myRank == -1 ? KConfig.ari("ui_raid_14") : raid.myRank.ToString();
+		myRank.text = raid.myRank == -1 ? KConfig.Txt("ui_raid_14") : raid.myRank.ToString();
 		// A myRank or totalDamage of -1 marks a player with no entry, so the not-ranked text is
 		// shown and the total is blank.
 		totalRank.text = (raid.totalRank == -1 || raid.myRank == -1) ? "" : ("/" + raid.totalRank.ToString());
-		myDamage.text = (raid.totalDamage == -1 || raid.myRank == -1) ? KConfig.ari("ui_raid_14") : (raid.totalDamage.ToString());
+		myDamage.text = (raid.totalDamage == -1 || raid.myRank == -1) ? KConfig.Txt("ui_raid_14") : (raid.totalDamage.ToString());
 		// The "/total" label is pinned 2 units to the right of the rank label's width so the two
 		// read as one value.
 		totalRank.transform.localPosition = new Vector3 (myRank.transform.localPosition.x + myRank.width + 2, 0, 0);
@@ -435,11 +435,11 @@ public class KPageRaidDetail : KUIPage
 			if (magicLeave > 0) {
 				int labelCount = 0;
 				if (raid.attackMagic > 0) {
-					buffLabels [labelCount++].text = String.Format ("{0} +{1}% ", KConfig.ari ("ui_raid_38"), raid.attackMagic);
+					buffLabels [labelCount++].text = String.Format ("{0} +{1}% ", KConfig.Txt ("ui_raid_38"), raid.attackMagic);
 					hasMagic = true;
 				}
 				if (raid.defenceMagic > 0) {
-					buffLabels [labelCount++].text = String.Format ("{0} +{1}% ", KConfig.ari ("ui_raid_39"), raid.defenceMagic);
+					buffLabels [labelCount++].text = String.Format ("{0} +{1}% ", KConfig.Txt ("ui_raid_39"), raid.defenceMagic);
 					hasMagic = true;
 				}
 				// The countdown goes in the label after the last buff line, so three labels fit
@@ -472,9 +472,9 @@ public class KPageRaidDetail : KUIPage
 			loseSp.SetActive (false);
 
 			mopBtn.gameObject.SetActive(raid.boss.canMop);
-			mopItemCount.text = "×" + KPlayer.KPlayerInfo.CheckItemIsOwn().num;
+			mopItemCount.text = "×" + KPlayer.Instance().MopUpItem().itemCount;
 
-			if (raid.boss.type == KRaidBoss.RaidType.Union || raid.summonPlayerId != KPlayer.KPlayerInfo.pid) {
+			if (raid.boss.type == KRaidBoss.RaidType.Union || raid.summonPlayerId != KPlayer.Instance().id) {
 				cheerBtn.gameObject.SetActive (true);
 				// The team buff is disabled when the server forbids it or when the attack buff
 				// already runs to the raid's deadline.
@@ -517,7 +517,7 @@ public class KPageRaidDetail : KUIPage
 	private bool CheckStaminaEnough()
 	{
 		// Joining and sweeping need at least 5 stamina. The team buff needs 10 (see CheerClicked).
-		if (KPlayer.KPlayerInfo.Stamina() < 5) {
+		if (KPlayer.Instance().curStamina() < 5) {
 			KMainUI.OpenAddStamina ();
 			return false;
 		}
@@ -535,7 +535,7 @@ public class KPageRaidDetail : KUIPage
 		} else {
 
 			bool inOtherChallenge = false;
-			foreach (var kvp in KPlayer.KPlayerInfo.raids) {
+			foreach (var kvp in KPlayer.Instance().raids) {
 				if (raid.boss.groupCount > 0) {
 					// In a chain, the player is blocked from joining while another open chain from
 					// the same event has a joined boss. For Union bosses any loaded boss in that
@@ -563,7 +563,7 @@ public class KPageRaidDetail : KUIPage
 				}
 			}
 			if (inOtherChallenge) {
-				KPopupMessage.Create (KConfig.ari ("ui_hero_18"), KConfig.ari ("ui_raid_15"));
+				KPopupMessage.Create (KConfig.Txt ("ui_hero_18"), KConfig.Txt ("ui_raid_15"));
 				return;
 			}
 
@@ -579,7 +579,7 @@ public class KPageRaidDetail : KUIPage
 					// The first join into a non-Union chain asks for confirmation. Joining further
 					// bosses of a chain already entered goes straight through.
 					if (needConfirm) {
-						KPopupMessage.Create (KConfig.ari ("ui_hero_18"), KConfig.ari ("ui_raid_67"), true, this, "ConfirmJoin");
+						KPopupMessage.Create (KConfig.Txt ("ui_hero_18"), KConfig.Txt ("ui_raid_67"), true, this, "ConfirmJoin");
 					} else {
 						ConfirmJoin ();
 					}
@@ -682,7 +682,7 @@ public class KPageRaidDetail : KUIPage
 				summonButton.gameObject.SetActive (false);
 				challengeButton.gameObject.SetActive (false);
 				if (KUIPopup.popupStack.Count == 0) {
-					KPopupMessage.Create (KConfig.ari ("ui_hero_18"), KConfig.ari ("ui_raid_16"), false, this, "BackToList");
+					KPopupMessage.Create (KConfig.Txt ("ui_hero_18"), KConfig.Txt ("ui_raid_16"), false, this, "BackToList");
 				}
 			}
 		}
@@ -708,7 +708,7 @@ public class KPageRaidDetail : KUIPage
 					if(raid.boss.groupIndex != raid.boss.groupCount && raid.IsLastInGroup()){
 						KRaid.GroupRaids();
 					}
-					foreach(var kvp in KPlayer.KPlayerInfo.raids){
+					foreach(var kvp in KPlayer.Instance().raids){
 						if(kvp.Value.groupId == raid.groupId && kvp.Value.boss.groupIndex > raid.boss.groupIndex){
 							raid = kvp.Value;
 							InitView(true);
@@ -729,9 +729,9 @@ public class KPageRaidDetail : KUIPage
 	private void SearchFinished(JsonData data, int type)
 	{
 		int id = KPersist.AsInt (data);
-		if (KPlayer.KPlayerInfo.raids.ContainsKey (id)) {
+		if (KPlayer.Instance().raids.ContainsKey (id)) {
 			//update data
-			raid = KPlayer.KPlayerInfo.raids [id];
+			raid = KPlayer.Instance().raids [id];
 		}else{
 			KRaid mRaid = new KRaid ();
 			mRaid.summonPlayerId = raid.summonPlayerId;
@@ -791,7 +791,7 @@ public class KPageRaidDetail : KUIPage
 		}
 
 		raid.summonFriendStatus = t;
-		KMainUI.CreateFloatMsg (KConfig.ari ("ui_raid_17"));
+		KMainUI.CreateFloatMsg (KConfig.Txt ("ui_raid_17"));
 	}
 
 	public void ShowBonusClicked()
@@ -803,7 +803,7 @@ public class KPageRaidDetail : KUIPage
 
 	public void CheerClicked()
 	{
-		if(KPlayer.KPlayerInfo.Stamina() >= 10){
+		if(KPlayer.Instance().curStamina() >= 10){
 			StartCoroutine (Cheer ());
 		}else{
 			KMainUI.OpenAddStamina ();
@@ -821,7 +821,7 @@ public class KPageRaidDetail : KUIPage
 		var response = api.LastResponse();
 		// 16013 shows a message and redraws the status buttons from current data.
 		if (response.code == 16013){
-			KPopupMessage.Create (KConfig.ari("ui_hero_18"), KConfig.ari("ui_raid_46"));
+			KPopupMessage.Create (KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_raid_46"));
 			UpdateRaidStatus();
 			yield break;
 		} 
@@ -831,13 +831,13 @@ public class KPageRaidDetail : KUIPage
 		}
 		// The gold gain shown in the result popup is the difference between the balance before and
 		// after applying the server's values.
-		long originGold = KPlayer.KPlayerInfo.gold;
-		KPlayer.KPlayerInfo.SetStamina (KPersist.AsInt (response.data ["stamina"]), KPersist.AsInt (response.data ["staminaUpTime"]));
-		KPlayer.KPlayerInfo.gold = KPersist.AsLong (response.data ["gold"]);
+		long originGold = KPlayer.Instance().gold;
+		KPlayer.Instance().SetStamina (KPersist.AsInt (response.data ["stamina"]), KPersist.AsInt (response.data ["staminaUpTime"]));
+		KPlayer.Instance().gold = KPersist.AsLong (response.data ["gold"]);
 
 		raid.progress = KPersist.AsFloat (response.data ["sagaInfo"] ["progress"]);
 		raid.timeEnd = KPersist.AsInt (response.data ["sagaInfo"] ["deadLine"]);
-		raid.status = (KRaid.RaidStat)KPersist.AsInt (response.data ["sagaInfo"] ["status"]);
+		raid.status = KPersist.AsInt (response.data ["sagaInfo"] ["status"]);
 		raid.win = KPersist.AsBool (response.data ["sagaInfo"] ["win"]);
 		if (KPersist.ContainsKey (response.data ["sagaInfo"], "attackMagic")) {
 			raid.attackMagic = KPersist.AsInt (response.data ["sagaInfo"] ["attackMagic"]);
@@ -857,7 +857,7 @@ public class KPageRaidDetail : KUIPage
 		UpdateRaidStatus ();
 
 		KPopCheerResult pop = NGUITools.AddChild (KMainUI.UIRoot().gameObject, pfCheerResult).GetComponent<KPopCheerResult> ();
-		pop.InitWithJson (response.data ["effect"], (int)(KPlayer.KPlayerInfo.gold - originGold));
+		pop.InitWithJson (response.data ["effect"], (int)(KPlayer.Instance().gold - originGold));
 		pop.Open ();
 	}
 
@@ -881,11 +881,11 @@ public class KPageRaidDetail : KUIPage
 		int itemCount = 0;
 		// With no sweep item owned, the sweep costs premium currency at raidMopUpPrice per sweep,
 		// and the player must confirm first.
-		if (KPlayer.KPlayerInfo.CheckItemIsOwn () == null || KPlayer.KPlayerInfo.CheckItemIsOwn ().num < 1) {
+		if (KPlayer.Instance().MopUpItem () == null || KPlayer.Instance().MopUpItem ().itemCount < 1) {
 			itemCount = 1;
 		}
 		if (itemCount > 0) {
-			KPopupMessage pop = KPopupMessage.Create (string.Empty, KConfig.ari ("ui_quest_19").Replace ("{0}", (itemCount * KConfig.raidMopUpPrice).ToString ()));
+			KPopupMessage pop = KPopupMessage.Create (string.Empty, KConfig.Txt ("ui_quest_19").Replace ("{0}", (itemCount * KConfig.raidMopUpPrice).ToString ()));
 			EventDelegate ed = new EventDelegate (this, "MopUpWithBuy");
 			pop.AddCancelButton(null, null);
 			pop.AddConfirmButton (ed, null, true);
@@ -904,7 +904,7 @@ public class KPageRaidDetail : KUIPage
 		raid.timeEnd = KPersist.AsInt (d["deadLine"]);
 		raid.joinedCount = KPersist.AsInt (d["joinedCount"]);
 		raid.summonFriendStatus = KPersist.AsInt (d["summonFriendStatus"]);
-		raid.status = (KRaid.RaidStat)KPersist.AsInt (d ["status"]);
+		raid.status = KPersist.AsInt (d ["status"]);
 		raid.win = KPersist.AsBool (d ["win"]);
 		if (KPersist.ContainsKey (d, "attackMagic")) {
 			raid.attackMagic = KPersist.AsInt (d ["attackMagic"]);
@@ -946,7 +946,7 @@ public class KPageRaidDetail : KUIPage
 		yield return connector.Request ("logic.sagaHandler.mopUpSaga", ctx);
 		var response = connector.LastResponse ();
 		if (response.code == 16015 || response.code == 16016) {
-			KMainUI.CreateFloatMsg(KConfig.ari("ui_raid_70"));
+			KMainUI.CreateFloatMsg(KConfig.Txt("ui_raid_70"));
 		} else if (response.code == 16006) {
 			// 16006 reloads raid info only when the coroutine was started from this page. Static
 			// callers from other pages get no refresh.
@@ -957,13 +957,13 @@ public class KPageRaidDetail : KUIPage
 			}
 		}else if (response.code == 200) {
 
-			if (KPlayer.KPlayerInfo.CheckItemIsOwn () != null) {
-				KItem item = KPlayer.KPlayerInfo.CheckItemIsOwn ();
+			if (KPlayer.Instance().MopUpItem () != null) {
+				KItem item = KPlayer.Instance().MopUpItem ();
 				// One item is used for an item sweep (buyTimes 0) and none for a paid one
 				// (buyTimes 1). The count never goes below zero.
-				item.num -= (1 - buyTimes);
-				if (item.num < 0) {
-					item.num = 0;
+				item.itemCount -= (1 - buyTimes);
+				if (item.itemCount < 0) {
+					item.itemCount = 0;
 				}
 			}
 
@@ -972,21 +972,21 @@ public class KPageRaidDetail : KUIPage
 
 			// Level, max stamina, gold and honor are read before UpdateWithBattleResult so the
 			// gains and any level-up can be worked out afterwards.
-			int oldLv = KPlayer.KPlayerInfo.lv;
-			int oldMaxSt = KPlayer.KPlayerInfo.maxStamina;
-			long oldGold = KPlayer.KPlayerInfo.gold;
-			int originHonor = KPlayer.KPlayerInfo.guildHonor;
+			int oldLv = KPlayer.Instance().level;
+			int oldMaxSt = KPlayer.Instance().staminaMax;
+			long oldGold = KPlayer.Instance().gold;
+			int originHonor = KPlayer.Instance().honorPoint;
 			Dictionary<int, KBattleController.HeroStatus> data2 = new Dictionary<int, KBattleController.HeroStatus> ();
-			KFormation form = KPlayer.KPlayerInfo.formations[KPlayer.KPlayerInfo.GetFormationIdFromBattleType (100)];
+			KFormation form = KPlayer.Instance().formations[KPlayer.Instance().GetExsitedFormationIndexWithIndex (100)];
 
 
 			List<KItem> items = new List<KItem>();
 			List<KCharacter> heroes = new List<KCharacter>();
 			List<int> hids = new List<int>();
 
-			KPlayer.KPlayerInfo.UpdateWithBattleResult (null, response, items: items, resultList: heroes, questFinishHids: hids);
+			KPlayer.Instance().UpdateWithBattleResult (null, response, items: items, resultList: heroes, questFinishHids: hids);
 			bool hasLvUp = false;
-			if (oldLv < KPlayer.KPlayerInfo.lv) {
+			if (oldLv < KPlayer.Instance().level) {
 				hasLvUp = true;
 			}
 
@@ -995,7 +995,7 @@ public class KPageRaidDetail : KUIPage
 			action (response.data, hasLvUp, oldLv, oldMaxSt);
 
 
-			win.labelLv.text = KPlayer.KPlayerInfo.lv.ToString();
+			win.labelLv.text = KPlayer.Instance().level.ToString();
 			win.SetShutDown (KPersist.AsInt (response.data ["shutdown"]) == 1);
 			win.labelGold.text = "+" + data ["bonusDetail"] ["gold"].ToString();
 			win.labelExp.text = "+" + data ["bonusDetail"] ["exp"].ToString();
@@ -1004,9 +1004,9 @@ public class KPageRaidDetail : KUIPage
 			} else {
 				win.contributeLabel.text = raid.maxDamage.ToString ();
 			}
-			if (KPlayer.KPlayerInfo.guildHonor > originHonor) {
+			if (KPlayer.Instance().honorPoint > originHonor) {
 				win.guildHonor.gameObject.SetActive (true);
-				win.guildHonor.text = "+" + (KPlayer.KPlayerInfo.guildHonor - originHonor).ToString ();
+				win.guildHonor.text = "+" + (KPlayer.Instance().honorPoint - originHonor).ToString ();
 			} else {
 				win.guildHonor.gameObject.SetActive (false);
 			}
@@ -1028,7 +1028,7 @@ public class KPageRaidDetail : KUIPage
 				pf.Init (hero);
 				pf.transform.localScale = new Vector3 (0.7f, 0.7f);
 				pf.AdjustInternalPosition ();
-				KPageMap.getHeroFromQuest [getHeroCount] = hero.heroRefId;
+				KPageMap.getHeroFromQuest [getHeroCount] = hero.heroId;
 				getHeroCount++;
 			}
 
@@ -1096,7 +1096,7 @@ public class KPageRaidDetail : KUIPage
 			if (raid.group [raid.boss.groupIndex - 2] != null) {
 				raid = raid.group [raid.boss.groupIndex - 2];
 				InitView (true);
-			} else if (raid.boss.groupIndex != 1 && raid.summonPlayerId != KPlayer.KPlayerInfo.pid) {
+			} else if (raid.boss.groupIndex != 1 && raid.summonPlayerId != KPlayer.Instance().id) {
 				// An unloaded earlier boss is looked up on the server only for players who did not
 				// summon the chain. Type 1 tells SearchFinished to build the previous boss.
 				StartCoroutine (raid.SearchCurActSagaId (1, SearchFinished));

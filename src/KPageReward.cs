@@ -136,14 +136,14 @@ public class KPageReward : KUIPage
                         KPersist.AsInt(boxData["4"]["condition"])
                     };
 
-                    boxLabel1.text = boxPoints[0] + KConfig.ari("ui_reward_1");
-                    boxLabel2.text = boxPoints[1] + KConfig.ari("ui_reward_1");
-                    boxLabel3.text = boxPoints[2] + KConfig.ari("ui_reward_1");
-                    boxLabel4.text = boxPoints[3] + KConfig.ari("ui_reward_1");
+                    boxLabel1.text = boxPoints[0] + KConfig.Txt("ui_reward_1");
+                    boxLabel2.text = boxPoints[1] + KConfig.Txt("ui_reward_1");
+                    boxLabel3.text = boxPoints[2] + KConfig.Txt("ui_reward_1");
+                    boxLabel4.text = boxPoints[3] + KConfig.Txt("ui_reward_1");
                 }
 
                 StartLoadDailyRewards();
-                titleLabel.text = KConfig.ari("ui_reward_2");
+                titleLabel.text = KConfig.Txt("ui_reward_2");
                 current = dailyTabLabel;
                 break;
             case RewardType.RewardAchievement:
@@ -152,14 +152,14 @@ public class KPageReward : KUIPage
                     achieveData = KResManager.LoadJsonData("achReward.json");
                 }
                 StartLoadAchievement();
-                titleLabel.text = KConfig.ari("ui_reward_3");
+                titleLabel.text = KConfig.Txt("ui_reward_3");
                 current = achTabLabel;
                 break;
             case RewardType.RewardSign:
-                signTitle.text = System.DateTime.Now.Month + KConfig.ari("ui_reward_5");
+                signTitle.text = System.DateTime.Now.Month + KConfig.Txt("ui_reward_5");
                 StartLoadSignRewards();
 
-                titleLabel.text = KConfig.ari("ui_reward_4");
+                titleLabel.text = KConfig.Txt("ui_reward_4");
                 current = signTabLabel;
                 break;
         }
@@ -236,11 +236,11 @@ public class KPageReward : KUIPage
                     dailyReceived.Remove(id);
                 }
             }
-            KPlayer.Instance().dailyRewardCanReceiveCount = canReceive.Count;
+            KPlayer.Instance().hasDailyReward = canReceive.Count;
         }
         else
         {
-            KPlayer.Instance().dailyRewardCanReceiveCount = 0;
+            KPlayer.Instance().hasDailyReward = 0;
         }
         UpdateDailyGrid();
     }
@@ -278,9 +278,9 @@ public class KPageReward : KUIPage
             }
             // The total is rebuilt as the sum of the highest claimed level across all
             // achievements.
-            KPlayer.Instance().achRewardReceivedCount = 0;
+            KPlayer.Instance().achievementFinishCount = 0;
             foreach(var kv in achReceived){
-                KPlayer.Instance().achRewardReceivedCount += kv.Value;
+                KPlayer.Instance().achievementFinishCount += kv.Value;
             }
         }
         achCanReceive.Clear();
@@ -291,11 +291,11 @@ public class KPageReward : KUIPage
             {
                 achCanReceive[KPersist.AsInt(canReceive[i])] = true;
             }
-            KPlayer.Instance().achCanReceiveCount = canReceive.Count;
+            KPlayer.Instance().hasAchievementReward = canReceive.Count;
         }
         else
         {
-            KPlayer.Instance().achCanReceiveCount = 0;
+            KPlayer.Instance().hasAchievementReward = 0;
         }
         achSt.Clear();
         if (acheiveSt.IsObject)
@@ -365,7 +365,7 @@ public class KPageReward : KUIPage
             }
         }
 
-        KPlayer.Instance().dailyBoxCanReceiveCount = boxable;
+        KPlayer.Instance().hasActivityReward = boxable;
 
         effect1.SetActive(stateCanReceive[0]);
         effect2.SetActive(stateCanReceive[1]);
@@ -468,19 +468,19 @@ public class KPageReward : KUIPage
         dailyContainer.SetActive(false);
         signContainer.SetActive(true);
 
-        KPlayer.Instance().signTodayLeftCount = KPersist.AsInt(res.data["todaySignLv"]);
+        KPlayer.Instance().todaySignLv = KPersist.AsInt(res.data["todaySignLv"]);
         // Sign table data is reloaded only when the server names a different bonus file.
-        if (KPlayer.Instance().signFile != res.data["bonusFile"].ToString())
+        if (KPlayer.Instance().signFileName != res.data["bonusFile"].ToString())
         {
-            KPlayer.Instance().signFile = res.data["bonusFile"].ToString();
-            KConfig.signData = KResManager.LoadJsonData(KPlayer.Instance().signFile + ".json");
+            KPlayer.Instance().signFileName = res.data["bonusFile"].ToString();
+            KConfig.signData = KResManager.LoadJsonData(KPlayer.Instance().signFileName + ".json");
         }
-        KPlayer.Instance().signedDay = 0;
+        KPlayer.Instance().totalSignCount = 0;
         if (res.data["signDays"].IsArray)
         {
-            KPlayer.Instance().signedDay = res.data["signDays"].Count;
+            KPlayer.Instance().totalSignCount = res.data["signDays"].Count;
         }
-        signDaysLabel.text = KConfig.ari("ui_reward_11") + "[edc06d]" + KPlayer.Instance().signedDay + "[-]";
+        signDaysLabel.text = KConfig.Txt("ui_reward_11") + "[edc06d]" + KPlayer.Instance().totalSignCount + "[-]";
         UpdateSignGrid();
     }
 
@@ -490,9 +490,9 @@ public class KPageReward : KUIPage
         // shown earlier is larger than the new daily plus box total, so the order of these calls
         // matters.
         int count = dailyCountLabel.text == string.Empty ? 0 : int.Parse(dailyCountLabel.text);
-        if (count > KPlayer.Instance().dailyRewardCanReceiveCount + KPlayer.Instance().dailyBoxCanReceiveCount)
+        if (count > KPlayer.Instance().hasDailyReward + KPlayer.Instance().hasActivityReward)
         {
-            KPopupMessage.Create(KConfig.ari("ui_hero_18"), KConfig.ari("ui_reward_6"), false);
+            KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_reward_6"), false);
         }
         UpdateTabCount();
     }
@@ -524,7 +524,7 @@ public class KPageReward : KUIPage
                 info = NGUITools.AddChild(signGrid.gameObject, pfSignItem).GetComponent<KUISignRewardItem>();
                 Destroy(info.itemRect.gameObject.GetComponent<BoxCollider>());
             }
-            info.InitWithData(signDataArray[i], OnSignClick, KPlayer.Instance().signedDay, i);
+            info.InitWithData(signDataArray[i], OnSignClick, KPlayer.Instance().totalSignCount, i);
             i++;
             idx++;
         }
@@ -632,7 +632,7 @@ public class KPageReward : KUIPage
 
     bool CheckVipShow(JsonData data)
     {
-        if (data["require"].ToString() == "vipLv" && KPlayer.Instance().vipLevel <= 0)
+        if (data["require"].ToString() == "vipLv" && KPlayer.Instance().vipLv <= 0)
         {
             return false;
         }
@@ -695,10 +695,10 @@ public class KPageReward : KUIPage
 
     void UpdateTabCount()
     {
-        if (KPlayer.Instance().dailyRewardCanReceiveCount + KPlayer.Instance().dailyBoxCanReceiveCount > 0)
+        if (KPlayer.Instance().hasDailyReward + KPlayer.Instance().hasActivityReward > 0)
         {
             dailyCountLabel.gameObject.SetActive(true);
-            dailyCountLabel.text = (KPlayer.Instance().dailyRewardCanReceiveCount + KPlayer.Instance().dailyBoxCanReceiveCount).ToString();
+            dailyCountLabel.text = (KPlayer.Instance().hasDailyReward + KPlayer.Instance().hasActivityReward).ToString();
         }
         else
         {
@@ -706,19 +706,19 @@ public class KPageReward : KUIPage
             dailyCountLabel.gameObject.SetActive(false);
         }
 
-        if (KPlayer.Instance().achCanReceiveCount > 0)
+        if (KPlayer.Instance().hasAchievementReward > 0)
         {
             achCountLabel.gameObject.SetActive(true);
-            achCountLabel.text = KPlayer.Instance().achCanReceiveCount.ToString();
+            achCountLabel.text = KPlayer.Instance().hasAchievementReward.ToString();
         }
         else
         {
             achCountLabel.gameObject.SetActive(false);
         }
 
-        if (KPlayer.Instance().signTodayLeftCount > 0)
+        if (KPlayer.Instance().todaySignLv > 0)
         {
-            signCountLabel.text = KPlayer.Instance().signTodayLeftCount.ToString();
+            signCountLabel.text = KPlayer.Instance().todaySignLv.ToString();
             signCountLabel.gameObject.SetActive(true);
         }
         else
@@ -751,7 +751,7 @@ public class KPageReward : KUIPage
 
         // The level and max stamina are read before the bonus is applied, so ReceiveBonuse can
         // tell whether this reward caused a level-up.
-        ReceiveBonuse(res.data["bonusList"], KPlayer.Instance().level, KPlayer.Instance().maxStamina);
+        ReceiveBonuse(res.data["bonusList"], KPlayer.Instance().level, KPlayer.Instance().staminaMax);
 
         // Decrements the badge locally before CheckRewardCountChange compares it. An empty badge
         // means zero, but parsing here assumes it holds a number.
@@ -764,7 +764,7 @@ public class KPageReward : KUIPage
         UpdateBoxes();
         CheckRewardCountChange();
 
-        KMainUI.CreateFloatMsg(KConfig.ari("ui_reward_7"),0,0,0);
+        KMainUI.CreateFloatMsg(KConfig.Txt("ui_reward_7"),0,0,0);
     }
 
     private IEnumerator ReceiveAchReward(int id)
@@ -780,7 +780,7 @@ public class KPageReward : KUIPage
             yield break;
         }
 
-        ReceiveBonuse(res.data["bonusList"], KPlayer.Instance().level, KPlayer.Instance().maxStamina);
+        ReceiveBonuse(res.data["bonusList"], KPlayer.Instance().level, KPlayer.Instance().staminaMax);
         // Sets the claimed level before refreshing. The call below passes null as received, so the
         // merge does not overwrite this value.
         achReceived[id] = KPersist.AsInt(res.data["recivedLv"]);
@@ -788,9 +788,9 @@ public class KPageReward : KUIPage
         UpdateAchievementCanReceive(null, res.data["newReward"], res.data["achSt"]);
 
         // Counted locally by one per claim instead of being rebuilt from server data.
-        ++KPlayer.Instance().achRewardReceivedCount;
+        ++KPlayer.Instance().achievementFinishCount;
 
-        KMainUI.CreateFloatMsg(KConfig.ari("ui_reward_7"), 0, 0, 0);
+        KMainUI.CreateFloatMsg(KConfig.Txt("ui_reward_7"), 0, 0, 0);
     }
 
     /// <summary>
@@ -826,7 +826,7 @@ public class KPageReward : KUIPage
     void OnSignClick(KUISignRewardItem s)
     {
         // Signing is allowed only when exactly one sign remains today.
-        if (KPlayer.Instance().signTodayLeftCount == 1)
+        if (KPlayer.Instance().todaySignLv == 1)
         {
             StartCoroutine(Sign(s));
         }
@@ -843,18 +843,18 @@ public class KPageReward : KUIPage
             yield break;
         }
 
-        KPlayer.Instance().signTodayLeftCount = KPersist.AsInt(res.data["todaySignLv"]);
-        ReceiveBonuse(res.data["bonusList"], KPlayer.Instance().level, KPlayer.Instance().maxStamina);
+        KPlayer.Instance().todaySignLv = KPersist.AsInt(res.data["todaySignLv"]);
+        ReceiveBonuse(res.data["bonusList"], KPlayer.Instance().level, KPlayer.Instance().staminaMax);
 
         s.receivedSp.gameObject.SetActive(true);
         s.HasReceived = true;
 
         // The signed-day count is advanced locally instead of refetching sign data.
-        KPlayer.Instance().signedDay++;
-        signDaysLabel.text = KConfig.ari("ui_reward_11") + "[edc06d]" + KPlayer.Instance().signedDay + "[-]";
+        KPlayer.Instance().totalSignCount++;
+        signDaysLabel.text = KConfig.Txt("ui_reward_11") + "[edc06d]" + KPlayer.Instance().totalSignCount + "[-]";
 
         UpdateTabCount();
-        KMainUI.CreateFloatMsg(KConfig.ari("ui_reward_7"), 0, 0, 0);
+        KMainUI.CreateFloatMsg(KConfig.Txt("ui_reward_7"), 0, 0, 0);
     }
 
     private IEnumerator ReceiveDailyBoxReward(int id)
@@ -870,9 +870,9 @@ public class KPageReward : KUIPage
             StartLoadDailyRewards();
             yield break;
         }
-        KMainUI.CreateFloatMsg(KConfig.ari("ui_reward_7"), 0, 0, 0);
-        ReceiveBonuse(res.data["bonusList"], KPlayer.Instance().level, KPlayer.Instance().maxStamina);
-        KPlayer.Instance().mainSceneSoul = KPersist.AsInt(res.data["soul"]);
+        KMainUI.CreateFloatMsg(KConfig.Txt("ui_reward_7"), 0, 0, 0);
+        ReceiveBonuse(res.data["bonusList"], KPlayer.Instance().level, KPlayer.Instance().staminaMax);
+        KPlayer.Instance().soul = KPersist.AsInt(res.data["soul"]);
         // Currency values are taken from the server response rather than added up locally.
         KPlayer.Instance().gold = KPersist.AsLong(res.data["gold"]);
 

@@ -62,9 +62,9 @@ public class KPageShop : KUIPage
 	/// </summary>
 	public override void Open ()
 	{
-		refreshButtonLabel.text = KConfig.ari("ui_shop_01");
-		refreshTimeTitle.text = KConfig.ari("ui_shop_41");
-		refreshTimeLabel.text = KConfig.ari("21:00");
+		refreshButtonLabel.text = KConfig.Txt("ui_shop_01");
+		refreshTimeTitle.text = KConfig.Txt("ui_shop_41");
+		refreshTimeLabel.text = KConfig.Txt("21:00");
 		showHeaderBar = true;
 		closeButton.gameObject.SetActive(false);
 		base.Open ();
@@ -92,25 +92,25 @@ public class KPageShop : KUIPage
 		// leave its visibility as it already was.
 		if (shopType == 0) {
 			titleLabel.gameObject.SetActive(true);
-			titleLabel.text = KConfig.ari("ui_shop_24");
+			titleLabel.text = KConfig.Txt("ui_shop_24");
 
 			goldLabel.gameObject.SetActive(false);
 		}
 		else if (shopType == 1) {
 			titleLabel.gameObject.SetActive(true);
-			titleLabel.text = KConfig.ari("ui_shop_03");
+			titleLabel.text = KConfig.Txt("ui_shop_03");
 			KPageShop.UpdateIconWithType (typeIcon, KPageShop.GetPriceTypeWithShopType(shopType));
 			typeLabel.gameObject.SetActive(false);
 		}
 		else if (shopType == 2) {
 			titleLabel.gameObject.SetActive(true);
-			titleLabel.text = KConfig.ari("ui_guild_15");
+			titleLabel.text = KConfig.Txt("ui_guild_15");
 			KPageShop.UpdateIconWithType (typeIcon, KPageShop.GetPriceTypeWithShopType(shopType));
 			typeLabel.gameObject.SetActive(false);
 		}
 		else {
 			titleLabel.gameObject.SetActive(true);
-			titleLabel.text = KConfig.ari("ui_shop_24");
+			titleLabel.text = KConfig.Txt("ui_shop_24");
 			// Unknown types fall back to the gold icon, matching GetPriceTypeWithShopType, which
 			// maps them to 0.
 			KPageShop.UpdateIconWithType (typeIcon, KPageShop.GetPriceTypeWithShopType(0));
@@ -123,13 +123,13 @@ public class KPageShop : KUIPage
 	public void UpdateGoldLabel()
 	{
 		if (shopType == 0) {
-			goldLabel.text = KPlayer.Primary().gold.ToString();
+			goldLabel.text = KPlayer.Instance().gold.ToString();
 		}
 		else if (shopType == 1) {
-			goldLabel.text = KPlayer.Primary().pvpMedal.ToString();
+			goldLabel.text = KPlayer.Instance().arenaPoint.ToString();
 		}
 		else if (shopType == 2) {
-			goldLabel.text = KPlayer.Primary().guildStone.ToString();
+			goldLabel.text = KPlayer.Instance().honorPoint.ToString();
 		}
 		else {
 			goldLabel.text = "0";
@@ -184,7 +184,7 @@ public class KPageShop : KUIPage
 		// A cost of zero shows the localized free text instead of "0".
 		if (cost == 0) {
 			// free
-			refreshCostLabel.text = KConfig.ari("ui_gacha_07");
+			refreshCostLabel.text = KConfig.Txt("ui_gacha_07");
 		}
 		else {
 			refreshCostLabel.text = cost.ToString();

@@ -59,55 +59,55 @@ public class KPageSummonResult : KUIPage {
 	void UpdatePage() {
 		InitGameobjectVariable();
 		
-		GetNameLabel().text = hero.GetName();
+		GetNameLabel().text = hero.Name();
 		
-		lbClass.text = hero.model.GetClassName();
-		classIcon.spriteName = KMainUI.ClassIconName(hero.GetClass());
+		lbClass.text = hero.heroTemplate.GetClassName();
+		classIcon.spriteName = KMainUI.ClassIconName(hero.type);
 
 		// Rarity 3 shows one star, 4 two, 5 three with the higher-grade sprite; other values leave
 		// the stars as laid out.
-		if (hero.model.rarity == 3) {
+		if (hero.heroTemplate.rarity == 3) {
 			s2.gameObject.SetActive(false);
 			s3.gameObject.SetActive(false);
 		}
-		else if (hero.model.rarity == 4) {
+		else if (hero.heroTemplate.rarity == 4) {
 			s1.spriteName = "UI_S_2";
 			s3.gameObject.SetActive(false);
 		}
-		else if (hero.model.rarity == 5) {
+		else if (hero.heroTemplate.rarity == 5) {
 			s1.spriteName = "UI_S_3";
 			s2.spriteName = "UI_S_3";
 		}
 		
-		desTitleLable.text = KConfig.ari("ui_hero_37");
-		desLable.text = KConfig.ari("hd_" + hero.type.ToString());
+		desTitleLable.text = KConfig.Txt("ui_hero_37");
+		desLable.text = KConfig.Txt("hd_" + hero.type.ToString());
 		
 		newFlagSp.gameObject.SetActive(isNew);
 		
 		// -1 means derive the amount from rarity: 3→10, 4→12, 5→15. Any other rarity keeps -1, so
 		// the label stays hidden.
 		if (showToStore == -1) {
-			if (hero.model.rarity == 3) {
+			if (hero.heroTemplate.rarity == 3) {
 				showToStore = 10;
-			} else if (hero.model.rarity == 4) {
+			} else if (hero.heroTemplate.rarity == 4) {
 				showToStore = 12;
-			} else if (hero.model.rarity == 5) {
+			} else if (hero.heroTemplate.rarity == 5) {
 				showToStore = 15;
 			}
 		}
 		
 		toStoreLabel.gameObject.SetActive(showToStore > 0);
 		if (showToStore > 0) {
-			toStoreLabel.text = string.Format(KConfig.ari("ui_gacha_14"), showToStore.ToString());
+			toStoreLabel.text = string.Format(KConfig.Txt("ui_gacha_14"), showToStore.ToString());
 		}
 		// During the tutorial the label is always shown with the tutorial text, overriding the
 		// value above.
 		if (KTutorialController.IsInTutorial()) {
 			toStoreLabel.gameObject.SetActive(true);
-			toStoreLabel.text = string.Format(KConfig.ari("ui_gacha_22"));
+			toStoreLabel.text = string.Format(KConfig.Txt("ui_gacha_22"));
 		}
 		
-		ShowEffectWithHeroRarity(hero.model.rarity);
+		ShowEffectWithHeroRarity(hero.heroTemplate.rarity);
 	}
 	
 	void ShowEffectWithHeroRarity(int r) {

@@ -1,5 +1,4 @@
 using System.Collections;
-using TinyHTTP;
 using LitJson;
 using UnityEngine;
 
@@ -48,7 +47,7 @@ public class KPageTitle : MonoBehaviour
 	{
 		if (appStartUp) {
 			appStartUp = false;
-			KConfig.Init ();
+			KConfig.SetFunctionForNation ();
 			if (KDebug.mDebug)
 			{
 				KPartytrack.openDebugInfo();
@@ -63,7 +62,7 @@ public class KPageTitle : MonoBehaviour
 		KConfig._startUpConfigLoaded = false;
 		KPageMap.lastLoadEventChapTime = 0f;
 		newInstall = false;
-		KConfig.DeleteAutoPushRes ();
+		KConfig.InitTexts ();
 	}
 	
 	private void Start ()
@@ -123,7 +122,7 @@ public class KPageTitle : MonoBehaviour
 		KIndicator.EndIndicator();
 		if (www.error != null) {
 			KDebug.Log (www.error);
-			currentPop = WwwCodeErrorPopup(KConfig.GetGameConst("internal_8"));
+			currentPop = WwwCodeErrorPopup(KConfig.Txt("internal_8"));
 			containerAccount.SetActive(false);
 			btnReconnect.gameObject.SetActive(true);
 		} else {
@@ -189,7 +188,7 @@ public class KPageTitle : MonoBehaviour
 		btnChangeAccount.gameObject.SetActive (true);
 		lbAccount.gameObject.SetActive (true);
 		lbAccount.text = (KAccount.Instance().IsTourist)?
-			KConfig.GetGameConst ("ui_login_14") + KAccount.Instance().id.ToString():
+			KConfig.Txt ("ui_login_14") + KAccount.Instance().id.ToString():
 			KAccount.Instance ().name.ToString();
 	}
 
@@ -210,12 +209,12 @@ public class KPageTitle : MonoBehaviour
 			yield break;
 		}
 
-		KPlayer.Instance ().session = rs.data;
+		KPlayer.Instance ().json = rs.data;
 
 		KMainUI.isStartUp = true;
 		if (KConfig.showTutorial) {  // load first step of Tutorial
 			if (KPersist.AsInt (rs.data ["playerInfo"] ["guideStep"]) == 0) {
-                KPlayer.Instance().setDummyTeam(rs.data["playerInfo"]);
+                KPlayer.Instance().UpdateGuideStepAndGuideTime(rs.data["playerInfo"]);
 				if (KTutorialController.beginTutorial == 1) {
 					KTutorialController.currentStep = 1;
 					KTutorialController.CheckAndFinishTutorial (1);
@@ -266,7 +265,7 @@ public class KPageTitle : MonoBehaviour
 
 	public void Login(){
 		if (lastWorldData == null) {
-			KMainUI.CreateFloatMsg(KConfig.GetGameConst("ui_login_1"));
+			KMainUI.CreateFloatMsg(KConfig.Txt("ui_login_1"));
 			return; // just don't do anything
 		}
 		if( !KAccount.Instance().CheckAndPopTouristWarn(this, "ContinueLogin") )
@@ -328,7 +327,7 @@ public class KPageTitle : MonoBehaviour
 
 		if (rs.code == 2014) {
 			KPopupMessage.Create (string.Empty,
-				KConfig.GetGameConst ("ui_login_12"),
+				KConfig.Txt ("ui_login_12"),
 				false);
 			yield break;
 		}
@@ -374,7 +373,7 @@ public class KPageTitle : MonoBehaviour
 
 		if (rs.code != 200) {
 			KPopupMessage.Create (string.Empty,
-				KConfig.GetGameConst ("ui_login_13"),
+				KConfig.Txt ("ui_login_13"),
 				false);
 			yield break;
 		}
@@ -491,9 +490,9 @@ public class KPageTitle : MonoBehaviour
 		
 	public KPopupMessage WwwCodeErrorPopup(string error)
 	{
-		KPopupMessage popup = KPopupMessage.Create(KConfig.GetGameConst("internal_7"), "Error:  "+error);
+		KPopupMessage popup = KPopupMessage.Create(KConfig.Txt("internal_7"), "Error:  "+error);
 		popup.AddCancelButton(new EventDelegate());
-		popup.AddConfirmButton(new EventDelegate(this, "ReconnectServer"), KConfig.GetGameConst("internal_9"));
+		popup.AddConfirmButton(new EventDelegate(this, "ReconnectServer"), KConfig.Txt("internal_9"));
 		popup.RepositionButtons();
 		popup.name = "ConnectionError";
 		popup.Open();
@@ -539,17 +538,17 @@ public class KPageTitle : MonoBehaviour
 		KResManager.Upgrade (rs.data);
 		yield return KResManager.DownloadAll();
 		
-		KConfig.ReadWorldDataFile(true);
+		KConfig.LoadTexts(true);
 		
-		changeOSTipLabel.text = KConfig.GetGameConst("ui_title_5");
-		changeServerLabel.text = KConfig.GetGameConst("ui_login_2");
-		btnAccountLogin.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.GetGameConst("ui_login_7");
-		regButton.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.GetGameConst("ui_login_8");
-		switchLabel.text = KConfig.GetGameConst("ui_login_9");
-		guestLoginLabel.text = KConfig.GetGameConst("ui_login_10");
-		accountLoginLabel.text = KConfig.GetGameConst("ui_login_11");
+		changeOSTipLabel.text = KConfig.Txt("ui_title_5");
+		changeServerLabel.text = KConfig.Txt("ui_login_2");
+		btnAccountLogin.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_login_7");
+		regButton.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_login_8");
+		switchLabel.text = KConfig.Txt("ui_login_9");
+		guestLoginLabel.text = KConfig.Txt("ui_login_10");
+		accountLoginLabel.text = KConfig.Txt("ui_login_11");
 		lbAccount.text = (KAccount.Instance().IsTourist)?
-			KConfig.GetGameConst ("ui_login_14") + KAccount.Instance().id.ToString():
+			KConfig.Txt ("ui_login_14") + KAccount.Instance().id.ToString():
 			KAccount.Instance ().name.ToString();
 
 		yield return null;
@@ -635,7 +634,7 @@ public class KPageTitle : MonoBehaviour
 			return false;
 		}
 		if (KGateApi.worldData["worldList"].Count == 0) {
-			KPopupMessage pop = KPopupMessage.Create(KConfig.GetGameConst("internal_7"), "Game world not found.", false, this, "ReconnectServer", "Restart");
+			KPopupMessage pop = KPopupMessage.Create(KConfig.Txt("internal_7"), "Game world not found.", false, this, "ReconnectServer", "Restart");
 			return false;
 		}
 		return true;

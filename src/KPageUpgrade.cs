@@ -290,7 +290,7 @@ public class KPageUpgrade : KUIPage
         foreach (DictionaryEntry entry in KConfig.itemData)
         {
             int itemId = int.Parse(entry.Key.ToString());
-            if (KItem.IsOfType(KItem.ItemType.Paper, itemId))
+            if (KItem.IsItemType(KItem.ItemType.Paper, itemId))
             {
                 if(itemId >= 300000)
                 {
@@ -306,7 +306,7 @@ public class KPageUpgrade : KUIPage
                     maxPaperLevel = Math.Max(maxPaperLevel, itemId / 100 - 300);
                 }
             }
-            else if (KItem.IsOfType(KItem.ItemType.Crystal, itemId))
+            else if (KItem.IsItemType(KItem.ItemType.Crystal, itemId))
             {
                 // Crystal ids encode the level in their hundreds. Example: 20405 gives 204 - 200 =
                 // 4.
@@ -561,15 +561,15 @@ public class KPageUpgrade : KUIPage
         switch(rarity)
         {
             case 0:
-                return KConfig.GetString("ui_build_11");
+                return KConfig.Txt("ui_build_11");
             case 1:
-                return KConfig.GetString("ui_build_12");
+                return KConfig.Txt("ui_build_12");
             case 2:
-                return KConfig.GetString("ui_build_13");
+                return KConfig.Txt("ui_build_13");
             case 3:
-                return KConfig.GetString("ui_build_14");
+                return KConfig.Txt("ui_build_14");
             case 4:
-                return KConfig.GetString("ui_build_15");
+                return KConfig.Txt("ui_build_15");
             default:
                 return string.Empty;
         }
@@ -731,7 +731,7 @@ public class KPageUpgrade : KUIPage
         }
         if (ownPaper >= needPaper)
         {
-            foreach (KeyValuePair<int, KEquipment> kv in KPlayer.GetInstance().playerEquips)
+            foreach (KeyValuePair<int, KEquipment> kv in KPlayer.GetInstance().equips)
             {
                 KEquipTemplate owned = kv.Value.template;
                 // A lower-color equip of the same star and slot can stand in for part of the stone
@@ -744,7 +744,7 @@ public class KPageUpgrade : KUIPage
         }
         if (template.star > 1)
         {
-            foreach (KeyValuePair<int, KEquipment> kv in KPlayer.GetInstance().playerEquips)
+            foreach (KeyValuePair<int, KEquipment> kv in KPlayer.GetInstance().equips)
             {
                 KEquipTemplate owned = kv.Value.template;
                 // An equip one Step lower in star with the same color returns one fifth of its
@@ -813,7 +813,7 @@ public class KPageUpgrade : KUIPage
             if (currentType == UpgradeType.UpgradeCrystal)
             {
                 crystalCost.text = ((currentCrystalLevel - 1) * 100).ToString();
-                if ((currentCrystalLevel - 1) * 100 > KPlayer.GetInstance().money)
+                if ((currentCrystalLevel - 1) * 100 > KPlayer.GetInstance().gold)
                 {
                     crystalCost.color = Color.red;
                 }
@@ -821,15 +821,15 @@ public class KPageUpgrade : KUIPage
                 {
                     crystalCost.color = Color.white;
                 }
-                equipInfo.title.text = currentCrystalLevel.ToString() + KConfig.GetString("ui_build_16");
-                equipInfo.description.text = string.Format(KConfig.GetString("ui_build_17"), currentCrystalLevel - 1, currentCrystalLevel);
+                equipInfo.title.text = currentCrystalLevel.ToString() + KConfig.Txt("ui_build_16");
+                equipInfo.description.text = string.Format(KConfig.Txt("ui_build_17"), currentCrystalLevel - 1, currentCrystalLevel);
             }
             else if (currentType == UpgradeType.UpgradeDesignPaper)
             {
-                equipInfo.title.text = string.Format(KConfig.GetString("ui_build_18"), currentPaperLevel * Step - 9, RarityString(currentPaperRarity));
-                equipInfo.description.text = string.Format(KConfig.GetString("ui_build_19"), (currentPaperLevel - 1) * Step - 9, RarityString(currentPaperRarity), currentPaperLevel * Step - 9, RarityString(currentPaperRarity));
+                equipInfo.title.text = string.Format(KConfig.Txt("ui_build_18"), currentPaperLevel * Step - 9, RarityString(currentPaperRarity));
+                equipInfo.description.text = string.Format(KConfig.Txt("ui_build_19"), (currentPaperLevel - 1) * Step - 9, RarityString(currentPaperRarity), currentPaperLevel * Step - 9, RarityString(currentPaperRarity));
                 crystalCost.text = ((currentPaperLevel - 1) * 100).ToString();
-                if ((currentPaperLevel - 1) * 100 > KPlayer.GetInstance().money)
+                if ((currentPaperLevel - 1) * 100 > KPlayer.GetInstance().gold)
                 {
                     crystalCost.color = Color.red;
                 }
@@ -878,7 +878,7 @@ public class KPageUpgrade : KUIPage
 	    {
 	        itemPaper.gameObject.SetActive(true);
             itemStone.gameObject.transform.localPosition = new Vector3(-265, -138, 1);
-	        itemPaper.InitWithItem(KItem.Create(KItemPaper.IdForEquipBuild(template)), false, false, true);
+	        itemPaper.InitWithItem(KItem.BuildItem(KItemPaper.IdForEquipBuild(template)), false, false, true);
 	        int cPaperCount = KItemPaper.CurrentCountForBuild(template);
 	        int pPaperCount = KItemPaper.NeedCountForBuild(template);
 
@@ -888,7 +888,7 @@ public class KPageUpgrade : KUIPage
             int paperId = KItemPaper.IdForEquipBuild(template);
             equipPaperMergeLabel.SetActive(KItemPaper.MergeCountForId(paperId) > 0);
         }
-	    itemStone.InitWithItem(KItem.Create(KItemStone.IdForEquipLevel(template)), false, false, true);
+	    itemStone.InitWithItem(KItem.BuildItem(KItemStone.IdForEquipLevel(template)), false, false, true);
         int cStoneCount = KItemStone.CurrentCountForBuild(template);
         int pStoneCount = KItemStone.StoneForBuild(template);
 
@@ -903,7 +903,7 @@ public class KPageUpgrade : KUIPage
         // 1) = 3000.
         int cost = 1000 * (template.star / Step + 1);
         buildEquipCost.text = cost.ToString();
-        buildEquipCost.color = cost > KPlayer.GetInstance().money ? Color.red : Color.white;
+        buildEquipCost.color = cost > KPlayer.GetInstance().gold ? Color.red : Color.white;
     }
 
 	void ShowItemMaterial(KItem item, int materialId)
@@ -916,8 +916,8 @@ public class KPageUpgrade : KUIPage
         }
         materialRect.gameObject.SetActive(true);
         
-        int totalCount = KPlayer.GetInstance().ownItems.ContainsKey(materialId) ? KPlayer.GetInstance().ownItems[materialId].ItemCount : 0;
-        materialRect.InitWithItem(KItem.Create(materialId), false, false, false);
+        int totalCount = KPlayer.GetInstance().items.ContainsKey(materialId) ? KPlayer.GetInstance().items[materialId].itemCount : 0;
+        materialRect.InitWithItem(KItem.BuildItem(materialId), false, false, false);
         // This exact markup layout is parsed back by UpgradeClicked; keep the color tag at 8
         // characters and the suffix "[-]/5".
         materialCountLabel.text = (totalCount < 5 ? "[ff0000]" : "[ffffff]") + totalCount.ToString() + "[-]/5";
@@ -929,7 +929,7 @@ public class KPageUpgrade : KUIPage
                 // The cost is 100 times the material's level, taken from the hundreds of its id.
                 // Example: material 20205 gives 202 % 100 = 2, so the cost is 200.
                 crystalCost = materialId / 100 % 100 * 100;
-                mergeLabel.SetActive(KItem.GetRemaindCrystalCount(materialId, 100, currentCrystalLevel - 1) > 0);
+                mergeLabel.SetActive(KItem.MergeableCount(materialId, 100, currentCrystalLevel - 1) > 0);
                 break;
             case UpgradeType.UpgradeDesignPaper:
                 crystalCost = materialId / 100 % 100 * 100;
@@ -944,7 +944,7 @@ public class KPageUpgrade : KUIPage
         }
 
         this.crystalCost.text = crystalCost.ToString();
-        this.crystalCost.color = crystalCost > KPlayer.GetInstance().money ? Color.red : Color.white;
+        this.crystalCost.color = crystalCost > KPlayer.GetInstance().gold ? Color.red : Color.white;
 
         crystalButton.isEnabled = craftable;
 	}
@@ -980,7 +980,7 @@ public class KPageUpgrade : KUIPage
             string itemId = entry.Key.ToString();
             if (itemId.Length == keyLen && itemId.StartsWith(prefix))
             {
-                KItem item = KItem.Create(int.Parse(itemId));
+                KItem item = KItem.BuildItem(int.Parse(itemId));
                 
                 KUIItemRect icon = NGUITools.AddChild(grid.gameObject, prefabItemIcon).GetComponent<KUIItemRect>();
                 icon.InitWithItem(item, true, false, false);
@@ -1012,19 +1012,19 @@ public class KPageUpgrade : KUIPage
             foreach (DictionaryEntry entry in KConfig.itemData)
             {
                 int itemId = int.Parse(entry.Key.ToString());
-                if (KItem.IsOfType(KItem.ItemType.Paper, itemId))
+                if (KItem.IsItemType(KItem.ItemType.Paper, itemId))
                 {
                     if(itemId >= 300000)
                     {
                         if(itemId / 100 <= highLv && itemId / 100 > lastHighLv)
                         {
-                            KItem item = KItem.Create(itemId);
+                            KItem item = KItem.BuildItem(itemId);
                             currentLevelPapers.Add(item as KItemPaper);
                         }
                     }
                     else if (itemId / 100 == lowLv)
                     {
-                        KItem item = KItem.Create(itemId);
+                        KItem item = KItem.BuildItem(itemId);
                         currentLevelPapers.Add(item as KItemPaper);
                     }                
                 }
@@ -1046,7 +1046,7 @@ public class KPageUpgrade : KUIPage
                 icon.InitWithItem(paper, true, false, false);
 
                 int id = paper.GetLowId();
-                int count = KItemPaper.MergeCountForId(id) + (KPlayer.GetInstance().ownItems.ContainsKey(id) ? KPlayer.GetInstance().ownItems[id].ItemCount : 0);
+                int count = KItemPaper.MergeCountForId(id) + (KPlayer.GetInstance().items.ContainsKey(id) ? KPlayer.GetInstance().items[id].itemCount : 0);
                 if (count < 5)
                 {
                     icon.GrayItem(true);
@@ -1082,13 +1082,13 @@ public class KPageUpgrade : KUIPage
             string itemId = entry.Key.ToString();
             int itemIdVal = int.Parse(itemId);
             // 4001 is skipped because it has no lower stone (id - 1) to merge from.
-            if (KItem.IsOfType(KItem.ItemType.Stone, itemIdVal) && itemIdVal != 4001)
+            if (KItem.IsItemType(KItem.ItemType.Stone, itemIdVal) && itemIdVal != 4001)
             {
-                KItem item = KItem.Create(int.Parse(itemId));
+                KItem item = KItem.BuildItem(int.Parse(itemId));
                 KUIItemRect icon = NGUITools.AddChild(stoneGrid.gameObject, prefabItemIcon).GetComponent<KUIItemRect>();
                 icon.InitWithItem(item, true, false, false);
 
-                int count = KItemStone.MergeCountForId(item.itemId - 1) + (KPlayer.GetInstance().ownItems.ContainsKey(item.itemId - 1) ? KPlayer.GetInstance().ownItems[item.itemId - 1].ItemCount : 0);
+                int count = KItemStone.MergeCountForId(item.itemId - 1) + (KPlayer.GetInstance().items.ContainsKey(item.itemId - 1) ? KPlayer.GetInstance().items[item.itemId - 1].itemCount : 0);
                 if (count < 5)
                 {
                     icon.GrayItem(true);
@@ -1116,7 +1116,7 @@ public class KPageUpgrade : KUIPage
             int crystalType = (int)(item as KItemCrystal).crystalType;
             // The count joins owned lower-level crystals with those that merging could make; fewer
             // than 5 makes the icon gray.
-            int totalCount = KItem.GetRemaindCrystalCount(item.itemId - 100, 100, currentCrystalLevel - 1) + (KPlayer.GetInstance().ownItems.ContainsKey(item.itemId - 100) ? KPlayer.GetInstance().ownItems[item.itemId - 100].ItemCount : 0);
+            int totalCount = KItem.MergeableCount(item.itemId - 100, 100, currentCrystalLevel - 1) + (KPlayer.GetInstance().items.ContainsKey(item.itemId - 100) ? KPlayer.GetInstance().items[item.itemId - 100].itemCount : 0);
             if (totalCount < 5)
             {
                 return true;
@@ -1139,19 +1139,19 @@ public class KPageUpgrade : KUIPage
         switch (currentType)
         {
             case UpgradeType.UpgradeEquipment:
-                tipLabel.text = KConfig.GetString("ui_build_20");
+                tipLabel.text = KConfig.Txt("ui_build_20");
                 break;
             case UpgradeType.UpgradeCrystal:
-                tipLabel.text = KConfig.GetString("ui_build_21");
+                tipLabel.text = KConfig.Txt("ui_build_21");
                 break;
             case UpgradeType.UpgradeDesignPaper:
-                tipLabel.text = KConfig.GetString("ui_build_22");
+                tipLabel.text = KConfig.Txt("ui_build_22");
                 break;
             case UpgradeType.UpgradeStone:
-                tipLabel.text = KConfig.GetString("ui_build_23");
+                tipLabel.text = KConfig.Txt("ui_build_23");
                 break;
             case UpgradeType.UpgradeSpecial:
-                tipLabel.text = KConfig.GetString("ui_build_24");
+                tipLabel.text = KConfig.Txt("ui_build_24");
                 break;
         }
 
@@ -1368,7 +1368,7 @@ public class KPageUpgrade : KUIPage
 
         KUIWindow.EmptyGrid(specialEquipsGrid);
         List<KEquipment> equips = new List<KEquipment>();
-        foreach (var kv in KPlayer.GetInstance().playerEquips)
+        foreach (var kv in KPlayer.GetInstance().equips)
         {
             if (kv.Value.template.equipedHeroResId > 0)
             {
@@ -1382,7 +1382,7 @@ public class KPageUpgrade : KUIPage
             JsonData questData = (JsonData)entry.Value;
             int equipId = KPersist.AsInt(questData["id"]);
             KEquipTemplate template = KEquipTemplate.GetEquip(equipId);
-            KHeroTemplate hero = KHeroTemplate.GetHero(template.equipedHeroResId);
+            KHeroTemplate hero = KHeroTemplate.GetHeroTemplate(template.equipedHeroResId);
             if (hero == null || hero.isDummyHero)
             {
                 continue;
@@ -1402,7 +1402,7 @@ public class KPageUpgrade : KUIPage
             // to 3 a quest in progress, 4 reward ready.
             if (KPersist.AsInt(specialIndexData[equipId.ToString()]["status"]) == 5)
             {
-                foreach (KeyValuePair<int, KEquipment> kv in KPlayer.GetInstance().playerEquips)
+                foreach (KeyValuePair<int, KEquipment> kv in KPlayer.GetInstance().equips)
                 {
                     if(kv.Value.equipId == equipId)
                     {
@@ -1526,7 +1526,7 @@ public class KPageUpgrade : KUIPage
         specialEquip.InitWithEquip(equip, false, false, false);
         specialEquipInfo.UpdateWithEquipment(equip);
 
-        specialHero.text = KConfig.GetString("ui_build_25") + KConfig.heroTemplates[equip.template.equipedHeroResId].name;
+        specialHero.text = KConfig.Txt("ui_build_25") + KConfig.heroTemplates[equip.template.equipedHeroResId].name;
 
         specialEquipInfo.UpdateWithEquipment(equip);
         questContainer.gameObject.SetActive(false);
@@ -1565,7 +1565,7 @@ public class KPageUpgrade : KUIPage
             specialEquip.InitWithEquipTemplate(r.template, false, false);
             specialEquip.UpdateWithEquipTemplate(r.template);
 
-            specialHero.text = KConfig.GetString("ui_build_25") + KConfig.heroTemplates[r.template.equipedHeroResId].name;
+            specialHero.text = KConfig.Txt("ui_build_25") + KConfig.heroTemplates[r.template.equipedHeroResId].name;
             specialEquipInfo.UpdateWithTemplate(r.template);
 
             specialLvUpContainer.gameObject.SetActive(false);
@@ -1586,7 +1586,7 @@ public class KPageUpgrade : KUIPage
                 {
                     questContainer.gameObject.SetActive(false);
                     specialTipLabel.gameObject.SetActive(true);
-                    specialTipLabel.text = string.Format(KConfig.GetString("ui_build_26"), KUtil.ColorToString(KUtil.ColorForRarity(2), KConfig.heroTemplates[r.template.equipedHeroResId].name + "+ 2"));
+                    specialTipLabel.text = string.Format(KConfig.Txt("ui_build_26"), KUtil.ColorToString(KUtil.ColorForRarity(2), KConfig.heroTemplates[r.template.equipedHeroResId].name + "+ 2"));
                 }
                 equipRewardButton.gameObject.SetActive(false);
                 RefreshQuestList();
@@ -1666,8 +1666,8 @@ public class KPageUpgrade : KUIPage
             {
                 itemId = int.Parse(entry.Key.ToString());
                 count = int.Parse(entry.Value.ToString());
-                materials[j].InitWithItem(KItem.Create(itemId), false, false, false);
-                ownCount = KPlayer.GetInstance().ownItems.ContainsKey(itemId) ? KPlayer.GetInstance().ownItems[itemId].ItemCount : 0;
+                materials[j].InitWithItem(KItem.BuildItem(itemId), false, false, false);
+                ownCount = KPlayer.GetInstance().items.ContainsKey(itemId) ? KPlayer.GetInstance().items[itemId].itemCount : 0;
                 stoneMergeCount = KItemStone.MergeCountForId(itemId);
                 
                 // Only items the player owns are counted here, not merge results, unlike the
@@ -1690,7 +1690,7 @@ public class KPageUpgrade : KUIPage
             requireMoney.gameObject.SetActive(true);
             requireMoney.text = gold.ToString();
 
-            if (gold > KPlayer.GetInstance().money)
+            if (gold > KPlayer.GetInstance().gold)
             {
                 canBuy = false;
                 requireMoney.color = Color.red;
@@ -1971,7 +1971,7 @@ public class KPageUpgrade : KUIPage
         tab.height = 72;
         KUtil.HilightLabel(label);
         label.gameObject.transform.localPosition = new Vector3(11, 1, 0);
-        titleLabel.text = KConfig.GetString(label.name);
+        titleLabel.text = KConfig.Txt(label.name);
 
         currentRightContainer.SetActive(true);
         changeTabInit();
@@ -2177,7 +2177,7 @@ public class KPageUpgrade : KUIPage
 
     void AfterRequest(JsonData data, string key)
     {
-        KPlayer.GetInstance().money = KPersist.AsLong(data["gold"]);
+        KPlayer.GetInstance().gold = KPersist.AsLong(data["gold"]);
         int id;
         KItem lastItem = null;
         // Non-numeric keys are skipped. The success popup shows the last item that AcquireItem
@@ -2186,8 +2186,8 @@ public class KPageUpgrade : KUIPage
         {
             if(int.TryParse(de.Key.ToString(), out id))
             {
-                KItem item = KItem.Create(id, KUtil.NowServerDateTime().ToString(), KPersist.AsInt((JsonData)de.Value));
-                if (KPlayer.GetInstance().AcquireItem(item))
+                KItem item = KItem.BuildItem(id, KUtil.NowServerDateTime().ToString(), KPersist.AsInt((JsonData)de.Value));
+                if (KPlayer.GetInstance().UpdateItem(item))
                 {
                     lastItem = item;
                 }
@@ -2316,7 +2316,7 @@ public class KPageUpgrade : KUIPage
         // Requires exactly at least five ids from the chooser; fewer throws an index error.
         for (int i = 0; i < 5; i++)
         {
-            randomMaterialRects[i].InitWithItem(KItem.Create(materials[i]), false, false, false);
+            randomMaterialRects[i].InitWithItem(KItem.BuildItem(materials[i]), false, false, false);
         }
     }
 
@@ -2331,7 +2331,7 @@ public class KPageUpgrade : KUIPage
         {
             yield break;
         }
-        KMainUI.CreateFloatMsg(KConfig.GetString("ui_speq_7"));
+        KMainUI.CreateFloatMsg(KConfig.Txt("ui_speq_7"));
 
         if (res.data["remainItemInfo"].IsObject)
         {
@@ -2339,11 +2339,11 @@ public class KPageUpgrade : KUIPage
             {
                 JsonData data = (JsonData)de.Value;
                 int id = int.Parse(de.Key.ToString());
-                KItem item = KItem.Create(id, KUtil.NowServerDateTime().ToString(), KPersist.AsInt(data));
-                KPlayer.GetInstance().AcquireItem(item);
+                KItem item = KItem.BuildItem(id, KUtil.NowServerDateTime().ToString(), KPersist.AsInt(data));
+                KPlayer.GetInstance().UpdateItem(item);
             }
         }
-        KPlayer.GetInstance().money = KPersist.AsLong(res.data["gold"]);
+        KPlayer.GetInstance().gold = KPersist.AsLong(res.data["gold"]);
 
         KEquipment eq = new KEquipment(selectedSpecialRect.equip);
         eq.requiredLv = KPersist.AsInt(res.data["newRequiredLv"]);
@@ -2353,7 +2353,7 @@ public class KPageUpgrade : KUIPage
             selectedSpecialRect.equip.DeleteAttrData();
             eq.CreateAttrData(KPlayer.GetInstance());
         }
-        KPlayer.GetInstance().playerEquips[eq.equipmentId] = eq;
+        KPlayer.GetInstance().equips[eq.equipmentId] = eq;
         selectedSpecialRect.equip = eq;
 
         UpdateSpecialEquipDetail(eq);
@@ -2380,7 +2380,7 @@ public class KPageUpgrade : KUIPage
                 {
                     itemId = int.Parse(entry.Key.ToString());
                     count = int.Parse(entry.Value.ToString());
-                    int ownCount = KPlayer.GetInstance().ownItems.ContainsKey(itemId) ? KPlayer.GetInstance().ownItems[itemId].ItemCount : 0;
+                    int ownCount = KPlayer.GetInstance().items.ContainsKey(itemId) ? KPlayer.GetInstance().items[itemId].itemCount : 0;
                     if (ownCount < count)
                     {
                         enough = false;
@@ -2408,7 +2408,7 @@ public class KPageUpgrade : KUIPage
 
         KEquipment eq = new KEquipment(res.data);
         eq.hasGotReward = true;
-        KPlayer.GetInstance().playerEquips.Add(eq.equipmentId, eq);
+        KPlayer.GetInstance().equips.Add(eq.equipmentId, eq);
         isRefresh = true;
         ShowSpecialEquips();
         buildSuccess = true;
@@ -2522,7 +2522,7 @@ public class KPageUpgrade : KUIPage
         {
             if (int.TryParse(crystalCost.text, out crystalCostVal))
             {
-                crystalCost.color = KPlayer.GetInstance().money >= crystalCostVal ? Color.white : Color.red;
+                crystalCost.color = KPlayer.GetInstance().gold >= crystalCostVal ? Color.white : Color.red;
             }
         }
     }

@@ -17,8 +17,8 @@ public class KPassiveSkill : KSkill
 	public static KPassiveSkill Create(int id, int lv, int extra)
 	{
 		KPassiveSkill skill = new KPassiveSkill();
-		skill.skillId = id;
-		skill.level = lv;
+		skill.id = id;
+		skill.lv = lv;
 		if (KPersist.ContainsKey(KConfig.pSkillData, id.ToString()))
 		{
 			skill.InitWithJson(KConfig.pSkillData[id.ToString()]);
@@ -123,16 +123,16 @@ public class KPassiveSkill : KSkill
 		switch (key)
 		{
 		case "var":
-			text = System.Math.Abs(modifier.addValue.Value).ToString();
+			text = System.Math.Abs(modifier.flat.Value).ToString();
 			break;
 		case "varmul":
-			text = UnityEngine.Mathf.Abs(modifier.mulValue).ToString();
+			text = UnityEngine.Mathf.Abs(modifier.Rate).ToString();
 			break;
 		}
 		return text;
 	}
 
-	protected override string FillDescription(string description)
+	protected override string FormatDescription(string description)
 	{
 		// Matches placeholders like $p{p0:var}$, case-insensitive; group 1 is the key.
 		string pattern = "\\$p\\{p0:(\\w+)\\}\\$";

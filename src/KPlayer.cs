@@ -4,6 +4,12 @@
 /// </summary>
 public class KPlayer
 {
+	// 商店类型 (KShopTools.OpenShopWithType): 0 商店, 1 PVP, 2 公会
+	public static class ShopType
+	{
+		public const int Court = 0;
+	}
+
 	public const int STAMINA_UP_TIME = 360;
 
 	//爵位
@@ -137,6 +143,10 @@ public class KPlayer
 
 	public static int reserveCount = 5;
 
+	public static int worldId;
+
+	public static int savedWorldId;
+
 	public static KPlayer Instance()
 	{
 		return (KPlayer)KPlayer.GetInstance();
@@ -193,7 +203,7 @@ public class KPlayer
             for (int i = 0; i < jsonData["heroList"].Count; i++)
             {
                 KCharacter character = new KCharacter();
-                character.InitWithParams(jsonData["heroList"][i]);
+                character.InitWithJson(jsonData["heroList"][i]);
                 character.GetBuffs();
                 heroes.Add(character.id, character);
             }
@@ -210,11 +220,11 @@ public class KPlayer
                 // column.
                 for (int j = 1; j <= 9; j++)
                 {
-                    item.id = KPersist.AsInt(jsonData["formationList"][i]["id"]);
+                    item.formationId = KPersist.AsInt(jsonData["formationList"][i]["id"]);
                     item.type = KPersist.AsInt(jsonData["formationList"][i]["type"]);
 
-                    int[] fArr = KFormation.convertIndex(j);
-                    item.positions[fArr[0], fArr[1]] = KPersist.AsInt(jsonData["formationList"][i]["pos" + j.ToString()]);
+                    int[] fArr = KFormation.PosIndexToRowCol(j);
+                    item.Grids[fArr[0], fArr[1]] = KPersist.AsInt(jsonData["formationList"][i]["pos" + j.ToString()]);
                 }
                 // Formations are keyed by type, so a later entry with the same type replaces an
                 // earlier one.
@@ -233,11 +243,11 @@ public class KPlayer
 		if ( dictionary.Contains("itemList") && jsonData["itemList"] != null ) {
 			jsonData["itemList"].SetJsonType(LitJson.JsonType.Array);
 			for ( int i = 0; i < jsonData["itemList"].Count; i++ ) {
-				KItem item = KItem.initWithTemplateId( KPersist.AsInt(jsonData["itemList"][i]["itemId"]), 
+				KItem item = KItem.BuildItem( KPersist.AsInt(jsonData["itemList"][i]["itemId"]), 
 				                                      jsonData["itemList"][i]["recordTime"].ToString(),
 				                                      KPersist.AsInt(jsonData["itemList"][i]["itemCount"]) );
 				if ( item != null ) {
-					items.Add(item.uid, item);
+					items.Add(item.itemId, item);
 				}
 			}
 		}
@@ -423,22 +433,22 @@ public class KPlayer
 		if ( item == null )
 			return;
 		
-		if ( items.ContainsKey(item.uid) && items[item.uid]!=null ) {
-			KItem haveItem = items[item.uid];
-			haveItem.Increase(item.currNum);
+		if ( items.ContainsKey(item.itemId) && items[item.itemId]!=null ) {
+			KItem haveItem = items[item.itemId];
+			haveItem.AddCount(item.itemCount);
 		}
 		else {
-			items.Add(item.uid, item);
+			items.Add(item.itemId, item);
 		}
 	}
 	
 	public void ConsumeItem(KItem item, int num = -1)
 	{
 		if ( num > 0 ) {
-			item.ModifyNum(num);
+			item.ReduceCount(num);
 		}
 		else {
-			item.ModifyNum(item.currNum);
+			item.ReduceCount(item.itemCount);
 		}
 	}
 	
@@ -457,18 +467,18 @@ public class KPlayer
 			return false;
 		}
 		
-		if ( items.ContainsKey(item.uid) ) {
-			bool increased = item.currNum > items[item.uid].currNum;
-			item.usedCountFromBag = items[item.uid].usedCountFromBag;
-			items[item.uid] = item;
+		if ( items.ContainsKey(item.itemId) ) {
+			bool increased = item.itemCount > items[item.itemId].itemCount;
+			item.usedCountFromBag = items[item.itemId].usedCountFromBag;
+			items[item.itemId] = item;
 			return  increased;
 		}
 
 		else {
-			items.Add(item.uid, item);
+			items.Add(item.itemId, item);
 		}
 		
-		return (item.currNum > 0);
+		return (item.itemCount > 0);
 	}
 	
 	public void AddBlessBuff( LitJson.JsonData jsonData)
@@ -482,7 +492,7 @@ public class KPlayer
 			}
 			for ( int i = 0; i < jsonData.Count; i++ )  {
 				KBuff buff = new KBuff(KBuff.Category.Guild);
-				buff.type = KPersist.AsInt(jsonData[i]["buffType"]);
+				buff.attribute = KPersist.AsInt(jsonData[i]["buffType"]);
 				buff.modifier = new KAttributeModifier( KPersist.AsInt(jsonData[i]["addValue"]),
 				                                       KPersist.AsFloat(jsonData[i]["addPercent"]));
 				buff.expire = KPersist.ContainsKey( jsonData[i],"expireTime" ) 
@@ -498,24 +508,24 @@ public class KPlayer
 		// queued instead of changing pages, so the battle is not disrupted.
 		if ( resp.code == 998 || resp.code == 22010 ) {
 			//被踢出公会
-			if ( KBattleController.BattleIsGoing() ) {
+			if ( KBattleController.isInBattleScene() ) {
 				//战斗中
 				string desc = null;
 				if ( resp.code == 22010) {
-					desc = KConfig.GetGameDataText("ui_guild_21");				
+					desc = KConfig.Txt("ui_guild_21");				
 				}
 				else {
-					desc = KConfig.GetGameDataText("ui_guild_123");
+					desc = KConfig.Txt("ui_guild_123");
 				}
 				KPopupMessage.Create(string.Empty, desc, false,KMainUI.Instance(),"HasKickFromGuildInBattle");
 			}
 			else {
 				//非战斗
 				if ( resp.code == 22010)  {
-					KMainUI.CreateFloatMsg(KConfig.GetGameDataText("ui_guild_21"));
+					KMainUI.CreateFloatMsg(KConfig.Txt("ui_guild_21"));
 				}
 				else {
-					KMainUI.CreateFloatMsg(KConfig.GetGameDataText("ui_guild_123"));
+					KMainUI.CreateFloatMsg(KConfig.Txt("ui_guild_123"));
 				}
 				KMainUI.ClearPopups();
 				
@@ -684,7 +694,7 @@ public class KPlayer
             int num2;
             if (int.TryParse(o.Key.ToString(), out key) && int.TryParse(o.Value.ToString(), out num2))
             {
-                item = KItem.initWithTemplateId(key, KUtil.NowServerDateTime().ToString(), num2);
+                item = KItem.BuildItem(key, KUtil.NowServerDateTime().ToString(), num2);
                 if (itemList != null)
                 {
                     itemList.Add(item);
@@ -700,7 +710,7 @@ public class KPlayer
                 int num2;
                 if (int.TryParse(o.Key.ToString(), out key) && int.TryParse(o.Value.ToString(), out num2))
                 {
-                    item = KItem.initWithTemplateId(key, KUtil.NowServerDateTime().ToString(), num2);
+                    item = KItem.BuildItem(key, KUtil.NowServerDateTime().ToString(), num2);
                     if (itemList != null)
                     {
                         itemList.Add(item);
@@ -873,7 +883,7 @@ public class KPlayer
 			}
 			for ( int i = 0; i < buffs.Count; i++ ) {
 				KBuff buff = new KBuff(KBuff.Category.Guild);
-				buff.type = KPersist.AsInt(buffs[i]["buffType"]);
+				buff.attribute = KPersist.AsInt(buffs[i]["buffType"]);
 				buff.modifier = new KAttributeModifier( KPersist.AsInt(buffs[i]["addValue"]),
 				                                       KPersist.AsFloat(buffs[i]["addPercent"]));
 				guildLvBuffs.Add(buff);
@@ -1001,7 +1011,7 @@ public class KPlayer
                         int key = KPersist.AsInt(guildTaskCondition["id"]);
                         if (KPlayer.Instance().items.ContainsKey(key))
                         {
-                            num3 = KPlayer.Instance().items[key].currNum;
+                            num3 = KPlayer.Instance().items[key].itemCount;
                         }
                         else
                         {
@@ -1059,6 +1069,11 @@ public class KPlayer
 		return guildId > 0 && guildTaskType > 0 && guildTaskStatus != 1;
 	}
 
+	public bool HasEvent()
+	{
+		return eventStatus > 0;
+	}
+
 	public int FindHeroInOtherFormation(int heroId, int formationType)
 	{
 		int result = 0;
@@ -1066,7 +1081,7 @@ public class KPlayer
 		// The result is 0 when the hero is in no other formation of that category.
 		if ( KFormation.IsDiscoveryCategory(formationType) ) {
 			foreach ( System.Collections.Generic.KeyValuePair<int,KFormation> kv in formations ) {
-				if ( KFormation.IsDiscoveryCategory(kv.Value.type) && kv.Value.type != formationType && kv.Value.HasCharactorId(heroId) ) {
+				if ( KFormation.IsDiscoveryCategory(kv.Value.type) && kv.Value.type != formationType && kv.Value.ContainsId(heroId) ) {
 					result = kv.Value.type;
 					break;
 				}
@@ -1074,7 +1089,7 @@ public class KPlayer
 		}
 		else if ( KFormation.IsGuildDiscoveryCategory(formationType) ) {
 			foreach ( System.Collections.Generic.KeyValuePair<int,KFormation> kv in formations ) {
-				if ( KFormation.IsGuildDiscoveryCategory(kv.Value.type) && kv.Value.type != formationType && kv.Value.HasCharactorId(heroId) ) {
+				if ( KFormation.IsGuildDiscoveryCategory(kv.Value.type) && kv.Value.type != formationType && kv.Value.ContainsId(heroId) ) {
 					result = kv.Value.type;
 					break;
 				}
@@ -1112,5 +1127,54 @@ public class KPlayer
 	public byte review;
 
 	public KGuild guild;
+
+	public int guildPosition;
+
+	public int guildTaskGrade;
+
+	public int guildQuestCurrCount;
+
+	public int guildLastBlessTime;
+
+	public int lastGetOutTime;
+
+	public int staminaNeedSoul;
+
+	public int staminaRestoreAmount;
+
+	public LitJson.JsonData goldBuyParams;
+
+	public LitJson.JsonData tmpGoldAwardProb;
+
+	public bool isMaxLevel;
+
+	public int maxQuestId;
+
+	public int maxSecretQuestId;
+
+	public int tutorialBattleQuestId;
+
+	// A negative result -(index + 1) tells that no formation is stored under index yet.
+	public int GetExsitedFormationIndexWithIndex(int index)
+	{
+		if ( formations.ContainsKey(index) ) {
+			return index;
+		}
+		return -1 * (index + 1);
+	}
+
+	public int heroHighestLevel
+	{
+		get
+		{
+			int highest = 0;
+			foreach ( System.Collections.Generic.KeyValuePair<int,KCharacter> kv in heroes ) {
+				if ( kv.Value._heroLvl > highest ) {
+					highest = kv.Value._heroLvl;
+				}
+			}
+			return highest;
+		}
+	}
 
 }

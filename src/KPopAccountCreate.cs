@@ -51,10 +51,10 @@ public class KPopAccountCreate : KUIPopup
 	public override void Init ()
 	{
 		base.Init ();
-		nameInput.defaultText = KConfig.GetText ("ui_login_15");
-		pwdInput.defaultText = KConfig.GetText ("ui_login_16");
-		confirmPwdInput.defaultText = KConfig.GetText ("ui_login_18");
-		mailInput.defaultText = KConfig.GetText ("ui_login_19");
+		nameInput.defaultText = KConfig.Txt ("ui_login_15");
+		pwdInput.defaultText = KConfig.Txt ("ui_login_16");
+		confirmPwdInput.defaultText = KConfig.Txt ("ui_login_18");
+		mailInput.defaultText = KConfig.Txt ("ui_login_19");
 		nameInput.onChange.Add (new EventDelegate (this, "OnNameInputChange"));
 		mailInput.onChange.Add (new EventDelegate (this, "OnMailInputChange"));
 
@@ -73,24 +73,24 @@ public class KPopAccountCreate : KUIPopup
 	public void ConfirmClicked ()
 	{
 		if (nameInput.value.Length == 0 || pwdInput.value.Length == 0) {
-			KPopupMessage.Create (string.Empty, KConfig.GetText ("ui_login_17"), false, null, null, null);
+			KPopupMessage.Create (string.Empty, KConfig.Txt ("ui_login_17"), false, null, null, null);
 			return;
 		}
 		// Names must be 4 to 12 ASCII letters or digits; passwords must be 6 to 10.
 		Regex regName = new Regex("^[a-zA-Z0-9]{4,12}$");
 		if(!regName.IsMatch(nameInput.value))
 		{
-			KPopupMessage.Create (string.Empty, KConfig.GetText ("ui_login_20"), false, null, null, null);
+			KPopupMessage.Create (string.Empty, KConfig.Txt ("ui_login_20"), false, null, null, null);
 			return;
 		}
 		Regex regPw = new Regex("^[a-zA-Z0-9]{6,10}$");
 		if(!regPw.IsMatch(pwdInput.value))
 		{
-			KPopupMessage.Create (string.Empty, KConfig.GetText ("ui_login_21"), false, null, null, null);
+			KPopupMessage.Create (string.Empty, KConfig.Txt ("ui_login_21"), false, null, null, null);
 			return;
 		}
 		if (pwdInput.value != confirmPwdInput.value) {
-			KPopupMessage.Create (string.Empty, KConfig.GetText ("ui_login_22"), false, null, null, null);
+			KPopupMessage.Create (string.Empty, KConfig.Txt ("ui_login_22"), false, null, null, null);
 			return;
 		}
 
@@ -114,7 +114,7 @@ public class KPopAccountCreate : KUIPopup
 			{
 				if(mailInput.value.Length > 0 && !hasMail)
 				{
-					KPopupMessage.Create (string.Empty, KConfig.GetText ("ui_login_23"), false, null, null, null);
+					KPopupMessage.Create (string.Empty, KConfig.Txt ("ui_login_23"), false, null, null, null);
 					return;
 				}
 				StartCoroutine (Bind (ht));	
@@ -125,7 +125,7 @@ public class KPopAccountCreate : KUIPopup
 				// required.
 				if(!hasMail)
 				{
-					KPopupMessage.Create (string.Empty, KConfig.GetText ("ui_login_23"), false, null, null, null);
+					KPopupMessage.Create (string.Empty, KConfig.Txt ("ui_login_23"), false, null, null, null);
 					return;
 				}
 				StartCoroutine (UpdateInfo());
@@ -134,7 +134,7 @@ public class KPopAccountCreate : KUIPopup
 		else
 		{
 			if (mailInput.value.Length > 0 && !hasMail) {
-				KPopupMessage.Create (string.Empty, KConfig.GetText ("ui_login_23"), false, null, null, null);
+				KPopupMessage.Create (string.Empty, KConfig.Txt ("ui_login_23"), false, null, null, null);
 				return;
 			}
 			pageTitle.StartCoroutine (pageTitle.CreateAccount (ht));
@@ -155,18 +155,18 @@ public class KPopAccountCreate : KUIPopup
 		// 2014 and 2015 get specific messages. Any other non-200 code ends quietly and leaves the
 		// popup open.
 		if (res.code == 2014) {
-			KPopupMessage.Create (KConfig.GetText ("ui_hero_18"), KConfig.GetText ("ui_login_12"), false, null, null, null);
+			KPopupMessage.Create (KConfig.Txt ("ui_hero_18"), KConfig.Txt ("ui_login_12"), false, null, null, null);
 			yield break;
 		}
 		if (res.code == 2015){
-			KPopupMessage.Create (KConfig.GetText ("ui_hero_18"), KConfig.GetText ("ui_player_18"), false, null, null, null);
+			KPopupMessage.Create (KConfig.Txt ("ui_hero_18"), KConfig.Txt ("ui_player_18"), false, null, null, null);
 			yield break;
 		}
 		if (res.code != 200) {
 			yield break;
 		}
 
-		KMainUI.CreateFloatMsg (KConfig.GetText ("ui_player_16"),0,0,0);
+		KMainUI.CreateFloatMsg (KConfig.Txt ("ui_player_16"),0,0,0);
 		KAccount.Instance ().name = nameInput.value;
 		if (mailInput.value.Length > 0) {
 			// Read from the request table. It is present only when the email passed validation,

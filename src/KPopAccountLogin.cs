@@ -20,10 +20,10 @@ public class KPopAccountLogin : KUIPopup
 	public override void Init ()
 	{
 		base.Init ();
-		nameInput.defaultText = KConfig.GetText ("ui_login_15");
-		pwdInput.defaultText = KConfig.GetText ("ui_login_16");
-		loginBtn.transform.GetChild (0).GetComponent<UILabel> ().text = KConfig.GetText ("ui_login_11");
-		newAccountBtn.transform.GetChild (0).GetComponent<UILabel> ().text = KConfig.GetText ("ui_login_28");
+		nameInput.defaultText = KConfig.Txt ("ui_login_15");
+		pwdInput.defaultText = KConfig.Txt ("ui_login_16");
+		loginBtn.transform.GetChild (0).GetComponent<UILabel> ().text = KConfig.Txt ("ui_login_11");
+		newAccountBtn.transform.GetChild (0).GetComponent<UILabel> ().text = KConfig.Txt ("ui_login_28");
 		nameInput.onChange.Add (new EventDelegate (this, "OnNameInputChange"));
 	}
 
@@ -40,7 +40,7 @@ public class KPopAccountLogin : KUIPopup
 			ht ["pass"] = pwdInput.value;
 			pageTitle.StartCoroutine(pageTitle.LoginAccount(ht));
 		} else {
-			KPopupMessage.Create (string.Empty, KConfig.GetText ("ui_login_17"), false, null, null, null);
+			KPopupMessage.Create (string.Empty, KConfig.Txt ("ui_login_17"), false, null, null, null);
 		}
 	}
 

@@ -33,7 +33,7 @@ public class KPopAddtionalEquip : KUIPopup
 		// When the player already owns enough paper and stone, every equipment of a matching kind
 		// is offered.
 		bool isNormal = paperCount >= paperNeed && stoneCount >= stoneNeed;
-		foreach (var kvp in KPlayer.Instance().equipments)
+		foreach (var kvp in KPlayer.Instance().equips)
 		{
 			//equip buidler equip not include
 			if (kvp.Value.template.builderId != 0) continue;
@@ -74,8 +74,8 @@ public class KPopAddtionalEquip : KUIPopup
 		tempEquip = rect.equip;
 		// Equipment worn by a hero needs confirmation, naming the hero, before it is used up.
 		if (rect.equip.heroId > 0) {
-			KPopupMessage.Create (KConfig.GetText ("ui_hero_18"),
-				string.Format (KConfig.GetText ("ui_build_66"), KPlayer.Instance().heroes [rect.equip.heroId].GetName ()),
+			KPopupMessage.Create (KConfig.Txt ("ui_hero_18"),
+				string.Format (KConfig.Txt ("ui_build_66"), KPlayer.Instance().heroes [rect.equip.heroId].Name ()),
 				true, this, "SelectConfirmDone", null);
 		} else {
 			SelectConfirmDone ();

@@ -13,6 +13,6 @@ public class KPopBattleFail : KUIPopup
 
 	public void LoadMainUI()
 	{
-		KBattleController.instance.BackToMainUI();
+		KBattleController.instance.Quit();
 	}
 }

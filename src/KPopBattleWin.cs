@@ -66,12 +66,12 @@ public class KPopBattleWin : KUIPopup
         int id = 0;
         foreach (KeyValuePair<int, KCharacterController> kvp in characters) 
         {
-            if (KPlayer.GetInstance().heroes.ContainsKey(kvp.Value.data.guid)) 
+            if (KPlayer.GetInstance().heroes.ContainsKey(kvp.Value.character.id)) 
             {
                 // The check sits inside the ownership test, so only owned heroes count toward the
                 // cap of five.
                 if(id >= 5) break;
-                heroIds[id] = kvp.Value.data.guid;
+                heroIds[id] = kvp.Value.character.id;
                 heroFaceLvUps[id] = NGUITools.AddChild(heroRoot,pfHeroFaceLvUp).GetComponent<KUIHeroFaceLvUp>();
                 heroFaces[id] = NGUITools.AddChild(heroFaceLvUps[id].gameObject,KPrefabSet.Instance().pfHeroFace).GetComponent<KUIHeroFace>();
                 heroFaces[id].transform.localScale = new Vector3(0.75f,0.75f);
@@ -159,9 +159,9 @@ public class KPopBattleWin : KUIPopup
     /// </summary>
     public void LoadMainUI()
     {
-        if (KBattleController.Exists())
+        if (KBattleController.isInBattleScene())
         {
-            KBattleController.instance.ReturnToMap();
+            KBattleController.instance.Quit();
             return;
         }    
         Close();
@@ -240,18 +240,18 @@ public class KPopBattleWin : KUIPopup
     /// </summary>
     public void RaidAgain()
     {
-        KBattleController ctrl = KBattleController.Instance();
+        KBattleController ctrl = KBattleController.getInstance();
         
-        if(KPlayer.GetInstance().GetChargeStaminaGems() < 5){
+        if(KPlayer.GetInstance().curStamina() < 5){
             KPopupBuyStamina.LackStaminaMessage();
             return;
         }
 		
-        if(ctrl.hasLvUp){
-            KPopupPLvUp pop = NGUITools.AddChild(ctrl.ownerUI,KPrefabSet.Instance().pfPlayerLvUp).GetComponent<KPopupPLvUp>();
-            pop.UpdateData(ctrl.beforeLv, ctrl.maxStaminaBefore);
+        if(ctrl.isPlayerLevelUp){
+            KPopupPLvUp pop = NGUITools.AddChild(ctrl.popupRoot,KPrefabSet.Instance().pfPlayerLvUp).GetComponent<KPopupPLvUp>();
+            pop.UpdateData(ctrl.prevPlayerLv, ctrl.prevPlayerExp);
             pop.Open();
-            ctrl.hasLvUp = false;
+            ctrl.isPlayerLevelUp = false;
             // Re-entering here runs the stamina check again after the level-up popup closes.
             pop.btn.onClick.Add(new EventDelegate(this,"RaidAgain"));
             return;
@@ -288,7 +288,7 @@ public class KPopBattleWin : KUIPopup
             yield break;
         }
 
-        KPlayer.GetInstance().UpdateStamina(KPersist.AsInt(rs.data["stamina"]), KPersist.AsInt(rs.data["staminaUpTime"]));
+        KPlayer.GetInstance().SetStamina(KPersist.AsInt(rs.data["stamina"]), KPersist.AsInt(rs.data["staminaUpTime"]));
         
         KStage.battleId = KPersist.AsInt(rs.data["battleId"]);
         // If there is no waveDrop, an empty JSON array is used so later readers always get an
@@ -345,11 +345,11 @@ public class KPopBattleWin : KUIPopup
     /// </summary>
     private void MopDone(LitJson.JsonData d, bool hasLvUp, int lvBefore, int maxStBefore){
         Close();
-        if(hasLvUp && !KBattleController.Instance().hasLvUp)
+        if(hasLvUp && !KBattleController.getInstance().isPlayerLevelUp)
         {
-            KBattleController.Instance().hasLvUp = hasLvUp;
-            KBattleController.Instance().beforeLv = lvBefore;
-            KBattleController.Instance().maxStaminaBefore = maxStBefore;
+            KBattleController.getInstance().isPlayerLevelUp = hasLvUp;
+            KBattleController.getInstance().prevPlayerLv = lvBefore;
+            KBattleController.getInstance().prevPlayerExp = maxStBefore;
         }
     }
 	
@@ -366,17 +366,17 @@ public class KPopBattleWin : KUIPopup
         }
         else
         {
-            if(KPlayer.GetInstance().GetChargeStaminaGems() < 5){
+            if(KPlayer.GetInstance().curStamina() < 5){
                 KPopupBuyStamina.LackStaminaMessage();
                 return;
             }
             int mopPayCnt = 0;
-            // A missing VIP level, or a raidCount below 1, means the sweep costs mopPayCnt ×
+            // A missing mop-up item, or a raidCount below 1, means the sweep costs mopPayCnt ×
             // raidMopUpPrice gems. For example, a price of 20 costs 20.
-            if(KPlayer.GetInstance().GetVipLevel() == null || KPlayer.GetInstance().GetVipLevel().raidCount < 1)
+            if(KPlayer.GetInstance().MopUpItem() == null || KPlayer.GetInstance().MopUpItem().itemCount < 1)
                 mopPayCnt = 1;
             if(mopPayCnt > 0) {
-                KPopupMessage popupMessage = KPopupMessage.Create(string.Empty,KConfig.Get("ui_quest_19").Replace("{0}",(mopPayCnt*KConfig.raidMopUpPrice).ToString()));
+                KPopupMessage popupMessage = KPopupMessage.Create(string.Empty,KConfig.Txt("ui_quest_19").Replace("{0}",(mopPayCnt*KConfig.raidMopUpPrice).ToString()));
                 EventDelegate confirmcb = new EventDelegate(this, "MopUpWithBuy");
                 popupMessage.AddCancelButton(null, null);
                 popupMessage.AddConfirmButton(confirmcb,null,true);
@@ -384,8 +384,8 @@ public class KPopBattleWin : KUIPopup
                 popupMessage.Open();
                 return;
             }
-            KBattleController ctrl = KBattleController.Instance();
-            ctrl.StartCoroutine(KPageRaidDetail.MopUp(0,KPlayer.GetInstance().raids[KPageFormation.sagaId], MopDone,ctrl, transform.parent.gameObject, ctrl.levelUpEffect, ctrl.tp.itemIconEffect));
+            KBattleController ctrl = KBattleController.getInstance();
+            ctrl.StartCoroutine(KPageRaidDetail.MopUp(0,KPlayer.GetInstance().raids[KPageFormation.sagaId], MopDone,ctrl, transform.parent.gameObject, ctrl.levelUpEffect, ctrl.battleView.itemIconEffect));
         }
     }
 	
@@ -395,14 +395,14 @@ public class KPopBattleWin : KUIPopup
     /// </summary>
     private void MopUpWithBuy()
     {        
-        if(KPlayer.GetInstance().gem >= KConfig.raidMopUpPrice)
+        if(KPlayer.GetInstance().soul >= KConfig.raidMopUpPrice)
         {
-            KBattleController ctrl = KBattleController.Instance();
-            ctrl.StartCoroutine(KPageRaidDetail.MopUp(1,KPlayer.GetInstance().raids[KPageFormation.sagaId], MopDone, ctrl, transform.parent.gameObject, ctrl.levelUpEffect, ctrl.tp.itemIconEffect));
+            KBattleController ctrl = KBattleController.getInstance();
+            ctrl.StartCoroutine(KPageRaidDetail.MopUp(1,KPlayer.GetInstance().raids[KPageFormation.sagaId], MopDone, ctrl, transform.parent.gameObject, ctrl.levelUpEffect, ctrl.battleView.itemIconEffect));
         }
         else
         {
-            KPopupMessage.Create(KConfig.Get("ui_hero_18"), KConfig.Get("ui_player_27"), false, null, null, null);
+            KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_player_27"), false, null, null, null);
         }
     }
     
@@ -410,8 +410,8 @@ public class KPopBattleWin : KUIPopup
     {
         KPopupMessage pop = NGUITools.AddChild(KMainUI.UIRoot().gameObject, KPrefabSet.Instance().pfPopupMessage).GetComponent<KPopupMessage>();
         
-        pop.labelTitle.text = KConfig.Get("ui_hero_18");
-        pop.labelContent.text = KConfig.Get("ui_raid_64");
+        pop.labelTitle.text = KConfig.Txt("ui_hero_18");
+        pop.labelContent.text = KConfig.Txt("ui_raid_64");
         //add button to confirmBox
         pop.AddConfirmButton(null, null,true);
         pop.Open();

@@ -16,7 +16,7 @@ public class KPopBlessResult : KUIPopup
     {
         base.Init();
 
-        System.Collections.Generic.List<KBuff> effectList = KPlayer.GetInstance().discoveryBlessBuffs;
+        System.Collections.Generic.List<KBuff> effectList = KPlayer.GetInstance().guildBuffs;
         int labelLeft = -20;
         int labelRight = 20;
         int labelPosY = 125;
@@ -24,26 +24,26 @@ public class KPopBlessResult : KUIPopup
         
         if(effectList.Count > 0)
         {
-            string attr1 = "[4e95ff]" + KUtil.GetAttributeKeyText(effectList[0].attrKey) + "[-]";
-            int num = effectList[0].blessInfo.baseBonus.value;
+            string attr1 = "[4e95ff]" + KUtil.GetAttributeKeyText(effectList[0].attribute) + "[-]";
+            int num = effectList[0].modifier.flat.Value;
             string rate1;
-            if(effectList[0].blessInfo.perBonus.value == 0)
+            if(effectList[0].modifier.rate.Value == 0)
                 rate1 = string.Empty;
             else
-                rate1 = " +" + (effectList[0].blessInfo.perBonus.value/1000f*100f).ToString() + "%";
+                rate1 = " +" + (effectList[0].modifier.rate.Value/1000f*100f).ToString() + "%";
             CreateTwoLabels(attr1, num + rate1, new Vector3(labelLeft, labelPosY, 0), new Vector3(labelRight, labelPosY, 0));
             labelPosY -= space;
         }
         
         if(effectList.Count > 1)
         {
-            string attr2 = "[4e95ff]" + KUtil.GetAttributeKeyText(effectList[1].attrKey) + "[-]";
-            int num = effectList[1].blessInfo.baseBonus.value;
+            string attr2 = "[4e95ff]" + KUtil.GetAttributeKeyText(effectList[1].attribute) + "[-]";
+            int num = effectList[1].modifier.flat.Value;
             string rate2;
-            if(effectList[1].blessInfo.perBonus.value == 0)
+            if(effectList[1].modifier.rate.Value == 0)
                 rate2 = string.Empty;
             else
-                rate2 = " +" + (effectList[1].blessInfo.perBonus.value/1000f*100f).ToString() + "%";
+                rate2 = " +" + (effectList[1].modifier.rate.Value/1000f*100f).ToString() + "%";
             CreateTwoLabels(attr2, num + rate2, new Vector3(labelLeft, labelPosY, 0), new Vector3(labelRight, labelPosY, 0));
             
             labelPosY -= space;
@@ -51,13 +51,13 @@ public class KPopBlessResult : KUIPopup
         
         if(effectList.Count > 2)
         {
-            string attr3 = "[4e95ff]" + KUtil.GetAttributeKeyText(effectList[2].attrKey) + "[-]";
-            int num = effectList[2].blessInfo.baseBonus.value;
+            string attr3 = "[4e95ff]" + KUtil.GetAttributeKeyText(effectList[2].attribute) + "[-]";
+            int num = effectList[2].modifier.flat.Value;
             string rate3;
-            if(effectList[2].blessInfo.perBonus.value == 0)
+            if(effectList[2].modifier.rate.Value == 0)
                 rate3 = string.Empty;
             else
-                rate3 = " +" + (effectList[2].blessInfo.perBonus.value/1000f*100f).ToString() + "%";
+                rate3 = " +" + (effectList[2].modifier.rate.Value/1000f*100f).ToString() + "%";
             CreateTwoLabels(attr3, num + rate3, new Vector3(labelLeft, labelPosY, 0), new Vector3(labelRight, labelPosY, 0));
         }
         
@@ -73,10 +73,10 @@ public class KPopBlessResult : KUIPopup
     {
         if(countDown && leftTimeLabel != null){
             // Clamped at 0. For example, 3725 seconds shows as 01:02:05.
-            int leftTime = System.Math.Max((int)KPlayer.GetInstance().discoveryBlessBuffs[0].endTime - KUtil.NowServerTimestamp(),0);
-            leftTimeLabel.text = KConfig.Get("ui_discovery_16") + string.Format ("{0:D2}:{1:D2}:{2:D2}", leftTime / 3600, (leftTime % 3600) / 60, leftTime % 60);
+            int leftTime = System.Math.Max((int)KPlayer.GetInstance().guildBuffs[0].endTime - KUtil.NowServerTimestamp(),0);
+            leftTimeLabel.text = KConfig.Txt("ui_discovery_16") + string.Format ("{0:D2}:{1:D2}:{2:D2}", leftTime / 3600, (leftTime % 3600) / 60, leftTime % 60);
             if(leftTime == 0){
-                KPlayer.GetInstance().discoveryBlessBuffs.Clear();
+                KPlayer.GetInstance().guildBuffs.Clear();
                 countDown = false;
                 KUIPopup.CloseTop();
                 if(popupStack.Peek() as KPopGuildDonate != null)

@@ -36,10 +36,10 @@ public class KPopChangeAvatar : KUIPopup {
         foreach (KeyValuePair<int, KCharacter> kvp in KPlayer.GetInstance().heroes)
         {
             KUIPlayerIcon playerIcon = NGUITools.AddChild(grid.gameObject, KPrefabSet.Instance().pfPlayerIcon).GetComponent<KUIPlayerIcon>();
-            playerIcon.SetIcon(kvp.Value.guid);
-            if (KPlayer.GetInstance().avatar == kvp.Value.guid)
+            playerIcon.SetIcon(kvp.Value.id);
+            if (KPlayer.GetInstance().avatar == kvp.Value.id)
             {
-                selected = kvp.Value.guid;
+                selected = kvp.Value.id;
                 playerIcon.name = "0";
 
                 if (mark){
@@ -49,7 +49,7 @@ public class KPopChangeAvatar : KUIPopup {
             }
             else
             {
-                playerIcon.name = kvp.Value.guid.ToString();
+                playerIcon.name = kvp.Value.id.ToString();
             }
             NGUITools.AddMissingComponent<BoxCollider>(playerIcon.gameObject);
             UISprite s = playerIcon.gameObject.GetComponent<UISprite>();
@@ -59,10 +59,10 @@ public class KPopChangeAvatar : KUIPopup {
             UIButton btn = NGUITools.AddMissingComponent<UIButton>(playerIcon.gameObject);
             EventDelegate ed = new EventDelegate(this, "Select");
             // Each button passes its own guid to Select.
-            ed.parameters[0] = new EventDelegate.Parameter(kvp.Value.guid);
+            ed.parameters[0] = new EventDelegate.Parameter(kvp.Value.id);
             btn.onClick.Add(ed);
             
-            avatars.Add(kvp.Value.guid,playerIcon.transform);
+            avatars.Add(kvp.Value.id,playerIcon.transform);
         }
         grid.Reposition();
     }

@@ -101,7 +101,7 @@ public class KPopConfirmBuild : KUIPopup
             currentPaper.text = curPaperCount.ToString();
             needPaper.text = "/" + needPaperCount;
 
-            mergePaperCount = KItemPaper.MergeCountForId(designItem.id);
+            mergePaperCount = KItemPaper.MergeCountForId(designItem.itemId);
             // enableBuild ends up true only when even merging cannot cover the shortfall; it is
             // passed on as needAddEq, meaning an additional equipment is required.
             if (!(curPaperCount >= needPaperCount
@@ -159,7 +159,7 @@ public class KPopConfirmBuild : KUIPopup
         // The button stays disabled while an additional equipment is still required, even if
         // canBuild is true.
         buildButton.isEnabled = canBuild && !needAddEq;
-        if (cost > KPlayer.Current().Gold)
+        if (cost > KPlayer.Instance().gold)
             priceLabel.color = red;
         else
             priceLabel.color = Color.white;
@@ -235,7 +235,7 @@ public class KPopConfirmBuild : KUIPopup
         if (!KMainUI.CheckGoldIsEnough(cost))
             return;
 
-        if (KPlayer.Current().isMergeEnabled())
+        if (KPlayer.Instance().CheckCanAddEquip())
         {
             Dictionary<int, int> paperMerge = null;
             Dictionary<int, int> stoneMerge = null;
@@ -246,7 +246,7 @@ public class KPopConfirmBuild : KUIPopup
                 int paperNeedPaperCount = int.Parse(needPaper.text.Substring(1));
                 if (curPaperCount < paperNeedPaperCount)
                 {
-                    int paperId = designPaperRect.item.id;
+                    int paperId = designPaperRect.item.itemId;
                     paperMerge = KItemPaper.MergeMaterialForId(paperId, paperNeedPaperCount - curPaperCount);
                 }
             }
@@ -254,7 +254,7 @@ public class KPopConfirmBuild : KUIPopup
             int needStoneCount = int.Parse(needStone.text.Substring(1));
             if (curStoneCount < needStoneCount)
             {
-                int stoneId = stoneRect.item.id;
+                int stoneId = stoneRect.item.itemId;
                 stoneMerge = KItemStone.MergeMaterialForId(stoneId, needStoneCount - curStoneCount);
             }
 
@@ -272,7 +272,7 @@ public class KPopConfirmBuild : KUIPopup
             }
         
         }else{
-            KPopupMessage.Create(KConfig.ari("ui_hero_18"), KConfig.ari("ui_build_50"));
+            KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_build_50"));
         }
     }
 
@@ -290,7 +290,7 @@ public class KPopConfirmBuild : KUIPopup
             if (KPageHeroList.instance != null && KPageHeroList.instance.updateMyHeros != null)
                 KPageHeroList.instance.updateMyHeros.Add(addtionEquip.heroId);
 
-            StartCoroutine(KPlayer.Current().myHeros[addtionEquip.heroId].EquipOff(new List<KEquipment> { addtionEquip }, this.gameObject, "EquipOffMaterialDone"));
+            StartCoroutine(KPlayer.Instance().heroes[addtionEquip.heroId].EquipOff(new List<KEquipment> { addtionEquip }, this.gameObject, "EquipOffMaterialDone"));
             yield break;
         }
         KConnectorApi api = new KConnectorApi();
@@ -307,7 +307,7 @@ public class KPopConfirmBuild : KUIPopup
 
         KEquipment equip = new KEquipment(res.data["newEquip"]);
         equip.isNew = true;
-        equip.initWithPlayer(KPlayer.Current());
+        equip.initWithPlayer(KPlayer.Instance());
 
         if (addtionEquip != null)
         {
@@ -321,10 +321,10 @@ public class KPopConfirmBuild : KUIPopup
 
             // The consumed equipment is dropped from the local inventory only after the server
             // confirms, keeping the client in step with the server.
-            KPlayer.Current().playerEquipments.Remove(addtionEquip.equipId);
+            KPlayer.Instance().equips.Remove(addtionEquip.equipId);
         }
 
-        KPlayer.Current().Gold = KPersist.AsLong(res.data["gold"]);
+        KPlayer.Instance().gold = KPersist.AsLong(res.data["gold"]);
 
         // update item dict
         int id = 0;
@@ -339,16 +339,16 @@ public class KPopConfirmBuild : KUIPopup
             {
                 int itemId = id;
                 DateTime dt = KUtil.NowServerDateTime();
-                KItem item = KItem.Init(itemId, dt.ToString(), KPersist.AsInt((JsonData)en.Value));
-                var inventoryCount = KPlayer.Current().items.ContainsKey(item.id) ? KPlayer.Current().items[item.id].count : 0;
-                if (item.count > inventoryCount)
+                KItem item = KItem.BuildItem(itemId, dt.ToString(), KPersist.AsInt((JsonData)en.Value));
+                var inventoryCount = KPlayer.Instance().items.ContainsKey(item.itemId) ? KPlayer.Instance().items[item.itemId].itemCount : 0;
+                if (item.itemCount > inventoryCount)
                 {
-                    if (item.type == KItem.ItemType.Paper)
+                    if (item.itemType == KItem.ItemType.Paper)
                         rewardPaper = item;
                     else
                         rewardStone = item;
                 }else{
-                    KPlayer.Current().UsedItem(item);
+                    KPlayer.Instance().ConsumeItem(item);
                 }
             }
         }
@@ -369,13 +369,13 @@ public class KPopConfirmBuild : KUIPopup
     {
         if (r.item != null)
         {
-            NGUITools.AddChild(gameObject, KPrefabSet.Instance().pfAssemblyGem).GetComponent<KPopupAddCrystal>().showWithType(r.item.id, true, true);
+            NGUITools.AddChild(gameObject, KPrefabSet.Instance().pfAssemblyGem).GetComponent<KPopupAddCrystal>().showWithType(r.item.itemId, true, true);
         }
     }
 
     public void UpdateCost()
     {
-        priceLabel.color = KPlayer.Current().Gold >= cost ? UnityEngine.Color.white : UnityEngine.Color.red;
+        priceLabel.color = KPlayer.Instance().gold >= cost ? UnityEngine.Color.white : UnityEngine.Color.red;
     }
 
     /// <summary>

@@ -29,7 +29,7 @@ public class KPopDailyRewardBox : KUIPopup
         id = KPersist.AsInt(data["id"]);
         // data is dereferenced here before the null check below, so a null data throws at this
         // line.
-        tipLabel.text = string.Format(KConfig.ari("ui_reward_14"), data["condition"].ToString());
+        tipLabel.text = string.Format(KConfig.Txt("ui_reward_14"), data["condition"].ToString());
         if (data != null)
         {
             foreach (System.Collections.DictionaryEntry entry in ((IOrderedDictionary)data["bonusList"]))
@@ -58,15 +58,15 @@ public class KPopDailyRewardBox : KUIPopup
         grid.Reposition();
         // The button label tells the player whether pressing it claims the reward or only closes
         // the popup.
-        buttonlabel.text = canReceive ? KConfig.ari("ui_reward_16") : KConfig.ari("23_confirm");
-        titlelabel.text = KConfig.ari("ui_reward_14");
+        buttonlabel.text = canReceive ? KConfig.Txt("ui_reward_16") : KConfig.Txt("23_confirm");
+        titlelabel.text = KConfig.Txt("ui_reward_14");
     }
 
     public void InitWithGuildQuest(JsonData data, GameObject go, string callback)
     {
         this.go = go;
         this.callback = callback;
-        tipLabel.text = KConfig.ari("ui_guild_146");
+        tipLabel.text = KConfig.Txt("ui_guild_146");
         // Guild quest rewards always send the callback, but id is not set here, so it keeps its
         // default or any value left from a previous init.
         canReceive = true;
@@ -86,8 +86,8 @@ public class KPopDailyRewardBox : KUIPopup
         }
 
         grid.Reposition();
-        buttonlabel.text = KConfig.ari("23_confirm");
-        titlelabel.text = KConfig.ari("ui_guild_135");
+        buttonlabel.text = KConfig.Txt("23_confirm");
+        titlelabel.text = KConfig.Txt("ui_guild_135");
     }
 
     public void OnButtonClicked()
@@ -104,7 +104,7 @@ public class KPopDailyRewardBox : KUIPopup
     public void InitWithGuildBattleReward(JsonData data)
     {
         canReceive = false;
-        titlelabel.text = KConfig.ari("ui_guildbt_89");
+        titlelabel.text = KConfig.Txt("ui_guildbt_89");
         if (KPersist.ContainsKey(data, "reward") && KPersist.ContainsKey(data["reward"], "guildGold"))
         {
             KUIRaidRewardItem rewardItem = NGUITools.AddChild(grid.gameObject, pfRewardItem).GetComponent<KUIRaidRewardItem>();
@@ -113,6 +113,6 @@ public class KPopDailyRewardBox : KUIPopup
         }
 
         grid.Reposition();
-        buttonlabel.text = KConfig.ari("23_confirm");
+        buttonlabel.text = KConfig.Txt("23_confirm");
     }
 }

@@ -16,9 +16,9 @@ public class KPopEditNotice: KUIPopup
     public override void Init()
     {
         base.Init();
-        input.defaultText = KConfig.ari("ui_guild_54");
-        confirm.text = KConfig.ari("23_confirm");
-        cancel.text = KConfig.ari("24_cancel");
+        input.defaultText = KConfig.Txt("ui_guild_54");
+        confirm.text = KConfig.Txt("23_confirm");
+        cancel.text = KConfig.Txt("24_cancel");
         input.onChange.Add(new EventDelegate(this, "OnInputChange"));
     }
 
@@ -45,14 +45,14 @@ public class KPopEditNotice: KUIPopup
         }
         else
         {
-            KPopupMessage.Create(KConfig.ari("ui_hero_18"), KConfig.ari("ui_guild_55"));
+            KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_guild_55"));
         }
     }
 
     IEnumerator UpdateNotice()
     {
         // An unchanged notice closes without a request.
-        if(KPlayer.Current().guildInfo.noticeContent == input.value)
+        if(KPlayer.Instance().guild.noticeContent == input.value)
         {
             KUIPopup.CloseTop();
             yield break;
@@ -66,8 +66,8 @@ public class KPopEditNotice: KUIPopup
             KResponse<JsonData> rs = api.LastResponse();
             if (rs.code != 200)
                 yield break;
-            KPlayer.Current().guildInfo.noticeId = KPersist.AsInt(rs.data["id"]);
-            KPlayer.Current().guildInfo.noticeContent = input.value;
+            KPlayer.Instance().guild.noticeId = KPersist.AsInt(rs.data["id"]);
+            KPlayer.Instance().guild.noticeContent = input.value;
             KUIPopup.CloseTop();
         }
     }

@@ -15,14 +15,14 @@ public class KPopFogetPassword : KUIPopup
     public override void Init()
     {
         base.Init();
-        nameInput.defaultText = KConfig.ari("ui_login_15");
+        nameInput.defaultText = KConfig.Txt("ui_login_15");
     }
 
     public void ConfirmClicked()
     {
         if (nameInput.value.Length == 0)
         {
-            KPopupMessage.Create(string.Empty, KConfig.ari("ui_login_24"));
+            KPopupMessage.Create(string.Empty, KConfig.Txt("ui_login_24"));
             return;
         }
 
@@ -51,11 +51,11 @@ public class KPopFogetPassword : KUIPopup
             if(result.IndexOf("status\":1") > 0)
             {
                 this.Close();
-                KPopupMessage.Create(string.Empty, KConfig.ari("ui_login_25"));
+                KPopupMessage.Create(string.Empty, KConfig.Txt("ui_login_25"));
             }
             else
             {
-                KPopupMessage.Create(string.Empty, KConfig.ari("ui_login_27"));
+                KPopupMessage.Create(string.Empty, KConfig.Txt("ui_login_27"));
             }
         }
     }

@@ -24,7 +24,7 @@ public class KPopGiftCode : KUIPopup
         giftCode = giftCode.Replace("　", string.Empty);
         if (string.IsNullOrEmpty(giftCode))
         {
-            KPopupMessage pop = KPopupMessage.Create(null, KConfig.ari("ui_config_11"));
+            KPopupMessage pop = KPopupMessage.Create(null, KConfig.Txt("ui_config_11"));
             pop.AddConfirmButton(null, null, true);
             pop.Open();
             yield break;
@@ -39,20 +39,20 @@ public class KPopGiftCode : KUIPopup
 		{
 			Close();
 
-            KPopupMessage pop = KPopupMessage.Create(null, KConfig.ari("ui_config_9"));
+            KPopupMessage pop = KPopupMessage.Create(null, KConfig.Txt("ui_config_9"));
             pop.AddConfirmButton(null, null, true);
             pop.Open();
 		}
 		else if (rs.code == 30000){
-            KPopupMessage pop = KPopupMessage.Create(null, KConfig.ari("ui_config_10"));
+            KPopupMessage pop = KPopupMessage.Create(null, KConfig.Txt("ui_config_10"));
             pop.AddConfirmButton(null, null, true);
             pop.Open();
         }else if (rs.code == 30001){
-            KPopupMessage pop = KPopupMessage.Create(null, KConfig.ari("ui_config_12"));
+            KPopupMessage pop = KPopupMessage.Create(null, KConfig.Txt("ui_config_12"));
             pop.AddConfirmButton(null, null, true);
             pop.Open();
         }else if (rs.code == 30002){
-            KPopupMessage pop = KPopupMessage.Create(null, KConfig.ari("ui_config_14"));
+            KPopupMessage pop = KPopupMessage.Create(null, KConfig.Txt("ui_config_14"));
             pop.AddConfirmButton(null, null, true);
             pop.Open();
         }else{

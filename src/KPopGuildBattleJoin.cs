@@ -18,7 +18,7 @@ public class KPopGuildBattleJoin : KUIPopup
     {
         this.areaId = areaId;
         Transform contentLabelsTran = tableContainer.transform;
-        KGuildBattle battle = KPlayer.Current().guildInfo.guildBattle;
+        KGuildBattle battle = KPlayer.Instance().guild.guildBattle;
         // Indices 6 to 13 are fixed child positions in tableContainer: 6 to 9 for guild rewards,
         // 10 to 13 for member rewards, in join, extra, top1, top2 order.
         SetLabelText(battle.areaInfo[areaId.ToString()]["guildBonus"], "join", "guildGold", 6, contentLabelsTran);
@@ -34,7 +34,7 @@ public class KPopGuildBattleJoin : KUIPopup
 
     string ReplaceText(string str)
     {
-         return str.Replace("winCount", KConfig.ari("ui_guildbt_33"));
+         return str.Replace("winCount", KConfig.Txt("ui_guildbt_33"));
     }
 
     /// <summary>
@@ -47,7 +47,7 @@ public class KPopGuildBattleJoin : KUIPopup
         {
             if (!string.IsNullOrEmpty(key2))
             {
-                parent.GetChild(idx).GetComponent<UILabel>().text = KConfig.ari("ui_guild_22") + " " + ReplaceText(data[key1][key2].ToString());
+                parent.GetChild(idx).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_22") + " " + ReplaceText(data[key1][key2].ToString());
             }
             else
             {
@@ -55,7 +55,7 @@ public class KPopGuildBattleJoin : KUIPopup
                 {
                     parent.GetChild(idx).GetComponent<UILabel>().text = ReplaceText(entry.Value.ToString());
                     var spr = parent.GetChild(idx).GetChild(0).GetComponent<UISprite>();
-                    spr.spriteName = KItem.PicForType(entry.Key.ToString());
+                    spr.spriteName = KItem.ItemSpriteName(entry.Key.ToString());
                     if (entry.Key.ToString() == "honor")
                     {
                         // The honor icon is forced to 30 by 30.
@@ -81,7 +81,7 @@ public class KPopGuildBattleJoin : KUIPopup
 
     public void ConfirmClicked()
     {
-        if (KPlayer.Current().guildInfo.CanSignInBattle(true))
+        if (KPlayer.Instance().guild.CanSignInBattle(true))
             StartCoroutine(Join());
     }
 
@@ -98,23 +98,23 @@ public class KPopGuildBattleJoin : KUIPopup
             // nothing shown here.
             if (rs.code == 31011)
             {
-                KMainUI.CreateFloatMsg(string.Format(KConfig.ari("ui_guildbt_28"), KPlayer.Current().guildInfo.guildBattle.joinNeedMemberCount), 0);
+                KMainUI.CreateFloatMsg(string.Format(KConfig.Txt("ui_guildbt_28"), KPlayer.Instance().guild.guildBattle.joinNeedMemberCount), 0);
             }
             else if (rs.code == 31010)
             {
-                KMainUI.CreateFloatMsg(KConfig.ari("ui_guildbt_110"), 0);
+                KMainUI.CreateFloatMsg(KConfig.Txt("ui_guildbt_110"), 0);
             }
             else if (rs.code == 31003)
             {
-                KMainUI.CreateFloatMsg(KConfig.ari("ui_guildbt_111"), 0);
+                KMainUI.CreateFloatMsg(KConfig.Txt("ui_guildbt_111"), 0);
             }
             yield break;
         }
 
-        KMainUI.CreateFloatMsg(KConfig.ari("ui_guildbt_26"), 0);
+        KMainUI.CreateFloatMsg(KConfig.Txt("ui_guildbt_26"), 0);
         // The joined area is stored locally before the map page refreshes its status, since the
         // refresh depends on it.
-        KPlayer.Current().guildInfo.guildBattle.joinedAreaId = areaId;
+        KPlayer.Instance().guild.guildBattle.joinedAreaId = areaId;
         if ((KUIPage.navigator.Peek() as KPageGuildBattleMap) != null)
         {
             (KUIPage.navigator.Peek() as KPageGuildBattleMap).UpdateStatus();

@@ -42,20 +42,20 @@ public class KPopGuildBless : KUIPopup
         base.Init();
 
         UpdateButtonStatus();
-        honorLabel.text = KPlayer.inst.myGuildHonor.ToString();
-        titleLabel.text = KConfig.GetLocalizeString("ui_guild_16");
+        honorLabel.text = KPlayer.Instance().honorPoint.ToString();
+        titleLabel.text = KConfig.Txt("ui_guild_16");
     }
 
     public void UpdateButtonStatus()
     {
         // 0 = no one has been blessed, 1 = button1 blessed, 
         // 2 = button2 blessed, 3 = button3 blessed
-        if (KPlayer.inst.thisWeekBlessRecord != null)
+        if (KPlayer.Instance().guildBuffs != null)
         {
             // Refreshed before reading Count, so the record's size is taken as the blessed button
             // index: one entry means button1, three means button3.
-            KPlayer.inst.ReMatchThisWeek();
-            blessedType = KPlayer.inst.thisWeekBlessRecord.Count;
+            KPlayer.Instance().CheckGuildBlessBuffExpired();
+            blessedType = KPlayer.Instance().guildBuffs.Count;
         }
         // Resets all three costs first, so at most one button ends up showing the blessed text.
         button1.transform.GetChild(0).GetComponent<UILabel>().text = "50";
@@ -64,15 +64,15 @@ public class KPopGuildBless : KUIPopup
 
         if (blessedType == 1)
         {
-            button1.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.GetLocalizeString("ui_guild_112");
+            button1.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_112");
         }
         else if (blessedType == 2)
         {
-            button2.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.GetLocalizeString("ui_guild_112");
+            button2.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_112");
         }
         else if (blessedType == 3)
         {
-            button3.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.GetLocalizeString("ui_guild_112");
+            button3.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_112");
         }
     }
 
@@ -86,7 +86,7 @@ public class KPopGuildBless : KUIPopup
         }
         else if (blessedType != 1)
         {
-            KPopupMessage.Create(string.Empty, KConfig.GetLocalizeString("ui_guild_113"), false);
+            KPopupMessage.Create(string.Empty, KConfig.Txt("ui_guild_113"), false);
         }
     }
 
@@ -98,7 +98,7 @@ public class KPopGuildBless : KUIPopup
         }
         else if (blessedType != 2)
         {
-            KPopupMessage.Create(string.Empty, KConfig.GetLocalizeString("ui_guild_113"), false);
+            KPopupMessage.Create(string.Empty, KConfig.Txt("ui_guild_113"), false);
         }
     }
 
@@ -110,7 +110,7 @@ public class KPopGuildBless : KUIPopup
         }
         else if (blessedType != 3)
         {
-            KPopupMessage.Create(string.Empty, KConfig.GetLocalizeString("ui_guild_113"), false);
+            KPopupMessage.Create(string.Empty, KConfig.Txt("ui_guild_113"), false);
         }
     }
 
@@ -121,9 +121,9 @@ public class KPopGuildBless : KUIPopup
         int[] needHonor = new int[] { 50, 100, 200 };
         // The client checks honor before the request, and the server can still refuse with code
         // 22016.
-        if (KPlayer.inst.myGuildHonor < needHonor[type-1])
+        if (KPlayer.Instance().honorPoint < needHonor[type-1])
         {
-            KPopupMessage.Create(KConfig.GetLocalizeString("ui_hero_18"), KConfig.GetLocalizeString("ui_guild_114"), false);
+            KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_guild_114"), false);
             yield break;
         }
 
@@ -139,7 +139,7 @@ public class KPopGuildBless : KUIPopup
         var res = api.LastResponse();
         if (res.code == 22016)
         {
-            KPopupMessage.Create(KConfig.GetLocalizeString("ui_hero_18"), KConfig.GetLocalizeString("ui_guild_113"), false);
+            KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_guild_113"), false);
             yield break;
         }
         // Any other non-200 code ends the coroutine silently, leaving honor and the record
@@ -147,9 +147,9 @@ public class KPopGuildBless : KUIPopup
         if (res.code != 200)
             yield break;
 
-        KPlayer.inst.myGuildHonor = KPersist.AsInt(res.data["honor"]);
-        KPlayer.inst.updateThisWeekBlessRecord(res.data["guildBless"]);
-        honorLabel.text = KPlayer.inst.myGuildHonor.ToString();
+        KPlayer.Instance().honorPoint = KPersist.AsInt(res.data["honor"]);
+        KPlayer.Instance().AddBlessBuff(res.data["guildBless"]);
+        honorLabel.text = KPlayer.Instance().honorPoint.ToString();
         // Rebuilding the buttons from the server's record moves blessedType off 0, so further
         // purchases are refused.
         UpdateButtonStatus();

@@ -20,10 +20,10 @@ public class KPopGuildChooseAvatar : KUIPopup
     public override void Init()
     {
         base.Init();
-        cancelLabel.text = KConfig.GetLocalizeString("24_cancel");
-        confirmLabel.text = KConfig.GetLocalizeString("23_confirm");
+        cancelLabel.text = KConfig.Txt("24_cancel");
+        confirmLabel.text = KConfig.Txt("23_confirm");
         mark.gameObject.SetActive(false);
-        title.text = KConfig.GetLocalizeString("ui_guild_5");
+        title.text = KConfig.Txt("ui_guild_5");
         scroll = grid.transform.parent.GetComponent<UIScrollView>();
         // Each child is named after its index, so Select can recover the emblem id with int.Parse
         // on the name.

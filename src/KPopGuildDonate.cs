@@ -85,26 +85,26 @@ public class KPopGuildDonate : KUIPopup
 
     void InitDonate()
     {        
-        donateLabel.text = KConfig.GetLocalizeString("ui_guild_105");
+        donateLabel.text = KConfig.Txt("ui_guild_105");
         // Gold is donated in blocks of 1000 and soul one at a time. The labels show this rate, and
         // Donate sends the count in these units.
-        text1.text = "1=10" + KConfig.GetLocalizeString("ui_guild_22") + "+";
+        text1.text = "1=10" + KConfig.Txt("ui_guild_22") + "+";
         // Places each coin icon just to the right of its label text, using the label's current
         // width.
         coin1.transform.localPosition = new Vector3(text1.width + coin1.width / 2, 0, 0);
-        text2.text = "1000=10" + KConfig.GetLocalizeString("ui_guild_22") + "+";
+        text2.text = "1000=10" + KConfig.Txt("ui_guild_22") + "+";
         coin2.transform.localPosition = new Vector3(text2.width + coin2.width / 2, 0, 0);
-        maxLabel.text = KConfig.GetLocalizeString("ui_guild_106");
-        soulText.text = KConfig.GetLocalizeString("ui_guild_107");
-        confirmText.text = KConfig.GetLocalizeString("ui_guild_108");
+        maxLabel.text = KConfig.Txt("ui_guild_106");
+        soulText.text = KConfig.Txt("ui_guild_107");
+        confirmText.text = KConfig.Txt("ui_guild_108");
         UpdateGoldSp();
     }
     
     void InitBless()
     {
         UpdateButtonStatus();
-        honorLabel.text = KPlayer.inst.myGuildHonor.ToString();
-        titleLabel.text = KConfig.GetLocalizeString("ui_guild_16");
+        honorLabel.text = KPlayer.Instance().honorPoint.ToString();
+        titleLabel.text = KConfig.Txt("ui_guild_16");
     }
 
     void Start()
@@ -119,7 +119,7 @@ public class KPopGuildDonate : KUIPopup
         // Contribution is capped at 100 units in total. For souls the max is min(souls held, 100 -
         // contribution). For gold it is whole thousands: with 45300 gold and contribution 80, that
         // is min(45000, 20000) = 20000.
-        currentMax = useSoul ? Math.Min(KPlayer.inst.horcruxCount, 100-KPlayer.inst.guildContribution) : Math.Min(KPlayer.inst.gold / 1000 * 1000, (100 - KPlayer.inst.guildContribution) * 1000);
+        currentMax = useSoul ? Math.Min(KPlayer.Instance().soul, 100-KPlayer.Instance().serialDays) : Math.Min(KPlayer.Instance().gold / 1000 * 1000, (100 - KPlayer.Instance().serialDays) * 1000);
         // Resets the amount whenever the currency or the max changes, so a value from the other
         // unit never carries over.
         donateNum.text = "0";
@@ -128,9 +128,9 @@ public class KPopGuildDonate : KUIPopup
     bool CheckContributeMax()
     {
         // Once contribution reaches 100, every donate control is blocked with a floating message.
-        if (KPlayer.inst.guildContribution >= 100)
+        if (KPlayer.Instance().serialDays >= 100)
         {
-            KMainUI.CreateFloatMsg(KConfig.GetLocalizeString("ui_guild_2"));
+            KMainUI.CreateFloatMsg(KConfig.Txt("ui_guild_2"));
             return true;
         }
         return false;
@@ -195,7 +195,7 @@ public class KPopGuildDonate : KUIPopup
         // An amount below one unit is rejected locally without a request.
         if (count == 0)
         {
-            KPopupMessage.Create(string.Empty, KConfig.GetLocalizeString("ui_guild_109"), false);
+            KPopupMessage.Create(string.Empty, KConfig.Txt("ui_guild_109"), false);
             yield break;
         }
         // logic.guildHandler.contribute
@@ -214,15 +214,15 @@ public class KPopGuildDonate : KUIPopup
         {
             yield break;
         }
-        KPlayer.inst.gold = KPersist.AsLong(rs.data["player"]["gold"]);
-        KPlayer.inst.horcruxCount = KPersist.AsInt(rs.data["player"]["soul"]);
-        KPlayer.inst.myGuildHonor = KPersist.AsInt(rs.data["player"]["honor"]);
+        KPlayer.Instance().gold = KPersist.AsLong(rs.data["player"]["gold"]);
+        KPlayer.Instance().soul = KPersist.AsInt(rs.data["player"]["soul"]);
+        KPlayer.Instance().honorPoint = KPersist.AsInt(rs.data["player"]["honor"]);
         // The server's player and guild values replace the local copies, so the client does not
         // compute the new totals itself.
-        KPlayer.inst.myGuildLastContributeTime = KPersist.AsInt(rs.data["player"]["lastContributeTime"]);
-        KPlayer.inst.todayGuildContributeTime = KPersist.AsLong(rs.data["player"]["todayContributeCount"]);
-        KPlayer.inst.myGuild.gold = KPersist.AsInt(rs.data["guild"]["guildGold"]);
-        KMainUI.CreateFloatMsg(KConfig.GetLocalizeString("ui_guild_110"));
+        KPlayer.Instance().resetSerialTime = KPersist.AsInt(rs.data["player"]["lastContributeTime"]);
+        KPlayer.Instance().serialCount = KPersist.AsLong(rs.data["player"]["todayContributeCount"]);
+        KPlayer.Instance().guild.gold = KPersist.AsInt(rs.data["guild"]["guildGold"]);
+        KMainUI.CreateFloatMsg(KConfig.Txt("ui_guild_110"));
         // Re-running the tab setup recomputes currentMax from the new gold, souls and
         // contribution, and resets the amount to 0.
         TabDonateClicked();
@@ -320,10 +320,10 @@ public class KPopGuildDonate : KUIPopup
     {
         // 0 = no one has been blessed, 1 = button1 blessed, 
         // 2 = button2 blessed, 3 = button3 blessed
-        if (KPlayer.inst.thisWeekBlessRecord != null)
+        if (KPlayer.Instance().guildBuffs != null)
         {
-            KPlayer.inst.ReMatchThisWeek();
-            blessedType = KPlayer.inst.thisWeekBlessRecord.Count;
+            KPlayer.Instance().CheckGuildBlessBuffExpired();
+            blessedType = KPlayer.Instance().guildBuffs.Count;
         }
         button1.transform.GetChild(0).GetComponent<UILabel>().text = "50";
         button2.transform.GetChild(0).GetComponent<UILabel>().text = "100";
@@ -331,15 +331,15 @@ public class KPopGuildDonate : KUIPopup
 
         if (blessedType == 1)
         {
-            button1.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.GetLocalizeString("ui_guild_112");
+            button1.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_112");
         }
         else if (blessedType == 2)
         {
-            button2.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.GetLocalizeString("ui_guild_112");
+            button2.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_112");
         }
         else if (blessedType == 3)
         {
-            button3.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.GetLocalizeString("ui_guild_112");
+            button3.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_112");
         }
     }
 
@@ -351,7 +351,7 @@ public class KPopGuildDonate : KUIPopup
         }
         else if (blessedType != 1)
         {
-            KPopupMessage.Create(string.Empty, KConfig.GetLocalizeString("ui_guild_113"), false);
+            KPopupMessage.Create(string.Empty, KConfig.Txt("ui_guild_113"), false);
         }
     }
 
@@ -363,7 +363,7 @@ public class KPopGuildDonate : KUIPopup
         }
         else if (blessedType != 2)
         {
-            KPopupMessage.Create(string.Empty, KConfig.GetLocalizeString("ui_guild_113"), false);
+            KPopupMessage.Create(string.Empty, KConfig.Txt("ui_guild_113"), false);
         }
     }
 
@@ -375,7 +375,7 @@ public class KPopGuildDonate : KUIPopup
         }
         else if (blessedType != 3)
         {
-            KPopupMessage.Create(string.Empty, KConfig.GetLocalizeString("ui_guild_113"), false);
+            KPopupMessage.Create(string.Empty, KConfig.Txt("ui_guild_113"), false);
         }
     }
 
@@ -383,9 +383,9 @@ public class KPopGuildDonate : KUIPopup
     IEnumerator Bless(int type /* 1..3 */)
     {
         int[] needHonor = new int[] { 50, 100, 200 };
-        if (KPlayer.inst.myGuildHonor < needHonor[type-1])
+        if (KPlayer.Instance().honorPoint < needHonor[type-1])
         {
-            KPopupMessage.Create(KConfig.GetLocalizeString("ui_hero_18"), KConfig.GetLocalizeString("ui_guild_114"), false);
+            KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_guild_114"), false);
             yield break;
         }
 
@@ -401,15 +401,15 @@ public class KPopGuildDonate : KUIPopup
         var res = api.LastResponse();
         if (res.code == 22016)
         {
-            KPopupMessage.Create(KConfig.GetLocalizeString("ui_hero_18"), KConfig.GetLocalizeString("ui_guild_113"), false);
+            KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_guild_113"), false);
             yield break;
         }
         if (res.code != 200)
             yield break;
 
-        KPlayer.inst.myGuildHonor = KPersist.AsInt(res.data["honor"]);
-        KPlayer.inst.updateThisWeekBlessRecord(res.data["guildBless"]);
-        honorLabel.text = KPlayer.inst.myGuildHonor.ToString();
+        KPlayer.Instance().honorPoint = KPersist.AsInt(res.data["honor"]);
+        KPlayer.Instance().AddBlessBuff(res.data["guildBless"]);
+        honorLabel.text = KPlayer.Instance().honorPoint.ToString();
         UpdateButtonStatus();
 
         NGUITools.AddChild(gameObject, pfBlessResult).GetComponent<KPopBlessResult>().Open();

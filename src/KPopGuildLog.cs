@@ -13,8 +13,8 @@ public class KPopGuildLog : KUIPopup {
     public Font font;
     public UIAtlas outbox;
 	public void InitWithJson (JsonData data) {
-        // Makes sure the Chinese strings are loaded before any log text is formatted.
-        KConfig.EnsureLocalizeZH();
+        // Sets the culture of the language before the record times below are parsed.
+        KConfig.SetCultureInfo();
         scroll = grid.gameObject.transform.parent.gameObject.GetComponent<UIScrollView>();
         
         // Declared but never filled. Records are added in the order the server sends them.
@@ -31,11 +31,11 @@ public class KPopGuildLog : KUIPopup {
                 // minutes shows as 2.
                 if (diffminute <= 60)
                 {
-                    time = Math.Max(1, diffminute ) + KConfig.GetLocalizeString("ui_raid_44");
+                    time = Math.Max(1, diffminute ) + KConfig.Txt("ui_raid_44");
                 }else if(diffminute > 60 && diffminute < 24 * 60){
-                    time = (diffminute/60) + KConfig.GetLocalizeString("40_hr");
+                    time = (diffminute/60) + KConfig.Txt("40_hr");
                 }else{
-                    time = (diffminute/24/60) + KConfig.GetLocalizeString("42_dy");
+                    time = (diffminute/24/60) + KConfig.Txt("42_dy");
                 }
                 // The label is created before the type switch, so an unknown type leaves an empty
                 // row in the grid.
@@ -43,7 +43,7 @@ public class KPopGuildLog : KUIPopup {
                 switch (KPersist.AsInt(b["content"]["type"]))
                 {
                     case 1:
-                        l.text = string.Format(KConfig.GetLocalizeString("ui_guild_56"),time, KGuild.StringForRole(KPersist.AsInt(b["content"]["myPrivileges"])), b["content"]["myName"].ToString());
+                        l.text = string.Format(KConfig.Txt("ui_guild_56"),time, KGuild.StringForRole(KPersist.AsInt(b["content"]["myPrivileges"])), b["content"]["myName"].ToString());
                         break;
                     case 2:
                         // A raid id missing from the config hides the row instead of throwing on
@@ -54,40 +54,40 @@ public class KPopGuildLog : KUIPopup {
                             continue;
                         }
                         string stageName = KConfig.raidBoss[KPersist.AsInt(b["content"]["raidId"])].name;
-                        l.text = string.Format(KConfig.GetLocalizeString("ui_guild_57"), time, KGuild.StringForRole(KPersist.AsInt(b["content"]["myPrivileges"])), b["content"]["myName"].ToString(), stageName);
+                        l.text = string.Format(KConfig.Txt("ui_guild_57"), time, KGuild.StringForRole(KPersist.AsInt(b["content"]["myPrivileges"])), b["content"]["myName"].ToString(), stageName);
                         break;
                     case 3:
-                        l.text = string.Format(KConfig.GetLocalizeString("ui_guild_58"),time, KGuild.StringForRole(KPersist.AsInt(b["content"]["myPrivileges"])), b["content"]["myName"].ToString());
+                        l.text = string.Format(KConfig.Txt("ui_guild_58"),time, KGuild.StringForRole(KPersist.AsInt(b["content"]["myPrivileges"])), b["content"]["myName"].ToString());
                         break;
                     case 4:
-                        l.text = string.Format(KConfig.GetLocalizeString("ui_guild_59"), time, KGuild.StringForRole(KPersist.AsInt(b["content"]["myPrivileges"])), b["content"]["myName"].ToString(), b["content"]["oName"].ToString());
+                        l.text = string.Format(KConfig.Txt("ui_guild_59"), time, KGuild.StringForRole(KPersist.AsInt(b["content"]["myPrivileges"])), b["content"]["myName"].ToString(), b["content"]["oName"].ToString());
                         break;
                     case 5:
-                        l.text = string.Format(KConfig.GetLocalizeString("ui_guild_60"), time, b["content"]["myName"].ToString());
+                        l.text = string.Format(KConfig.Txt("ui_guild_60"), time, b["content"]["myName"].ToString());
                         break;
                     case 6:
-                        l.text = string.Format(KConfig.GetLocalizeString("ui_guild_61"),time, b["content"]["myName"].ToString(), b["content"]["oName"].ToString(), KGuild.StringForRole(KPersist.AsInt(b["content"]["myPrivileges"])));
+                        l.text = string.Format(KConfig.Txt("ui_guild_61"),time, b["content"]["myName"].ToString(), b["content"]["oName"].ToString(), KGuild.StringForRole(KPersist.AsInt(b["content"]["myPrivileges"])));
                         break;
                     case 7:
-                        l.text = string.Format(KConfig.GetLocalizeString("ui_guild_62"), time, KGuild.StringForRole(KPersist.AsInt(b["content"]["myPrivileges"])), b["content"]["myName"].ToString(), b["content"]["oName"].ToString(), KGuild.StringForRole(KPersist.AsInt(b["content"]["oPrivileges"])));
+                        l.text = string.Format(KConfig.Txt("ui_guild_62"), time, KGuild.StringForRole(KPersist.AsInt(b["content"]["myPrivileges"])), b["content"]["myName"].ToString(), b["content"]["oName"].ToString(), KGuild.StringForRole(KPersist.AsInt(b["content"]["oPrivileges"])));
                         break;
                     case 8:
-                        l.text = string.Format(KConfig.GetLocalizeString("ui_guild_63"), time, KGuild.StringForRole(KPersist.AsInt(b["content"]["myPrivileges"])), b["content"]["myName"].ToString(), b["content"]["oName"].ToString());
+                        l.text = string.Format(KConfig.Txt("ui_guild_63"), time, KGuild.StringForRole(KPersist.AsInt(b["content"]["myPrivileges"])), b["content"]["myName"].ToString(), b["content"]["oName"].ToString());
                         break;
                     case 9:
-                        l.text = string.Format(KConfig.GetLocalizeString("ui_guild_64"), time, b["content"]["myName"].ToString());
+                        l.text = string.Format(KConfig.Txt("ui_guild_64"), time, b["content"]["myName"].ToString());
                         break;
                     case 10:
-                        l.text = string.Format(KConfig.GetLocalizeString("ui_guild_65"), time, KGuild.StringForRole(KPersist.AsInt(b["content"]["myPrivileges"])), b["content"]["myName"].ToString());
+                        l.text = string.Format(KConfig.Txt("ui_guild_65"), time, KGuild.StringForRole(KPersist.AsInt(b["content"]["myPrivileges"])), b["content"]["myName"].ToString());
                         break;
                     case 11:
-                        l.text = string.Format(KConfig.GetLocalizeString("ui_guild_66"), time, KGuild.StringForRole(KPersist.AsInt(b["content"]["myPrivileges"])), b["content"]["myName"].ToString());
+                        l.text = string.Format(KConfig.Txt("ui_guild_66"), time, KGuild.StringForRole(KPersist.AsInt(b["content"]["myPrivileges"])), b["content"]["myName"].ToString());
                         break;
                     case 12:
-                        l.text = string.Format(KConfig.GetLocalizeString("ui_guild_156"), time, KGuild.StringForRole(KPersist.AsInt(b["content"]["myPrivileges"])), b["content"]["myName"].ToString(), KGuildDiscoveryTools.GetNameForGrade(KPersist.AsInt(b["content"]["gradeId"])));
+                        l.text = string.Format(KConfig.Txt("ui_guild_156"), time, KGuild.StringForRole(KPersist.AsInt(b["content"]["myPrivileges"])), b["content"]["myName"].ToString(), KGuildDiscoveryTools.GetNameForGrade(KPersist.AsInt(b["content"]["gradeId"])));
                         break;
                     case 13:
-                        l.text = string.Format(KConfig.GetLocalizeString("ui_guild_157"), time, KGuild.StringForRole(KPersist.AsInt(b["content"]["myPrivileges"])), b["content"]["myName"].ToString(), KGuildDiscoveryTools.GetNameForGrade(KPersist.AsInt(b["content"]["gradeId"])));
+                        l.text = string.Format(KConfig.Txt("ui_guild_157"), time, KGuild.StringForRole(KPersist.AsInt(b["content"]["myPrivileges"])), b["content"]["myName"].ToString(), KGuildDiscoveryTools.GetNameForGrade(KPersist.AsInt(b["content"]["gradeId"])));
                         break;
                 }
             }

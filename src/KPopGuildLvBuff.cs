@@ -16,23 +16,23 @@ public class KPopGuildLvBuff : MonoBehaviour
         bool canadd = false;
         for (int i = 0; i < attri.Length; i++)
         {
-            foreach (KBuff buf in KPlayer.inst.guildLvBufs)
+            foreach (KBuff buf in KPlayer.Instance().guildLvBuffs)
             {
                 // Only the first buff matching an attribute is shown, because of the break below.
                 if (buf.buffType == attri[i])
                 {
                     string buff_name = "[4e95ff]" + KUtil.GetAttributeKeyText(attri[i]) + "[-]";
                     string buff_add = "+";
-                    string buff_value = buf.effect.baseEffect.value.ToString();
+                    string buff_value = buf.modifier.flat.Value.ToString();
                     string buff_per;
-                    if (buf.effect.percentEffect.value == 0)
+                    if (buf.modifier.rate.Value == 0)
                     {
                         buff_per = " ";
                     }
                     else
                     {
                         // The percent is stored in tenths. A stored 25 displays as " +2.5%".
-                        buff_per = string.Format(" +{0:F1}%", buf.effect.percentEffect.value*1.0f/10);
+                        buff_per = string.Format(" +{0:F1}%", buf.modifier.rate.Value*1.0f/10);
                     }
                     AddLabel(buff_name, buff_add + buff_value + buff_per);
                     canadd = true;

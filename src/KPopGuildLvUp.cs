@@ -28,11 +28,11 @@ public class KPopGuildLvUp : KUIPopup {
 		int right = 181;
 		int y = 136;
 
-		CreateTwoLabels (KConfig.GetText("ui_guild_36"), (KPlayer.instance.guild.lv - 1).ToString() + KUtil.ColorToString(leftColor," < ") + KUtil.ColorToString(rightColor, KPlayer.instance.guild.lv.ToString()),
+		CreateTwoLabels (KConfig.Txt("ui_guild_36"), (KPlayer.Instance().guild.lv - 1).ToString() + KUtil.ColorToString(leftColor," < ") + KUtil.ColorToString(rightColor, KPlayer.Instance().guild.lv.ToString()),
 			new Vector3 (left, y, 0), new Vector3 (right, y, 0));
 		y -= DistY;
 
-		KGuild guild = KPlayer.instance.guild;
+		KGuild guild = KPlayer.Instance().guild;
 		int vCount = guild.ViceChairmanMaxCount (guild.lv - 1);
 		int eCount = guild.ElderMaxCount (guild.lv - 1);
 		int vCount2 = guild.ViceChairmanMaxCount (guild.lv);
@@ -40,18 +40,18 @@ public class KPopGuildLvUp : KUIPopup {
 		// Officer rows are shown only when the cap grew, so an unchanged cap adds no row and no
 		// gap.
 		if (vCount2 > vCount) {
-			CreateTwoLabels (KConfig.GetText("ui_guild_148"), vCount.ToString() + KUtil.ColorToString(leftColor," < ") + KUtil.ColorToString(rightColor, vCount2.ToString()),
+			CreateTwoLabels (KConfig.Txt("ui_guild_148"), vCount.ToString() + KUtil.ColorToString(leftColor," < ") + KUtil.ColorToString(rightColor, vCount2.ToString()),
 				new Vector3 (left, y, 0), new Vector3 (right, y, 0));
 			y -= DistY;
 		}
 
 		if (eCount2 > eCount) {
-			CreateTwoLabels (KConfig.GetText("ui_guild_149"), eCount.ToString() + KUtil.ColorToString(leftColor," < ") + KUtil.ColorToString(rightColor, eCount2.ToString()),
+			CreateTwoLabels (KConfig.Txt("ui_guild_149"), eCount.ToString() + KUtil.ColorToString(leftColor," < ") + KUtil.ColorToString(rightColor, eCount2.ToString()),
 				new Vector3 (left, y, 0), new Vector3 (right, y, 0));
 			y -= DistY;
 		}
 
-		CreateTwoLabels (KConfig.GetText("ui_guild_150"), (KPlayer.instance.guild.lv - 1).ToString() + KUtil.ColorToString(leftColor," < ") + KUtil.ColorToString(rightColor, KPlayer.instance.guild.lv.ToString()),
+		CreateTwoLabels (KConfig.Txt("ui_guild_150"), (KPlayer.Instance().guild.lv - 1).ToString() + KUtil.ColorToString(leftColor," < ") + KUtil.ColorToString(rightColor, KPlayer.Instance().guild.lv.ToString()),
 			new Vector3 (left, y, 0), new Vector3 (right, y, 0));
 		y -= DistY;
 
@@ -80,14 +80,14 @@ public class KPopGuildLvUp : KUIPopup {
 			foreach(string s in buffList) {
 				// Only the first new buff row carries the heading; later rows leave the left label
 				// empty so the list reads as one group.
-				CreateTwoLabels (nn++ == 0 ? KConfig.GetText("ui_guild_151") : "", KUtil.ColorToString(rightColor, s),
+				CreateTwoLabels (nn++ == 0 ? KConfig.Txt("ui_guild_151") : "", KUtil.ColorToString(rightColor, s),
 					new Vector3 (left, y, 0), new Vector3 (right, y, 0));
 				y -= DistY;
 			}
 		}
 
 		{
-			KConfig.LoadRaidBoss();
+			KConfig.LoadRaid();
 			string s = string.Empty;
 			foreach (var kv in KConfig.raidBoss) {
 				// Only union raids with no event attached that unlock at exactly this level are
@@ -97,7 +97,7 @@ public class KPopGuildLvUp : KUIPopup {
 				}
 			}
 			if (s != string.Empty) {
-				CreateTwoLabels (KConfig.GetText("ui_guild_152"), KUtil.ColorToString(rightColor, s),
+				CreateTwoLabels (KConfig.Txt("ui_guild_152"), KUtil.ColorToString(rightColor, s),
 					new Vector3 (left, y, 0), new Vector3 (right, y, 0));
 				y -= DistY;
 			}

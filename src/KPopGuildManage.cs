@@ -19,14 +19,14 @@ public class KPopGuildManage : KUIPopup {
 
     public override void Init() {
         base.Init();
-        requireBtn.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Get("ui_guild_67");
-        applyBtn.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Get("ui_guild_68");
-        assignBtn.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Get("ui_guild_69");
-        kickBtn.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Get("ui_guild_70");
-        quitBtn.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Get("ui_guild_72");
-        selectNextBtn.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Get("ui_guild_78");
-        selectNextBtn.transform.GetChild(1).GetComponent<UILabel>().text = KConfig.Get("ui_guild_79");
-        dismissBtn.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Get("ui_guild_80");
+        requireBtn.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_67");
+        applyBtn.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_68");
+        assignBtn.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_69");
+        kickBtn.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_70");
+        quitBtn.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_72");
+        selectNextBtn.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_78");
+        selectNextBtn.transform.GetChild(1).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_79");
+        dismissBtn.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_80");
 
         // Each button is enabled only when the player holds at least one authority covering its
         // action. Kick and assign share the vice and elder checks, but kick also accepts the
@@ -41,7 +41,7 @@ public class KPopGuildManage : KUIPopup {
 		
 		// The leader cannot simply leave, so quit is hidden for them and dismiss and
 		// pick-successor are shown instead.
-		if (KPlayer.playerInfo.guildInfo.chairmanId == KPlayer.playerInfo.id) {
+		if (KPlayer.Instance().guild.chairmanId == KPlayer.Instance().id) {
 			dismissBtn.gameObject.SetActive (true);
 			selectNextBtn.gameObject.SetActive (true);
 			quitBtn.gameObject.SetActive (false);
@@ -80,7 +80,7 @@ public class KPopGuildManage : KUIPopup {
 
     public void AssignClicked() {
         
-        StartCoroutine(KPlayer.playerInfo.guildInfo.SearchMember((JsonData data) => {
+        StartCoroutine(KPlayer.Instance().guild.SearchMember((JsonData data) => {
             KPopGuildManageDetail manageDetail = NGUITools.AddChild(KMainUI.UIRoot().gameObject, pfManageDetail).GetComponent<KPopGuildManageDetail>();
             manageDetail.InitWithType(KPopGuildManageDetail.GuildManageType.AssignManage, data);
             manageDetail.Open();
@@ -88,7 +88,7 @@ public class KPopGuildManage : KUIPopup {
     }
 
     public void KickClicked() {
-        StartCoroutine(KPlayer.playerInfo.guildInfo.SearchMember((JsonData data) => {
+        StartCoroutine(KPlayer.Instance().guild.SearchMember((JsonData data) => {
             KPopGuildManageDetail manageDetail = NGUITools.AddChild(KMainUI.UIRoot().gameObject, pfManageDetail).GetComponent<KPopGuildManageDetail>();
             manageDetail.InitWithType(KPopGuildManageDetail.GuildManageType.KickManage, data);
             manageDetail.Open();
@@ -104,7 +104,7 @@ public class KPopGuildManage : KUIPopup {
     public void QuitClicked() {
         // The confirm dialog calls StartQuit by name, so renaming that method breaks the
         // confirmation.
-        KPopupMessage.Create(KConfig.Get("ui_hero_18"), KConfig.Get("ui_guild_73"), true, this, "StartQuit", null);
+        KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_guild_73"), true, this, "StartQuit", null);
     }
 
     void StartQuit() {
@@ -119,7 +119,7 @@ public class KPopGuildManage : KUIPopup {
         if (res.code != 200) {
             yield break;
         }
-        KMainUI.CreateFloatMsg(KConfig.Get("ui_guild_74"), 0, 0, 0);
+        KMainUI.CreateFloatMsg(KConfig.Txt("ui_guild_74"), 0, 0, 0);
         // Close runs while guildId is still set, so it refreshes the guild page index info before
         // the page is re-initialised to the index view.
         Close();
@@ -128,7 +128,7 @@ public class KPopGuildManage : KUIPopup {
     }
 
     public void DismissClicked() {
-        KPopupMessage.Create(KConfig.Get("ui_hero_18"), KConfig.Get("ui_guild_81"), true, this, "DismissConfirm", null);
+        KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_guild_81"), true, this, "DismissConfirm", null);
     }
 
     void DismissConfirm() {
@@ -143,7 +143,7 @@ public class KPopGuildManage : KUIPopup {
         // Code 22020 is the one dissolve failure that gets its own message. Other non-200 codes
         // end silently.
         if (rs.code == 22020) {
-            KPopupMessage.Create(KConfig.Get("ui_hero_18"), KConfig.Get("ui_guild_124"), false, null, null, null);
+            KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_guild_124"), false, null, null, null);
             yield break;
         }
         if (rs.code != 200) {
@@ -151,15 +151,15 @@ public class KPopGuildManage : KUIPopup {
         }
         // Local guild state is cleared before ClearPopups, so any Close override run by that call
         // sees guildId 0 and skips the page refresh.
-        KPlayer.playerInfo.guildInfo = null;
-        KPlayer.playerInfo.guildId = 0;
+        KPlayer.Instance().guild = null;
+        KPlayer.Instance().guildId = 0;
         KMainUI.ClearPopups();
         (KUIPage.navigator.Peek() as KPageGuild).InitPage(KPageGuild.ShowType.Index);
 
     }
 
     public void SelectNextClicked() {
-        StartCoroutine(KPlayer.playerInfo.guildInfo.SearchMember((JsonData data) => {
+        StartCoroutine(KPlayer.Instance().guild.SearchMember((JsonData data) => {
             KPopSelectChairman manageDetail = NGUITools.AddChild(KMainUI.UIRoot().gameObject, pfSelectChairman).GetComponent<KPopSelectChairman>();
             manageDetail.InitWithJson(data);
             manageDetail.Open();
@@ -173,7 +173,7 @@ public class KPopGuildManage : KUIPopup {
     /// </summary>
     public override void Close() {
         base.Close();
-        if (KPlayer.playerInfo.guildId != 0) {
+        if (KPlayer.Instance().guildId != 0) {
             (KUIPage.navigator.Peek() as KPageGuild).UpdateIndexInfo();
         }
 

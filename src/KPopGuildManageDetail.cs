@@ -46,7 +46,7 @@ public class KPopGuildManageDetail : KUIPopup {
     KUIGuildMemberItem kickItem;
 
     public void InitWithType(GuildManageType type, JsonData data = null) {
-        KGuild guild = KPlayer.playerInfo.guildInfo;
+        KGuild guild = KPlayer.Instance().guild;
         input.keyboardType = UIInput.KeyboardType.NumberPad;
 
         // Kick mode reuses the apply container, grid and scroll view. Because of this, the kick
@@ -60,13 +60,13 @@ public class KPopGuildManageDetail : KUIPopup {
         }
 
         containers[(int)type].SetActive(true);
-        cancelLabel.text = KConfig.Get("24_cancel");
-        confirmLabel.text = KConfig.Get("23_confirm");
+        cancelLabel.text = KConfig.Txt("24_cancel");
+        confirmLabel.text = KConfig.Txt("23_confirm");
         switch (type) {
             case GuildManageType.RequirementMange:
-                titleLabel.text = KConfig.Get("ui_guild_67");
-                reqLabel1Right.text = KConfig.Get("ui_guild_141");
-                reqLabel2.text = KConfig.Get("ui_guild_77");
+                titleLabel.text = KConfig.Txt("ui_guild_67");
+                reqLabel1Right.text = KConfig.Txt("ui_guild_141");
+                reqLabel2.text = KConfig.Txt("ui_guild_77");
                 
                 // The input shows the threshold modulo 1000 and falls back to 1 when that is zero.
                 // For example, 1025 shows 25, while 0 and 1000 both show 1.
@@ -80,7 +80,7 @@ public class KPopGuildManageDetail : KUIPopup {
                 input.onSubmit.Add(new EventDelegate(this, "OnSubmit"));
                 break;
             case GuildManageType.ApplyManage:
-                titleLabel.text = KConfig.Get("ui_guild_68");
+                titleLabel.text = KConfig.Txt("ui_guild_68");
                 // create applyarrays
                 if (data != null && data.IsArray && data.Count > 0) {
                     for (int i = 0; i < data.Count; i++) {
@@ -95,7 +95,7 @@ public class KPopGuildManageDetail : KUIPopup {
                 break;
 
             case GuildManageType.AssignManage:
-                titleLabel.text = KConfig.Get("ui_guild_69");
+                titleLabel.text = KConfig.Txt("ui_guild_69");
                 UpdateMemberCount();
                 if (data != null && data.IsArray && data.Count > 0) {
                     for (int i = 0; i < data.Count; i++) {
@@ -110,13 +110,13 @@ public class KPopGuildManageDetail : KUIPopup {
                 }
                 break;
             case GuildManageType.KickManage:
-                titleLabel.text = KConfig.Get("ui_guild_70");
+                titleLabel.text = KConfig.Txt("ui_guild_70");
                 if (data != null && data.IsArray && data.Count > 0) {
                     for (int i = 0; i < data.Count; i++) {
 						
                         // Only members whose privileges value is greater than the player's are
                         // listed for kicking.
-                        if (KPersist.AsInt(data[i]["privileges"]) > KPlayer.playerInfo.guildPrivileges) {
+                        if (KPersist.AsInt(data[i]["privileges"]) > KPlayer.Instance().guildPosition) {
                             KUIGuildMemberItem item = NGUITools.AddChild(applyGrid.gameObject, pfMemberItem).GetComponent<KUIGuildMemberItem>();
                             item.InitWithJson(data[i], GuildManageType.KickManage, KickClicked, null);
                             item.gameObject.AddComponent<UIDragScrollView>().scrollView = applyScroll;
@@ -128,10 +128,10 @@ public class KPopGuildManageDetail : KUIPopup {
                 }
                 break;
             case GuildManageType.ChairmanManage:
-                titleLabel.text = KConfig.Get("ui_guild_71");
-                chairmanSelect.text = KConfig.Get("ui_guild_78");
-                selectButtonLabel.text = KConfig.Get("ui_guild_79");
-                dismissLabel.text = KConfig.Get("ui_guild_80");
+                titleLabel.text = KConfig.Txt("ui_guild_71");
+                chairmanSelect.text = KConfig.Txt("ui_guild_78");
+                selectButtonLabel.text = KConfig.Txt("ui_guild_79");
+                dismissLabel.text = KConfig.Txt("ui_guild_80");
                 break;
         }
     }
@@ -143,7 +143,7 @@ public class KPopGuildManageDetail : KUIPopup {
     }
 
     public void SelectNextClicked() {
-        StartCoroutine(KPlayer.playerInfo.guildInfo.SearchMember((JsonData data) => {
+        StartCoroutine(KPlayer.Instance().guild.SearchMember((JsonData data) => {
             KPopSelectChairman manageDetail = NGUITools.AddChild(KMainUI.UIRoot().gameObject, pfSelectChairman).GetComponent<KPopSelectChairman>();
             manageDetail.InitWithJson(data);
             manageDetail.Open();
@@ -151,7 +151,7 @@ public class KPopGuildManageDetail : KUIPopup {
     }
 
     public void DismissClicked() {
-        KPopupMessage.Create(KConfig.Get("ui_hero_18"), KConfig.Get("ui_guild_81"), true, this, "DismissConfirm", null);
+        KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_guild_81"), true, this, "DismissConfirm", null);
     }
 
     void DismissConfirm() {
@@ -164,14 +164,14 @@ public class KPopGuildManageDetail : KUIPopup {
         yield return api.Request("logic.guildHandler.dissolve", null);
         KResponse<JsonData> rs = api.LastResponse();
         if (rs.code == 22020) {
-            KPopupMessage.Create(KConfig.Get("ui_hero_18"), KConfig.Get("ui_guild_124"), false, null, null, null);
+            KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_guild_124"), false, null, null, null);
             yield break;
         }
         if (rs.code != 200) {
             yield break;
         }
-        KPlayer.playerInfo.guildInfo = null;
-        KPlayer.playerInfo.guildId = 0;
+        KPlayer.Instance().guild = null;
+        KPlayer.Instance().guildId = 0;
         KMainUI.ClearPopups();
         (KUIPage.navigator.Peek() as KPageGuild).InitPage(KPageGuild.ShowType.Index);
 
@@ -191,7 +191,7 @@ public class KPopGuildManageDetail : KUIPopup {
     /// </summary>
     void KickClicked(KUIGuildMemberItem item) {
         kickItem = item;
-        KPopupMessage.Create(KConfig.Get("ui_hero_18"), KConfig.Get("ui_guild_82"), true, this, "KickConfirm", null);
+        KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_guild_82"), true, this, "KickConfirm", null);
     }
 
     void KickConfirm() {
@@ -199,8 +199,8 @@ public class KPopGuildManageDetail : KUIPopup {
     }
 
     public void UpdateMemberCount() {
-        KGuild g = KPlayer.playerInfo.guildInfo;
-        memberLabel.text = string.Format(KConfig.Get("ui_guild_122"), g.viceCount, g.ViceChairmanMaxCount(g.lv), g.elderCount, g.ElderMaxCount(g.lv));
+        KGuild g = KPlayer.Instance().guild;
+        memberLabel.text = string.Format(KConfig.Txt("ui_guild_122"), g.viceCount, g.ViceChairmanMaxCount(g.lv), g.elderCount, g.ElderMaxCount(g.lv));
                                          
     }
 
@@ -211,12 +211,12 @@ public class KPopGuildManageDetail : KUIPopup {
         yield return api.Request("logic.guildHandler.fireGuildPlayer", p);
         KResponse<JsonData> rs = api.LastResponse();
         if (rs.code != 200) {
-            KMainUI.CreateFloatMsg(KConfig.Get("ui_guild_123"), 0, 0, 0);
+            KMainUI.CreateFloatMsg(KConfig.Txt("ui_guild_123"), 0, 0, 0);
             yield break;
         }
         // The local member count is decremented only after the server confirms the kick.
-        KPlayer.playerInfo.guildInfo.personNumber--;
-        KMainUI.CreateFloatMsg(KConfig.Get("ui_guild_49"), 0, 0, 0);
+        KPlayer.Instance().guild.personNumber--;
+        KMainUI.CreateFloatMsg(KConfig.Txt("ui_guild_49"), 0, 0, 0);
         // The item is detached before Destroy because Destroy is deferred. Repositioning right
         // after would otherwise still lay out the dead row.
         item.transform.parent = null;
@@ -233,8 +233,8 @@ public class KPopGuildManageDetail : KUIPopup {
         if (type == 0) {
             // Accepting is blocked on the client when the guild already has 50 or more members.
             // The server reports the same condition as 22012.
-            if (KPlayer.playerInfo.guildInfo.personNumber >= 50) {
-                KPopupMessage.Create(KConfig.Get("ui_hero_18"), KConfig.Get("ui_guild_121"), false, null, null, null);
+            if (KPlayer.Instance().guild.personNumber >= 50) {
+                KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_guild_121"), false, null, null, null);
             yield break;
             }
 
@@ -246,13 +246,13 @@ public class KPopGuildManageDetail : KUIPopup {
         yield return api.Request("logic.guildHandler.dealWithApply", p);
         KResponse<JsonData> rs = api.LastResponse();
         if (rs.code == 22012) {
-            KPopupMessage.Create(KConfig.Get("ui_hero_18"), KConfig.Get("ui_guild_121"), false, null, null, null);
+            KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_guild_121"), false, null, null, null);
             yield break;
         }
         // For codes 22000 and 22014 the row is removed with the ignore message instead of an
         // error, so the applicant is treated as no longer pending.
         if (rs.code == 22000 || rs.code == 22014) {
-            KMainUI.CreateFloatMsg(KConfig.Get("ui_guild_83"), 0, 0, 0);
+            KMainUI.CreateFloatMsg(KConfig.Txt("ui_guild_83"), 0, 0, 0);
             item.transform.parent = null;
             Destroy(item.gameObject);
             applyGrid.Reposition();
@@ -265,9 +265,9 @@ public class KPopGuildManageDetail : KUIPopup {
                 // The row is removed only when the server returns delete == 1. Otherwise just a
                 // message is shown and the row stays.
                 if (KPersist.AsInt(rs.data["delete"]) == 1) {
-                    KMainUI.CreateFloatMsg(KConfig.Get("ui_guild_49"), 0, 0, 0);
+                    KMainUI.CreateFloatMsg(KConfig.Txt("ui_guild_49"), 0, 0, 0);
                     if (KPersist.ContainsKey(rs.data, "personNumber")) {
-                        KPlayer.playerInfo.guildInfo.personNumber = KPersist.AsInt(rs.data["personNumber"]);
+                        KPlayer.Instance().guild.personNumber = KPersist.AsInt(rs.data["personNumber"]);
                     }
                     item.transform.parent = null;
 
@@ -276,7 +276,7 @@ public class KPopGuildManageDetail : KUIPopup {
 
 
                 } else {
-                    KMainUI.CreateFloatMsg(KConfig.Get("ui_guild_83"), 0, 0, 0);
+                    KMainUI.CreateFloatMsg(KConfig.Txt("ui_guild_83"), 0, 0, 0);
                 }
 
             }
@@ -304,13 +304,13 @@ public class KPopGuildManageDetail : KUIPopup {
                 // Zero is rejected when the level checkbox is on, because zero is reserved for "no
                 // requirement".
                 if (tmp == 0) {
-                    KPopupMessage.Create(KConfig.Get("ui_hero_18"), KConfig.Get("ui_guild_84"), false, null, null, null);
+                    KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_guild_84"), false, null, null, null);
                     yield break;
                 }
                 
             }
             else{
-             	KPopupMessage.Create(KConfig.Get("ui_hero_18"), KConfig.Get("ui_guild_85"), false, null, null, null);
+             	KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_guild_85"), false, null, null, null);
                     yield break;
             }
             
@@ -321,8 +321,8 @@ public class KPopGuildManageDetail : KUIPopup {
         p["level"] = (tmp);
         // If the threshold is unchanged, the popup closes with the success message and no request
         // is sent.
-        if (KPlayer.playerInfo.guildInfo.thresholdLv == tmp) {
-            KMainUI.CreateFloatMsg(KConfig.Get("ui_guild_86"), 0, 0, 0);
+        if (KPlayer.Instance().guild.thresholdLv == tmp) {
+            KMainUI.CreateFloatMsg(KConfig.Txt("ui_guild_86"), 0, 0, 0);
             KUIPopup.CloseTop();
             yield break;
         }
@@ -333,14 +333,14 @@ public class KPopGuildManageDetail : KUIPopup {
         if (rs.code != 200) {
             yield break;
         }
-        KPlayer.playerInfo.guildInfo.thresholdLv = tmp;
-        KMainUI.CreateFloatMsg(KConfig.Get("ui_guild_86"), 0, 0, 0);
+        KPlayer.Instance().guild.thresholdLv = tmp;
+        KMainUI.CreateFloatMsg(KConfig.Txt("ui_guild_86"), 0, 0, 0);
         KUIPopup.CloseTop();
     }
 
     public override void Close() {
         base.Close();
-        if (KPlayer.playerInfo.guildId != 0) {
+        if (KPlayer.Instance().guildId != 0) {
             (KUIPage.navigator.Peek() as KPageGuild).UpdateIndexInfo();
         }
     }

@@ -39,18 +39,18 @@ public class KPopGuildQuest : KUIPopup {
 	public override void Init ()
 	{
 		base.Init ();
-		title.text = KConfig.GetText("ui_guild_14");
-		refreshBtn.transform.GetChild(0).gameObject.GetComponent<UILabel>().text = KConfig.GetText("ui_guild_87");
+		title.text = KConfig.Txt("ui_guild_14");
+		refreshBtn.transform.GetChild(0).gameObject.GetComponent<UILabel>().text = KConfig.Txt("ui_guild_87");
 
-		conditionTxt.text = KConfig.GetText("ui_guild_88");
-		resultTxt.text = KConfig.GetText("ui_guild_89");
-		rewardTxt.text = KConfig.GetText("ui_guild_90");
-		rewardBtn.transform.GetChild (0).GetComponent<UILabel> ().text = KConfig.GetText("ui_reward_16");
+		conditionTxt.text = KConfig.Txt("ui_guild_88");
+		resultTxt.text = KConfig.Txt("ui_guild_89");
+		rewardTxt.text = KConfig.Txt("ui_guild_90");
+		rewardBtn.transform.GetChild (0).GetComponent<UILabel> ().text = KConfig.Txt("ui_reward_16");
 
 		// Within the 1200-second cooldown the countdown is shown; after it a task is requested at
 		// once and apiEnd stays false until the reply arrives.
-		if (KPlayer.instance.guildQuestNo == 0) {
-			if (KPlayer.instance.guildQuestTime + 1200 > KUtil.NowServerTimestamp ()) {
+		if (KPlayer.Instance().guildTaskType == 0) {
+			if (KPlayer.Instance().guildTaskStartTime + 1200 > KUtil.NowServerTimestamp ()) {
 				ShowFreeze ();
 				apiEnd = true;
 			} else {
@@ -79,7 +79,7 @@ public class KPopGuildQuest : KUIPopup {
 		refreshBtn.isEnabled = true;
 		postBtn.gameObject.SetActive (true);
 		countdownLabel.gameObject.SetActive (false);
-		giveUpBtn.transform.GetChild(0).gameObject.GetComponent<UILabel>().text = KConfig.GetText("ui_guild_91");
+		giveUpBtn.transform.GetChild(0).gameObject.GetComponent<UILabel>().text = KConfig.Txt("ui_guild_91");
 
 		// Mirrors the give-up button to the opposite side of the post button.
 		giveUpBtn.transform.localPosition = new Vector3 (-postBtn.transform.localPosition.x, postBtn.transform.localPosition.y, 0);
@@ -87,100 +87,100 @@ public class KPopGuildQuest : KUIPopup {
 		bool btnEnabled = true;
 		// Quest types 1, 2, 3, 5 and 8 are progress quests finished elsewhere in the game; types
 		// 4, 6 and 7 are hand-ins of an item count held right now.
-		switch (KPlayer.instance.guildQuestNo) {
+		switch (KPlayer.Instance().guildTaskType) {
 		case 1: {
-			int count = KPersist.AsInt(KPlayer.instance.guildQuestParams["count"]);
-			condition.text = string.Format(KConfig.GetText("ui_guild_92"), count);
-			result.text = KPlayer.instance.guildQuestDoneCount.ToString() + "/" + count.ToString();
-			btnEnabled = KPlayer.instance.guildQuestDoneCount == count;
-			postBtn.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.GetText("ui_guild_93");
+			int count = KPersist.AsInt(KPlayer.Instance().guildTaskCondition["count"]);
+			condition.text = string.Format(KConfig.Txt("ui_guild_92"), count);
+			result.text = KPlayer.Instance().guildTaskProgress.ToString() + "/" + count.ToString();
+			btnEnabled = KPlayer.Instance().guildTaskProgress == count;
+			postBtn.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_93");
 		}
 			break;
 		case 2: {
-			int count = KPersist.AsInt(KPlayer.instance.guildQuestParams["count"]);
-			condition.text = string.Format(KConfig.GetText("ui_guild_94"), count);
-			result.text = KPlayer.instance.guildQuestDoneCount.ToString() + "/" + count.ToString();
-			btnEnabled = KPlayer.instance.guildQuestDoneCount == count;
-			postBtn.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.GetText("ui_guild_93");
+			int count = KPersist.AsInt(KPlayer.Instance().guildTaskCondition["count"]);
+			condition.text = string.Format(KConfig.Txt("ui_guild_94"), count);
+			result.text = KPlayer.Instance().guildTaskProgress.ToString() + "/" + count.ToString();
+			btnEnabled = KPlayer.Instance().guildTaskProgress == count;
+			postBtn.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_93");
 		}
 			break;
 		case 3: {
-			int questId = KPersist.AsInt(KPlayer.instance.guildQuestParams["id"]);
-			int count = KPersist.AsInt(KPlayer.instance.guildQuestParams["count"]);
-			condition.text = string.Format(KConfig.GetText("ui_guild_95"), KQuestMap.quests[questId].Name(), count);
-			result.text = KPlayer.instance.guildQuestDoneCount.ToString() + "/" + count.ToString();
-			btnEnabled = KPlayer.instance.guildQuestDoneCount == count;
-			postBtn.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.GetText("ui_guild_93");
+			int questId = KPersist.AsInt(KPlayer.Instance().guildTaskCondition["id"]);
+			int count = KPersist.AsInt(KPlayer.Instance().guildTaskCondition["count"]);
+			condition.text = string.Format(KConfig.Txt("ui_guild_95"), KQuestMap.quests[questId].Name(), count);
+			result.text = KPlayer.Instance().guildTaskProgress.ToString() + "/" + count.ToString();
+			btnEnabled = KPlayer.Instance().guildTaskProgress == count;
+			postBtn.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_93");
 		}
 			break;
 		case 4: {
-			int itemId = KPersist.AsInt(KPlayer.instance.guildQuestParams["id"]);
-			int count = KPersist.AsInt(KPlayer.instance.guildQuestParams["count"]);
+			int itemId = KPersist.AsInt(KPlayer.Instance().guildTaskCondition["id"]);
+			int count = KPersist.AsInt(KPlayer.Instance().guildTaskCondition["count"]);
 			// The held count is stored on the player so it can be shown in the condition text; a
 			// missing item counts as 0.
-			KPlayer.instance.guildQuestCurrCount = KPlayer.instance.items.ContainsKey(itemId)?KPlayer.instance.items[itemId].count:0;
-			condition.text = string.Format(KConfig.GetText("ui_guild_96"), count, KItem.NewItem(itemId, null, 0).name, KPlayer.instance.guildQuestCurrCount);
-			result.text = KConfig.GetText("ui_guild_97");
-			postBtn.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.GetText("ui_guild_98");
-			btnEnabled = KPlayer.instance.items.ContainsKey (itemId) ? KPlayer.instance.items [itemId].count >= count : false;
+			KPlayer.Instance().guildQuestCurrCount = KPlayer.Instance().items.ContainsKey(itemId)?KPlayer.Instance().items[itemId].itemCount:0;
+			condition.text = string.Format(KConfig.Txt("ui_guild_96"), count, KItem.BuildItem(itemId, null, 0).itemName, KPlayer.Instance().guildQuestCurrCount);
+			result.text = KConfig.Txt("ui_guild_97");
+			postBtn.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_98");
+			btnEnabled = KPlayer.Instance().items.ContainsKey (itemId) ? KPlayer.Instance().items [itemId].itemCount >= count : false;
 		}
 			break;
 		case 5: {
-			int count = KPersist.AsInt(KPlayer.instance.guildQuestParams["count"]);
-			condition.text = string.Format(KConfig.GetText("ui_guild_99"), count);
-			result.text = KPlayer.instance.guildQuestDoneCount.ToString() + "/" + count.ToString();
-			btnEnabled = KPlayer.instance.guildQuestDoneCount == count;
-			postBtn.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.GetText("ui_guild_93");
+			int count = KPersist.AsInt(KPlayer.Instance().guildTaskCondition["count"]);
+			condition.text = string.Format(KConfig.Txt("ui_guild_99"), count);
+			result.text = KPlayer.Instance().guildTaskProgress.ToString() + "/" + count.ToString();
+			btnEnabled = KPlayer.Instance().guildTaskProgress == count;
+			postBtn.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_93");
 		}
 			break;
 		case 6: {
-			int count = KPersist.AsInt(KPlayer.instance.guildQuestParams["count"]);
-			int itemId = KPersist.AsInt(KPlayer.instance.guildQuestParams["id"]);
-			KPlayer.instance.guildQuestCurrCount = KPlayer.instance.items.ContainsKey(itemId)?KPlayer.instance.items[itemId].count:0;
-			condition.text = string.Format(KConfig.GetText("ui_guild_96"), count, KItem.NewItem(itemId, null, 0).name, KPlayer.instance.guildQuestCurrCount);
-			result.text = KConfig.GetText("ui_guild_97");
-			btnEnabled = KPlayer.instance.items.ContainsKey(itemId) ? KPlayer.instance.items[itemId].count >= count : false;
-			postBtn.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.GetText("ui_guild_98");
+			int count = KPersist.AsInt(KPlayer.Instance().guildTaskCondition["count"]);
+			int itemId = KPersist.AsInt(KPlayer.Instance().guildTaskCondition["id"]);
+			KPlayer.Instance().guildQuestCurrCount = KPlayer.Instance().items.ContainsKey(itemId)?KPlayer.Instance().items[itemId].itemCount:0;
+			condition.text = string.Format(KConfig.Txt("ui_guild_96"), count, KItem.BuildItem(itemId, null, 0).itemName, KPlayer.Instance().guildQuestCurrCount);
+			result.text = KConfig.Txt("ui_guild_97");
+			btnEnabled = KPlayer.Instance().items.ContainsKey(itemId) ? KPlayer.Instance().items[itemId].itemCount >= count : false;
+			postBtn.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_98");
 		}
 			break;
 		case 7: {
-			int count = KPersist.AsInt(KPlayer.instance.guildQuestParams["count"]);
-			int itemId = KPersist.AsInt(KPlayer.instance.guildQuestParams["id"]);
-			KPlayer.instance.guildQuestCurrCount = KPlayer.instance.items.ContainsKey(itemId)?KPlayer.instance.items[itemId].count:0;
-			condition.text = string.Format(KConfig.GetText("ui_guild_96"), count, KItem.NewItem(itemId, null, 0).name, KPlayer.instance.guildQuestCurrCount);
-			result.text = KConfig.GetText("ui_guild_97");
-			btnEnabled = KPlayer.instance.items.ContainsKey(itemId) ? KPlayer.instance.items[itemId].count >= count : false;
-			postBtn.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.GetText("ui_guild_98");
+			int count = KPersist.AsInt(KPlayer.Instance().guildTaskCondition["count"]);
+			int itemId = KPersist.AsInt(KPlayer.Instance().guildTaskCondition["id"]);
+			KPlayer.Instance().guildQuestCurrCount = KPlayer.Instance().items.ContainsKey(itemId)?KPlayer.Instance().items[itemId].itemCount:0;
+			condition.text = string.Format(KConfig.Txt("ui_guild_96"), count, KItem.BuildItem(itemId, null, 0).itemName, KPlayer.Instance().guildQuestCurrCount);
+			result.text = KConfig.Txt("ui_guild_97");
+			btnEnabled = KPlayer.Instance().items.ContainsKey(itemId) ? KPlayer.Instance().items[itemId].itemCount >= count : false;
+			postBtn.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_98");
 		}
 			break;
 		case 8: {
-			int count = KPersist.AsInt(KPlayer.instance.guildQuestParams["count"]);
-			condition.text = string.Format(KConfig.GetText("ui_guild_100"), count);
-			result.text = KPlayer.instance.guildQuestDoneCount.ToString() + "/" + count.ToString();
-			btnEnabled = KPlayer.instance.guildQuestDoneCount == KPersist.AsInt(KPlayer.instance.guildQuestParams["count"]);
-			postBtn.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.GetText("ui_guild_93");
+			int count = KPersist.AsInt(KPlayer.Instance().guildTaskCondition["count"]);
+			condition.text = string.Format(KConfig.Txt("ui_guild_100"), count);
+			result.text = KPlayer.Instance().guildTaskProgress.ToString() + "/" + count.ToString();
+			btnEnabled = KPlayer.Instance().guildTaskProgress == KPersist.AsInt(KPlayer.Instance().guildTaskCondition["count"]);
+			postBtn.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_93");
 		}
 			break;
 		}
 
-		if (KPersist.ContainsKey (KPlayer.instance.guildQuestParams, "guildGold")) {
-			reward.text = KConfig.GetText("ui_guild_22")+ " " + KPlayer.instance.guildQuestParams ["guildGold"].ToString ();
+		if (KPersist.ContainsKey (KPlayer.Instance().guildTaskCondition, "guildGold")) {
+			reward.text = KConfig.Txt("ui_guild_22")+ " " + KPlayer.Instance().guildTaskCondition ["guildGold"].ToString ();
 		} else {
 			// With no guild gold reward, the honor label moves into the gold label's place so no
 			// gap remains.
 			rewardHonor.transform.localPosition = reward.transform.localPosition;
 		}
-		if (KPersist.ContainsKey (KPlayer.instance.guildQuestParams, "honor")) {
-			rewardHonor.text = KPlayer.instance.guildQuestParams ["honor"].ToString ();
+		if (KPersist.ContainsKey (KPlayer.Instance().guildTaskCondition, "honor")) {
+			rewardHonor.text = KPlayer.Instance().guildTaskCondition ["honor"].ToString ();
 		} else {
 			rewardHonor.gameObject.SetActive (false);
 		}
 		// The post button's caption tells the two quest kinds apart; Finish relies on the same
 		// caption check, so both must use the same text key.
-		if (postBtn.transform.GetChild (0).GetComponent<UILabel> ().text == KConfig.GetText("ui_guild_93")) {
+		if (postBtn.transform.GetChild (0).GetComponent<UILabel> ().text == KConfig.Txt("ui_guild_93")) {
 			// Prize state 1 shows the reward sprite in place of the post button, which also hides
 			// give-up and disables refresh below.
-			if (KPlayer.instance.guildQuestPrizeState == 1) {
+			if (KPlayer.Instance().guildTaskStatus == 1) {
 				rewardSp.gameObject.SetActive (true);
 				postBtn.gameObject.SetActive (false);
 			} else {
@@ -220,8 +220,8 @@ public class KPopGuildQuest : KUIPopup {
 	void FixedUpdate() {
 		if (freezeCountDown) {
 			// Remaining cooldown clamped at 0; for example 3725 seconds shows 01:02:05.
-			long left = Math.Max (KPlayer.instance.guildQuestTime + 1200 - KUtil.NowServerTimestamp (), 0);
-			countdownLabel.text = KConfig.GetText("ui_guild_101") + string.Format (" {0:D2}:{1:D2}:{2:D2}", left / 3600, left % 3600 / 60, left % 60);
+			long left = Math.Max (KPlayer.Instance().guildTaskStartTime + 1200 - KUtil.NowServerTimestamp (), 0);
+			countdownLabel.text = KConfig.Txt("ui_guild_101") + string.Format (" {0:D2}:{1:D2}:{2:D2}", left / 3600, left % 3600 / 60, left % 60);
 			// The flag is cleared on the same tick the request starts, so GetTask(0) is sent only
 			// once.
 			if (left == 0) {
@@ -237,14 +237,14 @@ public class KPopGuildQuest : KUIPopup {
 	/// </summary>
 	public void RefreshClicked() {
 		if (freezeCountDown) {
-			KPopupMessage.Create (KConfig.GetText("ui_hero_18"), string.Format(KConfig.GetText("ui_guild_102"), KGuild.RefreshTaskSoul ()), true, this, "ConfirmCancel", null);
+			KPopupMessage.Create (KConfig.Txt("ui_hero_18"), string.Format(KConfig.Txt("ui_guild_102"), KGuild.RefreshTaskSoul ()), true, this, "ConfirmCancel", null);
 		} else {
-			KPopupMessage.Create (KConfig.GetText("ui_hero_18"), string.Format(KConfig.GetText("ui_guild_103"), KGuild.RefreshTaskGold ()), true, this, "RefreshConfirm", null);
+			KPopupMessage.Create (KConfig.Txt("ui_hero_18"), string.Format(KConfig.Txt("ui_guild_103"), KGuild.RefreshTaskGold ()), true, this, "RefreshConfirm", null);
 		}
 	}
 
 	void RefreshConfirm() {
-		if (KPlayer.instance.gold < KGuild.RefreshTaskGold ()) {
+		if (KPlayer.Instance().gold < KGuild.RefreshTaskGold ()) {
 			KMainUI.OpenBuyGold ();
 			return;
 		}
@@ -262,9 +262,9 @@ public class KPopGuildQuest : KUIPopup {
 		yield return api.Request ("logic.guildHandler.getTask", hashtable);
 		KResponse<JsonData> rs = api.LastResponse();
 		if (rs.code == 200) {
-			KPlayer.instance.guildQuestCurrCount = 0;
-			KPlayer.instance.gold = KPersist.AsLong(rs.data["gold"]);
-			KPlayer.instance.soul = KPersist.AsInt(rs.data["soul"]);
+			KPlayer.Instance().guildQuestCurrCount = 0;
+			KPlayer.Instance().gold = KPersist.AsLong(rs.data["gold"]);
+			KPlayer.Instance().soul = KPersist.AsInt(rs.data["soul"]);
 			KGuild.UpdatePlayerInfo(rs.data["guildPlayer"]);
 
 			freezeCountDown = false;
@@ -285,23 +285,23 @@ public class KPopGuildQuest : KUIPopup {
 	}
 
 	void ConfirmCancel() {
-		if (KPlayer.instance.soul < KGuild.RefreshTaskSoul ()) {
-			KPopupMessage.Create (KConfig.GetText("ui_hero_18"), KConfig.GetText("ui_player_5"), true, KMainUI.Instance (), "OpenPurchase", null);
+		if (KPlayer.Instance().soul < KGuild.RefreshTaskSoul ()) {
+			KPopupMessage.Create (KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_player_5"), true, KMainUI.Instance (), "OpenPurchase", null);
 			return;
 		}
 		StartCoroutine (GetTask (2));
 	}
 
 	public void Finish() {
-		if (postBtn.transform.GetChild (0).GetComponent<UILabel> ().text == KConfig.GetText("ui_guild_93")) {
+		if (postBtn.transform.GetChild (0).GetComponent<UILabel> ().text == KConfig.Txt("ui_guild_93")) {
 			Close ();
-			switch (KPlayer.instance.guildQuestNo) {
+			switch (KPlayer.Instance().guildTaskType) {
 			case 1:
 			case 2:
 				KPVPTools.OpenPagePVP();
 				break;
 			case 3:
-				KMainUI.OpenQuest (KPersist.AsInt( KPlayer.instance.guildQuestParams ["id"] ) );
+				KMainUI.OpenQuest (KPersist.AsInt( KPlayer.Instance().guildTaskCondition ["id"] ) );
 				break;
 			case 5:
 				KMainUI.OpenRaid(true, KRaidBoss.RaidType.None);
@@ -324,13 +324,13 @@ public class KPopGuildQuest : KUIPopup {
 		yield return api.Request ("logic.guildHandler.cancelTask", null);
 		KResponse<JsonData> rs = api.LastResponse();
 		if (rs.code == 200) {
-			KPlayer.instance.guildQuestCurrCount = 0;
-			KPlayer.instance.guildQuestTime = KPersist.AsInt( rs.data ["lastFinishTaskTime"] );
-			KPlayer.instance.guildQuestNo = 0;
-			KPlayer.instance.guildQuestStatus = 0;
-			KPlayer.instance.guildQuestParams = null;
-			KPlayer.instance.guildQuestDoneCount = 0;
-			KPlayer.instance.guildQuestPrizeState = 0;
+			KPlayer.Instance().guildQuestCurrCount = 0;
+			KPlayer.Instance().guildTaskStartTime = KPersist.AsInt( rs.data ["lastFinishTaskTime"] );
+			KPlayer.Instance().guildTaskType = 0;
+			KPlayer.Instance().guildTaskStatus = 0;
+			KPlayer.Instance().guildTaskCondition = null;
+			KPlayer.Instance().guildTaskProgress = 0;
+			KPlayer.Instance().guildTaskStatus = 0;
 			ShowFreeze ();
 		}
 	}
@@ -340,18 +340,18 @@ public class KPopGuildQuest : KUIPopup {
 		yield return api.Request ("logic.guildHandler.finishTask", null);
 		KResponse<JsonData> rs = api.LastResponse();
 		if (rs.code == 200) {
-			KPlayer.instance.guildQuestCurrCount = 0;
-			KPlayer.instance.honor = KPersist.AsInt(rs.data["honor"]);
-			KPlayer.instance.guild.gold = KPersist.AsInt( rs.data["guildGold"]);
-			KPlayer.instance.guildQuestTime = KPersist.AsInt( rs.data ["lastFinishTaskTime"]);
-			KPlayer.instance.guildQuestNo = 0;
-			KPlayer.instance.guildQuestStatus = 0;
+			KPlayer.Instance().guildQuestCurrCount = 0;
+			KPlayer.Instance().honorPoint = KPersist.AsInt(rs.data["honor"]);
+			KPlayer.Instance().guild.gold = KPersist.AsInt( rs.data["guildGold"]);
+			KPlayer.Instance().guildTaskStartTime = KPersist.AsInt( rs.data ["lastFinishTaskTime"]);
+			KPlayer.Instance().guildTaskType = 0;
+			KPlayer.Instance().guildTaskStatus = 0;
 			// Keeps the quest parameters before they are cleared so the reward preview can still
 			// show what was earned.
-			JsonData taskParams = KPlayer.instance.guildQuestParams;
-			KPlayer.instance.guildQuestParams = null;
-			KPlayer.instance.guildQuestDoneCount = 0;
-			KPlayer.instance.guildQuestPrizeState = 0;
+			JsonData taskParams = KPlayer.Instance().guildTaskCondition;
+			KPlayer.Instance().guildTaskCondition = null;
+			KPlayer.Instance().guildTaskProgress = 0;
+			KPlayer.Instance().guildTaskStatus = 0;
 
 			if(KPersist.ContainsKey(rs.data , "item")){
 				foreach(System.Collections.DictionaryEntry de in (IOrderedDictionary)rs.data["item"]){
@@ -359,8 +359,8 @@ public class KPopGuildQuest : KUIPopup {
 					// the current server time.
 					int id = int.Parse(de.Key.ToString());
 					DateTime date = KUtil.NowServerDateTime();
-					KItem item = KItem.NewItem(id, date.ToString(), KPersist.AsInt((JsonData)de.Value));
-					KPlayer.instance.AddItem(item);
+					KItem item = KItem.BuildItem(id, date.ToString(), KPersist.AsInt((JsonData)de.Value));
+					KPlayer.Instance().ReceiveItem(item);
 				}
 			}
 

@@ -24,8 +24,8 @@ public class KPopGuildRoleSelect : KUIPopup {
 
 		// The check is for equality with the cap at the current level, so a count already above
 		// the cap is not blocked here.
-		if (KPlayer.instance.guild.ViceChairmanMaxCount(KPlayer.instance.guild.lv) == KPlayer.instance.guild.viceCount) {
-			KPopupMessage.Create(KConfig.GetText("ui_hero_18"), KConfig.GetText("ui_guild_47"), false, null, null, null);
+		if (KPlayer.Instance().guild.ViceChairmanMaxCount(KPlayer.Instance().guild.lv) == KPlayer.Instance().guild.viceCount) {
+			KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_guild_47"), false, null, null, null);
 			return;
 		}
 		action (2);
@@ -34,8 +34,8 @@ public class KPopGuildRoleSelect : KUIPopup {
 
 	public void ElderClicked() {
 		
-		if (KPlayer.instance.guild.ElderMaxCount(KPlayer.instance.guild.lv) == KPlayer.instance.guild.elderCount) {
-			KPopupMessage.Create(KConfig.GetText("ui_hero_18"), KConfig.GetText("ui_guild_47"), false, null, null, null);
+		if (KPlayer.Instance().guild.ElderMaxCount(KPlayer.Instance().guild.lv) == KPlayer.Instance().guild.elderCount) {
+			KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_guild_47"), false, null, null, null);
 			return;
 		}
 		action (3);

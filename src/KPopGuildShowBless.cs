@@ -13,24 +13,24 @@ public class KPopGuildShowBless : MonoBehaviour {
 	bool countDown = true;
 
 	public void Init() {
-		titleLabel.text = KConfig.GetText("ui_guild_16");
-		buffText.text = KConfig.GetText("ui_guild_134");
-		List<KBuff> list = KPlayer.instance.guildBuffs;
+		titleLabel.text = KConfig.Txt("ui_guild_16");
+		buffText.text = KConfig.Txt("ui_guild_134");
+		List<KBuff> list = KPlayer.Instance().guildBuffs;
 		int left = -10;
 		int right = 10;
 		int y = 38;
 		int dy = 50;
 		if (list.Count > 0) {
 			// fightD.v1 is in thousandths, so 150 displays as +15%, and 0 omits the percent part.
-			CreateTwoLabels ("[4e95ff]" + KUtil.GetAttributeKeyText (list [0].type) + "[-]", list[0].perAttr.baseD.v1 + (list[0].perAttr.fightD.v1 == 0 ? "" : (" +" + (list[0].perAttr.fightD.v1 / 1000f * 100).ToString() + "%")), new Vector3 (left, y, 0), new Vector3 (right, y, 0));
+			CreateTwoLabels ("[4e95ff]" + KUtil.GetAttributeKeyText (list [0].attribute) + "[-]", list[0].modifier.flat.Value + (list[0].modifier.rate.Value == 0 ? "" : (" +" + (list[0].modifier.rate.Value / 1000f * 100).ToString() + "%")), new Vector3 (left, y, 0), new Vector3 (right, y, 0));
 			y -= dy;
 		}
 		if (list.Count > 1) {
-			CreateTwoLabels ("[4e95ff]" + KUtil.GetAttributeKeyText (list [1].type) + "[-]", list[1].perAttr.baseD.v1 + (list[1].perAttr.fightD.v1 == 0 ? "" : (" +" + (list[1].perAttr.fightD.v1 / 1000f * 100).ToString() + "%")), new Vector3 (left, y, 0), new Vector3 (right, y, 0));
+			CreateTwoLabels ("[4e95ff]" + KUtil.GetAttributeKeyText (list [1].attribute) + "[-]", list[1].modifier.flat.Value + (list[1].modifier.rate.Value == 0 ? "" : (" +" + (list[1].modifier.rate.Value / 1000f * 100).ToString() + "%")), new Vector3 (left, y, 0), new Vector3 (right, y, 0));
 			y -= dy;
 		}
 		if (list.Count > 2) {
-			CreateTwoLabels ("[4e95ff]" + KUtil.GetAttributeKeyText (list [2].type) + "[-]", list[2].perAttr.baseD.v1 + (list[2].perAttr.fightD.v1 == 0 ? "" : (" +" + (list[2].perAttr.fightD.v1 / 1000f * 100).ToString() + "%")), new Vector3 (left, y, 0), new Vector3 (right, y, 0));
+			CreateTwoLabels ("[4e95ff]" + KUtil.GetAttributeKeyText (list [2].attribute) + "[-]", list[2].modifier.flat.Value + (list[2].modifier.rate.Value == 0 ? "" : (" +" + (list[2].modifier.rate.Value / 1000f * 100).ToString() + "%")), new Vector3 (left, y, 0), new Vector3 (right, y, 0));
 		}
 	}
 
@@ -38,12 +38,12 @@ public class KPopGuildShowBless : MonoBehaviour {
 		if (countDown && leftTimeLabel != null) {
 			// The countdown is read from startTime of the first buff, so Init and this method
 			// expect guildBuffs to be non-empty.
-			long left = System.Math.Max((int)KPlayer.instance.guildBuffs[0].startTime - KUtil.NowServerTimestamp (), 0);
-			leftTimeLabel.text = KConfig.GetText("ui_discovery_16") + string.Format ("{0:D2}:{1:D2}:{2:D2}", left / 3600, left % 3600 / 60, left % 60);
+			long left = System.Math.Max((int)KPlayer.Instance().guildBuffs[0].startTime - KUtil.NowServerTimestamp (), 0);
+			leftTimeLabel.text = KConfig.Txt("ui_discovery_16") + string.Format ("{0:D2}:{1:D2}:{2:D2}", left / 3600, left % 3600 / 60, left % 60);
 			// When time runs out all guild buffs are cleared, a donate popup on top updates its
 			// buttons, and this panel destroys itself.
 			if (left == 0) {
-				KPlayer.instance.guildBuffs.Clear ();
+				KPlayer.Instance().guildBuffs.Clear ();
 				countDown = false;
 				if (KUIPopup.popupStack.Peek () is KPopGuildDonate) {
 					(KUIPopup.popupStack.Peek () as KPopGuildDonate).UpdateButtonStatus ();

@@ -34,7 +34,7 @@ public class KPopMopUp : KUIPopup
 				Transform child = unit.transform.GetChild (j);
 				switch (child.name) {
 				case "Label":
-					child.GetComponent<UILabel> ().text = KConfig.ari ("ui_quest_21").Replace ("{0}", (i + 1).ToString ());
+					child.GetComponent<UILabel> ().text = KConfig.Txt ("ui_quest_21").Replace ("{0}", (i + 1).ToString ());
 					break;
 				case "Grid":
 					// Entries whose key or value does not parse as an int are skipped rather than
@@ -42,7 +42,7 @@ public class KPopMopUp : KUIPopup
 					foreach (DictionaryEntry entry in (IOrderedDictionary)bonusDetails[i]["items"]) {
 						int tid, count;
 						if (int.TryParse (entry.Key.ToString (), out tid) && int.TryParse (entry.Value.ToString (), out count)) {
-							KItem kitem = KItem.Make (tid, count: count);
+							KItem kitem = KItem.BuildItem (tid, count: count);
 							KUIItemRect rect = NGUITools.AddChild (child.gameObject, KPrefabSet.Instance ().pfItemIcon).GetComponent<KUIItemRect> ();
 							rect.InitWithItem (kitem, showNum: true);
 							rect.transform.localScale = new Vector3 (0.8f, 0.8f, 1.0f);
@@ -71,13 +71,13 @@ public class KPopMopUp : KUIPopup
 			Transform child = unit2.transform.GetChild (j);
 			switch (child.name) {
 			case "Label":
-				child.GetComponent<UILabel> ().text = KConfig.ari ("ui_quest_22");
+				child.GetComponent<UILabel> ().text = KConfig.Txt ("ui_quest_22");
 				break;
 			case "Grid":
 				foreach (DictionaryEntry entry in (IOrderedDictionary)extBonusDetails["items"]) {
 					int tid, count;
 					if (int.TryParse (entry.Key.ToString (), out tid) && int.TryParse (entry.Value.ToString (), out count)) {
-						KItem kitem = KItem.Make (tid, count: count);
+						KItem kitem = KItem.BuildItem (tid, count: count);
 						KUIItemRect rect = NGUITools.AddChild (child.gameObject, KPrefabSet.Instance ().pfItemIcon).GetComponent<KUIItemRect> ();
 						rect.InitWithItem (kitem, showNum: true);
 						rect.transform.localScale = new Vector3 (0.8f, 0.8f, 1.0f);
@@ -118,7 +118,7 @@ public class KPopMopUp : KUIPopup
 	{
 		base.Close ();
 		pageQuest.UpdateExecuteInfo ();
-		if (KPlayer.data.level > preLv) {
+		if (KPlayer.Instance().level > preLv) {
 			KPopupPLvUp pop = NGUITools.AddChild (KMainUI.UIRoot ().gameObject, KPrefabSet.Instance ().pfPlayerLvUp).GetComponent<KPopupPLvUp> ();
 			pop.UpdateData (preLv, preMaxSta);
 			pop.Open ();

@@ -26,7 +26,7 @@ public class KPopRaidCheer : KUIPopup
 			buff3
 		};
 		this.raid = raid;
-		title.text = KConfig.ari ("ui_raid_37");
+		title.text = KConfig.Txt ("ui_raid_37");
 		scroll = grid.transform.parent.GetComponent<UIScrollView> ();
 		if (raid.magicRecords != null && raid.magicRecords.IsArray) {
 			for (int i = raid.magicRecords.Count - 1; i >= 0; i--) {
@@ -38,21 +38,21 @@ public class KPopRaidCheer : KUIPopup
 				string timeString = string.Empty;
 				// Anything under one minute is shown as 1 minute.
 				if (span <= 60) {	// 一个小时以内 
-					timeString = (Math.Max (span, 1)) + KConfig.ari ("ui_raid_44");	// 分钟
+					timeString = (Math.Max (span, 1)) + KConfig.Txt ("ui_raid_44");	// 分钟
 				} else if (span > 60 && span < 24 * 60) {
-					timeString = ((int)(span / 60f)).ToString () + KConfig.ari ("40_hr");	// hours
+					timeString = ((int)(span / 60f)).ToString () + KConfig.Txt ("40_hr");	// hours
 				} else {
-					timeString = ((int)(span / (24 * 60f))).ToString () + KConfig.ari ("42_dy");	// days
+					timeString = ((int)(span / (24 * 60f))).ToString () + KConfig.Txt ("42_dy");	// days
 				}
 
 				string buff = " ";
 				var magicType = KPersist.AsInt (record ["magicType"]);
 				if (KPersist.AsInt (record ["val"]) > 0) {
-					buff += (magicType == 1 ? KConfig.ari ("ui_raid_38") : KConfig.ari ("ui_raid_39")) + "+" + KPersist.AsInt (record ["val"]) + "% ";
+					buff += (magicType == 1 ? KConfig.Txt ("ui_raid_38") : KConfig.Txt ("ui_raid_39")) + "+" + KPersist.AsInt (record ["val"]) + "% ";
 				}
 				// The record's time is in seconds and is shown in minutes, so 1800 shows as +30.
-				buff += KConfig.ari ("ui_raid_41") + "+" + KPersist.AsInt (record ["time"]) / 60 + KConfig.ari ("ui_raid_44");
-				CreateLabel ().text = string.Format (KConfig.ari ("ui_raid_40"), timeString, record ["playerName"].ToString ()) + buff;
+				buff += KConfig.Txt ("ui_raid_41") + "+" + KPersist.AsInt (record ["time"]) / 60 + KConfig.Txt ("ui_raid_44");
+				CreateLabel ().text = string.Format (KConfig.Txt ("ui_raid_40"), timeString, record ["playerName"].ToString ()) + buff;
 			}
 		}
 		grid.Reposition ();
@@ -93,10 +93,10 @@ public class KPopRaidCheer : KUIPopup
 		if (val > 0) {
 			int i = 0;
 			if (raid.attackMagic > 0) {
-				buffLabels [i++].text = string.Format ("{0} +{1}% ", KConfig.ari ("ui_raid_38"), raid.attackMagic);
+				buffLabels [i++].text = string.Format ("{0} +{1}% ", KConfig.Txt ("ui_raid_38"), raid.attackMagic);
 			}
 			if (raid.defenceMagic > 0) {
-				buffLabels [i++].text = string.Format ("{0} +{1}% ", KConfig.ari ("ui_raid_39"), raid.defenceMagic);
+				buffLabels [i++].text = string.Format ("{0} +{1}% ", KConfig.Txt ("ui_raid_39"), raid.defenceMagic);
 			}
 			// Seconds left as HH:MM:SS; 3725 shows as 01:02:05.
 			buffLabels [i].text = string.Format ("{0:D2}:{1:D2}:{2:D2}", val / 3600, (val % 3600) / 60, val % 60);

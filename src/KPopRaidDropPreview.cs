@@ -48,7 +48,7 @@ public class KPopRaidDropPreview : KUIPopup
 			if (item ["bossDrop"].ToString () == "con") {
 				icon.InitWithName ("honor");
 			} else {
-				icon.InitWithItem (KItem.Make (KPersist.AsInt (item ["bossDrop"])));
+				icon.InitWithItem (KItem.BuildItem (KPersist.AsInt (item ["bossDrop"])));
 			}
 			icon.ShowClickSp (false);
 		}

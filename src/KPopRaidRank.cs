@@ -31,7 +31,7 @@ public class KPopRaidRank : KUIPopup
 		noRankCon.gameObject.SetActive (conGrid.transform.childCount == 0);
 		HighlightTab (contriTabButton, damageTabButton);
 		// Union raids hide the damage tab.
-		if (KPlayer.data.saga [sagaId].boss.type == KRaidBoss.RaidType.Union) {
+		if (KPlayer.Instance().raids [sagaId].boss.type == KRaidBoss.RaidType.Union) {
 			// 工会不分配伤害
 			damageTabButton.gameObject.SetActive (false);
 		}

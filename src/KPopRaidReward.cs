@@ -26,7 +26,7 @@ public class KPopRaidReward : KUIPopup
 		this.sagaId = sagaId;
 		this.data = data;
 		rewardSuccess = s;
-		title.text = KConfig.ari ("ui_raid_32") + KPlayer.data.saga [sagaId].boss.name;
+		title.text = KConfig.Txt ("ui_raid_32") + KPlayer.Instance().raids [sagaId].boss.name;
 		// Item counts from all four sources are added together by item id.
 		var dic = new Dictionary<int, int> ();
 		ItemFromData (data, dic, "summoner");
@@ -52,9 +52,9 @@ public class KPopRaidReward : KUIPopup
 		}
 		if (s != null) {
 			// 战斗返回
-			buttonLabel.text = KConfig.ari ("ui_reward_16");
+			buttonLabel.text = KConfig.Txt ("ui_reward_16");
 		} else {
-			buttonLabel.text = KConfig.ari ("23_confirm");
+			buttonLabel.text = KConfig.Txt ("23_confirm");
 		}
 	}
 
@@ -95,13 +95,13 @@ public class KPopRaidReward : KUIPopup
 			yield break;
 		}
 		// Local state is changed only after the server confirms the bonus.
-		KPlayer.data.dza++;
-		KPlayer.data.saga [sagaId].isGetBonus = true;
-		KPlayer.Current.TidySagaList (!(KPlayer.data.saga [sagaId].boss.type == KRaidBoss.RaidType.Union));
+		KPlayer.Instance().sagaTotalFinishCount++;
+		KPlayer.Instance().raids [sagaId].isGetBonus = true;
+		KPlayer.Instance().UpdateRaidHintCount (!(KPlayer.Instance().raids [sagaId].boss.type == KRaidBoss.RaidType.Union));
 		data = rootJD.data;
 		KBonusTools.GetBonusWithBonusListJson (data ["assignTo"]);
-		if (KPlayer.data.saga [sagaId].boss.groupCount > 0) {
-			KRaid.UpdateRewardCount (KPlayer.data.saga [sagaId].group);
+		if (KPlayer.Instance().raids [sagaId].boss.groupCount > 0) {
+			KRaid.UpdateRewardCount (KPlayer.Instance().raids [sagaId].group);
 		}
 		// Always set on this path, because ButtonClicked only starts this coroutine when the
 		// callback is non-null.

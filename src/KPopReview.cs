@@ -11,7 +11,7 @@ public class KPopReview : KUIPopup
 		base.Init ();
 		// Status 3 means the review bonus was already given, so the received mark is shown instead
 		// of the amount.
-		if (KPlayer.data.reviewStatus == 3) {
+		if (KPlayer.Instance().review == 3) {
 			bonus.transform.parent.gameObject.SetActive(false);
 			bonusReceived.SetActive(true);
 		}
@@ -23,12 +23,12 @@ public class KPopReview : KUIPopup
 
 	public void Delay ()
 	{
-		if (KPlayer.data.reviewStatus == 3) {
+		if (KPlayer.Instance().review == 3) {
 			Close ();
 			return;
 		}
 		// Status 1 together with the saved timestamp records that the player chose later.
-		KPlayer.data.reviewStatus = 1;
+		KPlayer.Instance().review = 1;
 		KLocalConfig.Instance ().reviewDelayTime = KUtil.NowServerTimestamp ();
 		KLocalConfig.Instance ().Save ();
 		Close ();
@@ -37,7 +37,7 @@ public class KPopReview : KUIPopup
 	public void Dismiss ()
 	{
 		// Statuses 2 and 3 are already final, so nothing is sent to the server.
-		if (KPlayer.data.reviewStatus == 3  || KPlayer.data.reviewStatus == 2) {
+		if (KPlayer.Instance().review == 3  || KPlayer.Instance().review == 2) {
 			Close ();
 			return;
 		}
@@ -46,7 +46,7 @@ public class KPopReview : KUIPopup
 
 	public void Review ()
 	{
-		if (KPlayer.data.reviewStatus == 3) {
+		if (KPlayer.Instance().review == 3) {
 			Close();
 			GoToReview ();
 			return;
@@ -68,15 +68,15 @@ public class KPopReview : KUIPopup
 		// The thank-you message appears only the first time status becomes 3.
 		if (val == 3) {
 			GoToReview ();
-			if (KPlayer.data.reviewStatus != 3) {
-				KPopupMessage pop = KPopupMessage.Create ("Thank You", KConfig.ari ("ui_review_6"));
+			if (KPlayer.Instance().review != 3) {
+				KPopupMessage pop = KPopupMessage.Create ("Thank You", KConfig.Txt ("ui_review_6"));
 				pop.AddConfirmButton (null, null, true);
 				pop.RepositionButtons ();
 				pop.Open ();
 			}
 		}
 		// The status is set only after the server accepts it; on failure the popup stays open.
-		KPlayer.data.reviewStatus = val;
+		KPlayer.Instance().review = val;
 	}
 
 	void GoToReview ()

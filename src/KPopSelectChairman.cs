@@ -10,13 +10,13 @@ public class KPopSelectChairman : KUIPopup
 
 	public void InitWithJson (LitJson.JsonData data)
 	{
-		title.text = KConfig.ari ("ui_guild_79");
+		title.text = KConfig.Txt ("ui_guild_79");
 		scroll = grid.transform.parent.gameObject.GetComponent <UIScrollView>();
 		if (data.IsArray) {
 
 			for (int i = 0; i < data.Count; i ++) {
 				// Skips the entry whose id equals the current guildId.
-				if (KPersist.AsInt(data[i]["id"]) == KPlayer.Current.guildId)
+				if (KPersist.AsInt(data[i]["id"]) == KPlayer.Instance().guildId)
 					continue;
 				var temp = NGUITools.AddChild (grid.gameObject, pfMemberItem).GetComponent <KUIGuildMemberItem>();
 				temp.InitWithJson(data[i], KPopGuildManageDetail.GuildManageType.SelectChairman);

@@ -10,9 +10,9 @@ public class KPopSpecialEquipFinished : KUIPopup
 	{
 		// The hero name is shown in the frame color for the hero's tempLv.
 		KCharacter hero = KPageUpgrade.GetHeroForSpecialEquip (eq.class0.targetClass);
-		heroLabel.text = string.Format (KConfig.ari ("ui_speq_9"), 
+		heroLabel.text = string.Format (KConfig.Txt ("ui_speq_9"), 
 		                                KUtil.ColorToString (KUtil.ColorForFrame (hero.tempLv),
-		                                                     hero.name()),
+		                                                     hero.Name()),
 		                                eq.class0.eName);
 		rect.InitWithEquip (eq, showQ: false,showNum: false , showLv: true);
 		equipInfo.UpdateWithEquipment (eq);

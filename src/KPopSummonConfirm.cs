@@ -32,7 +32,7 @@ public class KPopSummonConfirm : KUIPopup {
 		lv.text = boss.rewardLv.ToString();
 		if(boss.groupCount>0){
 			groupIndexLabel.gameObject.SetActive(true);
-			groupIndexLabel.text = KConfig.ari("ui_raid_65") + "1/" + boss.groupCount.ToString();
+			groupIndexLabel.text = KConfig.Txt("ui_raid_65") + "1/" + boss.groupCount.ToString();
 		}else{
 			groupIndexLabel.gameObject.SetActive(false);
 		}
@@ -48,7 +48,7 @@ public class KPopSummonConfirm : KUIPopup {
 				KUIItemRect r = NGUITools.AddChild(requireContainer, prefabItem).GetComponent<KUIItemRect>();
 
 				if(kv.Key != -100){
-					r.InitWithItem(KItem.GetItem(kv.Key, null, kv.Value), false, true, true);
+					r.InitWithItem(KItem.BuildItem(kv.Key, null, kv.Value), false, true, true);
 				}else{
 					r.InitWithName("gold", true, false);
 					r.Count = kv.Value;
@@ -62,14 +62,14 @@ public class KPopSummonConfirm : KUIPopup {
 			}else{
 				coinLabel.gameObject.SetActive(true);
 				costGuildMoney = kv.Value;
-				coinLabel.text = KConfig.ari("ui_guild_22") + " " + kv.Value.ToString();
+				coinLabel.text = KConfig.Txt("ui_guild_22") + " " + kv.Value.ToString();
 			}
 		}
 
 		float x = 0;
 		for(int i = 0; i < boss.dropOverview.Count; i ++){
 			KUIItemRect r = NGUITools.AddChild(rewardContainer, prefabItem).GetComponent<KUIItemRect>();
-			r.InitWithItem(KItem.GetItem(boss.dropOverview[i], null, 0), false, false, true);
+			r.InitWithItem(KItem.BuildItem(boss.dropOverview[i], null, 0), false, false, true);
 			r.gameObject.transform.localPosition = new Vector3(i * dist, 3, 0);
 			r.gameObject.transform.localScale = new Vector3(0.7f, 0.7f, 0);
 			x = i * dist;
@@ -84,7 +84,7 @@ public class KPopSummonConfirm : KUIPopup {
 		// Only non-Union grouped raids ask for a second confirmation, which then calls
 		// SummonConfirmed.
 		if(boss.groupCount > 0 && boss.type != KRaidBoss.RaidType.Union){
-			KPopupMessage.Create(KConfig.ari("ui_hero_18"), KConfig.ari("ui_raid_67"), true, this, "SummonConfirmed", null);
+			KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_raid_67"), true, this, "SummonConfirmed", null);
 		}else{
 			this.SummonConfirmed();
 		}
@@ -105,18 +105,18 @@ public class KPopSummonConfirm : KUIPopup {
 		KResponse<JsonData> rs = api.LastResponse();
 		if(rs.code == 16007){
 			KUIPopup.CloseTop();
-			KPopupMessage.Create(KConfig.ari("ui_hero_18"), KConfig.ari("ui_raid_47"), false, null, null, null);
+			KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_raid_47"), false, null, null, null);
 			if(KUIPage.navigator.Peek() is KPageRaid){
 				(KUIPage.navigator.Peek() as KPageRaid).JoinTabClicked();
 			}
 		}else if(rs.code == 22003){
 			KUIPopup.CloseTop();
 			if(boss.type == KRaidBoss.RaidType.Union){
-				KPopupMessage.Create(KConfig.ari("ui_hero_18"), KConfig.ari("ui_guild_126"), false, null, null, null);
+				KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_guild_126"), false, null, null, null);
 			}
 		}else if(rs.code == 997){
 			KUIPopup.CloseTop();
-			KPopupMessage.Create(KConfig.ari("ui_hero_18"), KConfig.ari("ui_raid_60"), false, null, null, null);
+			KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_raid_60"), false, null, null, null);
 		}else if(rs.code == 200){
 			KUIPopup.CloseTop();
 			KRaid r = new KRaid(rs.data);
@@ -126,13 +126,13 @@ public class KPopSummonConfirm : KUIPopup {
 				// stay null.
 				r.group[r.boss.groupIndex - 1] = r;
 			}
-			KPlayer.Instance().raidDict.Add(r.sagaId, r);
-			KPlayer.Instance().UpdateRaidState(r.boss.type != KRaidBoss.RaidType.Union);
+			KPlayer.Instance().raids.Add(r.sagaId, r);
+			KPlayer.Instance().UpdateRaidHintCount(r.boss.type != KRaidBoss.RaidType.Union);
 			// Gold (-100) is skipped here. It is deducted below through costGold or
 			// costGuildMoney, which InitWithBoss recorded.
 			foreach(KeyValuePair<int, int> kv in boss.needItemDict){
 				if(kv.Key != -100){
-					KPlayer.Instance().RemoveItem(KPlayer.Instance().itemDict[kv.Key], kv.Value);
+					KPlayer.Instance().ConsumeItem(KPlayer.Instance().items[kv.Key], kv.Value);
 				}
 			}
 			if(costGuildMoney > 0 && KPlayer.Instance().guild != null){

@@ -81,27 +81,27 @@ public class KPopupAddCrystal : KUIPopup {
 
 
 	private void UpdateWith(int type, bool oShow) {
-		if(KPlayer.currentPlayer.itemList.ContainsKey(type) && KPlayer.currentPlayer.itemList[type] != null) {
-			item = KPlayer.currentPlayer.itemList[type];
+		if(KPlayer.Instance().items.ContainsKey(type) && KPlayer.Instance().items[type] != null) {
+			item = KPlayer.Instance().items[type];
 		} else {
-			item = KItem.CreateItemFromServer(type, null, 0);
+			item = KItem.BuildItem(type, null, 0);
 		}
 		cOnlyShow = oShow;
 		UpdateInfos();
 		if(PanelRight.gameObject.activeSelf) {
 			// Drop sources are always listed for the result icon's item, the one just loaded into
 			// it.
-			ShowDropFrom(crystalIconResult.item.serverId);
+			ShowDropFrom(crystalIconResult.item.itemId);
 		}
 	}
 
 	private void UpdateInfos() {
-		itemTitle.text = KConfig.GetLabel("ui_hero_20");
-		titleLable.text = KConfig.GetLabel("ui_hero_21");
+		itemTitle.text = KConfig.Txt("ui_hero_20");
+		titleLable.text = KConfig.Txt("ui_hero_21");
 		
 		// panel left //
-		numberTile.text = KConfig.GetLabel("26_count");
-		int itemNum = item.num;
+		numberTile.text = KConfig.Txt("26_count");
+		int itemNum = item.itemCount;
 		numberLabel.text = itemNum.ToString();
 		nameTitle.text = item.itemName;
 		crystalIcon.InitWithItem(item, false, false, true);
@@ -116,7 +116,7 @@ public class KPopupAddCrystal : KUIPopup {
 			int crystalType = (int)crystal.crystalType;
 			if(crystalLevel > 1) {
 				crystalIconResouce.InitWithItem(
-					KItem.CreateItemFromServer((item.serverId / 100 - 1) * 100 + item.serverId % 100, null, 0), 
+					KItem.BuildItem((item.itemId / 100 - 1) * 100 + item.itemId % 100, null, 0), 
 					false, false, true);
 				ActiveResource(true);
 			} else {
@@ -135,20 +135,20 @@ public class KPopupAddCrystal : KUIPopup {
 				if(i == 1) {
 					atrNameLabel1.gameObject.SetActive(true);
 					atrNameLabel1.text = KUtil.GetAttributeKeyText(kp.Key);
-					if(kp.Value.modifyType == 0) {
-						atrNumLabel1.text = "+" + kp.Value.modify;
+					if(kp.Value.rate.Value == 0) {
+						atrNumLabel1.text = "+" + kp.Value.flat.Value;
 					} else {
-						// A modifyType other than 0 is stored in thousandths, so 1500 is shown as
+						// A nonzero rate is stored in thousandths, so 1500 is shown as
 						// +1.5%.
-						atrNumLabel1.text = "+" + (kp.Value.modify / 1000f) + "%";
+						atrNumLabel1.text = "+" + (kp.Value.rate.Value / 1000f) + "%";
 					}
 				} else if(i == 2) {
 					atrNameLabel2.gameObject.SetActive(true);
 					atrNameLabel2.text = KUtil.GetAttributeKeyText(kp.Key);
-					if(kp.Value.modifyType == 0) {
-						atrNumLabel2.text = "+" + kp.Value.modify;
+					if(kp.Value.rate.Value == 0) {
+						atrNumLabel2.text = "+" + kp.Value.flat.Value;
 					} else {
-						atrNumLabel2.text = "+" + (kp.Value.modify / 1000f) + "%";
+						atrNumLabel2.text = "+" + (kp.Value.rate.Value / 1000f) + "%";
 					}
 				}
 			}
@@ -157,14 +157,14 @@ public class KPopupAddCrystal : KUIPopup {
 			// Five lower-level pieces combine into one, matching the factor of 5 in
 			// CanComposeWithItemId.
 			int needResouceCount = 5;
-			bool canCompose_3 = (CanComposeWithItemId(item.serverId) > 0);
+			bool canCompose_3 = (CanComposeWithItemId(item.itemId) > 0);
 			if(crystalLevel > 1) {
-				if(KPlayer.currentPlayer.itemList.ContainsKey(item.serverId-100)
-				   && KPlayer.currentPlayer.itemList[item.serverId-100] != null) {
-					resourceNum = KPlayer.currentPlayer.itemList[item.serverId-100].num;
+				if(KPlayer.Instance().items.ContainsKey(item.itemId-100)
+				   && KPlayer.Instance().items[item.itemId-100] != null) {
+					resourceNum = KPlayer.Instance().items[item.itemId-100].itemCount;
 				}
 				resourceLabel.text = ((resourceNum < needResouceCount) ? KUtil.ColorToString(Color.red, resourceNum.ToString()) : resourceNum.ToString()) + "/" + needResouceCount.ToString();
-				if(CanComposeWithItemId(item.serverId-100) > 0) {
+				if(CanComposeWithItemId(item.itemId-100) > 0) {
 					SetCombineFlagActive(true);
 				} else {
 					SetCombineFlagActive(false);
@@ -176,52 +176,52 @@ public class KPopupAddCrystal : KUIPopup {
 
 			if(isSource) {
 				if(crystalLevel == 1) {
-					addCrystalButtonText.text = KConfig.GetLabel("23_confirm");
+					addCrystalButtonText.text = KConfig.Txt("23_confirm");
 					costLabel.gameObject.SetActive(false);
 				} else if(resourceNum >= needResouceCount || canCompose_3) {
 					addCrystalButton.isEnabled = true;
-					addCrystalButtonText.text = KConfig.GetLabel("30_cb");
+					addCrystalButtonText.text = KConfig.Txt("30_cb");
 					// Gold cost grows by 100 per level above the first: a level 4 crystal costs
 					// 300.
 					ShowCostLabel((crystal.level - 1) * 100);
 				} else {
 					addCrystalButton.isEnabled = false;
-					addCrystalButtonText.text = KConfig.GetLabel("23_confirm");
+					addCrystalButtonText.text = KConfig.Txt("23_confirm");
 					costLabel.gameObject.SetActive(false);
 				}
 			} else if(cOnlyShow) {
 				addCrystalButton.isEnabled = true;
-				addCrystalButtonText.text = KConfig.GetLabel("23_confirm");
+				addCrystalButtonText.text = KConfig.Txt("23_confirm");
 				costLabel.gameObject.SetActive(false);
 			} else if(itemNum > 0 && tempIdList.Count == 0) {
 				addCrystalButton.isEnabled = true;
-				addCrystalButtonText.text = KConfig.GetLabel("31_eq");
+				addCrystalButtonText.text = KConfig.Txt("31_eq");
 				costLabel.gameObject.SetActive(false);
 				crystalCanAdd = 2;
 			} else if(resourceNum >= needResouceCount) {
 				addCrystalButton.isEnabled = true;
-				addCrystalButtonText.text = KConfig.GetLabel("30_cb");
+				addCrystalButtonText.text = KConfig.Txt("30_cb");
 				crystalCanAdd = 1;
 				ShowCostLabel((crystal.level - 1) * 100);
 			} else if(canCompose_3) {
 				addCrystalButton.isEnabled = true;
-				addCrystalButtonText.text = KConfig.GetLabel("30_cb");
+				addCrystalButtonText.text = KConfig.Txt("30_cb");
 				crystalCanAdd = 3;
 				ShowCostLabel((crystal.level - 1) * 100);
 			} else {
 				addCrystalButton.isEnabled = false;
-				addCrystalButtonText.text = KConfig.GetLabel("31_eq");
+				addCrystalButtonText.text = KConfig.Txt("31_eq");
 				crystalCanAdd = 0;
 				costLabel.gameObject.SetActive(false);
 			}
 
 		} else {
 			SetCombineFlagActive(false);
-			addCrystalButtonText.text = KConfig.GetLabel("23_confirm");
+			addCrystalButtonText.text = KConfig.Txt("23_confirm");
 			atrNameLabel2.gameObject.SetActive(false);
 			atrNumLabel1.gameObject.SetActive(false);
 			atrNameLabel1.color = Color.white;
-			atrNameLabel1.text = item.itemDescript;
+			atrNameLabel1.text = item.itemMsg;
 			atrNameLabel1.pivot = UIWidget.Pivot.TopLeft;
 			atrNameLabel1.width = 310;
 			atrNameLabel1.height = 70;
@@ -235,13 +235,13 @@ public class KPopupAddCrystal : KUIPopup {
 				itemLevel = ((KItemPaper)item).showLevel;
 				if(itemLevel > 10) {
 					nextItemId = ((KItemPaper)item).GetLowId();
-					crystalIconResouce.InitWithItem(KItem.CreateItemFromServer(
+					crystalIconResouce.InitWithItem(KItem.BuildItem(
 						nextItemId, 
 						null, 0), 
 					                                false, false, true);
 					ActiveResource(true);
-					if(KPlayer.currentPlayer.itemList.ContainsKey(nextItemId)) {
-						num = KPlayer.currentPlayer.itemList[nextItemId].num;
+					if(KPlayer.Instance().items.ContainsKey(nextItemId)) {
+						num = KPlayer.Instance().items[nextItemId].itemCount;
 					} else {
 						num = 0;
 					}
@@ -252,15 +252,15 @@ public class KPopupAddCrystal : KUIPopup {
 				ActiveResource(false);
 			} else {
 				itemLevel = ((KItemStone)item).level;
-				nextItemId = item.serverId - 1;
+				nextItemId = item.itemId - 1;
 				if(itemLevel != 1) {
-					crystalIconResouce.InitWithItem(KItem.CreateItemFromServer(
+					crystalIconResouce.InitWithItem(KItem.BuildItem(
 						nextItemId, 
 						null, 0), 
 					                                false, false, true);
 					ActiveResource(true);
-					if(KPlayer.currentPlayer.itemList.ContainsKey(nextItemId)) {
-						num = KPlayer.currentPlayer.itemList[nextItemId].num;
+					if(KPlayer.Instance().items.ContainsKey(nextItemId)) {
+						num = KPlayer.Instance().items[nextItemId].itemCount;
 					} else {
 						num = 0;
 					}
@@ -278,15 +278,15 @@ public class KPopupAddCrystal : KUIPopup {
 			}
 			SetCombineFlagActive((CanComposeWithItemId(nextItemId) > 0));
 			
-			if(num >= needResouceCount || CanComposeWithItemId(item.serverId) > 0) {
+			if(num >= needResouceCount || CanComposeWithItemId(item.itemId) > 0) {
 				addCrystalButton.isEnabled = true;
-				addCrystalButtonText.text = KConfig.GetLabel("30_cb");
+				addCrystalButtonText.text = KConfig.Txt("30_cb");
 				// For papers itemLevel is showLevel, so the cost uses the shown level, not the
 				// compose level.
 				ShowCostLabel((itemLevel - 1) * 100);
 			} else {
 				addCrystalButton.isEnabled = true;
-				addCrystalButtonText.text = KConfig.GetLabel("23_confirm");
+				addCrystalButtonText.text = KConfig.Txt("23_confirm");
 				costLabel.gameObject.SetActive(false);
 			}
 		}
@@ -314,8 +314,8 @@ public class KPopupAddCrystal : KUIPopup {
 			}
 			// Pushes the current id so that clicking the result icon can step back up; the
 			// resource view is always opened with oShow false.
-			tempIdList.Add(item.serverId);
-			UpdateWith(r.item.serverId, false);
+			tempIdList.Add(item.itemId);
+			UpdateWith(r.item.itemId, false);
 		}
 	}
 
@@ -341,15 +341,15 @@ public class KPopupAddCrystal : KUIPopup {
 		noWhereLabel.gameObject.SetActive(nw);
 		if(nw) {
 			if(item is KItemCrystal) {
-				noWhereLabel.text = KConfig.GetLabel("ui_hero_23");
+				noWhereLabel.text = KConfig.Txt("ui_hero_23");
 			} else if(item is KItemStone) {
-				noWhereLabel.text = KConfig.GetLabel("ui_hero_24");
+				noWhereLabel.text = KConfig.Txt("ui_hero_24");
 			} else if(item is KItemRareStone) {
-				noWhereLabel.text = KConfig.GetLabel("ui_hero_44");
+				noWhereLabel.text = KConfig.Txt("ui_hero_44");
 			}else if(item is KItemPaper) {
-				noWhereLabel.text = KConfig.GetLabel("ui_hero_45");
+				noWhereLabel.text = KConfig.Txt("ui_hero_45");
 			} else {
-				noWhereLabel.text = KConfig.GetLabel("ui_hero_46");
+				noWhereLabel.text = KConfig.Txt("ui_hero_46");
 			}
 		}
 
@@ -395,20 +395,20 @@ public class KPopupAddCrystal : KUIPopup {
 		if(isSource) {
 			// The branch is chosen by comparing the button text with the label, so both must come
 			// from the same KConfig key.
-			if(addCrystalButtonText.text == KConfig.GetLabel("30_cb")) {
+			if(addCrystalButtonText.text == KConfig.Txt("30_cb")) {
 				// The required gold is parsed back from costLabel, so ShowCostLabel must have run
 				// for this item before the click.
 				if(!KMainUI.CheckGoldIsEnough(int.Parse(costLabel.text))) {
 					return;
 				}
-				int onlyComposeCode_2 = CanComposeWithItemId(item.serverId);
+				int onlyComposeCode_2 = CanComposeWithItemId(item.itemId);
 				if(item is KItemCrystal) {
 					if(onlyComposeCode_2 == 2) {
 						KPopMergePreview pop = KMainUI.UIRoot().gameObject.AddChild(pfMergePreview).GetComponent<KPopMergePreview>();
-						Dictionary<int, int> tempidmap_3 = KItemCrystal.MergeMaterialForId(item.serverId, 1);
+						Dictionary<int, int> tempidmap_3 = KItemCrystal.MergeMaterialForId(item.itemId, 1);
 						// The direct lower-level piece is removed from the preview, leaving only
 						// the deeper materials that need converting.
-						tempidmap_3.Remove(item.serverId - 100);
+						tempidmap_3.Remove(item.itemId - 100);
 						pop.InitWithDict(null, null, tempidmap_3, composeCrystal);
 						pop.Open();
 					} else {
@@ -417,14 +417,14 @@ public class KPopupAddCrystal : KUIPopup {
 				} else if(item is KItemPaper) {
 					if(onlyComposeCode_2 == 2) {
 						KPopMergePreview pop = KMainUI.UIRoot().gameObject.AddChild(pfMergePreview).GetComponent<KPopMergePreview>();
-						Dictionary<int, int> tempidmap_3 = KItemPaper.MergeMaterialForId(item.serverId, 1);
+						Dictionary<int, int> tempidmap_3 = KItemPaper.MergeMaterialForId(item.itemId, 1);
 						tempidmap_3.Remove((item as KItemPaper).GetLowId());
 						pop.InitWithDict(null, tempidmap_3, null,
 						                 delegate() {
 							KItemPaper p_item = item as KItemPaper;
 							// Ids from 300000 up are advanced papers, which upgrade by showLevel;
 							// lower ids upgrade by level.
-							if(p_item.serverId >= 300000) {
+							if(p_item.itemId >= 300000) {
 								StartCoroutine(KPageUpgrade.RequestAdvancedPaperUpgrade(
 									p_item.paperType, p_item.showLevel, (int)p_item.color, null, MergePaperCallback));
 							} else {
@@ -435,7 +435,7 @@ public class KPopupAddCrystal : KUIPopup {
 						pop.Open();
 					} else {
 						KItemPaper p_item = item as KItemPaper;
-						if(p_item.serverId >= 300000) {
+						if(p_item.itemId >= 300000) {
 							StartCoroutine(KPageUpgrade.RequestAdvancedPaperUpgrade(
 								p_item.paperType, p_item.showLevel, (int)p_item.color, null, MergePaperCallback));
 						} else {
@@ -446,8 +446,8 @@ public class KPopupAddCrystal : KUIPopup {
 				} else if(item is KItemStone) {
 					if(onlyComposeCode_2 == 2) {
 						KPopMergePreview pop = KMainUI.UIRoot().gameObject.AddChild(pfMergePreview).GetComponent<KPopMergePreview>();
-						Dictionary<int, int> tempidmap_3 = KItemStone.MergeMaterialForId(item.serverId, 1);
-						tempidmap_3.Remove(item.serverId - 1);
+						Dictionary<int, int> tempidmap_3 = KItemStone.MergeMaterialForId(item.itemId, 1);
+						tempidmap_3.Remove(item.itemId - 1);
 						pop.InitWithDict(tempidmap_3, null, null,
 						                 delegate() {
 							StartCoroutine(KPageUpgrade.RequestStoneUpgrade(
@@ -476,8 +476,8 @@ public class KPopupAddCrystal : KUIPopup {
 				composeCrystal();
 			} else if(crystalCanAdd == 3) {
 				KPopMergePreview pop = KMainUI.UIRoot().gameObject.AddChild(pfMergePreview).GetComponent<KPopMergePreview>();
-				Dictionary<int, int> tempidmap_3 = KItemCrystal.MergeMaterialForId(item.serverId, 1);
-				tempidmap_3.Remove(item.serverId - 100);
+				Dictionary<int, int> tempidmap_3 = KItemCrystal.MergeMaterialForId(item.itemId, 1);
+				tempidmap_3.Remove(item.itemId - 100);
 				pop.InitWithDict(null, tempidmap_3, null, composeCrystal);
 				pop.Open();
 			}
@@ -487,21 +487,21 @@ public class KPopupAddCrystal : KUIPopup {
 	}
 
 	private void UpdateGold(JsonData data, string key) {
-		KPlayer.currentPlayer.gold = KPersist.AsLong(data["gold"]);
+		KPlayer.Instance().gold = KPersist.AsLong(data["gold"]);
 		int itemId;
 		KItem remainItem = null;
 		foreach(DictionaryEntry de in (IOrderedDictionary)data[key]) {
 			if(int.TryParse(de.Key.ToString(), out itemId)) {
-				KItem tempItem = KItem.CreateItemFromServer(itemId, KUtil.NowServerDateTime().ToString(), 
+				KItem tempItem = KItem.BuildItem(itemId, KUtil.NowServerDateTime().ToString(), 
 				                                            KPersist.AsInt((JsonData)de.Value));
-				if(KPlayer.currentPlayer.updateItem(tempItem)) {
+				if(KPlayer.Instance().UpdateItem(tempItem)) {
 					remainItem = tempItem;
 				}
 			}
 		}
 		// Re-reads the item after the inventory update so its count reflects the merge; this
 		// throws if the item is missing from itemList.
-		item = KPlayer.currentPlayer.itemList[item.serverId];
+		item = KPlayer.Instance().items[item.itemId];
 	}
 
 	private void MergePaperCallback(JsonData data) {
@@ -511,13 +511,13 @@ public class KPopupAddCrystal : KUIPopup {
 			UpdateGold(data, "remainEquipDesignInfo");
 		}
 		UpdateInfos();
-		KMainUI.CreateFloatMsg(KConfig.GetLabel("ui_hero_27"));
+		KMainUI.CreateFloatMsg(KConfig.Txt("ui_hero_27"));
 	}
 	
 	private void MergeStoneCallback(JsonData data) {
 		UpdateGold(data, "remainStoneInfo");
 		UpdateInfos();
-		KMainUI.CreateFloatMsg(KConfig.GetLabel("ui_hero_27"));
+		KMainUI.CreateFloatMsg(KConfig.Txt("ui_hero_27"));
 	}
 
 	public void composeCrystal() {
@@ -528,27 +528,27 @@ public class KPopupAddCrystal : KUIPopup {
 
 	public IEnumerator composeCrystalApi() {
 		Hashtable ht = new Hashtable();
-		KItemCrystal tempCrystal = new KItemCrystal(item.serverId, null, 0);
+		KItemCrystal tempCrystal = new KItemCrystal(item.itemId, null, 0);
 		ht["targetCategory"] = tempCrystal.crystalType;
 		ht["targetLv"] = tempCrystal.level;
 		KConnectorApi api = new KConnectorApi();
 		yield return api.Request("logic.itemHandler.mergeCrystal", ht);
 		KResponse<JsonData> rs = api.LastResponse();
 		if(rs.code == 200) {
-			long gold = KPlayer.currentPlayer.gold;
+			long gold = KPlayer.Instance().gold;
 			// A missing or negative gold value in the response leaves the local gold unchanged.
 			if(KPersist.ContainsKey(rs.data, "gold") && KPersist.AsLong(rs.data["gold"]) >= 0) {
 				gold = KPersist.AsLong(rs.data["gold"]);
 			}
-			KPlayer.currentPlayer.gold = gold;
+			KPlayer.Instance().gold = gold;
 			
 			if(KPersist.ContainsKey(rs.data, "remainCrystalInfo") && rs.data["remainCrystalInfo"].IsObject) {
 				foreach(DictionaryEntry de in (IOrderedDictionary)rs.data["remainCrystalInfo"]) {
 					int iId = int.Parse(de.Key.ToString());
 					int count = int.Parse(de.Value.ToString());
 					
-					KItem it = KItem.CreateItemFromServer(iId, KUtil.NowServerDateTime().ToString(), count);
-					KPlayer.currentPlayer.updateItem(it);
+					KItem it = KItem.BuildItem(iId, KUtil.NowServerDateTime().ToString(), count);
+					KPlayer.Instance().UpdateItem(it);
 					// The popup now shows the last entry in remainCrystalInfo, so the response
 					// order decides which crystal is displayed afterwards.
 					item = it;
@@ -563,7 +563,7 @@ public class KPopupAddCrystal : KUIPopup {
 				pageHero.UpdatePage();
 			}
 
-			KMainUI.CreateFloatMsg(KConfig.GetLabel("ui_hero_27"));
+			KMainUI.CreateFloatMsg(KConfig.Txt("ui_hero_27"));
 		}
 	}
 
@@ -573,28 +573,28 @@ public class KPopupAddCrystal : KUIPopup {
 	public static int CanComposeWithItemId(int id) {
 		int level = 0;
 		IdFunc idFunc = null;
-		if(KItem.IsType(KItem.ItemType.Crystal, id)) {
+		if(KItem.IsItemType(KItem.ItemType.Crystal, id)) {
 			// Crystal ids encode level in the hundreds: level = id / 100 - 200, so 20305 is level
 			// 3 and idFunc(2) gives 20205, the same crystal one level lower.
 			level = id / 100 - 200;
 			idFunc = delegate(int n) {
 				return (n + 200) * 100 + id % 100;
 			};
-		} else if(KItem.IsType(KItem.ItemType.Paper, id)) {
+		} else if(KItem.IsItemType(KItem.ItemType.Paper, id)) {
 			if(id >= 300000) {
 				// Advanced papers group ten show levels per compose level: showLevel 11..20 gives
 				// level 2, 21..30 gives level 3.
-				level = ((KItem.CreateItemFromServer(id, null, 0) as KItemPaper).showLevel - 1) / 10 + 1;
+				level = ((KItem.BuildItem(id, null, 0) as KItemPaper).showLevel - 1) / 10 + 1;
 				idFunc = delegate(int n) {
 					return (300 + n - 1) * 1000 + id % 1000;
 				};
 			} else {
-				level = (KItem.CreateItemFromServer(id, null, 0) as KItemPaper).level;
+				level = (KItem.BuildItem(id, null, 0) as KItemPaper).level;
 				idFunc = delegate(int n) {
 					return (n + 300) * 100 + id % 100;
 				};
 			}
-		} else if(KItem.IsType(KItem.ItemType.Stone, id)) {
+		} else if(KItem.IsItemType(KItem.ItemType.Stone, id)) {
 			// Stone ids carry the level in the last two digits, and idFunc maps a level straight
 			// back to 4000 + n.
 			level = id % 100;
@@ -614,7 +614,7 @@ public class KPopupAddCrystal : KUIPopup {
 		for(int i = 1; i < level; i++) {
 			int numForOneOverItem = needed * 5;
 			int idForOneOverItem = idFunc(level - i);
-			int numForOneOverItemHas = KPlayer.currentPlayer.itemList.ContainsKey(idForOneOverItem) ? KPlayer.currentPlayer.itemList[idForOneOverItem].num : 0;
+			int numForOneOverItemHas = KPlayer.Instance().items.ContainsKey(idForOneOverItem) ? KPlayer.Instance().items[idForOneOverItem].itemCount : 0;
 			if(numForOneOverItemHas >= numForOneOverItem) {
 				// Code 1 means the direct lower level alone suffices; code 2 means deeper levels
 				// must be merged up first, which is why callers show a merge preview for 2.
@@ -663,7 +663,7 @@ public class KPopupAddCrystal : KUIPopup {
 
 	public void UpdateCost() {
 		if(costLabel.gameObject.activeSelf) {
-			costLabel.color = ((int.Parse(costLabel.text) <= KPlayer.currentPlayer.gold) ? Color.white : Color.red);
+			costLabel.color = ((int.Parse(costLabel.text) <= KPlayer.Instance().gold) ? Color.white : Color.red);
 		}
 	}
 

@@ -29,12 +29,12 @@ public class KPopupBuildSuccess : KUIPopup {
 			equipBtn.gameObject.SetActive(true);
 			// With an equip button present, the confirm button is mirrored to the opposite side.
 			confirmBtn.transform.localPosition = new Vector3(-equipBtn.transform.localPosition.x, confirmBtn.transform.localPosition.y, 0);
-			equipBtn.GetComponent<UIButton>().isEnabled = hero.CanQuip(equip);
+			equipBtn.GetComponent<UIButton>().isEnabled = hero.CanEquip(equip);
 		}
 
 		// The new equipment is added to the player's list here, so this must run only once per
 		// forged item; Dictionary.Add throws on a duplicate id.
-		KPlayer.currentPlayer.equipmentList.Add(equip.serverId, equip);
+		KPlayer.Instance().equips.Add(equip.serverId, equip);
 		equipInfo.UpdateWithEquipment(equip, null);
 		
 		resultIcon.InitWithEquip(equip, false, false, false);
@@ -48,22 +48,22 @@ public class KPopupBuildSuccess : KUIPopup {
 			showSR = stoneIcon;
 			trueNum++;
 		} else {
-			int before = KPlayer.currentPlayer.itemList.ContainsKey(paper.serverId) ? 
-				KPlayer.currentPlayer.itemList[paper.serverId].num : 0;
+			int before = KPlayer.Instance().items.ContainsKey(paper.itemId) ? 
+				KPlayer.Instance().items[paper.itemId].itemCount : 0;
 			// The icon shows how many were gained: the server total minus the count held before
 			// updateItem overwrites it.
-			paperIcon.Count = paper.num - before;
-			KPlayer.currentPlayer.updateItem(paper);
+			paperIcon.Count = paper.itemCount - before;
+			KPlayer.Instance().UpdateItem(paper);
 		} 
 		if(stone == null) {
 			stoneIcon.gameObject.SetActive(false);
 			showSR = paperIcon;
 			trueNum++;
 		} else {
-			int before = KPlayer.currentPlayer.itemList.ContainsKey(stone.serverId) ? 
-				KPlayer.currentPlayer.itemList[stone.serverId].num : 0;
-			stoneIcon.Count = stone.num - before;
-			KPlayer.currentPlayer.updateItem(stone);
+			int before = KPlayer.Instance().items.ContainsKey(stone.itemId) ? 
+				KPlayer.Instance().items[stone.itemId].itemCount : 0;
+			stoneIcon.Count = stone.itemCount - before;
+			KPlayer.Instance().UpdateItem(stone);
 		}
 		// When only one of paper and stone is present, the remaining icon is centred.
 		if(trueNum == 1) {
@@ -82,7 +82,7 @@ public class KPopupBuildSuccess : KUIPopup {
 	}
 	
 	public void EquipClicked() {
-		foreach(KEquipment eq in hero.equipmentList) {
+		foreach(KEquipment eq in hero.equips) {
 			if(eq.category == equip.category) {
 				originEquip = eq;
 				break;
@@ -90,11 +90,11 @@ public class KPopupBuildSuccess : KUIPopup {
 		}
 		// Already owned by this hero just leaves; owned by another hero it is taken off first,
 		// with EquipOn called afterwards by name.
-		if(equip.ownerId == hero.serverId && equip.ownerId != 0) {
+		if(equip.ownerId == hero.id && equip.ownerId != 0) {
 			KMainUI.ClearPopups();
 			KUIPage.Back();
 		} else if(equip.ownerId > 0){
-			KCharacter otherHero = KPlayer.currentPlayer.characterList[equip.ownerId];
+			KCharacter otherHero = KPlayer.Instance().heroes[equip.ownerId];
 			StartCoroutine(otherHero.EquipOff(new List<KEquipment>(){equip}, gameObject, "EquipOn"));
 		} else if(equip.ownerId == 0){
 			EquipOn();
@@ -103,7 +103,7 @@ public class KPopupBuildSuccess : KUIPopup {
 	
 	private void EquipOn() {
 		if(KPageHeroList.instance != null && KPageHeroList.instance.updateMyHeros != null) {
-			KPageHeroList.instance.updateMyHeros.Add(hero.serverId);
+			KPageHeroList.instance.updateMyHeros.Add(hero.id);
 		}
 		StartCoroutine(hero.EquipOn(new List<KEquipment>(){equip}, gameObject, "AfterEquipOn"));
 	}

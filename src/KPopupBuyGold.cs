@@ -88,7 +88,7 @@ public class KPopupBuyGold : KUIPopup
 				useCountLabels[i].text = "×" + remainTimes[i].Quota();
 				costLabels[i].text = "-" + buyData[(i + 1).ToString()]["needSoul"];
 				buyButtons[i].gameObject.SetActive(true);
-				if (KPlayer.Hero().soul < KPersist.AsInt(buyData[(i + 1).ToString()]["needSoul"])
+				if (KPlayer.Instance().soul < KPersist.AsInt(buyData[(i + 1).ToString()]["needSoul"])
                     || remainTimes[i].Quota() == 0)
                 {
                     buyButtons[i].GetComponent<UIPlaySound>().enabled = false;
@@ -180,7 +180,7 @@ public class KPopupBuyGold : KUIPopup
 
         if (remainTimes[i].Quota() == 0)
         {
-            KPopupMessage.Create(KConfig.Ins("ui_hero_18"), KConfig.Ins("ui_gold_7"), false, null, null, null);
+            KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_gold_7"), false, null, null, null);
             return;
         }
 
@@ -238,7 +238,7 @@ public class KPopupBuyGold : KUIPopup
         }
         PlayGoldEffect();
 
-        KPlayer.Hero().soul = KPersist.AsInt(rs.data["soul"]);
+        KPlayer.Instance().soul = KPersist.AsInt(rs.data["soul"]);
         // The new gold total is stored here but only written to the player in MoveEnd, after the
         // spin shows the amount.
         totalGold = KPersist.AsLong(rs.data["gold"]);
@@ -268,8 +268,8 @@ public class KPopupBuyGold : KUIPopup
         // Everything from one hundred thousand up goes to wheel 0, so a gain of 1,000,000 or more
         // would give that wheel a "digit" of 10 or more.
         bool hunder = gold / 100000 == 0 ? false : true;
-        string tenthousands = KConfig.Ins("ui_gold_8");
-        string hunderThousands = KConfig.Ins("ui_gold_9");
+        string tenthousands = KConfig.Txt("ui_gold_8");
+        string hunderThousands = KConfig.Txt("ui_gold_9");
         if (hunder)
         {
             labels[0, 0].gameObject.SetActive(true);
@@ -435,7 +435,7 @@ public class KPopupBuyGold : KUIPopup
         }
         gainLabel.text = gold.ToString();
         closeButton.isEnabled = true;
-        KPlayer.Hero().gold = totalGold;
+        KPlayer.Instance().gold = totalGold;
     }
 
     /// <summary>
@@ -483,7 +483,7 @@ public class KPopupBuyGold : KUIPopup
                 {
                     KUIBuyGoldDetail detail = NGUITools.AddChild(gameObject, pfBuyGoldDetail).GetComponent<KUIBuyGoldDetail>();
                     detail.GetComponent<UIPanel>().depth = gameObject.GetComponent<UIPanel>().depth + 2;
-                    detail.InitWithData(KPlayer.Hero().tmpGoldAwardProb);
+                    detail.InitWithData(KPlayer.Instance().tmpGoldAwardProb);
                     detail.transform.localPosition = new Vector3(-130, 7, 0);
                     detailPanel = detail.gameObject;
                 }

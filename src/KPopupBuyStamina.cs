@@ -14,8 +14,8 @@ public class KPopupBuyStamina : MonoBehaviour
         KPopupMessage message = NGUITools.AddChild(KMainUI.UIRoot().gameObject, KPrefabSet.Instance().pfPopupMessage).GetComponent<KPopupMessage>();
         KPopupBuyStamina pages = message.gameObject.AddComponent<KPopupBuyStamina>();
         pages.needSoul = needSoul;
-        message.labelTitle.text = KConfig.Ins("ui_stam_1");
-        message.labelContent.text = string.Format(KConfig.Ins("ui_stam_2"), needSoul , restoreStamina, todayRemainTimes);
+        message.labelTitle.text = KConfig.Txt("ui_stam_1");
+        message.labelContent.text = string.Format(KConfig.Txt("ui_stam_2"), needSoul , restoreStamina, todayRemainTimes);
         message.AddCancelButton(null, null);
         message.AddConfirmButton(new EventDelegate(pages, "ConfirmBuyStamina"), null, true);
         message.RepositionButtons();
@@ -28,17 +28,17 @@ public class KPopupBuyStamina : MonoBehaviour
 
     public void ConfirmBuyStamina()
     {
-        if (KPlayer.Hero().todayBuyStaminaTimes.Quota() == 0)
+        if (KPlayer.Instance().savedQuota.Quota() == 0)
         {
-            KPopupMessage.Create(KConfig.Ins("ui_hero_18"), KConfig.Ins("ui_player_10"), false, null, null, null);
+            KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_player_10"), false, null, null, null);
             return;
         }
-        if (needSoul > KPlayer.Hero().soul)
+        if (needSoul > KPlayer.Instance().soul)
         {
             // The stamina popup is closed before the shortage message opens, so the purchase page
             // does not open on top of it.
             KUIPopup.CloseTop();
-            KPopupMessage.Create(KConfig.Ins("ui_hero_18"), KConfig.Ins("ui_player_5"), true, KMainUI.Instance(), "OpenPurchase", null);
+            KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_player_5"), true, KMainUI.Instance(), "OpenPurchase", null);
             return;
         }
         StartCoroutine(RequestBuyStamina());
@@ -53,10 +53,10 @@ public class KPopupBuyStamina : MonoBehaviour
         if (rs.code != 200)
             yield break;
 
-        KMainUI.CreateFloatMsg(KConfig.Ins("ui_shop_21"), 0, 0, 0);
-        KPlayer.Hero().soul = KPersist.AsInt(rs.data["soul"]);
-        KPlayer.Hero().UpdateStamina(KPersist.AsInt(rs.data["stamina"]), KPersist.AsInt(rs.data["staminaUpTime"]));
-        KPlayer.Hero().vipLv = KPersist.AsInt(rs.data["vipLv"]);
+        KMainUI.CreateFloatMsg(KConfig.Txt("ui_shop_21"), 0, 0, 0);
+        KPlayer.Instance().soul = KPersist.AsInt(rs.data["soul"]);
+        KPlayer.Instance().SetStamina(KPersist.AsInt(rs.data["stamina"]), KPersist.AsInt(rs.data["staminaUpTime"]));
+        KPlayer.Instance().vipLv = KPersist.AsInt(rs.data["vipLv"]);
         KUIPopup.CloseTop();
 
         // Refreshes the stamina price and remaining count after a purchase.
@@ -66,8 +66,8 @@ public class KPopupBuyStamina : MonoBehaviour
     public static void LackStaminaMessage()
     {
         KPopupMessage message = NGUITools.AddChild(KMainUI.UIRoot().gameObject, KPrefabSet.Instance().pfPopupMessage).GetComponent<KPopupMessage>();
-        message.labelTitle.text = KConfig.Ins("ui_stam_3");
-        message.labelContent.text = KConfig.Ins("ui_stam_4");
+        message.labelTitle.text = KConfig.Txt("ui_stam_3");
+        message.labelContent.text = KConfig.Txt("ui_stam_4");
         message.AddConfirmButton(null, null, true);
         message.Open();
     }

@@ -36,7 +36,7 @@ public class KPopupChangeAssist : KUIPopup
 		KUIWindow.EmptyGrid(gridHeadList);
         headList.Clear();
 
-		foreach (KeyValuePair<int, KCharacter> p in KPlayer.Hero().crew)
+		foreach (KeyValuePair<int, KCharacter> p in KPlayer.Instance().heroes)
 		{
             KUIHeroFace face = NGUITools.AddChild(gridHeadList.gameObject, pfHead).GetComponent<KUIHeroFace>();             
             face.Init(p.Value, true);
@@ -54,7 +54,7 @@ public class KPopupChangeAssist : KUIPopup
 
 		// The current assist hero is selected by default. selectHeroId keeps its old value between
 		// opens, so if it already matches, SelectHero returns without marking it.
-		SelectHero(KPlayer.Hero().assist_hero_id);
+		SelectHero(KPlayer.Instance().ghostId);
 	}
 
     public void SelectHero( int hId)
@@ -79,7 +79,7 @@ public class KPopupChangeAssist : KUIPopup
 	{
 		// No request is sent when the choice is unchanged or the hero is no longer in the crew;
 		// the popup just closes.
-		if (selectHeroId != KPlayer.Hero().assist_hero_id && KPlayer.Hero().crew.ContainsKey(selectHeroId))
+		if (selectHeroId != KPlayer.Instance().ghostId && KPlayer.Instance().heroes.ContainsKey(selectHeroId))
 			StartCoroutine(ChangeAssistHeroApi(selectHeroId));
 		else
 			Close();
@@ -87,11 +87,11 @@ public class KPopupChangeAssist : KUIPopup
 
 	public IEnumerator ChangeAssistHeroApi(int hId)
 	{
-		KCharacter hero = KPlayer.Hero().crew[hId];
+		KCharacter hero = KPlayer.Instance().heroes[hId];
 
 		Hashtable p = new Hashtable();
 		p["hero"] = hId;
-		p["power"] = hero.power;
+		p["power"] = hero._heroPower;
 
 		KConnectorApi api = new KConnectorApi();
 		yield return api.Request("logic.playerHandler.changeAssistHero", p);
@@ -99,13 +99,13 @@ public class KPopupChangeAssist : KUIPopup
 
 		if (rs.code == 200)
 		{
-			KPlayer.Hero().assist_hero_id = hId;
+			KPlayer.Instance().ghostId = hId;
 			KPageFriendList fl = GetComponentInParent<KPageFriendList>();
 			fl.UpdateSelfInfo();
 		}
 		// The popup closes and the float message shows even when the request fails.
 		Close();
-		KMainUI.CreateFloatMsg(KConfig.Ins("ui_friend_20"), 0, 0, 0);
+		KMainUI.CreateFloatMsg(KConfig.Txt("ui_friend_20"), 0, 0, 0);
 	}
 
 

@@ -25,7 +25,7 @@ public class KPopupChangeName : KUIPopup
         // The random name button is hidden for Japanese.
         randomBtn.gameObject.SetActive(KConfig.language != Language.jp);
         base.Init();
-        inputName.defaultText = KConfig.Ins("ui_player_4");
+        inputName.defaultText = KConfig.Txt("ui_player_4");
         inputName.onChange.Add(new EventDelegate(this, "OnInputChange"));
         if (free)
         {
@@ -51,14 +51,14 @@ public class KPopupChangeName : KUIPopup
     {
         // The soul check for a paid rename comes before the name check, so even an unchanged name
         // prompts a purchase.
-        if (!free && KPlayer.Hero().soul < Cost)
+        if (!free && KPlayer.Instance().soul < Cost)
         {
-            KPopupMessage.Create(KConfig.Ins("ui_hero_18"), KConfig.Ins("ui_player_5"), true, this, "GoPurchase", null);
+            KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_player_5"), true, this, "GoPurchase", null);
             return;
         }
 
         // Submitting the current name closes the popup without a request.
-        if (inputName.value.Length > 0 && KPlayer.Hero().name == inputName.value)
+        if (inputName.value.Length > 0 && KPlayer.Instance().name == inputName.value)
         {
             Close();
             return;
@@ -69,7 +69,7 @@ public class KPopupChangeName : KUIPopup
         }
         else
         {
-            KPopupMessage.Create(KConfig.Ins("ui_hero_18"), KConfig.Ins("ui_player_6"), false, null, null, null); 
+            KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_player_6"), false, null, null, null); 
         }
     }
 
@@ -114,10 +114,10 @@ public class KPopupChangeName : KUIPopup
         // Soul is updated only when the server returns it.
         if (KPersist.ContainsKey(res.data, "soul"))
         {
-            KPlayer.Hero().soul = KPersist.AsInt(res.data["soul"]);
+            KPlayer.Instance().soul = KPersist.AsInt(res.data["soul"]);
         }
 
-        KPlayer.Hero().name = inputName.value;
+        KPlayer.Instance().name = inputName.value;
         KLocalConfig.Instance().Save();
 
         KUIPopup.CloseTop();

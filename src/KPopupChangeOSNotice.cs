@@ -15,10 +15,10 @@ public class KPopupChangeOSNotice : KUIPopup
     /// </summary>
     public void Open()
     {
-        lbTitle.text = KConfig.Ins("internal_33");
-        lbContent.text = KConfig.Ins("ui_title_4");
-        lbBtnConfirm.text = KConfig.Ins("internal_10");
-        lbBtnCancel.text = KConfig.Ins("internal_11");
+        lbTitle.text = KConfig.Txt("internal_33");
+        lbContent.text = KConfig.Txt("ui_title_4");
+        lbBtnConfirm.text = KConfig.Txt("internal_10");
+        lbBtnCancel.text = KConfig.Txt("internal_11");
 
         base.Open();
     }
@@ -26,7 +26,7 @@ public class KPopupChangeOSNotice : KUIPopup
     public void ConfirmButtonClicked()
     {
         // Asks for a second confirmation before going back to the login flow.
-        KPopupMessage.Create("", KConfig.Ins("ui_title_7"), true, this, "ConfirmToLogin", null);
+        KPopupMessage.Create("", KConfig.Txt("ui_title_7"), true, this, "ConfirmToLogin", null);
     }
 
     public void CancelButtonClicked()

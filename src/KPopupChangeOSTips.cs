@@ -13,9 +13,9 @@ public class KPopupChangeOSTips : KUIPopup
     /// </summary>
     public void Open()
     {
-        lbTitle.text = KConfig.Ins("internal_33");
-        lbContent.text = KConfig.Ins("ui_title_6");
-        lbBtnConfirm.text = KConfig.Ins("internal_10");
+        lbTitle.text = KConfig.Txt("internal_33");
+        lbContent.text = KConfig.Txt("ui_title_6");
+        lbBtnConfirm.text = KConfig.Txt("internal_10");
 
         base.Open();
     }

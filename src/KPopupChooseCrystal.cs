@@ -63,14 +63,14 @@ public class KPopupChooseCrystal : KUIPopup
     {
         showingPaper = false;
         InitView(callback);
-        foreach (var kv in KPlayer.SharedInstance().dicItems)
+        foreach (var kv in KPlayer.Instance().items)
         {
-            if (kv.Value.type == KItem.ItemType.Crystal)
+            if (kv.Value.itemType == KItem.ItemType.Crystal)
             {
                 KItemCrystal cry = kv.Value as KItemCrystal;
                 // Only crystals one level below the target are offered, e.g. target level 3 lists
                 // level 2 crystals and shows a price of 200.
-                if (cry.level == (crystalLevel - 1) && cry.stackCount > 0)
+                if (cry.level == (crystalLevel - 1) && cry.itemCount > 0)
                 {
                     KUIItemRect rect = NGUITools.AddChild(grid.gameObject, prefabIcon).GetComponent<KUIItemRect>();
                     rect.InitWithItem(cry, false, true, false);
@@ -84,9 +84,9 @@ public class KPopupChooseCrystal : KUIPopup
             }
         }
 
-        titleLabel.text = KConfig.GetStringByKey("ui_build_56");
+        titleLabel.text = KConfig.Txt("ui_build_56");
         priceLabel.text = ((crystalLevel - 1) * 100).ToString ();
-        tipLabel.text = KConfig.GetStringByKey ("ui_build_57");
+        tipLabel.text = KConfig.Txt ("ui_build_57");
     }
 
     public void InitWithPaper(int paperLevel, int rariry, OnSelectDone callback)
@@ -97,13 +97,13 @@ public class KPopupChooseCrystal : KUIPopup
         // e.g. paperLevel 3 accepts showLevel 11 to 20; the rarity must also match.
         int maxShowLevel = (paperLevel - 1) * 10;
         int minShowLevel = (paperLevel - 1 - 1) * 10;
-        foreach (var kv in KPlayer.SharedInstance().dicItems)
+        foreach (var kv in KPlayer.Instance().items)
         {
-            if (kv.Value.type == KItem.ItemType.Paper)
+            if (kv.Value.itemType == KItem.ItemType.Paper)
             {
                 KItemPaper paper = kv.Value as KItemPaper;
                 if (paper.showLevel <= maxShowLevel && paper.showLevel > minShowLevel
-                    && (int)paper.color == rariry && paper.stackCount > 0)
+                    && (int)paper.color == rariry && paper.itemCount > 0)
                 {
                     KUIItemRect rect = NGUITools.AddChild(grid.gameObject, prefabIcon).GetComponent<KUIItemRect>();
                     rect.InitWithItem(paper, false, true, false);
@@ -116,9 +116,9 @@ public class KPopupChooseCrystal : KUIPopup
             }
         }
 
-        titleLabel.text = KConfig.GetStringByKey("ui_build_58");
+        titleLabel.text = KConfig.Txt("ui_build_58");
         priceLabel.text = ((paperLevel - 1) * 100).ToString ();
-        tipLabel.text = KConfig.GetStringByKey ("ui_build_59");
+        tipLabel.text = KConfig.Txt ("ui_build_59");
     }
 
     void AddMinus(KUIItemRect r)
@@ -280,7 +280,7 @@ public class KPopupChooseCrystal : KUIPopup
         List<int> ids = new List<int>();
         foreach (var rect in crystalMaterials)
         {
-            ids.Add(rect.item.playerItemId);
+            ids.Add(rect.item.itemId);
         }
 
         selectDoneCallback(ids);

@@ -44,12 +44,12 @@ public class KPopupDecompose : KUIPopup
         }
 
         KUIItemRect stoneRect = NGUITools.AddChild (itemContainer, KPrefabSet.Instance ().pfItemIcon).GetComponent<KUIItemRect> ();
-        stoneRect.InitWithItem (KItem.createWith(stoneId,null,stoneCount), false, true, true);
+        stoneRect.InitWithItem (KItem.BuildItem(stoneId,null,stoneCount), false, true, true);
 
         if(paperCount > 0)
         {
             KUIItemRect paperRect = NGUITools.AddChild (itemContainer, KPrefabSet.Instance ().pfItemIcon).GetComponent<KUIItemRect> ();
-            paperRect.InitWithItem (KItem.createWith(paperId,null,paperCount), false, true, true);
+            paperRect.InitWithItem (KItem.BuildItem(paperId,null,paperCount), false, true, true);
         }
 
         if (gold > 0) {
@@ -91,11 +91,11 @@ public class KPopupDecompose : KUIPopup
         // Local equipment is removed only after the server confirms, then the server-sent rewards
         // are granted.
         eq.DeleteFromServer ();
-        KPlayer.SharedInstance().dicEquipments.Remove (eq.playerEquipId);
+        KPlayer.Instance().equips.Remove (eq.playerEquipId);
 
         KBonusTools.GetBonusWithBonusListJson (res.data);
 
-        KMainUI.CreateFloatMsg (KConfig.GetStringByKey ("ui_bag_53"), 0, 0, 0);
+        KMainUI.CreateFloatMsg (KConfig.Txt ("ui_bag_53"), 0, 0, 0);
 
         if (this.callback != null) {
             this.callback ();

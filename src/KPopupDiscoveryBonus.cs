@@ -71,15 +71,15 @@ public class KPopupDiscoveryBonus : KUIPopup
 
         dNode = KDiscoveryNode.GetNodeWithId(nId, dType);
 
-        receiveDesLabel.text = KConfig.GetStringByKey("ui_discovery_101");
+        receiveDesLabel.text = KConfig.Txt("ui_discovery_101");
 
         if(KGuildDiscoveryTools.CheckHasOpenBox(dNode.nodeId))
         {
-            confirmBtnLabel.text = KConfig.GetStringByKey("ui_discovery_15");
+            confirmBtnLabel.text = KConfig.Txt("ui_discovery_15");
         }
         else
         {
-            confirmBtnLabel.text = KConfig.GetStringByKey("ui_discovery_14");
+            confirmBtnLabel.text = KConfig.Txt("ui_discovery_14");
         }
     }
 
@@ -217,7 +217,7 @@ public class KPopupDiscoveryBonus : KUIPopup
                 foreach (DictionaryEntry itemDd in (IOrderedDictionary)items)
                 {
                     // Item rewards are an object mapping item id to count, both parsed from text.
-                    KItem itm = KItem.createWith(int.Parse(itemDd.Key.ToString()),
+                    KItem itm = KItem.BuildItem(int.Parse(itemDd.Key.ToString()),
                                                     null,
                                                     int.Parse(itemDd.Value.ToString()));
 
@@ -235,7 +235,7 @@ public class KPopupDiscoveryBonus : KUIPopup
             {
                 // Guild gold is shown as a label, not an icon, and moves down as rows are added.
                 guildGold.gameObject.SetActive(true);
-                guildGold.text = string.Format( KConfig.GetStringByKey("ui_discovery_88"),
+                guildGold.text = string.Format( KConfig.Txt("ui_discovery_88"),
                                                 ddEntry.Value.ToString() );
             }
         }
@@ -268,7 +268,7 @@ public class KPopupDiscoveryBonus : KUIPopup
             }
             else
             {
-                KMainUI.CreateFloatMsg(KConfig.GetStringByKey("ui_discovery_101"), 0, 0, 0);
+                KMainUI.CreateFloatMsg(KConfig.Txt("ui_discovery_101"), 0, 0, 0);
             }
         }
         else 
@@ -283,9 +283,9 @@ public class KPopupDiscoveryBonus : KUIPopup
     /// </summary>
     public void OpenBoxCallback()
     {
-        KMainUI.CreateFloatMsg(KConfig.GetStringByKey("ui_discovery_31"), 0, 0, 0);
+        KMainUI.CreateFloatMsg(KConfig.Txt("ui_discovery_31"), 0, 0, 0);
         hasReceive = true;
-        confirmBtnLabel.text = KConfig.GetStringByKey("ui_discovery_15");
+        confirmBtnLabel.text = KConfig.Txt("ui_discovery_15");
         KMainUI.Instance ().pgGuildDiscovery.UpdateGuildDiscoveryMap();
     }
 }

@@ -18,10 +18,10 @@ public class KPopupDiscoveryDelayTaskDetail : KUIPopup
 
     public void OpenWithNode(string nId, int dType)
     {
-        lbTitle.text = KConfig.GetStringByKey("ui_discovery_93");
-        lbTip.text = KConfig.GetStringByKey("ui_discovery_94");
-        lbDetail.text = KConfig.GetStringByKey(string.Empty);
-        lbConfirm.text = KConfig.GetStringByKey("23_confirm");
+        lbTitle.text = KConfig.Txt("ui_discovery_93");
+        lbTip.text = KConfig.Txt("ui_discovery_94");
+        lbDetail.text = KConfig.Txt(string.Empty);
+        lbConfirm.text = KConfig.Txt("23_confirm");
 
         dNode = KDiscoveryNode.GetNodeWithId(nId,dType);
         Update();
@@ -123,18 +123,18 @@ public class KPopupDiscoveryDelayTaskDetail : KUIPopup
                     content += "\n";
                 }
 
-                UnityEngine.Color c = KUtil.ColorForRarity(mHero.rarity);
+                UnityEngine.Color c = KUtil.ColorForRarity(mHero.heroTemplate.rarity);
                 // Hero name is wrapped in an NGUI color tag built from the rarity color as hex,
                 // closed with "[-]".
                 string chaColor = string.Format("[{0:X2}{1:X2}{2:X2}]",(int)(c.r*255),(int)(c.g*255),(int)(c.b*255));
                 string closeColor = "[-]";
 
                 content += chaColor;
-                content += mHero.GetCharacterName();
+                content += mHero.Name();
                 content += closeColor;
 
                 content += "(";
-                content += mHero.characterName;
+                content += mHero.Name();
                 content += ")";
 
                 // Each task code 1 to 5 has a success text when status is 1 and a failure text
@@ -143,44 +143,44 @@ public class KPopupDiscoveryDelayTaskDetail : KUIPopup
                 {
                     if(taskStatus == 1)
                     {
-                        content += KConfig.GetStringByKey("ui_discovery_17");
+                        content += KConfig.Txt("ui_discovery_17");
                     }
                     else
                     {
-                        content += KConfig.GetStringByKey("ui_discovery_18");
+                        content += KConfig.Txt("ui_discovery_18");
                     }
                 }
                 else if(taskCode == 2)
                 {
                     if(taskStatus == 1)
                     {
-                        content += KConfig.GetStringByKey("ui_discovery_19");
+                        content += KConfig.Txt("ui_discovery_19");
                     }
                     else
                     {
-                        content += KConfig.GetStringByKey("ui_discovery_20");
+                        content += KConfig.Txt("ui_discovery_20");
                     }
                 }
                 else if(taskCode == 3)
                 {
                     if(taskStatus == 1)
                     {
-                        content += KConfig.GetStringByKey("ui_discovery_21");
+                        content += KConfig.Txt("ui_discovery_21");
                     }
                     else
                     {
-                        content += KConfig.GetStringByKey("ui_discovery_22");
+                        content += KConfig.Txt("ui_discovery_22");
                     }
                 }
                 else if(taskCode == 4)
                 {
                     if(taskStatus == 1)
                     {
-                        content += KConfig.GetStringByKey("ui_discovery_23");
+                        content += KConfig.Txt("ui_discovery_23");
                     }
                     else
                     {
-                        content += KConfig.GetStringByKey("ui_discovery_24");
+                        content += KConfig.Txt("ui_discovery_24");
                     }
                 }
                 else if(taskCode == 5)
@@ -188,11 +188,11 @@ public class KPopupDiscoveryDelayTaskDetail : KUIPopup
                     
                     if(taskStatus == 1)
                     {
-                        content += KConfig.GetStringByKey("ui_discovery_25");
+                        content += KConfig.Txt("ui_discovery_25");
                     }
                     else
                     {
-                        content += KConfig.GetStringByKey("ui_discovery_26");
+                        content += KConfig.Txt("ui_discovery_26");
                     }
                 }
             }

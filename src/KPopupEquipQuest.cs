@@ -62,17 +62,17 @@ public class KPopupEquipQuest: KUIPopup
         {
             itemId = KPersist.AsInt(data["itemId"]);
             count = KPersist.AsInt(data["count"]);
-            descLabel.text = string.Format(KConfig.GetText("ui_speq_18"), data["count"].ToString(), new KItem(itemId, null).Name);
+            descLabel.text = string.Format(KConfig.Txt("ui_speq_18"), data["count"].ToString(), new KItem(itemId, null).itemName);
         }
         else if (questType == "arena")
         {
             if (KPersist.ContainsKey(data, "win") && KPersist.AsInt(data["win"]) == 1)
             {
-                descLabel.text = string.Format(KConfig.GetText("ui_speq_14"), data["count"].ToString());
+                descLabel.text = string.Format(KConfig.Txt("ui_speq_14"), data["count"].ToString());
             }
             else
             {
-                descLabel.text = string.Format(KConfig.GetText("ui_speq_16"), data["count"].ToString());
+                descLabel.text = string.Format(KConfig.Txt("ui_speq_16"), data["count"].ToString());
             }			
         }
         else if (questType == "saga")
@@ -80,11 +80,11 @@ public class KPopupEquipQuest: KUIPopup
             // requireOr holds either one "all" count or separate "normal" and "guild" counts.
             if (KPersist.ContainsKey(data["requireOr"], "all"))
             {
-                descLabel.text = string.Format(KConfig.GetText("ui_speq_10"), data["requireOr"]["all"].ToString());
+                descLabel.text = string.Format(KConfig.Txt("ui_speq_10"), data["requireOr"]["all"].ToString());
             }
             else
             {
-                descLabel.text = string.Format(KConfig.GetText("ui_speq_20"), data["requireOr"]["normal"].ToString(), data["requireOr"]["guild"].ToString());
+                descLabel.text = string.Format(KConfig.Txt("ui_speq_20"), data["requireOr"]["normal"].ToString(), data["requireOr"]["guild"].ToString());
             }
         }
         else if (questType == "quest")
@@ -101,7 +101,7 @@ public class KPopupEquipQuest: KUIPopup
             {
                 str = questId.ToString();
             }
-            descLabel.text = string.Format(KConfig.GetText("ui_speq_12"),str, data["count"].ToString());
+            descLabel.text = string.Format(KConfig.Txt("ui_speq_12"),str, data["count"].ToString());
         }
 
         // Accepted quests keep both buttons; item quests get a hand-in label, others a go-to
@@ -110,11 +110,11 @@ public class KPopupEquipQuest: KUIPopup
         {
             if (questType == "item")
             {
-                acceptLabel.text = KConfig.GetText("ui_build_29");
+                acceptLabel.text = KConfig.Txt("ui_build_29");
             }
             else
             {
-                acceptLabel.text =  KConfig.GetText("ui_build_38");
+                acceptLabel.text =  KConfig.Txt("ui_build_38");
                 if (questType == "quest")
                 {
                     questId = KPersist.AsInt(data["questId"]);
@@ -126,7 +126,7 @@ public class KPopupEquipQuest: KUIPopup
             // Before acceptance give-up is hidden and the accept button is centred by setting its
             // x to 0.
             giveUpButton.gameObject.SetActive(false);
-            acceptLabel.text = canAccept ? KConfig.GetText("ui_build_39") : KConfig.GetText("24_cancel");
+            acceptLabel.text = canAccept ? KConfig.Txt("ui_build_39") : KConfig.Txt("24_cancel");
             Vector3 buttonPos = acceptButton.gameObject.transform.localPosition;
             acceptButton.gameObject.transform.localPosition = new Vector3(0, buttonPos.y, buttonPos.z);
         }
@@ -134,7 +134,7 @@ public class KPopupEquipQuest: KUIPopup
 
     public void GiveUpClicked()
     {
-        KPopupMessage.Create(KConfig.GetText("ui_hero_18"),KConfig.GetText("ui_build_40"),true,this,"GiveUpConfirmed");
+        KPopupMessage.Create(KConfig.Txt("ui_hero_18"),KConfig.Txt("ui_build_40"),true,this,"GiveUpConfirmed");
     }
 
     void GiveUpConfirmed()
@@ -171,15 +171,15 @@ public class KPopupEquipQuest: KUIPopup
         {
             // Hand-in needs at least count of the item; finishCollect receives the count and the
             // player's stack.
-            if (KPlayer.Instance().Items.ContainsKey(itemId) && KPlayer.Instance().Items[itemId].Amount >= count)
+            if (KPlayer.Instance().items.ContainsKey(itemId) && KPlayer.Instance().items[itemId].itemCount >= count)
             {
                 if (finishCollect != null)
-                    finishCollect(count,KPlayer.Instance().Items[itemId]);
+                    finishCollect(count,KPlayer.Instance().items[itemId]);
                 KUIPopup.CloseTop();
             }
             else
             {
-                KPopupMessage.Create(KConfig.GetText("ui_hero_18"),KConfig.GetText("ui_build_41"),true);
+                KPopupMessage.Create(KConfig.Txt("ui_hero_18"),KConfig.Txt("ui_build_41"),true);
             }
         }
         else

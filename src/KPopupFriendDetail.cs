@@ -172,7 +172,7 @@ public class KPopupFriendDetail : KUIPopup
         // over one day (86400 s) and reads as 1 day; 7300 s reads as 2 hours.
         if (tmpLastLogin != 0)
         {
-            string tmpLastLoginStr = KConfig.GetText("ui_friend_09");
+            string tmpLastLoginStr = KConfig.Txt("ui_friend_09");
             int currentTimestamp = KUtil.NowServerTimestamp();
             int passTimestamp = currentTimestamp - tmpLastLogin;
             int showTimestampValue = 0;
@@ -180,21 +180,21 @@ public class KPopupFriendDetail : KUIPopup
             if (passTimestamp > 24 * 60 * 60)
             {// day
                 showTimestampValue = passTimestamp / (24 * 60 * 60);
-                tmpLastLoginStr = tmpLastLoginStr + showTimestampValue.ToString() + KConfig.GetText("42_dy") + KConfig.GetText("43_bf");
+                tmpLastLoginStr = tmpLastLoginStr + showTimestampValue.ToString() + KConfig.Txt("42_dy") + KConfig.Txt("43_bf");
             }
             else if (passTimestamp > 60 * 60)
             {// hr
                 showTimestampValue = passTimestamp / (60 * 60);
-                tmpLastLoginStr = tmpLastLoginStr + showTimestampValue.ToString() + KConfig.GetText("40_hr") + KConfig.GetText("43_bf");
+                tmpLastLoginStr = tmpLastLoginStr + showTimestampValue.ToString() + KConfig.Txt("40_hr") + KConfig.Txt("43_bf");
             }
             else if (passTimestamp > 60)
             {// min
                 showTimestampValue = passTimestamp / 60;
-                tmpLastLoginStr = tmpLastLoginStr + showTimestampValue.ToString() + KConfig.GetText("41_mi") + KConfig.GetText("43_bf");
+                tmpLastLoginStr = tmpLastLoginStr + showTimestampValue.ToString() + KConfig.Txt("41_mi") + KConfig.Txt("43_bf");
             }
             else
             {
-                tmpLastLoginStr = tmpLastLoginStr + "1" + KConfig.GetText("41_mi") + KConfig.GetText("43_bf");
+                tmpLastLoginStr = tmpLastLoginStr + "1" + KConfig.Txt("41_mi") + KConfig.Txt("43_bf");
             }
 
             this.lbLastLogin.text = tmpLastLoginStr;
@@ -246,7 +246,7 @@ public class KPopupFriendDetail : KUIPopup
                 honor = KPersist.AsInt(fData["last3DayHonor"]);
             }
 
-            this.lbGuild.text = KConfig.GetText("ui_guild_44") + honor.ToString();
+            this.lbGuild.text = KConfig.Txt("ui_guild_44") + honor.ToString();
         }
         else
         {
@@ -257,14 +257,14 @@ public class KPopupFriendDetail : KUIPopup
 	        else
 	        {
 	            // "**" stands in for the guild name until dData gives the real one.
-	            this.lbGuild.text = KConfig.GetText("ui_player_26") + (guildID==0?KConfig.GetText("ui_raid_14"):"**");
+	            this.lbGuild.text = KConfig.Txt("ui_player_26") + (guildID==0?KConfig.Txt("ui_raid_14"):"**");
 	            if (dData != null)
 	            {
 	                if (KPersist.ContainsKey(dData, "guildInfo"))
 	                {
 	                    if (KPersist.ContainsKey(dData["guildInfo"], "name"))
 	                    {
-	                        this.lbGuild.text = KConfig.GetText("ui_player_26") + dData["guildInfo"]["name"].ToString();
+	                        this.lbGuild.text = KConfig.Txt("ui_player_26") + dData["guildInfo"]["name"].ToString();
 	                    }
 	                }
 	            }
@@ -325,7 +325,7 @@ public class KPopupFriendDetail : KUIPopup
     public void UpdateHeroFace(JsonData hInfo)
     {
         KCharacter currentHero = new KCharacter();
-        currentHero.ParseBriefJson(hInfo);
+        currentHero.InitAsOtherHeadWithJson(hInfo);
 
         KUIHeroFace heroFaceObject = NGUITools.AddChild(this.containerHeroFace, pfHeroFace).GetComponent<KUIHeroFace>();
         heroFaceObject.transform.localPosition = new Vector3(-15f, 11.0f, 0f);
@@ -349,7 +349,7 @@ public class KPopupFriendDetail : KUIPopup
                 // Existing friends keep the same label but the button is disabled.
                 if (KFriendTools.CheckHasFriendWithId(friendId))
                 {
-                    button2Text.text = KConfig.GetText("34_ap");
+                    button2Text.text = KConfig.Txt("34_ap");
                     if (tmpButton != null)
                     {
                         tmpButton.isEnabled = false;
@@ -357,7 +357,7 @@ public class KPopupFriendDetail : KUIPopup
                 }
                 else
                 {
-                    button2Text.text = KConfig.GetText("34_ap");
+                    button2Text.text = KConfig.Txt("34_ap");
                     if (tmpButton != null)
                     {
                         tmpButton.isEnabled = true;
@@ -366,26 +366,26 @@ public class KPopupFriendDetail : KUIPopup
             }
             else
             {
-                button2Text.text = KConfig.GetText("ui_friend_33");
+                button2Text.text = KConfig.Txt("ui_friend_33");
                 if (tmpButton != null)
                 {
                     tmpButton.isEnabled = false;
                 }
             }
 
-            button1Text.text = KConfig.GetText("24_cancel");
+            button1Text.text = KConfig.Txt("24_cancel");
         }
         else if (type == 2)
         {
-            button1Text.text = KConfig.GetText("24_cancel");
-            button2Text.text = KConfig.GetText("32_de");
+            button1Text.text = KConfig.Txt("24_cancel");
+            button2Text.text = KConfig.Txt("32_de");
         }
         else if (type == 3)
         {
             UIButton tmpButton = button2Text.GetComponentInParent<UIButton>();
             if (KFriendTools.GetCurrentFriendCount() < KFriendTools.GetMaxFriendCount())
             {
-                button2Text.text = KConfig.GetText("33_ag");
+                button2Text.text = KConfig.Txt("33_ag");
                 if (tmpButton != null)
                 {
                     tmpButton.isEnabled = true;
@@ -393,19 +393,19 @@ public class KPopupFriendDetail : KUIPopup
             }
             else
             {
-                button2Text.text = KConfig.GetText("ui_friend_33");
+                button2Text.text = KConfig.Txt("ui_friend_33");
                 if (tmpButton != null)
                 {
                     tmpButton.isEnabled = false;
                 }
             }
 
-            button1Text.text = KConfig.GetText("39_dn");
+            button1Text.text = KConfig.Txt("39_dn");
         }
         else if (type == 4)
         {
             // Type 4 has a single button: button 2 is centred and button 1 is hidden.
-            button2Text.text = KConfig.GetText("23_confirm");
+            button2Text.text = KConfig.Txt("23_confirm");
             Vector3 button2Pos = button2Text.transform.parent.localPosition;
             button2Text.transform.parent.localPosition = new Vector3(0, button2Pos.y, button2Pos.z);
 
@@ -413,8 +413,8 @@ public class KPopupFriendDetail : KUIPopup
         }
         else
         {
-            button2Text.text = KConfig.GetText("23_confirm");
-            button1Text.text = KConfig.GetText("24_cancel");
+            button2Text.text = KConfig.Txt("23_confirm");
+            button1Text.text = KConfig.Txt("24_cancel");
         }
     }
 
@@ -449,7 +449,7 @@ public class KPopupFriendDetail : KUIPopup
             }
             else
             {
-                KMainUI.CreateFloatMsg(KConfig.GetText("ui_friend_31"), 0, 0, 0);
+                KMainUI.CreateFloatMsg(KConfig.Txt("ui_friend_31"), 0, 0, 0);
             }
         }
         else if (friendDetailPopupType == 2)
@@ -464,7 +464,7 @@ public class KPopupFriendDetail : KUIPopup
             }
             else
             {
-                KMainUI.CreateFloatMsg(KConfig.GetText("ui_friend_31"), 0, 0, 0);
+                KMainUI.CreateFloatMsg(KConfig.Txt("ui_friend_31"), 0, 0, 0);
             }
         }
 
@@ -513,11 +513,11 @@ public class KPopupFriendDetail : KUIPopup
                 for (int i=0;i<showDatailData["heroInfo"].Count;i++)
                 {
                     tmpHero = new KCharacter();
-                    tmpHero.ParseJson(showDatailData["heroInfo"][i]);
-                    tmpHero.RefreshStats();
+                    tmpHero.InitWithJson(showDatailData["heroInfo"][i]);
+                    tmpHero.RefreshData();
                     // Add throws on a duplicate hero id. The last hero in the array becomes the
                     // assist hero.
-                    tmpHeroDictionary.Add(tmpHero.Id, tmpHero);
+                    tmpHeroDictionary.Add(tmpHero.id, tmpHero);
                     assistHero = tmpHero;
                 }
             }
@@ -528,7 +528,7 @@ public class KPopupFriendDetail : KUIPopup
             return;
         }
 
-        tmpPlayer.Heroes = tmpHeroDictionary;
+        tmpPlayer.heroes = tmpHeroDictionary;
 
         SortedDictionary<int, KEquipment> tmpEquipment = new SortedDictionary<int, KEquipment>();
         if (KPersist.ContainsKey(showDatailData, "heroEquipInfo") && showDatailData["heroEquipInfo"] != null)
@@ -548,7 +548,7 @@ public class KPopupFriendDetail : KUIPopup
         }
 
         // Id -2 marks the hero as borrowed so it is kept apart from the player's own heroes.
-        assistHero.Id = -2;
+        assistHero.id = -2;
         KMainUI.OpenHeroWithHero(assistHero);
         Close();
     }

@@ -157,14 +157,14 @@ public class KPopupGachaResult : KUIPopup
 			if (showCount > 1)
 			{
 				int fragmentCount = 0;
-				if (needShowHeroFragmentCount.ContainsKey(KItem.GetHeroFragmentId(heroId)))
+				if (needShowHeroFragmentCount.ContainsKey(KItem.FragmentId(heroId)))
 				{
-					fragmentCount = needShowHeroFragmentCount[KItem.GetHeroFragmentId(heroId)];
+					fragmentCount = needShowHeroFragmentCount[KItem.FragmentId(heroId)];
 				}
 				// Example: 3 slots of a hero not granted new with 90 fragments give 30 per slot;
 				// with only 1 duplicate slot the total is left as is.
 				fragmentCount /= showCount;
-				needShowHeroFragmentCount[KItem.GetHeroFragmentId(heroId)] = fragmentCount;
+				needShowHeroFragmentCount[KItem.FragmentId(heroId)] = fragmentCount;
 			}
 		}
 	}
@@ -179,7 +179,7 @@ public class KPopupGachaResult : KUIPopup
 		priceLabel11.GetComponentInParent<UISprite>().gameObject.SetActive(false);
 		titelLabel.text = title;
 		retryBtnLabel1.text = retryButtonText;
-		retryBtnLabel11.text = KConfig.GetText("23_confirm");
+		retryBtnLabel11.text = KConfig.Txt("23_confirm");
 
 		if (priceType == 1)
 		{
@@ -196,7 +196,7 @@ public class KPopupGachaResult : KUIPopup
 		else if (priceType == 3)
 		{
 			UIAtlas atlas = null;
-			priceIcon1.spriteName = KItem.GetItemIcon(ticketId, out atlas);
+			priceIcon1.spriteName = KItem.ItemSpriteName(ticketId, out atlas);
 			priceIcon1.atlas = atlas;
 			retryBtn1.normalSprite = "UI_Button_18";
 			retryBtn1.GetComponent<UISprite>().SetDimensions(154, 56);
@@ -318,7 +318,7 @@ public class KPopupGachaResult : KUIPopup
 			}
 			KCharacter hero = KCharacter.SummonWithTemplateId(heroId, level, rank, rankLv, classLv);
 			it.UpdateWithHero(hero);
-			if (hero.template.quality >= 5)
+			if (hero.heroTemplate.quality >= 5)
 			{
 				it.UpdateIconFrameColor(highQ);
 			}
@@ -357,7 +357,7 @@ public class KPopupGachaResult : KUIPopup
 				{
 					// The hero template id is the fragment item id minus 1000.
 					int heroTemplateId = item.itemId - 1000;
-					KHeroTemplate template = KHeroTemplate.GetTemplate(heroTemplateId);
+					KHeroTemplate template = KHeroTemplate.GetHeroTemplate(heroTemplateId);
 					if (template.quality >= 5)
 					{
 						it.UpdateIconFrameColor(highQ);
@@ -386,7 +386,7 @@ public class KPopupGachaResult : KUIPopup
 				if (item.GetType() == typeof(KItemFragment))
 				{
 					int heroTemplateId = item.itemId - 1000;
-					KHeroTemplate template = KHeroTemplate.GetTemplate(heroTemplateId);
+					KHeroTemplate template = KHeroTemplate.GetHeroTemplate(heroTemplateId);
 					if (template.quality >= 5)
 					{
 						it.UpdateIconFrameColor(highQ);
@@ -574,18 +574,18 @@ public class KPopupGachaResult : KUIPopup
 				hero.formationIndex = -1;
 				if (hero != null)
 				{
-					bool isNew = showNewHero.Contains(hero.templateId);
+					bool isNew = showNewHero.Contains(hero.heroId);
 					int toStoreCount = -1;
 					if (isNew)
 					{
-						showNewHero.Remove(hero.templateId);
+						showNewHero.Remove(hero.heroId);
 						// A new hero stores no fragments; a duplicate shows the fragment count per
 						// slot, or -1 if there is none.
 						toStoreCount = 0;
 					}
-					else if (needShowHeroFragmentCount.ContainsKey(KItem.GetHeroFragmentId(hero.templateId)))
+					else if (needShowHeroFragmentCount.ContainsKey(KItem.FragmentId(hero.heroId)))
 					{
-						toStoreCount = needShowHeroFragmentCount[KItem.GetHeroFragmentId(hero.templateId)];
+						toStoreCount = needShowHeroFragmentCount[KItem.FragmentId(hero.heroId)];
 					}
 					SwitchToShowHero(hero, isNew, toStoreCount);
 					showingHero = true;
@@ -634,21 +634,21 @@ public class KPopupGachaResult : KUIPopup
 			else if (hasShowHeroIndexs.Contains(i))
 			{
 				// Once every new copy of a hero is used up, further copies show as fragment items.
-				if (!needShowHero.Contains(it.hero.templateId))
+				if (!needShowHero.Contains(it.hero.heroId))
 				{
 					int showCount = 0;
-					if (needShowHeroFragmentCount.ContainsKey(KItem.GetHeroFragmentId(it.hero.templateId)))
+					if (needShowHeroFragmentCount.ContainsKey(KItem.FragmentId(it.hero.heroId)))
 					{
-						showCount = needShowHeroFragmentCount[KItem.GetHeroFragmentId(it.hero.templateId)];
+						showCount = needShowHeroFragmentCount[KItem.FragmentId(it.hero.heroId)];
 					}
-					KItem hit = KItem.CreateItem(KItem.GetHeroFragmentId(it.hero.templateId), null, showCount);
+					KItem hit = KItem.CreateItem(KItem.FragmentId(it.hero.heroId), null, showCount);
 					it.UpdateWithItem(hit);
 					it.SetShowCount(true);
 					it.UpdateIconFrameColor(normalQ);
 					if (hit.GetType() == typeof(KItemFragment))
 					{
 						int hId = hit.itemId - 1000;
-						KHeroTemplate ht = KHeroTemplate.GetTemplate(hId);
+						KHeroTemplate ht = KHeroTemplate.GetHeroTemplate(hId);
 						if (ht.quality >= 5)
 						{
 							it.UpdateIconFrameColor(highQ);
@@ -660,13 +660,13 @@ public class KPopupGachaResult : KUIPopup
 				{
 					// The first copy of a new hero shows as a hero face marked new, and the item
 					// cell is hidden.
-					needShowHero.Remove(it.hero.templateId);
+					needShowHero.Remove(it.hero.heroId);
 					GameObject pgo = it.transform.parent.gameObject;
 					KCharacter hero = it.hero;
 					KUIHeroFace hf = NGUITools.AddChild(pgo, pfHeroFace).GetComponent<KUIHeroFace>();
 					hf.Init(hero, true);
 					hf.UpdateNewFlag(true);
-					if (hero.template.quality >= 5)
+					if (hero.heroTemplate.quality >= 5)
 					{
 						hf.UpdateIconFrameColor(highQ);
 					}

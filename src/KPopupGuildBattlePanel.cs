@@ -69,13 +69,13 @@ public class KPopupGuildBattlePanel : KUIPopup
 	/// </summary>
 	public IEnumerator LoadGuildBattleData()
 	{
-		if (KPlayer.GetMainPlayer().serverData.guildBattle != null && KGuildBattle.replaySceduleId == KPlayer.GetMainPlayer().serverData.guildBattle.scheduleId)
+		if (KPlayer.Instance().guild.guildBattle != null && KGuildBattle.replaySceduleId == KPlayer.Instance().guild.guildBattle.scheduleId)
 		{
-			yield return StartCoroutine(KPlayer.GetMainPlayer().serverData.guildBattle.GetNextBattleProcess(this, KGuildBattle.PlayReplay, true));
+			yield return StartCoroutine(KPlayer.Instance().guild.guildBattle.GetNextBattleProcess(this, KGuildBattle.PlayReplay, true));
 		}
-		else if (KPlayer.GetMainPlayer().serverData.lastGuildBattle != null && KGuildBattle.replaySceduleId == KPlayer.GetMainPlayer().serverData.lastGuildBattle.scheduleId)
+		else if (KPlayer.Instance().guild.lastGuildBattle != null && KGuildBattle.replaySceduleId == KPlayer.Instance().guild.lastGuildBattle.scheduleId)
 		{
-			yield return StartCoroutine(KPlayer.GetMainPlayer().serverData.lastGuildBattle.GetNextBattleProcess(this, KGuildBattle.PlayReplay, true));
+			yield return StartCoroutine(KPlayer.Instance().guild.lastGuildBattle.GetNextBattleProcess(this, KGuildBattle.PlayReplay, true));
 		}
 	}
 
@@ -101,7 +101,7 @@ public class KPopupGuildBattlePanel : KUIPopup
 	// Public
 	public void LoadMainUI()
 	{
-		KBattleController.GetKBattleController().goBackMainUI();
+		KBattleController.getInstance().Quit();
 	}
 
 	public void EnablePopButtons()
@@ -117,15 +117,15 @@ public class KPopupGuildBattlePanel : KUIPopup
 	private void PopGuildBattleResult()
 	{
 		KGuildBattle guildBattleData = null;
-		if (KPlayer.GetMainPlayer().serverData.guildBattle != null && KPlayer.GetMainPlayer().serverData.guildBattle.scheduleId == KGuildBattle.replaySceduleId)
+		if (KPlayer.Instance().guild.guildBattle != null && KPlayer.Instance().guild.guildBattle.scheduleId == KGuildBattle.replaySceduleId)
 		{
-			guildBattleData = KPlayer.GetMainPlayer().serverData.guildBattle;
+			guildBattleData = KPlayer.Instance().guild.guildBattle;
 			// Only the current battle saves player live data; the previous battle is only read.
 			guildBattleData.SavePlayerLive(true);
 		}
-		else if (KPlayer.GetMainPlayer().serverData.lastGuildBattle != null && KPlayer.GetMainPlayer().serverData.lastGuildBattle.scheduleId == KGuildBattle.replaySceduleId)
+		else if (KPlayer.Instance().guild.lastGuildBattle != null && KPlayer.Instance().guild.lastGuildBattle.scheduleId == KGuildBattle.replaySceduleId)
 		{
-			guildBattleData = KPlayer.GetMainPlayer().serverData.lastGuildBattle;
+			guildBattleData = KPlayer.Instance().guild.lastGuildBattle;
 		}
 
 		if (guildBattleData != null)

@@ -40,8 +40,8 @@ public class KPopupGuildBattleResult : KUIPopup
         {
             icon1.spriteName = "guildIcon_" + guildInfo[battle.liveGuildId1.ToString()]["avatar"].ToString();
             nameLabel1.text = guildInfo[battle.liveGuildId1.ToString()]["name"].ToString();
-            memLabel1.text = string.Format(KConfig.ari("ui_guildbt_82"), guildInfo[battle.liveGuildId1.ToString()]["memberCount"].ToString());
-            teamLabel1.text = string.Format(KConfig.ari("ui_guildbt_83"), guildInfo[battle.liveGuildId1.ToString()]["fmtCount"].ToString());
+            memLabel1.text = string.Format(KConfig.Txt("ui_guildbt_82"), guildInfo[battle.liveGuildId1.ToString()]["memberCount"].ToString());
+            teamLabel1.text = string.Format(KConfig.Txt("ui_guildbt_83"), guildInfo[battle.liveGuildId1.ToString()]["fmtCount"].ToString());
         }
         else
         {
@@ -52,8 +52,8 @@ public class KPopupGuildBattleResult : KUIPopup
         {
             icon2.spriteName = "guildIcon_" + guildInfo[battle.liveGuildId2.ToString()]["avatar"].ToString();
             nameLabel2.text = guildInfo[battle.liveGuildId2.ToString()]["name"].ToString();
-            memLabel2.text = string.Format(KConfig.ari("ui_guildbt_82"), guildInfo[battle.liveGuildId2.ToString()]["memberCount"].ToString());
-            teamLabel2.text = string.Format(KConfig.ari("ui_guildbt_83"), guildInfo[battle.liveGuildId2.ToString()]["fmtCount"].ToString());
+            memLabel2.text = string.Format(KConfig.Txt("ui_guildbt_82"), guildInfo[battle.liveGuildId2.ToString()]["memberCount"].ToString());
+            teamLabel2.text = string.Format(KConfig.Txt("ui_guildbt_83"), guildInfo[battle.liveGuildId2.ToString()]["fmtCount"].ToString());
         }
         else
         {
@@ -65,26 +65,26 @@ public class KPopupGuildBattleResult : KUIPopup
         // match or from the other area's final.
         if (areaId == 0)
         {   
-			roundLabel.text = string.Format(KConfig.ari("ui_guildbt_77"), battle.liveRound);
+			roundLabel.text = string.Format(KConfig.Txt("ui_guildbt_77"), battle.liveRound);
         }
         else if (areaId == battle.joinedAreaId)
         {
-            roundLabel.text = string.Format(KConfig.ari("ui_guildbt_77"), battle.liveFinalMatchRoundId);
+            roundLabel.text = string.Format(KConfig.Txt("ui_guildbt_77"), battle.liveFinalMatchRoundId);
         }
         else
         {
-            roundLabel.text = string.Format(KConfig.ari("ui_guildbt_77"), battle.liveOtherFinalMatchId);
+            roundLabel.text = string.Format(KConfig.Txt("ui_guildbt_77"), battle.liveOtherFinalMatchId);
         }
 
         // A positive areaId adds the area name to the winner text, looked up as "ui_guildArea_"
         // plus the id.
         if (areaId > 0)
         {
-            winLabel.text = string.Format(KConfig.ari("ui_guildbt_79"), guildInfo[winnerGuildId.ToString()]["name"], KConfig.ari("ui_guildArea_" + areaId.ToString()));
+            winLabel.text = string.Format(KConfig.Txt("ui_guildbt_79"), guildInfo[winnerGuildId.ToString()]["name"], KConfig.Txt("ui_guildArea_" + areaId.ToString()));
         }
         else
         {
-            winLabel.text = string.Format(KConfig.ari("ui_guildbt_78"), guildInfo[winnerGuildId.ToString()]["name"]);
+            winLabel.text = string.Format(KConfig.Txt("ui_guildbt_78"), guildInfo[winnerGuildId.ToString()]["name"]);
         }
 
         // Stays 0 when the losing slot is empty, which blanks the loser label below.
@@ -118,11 +118,11 @@ public class KPopupGuildBattleResult : KUIPopup
         {
             if (areaId > 0)
             {
-                loseLabel.text = string.Format(KConfig.ari("ui_guildbt_81"), guildInfo[loser.ToString()]["name"]);
+                loseLabel.text = string.Format(KConfig.Txt("ui_guildbt_81"), guildInfo[loser.ToString()]["name"]);
             }
             else
             {
-                loseLabel.text = string.Format(KConfig.ari("ui_guildbt_80"), guildInfo[loser.ToString()]["name"]);
+                loseLabel.text = string.Format(KConfig.Txt("ui_guildbt_80"), guildInfo[loser.ToString()]["name"]);
             }
         }
         else

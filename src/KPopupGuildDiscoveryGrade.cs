@@ -28,13 +28,13 @@ public class KPopupGuildDiscoveryGrade : KUIPopup{
 
 	public void Open()
 	{
-		this.lbTitle.text = KConfig.ari("ui_discovery_41");
+		this.lbTitle.text = KConfig.Txt("ui_discovery_41");
 		this.lbHaveItem.text = KGuildDiscoveryTools.discoveryItemCount.ToString();
-		this.lbDescription.text = KConfig.ari("ui_discovery_43");
-        this.lbTip.text = KConfig.ari("ui_discovery_87");
+		this.lbDescription.text = KConfig.Txt("ui_discovery_43");
+        this.lbTip.text = KConfig.Txt("ui_discovery_87");
         this.UpdateTip();
 
-        this.lbLimitTimes.text = string.Format(KConfig.ari("ui_discovery_89"), KGuildDiscoveryTools.discoveryCanOpenTime, KGuildDiscoveryTools.gdWeekCanOpenTimes);
+        this.lbLimitTimes.text = string.Format(KConfig.Txt("ui_discovery_89"), KGuildDiscoveryTools.discoveryCanOpenTime, KGuildDiscoveryTools.gdWeekCanOpenTimes);
 
 		this.UpdateGradeList();
 
@@ -102,13 +102,13 @@ public class KPopupGuildDiscoveryGrade : KUIPopup{
 		{
 			if (KGuild.PlayerHaveAuthority(KGuild.Authority.OpenGuildDiscovery) == false)
 			{
-				KMainUI.CreateFloatMsg(KConfig.ari("ui_guild_21"));
+				KMainUI.CreateFloatMsg(KConfig.Txt("ui_guild_21"));
 				return;
 			}
 
 			if (KGuildDiscoveryTools.discoveryCanOpenTime <= 0)
 			{
-				KMainUI.CreateFloatMsg(KConfig.ari("ui_discovery_97"));
+				KMainUI.CreateFloatMsg(KConfig.Txt("ui_discovery_97"));
 				return;
 			}
 
@@ -119,20 +119,20 @@ public class KPopupGuildDiscoveryGrade : KUIPopup{
 
 			if (itemCount < needCount)
 			{
-				KMainUI.CreateFloatMsg(KConfig.ari("ui_discovery_83"));
+				KMainUI.CreateFloatMsg(KConfig.Txt("ui_discovery_83"));
 				return;
 			}
 
-			string desStr = string.Format(KConfig.ari("ui_discovery_50"), grade.ToString(), KGuildDiscoveryTools.GetCostForGrade(grade).ToString());
+			string desStr = string.Format(KConfig.Txt("ui_discovery_50"), grade.ToString(), KGuildDiscoveryTools.GetCostForGrade(grade).ToString());
 
-			KPopupMessage.Create(string.Empty, desStr, true, this, "ConfirmToStartGuildDiscovery", KConfig.ari("ui_discovery_51"));
+			KPopupMessage.Create(string.Empty, desStr, true, this, "ConfirmToStartGuildDiscovery", KConfig.Txt("ui_discovery_51"));
 		}
 		else
 		{
             // A discovery already running past its open time shows a message and opens nothing.
-            if (KPlayer.Instance().serverTime > KGuildDiscoveryTools.discoveryOpenTime)
+            if (KUtil.NowServerTimestamp() > KGuildDiscoveryTools.discoveryOpenTime)
             {
-                KPopupMessage.Create(string.Empty, KConfig.ari("ui_discovery_91"), false, null, null, null);
+                KPopupMessage.Create(string.Empty, KConfig.Txt("ui_discovery_91"), false, null, null, null);
                 return;
             }
 
@@ -150,7 +150,7 @@ public class KPopupGuildDiscoveryGrade : KUIPopup{
 		
 		if (itemCount < needCount)
 		{
-			KMainUI.CreateFloatMsg(KConfig.ari("ui_discovery_83"));
+			KMainUI.CreateFloatMsg(KConfig.Txt("ui_discovery_83"));
 			return;
 		}
 

@@ -106,7 +106,7 @@ public class KPopupGuildDiscoveryQuest : KUIPopup
     public void UpdateInfos()
     {
 
-        popupTitle.text = KConfig.Localize("ui_discovery_41");
+        popupTitle.text = KConfig.Txt("ui_discovery_41");
 
         lockPlayerInfo.gameObject.SetActive(false); //显示挑战锁定的玩家的gameobject
         successFlag.gameObject.SetActive(false); //显示挑战是否通过
@@ -117,7 +117,7 @@ public class KPopupGuildDiscoveryQuest : KUIPopup
 
         taskTitle.color = new Color(0.92941177f, 0.7529412f, 0.42745098f);
         detailButtonLabel.gameObject.SetActive(true);
-        detailButtonLabel.text = KConfig.Localize("ui_discovery_92");
+        detailButtonLabel.text = KConfig.Txt("ui_discovery_92");
 
         rewardDesLabel.gameObject.SetActive(false);
 
@@ -125,34 +125,34 @@ public class KPopupGuildDiscoveryQuest : KUIPopup
 
         if(dNode.nodeType == 1)
         {
-            taskTitle.text = KConfig.Localize("ui_discovery_73"); //出战小队最高伤害
+            taskTitle.text = KConfig.Txt("ui_discovery_73"); //出战小队最高伤害
             ShowHeros(dNode.GetTaskHeros(), true);
 
             if(dNode.nodeStatus == 0)
             {
-                confirmBtnLabel.text = KConfig.Localize("ui_discovery_63"); // "挑战"
+                confirmBtnLabel.text = KConfig.Txt("ui_discovery_63"); // "挑战"
                 costStamina.gameObject.SetActive(true);
-                costStamina.text = string.Format(KConfig.Localize("ui_discovery_57"), KGuildDiscoveryTools.GetCostWithNodeId(dNode.nodeId)); //"本次挑战消耗的体力"
+                costStamina.text = string.Format(KConfig.Txt("ui_discovery_57"), KGuildDiscoveryTools.GetCostWithNodeId(dNode.nodeId)); //"本次挑战消耗的体力"
             }
             else if(dNode.nodeStatus == 1)
             {
-                confirmBtnLabel.text = KConfig.Localize("ui_discovery_63"); // "挑战"
+                confirmBtnLabel.text = KConfig.Txt("ui_discovery_63"); // "挑战"
                 costStamina.gameObject.SetActive(true);
-                costStamina.text = string.Format(KConfig.Localize("ui_discovery_57"), KGuildDiscoveryTools.GetCostWithNodeId(dNode.nodeId)); //"本次挑战消耗的体力"
+                costStamina.text = string.Format(KConfig.Txt("ui_discovery_57"), KGuildDiscoveryTools.GetCostWithNodeId(dNode.nodeId)); //"本次挑战消耗的体力"
             }
             else if(dNode.nodeStatus == 2 && !isOpenedBox) //完成 且未开宝箱
             {
                 successFlag.gameObject.SetActive(true);
-                confirmBtnLabel.text = KConfig.Localize("ui_discovery_14"); // "打开宝箱"
+                confirmBtnLabel.text = KConfig.Txt("ui_discovery_14"); // "打开宝箱"
                 rewardDesLabel.gameObject.SetActive(true);
-                rewardDesLabel.text = KConfig.Localize("ui_discovery_100"); //"点击宝箱查看获得的公会资源"
+                rewardDesLabel.text = KConfig.Txt("ui_discovery_100"); //"点击宝箱查看获得的公会资源"
             }
             else if(dNode.nodeStatus == 3 || isOpenedBox) //完成 且已开宝箱
             {
                 successFlag.gameObject.SetActive(true);
-                confirmBtnLabel.text = KConfig.Localize("ui_discovery_15"); // "查看宝箱奖励"
+                confirmBtnLabel.text = KConfig.Txt("ui_discovery_15"); // "查看宝箱奖励"
                 rewardDesLabel.gameObject.SetActive(true);
-                rewardDesLabel.text = KConfig.Localize("ui_discovery_100"); //"点击宝箱查看获得的公会资源"
+                rewardDesLabel.text = KConfig.Txt("ui_discovery_100"); //"点击宝箱查看获得的公会资源"
             }
         }
         else if(dNode.nodeType == 2)
@@ -164,29 +164,29 @@ public class KPopupGuildDiscoveryQuest : KUIPopup
             detailButtonLabel.gameObject.SetActive(false);
             var nowHeroCount = dNode.taskUsingHeros.Count;
             int needHeroCount = dNode.GetTaskNeedHeroCount();
-            limitPlayerStatus.text = string.Format(KConfig.Localize("ui_discovery_65"), nowHeroCount, needHeroCount); //一起挑战的玩家
+            limitPlayerStatus.text = string.Format(KConfig.Txt("ui_discovery_65"), nowHeroCount, needHeroCount); //一起挑战的玩家
 
             if(dNode.nodeStatus == 0)
             {
-                confirmBtnLabel.text = KConfig.Localize("ui_discovery_62"); //"派遣出战小队"
+                confirmBtnLabel.text = KConfig.Txt("ui_discovery_62"); //"派遣出战小队"
             }
             else if(dNode.nodeStatus == 1)
             {
-                confirmBtnLabel.text = KConfig.Localize("ui_discovery_62"); //"派遣出战小队"
+                confirmBtnLabel.text = KConfig.Txt("ui_discovery_62"); //"派遣出战小队"
             }
             else if(dNode.nodeStatus == 2 && !isOpenedBox) //完成 且未开宝箱
             {
                 successFlag.gameObject.SetActive(true);
-                confirmBtnLabel.text = KConfig.Localize("ui_discovery_14"); // "打开宝箱"
+                confirmBtnLabel.text = KConfig.Txt("ui_discovery_14"); // "打开宝箱"
                 rewardDesLabel.gameObject.SetActive(true);
-                rewardDesLabel.text = KConfig.Localize("ui_discovery_100"); //"点击宝箱查看获得的公会资源"
+                rewardDesLabel.text = KConfig.Txt("ui_discovery_100"); //"点击宝箱查看获得的公会资源"
             }
             else if(dNode.nodeStatus == 3 || isOpenedBox) //完成 且已开宝箱
             {
                 successFlag.gameObject.SetActive(true);
-                confirmBtnLabel.text = KConfig.Localize("ui_discovery_15"); // "查看宝箱奖励"
+                confirmBtnLabel.text = KConfig.Txt("ui_discovery_15"); // "查看宝箱奖励"
                 rewardDesLabel.gameObject.SetActive(true);
-                rewardDesLabel.text = KConfig.Localize("ui_discovery_100"); //"点击宝箱查看获得的公会资源"
+                rewardDesLabel.text = KConfig.Txt("ui_discovery_100"); //"点击宝箱查看获得的公会资源"
             }
         }
         else if(dNode.nodeType == 3)
@@ -201,63 +201,63 @@ public class KPopupGuildDiscoveryQuest : KUIPopup
 
             if(dNode.nodeStatus == 0)
             {
-                confirmBtnLabel.text = KConfig.Localize("ui_discovery_61"); //"派遣小队探索任务"
-                limitPlayerStatus.text = string.Format(KConfig.Localize("ui_discovery_66"), nowHeroCount, needHeroCount); // "这次珍贵的调查需要3名英雄参与
+                confirmBtnLabel.text = KConfig.Txt("ui_discovery_61"); //"派遣小队探索任务"
+                limitPlayerStatus.text = string.Format(KConfig.Txt("ui_discovery_66"), nowHeroCount, needHeroCount); // "这次珍贵的调查需要3名英雄参与
             }
             else if(dNode.nodeStatus == 1)
             {
                 taskTitle.color = Color.white;
-                confirmBtnLabel.text = KConfig.Localize("23_confirm"); //"确定"
-                limitPlayerStatus.text = string.Format(KConfig.Localize("ui_discovery_66"), nowHeroCount, needHeroCount); // "这次珍贵的调查需要3名英雄参与
+                confirmBtnLabel.text = KConfig.Txt("23_confirm"); //"确定"
+                limitPlayerStatus.text = string.Format(KConfig.Txt("ui_discovery_66"), nowHeroCount, needHeroCount); // "这次珍贵的调查需要3名英雄参与
 
             }
             else if(dNode.nodeStatus == 2 && !isOpenedBox) //完成 且未开宝箱
             {
                 successFlag.gameObject.SetActive(true);
-                confirmBtnLabel.text = KConfig.Localize("ui_discovery_14"); // "打开宝箱"
+                confirmBtnLabel.text = KConfig.Txt("ui_discovery_14"); // "打开宝箱"
                 limitPlayerStatus.text = Type3FinishStatus();
                 rewardDesLabel.gameObject.SetActive(true);
-                rewardDesLabel.text = KConfig.Localize("ui_discovery_100"); //"点击宝箱查看获得的公会资源"
+                rewardDesLabel.text = KConfig.Txt("ui_discovery_100"); //"点击宝箱查看获得的公会资源"
             }
             else if(dNode.nodeStatus == 3 || isOpenedBox) //完成 且已开宝箱
             {
                 successFlag.gameObject.SetActive(true);
-                confirmBtnLabel.text = KConfig.Localize("ui_discovery_15"); // "查看宝箱奖励"
+                confirmBtnLabel.text = KConfig.Txt("ui_discovery_15"); // "查看宝箱奖励"
                 rewardDesLabel.gameObject.SetActive(true);
-                rewardDesLabel.text = KConfig.Localize("ui_discovery_100"); //"点击宝箱查看获得的公会资源"
+                rewardDesLabel.text = KConfig.Txt("ui_discovery_100"); //"点击宝箱查看获得的公会资源"
                 limitPlayerStatus.text = Type3FinishStatus();
             }
         }
         else if(dNode.nodeType == 4)
         {
-            taskTitle.text = KConfig.Localize("ui_discovery_73"); //出战小队最高伤害
+            taskTitle.text = KConfig.Txt("ui_discovery_73"); //出战小队最高伤害
             ShowHeros(dNode.GetTaskHeros(), true);
 
             if(dNode.nodeStatus == 0)
             {
-                confirmBtnLabel.text = KConfig.Localize("ui_discovery_63"); // "挑战"
+                confirmBtnLabel.text = KConfig.Txt("ui_discovery_63"); // "挑战"
                 costStamina.gameObject.SetActive(true);
-                costStamina.text = string.Format(KConfig.Localize("ui_discovery_57"), KGuildDiscoveryTools.GetCostWithNodeId(dNode.nodeId)); //"本次挑战消耗的体力"
+                costStamina.text = string.Format(KConfig.Txt("ui_discovery_57"), KGuildDiscoveryTools.GetCostWithNodeId(dNode.nodeId)); //"本次挑战消耗的体力"
             }
             else if(dNode.nodeStatus == 1)
             {
-                confirmBtnLabel.text = KConfig.Localize("ui_discovery_63"); // "挑战"
+                confirmBtnLabel.text = KConfig.Txt("ui_discovery_63"); // "挑战"
                 costStamina.gameObject.SetActive(true);
-                costStamina.text = string.Format(KConfig.Localize("ui_discovery_57"), KGuildDiscoveryTools.GetCostWithNodeId(dNode.nodeId)); //"本次挑战消耗的体力"
+                costStamina.text = string.Format(KConfig.Txt("ui_discovery_57"), KGuildDiscoveryTools.GetCostWithNodeId(dNode.nodeId)); //"本次挑战消耗的体力"
             }
             else if(dNode.nodeStatus == 2 && !isOpenedBox) //完成 且未开宝箱
             {
                 successFlag.gameObject.SetActive(true);
-                confirmBtnLabel.text = KConfig.Localize("ui_discovery_14"); // "打开宝箱"
+                confirmBtnLabel.text = KConfig.Txt("ui_discovery_14"); // "打开宝箱"
                 rewardDesLabel.gameObject.SetActive(true);
-                rewardDesLabel.text = KConfig.Localize("ui_discovery_100"); //"点击宝箱查看获得的公会资源"
+                rewardDesLabel.text = KConfig.Txt("ui_discovery_100"); //"点击宝箱查看获得的公会资源"
             }
             else if(dNode.nodeStatus == 3 || isOpenedBox) //完成 且已开宝箱
             {
                 successFlag.gameObject.SetActive(true);
-                confirmBtnLabel.text = KConfig.Localize("ui_discovery_15"); // "查看宝箱奖励"
+                confirmBtnLabel.text = KConfig.Txt("ui_discovery_15"); // "查看宝箱奖励"
                 rewardDesLabel.gameObject.SetActive(true);
-                rewardDesLabel.text = KConfig.Localize("ui_discovery_100"); //"点击宝箱查看获得的公会资源"
+                rewardDesLabel.text = KConfig.Txt("ui_discovery_100"); //"点击宝箱查看获得的公会资源"
             }
         }
 
@@ -310,19 +310,19 @@ public class KPopupGuildDiscoveryQuest : KUIPopup
             heroIcons[kv.Key] = heroFace;
             heroFace.Init(kv.Value, false);
             heroFace.SetName(null); // null  通过英雄名字显示英雄name
-            if(kv.Value.nickName != null)
+            if(kv.Value.Name() != null)
             {
-                heroFace.SetName(kv.Value.nickName);
+                heroFace.SetName(kv.Value.Name());
             }
 
             if(needCheckStatus)
             {
-                float healthPercent = (float)kv.Value.hp.value / (float)kv.Value.maxHp.GetTotal();
-                float staminaPercent = (float)kv.Value.stamina.value / (float)kv.Value.maxStamina.GetTotal();
+                float healthPercent = (float)kv.Value.hp.Value / (float)kv.Value.Att_Max_Hp.Total();
+                float staminaPercent = (float)kv.Value.hp.Value / (float)kv.Value.Att_Max_Hp.Total();
                 heroFace.SetStatus(true, healthPercent, staminaPercent);
-                if(kv.Value.hp.value == 0)
+                if(kv.Value.hp.Value == 0)
                 {
-                    heroFace.SetUnabelForUse(false, KConfig.Localize("ui_discovery_39"));
+                    heroFace.SetUnabelForUse(false, KConfig.Txt("ui_discovery_39"));
                 }
                 else
                 {
@@ -361,7 +361,7 @@ public class KPopupGuildDiscoveryQuest : KUIPopup
         int needStanina = KGuildDiscoveryTools.GetCostWithNodeId(dNode.nodeId);
         if(needStanina > KGuildDiscoveryTools.GetGuildDiscoveryStamina())
         {
-            KMainUI.CreateFloatMsg(KConfig.Localize("ui_discovery_54"), 0, 0);
+            KMainUI.CreateFloatMsg(KConfig.Txt("ui_discovery_54"), 0, 0);
             return;
         }
 
@@ -395,7 +395,7 @@ public class KPopupGuildDiscoveryQuest : KUIPopup
 
     public void NodeIsLocked()
     {
-        KMainUI.CreateFloatMsg(KConfig.Localize("ui_discovery_69"), 0, 0);
+        KMainUI.CreateFloatMsg(KConfig.Txt("ui_discovery_69"), 0, 0);
         KMainUI.Instance().pgGuildDiscovery.UpdateGuildDiscoveryMap();
     }
 
@@ -416,20 +416,20 @@ public class KPopupGuildDiscoveryQuest : KUIPopup
         var remanCount = needHeroCount - nowHeroCount;
 
         var cost = 1; //消耗1个状态好的英雄
-        string tipTitle = KConfig.Localize("ui_discovery_59"); // 这次珍贵的调查需要1名英雄参与
+        string tipTitle = KConfig.Txt("ui_discovery_59"); // 这次珍贵的调查需要1名英雄参与
         if(dNode.nodeType == 2)
         {
-            tipTitle = KConfig.Localize("ui_discovery_58"); // 出战小队派遣到这里需要至少1名英雄
+            tipTitle = KConfig.Txt("ui_discovery_58"); // 出战小队派遣到这里需要至少1名英雄
         }
         else if(dNode.nodeType == 3)
         {
-            tipTitle = KConfig.Localize("ui_discovery_59"); // 这次珍贵的调查需要1名英雄参与
+            tipTitle = KConfig.Txt("ui_discovery_59"); // 这次珍贵的调查需要1名英雄参与
         }
 
-        string usedTitle = string.Format(KConfig.Localize("ui_discovery_60"), remanCount); // 尚未有足够的成员加入小队
+        string usedTitle = string.Format(KConfig.Txt("ui_discovery_60"), remanCount); // 尚未有足够的成员加入小队
 
         //custom confirm button
-        string confirmButtonText = KConfig.Localize("23_confirm"); // 确认
+        string confirmButtonText = KConfig.Txt("23_confirm"); // 确认
 
         KPopupDiscoverySelectHero.FilterHero filterFunc = FilterHero;
         KPopupDiscoverySelectHero.CostString costFunc = CostString;
@@ -459,10 +459,10 @@ public class KPopupGuildDiscoveryQuest : KUIPopup
             one["heroId"] = hList[i];
 
             var his = KPlayer.Instance().heroes[hList[i]];
-            one["strength"] = his.strength.GetTotal();
-            one["constitution"] = his.constitution.GetTotal();
-            one["dexterity"] = his.dexterity.GetTotal();
-            one["intelligence"] = his.intelligence.GetTotal();
+            one["strength"] = his.Att_Str.Total();
+            one["constitution"] = his.Att_Con.Total();
+            one["dexterity"] = his.Att_Dex.Total();
+            one["intelligence"] = his.Att_Int.Total();
             listData.Add(one);
         }
 
@@ -500,31 +500,31 @@ public class KPopupGuildDiscoveryQuest : KUIPopup
                     if(key.Equals("strength"))
                     {
                         mi = Int32.Parse(kv.Value.ToString());
-                        ma = hero.strength.GetTotal();
+                        ma = hero.Att_Str.Total();
                         return ma > mi;
                     }
                     else if(key.Equals("dexterity"))
                     {
                         mi = Int32.Parse(kv.Value.ToString());
-                        ma = hero.dexterity.GetTotal();
+                        ma = hero.Att_Dex.Total();
                         return ma > mi;
                     }
                     else if(key.Equals("intelligence"))
                     {
                         mi = Int32.Parse(kv.Value.ToString());
-                        ma = hero.intelligence.GetTotal();
+                        ma = hero.Att_Int.Total();
                         return ma > mi;
                     }
                     else if(key.Equals("constitution"))
                     {
                         mi = Int32.Parse(kv.Value.ToString());
-                        ma = hero.constitution.GetTotal();
+                        ma = hero.Att_Con.Total();
                         return ma > mi;
                     }
                     else if(key.Equals("heroLv"))
                     {
                         mi = Int32.Parse(kv.Value.ToString());
-                        ma = hero.level;
+                        ma = hero._heroLvl;
                         if(ma < mi)
                         {
                             return false;
@@ -535,7 +535,7 @@ public class KPopupGuildDiscoveryQuest : KUIPopup
                         var dataList = taskData["heroClass"];
                         if(dataList.IsArray)
                         {
-                            ma = hero.heroClass;
+                            ma = hero.type;
                             var has = false;
                             for(var x = 0; x < taskData["heroClass"].Count; x++)
                             {
@@ -561,13 +561,13 @@ public class KPopupGuildDiscoveryQuest : KUIPopup
             var hps = 0;
             if(KGuildDiscoveryTools.guildHeroConsumeHp.ContainsKey(hero.heroId))
             {
-                hps = KGuildDiscoveryTools.guildHeroConsumeHp[hero.heroId].value;
+                hps = KGuildDiscoveryTools.guildHeroConsumeHp[hero.heroId].Value;
             }
 
-            var hpp = hero.GetCurrentHp();
+            var hpp = hero.hp.Value;
             if(KGuildDiscoveryTools.guildHeroCurrentHp.ContainsKey(hero.heroId))
             {
-                hpp = KGuildDiscoveryTools.guildHeroCurrentHp[hero.heroId].value;
+                hpp = KGuildDiscoveryTools.guildHeroCurrentHp[hero.heroId].Value;
             }
 
             if(hps > ((hps + hpp) * 0.7f))
@@ -587,7 +587,7 @@ public class KPopupGuildDiscoveryQuest : KUIPopup
                 nowLv = KPersist.AsInt(dNode.rivalData["rankLv"]);
             }
 
-            if(hero.rarity > nowRank || ((hero.rarity == nowRank) && (hero.rarityLevel >= nowLv)))
+            if(hero.heroTemplate.rarity > nowRank || ((hero.heroTemplate.rarity == nowRank) && (hero.rarityLevel >= nowLv)))
             {
                 //英雄稀有度和 等级
                 return true;
@@ -601,7 +601,7 @@ public class KPopupGuildDiscoveryQuest : KUIPopup
     {
         var oneCost = KGuildDiscoveryTools.GetCostWithNodeId(dNode.nodeId);
         var allCost = oneCost * selectList.Count;
-        return string.Format(KConfig.Localize("ui_discovery_57"), allCost);
+        return string.Format(KConfig.Txt("ui_discovery_57"), allCost);
     }
 
     public bool StaminaCheck(List<int> selectList)
@@ -622,11 +622,11 @@ public class KPopupGuildDiscoveryQuest : KUIPopup
         KMainUI.Instance().pgGuildDiscovery.UpdateGuildDiscoveryMap();
         if(dNode.nodeType == 2)
         {
-            KMainUI.CreateFloatMsg(KConfig.Localize("ui_discovery_71"), 0, 0);
+            KMainUI.CreateFloatMsg(KConfig.Txt("ui_discovery_71"), 0, 0);
         }
         else if(dNode.nodeType == 3)
         {
-            KMainUI.CreateFloatMsg(KConfig.Localize("ui_discovery_72"), 0, 0);
+            KMainUI.CreateFloatMsg(KConfig.Txt("ui_discovery_72"), 0, 0);
         }
     }
 
@@ -638,7 +638,7 @@ public class KPopupGuildDiscoveryQuest : KUIPopup
         }
         else
         {
-            KMainUI.CreateFloatMsg(KConfig.Localize("ui_discovery_98"), 0, 0);
+            KMainUI.CreateFloatMsg(KConfig.Txt("ui_discovery_98"), 0, 0);
         }
     }
 
@@ -663,7 +663,7 @@ public class KPopupGuildDiscoveryQuest : KUIPopup
             if(dNode.CheckIsLock())
             {
                 lockPlayerInfo.gameObject.SetActive(true); //显示挑战锁定的玩家的gameobject
-                lockPlayerName.text = System.String.Format(KConfig.Localize("ui_discovery_64"), dNode.taskLockPlayerName); // 挑战已经被[0xff6161]{0}[-]锁定
+                lockPlayerName.text = System.String.Format(KConfig.Txt("ui_discovery_64"), dNode.taskLockPlayerName); // 挑战已经被[0xff6161]{0}[-]锁定
                 Transform t = lockPlayerInfo.transform.FindChild("playerIcon");
                 KUIPlayerIcon lockPlayerIcon = t != null ? t.GetComponent<KUIPlayerIcon>() : null;
                 if(lockPlayerIcon == null)
@@ -714,7 +714,7 @@ public class KPopupGuildDiscoveryQuest : KUIPopup
         {
             var key = string.Empty;
             var value = string.Empty;
-            var heroStatus = KConfig.Localize("ui_menu_2");
+            var heroStatus = KConfig.Txt("ui_menu_2");
 
             if(dNode != null && dNode.rivalData != null && KPersist.ContainsKey(dNode.rivalData, "task") && KPersist.ContainsKey(dNode.rivalData["task"], "condition"))
             {
@@ -725,27 +725,27 @@ public class KPopupGuildDiscoveryQuest : KUIPopup
                     var t = kv.Key.ToString();
                     if(t.Equals("strength"))
                     {
-                        key = KConfig.Localize("");
+                        key = KConfig.Txt("");
                         value = kv.Value.ToString();
                     }
                     else if(t.Equals("dexterity"))
                     {
-                        key = KConfig.Localize("9_dex");
+                        key = KConfig.Txt("9_dex");
                         value = kv.Value.ToString();
                     }
                     else if(t.Equals("intelligence"))
                     {
-                        key = KConfig.Localize("10_int");
+                        key = KConfig.Txt("10_int");
                         value = kv.Value.ToString();
                     }
                     else if(t.Equals("constitution"))
                     {
-                        key = KConfig.Localize("8_con");
+                        key = KConfig.Txt("8_con");
                         value = kv.Value.ToString();
                     }
                     else if(t.Equals("heroLv"))
                     {
-                        key = KConfig.Localize("5_lv");
+                        key = KConfig.Txt("5_lv");
                         value = kv.Value.ToString();
                     }
                     else if(t.Equals("heroClass"))
@@ -756,25 +756,25 @@ public class KPopupGuildDiscoveryQuest : KUIPopup
                             var cv = KHeroTemplate.GetClassCategory(rv);
                             if(cv == 1)
                             {
-                                heroStatus = KConfig.Localize("ui_hero_05");
+                                heroStatus = KConfig.Txt("ui_hero_05");
                             }
                             else if(cv == 2)
                             {
-                                heroStatus = KConfig.Localize("ui_hero_06");
+                                heroStatus = KConfig.Txt("ui_hero_06");
                             }
                             else if(cv == 3)
                             {
-                                heroStatus = KConfig.Localize("ui_hero_07");
+                                heroStatus = KConfig.Txt("ui_hero_07");
                             }
                             else if(cv == 4)
                             {
-                                heroStatus = KConfig.Localize("ui_hero_08");
+                                heroStatus = KConfig.Txt("ui_hero_08");
                             }
                         }
                     }
                 }
             }
-            return string.Format(KConfig.Localize("ui_discovery_74"), key, value, heroStatus);
+            return string.Format(KConfig.Txt("ui_discovery_74"), key, value, heroStatus);
         }
 
         else if(dNode.nodeType == 3)
@@ -802,7 +802,7 @@ public class KPopupGuildDiscoveryQuest : KUIPopup
                     time = string.Format("{0:D0}:{1:D2}:{2:D2}", h, m, s);
                 }
                 taskTitle.color = Color.white;
-                return string.Format(KConfig.Localize("ui_discovery_82"), time); //"远征軍已派遣\n获知新发现的调查难易度需要时间\n预计时间：[ffcd33]{0}"
+                return string.Format(KConfig.Txt("ui_discovery_82"), time); //"远征軍已派遣\n获知新发现的调查难易度需要时间\n预计时间：[ffcd33]{0}"
             }
             else
             {
@@ -822,31 +822,31 @@ public class KPopupGuildDiscoveryQuest : KUIPopup
                 string rankLvString = string.Empty;
                 if(rank == 0)
                 {
-                    rankStr = KConfig.Localize("ui_discovery_76");
+                    rankStr = KConfig.Txt("ui_discovery_76");
                 }
                 else if(rank == 1)
                 {
-                    rankStr = KConfig.Localize("ui_discovery_77");
+                    rankStr = KConfig.Txt("ui_discovery_77");
                 }
                 else if(rank == 2)
                 {
-                    rankStr = KConfig.Localize("ui_discovery_78");
+                    rankStr = KConfig.Txt("ui_discovery_78");
                 }
                 else if(rank == 3)
                 {
-                    rankStr = KConfig.Localize("ui_discovery_79");
+                    rankStr = KConfig.Txt("ui_discovery_79");
                 }
                 else if(rank == 4)
                 {
-                    rankStr = KConfig.Localize("ui_discovery_80");
+                    rankStr = KConfig.Txt("ui_discovery_80");
                 }
                 else if(rank == 5)
                 {
-                    rankStr = KConfig.Localize("ui_discovery_81");
+                    rankStr = KConfig.Txt("ui_discovery_81");
                 }
                 else
                 {
-                    rankStr = KConfig.Localize("ui_discovery_76");
+                    rankStr = KConfig.Txt("ui_discovery_76");
                 }
 
                 if(rankLv > 0)
@@ -858,7 +858,7 @@ public class KPopupGuildDiscoveryQuest : KUIPopup
 
                 var min = (5 * KGuildDiscoveryTools.discoveryGrade + 5) * 10; //调查得分需要达到的分数
 
-                return string.Format(KConfig.Localize("ui_discovery_75"), rankStr, rankLvString, min);
+                return string.Format(KConfig.Txt("ui_discovery_75"), rankStr, rankLvString, min);
             }
         }
         return string.Empty;
@@ -919,66 +919,66 @@ public class KPopupGuildDiscoveryQuest : KUIPopup
                     finalStatus += "\n";
                 }
 
-                var colorColde = KUtil.ColorForRarity(oneHero.rarity);
+                var colorColde = KUtil.ColorForRarity(oneHero.heroTemplate.rarity);
                 var rarityColor = string.Format("[{0:X2}{1:X2}{2:X2}]", (int)(colorColde.r * 255), (int)(colorColde.g * 255), (int)(colorColde.b * 255));
                 var colorEnd = "[-]";
                 finalStatus += rarityColor;
-                finalStatus += oneHero.GetName();
+                finalStatus += oneHero.Name();
                 finalStatus += colorEnd;
 
                 if(statusType == 1)
                 {
                     if(sucessed == 1)
                     {
-                        finalStatus += KConfig.Localize("ui_discovery_17");
+                        finalStatus += KConfig.Txt("ui_discovery_17");
                     }
                     else
                     {
-                        finalStatus += KConfig.Localize("ui_discovery_18");
+                        finalStatus += KConfig.Txt("ui_discovery_18");
                     }
                 }
                 else if(statusType == 2)
                 {
                     if(sucessed == 1)
                     {
-                        finalStatus += KConfig.Localize("ui_discovery_19");
+                        finalStatus += KConfig.Txt("ui_discovery_19");
                     }
                     else
                     {
-                        finalStatus += KConfig.Localize("ui_discovery_20");
+                        finalStatus += KConfig.Txt("ui_discovery_20");
                     }
                 }
                 else if(statusType == 3)
                 {
                     if(sucessed == 1)
                     {
-                        finalStatus += KConfig.Localize("ui_discovery_21");
+                        finalStatus += KConfig.Txt("ui_discovery_21");
                     }
                     else
                     {
-                        finalStatus += KConfig.Localize("ui_discovery_22");
+                        finalStatus += KConfig.Txt("ui_discovery_22");
                     }
                 }
                 else if(statusType == 4)
                 {
                     if(sucessed == 1)
                     {
-                        finalStatus += KConfig.Localize("ui_discovery_23");
+                        finalStatus += KConfig.Txt("ui_discovery_23");
                     }
                     else
                     {
-                        finalStatus += KConfig.Localize("ui_discovery_24");
+                        finalStatus += KConfig.Txt("ui_discovery_24");
                     }
                 }
                 else if(statusType == 5)
                 {
                     if(sucessed == 1)
                     {
-                        finalStatus += KConfig.Localize("ui_discovery_25");
+                        finalStatus += KConfig.Txt("ui_discovery_25");
                     }
                     else
                     {
-                        finalStatus += KConfig.Localize("ui_discovery_26");
+                        finalStatus += KConfig.Txt("ui_discovery_26");
                     }
                 }
             }
@@ -1074,7 +1074,7 @@ public class KPopupGuildDiscoveryQuest : KUIPopup
             }
         }
 
-        return string.Format(KConfig.Localize("ui_discovery_95"), successCount, failCount);
+        return string.Format(KConfig.Txt("ui_discovery_95"), successCount, failCount);
     }
 
     public void GetDamageRankListCallback(object o)

@@ -11,7 +11,7 @@ public class KPopupGuildDiscvoeryQuestRank : KUIPopup
 
 	public void OpenWithRankData(LitJson.JsonData rd)
 	{
-		titleLabel.text = KConfig.Get("ui_discovery_96");
+		titleLabel.text = KConfig.Txt("ui_discovery_96");
 
 		UpdateList(rd);
 		Open();

@@ -68,13 +68,13 @@ public class KPopupHeroAddExp : KUIPopup
 		KCharacter hero = KPlayer.GetInstance().heroes[heroId];
 		heroIcon.Init(hero);
 
-		this.baseLv = hero.level;
+		this.baseLv = hero._heroLvl;
 		this.baseExp = hero.exp;
 
-		this.nowLv = hero.level;
+		this.nowLv = hero._heroLvl;
 		this.nowExp = hero.exp;
 
-		KHeroTemplate template = KHeroTemplate.GetTemplateOnId(hero.model);
+		KHeroTemplate template = hero.heroTemplate;
 		heroName.text = template.name;
 
 		UpdateExpInfo(false);
@@ -114,7 +114,7 @@ public class KPopupHeroAddExp : KUIPopup
 			totalExp = KPersist.AsInt(KConfig.heroExpData[levelKey]["exp"]);
 		}
 
-		int maxLevel = KCharacter.GetMaxLevel();
+		int maxLevel = KCharacter.GetHeroLvMinForAccountRank();
 		// isMax is only ever set to true here, never cleared, so once reached it stays for the
 		// rest of this popup.
 		if(nowLv > maxLevel || (nowLv == maxLevel && exp >= totalExp))
@@ -143,7 +143,7 @@ public class KPopupHeroAddExp : KUIPopup
 			}
 		}   
 
-		heroLvLabel.text = KConfig.Get("ui_hero_04") + nowLv.ToString() + "/" + KCharacter.GetMaxLevel();
+		heroLvLabel.text = KConfig.Txt("ui_hero_04") + nowLv.ToString() + "/" + KCharacter.GetHeroLvMinForAccountRank();
 
 		// At max, shown exp is clamped to the cap and the bar is full. The early return skips the
 		// face level label.
@@ -267,12 +267,12 @@ public class KPopupHeroAddExp : KUIPopup
 				}
 				else
 				{
-					item = (KItemPotion)KItem.IDToItem(selectItemId);
+					item = (KItemPotion)KItem.BuildItem(selectItemId);
 				}
 
 				// tmpCount counts items used locally during this press but not yet sent. Once it
 				// reaches the owned count, the button is disabled and the icon grayed.
-				if(item.count <= tmpCount)
+				if(item.itemCount <= tmpCount)
 				{
 					foreach (KeyValuePair<int, UIButton> one in addButtons)
 					{
@@ -298,7 +298,7 @@ public class KPopupHeroAddExp : KUIPopup
 					if(one.Key == selectItemId)
 					{
 						KUIItemHeroAddExpRect rect = one.Value.gameObject.GetComponentInParent<KUIItemHeroAddExpRect>();
-						rect.haveLabel.text = (item.count - tmpCount).ToString();
+						rect.haveLabel.text = (item.itemCount - tmpCount).ToString();
 					}
 				}
 			}
@@ -332,10 +332,10 @@ public class KPopupHeroAddExp : KUIPopup
 		}
 		else
 		{
-			tmpP = (KItemPotion)KItem.IDToItem(iId);
+			tmpP = (KItemPotion)KItem.BuildItem(iId);
 		}
 
-		int addExp = tmpP.exp;
+		int addExp = tmpP.effectValue;
 
 		nowExp += addExp;
 
@@ -411,13 +411,13 @@ public class KPopupHeroAddExp : KUIPopup
 			// This indexer throws if the player no longer owns the item id, unlike the ContainsKey
 			// fallback used elsewhere.
 			KItemPotion p = (KItemPotion)KPlayer.GetInstance().items[iId];
-			useItemCount = p.count;
+			useItemCount = p.itemCount;
 
 			if (KPersist.ContainsKey(response.data, "itemCount"))
 			{
 				useItemCount = KPersist.AsInt(response.data["itemCount"]);
 			}
-			p.count = useItemCount;
+			p.itemCount = useItemCount;
 
 			UseSuccess();
 
@@ -445,7 +445,7 @@ public class KPopupHeroAddExp : KUIPopup
 	public void UseSuccess()
 	{
 		KCharacter hero = KPlayer.GetInstance().heroes[heroId];
-		hero.UpdateLevelAndExp(nowLv, nowExp);
+		hero.SetExp(nowLv, nowExp);
 
 		// The confirmed result becomes the new base, so a later failure rolls back only to this
 		// point.
@@ -467,16 +467,16 @@ public class KPopupHeroAddExp : KUIPopup
 
 	public void ShowMaxNotice()
 	{
-		int lv = KCharacter.GetMaxLocalLevel();
+		int lv = KCharacter.GetHeroLvMinForAccountRank();
 
 		string str = null;
 		if(lv >= 0)
 		{
-			str = string.Format(KConfig.Get("ui_bag_45"), lv.ToString());
+			str = string.Format(KConfig.Txt("ui_bag_45"), lv.ToString());
 		}
 		else
 		{
-			str = KConfig.Get("ui_bag_46");
+			str = KConfig.Txt("ui_bag_46");
 		}
 
 		KMainUI.CreateFloatMsg(str, 0, 0, 0);

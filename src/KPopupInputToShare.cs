@@ -42,12 +42,12 @@ public class KPopupInputToShare: KUIPopup
 		// Every open resets the channel to world, even when the world channel is not joined.
 		lastChannel = "world";
 		
-		lbBtnWorld.text = KConfig.Get("ui_chat_01");
-		lbBtnGuild.text = KConfig.Get("ui_chat_02");
-		lbTitle.text = KConfig.Get("ui_pvp_37");
-		lbBtnOk.text = KConfig.Get("23_confirm");
-		lbBtnCancel.text = KConfig.Get("24_cancel");
-		ipContent.defaultText = KConfig.Get("ui_chat_06");
+		lbBtnWorld.text = KConfig.Txt("ui_chat_01");
+		lbBtnGuild.text = KConfig.Txt("ui_chat_02");
+		lbTitle.text = KConfig.Txt("ui_pvp_37");
+		lbBtnOk.text = KConfig.Txt("23_confirm");
+		lbBtnCancel.text = KConfig.Txt("24_cancel");
+		ipContent.defaultText = KConfig.Txt("ui_chat_06");
 		ipContent.label.overflowMethod = UILabel.Overflow.ClampContent;
 		
 		// A new delegate is added on every PopupToInput call, so reusing one instance would
@@ -89,7 +89,7 @@ public class KPopupInputToShare: KUIPopup
 					icon.transform.localScale = new Vector3(1f, 1, 1);
 				}
 
-				if (KPlayer.GetInstance().soulCount < KChatTools.worldChatPrice)
+				if (KPlayer.GetInstance().soul < KChatTools.worldChatPrice)
 				{
 					priceLabel.color = Color.red;
 				}
@@ -98,7 +98,7 @@ public class KPopupInputToShare: KUIPopup
 			}
 			else
 			{
-				priceLabel.text = KConfig.Get("ui_gacha_07") + KConfig.Get("ui_mail_11") + KChatTools.freeChatCount + KConfig.Get("ui_mail_12"); 
+				priceLabel.text = KConfig.Txt("ui_gacha_07") + KConfig.Txt("ui_mail_11") + KChatTools.freeChatCount + KConfig.Txt("ui_mail_12"); 
 				if(icon != null)
 				{
 					icon.transform.localScale = new Vector3(0f, 1, 1);
@@ -120,9 +120,9 @@ public class KPopupInputToShare: KUIPopup
 			// for a world message.
 			if (priceLabel.color == Color.red)
 			{
-				if (KBattleController.IsBattling())
+				if (KBattleController.isInBattleScene())
 				{
-					KPopupMessage.Create(string.Empty, KConfig.Get("ui_player_27"), false, null, null, null);
+					KPopupMessage.Create(string.Empty, KConfig.Txt("ui_player_27"), false, null, null, null);
 					return;
 				}
 				else
@@ -138,7 +138,7 @@ public class KPopupInputToShare: KUIPopup
 		lastText = ipContent.label.text;
 		// If the label still shows the placeholder, it is stored as empty. The callback, however,
 		// still receives the raw label text.
-		if (lastText == KConfig.Get("ui_chat_06"))
+		if (lastText == KConfig.Txt("ui_chat_06"))
 		{
 			lastText = string.Empty;
 		}
@@ -182,7 +182,7 @@ public class KPopupInputToShare: KUIPopup
 		// so reaching 50 does not trigger it alone.
 		if (ipContent.text.Length >= 50 && lastInputCount >= 50)
 		{
-			KPopupMessage.Create(string.Empty, KConfig.Get("ui_chat_06"), false, null, null, null);
+			KPopupMessage.Create(string.Empty, KConfig.Txt("ui_chat_06"), false, null, null, null);
 			ipContent.RemoveFocus();
 		}
 		lastInputCount = ipContent.text.Length;

@@ -119,7 +119,7 @@ public class KPopupMailDetail : KUIPopup
 		if(mailJson["attachment"] != null)
 		{
 			bonusTitleBG.gameObject.SetActive(true);
-			bonusTitle.text = KConfig.Get("ui_mail_07");
+			bonusTitle.text = KConfig.Txt("ui_mail_07");
 						
 			//附件部分
 			scrollView.transform.localPosition = new Vector3(0f, 110f, 0f);
@@ -263,7 +263,7 @@ public class KPopupMailDetail : KUIPopup
 							// ui_mail_18.
 							if(!needShowToStore)
 							{
-								foreach (KeyValuePair<int, KCharacter> kvp in KPlayer.Local().ownedHeroes) 
+								foreach (KeyValuePair<int, KCharacter> kvp in KPlayer.Instance().heroes) 
 								{
 									if(kvp.Value.heroNum == hero.heroNum)
 									{
@@ -281,7 +281,7 @@ public class KPopupMailDetail : KUIPopup
 						{
 							// Item keys are item ids and values are counts. int.Parse throws on
 							// anything that is not an integer.
-							KItem tItem = KItem.Summon(int.Parse(tempItem.Key.ToString()),null,int.Parse(tempItem.Value.ToString()));
+							KItem tItem = KItem.BuildItem(int.Parse(tempItem.Key.ToString()),null,int.Parse(tempItem.Value.ToString()));
 							
 							KUIItemRect itemInGrid = NGUITools.AddChild(itemList.gameObject,pfItemIcon).GetComponent<KUIItemRect>();
 							itemInGrid.UpdateWithItem(tItem);
@@ -329,16 +329,16 @@ public class KPopupMailDetail : KUIPopup
 		{
 			if(attachmentData != null)
 			{
-				button1.GetComponentInChildren<UILabel>().text = KConfig.Get("ui_mail_08");
+				button1.GetComponentInChildren<UILabel>().text = KConfig.Txt("ui_mail_08");
 			}
 			else
 			{
-				button1.GetComponentInChildren<UILabel>().text = KConfig.Get("ui_mail_09");	
+				button1.GetComponentInChildren<UILabel>().text = KConfig.Txt("ui_mail_09");	
 			}
 		}
 		else
 		{
-			button1.GetComponentInChildren<UILabel>().text = KConfig.Get("internal_11");
+			button1.GetComponentInChildren<UILabel>().text = KConfig.Txt("internal_11");
 		}
 	}
 	
@@ -389,11 +389,11 @@ public class KPopupMailDetail : KUIPopup
 			if(needShowToStore)
 			{
 				needShowToStore = false;
-				KMainUI.CreateFloatMsg(string.Format(KConfig.Get("ui_gacha_14"), string.Empty),0,0,0);
+				KMainUI.CreateFloatMsg(string.Format(KConfig.Txt("ui_gacha_14"), string.Empty),0,0,0);
 			}
 			else
 			{
-				KMainUI.CreateFloatMsg(KConfig.Get("ui_mail_18"),0,0,0);
+				KMainUI.CreateFloatMsg(KConfig.Txt("ui_mail_18"),0,0,0);
 			}
 		}
 	}

@@ -13,7 +13,7 @@ public class KPopupMessage : KUIPopup
 	{
 		//source 	prefab
 		KPopupMessage kpm = NGUITools.AddChild(KMainUI.UIRoot().gameObject, KPrefabSet.Instance().pfPopupMessage).GetComponent<KPopupMessage>();
-		if (title == null || title == String.Empty) title = KConfig.Get("internal_33");
+		if (title == null || title == String.Empty) title = KConfig.Txt("internal_33");
 		kpm.labelTitle.text = title;
 		kpm.labelContent.text = content;
 
@@ -35,7 +35,7 @@ public class KPopupMessage : KUIPopup
 	public static KPopupMessage Create(string title, string content)
 	{
 		KPopupMessage kpm = NGUITools.AddChild(KMainUI.UIRoot().gameObject, KPrefabSet.Instance().pfPopupMessage).GetComponent<KPopupMessage>();
-		if (title == null || title == String.Empty) title = KConfig.Get("internal_33");
+		if (title == null || title == String.Empty) title = KConfig.Txt("internal_33");
 		kpm.labelTitle.text = title;
 		kpm.labelContent.text = content;
 

@@ -34,8 +34,8 @@ public class KPopupMouthCard : KUIPopup
 	
 	public void ShowWithInfoData(JsonData iData,string posId,int type,int sType)
 	{
-		titleLabel.text = KConfig.Get("ui_shop_09");
-		desLabel.text = KConfig.Get("ui_shop_49");
+		titleLabel.text = KConfig.Txt("ui_shop_09");
+		desLabel.text = KConfig.Txt("ui_shop_49");
 		
 		// A negative number of days left hides the remaining-time line.
 		int leftDay = KPurchaseTools.GetMonthCardLeftDay();
@@ -43,7 +43,7 @@ public class KPopupMouthCard : KUIPopup
 		if(leftDay >= 0)
 		{
 			timeLabel.gameObject.SetActive(true);
-			timeLabel.text = string.Format(KConfig.Get("ui_shop_48"),leftDay.ToString());
+			timeLabel.text = string.Format(KConfig.Txt("ui_shop_48"),leftDay.ToString());
 		}
 		else
 		{
@@ -114,17 +114,17 @@ public class KPopupMouthCard : KUIPopup
 		
 		if(status == 0)
 		{
-			confirmButtonLabel.text = KConfig.Get("ui_shop_50");
+			confirmButtonLabel.text = KConfig.Txt("ui_shop_50");
 			
-			cancelButtonLabel.text = KConfig.Get("24_cancel");
+			cancelButtonLabel.text = KConfig.Txt("24_cancel");
 					
 			costLabel.gameObject.SetActive(true);
 		}
 		else
 		{
-			confirmButtonLabel.text = KConfig.Get("23_confirm");
+			confirmButtonLabel.text = KConfig.Txt("23_confirm");
 			
-			cancelButtonLabel.text = KConfig.Get("24_cancel");
+			cancelButtonLabel.text = KConfig.Txt("24_cancel");
 					
 			costLabel.gameObject.SetActive(false);
 		}
@@ -162,7 +162,7 @@ public class KPopupMouthCard : KUIPopup
 		
 		Close();
 		
-		KMainUI.CreateFloatMsg(KConfig.Get("ui_shop_23"),0,0,0);
+		KMainUI.CreateFloatMsg(KConfig.Txt("ui_shop_23"),0,0,0);
 	}
 	
 	/// <summary>

@@ -25,19 +25,19 @@ public class KPopupMultiFormations : KUIPopup
         for (int i = 0; i < 3; i++)
         {
             int formNum = 201 + i;
-            if(KPlayer.Local().ownedFormations.ContainsKey(formNum))
+            if(KPlayer.Instance().formations.ContainsKey(formNum))
             {
-                formations.Add(KPlayer.Local().ownedFormations[formNum]);
+                formations.Add(KPlayer.Instance().formations[formNum]);
             }
             else
             {
                 KFormation f = new KFormation(0);
                 f.formationId = formNum;
                 formations.Add(f);
-                KPlayer.Local().ownedFormations.Add(formNum, f);
+                KPlayer.Instance().formations.Add(formNum, f);
             }
         }
-        lbTitle.text = KConfig.Get("ui_pvp_47");
+        lbTitle.text = KConfig.Txt("ui_pvp_47");
         battleType = KPageFormation.BattleType.pvp3;
     }
 
@@ -50,19 +50,19 @@ public class KPopupMultiFormations : KUIPopup
         for (int i = 0; i < battle.formationCountLimit; i++)
         {
             int formNum = 301 + i;
-            if (KPlayer.Local().ownedFormations.ContainsKey(formNum))
+            if (KPlayer.Instance().formations.ContainsKey(formNum))
             {
-                formations.Add(KPlayer.Local().ownedFormations[formNum]);
+                formations.Add(KPlayer.Instance().formations[formNum]);
             }
             else
             {
                 KFormation f = new KFormation(0);
                 f.formationId = formNum;
                 formations.Add(f);
-                KPlayer.Local().ownedFormations.Add(formNum, f);
+                KPlayer.Instance().formations.Add(formNum, f);
             }
         }
-        lbTitle.text = KConfig.Get("ui_guildbt_53");
+        lbTitle.text = KConfig.Txt("ui_guildbt_53");
         battleType = KPageFormation.BattleType.guildBattle;
     }
 
@@ -88,7 +88,7 @@ public class KPopupMultiFormations : KUIPopup
         }
         else
         {
-            lbConfirm.text = KConfig.Get("internal_10");
+            lbConfirm.text = KConfig.Txt("internal_10");
         }
         Open();
         // Raised after Open so the scroll panel draws above the popup.
@@ -130,12 +130,12 @@ public class KPopupMultiFormations : KUIPopup
                 {
                     // Reads heroIds[k, j], the transpose of the order UpdateTotalPower uses. Slots
                     // whose ids are not owned heroes are left out.
-                    int heroNum = form.heroIds[k, j];
-                    if(KPlayer.Local().ownedHeroes.ContainsKey(heroNum))
+                    int heroNum = form.Grids[k, j];
+                    if(KPlayer.Instance().heroes.ContainsKey(heroNum))
                     {
                         KUIHeroFace hero = NGUITools.AddChild(grid.gameObject, KPrefabSet.Instance().pfHeroFace).GetComponent<KUIHeroFace>();
                         hero.transform.localScale = new UnityEngine.Vector3(0.7f, 0.7f, 1f);
-                        hero.Init(KPlayer.Local().ownedHeroes[heroNum], false);
+                        hero.Init(KPlayer.Instance().heroes[heroNum], false);
                     }
                 }
             }
@@ -144,7 +144,7 @@ public class KPopupMultiFormations : KUIPopup
             // UpdateTotalPower uses the edited line-up.
             for (int i = 0; i < formations.Count; i++)
             {
-                if (formations[i] != null && form.formationId == formations[i].formationId && !form.FormCompare(formations[i]))
+                if (formations[i] != null && form.formationId == formations[i].formationId && !form.SameAs(formations[i]))
                 {
                     formations[i] = form;
                     break;
@@ -187,10 +187,10 @@ public class KPopupMultiFormations : KUIPopup
 				{
 					for (int j = 0; j < 3; j++)
 					{
-						heroId = form.heroIds[i, j];
-                        if (KPlayer.Local().ownedHeroes.ContainsKey(heroId))
+						heroId = form.Grids[i, j];
+                        if (KPlayer.Instance().heroes.ContainsKey(heroId))
 						{
-                            pwr += KPlayer.Local().ownedHeroes[heroId].GetPower();
+                            pwr += KPlayer.Instance().heroes[heroId].GetPower();
 						}
 					}
 				}

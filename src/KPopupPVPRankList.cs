@@ -29,11 +29,11 @@ public class KPopupPVPRankList : KUIPopup {
 	{
 		if(isPvp3)
 		{
-			titleLabel.text = KConfig.ari("ui_pvp_44");
+			titleLabel.text = KConfig.Txt("ui_pvp_44");
 		}
 		else
 		{
-			titleLabel.text = KConfig.ari("ui_pvp_12"); 
+			titleLabel.text = KConfig.Txt("ui_pvp_12"); 
 		}
 		base.Open();
 	}

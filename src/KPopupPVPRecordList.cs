@@ -23,7 +23,7 @@ public class KPopupPVPRecordList : KUIPopup {
 
 	public override void Open()
 	{
-		titleLabel.text = (isPvp3? KConfig.ari("ui_pvp_45") : KConfig.ari("ui_pvp_13"));
+		titleLabel.text = (isPvp3? KConfig.Txt("ui_pvp_45") : KConfig.Txt("ui_pvp_13"));
 		base.Open();
 	}
 

@@ -81,8 +81,8 @@ public class KPopupPVPReward : KUIPopup
 			//soul
 			UpdaetSpriteActiveAndPosition(addSoulSp, px, addSoulCount);
 		} else {
-			rankLabel.text = string.Format(KConfig.ari("ui_pvp_32"),KPVPTools.ShareTools().GetMaxRewardRank().ToString());
-			addNull.text =  KConfig.ari("ui_pvp_33");
+			rankLabel.text = string.Format(KConfig.Txt("ui_pvp_32"),KPVPTools.ShareTools().GetMaxRewardRank().ToString());
+			addNull.text =  KConfig.Txt("ui_pvp_33");
 			addNull.transform.gameObject.SetActive(true);
 			UpdaetSpriteActiveAndPosition(addGoldSp, 0, 0);
 			UpdaetSpriteActiveAndPosition(addPVPHonorSp, 0, 0);
@@ -172,21 +172,21 @@ public class KPopupPVPReward : KUIPopup
 
 	public void UpdateUITexts()
 	{
-		titleLabel.text = KConfig.ari("ui_pvp_27");
+		titleLabel.text = KConfig.Txt("ui_pvp_27");
 
-		rankTitle.text = KConfig.ari("ui_pvp_28");
+		rankTitle.text = KConfig.Txt("ui_pvp_28");
 
-		addTitle.text = KConfig.ari("ui_pvp_29");
+		addTitle.text = KConfig.Txt("ui_pvp_29");
 
-		nowTitle.text = KConfig.ari("ui_pvp_30");
+		nowTitle.text = KConfig.Txt("ui_pvp_30");
 
-		discriptionLabel.text = KConfig.ari("ui_pvp_31");
+		discriptionLabel.text = KConfig.Txt("ui_pvp_31");
 
-		confirmBtnLabel.text = KConfig.ari("23_confirm");
+		confirmBtnLabel.text = KConfig.Txt("23_confirm");
 
-		lbPvp3ExtraTitle.text = KConfig.ari("ui_pvp_43"); 
+		lbPvp3ExtraTitle.text = KConfig.Txt("ui_pvp_43"); 
 
-		rankPvp3Title.text = KConfig.ari("ui_pvp_52"); 
+		rankPvp3Title.text = KConfig.Txt("ui_pvp_52"); 
 	} 
 
 	public bool UpdaetSpriteActiveAndPosition(UISprite sp, float px, int value, bool showZero = false)

@@ -35,11 +35,11 @@ public class KPopupPlayerInfo : KUIPopup
 		base.Init();
 		
 		lbName.text = KPlayer.GetInstance().name;
-		lbLv.text = KPlayer.GetInstance().Level.ToString();
-		lbExp.text = KPlayer.GetInstance().exp.ToString() + "/" + KPlayer.GetTotalExp(KPlayer.GetInstance().Level).ToString();
+		lbLv.text = KPlayer.GetInstance().level.ToString();
+		lbExp.text = KPlayer.GetInstance().exp.ToString() + "/" + KPlayer.GetLevelExp(KPlayer.GetInstance().level).ToString();
         if (KConfig.vipEnable)
         {
-            this.lbVip.text = KPlayer.GetInstance().vipLevel.ToString();
+            this.lbVip.text = KPlayer.GetInstance().vipLv.ToString();
         }
         else
         {
@@ -49,7 +49,7 @@ public class KPopupPlayerInfo : KUIPopup
 		if(!KPurchaseTools.CheckMonthCardIsExpire())
 		{
 			int leftDay = KPurchaseTools.GetMonthCardLeftDay();
-			lbMouthCard.text = KConfig.ari("ui_shop_09") + string.Format(KConfig.ari("ui_shop_48"),leftDay.ToString());
+			lbMouthCard.text = KConfig.Txt("ui_shop_09") + string.Format(KConfig.Txt("ui_shop_48"),leftDay.ToString());
 		}
 		else
 		{
@@ -58,14 +58,14 @@ public class KPopupPlayerInfo : KUIPopup
 
         this.lbGuild.text = (( KPlayer.GetInstance().guildId == 0) ? string.Empty : KPlayer.GetInstance().guild.name);
 
-		icon.SetIcon( KPlayer.GetInstance().iconIndex);
+		icon.SetIcon( KPlayer.GetInstance().avatar);
 
 		//统计
-		lbHeroCount.text      = KPlayer.GetInstance().heroGuids.Count.ToString();
-		lbSagaCount.text      = KPlayer.GetInstance().sagaCost.ToString();
-		lbQuestCount.text     = KPlayer.GetInstance().questCost.ToString();
+		lbHeroCount.text      = KPlayer.GetInstance().heroes.Count.ToString();
+		lbSagaCount.text      = KPlayer.GetInstance().sagaTotalFinishCount.ToString();
+		lbQuestCount.text     = KPlayer.GetInstance().questFinishCount.ToString();
 		lbPVPRank.text        = (KPVPTools.ShareTools().GetSelfMaxRank() <= 0)?"**": KPVPTools.ShareTools().GetSelfMaxRank().ToString();
-		lbAch.text            = (KPlayer.GetInstance().achPoint == -1) ? "**" : KPlayer.GetInstance().achPoint.ToString();
+		lbAch.text            = (KPlayer.GetInstance().achievementFinishCount == -1) ? "**" : KPlayer.GetInstance().achievementFinishCount.ToString();
 	}
 
 
@@ -90,7 +90,7 @@ public class KPopupPlayerInfo : KUIPopup
 
 	public void OnChangeAvatar()
 	{
-		icon.SetIcon( KPlayer.GetInstance().iconIndex);
+		icon.SetIcon( KPlayer.GetInstance().avatar);
 		onChangeInfoEd.Execute();
 	}
 

@@ -41,12 +41,12 @@ public class KPopupPromotionComplete : KUIPopup{
 	public void UpdateInfosWithShowData(Hashtable sData)
 	{
 		
-		title.text = KConfig.ari ("ui_hero_36");
-		confirm.text = KConfig.ari ("23_confirm");
-		strTitle.text = KConfig.ari ("");
-		intTitle.text = KConfig.ari ("10_int");
-		dexTitle.text = KConfig.ari ("9_dex");
-		conTitle.text = KConfig.ari ("8_con");
+		title.text = KConfig.Txt ("ui_hero_36");
+		confirm.text = KConfig.Txt ("23_confirm");
+		strTitle.text = KConfig.Txt ("");
+		intTitle.text = KConfig.Txt ("10_int");
+		dexTitle.text = KConfig.Txt ("9_dex");
+		conTitle.text = KConfig.Txt ("8_con");
 		
 		if (originFace == null) {
 			

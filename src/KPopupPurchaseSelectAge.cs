@@ -31,15 +31,15 @@ public class KPopupPurchaseSelectAge : KUIPopup
 	
 	public override void Open()
 	{
-		this.titleLabel.text = KConfig.ari("ui_shop_31");
-		this.desLabel.text = KConfig.ari("ui_shop_32");
-		this.sTitleLabel.text = KConfig.ari("ui_shop_33");
-		this.btn1Label.text = KConfig.ari("ui_shop_34");
-		this.btn1Des.text = KConfig.ari("ui_shop_35");
-		this.btn2Label.text = KConfig.ari("ui_shop_36");
-		this.btn2Des.text = KConfig.ari("ui_shop_37");
-		this.btn3Label.text = KConfig.ari("ui_shop_38");
-		this.btn3Des.text = KConfig.ari("ui_shop_39");
+		this.titleLabel.text = KConfig.Txt("ui_shop_31");
+		this.desLabel.text = KConfig.Txt("ui_shop_32");
+		this.sTitleLabel.text = KConfig.Txt("ui_shop_33");
+		this.btn1Label.text = KConfig.Txt("ui_shop_34");
+		this.btn1Des.text = KConfig.Txt("ui_shop_35");
+		this.btn2Label.text = KConfig.Txt("ui_shop_36");
+		this.btn2Des.text = KConfig.Txt("ui_shop_37");
+		this.btn3Label.text = KConfig.Txt("ui_shop_38");
+		this.btn3Des.text = KConfig.Txt("ui_shop_39");
 		btn1.isEnabled = (KAccount.Instance().ageType < 1);
 		btn2.isEnabled = (KAccount.Instance().ageType < 2);
 		btn3.isEnabled = (KAccount.Instance().ageType < 3);

@@ -27,7 +27,7 @@ public class KPreLoad : UnityEngine.MonoBehaviour {
     /// EnemyObject are skipped, so heroes and enemies share one prefab cache.
     /// </summary>
     public System.Collections.IEnumerator AssetInitHeroPrefab() {
-        KFormation playerFormation = KPlayer.ࢫ().ࠁ();
+        KFormation playerFormation = KPlayer.Instance().CurrentFormation();
         if (playerFormation == null) {
             yield break;
         }
@@ -35,8 +35,8 @@ public class KPreLoad : UnityEngine.MonoBehaviour {
         // value is a key into dxs.
         for (int col = 0; col < 3; col++) {
             for (int row = 0; row < 3; row++) {
-                if (playerFormation.dut[row, col] != 0) {
-                    int templateId = KPlayer.ࢫ().dxs[playerFormation.dut[row, col]].ࢵ;
+                if (playerFormation.Grids[row, col] != 0) {
+                    int templateId = KPlayer.Instance().heroes[playerFormation.Grids[row, col]].ࢵ;
                     if (!KBattleView.EnemyObject.ContainsKey(templateId)) {
                         // Loads one character at a time; waiting here keeps a second request for
                         // the same template from starting before the first adds it to EnemyObject.
@@ -69,10 +69,10 @@ public class KPreLoad : UnityEngine.MonoBehaviour {
                         setProgressValue(loadingProgress);
                     }
 
-                    if (myEnemyFormation.dut[_row, _col] != 0) {
+                    if (myEnemyFormation.Grids[_row, _col] != 0) {
                         // Enemy cells hold the negative keys assigned by CreateAllWaveFormations;
                         // the key must exist in enemies or the lookup throws.
-                        int enemyTemplateId = enemies[myEnemyFormation.dut[_row, _col]].ࢵ;
+                        int enemyTemplateId = enemies[myEnemyFormation.Grids[_row, _col]].heroId;
                         if (!KBattleView.EnemyObject.ContainsKey(enemyTemplateId)) {
                             yield return StartCoroutine(loadSingleCharater(enemyTemplateId));
                         }
@@ -101,17 +101,17 @@ public class KPreLoad : UnityEngine.MonoBehaviour {
                         loadingProgress = 0.65f + (count / total) * 0.25f;
                         setProgressValue(loadingProgress);
                     }
-                    if (myEnemyFormation.dut[_row, _col] != 0) {
+                    if (myEnemyFormation.Grids[_row, _col] != 0) {
                         // Both skill arrays, ࡠ and aja, are loaded; null entries mean an empty
                         // skill slot.
-                        for (int i = 0; i < enemies[myEnemyFormation.dut[_row, _col]].ࡠ.Length; i++) {
-                            if (enemies[myEnemyFormation.dut[_row, _col]].ࡠ[i] != null) {
-                                yield return StartCoroutine(LoadAllSkillEffect(enemies[myEnemyFormation.dut[_row, _col]].ࡠ[i], false));
+                        for (int i = 0; i < enemies[myEnemyFormation.Grids[_row, _col]].activeSkills.Length; i++) {
+                            if (enemies[myEnemyFormation.Grids[_row, _col]].activeSkills[i] != null) {
+                                yield return StartCoroutine(LoadAllSkillEffect(enemies[myEnemyFormation.Grids[_row, _col]].activeSkills[i], false));
                             }
                         }
-                        for (int i = 0; i < enemies[myEnemyFormation.dut[_row, _col]].aja.Length; i++) {
-                            if (enemies[myEnemyFormation.dut[_row, _col]].aja[i] != null) {
-                                yield return StartCoroutine(LoadAllSkillEffect(enemies[myEnemyFormation.dut[_row, _col]].aja[i], false));
+                        for (int i = 0; i < enemies[myEnemyFormation.Grids[_row, _col]].mustKillSkills.Length; i++) {
+                            if (enemies[myEnemyFormation.Grids[_row, _col]].mustKillSkills[i] != null) {
+                                yield return StartCoroutine(LoadAllSkillEffect(enemies[myEnemyFormation.Grids[_row, _col]].mustKillSkills[i], false));
                             }
                         }
                     }
@@ -132,7 +132,7 @@ public class KPreLoad : UnityEngine.MonoBehaviour {
         if (KStage.battllFormationWithHelper != null) {
             playerFormation = KStage.battllFormationWithHelper;
         } else {
-            playerFormation = KPlayer.ࢫ().dxt[KStage.formationIndex];
+            playerFormation = KPlayer.Instance().formations[KStage.formationIndex];
         }
         // Always counts 9 cells; after cell 3 the non-tutorial bar reads 0.25 + 3/9*0.4 ≈ 0.383.
         float total = 9f;
@@ -148,28 +148,28 @@ public class KPreLoad : UnityEngine.MonoBehaviour {
                     setProgressValue(loadingProgress);
                 }
 
-                if (playerFormation.dut[row, col] != 0) {
+                if (playerFormation.Grids[row, col] != 0) {
                     KCharacter tempCharacter = new KCharacter();
                     if (!KBattleTutorial.isBattleTutorial) {
                         // A cell id that is not one of the player's own characters is taken to be
                         // the helper.
-                        if (KPlayer.ࢫ().dxs.ContainsKey(playerFormation.dut[row, col])) {
-                            tempCharacter = KPlayer.ࢫ().dxs[playerFormation.dut[row, col]];
+                        if (KPlayer.Instance().heroes.ContainsKey(playerFormation.Grids[row, col])) {
+                            tempCharacter = KPlayer.Instance().heroes[playerFormation.Grids[row, col]];
                         } else {
                             tempCharacter = KStage.helperCharacter;
                         }
                     } else {
-                        tempCharacter = KBattleTutorial.heros[playerFormation.dut[row, col]];
+                        tempCharacter = KBattleTutorial.heros[playerFormation.Grids[row, col]];
                     }
 
-                    for (int i = 0; i < tempCharacter.ࡠ.Length; i++) {
-                        if (tempCharacter.ࡠ[i] != null) {
-                            yield return StartCoroutine(LoadAllSkillEffect(tempCharacter.ࡠ[i], true));
+                    for (int i = 0; i < tempCharacter.activeSkills.Length; i++) {
+                        if (tempCharacter.activeSkills[i] != null) {
+                            yield return StartCoroutine(LoadAllSkillEffect(tempCharacter.activeSkills[i], true));
                         }
                     }
-                    for (int i = 0; i < tempCharacter.aja.Length; i++) {
-                        if (tempCharacter.aja[i] != null) {
-                            yield return StartCoroutine(LoadAllSkillEffect(tempCharacter.aja[i], true));
+                    for (int i = 0; i < tempCharacter.mustKillSkills.Length; i++) {
+                        if (tempCharacter.mustKillSkills[i] != null) {
+                            yield return StartCoroutine(LoadAllSkillEffect(tempCharacter.mustKillSkills[i], true));
                         }
                     }
                 }
@@ -209,14 +209,14 @@ public class KPreLoad : UnityEngine.MonoBehaviour {
                 0,
                 0,
                 1);
-            _character.ahs = KPersist.AsInt(KReplay.battleLog[replayIndexCount]["id"]);
-            _character.aka(
+            _character.id = KPersist.AsInt(KReplay.battleLog[replayIndexCount]["id"]);
+            _character.RankUp(
                 KPersist.AsInt(KReplay.battleLog[replayIndexCount]["rank"]),
                 KPersist.AsInt(KReplay.battleLog[replayIndexCount]["rankLv"]));
-            _character.ajx(
+            _character.SetExp(
                 KPersist.AsInt(KReplay.battleLog[replayIndexCount]["lv"]),
                 KPersist.AsInt(KReplay.battleLog[replayIndexCount]["exp"]));
-            _character.ajy(KPersist.AsInt(KReplay.battleLog[replayIndexCount]["classLv"]));
+            _character.ClassLvUp(KPersist.AsInt(KReplay.battleLog[replayIndexCount]["classLv"]));
             // An id already in heroCharacter is not loaded again, but its skill effects still load
             // below.
             if (!KReplay.heroCharacter.ContainsKey(KPersist.AsInt(KReplay.battleLog[replayIndexCount]["id"]))) {
@@ -231,14 +231,14 @@ public class KPreLoad : UnityEngine.MonoBehaviour {
             // Hero 0 gives 1/36, 2/36 and 3/36.
             loadingProgress = (replayIndexCount * 3f + 1f) / 36f;
             setProgressValue(loadingProgress);
-            foreach (KActiveSkill _activeSkill in _character.ࡠ) {
+            foreach (KActiveSkill _activeSkill in _character.activeSkills) {
                 if (_activeSkill != null) {
                     yield return StartCoroutine(LoadAllSkillEffect(_activeSkill, false));
                 }
             }
             loadingProgress = (replayIndexCount * 3f + 2f) / 36f;
             setProgressValue(loadingProgress);
-            foreach (KActiveSkill _mustSkill in _character.aja) {
+            foreach (KActiveSkill _mustSkill in _character.mustKillSkills) {
                 if (_mustSkill != null) {
                     yield return StartCoroutine(LoadAllSkillEffect(_mustSkill, false));
                 }
@@ -254,28 +254,28 @@ public class KPreLoad : UnityEngine.MonoBehaviour {
     /// effect id is added to the cache list whether or not its prefab loaded.
     /// </summary>
     public System.Collections.IEnumerator LoadAllSkillEffect(KActiveSkill mySkill, bool isHero) {
-        yield return StartCoroutine(loadSingleSkillEffect(mySkill.eaq, 1, KAssetType.SkillRelease));
-        addEffectCacheList(1, mySkill.eaq, isHero);
-        yield return StartCoroutine(loadSingleSkillEffect(mySkill.eat, 2, KAssetType.SkillMissile));
-        addEffectCacheList(2, mySkill.eat, isHero);
+        yield return StartCoroutine(loadSingleSkillEffect(mySkill.releaseEffectId, 1, KAssetType.SkillRelease));
+        addEffectCacheList(1, mySkill.releaseEffectId, isHero);
+        yield return StartCoroutine(loadSingleSkillEffect(mySkill.missileEffectId, 2, KAssetType.SkillMissile));
+        addEffectCacheList(2, mySkill.missileEffectId, isHero);
         // Hit effects load only when enableSkillEffect is set.
         if (enableSkillEffect) {
-            yield return StartCoroutine(loadSingleSkillEffect(mySkill.ࡷ, 3, KAssetType.SkillHit));
-            addEffectCacheList(3, mySkill.ࡷ, isHero);
+            yield return StartCoroutine(loadSingleSkillEffect(mySkill.hitEffectId, 3, KAssetType.SkillHit));
+            addEffectCacheList(3, mySkill.hitEffectId, isHero);
         }
-        if (mySkill.ebh != null) {
-            foreach (KSkillEffect _effect in mySkill.ebh) {
-                if (_effect.ees != null) {
-                    foreach (KBuff _buff in _effect.ees) {
-                        yield return StartCoroutine(loadSingleSkillEffect(_buff.ebt.ࢢ, 4, KAssetType.SkillBuff));
-                        addEffectCacheList(4, _buff.ebt.ࢢ, isHero);
+        if (mySkill.effects != null) {
+            foreach (KSkillEffect _effect in mySkill.effects) {
+                if (_effect.buffs != null) {
+                    foreach (KBuff _buff in _effect.buffs) {
+                        yield return StartCoroutine(loadSingleSkillEffect(_buff.buffType.effectId, 4, KAssetType.SkillBuff));
+                        addEffectCacheList(4, _buff.buffType.effectId, isHero);
                     }
                 }
             }
         }
 
-        loadSingleSound(mySkill.ebe, KSoundType.release);
-        loadSingleSound(mySkill.ebf, KSoundType.hit);
+        loadSingleSound(mySkill.releaseSkillId, KSoundType.release);
+        loadSingleSound(mySkill.hitSkillId, KSoundType.hit);
     }
 
     /// <summary>
@@ -392,9 +392,9 @@ public class KPreLoad : UnityEngine.MonoBehaviour {
                 while (waves.Count < _wave) {
                     waves.Add(new KFormation(1));
                 }
-                waves[waves.Count - 1].dut[_row, _col] = _enemyCount;
+                waves[waves.Count - 1].Grids[_row, _col] = _enemyCount;
                 KCharacter _enemy = new KCharacter(_enemyCount);
-                _enemy.ࢦ(KStage.waveData[i]);
+                _enemy.InitAsEnemyWithJson(KStage.waveData[i]);
                 enemies.Add(_enemyCount, _enemy);
                 _enemyCount--;
             }
@@ -402,7 +402,7 @@ public class KPreLoad : UnityEngine.MonoBehaviour {
             // A rival hero battle is always a single wave that uses the rival's formation and
             // characters directly.
             waves.Add(new KFormation(1));
-            waves[waves.Count - 1].dut = KStage.rivalHeroFormation;
+            waves[waves.Count - 1].Grids = KStage.rivalHeroFormation;
             enemies = KStage.rivalHeroes;
         }
     }
@@ -415,8 +415,8 @@ public class KPreLoad : UnityEngine.MonoBehaviour {
         KFormation myEnemyFormation = KBattleTutorial.heroWave;
         for (int _col = 0; _col < 3; _col++) {
             for (int _row = 0; _row < 3; _row++) {
-                if (myEnemyFormation.dut[_row, _col] != 0) {
-                    int enemyTemplateId = KBattleTutorial.heros[myEnemyFormation.dut[_row, _col]].ࢵ;
+                if (myEnemyFormation.Grids[_row, _col] != 0) {
+                    int enemyTemplateId = KBattleTutorial.heros[myEnemyFormation.Grids[_row, _col]].heroId;
                     if (!KBattleView.EnemyObject.ContainsKey(enemyTemplateId)) {
                         yield return StartCoroutine(loadSingleCharater(enemyTemplateId));
                     }
@@ -426,11 +426,11 @@ public class KPreLoad : UnityEngine.MonoBehaviour {
     }
 
     public System.Collections.IEnumerator InitPlayer() {
-        KPlayer.ࢫ().dzg();
+        KPlayer.Instance().Login();
         yield return null;
     }
     public System.Collections.IEnumerator InitGuildInfo() {
-        if (KPlayer.ࢫ().dyl == 0) {
+        if (KPlayer.Instance().guildId == 0) {
             yield break;
         }
         yield return StartCoroutine(KGuild.GetGuildInfo(null, true));

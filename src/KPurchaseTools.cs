@@ -5,7 +5,6 @@ using System.Collections.Specialized;
 using UnityEngine;
 using System.Linq;
 using LitJson;
-using AssemblyCSharp;
 
 /// <summary>
 /// Purchase flow and spending-limit state. Almost all state is static, so it survives the component
@@ -96,7 +95,7 @@ public class KPurchaseTools : MonoBehaviour
 
     public static bool CheckSoulIsEnough(int needSoul)
     {
-        if (KPlayer.main.soul >= needSoul)
+        if (KPlayer.Instance().soul >= needSoul)
         {
             return true;
         }
@@ -109,7 +108,7 @@ public class KPurchaseTools : MonoBehaviour
     //  2:月卡即将到期（10日内）
     public static int CheckCanBuyMonthCard()
     {
-        int mcet = KPlayer.main.monthCardExpireTime;
+        int mcet = KPlayer.Instance().monthCardExpireTime;
         int nst = KUtil.NowServerTimestamp();
         if (nst >= mcet)
         {
@@ -127,13 +126,13 @@ public class KPurchaseTools : MonoBehaviour
     /// </summary>
     public static bool CheckMonthCardIsExpire()
     {
-        int mcet = KPlayer.main.monthCardExpireTime;
+        int mcet = KPlayer.Instance().monthCardExpireTime;
         int nst = KUtil.NowServerTimestamp();
         if (nst >= mcet)
         {
             if (mcet > 0) {
-                KPlayer.main.monthCardExpireTime = 0;
-                KPlayer.main.saveLogined();
+                KPlayer.Instance().monthCardExpireTime = 0;
+                KPlayer.Instance().ResetSavedTimes();
             }
             return true;
         }
@@ -143,7 +142,7 @@ public class KPurchaseTools : MonoBehaviour
     //  剩余时间
     public static int GetMonthCardLeftTime()
     {
-        int mcet = KPlayer.main.monthCardExpireTime;
+        int mcet = KPlayer.Instance().monthCardExpireTime;
         int nst = KUtil.NowServerTimestamp();
         int t = mcet - nst;
         if (t > 0) {
@@ -414,14 +413,14 @@ public class KPurchaseTools : MonoBehaviour
             if (rs.data.ContainsKey("soul"))
             {
                 int newSoul = rs.data["soul"].AsInt();
-                KPlayer.main.soul = newSoul;
+                KPlayer.Instance().soul = newSoul;
             }
             if (rs.data.ContainsKey("otherInfo"))
             {
                 if (rs.data["otherInfo"].ContainsKey("vipLv"))
                 {
                     int newVip = rs.data["otherInfo"]["vipLv"].AsInt();
-                    KPlayer.main.vipLv = newVip;
+                    KPlayer.Instance().vipLv = newVip;
                 }
                 if (rs.data["otherInfo"].ContainsKey("bonusFile"))
                 {
@@ -430,7 +429,7 @@ public class KPurchaseTools : MonoBehaviour
                 if (rs.data["otherInfo"].ContainsKey("monthCardExpireTime"))
                 {
                     int mcet = rs.data["otherInfo"]["monthCardExpireTime"].AsInt();
-                    KPlayer.main.monthCardExpireTime = mcet;
+                    KPlayer.Instance().monthCardExpireTime = mcet;
                 }
             }
 

@@ -66,7 +66,7 @@ public class KChapter
 		// Ids 3000–3999 share name keys with the chapter 3000 lower, so 3005 reads "chap_5".
 		int qid = (id >= 3000 && id < 4000) ? (id - 3000) : id;
 
-		name = KConfig.ari("chap_" + qid);
+		name = KConfig.Txt("chap_" + qid);
 		type = KPersist.AsInt(json["type"]);
 
 		unlockLv = KPersist.AsInt(json["unlockLv"]);
@@ -144,7 +144,7 @@ public class KChapter
 		if (KConfig.unlockAllMap)
 			return true;
 
-		return KPlayer.MainPlayer.level >= unlockLv;
+		return KPlayer.Instance().level >= unlockLv;
 	}
 
 	public bool IsQuestUnlocked()
@@ -271,8 +271,8 @@ public class KQuest
 		id       = KPersist.AsInt(json["id"]);
 		int qid  = GetBaseQuestId();
 
-		name     = KConfig.ari("q_" + qid);
-		brief    = KConfig.ari("qd_" + qid);
+		name     = KConfig.Txt("q_" + qid);
+		brief    = KConfig.Txt("qd_" + qid);
 		battleType = KPersist.AsInt(json["battleType"]);
 
 		if (ht.Contains("xParam") && !(json["xParam"] == null)) xParam = KPersist.AsInt(json["xParam"]);
@@ -347,7 +347,7 @@ public class KQuest
 
 	public string Brief2()
 	{
-		return KConfig.ari("qd_" + GetBaseQuestId() + "_2");
+		return KConfig.Txt("qd_" + GetBaseQuestId() + "_2");
 	}
 	
 	public bool IsCleared()
@@ -435,7 +435,7 @@ public class KQuest
 		for (int i = 0; i < match.Count; i++)
 		{
 			outputSkills[i] = new KQuestSkill();
-			outputSkills[i].skill = KActiveSkill.NewWithId(int.Parse(match[i].Groups[1].Value), int.Parse(match[i].Groups[2].Value));
+			outputSkills[i].skill = KActiveSkill.Build(int.Parse(match[i].Groups[1].Value), int.Parse(match[i].Groups[2].Value), 0);
 		}
 		
 		// Matches waves written as "(wave,start,frequency,(pos,pos,...))", for example
@@ -603,8 +603,8 @@ public class KQuestMap
 								if (chap.id > KPageMap.defaultL1ChapterId)
 									KPageMap.defaultL1ChapterId = chap.id;
 
-								if (qid > KPlayer.MainPlayer.maxQuestId)
-									KPlayer.MainPlayer.maxQuestId = qid;
+								if (qid > KPlayer.Instance().maxQuestId)
+									KPlayer.Instance().maxQuestId = qid;
 							}
 							else if (chap.type == 1)
 							{
@@ -616,8 +616,8 @@ public class KQuestMap
 								if (chap.id > KPageMap.defaultL2ChapterId)
 									KPageMap.defaultL2ChapterId = chap.id;
 
-								if (qid > KPlayer.MainPlayer.maxSecretQuestId)
-									KPlayer.MainPlayer.maxSecretQuestId = qid;
+								if (qid > KPlayer.Instance().maxSecretQuestId)
+									KPlayer.Instance().maxSecretQuestId = qid;
 							}
 						}
 					}

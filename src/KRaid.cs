@@ -5,6 +5,27 @@ using LitJson;
 
 public class KRaid
 {
+    /// <summary>
+    /// Values of status: 0 while the raid runs, 3 when it is over.
+    /// </summary>
+    public static class RaidStat
+    {
+        public const int Open = 0;
+        public const int Calculating = 1;
+        public const int Shutdowned = 2;
+        public const int Over = 3;
+        public const int ShutdownEnd = 4;
+        public const int STATUS_NOT_SUMMONED = 5;
+        public const int WAITING_PLAYER = 6;
+        public const int Rewarded = 7;
+    }
+
+    /// <summary>
+    /// Cheer buff targets: the attribute indices of KCharacter.GetAttrWithIndex (0 AD, 1 MD,
+    /// 2 ADefence, 3 MDefence).
+    /// </summary>
+    public enum BuffTarget { MAIN_HERO, FRENZY_GIRLS, SUPPORT_HEROES, HERO }
+
     public KRaidBoss boss;
     public int sagaId;
     public int summonPlayerId;
@@ -126,7 +147,7 @@ public class KRaid
     {
         get
         {
-            return status != (int)RaidStatus.STATUS_NOT_SUMMONED && status != (int)RaidStatus.WAITING_PLAYER;
+            return status != (int)RaidStat.STATUS_NOT_SUMMONED && status != (int)RaidStat.WAITING_PLAYER;
         }
     }
 
@@ -134,7 +155,7 @@ public class KRaid
     {
         get
         {
-            return status != (int)RaidStatus.FINISHED && status != (int)RaidStatus.EXPIRED;
+            return status != (int)RaidStat.Over && status != (int)RaidStat.ShutdownEnd;
         }
     }
 
@@ -175,21 +196,21 @@ public class KRaid
         int index = 0;
         if (attackMagic > 0) {
             cheerBuffs[index] = new KBuff(0);
-            cheerBuffs[index].attribute = new KAttributeModifier(0, attackMagic / 100.0f);
-            cheerBuffs[index++].target = (int)BuffTarget.MAIN_HERO;
+            cheerBuffs[index].modifier = new KAttributeModifier(0, attackMagic / 100.0f);
+            cheerBuffs[index++].attribute = (int)BuffTarget.MAIN_HERO;
 
             cheerBuffs[index] = new KBuff(0);
-            cheerBuffs[index].attribute = new KAttributeModifier(0, attackMagic / 100.0f);
-            cheerBuffs[index++].target = (int)BuffTarget.FRENZY_GIRLS;
+            cheerBuffs[index].modifier = new KAttributeModifier(0, attackMagic / 100.0f);
+            cheerBuffs[index++].attribute = (int)BuffTarget.FRENZY_GIRLS;
         }
         if (defenceMagic > 0) {
             cheerBuffs[index] = new KBuff(0);
-            cheerBuffs[index].attribute = new KAttributeModifier(0, defenceMagic / 100.0f);
-            cheerBuffs[index++].target = (int)BuffTarget.SUPPORT_HEROES;
+            cheerBuffs[index].modifier = new KAttributeModifier(0, defenceMagic / 100.0f);
+            cheerBuffs[index++].attribute = (int)BuffTarget.SUPPORT_HEROES;
 
             cheerBuffs[index] = new KBuff(0);
-            cheerBuffs[index].attribute = new KAttributeModifier(0, defenceMagic / 100.0f);
-            cheerBuffs[index].target = (int)BuffTarget.HERO;
+            cheerBuffs[index].modifier = new KAttributeModifier(0, defenceMagic / 100.0f);
+            cheerBuffs[index].attribute = (int)BuffTarget.HERO;
         }
     }
 
@@ -203,10 +224,10 @@ public class KRaid
         }
 
         if (rs.data.ContainsKey("normalSagaTip")) {
-            KPlayer.main.normalSagaTip = rs.data["normalSagaTip"].AsInt();
+            KPlayer.Instance().raidCountEnv = rs.data["normalSagaTip"].AsInt();
         }
         if (rs.data.ContainsKey("guildSagaTip")) {
-            KPlayer.main.guildSagaTip = rs.data["guildSagaTip"].AsInt();
+            KPlayer.Instance().raidCountMixed = rs.data["guildSagaTip"].AsInt();
         }
         if (KMainUI.Instance().uiHeader != null) {
             KMainUI.Instance().uiHeader.UpdateRaidCount();
@@ -248,8 +269,8 @@ public class KRaid
     /// array. The array for a group is sized and indexed by the boss's 1-based groupIndex.
     /// </summary>
     public static void GroupRaids() {
-        List<KRaid> arr = new List<KRaid>(KPlayer.main.raids.Count);
-        foreach (KeyValuePair<int, KRaid> kvp in KPlayer.main.raids) {
+        List<KRaid> arr = new List<KRaid>(KPlayer.Instance().raids.Count);
+        foreach (KeyValuePair<int, KRaid> kvp in KPlayer.Instance().raids) {
             if (kvp.Value.boss.groupCount  > 0) {
                 arr.Add(kvp.Value);
                 kvp.Value.group = null;

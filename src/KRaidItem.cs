@@ -60,7 +60,7 @@ public class KRaidItem : MonoBehaviour
             }
             else
             {
-                groupIndex.text = KConfig.ari("ui_raid_65") + raid.boss.groupIndex + "/" + raid.boss.groupCount;
+                groupIndex.text = KConfig.Txt("ui_raid_65") + raid.boss.groupIndex + "/" + raid.boss.groupCount;
             }
             //計算成功的群組個數
             int sucessRaidCount = 0;
@@ -68,7 +68,7 @@ public class KRaidItem : MonoBehaviour
             // entries in the group are skipped.
             foreach (KRaid raidG in raid.group)
             {
-                if(raidG != null && raidG.status == KRaid.RaidStatus.RAID_WIN && raidG.joined == true && raidG.isGetBonus == false){
+                if(raidG != null && raidG.status == KRaid.RaidStat.Over && raidG.joined == true && raidG.isGetBonus == false){
                     sucessRaidCount++;
                 }
             }
@@ -118,17 +118,17 @@ public class KRaidItem : MonoBehaviour
         if (raid.boss.type == KRaidBoss.RaidType.Elite)
         {
             groupLabel.gameObject.SetActive(true);
-            groupLabel.text = KConfig.ari("ui_raid_68");
+            groupLabel.text = KConfig.Txt("ui_raid_68");
         }
         if(raid.boss.opEvent != null)
         {
             groupLabel.gameObject.SetActive(true);
-            groupLabel.text = KConfig.ari("ui_raid_69");
+            groupLabel.text = KConfig.Txt("ui_raid_69");
         }
         if(raid.boss.groupCount > 0)
         {
             groupLabel.gameObject.SetActive(true);
-            groupLabel.text = KConfig.ari("ui_raid_66");
+            groupLabel.text = KConfig.Txt("ui_raid_66");
         }
 
         //Boss位置
@@ -269,7 +269,7 @@ public class KRaidItem : MonoBehaviour
         raid.progress =  KPersist.AsFloat(data["infoSaga"]["progress"]);
         raid.joinedCount = KPersist.AsInt(data["infoSaga"]["joinedCount"]);
         raid.timeEnd = KPersist.AsInt(data["infoSaga"]["deadLine"]);
-        raid.status = (KRaid.RaidStatus)KPersist.AsInt(data["infoSaga"]["status"]);
+        raid.status = KPersist.AsInt(data["infoSaga"]["status"]);
         raid.win = KPersist.AsBool(data["infoSaga"]["win"]);
         // Optional fields are read only when present, so older values stay when the server leaves
         // them out.
@@ -311,7 +311,7 @@ public class KRaidItem : MonoBehaviour
         raid.totalRank = KPersist.AsInt(data["infoMember"]["rankInfo"]["totalRank"]);
 
         UpdateStatus();
-        KPlayer.Instance().UpdateRaidNotice(raid.boss.type != KRaidBoss.RaidType.Union);
+        KPlayer.Instance().UpdateRaidHintCount(raid.boss.type != KRaidBoss.RaidType.Union);
     }
 
     /// <summary>
@@ -341,7 +341,7 @@ public class KRaidItem : MonoBehaviour
             if (isWin)
             {
                 win.SetActive(true);
-                if (raid.status == KRaid.RaidStatus.RAID_CAL || raid.status == KRaid.RaidStatus.RAID_END)
+                if (raid.status == KRaid.RaidStat.Calculating || raid.status == KRaid.RaidStat.Shutdowned)
                 {
                     calculating.SetActive(true);
 
@@ -395,7 +395,7 @@ public class KRaidItem : MonoBehaviour
                         unclaimed.SetActive(false);
                     }
                 }
-                else if (raid.status == KRaid.RaidStatus.RAID_CAL || raid.status == KRaid.RaidStatus.RAID_END)
+                else if (raid.status == KRaid.RaidStat.Calculating || raid.status == KRaid.RaidStat.Shutdowned)
                 {
                     calculating.SetActive(true);
 
@@ -436,7 +436,7 @@ public class KRaidItem : MonoBehaviour
         // Single raids cannot be opened while the result is calculated or being closed; group
         // raids always open.
         if (raid.boss.groupCount == 0) {
-            if(raid.status == KRaid.RaidStatus.RAID_CAL || raid.status == KRaid.RaidStatus.RAID_END)
+            if(raid.status == KRaid.RaidStat.Calculating || raid.status == KRaid.RaidStat.Shutdowned)
             {
                 //calculating
                 return;

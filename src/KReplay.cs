@@ -98,10 +98,10 @@ public class KReplay : MonoBehaviour {
     void Start() {
 		_instance = this;
 		
-		if(!KBattleController.Exist())
+		if(!KBattleController.isInBattleScene())
 			return;
 		
-		battleController = KBattleController.Instance();
+		battleController = KBattleController.getInstance();
 		
 		// A positive round shows the opening panel for two seconds first; InitReplay runs only
 		// after FinishOpenLeg, so Update waits on inOpenLeg meanwhile.
@@ -115,11 +115,11 @@ public class KReplay : MonoBehaviour {
 	
 	// Update is called once per frame
 	void Update () {
-		if(!KBattleController.Exist() || battleLog == null) {
+		if(!KBattleController.isInBattleScene() || battleLog == null) {
 			return;
 		}
 		
-		if(battleController.isGamePaused)
+		if(battleController.isPaused)
 			return;
 		
 		if(inOpenLeg)
@@ -133,7 +133,7 @@ public class KReplay : MonoBehaviour {
 			if(enableHighlight) {
 				// Game time is frozen during a highlight, so real time scaled by replay speed is
 				// used; at speed 2 the highlight ends after 0.5 real seconds.
-				replayTimecount = (Time.realtimeSinceStartup - initialHightTime) * battleController.replaySpeed;
+				replayTimecount = (Time.realtimeSinceStartup - initialHightTime) * battleController.gameSpeed;
 				if(replayTimecount >= 1f) {
 					// Pushing startTime back stretches the replay clock by the highlight length so
 					// entries due during the freeze are not all played at once.
@@ -166,11 +166,11 @@ public class KReplay : MonoBehaviour {
 		}
 		
 		if(enableZoomInCamera) {
-			battleController.stageCenter.zoomCameraToBattleField();
+			battleController.battleView.zoomCameraToBattleField();
 		}
 		
 		if(enableZoomOutCamera) {
-			battleController.stageCenter.zoomOut();
+			battleController.battleView.zoomOut();
 		}
     }
 	
@@ -186,7 +186,7 @@ public class KReplay : MonoBehaviour {
 	{
 		this.replayIndexCount = 0;
 		initAllCharacters();
-		battleController.stageCenter.showUIContainer(true);
+		battleController.battleView.showUIContainer(true);
 		startTime = Time.time;
 		// Requires a non-empty log; initAllCharacters has already moved the index past the type 4
 		// entries, so this is the first action's time.
@@ -217,12 +217,12 @@ public class KReplay : MonoBehaviour {
 		inOpenLeg = false;
 		InitReplay();
 		
-		battleController.stageCenter.buttonAutoSkill.GetComponent<KUIAutoSkill>().autoSkillEffect.SetActive(true);
+		battleController.battleView.buttonAutoSkill.GetComponent<KUIAutoSkill>().autoSkillEffect.SetActive(true);
 	}
 	
 	private void InitOpenLegPanel()
 	{
-		PanelOpenLeg = NGUITools.AddChild(battleController.uiRootBattle, PanelOpenLegPrefab).GetComponent<KPanelOpenLeg>();
+		PanelOpenLeg = NGUITools.AddChild(battleController.popupRoot, PanelOpenLegPrefab).GetComponent<KPanelOpenLeg>();
 		PanelOpenLeg.Open();
 		PanelOpenLeg.InitPanelOpenLeg(replayRound, repGuildName1, repGuildName2);
 	}
@@ -263,17 +263,17 @@ public class KReplay : MonoBehaviour {
 				// Player-side skills aimed at an ally and enemy-side skills aimed at an enemy use
 				// the mirrored column 5 - col, matching how initCharacter mirrors side 1 over a
 				// six-column grid.
-				int[] position = KFormation.ConvertGridIndex(_logSkillData.cell);
+				int[] position = KFormation.PosIndexToRowCol(_logSkillData.cell);
 				
 				KActiveSkill skill = null;
 				if(_logSkillData.isMustSkill) {	// Ultimate
-					foreach(KActiveSkill s in heroList[_logSkillData.source].Character.ult) {
-						if(s != null && _logSkillData.skill == s.anyDungId) {
+					foreach(KActiveSkill s in heroList[_logSkillData.source].character.mustKillSkills) {
+						if(s != null && _logSkillData.skill == s.id) {
 							skill = s;
 							// Skills are cached by id so later effect entries can find their hit
 							// effect.
-							if(!replaySkills.ContainsKey(s.anyDungId))
-								replaySkills.Add(s.anyDungId, s);
+							if(!replaySkills.ContainsKey(s.id))
+								replaySkills.Add(s.id, s);
 						}
 					}
 					// Only ultimates found on the character freeze time for a highlight.
@@ -281,32 +281,32 @@ public class KReplay : MonoBehaviour {
 						startReplayHighlight(_logSkillData.source);
 				}
 				else {
-					foreach(KActiveSkill s in heroList[_logSkillData.source].Character.ultArts) {  // Active Skill
-						if(s != null && _logSkillData.skill == s.anyDungId) {
+					foreach(KActiveSkill s in heroList[_logSkillData.source].character.activeSkills) {  // Active Skill
+						if(s != null && _logSkillData.skill == s.id) {
 							skill = s;
-							if(!replaySkills.ContainsKey(s.anyDungId))
-								replaySkills.Add(s.anyDungId, s);
+							if(!replaySkills.ContainsKey(s.id))
+								replaySkills.Add(s.id, s);
 						}
 					}
 				}
 				
 				if(skill != null) {
-					if ((heroList[_logSkillData.source].heroType == 0 && skill.effects[0].isSelf == true) ||
-						(heroList[_logSkillData.source].heroType == 1 && skill.effects[0].isSelf == false)) {
+					if ((heroList[_logSkillData.source].heroType == 0 && skill.effects[0].opponentTarget == false) ||
+						(heroList[_logSkillData.source].heroType == 1 && skill.effects[0].opponentTarget == true)) {
 						characterReplay.startReplaySkill(skill, stage.grids[position[0], 5 - position[1]],
-															skill.maxHits, skill.baseSpeed, skill.hitEffectId,
-															skill.castEffectId, skill.effectType, skill.rotateType,
-															skill.isTracking, skill.rotateCenterEffectId,
-															skill.rotateRightEffectId, skill.rotateLeftEffectId, skill.trackEffectId, 
-															_logSkillData.isMustSkill, skill.attackReach, skill.effect_group_id);
+															skill.releaseEffectId, skill.missileEffectId, skill.hitEffectId,
+															skill.singAnimation, skill.singTime, skill.attackAnimation,
+															skill.releaseTime, skill.missileSpeed,
+															skill.hitOffset, skill.missileCurve, skill.missileTime, 
+															_logSkillData.isMustSkill, skill.releaseEffectPoint, skill.missileEffectPoint);
 					}
 					else {
 						characterReplay.startReplaySkill(skill, stage.grids[position[0], position[1]],
-															skill.maxHits, skill.baseSpeed, skill.hitEffectId,
-															skill.castEffectId, skill.effectType, skill.rotateType,
-															skill.isTracking, skill.rotateCenterEffectId,
-															skill.rotateRightEffectId, skill.rotateLeftEffectId, skill.trackEffectId, 
-															_logSkillData.isMustSkill, skill.attackReach, skill.effect_group_id);
+															skill.releaseEffectId, skill.missileEffectId, skill.hitEffectId,
+															skill.singAnimation, skill.singTime, skill.attackAnimation,
+															skill.releaseTime, skill.missileSpeed,
+															skill.hitOffset, skill.missileCurve, skill.missileTime, 
+															_logSkillData.isMustSkill, skill.releaseEffectPoint, skill.missileEffectPoint);
 					}
 				}
 				
@@ -340,11 +340,11 @@ public class KReplay : MonoBehaviour {
 								if(replaySkills.ContainsKey(_results.skill) && KBattleView.hitEffect.ContainsKey(replaySkills[_results.skill].hitEffectId)) {
 									GameObject objectHit = KBattleView.hitEffect[replaySkills[_results.skill].hitEffectId] as GameObject;
 									if(objectHit)
-										_explotion.initHitEffect(heroList[_results.target].GetComponent<KCharacterController>(), objectHit, _results.critical, replaySkills[_results.skill].hitEffectType);
+										_explotion.initHitEffect(heroList[_results.target].GetComponent<KCharacterController>(), objectHit, _results.critical, replaySkills[_results.skill].hitSkillId);
 								}
 								
 								if(_results.isMustSkill) {
-									battleController.stageCenter.shakeCamera();
+									battleController.battleView.shakeCamera();
 								}
 							}
 							
@@ -352,7 +352,7 @@ public class KReplay : MonoBehaviour {
 							// only when not replaying as the challenged side.
 							if(heroList[_results.target].heroType != 0) {
 								if(!beChallenged) {
-									DestroyImmediate(heroList[_results.target].stateView.statusBar);
+									DestroyImmediate(heroList[_results.target].characterView.statusBar);
 								}
 							}
 							if (heroList[_results.target].animation["hit"] != null)
@@ -361,7 +361,7 @@ public class KReplay : MonoBehaviour {
 							
 							// A dead target gets no bar update; only the source's fury is
 							// refreshed, with -1 meaning hp is left as is.
-							heroList[_results.source].stateView.updateStatusBar(heroList[_results.source], -1, _results.sourceFury);
+							heroList[_results.source].characterView.updateStatusBar(heroList[_results.source], -1, _results.sourceFury);
 						}
 						else {
 							if(_results.hit) {  // 播放打中的效果
@@ -382,33 +382,33 @@ public class KReplay : MonoBehaviour {
 								if(replaySkills.ContainsKey(_results.skill) && KBattleView.hitEffect.ContainsKey(replaySkills[_results.skill].hitEffectId)) {
 									GameObject objectHit = KBattleView.hitEffect[replaySkills[_results.skill].hitEffectId] as GameObject;
 									if(objectHit)
-										_explotion.initHitEffect(heroList[_results.target].GetComponent<KCharacterController>(), objectHit, _results.critical, replaySkills[_results.skill].hitEffectType);
+										_explotion.initHitEffect(heroList[_results.target].GetComponent<KCharacterController>(), objectHit, _results.critical, replaySkills[_results.skill].hitSkillId);
 								}
 								
 								if(_results.isMustSkill) {
-									battleController.stageCenter.shakeCamera();
+									battleController.battleView.shakeCamera();
 								}			
 							}
 							else { // 让玩家知道技能miss了
 								heroList[_results.target].GetComponent<KCharacterView>().ShowLabel(KCharacterView.HitLabelType.Damage, "Miss");
 							}
 							
-							heroList[_results.target].stateView.updateStatusBar(heroList[_results.target], _results.targetHp, _results.targetFury);
-							heroList[_results.source].stateView.updateStatusBar(heroList[_results.source], -1, _results.sourceFury);
+							heroList[_results.target].characterView.updateStatusBar(heroList[_results.target], _results.targetHp, _results.targetFury);
+							heroList[_results.source].characterView.updateStatusBar(heroList[_results.source], -1, _results.sourceFury);
 							
 							if(heroList[_results.target].heroType == 0) {
-								heroList[_results.target].stateView.showStatusBar();
+								heroList[_results.target].characterView.showStatusBar();
 							}
 							
 							foreach(int _buffId in _results.buffs) {
-								heroList[_results.target].stateView.addBuffEffect(_buffId);
+								heroList[_results.target].characterView.addBuffEffect(_buffId);
 							}
 							
 							foreach(int _buffId in _results.buffId) {
 								string key = "buff_name_" + _buffId.ToString();
 								// Buff names are shown only when a text entry exists for them.
 								if(KConfig.texts != null && KConfig.texts.ContainsKey(key))
-									heroList[_results.target].stateView.ShowLabel(KCharacterView.HitLabelType.SkillName, KConfig.GetText(key));
+									heroList[_results.target].characterView.ShowLabel(KCharacterView.HitLabelType.SkillName, KConfig.Txt(key));
 							}
 						}
 					}
@@ -431,7 +431,7 @@ public class KReplay : MonoBehaviour {
 				enableZoomOutCamera = true;
 				// Stops the battle and waits 1.5 s, then celebratePVP adds another 3.5 s before
 				// the result popup.
-				battleController.battleSpeed = 0;
+				battleController.gameSpeed = 0;
 				hasResult = true;
 				_logPvpResultdData = new KPvpResultData(battleLog[resultIndex]);
 				Invoke("celebratePVP", 1.5f);
@@ -449,11 +449,11 @@ public class KReplay : MonoBehaviour {
 						heroList[_logBuffData.target].GetComponent<KCharacterView>().ShowLabel(KCharacterView.HitLabelType.Restore, _logBuffData.damage.ToString());
 					}
 					
-					heroList[_logBuffData.source].stateView.updateStatusBar(heroList[_logBuffData.source], -1, _logBuffData.sourceFury);
+					heroList[_logBuffData.source].characterView.updateStatusBar(heroList[_logBuffData.source], -1, _logBuffData.sourceFury);
 					if(_logBuffData.targetHp <= 0) {
 						if(heroList[_logBuffData.target].heroType != 0) {
 							if(!beChallenged) {
-								DestroyImmediate(heroList[_logBuffData.target].stateView.statusBar);
+								DestroyImmediate(heroList[_logBuffData.target].characterView.statusBar);
 							}
 							
 						}
@@ -535,44 +535,44 @@ public class KReplay : MonoBehaviour {
 		// heroCharacter must already hold _id; a missing id throws here.
 		GameObject _character = stage.stageView.instanceEnemy(_templateId);
 		monsterController = _character.AddComponent<KCharacterController>();
-		monsterController.stateView = monsterController.gameObject.AddComponent<KCharacterView>();
+		monsterController.characterView = monsterController.gameObject.AddComponent<KCharacterView>();
 		monsterController.gameObject.AddComponent<KCharacterReplay>();
-		monsterController.Character = heroCharacter[_id];
-		monsterController.Character.maxHp.baseValue.initValue = _hp;
-		monsterController.Character.maxFury.baseValue.initValue = _fury;
-		monsterController.Character.currentHp.initValue = _currentHp;
-		monsterController.Character.currentFury.initValue = _currentFury;
+		monsterController.character = heroCharacter[_id];
+		monsterController.character.Att_Max_Hp.baseValue.Value = _hp;
+		monsterController.character.Att_Max_Fury.baseValue.Value = _fury;
+		monsterController.character.hp.Value = _currentHp;
+		monsterController.character.fury.Value = _currentFury;
 		monsterController.isInitialized = true;
 		// Side 0 stands left, shifted by half the level width; side 1 is mirrored to column 5 -
 		// col and shifted right.
 		if(_side == 0) {
-			monsterController.transform.position = new Vector3(stage.grids[_row, _col].x - (battleController.levelSettings.levelWidthX/2f),
+			monsterController.transform.position = new Vector3(stage.grids[_row, _col].x - (battleController.stage.levelWidthX/2f),
 	                                                           stage.grids[_row, _col].y,
 	                                                           stage.grids[_row, _col].z);
 			monsterController.transform.eulerAngles = new Vector3(0, 125, 0);
 			monsterController.heroType = 0;
 			
-			monsterController.stateView.initStatusBar(monsterController);
+			monsterController.characterView.initStatusBar(monsterController);
 			// Only the challenger's team gets the top status bars, chosen by beChallenged;
 			// playerCount orders their slots.
 			if(!beChallenged) {
-				battleController.stageCenter.initHeroStatusBar(monsterController, playerCount, _id, _row, _col, false);
+				battleController.battleView.initHeroStatusBar(monsterController, playerCount, _id, _row, _col, false);
 				playerCount++;
 			}
 		}
 		else {
-	        monsterController.transform.position = new Vector3(stage.grids[_row, 5 - _col].x + (battleController.levelSettings.levelWidthX/2f),
+	        monsterController.transform.position = new Vector3(stage.grids[_row, 5 - _col].x + (battleController.stage.levelWidthX/2f),
 	                                                           stage.grids[_row, 5 - _col].y,
 	                                                           stage.grids[_row, 5 - _col].z);
 			monsterController.transform.eulerAngles = new Vector3(0, -95, 0);
 			monsterController.heroType = 1;
-			monsterController.stateView.initStatusBar(monsterController);
+			monsterController.characterView.initStatusBar(monsterController);
 			if(beChallenged) {
-				battleController.stageCenter.initHeroStatusBar(monsterController, playerCount, _id, _row, _col, false);
+				battleController.battleView.initHeroStatusBar(monsterController, playerCount, _id, _row, _col, false);
 				playerCount++;
 			}
 		}
-		monsterController.stateView.initEPoint();
+		monsterController.characterView.initEPoint();
 		monsterController.setMonsterIdleMotion(true);
 
         // A repeated id still gets an object but only the first stays in heroList.
@@ -583,15 +583,15 @@ public class KReplay : MonoBehaviour {
 		// Heroes already dead at the start are spawned but hidden.
 		if(_currentHp <= 0) {
 			monsterController.gameObject.SetActive(false);
-			if(monsterController.stateView.statusBar != null) {
-				monsterController.stateView.statusBar.SetActive(false);
+			if(monsterController.characterView.statusBar != null) {
+				monsterController.characterView.statusBar.SetActive(false);
 			}
-			if(monsterController.stateView.iconStatusBar != null) {
-				monsterController.stateView.iconStatusBar.SetActive(false);
+			if(monsterController.characterView.iconStatusBar != null) {
+				monsterController.characterView.iconStatusBar.SetActive(false);
 			}
 		}
 		
-		monsterController.stateView.updateStatusBar(monsterController, _currentHp, _currentFury);
+		monsterController.characterView.updateStatusBar(monsterController, _currentHp, _currentFury);
 	}
 	
 	public void showFinalResult() {
@@ -625,14 +625,14 @@ public class KReplay : MonoBehaviour {
 		// Time is frozen; Update counts the highlight with real time and finishReplayHighlight
 		// restores the scale to the replay speed.
 		Time.timeScale = 0;
-		battleController.stageBackground.setBackgroundHighlight();
+		battleController.backgroundController.setBackgroundHighlight();
 		setCharacterHighlight(characterId);
 	}
 	
 	public void finishReplayHighlight() {
 		enableHighlight = false;
-		Time.timeScale = battleController.replaySpeed;
-		battleController.stageBackground.resetBackgroundHighlight();
+		Time.timeScale = battleController.gameSpeed;
+		battleController.backgroundController.resetBackgroundHighlight();
 		resetCharacterHighlight();
 	}
 	
@@ -640,17 +640,17 @@ public class KReplay : MonoBehaviour {
 		foreach(KCharacterController k in heroList.Values) {
 			// Matches templateId against the log's source id, while the spotlit hero is looked up
 			// by id.
-			if(k.Character.templateId != id) {
-				k.stateView.highlightShder();
+			if(k.character.heroId != id) {
+				k.characterView.highlightShder();
 			}
 		}
 		
-		heroList[id].stateView.resetShader();
+		heroList[id].characterView.resetShader();
 	}
 	
 	public void resetCharacterHighlight() {
 		foreach(KCharacterController k in heroList.Values) {
-			k.stateView.resetShader();
+			k.characterView.resetShader();
 		}
 	}
 	
@@ -662,7 +662,7 @@ public class KReplay : MonoBehaviour {
 			foreach(KCharacterController k in heroList.Values) {
 				// initValue is the starting hp set in initCharacter, not the hp left at the end of
 				// the replay.
-				if(k.heroType == 0 && k.Character.currentHp.initValue > 0) {
+				if(k.heroType == 0 && k.character.hp.Value > 0) {
 					k.gameObject.GetComponent<KCharacterView>().lookatCamera();
 					k.gameObject.GetComponent<KCharacterReplay>().replayWin();
 				}
@@ -670,7 +670,7 @@ public class KReplay : MonoBehaviour {
 		}
 		else {
 			foreach(KCharacterController k in heroList.Values) {
-				if(k.heroType == 1 && k.Character.currentHp.initValue > 0) {
+				if(k.heroType == 1 && k.character.hp.Value > 0) {
 					 k.gameObject.GetComponent<KCharacterView>().lookatCamera();
 					 k.gameObject.GetComponent<KCharacterReplay>().replayWin();
 				}

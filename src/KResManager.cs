@@ -265,7 +265,7 @@ public class KResManager
 
 	public static Coroutine DownloadAll()
 	{
-		return KRoutine.Start(download(delegate(string x) { return KConfig.arp(x); }));
+		return KRoutine.Start(download(delegate(string x) { return KConfig.ShouldUploadFile(x); }));
 	}	
 	
 	public static string LoadJson(string file)

@@ -106,8 +106,8 @@ public class KShopItemRect : MonoBehaviour
                 // Status
                 UpdateStatus();
 
-                nameLabel.text = KConfig._("ui_shop_09");
-                itemDesLabel.text = KConfig._("ui_shop_47");
+                nameLabel.text = KConfig.Txt("ui_shop_09");
+                itemDesLabel.text = KConfig.Txt("ui_shop_47");
 
                 // Price
                 this.priceLabel.text = price.ToString();
@@ -120,10 +120,10 @@ public class KShopItemRect : MonoBehaviour
                 // Status
                 UpdateStatus();
 
-                nameLabel.text = KItem.GetItemName(itemId);
+                nameLabel.text = KItem.ItemName(itemId);
 
                 // Icon
-                KItem item = KItem.GetItem(itemId, null, count);
+                KItem item = KItem.BuildItem(itemId, null, count);
 
                 this.itemIcon.InitWithItem(item, false, true, true);
 
@@ -188,7 +188,7 @@ public class KShopItemRect : MonoBehaviour
                 }
             }
 
-            puchasePriceLabel.text = KConfig._("ui_shop_04") + price.ToString();
+            puchasePriceLabel.text = KConfig.Txt("ui_shop_04") + price.ToString();
 
             // 有首充优惠
             if (firstBonus > 0 && CheckHasBuyWithProductId(productId) == 0)
@@ -196,23 +196,23 @@ public class KShopItemRect : MonoBehaviour
                 this.firstLabel.gameObject.SetActive(true);
 
                 // 第一次购买
-                this.firstLabel.text = KConfig._("ui_shop_05"); // 【首充优惠双倍】
+                this.firstLabel.text = KConfig.Txt("ui_shop_05"); // 【首充优惠双倍】
 
                 this.puchaseDesLabel.gameObject.SetActive(true);
                 // firstBonus includes the normal bonus, so only the difference is shown as extra.
                 // Example: firstBonus 120 with bonus 20 shows 100.
-                this.puchaseDesLabel.text = KConfig._("ui_shop_07") + (firstBonus - bonus).ToString() + KConfig._("ui_shop_06"); // 額外獲得 ◆ + 20
+                this.puchaseDesLabel.text = KConfig.Txt("ui_shop_07") + (firstBonus - bonus).ToString() + KConfig.Txt("ui_shop_06"); // 額外獲得 ◆ + 20
                 
             }
             // 非首充
             else if (bonus > 0) {
                 puchaseDesLabel.gameObject.SetActive(false);
-                puchaseDesLabel.text = KConfig._("ui_shop_07") + bonus.ToString() + KConfig._("ui_shop_06");
+                puchaseDesLabel.text = KConfig.Txt("ui_shop_07") + bonus.ToString() + KConfig.Txt("ui_shop_06");
             } 
             // 购买月卡
             else if (bonus == -1) {
                 puchaseDesLabel.gameObject.SetActive(false);
-                puchaseDesLabel.text = KConfig._("ui_shop_09");
+                puchaseDesLabel.text = KConfig.Txt("ui_shop_09");
                 this.UpdateMouthCardInfo();
             }
             else {
@@ -232,13 +232,13 @@ public class KShopItemRect : MonoBehaviour
             itemDesLabel.gameObject.SetActive(false);
 
             // 标题
-            nameLabel.text = KConfig._("ui_shop_58"); // 立即分享
+            nameLabel.text = KConfig.Txt("ui_shop_58"); // 立即分享
 
             // 爱心Icon
             itemIconSp.spriteName = "UI_ShopIcon03";
 
 			// 小标题
-			puchasePriceLabel.text = KConfig._("ui_shop_59");  // 有機會獲得免費道具
+			puchasePriceLabel.text = KConfig.Txt("ui_shop_59");  // 有機會獲得免費道具
 
             // 隐藏大标题
             puchaseDesLabel.gameObject.SetActive(false);
@@ -296,10 +296,10 @@ public class KShopItemRect : MonoBehaviour
 			// setting.
 			if (!KPurchaseTools.CheckCanPurchaseAtNowAgeType(price))
 			{
-				KPopupMessage.Create(KConfig._("ui_hero_18") /* = "警告" */,
-									 KConfig._("ui_shop_40") /* = "超過三萬元" */,
+				KPopupMessage.Create(KConfig.Txt("ui_hero_18") /* = "警告" */,
+									 KConfig.Txt("ui_shop_40") /* = "超過三萬元" */,
 				                     false, null, null,
-					                 KConfig._("23_confirm") /* 確定 */);
+					                 KConfig.Txt("23_confirm") /* 確定 */);
 				return;
 			}
 
@@ -324,9 +324,9 @@ public class KShopItemRect : MonoBehaviour
                     bonusInfo += "+" + (firstBonus - bonus).ToString();
                 }
 
-                string comfirmText = string.Format(KConfig._("ui_shop_51"),itemInfoNormal,itemInfo,bonusInfo);
+                string comfirmText = string.Format(KConfig.Txt("ui_shop_51"),itemInfoNormal,itemInfo,bonusInfo);
 
-                var popUp = KPopupMessage.Create(string.Empty, comfirmText, true, this, "DoPurchase", KConfig._("ui_shop_52"));
+                var popUp = KPopupMessage.Create(string.Empty, comfirmText, true, this, "DoPurchase", KConfig.Txt("ui_shop_52"));
                 popUp.labelContent.alignment = NGUIText.Alignment.Center;
             }
             // 中国語
@@ -361,7 +361,7 @@ public class KShopItemRect : MonoBehaviour
             }
             else {
                 statusMask.gameObject.SetActive(status > 0);
-                statusMaskLabel.text = KConfig._("ui_shop_11");
+                statusMaskLabel.text = KConfig.Txt("ui_shop_11");
             }
         }
         else {
@@ -376,7 +376,7 @@ public class KShopItemRect : MonoBehaviour
     public void UpdateMouthCardInfo() {
         if (KPurchaseTools.CheckCanBuyMonthCard() == 0) {
             status = 0;
-            statusMaskLabel.text = KConfig._("ui_shop_10");
+            statusMaskLabel.text = KConfig.Txt("ui_shop_10");
             this.statusMask.gameObject.SetActive(true);
         }
         else if (KPurchaseTools.CheckCanBuyMonthCard() == 1) {
@@ -385,7 +385,7 @@ public class KShopItemRect : MonoBehaviour
         }
         else if (KPurchaseTools.CheckCanBuyMonthCard() == 2) {
             status = 0;
-            statusMaskLabel.text = KConfig._("ui_shop_17");
+            statusMaskLabel.text = KConfig.Txt("ui_shop_17");
             this.statusMask.gameObject.SetActive(true);
         }
 
@@ -395,7 +395,7 @@ public class KShopItemRect : MonoBehaviour
         if (leftDay >= 0) {
             this.itemTimeLabel.gameObject.SetActive(true);
 
-            this.itemTimeLabel.text = string.Format(KConfig._("ui_shop_48"), leftDay.ToString());
+            this.itemTimeLabel.text = string.Format(KConfig.Txt("ui_shop_48"), leftDay.ToString());
         } else {
             this.itemTimeLabel.gameObject.SetActive(false);
         }
@@ -454,7 +454,7 @@ public class KShopItemRect : MonoBehaviour
         {
             this.UpdateMouthCardInfo();
             // 30天卡生效
-            KMainUI.CreateFloatMsg(KConfig._("ui_shop_23"), 0, 0, 0);
+            KMainUI.CreateFloatMsg(KConfig.Txt("ui_shop_23"), 0, 0, 0);
 
         }
         else {
@@ -477,7 +477,7 @@ public class KShopItemRect : MonoBehaviour
             }
 
             // 购买成功 获得x钻石
-            KMainUI.CreateFloatMsg(KConfig._("ui_shop_22").Replace("{0}", bonusCount.ToString()), 0, 0, 0);
+            KMainUI.CreateFloatMsg(KConfig.Txt("ui_shop_22").Replace("{0}", bonusCount.ToString()), 0, 0, 0);
         }
 
         // Both the target object and the method name must be set; a missing receiver is ignored.
@@ -497,10 +497,10 @@ public class KShopItemRect : MonoBehaviour
         
         if (o != null && o.GetType() == typeof(string) && o.ToString().Equals("already owned"))
         {
-            KMainUI.CreateFloatMsg(KConfig._("ui_shop_57"), 0, 0, 0);
+            KMainUI.CreateFloatMsg(KConfig.Txt("ui_shop_57"), 0, 0, 0);
         }
         else {
-            KMainUI.CreateFloatMsg(KConfig._("ui_shop_46"),0,0,0);
+            KMainUI.CreateFloatMsg(KConfig.Txt("ui_shop_46"),0,0,0);
         }
     }
 

@@ -8,6 +8,9 @@ using LitJson;
 /// callers by SendMessage on the given object and method name.
 /// </summary>
 public class KShopTools : MonoBehaviour {
+	// 商店的价格类型 (KPageShop.UpdateIconWithType)
+	public enum PriceType { GOLD, SOUL, PVP_HONOR, HONOR }
+
 	private static KShopTools _mTools = null;
 	/// <summary>
 	/// Lazily adds the single instance as a component on the tools client object, so its coroutines
@@ -254,7 +257,7 @@ public class KShopTools : MonoBehaviour {
 				
 				if(KPersist.ContainsKey(rs.data,"soul")){
 					int soulCount = KPersist.AsInt(rs.data["soul"]);
-					KPlayer.SharePlayer().soul = soulCount;
+					KPlayer.Instance().soul = soulCount;
 				}
 			}
 			DoCallBack(type,rs.data,obj,func);
@@ -306,45 +309,45 @@ public class KShopTools : MonoBehaviour {
 				}
 			}
 			
-			long gold = KPlayer.SharePlayer().gold;
+			long gold = KPlayer.Instance().gold;
 			if(KPersist.ContainsKey(rs.data,"gold")){
 				if(rs.data["gold"] != null){
 					gold = KPersist.AsLong(rs.data["gold"]);
 				}
 			}
-			KPlayer.SharePlayer().gold = gold;
+			KPlayer.Instance().gold = gold;
 			
-			int soul = KPlayer.SharePlayer().soul;
+			int soul = KPlayer.Instance().soul;
 			if(KPersist.ContainsKey(rs.data,"soul")){
 				if(rs.data["soul"] != null){
 					soul = KPersist.AsInt(rs.data["soul"]);
 				}
 			}
-			KPlayer.SharePlayer().soul = soul;
+			KPlayer.Instance().soul = soul;
 			
 			// The "honor" field means arena honor for type 1 and guild honor for type 2, and is
 			// ignored for the normal shop.
 			if(type == 1){
-				int honor = KPlayer.SharePlayer().arenaHonor;
+				int honor = KPlayer.Instance().arenaPoint;
 				if(KPersist.ContainsKey(rs.data,"honor")){
 					if(rs.data["honor"] != null){
 						honor = KPersist.AsInt(rs.data["honor"]);
 					}
 				}
-				KPlayer.SharePlayer().arenaHonor = honor;
+				KPlayer.Instance().arenaPoint = honor;
 			}else if(type == 2){
-				int honor = KPlayer.SharePlayer().guildHonor;
+				int honor = KPlayer.Instance().honorPoint;
 				if(KPersist.ContainsKey(rs.data,"honor")){
 					if(rs.data["honor"] != null){
 						honor = KPersist.AsInt(rs.data["honor"]);
 					}
 				}
-				KPlayer.SharePlayer().guildHonor = honor;
+				KPlayer.Instance().honorPoint = honor;
 			}
 			
 			if(KPersist.ContainsKey(rs.data,"monthCardExpireTime")){
-				KPlayer.SharePlayer().monthCardExpireTime = KPersist.AsInt(rs.data["monthCardExpireTime"]);
-				KPlayer.SharePlayer().RefreshMonthCard();
+				KPlayer.Instance().monthCardExpireTime = KPersist.AsInt(rs.data["monthCardExpireTime"]);
+				KPlayer.Instance().ResetSavedTimes();
 			}
 			
 			DoCallBack(type,rs.data,obj,func);

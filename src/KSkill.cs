@@ -10,6 +10,7 @@ public abstract class KSkill
     public int id;
     public int lv;
     public int templateLv; // template-level
+    public int iconId;
 
     // accessors
 
@@ -17,7 +18,7 @@ public abstract class KSkill
     {
         get
         {
-            string r = KConfig.GetText("sk_" + id);
+            string r = KConfig.Txt("sk_" + id);
             return r;
         }
     }
@@ -26,7 +27,7 @@ public abstract class KSkill
     {
         get
         {
-            string r = KConfig.GetText("skd_" + id);
+            string r = KConfig.Txt("skd_" + id);
             return FormatDescription(r);
         }
     }

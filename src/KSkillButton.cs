@@ -76,7 +76,7 @@ public class KSkillEffectResult
     public void SetTargetSingle(KCharacterController target)
     {
         if (target != null) {
-            targetCells = new int[] { KFormation.ToIndex(target.character.formRow, target.character.formCol) };
+            targetCells = new int[] { KFormation.GridToPosIndex(target.character.formRow, target.character.formCol) };
         } else {
             targetCells = null;
         }
@@ -84,7 +84,7 @@ public class KSkillEffectResult
 
     public void SetGridTargetSingle(int side, int formRow, int formCol)
     {
-        targetCells = new int[] { KFormation.ToIndex(formRow, formCol) };
+        targetCells = new int[] { KFormation.GridToPosIndex(formRow, formCol) };
         UpdateGridCells(side);
     }
 
@@ -101,8 +101,8 @@ public class KSkillEffectResult
         
         targetGridCells = new KCell[targetCells.Length];
         for (int i = 0; i < targetCells.Length; i++) {
-            int[] rc = KFormation.ToRowCol(targetCells[i]);
-            targetGridCells[i] = KBattleController.instance.GetCell(targetSide, rc[0], rc[1]);
+            int[] rc = KFormation.PosIndexToRowCol(targetCells[i]);
+            targetGridCells[i] = KBattleController.instance.FormationToGrid(targetSide, rc[0], rc[1]);
         }
     }
 

@@ -125,7 +125,7 @@ public class KSkillEffect
             buffs = new KBuff[data["buffs"].Count];
             for (int i = 0; i < data["buffs"].Count; ++i) {
                 buffs[i] = new KBuff(skillId);
-                buffs[i].ParseJson(data["buffs"][i], lv);
+                buffs[i].LoadData(data["buffs"][i], lv);
             }
         }
     }
@@ -141,7 +141,7 @@ public class KSkillEffect
             resModifier = new KAttributeModifier((int)(resInc + (lv - 1) * resIncGro), resMul + (lv - 1) * resMulGro);
             if (buffs != null) {
                 foreach (KBuff bf in buffs)
-                    bf.ApplyLv(lv);
+                    bf.ApplyLevel(lv);
             }
         }
     }
@@ -151,12 +151,12 @@ public class KSkillEffect
     /// </summary>
     public bool HasDamageModifier()
     {
-        return dmgModifier.IsEffective();
+        return dmgModifier.IsActive();
     }
 
     public bool HasResistModifier()
     {
-        return resModifier.IsEffective();
+        return resModifier.IsActive();
     }
 
     /// <summary>

@@ -18,7 +18,7 @@ public class KSkillExporter : MonoBehaviour
             // The character object is a temporary used only to list the active skills.
             KCharacter hc = KCharacter.SummonWithTemplateId(_cid, 1, 0, 0, 1);
             hc.SetGrowth(3, 3);
-            hc.SetLevel(80, 100000);
+            hc.SetExp(80, 100000);
 
             // Reads the cached prefab only; if it is not cached, c is null and c.name throws.
             GameObject c = KAssetLoader.LoadAsset(_cid, KAssetType.Character) as GameObject;
@@ -28,8 +28,8 @@ public class KSkillExporter : MonoBehaviour
                 if (skill != null) {
                     float singTime = 0;
                     float attackTime = 0;
-                    AnimationState singS = c.animation["sing" + skill.singId];
-                    AnimationState attackS = c.animation["attack" + skill.attackId];
+                    AnimationState singS = c.animation["sing" + skill.singAnimation];
+                    AnimationState attackS = c.animation["attack" + skill.attackAnimation];
                     // A missing animation clip counts as zero seconds.
                     if (singS != null) {
                         singTime = singS.length;
@@ -57,7 +57,7 @@ public class KSkillExporter : MonoBehaviour
     public static void getSkillData()
     {
         // read all
-        KConfig.LoadTemplates();
+        KConfig.LoadHeroTemplates();
         KConfig.LoadSkills();
     }
 }

@@ -32,18 +32,18 @@ public class KSkillLaunch
 		// damageType 0 uses physical attack; any other value uses magic attack.
 		if (skill.damageType == 0)
 		{
-			atk = source.data.atk.GetValue();
+			atk = source.character.Att_AD.Total();
 		}
 		else
 		{
-			atk = source.data.magicAtk.GetValue();
+			atk = source.character.Att_MD.Total();
 		}
 		sourceAtk = atk;
 	}
 
 	public KFormation MissileTargetFormation()
 	{
-		if (skill.effects[0].targetEnemy)
+		if (skill.effects[0].opponentTarget)
 		{
 			return enemyForm;
 		}
@@ -54,7 +54,7 @@ public class KSkillLaunch
 	{
 		if (skill.effects != null && skill.effects[effectIndex] != null)
 		{
-			if (skill.effects[effectIndex].targetEnemy)
+			if (skill.effects[effectIndex].opponentTarget)
 			{
 				return enemyForm;
 			}
@@ -67,7 +67,7 @@ public class KSkillLaunch
 	{
 		KSkillEffect effect = skill.effects[effectIndex];
 		bool byCharacter = true;
-		if (skill.targetMode == 0)
+		if (skill.missileCurve == 0)
 		{
 			// Character-mode targets are cached per effect; grid modes always recompute.
 			if (results[effectIndex] != null)
@@ -82,7 +82,7 @@ public class KSkillLaunch
 		KSkillEffectResult result = new KSkillEffectResult();
 		results[effectIndex] = result;
 		KFormation formation;
-		if (effect.targetEnemy)
+		if (effect.opponentTarget)
 		{
 			formation = enemyForm;
 		}
@@ -90,23 +90,23 @@ public class KSkillLaunch
 		{
 			formation = selfForm;
 		}
-		if (effectIndex > 0 && effect.sameTargets)
+		if (effectIndex > 0 && effect.sameTarget)
 		{
 			// Copied so that changing this effect's cells leaves the previous result intact.
 			result.targetCells = (int[])results[effectIndex - 1].targetCells.Clone();
 			if (!byCharacter)
 			{
-				result.UpdateGridCells(formation.side);
+				result.UpdateGridCells(formation.SideIndex);
 			}
 			return result.targetCells;
 		}
 		// With cast rule 0, the first effect only fires when the caster stands in its own front
 		// column (2 − front[0]); otherwise no targets.
-		if (skill.targetMode == 0 && effectIndex == 0 && skill.castRule == 0)
+		if (skill.missileCurve == 0 && effectIndex == 0 && skill.attackRange == 0)
 		{
 			bool inFront = false;
-			int[] selfFront = selfForm.GetFrontInfo();
-			if (source.data.column == 2 - selfFront[0])
+			int[] selfFront = selfForm.frontEmptyColCount();
+			if (source.character.column == 2 - selfFront[0])
 			{
 				inFront = true;
 			}
@@ -116,7 +116,7 @@ public class KSkillLaunch
 			}
 		}
 		// A self-targeting single effect with sort 0 always picks the caster.
-		if (!effect.targetEnemy && effect.rangeType == 1 && effect.targetSort == 0)
+		if (!effect.opponentTarget && effect.targetType == 1 && effect.targetSel == 0)
 		{
 			if (byCharacter)
 			{
@@ -124,16 +124,16 @@ public class KSkillLaunch
 			}
 			else
 			{
-				result.SetGridTargetSingle(source.side, source.data.row, source.data.column);
+				result.SetGridTargetSingle(source.side, source.character.row, source.character.column);
 			}
 			return result.targetCells;
 		}
 		System.Random random = new System.Random();
 		int row = 2;
 		int column = 2;
-		if (effect.rangeType == 1 || effect.rangeType == 2)
+		if (effect.targetType == 1 || effect.targetType == 2)
 		{
-			int[] front = formation.GetFrontInfo();
+			int[] front = formation.frontEmptyColCount();
 			// Column derived from the front info, e.g. front[0] = 0 gives column 2; values outside
 			// 0–2 mean no target.
 			int frontColumn = 2 - front[0];
@@ -143,7 +143,7 @@ public class KSkillLaunch
 			}
 			int randomColumn = formation.GetRandomColumn();
 			column = frontColumn;
-			switch (effect.columnRule)
+			switch (effect.targetPos)
 			{
 			case 0:
 				column = randomColumn;
@@ -156,7 +156,7 @@ public class KSkillLaunch
 				// the front column.
 				if (effectIndex > 0 && results[effectIndex - 1].targetCells != null && results[effectIndex - 1].targetCells.Length > 0)
 				{
-					int[] position = KFormation.CellPosition(results[effectIndex - 1].targetCells[0]);
+					int[] position = KFormation.PosIndexToRowCol(results[effectIndex - 1].targetCells[0]);
 					if (position != null)
 					{
 						column = position[1];
@@ -169,21 +169,21 @@ public class KSkillLaunch
 			}
 		}
 		int[] cells = null;
-		if (effect.rangeType == 1)
+		if (effect.targetType == 1)
 		{
 			KCharacterController target = null;
 			int[] values;
 			KCharacterController[] candidates;
-			if (effect.columnRule == 5)
+			if (effect.targetPos == 5)
 			{
 				values = new int[9];
 				candidates = new KCharacterController[9];
 				int count = 0;
 				// Living characters are packed from index 0, so with rule 5 a slot index is not a
 				// grid position.
-				foreach (System.Collections.Generic.KeyValuePair<int, KCharacterController> pair in formation.characters)
+				foreach (System.Collections.Generic.KeyValuePair<int, KCharacterController> pair in formation.IdCharacterDict)
 				{
-					if (pair.Value.data.hp.Value > 0)
+					if (pair.Value.character.hp.Value > 0)
 					{
 						candidates[count] = pair.Value;
 						count++;
@@ -196,10 +196,10 @@ public class KSkillLaunch
 				candidates = new KCharacterController[3];
 				for (int r = 0; r < 3; r++)
 				{
-					int characterId = formation.grid[r, column];
-					if (characterId != 0 && formation.characters[characterId].data.hp.Value > 0)
+					int characterId = formation.Grids[r, column];
+					if (characterId != 0 && formation.IdCharacterDict[characterId].character.hp.Value > 0)
 					{
-						candidates[r] = formation.characters[characterId];
+						candidates[r] = formation.IdCharacterDict[characterId];
 					}
 				}
 			}
@@ -209,22 +209,22 @@ public class KSkillLaunch
 				{
 					if (candidates[i] != null)
 					{
-						switch (effect.targetSort)
+						switch (effect.targetSel)
 						{
 						case 1:
 							values[i] = random.Next(1, 10);
 							break;
 						case 2:
-							values[i] = KFormation.DistanceInGrid(source.data.gridX, source.data.gridY, candidates[i].data.gridX, candidates[i].data.gridY);
+							values[i] = KFormation.DistanceInGrid(source.character.gridX, source.character.gridY, candidates[i].character.gridX, candidates[i].character.gridY);
 							break;
 						case 3:
-							values[i] = candidates[i].data.GetAttribute(effect.sortAttribute);
+							values[i] = candidates[i].character.GetAttrWithIndex(effect.targetSelVar);
 							break;
 						case 4:
-							values[i] = 0 - candidates[i].data.GetAttribute(effect.sortAttribute);
+							values[i] = 0 - candidates[i].character.GetAttrWithIndex(effect.targetSelVar);
 							break;
 						default:
-							values[i] = KFormation.DistanceInGrid(source.data.gridX, source.data.gridY, candidates[i].data.gridX, candidates[i].data.gridY);
+							values[i] = KFormation.DistanceInGrid(source.character.gridX, source.character.gridY, candidates[i].character.gridX, candidates[i].character.gridY);
 							break;
 						}
 						// 0 marks an empty slot, so a real score of 0 is raised to 1.
@@ -240,7 +240,7 @@ public class KSkillLaunch
 				}
 				else
 				{
-					switch (effect.targetSort)
+					switch (effect.targetSel)
 					{
 					case 1:
 						values[i] = random.Next(1, 100);
@@ -274,10 +274,10 @@ public class KSkillLaunch
 			}
 			if (!byCharacter)
 			{
-				if (effect.columnRule == 5)
+				if (effect.targetPos == 5)
 				{
 					// Slot i is taken as cell i+1, e.g. best 4 gives cell 5.
-					int[] position = KFormation.CellPosition(best + 1);
+					int[] position = KFormation.PosIndexToRowCol(best + 1);
 					row = position[0];
 				}
 				else
@@ -291,24 +291,24 @@ public class KSkillLaunch
 			}
 			else
 			{
-				result.SetGridTargetSingle(formation.side, row, column);
+				result.SetGridTargetSingle(formation.SideIndex, row, column);
 			}
 			return result.targetCells;
 		}
-		if (effect.rangeType == 2)
+		if (effect.targetType == 2)
 		{
-			cells = formation.GetColumnCells(column);
+			cells = formation.GetTargetCellsCol(column);
 		}
-		else if (effect.rangeType == 3)
+		else if (effect.targetType == 3)
 		{
-			cells = formation.GetAllCells();
+			cells = formation.GetTargetCellsAll();
 		}
-		else if (effect.rangeType == 4)
+		else if (effect.targetType == 4)
 		{
-			cells = formation.GetRowCells(source.data.row);
+			cells = formation.GetTargetCellsRow(source.character.row);
 		}
 		// Drops cells that the previous effect already targeted; the result can be empty.
-		if (cells != null && effectIndex > 0 && effect.excludePrevious && results[effectIndex - 1].targetCells != null)
+		if (cells != null && effectIndex > 0 && effect.excludePre && results[effectIndex - 1].targetCells != null)
 		{
 			int[] previous = results[effectIndex - 1].targetCells;
 			int excludedCount = 0;
@@ -344,7 +344,7 @@ public class KSkillLaunch
 		result.targetCells = cells;
 		if (cells != null && !byCharacter)
 		{
-			result.UpdateGridCells(formation.side);
+			result.UpdateGridCells(formation.SideIndex);
 		}
 		return cells;
 	}

@@ -66,11 +66,11 @@ public class KStage : MonoBehaviour
 
 		gridsOrigin = new Vector3(-20.37f, 8.4f, -42.61f);
 
-		BattleController = KBattleController.Instance;
+		BattleController = KBattleController.getInstance();
 
 
 		stageInit();
-		if(KBattleController.isMore()){
+		if(KBattleController.isPvpReplay()){
 			return;
 		}
 		CreateAllWaveFormations();
@@ -126,7 +126,7 @@ public class KStage : MonoBehaviour
 			{
 				// The first index takes the outer loop value and the second stays below 3, so only
 				// the enemy half of a 3x3 formation is read.
-				_enemyId = waves[currentWaveIndex].dut[c, r];
+				_enemyId = waves[currentWaveIndex].Grids[c, r];
 				if( _enemyId != 0)
 				{
 					eCC = stageView.instanceEnemy (enemies[_enemyId].Resource).AddComponent<KCharacterController>();
@@ -135,8 +135,8 @@ public class KStage : MonoBehaviour
 
 					stageView.initEnemyInStageView(eCC);
 
-					waves[currentWaveIndex].enemyCC.Add(_enemyId, eCC);
-					BattleController.characterCCs.Add(eCC.character.isBotColUseRow, eCC);
+					waves[currentWaveIndex].IdCharacterDict.Add(_enemyId, eCC);
+					BattleController.allCharacters.Add(eCC.character.id, eCC);
 				}
 			}
 		}
@@ -160,8 +160,8 @@ public class KStage : MonoBehaviour
 		initCurrentQuestSkill();
 		BattleController.refreshCharacterStatus();
 
-		if(KPageFormation.battleType == KPageFormation.BattleType.missionA){
-			BattleController.battleFieldModel.setWaveCountShow(currentWaveIndex +1, waves.Count);
+		if(KPageFormation.battleType == KPageFormation.BattleType.quest){
+			BattleController.battleView.setWaveCountShow(currentWaveIndex +1, waves.Count);
 		}
 		
 	}
@@ -175,25 +175,25 @@ public class KStage : MonoBehaviour
 		
 		ec.checkSkill();
 		ec.character.resumeStateStatus();
-		ec.switchByCharacterLevel = ec.character.getCharacterLevel();
+		ec.switchByCharacterLevel = ec.character._heroLvl;
 	}
 
 	public void deployEnemies(bool withClosing){
 
 		for(int r=0;r<3;r++){
 			for(int col=0;col<3;col++){
-				int _id = EnemyFormation().dut[col, r];
+				int _id = EnemyFormation().Grids[col, r];
 
-				if(_id != 0 && EnemyFormation().enemyCC.ContainsKey(_id)){ //hasEnemy
-					EnemyFormation().enemyCC[_id].character.curRow = col;//6 col of grids
+				if(_id != 0 && EnemyFormation().IdCharacterDict.ContainsKey(_id)){ //hasEnemy
+					EnemyFormation().IdCharacterDict[_id].character.curRow = col;//6 col of grids
 					// A formation column r maps to grid column 5 - r, so r 0..2 fills enemy
 					// columns 5, 4, 3.
-					EnemyFormation().enemyCC[_id].character.aixPosition = GRIDCOLCOUNT - 1 - r;//3 row ,BGS5
-					EnemyFormation().enemyCC[_id].character.aivPosition = col;//6 col of grids
-					EnemyFormation().enemyCC[_id].character.curCol = r;//3 row , BGS5
-					EnemyFormation().enemyCC[_id].withAC = GRIDCOLCOUNT - 1 - r;
-					EnemyFormation().enemyCC[_id].withAR = col;
-					KCharacterController _cc = EnemyFormation().enemyCC[_id];
+					EnemyFormation().IdCharacterDict[_id].character.aixPosition = GRIDCOLCOUNT - 1 - r;//3 row ,BGS5
+					EnemyFormation().IdCharacterDict[_id].character.aivPosition = col;//6 col of grids
+					EnemyFormation().IdCharacterDict[_id].character.curCol = r;//3 row , BGS5
+					EnemyFormation().IdCharacterDict[_id].withAC = GRIDCOLCOUNT - 1 - r;
+					EnemyFormation().IdCharacterDict[_id].withAR = col;
+					KCharacterController _cc = EnemyFormation().IdCharacterDict[_id];
 					setEnemyPosition(_cc,false,col, GRIDCOLCOUNT - 1 - r);
 					
 				}	
@@ -205,17 +205,17 @@ public class KStage : MonoBehaviour
 
 		for(int r=0;r<3;r++){
 			for(int col=0;col<3;col++){
-				int _id = EnemyFormation().dut[col, r];
+				int _id = EnemyFormation().Grids[col, r];
 
-				if(_id != 0 && EnemyFormation().enemyCC.ContainsKey(_id)){ //hasEnemy
-					EnemyFormation().enemyCC[_id].character.curRow = col;//6 col of grids
+				if(_id != 0 && EnemyFormation().IdCharacterDict.ContainsKey(_id)){ //hasEnemy
+					EnemyFormation().IdCharacterDict[_id].character.curRow = col;//6 col of grids
 					// Same mapping as deployEnemies, shifted back by (2 - activeLines) and forward
 					// by pushEnemyRow; with 2 active lines and no push it matches column 5 - r.
-					EnemyFormation().enemyCC[_id].character.aixPosition = GRIDCOLCOUNT - 1 - r - (2-BattleController.activeLines) + BattleController.pushEnemyRow;//3 row ,BGS5
-					EnemyFormation().enemyCC[_id].character.aivPosition = col;//6 col of grids
-					EnemyFormation().enemyCC[_id].character.curCol = r;//3 row , BGS5
-					EnemyFormation().enemyCC[_id].withAC = GRIDCOLCOUNT - 1 - r;
-					EnemyFormation().enemyCC[_id].withAR = col;
+					EnemyFormation().IdCharacterDict[_id].character.aixPosition = GRIDCOLCOUNT - 1 - r - (2-BattleController.playerFrontLine) + BattleController.enemyAdvance;//3 row ,BGS5
+					EnemyFormation().IdCharacterDict[_id].character.aivPosition = col;//6 col of grids
+					EnemyFormation().IdCharacterDict[_id].character.curCol = r;//3 row , BGS5
+					EnemyFormation().IdCharacterDict[_id].withAC = GRIDCOLCOUNT - 1 - r;
+					EnemyFormation().IdCharacterDict[_id].withAR = col;
 
 				}	
 			}
@@ -226,10 +226,10 @@ public class KStage : MonoBehaviour
 		KCharacterController eCC;
 		for(int c=0;c<GRIDROWCOUNT;c++){
 			for(int r=0;r<3;r++){
-				int _id = EnemyFormation().dut[r, c];
+				int _id = EnemyFormation().Grids[r, c];
 
 				if(_id != 0){ //hasEnemy
-					eCC = EnemyFormation().enemyCC[_id];
+					eCC = EnemyFormation().IdCharacterDict[_id];
 					if(eCC != null){
 					// First-wave enemies start half a level width to the right and get key 201;
 					// later waves are placed straight on their grid cells.
@@ -285,7 +285,7 @@ public class KStage : MonoBehaviour
 		// enemies from waveData.
 		if(mode == Mode.PVP && p2 != null){
 			waves.Add (p2.formations[p2FormationIndex]);
-			enemies = p2.characters;
+			enemies = p2.heroes;
 		}
 		else{
 			int wave;
@@ -306,11 +306,11 @@ public class KStage : MonoBehaviour
 					waves.Add(new KFormation(1));
 				}
 				//set  card formation [r,c] = enemy id
-				waves[waves.Count - 1].maxColCount = 1;
-				waves[waves.Count - 1].dut[row,col] = id;
+				waves[waves.Count - 1].MonsterCol = 1;
+				waves[waves.Count - 1].Grids[row,col] = id;
 				//add to enemey list (from all new cardCharacter instances)
 				KCharacter _c = new KCharacter(id);
-				_c.loadData(waveData[i]);
+				_c.InitAsEnemyWithJson(waveData[i]);
 				enemies.Add(id, _c);
 				id--;
 			}
@@ -331,17 +331,17 @@ public class KStage : MonoBehaviour
 					KFormation formation = waves[0];
 					for(int c = 0 ; c < 3 ; c++){
 						for(int r = 0; r< 3; r++){
-							int iId = formation.dut[r,c];
+							int iId = formation.Grids[r,c];
 							if(iId == 0)
 								continue;
 							
 							if(rDiscoveryNode.consumeHp.ContainsKey(iId)){
-								int hpLeft = rDiscoveryNode.consumeHp[iId].current;
+								int hpLeft = rDiscoveryNode.consumeHp[iId].Value;
 								// Enemies with negative remaining HP on the challenged node are
 								// dropped from both the map and the formation.
 								if(hpLeft < 0){
 									enemies.Remove(iId);
-									formation.RemoveFormation(iId);
+									formation.Remove(iId);
 								}
 							}
 						}
@@ -351,7 +351,7 @@ public class KStage : MonoBehaviour
 		}
 		}else{
 			waves.Add(new KFormation(1));
-			waves[waves.Count - 1].dut = rivalHeroFormation;
+			waves[waves.Count - 1].Grids = rivalHeroFormation;
 			enemies = rivalHeroes;
 			// Rival hero data is used once; the flag is cleared so the next stage falls back to
 			// PVE or PVP.
@@ -453,9 +453,9 @@ public class KStage : MonoBehaviour
         else if (_direction == -1)
             gridsOriginEnemyInBattle = gridsOriginEnemyInBattle + new Vector3(_distance * _direction, 0f, 0f);
         if (_direction == 1)
-            BattleController.dragGrids(BattleController.characterFormation, _direction);
+            BattleController.changeCharacterGridCol(BattleController.playerFormation, _direction);
         else if (_direction == -1)
-            BattleController.dragGrids(EnemyFormation(), _direction);
+            BattleController.changeCharacterGridCol(EnemyFormation(), _direction);
         redrawGrids(gridsOriginInbattle, gridsOriginEnemyInBattle);
     }
 
@@ -464,12 +464,12 @@ public class KStage : MonoBehaviour
 		KCharacterController eCC;
 		for(int r=0 ;r < 3;r++){
 			for(int c=0;c<3;c++){
-				int _id = EnemyFormation().dut[c, r];
-				if(_id != 0 && EnemyFormation().enemyCC.ContainsKey(_id) ){
-					eCC = EnemyFormation().enemyCC[_id];
-					// Sums the secondRatio of each living enemy's max HP; only enemies still in
+				int _id = EnemyFormation().Grids[c, r];
+				if(_id != 0 && EnemyFormation().IdCharacterDict.ContainsKey(_id) ){
+					eCC = EnemyFormation().IdCharacterDict[_id];
+					// Sums the max HP total of each living enemy; only enemies still in
 					// enemyCC are counted.
-					totalHpChangedRatio += eCC.character.hpMax.secondRatio;
+					totalHpChangedRatio += eCC.character.Att_Max_Hp.Total();
 				}
 			}
 		}
@@ -479,14 +479,14 @@ public class KStage : MonoBehaviour
 	public int getTotalRaidDamage(){
 		int _damage = 0;
 		if(raidBossHp != null)
-			_damage = raidBossHp.secondRatio - getEnemyHp();
+			_damage = raidBossHp.Value - getEnemyHp();
 		return _damage;
 	}
 
 	public void initCurrentQuestSkill(){
 		if(questSkills != null)
 			questSkills.Clear();
-		if(KPageFormation.battleType == KPageFormation.BattleType.missionA){
+		if(KPageFormation.battleType == KPageFormation.BattleType.quest){
 		if(quest.skills != null){
 			foreach(KQuestSkillWave skillWave in quest.skills){
 				if(skillWave.wave == (currentWaveIndex +1)){

@@ -47,7 +47,7 @@ public class KStageView : MonoBehaviour {
 		}
 		if(goPrefab!=null){
 			tempPrefab=Instantiate(goPrefab) as GameObject;	
-			GameObject tempShadow=Instantiate(stage.BattleController.tp.characterShadow,tempPrefab.transform.position,tempPrefab.transform.rotation) as GameObject;
+			GameObject tempShadow=Instantiate(stage.BattleController.battleView.characterShadow,tempPrefab.transform.position,tempPrefab.transform.rotation) as GameObject;
 			tempShadow.transform.parent = tempPrefab.transform;
 		}
 		return tempPrefab;
@@ -57,7 +57,7 @@ public class KStageView : MonoBehaviour {
 		// Enemies face -95 degrees around y; the resulting rotation is saved as the one to restore
 		// later.
 		ec.transform.eulerAngles =new Vector3(0,-95,0) ;
-		ec.data.OriginalRotation = ec.transform.rotation;
+		ec.character.OriginalRotation = ec.transform.rotation;
 	}
 	
 	public void addBattleField(int currentWaveIndex){
@@ -110,7 +110,7 @@ public class KStageView : MonoBehaviour {
 					// Disabled cells show a cross, the character's own cell a circle, the hovered
 					// cell a green tint, and all others go fully transparent; the earlier checks
 					// take priority.
-					if(!stage.BattleController.tp.dragController.enablePosition[j,i]){
+					if(!stage.BattleController.battleView.dragController.enablePosition[j,i]){
                         Grid[j, i].gameObject.transform.FindChild("GridPrefab").renderer.material.mainTexture = textureCross;
                         Grid[j, i].transform.FindChild("GridPrefab").renderer.material.SetColor("_TintColor", new Color32(255, 255, 255, 255));
                     }
@@ -145,14 +145,14 @@ public class KStageView : MonoBehaviour {
 		if (latticeCreated == false) {
 			// One lattice line per row boundary on each side, so each side needs its row count
 			// plus one.
-			int num = KBattleController.instance().rowCount + KBattleController.instance().enemyRowCount + 2;
+			int num = KBattleController.getInstance().rowCount + KBattleController.getInstance().enemyRowCount + 2;
 			Lattice = new GameObject[num];
-			for (int i=0; i<(KBattleController.instance().rowCount+1); ++i) {
+			for (int i=0; i<(KBattleController.getInstance().rowCount+1); ++i) {
 				Lattice[i]=Instantiate(LatticePrefab[i],gridsOriginInbattle,Quaternion.identity)as GameObject;
 			}
-			for (int i=0; i<(KBattleController.instance().enemyRowCount+1); ++i) {
+			for (int i=0; i<(KBattleController.getInstance().enemyRowCount+1); ++i) {
 				// Enemy-side lines use the prefab array from its end backwards.
-				Lattice[i+KBattleController.instance().rowCount+1]=Instantiate(LatticePrefab[GRIDCOLCOUNT-1-i],gridsOriginEnemyInBattle,Quaternion.identity)as GameObject;
+				Lattice[i+KBattleController.getInstance().rowCount+1]=Instantiate(LatticePrefab[GRIDCOLCOUNT-1-i],gridsOriginEnemyInBattle,Quaternion.identity)as GameObject;
 			}
 			latticeCreated = true;
 		}
@@ -163,7 +163,7 @@ public class KStageView : MonoBehaviour {
 		// hideGrids.
 		Grid = new GameObject[3,3];
 		LabelEquipSkill = new GameObject[3,3];
-		for (int i = 0; i < KBattleController.instance().rowCount+1; i++) {
+		for (int i = 0; i < KBattleController.getInstance().rowCount+1; i++) {
 			for (int j = 0; j < GRIDROWCOUNT; j++) {
 				if (GridPrefab != null) {
 					Vector3 zOffset = new Vector3(-0.428f, 0, -3.375f);
@@ -172,7 +172,7 @@ public class KStageView : MonoBehaviour {
 					// stage's origin is used rather than the parameter.
 					Grid[j,i] = Instantiate(GridPrefab,new Vector3(stage.gridsOriginInbattle.x+i*xOffset.x+j*zOffset.x,stage.gridsOriginInbattle.y,stage.gridsOriginInbattle.z+j*zOffset.z), Quaternion.identity)as GameObject;
                     Grid[j,i].transform.FindChild("GridPrefab").renderer.material.color = new Color32(255, 255, 255, 0);
-					LabelEquipSkill[j,i] = KBattleController.instance().tp.ShowEquipSkillRange(type, Grid[j,i].transform.position);
+					LabelEquipSkill[j,i] = KBattleController.getInstance().tp.ShowEquipSkillRange(type, Grid[j,i].transform.position);
 					// Labels start hidden and are shown by chooseGrid according to the skill
 					// range.
 					LabelEquipSkill[j,i].active = false;

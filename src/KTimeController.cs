@@ -26,7 +26,7 @@ public class KTimeController : MonoBehaviour
     void Start()
     {
         isPaused = true;
-        bc = KBattleController.Instance;
+        bc = KBattleController.getInstance();
     }
 
     //start the clock
@@ -58,9 +58,9 @@ public class KTimeController : MonoBehaviour
     void DoCountdown()
     {
         //turn the clock into a countdown rather than countup
-        if (KBattleController.isMore())
+        if (KBattleController.isPvpReplay())
         {
-			if(bc.battleSpeed == 2f)
+			if(bc.gameSpeed == 2f)
 			{
             	// When isMore is true the countdown runs at 1/1.1 real speed at double battle
             	// speed, and at 1/battleSpeed otherwise.
@@ -70,12 +70,12 @@ public class KTimeController : MonoBehaviour
             	startTime = timeRemaining;
 				lastInterval = Time.time;
 			}else{
-				timeRemaining = startTime - ((Time.time - lastInterval) / bc.battleSpeed);
+				timeRemaining = startTime - ((Time.time - lastInterval) / bc.gameSpeed);
             	startTime = timeRemaining;
 				lastInterval = Time.time;
 			}
         }else{
-			if(bc.battleSpeed == 2f)
+			if(bc.gameSpeed == 2f)
 			{
 				// Outside isMore, double speed counts in real time; other speeds are divided by
 				// battleSpeed, so 1 is real time.
@@ -83,7 +83,7 @@ public class KTimeController : MonoBehaviour
 				startTime = timeRemaining;
 				lastInterval = Time.time;
 			}else{
-				timeRemaining = startTime - ((Time.time - lastInterval) / bc.battleSpeed);
+				timeRemaining = startTime - ((Time.time - lastInterval) / bc.gameSpeed);
 				startTime = timeRemaining;
 				lastInterval = Time.time;
 			}
@@ -137,12 +137,12 @@ public class KTimeController : MonoBehaviour
     {
         Debug.Log("Time is up!");
         PauseClock();
-        KBattleController bc = KBattleController.Instance;
+        KBattleController bc = KBattleController.getInstance();
         // When isMore is true, time running out does not fail the battle; only timeIsUp is set.
-        if (!KBattleController.isMore())
+        if (!KBattleController.isPvpReplay())
         {
-            bc.battleResultKind = KBattleController.BattleResultKind.Fail;
-            bc.changeBattleStatus();
+            bc.battleResult = 2;
+            bc.updateBattleResult();
         }
         else
         {

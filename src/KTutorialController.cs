@@ -6,8 +6,6 @@ using System;
 using System.Reflection;
 using System.Linq;
 
-using Assets.lib.api;
-using Assets.lib;
 
 public class KTutorialController : MonoBehaviour
 {
@@ -108,7 +106,7 @@ public class KTutorialController : MonoBehaviour
         {
             return;
         }
-        int progressFlags = KPlayer.Instance().tutorialStep;
+        int progressFlags = KPlayer.Instance().guideStep;
         List<int> result = sharedInstance.completedTutorials;
         result.Clear();
         int tutorial = 1;
@@ -170,7 +168,7 @@ public class KTutorialController : MonoBehaviour
     {
         // Once the player is no longer initialised, the singleton is dropped and all later checks
         // return early.
-        if (!KPlayer.isInit)
+        if (!KPlayer.inited)
         {
             sharedInstance = null;
         }
@@ -195,7 +193,7 @@ public class KTutorialController : MonoBehaviour
             return;
         }
 
-        int progressFlags = KPlayer.Instance().tutorialStep;
+        int progressFlags = KPlayer.Instance().guideStep;
         // While a tutorial is active, every check just advances that tutorial by one sub-step.
         // cancelCall then stops any delayed check that is still pending.
         if (currentStep != 0)
@@ -483,7 +481,7 @@ public class KTutorialController : MonoBehaviour
             int heroId = 0;
             foreach (KeyValuePair<int, KCharacter> pair in KPlayer.Instance().heroes)
             {
-                if (pair.Value.templateId == 37)
+                if (pair.Value.heroId == 37)
                 {
                     heroId = pair.Value.id;
                     break;
@@ -756,7 +754,7 @@ public class KTutorialController : MonoBehaviour
                             heroFace = formHeroGrid.transform.GetChild(i).GetComponent<KUIHeroFace>();
                             // If no face has template 10, heroFace ends as the last child in the
                             // grid.
-                            if (KPlayer.Instance().heroes[heroFace.id].templateId == 10)
+                            if (KPlayer.Instance().heroes[heroFace.id].heroId == 10)
                             {
                                 break;
                             }
@@ -839,7 +837,7 @@ public class KTutorialController : MonoBehaviour
                         for (int i = 0; i < formHeroGrid.transform.childCount; i++)
                         {
                             heroFace = formHeroGrid.transform.GetChild(i).GetComponent<KUIHeroFace>();
-                            var templateId = KPlayer.Instance().heroes[heroFace.id].templateId;
+                            var templateId = KPlayer.Instance().heroes[heroFace.id].heroId;
                             if (templateId == 37)
                             {
                                 break;
@@ -872,17 +870,17 @@ public class KTutorialController : MonoBehaviour
         string s;
         if (heroTempId == 10)
         {
-            s = KConfig.GetText("ui_tut_1");
+            s = KConfig.Txt("ui_tut_1");
             p = new Vector3(-60, 80, 0);
         }
         else if (heroTempId == 22)
         {
-            s = KConfig.GetText("ui_tut_2");
+            s = KConfig.Txt("ui_tut_2");
             p = new Vector3(-300, -35, 0);
         }
         else
         {
-            s = KConfig.GetText("ui_tut_3");
+            s = KConfig.Txt("ui_tut_3");
             p = new Vector3(-270, -41, 0);
         }
 
@@ -1170,10 +1168,10 @@ public class KTutorialController : MonoBehaviour
                 // Item id 1 is the experience potion that the tutorial feeds. Level-up is skipped
                 // when the hero is at max level or has no potions, or when sub-step 7 was already
                 // saved.
-                var potCount = KPlayer.Instance().items.ContainsKey(1)  ? KPlayer.Instance().items[1].count : 0;
-                if (finishedSubStep != 7 && KCharacter.GetMaxLevel() > curHero.curLv && potCount > 0)
+                var potCount = KPlayer.Instance().items.ContainsKey(1)  ? KPlayer.Instance().items[1].itemCount : 0;
+                if (finishedSubStep != 7 && KCharacter.GetHeroLvMinForAccountRank() > curHero._heroLvl && potCount > 0)
                 {
-                    heroOriginLv = curHero.curLv;
+                    heroOriginLv = curHero._heroLvl;
                     originPotionCount = potCount;
 
                     ForbidPageTouch(KUIPage.navigator.Peek().transform);
@@ -1204,8 +1202,8 @@ public class KTutorialController : MonoBehaviour
                 //dialog closed
                 finishedSubStep = 7;
                 SaveTutorialBegin(7);
-                var endLv = ((KPageHero)KUIPage.navigator.Peek()).pageShowHero.curLv;
-                var endCount = KPlayer.Instance().items.ContainsKey(1) ? KPlayer.Instance().items[1].count : 0;
+                var endLv = ((KPageHero)KUIPage.navigator.Peek()).pageShowHero._heroLvl;
+                var endCount = KPlayer.Instance().items.ContainsKey(1) ? KPlayer.Instance().items[1].itemCount : 0;
 
                 // The potion loop ends once the hero levels up, the potions run out, or five
                 // potions are used. Otherwise it goes back to sub-step 5.
@@ -1542,11 +1540,11 @@ public class KTutorialController : MonoBehaviour
 		}
 		foreach (KeyValuePair<int, KCharacter> pair in KPlayer.Instance().heroes)
 		{
-            if (pair.Value.templateId == 37)
+            if (pair.Value.heroId == 37)
 			{
 				// If hero 37 already has any gem, tutorial 3 is finished on the server and never
 				// shown.
-				foreach (int t in pair.Value.gemIds)
+				foreach (int t in pair.Value.CRSTL_NUM)
 				{
                     if (t != 0)
 					{
@@ -1563,7 +1561,7 @@ public class KTutorialController : MonoBehaviour
 
         var quests = KQuestMap.quests;
 		// This needs quest 1 cleared, no conversation open, and at least two of item 20104.
-		if (quests.ContainsKey(1) &&  quests[1].grade > 0 && GameObject.FindWithTag("panelConversation") == null && KPlayer.Instance().items.ContainsKey(20104) && KPlayer.Instance().items[20104].count >= 2)
+		if (quests.ContainsKey(1) &&  quests[1].grade > 0 && GameObject.FindWithTag("panelConversation") == null && KPlayer.Instance().items.ContainsKey(20104) && KPlayer.Instance().items[20104].itemCount >= 2)
 		{
 			return true;
 		}
@@ -1619,7 +1617,7 @@ public class KTutorialController : MonoBehaviour
 		KCharacter heroVO = null;
         foreach (KeyValuePair<int, KCharacter> pair in KPlayer.Instance().heroes)
         {
-            if (pair.Value.templateId == 37)
+            if (pair.Value.heroId == 37)
             {
 				heroVO = pair.Value;
                 break;
@@ -1632,7 +1630,7 @@ public class KTutorialController : MonoBehaviour
         }
 
 
-		if (heroVO.curLv < 4)
+		if (heroVO._heroLvl < 4)
 		{
 			return false;
 		}
@@ -1664,7 +1662,7 @@ public class KTutorialController : MonoBehaviour
         var myCrystals = KPlayer.Instance().items;
         foreach (var pair in crystalIdToCount)
 		{
-            if (!myCrystals.ContainsKey(pair.Key) || myCrystals[pair.Key].count < pair.Value)
+            if (!myCrystals.ContainsKey(pair.Key) || myCrystals[pair.Key].itemCount < pair.Value)
 			{
                 return false;
 			}
@@ -1786,7 +1784,7 @@ public class KTutorialController : MonoBehaviour
             var curHero = curPair.Value;
             foreach (var skill in curHero.passiveSkills)
             {
-                if (skill != null && skill.level != 1)
+                if (skill != null && skill.lv != 1)
                 {
                     b = true;
                     break;
@@ -1800,7 +1798,7 @@ public class KTutorialController : MonoBehaviour
             // level 1 means the player already knows how to level skills.
             for (int i = 1; i < curHero.activeSkills.Length; i++)
             {
-                if (curHero.activeSkills[i] != null && curHero.activeSkills[i].level != 1)  // not first skill
+                if (curHero.activeSkills[i] != null && curHero.activeSkills[i].lv != 1)  // not first skill
                 {
                     b = true;
                     break;
@@ -1810,9 +1808,9 @@ public class KTutorialController : MonoBehaviour
             {
                 break;
             }
-            foreach (var skill in curHero.specialActiveSkills)
+            foreach (var skill in curHero.activeSkills)
             {
-                if (skill != null && skill.level != 1)
+                if (skill != null && skill.lv != 1)
                 {
                     b = true;
                     break;
@@ -1861,18 +1859,18 @@ public class KTutorialController : MonoBehaviour
 
         // A player who already has a head template is counted as having done the crafting
         // tutorial.
-        if (KPlayer.Instance().headTemplateIds.Count > 0)
+        if (KPlayer.Instance().equips.Count > 0)
         {
             CheckAndFinishTutorial(7);
             sharedInstance.completedTutorials.Add(7);
             return false;
         }
 
-        if (KPlayer.Instance().avatarLv >= 5 && KUnlock.CheckUnlock(KUnlock.UnlockStatus.UnlockBuild))
+        if (KPlayer.Instance().level >= 5 && KUnlock.CheckUnlock(KUnlock.UnlockStatus.UnlockBuild))
         {
             // This needs player level 5 or more, building unlocked, at least 15 of item 4001 and
             // at least 1000 gold.
-            var s = KPlayer.Instance().items.ContainsKey(4001) ? KPlayer.Instance().items[4001].count : 0;
+            var s = KPlayer.Instance().items.ContainsKey(4001) ? KPlayer.Instance().items[4001].itemCount : 0;
             if (s >= 15)
             {
                 if (KPlayer.Instance().gold >= 1000)
@@ -1991,7 +1989,7 @@ public class KTutorialController : MonoBehaviour
 			yield break;
 		}
         isRequesting = false;
-        KPlayer.Instance().DoWithTutorialStep(res.data);
+        KPlayer.Instance().UpdateGuideStepAndGuideTime(res.data);
         // Passing false keeps currentStep, so the tutorial stays active after reporting. Tutorial
         // 2 uses this at sub-step 14 and tutorial 7 at sub-step 8, and both go on highlighting.
         if (resetStep)
@@ -2016,10 +2014,10 @@ public class KTutorialController : MonoBehaviour
         if (sharedInstance != null &&
             currentStep == 2 &&
             KPageFormation.instance != null &&
-            KPageFormation.instance.heroLabels.ContainsKey(c.myCharacter.id))
+            KPageFormation.instance.heroLabels.ContainsKey(c.character.id))
         {
 
-            GameObject parentObj = KPageFormation.instance.heroLabels[c.myCharacter.id];
+            GameObject parentObj = KPageFormation.instance.heroLabels[c.character.id];
             GameObject label = parentObj.transform.GetChild(parentObj.transform.childCount - 1).gameObject;
             if (label.name.StartsWith("TutorialText"))
             {

@@ -16,7 +16,7 @@ public class KUIBattleSkill : UnityEngine.MonoBehaviour {
     private float _lastPress = -1.0f;
 
     void Start () {
-        bc = KBattleController.ࢺ();
+        bc = KBattleController.getInstance();
         isActive = true;
     }
 
@@ -32,7 +32,7 @@ public class KUIBattleSkill : UnityEngine.MonoBehaviour {
 
     private void OnPress(bool pressed)
     {
-        if (!KBattleController.xm())
+        if (!KBattleController.isPvpReplay())
         {
             if (pressed)
             {
@@ -53,7 +53,7 @@ public class KUIBattleSkill : UnityEngine.MonoBehaviour {
 
     public void clickEvent()
     {
-        if (isActive && !KBattleController.xm()) {
+        if (isActive && !KBattleController.isPvpReplay()) {
             if (KBattleTutorial.isBattleTutorial) {
                 if (KBattleTutorialController.getInstance().hasPauseSkill) {
                     return;
@@ -61,19 +61,19 @@ public class KUIBattleSkill : UnityEngine.MonoBehaviour {
             }
             // Casting is allowed when neither of the bc flags is set, or at the tutorial step that
             // waits for this skill.
-            if ((!bc.ࡇ && !bc.ul) ||
+            if ((!bc.isBattleFinished && !bc.isPaused) ||
                 (KBattleTutorial.isBattleTutorial &&
                  !KBattleTutorialController.getInstance().enableMoveFinger1 &&
                  !KBattleTutorialController.getInstance().hasPauseSkill)) {
-                cc = bc.tv.ࡌ[id];
-                if (cc.ࢵ.ࡐ()) {
-                    skill = cc.ࢵ.ࡋ();
-                    if (skill != null && cc.ࢵ.aij.eil == cc.ࢵ.ࢂ.ahk()) {
+                cc = bc.playerFormation.IdCharacterDict[id];
+                if (cc.character.canSelfAction()) {
+                    skill = cc.character.getNextMustKillSkill();
+                    if (skill != null && cc.character.fury.IntValue == cc.character.Att_Max_Fury.Total()) {
                         // The value passed to xg is capped at 1.
-                        if (skill.ear < 1f) {
-                            bc.xg(cc, skill.ear);
+                        if (skill.releaseTime < 1f) {
+                            bc.UILaunchMustSkill(cc, skill.releaseTime);
                         } else {
-                            bc.xg(cc, 1f);
+                            bc.UILaunchMustSkill(cc, 1f);
                         }
                         if (KBattleTutorial.isBattleTutorial && !KBattleTutorialController.getInstance().passSkillTutorial) {
                             KBattleTutorialController.getInstance().finishMustskillTutorial();
@@ -89,9 +89,9 @@ public class KUIBattleSkill : UnityEngine.MonoBehaviour {
         // The description transform is fetched once and then reused.
         if (skillDescription == null)
         {
-            cc = bc.tv.ࡌ[id];
-            if (cc.ࢦ.mksDescription != null) {
-                skillDescription = cc.ࢦ.mksDescription;
+            cc = bc.playerFormation.IdCharacterDict[id];
+            if (cc.characterView.mksDescription != null) {
+                skillDescription = cc.characterView.mksDescription;
             }
         }
 

@@ -16,7 +16,7 @@ public class KUICountRewardItem : MonoBehaviour
 	public void InitItem(int id, string count)
 	{
         UIAtlas atlas;
-		this.sp.spriteName = KItem.GetItemIconName(id, out atlas);
+		this.sp.spriteName = KItem.ItemSpriteName(id, out atlas);
         this.sp.atlas = atlas;
 
 		this.UpdateCountAndLength(count);
@@ -26,11 +26,11 @@ public class KUICountRewardItem : MonoBehaviour
     {
         if (name != "guildGold") {
             this.sp.atlas = KPrefabSet.Instance().pfIconAtlas;
-            this.sp.spriteName = KItem.GetItemIconName(name);
+            this.sp.spriteName = KItem.ItemSpriteName(name);
         }else{
             this.sp.gameObject.SetActive(false);
             this.nameLabel.gameObject.SetActive(true);
-            this.nameLabel.text = KConfig._("ui_guild_22");
+            this.nameLabel.text = KConfig.Txt("ui_guild_22");
         }
 
         this.UpdateCountAndLength(count);

@@ -139,8 +139,8 @@ public class KUIDialog : MonoBehaviour
 			int cid = KPersist.AsInt(data[index]["cid"]);
 			
 			string name = string.Empty;
-			if (!KPersist.AsBool(data[index]["narration"]) && KHeroTemplate.Get(cid) != null) {
-				name = KHeroTemplate.Get(cid).name;
+			if (!KPersist.AsBool(data[index]["narration"]) && KHeroTemplate.GetHeroTemplate(cid) != null) {
+				name = KHeroTemplate.GetHeroTemplate(cid).name;
 			}
 			
 			string txt = data[index][this.TxtKey()].ToString();

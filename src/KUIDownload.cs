@@ -107,9 +107,9 @@ public class KUIDownload : MonoBehaviour
         hid=sortedIds[i];
         KDebug.Log("Show hero "+hid);
         texHero1.mainTexture=(Resources.Load("UI/UI_Characters/UITalk/UITalk_c" + hid) as Texture2D);
-        lbHeroName1.text=KConfig.ari("c_"+hid);
-        lbHeroBrief1.text=KConfig.ari("hd_"+hid);
-        lbHeroTalk1.text=KConfig.ari("say_"+hid+"_3_1");
+        lbHeroName1.text=KConfig.Txt("c_"+hid);
+        lbHeroBrief1.text=KConfig.Txt("hd_"+hid);
+        lbHeroTalk1.text=KConfig.Txt("say_"+hid+"_3_1");
         i+=1;
         if(i>=sortedIds.Length){
             i=0;

@@ -149,7 +149,7 @@ public class KUIDragPlayer : MonoBehaviour {
 	public void deployPlayer(KFormation _formation){	
 	for (int i = 0; i <3; i++){
 			for (int j = 0; j <3; j++){
-		int cid = _formation.dut[j,i];
+		int cid = _formation.Grids[j,i];
 				print("cid"+cid);
 			}	
 		
@@ -157,15 +157,15 @@ public class KUIDragPlayer : MonoBehaviour {
 		
 		for (int tempCol = 0; tempCol < 3; tempCol++){
 			for (int tempRow = 0; tempRow < 3; tempRow++){
-               int cid = _formation.dut[tempRow,tempCol];
+               int cid = _formation.Grids[tempRow,tempCol];
 			   if (cid > 0){
-					 KCharacterController cc=_formation.player[cid];
+					 KCharacterController cc=_formation.IdCharacterDict[cid];
 					 if (cc!=null){
                        cc.transform.position = grids[tempRow, tempCol];
-					   cc.cData.curRow=tempRow;
-					   cc.cData.curCol=tempCol;
-					   cc.cData.baseRow=tempRow;
-					   cc.cData.baseCol=tempCol;
+					   cc.character.curRow=tempRow;
+					   cc.character.curCol=tempCol;
+					   cc.character.baseRow=tempRow;
+					   cc.character.baseCol=tempCol;
 					   cc.attackCol = tempCol;
 					   cc.attackRow = tempRow;
 					   if (KPageFormation.instance != null){
@@ -180,9 +180,9 @@ public class KUIDragPlayer : MonoBehaviour {
 	
 	//-------------------------------------------------------------------
 	public void switchPosition(KFormation _formation,int originalRow,int originalCol,int targetRow,int targetCol){
-		int tempId = _formation.dut[originalRow,originalCol];
-		_formation.dut[originalRow,originalCol] = _formation.dut[targetRow,targetCol];
-		_formation.dut[targetRow,targetCol] = tempId;
+		int tempId = _formation.Grids[originalRow,originalCol];
+		_formation.Grids[originalRow,originalCol] = _formation.Grids[targetRow,targetCol];
+		_formation.Grids[targetRow,targetCol] = tempId;
 	}
 //--------------------------------------------------------------
 	
@@ -196,21 +196,21 @@ public class KUIDragPlayer : MonoBehaviour {
 		
 		for (int col = 0; col<3;col++){
 			for (int row = 0; row<3; row++){
-				tempForm.dut[row,col]=PageFormation.tempForm.dut[row,col];
-				tempForm.dut[row,col]=PageFormation.tempForm.dut[row,col];
+				tempForm.Grids[row,col]=PageFormation.tempForm.Grids[row,col];
+				tempForm.Grids[row,col]=PageFormation.tempForm.Grids[row,col];
 			}
 		}
 			// The player map is shared with PageFormation.tempForm, not copied. Only the dut grid
 			// is copied.
-			tempForm.player = PageFormation.tempForm.player;
+			tempForm.IdCharacterDict = PageFormation.tempForm.IdCharacterDict;
 			
 			//switch current position base on empty or non-empty
-			int tempId = tempForm.dut[cc.cData.baseRow,cc.cData.baseCol];
-			tempForm.dut[cc.cData.baseRow,cc.cData.baseCol] = tempForm.dut[targetRow,targetCol];
-			tempForm.dut[targetRow,targetCol] = tempId;
+			int tempId = tempForm.Grids[cc.character.baseRow,cc.character.baseCol];
+			tempForm.Grids[cc.character.baseRow,cc.character.baseCol] = tempForm.Grids[targetRow,targetCol];
+			tempForm.Grids[targetRow,targetCol] = tempId;
 	
-		if (cc.cData.equipSkills !=null && cc.cData.equipSkills.Count >0 && cc.cData.equipSkills[0]!=null){
-			KEquipSkill es = cc.cData.equipSkills[0] ;
+		if (cc.character.equipSkills !=null && cc.character.equipSkills.Count >0 && cc.character.equipSkills[0]!=null){
+			KEquipSkill es = cc.character.equipSkills[0] ;
 			//targe type
 			//singel column
 			if (es.targetType == 0){		
@@ -261,8 +261,8 @@ public class KUIDragPlayer : MonoBehaviour {
 		
 		int type = 0; 
 		
-			if (cc.cData.equipSkills!=null && cc.cData.equipSkills.Count>0 && cc.cData.equipSkills[0]!=null){
-			KEquipSkill es = cc.cData.equipSkills[0] ;
+			if (cc.character.equipSkills!=null && cc.character.equipSkills.Count>0 && cc.character.equipSkills[0]!=null){
+			KEquipSkill es = cc.character.equipSkills[0] ;
 			type = es.attrId;		
 			}
 	
@@ -271,7 +271,7 @@ public class KUIDragPlayer : MonoBehaviour {
 	}
 	
 	public GameObject createESLabel(int type,Vector3 position){
-		string lb = KConfig.ari("ui_attr_" + type)+"↑" ;				
+		string lb = KConfig.Txt("ui_attr_" + type)+"↑" ;				
 		GameObject objES = KPrefabSet.Instance().pfEqSkillRange;	
 		GameObject tmp = NGUITools.AddChild(uiRoot,objES);			
 		if (KPageFormation.instance != null){
@@ -362,12 +362,12 @@ public class KUIDragPlayer : MonoBehaviour {
 			int returnCol = 0;
 		for (int col = 2; col>=0; col--){
 			for (int row=0; row<3;row++){
-				int tempId = _formation.dut[row,col];
+				int tempId = _formation.Grids[row,col];
 				if (tempId !=0){				
-					KCharacterController cc = _formation.player[tempId];
+					KCharacterController cc = _formation.IdCharacterDict[tempId];
 					if (cc !=null){					
 					isEmpty=false;
-					returnCol = cc.cData.curCol;
+					returnCol = cc.character.curCol;
 					break;
 					}
 				}
@@ -396,9 +396,9 @@ public class KUIDragPlayer : MonoBehaviour {
 		bool isEmpty=true;
 		for (int col = 0; col<3;col++){
 			for (int row = 0; row<3; row++){
-				int tempId = _formation.dut[row,col];
+				int tempId = _formation.Grids[row,col];
 				if (tempId !=0){				
-					KCharacterController cc = _formation.player[tempId];
+					KCharacterController cc = _formation.IdCharacterDict[tempId];
 					if (cc !=null){					
 					isEmpty=false;
 					tempC = col;

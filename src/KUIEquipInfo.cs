@@ -56,13 +56,13 @@ public class KUIEquipInfo : MonoBehaviour
 		// is stored in thousandths, so 150 gives 0.15.
 		foreach (var kv in attr)
 		{
-			if (kv.Value.addValue.value != 0)
+			if (kv.Value.flat.Value != 0)
 			{
-				kvList.Add(new KeyValuePair<int, KAttributeModifier>(kv.Key, new KAttributeModifier(kv.Value.addValue.value, 0)));
+				kvList.Add(new KeyValuePair<int, KAttributeModifier>(kv.Key, new KAttributeModifier(kv.Value.flat.Value, 0)));
 			}
-			if (kv.Value.percentValue.value != 0)
+			if (kv.Value.rate.Value != 0)
 			{
-				kvList.Add(new KeyValuePair<int, KAttributeModifier>(kv.Key, new KAttributeModifier(0, kv.Value.percentValue.value / 1000.0f)));
+				kvList.Add(new KeyValuePair<int, KAttributeModifier>(kv.Key, new KAttributeModifier(0, kv.Value.rate.Value / 1000.0f)));
 			}
 		}
 
@@ -82,22 +82,22 @@ public class KUIEquipInfo : MonoBehaviour
             {
                 // When there is a compare list but no entry of the same id and kind, InitWithPair
                 // is never called for that row.
-                if (kv.Value.addValue.value == 0)
+                if (kv.Value.flat.Value == 0)
                 {
                     foreach (var value in compareList)
                     {
-                        if (value.Key == kv.Key && value.Value.addValue.value == 0)
+                        if (value.Key == kv.Key && value.Value.flat.Value == 0)
                         {
                             detail.InitWithPair(value.Key, kv.Value, value.Value);
                             break;
                         }
                     }
                 }
-                else if (kv.Value.percentValue.value == 0)
+                else if (kv.Value.rate.Value == 0)
                 {
                     foreach (var value in compareList)
                     {
-                        if (value.Key == kv.Key && value.Value.percentValue.value == 0)
+                        if (value.Key == kv.Key && value.Value.rate.Value == 0)
                         {
                             detail.InitWithPair(value.Key, kv.Value, value.Value);
                             break;
@@ -122,7 +122,7 @@ public class KUIEquipInfo : MonoBehaviour
         if (template.heroRestrict == 0)
         {
             detail = NGUITools.AddChild(container, pfDetail).GetComponent<KEquipDetailItem>();
-            detail.GetComponent<UILabel>().text = KConfig.ari("ui_bag_13");
+            detail.GetComponent<UILabel>().text = KConfig.Txt("ui_bag_13");
             string targets = string.Empty;
             // Lists each hero class only once, even if several allowed heroes share a class.
             // Classes other than 1, 2 and 3 use the ui_hero_08 text.
@@ -131,26 +131,26 @@ public class KUIEquipInfo : MonoBehaviour
                 HashSet<int> uniqHeroSet = new HashSet<int>();
                 foreach (var v in template.heroIds)
                 {
-                    uniqHeroSet.Add(KHeroTemplate.GetHeroClass(v));
+                    uniqHeroSet.Add(KHeroTemplate.GetClassCategory(v));
                 }
 
                 foreach (var v in uniqHeroSet)
                 {
                     if (v == 1)
                     {
-                        targets += KConfig.ari("ui_hero_05") + " ";
+                        targets += KConfig.Txt("ui_hero_05") + " ";
                     }
                     else if (v == 2)
                     {
-                        targets += KConfig.ari("ui_hero_06") + " ";
+                        targets += KConfig.Txt("ui_hero_06") + " ";
                     }
                     else if (v == 3)
                     {
-                        targets += KConfig.ari("ui_hero_07") + " ";
+                        targets += KConfig.Txt("ui_hero_07") + " ";
                     }
                     else
                     {
-                        targets += KConfig.ari("ui_hero_08") + " ";
+                        targets += KConfig.Txt("ui_hero_08") + " ";
                     }
                 }
                 // Drops the trailing space left after the last class name.
@@ -160,7 +160,7 @@ public class KUIEquipInfo : MonoBehaviour
             {
                 // A heroIds list that is empty, or whose first id is 0, shows the ui_bag_14 text
                 // instead of class names.
-                targets = KConfig.ari("ui_bag_14");
+                targets = KConfig.Txt("ui_bag_14");
             }
             detail.valueLabel.text = targets;
             detail.gameObject.transform.localPosition = new Vector3(startX, y, 0);
@@ -192,8 +192,8 @@ public class KUIEquipInfo : MonoBehaviour
         title.color = KUtil.ColorForRarity(0);
         if (item != null)
         {
-            description.text = item.description;
-            title.text = item.name;
+            description.text = item.itemMsg;
+            title.text = item.itemName;
         }
         else
         {
@@ -204,8 +204,8 @@ public class KUIEquipInfo : MonoBehaviour
         if (showCount)
         {
             lv.gameObject.SetActive(true);
-            lv.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.ari("26_count");
-            lv.text = item.count.ToString();
+            lv.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("26_count");
+            lv.text = item.itemCount.ToString();
         }
         else
         {

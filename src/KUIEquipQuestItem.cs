@@ -57,24 +57,24 @@ public class KUIEquipQuestItem : MonoBehaviour {
             questType = de.Key.ToString();
             switch (questType) {
                 case "item":
-                    titleLabel.text = KConfig.ari("ui_speq_17");
+                    titleLabel.text = KConfig.Txt("ui_speq_17");
                     break;
                 case "quest":
-                    titleLabel.text = KConfig.ari("ui_speq_11");
+                    titleLabel.text = KConfig.Txt("ui_speq_11");
                     break;
                 case "arena":
                     if (KPersist.ContainsKey(data, "win") && KPersist.AsInt(data["win"]) == 1) {
-                        titleLabel.text = KConfig.ari("ui_speq_13");
+                        titleLabel.text = KConfig.Txt("ui_speq_13");
                     } else {
-                        titleLabel.text = KConfig.ari("ui_speq_15");
+                        titleLabel.text = KConfig.Txt("ui_speq_15");
                     }
                     break;
                 case "saga":
                     // Reads data["requireOr"] without first checking that the key exists.
                     if (KPersist.ContainsKey(data["requireOr"], "all")) {
-                        titleLabel.text = KConfig.ari("ui_speq_6");
+                        titleLabel.text = KConfig.Txt("ui_speq_6");
                     } else {
-                        titleLabel.text = KConfig.ari("ui_speq_19");
+                        titleLabel.text = KConfig.Txt("ui_speq_19");
                     }
                     break;
             }
@@ -84,13 +84,13 @@ public class KUIEquipQuestItem : MonoBehaviour {
             progress.gameObject.SetActive(false);
             finishLabel.gameObject.SetActive(false);
             button.gameObject.SetActive(true);
-            buttonLabel.text = KConfig.ari("ui_build_34");
+            buttonLabel.text = KConfig.Txt("ui_build_34");
         
         } else if (status == QuestStatus.KEquipQuestAccepted) {
             // itemId stays 0 here, so the lookup is always for id 0.
             if (questType == "item") {
-                if (KPlayer.ࢫ().ࠏ.ContainsKey(itemId)) {
-                    percent = KPlayer.ࢫ().ࠏ[itemId].dvs;
+                if (KPlayer.Instance().items.ContainsKey(itemId)) {
+                    percent = KPlayer.Instance().items[itemId].itemCount;
                 } else {
                     percent = 0;
                 }
@@ -104,7 +104,7 @@ public class KUIEquipQuestItem : MonoBehaviour {
                     progressLabel.text = percent.ToString() + "/" + count.ToString();
                     finishLabel.gameObject.SetActive(false);
                     button.gameObject.SetActive(true);
-                    buttonLabel.text = KConfig.ari("ui_build_35");
+                    buttonLabel.text = KConfig.Txt("ui_build_35");
                     // This assigns the parameter, not the field, so this.status stays Accepted and
                     // the popup still gets accepted = true.
                     status = QuestStatus.KEquipQuestSendCollection;
@@ -119,7 +119,7 @@ public class KUIEquipQuestItem : MonoBehaviour {
                 progressLabel.text = percent.ToString() + "/" + count.ToString();
                 finishLabel.gameObject.SetActive(false);
                 button.gameObject.SetActive(true);
-                buttonLabel.text = KConfig.ari("ui_build_35");
+                buttonLabel.text = KConfig.Txt("ui_build_35");
             }
 
 
@@ -135,7 +135,7 @@ public class KUIEquipQuestItem : MonoBehaviour {
     void QuestFinished(int count) {
         progress.gameObject.SetActive(false);
         finishLabel.gameObject.SetActive(true);
-        finishLabel.text = KConfig.ari("ui_build_36");
+        finishLabel.text = KConfig.Txt("ui_build_36");
         button.gameObject.SetActive(false);
     }
 
@@ -202,6 +202,6 @@ public class KUIEquipQuestItem : MonoBehaviour {
         }
         // Runs only after a successful hand-in and a list refresh, so item counts change only once
         // the server has accepted it.
-        KPlayer.ࢫ().dzl(item, count);
+        KPlayer.Instance().ConsumeItem(item, count);
     }
 }

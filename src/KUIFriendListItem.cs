@@ -63,7 +63,7 @@ public class KUIFriendListItem : MonoBehaviour
 		playerFace.SetIcon(avatar);
 		if(KPersist.ContainsKey(fData, "hInfo")) {
 			KCharacter uinfo = new KCharacter();
-			uinfo.ajt(fData["hInfo"]);
+			uinfo.InitAsOtherHeadWithJson(fData["hInfo"]);
 			if (heroFace == null) {
 				heroFace = NGUITools.AddChild(gameObject, pfHeroFace).GetComponent<KUIHeroFace>();
 				heroFace.transform.localPosition = new Vector3(132f, 12f, 0);
@@ -109,9 +109,9 @@ public class KUIFriendListItem : MonoBehaviour
 			KCharacter newchar = null;
 			for (int i = 0; i < resultData["heroInfo"].Count; ++i) {
 				newchar = new KCharacter();
-				newchar.ajs(resultData["heroInfo"][i]);
-				newchar.ࡴ();
-				heroList.Add(newchar.ahs, newchar);
+				newchar.InitWithJson(resultData["heroInfo"][i]);
+				newchar.RefreshData();
+				heroList.Add(newchar.id, newchar);
 				character = newchar;
 			}
 		}
@@ -120,7 +120,7 @@ public class KUIFriendListItem : MonoBehaviour
         {
             return;
         }
-		user.dxs = heroList;
+		user.heroes = heroList;
 		SortedDictionary<int , KEquipment> equipList = new SortedDictionary<int , KEquipment>();
 		if(KPersist.ContainsKey(resultData, "heroEquipInfo")){
 			if(resultData["heroEquipInfo"] != null){
@@ -135,14 +135,14 @@ public class KUIFriendListItem : MonoBehaviour
 		}
 
 		// Sets the id to -2 before the hero view is opened.
-		character.ahs = -2;
+		character.id = -2;
 		KMainUI.OpenHeroWithHero(character);
 	}
 
 	public void UpdateLastLoginInfo()
 	{
 		if (type == 1) {
-			lastLoginTitle.text = KConfig.ari("ui_friend_09");
+			lastLoginTitle.text = KConfig.Txt("ui_friend_09");
 			int curTime = KUtil.NowServerTimestamp();
 			int deltaTime = curTime - lastLoginTime;
 			int curDay = 0;
@@ -150,18 +150,18 @@ public class KUIFriendListItem : MonoBehaviour
 			// 60 s shows 1 minute.
 			if (deltaTime > 86400) {
 				curDay = deltaTime / 86400;
-				lastLoginLabel.text = curDay.ToString() + KConfig.ari("42_dy") + KConfig.ari("43_bf");
+				lastLoginLabel.text = curDay.ToString() + KConfig.Txt("42_dy") + KConfig.Txt("43_bf");
 			} else if(deltaTime > 3600) {
 				curDay = deltaTime / 3600;
-				lastLoginLabel.text = curDay.ToString() + KConfig.ari("40_hr") + KConfig.ari("43_bf");
+				lastLoginLabel.text = curDay.ToString() + KConfig.Txt("40_hr") + KConfig.Txt("43_bf");
 			} else if(deltaTime > 60) {
 				curDay = deltaTime / 60;
-				lastLoginLabel.text = curDay.ToString() + KConfig.ari("41_mi") + KConfig.ari("43_bf");
+				lastLoginLabel.text = curDay.ToString() + KConfig.Txt("41_mi") + KConfig.Txt("43_bf");
 			} else {
-				lastLoginLabel.text = "1" + KConfig.ari("41_mi") + KConfig.ari("43_bf");
+				lastLoginLabel.text = "1" + KConfig.Txt("41_mi") + KConfig.Txt("43_bf");
 			}
 		} else {
-			lastLoginTitle.text = KConfig.ari("ui_friend_25");
+			lastLoginTitle.text = KConfig.Txt("ui_friend_25");
 			// Defaults to 1 when the data has no requestFrom; other values leave the previous
 			// label text.
 			int requestFrom = 1;
@@ -170,15 +170,15 @@ public class KUIFriendListItem : MonoBehaviour
 			}
             if (requestFrom == 1)
             {
-				lastLoginLabel.text = KConfig.ari("ui_friend_26");
+				lastLoginLabel.text = KConfig.Txt("ui_friend_26");
             }
             else if (requestFrom == 2)
             {
-				lastLoginLabel.text = KConfig.ari("ui_friend_27");
+				lastLoginLabel.text = KConfig.Txt("ui_friend_27");
             }
             else if (requestFrom == 3)
             {
-				lastLoginLabel.text = KConfig.ari("ui_friend_28");
+				lastLoginLabel.text = KConfig.Txt("ui_friend_28");
 			}
 		}
 	}

@@ -65,7 +65,7 @@ public class KUIGachaRect : MonoBehaviour
 		this.gachaEventId = eventId;
 		this.gachaInfoData = infoData;
 		
-		this.titleLabel.text = KConfig.ari("ui_gacha_" + gachaEventId + "_title");
+		this.titleLabel.text = KConfig.Txt("ui_gacha_" + gachaEventId + "_title");
 
 		if(KPersist.ContainsKey(gachaInfoData, "gachaType")) {
 			this.gachaType = KPersist.AsInt(gachaInfoData["gachaType"]);		
@@ -102,7 +102,7 @@ public class KUIGachaRect : MonoBehaviour
 		}
 		
 		clickButtonIndex = 1;
-		KPopupMessage messageBox = KPopupMessage.Create(string.Empty, GetConfirmText(), true, this, "DoGacha", KConfig.ari("ui_gacha_20"));
+		KPopupMessage messageBox = KPopupMessage.Create(string.Empty, GetConfirmText(), true, this, "DoGacha", KConfig.Txt("ui_gacha_20"));
 	}
 
 	public void GachaButton2Clicked() {
@@ -115,7 +115,7 @@ public class KUIGachaRect : MonoBehaviour
 		}
 
 		clickButtonIndex = 2;
-		KPopupMessage messageBox = KPopupMessage.Create(string.Empty, GetConfirmText(), true, this, "DoGacha", KConfig.ari("ui_gacha_20"));		
+		KPopupMessage messageBox = KPopupMessage.Create(string.Empty, GetConfirmText(), true, this, "DoGacha", KConfig.Txt("ui_gacha_20"));		
 	}
 
 	public string GetConfirmText() {
@@ -133,16 +133,16 @@ public class KUIGachaRect : MonoBehaviour
 			}
 		}
 		
-		string confirmText = KConfig.ari(gachaResult);
+		string confirmText = KConfig.Txt(gachaResult);
 		// When a lookup key comes back unchanged, no text is defined for it, so a generic confirm
 		// line is used instead. The ticket variant is picked when either button costs an item.
 		if(confirmText == gachaResult) {
 			// 需要显示一个默认的 提示语句
 			if(this.singleItemId > 0 || this.multiItemId > 0) {
-				confirmText = KConfig.ari("ui_gacha_26");
+				confirmText = KConfig.Txt("ui_gacha_26");
 			}
 			else {
-				confirmText = KConfig.ari("ui_gacha_21");	
+				confirmText = KConfig.Txt("ui_gacha_21");	
 			}
 		} 
 		return confirmText;
@@ -170,8 +170,8 @@ public class KUIGachaRect : MonoBehaviour
 
 				int itemId = (this.clickButtonIndex == 1) ? this.singleItemId : this.multiItemId;
 
-				KItem item = KItem.Create(itemId, null, KPersist.AsInt(b["ticket"]));
-				KPlayer.Ins().AddItem(item);	
+				KItem item = KItem.BuildItem(itemId, null, KPersist.AsInt(b["ticket"]));
+				KPlayer.Instance().ReceiveItem(item);	
 			}
 			
 			int curPriceType = (clickButtonIndex == 1) ? nowPriceType : nowPriceType2;
@@ -209,22 +209,22 @@ public class KUIGachaRect : MonoBehaviour
 			string gachaReal = "event gacha";
 			string againButtonTitle = "again";
 			if(gachaType == (int)KConfig.GachaType.TP_STEP_GACHA) {
-				gachaReal = KConfig.ari("ui_gacha_" + gachaEventId + "_title");
+				gachaReal = KConfig.Txt("ui_gacha_" + gachaEventId + "_title");
 				
 				int nextStep = 1;
 				if(KPersist.ContainsKey(b, "nextStep")) {
 					nextStep = KPersist.AsInt(b["nextStep"]);
 				}
-				againButtonTitle = KConfig.ari("ui_gacha_" + gachaEventId + "_btn" + nextStep);
+				againButtonTitle = KConfig.Txt("ui_gacha_" + gachaEventId + "_btn" + nextStep);
 			}  
 			else if(gachaType == (int)KConfig.GachaType.TP_NORMAL_GACHA) {
-				gachaReal = KConfig.ari("ui_gacha_" + gachaEventId + "_title");
+				gachaReal = KConfig.Txt("ui_gacha_" + gachaEventId + "_title");
 				
 				if(clickButtonIndex == 1) {
-					againButtonTitle = KConfig.ari("ui_gacha_" + gachaEventId + "_btnone");
+					againButtonTitle = KConfig.Txt("ui_gacha_" + gachaEventId + "_btnone");
 				}
 				else {
-					againButtonTitle = KConfig.ari("ui_gacha_" + gachaEventId + "_btnten");
+					againButtonTitle = KConfig.Txt("ui_gacha_" + gachaEventId + "_btnten");
 				}
 			}
 			
@@ -271,9 +271,9 @@ public class KUIGachaRect : MonoBehaviour
 		
 		this.currentStep = curStep;
 		
-		this.descriptionLabel.text = KConfig.ari("ui_gacha_" + gachaEventId + "_des" + curStep);			
+		this.descriptionLabel.text = KConfig.Txt("ui_gacha_" + gachaEventId + "_des" + curStep);			
 		string buttonLabel = "ui_gacha_" + gachaEventId + "_btn" + curStep;
-		this.gachaButtonLabel.text =  KConfig.ari(buttonLabel);
+		this.gachaButtonLabel.text =  KConfig.Txt(buttonLabel);
 		
 		
 		if(KPersist.ContainsKey(gachaInfoData, "stepInfo")
@@ -310,28 +310,28 @@ public class KUIGachaRect : MonoBehaviour
 	
 
 	public void UpdateRectForNormalEvent() {
-		this.descriptionLabel.text = KConfig.ari("ui_gacha_" + gachaEventId + "_des");
+		this.descriptionLabel.text = KConfig.Txt("ui_gacha_" + gachaEventId + "_des");
 		
 		String buttonLabel = "ui_gacha_" + gachaEventId + "_btnone";
 		// ari returns the key itself when no text exists, so the button falls back to the generic
 		// one-draw label.
-		if (KConfig.ari(buttonLabel).CompareTo(buttonLabel) == 0)
+		if (KConfig.Txt(buttonLabel).CompareTo(buttonLabel) == 0)
 		{
-			gachaButtonLabel.text = KConfig.ari("ui_gacha_05");
+			gachaButtonLabel.text = KConfig.Txt("ui_gacha_05");
 		}
 		else
 		{
-			gachaButtonLabel.text = KConfig.ari(buttonLabel);
+			gachaButtonLabel.text = KConfig.Txt(buttonLabel);
 		}
 
 		buttonLabel = "ui_gacha_" + gachaEventId + "_btnten";
-		if (KConfig.ari(buttonLabel).CompareTo(buttonLabel) == 0)
+		if (KConfig.Txt(buttonLabel).CompareTo(buttonLabel) == 0)
 		{
-			gachaButtonLabel2.text = KConfig.ari("ui_gacha_06");
+			gachaButtonLabel2.text = KConfig.Txt("ui_gacha_06");
 		}
 		else
 		{
-			gachaButtonLabel2.text = KConfig.ari(buttonLabel);
+			gachaButtonLabel2.text = KConfig.Txt(buttonLabel);
 		}
 
 		
@@ -382,7 +382,7 @@ public class KUIGachaRect : MonoBehaviour
 					}
 					
 					UIAtlas temp = null;
-					priceIcon.spriteName = KItem.UI_ITEM_ICON(this.singleItemId, out temp);
+					priceIcon.spriteName = KItem.ItemSpriteName(this.singleItemId, out temp);
 					// Item icons are scaled to 65% so they fit the price slot. The z scale of 0 is
 					// harmless for a flat sprite.
 					priceIcon.transform.localScale = new Vector3(0.65f, 0.65f, 0.0f);
@@ -454,7 +454,7 @@ public class KUIGachaRect : MonoBehaviour
 					}
 					
 					UIAtlas temp = null;
-					priceIcon2.spriteName = KItem.UI_ITEM_ICON(this.multiItemId, out temp);
+					priceIcon2.spriteName = KItem.ItemSpriteName(this.multiItemId, out temp);
 					priceIcon2.atlas = temp;
 					
 					priceIcon2.transform.localScale = new Vector3(0.65f, 0.65f, 0.0f);
@@ -511,10 +511,10 @@ public class KUIGachaRect : MonoBehaviour
 		else if(priceType == (int)KConfig.PriceType.TP_ITEM) {
 			// An item cost needs the player to hold at least that many of the item. Otherwise a
 			// float message is shown here. The gold and soul checks give their own feedback.
-			if(KPlayer.Ins().ItemMap.ContainsKey(itemId) && KPlayer.Ins().ItemMap[itemId].ItemCount >= price) {
+			if(KPlayer.Instance().items.ContainsKey(itemId) && KPlayer.Instance().items[itemId].itemCount >= price) {
 				return true;
 			}
-			KMainUI.CreateFloatMsg(KConfig.ari("ui_gacha_25"), 0, 0, 0); 
+			KMainUI.CreateFloatMsg(KConfig.Txt("ui_gacha_25"), 0, 0, 0); 
 			return false;
 		}
 		else {
@@ -570,13 +570,13 @@ public class KUIGachaRect : MonoBehaviour
 			lb.text = GetLeftCountStringWithCount(count);
 		}
 		else {
-			lb.text = KConfig.ari("ui_gacha_13"); 	
+			lb.text = KConfig.Txt("ui_gacha_13"); 	
 		}
 	}
 
 	public string GetLeftCountStringWithCount(int c) {
 		// ui_gacha_12 is a format string that takes the count as argument {0}.
-		return string.Format(KConfig.ari("ui_gacha_12"), c);
+		return string.Format(KConfig.Txt("ui_gacha_12"), c);
 	}
 
 	public bool CheckEventTimeUp() 
@@ -598,7 +598,7 @@ public class KUIGachaRect : MonoBehaviour
 		int endTm = KUtil.DateTimeToServerUnixTimestamp(endTime);
 		if(endTm < KUtil.NowServerTimestamp()) {
 			// 超出活动时间 
-			KMainUI.CreateFloatMsg(KConfig.ari("ui_raid_60"), 0, 0, 0);
+			KMainUI.CreateFloatMsg(KConfig.Txt("ui_raid_60"), 0, 0, 0);
 			return true;
 		}
 		return false;

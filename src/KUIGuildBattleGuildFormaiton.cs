@@ -102,7 +102,7 @@ public class KUIGuildBattleGuildFormaiton : MonoBehaviour {
                     data ["rank"] = KPersist.AsInt(heroInfo["r"]);
                     data ["rankLv"] = KPersist.AsInt(heroInfo["rl"]);
                     data ["classLv"] = KPersist.AsInt(heroInfo["cl"]);
-                    data ["rarity"] = KHeroTemplate.apt(KPersist.AsInt(heroInfo["id"])).apk;
+                    data ["rarity"] = KHeroTemplate.GetHeroTemplate(KPersist.AsInt(heroInfo["id"])).rarity;
                     data ["classLvPlus"] = KPersist.AsInt(heroInfo["clp"]);
                     
                     faces[i].gameObject.SetActive (true);
@@ -128,7 +128,7 @@ public class KUIGuildBattleGuildFormaiton : MonoBehaviour {
             avatarSp.SetIcon (KPersist.AsInt(playerData["avatar"]));
             lvLabel.text = "Lv " + playerData["level"].ToString();
             nameLabel.text = playerData["name"].ToString();
-            powerLabel.text = KConfig.ari("4_power") + " " + totalPower.ToString();
+            powerLabel.text = KConfig.Txt("4_power") + " " + totalPower.ToString();
         }
     }
 
@@ -145,7 +145,7 @@ public class KUIGuildBattleGuildFormaiton : MonoBehaviour {
 
         // The streak must be set before this call; the label only appears from two wins in a row.
         winStreakLabel.gameObject.SetActive(showPlayer && streak>1);
-        winStreakLabel.text = string.Format(KConfig.ari("ui_guildbt_98"), streak);
+        winStreakLabel.text = string.Format(KConfig.Txt("ui_guildbt_98"), streak);
 
         //reset
         faceStartPos = Vector3.zero;
@@ -181,7 +181,7 @@ public class KUIGuildBattleGuildFormaiton : MonoBehaviour {
                     data ["rank"] = KPersist.AsInt(heroInfo["r"]);
                     data ["rankLv"] = KPersist.AsInt(heroInfo["rl"]);
                     data ["classLv"] = KPersist.AsInt(heroInfo["cl"]);
-                    data ["rarity"] = KHeroTemplate.apt(KPersist.AsInt(heroInfo["id"])).apk;
+                    data ["rarity"] = KHeroTemplate.GetHeroTemplate(KPersist.AsInt(heroInfo["id"])).rarity;
                     data ["classLvPlus"] = KPersist.AsInt(heroInfo["clp"]);
                     
                     faces[i].gameObject.SetActive (true);
@@ -202,7 +202,7 @@ public class KUIGuildBattleGuildFormaiton : MonoBehaviour {
             seqId = KPersist.AsInt(formationData["seqId"]);
             lvLabel.text = "Lv " + playerData["level"].ToString();
             nameLabel.text = playerData["name"].ToString();
-            powerLabel.text = KConfig.ari("4_power") + " " + totalPower.ToString();
+            powerLabel.text = KConfig.Txt("4_power") + " " + totalPower.ToString();
         }
 
     }

@@ -59,17 +59,17 @@ public class KUIGuildBattleHistoryItem : MonoBehaviour {
     public void InitWithData (KGuildBattle battle, LitJson.JsonData roundInfo, LitJson.JsonData guildInfo) {
         this.battle = battle;
         roundId = KPersist.AsInt(roundInfo["roundId"]);
-        roundLabel.text = string.Format(KConfig.ari("ui_guildbt_108"), roundId);
+        roundLabel.text = string.Format(KConfig.Txt("ui_guildbt_108"), roundId);
 
-        int playerGuildId = KPlayer.ࢫ().dyk.id;
+        int playerGuildId = KPlayer.Instance().guild.id;
 
         int opponentGuildId = KPersist.AsInt(roundInfo["guildId1"]) == playerGuildId? KPersist.AsInt(roundInfo["guildId2"]): KPersist.AsInt(roundInfo["guildId1"]);
 
         // guild 1: left
         guildIcon1.spriteName = "guildIcon_" + guildInfo[playerGuildId.ToString()]["avatar"].ToString();
         nameLabel1.text = guildInfo[playerGuildId.ToString()]["name"].ToString();
-        memberLabel1.text = string.Format(KConfig.ari("ui_guildbt_82"), guildInfo[playerGuildId.ToString()]["memberCount"].ToString());
-        teamLabel1.text = string.Format(KConfig.ari("ui_guildbt_83"), guildInfo[playerGuildId.ToString()]["fmtCount"].ToString());
+        memberLabel1.text = string.Format(KConfig.Txt("ui_guildbt_82"), guildInfo[playerGuildId.ToString()]["memberCount"].ToString());
+        teamLabel1.text = string.Format(KConfig.Txt("ui_guildbt_83"), guildInfo[playerGuildId.ToString()]["fmtCount"].ToString());
 
         // An opponent id of 0 means there is no rival this round, and the player's guild is
         // counted as the winner.
@@ -79,22 +79,22 @@ public class KUIGuildBattleHistoryItem : MonoBehaviour {
             // guild 2: right
             guildIcon2.spriteName = "guildIcon_" + guildInfo[opponentGuildId.ToString()]["avatar"].ToString();
             nameLabel2.text = guildInfo[opponentGuildId.ToString()]["name"].ToString();
-            memberLabel2.text = string.Format(KConfig.ari("ui_guildbt_82"), guildInfo[opponentGuildId.ToString()]["memberCount"].ToString());
-            teamLabel2.text = string.Format(KConfig.ari("ui_guildbt_83"), guildInfo[opponentGuildId.ToString()]["fmtCount"].ToString());
+            memberLabel2.text = string.Format(KConfig.Txt("ui_guildbt_82"), guildInfo[opponentGuildId.ToString()]["memberCount"].ToString());
+            teamLabel2.text = string.Format(KConfig.Txt("ui_guildbt_83"), guildInfo[opponentGuildId.ToString()]["fmtCount"].ToString());
 
             // win | lose
             if (winnerGuildId == playerGuildId) {
-                winLabelRight.text = KConfig.ari("37_fl");
+                winLabelRight.text = KConfig.Txt("37_fl");
                 winLabelRight.color = Color.red;
 
-                winLabelLeft.text = KConfig.ari("36_wn");
+                winLabelLeft.text = KConfig.Txt("36_wn");
                 winLabelLeft.color = Color.green;
             }
             else {
-                winLabelLeft.text = KConfig.ari("37_fl");
+                winLabelLeft.text = KConfig.Txt("37_fl");
                 winLabelLeft.color = Color.red;
 
-                winLabelRight.text = KConfig.ari("36_wn");
+                winLabelRight.text = KConfig.Txt("36_wn");
                 winLabelRight.color = Color.green;
             }
         }
@@ -109,17 +109,17 @@ public class KUIGuildBattleHistoryItem : MonoBehaviour {
         // winner id matching neither guild falls through to the last text.
         if (winnerGuildId == playerGuildId) {
             if (opponentGuildId == 0) {
-                button.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.ari("ui_guildbt_112");
+                button.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guildbt_112");
             }
             else {
-                button.transform.GetChild(0).GetComponent<UILabel>().text = battle.CanStartRound(roundId+1)? KConfig.ari("ui_guildbt_69"): KConfig.ari("ui_guildbt_67");
+                button.transform.GetChild(0).GetComponent<UILabel>().text = battle.CanStartRound(roundId+1)? KConfig.Txt("ui_guildbt_69"): KConfig.Txt("ui_guildbt_67");
             }
         }
         else if (winnerGuildId == opponentGuildId) {
-            button.transform.GetChild(0).GetComponent<UILabel>().text = battle.CanStartRound(roundId+1)? KConfig.ari("ui_guildbt_68"): KConfig.ari("ui_guildbt_67");
+            button.transform.GetChild(0).GetComponent<UILabel>().text = battle.CanStartRound(roundId+1)? KConfig.Txt("ui_guildbt_68"): KConfig.Txt("ui_guildbt_67");
         }
         else {
-            button.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.ari("ui_guildbt_67");
+            button.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guildbt_67");
         }
     }
 

@@ -98,7 +98,7 @@ public class KUIGuildBattleNode : MonoBehaviour {
         
 
         //show info and hide
-        nodeName.text = KConfig.ari("ui_guildArea_" + areaId.ToString());
+        nodeName.text = KConfig.Txt("ui_guildArea_" + areaId.ToString());
         UpdateStatus();
         
         
@@ -138,7 +138,7 @@ public class KUIGuildBattleNode : MonoBehaviour {
                 System.DateTime dt = battle.NextStatusBeginDateTime;
                 // The weekday text key is 56 plus DayOfWeek, with Sunday as 0, so Sunday gives
                 // ui_guildbt_56 and Saturday gives ui_guildbt_62.
-                KMainUI.CreateFloatMsg(string.Format(KConfig.ari("ui_guildbt_103"), KConfig.ari("ui_guildbt_" +  (56 + (int)dt.DayOfWeek).ToString()), dt.Hour, dt.Minute));
+                KMainUI.CreateFloatMsg(string.Format(KConfig.Txt("ui_guildbt_103"), KConfig.Txt("ui_guildbt_" +  (56 + (int)dt.DayOfWeek).ToString()), dt.Hour, dt.Minute));
             }
         }
         else if (battle.statusType == 2) { // in prepare
@@ -146,10 +146,10 @@ public class KUIGuildBattleNode : MonoBehaviour {
                 ReadyClicked();
             }
             else if (battle.joinedAreaId == 0) {
-                KMainUI.CreateFloatMsg(KConfig.ari("ui_guildbt_106"));
+                KMainUI.CreateFloatMsg(KConfig.Txt("ui_guildbt_106"));
             }
             else {
-                KMainUI.CreateFloatMsg(KConfig.ari("ui_guildbt_88"));
+                KMainUI.CreateFloatMsg(KConfig.Txt("ui_guildbt_88"));
             }
         }
         else {
@@ -162,10 +162,10 @@ public class KUIGuildBattleNode : MonoBehaviour {
             else {
 
                 if ((battle.statusType == 4 || battle.statusType == 0) && (!KPersist.ContainsKey(battle.areaInfo[areaId.ToString()], "finalMatchRoundId") || KPersist.AsInt(battle.areaInfo[areaId.ToString()]["finalMatchRoundId"]) == 0)) {
-                    KMainUI.CreateFloatMsg(KConfig.ari("ui_guildbt_115"));
+                    KMainUI.CreateFloatMsg(KConfig.Txt("ui_guildbt_115"));
                 }
                 else {
-                    KMainUI.CreateFloatMsg(KConfig.ari("ui_guildbt_107"));
+                    KMainUI.CreateFloatMsg(KConfig.Txt("ui_guildbt_107"));
                 }
             }
         }   
@@ -223,7 +223,7 @@ public class KUIGuildBattleNode : MonoBehaviour {
                 System.DateTime dt = battle.NextStatusBeginDateTime;
                 startTimeLabel.gameObject.SetActive(true);
                 
-                startTimeLabel.text = string.Format(KConfig.ari("ui_guildbt_49"), KConfig.ari("ui_guildbt_" + (56 + (int)dt.DayOfWeek).ToString()), dt.Hour, dt.Minute);
+                startTimeLabel.text = string.Format(KConfig.Txt("ui_guildbt_49"), KConfig.Txt("ui_guildbt_" + (56 + (int)dt.DayOfWeek).ToString()), dt.Hour, dt.Minute);
             }
             else {
                 startTimeLabel.gameObject.SetActive(false);

@@ -38,7 +38,7 @@ public class KUIGuildBattleRoundItem : MonoBehaviour
         // The winner's side picks the player: winnerGuildId equal to guildId1 gives playerId1,
         // otherwise playerId2.
         string str = KPersist.AsInt(battleInfo["winnerGuildId"]) != KPersist.AsInt(battleInfo["guildId1"]) ? "playerId2" : "playerId1";
-        this.textInfoLabel.text = string.Format(KConfig.ari("ui_guildbt_71"), (object) guildInfo[battleInfo["winnerGuildId"].ToString()]["name"].ToString(), (object) playerData[battleInfo[str].ToString()]["name"], (object) playerData[battleInfo[str].ToString()]["name"]);
+        this.textInfoLabel.text = string.Format(KConfig.Txt("ui_guildbt_71"), (object) guildInfo[battleInfo["winnerGuildId"].ToString()]["name"].ToString(), (object) playerData[battleInfo[str].ToString()]["name"], (object) playerData[battleInfo[str].ToString()]["name"]);
     }
 
     public void InitWithData(KGuildBattle battle, JsonData battleInfo, Dictionary<int, JsonData> formData, JsonData playerData, JsonData guildInfo, int roundId)
@@ -60,9 +60,9 @@ public class KUIGuildBattleRoundItem : MonoBehaviour
             this.textContainer.SetActive(true);
             this.loopLabel.text = (string) string.Empty;
             if (KPersist.AsInt(battleInfo["info"]["winType"]) == 3)
-                this.textInfoLabel.text = string.Format(KConfig.ari("ui_guildbt_73"), (object) battleInfo["lineId"].ToString(), (object) guildInfo[battleInfo["winnerGuildId"].ToString()]["name"].ToString());
+                this.textInfoLabel.text = string.Format(KConfig.Txt("ui_guildbt_73"), (object) battleInfo["lineId"].ToString(), (object) guildInfo[battleInfo["winnerGuildId"].ToString()]["name"].ToString());
             else
-                this.textInfoLabel.text = string.Format(KConfig.ari("ui_guildbt_72"), (object) guildInfo[battleInfo["winnerGuildId"].ToString()]["name"].ToString(), (object) battleInfo["lineId"].ToString());
+                this.textInfoLabel.text = string.Format(KConfig.Txt("ui_guildbt_72"), (object) guildInfo[battleInfo["winnerGuildId"].ToString()]["name"].ToString(), (object) battleInfo["lineId"].ToString());
         }
         else
         {
@@ -76,36 +76,36 @@ public class KUIGuildBattleRoundItem : MonoBehaviour
             this.loopLabel.text = string.Format("{0}-{1}", (object) battleInfo["loopId"].ToString(), (object) battleInfo["lineId"].ToString());
             // isMine and oppName are set only when the local player fought this round; otherwise
             // oppName stays null and is passed to the replay as is.
-            if (KPersist.AsInt(battleInfo["playerId1"]) == KPlayer.ࢫ().ࡊ || KPersist.AsInt(battleInfo["playerId2"]) == KPlayer.ࢫ().ࡊ)
+            if (KPersist.AsInt(battleInfo["playerId1"]) == KPlayer.Instance().id || KPersist.AsInt(battleInfo["playerId2"]) == KPlayer.Instance().id)
             {
                 this.isMine = true;
-                if (KPersist.AsInt(battleInfo["playerId1"]) == KPlayer.ࢫ().ࡊ)
+                if (KPersist.AsInt(battleInfo["playerId1"]) == KPlayer.Instance().id)
                     this.oppName = playerData[battleInfo["playerId2"].ToString()]["name"].ToString();
                 else
                     this.oppName = playerData[battleInfo["playerId1"].ToString()]["name"].ToString();
-                if (KPersist.AsInt(battleInfo["winnerGuildId"]) != KPlayer.ࢫ().dyk.id)
+                if (KPersist.AsInt(battleInfo["winnerGuildId"]) != KPlayer.Instance().guild.id)
                     this.isWin = false;
             }
             // Also clears isWin when the local guild lost a round played by another member.
-            if (num1 == KPlayer.ࢫ().dyk.id || num2 == KPlayer.ࢫ().dyk.id)
+            if (num1 == KPlayer.Instance().guild.id || num2 == KPlayer.Instance().guild.id)
             {
-                if (KPersist.AsInt(battleInfo["winnerGuildId"]) != KPlayer.ࢫ().dyk.id)
+                if (KPersist.AsInt(battleInfo["winnerGuildId"]) != KPlayer.Instance().guild.id)
                     this.isWin = false;
             }
             // Any winner id other than guildId1, even one matching neither guild, shows the left
             // side as lost.
             if (KPersist.AsInt(battleInfo["winnerGuildId"]) == num1)
             {
-                this.winLabelRight.text = KConfig.ari("37_fl");
+                this.winLabelRight.text = KConfig.Txt("37_fl");
                 this.winLabelRight.color = Color.red;
-                this.winLabelLeft.text = KConfig.ari("36_wn");
+                this.winLabelLeft.text = KConfig.Txt("36_wn");
                 this.winLabelLeft.color = Color.green;
             }
             else
             {
-                this.winLabelLeft.text = KConfig.ari("37_fl");
+                this.winLabelLeft.text = KConfig.Txt("37_fl");
                 this.winLabelLeft.color = Color.red;
-                this.winLabelRight.text = KConfig.ari("36_wn");
+                this.winLabelRight.text = KConfig.Txt("36_wn");
                 this.winLabelRight.color = Color.green;
             }
         }
@@ -119,7 +119,7 @@ public class KUIGuildBattleRoundItem : MonoBehaviour
             return;
         // The popup calls back by the method name "ReplayBattle" on this component, so renaming
         // that method breaks the confirm button.
-        KPopupMessage.Create(string.Empty, KConfig.ari("ui_pvp_38"), true, (MonoBehaviour) this, "ReplayBattle", KConfig.ari("ui_pvp_39"));
+        KPopupMessage.Create(string.Empty, KConfig.Txt("ui_pvp_38"), true, (MonoBehaviour) this, "ReplayBattle", KConfig.Txt("ui_pvp_39"));
     }
 
     private void ReplayBattle()

@@ -29,10 +29,10 @@ public class KUIGuildItem : MonoBehaviour
 
 		avatar.spriteName = "guildIcon_" + guild.avatar;
 		nameLabel.text = guild.name;
-		idLabel.text = KConfig.Localize("ui_guild_18") + ": " + guild.codeId;
+		idLabel.text = KConfig.Txt("ui_guild_18") + ": " + guild.codeId;
 		lvLabel.text = "LV" + guild.lv;
-		memNumberLabel.text = KConfig.Localize("ui_guild_19") + "： " + guild.personNumber + "/" + 50;
-		chairmanLabel.text = KConfig.Localize("ui_guild_23") + "： " + guild.chairmanName;
+		memNumberLabel.text = KConfig.Txt("ui_guild_19") + "： " + guild.personNumber + "/" + 50;
+		chairmanLabel.text = KConfig.Txt("ui_guild_23") + "： " + guild.chairmanName;
 		requireLabel.text = KGuild.RequirementsString( guild.thresholdLv );
 		
 		// A guildId of 0 means the player is in no guild, so only then is the apply button shown;
@@ -40,19 +40,19 @@ public class KUIGuildItem : MonoBehaviour
 		if ( KPlayer.Instance().guildId == 0 ) //没入会
 		{
 			button.isEnabled = true;
-			button.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Localize("ui_guild_117");
+			button.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_117");
 			// canApply 0 means no pending application; the button is still disabled once the guild
 			// holds its 50-member cap.
 			if ( guild.canApply == 0 )
 			{
-				button.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Localize("ui_guild_117");
+				button.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_117");
 				if ( guild.personNumber >= 50 ) {
 					button.isEnabled = false;
 				}
 			}
 			else
 			{
-				button.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Localize("ui_guild_118");
+				button.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_118");
 				button.isEnabled = false;
 			}
 		}
@@ -76,11 +76,11 @@ public class KUIGuildItem : MonoBehaviour
 		// Applying is blocked until 21600 seconds (six hours) after guildQuitTime; e.g. quitting
 		// at server time 1000 blocks until 22600, and a positive diff is the time left shown in
 		// the message.
-		int diff = KPlayer.Instance().guildQuitTime + 21600 - KUtil.NowServerTimestamp();
+		int diff = KPlayer.Instance().lastGetOutTime + 21600 - KUtil.NowServerTimestamp();
 		if ( diff > 0 )
 		{
-			KPopupMessage.Create( KConfig.Localize("ui_hero_18"), 
-				KUtil.CountDownString(diff, true) + KConfig.Localize("ui_guild_1"), 
+			KPopupMessage.Create( KConfig.Txt("ui_hero_18"), 
+				KUtil.CountDownString(diff, true) + KConfig.Txt("ui_guild_1"), 
 				false,null,null,null);
 			return;
 		}
@@ -100,7 +100,7 @@ public class KUIGuildItem : MonoBehaviour
 		// otherwise still lay out the dying item.
 		if ( rs.code == 22013 )
 		{
-			KMainUI.CreateFloatMsg( KConfig.Localize("ui_guild_136"), 0, 0, 0 );
+			KMainUI.CreateFloatMsg( KConfig.Txt("ui_guild_136"), 0, 0, 0 );
 			UIGrid grid = transform.parent.GetComponent<UIGrid>();
 			transform.parent = null;
 			UnityEngine.Object.Destroy( gameObject );
@@ -112,7 +112,7 @@ public class KUIGuildItem : MonoBehaviour
 		}
 		else if ( rs.code != 200 )
 		{
-			KMainUI.CreateFloatMsg( KConfig.Localize("ui_guild_139"), 0, 0, 0 );
+			KMainUI.CreateFloatMsg( KConfig.Txt("ui_guild_139"), 0, 0, 0 );
 		}
 		else
 		{
@@ -122,12 +122,12 @@ public class KUIGuildItem : MonoBehaviour
 			if ( rs.data != null && rs.data.IsObject
 				&& KPersist.ContainsKey( rs.data, "autoJoin") && KPersist.AsInt(rs.data["autoJoin"]) == 1 )
 			{
-				KMainUI.CreateFloatMsg( KConfig.Localize("ui_guild_119"), 0, 0, 0 );
+				KMainUI.CreateFloatMsg( KConfig.Txt("ui_guild_119"), 0, 0, 0 );
 				((KPageGuild)KUIPage.navigator.Peek()).InitPage( KPageGuild.ShowType.Index );
 			}
 			else
 			{
-				KMainUI.CreateFloatMsg( KConfig.Localize("ui_guild_120"), 0, 0, 0 );
+				KMainUI.CreateFloatMsg( KConfig.Txt("ui_guild_120"), 0, 0, 0 );
 				guild.canApply = 1;
 				UpdateDetail();
 			}

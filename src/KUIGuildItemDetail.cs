@@ -28,7 +28,7 @@ public class KUIGuildItemDetail : KUIPopup
 		announceLabel.text = guild.noticeContent;
 		
 		//raid
-		KConfig.StageParser();
+		KConfig.LoadRaid();
 		// Raid ids are read from 1001 to 1000 + RaidCount. Several bosses can share one mapItemId,
 		// so raidFrame keeps the ids already shown and each frame gets only one icon.
 		List<int> raidFrame = new List<int>( KGuild.RaidCount );

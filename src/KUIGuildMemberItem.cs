@@ -59,26 +59,26 @@ public class KUIGuildMemberItem : MonoBehaviour
 			int time = 0;
 			if( st > 86400 ) {
 				time = st / 86400;
-				lastLoginTimeStr = time.ToString() + KConfig.Localize("42_dy")+KConfig.Localize("43_bf");
+				lastLoginTimeStr = time.ToString() + KConfig.Txt("42_dy")+KConfig.Txt("43_bf");
 			}else if( st > 3600 ) {
 				time = st / 3600;
-				lastLoginTimeStr = time.ToString() + KConfig.Localize("40_hr")+KConfig.Localize("43_bf");
+				lastLoginTimeStr = time.ToString() + KConfig.Txt("40_hr")+KConfig.Txt("43_bf");
 			}else if( st > 60 ) {
 				time = st / 60;
-				lastLoginTimeStr = time.ToString() + KConfig.Localize("41_mi")+KConfig.Localize("43_bf");
+				lastLoginTimeStr = time.ToString() + KConfig.Txt("41_mi")+KConfig.Txt("43_bf");
 			}else {
-				lastLoginTimeStr = "1"+KConfig.Localize("41_mi")+KConfig.Localize("43_bf");
+				lastLoginTimeStr = "1"+KConfig.Txt("41_mi")+KConfig.Txt("43_bf");
 			}
 			// The NGUI colour tag turns the bytes 207,171,76 into hex, giving "[cfab4c]", which
 			// tints only the time text.
-			lastLoginTime.text = KConfig.Localize("ui_friend_09")+string.Format("[{0:x2}{1:x2}{2:x2}]{3}[-]",207,171,76,lastLoginTimeStr);
+			lastLoginTime.text = KConfig.Txt("ui_friend_09")+string.Format("[{0:x2}{1:x2}{2:x2}]{3}[-]",207,171,76,lastLoginTimeStr);
 		}else {
 			lastLoginTime.gameObject.SetActive ( false );
 		}
 		if ( type == KPopGuildManageDetail.GuildManageType.ApplyManage )
 		{
-			buttonLeft.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Localize("ui_guild_42"); //同意
-			buttonRight.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Localize("ui_guild_43"); //拒绝
+			buttonLeft.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_42"); //同意
+			buttonRight.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_43"); //拒绝
 			role.text = string.Empty;
 			contribution.gameObject.SetActive( false );
 		} else if ( type == KPopGuildManageDetail.GuildManageType.AssignManage ) {
@@ -88,12 +88,12 @@ public class KUIGuildMemberItem : MonoBehaviour
 			// the level is below 500 and the privileges fit in one digit.
 			gameObject.name = string.Format( "{0}{1}", privileges, 500 - KPersist.AsInt( data["level"] ) );
 			UpdateAssignInfo();
-			contribution.text = KConfig.Localize("ui_guild_44") + data["last3DayHonor"].ToString();
+			contribution.text = KConfig.Txt("ui_guild_44") + data["last3DayHonor"].ToString();
 		} else if ( type == KPopGuildManageDetail.GuildManageType.KickManage ) {
 			privileges = KPersist.AsInt( data["privileges"] );
 			gameObject.name = string.Format( "{0}{1}", privileges, 500 - KPersist.AsInt( data["level"] ) );
 			UpdateKickInfo();
-			contribution.text = KConfig.Localize("ui_guild_44") + data["last3DayHonor"].ToString();
+			contribution.text = KConfig.Txt("ui_guild_44") + data["last3DayHonor"].ToString();
 		} 
 		else if ( type == KPopGuildManageDetail.GuildManageType.SelectChairman ||
 				  type == KPopGuildManageDetail.GuildManageType.ShowMembers ) 
@@ -101,7 +101,7 @@ public class KUIGuildMemberItem : MonoBehaviour
 			//只能显示
 			buttonLeft.gameObject.SetActive( false );
 			buttonRight.gameObject.SetActive( false );
-			contribution.text = KConfig.Localize("ui_guild_44") + data["last3DayHonor"].ToString();
+			contribution.text = KConfig.Txt("ui_guild_44") + data["last3DayHonor"].ToString();
 			role.text = KGuild.StringForRole( KPersist.AsInt( data["privileges"] ) );
 			role.transform.localPosition = new Vector3( 479, 0 );
 			gameObject.name = string.Format( "{0}{1}", KPersist.AsInt( data["privileges"] ), 500 - KPersist.AsInt( data["level"] ) );
@@ -111,20 +111,20 @@ public class KUIGuildMemberItem : MonoBehaviour
 	private void UpdateAssignInfo()
 	{
 		role.text = KGuild.StringForRole( privileges );
-		buttonLeft.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Localize("ui_guild_45");
+		buttonLeft.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_45");
 		buttonRight.gameObject.SetActive( false );
 		
 		// On the assign screen the button is hidden for equal or higher ranks; on the kick screen
 		// below it stays visible but is disabled.
-		buttonLeft.gameObject.SetActive( privileges > KPlayer.Instance().guildPrivileges );
+		buttonLeft.gameObject.SetActive( privileges > KPlayer.Instance().guildPosition );
 	}
 	
 	private void UpdateKickInfo()
 	{
 		role.text = KGuild.StringForRole( privileges );
-		buttonLeft.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Localize("ui_guild_46");
+		buttonLeft.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("ui_guild_46");
 		buttonRight.gameObject.SetActive( false );
-		buttonLeft.isEnabled = privileges > KPlayer.Instance().guildPrivileges;
+		buttonLeft.isEnabled = privileges > KPlayer.Instance().guildPosition;
 	}
 	
 	public void ButtonLeftClicked()
@@ -169,15 +169,15 @@ public class KUIGuildMemberItem : MonoBehaviour
 		if ( rs.code == 22009 )
 		{
 			// On 22009 the message closes the top popup through ClosePop once it is acknowledged.
-			KPopupMessage.Create( KConfig.Localize("ui_hero_18"), KConfig.Localize("ui_guild_47"), false, this, "ClosePop", null );
+			KPopupMessage.Create( KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_guild_47"), false, this, "ClosePop", null );
 		}
 		else if ( rs.code == 22021 )
 		{
-			KMainUI.CreateFloatMsg( KConfig.Localize("ui_guild_123"), 0, 0, 0 );
+			KMainUI.CreateFloatMsg( KConfig.Txt("ui_guild_123"), 0, 0, 0 );
 		}
 		else if ( rs.code != 200 )
 		{
-			KMainUI.CreateFloatMsg( KConfig.Localize("ui_guild_123"), 0, 0, 0 );
+			KMainUI.CreateFloatMsg( KConfig.Txt("ui_guild_123"), 0, 0, 0 );
 		}
 		else
 		{
@@ -185,17 +185,17 @@ public class KUIGuildMemberItem : MonoBehaviour
 			// to the new, and only after the server confirms the change, so the cached counts
 			// match the server's.
 			if ( privileges == 2 ) {
-				KPlayer.Instance().guildInfo.viceCount--;
+				KPlayer.Instance().guild.viceCount--;
 			}
 			else if ( privileges == 3 ) {
-				KPlayer.Instance().guildInfo.elderCount--;
+				KPlayer.Instance().guild.elderCount--;
 			}
 			privileges = p;
 			if ( privileges == 2 ) {
-				KPlayer.Instance().guildInfo.viceCount++;
+				KPlayer.Instance().guild.viceCount++;
 			}
 			else if ( privileges == 3 ) {
-				KPlayer.Instance().guildInfo.elderCount++;
+				KPlayer.Instance().guild.elderCount++;
 			}
 			
 			UpdateAssignInfo();
@@ -216,7 +216,7 @@ public class KUIGuildMemberItem : MonoBehaviour
 	void OnClick()
 	{
 		if ( type == KPopGuildManageDetail.GuildManageType.SelectChairman ) {
-			KPopupMessage.Create( KConfig.Localize("ui_hero_18"), KConfig.Localize("ui_guild_48"), true, this, "ConfirmAbdicate", null );
+			KPopupMessage.Create( KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_guild_48"), true, this, "ConfirmAbdicate", null );
 		} else if ( type == KPopGuildManageDetail.GuildManageType.ShowMembers ) {
 			KFriendTools.PopupFriendDetialWithData( memberData, 
 				4,
@@ -247,20 +247,20 @@ public class KUIGuildMemberItem : MonoBehaviour
 		
 		if ( rs.code == 22021 )
 		{
-			KMainUI.CreateFloatMsg( KConfig.Localize("ui_guild_123"), 0, 0, 0 );
+			KMainUI.CreateFloatMsg( KConfig.Txt("ui_guild_123"), 0, 0, 0 );
 		}
 		else if ( rs.code != 200 )
 		{
-			KMainUI.CreateFloatMsg( KConfig.Localize("ui_guild_123"), 0, 0, 0 );
+			KMainUI.CreateFloatMsg( KConfig.Txt("ui_guild_123"), 0, 0, 0 );
 		}
 		else
 		{
-			KPlayer.Instance().guildInfo.chairmanId = id;
+			KPlayer.Instance().guild.chairmanId = id;
 			// After handing over leadership the player's own rank is taken from the response. All
 			// popups are then closed, because the management views show rights the player no
 			// longer has.
-			KPlayer.Instance().guildPrivileges = KPersist.AsInt( rs.data[ "privileges" ] );
-			KMainUI.CreateFloatMsg( KConfig.Localize("ui_guild_49"), 0, 0, 0 );
+			KPlayer.Instance().guildPosition = KPersist.AsInt( rs.data[ "privileges" ] );
+			KMainUI.CreateFloatMsg( KConfig.Txt("ui_guild_49"), 0, 0, 0 );
 			KMainUI.ClearPopups();
 			((KPageGuild)KUIPage.navigator.Peek()).InitPage( KPageGuild.ShowType.Index );
 		}

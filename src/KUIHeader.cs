@@ -61,19 +61,19 @@ public class KUIHeader : KUIWindow {
 		// The countdown runs even before the player is ready, so the first refresh happens on the
 		// first ready frame after it expires.
 		cd -= Time.deltaTime;
-		if(KPlayer.Ready)
+		if(KPlayer.inited)
 		{
 			// Throttled so string building for the labels does not run every frame.
 			if(cd <= 0)
 			{
-				labelStamina.text = KPlayer.Instance().getStamina().ToString()+"/"+KPlayer.Instance().maxStamina.ToString();
+				labelStamina.text = KPlayer.Instance().curStamina().ToString()+"/"+KPlayer.Instance().staminaMax.ToString();
 				labelGold.text = KPlayer.Instance().gold.ToString();
 				labelSoul.text = KPlayer.Instance().soul.ToString();
                 if (!lbStaCD.gameObject.activeSelf)
                 {
                     lbStaCD.gameObject.SetActive(true);
                 }
-                lbStaCD.text = KPlayer.Instance().getStaminaTime();
+                lbStaCD.text = KPlayer.Instance().StaminaCD();
 			}
 		}
 		
@@ -510,7 +510,7 @@ public class KUIHeader : KUIWindow {
         
         Dictionary<int, bool> temp = new Dictionary<int, bool>();
 
-        foreach (var v1 in KPlayer.Instance().characters)
+        foreach (var v1 in KPlayer.Instance().heroes)
             temp[v1.Value.template.id] = true;
 
         foreach (var v1 in KConfig.HeroTemplates())
@@ -519,10 +519,10 @@ public class KUIHeader : KUIWindow {
                 continue;
 
             int fragment = 0;
-            if (KPlayer.Instance().items.ContainsKey(KItem.TYPE_KEY_FRAGMENT + v1.Value.id))
+            if (KPlayer.Instance().items.ContainsKey(KItem.FragmentId(v1.Value.id)))
             {
-                KItem item = KPlayer.Instance().items[KItem.TYPE_KEY_FRAGMENT + v1.Value.id];
-                fragment = item.count;
+                KItem item = KPlayer.Instance().items[KItem.FragmentId(v1.Value.id)];
+                fragment = item.itemCount;
             }
 
             if (fragment <= 0)
@@ -551,7 +551,7 @@ public class KUIHeader : KUIWindow {
 
     void UpdateNewEquipCount()
     {
-        int count = KPlayer.Instance().getNewEquipCount();
+        int count = KPlayer.Instance().NewEquipCount();
 
         if (count == 0)
             lbNewEquipCount.gameObject.SetActive(false);
@@ -600,10 +600,10 @@ public class KUIHeader : KUIWindow {
     {
         // Guild badge shows when the sum of the raid, discovery and guild counters is positive;
         // nothing changes before the player is ready.
-        if (KPlayer.Ready)
+        if (KPlayer.inited)
         {
-            lbGuildCount.gameObject.SetActive(KPlayer.Instance().raidFreeCount + KPlayer.Instance().raidBuyCount + KGuildDiscoveryTools.discoveryGrade + KPlayer.Instance().guildRaidActPoint > 0);
-            lbRaidCount.gameObject.SetActive(KPlayer.Instance().raidCount > 0);
+            lbGuildCount.gameObject.SetActive(KPlayer.Instance().raidCountMixed + KPlayer.Instance().GuildTaskTip + KGuildDiscoveryTools.discoveryGrade + KPlayer.Instance().InGuildBattleButtonTip > 0);
+            lbRaidCount.gameObject.SetActive(KPlayer.Instance().raidCountEnv > 0);
         }
     }
 

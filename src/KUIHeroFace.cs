@@ -39,22 +39,22 @@ public class KUIHeroFace : MonoBehaviour {
 	private float delay = 0f;
 	private float elapse = 0f;
 
-	public void Init (KCharacter hero, bool withCollider) {
+	public void Init (KCharacter hero, bool withCollider = true) {
 		SetSelected(false);
-		id = hero.templateId;
-		lv.text = hero.level.ToString ();
-		face.spriteName = "UIicon_" + hero.templateId.ToString ();
-		lbClassLvPlus.text = hero.rankLvPlus>0?"+" + hero.rankLvPlus.ToString():string.Empty;
+		id = hero.heroId;
+		lv.text = hero._heroLvl.ToString ();
+		face.spriteName = "UIicon_" + hero.heroId.ToString ();
+		lbClassLvPlus.text = hero._classLvPlus>0?"+" + hero._classLvPlus.ToString():string.Empty;
 		if(!withCollider){
 			// Removing the frame's collider stops the card from taking NGUI touches.
 			Object.Destroy(((Component)this.frame).gameObject.GetComponent<BoxCollider>());
 		}
 		// Rarity 3 is the fallback when the hero has no template.
 		int r = 3;
-		if(hero.template != null){
-			r = hero.template.rarity;
+		if(hero.heroTemplate != null){
+			r = hero.heroTemplate.rarity;
 		}
-		SetFrame (r, hero.classLv, hero.rank, hero.rankLv);
+		SetFrame (r, hero._classLv, hero._heroRank, hero._rankLv);
 	}
 
 	private void SetFrame(int rarity, int classLv, int rank, int rankLv){
@@ -242,7 +242,7 @@ public class KUIHeroFace : MonoBehaviour {
 					int m = needWait%(60*60)/60;
 					int s = needWait%60;
 					string tss = h.ToString()+":"+ m.ToString()+":"+ s.ToString();
-					usedLabel.text = tss+KConfig.ari("ui_hero_33");
+					usedLabel.text = tss+KConfig.Txt("ui_hero_33");
 					// The remaining wait is rechecked every half second, not every frame.
 					cd = 0.5f;
 				}

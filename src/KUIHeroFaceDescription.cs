@@ -40,32 +40,32 @@ public class KUIHeroFaceDescription : MonoBehaviour {
                 // With no hero nothing is shown, and the press flag is cleared so Update stops
                 // reading the touch.
                 if (showHero!=null) {
-                    descriptionStr = showHero.kname + "\n\n";
+                    descriptionStr = showHero.Name() + "\n\n";
                     // kclass values 1 to 4 add a class name; any other value adds no class text
                     // before the level.
-                    if(showHero.kclass == 1)
+                    if(showHero.type == 1)
                     {
-                        descriptionStr = descriptionStr + KConfig.keyToValueString("ui_hero_05");
+                        descriptionStr = descriptionStr + KConfig.Txt("ui_hero_05");
                         descriptionStr = descriptionStr + " ";
                     }
-                    else if(showHero.kclass == 2)
+                    else if(showHero.type == 2)
                     {
-                        descriptionStr = descriptionStr + KConfig.keyToValueString("ui_hero_06");
+                        descriptionStr = descriptionStr + KConfig.Txt("ui_hero_06");
                         descriptionStr = descriptionStr + " ";
                     }
-                    else if(showHero.kclass == 3)
+                    else if(showHero.type == 3)
                     {
-                        descriptionStr = descriptionStr + KConfig.keyToValueString("ui_hero_07");
+                        descriptionStr = descriptionStr + KConfig.Txt("ui_hero_07");
                         descriptionStr = descriptionStr + " ";
                     }
-                    else if(showHero.kclass == 4)
+                    else if(showHero.type == 4)
                     {
-                        descriptionStr = descriptionStr + KConfig.keyToValueString("ui_hero_08");
+                        descriptionStr = descriptionStr + KConfig.Txt("ui_hero_08");
                         descriptionStr = descriptionStr + " ";
                     }
                     descriptionStr += "LV.";
-                    descriptionStr += showHero.kLevel.ToString();
-                    rarityColor = KUtil.ColorForRarity(showHero.krarity);
+                    descriptionStr += showHero._heroLvl.ToString();
+                    rarityColor = KUtil.ColorForRarity(showHero.heroTemplate.rarity);
                 }
                 else 
                 {

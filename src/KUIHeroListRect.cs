@@ -96,21 +96,21 @@ public class KUIHeroListRect : MonoBehaviour {
         }
         SetMode(Mode.mine);
         id = hero.id;
-        string name = "c" + hero.kTId.ToString();
-        portrait.atlas = KPrefabSet.Instance().GetPortraitAtlasWithHero(hero.kTId);
+        string name = "c" + hero.heroId.ToString();
+        portrait.atlas = KPrefabSet.Instance().GetPortraitAtlasWithHero(hero.heroId);
         portrait.spriteName = name;
-        labelName.text = hero.kname;
-        labelName.color = KUtil.ColorForRarity(hero.krarity);
-        labelLv.text = "Lv. " + hero.kLevel.ToString();
-        labelClass.text = KConfig.keyToValueString("hct_" + hero.kclass.ToString());
-        labelPowerTitle.text = KConfig.keyToValueString("4_power");
-        labelPower.text = hero.zhandouli.ToString();
+        labelName.text = hero.Name();
+        labelName.color = KUtil.ColorForRarity(hero.heroTemplate.rarity);
+        labelLv.text = "Lv. " + hero._heroLvl.ToString();
+        labelClass.text = KConfig.Txt("hct_" + hero.type.ToString());
+        labelPowerTitle.text = KConfig.Txt("4_power");
+        labelPower.text = hero._heroPower.ToString();
 
-        lbClassLvPlus.text = hero.kClassLv > 0 ? ("+" + hero.kClassLv.ToString()) : string.Empty;
-        crystalFrame.color = KUtil.ColorForHeroRarityFrame(hero.ktid.krarity);
-        portraitFrame.color = KUtil.ColorForFrame(hero.krarity);
-        portraitFrame.transform.GetChild(0).GetComponent<UISprite>().color = KUtil.ColorForFrame(hero.krarity);
-        SetRarity(hero.ktid.krarity);
+        lbClassLvPlus.text = hero._classLv > 0 ? ("+" + hero._classLv.ToString()) : string.Empty;
+        crystalFrame.color = KUtil.ColorForHeroRarityFrame(hero.heroTemplate.rarity);
+        portraitFrame.color = KUtil.ColorForFrame(hero.heroTemplate.rarity);
+        portraitFrame.transform.GetChild(0).GetComponent<UISprite>().color = KUtil.ColorForFrame(hero.heroTemplate.rarity);
+        SetRarity(hero.heroTemplate.rarity);
 
         if (hero.isnewhero) {
             newIcon.SetActive(true);
@@ -134,14 +134,14 @@ public class KUIHeroListRect : MonoBehaviour {
         // Below rarity 5, each rank reached shows a crystal and each remaining rank up to the
         // maximum shows a hole. For example, max 5 and krank 2 give two crystals and three holes
         // at offsets 0 to 64. Rarity 5 and above uses the bar instead: krank 3 of 6 gives 0.5.
-        if (hero.krarity < 5) {
+        if (hero.heroTemplate.rarity < 5) {
             rankLvBar.gameObject.SetActive(false);
             crystal1.gameObject.SetActive(true);
-            crystal1.color = KUtil.ColorForFrame(hero.krarity);
+            crystal1.color = KUtil.ColorForFrame(hero.heroTemplate.rarity);
             hole.SetActive(true);
             cur = 0;
-            for (int i = 0; i < KConfig.maxRankLvOfRanks[hero.krarity]; i++) {
-                if (hero.krank > i) {
+            for (int i = 0; i < KConfig.maxRankLvOfRanks[hero.heroTemplate.rarity]; i++) {
+                if (hero._heroRank > i) {
                     t = NGUITools.AddChild(tempRoot, crystal1.gameObject).transform;
                 }
                 else {
@@ -153,9 +153,9 @@ public class KUIHeroListRect : MonoBehaviour {
         }
         else {
             rankLvBar.gameObject.SetActive(true);
-            rankLvBar.value = (float)hero.krank / KConfig.maxRankLvOfRanks[hero.krarity];
-            rankLvBar.backgroundWidget.GetComponent<UISprite>().color = KUtil.ColorForFrame(hero.krarity);
-            rankLvBar.foregroundWidget.GetComponent<UISprite>().color = KUtil.ColorForFrame(hero.krarity);
+            rankLvBar.value = (float)hero._heroRank / KConfig.maxRankLvOfRanks[hero.heroTemplate.rarity];
+            rankLvBar.backgroundWidget.GetComponent<UISprite>().color = KUtil.ColorForFrame(hero.heroTemplate.rarity);
+            rankLvBar.foregroundWidget.GetComponent<UISprite>().color = KUtil.ColorForFrame(hero.heroTemplate.rarity);
         }
 
         // The crystal and hole templates stay active only for cloning; only the clones remain
@@ -165,7 +165,7 @@ public class KUIHeroListRect : MonoBehaviour {
         // Six slots indexed by kpos, with -1 meaning empty. kpos must be 0 to 5, and the slots
         // object must not have more than six children.
         int[] rs = new int[] {-1, -1, -1, -1, -1, -1};
-        foreach (KEquipment eq in hero.kequipments) {
+        foreach (KEquipment eq in hero.equips) {
             rs[eq.kpos] = eq.kequipid.rarity;
         }
         UISprite sp;
@@ -195,22 +195,22 @@ public class KUIHeroListRect : MonoBehaviour {
         // Name and portrait frame use rarity 0 colours, while the badge and crystal frame follow
         // the template rarity.
         labelName.color = KUtil.ColorForRarity(0);
-        labelHeroTempClass.text = KConfig.keyToValueString("hct_" + KHeroTemplate.GetHeroTempClassType(ht.hero_temp_class).ToString());
+        labelHeroTempClass.text = KConfig.Txt("hct_" + KHeroTemplate.GetClassCategory(ht.type).ToString());
 
         labelBrief.text = ht.brief;
-        SetRarity(ht.krarity);
+        SetRarity(ht.rarity);
         rankLvBar.transform.parent.gameObject.SetActive(false);
-        crystalFrame.color = KUtil.ColorForHeroRarityFrame(ht.krarity);
+        crystalFrame.color = KUtil.ColorForHeroRarityFrame(ht.rarity);
         portraitFrame.color = KUtil.ColorForFrame(0);
         portraitFrame.transform.GetChild(0).GetComponent<UISprite>().color = KUtil.ColorForFrame(0);
 
-        int itemId = KItem.GetFragmentIdWithHeroTemplateId(ht.id);
+        int itemId = KItem.FragmentId(ht.id);
         int fragCount = 0;
         // fragMax is 10 unless heroClassLvData has a "fragment" value under "<id>+1", e.g. "12+1"
         // for template 12. Holding at least fragMax fragments selects summon mode.
         int fragMax = 10;
-        if (KPlayer.kPlayerSelf.kitems.ContainsKey(itemId)) {
-            fragCount = KPlayer.kPlayerSelf.kitems[itemId].kitemcount;
+        if (KPlayer.Instance().items.ContainsKey(itemId)) {
+            fragCount = KPlayer.Instance().items[itemId].itemCount;
         }
         string classLvKey = ht.id.ToString() + "+1";
         if (((IDictionary)KConfig.heroClassLvData).Contains(classLvKey)) {
@@ -291,9 +291,9 @@ public class KUIHeroListRect : MonoBehaviour {
     /// request is still sent and the server decides.
     /// </summary>
     public IEnumerator SummonHero(int tid) {
-        if (KPlayer.kPlayerSelf.kitems.ContainsKey(KItem.GetFragmentIdWithHeroTemplateId(tid))) {
-            KItem fragment = KPlayer.kPlayerSelf.kitems[KItem.GetFragmentIdWithHeroTemplateId(tid)];
-            if (fragment == null || fragment.kitemcount < 10) {
+        if (KPlayer.Instance().items.ContainsKey(KItem.FragmentId(tid))) {
+            KItem fragment = KPlayer.Instance().items[KItem.FragmentId(tid)];
+            if (fragment == null || fragment.itemCount < 10) {
                 KDebug.Log("Not enough fragment to summon hero " + tid.ToString());
                 yield break;
             }
@@ -323,11 +323,11 @@ public class KUIHeroListRect : MonoBehaviour {
             KCharacter hero = KCharacter.SummonWithTemplateId(tid, level, rank, rankLv, classLv);
             hero.id = KPersist.AsInt(rs.data["id"]);
 
-            KPlayer.kPlayerSelf.kheros.Add(hero.id, hero);
+            KPlayer.Instance().heroes.Add(hero.id, hero);
 
-            KItem fragment = KPlayer.kPlayerSelf.kitems[KItem.GetFragmentIdWithHeroTemplateId(tid)];
+            KItem fragment = KPlayer.Instance().items[KItem.FragmentId(tid)];
             // The fragment count is taken from the response rather than reduced locally.
-            fragment.kitemcount = KPersist.AsInt(rs.data["fragmentCount"]);
+            fragment.itemCount = KPersist.AsInt(rs.data["fragmentCount"]);
 
             KPageHeroList.instance.updateMyHeros.Add(hero.id);
             KPageHeroList.instance.UpdateCanSummonCount();

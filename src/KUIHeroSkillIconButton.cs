@@ -60,11 +60,11 @@ public class KUIHeroSkillIconButton : MonoBehaviour {
             // other index an active one.
             if (skill == null) {
                 if (skillIndex == 5) {
-                    skill = KActiveSkill.GetActiveSkillWithId(skillId, 1, -1);
+                    skill = KActiveSkill.Build(skillId, 1, -1);
                 } else if (skillIndex == 6) {
-                    skill = KPassiveSkill.GetPassiveSkillWithId(skillId, 1, -1);
+                    skill = KPassiveSkill.Create(skillId, 1, -1);
                 } else {
-                    skill = KActiveSkill.GetActiveSkillWithId(skillId, 1, -1);
+                    skill = KActiveSkill.Build(skillId, 1, -1);
                 }
             }
             kPageHero.showSkillDetail(skill, skillIndex, y);

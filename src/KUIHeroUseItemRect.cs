@@ -59,9 +59,9 @@ public class KUIHeroUseItemRect : MonoBehaviour {
         face.Init(hero, false);
         this.hero = hero;
         this.item = item;
-        labelName.text = hero.kname;
-        labelName.color = KUtil.ColorForRarity(hero.krarity);
-        labelPower.text = hero.GetZhandouli().ToString();
+        labelName.text = hero.Name();
+        labelName.color = KUtil.ColorForRarity(hero.heroTemplate.rarity);
+        labelPower.text = hero._heroPower.ToString();
 
         //检测是否有该位置的装备
         EquipForPos(0, helmet);
@@ -81,7 +81,7 @@ public class KUIHeroUseItemRect : MonoBehaviour {
                 slider.gameObject.SetActive(false);
                 break;
             case Mode.useItem:
-                slider.value = (float)hero.kexp / hero.kNextLevelExp;
+                slider.value = (float)hero.exp / hero.getMaxExp();
                 slider.gameObject.SetActive(true);
                 widgetEquip.gameObject.SetActive(true);
                 widgetSummon.gameObject.SetActive(false);
@@ -97,7 +97,7 @@ public class KUIHeroUseItemRect : MonoBehaviour {
     private void EquipForPos(int pos, KUIItemRect rect) {
         // The collider is removed so equipment icons on this row take no clicks.
         Destroy(rect.GetComponent<BoxCollider>());
-        foreach (KEquipment eq in hero.kequipments) {
+        foreach (KEquipment eq in hero.equips) {
             if (eq.kpos == pos) {
                 //显示该装备
                 rect.InitWithEquip(eq, false, false, true);
@@ -119,8 +119,8 @@ public class KUIHeroUseItemRect : MonoBehaviour {
                 // At max level a tap only shows the max-level message. With none of the item left
                 // it shows the empty message and sends nothing.
                 if (!CheckMaxExpAndPop(true)) {
-                    if (item.kitemcount == 0) {
-                        KPopupMessage.Create(KConfig.keyToValueString("ui_hero_18"), KConfig.keyToValueString("ui_bag_7"), false, this, "Close", null);
+                    if (item.itemCount == 0) {
+                        KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_bag_7"), false, this, "Close", null);
                     }
                     else {
                         onClickDelegate(hero.id, 1, this);
@@ -139,8 +139,8 @@ public class KUIHeroUseItemRect : MonoBehaviour {
     /// Counts as maxed when the level is above the cap, or at the cap with a full exp bar.
     /// </summary>
     public bool CheckMaxExpAndPop(bool pop = true) {
-        if (hero.kLevel > KCharacter.GetMaxLevel() ||
-            hero.kLevel == KCharacter.GetMaxLevel() && hero.kexp >= hero.kNextLevelExp) {
+        if (hero._heroLvl > KCharacter.GetHeroLvMinForAccountRank() ||
+            hero._heroLvl == KCharacter.GetHeroLvMinForAccountRank() && hero.exp >= hero.getMaxExp()) {
             if (pop) {
                 PopMaxLevel();
             }
@@ -150,15 +150,15 @@ public class KUIHeroUseItemRect : MonoBehaviour {
     }
 
     private void PopMaxLevel() {
-        int maxLvClass = KCharacter.GetMaxLevelClassLv();
+        int maxLvClass = KCharacter.CLASS_LV_MAX;
         string des = null;
         if (maxLvClass >= 0) {
-            des = string.Format(KConfig.keyToValueString("ui_bag_45"), maxLvClass.ToString());
+            des = string.Format(KConfig.Txt("ui_bag_45"), maxLvClass.ToString());
         }
         else {
-            des = KConfig.keyToValueString("ui_bag_46");
+            des = KConfig.Txt("ui_bag_46");
         }
-        KPopupMessage.Create(KConfig.keyToValueString("ui_hero_18"), des, false, null, null, null);
+        KPopupMessage.Create(KConfig.Txt("ui_hero_18"), des, false, null, null, null);
     }
 
     // highlight rect after equip
@@ -188,8 +188,8 @@ public class KUIHeroUseItemRect : MonoBehaviour {
                 isPressed = state;
                 useCount = 0;
                 if (isPressed) {
-                    if (item.kitemcount == 0) {
-                        KPopupMessage.Create(KConfig.keyToValueString("ui_hero_18"), KConfig.keyToValueString("ui_bag_7"), false, this, "Close", null);
+                    if (item.itemCount == 0) {
+                        KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_bag_7"), false, this, "Close", null);
                     }
                     else {
                         pressStartTime = RealTime.time;
@@ -199,8 +199,8 @@ public class KUIHeroUseItemRect : MonoBehaviour {
                         // Level and exp are copied so the preview can simulate without changing
                         // the hero before the delegate runs.
                         isMax = CheckMaxExpAndPop(false);
-                        curLv = hero.kLevel;
-                        curExp = hero.kexp;
+                        curLv = hero._heroLvl;
+                        curExp = hero.exp;
                         // The scroll position is recorded so the hold can be dropped if the list
                         // scrolls before the threshold.
                         scrollPosY = transform.parent.parent.localPosition.y;
@@ -228,7 +228,7 @@ public class KUIHeroUseItemRect : MonoBehaviour {
                 Speed = 10;
             }
             if (instanceTime > 0) {
-                useCount = Mathf.Min((int)(baseNum + instanceTime * Speed), item.kitemcount);
+                useCount = Mathf.Min((int)(baseNum + instanceTime * Speed), item.itemCount);
                 if (useCount > lastUseCount) {
 
                     int temp = curLv;
@@ -237,7 +237,7 @@ public class KUIHeroUseItemRect : MonoBehaviour {
                     // heroExpData["<lv>"]["exp"] is the exp needed to leave that level, and the
                     // surplus carries over. Needing 100 with 80 held and 50 added gives one level
                     // and 30 exp. Every level up to one past the cap must be in the table.
-                    int itemExpAll = item.kexp;
+                    int itemExpAll = item.effectValue;
                     int playerNextLvExp;
                     while (true) {
                         playerNextLvExp = int.Parse(KConfig.heroExpData[curLv.ToString()]["exp"].ToString());
@@ -254,17 +254,17 @@ public class KUIHeroUseItemRect : MonoBehaviour {
                     }
 
                     //超过最大等级，不处理增加经验
-                    if (curLv > KCharacter.GetMaxLevel()) {
+                    if (curLv > KCharacter.GetHeroLvMinForAccountRank()) {
                         isMax = true;
                         PopMaxLevel();
-                        curLv = KCharacter.GetMaxLevel();
+                        curLv = KCharacter.GetHeroLvMinForAccountRank();
                         curExp = playerNextLvExp;
                     }
-                    if (useCount == item.kitemcount) {
+                    if (useCount == item.itemCount) {
                         isMax = true;
                     }
 
-                    ShowEffect(temp, curLv, item.kexp,0, (float)(curExp) / playerNextLvExp);
+                    ShowEffect(temp, curLv, item.effectValue,0, (float)(curExp) / playerNextLvExp);
                     SetFaceLv(curLv);
                     lastUseCount = useCount;
                 }
@@ -302,8 +302,8 @@ public class KUIHeroUseItemRect : MonoBehaviour {
     public void UpdateValues() {
         //调用到使用经验药水的界面后回调
 
-        SetFaceLv(hero.kLevel);
-        labelPower.text = hero.GetZhandouli().ToString();
+        SetFaceLv(hero._heroLvl);
+        labelPower.text = hero._heroPower.ToString();
     }
 
 

@@ -18,19 +18,19 @@ public class KUIItemHeroAddExpRect : MonoBehaviour {
     public void UpdateWithItemId(int iId) {
         itemId = iId;
         KItemPotion potion;
-        if (KPlayer.kPlayerSelf.kitems.ContainsKey(itemId)) {
-            potion = (KItemPotion)(KPlayer.kPlayerSelf.kitems[itemId]);
+        if (KPlayer.Instance().items.ContainsKey(itemId)) {
+            potion = (KItemPotion)(KPlayer.Instance().items[itemId]);
         }
         else {
-            potion = (KItemPotion)(KItem.GetItemWithId(itemId, null, 0));
+            potion = (KItemPotion)(KItem.BuildItem(itemId, null, 0));
         }
         itemIcon.InitWithItem(potion, false, false, true);
-        nameLable.text = potion.kname;
-        desLabel.text = potion.kdescription;
-        haveTitle.text = KConfig.keyToValueString("26_count");
-        haveLabel.text = potion.kitemcount.ToString();
+        nameLable.text = potion.itemName;
+        desLabel.text = potion.itemMsg;
+        haveTitle.text = KConfig.Txt("26_count");
+        haveLabel.text = potion.itemCount.ToString();
         // Adding is enabled only with a count above zero; at zero the icon is greyed.
-        if (potion.kitemcount > 0) {
+        if (potion.itemCount > 0) {
             addButton.isEnabled = true;
             itemIcon.GrayItem(false);
         }

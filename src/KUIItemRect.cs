@@ -91,7 +91,7 @@ public class KUIItemRect : MonoBehaviour
 
 		contentSp.atlas = KPrefabSet.Instance().pfIconAtlas;
 		contentSp.width = contentSp.height = 80;
-		contentSp.spriteName = KItem.dwg(name);
+		contentSp.spriteName = KItem.ItemSpriteName(name);
 		contentSp.gameObject.SetActive(true);
 		SetShowCount(showCount);
 		item = null;
@@ -128,7 +128,7 @@ public class KUIItemRect : MonoBehaviour
 	public void UpdateCount()
 	{
 		if (item != null)
-			Count = item.dvs;
+			Count = item.itemCount;
 		else
 			Count = 0;
 	}
@@ -151,7 +151,7 @@ public class KUIItemRect : MonoBehaviour
 		if (heroTemplate != null)
 		{
 			UIAtlas atlas;
-			contentSp.spriteName = KItem.dwg(KItem.dwe(ht.id), out atlas);
+			contentSp.spriteName = KItem.ItemSpriteName(KItem.FragmentId(ht.id), out atlas);
 			contentSp.atlas = atlas;
 			contentSp.width = contentSp.height = 80;
 			contentSp.gameObject.SetActive(true);
@@ -178,7 +178,7 @@ public class KUIItemRect : MonoBehaviour
 		if (item != null)
 		{
 			UIAtlas atlas;
-			contentSp.spriteName = KItem.dwg(item.dvr, out atlas);
+			contentSp.spriteName = KItem.ItemSpriteName(item.itemId, out atlas);
 			contentSp.atlas = atlas;
 			contentSp.width = contentSp.height = 80;
 			contentSp.gameObject.SetActive(true);
@@ -189,7 +189,7 @@ public class KUIItemRect : MonoBehaviour
 			if (item is KItemFragment)
 			{
 				equipBg.gameObject.SetActive(true);
-				equipBg.spriteName = KItem.ࢩ(item.dvr, out atlas);
+				equipBg.spriteName = KItem.ItemBgName(item.itemId, out atlas);
 				equipBg.atlas = atlas;
 
 				contentSp.width = contentSp.height = 68;
@@ -223,24 +223,24 @@ public class KUIItemRect : MonoBehaviour
 
 				// add lv text
 
-				if (KItem.dwa(KItem.ItemType.Paper, -item.dvr))
+				if (KItem.IsItemType(KItem.ItemType.Paper, -item.itemId))
 				{
-					var temp = new KItemPaper( -item.dvr, null, 0);
+					var temp = new KItemPaper( -item.itemId, null, 0);
 
 					equipBg.color = temp.Color;
 
 					AddLvWithText("LV" + temp.showLevel.ToString(), true);
 				}
-				else if (KItem.dwa(KItem.ItemType.Stone, -item.dvr))
+				else if (KItem.IsItemType(KItem.ItemType.Stone, -item.itemId))
 				{
 					// Stone levels are read from the last two digits, so id 30105 shows LV5.
-					AddLvWithText("LV" + ((-item.dvr) % 100).ToString(), true);
+					AddLvWithText("LV" + ((-item.itemId) % 100).ToString(), true);
 				}
-				else if (KItem.dwa(KItem.ItemType.Crystal, -item.dvr))
+				else if (KItem.IsItemType(KItem.ItemType.Crystal, -item.itemId))
 				{
 					// Crystal levels come from the hundreds above 200, so id 20500 shows LV5
 					// (20500 / 100 - 200).
-					AddLvWithText("LV" + ((-item.dvr / 100 - 200)).ToString(), true);
+					AddLvWithText("LV" + ((-item.itemId / 100 - 200)).ToString(), true);
 				}
 			}
 
@@ -496,7 +496,7 @@ public class KUIItemRect : MonoBehaviour
 				int width = 0, addition = 0;
 				if (item != null)
 				{
-					content = item.dvu + "\n" + item.dvv;
+					content = item.itemName + "\n" + item.itemMsg;
 				}
 				else if (equip != null)
 				{

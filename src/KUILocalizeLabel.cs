@@ -23,7 +23,7 @@ public class KUILocalizeLabel : MonoBehaviour
         if(uiLabel != null)
         {
             if (nameAsKey)
-                uiLabel.text = KConfig.ari(base.gameObject.name);
+                uiLabel.text = KConfig.Txt(base.gameObject.name);
 
             // Any language other than the default starts from zero spacing, which a matching style
             // can then override.

@@ -38,7 +38,7 @@ public class KUIMailGrid : MonoBehaviour {
 			return;
 		}
 		mailData =  mailJson;
-		sendTitle.text = KConfig.ari("ui_mail_06");
+		sendTitle.text = KConfig.Txt("ui_mail_06");
 		
 		if(mailJson["id"] != null)
 		{
@@ -53,7 +53,7 @@ public class KUIMailGrid : MonoBehaviour {
 			sender = KPersist.AsInt(mailJson["sender"]);
 			if(sender == 0)
 			{
-				sendLable.text =  KConfig.ari("ui_mail_13");
+				sendLable.text =  KConfig.Txt("ui_mail_13");
 			}
 			else
 			{
@@ -76,7 +76,7 @@ public class KUIMailGrid : MonoBehaviour {
 			status = KPersist.AsInt(mailJson["status"]);
 			if(status == 0)
 			{
-				statusLable.text =  KConfig.ari("ui_mail_05");
+				statusLable.text =  KConfig.Txt("ui_mail_05");
 				statusFlag.gameObject.SetActive(true);
 				statusIcon.spriteName = "UI_MailNew";
 				statusIcon.SetDimensions(80,69);
@@ -92,7 +92,7 @@ public class KUIMailGrid : MonoBehaviour {
 			}
 			else
 			{
-				statusLable.text =  KConfig.ari("ui_mail_04");
+				statusLable.text =  KConfig.Txt("ui_mail_04");
 				statusFlag.gameObject.SetActive(false);
 				statusIcon.spriteName = "UI_MailOpen";
 				statusIcon.SetDimensions(82,94);
@@ -142,7 +142,7 @@ public class KUIMailGrid : MonoBehaviour {
 	public void Receive()
 	{
 		status = 1;
-		statusLable.text =  KConfig.ari("ui_mail_04");
+		statusLable.text =  KConfig.Txt("ui_mail_04");
 		statusFlag.gameObject.SetActive(false);
 		statusIcon.spriteName = "UI_MailOpen";
 		statusIcon.SetDimensions(82,94);

@@ -26,8 +26,8 @@ public class KUIPVPPlayerRect : MonoBehaviour {
 	{
 		playerInfo = infoJson;
 
-		rankTitle.text = KConfig.ari("35_rk");
-		forceTitle.text =KConfig.ari("4_power");
+		rankTitle.text = KConfig.Txt("35_rk");
+		forceTitle.text =KConfig.Txt("4_power");
 
 		//it might be null
 		if(playerInfo == null)

@@ -5,7 +5,7 @@ public class KUIPause : UnityEngine.MonoBehaviour {
     public UIButton buttonQuit;
 
     void Start () {
-        bc = KBattleController.ࢺ();
+        bc = KBattleController.getInstance();
     }
 
     void Update () {
@@ -22,7 +22,7 @@ public class KUIPause : UnityEngine.MonoBehaviour {
     /// clicks are ignored.
     /// </summary>
     private void ChangePauseState (){
-        bc.wp();
-        bc.wo();
+        bc.freezeScreen();
+        bc.showPagePause();
     }
 }

@@ -117,7 +117,7 @@ public class KUIPopup : KUIWindow
         var confirmBtn = btn.GetComponent<UIButton>();
         
         if (text == null)
-            text = KConfig.ari("internal_10");
+            text = KConfig.Txt("internal_10");
         confirmBtn.transform.GetChild(0).GetComponent<UILabel>().text = text;
         if (closeOnClick)
         {
@@ -140,7 +140,7 @@ public class KUIPopup : KUIWindow
         cancelBtn = btn.GetComponent<UIButton>();
 
         if (text == null)
-            text = KConfig.ari("internal_11");
+            text = KConfig.Txt("internal_11");
         cancelBtn.transform.GetChild(0).GetComponent<UILabel>().text = text;
         cancelBtn.onClick.Add(new EventDelegate(Close));
 

@@ -52,16 +52,16 @@ public class KUIRaidBossItem : MonoBehaviour
         }
         else
         {
-            // Without a group, the portrait sprite is named by trainerId modulo 1000, so trainerId
+            // Without a group, the portrait sprite is named by imageId modulo 1000, so imageId
             // 2015 uses sprite "15".
-            bossSprite.spriteName = (boss.trainerId % 1000).ToString();
+            bossSprite.spriteName = (boss.imageId % 1000).ToString();
         }
 
         groupLabel.gameObject.SetActive(false);
         if (boss.type == KRaidBoss.RaidType.Elite)
         {
             groupLabel.gameObject.SetActive(true);
-            groupLabel.text = KConfig.ari("ui_raid_68");
+            groupLabel.text = KConfig.Txt("ui_raid_68");
         }
         
         // Checked after the Elite case, so an event boss shows this text even when it is also
@@ -69,7 +69,7 @@ public class KUIRaidBossItem : MonoBehaviour
         if (boss.opEvent != null)
         {
             groupLabel.gameObject.SetActive(true);
-            groupLabel.text = KConfig.ari("ui_raid_69");
+            groupLabel.text = KConfig.Txt("ui_raid_69");
         }
 
         if (boss.type == KRaidBoss.RaidType.Union)
@@ -82,7 +82,7 @@ public class KUIRaidBossItem : MonoBehaviour
         }
         else
         {
-            summonText.text = KConfig.ari("ui_raid_13");
+            summonText.text = KConfig.Txt("ui_raid_13");
             unlockLv.text = "LV" + boss.unlockLv.ToString();
             unlockLv.color = KPlayer.GetInstance().level >= boss.unlockLv ? Color.green : Color.red;
         }
@@ -93,9 +93,9 @@ public class KUIRaidBossItem : MonoBehaviour
         if (boss.groupCount > 0)
         {
             groupIndexLabel.gameObject.SetActive(true);
-            groupIndexLabel.text = KConfig.ari("ui_raid_65") + "1/" + boss.groupCount;
+            groupIndexLabel.text = KConfig.Txt("ui_raid_65") + "1/" + boss.groupCount;
             groupLabel.gameObject.SetActive(true);
-            groupLabel.text = KConfig.ari("ui_raid_66");
+            groupLabel.text = KConfig.Txt("ui_raid_66");
         }
         else
         {
@@ -127,13 +127,13 @@ public class KUIRaidBossItem : MonoBehaviour
                 }
                 else
                 {
-                    rect.InitWithItem(KItem.ItemWithTid(item.Key, null, item.Value), false, false, true);
+                    rect.InitWithItem(KItem.BuildItem(item.Key, null, item.Value), false, false, true);
                 }
 
                 rect.ShowClickSp(false);
 
-                if (!KPlayer.GetInstance().itemList.ContainsKey(item.Key)
-                    || KPlayer.GetInstance().itemList[item.Key].count < item.Value)
+                if (!KPlayer.GetInstance().items.ContainsKey(item.Key)
+                    || KPlayer.GetInstance().items[item.Key].itemCount < item.Value)
                 {
                     noItem = true;
                 }
@@ -174,7 +174,7 @@ public class KUIRaidBossItem : MonoBehaviour
         isJoining = false;
 
         // 刷新状态
-        foreach (KeyValuePair<int, KRaid> raid in KPlayer.GetInstance().raidDict)
+        foreach (KeyValuePair<int, KRaid> raid in KPlayer.GetInstance().raids)
         {
 
             // For group bosses, a raid counts as joined only if it shares the event id and has
@@ -193,7 +193,7 @@ public class KUIRaidBossItem : MonoBehaviour
                             // that has joined counts.
                             if (r != null && (boss.type == KRaidBoss.RaidType.Union || r.joined))
                             {
-                                groupIndexLabel.text = KConfig.ari("ui_raid_65") + raid.Value.boss.groupIndex + "/" + boss.groupCount;
+                                groupIndexLabel.text = KConfig.Txt("ui_raid_65") + raid.Value.boss.groupIndex + "/" + boss.groupCount;
                                 isJoining = true;
                                 break;
                             }
@@ -231,8 +231,8 @@ public class KUIRaidBossItem : MonoBehaviour
                 if (rect.item != null)
                 {
                     KItem item = rect.item;
-                    count = KPlayer.GetInstance().itemList.ContainsKey(item.itemId) ?
-                        KPlayer.GetInstance().itemList[item.itemId].count : 0;
+                    count = KPlayer.GetInstance().items.ContainsKey(item.itemId) ?
+                        KPlayer.GetInstance().items[item.itemId].itemCount : 0;
 
                     // Indexing throws if the key is missing, so the icons must stay in step with
                     // needItemDict.
@@ -263,7 +263,7 @@ public class KUIRaidBossItem : MonoBehaviour
                     enoughMaterial = false;
                 }
                 
-                child.gameObject.GetComponent<UILabel>().text = KConfig.ari("ui_guild_22")+ (count >= need1 ? "[ffffff]" : "[ff0000]") + need1 + "[-]";
+                child.gameObject.GetComponent<UILabel>().text = KConfig.Txt("ui_guild_22")+ (count >= need1 ? "[ffffff]" : "[ff0000]") + need1 + "[-]";
             }
         }
 
@@ -281,14 +281,14 @@ public class KUIRaidBossItem : MonoBehaviour
                 color = "[ffffff]";
             }
 
-            summonText.text = KConfig.ari("ui_guild_36") + color + " LV" + unionLv + "[-]";
+            summonText.text = KConfig.Txt("ui_guild_36") + color + " LV" + unionLv + "[-]";
         }
 
         // 根据当前状态显示不同状态
         if (isJoining) // 已经参与
         {
             statusLabel.gameObject.SetActive(true);
-            statusLabel.text = KConfig.ari("ui_raid_10");
+            statusLabel.text = KConfig.Txt("ui_raid_10");
             bossSprite.color = Color.white;
             timeLabel.gameObject.SetActive(false);
             notAva = false;
@@ -301,7 +301,7 @@ public class KUIRaidBossItem : MonoBehaviour
                 (boss.type == KRaidBoss.RaidType.Union && KPlayer.GetInstance().guild.lv >= boss.unlockLv)))
             {
                 statusLabel.gameObject.SetActive(true);
-                statusLabel.text = KConfig.ari("ui_raid_11");
+                statusLabel.text = KConfig.Txt("ui_raid_11");
                 bossSprite.color = Color.white;
             }
             else
@@ -354,7 +354,7 @@ public class KUIRaidBossItem : MonoBehaviour
             if (cost > 0)
             {
                 timeLabel.gameObject.SetActive(true);
-                timeLabel.text = string.Format(KConfig.ari("ui_raid_55").Replace("\\n", "\n"),
+                timeLabel.text = string.Format(KConfig.Txt("ui_raid_55").Replace("\\n", "\n"),
                                                KUtil.CountDownString(cost, true));
             }
             else
@@ -375,7 +375,7 @@ public class KUIRaidBossItem : MonoBehaviour
         {
             if (notAva)
             {
-                KMainUI.CreateFloatMsg(KConfig.ari("ui_raid_51"));
+                KMainUI.CreateFloatMsg(KConfig.Txt("ui_raid_51"));
                 return;
             }
             
@@ -383,18 +383,18 @@ public class KUIRaidBossItem : MonoBehaviour
             {
                 if (boss.type == KRaidBoss.RaidType.Union)
                 {
-                    KMainUI.CreateFloatMsg(KConfig.ari("ui_guild_126"));
+                    KMainUI.CreateFloatMsg(KConfig.Txt("ui_guild_126"));
                     return;
                 }
 
-                KMainUI.CreateFloatMsg(KConfig.ari("ui_raid_45"));
+                KMainUI.CreateFloatMsg(KConfig.Txt("ui_raid_45"));
                 return;
             }
             
             if ((boss.type != KRaidBoss.RaidType.Union && KPlayer.GetInstance().level < boss.unlockLv) || 
                 (boss.type == KRaidBoss.RaidType.Union && KPlayer.GetInstance().guild.lv < boss.unlockLv))
             {
-                KMainUI.CreateFloatMsg(KConfig.ari("ui_raid_12"));
+                KMainUI.CreateFloatMsg(KConfig.Txt("ui_raid_12"));
                 return;
             }
         }

@@ -10,11 +10,11 @@ public class KUIRaidRewardItem : MonoBehaviour
     public void InitWithIdAndCount(int id, int count)
     {
         // The item is built with count 0; the count shown comes only from the count argument.
-        KItem item = KItem.ItemWithTid(id, null, 0);
+        KItem item = KItem.BuildItem(id, null, 0);
         itemRect.InitWithItem(item, false, false, true);
         countLabel.text = count.ToString();
 
-        title.text = item.name;
+        title.text = item.itemName;
     }
 
     public void InitWithNameAndCount(string name, int count)
@@ -35,22 +35,22 @@ public class KUIRaidRewardItem : MonoBehaviour
         switch (name)
         {
             case "gold":
-                title.text = KConfig.ari("3_gold");
+                title.text = KConfig.Txt("3_gold");
                 break;
             case "soul":
-                title.text = KConfig.ari("1_soul");
+                title.text = KConfig.Txt("1_soul");
                 break;
             case "exp":
-                title.text = KConfig.ari("6_exp");
+                title.text = KConfig.Txt("6_exp");
                 break;
             case "stamina":
-                title.text = KConfig.ari("2_stamina");
+                title.text = KConfig.Txt("2_stamina");
                 break;
             case "guildGold":
-                title.text = KConfig.ari("ui_guild_22");
+                title.text = KConfig.Txt("ui_guild_22");
                 break;
             case "honor":
-                title.text = KConfig.ari("ui_guild_127");
+                title.text = KConfig.Txt("ui_guild_127");
                 break;
         }
     }

@@ -36,8 +36,8 @@ public class KUIRewardItem : MonoBehaviour {
 		this.lastVipLv = lastVipLv;
 		id = KPersist.AsInt(itemData["id"]);
 		this.canReceive = canReceive;
-		title.text = KConfig.ari(itemData["name"].ToString());
-		description.text = KConfig.ari(itemData["desc"].ToString());
+		title.text = KConfig.Txt(itemData["name"].ToString());
+		description.text = KConfig.Txt(itemData["desc"].ToString());
 		receiveSp.SetActive(canReceive);
 		// The shortcut only shows while the reward can't be claimed yet, since a claimable row is
 		// handled by tapping it.
@@ -174,13 +174,13 @@ public class KUIRewardItem : MonoBehaviour {
 		this.isDaily = false;
 		this.id = id;
 		this.canReceive = canReceive;
-		title.text = KConfig.ari(itemData["name"].ToString());
+		title.text = KConfig.Txt(itemData["name"].ToString());
 		goPageBtn.gameObject.SetActive(false);
 		receiveSp.SetActive(canReceive);
 		gameObject.GetComponent<UISprite>().color = canReceive ? Color.white : Color.gray;
 		if (lv == itemData["level"].Count + 1) { // over layer
 			progress.gameObject.SetActive(false);
-			description.text = KConfig.ari("ui_reward_12");
+			description.text = KConfig.Txt("ui_reward_12");
 			// Past the last tier the bonus children are destroyed rather than hidden, leaving only
 			// child 0. They are detached first so childCount drops at once and the loop can end.
 			while (transform.childCount != 1) {
@@ -190,7 +190,7 @@ public class KUIRewardItem : MonoBehaviour {
 			}
 			rewardLabel.gameObject.SetActive(false);
 		} else {
-			description.text = KConfig.ari(itemData["level"][lv - 1]["desc"].ToString());
+			description.text = KConfig.Txt(itemData["level"][lv - 1]["desc"].ToString());
 			progress.gameObject.SetActive(true);
 			int need = 0;
 			// Ids 4 and 12 are one-step goals, so progress is capped at 1/1.
@@ -313,7 +313,7 @@ public class KUIRewardItem : MonoBehaviour {
 				break;
 			case 17: {
 				UIAtlas atr;
-				var spriteName = KItem.dwg(7, out atr);
+				var spriteName = KItem.ItemSpriteName(7, out atr);
 				EnableSprite(true, atr, spriteName);
 				break;
 			}
@@ -412,7 +412,7 @@ public class KUIRewardItem : MonoBehaviour {
 				KMainUI.OpenMap();
 				((KPageMap)KUIPage.navigator.Peek()).ToggleMapLevel();
 			}else{
-				KMainUI.CreateFloatMsg(KConfig.ari("ui_reward_13"), 0, 0, 0);
+				KMainUI.CreateFloatMsg(KConfig.Txt("ui_reward_13"), 0, 0, 0);
 			}
 			break;
 		}
@@ -450,7 +450,7 @@ public class KUIRewardItem : MonoBehaviour {
 			if (KUnlock.CheckUnlock(KUnlock.UnlockStatus.UnlockGuid, true))
 			{
 				// A value of 0 opens guild creation instead of the guild sub-page.
-				var guildShowTpe = (KPlayer.ࢫ().dyl == 0) ? KPageGuild.ShowType.Create : KPageGuild.ShowType.TaskSign;
+				var guildShowTpe = (KPlayer.Instance().guildId == 0) ? KPageGuild.ShowType.Index : KPageGuild.ShowType.Bless;
 				KMainUI.OpenGuild(guildShowTpe);
 			}
 			break;
@@ -459,7 +459,7 @@ public class KUIRewardItem : MonoBehaviour {
 		{
 			if (KUnlock.CheckUnlock(KUnlock.UnlockStatus.UnlockGuid, true))
 			{
-				var guildShowTpe = (KPlayer.ࢫ().dyl == 0) ? KPageGuild.ShowType.Create : KPageGuild.ShowType.Race;
+				var guildShowTpe = (KPlayer.Instance().guildId == 0) ? KPageGuild.ShowType.Index : KPageGuild.ShowType.GuildBattle;
 				KMainUI.OpenGuild(guildShowTpe);
 			}
 			break;
@@ -468,7 +468,7 @@ public class KUIRewardItem : MonoBehaviour {
 		{
 			if (KUnlock.CheckUnlock(KUnlock.UnlockStatus.UnlockGuid, true))
 			{
-				var guildShowTpe = (KPlayer.ࢫ().dyl == 0) ? KPageGuild.ShowType.Create : KPageGuild.ShowType.Summon;
+				var guildShowTpe = (KPlayer.Instance().guildId == 0) ? KPageGuild.ShowType.Index : KPageGuild.ShowType.Raid;
 				KMainUI.OpenGuild(guildShowTpe);
 			}
 			break;

@@ -24,7 +24,7 @@ public class KUIServerInfoRect : MonoBehaviour {
 		this.data = data;
 		worldId = KPersist.AsInt(data["id"]);
 		serverNameLabel.text = data["name"].ToString();
-		statusLabel.text = KConfig.ari(string.Format("txt_login_{0}", data["status"].ToString()));
+		statusLabel.text = KConfig.Txt(string.Format("txt_login_{0}", data["status"].ToString()));
 		if (KPersist.AsInt(data["havePlayer"]) == 1)
 		{
 			playerNameLabel.gameObject.SetActive(true);

@@ -13,8 +13,8 @@ public class KUIShowGrid : UnityEngine.MonoBehaviour {
     /// </summary>
     void Start () {
         if (!KBattleTutorial.isBattleTutorial && KPageFormation.battleType != KPageFormation.BattleType.pvp) {
-            bc = KBattleController.ࢺ();
-            showGrid = bc.tp.alwaysShowGrids;
+            bc = KBattleController.getInstance();
+            showGrid = bc.battleView.alwaysShowGrids;
             buttonShowGrid = gameObject;
         }
     }
@@ -26,14 +26,14 @@ public class KUIShowGrid : UnityEngine.MonoBehaviour {
         if (!KBattleTutorial.isBattleTutorial && KPageFormation.battleType != KPageFormation.BattleType.pvp) {
             if (!showGrid) {
                 showGrid = true;
-                bc.tp.alwaysShowGrids = true;
-                bc.ࢯ.stageView.ShowLattice(bc.ࢯ.gridsOriginInbattle, bc.ࢯ.gridsOriginEnemyInBattle);
+                bc.battleView.alwaysShowGrids = true;
+                bc.stage.stageView.ShowLattice(bc.stage.gridsOriginInbattle, bc.stage.gridsOriginEnemyInBattle);
                 buttonShowGrid.GetComponent<UISprite>().spriteName="Button_01";
                 buttonShowGrid.GetComponent<UIButton>().normalSprite="Button_01";
             } else {
                 showGrid = false;
-                bc.tp.alwaysShowGrids = false;
-                bc.ࢯ.stageView.HideLattice();
+                bc.battleView.alwaysShowGrids = false;
+                bc.stage.stageView.HideLattice();
                 buttonShowGrid.GetComponent<UISprite>().spriteName="Button_02";
                 buttonShowGrid.GetComponent<UIButton>().normalSprite="Button_02";
             }

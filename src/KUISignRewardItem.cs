@@ -117,7 +117,7 @@ public class KUISignRewardItem : MonoBehaviour {
 				var items = (LitJson.JsonData)bonusEntry.Value;
 				foreach (System.Collections.DictionaryEntry itemEntry in (System.Collections.Specialized.IOrderedDictionary)items)
 				{
-					var item = KItem.dvz(int.Parse(itemEntry.Key.ToString()), null, KPersist.AsInt((LitJson.JsonData)itemEntry.Value));
+					var item = KItem.BuildItem(int.Parse(itemEntry.Key.ToString()), null, KPersist.AsInt((LitJson.JsonData)itemEntry.Value));
 					itemRect.InitWithItem(item, false, true, true);
 					// When several items are listed, the tile ends up showing only the last one.
 					itemRect.countLabel.text = "X" + itemRect.countLabel.text;
@@ -134,17 +134,17 @@ public class KUISignRewardItem : MonoBehaviour {
 		HasReceived = (index <= signDay);
 		itemRect.GrayItem(true);
 
-		if (KPlayer.ࢫ().dyc == 0)
+		if (KPlayer.Instance().todaySignLv == 0)
 		{
 			if (signDay + 1 == index)
 				IsToday = true;
 		}
-		else if (KPlayer.ࢫ().dyc == 2)
+		else if (KPlayer.Instance().todaySignLv == 2)
 		{
 			IsToday = false;
 		}
-		else if (index == signDay && KPlayer.ࢫ().dyc == 1 
-			&& vipDouble > 0 && KPlayer.ࢫ().dxm >= vipDouble)
+		else if (index == signDay && KPlayer.Instance().todaySignLv == 1 
+			&& vipDouble > 0 && KPlayer.Instance().vipLv >= vipDouble)
 		{
 			HasReceived = false;
 			IsToday = true;
@@ -155,9 +155,9 @@ public class KUISignRewardItem : MonoBehaviour {
 	{
 		// A VIP level below vipDouble blocks the claim here, and the prompt only appears when VIP
 		// is enabled.
-		if( IsToday && KPlayer.ࢫ().dxm < vipDouble && KPlayer.ࢫ().dyc == 1 ){
+		if( IsToday && KPlayer.Instance().vipLv < vipDouble && KPlayer.Instance().todaySignLv == 1 ){
 			if(KConfig.vipEnable)
-				KPopupMessage.Create(KConfig.ari("ui_hero_18"), "升级到vip可获得双倍奖励");
+				KPopupMessage.Create(KConfig.Txt("ui_hero_18"), "升级到vip可获得双倍奖励");
 			return;
 		}
 		if(!HasReceived && IsToday)

@@ -17,10 +17,10 @@ public class KUISpeed : UnityEngine.MonoBehaviour {
     }
 
     private void OnClick () {
-        battleController.yb();
+        battleController.changeGameSpeed();
         // The label shows vq as a whole number; the effect is lit only at speed 2.
-        textLabel.text = "Speed\nX" + (int)battleController.vq;
-        if (battleController.vq == 2) {
+        textLabel.text = "Speed\nX" + (int)battleController.gameSpeed;
+        if (battleController.gameSpeed == 2) {
             uiSpeedEffect.active = true;
         } else {
             uiSpeedEffect.active = false;

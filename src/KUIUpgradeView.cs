@@ -51,8 +51,8 @@ public class KUIUpgradeView : MonoBehaviour
 		if (eq.heroId > 0) 
 		{
 			upgradeEquipOnLabel.gameObject.SetActive(true);
-			upgradeEquipOnLabel.text = KConfig.GetText("ui_bag_2") 
-				+ KHeroTemplate.Get(KPlayer.Instance().heroes[eq.heroId].templateId).name;
+			upgradeEquipOnLabel.text = KConfig.Txt("ui_bag_2") 
+				+ KHeroTemplate.GetHeroTemplate(KPlayer.Instance().heroes[eq.heroId].heroId).name;
 		}else
 		{
 			upgradeEquipOnLabel.gameObject.SetActive(false);
@@ -85,7 +85,7 @@ public class KUIUpgradeView : MonoBehaviour
 							break;
 						}
 					}
-					if(KPlayer.Instance().vipLevel  < unlockLv)
+					if(KPlayer.Instance().vipLv  < unlockLv)
 					{
 						upgradeCheckSp.gameObject.SetActive(false);
 					}
@@ -180,7 +180,7 @@ public class KUIUpgradeView : MonoBehaviour
 			if (equip.enhanceLv >= equip.template.strengthLv) {
 				reachTop.gameObject.SetActive (true);
 				upgradeGoldLabel.gameObject.SetActive (false);
-				reachTopTxt = KConfig.GetText ("ui_build_72");
+				reachTopTxt = KConfig.Txt ("ui_build_72");
 				return false;
 			}
 		} else {
@@ -202,7 +202,7 @@ public class KUIUpgradeView : MonoBehaviour
 					}
 					lastMax = p1;
 					last = p2;
-					currentMax = p1 + (int)System.Math.Floor (System.Math.Pow (forgeHero.rank, p2));
+					currentMax = p1 + (int)System.Math.Floor (System.Math.Pow (forgeHero._heroRank, p2));
 				} else if (KPersist.AsInt (lvData ["lv"]) > equip.level) {
 					// Later rows count only after the row for the current level supplied a hero.
 					// The first row with a larger cliParam1 gives the next level at which the cap
@@ -219,16 +219,16 @@ public class KUIUpgradeView : MonoBehaviour
 			}
 			UpdateTipLabel (currentMax, nextUpLv);
 			// Rank 7 is treated as the top, so no next-rank bonus is offered beyond it.
-			if (forgeHero.rank < 7) {
-				int nextMax = lastMax + (int)System.Math.Floor (System.Math.Pow (forgeHero.rank + 1, last));
+			if (forgeHero._heroRank < 7) {
+				int nextMax = lastMax + (int)System.Math.Floor (System.Math.Pow (forgeHero._heroRank + 1, last));
 				if (nextMax > currentMax) {
-					tipLabel.text += "\n" + string.Format (KConfig.GetText ("ui_build_71"), forgeHero.rank + 1, nextMax - currentMax);
+					tipLabel.text += "\n" + string.Format (KConfig.Txt ("ui_build_71"), forgeHero._heroRank + 1, nextMax - currentMax);
 				}
 			}
 			if (equip.enhanceLv >= currentMax) {
 				reachTop.gameObject.SetActive (true);
 				upgradeGoldLabel.gameObject.SetActive (false);
-				reachTopTxt = KConfig.GetText ("ui_build_73");
+				reachTopTxt = KConfig.Txt ("ui_build_73");
 				return false;
 			}
 		}
@@ -237,10 +237,10 @@ public class KUIUpgradeView : MonoBehaviour
 	
 	void UpdateTipLabel (int currentMax, int nextUpLv)
 	{
-		tipLabel.text = string.Format (KConfig.GetText ("ui_build_69"), currentMax);
+		tipLabel.text = string.Format (KConfig.Txt ("ui_build_69"), currentMax);
 		
 		if (nextUpLv != int.MaxValue) {
-			tipLabel.text += " " + string.Format (KConfig.GetText ("ui_build_70"), nextUpLv);
+			tipLabel.text += " " + string.Format (KConfig.Txt ("ui_build_70"), nextUpLv);
 		}
 	}
 	
@@ -277,7 +277,7 @@ public class KUIUpgradeView : MonoBehaviour
 			if(KConfig.vipEnable)
 				KMainUI.CreateFloatMsg("该功能VIP"+unlockLv+"解锁", 0,0,0);
 			else
-				KMainUI.CreateFloatMsg(KConfig.GetText("ui_monCard_1"), 0,0,0);
+				KMainUI.CreateFloatMsg(KConfig.Txt("ui_monCard_1"), 0,0,0);
 			
 			upgradeCheckSp.gameObject.SetActive(false);
 		}

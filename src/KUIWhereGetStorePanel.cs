@@ -52,10 +52,10 @@ public class KUIWhereGetStorePanel : MonoBehaviour{
 		}
 		noWhereLabel.gameObject.SetActive (noWhere);
 		rectList.Reposition ();
-		descriptionLable.text = KConfig.GetText ("hd_" + heroTemplateId.ToString ());
-		titleLable.text = KConfig.GetText ("ui_hero_39");
-		descriptionTitle.text = KConfig.GetText ("ui_hero_37");
-		noWhereLabel.text = KConfig.GetText ("ui_hero_40");
+		descriptionLable.text = KConfig.Txt ("hd_" + heroTemplateId.ToString ());
+		titleLable.text = KConfig.Txt ("ui_hero_39");
+		descriptionTitle.text = KConfig.Txt ("ui_hero_37");
+		noWhereLabel.text = KConfig.Txt ("ui_hero_40");
 	}
 
 	public void DismissFrame (bool disMiss)
@@ -66,7 +66,7 @@ public class KUIWhereGetStorePanel : MonoBehaviour{
 	public void ShowHeroDescription ()
 	{
 		description.SetActive(true);
-		descriptionLable.text = KConfig.GetText ("hd_" + heroTemplateId.ToString ());
+		descriptionLable.text = KConfig.Txt ("hd_" + heroTemplateId.ToString ());
 		rectList.transform.localPosition = new Vector3(0.0f, 0.0f, 0.0f);
 		noWhereLabel.transform.localPosition = new Vector3(0.0f, -110.0f, 0.0f);
 	}

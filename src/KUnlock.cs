@@ -140,15 +140,15 @@ public class KUnlock
         }
         string message = string.Empty;
         if (ret && needQuest) {
-            finished = KPlayer.Instance.level >= neededLevel && KQuestMap.quests.ContainsKey(questId) && KQuestMap.quests[questId].IsCleared();
+            finished = KPlayer.Instance().level >= neededLevel && KQuestMap.quests.ContainsKey(questId) && KQuestMap.quests[questId].IsCleared();
             message = string.Format(KConfig.Txt("ui_unlock_10"),neededLevel.ToString(),KQuestMap.quests[questId].Name());
-            canShowHint = finished && KPlayer.Instance.level - neededLevel <= LevelStep && !(KQuestMap.quests.ContainsKey(questId + 1) && KQuestMap.quests[questId + 1].IsCleared());
+            canShowHint = finished && KPlayer.Instance().level - neededLevel <= LevelStep && !(KQuestMap.quests.ContainsKey(questId + 1) && KQuestMap.quests[questId + 1].IsCleared());
         } else if (ret) {
-            finished = KPlayer.Instance.level >= neededLevel;
+            finished = KPlayer.Instance().level >= neededLevel;
             message = string.Format(KConfig.Txt("ui_unlock_11"),neededLevel.ToString());
             // A hint shows only within LevelStep levels of the requirement. For example, with
             // neededLevel 12, the hint shows at level 12 or 13 but not at 14.
-            canShowHint = finished && KPlayer.Instance.level - neededLevel <= LevelStep;
+            canShowHint = finished && KPlayer.Instance().level - neededLevel <= LevelStep;
         } else if (needQuest) {
             finished = KQuestMap.quests != null && KQuestMap.quests.ContainsKey(questId) && KQuestMap.quests[questId].IsCleared();
             message = string.Format(KConfig.Txt("ui_unlock_12"),KQuestMap.quests[questId].Name());

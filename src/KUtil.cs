@@ -94,11 +94,11 @@ public class KUtil
 	
 		return string.Format(formatString,
 			(secs / 86400).ToString(),
-			KConfig.ari("42_dy"),
+			KConfig.Txt("42_dy"),
 			secs % 86400 / 3600,
-			KConfig.ari("40_hr"),
+			KConfig.Txt("40_hr"),
 			secs % 3600 / 60,
-			KConfig.ari("41_mi"));
+			KConfig.Txt("41_mi"));
 	}
 	
 	public static DateTime UnixTimestampToDateTime(int timestamp)
@@ -134,19 +134,19 @@ public class KUtil
 		string txt = null;
 		switch (attribute) {
 		case 0:
-			txt = KConfig.ari ("ui_speq_1");
+			txt = KConfig.Txt ("ui_speq_1");
 			break;
 		case 1:
-			txt = KConfig.ari ("ui_speq_2");
+			txt = KConfig.Txt ("ui_speq_2");
 			break;
 		case 2:
-			txt = KConfig.ari ("ui_speq_3");
+			txt = KConfig.Txt ("ui_speq_3");
 			break;
 		case 3:
-			txt = KConfig.ari ("ui_speq_4");
+			txt = KConfig.Txt ("ui_speq_4");
 			break;
 		case 4:
-			txt = KConfig.ari ("ui_speq_5");
+			txt = KConfig.Txt ("ui_speq_5");
 			break;
 		}
 
@@ -157,65 +157,65 @@ public class KUtil
 		string txt = null;
 		switch (attribute) {
 		case 0:
-			txt = KConfig.ari ("12_phyAtk");
+			txt = KConfig.Txt ("12_phyAtk");
 			break;
 		case 1:
-			txt = KConfig.ari ("14_magAtk");
+			txt = KConfig.Txt ("14_magAtk");
 			break;
 		case 2:
-			txt = KConfig.ari ("13_phyDef");
+			txt = KConfig.Txt ("13_phyDef");
 			break;
 		case 3:
-			txt = KConfig.ari ("15_magDef");
+			txt = KConfig.Txt ("15_magDef");
 			break;
 		case 4:
-			txt = KConfig.ari ("11_hp");
+			txt = KConfig.Txt ("11_hp");
 			break;
 		case 5:
-			txt = KConfig.ari ("16_hit");
+			txt = KConfig.Txt ("16_hit");
 			break;
 		case 6:
-			txt = KConfig.ari ("17_dodge");
+			txt = KConfig.Txt ("17_dodge");
 			break;
 		case 7:
-			txt = KConfig.ari ("18_critical");
+			txt = KConfig.Txt ("18_critical");
 			break;
 		case 8:
-			txt = KConfig.ari ("21_parry");
+			txt = KConfig.Txt ("21_parry");
 			break;
 		case 9:
-			txt = KConfig.ari ("19_criDmg");
+			txt = KConfig.Txt ("19_criDmg");
 			break;
 		case 10:
-			txt = KConfig.ari ("20_antiCri");
+			txt = KConfig.Txt ("20_antiCri");
 			break;
 		case 11:
-			txt = KConfig.ari ("22_antiPar");
+			txt = KConfig.Txt ("22_antiPar");
 			break;
 
 		case 12:
-			txt = KConfig.ari ("ui_bag_15");
+			txt = KConfig.Txt ("ui_bag_15");
 			break;
 		case 13:
-			txt = KConfig.ari ("ui_bag_16");
+			txt = KConfig.Txt ("ui_bag_16");
             break;
         case 14:
-            txt = KConfig.ari ("ui_bag_17");
+            txt = KConfig.Txt ("ui_bag_17");
             break;
         case 15:
-            txt = KConfig.ari ("ui_bag_18");
+            txt = KConfig.Txt ("ui_bag_18");
             break;
 		case 16:
-			txt = KConfig.ari ("ui_bag_19");
+			txt = KConfig.Txt ("ui_bag_19");
             break;
         case 17:
-            txt = KConfig.ari ("ui_bag_20");
+            txt = KConfig.Txt ("ui_bag_20");
             break;
         case 18:
-            txt = KConfig.ari ("ui_bag_21");
+            txt = KConfig.Txt ("ui_bag_21");
             break;
         case 19:
-            txt = KConfig.ari ("ui_bag_22");
+            txt = KConfig.Txt ("ui_bag_22");
             break;
 		}
 		
@@ -265,7 +265,7 @@ public class KUtil
     }
 
     public static string ReplaceUserName (string txt) {
-        return txt.Replace ("<username>", KPlayer.ࢫ().dxi);
+        return txt.Replace ("<username>", KPlayer.Instance().name);
     }
 
     public static int InputLength(string str){

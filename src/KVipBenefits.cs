@@ -143,7 +143,7 @@ public class KVipBenefits
     {
         // VIP level 0 reads the -1 entry. A level with no row in vipDict throws
         // KeyNotFoundException.
-        return vipDict[KPlayer.ࢫ().dxm==0 ? -1 : KPlayer.ࢫ().dxm][(int)b];
+        return vipDict[KPlayer.Instance().vipLv==0 ? -1 : KPlayer.Instance().vipLv][(int)b];
     }
 	
 	/// <summary>

@@ -48,7 +48,7 @@ public class KItemPaper : KItem
             // failure.
             if (KPlayer.Instance().items.ContainsKey(id))
             {
-                cur = KPlayer.Instance().items[id].count;
+                cur = KPlayer.Instance().items[id].itemCount;
             }
             else
             {
@@ -163,7 +163,7 @@ public class KItemStone : KItem
         int cur;
         if (KPlayer.Instance().items.ContainsKey(id))
         {
-            cur = KPlayer.Instance().items[id].count;
+            cur = KPlayer.Instance().items[id].itemCount;
         }
         else
         {
@@ -180,7 +180,7 @@ public class KItemStone : KItem
     public static int MergeCountForId(int id)
     {
         // Stones step down by 1 per tier, using the id's last two digits as the tier.
-        return KItem.MergeCount(id, 1, id%100);
+        return KItem.MergeableCount(id, 1, id%100);
     }
 
     public static Dictionary<int, int> MergeMaterialForId(int id, int count)

@@ -1,0 +1,31 @@
+using UnityEngine;
+using System.Collections;
+using LitJson;
+
+/// <summary>
+/// One request on the client that is KClient.Default when Request is called. The returned
+/// coroutine ends once the reply has arrived and KApi.PreHandle has run on it.
+/// </summary>
+public class KConnectorApi
+{
+    private KResponse<JsonData> mLastResponse;
+
+    public Coroutine Request(string route, object param = null)
+    {
+        KClient client = KClient.Default;
+        return client.StartCoroutine(DoRequest(client, route, param));
+    }
+
+    public KResponse<JsonData> LastResponse()
+    {
+        return mLastResponse;
+    }
+
+    private IEnumerator DoRequest(KClient client, string route, object param)
+    {
+        KRequest r = KApi.CreateRequest(route, param);
+        yield return client.WaitForResponse(r);
+        mLastResponse = r.Unserialize();
+        KApi.PreHandle(mLastResponse);
+    }
+}
