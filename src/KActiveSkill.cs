@@ -247,7 +247,7 @@ public class KActiveSkill : KSkill {
 			furyCost = KPersist.AsInt(skillData["fury"]);
 		}
 		if (skillDict.Contains("icon") && skillData["icon"] != null) {
-			edz = KPersist.AsInt(skillData["icon"]);
+			iconId = KPersist.AsInt(skillData["icon"]);
 		}
 		if (skillDict.Contains("releaseBreak") && skillData["releaseBreak"] != null) {
 			releaseBreak = KPersist.AsInt(skillData["releaseBreak"]);
@@ -328,7 +328,7 @@ public class KActiveSkill : KSkill {
 			effects = new KSkillEffect[skillData["effects"].Count];
 			for (int i = 0; i < skillData["effects"].Count; i++) {
 				effects[i] = new KSkillEffect(damageType);
-				effects[i].ParseJson(skillData["effects"][i], edy);
+				effects[i].ParseJson(skillData["effects"][i], lv);
 			}
 		}
 	}
@@ -351,7 +351,7 @@ public class KActiveSkill : KSkill {
 	}
 
 	public bool IsUsable() {
-		if (edy > 0 && effects != null && effects.Length > 0) {
+		if (lv > 0 && effects != null && effects.Length > 0) {
 			return true;
 		}
 		return false;

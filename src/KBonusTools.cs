@@ -129,7 +129,7 @@ public class KBonusTools
 							tEquipment.isNew = true;
 							// Dictionary.Add throws if an equipment id already exists, so a
 							// duplicate reward fails partway through the rest of the bundle.
-							KPlayer.Instance().equips.Add(tEquipment.onlyId, tEquipment);
+							KPlayer.Instance().equips.Add(tEquipment.id, tEquipment);
 						}
 						
 					}

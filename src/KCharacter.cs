@@ -1052,7 +1052,7 @@ public class KCharacter
 		this.equips = new List<KEquipment>(6);
 		foreach (KEquipment equipItem in lastEquips)
 		{
-			equipItem.EquipOn(KPlayer.Instance());
+			equipItem.ApplyEffect(KPlayer.Instance());
 		}
 	}
 
@@ -1251,7 +1251,7 @@ public class KCharacter
 			foreach (KEquipment equip2 in equips)
 			{
 				equip2.heroId = this.id;
-				equip2.EquipOn(KPlayer.Instance());
+				equip2.ApplyEffect(KPlayer.Instance());
 			}
 			// SendMessage is always given a non-null argument here.
 			if (o == null)
@@ -1282,7 +1282,7 @@ public class KCharacter
 		{
 			foreach (KEquipment equip2 in equips)
 			{
-				equip2.EquipOff();
+				equip2.RemoveEffect();
 			}
 			if (go != null)
 			{
@@ -1299,9 +1299,9 @@ public class KCharacter
 	public bool CanEquip(KEquipment equip)
 	{
 		bool canEquip = false;
-		if (this._heroLvl >= equip.needLevel && (equip.template.classTypes.Contains(0) || equip.template.classTypes.Contains(this.heroTemplate.type)))
+		if (this._heroLvl >= equip.requiredLv && (equip.equipTemplate.classes.Contains(0) || equip.equipTemplate.classes.Contains(this.heroTemplate.type)))
 		{
-			canEquip = equip.template.heroId == 0 || equip.template.heroId == this.heroId;
+			canEquip = equip.equipTemplate.heroId == 0 || equip.equipTemplate.heroId == this.heroId;
 		}
 		return canEquip;
 	}

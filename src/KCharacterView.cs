@@ -426,7 +426,7 @@ public class KCharacterView : MonoBehaviour {
 		return false;
 	}
 	//label popup
-	public void ShowLabel(HitLabelType type, string dmg, bool isParry){
+	public void ShowLabel(HitLabelType type, string dmg, bool isParry = false){
 		if(isParry){
 			dmg=KConfig.Txt("21_parry")+" "+dmg;
 		}

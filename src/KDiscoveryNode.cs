@@ -337,7 +337,7 @@ public class KDiscoveryNode
                     {
                         KEquipment tmpEquip = new KEquipment(rivalData["equipList"][i]);
                         rivalEquipDic.Add(tmpEquip.equipId, tmpEquip);
-                        tmpEquip.UpdateWear(rivalPlayer);
+                        tmpEquip.ApplyEffect(rivalPlayer);
                     }
                 }
                 if (KPersist.ContainsKey(rivalData, "buffList") == true && rivalData["buffList"].IsObject == true)

@@ -896,8 +896,8 @@ public class KDiscoveryTools : MonoBehaviour
                     {
                         KEquipment equip = new KEquipment(node.rivalData["equipList"][i]);
                         // Add throws on a repeated attrId.
-                        eqs.Add(equip.attrId, equip);
-                        equip.CombineAbility(player);
+                        eqs.Add(equip.id, equip);
+                        equip.ApplyEffect(player);
                     }
                 }
                 if(KPersist.ContainsKey(node.rivalData,"buffList") && node.rivalData["buffList"].IsObject)

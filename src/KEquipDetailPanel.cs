@@ -37,11 +37,11 @@ public class KEquipDetailPanel : MonoBehaviour {
 		}
 		// Rarity upgrades go up to rarity 4 and only for equipment that is unworn or already on
 		// this hero.
-		rarityBUild.isEnabled = (equip.heroId == hero.id || equip.heroId == 0) && equip.equipmentTemplate.rarity < 4 && hero.CanEquip(equip);
-		if (equip.equipmentTemplate.lv == 0) {
+		rarityBUild.isEnabled = (equip.heroId == hero.id || equip.heroId == 0) && equip.equipTemplate.rarity < 4 && hero.CanEquip(equip);
+		if (equip.equipTemplate.lv == 0) {
 			// Level upgrades add 10 levels, so the result may not exceed the hero's level or the
 			// player's max level plus 6.
-			lvBuild.isEnabled = (equip.heroId == hero.id || equip.heroId == 0) && (equip.equipmentTemplate.lv == 0 && equip.level + 10 <= hero._heroLvl) && (equip.equipmentTemplate.heroClass.Contains(0) || equip.equipmentTemplate.heroClass.Contains(hero.heroTemplate.type)) && !(equip.level + 10 > KPlayer.Instance().heroHighestLevel + 6);
+			lvBuild.isEnabled = (equip.heroId == hero.id || equip.heroId == 0) && (equip.equipTemplate.lv == 0 && equip.level + 10 <= hero._heroLvl) && (equip.equipTemplate.classes.Contains(0) || equip.equipTemplate.classes.Contains(hero.heroTemplate.type)) && !(equip.level + 10 > KPlayer.Instance().heroHighestLevel + 6);
 		} else {
 			lvBuild.isEnabled = equip.heroId == hero.id || equip.heroId == 0;
 		}
@@ -59,7 +59,7 @@ public class KEquipDetailPanel : MonoBehaviour {
 			bool flag = true;
 			// A nonzero template lv appears to tie the item to one hero template, since it is
 			// compared with the hero template id.
-			if ( equip.equipmentTemplate.lv !=0  &&  equip.equipmentTemplate.lv != hero.heroTemplate.id) {
+			if ( equip.equipTemplate.lv !=0  &&  equip.equipTemplate.lv != hero.heroTemplate.id) {
 				flag = false;
 			}
 			OnHeroBg.SetActive(false);
@@ -74,7 +74,7 @@ public class KEquipDetailPanel : MonoBehaviour {
 			}else{
 				lvRestrict.gameObject.SetActive(false);
 			}
-			if (!equip.equipmentTemplate.heroClass.Contains (0) && !equip.equipmentTemplate.heroClass.Contains (hero.heroTemplate.type)) {
+			if (!equip.equipTemplate.classes.Contains (0) && !equip.equipTemplate.classes.Contains (hero.heroTemplate.type)) {
 				classRestrict.gameObject.SetActive(true);
 				classRestrict.text = KConfig.Txt("ui_bag_40");
 				classRestrict.transform.localPosition = new Vector3(0,pY,0);
@@ -88,15 +88,15 @@ public class KEquipDetailPanel : MonoBehaviour {
 	}
 
 	public void LvBuildClicked(){
-		if (equip.equipmentTemplate.lv != 0) {
-			KMainUI.OpenBuild(KPageUpgrade.UpgradeType.UpgradeSpecial, null, 5, equip.entityID);
+		if (equip.equipTemplate.lv != 0) {
+			KMainUI.OpenBuild(KPageUpgrade.UpgradeType.UpgradeSpecial, null, 5, equip.equipId);
 			return;
 		}
 		// Scans the whole equipment table in order and takes the first row with the same type,
 		// slot and rarity at 10 levels higher.
 		foreach (DictionaryEntry i in (IOrderedDictionary)KConfig.equipData) {
 			LitJson.JsonData item = (LitJson.JsonData)i.Value;
-			if (KPersist.AsInt (item ["Lv"]) == equip.level + 10 && KPersist.AsInt (item ["type"]) == equip.equipmentTemplate.type && KPersist.AsInt (item ["slot"]) == equip.equipmentTemplate.index && KPersist.AsInt (item ["rarity"]) == equip.equipmentTemplate.rarity) {
+			if (KPersist.AsInt (item ["Lv"]) == equip.level + 10 && KPersist.AsInt (item ["type"]) == equip.equipTemplate.type && KPersist.AsInt (item ["slot"]) == equip.equipTemplate.slot && KPersist.AsInt (item ["rarity"]) == equip.equipTemplate.rarity) {
 				PopConfirmBuild (new KEquipTemplate (item));
 				break;
 			}
@@ -107,7 +107,7 @@ public class KEquipDetailPanel : MonoBehaviour {
 		foreach (DictionaryEntry i in (IOrderedDictionary)KConfig.equipData) {
 			LitJson.JsonData item = (LitJson.JsonData)i.Value;
 			// The rarity upgrade keeps the same level and looks for the next rarity up.
-			if (KPersist.AsInt (item ["Lv"]) == equip.level && KPersist.AsInt (item ["type"]) == equip.equipmentTemplate.type && KPersist.AsInt (item ["slot"]) == equip.equipmentTemplate.index && KPersist.AsInt (item ["rarity"]) == equip.equipmentTemplate.rarity + 1) {
+			if (KPersist.AsInt (item ["Lv"]) == equip.level && KPersist.AsInt (item ["type"]) == equip.equipTemplate.type && KPersist.AsInt (item ["slot"]) == equip.equipTemplate.slot && KPersist.AsInt (item ["rarity"]) == equip.equipTemplate.rarity + 1) {
 				PopConfirmBuild (new KEquipTemplate (item));
 				break;
 			}
@@ -126,7 +126,7 @@ public class KEquipDetailPanel : MonoBehaviour {
 		int paperId;
 		int coinvalue;
 		KPopAddtionalEquip.PlusStonePaperEnhance (out paperId, out stoneId, out coinvalue,equip,template);
-		pop.UpdateCanBuild (equip.equipmentTemplate);
+		pop.UpdateCanBuild (equip.equipTemplate);
 		pop.OnSelectedAddtion (equip, paperId, stoneId, coinvalue);
 		pop.Open ();
 		// Assumes the hero page is on top of the navigator; tapping the touch layer closes this

@@ -496,7 +496,7 @@ public class KEquipment
             var hero = KPlayer.Instance().heroes[heroId];
             foreach (var pair in Attributes)
             {
-                hero.GetAttrWithIndex(pair.Key).modifier.Remove(pair.Value);
+                hero.GetAttrWithIndex(pair.Key).modifier.Minus(pair.Value);
             }
 
             hero.equips.Remove(this);

@@ -641,7 +641,7 @@ public class KPageBag : KUIPage
 			for (int i = 0; i < array.Length; i++)
 			{
 				KEquipment.EquipType equipType = array[i];
-				if (pair.Value.emtype == equipType)
+				if (pair.Value.equipType == equipType)
 				{
 					allEquips.Add(pair.Value);
 					break;
@@ -700,7 +700,7 @@ public class KPageBag : KUIPage
 		itemRect.InitWithEquip(eq, false, false, false);
 		itemButtonContainer.SetActive(false);
 		equipButtonsContainer.SetActive(true);
-		priceLabel.text = eq.Price().ToString();
+		priceLabel.text = eq.Cost().ToString();
 		equipInfo.UpdateWithEquipment(eq, null);
 		if (eq.heroId > 0)
 		{
@@ -711,7 +711,7 @@ public class KPageBag : KUIPage
 			equipUseLabel.text = KConfig.Txt("ui_bag_5");
 		}
 		// Only equipment whose template rank is 0 can be broken down.
-		decomposeContainer.SetActive(eq.template.rank == 0);
+		decomposeContainer.SetActive(eq.equipTemplate.heroId == 0);
 		UpdateEquipHero(eq);
 	}
 
@@ -966,9 +966,9 @@ public class KPageBag : KUIPage
 		{
 			// After the server equips the item, the other equipment this hero had in the same slot
 			// is released locally. Only the first match is released.
-			if (pair.Value.heroId == equip.heroId && pair.Value.template.slot == equip.template.slot && equip != pair.Value)
+			if (pair.Value.heroId == equip.heroId && pair.Value.equipTemplate.slot == equip.equipTemplate.slot && equip != pair.Value)
 			{
-				pair.Value.RemoveHero();
+				pair.Value.RemoveEffect();
 				foreach (KUIItemRect bag in bags)
 				{
 					if (bag.equip == pair.Value)
@@ -1000,7 +1000,7 @@ public class KPageBag : KUIPage
 		// replaceId so that ConfirmReplace can use it.
 		foreach (KEquipment equip in KPlayer.Instance().heroes[heroId].equips)
 		{
-			if (equip.template.slot == itemRect.equip.template.slot)
+			if (equip.equipTemplate.slot == itemRect.equip.equipTemplate.slot)
 			{
 				replaceId = heroId;
 				KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_bag_9"), true, this, "ConfirmReplace", KConfig.Txt("ui_bag_10"));

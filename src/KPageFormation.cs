@@ -1008,7 +1008,7 @@ public class KPageFormation : KUIPage {
 						KEquipment equip = new KEquipment(helperData["equipList"][j]);
 						// Only equipment worn by a hero (heroId > 0) adds its modifiers.
 						if (equip.heroId > 0) {
-							foreach (KeyValuePair<int, KAttributeModifier> kv in equip.modifiers) {
+							foreach (KeyValuePair<int, KAttributeModifier> kv in equip.Attributes) {
 								helper.GetAttrWithIndex(kv.Key).modifier.Plus(kv.Value);
 							}
 							helper.equips.Add(equip);

@@ -327,7 +327,7 @@ public partial class KPageHero : KUIPage
 						if (r.equip != null && bags != null) {
 							foreach (KUIItemRect bag in bags) {
 								if (bag.equip != null) {
-									if (bag.equip.sequenceId < r.equip.sequenceId) {
+									if (bag.equip.id < r.equip.id) {
 										break;
 									}
 									if (bag.equip == r.equip) {
@@ -548,15 +548,15 @@ public partial class KPageHero : KUIPage
 
         if (pageShowHero.heroTemplate.rarity >= 5)
         {
-            if (spEqTemplates.Count == 0 || spEqTemplates[0].sepHero != pageShowHero.heroTemplate.id)
+            if (spEqTemplates.Count == 0 || spEqTemplates[0].heroId != pageShowHero.heroTemplate.id)
             {
                 spEqTemplates.Clear();
                 showSpEq = false;
                 // find my specail equip
                 List<KEquipTemplate> mySpEq = new List<KEquipTemplate>();
                 foreach (KeyValuePair<int, KEquipment> pair in KPlayer.Instance().equips) {
-                    if (pair.Value.templatedata.sepHero == pageShowHero.heroTemplate.id) {
-                        mySpEq.Add(pair.Value.templatedata);
+                    if (pair.Value.equipTemplate.heroId == pageShowHero.heroTemplate.id) {
+                        mySpEq.Add(pair.Value.equipTemplate);
                     }
                 }
 
@@ -564,7 +564,7 @@ public partial class KPageHero : KUIPage
                 foreach (System.Collections.DictionaryEntry enm in (System.Collections.Specialized.IOrderedDictionary)KConfig.equipData) {
                     tmp = (JsonData)enm.Value;
                     if (KPersist.AsInt(tmp["heroId"]) == pageShowHero.heroTemplate.id) {
-                        KEquipTemplate eq = KEquipTemplate.GetDataById(KPersist.AsInt(tmp["id"]));
+                        KEquipTemplate eq = KEquipTemplate.GetTemplate(KPersist.AsInt(tmp["id"]));
                         if (mySpEq.IndexOf(eq) < 0) {
                             spEqTemplates.Add(eq);
                             showSpEq = true;
@@ -787,7 +787,7 @@ public partial class KPageHero : KUIPage
                   checkSkillIsLock(hero, 2), 
 			      skill01);
 
-		KActiveSkill skill02 = hero.passiveSkills[0];
+		KActiveSkill skill02 = hero.mustKillSkills[0];
         SetSkill( skillIds[4],
 				skill02 == null ? 1 : skill02.lv,
                   5,
@@ -1216,7 +1216,7 @@ public partial class KPageHero : KUIPage
 				if (equipSlots[i].equip == null) {
 					bool havePlus = false;
 					foreach (KeyValuePair<int, KEquipment> pair in KPlayer.Instance().equips) {
-						if (pair.Value.userId == 0 && pair.Value.templatedata.type == i && pageShowHero.CanEquip(pair.Value)) {
+						if (pair.Value.heroId == 0 && pair.Value.equipTemplate.type == i && pageShowHero.CanEquip(pair.Value)) {
 							AddPlusOnRect(equipSlots[i]);
 							havePlus = true;
 							break;
@@ -1728,6 +1728,48 @@ public partial class KPageHero : KUIPage
 		starUpButton.isEnabled = false;
 		StartCoroutine (starUpApi ());	
 	}
+
+	public IEnumerator starUpApi()
+	{
+		Hashtable h = new Hashtable();
+		h ["heroId"] = pageShowHero.heroId;
+		KConnectorApi api = new KConnectorApi ();
+		yield return api.Request ("logic.heroHandler.classLvUp", h);
+		KResponse<JsonData> rs = api.LastResponse ();
+		if (rs.code == 200) {
+			Hashtable showData = new Hashtable();
+			showData["level"] = pageShowHero._heroLvl;
+			showData["templateId"] = pageShowHero.heroId;
+			showData["rank"] = pageShowHero._heroRank;
+			showData["rankLv"] = pageShowHero._rankLv;
+			showData["oclassLv"] = pageShowHero._classLv;
+			showData["oclassLvPlus"] = pageShowHero._classLvPlus;
+			showData["ostr"] = pageShowHero.Att_Str.Total();
+			showData["oint"] = pageShowHero.Att_Int.Total();
+			showData["odex"] = pageShowHero.Att_Dex.Total();
+			showData["ocon"] = pageShowHero.Att_Con.Total();
+			if (KPersist.ContainsKey(rs.data, "classLv")) {
+				pageShowHero.ClassLvUp(KPersist.AsInt(rs.data["classLv"]));
+			}
+			if (KPersist.ContainsKey(rs.data, "classLvPlus")) {
+				pageShowHero.ClassLvPlusUp(KPersist.AsInt(rs.data["classLvPlus"]));
+			}
+			if (KPersist.ContainsKey(rs.data, "fragmentCount")) {
+				KPlayer.Instance().items[KItem.FragmentId(pageShowHero.heroId)].itemCount = KPersist.AsInt(rs.data["fragmentCount"]);
+			}
+			showData["tclassLv"] = pageShowHero._classLv;
+			showData["tclassLvPlus"] = pageShowHero._classLvPlus;
+			showData["tstr"] = pageShowHero.Att_Str.Total();
+			showData["tint"] = pageShowHero.Att_Int.Total();
+			showData["tdex"] = pageShowHero.Att_Dex.Total();
+			showData["tcon"] = pageShowHero.Att_Con.Total();
+			KPopupPromotionComplete endPopup = NGUITools.AddChild(gameObject, pfAdvanced).GetComponent<KPopupPromotionComplete>();
+			endPopup.UpdateInfosWithShowData(showData);
+			endPopup.gameObject.SetActive(false);
+			ShowStarUpEffect(endPopup);
+		}
+		UpdatePage();
+	}
 	
 	public void ShowStarUpEffect (KPopupPromotionComplete endPopup)
 	{
@@ -1859,8 +1901,8 @@ public partial class KPageHero : KUIPage
 				int tmpSkillId = 0;
 				
 				if (tmpStep == 5) {
-					tmpSkillStr = KConfig.Txt("sk_" + pageShowHero.passiveSkills[0].id.ToString());
-					tmpSkillId = pageShowHero.passiveSkills[0].id;
+					tmpSkillStr = KConfig.Txt("sk_" + pageShowHero.mustKillSkills[0].id.ToString());
+					tmpSkillId = pageShowHero.mustKillSkills[0].id;
 				} else if (tmpStep == 6) {
 					tmpSkillStr = KConfig.Txt("sk_" + pageShowHero.passiveSkills[0].id.ToString());
 					tmpSkillId = pageShowHero.passiveSkills[0].id;
@@ -2011,7 +2053,7 @@ public partial class KPageHero : KUIPage
 		}
 
 		KEquipment slotEquip = EquipmentSlot(equip.equipType).equip;
-		if (equip.userId > 0) {
+		if (equip.heroId > 0) {
 			SetEquipDetailType(EquipDetailType.EquipOff);
 		} else if (slotEquip != null && slotEquip != equip) {
 			SetEquipDetailType(EquipDetailType.EquipReplace);
@@ -2025,12 +2067,12 @@ public partial class KPageHero : KUIPage
 	private void UpdateEquipDetail(KEquipment eq) {
 		if (equipDetailType == EquipDetailType.EquipReplace) {
 			SortedDictionary<int, KAttributeModifier> diff = new SortedDictionary<int, KAttributeModifier>();
-			foreach (KeyValuePair<int, KAttributeModifier> pair in eq.attributes) {
+			foreach (KeyValuePair<int, KAttributeModifier> pair in eq.Attributes) {
 				diff.Add(pair.Key, new KAttributeModifier(pair.Value.flat.Value, pair.Value.rate.Value / 1000f));
 			}
 
 			KEquipment slotEquip = EquipmentSlot(eq.equipType).equip;
-			foreach (KeyValuePair<int, KAttributeModifier> pair in slotEquip.attributes) {
+			foreach (KeyValuePair<int, KAttributeModifier> pair in slotEquip.Attributes) {
 				if (diff.ContainsKey(pair.Key)) {
 					diff[pair.Key].Subtract(pair.Value);
 				}
@@ -2192,7 +2234,7 @@ public partial class KPageHero : KUIPage
 
 	private IEnumerator EquipOff(List<KEquipment> equips) {
 		if (equips == null) {
-			int originId = selectedItemRect.equip.userId;
+			int originId = selectedItemRect.equip.heroId;
 			object o = originId;
 			yield return StartCoroutine(KPlayer.Instance().heroes[originId].EquipOff(new List<KEquipment> { selectedItemRect.equip }, gameObject, "EquipOffSuccess", o));
 		} else {
@@ -2293,7 +2335,7 @@ public partial class KPageHero : KUIPage
 	public void AutoEquipOffClicked() {
 		List<KEquipment> equips = new List<KEquipment>(6);
 		foreach (KeyValuePair<int, KEquipment> pair in KPlayer.Instance().equips) {
-			if (pair.Value.userId == pageShowHero.heroId) {
+			if (pair.Value.heroId == pageShowHero.heroId) {
 				equips.Add(pair.Value);
 			}
 		}
@@ -2312,8 +2354,8 @@ public partial class KPageHero : KUIPage
 			candidates.Remove(eq.equipType);
 		}
 		foreach (KeyValuePair<int, KEquipment> pair in KPlayer.Instance().equips) {
-			if (pair.Value.userId == 0 && candidates.ContainsKey(pair.Value.equipType) && pageShowHero.CanEquip(pair.Value)) {
-				int score = pair.Value.ScoreForHero(pageShowHero);
+			if (pair.Value.heroId == 0 && candidates.ContainsKey(pair.Value.equipType) && pageShowHero.CanEquip(pair.Value)) {
+				int score = pair.Value.AttributeGain(pageShowHero);
 				if (bestScores[(int)pair.Value.equipType] <= score) {
 					candidates[pair.Value.equipType] = pair.Value;
 					bestScores[(int)pair.Value.equipType] = score;
@@ -2360,7 +2402,7 @@ public partial class KPageHero : KUIPage
 				KPassiveSkill psk = pageShowHero.passiveSkills[0];
 				psk.LvUp(KPersist.AsInt(rs.data["newLv"]));
 			} else if (skillIndex == 5) {
-				KActiveSkill mksk = pageShowHero.passiveSkills[0];
+				KActiveSkill mksk = pageShowHero.mustKillSkills[0];
 				mksk.LvUp(KPersist.AsInt(rs.data["newLv"]));
 			} else {
 				for (int i = 0; i < pageShowHero.activeSkills.Length; i++) {
@@ -2536,14 +2578,14 @@ public partial class KPageHero : KUIPage
 		selectedItemRect.UpdateWithEquip(eq);
 		if (bags != null) {
 			foreach (KUIItemRect bag in bags) {
-				if (bag.equip.sequenceId == eq.sequenceId) {
+				if (bag.equip.id == eq.id) {
 					bag.UpdateWithEquip(eq);
 					break;
 				}
 			}
 		}
 		KEquipment tmpEq = EquipmentSlot(eq.equipType).equip;
-		if (tmpEq != null && tmpEq.sequenceId == eq.sequenceId)
+		if (tmpEq != null && tmpEq.id == eq.id)
 		{
 			EquipmentSlot(eq.equipType).UpdateWithEquip(eq);
 		}
@@ -2625,7 +2667,7 @@ public partial class KPageHero : KUIPage
 		foreach (System.Collections.DictionaryEntry enm in (System.Collections.Specialized.IOrderedDictionary)KConfig.equipData) {
 			JsonData tmp = (JsonData)enm.Value;
 			if (KPersist.AsInt(tmp["heroId"]) == pageShowHero.heroTemplate.id) {
-				KEquipTemplate eq = KEquipTemplate.GetDataById(KPersist.AsInt(tmp["id"]));
+				KEquipTemplate eq = KEquipTemplate.GetTemplate(KPersist.AsInt(tmp["id"]));
                 templateId = eq.id;
 				break;
 			}

@@ -406,7 +406,7 @@ public class KPageUpgrade : KUIPage
         {
             rect.OnClickNotify += delegate (KUIItemRect r)
             {
-                NGUITools.AddChild(gameObject, KPrefabSet.Instance().pfAssemblyGem).GetComponent<KPopupAddCrystal>().showWithType(r.item.itemId, true);
+                NGUITools.AddChild(gameObject, KPrefabSet.Instance().pfAssemblyGem).GetComponent<KPopupAddCrystal>().showWithType(r.item.itemId, true, true);
             };
         }
     }
@@ -454,7 +454,7 @@ public class KPageUpgrade : KUIPage
 	{
 	    if(r.item != null)
 	    {
-	        NGUITools.AddChild(gameObject, KPrefabSet.Instance().pfAssemblyGem).GetComponent<KPopupAddCrystal>().showWithType(r.item.itemId, true);
+	        NGUITools.AddChild(gameObject, KPrefabSet.Instance().pfAssemblyGem).GetComponent<KPopupAddCrystal>().showWithType(r.item.itemId, true, true);
 	    }
 	    else if(selectedIcon != null)
 	    {
@@ -465,17 +465,17 @@ public class KPageUpgrade : KUIPage
                 {
                     // Turns a crystal id into the id one level lower while keeping its low two
                     // digits. Example: 20305 gives (203 - 1) * 100 + 5 = 20205.
-                    NGUITools.AddChild(gameObject, KPrefabSet.Instance().pfAssemblyGem).GetComponent<KPopupAddCrystal>().showWithType((itemId / 100 - 1) * 100 + itemId % 100, true);
+                    NGUITools.AddChild(gameObject, KPrefabSet.Instance().pfAssemblyGem).GetComponent<KPopupAddCrystal>().showWithType((itemId / 100 - 1) * 100 + itemId % 100, true, true);
                 }
                 else
                 {
-                    NGUITools.AddChild(gameObject, KPrefabSet.Instance().pfAssemblyGem).GetComponent<KPopupAddCrystal>().showWithType((selectedIcon.item as KItemPaper).GetLowId(), true);
+                    NGUITools.AddChild(gameObject, KPrefabSet.Instance().pfAssemblyGem).GetComponent<KPopupAddCrystal>().showWithType((selectedIcon.item as KItemPaper).GetLowId(), true, true);
                 }
             }
 	        else if(selectedIcon.item is KItemStone)
 	        {
 	            // A stone's material is the stone one id below it.
-	            NGUITools.AddChild(gameObject, KPrefabSet.Instance().pfAssemblyGem).GetComponent<KPopupAddCrystal>().showWithType(itemId - 1, true);
+	            NGUITools.AddChild(gameObject, KPrefabSet.Instance().pfAssemblyGem).GetComponent<KPopupAddCrystal>().showWithType(itemId - 1, true, true);
 	        }
 	    }
 	}
@@ -687,7 +687,7 @@ public class KPageUpgrade : KUIPage
                 if (KPersist.AsInt(rawData["heroId"]) == 0 && KPersist.AsInt(rawData["slot"]) == slot)
                 {
                     KEquipTemplate template = new KEquipTemplate(rawData);
-                    if (template.classLimit.Contains(0) || template.classLimit.Contains(classId))
+                    if (template.classes.Contains(0) || template.classes.Contains(classId))
                     {
                         if (CheckCanBuild(template))
                         {
@@ -733,23 +733,23 @@ public class KPageUpgrade : KUIPage
         {
             foreach (KeyValuePair<int, KEquipment> kv in KPlayer.GetInstance().equips)
             {
-                KEquipTemplate owned = kv.Value.template;
+                KEquipTemplate owned = kv.Value.equipTemplate;
                 // A lower-color equip of the same star and slot can stand in for part of the stone
                 // requirement when papers are already enough.
-                if (owned.star == template.star && owned.slot == template.slot && owned.color < template.color && KItemStone.StoneForBuild(owned) + ownStone >= needStone)
+                if (owned.lv == template.lv && owned.slot == template.slot && owned.rarity < template.rarity && KItemStone.StoneForBuild(owned) + ownStone >= needStone)
                 {
                     return true;
                 }
             }
         }
-        if (template.star > 1)
+        if (template.lv > 1)
         {
             foreach (KeyValuePair<int, KEquipment> kv in KPlayer.GetInstance().equips)
             {
-                KEquipTemplate owned = kv.Value.template;
+                KEquipTemplate owned = kv.Value.equipTemplate;
                 // An equip one Step lower in star with the same color returns one fifth of its
                 // build cost in stones and papers. Example: if it needs 50 stones, it adds 10.
-                if (owned.star == template.star - Step && owned.slot == template.slot && owned.color == template.color && KItemStone.StoneForBuild(owned) / 5 + ownStone >= needStone && KItemPaper.NeedCountForBuild(owned) / 5 + ownPaper >= needPaper)
+                if (owned.lv == template.lv - Step && owned.slot == template.slot && owned.rarity == template.rarity && KItemStone.StoneForBuild(owned) / 5 + ownStone >= needStone && KItemPaper.NeedCountForBuild(owned) / 5 + ownPaper >= needPaper)
                 {
                     return true;
                 }
@@ -781,11 +781,11 @@ public class KPageUpgrade : KUIPage
         {
             return true;
         }
-        if (ownPaper >= needPaper && material.star == template.star && material.slot == template.slot && material.color < template.color && KItemStone.StoneForBuild(material) + ownStone >= needStone)
+        if (ownPaper >= needPaper && material.lv == template.lv && material.slot == template.slot && material.rarity < template.rarity && KItemStone.StoneForBuild(material) + ownStone >= needStone)
         {
             return true;
         }
-        if (template.star > 1 && material.star == template.star - Step && material.slot == template.slot && material.color == template.color && KItemStone.StoneForBuild(material) / 5 + ownStone >= needStone && KItemPaper.NeedCountForBuild(material) / 5 + ownPaper >= needPaper)
+        if (template.lv > 1 && material.lv == template.lv - Step && material.slot == template.slot && material.rarity == template.rarity && KItemStone.StoneForBuild(material) / 5 + ownStone >= needStone && KItemPaper.NeedCountForBuild(material) / 5 + ownPaper >= needPaper)
         {
             return true;
         }
@@ -869,7 +869,7 @@ public class KPageUpgrade : KUIPage
 	{
 	    bool buildEnable = currentSlotTemplates[template];
 
-	    if(template.color == 0)
+	    if(template.rarity == 0)
 	    {
 	        itemPaper.gameObject.SetActive(false);
 	        itemStone.gameObject.transform.localPosition = new Vector3(-338, -138, 1);
@@ -901,7 +901,7 @@ public class KPageUpgrade : KUIPage
         equipButton.isEnabled = buildEnable;
         // The gold cost rises by 1000 for every Step of star. Example: star 25 gives 1000 * (2 +
         // 1) = 3000.
-        int cost = 1000 * (template.star / Step + 1);
+        int cost = 1000 * (template.lv / Step + 1);
         buildEquipCost.text = cost.ToString();
         buildEquipCost.color = cost > KPlayer.GetInstance().gold ? Color.red : Color.white;
     }
@@ -1178,7 +1178,7 @@ public class KPageUpgrade : KUIPage
             // The grid sorts alphabetically, so this name orders icons by star descending (300 -
             // star), then color descending (9 - color), then resource id ascending. Star must stay
             // below 300 and color at or below 9, or the zero-padded order breaks.
-            icon.name = string.Format("{0:D2}{1}{2:D4}", 300 - kv.Key.star, 9 - kv.Key.color, kv.Key.resourceId);
+            icon.name = string.Format("{0:D2}{1}{2:D4}", 300 - kv.Key.lv, 9 - kv.Key.rarity, kv.Key.id);
 
             ConfigItemIcon(icon, equipScroll);
         }
@@ -1358,7 +1358,7 @@ public class KPageUpgrade : KUIPage
         {
             // Owned equips are matched by equipId and unowned ones by template resourceId; both
             // are compared with equipId in the loop below.
-            swichToSlot = selectedSpecialRect.equip != null ? selectedSpecialRect.equip.equipId : selectedSpecialRect.template.resourceId;
+            swichToSlot = selectedSpecialRect.equip != null ? selectedSpecialRect.equip.equipId : selectedSpecialRect.template.id;
         }
         else if(upgradeEqId != 0)
         {
@@ -1370,7 +1370,7 @@ public class KPageUpgrade : KUIPage
         List<KEquipment> equips = new List<KEquipment>();
         foreach (var kv in KPlayer.GetInstance().equips)
         {
-            if (kv.Value.template.equipedHeroResId > 0)
+            if (kv.Value.equipTemplate.heroId > 0)
             {
                 equips.Add(kv.Value);
             }
@@ -1381,8 +1381,8 @@ public class KPageUpgrade : KUIPage
         {
             JsonData questData = (JsonData)entry.Value;
             int equipId = KPersist.AsInt(questData["id"]);
-            KEquipTemplate template = KEquipTemplate.GetEquip(equipId);
-            KHeroTemplate hero = KHeroTemplate.GetHeroTemplate(template.equipedHeroResId);
+            KEquipTemplate template = KEquipTemplate.GetTemplate(equipId);
+            KHeroTemplate hero = KHeroTemplate.GetHeroTemplate(template.heroId);
             if (hero == null || hero.isDummyHero)
             {
                 continue;
@@ -1416,14 +1416,14 @@ public class KPageUpgrade : KUIPage
                         icon.InitWithEquip(kv.Value, true, false, false);
                         icon.SetShowCount(false);
                         int level = kv.Value.requiredLv;
-                        if (!CanSpecialEquipLvUp(level, kv.Value.template.equipedHeroResId))
+                        if (!CanSpecialEquipLvUp(level, kv.Value.equipTemplate.heroId))
                         {
-                            specialEquipStausDic[kv.Value.template.resourceId] = SpecialEquipStatus.SpecialEquipLvTop;
+                            specialEquipStausDic[kv.Value.equipTemplate.id] = SpecialEquipStatus.SpecialEquipLvTop;
                             AddStatusSpToItem(SpecialEquipStatus.SpecialEquipLvTop, icon);
                         }
                         else
                         {
-                            specialEquipStausDic[kv.Value.template.resourceId] = SpecialEquipStatus.SpecialEquipCanLvUp;
+                            specialEquipStausDic[kv.Value.equipTemplate.id] = SpecialEquipStatus.SpecialEquipCanLvUp;
                             AddStatusSpToItem(SpecialEquipStatus.SpecialEquipCanLvUp, icon);
                         }                        
                         break;
@@ -1440,14 +1440,14 @@ public class KPageUpgrade : KUIPage
                 icon.InitWithEquip(playerEquip, true, false, false);
                 icon.SetShowCount(false);
                 int level = playerEquip.requiredLv;
-                if (!CanSpecialEquipLvUp(level, playerEquip.template.equipedHeroResId))
+                if (!CanSpecialEquipLvUp(level, playerEquip.equipTemplate.heroId))
                 {
-                    specialEquipStausDic[playerEquip.template.resourceId] = SpecialEquipStatus.SpecialEquipLvTop;
+                    specialEquipStausDic[playerEquip.equipTemplate.id] = SpecialEquipStatus.SpecialEquipLvTop;
                     AddStatusSpToItem(SpecialEquipStatus.SpecialEquipLvTop, icon);
                 }
                 else
                 {
-                    specialEquipStausDic[playerEquip.template.resourceId] = SpecialEquipStatus.SpecialEquipCanLvUp;
+                    specialEquipStausDic[playerEquip.equipTemplate.id] = SpecialEquipStatus.SpecialEquipCanLvUp;
                     AddStatusSpToItem(SpecialEquipStatus.SpecialEquipCanLvUp, icon);
                 } 
             }
@@ -1460,36 +1460,36 @@ public class KPageUpgrade : KUIPage
                 }
                 icon.InitWithEquipTemplate(template, true, false);
                 icon.SetShowCount(false);
-                KCharacter heroToEquip = GetHeroForSpecialEquip(template.equipedHeroResId);
+                KCharacter heroToEquip = GetHeroForSpecialEquip(template.heroId);
                 if (heroToEquip != null && heroToEquip.canBuildSpecialEquips())
                 {
-                    int stat = KPersist.AsInt(specialIndexData[template.resourceId.ToString()]["status"]);
+                    int stat = KPersist.AsInt(specialIndexData[template.id.ToString()]["status"]);
                     if (stat == 0)
                     {
-                        specialEquipStausDic[template.resourceId] = SpecialEquipStatus.SpecialEquipCanBuild;
+                        specialEquipStausDic[template.id] = SpecialEquipStatus.SpecialEquipCanBuild;
                         icon.SetShowCount(true);
                         int completed = 0;
-                        foreach (DictionaryEntry processEntry in specialIndexData[template.resourceId.ToString()]["process"])
+                        foreach (DictionaryEntry processEntry in specialIndexData[template.id.ToString()]["process"])
                         {
                             if (KPersist.AsInt((JsonData)processEntry.Value) > 0)
                                 completed++;
                         }
-                        icon.countLabel.text = completed + "/" + specialIndexData[template.resourceId.ToString()]["process"].Count;
+                        icon.countLabel.text = completed + "/" + specialIndexData[template.id.ToString()]["process"].Count;
                     }
                     else if (stat >= 1 && stat <= 3)
                     {
-                        specialEquipStausDic[template.resourceId] = SpecialEquipStatus.SpecialEquipInQuest;
+                        specialEquipStausDic[template.id] = SpecialEquipStatus.SpecialEquipInQuest;
                         AddStatusSpToItem(SpecialEquipStatus.SpecialEquipInQuest, icon);
                     }
                     else if (stat == 4)
                     {
-                        specialEquipStausDic[template.resourceId] = SpecialEquipStatus.SpecialEquipGetReward;
+                        specialEquipStausDic[template.id] = SpecialEquipStatus.SpecialEquipGetReward;
                         AddStatusSpToItem(SpecialEquipStatus.SpecialEquipGetReward, icon);
                     }
                 }
                 else
                 {
-                    specialEquipStausDic[template.resourceId] = SpecialEquipStatus.SpecialEquipCanNotBuild;
+                    specialEquipStausDic[template.id] = SpecialEquipStatus.SpecialEquipCanNotBuild;
                     icon.GrayItem(true);
                 }
             }
@@ -1526,7 +1526,7 @@ public class KPageUpgrade : KUIPage
         specialEquip.InitWithEquip(equip, false, false, false);
         specialEquipInfo.UpdateWithEquipment(equip);
 
-        specialHero.text = KConfig.Txt("ui_build_25") + KConfig.heroTemplates[equip.template.equipedHeroResId].name;
+        specialHero.text = KConfig.Txt("ui_build_25") + KConfig.heroTemplates[equip.equipTemplate.heroId].name;
 
         specialEquipInfo.UpdateWithEquipment(equip);
         questContainer.gameObject.SetActive(false);
@@ -1565,19 +1565,19 @@ public class KPageUpgrade : KUIPage
             specialEquip.InitWithEquipTemplate(r.template, false, false);
             specialEquip.UpdateWithEquipTemplate(r.template);
 
-            specialHero.text = KConfig.Txt("ui_build_25") + KConfig.heroTemplates[r.template.equipedHeroResId].name;
+            specialHero.text = KConfig.Txt("ui_build_25") + KConfig.heroTemplates[r.template.heroId].name;
             specialEquipInfo.UpdateWithTemplate(r.template);
 
             specialLvUpContainer.gameObject.SetActive(false);
 
-            if (KPersist.AsInt(specialIndexData[r.template.resourceId.ToString()]["status"]) == 4)
+            if (KPersist.AsInt(specialIndexData[r.template.id.ToString()]["status"]) == 4)
             {
                 questContainer.gameObject.SetActive(false);
                 equipRewardButton.gameObject.SetActive(true);
             }
             else
             {
-                KCharacter heroForEq = GetHeroForSpecialEquip(r.template.equipedHeroResId);
+                KCharacter heroForEq = GetHeroForSpecialEquip(r.template.heroId);
                 if (heroForEq != null && heroForEq.canBuildSpecialEquips())
                 {
                     questContainer.gameObject.SetActive(true);
@@ -1586,7 +1586,7 @@ public class KPageUpgrade : KUIPage
                 {
                     questContainer.gameObject.SetActive(false);
                     specialTipLabel.gameObject.SetActive(true);
-                    specialTipLabel.text = string.Format(KConfig.Txt("ui_build_26"), KUtil.ColorToString(KUtil.ColorForRarity(2), KConfig.heroTemplates[r.template.equipedHeroResId].name + "+ 2"));
+                    specialTipLabel.text = string.Format(KConfig.Txt("ui_build_26"), KUtil.ColorToString(KUtil.ColorForRarity(2), KConfig.heroTemplates[r.template.heroId].name + "+ 2"));
                 }
                 equipRewardButton.gameObject.SetActive(false);
                 RefreshQuestList();
@@ -1605,7 +1605,7 @@ public class KPageUpgrade : KUIPage
     void ShowLvUpContainer()
     {
         int lv = selectedSpecialRect.equip.requiredLv;
-        bool isMax = !CanSpecialEquipLvUp(lv, selectedSpecialRect.equip.template.equipedHeroResId);
+        bool isMax = !CanSpecialEquipLvUp(lv, selectedSpecialRect.equip.equipTemplate.heroId);
         JsonData materialJson = null;
         int gold = 0;
         if(KPersist.ContainsKey(KConfig.equipRequiredLvUpData, lv.ToString()))
@@ -1711,9 +1711,9 @@ public class KPageUpgrade : KUIPage
             requireMoney.gameObject.SetActive(false);
         }
         SpecialEquipStatus st = isMax ? SpecialEquipStatus.SpecialEquipLvTop : SpecialEquipStatus.SpecialEquipCanLvUp;
-        specialEquipStausDic[selectedSpecialRect.equip.template.resourceId] = st;
+        specialEquipStausDic[selectedSpecialRect.equip.equipTemplate.id] = st;
         specialUpBtn.isEnabled = enough && st != SpecialEquipStatus.SpecialEquipLvTop;
-        AddStatusSpToItem(specialEquipStausDic[selectedSpecialRect.equip.template.resourceId], selectedSpecialRect);
+        AddStatusSpToItem(specialEquipStausDic[selectedSpecialRect.equip.equipTemplate.id], selectedSpecialRect);
     }
 
     void RefreshQuestList()
@@ -1724,7 +1724,7 @@ public class KPageUpgrade : KUIPage
         foreach(DictionaryEntry entry in KConfig.equipBuildQuestData)
         {
             JsonData obj = (JsonData)entry.Value;
-            if(KPersist.AsInt(obj["id"]) == selectedSpecialRect.template.resourceId)
+            if(KPersist.AsInt(obj["id"]) == selectedSpecialRect.template.id)
             {
                 // Quests are read as keys "quest1", "quest2" and so on, in order, until the first
                 // missing index.
@@ -1747,16 +1747,16 @@ public class KPageUpgrade : KUIPage
                         // Status 4 marks every quest done. Otherwise the status value equals the
                         // index of the quest in progress, and earlier quests count as done when
                         // their progress reaches the needed count.
-                        if (KPersist.AsInt(specialIndexData[selectedSpecialRect.template.resourceId.ToString()]["status"]) == 4)
+                        if (KPersist.AsInt(specialIndexData[selectedSpecialRect.template.id.ToString()]["status"]) == 4)
                         {
                             status = KUIEquipQuestItem.QuestStatus.KEquipQuestFinished;
                         }
-                        else if (KPersist.AsInt(specialIndexData[selectedSpecialRect.template.resourceId.ToString()]["status"]) == i)
+                        else if (KPersist.AsInt(specialIndexData[selectedSpecialRect.template.id.ToString()]["status"]) == i)
                         {
                             status = KUIEquipQuestItem.QuestStatus.KEquipQuestAccepted;
                             hasProcessQuests = true;
                         }
-                        else if (KPersist.AsInt(specialIndexData[selectedSpecialRect.template.resourceId.ToString()]["process"][i.ToString()]) >= KPersist.AsInt(obj[questKey][subKey]["count"]))
+                        else if (KPersist.AsInt(specialIndexData[selectedSpecialRect.template.id.ToString()]["process"][i.ToString()]) >= KPersist.AsInt(obj[questKey][subKey]["count"]))
                         {
                             status = KUIEquipQuestItem.QuestStatus.KEquipQuestFinished;
                         }
@@ -1764,7 +1764,7 @@ public class KPageUpgrade : KUIPage
                         {
                             status = KUIEquipQuestItem.QuestStatus.KEquipQuestUnaccepted;
                         }
-                        questItem.InitWithQuest(obj[questKey], status, status == KUIEquipQuestItem.QuestStatus.KEquipQuestAccepted ? KPersist.AsInt(specialIndexData[selectedSpecialRect.template.resourceId.ToString()]["process"][i.ToString()]) : 0, i, selectedSpecialRect.template.season, selectedSpecialRect.template.resourceId, delegate ()
+                        questItem.InitWithQuest(obj[questKey], status, status == KUIEquipQuestItem.QuestStatus.KEquipQuestAccepted ? KPersist.AsInt(specialIndexData[selectedSpecialRect.template.id.ToString()]["process"][i.ToString()]) : 0, i, selectedSpecialRect.template.Name, selectedSpecialRect.template.id, delegate ()
                             {
                                 isRefresh = true;
                                 StartCoroutine(RequestSpecialIndex());
@@ -1831,9 +1831,9 @@ public class KPageUpgrade : KUIPage
             if (KPersist.AsInt(rawData["Lv"]) <= KPlayer.GetInstance().heroHighestLevel + 6 && KPersist.AsInt(rawData["slot"]) == slot)
             {
                 KEquipTemplate template = new KEquipTemplate(rawData);
-                if (!template.isFashionEquip && template.equipedHeroResId == 0)
+                if (!template.hide && template.heroId == 0)
                 {
-                    if (hero == null || template.classLimit.Contains(0) || template.classLimit.Contains(hero.heroBasicData.classType))
+                    if (hero == null || template.classes.Contains(0) || template.classes.Contains(hero.heroBasicData.classType))
                     {
                         currentSlotTemplates.Add(template, CheckCanBuild(template));
                     }
@@ -2324,7 +2324,7 @@ public class KPageUpgrade : KUIPage
     {
         KConnectorApi api = new KConnectorApi();
         Hashtable h = new Hashtable();
-        h["playerEquipId"] = selectedSpecialRect.equip.equipmentId;
+        h["playerEquipId"] = selectedSpecialRect.equip.id;
         yield return api.Request("logic.specialEquipHandler.equipRequiredLvUp", h);
         KResponse<JsonData> res = api.LastResponse();
         if (res.code != 200)
@@ -2350,10 +2350,10 @@ public class KPageUpgrade : KUIPage
         // Attribute data is rebuilt only for equips with a level above 0.
         if(selectedSpecialRect.equip.level > 0)
         {
-            selectedSpecialRect.equip.DeleteAttrData();
-            eq.CreateAttrData(KPlayer.GetInstance());
+            selectedSpecialRect.equip.RemoveEffect();
+            eq.ApplyEffect(KPlayer.GetInstance());
         }
-        KPlayer.GetInstance().equips[eq.equipmentId] = eq;
+        KPlayer.GetInstance().equips[eq.id] = eq;
         selectedSpecialRect.equip = eq;
 
         UpdateSpecialEquipDetail(eq);
@@ -2364,7 +2364,7 @@ public class KPageUpgrade : KUIPage
 
     public void EquipLvUpClicked()
     {
-        if(specialEquipStausDic[selectedSpecialRect.equip.template.resourceId] != SpecialEquipStatus.SpecialEquipLvTop)
+        if(specialEquipStausDic[selectedSpecialRect.equip.equipTemplate.id] != SpecialEquipStatus.SpecialEquipLvTop)
         {
             int lv = selectedSpecialRect.equip.requiredLv;
             JsonData materialJson = KConfig.equipRequiredLvUpData[lv.ToString()];
@@ -2398,7 +2398,7 @@ public class KPageUpgrade : KUIPage
     {
         KConnectorApi api = new KConnectorApi();
         Hashtable h = new Hashtable();
-        h["equipId"] = selectedSpecialRect.template.resourceId;
+        h["equipId"] = selectedSpecialRect.template.id;
         yield return api.Request("logic.specialEquipHandler.finishTask", h);
         KResponse<JsonData> res = api.LastResponse();
         if (res.code != 200)
@@ -2407,8 +2407,8 @@ public class KPageUpgrade : KUIPage
         }
 
         KEquipment eq = new KEquipment(res.data);
-        eq.hasGotReward = true;
-        KPlayer.GetInstance().equips.Add(eq.equipmentId, eq);
+        eq.isNew = true;
+        KPlayer.GetInstance().equips.Add(eq.id, eq);
         isRefresh = true;
         ShowSpecialEquips();
         buildSuccess = true;

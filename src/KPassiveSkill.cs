@@ -89,11 +89,11 @@ public class KPassiveSkill : KSkill
 
 	public void UpdateWithLv()
 	{
-		if (level > 0)
+		if (lv > 0)
 		{
 			// Linear growth from level 1: value 10, growth 2.5 at level 3 gives (int)(10+5)=15.
 			// The fractional part is truncated.
-			modifier = new KAttributeModifier((int)(value + (level - 1) * valueGrowth), multiplier + (level - 1) * multiplierGrowth);
+			modifier = new KAttributeModifier((int)(value + (lv - 1) * valueGrowth), multiplier + (lv - 1) * multiplierGrowth);
 		}
 	}
 
@@ -106,7 +106,7 @@ public class KPassiveSkill : KSkill
 	public bool IsEffective()
 	{
 		// Level 0 or no targets means the skill has no effect.
-		if (level > 0 && targets != null && targets.Length > 0)
+		if (lv > 0 && targets != null && targets.Length > 0)
 		{
 			return true;
 		}

@@ -261,15 +261,15 @@ public class KPlayer
 			// duplicate recordTime throws on Add.
 			for ( int i = jsonData["equipList"].Count-1;  i >= 0; i-- ) {
 				KEquipment equip = new KEquipment(jsonData["equipList"][i]);
-				equips.Add(equip.recordTime, equip);
-				equip.UpdateFormationAndHero(this);
+				equips.Add(equip.id, equip);
+				equip.ApplyEffect(this);
 			}
 		}
         // After the descending sort the first entry is the newest equipment at login.
         // NewEquipCount stops its scan at this mark.
         foreach (System.Collections.Generic.KeyValuePair<int, KEquipment> pair in this.equips)
         {
-            this.firstRecordTime = pair.Value.recordTime;
+            this.firstRecordTime = pair.Value.id;
             break;
         }
 		if ( KPersist.ContainsKey(jsonData,"buffList") && jsonData["buffList"].IsObject 
@@ -911,7 +911,7 @@ public class KPlayer
 			if ( kv.Value.isNew ) {
 				count++;
 			}
-			if ( kv.Value.recordTime <= firstRecordTime ) {
+			if ( kv.Value.id <= firstRecordTime ) {
 				break;
 			}
 		}

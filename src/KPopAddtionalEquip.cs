@@ -36,16 +36,16 @@ public class KPopAddtionalEquip : KUIPopup
 		foreach (var kvp in KPlayer.Instance().equips)
 		{
 			//equip buidler equip not include
-			if (kvp.Value.template.builderId != 0) continue;
-			var tp = kvp.Value.template;
+			if (kvp.Value.equipTemplate.heroId != 0) continue;
+			var tp = kvp.Value.equipTemplate;
 			// Same grade, same type and lower rarity gives its full stone value, but only if paper
 			// is already enough.
-			if(paperCount >= paperNeed && tp.grade == template.grade  && tp.type == template.type && tp.rarity < template.rarity)
+			if(paperCount >= paperNeed && tp.lv == template.lv  && tp.type == template.type && tp.rarity < template.rarity)
 			{
 				if(isNormal || KItemStone.StoneForBuild(tp) + stoneCount >= stoneNeed)
 					equipList.Add(kvp.Value);
 			}
-			else if(template.grade > 1 && tp.grade == (template.grade -10) && tp.type == template.type && tp.rarity == template.rarity)
+			else if(template.lv > 1 && tp.lv == (template.lv -10) && tp.type == template.type && tp.rarity == template.rarity)
 			{
 				if(isNormal || KItemStone.StoneForBuild(tp)/5 + stoneCount >= stoneNeed
 				   && KItemPaper.NeedCountForBuild(tp)/5 + paperCount >= paperNeed )
@@ -96,14 +96,14 @@ public class KPopAddtionalEquip : KUIPopup
 	/// </summary>
 	public static void PlusStonePaperEnhance (out int plusPaper, out int plusStone, out int plusEnhance, KEquipment equip,KEquipTemplate buildTemplate)
 	{
-		KEquipTemplate tp = equip.template;
-		if (tp.grade == buildTemplate.grade) {
+		KEquipTemplate tp = equip.equipTemplate;
+		if (tp.lv == buildTemplate.lv) {
 			plusStone = KItemStone.StoneForBuild (tp);
 			plusPaper = 0;
 		} else {
 			plusStone = KItemStone.StoneForBuild (tp) / 5; 
 			plusPaper = KItemPaper.NeedCountForBuild (tp) / 5;
 		}
-		plusEnhance = equip.enhanceLv;
+		plusEnhance = equip.level;
 	}
 }

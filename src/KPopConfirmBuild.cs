@@ -94,7 +94,7 @@ public class KPopConfirmBuild : KUIPopup
 
         var enableBuild = false;
         // paper && stone
-        if (template.templatePaperCount > 0)
+        if (template.paperCount > 0)
         {
             curPaperCount = KItemPaper.CurrentCountForBuild(template);
             needPaperCount = KItemPaper.NeedCountForBuild(template);
@@ -132,7 +132,7 @@ public class KPopConfirmBuild : KUIPopup
         }
         stoneCanMerge.SetActive(mergeStoneCount > 0);
 
-        cost = template.needGold();
+        cost = template.TierPrice();
         priceLabel.text = cost.ToString();
 
         UpdateButton(needPaperCount, needStoneCount, this.canBuild, needAddEq: enableBuild);
@@ -297,7 +297,7 @@ public class KPopConfirmBuild : KUIPopup
         Hashtable h = new Hashtable();
         string apiRoute = "logic.itemHandler.mergeEquip";
 
-        h["targetEquipId"] = template.targetId;
+        h["targetEquipId"] = template.id;
         if (addtionEquip != null) h["needPlayerEquipId"] = addtionEquip.equipId;
         yield return api.Request(apiRoute, h);
 
@@ -307,7 +307,7 @@ public class KPopConfirmBuild : KUIPopup
 
         KEquipment equip = new KEquipment(res.data["newEquip"]);
         equip.isNew = true;
-        equip.initWithPlayer(KPlayer.Instance());
+        equip.ApplyEffect(KPlayer.Instance());
 
         if (addtionEquip != null)
         {
@@ -316,7 +316,7 @@ public class KPopConfirmBuild : KUIPopup
                 if (KPageHeroList.instance != null && KPageHeroList.instance.updateMyHeros != null)
                     KPageHeroList.instance.updateMyHeros.Add(addtionEquip.heroId);
 
-                addtionEquip.equipOffWithoutRequest();
+                addtionEquip.RemoveEffect();
             }
 
             // The consumed equipment is dropped from the local inventory only after the server
@@ -386,7 +386,7 @@ public class KPopConfirmBuild : KUIPopup
     {
         if (lockAdditon)
         {
-            canBuild = KPageUpgrade.CheckCanBuild(template, addtionEquip.equipment);
+            canBuild = KPageUpgrade.CheckCanBuild(template, addtionEquip.equipTemplate);
         }
 
         UpdateMaterial();

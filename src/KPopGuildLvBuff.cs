@@ -19,7 +19,7 @@ public class KPopGuildLvBuff : MonoBehaviour
             foreach (KBuff buf in KPlayer.Instance().guildLvBuffs)
             {
                 // Only the first buff matching an attribute is shown, because of the break below.
-                if (buf.buffType == attri[i])
+                if (buf.attribute == attri[i])
                 {
                     string buff_name = "[4e95ff]" + KUtil.GetAttributeKeyText(attri[i]) + "[-]";
                     string buff_add = "+";

@@ -9,11 +9,11 @@ public class KPopSpecialEquipFinished : KUIPopup
 	public void InitWithEquip(KEquipment eq)
 	{
 		// The hero name is shown in the frame color for the hero's tempLv.
-		KCharacter hero = KPageUpgrade.GetHeroForSpecialEquip (eq.class0.targetClass);
+		KCharacter hero = KPageUpgrade.GetHeroForSpecialEquip (eq.equipTemplate.heroId);
 		heroLabel.text = string.Format (KConfig.Txt ("ui_speq_9"), 
 		                                KUtil.ColorToString (KUtil.ColorForFrame (hero.tempLv),
 		                                                     hero.Name()),
-		                                eq.class0.eName);
+		                                eq.equipTemplate.Name);
 		rect.InitWithEquip (eq, showQ: false,showNum: false , showLv: true);
 		equipInfo.UpdateWithEquipment (eq);
 	}

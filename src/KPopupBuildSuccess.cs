@@ -34,7 +34,7 @@ public class KPopupBuildSuccess : KUIPopup {
 
 		// The new equipment is added to the player's list here, so this must run only once per
 		// forged item; Dictionary.Add throws on a duplicate id.
-		KPlayer.Instance().equips.Add(equip.serverId, equip);
+		KPlayer.Instance().equips.Add(equip.id, equip);
 		equipInfo.UpdateWithEquipment(equip, null);
 		
 		resultIcon.InitWithEquip(equip, false, false, false);
@@ -83,20 +83,20 @@ public class KPopupBuildSuccess : KUIPopup {
 	
 	public void EquipClicked() {
 		foreach(KEquipment eq in hero.equips) {
-			if(eq.category == equip.category) {
+			if(eq.equipType == equip.equipType) {
 				originEquip = eq;
 				break;
 			}
 		}
 		// Already owned by this hero just leaves; owned by another hero it is taken off first,
 		// with EquipOn called afterwards by name.
-		if(equip.ownerId == hero.id && equip.ownerId != 0) {
+		if(equip.heroId == hero.id && equip.heroId != 0) {
 			KMainUI.ClearPopups();
 			KUIPage.Back();
-		} else if(equip.ownerId > 0){
-			KCharacter otherHero = KPlayer.Instance().heroes[equip.ownerId];
+		} else if(equip.heroId > 0){
+			KCharacter otherHero = KPlayer.Instance().heroes[equip.heroId];
 			StartCoroutine(otherHero.EquipOff(new List<KEquipment>(){equip}, gameObject, "EquipOn"));
-		} else if(equip.ownerId == 0){
+		} else if(equip.heroId == 0){
 			EquipOn();
 		}
 	}
@@ -112,7 +112,7 @@ public class KPopupBuildSuccess : KUIPopup {
 		if(originEquip != null) {
 			// The piece previously in the same category is detached only after the server confirms
 			// the new one is on.
-			originEquip.EquipDepart();
+			originEquip.RemoveEffect();
 		}
 		KMainUI.ClearPopups();
 		KUIPage.Back();

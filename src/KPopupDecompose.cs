@@ -17,11 +17,11 @@ public class KPopupDecompose : KUIPopup
         this.callback = decomposeDone;
         // Returns are 80% of the build cost, rounded down; blueprints give at least one when the
         // build needs any, e.g. a need of 1 gives 1, not 0.
-        int stoneCount = (int)(KItemStone.StoneForBuild(eq.quality) * 0.8f);
-        int paperCount = KItemPaper.NeedCountForBuild(eq.quality) == 0 ? 0 : System.Math.Max((int)(KItemPaper.NeedCountForBuild(eq.quality) * 0.8f),1);
+        int stoneCount = (int)(KItemStone.StoneForBuild(eq.equipTemplate) * 0.8f);
+        int paperCount = KItemPaper.NeedCountForBuild(eq.equipTemplate) == 0 ? 0 : System.Math.Max((int)(KItemPaper.NeedCountForBuild(eq.equipTemplate) * 0.8f),1);
 
-        int stoneId = KItemStone.IdForEquipLevel(eq.quality);
-        int paperId = KItemPaper.IdForEquipBuild(eq.quality);
+        int stoneId = KItemStone.IdForEquipLevel(eq.equipTemplate);
+        int paperId = KItemPaper.IdForEquipBuild(eq.equipTemplate);
 
         int gold = 0;
         if(eq.level > 0)
@@ -77,7 +77,7 @@ public class KPopupDecompose : KUIPopup
     {
         KConnectorApi api = new KConnectorApi ();
         Hashtable h = new Hashtable ();
-        h ["playerEquipId"] = eq.playerEquipId;
+        h ["playerEquipId"] = eq.id;
         yield return api.Request ("logic.itemHandler.decomposeEquip", h);
 
         var res = api.LastResponse ();
@@ -90,8 +90,8 @@ public class KPopupDecompose : KUIPopup
 
         // Local equipment is removed only after the server confirms, then the server-sent rewards
         // are granted.
-        eq.DeleteFromServer ();
-        KPlayer.Instance().equips.Remove (eq.playerEquipId);
+        eq.RemoveEffect ();
+        KPlayer.Instance().equips.Remove (eq.id);
 
         KBonusTools.GetBonusWithBonusListJson (res.data);
 

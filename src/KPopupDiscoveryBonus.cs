@@ -153,7 +153,7 @@ public class KPopupDiscoveryBonus : KUIPopup
                     {
                         _eTpId = KPersist.AsInt(d["equipId"]);
                     }
-                    KEquipTemplate eTp = KEquipTemplate.TemplateWithid(_eTpId);
+                    KEquipTemplate eTp = KEquipTemplate.GetTemplate(_eTpId);
 
                     KUIItemRect rect = this.AddOneItemRect();
                     rect.UpdateWithEquipTemplate(eTp);

@@ -540,10 +540,10 @@ public class KPopupFriendDetail : KUIPopup
             {
                 KEquipment currentEquipment = new KEquipment(showDatailData["heroEquipInfo"][i]);
                 // A duplicate equipment id throws.
-                tmpEquipment.Add(currentEquipment.Id, currentEquipment);
+                tmpEquipment.Add(currentEquipment.id, currentEquipment);
 
                 // Equipment is applied to the temporary player, not the local player.
-                currentEquipment.ApplyToPlayer(tmpPlayer);
+                currentEquipment.ApplyEffect(tmpPlayer);
             }
         }
 

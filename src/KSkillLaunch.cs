@@ -218,10 +218,10 @@ public class KSkillLaunch
 							values[i] = KFormation.DistanceInGrid(source.character.gridX, source.character.gridY, candidates[i].character.gridX, candidates[i].character.gridY);
 							break;
 						case 3:
-							values[i] = candidates[i].character.GetAttrWithIndex(effect.targetSelVar);
+							values[i] = candidates[i].character.GetAttrWithIndex(effect.targetSelVar).Total();
 							break;
 						case 4:
-							values[i] = 0 - candidates[i].character.GetAttrWithIndex(effect.targetSelVar);
+							values[i] = 0 - candidates[i].character.GetAttrWithIndex(effect.targetSelVar).Total();
 							break;
 						default:
 							values[i] = KFormation.DistanceInGrid(source.character.gridX, source.character.gridY, candidates[i].character.gridX, candidates[i].character.gridY);

@@ -1395,7 +1395,7 @@ public class KTutorialController : MonoBehaviour
                 foreach (var rt in equipedRects)
                 {
                     var item = rt.GetComponent<KUIItemRect>();
-                    if (item.template.itemType == 1 && !item.isGray())
+                    if (item.template.type == 1 && !item.isGray())
                     {
                         //equiped 
                         if (lookUpItem == null)

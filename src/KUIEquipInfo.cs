@@ -25,12 +25,12 @@ public class KUIEquipInfo : MonoBehaviour
     /// </summary>
     public void UpdateWithEquipment(KEquipment equip, List<KeyValuePair<int, KAttributeModifier>> compareList = null)
     {
-        UpdateWithTemplateAttr(equip.template, equip.attrs, equip.level, compareList, equip.enhanceLv, equip.skill);
+        UpdateWithTemplateAttr(equip.equipTemplate, equip.Attributes, equip.level, compareList, equip.level, equip.equipSkill);
     }
 
     public void UpdateWithTemplate(KEquipTemplate template, List<KeyValuePair<int, KAttributeModifier>> compareList = null)
     {
-        UpdateWithTemplateAttr(template, template.attrs, template.level, compareList, 0, template.skill);
+        UpdateWithTemplateAttr(template, template.attributes, template.lv, compareList, 0, template.equipSkill);
     }
 
     private void UpdateWithTemplateAttr(KEquipTemplate template, Dictionary<int, KAttributeModifier> attr, int level, List<KeyValuePair<int, KAttributeModifier>> compareList = null, int enhanceLv = 0, KEquipSkill skill = null)
@@ -39,7 +39,7 @@ public class KUIEquipInfo : MonoBehaviour
         lv.gameObject.SetActive(true);
         description.gameObject.SetActive(false);
         upgradeLv.gameObject.SetActive(true);
-        title.text = template.name + (enhanceLv > 0 ? " +" + enhanceLv : string.Empty);
+        title.text = template.Name + (enhanceLv > 0 ? " +" + enhanceLv : string.Empty);
         upgradeLv.text = string.Empty;
         lv.text = level.ToString();
         if (lv.transform.childCount > 0)
@@ -67,7 +67,7 @@ public class KUIEquipInfo : MonoBehaviour
 		}
 
 		KEquipDetailItem detail = NGUITools.AddChild(container, pfDetail).GetComponent<KEquipDetailItem>();
-		detail.InitWithEquipType(template.equipType);
+		detail.InitWithEquipType(template.type);
         detail.gameObject.transform.localPosition = new Vector3(startX, y, 0);
         height += 29;
         y -= 29;
@@ -119,17 +119,17 @@ public class KUIEquipInfo : MonoBehaviour
             height += 51;
             y -= 64;
         }
-        if (template.heroRestrict == 0)
+        if (template.heroId == 0)
         {
             detail = NGUITools.AddChild(container, pfDetail).GetComponent<KEquipDetailItem>();
             detail.GetComponent<UILabel>().text = KConfig.Txt("ui_bag_13");
             string targets = string.Empty;
             // Lists each hero class only once, even if several allowed heroes share a class.
             // Classes other than 1, 2 and 3 use the ui_hero_08 text.
-            if (template.heroIds.Count > 0 && template.heroIds[0] != 0)
+            if (template.classes.Count > 0 && template.classes[0] != 0)
             {
                 HashSet<int> uniqHeroSet = new HashSet<int>();
-                foreach (var v in template.heroIds)
+                foreach (var v in template.classes)
                 {
                     uniqHeroSet.Add(KHeroTemplate.GetClassCategory(v));
                 }

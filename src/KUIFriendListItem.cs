@@ -128,8 +128,8 @@ public class KUIFriendListItem : MonoBehaviour
 				resultData["heroEquipInfo"].SetJsonType(JsonType.Array);
 				for(int i=0;i<resultData["heroEquipInfo"].Count;i++){
 					KEquipment equip = new KEquipment(resultData["heroEquipInfo"][i]);
-					equipList.Add(equip.asq, equip);
-					equip.atc(user);
+					equipList.Add(equip.id, equip);
+					equip.ApplyEffect(user);
 				}
 			}
 		}

@@ -213,7 +213,7 @@ public class KUIGuildBattleGuildFormaiton : MonoBehaviour {
     /// other positive value to read each face's health and fury from data by dbid. isWin == 2 greys
     /// out every face with data, while a face whose health is 0 is greyed out with its fury zeroed.
     /// </summary>
-    public void SetStatus(int show, LitJson.JsonData data, int isWin = 0) {
+    public void SetStatus(int show, LitJson.JsonData data = null, int isWin = 0) {
         InitFaces();
 
         for (int i = 0; i < 5; ++i) {

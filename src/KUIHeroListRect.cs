@@ -166,7 +166,7 @@ public class KUIHeroListRect : MonoBehaviour {
         // object must not have more than six children.
         int[] rs = new int[] {-1, -1, -1, -1, -1, -1};
         foreach (KEquipment eq in hero.equips) {
-            rs[eq.kpos] = eq.kequipid.rarity;
+            rs[eq.slotPos] = eq.equipTemplate.rarity;
         }
         UISprite sp;
         for (int i = 0; i < slots.transform.childCount; i++) {

@@ -98,7 +98,7 @@ public class KUIHeroUseItemRect : MonoBehaviour {
         // The collider is removed so equipment icons on this row take no clicks.
         Destroy(rect.GetComponent<BoxCollider>());
         foreach (KEquipment eq in hero.equips) {
-            if (eq.kpos == pos) {
+            if (eq.slotPos == pos) {
                 //显示该装备
                 rect.InitWithEquip(eq, false, false, true);
                 return;

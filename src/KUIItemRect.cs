@@ -287,16 +287,16 @@ public class KUIItemRect : MonoBehaviour
 		if (eq != null)
 		{
 			contentSp.gameObject.SetActive(true);
-			contentSp.spriteName = eq.asy.ࢍ;
+			contentSp.spriteName = eq.equipTemplate.icon;
 			// Falls back to the second sprite name when the first is not in the equipment atlas.
 			if (contentSp.GetAtlasSprite() == null)
 			{
-				contentSp.spriteName = eq.asy.ࣁ;
+				contentSp.spriteName = eq.equipTemplate.baseIcon;
 			}
-			equipBg.spriteName = eq.asy.asi;
-			ShowEquipEnchanceLv(eq.asu, eq.ass);
+			equipBg.spriteName = eq.equipTemplate.bgIcon;
+			ShowEquipEnchanceLv(eq.requiredLv, eq.level);
 			//new
-			if(eq.asv)
+			if(eq.isNew)
 			{
 				newEqMark = NGUITools.AddChild(gameObject, KPrefabSet.Instance().pfEquipNew);
 				UISprite sp = newEqMark.GetComponent<UISprite>();
@@ -348,7 +348,7 @@ public class KUIItemRect : MonoBehaviour
 	{
 		// equipMark is only null-checked in the hide branch, so showing the mark needs it
 		// assigned.
-		if (equip != null && showEquipMark && equip.ast > 0)
+		if (equip != null && showEquipMark && equip.heroId > 0)
 		{
 			equipMark.gameObject.SetActive(true);
 		}
@@ -376,15 +376,15 @@ public class KUIItemRect : MonoBehaviour
 		if (template != null)
 		{
 			contentSp.gameObject.SetActive(true);
-			contentSp.spriteName = templ.ࢍ;
+			contentSp.spriteName = templ.icon;
 			if (contentSp.GetAtlasSprite() == null)
 			{
-				contentSp.spriteName = templ.ࣁ;
+				contentSp.spriteName = templ.baseIcon;
 			}
-			equipBg.spriteName = templ.asi;
+			equipBg.spriteName = templ.bgIcon;
 			// Only templates whose asb is 0 show a level; others pass 0, which blanks the level
 			// text.
-			int lv = (templ.asb == 0 ? templ.ࢪ : 0);
+			int lv = (templ.heroId == 0 ? templ.lv : 0);
 			ShowEquipEnchanceLv (lv, 0);
 		}
 		else
@@ -465,7 +465,7 @@ public class KUIItemRect : MonoBehaviour
 			//trigger ref
 			if (old && equip!=null)
 			{
-				equip.asv = false;
+				equip.isNew = false;
 			}
 		}
 	}
@@ -500,8 +500,8 @@ public class KUIItemRect : MonoBehaviour
 				}
 				else if (equip != null)
 				{
-					content = equip.asy.ࡏ  + (equip.ass > 0? "+ " + equip.ass.ToString() : string.Empty) + " LV" + equip.asu;
-					txtColor = KUtil.ColorForRarity(equip.asy.ࢁ);
+					content = equip.equipTemplate.Name  + (equip.level > 0? "+ " + equip.level.ToString() : string.Empty) + " LV" + equip.requiredLv;
+					txtColor = KUtil.ColorForRarity(equip.equipTemplate.rarity);
 
 					// Equipment and template text is longer, so label and background both grow by
 					// 50.
@@ -510,8 +510,8 @@ public class KUIItemRect : MonoBehaviour
 				}
 				else if (template != null)
 				{
-					content = template.ࡏ + " LV" + template.ࢪ;
-					txtColor = KUtil.ColorForRarity(template.ࢁ);
+					content = template.Name + " LV" + template.lv;
+					txtColor = KUtil.ColorForRarity(template.rarity);
 
 					width = 50;
 					addition = 50;

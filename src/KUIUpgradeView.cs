@@ -35,7 +35,7 @@ public class KUIUpgradeView : MonoBehaviour
 	{
 		// The guaranteed-upgrade checkbox is cleared only when a different item is shown, so it
 		// stays on across repeat upgrades of the same item.
-		if (equip == null || eq.uid != equip.uid)
+		if (equip == null || eq.id != equip.id)
 		{
 			upgradeCheckSp.gameObject.SetActive(false);
 		}
@@ -59,7 +59,7 @@ public class KUIUpgradeView : MonoBehaviour
 		}
 		// Rows are keyed by the target level, so an item at enhanceLv 3 reads the row whose upLv
 		// is 4. With no matching row, costs and rate keep their previous values.
-		int wantLv = eq.enhanceLv+1;
+		int wantLv = eq.level+1;
 		foreach (DictionaryEntry de in KConfig.equipUpgradeData )
 		{
 			JsonData lvData = (JsonData)de.Value;
@@ -163,21 +163,21 @@ public class KUIUpgradeView : MonoBehaviour
 		// Normal equipment is capped by its template strengthLv. The tip shows the lowest
 		// equipment level whose matching template (same slot, type and rarity, heroId 0) allows a
 		// higher cap.
-		if (equip.template.builderId == 0) {
+		if (equip.equipTemplate.heroId == 0) {
 			int nextUpLv = int.MaxValue;
 			foreach (DictionaryEntry de in KConfig.equipData) {
 				JsonData lvData = (JsonData)de.Value;
-				if (KPersist.AsInt (lvData ["slot"]) == equip.template.slot
-					&& KPersist.AsInt (lvData ["type"]) == equip.template.type
-						&& KPersist.AsInt (lvData ["rarity"]) == equip.template.rarity
+				if (KPersist.AsInt (lvData ["slot"]) == equip.equipTemplate.slot
+					&& KPersist.AsInt (lvData ["type"]) == equip.equipTemplate.type
+						&& KPersist.AsInt (lvData ["rarity"]) == equip.equipTemplate.rarity
 					&& KPersist.AsInt (lvData ["heroId"]) == 0
-					&& KPersist.AsInt (lvData ["strengthLv"]) > equip.template.strengthLv
+					&& KPersist.AsInt (lvData ["strengthLv"]) > equip.equipTemplate.strengthLv
 					&& KPersist.AsInt (lvData ["Lv"]) > equip.level) {
 					nextUpLv = Mathf.Min (KPersist.AsInt (lvData ["Lv"]), nextUpLv);
 				}
 			}
-			UpdateTipLabel (equip.template.strengthLv, nextUpLv);
-			if (equip.enhanceLv >= equip.template.strengthLv) {
+			UpdateTipLabel (equip.equipTemplate.strengthLv, nextUpLv);
+			if (equip.level >= equip.equipTemplate.strengthLv) {
 				reachTop.gameObject.SetActive (true);
 				upgradeGoldLabel.gameObject.SetActive (false);
 				reachTopTxt = KConfig.Txt ("ui_build_72");
@@ -196,7 +196,7 @@ public class KUIUpgradeView : MonoBehaviour
 				if (KPersist.AsInt (lvData ["lv"]) == equip.level) {
 					int p1 = KPersist.AsInt (lvData ["cliParam1"]);
 					double p2 = KPersist.AsDouble (lvData ["cliParam2"]);
-					forgeHero = KPageUpgrade.GetHeroForSpecialEquip (equip.template.builderId);
+					forgeHero = KPageUpgrade.GetHeroForSpecialEquip (equip.equipTemplate.heroId);
 					if (forgeHero == null) {
 						return false;
 					}
@@ -225,7 +225,7 @@ public class KUIUpgradeView : MonoBehaviour
 					tipLabel.text += "\n" + string.Format (KConfig.Txt ("ui_build_71"), forgeHero._heroRank + 1, nextMax - currentMax);
 				}
 			}
-			if (equip.enhanceLv >= currentMax) {
+			if (equip.level >= currentMax) {
 				reachTop.gameObject.SetActive (true);
 				upgradeGoldLabel.gameObject.SetActive (false);
 				reachTopTxt = KConfig.Txt ("ui_build_73");

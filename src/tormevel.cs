@@ -74,11 +74,11 @@ public class KItemPaper : KItem
             {
                 // For the high scheme the tier is ((hundreds - 3000) - 1) / 10 + 1, so hundreds
                 // 3001..3010 give tier 1 and 3011 gives tier 2; the step to the lower id is 1000.
-                cost = MergeCount(id, 1000, ((id / 100) - 1 - 3000) / 10 + 1);
+                cost = MergeableCount(id, 1000, ((id / 100) - 1 - 3000) / 10 + 1);
             }
             else
             {
-                cost = MergeCount(id, 100, (id / 100) - 300);
+                cost = MergeableCount(id, 100, (id / 100) - 300);
             }
 
             return cost;
@@ -105,13 +105,13 @@ public class KItemPaper : KItem
             int lowId;
             // Same 300000 threshold as the constructor; the lower tier is one step (1000 or 100)
             // below this id.
-            if (templateId >= 300000)
+            if (itemId >= 300000)
             {
-                lowId = templateId - 1000;
+                lowId = itemId - 1000;
             }
             else
             {
-                lowId = templateId - 100;
+                lowId = itemId - 100;
             }
             return lowId;
         }
@@ -190,7 +190,7 @@ public class KItemStone : KItem
 
     public static int StoneForBuild(KEquipTemplate template)
     {
-        return template.buildStoneId;
+        return template.stoneId;
     }
 
 }

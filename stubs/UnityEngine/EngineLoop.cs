@@ -58,8 +58,9 @@ namespace UnityEngine
                 inEndOfFrame = true;
                 Coroutines.Resume(Coroutine.Wait.EndOfFrame);
                 inEndOfFrame = false;
-                foreach (var d in destroyQueue.ToList())
-                    if (d.Value <= time + 1e-5) { destroyQueue.Remove(d); DestroyNow(d.Key); }
+                var due = destroyQueue.Where(d => d.Value <= time + 1e-5).ToList();
+                destroyQueue.RemoveAll(d => d.Value <= time + 1e-5);
+                foreach (var d in due) DestroyNow(d.Key);
                 while (pendingLoads.Count > 0)
                 {
                     var l = pendingLoads[0]; pendingLoads.RemoveAt(0);
@@ -181,10 +182,10 @@ namespace UnityEngine
                 {
                     foreach (Component c in x.components) Forget(c);
                     x.destroyed = true;
-                    objects.Remove(x);
+                    objects.RemoveRef(x);
                 }
                 Transform p = g.transform.parent;
-                if (p != null) p.children.Remove(g.transform);
+                if (p != null) p.children.RemoveRef(g.transform);
                 return;
             }
             Component comp = o as Component;
@@ -195,7 +196,7 @@ namespace UnityEngine
                 if (b != null && b.enabledState) { b.enabledState = false; CallNamed(b, "OnDisable"); }
                 if (b != null && b.awoken) CallNamed(b, "OnDestroy");
                 Forget(comp);
-                comp.go.components.Remove(comp);
+                comp.go.components.RemoveRef(comp);
                 return;
             }
             o.destroyed = true;
@@ -214,7 +215,7 @@ namespace UnityEngine
             if (b == null) return;
             Coroutines.StopAll(b);
             Invokes.Cancel(b, null);
-            behaviours.Remove(b);
+            behaviours.RemoveRef(b);
         }
 
         // Scenes

@@ -46,15 +46,12 @@ namespace UnityEngine
         }
         public void StopCoroutine(string methodName) { Coroutines.Stop(this, c => c.method == methodName); }
         public void StopCoroutine(IEnumerator routine) { Coroutines.Stop(this, c => c.routine == routine); }
-        public void StopCoroutine(Coroutine routine) { Coroutines.Stop(this, c => c == routine); }
         public void StopAllCoroutines() { Coroutines.Stop(this, c => true); }
 
         public void Invoke(string methodName, float time) { Invokes.Add(this, methodName, time, 0f); }
         public void InvokeRepeating(string methodName, float time, float repeatRate) { Invokes.Add(this, methodName, time, repeatRate); }
         public void CancelInvoke() { Invokes.Cancel(this, null); }
         public void CancelInvoke(string methodName) { Invokes.Cancel(this, methodName); }
-        public bool IsInvoking() { return Invokes.Any(this, null); }
-        public bool IsInvoking(string methodName) { return Invokes.Any(this, methodName); }
     }
 
     static class Coroutines
@@ -150,7 +147,6 @@ namespace UnityEngine
 
         internal static void Add(MonoBehaviour b, string method, float time, float rate) { list.Add(new Entry { owner = b, method = method, at = EngineLoop.time + time, rate = rate }); }
         internal static void Cancel(MonoBehaviour b, string method) { list.RemoveAll(e => e.owner == (object)b && (method == null || e.method == method)); }
-        internal static bool Any(MonoBehaviour b, string method) { return list.Any(e => e.owner == (object)b && (method == null || e.method == method)); }
         internal static void Clear() { list.Clear(); }
 
         internal static void Run()

@@ -1,0 +1,143 @@
+// Stand-in for the Unity player: starts the game-server stand-in, points the engine stand-in at it, loads Title
+// and runs frames, reading one command a line from standard input between frames (see README.md).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+
+namespace Player
+{
+    public class Player : IDisposable
+    {
+        /// <summary>Real milliseconds each frame sleeps, so that replies over loopback arrive within a frame or two.</summary>
+        public static int FrameSleep = 2;
+        /// <summary>Simulated seconds run after each command.</summary>
+        public static float Settle = 2f;
+
+        public readonly Server.GameServer Server;
+
+        public Player(string scene = "Title")
+        {
+            Server = new Server.GameServer();
+            EngineLoop.Reset();
+            EngineSettings.HostMap[new Uri(KConfig.serviceURL).Host] = Server.Host + ":" + Server.HttpPort;
+            Scenes.Register();
+            Application.LoadLevel(scene);
+            Wait(Settle);
+        }
+
+        public static void Main(string[] args)
+        {
+            using (Player p = new Player(args.Length > 0 ? args[0] : "Title"))
+            {
+                string line;
+                while ((line = Console.ReadLine()) != null)
+                {
+                    if (line.Trim() == "quit") break;
+                    Console.WriteLine(p.Run(line));
+                }
+            }
+        }
+
+        public void Wait(float seconds)
+        {
+            for (float t = 0; t < seconds; t += EngineLoop.FrameTime)
+            {
+                EngineLoop.Step();
+                if (FrameSleep > 0) System.Threading.Thread.Sleep(FrameSleep);
+            }
+        }
+
+        /// <summary>Runs one command, then frames for Settle seconds; gives what the command prints.</summary>
+        public string Run(string line)
+        {
+            string[] w = line.Trim().Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
+            string result = "";
+            if (w.Length == 0) return result;
+            try
+            {
+                switch (w[0])
+                {
+                    case "screen": result = Screen(); break;
+                    case "click": Find(w[1]).SendMessage("OnClick", SendMessageOptions.DontRequireReceiver); break;
+                    case "call": Call(w[1], w[2]); break;
+                    case "type": Find(w[1]).GetComponent<UIInput>().value = w.Length > 2 ? w[2] : ""; break;
+                    case "wait": Wait(float.Parse(w[1], System.Globalization.CultureInfo.InvariantCulture)); return result;
+                    default: return "unknown command: " + w[0];
+                }
+            }
+            catch (Exception e)
+            {
+                result = "error: " + (e is TargetInvocationException ? e.InnerException : e).Message;
+            }
+            Wait(Settle);
+            return result;
+        }
+
+        static IEnumerable<GameObject> Active(GameObject g)
+        {
+            if (!g.activeSelf) yield break;
+            yield return g;
+            foreach (Transform c in g.transform)
+                foreach (GameObject x in Active(c.gameObject)) yield return x;
+        }
+
+        static IEnumerable<GameObject> ActiveObjects()
+        {
+            return EngineLoop.Roots().SelectMany(Active);
+        }
+
+        static string PathOf(GameObject g)
+        {
+            return g.transform.parent == null ? g.name : PathOf(g.transform.parent.gameObject) + "/" + g.name;
+        }
+
+        /// <summary>The active object whose path is PATH, or ends with /PATH.</summary>
+        public GameObject Find(string path)
+        {
+            GameObject g = ActiveObjects().FirstOrDefault(o => PathOf(o) == path)
+                ?? ActiveObjects().FirstOrDefault(o => PathOf(o).EndsWith("/" + path));
+            if (g == null) throw new ArgumentException("no active object " + path);
+            return g;
+        }
+
+        /// <summary>The active objects, one a line, indented by depth, with their labels' texts, inputs' values and
+        /// buttons (a UIButton, or a script that handles a touch's OnClick).</summary>
+        public string Screen()
+        {
+            List<string> lines = new List<string>();
+            foreach (GameObject g in ActiveObjects())
+            {
+                string line = new string(' ', 2 * (PathOf(g).Split('/').Length - 1)) + g.name;
+                UILabel label = g.GetComponent<UILabel>();
+                if (label != null && !string.IsNullOrEmpty(label.text)) line += " \"" + label.text.Replace("\n", "\\n") + "\"";
+                UIInput input = g.GetComponent<UIInput>();
+                if (input != null) line += " input=\"" + input.value + "\"";
+                UIButton button = g.GetComponent<UIButton>();
+                if (button != null ? button.isEnabled : g.GetComponents<MonoBehaviour>().Any(b => b != null && b.GetType().GetMethod("OnClick", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) != null))
+                    line += " [button]";
+                lines.Add(line);
+            }
+            return string.Join("\n", lines);
+        }
+
+        /// <summary>Runs METHOD on the active TYPE component, as a button wired to it would.</summary>
+        public void Call(string type, string method)
+        {
+            MonoBehaviour target = ActiveObjects().SelectMany(g => g.GetComponents<MonoBehaviour>())
+                .FirstOrDefault(b => b != null && b.GetType().Name == type);
+            if (target == null) throw new ArgumentException("no active " + type);
+            MethodInfo m = target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+            if (m == null) throw new ArgumentException(type + " has no method " + method + "()");
+            object r = m.Invoke(m.IsStatic ? null : target, null);
+            if (r is IEnumerator) target.StartCoroutine((IEnumerator)r);
+        }
+
+        public void Dispose()
+        {
+            Server.Dispose();
+        }
+    }
+}
