@@ -230,7 +230,7 @@ public class KBackGroudController : MonoBehaviour {
 	public void moveBattleField(){		
 		
 		if(Application.loadedLevelName == "Battle" && KPageFormation.battleType == KPageFormation.BattleType.quest){
-			if (!player.isDead && player.status.isRunning) {
+			if (!player.isDead && player.isMoving) {
 				if(!GameObject.Find("UIGameObject").GetComponent<KBattleController>().isPaused){
 					for(int i = 0; i < BG.Length; i++){
 						if(BG[i] != null){

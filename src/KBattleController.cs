@@ -155,8 +155,6 @@ public class KBattleController : MonoBehaviour
     public int waveState;
     public int enemyCount;
     public int testBegin_Id;
-    public int backColumn;
-    public GameObject levelUpEffect;
     public GameObject releaseEffectObject;
     public Dictionary<int, int> grudgeBuffPosition = new Dictionary<int, int>();
 
@@ -282,7 +280,7 @@ public class KBattleController : MonoBehaviour
                             {
                                 foreach (KCharacterController character in stage.EnemyFormation().IdCharacterDict.Values)
                                 {
-                                    if (character.isBoss)
+                                    if (character.character.isBossFromJson)
                                     {
                                         bossController = character;
                                     }
@@ -319,7 +317,7 @@ public class KBattleController : MonoBehaviour
                                     t.gameObject.layer = 13;
                                 }
 
-                                string str = "UI_BossActionC" + bossController.character.bossActionType;
+                                string str = "UI_BossActionC" + bossController.character.appearCamera;
                                 if (bossAppear.GetComponent<KBossAppear>().bossCamera.animation[str] != null)
                                 {
                                     bossAppear.GetComponent<KBossAppear>().bossCamera.animation.Play(str);
@@ -560,6 +558,20 @@ public class KBattleController : MonoBehaviour
     /// <summary>
     /// Lazily finds the controller on the object tagged UICore; LoadMainUI resets it to null.
     /// </summary>
+    // Set by the editor tools that build a battle; the characters then do not run their state machine.
+    public static bool createMode;
+
+    public static bool isCreateMode()
+    {
+        return createMode;
+    }
+
+    // The tutorial battle keeps the scene's own background.
+    public static bool IsSpecialBattle()
+    {
+        return KBattleTutorial.isBattleTutorial;
+    }
+
     public static KBattleController getInstance()
     {
         if (instance == null)
@@ -612,7 +624,7 @@ public class KBattleController : MonoBehaviour
                 if (playerFormation.Grids[j, i] != 0)
                 {
                     characterController = battleView.instanceHero(playerFormation, j, i).AddComponent<KCharacterController>();
-                    characterController.setPlayerSide(true);
+                    characterController.setSide(0);
                     initCharacterInBattle(characterController, playerFormation, j, i);
                     battleView.initHeroInBattleView(characterController);
                     // Hero ids must be unique across the formation; duplicates throw on Add into
@@ -637,7 +649,7 @@ public class KBattleController : MonoBehaviour
 
         if (helper != null)
         {
-            battleView.initHeroStatusBar(helper, barIndex, helper.character.heroId, helper.character.formationCol, helper.character.formationLine, true);
+            battleView.initHeroStatusBar(helper, barIndex, helper.character.heroId, helper.character.formationRow, helper.character.formationColumn, true);
         }
 
         if (!KBattleTutorial.isBattleTutorial)
@@ -673,10 +685,10 @@ public class KBattleController : MonoBehaviour
             character.character = KStage.helperCharacter;
             character.isHelper = true;
         }
-        character.currentState = 0;
-        character.initController();
+        character.characterState = 0;
+        character.initAttribute();
         character.character.initForBattle();
-        character.skillData = character.character.getSkillData();
+        character.skillData = character.character.activeSkills;
     }
 
     public void AddPassiveSkillEffects()
@@ -755,7 +767,7 @@ public class KBattleController : MonoBehaviour
             if (KPageFormation.battleType == KPageFormation.BattleType.raid)
             {
                 p.Value.character.hp.Value = KStage.raidBossHp.Value;
-                p.Value.isBoss = true;
+                p.Value.character.isBossFromJson = true;
             }
         }
     }
@@ -912,7 +924,7 @@ public class KBattleController : MonoBehaviour
                         int j = 0;
                         foreach (KeyValuePair<int, KCharacterController> p2 in form.IdCharacterDict)
                         {
-                            if (p2.Value.character.roleType == targetType)
+                            if (p2.Value.character.type == targetType)
                             {
                                 attrs[j] = p2.Value.character.GetAttrWithIndex(skill.attribute);
                                 j++;
@@ -985,7 +997,7 @@ public class KBattleController : MonoBehaviour
                     {
                         for (int i = 0; i < 3; i++)
                         {
-                            hero = form.Grids[i, p.Value.character.formationLine];
+                            hero = form.Grids[i, p.Value.character.formationColumn];
                             if (hero != 0 && form.IdCharacterDict[hero].character.hp.Value > 0)
                             {
                                 mod = new KEquipSkillAttrMod(form.IdCharacterDict[hero].character.GetAttrWithIndex(equipSkill.attrId), equipSkill.mod);
@@ -1005,7 +1017,7 @@ public class KBattleController : MonoBehaviour
                     {
                         for (int i = 0; i < 3; i++)
                         {
-                            hero = form.Grids[p.Value.character.formationCol, i];
+                            hero = form.Grids[p.Value.character.formationRow, i];
                             if (hero != 0 && form.IdCharacterDict[hero].character.hp.Value > 0)
                             {
                                 KDebug.BattleDebugLog(form.IdCharacterDict[hero].character.Name());
@@ -1166,12 +1178,12 @@ public class KBattleController : MonoBehaviour
                     character = playerFormation.IdCharacterDict[hero];
                     if (character != null)
                     {
-                        character.character.gridCol = j;
-                        character.character.gridLine = i;
-                        character.character.formationCol = j;
-                        character.character.formationLine = i;
-                        character.linePosition = i;
-                        character.cellPosition = j;
+                        character.character.posy = j;
+                        character.character.posx = i;
+                        character.character.formationRow = j;
+                        character.character.formationColumn = i;
+                        character.gridColumn = i;
+                        character.gridRow = j;
                     }
                 }
             }
@@ -1193,12 +1205,12 @@ public class KBattleController : MonoBehaviour
                     character = playerFormation.IdCharacterDict[hero];
                     if (character != null)
                     {
-                        character.character.gridCol = j;
-                        character.character.gridLine = i;
-                        character.character.formationCol = j;
-                        character.character.formationLine = i;
-                        character.linePosition = i;
-                        character.cellPosition = j;
+                        character.character.posy = j;
+                        character.character.posx = i;
+                        character.character.formationRow = j;
+                        character.character.formationColumn = i;
+                        character.gridColumn = i;
+                        character.gridRow = j;
                     }
                 }
             }
@@ -1351,6 +1363,62 @@ public class KBattleController : MonoBehaviour
         int temp = playerFormation.Grids[col1, line1];
         form.Grids[col1, line1] = playerFormation.Grids[col2, line2];
         form.Grids[col2, line2] = temp;
+    }
+
+    // Runs die() on each unit of one side (true: the player's) whose HP has run out and that has not died yet.
+    public void deadCheck(bool isPlayer)
+    {
+        KFormation form = isPlayer ? playerFormation : stage.EnemyFormation();
+        foreach (KCharacterController cc in new List<KCharacterController>(form.IdCharacterDict.Values))
+        {
+            if (cc != null && !cc.isDead && cc.character.hp.IntValue <= 0)
+            {
+                cc.die();
+            }
+        }
+    }
+
+    // Gives every unit its status bar and shows its current HP and fury, as each unit's LateUpdate does.
+    public void refreshCharacterStatus()
+    {
+        foreach (KCharacterController cc in allCharacters.Values)
+        {
+            if (!cc.isVirtual && cc.character != null)
+            {
+                cc.characterView.initStatusBar(cc);
+                cc.characterView.updateStatusBar(cc, cc.character.hp.Value, cc.character.fury.Value);
+            }
+        }
+    }
+
+    // Once the camera has moved on, every living unit goes back to its idle pose.
+    public void stopCharacterAnimation()
+    {
+        foreach (KCharacterController cc in allCharacters.Values)
+        {
+            if (!cc.isDead)
+            {
+                cc.characterView.idle();
+            }
+        }
+    }
+
+    // A new enemy walks to its cell at the characters' move speed.
+    public void changeSpeed(KCharacterController cc)
+    {
+        cc.moveSpeed = KCharacter.MOVE_SPEED;
+    }
+
+    // Hides the battle before the scene is loaded again.
+    public void ShowBlack()
+    {
+        battleView.currentCamera.SetActive(false);
+    }
+
+    // Any reply passes KApi.PreHandle, which reports a guild kick and new mail.
+    public void SendHeartbeat()
+    {
+        new KConnectorApi().Request("logic.mailHandler.list");
     }
 
     public void refreshLattice()
@@ -2206,16 +2274,16 @@ public class KBattleController : MonoBehaviour
                     character = playerFormation.IdCharacterDict[hero];
                     if (character != null)
                     {
-                        character.character.gridCol = j;
-                        character.character.gridLine = i;
-                        character.character.formationCol = j;
-                        character.character.formationLine = i;
-                        character.linePosition = i;
-                        character.cellPosition = j;
-                        if (character.currentState == 0)
+                        character.character.posy = j;
+                        character.character.posx = i;
+                        character.character.formationRow = j;
+                        character.character.formationColumn = i;
+                        character.gridColumn = i;
+                        character.gridRow = j;
+                        if (character.characterState == 0)
                         {
                             setInitPosition(character, j, i);
-                            character.destinationState = 201;
+                            character.characterState = 201;
                         }
                         if (force)
                         {
@@ -2293,7 +2361,7 @@ public class KBattleController : MonoBehaviour
                     character = form.IdCharacterDict[hero];
                     if (character != null)
                     {
-                        character.character.gridLine += change;
+                        character.character.posx += change;
                     }
                 }
             }
@@ -2340,13 +2408,13 @@ public class KBattleController : MonoBehaviour
                     character = playerFormation.IdCharacterDict[hero];
                     if (character != null)
                     {
-                        character.character.gridCol = j;
+                        character.character.posy = j;
                         // Grid line equals the formation line plus the enemy lines cleared, minus
                         // the player's own advances. The same offset appears in FormationToGrid
                         // and isPosAvaliable, so all three must stay in step.
-                        character.character.gridLine = i + (2 - enemyFrontLine) - playerAdvance;
-                        character.character.formationCol = j;
-                        character.character.formationLine = i;
+                        character.character.posx = i + (2 - enemyFrontLine) - playerAdvance;
+                        character.character.formationRow = j;
+                        character.character.formationColumn = i;
                     }
                 }
             }
@@ -2368,8 +2436,8 @@ public class KBattleController : MonoBehaviour
                     character = form.IdCharacterDict[hero];
                     if (character != null)
                     {
-                        character.linePosition = i;
-                        character.cellPosition = j;
+                        character.gridColumn = i;
+                        character.gridRow = j;
                         if (setPosition)
                         {
                             character.transform.position = stage.grids[j, i];
@@ -2430,8 +2498,8 @@ public class KBattleController : MonoBehaviour
             cc.character.fury.IntValue = 0;
             cc.characterView.finishFuryBorderEffect();
             runHighlight(cc.character.id);
-            cc.skillAttack();
-            cc.canAttack = false;
+            cc.LaunchMustKill();
+            cc.canUseMustSkill = false;
 
             cc.characterView.isInHighlight = true;
             characterHighlightShader(playerFormation, cc);
@@ -2458,20 +2526,20 @@ public class KBattleController : MonoBehaviour
                 {
                     character = playerFormation.IdCharacterDict[hero];
 
-                    character.destinationState = 201;
-                    character.character.gridCol = character.character.formationCol;
-                    character.character.gridLine = character.character.formationLine;
+                    character.characterState = 201;
+                    character.character.posy = character.character.formationRow;
+                    character.character.posx = character.character.formationColumn;
                 }
             }
         }
 
-        mainCharacter.destinationState = 201;
+        mainCharacter.characterState = 201;
         isBattlefieldMoving = true;
     }
 
     public void characterPlayerMove(Vector3 pp)
     {
-        mainCharacter.destinationState = 203;
+        mainCharacter.characterState = 203;
     }
 
     #endregion
@@ -2515,15 +2583,15 @@ public class KBattleController : MonoBehaviour
                 skills[i] = 0;
             }
         }
-        if (character.character.leaderSkills[0] != null)
+        if (character.character.passiveSkills[0] != null)
         {
-            skills[character.character.activeSkills.Length] = character.character.leaderSkills[0].skillId;
+            skills[character.character.activeSkills.Length] = character.character.passiveSkills[0].id;
         }
         else
         {
             skills[character.character.activeSkills.Length] = 0;
         }
-        WriteCharacterLog(battleLog, character.character.heroId, character.character.id, character.character.formationCol, character.character.formationLine, skills, character.character.hp.Value, character.character.fury.Value, character.character.Att_Max_Hp.Total(), character.character.Att_Max_Fury.Total(), character.currentState, character.character.quality, character.character.star, character.character.evolveLevel, character.character._heroLvl, character.character.exp);
+        WriteCharacterLog(battleLog, character.character.heroId, character.character.id, character.character.formationRow, character.character.formationColumn, skills, character.character.hp.Value, character.character.fury.Value, character.character.Att_Max_Hp.Total(), character.character.Att_Max_Fury.Total(), character.characterState, character.character._heroRank, character.character._classLv, character.character._rankLv, character.character._heroLvl, character.character.exp);
     }
 
     public void WriteResultLog(KBattleLog battleLog, float time, int result)
@@ -2679,7 +2747,7 @@ public class KBattleController : MonoBehaviour
         KCharacterController captain1 = randomCharacter(playerFormation);
         if (captain1 != null && KProbability.judge(0.4f))
         {
-            captain1.skillTalk(1);
+            captain1.characterTalkInBattle(1);
         }
     }
 
@@ -2860,10 +2928,10 @@ public class KBattleController : MonoBehaviour
                         // forward again.
                         if (isPosAvaliable(KFormation.PosIndexToRowCol(pos)[1], 0))
                         {
-                            mainCharacter.setEmojiSkill(wave.skills[0].skill);
-                            mainCharacter.emojiSkip = 1;
-                            mainCharacter.emojiTargetPos = pos;
-                            mainCharacter.setAccumulativeTag(wave.skills[0].skill);
+                            mainCharacter.PrepareMissile(wave.skills[0].skill);
+                            mainCharacter.skillReleaseMode = 1;
+                            mainCharacter.skillTargetCell = pos;
+                            mainCharacter.launchSkill(wave.skills[0].skill);
                             wave.startTime += wave.frequency;
                         }
                     }
@@ -2884,7 +2952,7 @@ public class KBattleController : MonoBehaviour
                     {
                         foreach (KQuestSkill skill in wave.skills)
                         {
-                            mainCharacter.preSkillAttack(skill.skill, pos);
+                            mainCharacter.setQsReleaseEffect(skill.skill, pos);
                         }
                     }
                 }
@@ -2981,7 +3049,7 @@ public class KBattleController : MonoBehaviour
     {
         if (talkCharacter != null)
         {
-            talkCharacter.skillTalk(1);
+            talkCharacter.characterTalkInBattle(1);
         }
     }
 
@@ -3133,7 +3201,7 @@ public class KBattleController : MonoBehaviour
             KCharacterController character = randomCharacter(playerFormation);
             if (character != null)
             {
-                character.skillTalk(3);
+                character.characterTalkInBattle(3);
             }
         }
     }

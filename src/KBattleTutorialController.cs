@@ -83,7 +83,7 @@ public class KBattleTutorialController : MonoBehaviour {
 			{
 				if(heroZeus == null){
 					findHeroZeus();
-				}else if(heroZeus.character.attributes.fury == heroZeus.character.Att_Max_Fury.Total() && bc.isBattleStart() && !bc.isPaused){
+				}else if(heroZeus.character.fury.Value == heroZeus.character.Att_Max_Fury.Total() && bc.isBattleStart() && !bc.isPaused){
 					haveCreateConversation3 = true;
 					bc.freezeScreen();
 					KMainUI.StartQuestConversation(90000,9003,this,"FinishConversation3");
@@ -107,7 +107,7 @@ public class KBattleTutorialController : MonoBehaviour {
 	
 	private bool finishDragPlayer(int templateId,int targetRow, int targetCol){
 		if(bc.battleView.dragController.CharacterS!=null){
-			if (bc.battleView.dragController.CharacterS.character.heroId == templateId && bc.battleView.dragController.CharacterS.row == targetRow && bc.battleView.dragController.CharacterS.col == targetCol)
+			if (bc.battleView.dragController.CharacterS.character.heroId == templateId && bc.battleView.dragController.CharacterS.gridDragToRow == targetRow && bc.battleView.dragController.CharacterS.gridDragToColumn == targetCol)
 			{
 				return true;
 			}else{
@@ -176,7 +176,7 @@ public class KBattleTutorialController : MonoBehaviour {
 			//获取cell
 			battleSkill = KBattleController.getInstance().battleView.charaterStatusBar[2].GetComponent<KUIBattleSkill>();
 			KCharacterController hero = bc.playerFormation.IdCharacterDict[battleSkill.id];
-			if(hero.character.attributes.fury >= hero.character.Att_Max_Fury.Total()){
+			if(hero.character.fury.Value >= hero.character.Att_Max_Fury.Total()){
 				bc.freezeScreen();
 				KMainUI.StartQuestConversation(90000,9001,this,"mustSkillFinger");
 				hasShowConversation = true;
@@ -219,7 +219,7 @@ public class KBattleTutorialController : MonoBehaviour {
 			if(temp.character.heroId == 27){
 				heroZeus = temp;
 				// The found enemy stays idle until FinishConversation3 lets it act.
-				heroZeus.canAct = false;
+				heroZeus.disableSkill = true;
 			}
 		}
 		
@@ -227,30 +227,30 @@ public class KBattleTutorialController : MonoBehaviour {
 	
 	public void FinishConversation3(){
 		bc.cancelFreezeScreen();
-		heroZeus.canAct = true;
+		heroZeus.disableSkill = false;
 	}
 	
 	public void pauseHeroSkill(){
 		foreach(KCharacterController temp in bc.stage.EnemyFormation().IdCharacterDict.Values) {
-			temp.skillPaused = true;
+			temp.disableSkill = true;
 		}
 		
 		foreach(KCharacterController temp in bc.playerFormation.IdCharacterDict.Values) {
-			temp.skillPaused = true;
+			temp.disableSkill = true;
 		}
 	}
 	
 	public void continueHeroSkill(){
 		foreach(KCharacterController temp in bc.stage.EnemyFormation().IdCharacterDict.Values) {
-			temp.skillPaused=false;
+			temp.disableSkill=false;
 			// Skills are restarted as well as unpaused, so that timers stopped during the tutorial
 			// begin again.
-			temp.RestartSkill();
+			temp.resetSkill();
 		}
 		
 		foreach(KCharacterController temp in bc.playerFormation.IdCharacterDict.Values) {
-			temp.skillPaused=false;
-			temp.RestartSkill();
+			temp.disableSkill=false;
+			temp.resetSkill();
 		}
 	}
 }

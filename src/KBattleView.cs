@@ -118,12 +118,12 @@ public class KBattleView : MonoBehaviour
 	public void initPlayer(KCharacterController player)
 	{
 		player = GameObject.FindWithTag ("Leader").GetComponent<KCharacterController>();
-		player.controlType = 1;
+		player.isVirtual = true;
 		player.character = KCharacter.initPlayerCharacer();
-		player.isLeader = true;
+		player.isVirtual = true;
 		leaderInitialPosition = battleController.stage.gridsOrigin;
 		(player).transform.position = leaderInitialPosition;
-		player.isInitialized = true;
+		player.isStarted = true;
 		//全部从左进入战场
 		player.battleController = KBattleController.getInstance();
 	}
@@ -145,10 +145,10 @@ public class KBattleView : MonoBehaviour
 		{
 			if (KPlayer.Instance().heroes.ContainsKey(playerFormation.Grids[row, col]))
 			{
-				heroGO = KAssetLoader.LoadAsset (KPlayer.Instance().heroes[playerFormation.Grids[row, col]].templateId, KAssetType.Character) as GameObject;
-				if(heroGO == null && EnemyObject.ContainsKey(KPlayer.Instance().heroes[playerFormation.Grids[row, col]].templateId))
+				heroGO = KAssetLoader.LoadAsset (KPlayer.Instance().heroes[playerFormation.Grids[row, col]].heroId, KAssetType.Character) as GameObject;
+				if(heroGO == null && EnemyObject.ContainsKey(KPlayer.Instance().heroes[playerFormation.Grids[row, col]].heroId))
 				{
-					heroGO = EnemyObject [KPlayer.Instance().heroes[playerFormation.Grids[row, col]].templateId] as GameObject;
+					heroGO = EnemyObject [KPlayer.Instance().heroes[playerFormation.Grids[row, col]].heroId] as GameObject;
 				}
 			}
 			else
@@ -550,11 +550,11 @@ public class KBattleView : MonoBehaviour
 			{
 				if (playerFormation.Grids [_row, _col] != 0) 
 				{
-					for (int h = 0; h < KPlayer.Instance().heroes [playerFormation.Grids [_row, _col]].mustSkills.Length; h++)
+					for (int h = 0; h < KPlayer.Instance().heroes [playerFormation.Grids [_row, _col]].mustKillSkills.Length; h++)
 					{
-						if (KPlayer.Instance().heroes [playerFormation.Grids [_row, _col]].mustSkills [h] != null) 
+						if (KPlayer.Instance().heroes [playerFormation.Grids [_row, _col]].mustKillSkills [h] != null) 
 						{
-							KActiveSkill myMustSkill = KPlayer.Instance().heroes [playerFormation.Grids [_row, _col]].mustSkills [h];
+							KActiveSkill myMustSkill = KPlayer.Instance().heroes [playerFormation.Grids [_row, _col]].mustKillSkills [h];
 
 							yield return StartCoroutine(loadSingleSkillEffect (myMustSkill.releaseEffectId, 1, KAssetType.SkillRelease));
 							
@@ -762,7 +762,7 @@ public class KBattleView : MonoBehaviour
 				if(characterId > 0)
 				{
 					KCharacterController area = playerFormation.IdCharacterDict [characterId];
-					if ((area != null) && (!area.isDead) && (area.controlType == 0) )
+					if ((area != null) && (!area.isDead) && (!area.isVirtual) )
 					{
 						area.characterView.resetShader();
 					}

@@ -131,7 +131,27 @@ public class KCharacter
 
 	public int posx;
 
+	// Row of the battlefield grid the character stands on; posx is its line.
+	public int posy;
+
 	public int heroIndexOnTeam;
+
+	// Cell in the formation: index within the rank (Grids[formationRow, formationColumn]) and the rank.
+	public int formationRow;
+
+	public int formationColumn;
+
+	// Skill cast when the character dies (KCharacterView.LaunchDeadSkill); null when it has none.
+	public KActiveSkill[] deadSkills;
+
+	// Name of the player who owns a hero lent to a discovery task.
+	public string heroPlayerName;
+
+	public bool isMaxLevel;
+
+	public bool isLevelUp;
+
+	public bool isnewhero;
 
 	private int lockedTargetId;
 
@@ -1611,6 +1631,29 @@ public class KCharacter
 			}
 		}
 		return maxHp.Total();
+	}
+
+	// Fragments needed for the next plus level, from the class level table; 999 when it has no row.
+	public int ExtraStarFragment()
+	{
+		string key = this.heroId.ToString() + "+" + (this._classLv + this._classLvPlus + 1).ToString();
+		if (KPersist.ContainsKey(KConfig.heroClassLvData, key) && KConfig.heroClassLvData[key]["fragment"] != null)
+		{
+			return KPersist.AsInt(KConfig.heroClassLvData[key]["fragment"]);
+		}
+		return 999;
+	}
+
+	// A hit that deals damage interrupts a character whose data does not mark it as uninterruptible.
+	public bool IsStunnedBy(int damage)
+	{
+		return damage > 0 && this.isInterruptFromJson == 0;
+	}
+
+	// A helper hero lent by a friend or guild member must be brought into the formation.
+	public bool IsNeedToBring()
+	{
+		return KFormation.IsExtraCharacterId(this.id);
 	}
 
 	public bool isCanClassLvPlusUp()

@@ -104,6 +104,12 @@ public class KCharacterController : MonoBehaviour {
     public float distanceBetweenModelAndGround = 0.2f;	// 模型和地面的距离
     public float moveSpeed = 3f;                                // 表格移动速度
     public float latticeMoveSpeed = 5f;	                        // 调整位置时的移动速度
+    public bool isHelper;                                       // 是否是好友助战英雄
+    public KActiveSkill[] skillData;                            // 战斗开始时角色的主动技能
+    public GameObject restoreEffectObject;                      // 回复特效
+    public int dropGoldCount;                                   // 死亡时掉落的金币
+    public int dropTreasureCount;                               // 死亡时掉落的道具数
+    public int switchByCharacterLevel;                          // 敌人的等级
 
     public MeleeWeaponTrail MeleeWeaponTrail {
         get { return meleeWeaponTrail; }
@@ -133,7 +139,7 @@ public class KCharacterController : MonoBehaviour {
     }
 
     public void init() {
-        character.InitAsEnemyWithJson();
+        character.initForBattle();
     }
 
     void OnMouseDown() {
@@ -205,7 +211,7 @@ public class KCharacterController : MonoBehaviour {
     public void breakSkill() {
         // A skill can only be interrupted during a fight, when breakResist is zero, and while the
         // unit is not being moved. Moving units keep their current casting state.
-        if (battleController.isBattleStart() && character.breakResist == 0 && !isChangePosition && !isMoving) {
+        if (battleController.isBattleStart() && character.isInterruptFromJson == 0 && !isChangePosition && !isMoving) {
             // When no skill is actually running, only the flags and the pose are cleared.
             // lastAttackTime is left alone, so the attack timer is not pushed back.
             if (castingState == CHARACTER_SUB_STATE_NULL || castingState == CHARACTER_SUB_STATE_WAIT_CAST) {
@@ -242,7 +248,7 @@ public class KCharacterController : MonoBehaviour {
             if (row != -1) {
                 battleController.battleView.dragController.setDragCharacter(this, character.formationRow, character.formationColumn, row, battleController.playerFrontLine);
                 battleController.switchPosition(gridRow, gridColumn, row, battleController.playerFrontLine, battleController.playerFormation);
-                battleController.resetGridState(false, battleController.playerFormation);
+                battleController.deployPlayerInMove(false, battleController.playerFormation);
                 battleController.refreshLattice();
                 // The order matters: positions are swapped, the grid state is refreshed, the
                 // lattice is redrawn, and only then is the death check run on the new layout.
@@ -367,11 +373,11 @@ public class KCharacterController : MonoBehaviour {
         bool canAdd = true;
         // immuneType 1 with no id list blocks every buff. With a list, only the listed ids are
         // blocked.
-        if (character.immuneType == 1) {
-            if (character.immuneBuffIds == null) {
+        if (character.immunity == 1) {
+            if (character.nimType == null) {
                 canAdd = false;
             } else {
-                foreach (int buffId in character.immuneBuffIds) {
+                foreach (int buffId in character.nimType) {
                     if (buff.buffType.id == buffId) {
                         canAdd = false;
                     }
@@ -456,6 +462,20 @@ public class KCharacterController : MonoBehaviour {
             battleController.deadCheck(false);
 
             battleController.updateBattleResult(deadTimeOut);
+        }
+    }
+
+    // 播放怪物数据的status所指的动作
+    public void changeStatus(string status) {
+        if (status != null && base.animation[status] != null) {
+            base.animation.CrossFade(status);
+        }
+    }
+
+    // 显示或隐藏模型
+    public void SetRenderEnabled(bool enabled) {
+        foreach (Renderer r in GetComponentsInChildren<Renderer>()) {
+            r.enabled = enabled;
         }
     }
 
@@ -902,7 +922,7 @@ public class KCharacterController : MonoBehaviour {
                     else if (isFirstSkill) {
                         // The first attack of a wave waits firstSkillDelay plus attackDelay.
                         // attackDelay is used once and then reset to zero.
-                        if (elapsed - lastAttackTime >= character.firstSkillDelay + attackDelay && character.canSelfAction()) {
+                        if (elapsed - lastAttackTime >= character.atkBegin + attackDelay && character.canSelfAction()) {
                             attackDelay = 0f;
                             isFirstSkill = false;
                             triggeredActiveSkill = character.GetNextActiveSkill();
@@ -923,7 +943,7 @@ public class KCharacterController : MonoBehaviour {
                             }
                         }
                     }
-                    else if (elapsed - lastAttackTime >= character.attackInterval.Get() / 100 + attackDelay && character.canSelfAction()) {
+                    else if (elapsed - lastAttackTime >= character.Att_Speed.Total() / 100 + attackDelay && character.canSelfAction()) {
                         attackDelay = 0f;
                         triggeredActiveSkill = character.GetNextActiveSkill();
                         if (triggeredActiveSkill != null) {
@@ -1028,7 +1048,7 @@ public class KCharacterController : MonoBehaviour {
                                 // elapsed time from zero, the same way the sing phase did.
                                 skillStartAt = Time.realtimeSinceStartup;
                                 GameObject castEffect = characterView.initSkillObject(triggeredActiveSkill.releaseEffectId, 0, mustKill);
-                                characterView.playSound(characterView.characterAudio, triggeredActiveSkill.releaseSound, KSoundType.release);
+                                characterView.playSound(characterView.characterAudio, triggeredActiveSkill.releaseSkillId, KSoundType.release);
                                 if (castEffect == null) {
                                     castEffect = new GameObject();
                                 }
@@ -1051,7 +1071,7 @@ public class KCharacterController : MonoBehaviour {
                         else if (timeElapsed >= skillBroadcast) {
                             skillStartAt = Time.realtimeSinceStartup;
                             GameObject castEffect = characterView.initSkillObject(triggeredActiveSkill.releaseEffectId, 0, mustKill);
-                            characterView.playSound(characterView.characterAudio, triggeredActiveSkill.releaseSound, KSoundType.release);
+                            characterView.playSound(characterView.characterAudio, triggeredActiveSkill.releaseSkillId, KSoundType.release);
                             if (castEffect == null) {
                                 castEffect = new GameObject();
                             }
@@ -1078,7 +1098,7 @@ public class KCharacterController : MonoBehaviour {
                         if (skillDuration >= skillBroadcast) {
                             characterView.playSkillAnimation(skillNameHit);
                             GameObject castEffect = characterView.initSkillObject(triggeredActiveSkill.releaseEffectId, 0, mustKill);
-                            characterView.playSound(characterView.characterAudio, triggeredActiveSkill.releaseSound, KSoundType.release);
+                            characterView.playSound(characterView.characterAudio, triggeredActiveSkill.releaseSkillId, KSoundType.release);
                             if (castEffect == null) {
                                 castEffect = new GameObject();
                             }
@@ -1173,7 +1193,7 @@ public class KCharacterController : MonoBehaviour {
                     // attackInterval is divided by 100 to turn it into seconds, so a value of 150
                     // gives a 1.5 s wait before retrying. Both operands of the division are not
                     // shown here. If both are integers, the division drops the fraction.
-                    if (waitTime >= character.attackInterval.Get() / 100) {
+                    if (waitTime >= character.Att_Speed.Total() / 100) {
                         castingState = CHARACTER_SUB_STATE_NULL;
                         waitTime = 0f;
                     }
@@ -1225,7 +1245,7 @@ public class KCharacterController : MonoBehaviour {
                         }
                     }
                     else if (isFirstSkill) {
-                        if (elapsed - lastAttackTime >= character.firstSkillDelay + attackDelay && character.canSelfAction()) {
+                        if (elapsed - lastAttackTime >= character.atkBegin + attackDelay && character.canSelfAction()) {
                             attackDelay = 0f;
                             isFirstSkill = false;
                             triggeredActiveSkill = character.GetNextActiveSkill();
@@ -1336,7 +1356,7 @@ public class KCharacterController : MonoBehaviour {
                             if (timeElapsed >= skillBroadcast) {
                                 skillStartAt = Time.realtimeSinceStartup;
                                 GameObject castEffect = characterView.initSkillObject(triggeredActiveSkill.releaseEffectId, 0, mustKill);
-                                characterView.playSound(characterView.characterAudio, triggeredActiveSkill.releaseSound, KSoundType.release);
+                                characterView.playSound(characterView.characterAudio, triggeredActiveSkill.releaseSkillId, KSoundType.release);
                                 if (castEffect == null) {
                                     castEffect = new GameObject();
                                 }
@@ -1359,7 +1379,7 @@ public class KCharacterController : MonoBehaviour {
                         else if (timeElapsed >= skillBroadcast) {
                             skillStartAt = Time.realtimeSinceStartup;
                             GameObject castEffect = characterView.initSkillObject(triggeredActiveSkill.releaseEffectId, 0, mustKill);
-                            characterView.playSound(characterView.characterAudio, triggeredActiveSkill.releaseSound, KSoundType.release);
+                            characterView.playSound(characterView.characterAudio, triggeredActiveSkill.releaseSkillId, KSoundType.release);
                             if (castEffect == null) {
                                 castEffect = new GameObject();
                             }
@@ -1384,7 +1404,7 @@ public class KCharacterController : MonoBehaviour {
                         if (skillDuration >= skillBroadcast) {
                             characterView.playSkillAnimation(skillNameHit);
                             GameObject castEffect = characterView.initSkillObject(triggeredActiveSkill.releaseEffectId, 0, mustKill);
-                            characterView.playSound(characterView.characterAudio, triggeredActiveSkill.releaseSound, KSoundType.release);
+                            characterView.playSound(characterView.characterAudio, triggeredActiveSkill.releaseSkillId, KSoundType.release);
                             if (castEffect == null) {
                                 castEffect = new GameObject();
                             }
@@ -1731,10 +1751,10 @@ public class KCharacterController : MonoBehaviour {
         // Only a front-column attacker facing a back-column target steps forward: +1 in x for side
         // 0 and -1 for side 1. A melee target draws it 0.6 closer, otherwise 1.2. A row difference
         // of ±1 shifts z by ∓1. Other row gaps keep the cell position.
-        if (side == 0 && target.character.formationColumn == battleController.backColumn && character.formationColumn == battleController.playerFrontLine) {
+        if (side == 0 && target.character.formationColumn == battleController.enemyFrontLine && character.formationColumn == battleController.playerFrontLine) {
             direction = 1;
         }
-        else if (side == 1 && target.character.formationColumn == battleController.playerFrontLine && character.formationColumn == battleController.backColumn) {
+        else if (side == 1 && target.character.formationColumn == battleController.playerFrontLine && character.formationColumn == battleController.enemyFrontLine) {
             direction = -1;
         }
         else {

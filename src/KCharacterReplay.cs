@@ -113,7 +113,7 @@ public class KCharacterReplay : MonoBehaviour
 				}
 				if (firstMove)
 				{
-					characterController.characterView.walkToPosition(forwardDest, characterController.firstMoveSpeed);
+					characterController.characterView.walkToPosition(forwardDest, KCharacter.MOVE_SPEED);
 				}
 				else
 				{
@@ -194,7 +194,7 @@ public class KCharacterReplay : MonoBehaviour
 					GetComponent<Animation>().Stop();
 				}
 			}
-			characterController.onSkillBegin();
+			characterController.StartWeaponTrail();
 			Period = 1;
 			// This is the real-time baseline that the must-skill sing phase measures from.
 			lastRealTime = Time.realtimeSinceStartup;
@@ -361,7 +361,7 @@ public class KCharacterReplay : MonoBehaviour
 				{
 					base.transform.GetComponent<Animation>().Play("idle");
 				}
-				characterController.onSkillEnd();
+				characterController.EndWeaponTrail();
 			}
 			break;
 		}

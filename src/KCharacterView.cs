@@ -122,7 +122,7 @@ public class KCharacterView : MonoBehaviour {
 	
 	public void initStatusBar(KCharacterController _characterController){
 		if(!hasCreateStatusBar){
-			if(!_characterController.noStatusBar){
+			if(!_characterController.isVirtual){
 				// The bar height follows the collider's vertical size, with 2.5 used when there is
 				// no collider.
 				if(gameObject.collider!=null)
@@ -132,7 +132,7 @@ public class KCharacterView : MonoBehaviour {
 				
 				// The boss reuses the single bar placed in the scene instead of a new instance,
 				// and its name and icon come from the current saga.
-				if(_characterController.isBoss){
+				if(_characterController.character.isBossFromJson){
 					statusBar=battleController.battleView.bossStatusBar;
 					statusBar.active=true;
 					hpSlider=statusBar.transform.FindChild("BossHp").GetComponent<UISlider>();
@@ -144,7 +144,7 @@ public class KCharacterView : MonoBehaviour {
 				}
 				else{
 					statusBar=Instantiate(
-						battleController.battleView.statusBarPrefab[_characterController.myType],
+						battleController.battleView.statusBarPrefab[_characterController.side],
 						transform.position,
 						Quaternion.identity) as GameObject;
 					hpSlider=statusBar.transform.GetChild(1).GetComponent<UISlider>();
@@ -152,7 +152,7 @@ public class KCharacterView : MonoBehaviour {
 				}
 				// Side 0 bars are created but start hidden. showStatusBar flashes them for 0.5
 				// seconds.
-				if(_characterController.myType==0){
+				if(_characterController.side==0){
 					statusBar.active=false;
 				}
 				// Reads a fixed child path (second child, then its third child) in both the boss
@@ -179,7 +179,7 @@ public class KCharacterView : MonoBehaviour {
 		
 		
 		// The boss bar is a fixed scene element, so only non-boss bars follow the character.
-		if(!_characterController.isBoss){
+		if(!_characterController.character.isBossFromJson){
 			Vector3 statusBarPosition =  Camera.main.WorldToScreenPoint(new Vector3(transform.position.x, transform.position.y+height+0.3f, transform.position.z));
 			if(statusBar!=null){
 				statusBar.transform.position = battleController.battleView.uiCamera.ScreenToWorldPoint(statusBarPosition);
@@ -187,8 +187,8 @@ public class KCharacterView : MonoBehaviour {
 		}
 		
 		//own hp
-		if(_characterController.myType==1){ 
-			if(battleController.isStatusScaled()){
+		if(_characterController.side==1){ 
+			if(battleController.isInHighlight){
 				
 			}
 			
@@ -212,7 +212,7 @@ public class KCharacterView : MonoBehaviour {
 			}
 		}
 		//enemy hp
-		else if(_characterController.myType==0){
+		else if(_characterController.side==0){
 			if(currentHp>=0){
 				hpSlider.value = (float)currentHp/(float)_characterController.character.Att_Max_Hp.Total();
 			}
@@ -224,7 +224,7 @@ public class KCharacterView : MonoBehaviour {
 		if(KPageFormation.battleType == KPageFormation.BattleType.pvp){
 			// In pvp the icon bars follow side 1 when KReplay.beChallenged is set and side 0
 			// otherwise. Outside pvp they always follow side 0.
-			if(KReplay.beChallenged && _characterController.myType==1){
+			if(KReplay.beChallenged && _characterController.side==1){
 				if(currentHp>=0){
 					iconHpSlider.value = (float)currentHp/(float)_characterController.character.Att_Max_Hp.Total();
 				}
@@ -232,7 +232,7 @@ public class KCharacterView : MonoBehaviour {
 					iconFurySlider.value=  (float) currentFury/(float)_characterController.character.Att_Max_Fury.Total();
 				}
 			}
-			else if(!KReplay.beChallenged && _characterController.myType==0){
+			else if(!KReplay.beChallenged && _characterController.side==0){
 				if(currentHp>=0){
 					iconHpSlider.value = (float)currentHp/(float)_characterController.character.Att_Max_Hp.Total();
 				}
@@ -242,7 +242,7 @@ public class KCharacterView : MonoBehaviour {
 			}
 		}
 		else{
-			if(_characterController.myType==0){
+			if(_characterController.side==0){
 				if(currentHp>=0){
 					iconHpSlider.value = (float)currentHp/(float)_characterController.character.Att_Max_Hp.Total();
 				}
@@ -272,7 +272,7 @@ public class KCharacterView : MonoBehaviour {
 	//dieAnimation
 	public void dieAnimation(KCharacterController characterController){
 		if(KPageFormation.battleType==KPageFormation.BattleType.quest || KPageFormation.battleType==KPageFormation.BattleType.discovery){
-			if(characterController.myType==1){
+			if(characterController.side==1){
 				statusBar.SetActive(false);
 			
 				//drop item
@@ -295,8 +295,8 @@ public class KCharacterView : MonoBehaviour {
 		}
 		else{
 			if(KLocalConfig.Instance().skillEffectOn){
-				if(characterController.character.deadEffectName!=null){
-					GameObject deadEffect=Resources.Load("DeadEffect/"+characterController.character.deadEffectName, typeof(GameObject)) as GameObject;
+				if(characterController.character.deadType!=null){
+					GameObject deadEffect=Resources.Load("DeadEffect/"+characterController.character.deadType, typeof(GameObject)) as GameObject;
 					if(deadEffect!=null){
 						GameObject deadEffectInsance=Instantiate(deadEffect,transform.position, Quaternion.identity) as GameObject;
 					}
@@ -310,12 +310,12 @@ public class KCharacterView : MonoBehaviour {
 		// This uses the same side rule as the icon bars. Only the side shown by the icons loses
 		// its icon bar here, and enemyCount is only decremented for side 0 outside challenged pvp.
 		if(KPageFormation.battleType == KPageFormation.BattleType.pvp && KReplay.beChallenged){
-			if(characterController.myType==1){
+			if(characterController.side==1){
 				DestroyStatusBar();
 			}
 		}
 		else{
-			if(characterController.myType==0){
+			if(characterController.side==0){
 				battleController.enemyCount--;
 				DestroyStatusBar();
 			}
@@ -383,14 +383,14 @@ public class KCharacterView : MonoBehaviour {
 	//animation then enemy dead
 	public void dieCharacter(){
 		if(KPageFormation.battleType != KPageFormation.BattleType.pvp){
-			if(gameObject.GetComponent<KCharacterController>().myType==0){
+			if(gameObject.GetComponent<KCharacterController>().side==0){
 				// Outside pvp, a dying side-0 character fires its dead skill before it is
 				// deactivated.
 				LaunchDeadSkill(gameObject.GetComponent<KCharacterController>());
 			}
 		}
 		//boss
-		if(!gameObject.GetComponent<KCharacterController>().isBoss){
+		if(!gameObject.GetComponent<KCharacterController>().character.isBossFromJson){
 			// The boss object stays active after death, so it is never deactivated here.
 			gameObject.SetActive(false);
 		}
@@ -535,7 +535,7 @@ public class KCharacterView : MonoBehaviour {
 		if(animation!=null){
 			// idle1 only plays while life is above 0. Otherwise the pose is left unchanged.
 			if(animation["idle1"]!=null){//idle has 2 animations
-				if(gameObject.GetComponent<KCharacterController>().attribute.entity.life>0){
+				if(gameObject.GetComponent<KCharacterController>().character.hp.Value>0){
 					transform.animation.CrossFade("idle1");
 				}
 			}
@@ -556,7 +556,7 @@ public class KCharacterView : MonoBehaviour {
 	public void idle2(){
 		if(animation!=null){
 			if(animation["idle2"]!=null){//idle has 2 animations
-				if(gameObject.GetComponent<KCharacterController>().attribute.entity.life>0){
+				if(gameObject.GetComponent<KCharacterController>().character.hp.Value>0){
 					transform.animation.CrossFade("idle2");
 				}
 			}
@@ -574,7 +574,7 @@ public class KCharacterView : MonoBehaviour {
 	//rotate to enemy attack
 	public void rotateToTarget(KCharacterController _controller,int[] temp){
 		Vector3 lookAtPoint=Vector3.zero;
-		if(_controller.myType==0){
+		if(_controller.side==0){
 			KFormation enemy=battleController.stage.EnemyFormation();
 			if(enemy.Grids[temp[0],temp[1]]!=0&&battleController.allCharacters.ContainsKey(enemy.Grids[temp[0],temp[1]])){
 				lookAtPoint= battleController.allCharacters[(enemy.Grids[temp[0],temp[1]])].transform.position;
@@ -585,7 +585,7 @@ public class KCharacterView : MonoBehaviour {
 				// six-column field.
 				lookAtPoint=new Vector3 (battleController.stage.grids[temp[0],6-temp[1]-1].x, battleController.stage.grids[temp[0],6-temp[1]-1].y, battleController.stage.grids[temp[0],6-temp[1]-1].z);
 			}
-		}else if(_controller.myType==1){
+		}else if(_controller.side==1){
 			KFormation hero= battleController.playerFormation;
 			if(hero.Grids[temp[0],temp[1]]!=0&&battleController.allCharacters.ContainsKey(hero.Grids[temp[0],temp[1]])){
 				lookAtPoint= battleController.allCharacters[(hero.Grids[temp[0],temp[1]])].transform.position;
@@ -725,7 +725,7 @@ public class KCharacterView : MonoBehaviour {
 	//Character ANimayion
 	public void AnimationWin(){
 		if(animation["win"]!=null){
-			if(gameObject.GetComponent<KCharacterController>().attribute.entity.life>0){
+			if(gameObject.GetComponent<KCharacterController>().character.hp.Value>0){
 				animation.CrossFade("win");
 				// After the win clip, the character switches to the second idle.
 				Invoke("idle2",animation["win"].length);
@@ -734,7 +734,7 @@ public class KCharacterView : MonoBehaviour {
 	}
 	public void AnimationBreakSkillHit(){
 		if(animation["hit"]!=null){
-			if(gameObject.GetComponent<KCharacterController>().attribute.entity.life>0){
+			if(gameObject.GetComponent<KCharacterController>().character.hp.Value>0){
 				animation.Play("hit");
 				Invoke("idleAfterHit",animation["hit"].length);
 			}
@@ -743,7 +743,7 @@ public class KCharacterView : MonoBehaviour {
 	
 	public void resetCharacter(){
 		if(animation["idle1"]!=null){//idle has 2 animations
-			if(gameObject.GetComponent<KCharacterController>().attribute.entity.life>0){
+			if(gameObject.GetComponent<KCharacterController>().character.hp.Value>0){
 				transform.animation.CrossFade("idle1");
 			}
 		}
@@ -833,7 +833,7 @@ public class KCharacterView : MonoBehaviour {
 	}
 	//fury border
 	public void initFuryBorderEffect(){
-		if(gameObject.GetComponent<KCharacterController>().attribute.entity.life>0 && battleController.battleView.furyBorderEffect1!=null){
+		if(gameObject.GetComponent<KCharacterController>().character.hp.Value>0 && battleController.battleView.furyBorderEffect1!=null){
 			furyBorderEffect=NGUITools.AddChild(iconFurySlider.transform.parent.gameObject,battleController.battleView.furyBorderEffect1);
 			// tutorial controll
 			if(KBattleTutorial.isBattleTutorial)
@@ -855,7 +855,7 @@ public class KCharacterView : MonoBehaviour {
 		}
 	}
 	public void changeFuryBorderEffect(){
-		if(gameObject.GetComponent<KCharacterController>().attribute.entity.life>0 && battleController.battleView.furyBorderEffect2!=null){
+		if(gameObject.GetComponent<KCharacterController>().character.hp.Value>0 && battleController.battleView.furyBorderEffect2!=null){
 				Destroy(furyBorderEffect);
 				// The full-fury border replaces the first one only when the fury slider is full.
 				// Otherwise no border is left.
@@ -907,14 +907,14 @@ public class KCharacterView : MonoBehaviour {
 			// Only the first dead skill is used. An empty but non-null list throws here.
 			KActiveSkill _skill=_controler.character.deadSkills[0];
 			if(_skill!=null){
-					_controler.prepareSkill(_skill);
-						_controler.attackState=2;
-						KCell _hitPosition=KBattleController.getInstance().FormationToGrid(0,_controler.character.row,_controler.character.col);
-						_controler.targetRow=_hitPosition.r;
-						_controler.targetCol=_hitPosition.c;
+					_controler.PrepareMissile(_skill);
+						_controler.castingState=2;
+						KCell _hitPosition=KBattleController.getInstance().FormationToGrid(0,_controler.character.formationRow,_controler.character.formationColumn);
+						_controler.skillTargetRow=_hitPosition.r;
+						_controler.skillTargetColumn=_hitPosition.c;
 						// The skill targets the cell from getTargetCell, while targetIndex stays
 						// on the dying character's own cell.
-						_controler.targetIndex=KFormation.GridToPosIndex(_controler.character.row, _controler.character.col);
+						_controler.skillTargetCell=KFormation.GridToPosIndex(_controler.character.formationRow, _controler.character.formationColumn);
 						_controler.launchSkill(_skill);
 			}
 		}

@@ -334,7 +334,7 @@ public class KConfig
         heroTemplates = new Dictionary<int, KHeroTemplate>();
         
         KHeroTemplate hero;
-        foreach( DictionaryEntry item in KResManager.LoadJsonData( "hero.json" ) )
+        foreach( DictionaryEntry item in (System.Collections.Specialized.IOrderedDictionary)KResManager.LoadJsonData( "hero.json" ) )
         {
             hero = new KHeroTemplate((JsonData)item.Value);
             // Dictionary.Add throws on a repeated hero id, which aborts the whole load.
@@ -344,7 +344,7 @@ public class KConfig
         int id;
         // Rows whose id has no entry from hero.json are dropped, so hero.json must be loaded
         // first.
-        foreach( DictionaryEntry item in KResManager.LoadJsonData( "heroParam.json" ) ) {
+        foreach( DictionaryEntry item in (System.Collections.Specialized.IOrderedDictionary)KResManager.LoadJsonData( "heroParam.json" ) ) {
 			id = KPersist.AsInt(((JsonData)item.Value)["id"]);
 			if (heroTemplates.ContainsKey(id)) {
 				heroTemplates[id].heroAttrs.Add(KPersist.AsInt(((JsonData)item.Value)["classLv"]),new KHeroTempAttrs((JsonData)item.Value));
@@ -355,7 +355,7 @@ public class KConfig
         maxRankLvOfRanks = new Dictionary<int, int>();
         // Keys have the form "rank+level". For example, "3+5" gives rank 3 at level 5. Each rank
         // keeps its highest level, and keys not in that form are skipped.
-        foreach( DictionaryEntry item in heroRankGoldData) {
+        foreach( DictionaryEntry item in (System.Collections.Specialized.IOrderedDictionary)heroRankGoldData) {
             string[] rLv = item.Key.ToString().Split(new char[]{'+'});
             int r, lv;
             if (rLv != null && rLv.Length == 2 && int.TryParse(rLv[0], out r) && int.TryParse(rLv[1], out lv)) {
@@ -387,7 +387,7 @@ public class KConfig
     {
         buffTypes = new Dictionary<int, KBuffType>();
         KBuffType type;
-        foreach( DictionaryEntry item in KResManager.LoadJsonData( "skillBuffType.json" ) ) {
+        foreach( DictionaryEntry item in (System.Collections.Specialized.IOrderedDictionary)KResManager.LoadJsonData( "skillBuffType.json" ) ) {
             type = new KBuffType( (JsonData)item.Value );
             // Dictionary.Add throws on a repeated buff type.
             buffTypes.Add( type.id, type );
@@ -411,7 +411,7 @@ public class KConfig
 
         enemyTemplates = new Dictionary<int, KCharacterTemplate>();
         KCharacterTemplate enemy;
-        foreach( DictionaryEntry item in enemyData ) {
+        foreach( DictionaryEntry item in (System.Collections.Specialized.IOrderedDictionary)enemyData ) {
             enemy = new KCharacterTemplate((JsonData)item.Value);
             enemyTemplates.Add( enemy.id, enemy );
         }
@@ -439,7 +439,7 @@ public class KConfig
             internalLanguage += "Cn";
             break;
         }
-        foreach (DictionaryEntry item in KResManager.LoadJsonData(internalLanguage+".json")) {
+        foreach (DictionaryEntry item in (System.Collections.Specialized.IOrderedDictionary)KResManager.LoadJsonData(internalLanguage+".json")) {
             messages.Add(item.Key.ToString(),item.Value.ToString());
         }
     }
@@ -472,7 +472,7 @@ public class KConfig
             if (skipBase && fileBase != "textBase" || !skipBase && fileBase == "textBase") {
                 continue;
             }
-            foreach (DictionaryEntry item in KResManager.LoadJsonData(fileBase + lang + ".json")) {
+            foreach (DictionaryEntry item in (System.Collections.Specialized.IOrderedDictionary)KResManager.LoadJsonData(fileBase + lang + ".json")) {
                 var key = item.Key.ToString();
                 // textTips entries become tip lines and do not land in texts. GetOneTip later
                 // passes each line through Txt, so a line may be either a text key or literal
@@ -515,7 +515,7 @@ public class KConfig
         if (raidBoss == null) {
             raidBoss = new SortedDictionary<int,KRaidBoss>();
             var raidCount = 0;
-            foreach (DictionaryEntry item in KResManager.LoadJsonData("raidBoss.json")) {
+            foreach (DictionaryEntry item in (System.Collections.Specialized.IOrderedDictionary)KResManager.LoadJsonData("raidBoss.json")) {
                 var boss = new KRaidBoss((JsonData)item.Value);
                 raidBoss.Add(boss.bossId,boss);
                 if (boss.bossId <= 50000 && boss.type == KRaidBoss.RaidType.Union && boss.opEvent == null) {
@@ -560,7 +560,7 @@ public class KConfig
     public static void LoadOpEvents()
     {
         opEvents = new List<KOpEvent>();
-        foreach (DictionaryEntry item in KResManager.LoadJsonData("activity.json")) {
+        foreach (DictionaryEntry item in (System.Collections.Specialized.IOrderedDictionary)KResManager.LoadJsonData("activity.json")) {
             var activity = new KOpEvent((JsonData)item.Value);
             // Entries of type "quest" are left out of opEvents.
             if (activity.type != "quest") {
@@ -611,7 +611,7 @@ public class KConfig
             internalL = "en";
             break;
         }
-        foreach (DictionaryEntry item in JsonMapper.ToObject(res.text)[internalL]) {
+        foreach (DictionaryEntry item in (System.Collections.Specialized.IOrderedDictionary)JsonMapper.ToObject(res.text)[internalL]) {
             // The "internal_" prefix keeps these keys apart from keys in the text tables.
             var key = "internal_" + item.Key.ToString();
             texts[key] = item.Value.ToString();
@@ -724,7 +724,7 @@ public class KConfig
                 lang = "_sc";
                 break;
             }
-            foreach (DictionaryEntry item in KResManager.LoadJsonData(fileBase + lang + ".json")) {
+            foreach (DictionaryEntry item in (System.Collections.Specialized.IOrderedDictionary)KResManager.LoadJsonData(fileBase + lang + ".json")) {
                 var key = item.Key.ToString();
                 // A key such as "helpTt_12" gives id 12. int.Parse throws if the second part is
                 // not a number. If an id repeats, the first value is kept.

@@ -319,7 +319,7 @@ public class KDiscoveryNode
                     {
                         tHero = new KCharacter();
                         tHero.InitWithJson(rivalData["heroList"][i]);
-                        tHero.UpdatePos();
+                        tHero.RefreshData();
                         // Add throws if the list repeats a heroId.
                         rivalHeroDic.Add(tHero.heroId, tHero);
                     }

@@ -180,7 +180,7 @@ public class KDiscoveryTools : MonoBehaviour
     {
         if(jsonData.IsObject)
         {
-            foreach (DictionaryEntry o in jsonData)
+            foreach (DictionaryEntry o in (System.Collections.Specialized.IOrderedDictionary)jsonData)
             {
                 // int.Parse throws if a key is not a number.
                 int heroId = int.Parse(o.Key.ToString());
@@ -209,7 +209,7 @@ public class KDiscoveryTools : MonoBehaviour
     {
         if (jsonData.IsObject)
         {
-            foreach (DictionaryEntry o in jsonData)
+            foreach (DictionaryEntry o in (System.Collections.Specialized.IOrderedDictionary)jsonData)
             {
                 int heroId = int.Parse(o.Key.ToString());
                 int curCHP = 0;
@@ -237,7 +237,7 @@ public class KDiscoveryTools : MonoBehaviour
     {
         if (jsonData.IsObject)
         {
-            foreach (DictionaryEntry o in jsonData)
+            foreach (DictionaryEntry o in (System.Collections.Specialized.IOrderedDictionary)jsonData)
             {
                 int heroId = int.Parse(o.Key.ToString());
                 int heroFury = int.Parse(o.Value.ToString());

@@ -49,7 +49,7 @@ public class KEquipDetailPanel : MonoBehaviour {
 
 		if (equip.heroId > 0) {
 			OnHeroBg.SetActive(true);
-			OnHeroLabel.text = KConfig.Txt("ui_bag_2")+KHeroTemplate.GetHeroTemplate(KPlayer.Instance().heroes[equip.heroId].mTemplateid).name;
+			OnHeroLabel.text = KConfig.Txt("ui_bag_2")+KHeroTemplate.GetHeroTemplate(KPlayer.Instance().heroes[equip.heroId].heroId).name;
 			lvRestrict.gameObject.SetActive(false);
 			classRestrict.gameObject.SetActive(false);
 			button.isEnabled = hero.CanEquip(equip);

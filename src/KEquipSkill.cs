@@ -13,7 +13,7 @@ public class KEquipSkill
 		string[] arr = str.Split(',');
 		targetType = int.Parse(arr[0]);
 		attrId = int.Parse(arr[1]);
-		mod = new KAttributeModifier(0, float.Parse(arr[2]) * KEquipment.LevelMultiplier(enhanceLv));
+		mod = new KAttributeModifier(0, (float)(float.Parse(arr[2]) * KEquipment.LevelMultiplier(enhanceLv)));
 	}
 }
 

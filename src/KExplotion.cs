@@ -218,15 +218,15 @@ public class KExplotion : UnityEngine.MonoBehaviour
 					// computed damage.
 					damageResult = target.DamageHp(skill.damageType, damage, result.critical, result.parried);
 					killed = damageResult.isKill;
-					target.PlayHitFlash();
+					target.ActHit();
 					if (target.character.IsStunnedBy(damage))
 					{
 						hurtShown = true;
-						target.PlayHurt();
+						target.breakSkill();
 					}
 					else
 					{
-						target.PlayHit();
+						target.hitBySkill();
 					}
 					target.character.AddFuryWithDmg(damage);
 				}
@@ -266,7 +266,7 @@ public class KExplotion : UnityEngine.MonoBehaviour
 							// played for a stun.
 							if (!buff.buffType.targetFriend && !hurtShown)
 							{
-								target.PlayHurt();
+								target.breakSkill();
 								hurtShown = true;
 							}
 							buffTypes[buffCount] = buff.buffType.id;
@@ -393,7 +393,7 @@ public class KExplotion : UnityEngine.MonoBehaviour
 		if (target != null)
 		{
 			// In battle mode 1, no effects are applied once the battlefield is cleared.
-			if (target.battle.battleMode != 1 || !target.battle.battleField.isCleared())
+			if (target.battleMode != 1 || !target.battleController.stage.isCleared())
 			{
 				ApplyEffect(target, hitEffect);
 			}

@@ -5,7 +5,7 @@ using UnityEngine;
 public class KFormation
 {
 	// 阵型类型, 即阵型的id (KPageFormation.fId)
-	public enum FormationType { kAttack = 100, kPVPAttack, kDiscovery, kGuildDiscovery }
+	public enum FormationType { kAttack = 100, kPVPAttack, kDiscovery, kGuildDiscovery, kPVPDefence = 200, kPVEEliteQuestShow, kSeniorQuestShow }
 
 	/// <summary>
 	/// The grid is square: ColCount is used for both dimensions, and RowCount is never read here.
@@ -94,6 +94,16 @@ public class KFormation
 	public static bool IsDiscoveryCategory(int type)
 	{
 		return type == (int)FormationType.kDiscovery;
+	}
+
+	public static bool IsPVEEliteQuestShowWithFormaionType(int type)
+	{
+		return type == (int)FormationType.kPVEEliteQuestShow;
+	}
+
+	public static bool IsSeniorQuestShowWithFormaionType(int type)
+	{
+		return type == (int)FormationType.kSeniorQuestShow;
 	}
 
 	public static bool IsGuildDiscoveryCategory(int type)
@@ -397,7 +407,7 @@ public class KFormation
 			for (int row = 0; row < 3; row++) {
 				charactorId = Grids [row, col];
 				if (charactorId > 0 && KPlayer.Instance().heroes.ContainsKey(charactorId)) {
-					ids.Add (KPlayer.Instance().heroes [charactorId].ࢵ);
+					ids.Add (KPlayer.Instance().heroes [charactorId].heroId);
 				}
 			}
         }

@@ -376,7 +376,7 @@ public class KGuildDiscoveryTools : MonoBehaviour {
 	public static void UpdateHeroInUse(JsonData jsonData){
 		heroInUse.Clear();
 
-		foreach(System.Collections.DictionaryEntry kv in jsonData){
+		foreach(System.Collections.DictionaryEntry kv in (System.Collections.Specialized.IOrderedDictionary)jsonData){
 			string nodeId = kv.Key.ToString();
 			JsonData jHeroInUse = (JsonData)kv.Value;
 			if(jHeroInUse.IsArray){
@@ -406,7 +406,7 @@ public class KGuildDiscoveryTools : MonoBehaviour {
 	public static void UpdateGuildHeroConsumeHps(JsonData jsonData){
 
 		if(jsonData.IsObject){
-			foreach(System.Collections.DictionaryEntry kv in jsonData){
+			foreach(System.Collections.DictionaryEntry kv in (System.Collections.Specialized.IOrderedDictionary)jsonData){
 				int heroId = int.Parse(kv.Key.ToString());
 				int consumeHp = 0;
 				if(!int.TryParse(kv.Value.ToString(), out consumeHp)){
@@ -437,7 +437,7 @@ public class KGuildDiscoveryTools : MonoBehaviour {
 	public static void UpdateGuildHeroCurrentHps(JsonData jsonData){
 
 		if(jsonData.IsObject){
-			foreach(System.Collections.DictionaryEntry kv in jsonData){
+			foreach(System.Collections.DictionaryEntry kv in (System.Collections.Specialized.IOrderedDictionary)jsonData){
 				int heroId = int.Parse(kv.Key.ToString());
 				int hp = 0;
 				if(!int.TryParse(kv.Value.ToString(), out hp)){
@@ -460,7 +460,7 @@ public class KGuildDiscoveryTools : MonoBehaviour {
 	/// </summary>
 	public static void UpdateGuildHeroFury(JsonData jsonData){
 		if(jsonData.IsObject){
-			foreach(System.Collections.DictionaryEntry kv in jsonData){
+			foreach(System.Collections.DictionaryEntry kv in (System.Collections.Specialized.IOrderedDictionary)jsonData){
 				int heroId = int.Parse(kv.Key.ToString());
 				int fury = int.Parse(kv.Value.ToString());
 				guildHeroFury[heroId] = new KEInt(fury);
@@ -812,7 +812,7 @@ public class KGuildDiscoveryTools : MonoBehaviour {
 				// parse, the list stays empty, and dead heroes with a timestamp then never revive.
 				gDHeroReborm.Clear();
 
-				foreach(System.Collections.DictionaryEntry kv in rs.data["const"]){
+				foreach(System.Collections.DictionaryEntry kv in (System.Collections.Specialized.IOrderedDictionary)rs.data["const"]){
 					string key = kv.Key.ToString();
 					if(key.IndexOf("heroReliveTime") >= 0){
 						string value = kv.Value.ToString();

@@ -155,7 +155,7 @@ public class KLoading : MonoBehaviour
                 yield return StartCoroutine(KQuestMap.LoadPlayerQuestData());
                 KQuestMap.UpdateAllChapterStatus();
                 setProgressValue(0.6f);
-                yield return StartCoroutine(KQuestMap.LoadEventQuest());
+                yield return StartCoroutine(KQuestMap.LoadEventQuest(null));
                 setProgressValue(0.65f);
                 KPageFormation.battleType = KPageFormation.BattleType.quest;
                 yield return StartCoroutine(preLoad.AssetInitHeroPrefab());

@@ -712,7 +712,7 @@ public class KMainUI : MonoBehaviour
 		// Story keys are "quest+time". Quest 90000 plays its story every time and is never marked
 		// as played; other quests play each story once. Without a story, the callback runs right
 		// away.
-		if (KConfig.storyData.Contains(questName) && (qid == 90000 || !KQuestMap.quests[qid].storyPlayed[time]))
+		if (KConfig.storyData.ContainsKey(questName) && (qid == 90000 || !KQuestMap.quests[qid].storyPlayed[time]))
 		{
 			StartConversation(KConfig.storyData[questName], script, methodName);
 			

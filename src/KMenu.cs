@@ -71,7 +71,7 @@ public class KMenu : MonoBehaviour
     {
         bc = GameObject.FindWithTag("UICore").GetComponent<KBattleController>();
 		
-		bc.EndMoveTime();
+		bc.cameraMoveForward();
 		bc.battleView.buttonGo.SetActive(false);
 
     }

@@ -454,7 +454,7 @@ public class KPageDiscovery : KUIPage
 
 
 
-                percent.ShowWithNodeId(cTrans.name);
+                percent.ShowWithNodeId(cTrans.name, 0);
             }
             else
             {

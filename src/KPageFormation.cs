@@ -209,7 +209,7 @@ public class KPageFormation : KUIPage {
 		{
 			sortCharacters.Add(kv.Value);
 		}
-		sortCharacters.Sort (KCharacter.SortByLevelAndRarity);
+		sortCharacters.Sort (KCharacter.CompareForHeroHeadInBag);
         sortCharacters.Reverse();
         int uiIndex = 1000;
         foreach (KCharacter hero in sortCharacters)
@@ -644,7 +644,7 @@ public class KPageFormation : KUIPage {
 		fakeHero.transform.parent = TempObjects ();
 		DisplayHeroCallback (fakeHero, heroId, row, col);
 
-		int objid = KPlayer.Instance ().heroes [heroId].objId;
+		int objid = KPlayer.Instance ().heroes [heroId].heroId;
 		
 		EventDelegate ed = new EventDelegate(this, "DisplayHeroCallback");
 		ed.parameters[1] = new EventDelegate.Parameter(heroId);
@@ -663,7 +663,7 @@ public class KPageFormation : KUIPage {
 				return;
 			}
 			KCharacterController hero = (Instantiate(prefabHero) as GameObject).AddComponent<KCharacterController>();
-			hero.SetRunAI(false);
+			hero.isInBattle = false;
 			hero.character = KPlayer.Instance().heroes[heroId];
 			// If a model for this hero already exists, including the placeholder, it is destroyed
 			// so only one model per hero stays in the scene.
@@ -688,8 +688,8 @@ public class KPageFormation : KUIPage {
         // All heroes face the same diagonal direction, one unit to +x and one to -z from where
         // they stand.
         hero.gameObject.transform.LookAt(new Vector3(hero.gameObject.transform.position.x + 1, hero.gameObject.transform.position.y, hero.gameObject.transform.position.z - 1));
-		hero.formationRow = row;
-		hero.formationCol = col;
+		hero.gridRow = row;
+		hero.gridColumn = col;
 		if (tempForm.IdCharacterDict.ContainsKey(hero.character.id)) {
 			tempForm.IdCharacterDict[hero.character.id] = hero;
 		} else {
@@ -814,7 +814,7 @@ public class KPageFormation : KUIPage {
 				return;
 			}
 			KCharacterController hero = (Instantiate(prefabHero) as GameObject).AddComponent<KCharacterController>();
-			hero.SetRunAI(false);
+			hero.isInBattle = false;
 			hero.character = hc;
 			if (showHeroObjects.ContainsKey(hero.character.id))
 			{

@@ -296,7 +296,7 @@ public class KPageGuildBattleFormation : KUIPage
         info["seqId"] = seqId;
         // The local entry is written before the list reload, so the row shows its seqId even if
         // the reload fails.
-        battle.myFormations[KPlayer.Instance().formations[KPlayer.Instance().GetExsitedFormationIndexWithIndex(type)].id.ToString()] = info;
+        battle.myFormations[KPlayer.Instance().formations[KPlayer.Instance().GetExsitedFormationIndexWithIndex(type)].formationId.ToString()] = info;
         StartCoroutine(KPlayer.Instance().guild.guildBattle.ListFormationInfo(-1, -1, ListFormationDone));
     }
 
@@ -317,7 +317,7 @@ public class KPageGuildBattleFormation : KUIPage
             yield break;
         }
         // Null marks the lineup as withdrawn; UpdateMyFormation reads a null entry as seqId 0.
-        battle.myFormations[KPlayer.Instance().formations[KPlayer.Instance().GetExsitedFormationIndexWithIndex(type)].id.ToString()] = null;
+        battle.myFormations[KPlayer.Instance().formations[KPlayer.Instance().GetExsitedFormationIndexWithIndex(type)].formationId.ToString()] = null;
         StartCoroutine(KPlayer.Instance().guild.guildBattle.ListFormationInfo(-1, -1, ListFormationDone));
     }
 

@@ -334,7 +334,7 @@ public class KPageGuildBattleMap : KUIPage
             showingLast = true;
             if (guild.lastGuildBattle == null)
             {
-                StartCoroutine(guild.RequireBattleIndex(1, RequireIndexInfoDone));
+                StartCoroutine(guild.RequireBattleIndex(1, RequireIndexInfoDone, false));
             }
             else
             {

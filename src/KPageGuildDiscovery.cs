@@ -427,7 +427,7 @@ public class KPageGuildDiscovery : KUIPage
 				{
 					percentLabel.transform.localPosition = new Vector3 (0.0f, -30.0f, 0.0f);
 				}
-				percentLabel.ShowWithNodeId (childTF.name);
+				percentLabel.ShowWithNodeId (childTF.name, 1);
 			}
 			else
 			{

@@ -653,7 +653,7 @@ public partial class KPageHero : KUIPage
 		labelExp.text = heroExp.ToString() + "/" + needExp.ToString();
 
 		if (pageShowHero.heroId != -1) {
-			if (heroExp < needExp ||  hero._heroLvl < KCharacter.ForbidenLv ()) {
+			if (heroExp < needExp ||  hero._heroLvl < KCharacter.GetHeroLvMinForAccountRank ()) {
                 if ((KPlayer.Instance().items.ContainsKey(1) && KPlayer.Instance().items[1].itemCount > 0) ||
                     (KPlayer.Instance().items.ContainsKey(2) && KPlayer.Instance().items[2].itemCount > 0) ||
                     (KPlayer.Instance().items.ContainsKey(3) && KPlayer.Instance().items[3].itemCount > 0)) {
@@ -734,8 +734,8 @@ public partial class KPageHero : KUIPage
 		SetAttrLabel(KConfig.Txt("18_critical"), hero.Att_Critical, false, false);
 		SetAttrLabel(KConfig.Txt("21_parry"), hero.Att_Parry, false, false);
 		
-		SetAttrLabel(KConfig.Txt("ui_bag_21"), hero.extraAttr1, false, false);
-		SetAttrLabel(KConfig.Txt("ui_bag_20"), hero.extraAttr2, false, false);
+		SetAttrLabel(KConfig.Txt("ui_bag_21"), hero.Att_AntiCritical, false, false);
+		SetAttrLabel(KConfig.Txt("ui_bag_20"), hero.Att_AntiParry, false, false);
 		
 		gridAttrs.Reposition();
 	}
@@ -1140,7 +1140,7 @@ public partial class KPageHero : KUIPage
 	{
 		if (prefabHero != null) {
 			cc = ((GameObject)Instantiate(prefabHero)).AddComponent<KCharacterController>();
-			cc.hero = hero;
+			cc.character = hero;
 			cc.SetRenderEnabled(false);
 			cc.transform.position = ground.position;
 			cc.transform.LookAt(new Vector3(cc.transform.position.x, cc.transform.position.y, cc.transform.position.z - 1));
@@ -1695,7 +1695,7 @@ public partial class KPageHero : KUIPage
 
 		if (c >= 7) {		
 			starUpButton.GetComponentInChildren<UILabel>().text = KConfig.Txt("ui_hero_47");
-			if (pageShowHero.HasExtraStar()) {
+			if (pageShowHero.isCanClassLvPlusUp()) {
 				max = pageShowHero.ExtraStarFragment();
 			} else {
 				starLine.SetDimensions(lw, llh);
@@ -1841,7 +1841,7 @@ public partial class KPageHero : KUIPage
 			KHeroTemplate temptmp = KHeroTemplate.GetHeroTemplate(pageShowHero.heroId);
 			showData["rarity"] = temptmp.rarity;
 			showData["opower"] = pageShowHero._heroPower;
-			string kstarLv = pageShowHero.starValue();
+			string kstarLv = pageShowHero.GetUnlockSkills();
 
 			KTutorialController.CheckAndFinishTutorial(4);
 
@@ -1886,7 +1886,7 @@ public partial class KPageHero : KUIPage
 			showData["trank"] = pageShowHero._heroRank;
 			showData["trankLv"] = pageShowHero._rankLv;
 			showData["tpower"] = pageShowHero._heroPower;
-			string ks = pageShowHero.starValue();
+			string ks = pageShowHero.GetUnlockSkills();
 			if (kstarLv.CompareTo(ks) != 0) {
 				int tmpStep = 0;
 				int n = int.Parse(ks) - int.Parse(kstarLv);

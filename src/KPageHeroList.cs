@@ -310,8 +310,8 @@ public class KPageHeroList : KUIPage
 		int y = b.heroTemplate.rarity;
 		if (x == y)
 		{
-			x = a.star;
-			y = b.star;
+			x = a._classLv;
+			y = b._classLv;
 		}
 		if (x == y)
 		{
@@ -335,8 +335,8 @@ public class KPageHeroList : KUIPage
 		int y = b._heroLvl;
 		if (x == y)
 		{
-			x = a.star;
-			y = b.star;
+			x = a._classLv;
+			y = b._classLv;
 		}
 		if (x == y)
 		{
@@ -354,8 +354,8 @@ public class KPageHeroList : KUIPage
 	{
 		KCharacter a = KPlayer.Instance().heroes[rect1.id];
 		KCharacter b = KPlayer.Instance().heroes[rect2.id];
-		int x = a.star;
-		int y = b.star;
+		int x = a._classLv;
+		int y = b._classLv;
 		if (x == y)
 		{
 			x = a._heroLvl;
@@ -377,8 +377,8 @@ public class KPageHeroList : KUIPage
 	{
 		KCharacter a = KPlayer.Instance().heroes[rect1.id];
 		KCharacter b = KPlayer.Instance().heroes[rect2.id];
-		int x = a.record;
-		int y = b.record;
+		int x = a.mTimestampForServerPower;
+		int y = b.mTimestampForServerPower;
 		if (x == y)
 		{
 			y = a.heroTemplate.id;

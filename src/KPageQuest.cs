@@ -259,7 +259,7 @@ public class KPageQuest : KUIPopup
         args["mopUp"] = times;
         // The server gets only a flag for buying; the number bought is not sent.
         args["buy"] = buyTimes > 0 ? 1 : 0;
-        args["formationId"] = KPlayer.Instance().formations[KPlayer.Instance().GetExsitedFormationIndexWithIndex(100)].id;
+        args["formationId"] = KPlayer.Instance().formations[KPlayer.Instance().GetExsitedFormationIndexWithIndex(100)].formationId;
         yield return api.Request("logic.questHandler.startInstance", args);
         KResponse<JsonData> rs = api.LastResponse();
         if (rs.code != 200) yield break;

@@ -570,7 +570,7 @@ public class KPageRaid : KUIPage
         {
             guildGoldLabel.text = KConfig.Txt("ui_guild_22") + (KPlayer.Instance().guild.gold >= KPlayer.Instance().guild.guildMaxGold ? " [ff0000]" : " [00d000]") + KPlayer.Instance().guild.gold + "[-][00d000]/" + KPlayer.Instance().guild.guildMaxGold + "[-]";
         }
-        KMainUI.OpenRaidDetail(r);
+        KMainUI.OpenRaidDetail(r, true);
 
         ShowBoss();
     }

@@ -627,7 +627,7 @@ public class KPageRaidDetail : KUIPage
 	{
 		KPageFormation.battleType = KPageFormation.BattleType.raid;
 		KPageFormation.sagaId = raid.sagaId;
-		KPageFormation.requireRaidInfo = RequireRaidInfos;
+		KPageFormation.requireRaidInfo = a => RequireRaidInfos(a);
 		KMainUI.OpenFormation(100);
 	}
 
@@ -984,7 +984,7 @@ public class KPageRaidDetail : KUIPage
 			List<KCharacter> heroes = new List<KCharacter>();
 			List<int> hids = new List<int>();
 
-			KPlayer.Instance().UpdateWithBattleResult (null, response, items: items, resultList: heroes, questFinishHids: hids);
+			KPlayer.Instance().UpdateWithBattleResult (null, response, itemList: items, heroList: heroes, hero2HeroList: hids);
 			bool hasLvUp = false;
 			if (oldLv < KPlayer.Instance().level) {
 				hasLvUp = true;

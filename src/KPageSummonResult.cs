@@ -154,7 +154,7 @@ public class KPageSummonResult : KUIPage {
 			if(cc.transform.animation["win"] != null)
 				cc.transform.animation.Play("win");
 			
-			cc.model = hero;
+			cc.character = hero;
 		}
 		GetConfirmButton().isEnabled = true;
 	}

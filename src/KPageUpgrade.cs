@@ -287,7 +287,7 @@ public class KPageUpgrade : KUIPage
 
         int maxPaperLevel = 0;
         int maxCrystalLevel = 0;
-        foreach (DictionaryEntry entry in KConfig.itemData)
+        foreach (DictionaryEntry entry in (System.Collections.Specialized.IOrderedDictionary)KConfig.itemData)
         {
             int itemId = int.Parse(entry.Key.ToString());
             if (KItem.IsItemType(KItem.ItemType.Paper, itemId))
@@ -676,7 +676,7 @@ public class KPageUpgrade : KUIPage
 
     public static bool CanBuildForHeroSlot(int heroLv, int classId, int slot)
     {
-        foreach (DictionaryEntry entry in KConfig.equipData)
+        foreach (DictionaryEntry entry in (System.Collections.Specialized.IOrderedDictionary)KConfig.equipData)
         {
             JsonData rawData = (JsonData)entry.Value;
             // This loop returns false at the first entry above the level limit. That is correct
@@ -975,7 +975,7 @@ public class KPageUpgrade : KUIPage
     void ShowItemsForLevel(UIGrid grid, UIScrollView scroll, string prefix, int keyLen, ShouldGray g)
     {
         KUIWindow.EmptyGrid(grid);
-        foreach (DictionaryEntry entry in KConfig.itemData)
+        foreach (DictionaryEntry entry in (System.Collections.Specialized.IOrderedDictionary)KConfig.itemData)
         {
             string itemId = entry.Key.ToString();
             if (itemId.Length == keyLen && itemId.StartsWith(prefix))
@@ -1009,7 +1009,7 @@ public class KPageUpgrade : KUIPage
             int highLv = 3000 + currentPaperLevel * Step;
             int lastHighLv = 3000 + (currentPaperLevel - 1) * Step;
             currentLevelPapers.Clear();
-            foreach (DictionaryEntry entry in KConfig.itemData)
+            foreach (DictionaryEntry entry in (System.Collections.Specialized.IOrderedDictionary)KConfig.itemData)
             {
                 int itemId = int.Parse(entry.Key.ToString());
                 if (KItem.IsItemType(KItem.ItemType.Paper, itemId))
@@ -1077,7 +1077,7 @@ public class KPageUpgrade : KUIPage
     void ShowStoneForLevel()
     {
         KUIWindow.EmptyGrid(stoneGrid);
-        foreach (DictionaryEntry entry in KConfig.itemData)
+        foreach (DictionaryEntry entry in (System.Collections.Specialized.IOrderedDictionary)KConfig.itemData)
         {
             string itemId = entry.Key.ToString();
             int itemIdVal = int.Parse(itemId);
@@ -1291,7 +1291,7 @@ public class KPageUpgrade : KUIPage
     {
         foreach (KeyValuePair<int, KCharacter> heroEntry in KPlayer.GetInstance().heroes)
         {
-            if (heroEntry.Value.heroBasicData.heroId == heroTempId)
+            if (heroEntry.Value.heroId == heroTempId)
             {
                 return heroEntry.Value;
             }
@@ -1377,7 +1377,7 @@ public class KPageUpgrade : KUIPage
         }
 
         int indexInGrid = 0;
-        foreach (DictionaryEntry entry in KConfig.equipBuildQuestData)
+        foreach (DictionaryEntry entry in (System.Collections.Specialized.IOrderedDictionary)KConfig.equipBuildQuestData)
         {
             JsonData questData = (JsonData)entry.Value;
             int equipId = KPersist.AsInt(questData["id"]);
@@ -1461,7 +1461,7 @@ public class KPageUpgrade : KUIPage
                 icon.InitWithEquipTemplate(template, true, false);
                 icon.SetShowCount(false);
                 KCharacter heroToEquip = GetHeroForSpecialEquip(template.heroId);
-                if (heroToEquip != null && heroToEquip.canBuildSpecialEquips())
+                if (heroToEquip != null && heroToEquip.isHighRank())
                 {
                     int stat = KPersist.AsInt(specialIndexData[template.id.ToString()]["status"]);
                     if (stat == 0)
@@ -1469,7 +1469,7 @@ public class KPageUpgrade : KUIPage
                         specialEquipStausDic[template.id] = SpecialEquipStatus.SpecialEquipCanBuild;
                         icon.SetShowCount(true);
                         int completed = 0;
-                        foreach (DictionaryEntry processEntry in specialIndexData[template.id.ToString()]["process"])
+                        foreach (DictionaryEntry processEntry in (System.Collections.Specialized.IOrderedDictionary)specialIndexData[template.id.ToString()]["process"])
                         {
                             if (KPersist.AsInt((JsonData)processEntry.Value) > 0)
                                 completed++;
@@ -1578,7 +1578,7 @@ public class KPageUpgrade : KUIPage
             else
             {
                 KCharacter heroForEq = GetHeroForSpecialEquip(r.template.heroId);
-                if (heroForEq != null && heroForEq.canBuildSpecialEquips())
+                if (heroForEq != null && heroForEq.isHighRank())
                 {
                     questContainer.gameObject.SetActive(true);
                 }
@@ -1599,7 +1599,7 @@ public class KPageUpgrade : KUIPage
         KCharacter heroForEq = GetHeroForSpecialEquip(heroId);
         // The level is capped both by the hero's level limit and by the number of rows in the
         // level-up table.
-        return heroForEq != null && lv < heroForEq.levelLimit && lv < KConfig.equipRequiredLvUpData.Count;
+        return heroForEq != null && lv < heroForEq._heroLvl && lv < KConfig.equipRequiredLvUpData.Count;
     }
 
     void ShowLvUpContainer()
@@ -1662,7 +1662,7 @@ public class KPageUpgrade : KUIPage
             int ownCount = 0;
             int j = 0;
             int stoneMergeCount = 0;
-            foreach (DictionaryEntry entry in materialJson)
+            foreach (DictionaryEntry entry in (System.Collections.Specialized.IOrderedDictionary)materialJson)
             {
                 itemId = int.Parse(entry.Key.ToString());
                 count = int.Parse(entry.Value.ToString());
@@ -1721,7 +1721,7 @@ public class KPageUpgrade : KUIPage
         KUIWindow.EmptyGrid(specialQuestsGrid);
         List<KUIEquipQuestItem> childItems = new List<KUIEquipQuestItem>(3);
         bool hasProcessQuests = false;
-        foreach(DictionaryEntry entry in KConfig.equipBuildQuestData)
+        foreach(DictionaryEntry entry in (System.Collections.Specialized.IOrderedDictionary)KConfig.equipBuildQuestData)
         {
             JsonData obj = (JsonData)entry.Value;
             if(KPersist.AsInt(obj["id"]) == selectedSpecialRect.template.id)
@@ -1735,7 +1735,7 @@ public class KPageUpgrade : KUIPage
                     if (KPersist.ContainsKey(obj, questKey))
                     {
                         string subKey = null;
-                        foreach (DictionaryEntry e in obj[questKey])
+                        foreach (DictionaryEntry e in (System.Collections.Specialized.IOrderedDictionary)obj[questKey])
                         {
                             subKey = e.Key.ToString();
                             break;
@@ -1823,7 +1823,7 @@ public class KPageUpgrade : KUIPage
     void EquipTemplateForSlot(int slot)
     {
         currentSlotTemplates.Clear();
-        foreach (DictionaryEntry entry in KConfig.equipData)
+        foreach (DictionaryEntry entry in (System.Collections.Specialized.IOrderedDictionary)KConfig.equipData)
         {
             JsonData rawData = (JsonData)entry.Value;
             // The same "+ 6" level rule as CanBuildForHeroSlot; hero-specific and fashion equips
@@ -1833,7 +1833,7 @@ public class KPageUpgrade : KUIPage
                 KEquipTemplate template = new KEquipTemplate(rawData);
                 if (!template.hide && template.heroId == 0)
                 {
-                    if (hero == null || template.classes.Contains(0) || template.classes.Contains(hero.heroBasicData.classType))
+                    if (hero == null || template.classes.Contains(0) || template.classes.Contains(hero.type))
                     {
                         currentSlotTemplates.Add(template, CheckCanBuild(template));
                     }
@@ -2182,7 +2182,7 @@ public class KPageUpgrade : KUIPage
         KItem lastItem = null;
         // Non-numeric keys are skipped. The success popup shows the last item that AcquireItem
         // accepted, or null if none was.
-        foreach (DictionaryEntry de in data[key])
+        foreach (DictionaryEntry de in (System.Collections.Specialized.IOrderedDictionary)data[key])
         {
             if(int.TryParse(de.Key.ToString(), out id))
             {
@@ -2335,7 +2335,7 @@ public class KPageUpgrade : KUIPage
 
         if (res.data["remainItemInfo"].IsObject)
         {
-            foreach (DictionaryEntry de in res.data["remainItemInfo"])
+            foreach (DictionaryEntry de in (System.Collections.Specialized.IOrderedDictionary)res.data["remainItemInfo"])
             {
                 JsonData data = (JsonData)de.Value;
                 int id = int.Parse(de.Key.ToString());
@@ -2376,7 +2376,7 @@ public class KPageUpgrade : KUIPage
             if (KMainUI.CheckGoldIsEnough(gold))
             {
                 bool enough = true;
-                foreach (DictionaryEntry entry in materialJson["item"])
+                foreach (DictionaryEntry entry in (System.Collections.Specialized.IOrderedDictionary)materialJson["item"])
                 {
                     itemId = int.Parse(entry.Key.ToString());
                     count = int.Parse(entry.Value.ToString());

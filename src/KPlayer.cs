@@ -204,7 +204,7 @@ public class KPlayer
             {
                 KCharacter character = new KCharacter();
                 character.InitWithJson(jsonData["heroList"][i]);
-                character.GetBuffs();
+                character.initBuffForBattle();
                 heroes.Add(character.id, character);
             }
         }

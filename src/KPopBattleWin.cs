@@ -293,7 +293,7 @@ public class KPopBattleWin : KUIPopup
         KStage.battleId = KPersist.AsInt(rs.data["battleId"]);
         // If there is no waveDrop, an empty JSON array is used so later readers always get an
         // array.
-        if(rs.data.Contains("waveDrop")){
+        if(rs.data.ContainsKey("waveDrop")){
             KStage.waveDrops = rs.data["waveDrop"];
         }else{
             LitJson.JsonData drops = new LitJson.JsonData();
@@ -385,7 +385,7 @@ public class KPopBattleWin : KUIPopup
                 return;
             }
             KBattleController ctrl = KBattleController.getInstance();
-            ctrl.StartCoroutine(KPageRaidDetail.MopUp(0,KPlayer.GetInstance().raids[KPageFormation.sagaId], MopDone,ctrl, transform.parent.gameObject, ctrl.levelUpEffect, ctrl.battleView.itemIconEffect));
+            ctrl.StartCoroutine(KPageRaidDetail.MopUp(0,KPlayer.GetInstance().raids[KPageFormation.sagaId], MopDone,ctrl, transform.parent.gameObject, ctrl.pfPopupWin, ctrl.battleView.itemIconEffect));
         }
     }
 	
@@ -398,7 +398,7 @@ public class KPopBattleWin : KUIPopup
         if(KPlayer.GetInstance().soul >= KConfig.raidMopUpPrice)
         {
             KBattleController ctrl = KBattleController.getInstance();
-            ctrl.StartCoroutine(KPageRaidDetail.MopUp(1,KPlayer.GetInstance().raids[KPageFormation.sagaId], MopDone, ctrl, transform.parent.gameObject, ctrl.levelUpEffect, ctrl.battleView.itemIconEffect));
+            ctrl.StartCoroutine(KPageRaidDetail.MopUp(1,KPlayer.GetInstance().raids[KPageFormation.sagaId], MopDone, ctrl, transform.parent.gameObject, ctrl.pfPopupWin, ctrl.battleView.itemIconEffect));
         }
         else
         {

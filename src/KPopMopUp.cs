@@ -44,7 +44,7 @@ public class KPopMopUp : KUIPopup
 						if (int.TryParse (entry.Key.ToString (), out tid) && int.TryParse (entry.Value.ToString (), out count)) {
 							KItem kitem = KItem.BuildItem (tid, count: count);
 							KUIItemRect rect = NGUITools.AddChild (child.gameObject, KPrefabSet.Instance ().pfItemIcon).GetComponent<KUIItemRect> ();
-							rect.InitWithItem (kitem, showNum: true);
+							rect.InitWithItem (kitem, showCount: true);
 							rect.transform.localScale = new Vector3 (0.8f, 0.8f, 1.0f);
 						}
 					}
@@ -79,7 +79,7 @@ public class KPopMopUp : KUIPopup
 					if (int.TryParse (entry.Key.ToString (), out tid) && int.TryParse (entry.Value.ToString (), out count)) {
 						KItem kitem = KItem.BuildItem (tid, count: count);
 						KUIItemRect rect = NGUITools.AddChild (child.gameObject, KPrefabSet.Instance ().pfItemIcon).GetComponent<KUIItemRect> ();
-						rect.InitWithItem (kitem, showNum: true);
+						rect.InitWithItem (kitem, showCount: true);
 						rect.transform.localScale = new Vector3 (0.8f, 0.8f, 1.0f);
 					}
 				}

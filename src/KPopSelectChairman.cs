@@ -19,7 +19,7 @@ public class KPopSelectChairman : KUIPopup
 				if (KPersist.AsInt(data[i]["id"]) == KPlayer.Instance().guildId)
 					continue;
 				var temp = NGUITools.AddChild (grid.gameObject, pfMemberItem).GetComponent <KUIGuildMemberItem>();
-				temp.InitWithJson(data[i], KPopGuildManageDetail.GuildManageType.SelectChairman);
+				temp.InitWithJson(data[i], KPopGuildManageDetail.GuildManageType.SelectChairman, null, null);
 				temp.gameObject.AddComponent <UIDragScrollView>().scrollView = scroll;
 			}
 			// Alphabetic sorting orders entries by GameObject name.

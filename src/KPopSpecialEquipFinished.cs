@@ -11,10 +11,10 @@ public class KPopSpecialEquipFinished : KUIPopup
 		// The hero name is shown in the frame color for the hero's tempLv.
 		KCharacter hero = KPageUpgrade.GetHeroForSpecialEquip (eq.equipTemplate.heroId);
 		heroLabel.text = string.Format (KConfig.Txt ("ui_speq_9"), 
-		                                KUtil.ColorToString (KUtil.ColorForFrame (hero.tempLv),
+		                                KUtil.ColorToString (KUtil.ColorForFrame (hero.heroTemplate.rarity),
 		                                                     hero.Name()),
 		                                eq.equipTemplate.Name);
-		rect.InitWithEquip (eq, showQ: false,showNum: false , showLv: true);
+		rect.InitWithEquip (eq);
 		equipInfo.UpdateWithEquipment (eq);
 	}
 }

@@ -571,7 +571,7 @@ public class KPopupGachaResult : KUIPopup
 			{
 				hasShowHeroIndexs.Add(hasShowIndex);
 				KCharacter hero = itemRect.hero;
-				hero.formationIndex = -1;
+				hero.heroIndexOnTeam = -1;
 				if (hero != null)
 				{
 					bool isNew = showNewHero.Contains(hero.heroId);
@@ -691,7 +691,7 @@ public class KPopupGachaResult : KUIPopup
 			{
 				hasShowHeroIndexs.Add(i);
 				KCharacter hero = it.hero;
-				hero.formationIndex = -1;
+				hero.heroIndexOnTeam = -1;
 				if (hero != null)
 				{
 					// Backed off so that the slot is counted again after returning from the hero

@@ -587,7 +587,7 @@ public class KPopupGuildDiscoveryQuest : KUIPopup
                 nowLv = KPersist.AsInt(dNode.rivalData["rankLv"]);
             }
 
-            if(hero.heroTemplate.rarity > nowRank || ((hero.heroTemplate.rarity == nowRank) && (hero.rarityLevel >= nowLv)))
+            if(hero.heroTemplate.rarity > nowRank || ((hero.heroTemplate.rarity == nowRank) && (hero._rankLv >= nowLv)))
             {
                 //英雄稀有度和 等级
                 return true;

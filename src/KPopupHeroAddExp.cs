@@ -280,7 +280,7 @@ public class KPopupHeroAddExp : KUIPopup
 						{
 							KUIItemHeroAddExpRect rect = one.Value.gameObject.GetComponentInParent<KUIItemHeroAddExpRect>();
 							rect.addButton.isEnabled = false;
-							rect.itemIcon.GrayItem();
+							rect.itemIcon.GrayItem(true);
 						}
 					}
 

@@ -265,7 +265,7 @@ public class KPopupMailDetail : KUIPopup
 							{
 								foreach (KeyValuePair<int, KCharacter> kvp in KPlayer.Instance().heroes) 
 								{
-									if(kvp.Value.heroNum == hero.heroNum)
+									if(kvp.Value.heroId == hero.heroId)
 									{
 										needShowToStore = true;
 									}

@@ -190,7 +190,7 @@ public class KPopupMultiFormations : KUIPopup
 						heroId = form.Grids[i, j];
                         if (KPlayer.Instance().heroes.ContainsKey(heroId))
 						{
-                            pwr += KPlayer.Instance().heroes[heroId].GetPower();
+                            pwr += KPlayer.Instance().heroes[heroId]._heroPower;
 						}
 					}
 				}

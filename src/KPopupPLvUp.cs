@@ -14,7 +14,7 @@ public class KPopupPLvUp : KUIPopup
 	{
 		if( UnityEngine.Application.loadedLevelName == "Battle" )
 		{
-			if(KBattleController.getInstance() != null && KBattleController.getInstance().btnManual)
+			if(KBattleController.getInstance() != null && KBattleController.getInstance().isButtonActive)
 			{
 				EnableButton();
 			}

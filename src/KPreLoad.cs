@@ -36,7 +36,7 @@ public class KPreLoad : UnityEngine.MonoBehaviour {
         for (int col = 0; col < 3; col++) {
             for (int row = 0; row < 3; row++) {
                 if (playerFormation.Grids[row, col] != 0) {
-                    int templateId = KPlayer.Instance().heroes[playerFormation.Grids[row, col]].ࢵ;
+                    int templateId = KPlayer.Instance().heroes[playerFormation.Grids[row, col]].heroId;
                     if (!KBattleView.EnemyObject.ContainsKey(templateId)) {
                         // Loads one character at a time; waiting here keeps a second request for
                         // the same template from starting before the first adds it to EnemyObject.

@@ -291,8 +291,8 @@ public class KReplay : MonoBehaviour {
 				}
 				
 				if(skill != null) {
-					if ((heroList[_logSkillData.source].heroType == 0 && skill.effects[0].opponentTarget == false) ||
-						(heroList[_logSkillData.source].heroType == 1 && skill.effects[0].opponentTarget == true)) {
+					if ((heroList[_logSkillData.source].side == 0 && skill.effects[0].opponentTarget == false) ||
+						(heroList[_logSkillData.source].side == 1 && skill.effects[0].opponentTarget == true)) {
 						characterReplay.startReplaySkill(skill, stage.grids[position[0], 5 - position[1]],
 															skill.releaseEffectId, skill.missileEffectId, skill.hitEffectId,
 															skill.singAnimation, skill.singTime, skill.attackAnimation,
@@ -350,7 +350,7 @@ public class KReplay : MonoBehaviour {
 							
 							// Only the status bar of a dying enemy-side hero is destroyed, and
 							// only when not replaying as the challenged side.
-							if(heroList[_results.target].heroType != 0) {
+							if(heroList[_results.target].side != 0) {
 								if(!beChallenged) {
 									DestroyImmediate(heroList[_results.target].characterView.statusBar);
 								}
@@ -396,7 +396,7 @@ public class KReplay : MonoBehaviour {
 							heroList[_results.target].characterView.updateStatusBar(heroList[_results.target], _results.targetHp, _results.targetFury);
 							heroList[_results.source].characterView.updateStatusBar(heroList[_results.source], -1, _results.sourceFury);
 							
-							if(heroList[_results.target].heroType == 0) {
+							if(heroList[_results.target].side == 0) {
 								heroList[_results.target].characterView.showStatusBar();
 							}
 							
@@ -451,7 +451,7 @@ public class KReplay : MonoBehaviour {
 					
 					heroList[_logBuffData.source].characterView.updateStatusBar(heroList[_logBuffData.source], -1, _logBuffData.sourceFury);
 					if(_logBuffData.targetHp <= 0) {
-						if(heroList[_logBuffData.target].heroType != 0) {
+						if(heroList[_logBuffData.target].side != 0) {
 							if(!beChallenged) {
 								DestroyImmediate(heroList[_logBuffData.target].characterView.statusBar);
 							}
@@ -542,7 +542,7 @@ public class KReplay : MonoBehaviour {
 		monsterController.character.Att_Max_Fury.baseValue.Value = _fury;
 		monsterController.character.hp.Value = _currentHp;
 		monsterController.character.fury.Value = _currentFury;
-		monsterController.isInitialized = true;
+		monsterController.isStarted = true;
 		// Side 0 stands left, shifted by half the level width; side 1 is mirrored to column 5 -
 		// col and shifted right.
 		if(_side == 0) {
@@ -550,7 +550,7 @@ public class KReplay : MonoBehaviour {
 	                                                           stage.grids[_row, _col].y,
 	                                                           stage.grids[_row, _col].z);
 			monsterController.transform.eulerAngles = new Vector3(0, 125, 0);
-			monsterController.heroType = 0;
+			monsterController.side = 0;
 			
 			monsterController.characterView.initStatusBar(monsterController);
 			// Only the challenger's team gets the top status bars, chosen by beChallenged;
@@ -565,7 +565,7 @@ public class KReplay : MonoBehaviour {
 	                                                           stage.grids[_row, 5 - _col].y,
 	                                                           stage.grids[_row, 5 - _col].z);
 			monsterController.transform.eulerAngles = new Vector3(0, -95, 0);
-			monsterController.heroType = 1;
+			monsterController.side = 1;
 			monsterController.characterView.initStatusBar(monsterController);
 			if(beChallenged) {
 				battleController.battleView.initHeroStatusBar(monsterController, playerCount, _id, _row, _col, false);
@@ -573,7 +573,7 @@ public class KReplay : MonoBehaviour {
 			}
 		}
 		monsterController.characterView.initEPoint();
-		monsterController.setMonsterIdleMotion(true);
+		monsterController.characterView.idle();
 
         // A repeated id still gets an object but only the first stays in heroList.
         if(!heroList.ContainsKey(_id)) {
@@ -662,7 +662,7 @@ public class KReplay : MonoBehaviour {
 			foreach(KCharacterController k in heroList.Values) {
 				// initValue is the starting hp set in initCharacter, not the hp left at the end of
 				// the replay.
-				if(k.heroType == 0 && k.character.hp.Value > 0) {
+				if(k.side == 0 && k.character.hp.Value > 0) {
 					k.gameObject.GetComponent<KCharacterView>().lookatCamera();
 					k.gameObject.GetComponent<KCharacterReplay>().replayWin();
 				}
@@ -670,7 +670,7 @@ public class KReplay : MonoBehaviour {
 		}
 		else {
 			foreach(KCharacterController k in heroList.Values) {
-				if(k.heroType == 1 && k.character.hp.Value > 0) {
+				if(k.side == 1 && k.character.hp.Value > 0) {
 					 k.gameObject.GetComponent<KCharacterView>().lookatCamera();
 					 k.gameObject.GetComponent<KCharacterReplay>().replayWin();
 				}

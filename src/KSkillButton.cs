@@ -76,7 +76,7 @@ public class KSkillEffectResult
     public void SetTargetSingle(KCharacterController target)
     {
         if (target != null) {
-            targetCells = new int[] { KFormation.GridToPosIndex(target.character.formRow, target.character.formCol) };
+            targetCells = new int[] { KFormation.GridToPosIndex(target.character.formationRow, target.character.formationColumn) };
         } else {
             targetCells = null;
         }

@@ -17,7 +17,7 @@ public class KSkillExporter : MonoBehaviour
 
             // The character object is a temporary used only to list the active skills.
             KCharacter hc = KCharacter.SummonWithTemplateId(_cid, 1, 0, 0, 1);
-            hc.SetGrowth(3, 3);
+            hc.RankUp(3, 3);
             hc.SetExp(80, 100000);
 
             // Reads the cached prefab only; if it is not cached, c is null and c.name throws.

@@ -106,7 +106,7 @@ public class KSkillLaunch
 		{
 			bool inFront = false;
 			int[] selfFront = selfForm.frontEmptyColCount();
-			if (source.character.column == 2 - selfFront[0])
+			if (source.character.formationColumn == 2 - selfFront[0])
 			{
 				inFront = true;
 			}
@@ -124,7 +124,7 @@ public class KSkillLaunch
 			}
 			else
 			{
-				result.SetGridTargetSingle(source.side, source.character.row, source.character.column);
+				result.SetGridTargetSingle(source.side, source.character.formationRow, source.character.formationColumn);
 			}
 			return result.targetCells;
 		}
@@ -215,7 +215,7 @@ public class KSkillLaunch
 							values[i] = random.Next(1, 10);
 							break;
 						case 2:
-							values[i] = KFormation.DistanceInGrid(source.character.gridX, source.character.gridY, candidates[i].character.gridX, candidates[i].character.gridY);
+							values[i] = KFormation.DistanceInGrid(source.character.posx, source.character.posy, candidates[i].character.posx, candidates[i].character.posy);
 							break;
 						case 3:
 							values[i] = candidates[i].character.GetAttrWithIndex(effect.targetSelVar).Total();
@@ -224,7 +224,7 @@ public class KSkillLaunch
 							values[i] = 0 - candidates[i].character.GetAttrWithIndex(effect.targetSelVar).Total();
 							break;
 						default:
-							values[i] = KFormation.DistanceInGrid(source.character.gridX, source.character.gridY, candidates[i].character.gridX, candidates[i].character.gridY);
+							values[i] = KFormation.DistanceInGrid(source.character.posx, source.character.posy, candidates[i].character.posx, candidates[i].character.posy);
 							break;
 						}
 						// 0 marks an empty slot, so a real score of 0 is raised to 1.
@@ -305,7 +305,7 @@ public class KSkillLaunch
 		}
 		else if (effect.targetType == 4)
 		{
-			cells = formation.GetTargetCellsRow(source.character.row);
+			cells = formation.GetTargetCellsRow(source.character.formationRow);
 		}
 		// Drops cells that the previous effect already targeted; the result can be empty.
 		if (cells != null && effectIndex > 0 && effect.excludePre && results[effectIndex - 1].targetCells != null)

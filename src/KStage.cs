@@ -129,8 +129,8 @@ public class KStage : MonoBehaviour
 				_enemyId = waves[currentWaveIndex].Grids[c, r];
 				if( _enemyId != 0)
 				{
-					eCC = stageView.instanceEnemy (enemies[_enemyId].Resource).AddComponent<KCharacterController>();
-					eCC.isEnemy = true;
+					eCC = stageView.instanceEnemy (enemies[_enemyId].heroId).AddComponent<KCharacterController>();
+					eCC.isInBattle = true;
 					initEnemyInBattle(eCC, _enemyId);
 
 					stageView.initEnemyInStageView(eCC);
@@ -167,14 +167,14 @@ public class KStage : MonoBehaviour
 	}
 
 	public void initEnemyInBattle(KCharacterController ec, int enemyId){
-		ec.isEnemy = true;
+		ec.isInBattle = true;
 		ec.characterView						= ec.gameObject.AddComponent<KCharacterView>();
 		ec.character 					= enemies[enemyId];
 		ec.changeStatus(ec.character.status);		
-		ec.roundInitSpeekDelay          = 1;
+		ec.attackDelay          = 1;
 		
-		ec.checkSkill();
-		ec.character.resumeStateStatus();
+		ec.initAttribute();
+		ec.character.initForBattle();
 		ec.switchByCharacterLevel = ec.character._heroLvl;
 	}
 
@@ -185,14 +185,14 @@ public class KStage : MonoBehaviour
 				int _id = EnemyFormation().Grids[col, r];
 
 				if(_id != 0 && EnemyFormation().IdCharacterDict.ContainsKey(_id)){ //hasEnemy
-					EnemyFormation().IdCharacterDict[_id].character.curRow = col;//6 col of grids
+					EnemyFormation().IdCharacterDict[_id].character.formationRow = col;//6 col of grids
 					// A formation column r maps to grid column 5 - r, so r 0..2 fills enemy
 					// columns 5, 4, 3.
-					EnemyFormation().IdCharacterDict[_id].character.aixPosition = GRIDCOLCOUNT - 1 - r;//3 row ,BGS5
-					EnemyFormation().IdCharacterDict[_id].character.aivPosition = col;//6 col of grids
-					EnemyFormation().IdCharacterDict[_id].character.curCol = r;//3 row , BGS5
-					EnemyFormation().IdCharacterDict[_id].withAC = GRIDCOLCOUNT - 1 - r;
-					EnemyFormation().IdCharacterDict[_id].withAR = col;
+					EnemyFormation().IdCharacterDict[_id].character.posx = GRIDCOLCOUNT - 1 - r;//3 row ,BGS5
+					EnemyFormation().IdCharacterDict[_id].character.posy = col;//6 col of grids
+					EnemyFormation().IdCharacterDict[_id].character.formationColumn = r;//3 row , BGS5
+					EnemyFormation().IdCharacterDict[_id].gridColumn = GRIDCOLCOUNT - 1 - r;
+					EnemyFormation().IdCharacterDict[_id].gridRow = col;
 					KCharacterController _cc = EnemyFormation().IdCharacterDict[_id];
 					setEnemyPosition(_cc,false,col, GRIDCOLCOUNT - 1 - r);
 					
@@ -208,14 +208,14 @@ public class KStage : MonoBehaviour
 				int _id = EnemyFormation().Grids[col, r];
 
 				if(_id != 0 && EnemyFormation().IdCharacterDict.ContainsKey(_id)){ //hasEnemy
-					EnemyFormation().IdCharacterDict[_id].character.curRow = col;//6 col of grids
+					EnemyFormation().IdCharacterDict[_id].character.formationRow = col;//6 col of grids
 					// Same mapping as deployEnemies, shifted back by (2 - activeLines) and forward
 					// by pushEnemyRow; with 2 active lines and no push it matches column 5 - r.
-					EnemyFormation().IdCharacterDict[_id].character.aixPosition = GRIDCOLCOUNT - 1 - r - (2-BattleController.playerFrontLine) + BattleController.enemyAdvance;//3 row ,BGS5
-					EnemyFormation().IdCharacterDict[_id].character.aivPosition = col;//6 col of grids
-					EnemyFormation().IdCharacterDict[_id].character.curCol = r;//3 row , BGS5
-					EnemyFormation().IdCharacterDict[_id].withAC = GRIDCOLCOUNT - 1 - r;
-					EnemyFormation().IdCharacterDict[_id].withAR = col;
+					EnemyFormation().IdCharacterDict[_id].character.posx = GRIDCOLCOUNT - 1 - r - (2-BattleController.playerFrontLine) + BattleController.enemyAdvance;//3 row ,BGS5
+					EnemyFormation().IdCharacterDict[_id].character.posy = col;//6 col of grids
+					EnemyFormation().IdCharacterDict[_id].character.formationColumn = r;//3 row , BGS5
+					EnemyFormation().IdCharacterDict[_id].gridColumn = GRIDCOLCOUNT - 1 - r;
+					EnemyFormation().IdCharacterDict[_id].gridRow = col;
 
 				}	
 			}
@@ -235,22 +235,22 @@ public class KStage : MonoBehaviour
 					// later waves are placed straight on their grid cells.
 					if(currentWaveIndex == 0 ){
 						setEnemyPosition(eCC, true, r ,GRIDCOLCOUNT - 1 -c);
-						eCC.key = 201;
+						eCC.characterState = 201;
 					}else{
 						setEnemyPosition(eCC,false,r, GRIDCOLCOUNT - 1 -c);
 					}
-					eCC.character.curRow = r;//6 col of grids
-					eCC.character.aixPosition = GRIDCOLCOUNT - 1 - c;//3 row ,BGS5
-					eCC.character.aivPosition = r;//6 col of grids
-					eCC.character.curCol = c;//3 row , BGS5
-					eCC.withAC = GRIDCOLCOUNT - 1 - c;
-					eCC.withAR = r;
+					eCC.character.formationRow = r;//6 col of grids
+					eCC.character.posx = GRIDCOLCOUNT - 1 - c;//3 row ,BGS5
+					eCC.character.posy = r;//6 col of grids
+					eCC.character.formationColumn = c;//3 row , BGS5
+					eCC.gridColumn = GRIDCOLCOUNT - 1 - c;
+					eCC.gridRow = r;
 					if(waveDrops != null){
 						waveDrops.SetJsonType(JsonType.Array);
 						for(int i = 0; i <  waveDrops.Count; i++){
 							//deal with null data
 							if(KPersist.AsInt(waveDrops[i]["wave"]) == (currentWaveIndex + 1)  && KPersist.AsInt(waveDrops[i]["row"]) == r + 1 && (4 - KPersist.AsInt(waveDrops[i]["col"])) == c + 1){
-								eCC.dropGold = KPersist.AsInt(waveDrops[i]["bonus"]["gold"]);
+								eCC.dropGoldCount = KPersist.AsInt(waveDrops[i]["bonus"]["gold"]);
 								int _items = 0;
 								int tryInt = 0;
 								// Item counts are summed across all item kinds; values that do not
@@ -261,7 +261,7 @@ public class KStage : MonoBehaviour
 										_items += tryInt;
 								}
 
-								eCC.dropItems = _items;
+								eCC.dropTreasureCount = _items;
 							}
 						}
 					}

@@ -57,7 +57,7 @@ public class KStageView : MonoBehaviour {
 		// Enemies face -95 degrees around y; the resulting rotation is saved as the one to restore
 		// later.
 		ec.transform.eulerAngles =new Vector3(0,-95,0) ;
-		ec.character.OriginalRotation = ec.transform.rotation;
+		ec.characterView.OriginalRotation = ec.transform.rotation;
 	}
 	
 	public void addBattleField(int currentWaveIndex){
@@ -145,14 +145,14 @@ public class KStageView : MonoBehaviour {
 		if (latticeCreated == false) {
 			// One lattice line per row boundary on each side, so each side needs its row count
 			// plus one.
-			int num = KBattleController.getInstance().rowCount + KBattleController.getInstance().enemyRowCount + 2;
+			int num = KBattleController.getInstance().playerFrontLine + KBattleController.getInstance().enemyFrontLine + 2;
 			Lattice = new GameObject[num];
-			for (int i=0; i<(KBattleController.getInstance().rowCount+1); ++i) {
+			for (int i=0; i<(KBattleController.getInstance().playerFrontLine+1); ++i) {
 				Lattice[i]=Instantiate(LatticePrefab[i],gridsOriginInbattle,Quaternion.identity)as GameObject;
 			}
-			for (int i=0; i<(KBattleController.getInstance().enemyRowCount+1); ++i) {
+			for (int i=0; i<(KBattleController.getInstance().enemyFrontLine+1); ++i) {
 				// Enemy-side lines use the prefab array from its end backwards.
-				Lattice[i+KBattleController.getInstance().rowCount+1]=Instantiate(LatticePrefab[GRIDCOLCOUNT-1-i],gridsOriginEnemyInBattle,Quaternion.identity)as GameObject;
+				Lattice[i+KBattleController.getInstance().playerFrontLine+1]=Instantiate(LatticePrefab[GRIDCOLCOUNT-1-i],gridsOriginEnemyInBattle,Quaternion.identity)as GameObject;
 			}
 			latticeCreated = true;
 		}
@@ -163,7 +163,7 @@ public class KStageView : MonoBehaviour {
 		// hideGrids.
 		Grid = new GameObject[3,3];
 		LabelEquipSkill = new GameObject[3,3];
-		for (int i = 0; i < KBattleController.getInstance().rowCount+1; i++) {
+		for (int i = 0; i < KBattleController.getInstance().playerFrontLine+1; i++) {
 			for (int j = 0; j < GRIDROWCOUNT; j++) {
 				if (GridPrefab != null) {
 					Vector3 zOffset = new Vector3(-0.428f, 0, -3.375f);
@@ -172,7 +172,7 @@ public class KStageView : MonoBehaviour {
 					// stage's origin is used rather than the parameter.
 					Grid[j,i] = Instantiate(GridPrefab,new Vector3(stage.gridsOriginInbattle.x+i*xOffset.x+j*zOffset.x,stage.gridsOriginInbattle.y,stage.gridsOriginInbattle.z+j*zOffset.z), Quaternion.identity)as GameObject;
                     Grid[j,i].transform.FindChild("GridPrefab").renderer.material.color = new Color32(255, 255, 255, 0);
-					LabelEquipSkill[j,i] = KBattleController.getInstance().tp.ShowEquipSkillRange(type, Grid[j,i].transform.position);
+					LabelEquipSkill[j,i] = KBattleController.getInstance().battleView.ShowEquipSkillRange(type, Grid[j,i].transform.position);
 					// Labels start hidden and are shown by chooseGrid according to the skill
 					// range.
 					LabelEquipSkill[j,i].active = false;

@@ -770,7 +770,7 @@ public class KTutorialController : MonoBehaviour
                         for (int i = 0; i < formHeroGrid.transform.childCount; i++)
                         {
                             var heroFace = formHeroGrid.transform.GetChild(i).GetComponent<KUIHeroFace>();
-                            var templateId = KPlayer.Instance().heroes[heroFace.id].templateId;
+                            var templateId = KPlayer.Instance().heroes[heroFace.id].heroId;
                             if (templateId == 10)
                             {
                                 heroFace1 = heroFace;
@@ -805,7 +805,7 @@ public class KTutorialController : MonoBehaviour
                         for (int i = 0; i < formHeroGrid.transform.childCount; i++)
                         {
                             var heroFace = formHeroGrid.transform.GetChild(i).GetComponent<KUIHeroFace>();
-                            var templateId = KPlayer.Instance().heroes[heroFace.id].templateId;
+                            var templateId = KPlayer.Instance().heroes[heroFace.id].heroId;
                             if (templateId == 22)
                             {
                                 heroFace2 = heroFace;
@@ -923,7 +923,7 @@ public class KTutorialController : MonoBehaviour
                         {
                             var heroRect = child.GetComponent<KUIHeroListRect>();
                             var id = heroRect.id;
-                            if (id > 0 && KPlayer.Instance().heroes.ContainsKey(id) && KPlayer.Instance().heroes[id].template.id == 37)
+                            if (id > 0 && KPlayer.Instance().heroes.ContainsKey(id) && KPlayer.Instance().heroes[id].heroTemplate.id == 37)
                             {
                                 HighLightObj(child.gameObject);
                                 // The highlight is moved 43 units right of the centre of the list

@@ -135,7 +135,7 @@ public class KUIDragPlayer : MonoBehaviour {
 				// attack row and column as the source. deployPlayer then repositions every hero
 				// from the updated formation.
 				CharacterS.transform.position=grids[targetRow ,targetCol];
-				switchPosition(PageFormation.tempForm,CharacterS.GetComponent<KCharacterController>().attackRow,CharacterS.gameObject.GetComponent<KCharacterController>().attackCol,targetRow,targetCol);
+				switchPosition(PageFormation.tempForm,CharacterS.GetComponent<KCharacterController>().gridRow,CharacterS.gameObject.GetComponent<KCharacterController>().gridColumn,targetRow,targetCol);
 				 deployPlayer(PageFormation.tempForm);
 				
 			}
@@ -162,12 +162,12 @@ public class KUIDragPlayer : MonoBehaviour {
 					 KCharacterController cc=_formation.IdCharacterDict[cid];
 					 if (cc!=null){
                        cc.transform.position = grids[tempRow, tempCol];
-					   cc.character.curRow=tempRow;
-					   cc.character.curCol=tempCol;
-					   cc.character.baseRow=tempRow;
-					   cc.character.baseCol=tempCol;
-					   cc.attackCol = tempCol;
-					   cc.attackRow = tempRow;
+					   cc.character.formationRow=tempRow;
+					   cc.character.formationColumn=tempCol;
+					   cc.character.formationRow=tempRow;
+					   cc.character.formationColumn=tempCol;
+					   cc.gridColumn = tempCol;
+					   cc.gridRow = tempRow;
 					   if (KPageFormation.instance != null){
                            KPageFormation.instance.UpdateHeroLabel(cc);
 					   }
@@ -205,8 +205,8 @@ public class KUIDragPlayer : MonoBehaviour {
 			tempForm.IdCharacterDict = PageFormation.tempForm.IdCharacterDict;
 			
 			//switch current position base on empty or non-empty
-			int tempId = tempForm.Grids[cc.character.baseRow,cc.character.baseCol];
-			tempForm.Grids[cc.character.baseRow,cc.character.baseCol] = tempForm.Grids[targetRow,targetCol];
+			int tempId = tempForm.Grids[cc.character.formationRow,cc.character.formationColumn];
+			tempForm.Grids[cc.character.formationRow,cc.character.formationColumn] = tempForm.Grids[targetRow,targetCol];
 			tempForm.Grids[targetRow,targetCol] = tempId;
 	
 		if (cc.character.equipSkills !=null && cc.character.equipSkills.Count >0 && cc.character.equipSkills[0]!=null){
@@ -367,7 +367,7 @@ public class KUIDragPlayer : MonoBehaviour {
 					KCharacterController cc = _formation.IdCharacterDict[tempId];
 					if (cc !=null){					
 					isEmpty=false;
-					returnCol = cc.character.curCol;
+					returnCol = cc.character.formationColumn;
 					break;
 					}
 				}

@@ -511,7 +511,7 @@ public class KUIHeader : KUIWindow {
         Dictionary<int, bool> temp = new Dictionary<int, bool>();
 
         foreach (var v1 in KPlayer.Instance().heroes)
-            temp[v1.Value.template.id] = true;
+            temp[v1.Value.heroTemplate.id] = true;
 
         foreach (var v1 in KConfig.HeroTemplates())
         {
@@ -531,7 +531,7 @@ public class KUIHeader : KUIWindow {
             // Without a class-level row the cost stays 999, so such heroes are counted only with
             // 999 or more fragments.
             int fragment_cost = 999;
-            if (KConfig.heroClassLvData.Contains(v1.Value.id + "+1"))
+            if (KConfig.heroClassLvData.ContainsKey(v1.Value.id + "+1"))
             {
                 fragment_cost = KPersist.AsInt(KConfig.heroClassLvData[v1.Value.id + "+1"]["fragment"]);
             }

@@ -124,7 +124,7 @@ public class KUIHeroListRect : MonoBehaviour {
         star1.gameObject.SetActive(true);
         Transform t;
         int cur = 0;
-        for (int i = 0; i < hero.kstarlv; i++) {
+        for (int i = 0; i < hero._classLv; i++) {
             t = NGUITools.AddChild(tempRoot, star1.gameObject).transform;
             t.localPosition = star1.transform.localPosition + new Vector3(cur, 0, 0);
             cur += 15;

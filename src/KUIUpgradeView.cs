@@ -60,7 +60,7 @@ public class KUIUpgradeView : MonoBehaviour
 		// Rows are keyed by the target level, so an item at enhanceLv 3 reads the row whose upLv
 		// is 4. With no matching row, costs and rate keep their previous values.
 		int wantLv = eq.level+1;
-		foreach (DictionaryEntry de in KConfig.equipUpgradeData )
+		foreach (DictionaryEntry de in (System.Collections.Specialized.IOrderedDictionary)KConfig.equipUpgradeData )
 		{
 			JsonData lvData = (JsonData)de.Value;
 			if (KPersist.AsInt(lvData ["upLv"]) == wantLv) {
@@ -165,7 +165,7 @@ public class KUIUpgradeView : MonoBehaviour
 		// higher cap.
 		if (equip.equipTemplate.heroId == 0) {
 			int nextUpLv = int.MaxValue;
-			foreach (DictionaryEntry de in KConfig.equipData) {
+			foreach (DictionaryEntry de in (System.Collections.Specialized.IOrderedDictionary)KConfig.equipData) {
 				JsonData lvData = (JsonData)de.Value;
 				if (KPersist.AsInt (lvData ["slot"]) == equip.equipTemplate.slot
 					&& KPersist.AsInt (lvData ["type"]) == equip.equipTemplate.type
@@ -191,7 +191,7 @@ public class KUIUpgradeView : MonoBehaviour
 			double last = 0;
 			int nextUpLv = int.MaxValue;
 			KCharacter forgeHero = null;
-			foreach (DictionaryEntry de in KConfig.equipRequiredLvUpData) {
+			foreach (DictionaryEntry de in (System.Collections.Specialized.IOrderedDictionary)KConfig.equipRequiredLvUpData) {
 				JsonData lvData = (JsonData)de.Value;
 				if (KPersist.AsInt (lvData ["lv"]) == equip.level) {
 					int p1 = KPersist.AsInt (lvData ["cliParam1"]);

@@ -17,9 +17,12 @@ namespace Server
     /// <summary>
     /// In a reply a string "$req" stands for the request's parameters, "$req.KEY" for one of them,
     /// and "$host", "$gatePort", "$worldPort", "$chatPort", "$httpPort", "$webHost", "$osType",
-    /// "$serverTime" for the stand-in's own values. The entry "onChat" is the push sent to the chat
+    /// "$serverTime" for the stand-in's own values, "$dataFiles" for the names of the files in
+    /// DataPath (the game's data tables, served over HTTP encoded with KPersist.Serialize as the
+    /// resource update downloads them). The entry "onChat" is the push sent to the chat
     /// clients that joined (chat.chatHandler.join / autoJoin) on each chat.chatHandler.send; the
-    /// entry "http:service" answers the HTTP service lookup.
+    /// entry "http:service" answers the HTTP service lookup. connector.entryHandler.login answers
+    /// 2009 for an account with no player until connector.entryHandler.createPlayer makes one.
     /// </summary>
     public class GameServer : IDisposable
     {
@@ -50,6 +53,7 @@ namespace Server
         readonly List<Connection> joined = new List<Connection>();
         readonly List<TcpListener> listeners = new List<TcpListener>();
         readonly HttpListener http = new HttpListener();
+        readonly HashSet<string> players = new HashSet<string>();
 
         /// <summary>Every request received, in order.</summary>
         public readonly List<Received> Requests = new List<Received>();
@@ -58,6 +62,9 @@ namespace Server
         public int WorldPort { get; private set; }
         public int ChatPort { get; private set; }
         public int HttpPort { get; private set; }
+
+        /// <summary>The data/ folder of the repository: found by walking up from the base directory.</summary>
+        public string DataPath { get; set; }
 
         /// <summary>A port of 0 takes any free port.</summary>
         public GameServer(int gatePort = 0, int worldPort = 0, int chatPort = 0, int httpPort = 0)
@@ -69,6 +76,9 @@ namespace Server
             JsonData all = JsonMapper.ToObject(File.ReadAllText(Path.Combine(dir, "replies.json")));
             foreach (string k in all.Keys)
                 replies[k] = all[k];
+            for (string d = AppContext.BaseDirectory; d != null && DataPath == null; d = Path.GetDirectoryName(d))
+                if (Directory.Exists(Path.Combine(d, "data")) && Directory.Exists(Path.Combine(d, "stubs")))
+                    DataPath = Path.Combine(d, "data");
 
             GatePort = Listen(gatePort);
             WorldPort = Listen(worldPort);
@@ -181,8 +191,11 @@ namespace Server
             {
                 if (name == null || !replies.TryGetValue(name, out data))
                     data = JsonMapper.ToObject("{}");
+                string account = req != null && req.ContainsKey("accountId") ? req["accountId"].ToJson() : "";
+                if (name == "connector.entryHandler.createPlayer")
+                    players.Add(account);
                 if (!codes.TryGetValue(name ?? "", out code))
-                    code = name == null ? UnknownRouteCode : 200;
+                    code = name == null ? UnknownRouteCode : name == "connector.entryHandler.login" && !players.Contains(account) ? 2009 : 200;
                 data = Fill(data, req);
             }
             Send(c, id, route, code, data);
@@ -257,9 +270,14 @@ namespace Server
                     return;
                 }
                 byte[] b = new byte[0];
+                string file = DataPath == null ? "" : Path.Combine(DataPath, Path.GetFileName(Uri.UnescapeDataString(x.Request.Url.AbsolutePath)));
                 if (x.Request.QueryString["appVersion"] != null)
                 {
                     lock (replies) b = Encoding.UTF8.GetBytes(Fill(replies["http:service"], null).ToJson());
+                }
+                else if (File.Exists(file))
+                {
+                    b = KPersist.Serialize(File.ReadAllText(file));
                 }
                 else
                 {
@@ -318,6 +336,14 @@ namespace Server
                 case "webHost": return "http://" + Host + ":" + HttpPort + "/";
                 case "osType": return KApi.OsType;
                 case "serverTime": return Now();
+                case "dataFiles":
+                    JsonData files = new JsonData();
+                    files.SetJsonType(JsonType.Array);
+                    string[] names = Directory.GetFiles(DataPath);
+                    Array.Sort(names, StringComparer.Ordinal);
+                    foreach (string f in names)
+                        files.Add(Path.GetFileName(f));
+                    return files;
             }
             return null;
         }
