@@ -22,7 +22,7 @@ namespace Player
         {
             Server = new Server.GameServer();
             EngineLoop.Reset();
-            EngineSettings.HostMap[new Uri(KConfig.serviceURL).Host] = Server.Host + ":" + Server.HttpPort;
+            EngineSettings.HostMap[new Uri(KConfig.serviceURL).Host] = global::Server.GameServer.Host + ":" + Server.HttpPort;
             Scenes.Register();
             Application.LoadLevel(scene);
             Wait(Settle);
@@ -39,6 +39,7 @@ namespace Player
                     Console.WriteLine(p.Run(line));
                 }
             }
+            Environment.Exit(0);
         }
 
         public void Wait(float seconds)
@@ -63,8 +64,10 @@ namespace Player
                     case "screen": result = Screen(); break;
                     case "click": Find(w[1]).SendMessage("OnClick", SendMessageOptions.DontRequireReceiver); break;
                     case "call": Call(w[1], w[2]); break;
-                    case "type": Find(w[1]).GetComponent<UIInput>().value = w.Length > 2 ? w[2] : ""; break;
+                    case "type": Find(w[1]).GetComponents<Component>().OfType<UIInput>().First().value = w.Length > 2 ? w[2] : ""; break;
                     case "wait": Wait(float.Parse(w[1], System.Globalization.CultureInfo.InvariantCulture)); return result;
+                    case "reply": Server.SetReply(w[1], w[2]); return result;
+                    case "code": Server.SetCode(w[1], int.Parse(w[2])); return result;
                     default: return "unknown command: " + w[0];
                 }
             }
@@ -76,10 +79,16 @@ namespace Player
             return result;
         }
 
+        // A holder (see the engine stand-in's placeholders) is left out of paths and screens: its child stands for it.
+        static bool Holder(GameObject g)
+        {
+            return g.transform.childCount == 1 && g.transform.GetChild(0).name == g.name && g.GetComponents<Component>().Length == 1;
+        }
+
         static IEnumerable<GameObject> Active(GameObject g)
         {
             if (!g.activeSelf) yield break;
-            yield return g;
+            if (!Holder(g)) yield return g;
             foreach (Transform c in g.transform)
                 foreach (GameObject x in Active(c.gameObject)) yield return x;
         }
@@ -91,7 +100,9 @@ namespace Player
 
         static string PathOf(GameObject g)
         {
-            return g.transform.parent == null ? g.name : PathOf(g.transform.parent.gameObject) + "/" + g.name;
+            Transform p = g.transform.parent;
+            if (p != null && Holder(p.gameObject)) p = p.parent;
+            return p == null ? g.name : PathOf(p.gameObject) + "/" + g.name;
         }
 
         /// <summary>The active object whose path is PATH, or ends with /PATH.</summary>
@@ -107,16 +118,17 @@ namespace Player
         /// buttons (a UIButton, or a script that handles a touch's OnClick).</summary>
         public string Screen()
         {
-            List<string> lines = new List<string>();
+            List<string> lines = new List<string> { "scene " + Application.loadedLevelName };
             foreach (GameObject g in ActiveObjects())
             {
                 string line = new string(' ', 2 * (PathOf(g).Split('/').Length - 1)) + g.name;
-                UILabel label = g.GetComponent<UILabel>();
+                Component[] cs = g.GetComponents<Component>();
+                UILabel label = cs.OfType<UILabel>().FirstOrDefault();
                 if (label != null && !string.IsNullOrEmpty(label.text)) line += " \"" + label.text.Replace("\n", "\\n") + "\"";
-                UIInput input = g.GetComponent<UIInput>();
+                UIInput input = cs.OfType<UIInput>().FirstOrDefault();
                 if (input != null) line += " input=\"" + input.value + "\"";
-                UIButton button = g.GetComponent<UIButton>();
-                if (button != null ? button.isEnabled : g.GetComponents<MonoBehaviour>().Any(b => b != null && b.GetType().GetMethod("OnClick", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) != null))
+                UIButton button = cs.OfType<UIButton>().FirstOrDefault();
+                if (button != null ? button.isEnabled : cs.Any(b => b is MonoBehaviour && b.GetType().GetMethod("OnClick", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) != null))
                     line += " [button]";
                 lines.Add(line);
             }
@@ -126,7 +138,7 @@ namespace Player
         /// <summary>Runs METHOD on the active TYPE component, as a button wired to it would.</summary>
         public void Call(string type, string method)
         {
-            MonoBehaviour target = ActiveObjects().SelectMany(g => g.GetComponents<MonoBehaviour>())
+            MonoBehaviour target = ActiveObjects().SelectMany(g => g.GetComponents<Component>()).OfType<MonoBehaviour>()
                 .FirstOrDefault(b => b != null && b.GetType().Name == type);
             if (target == null) throw new ArgumentException("no active " + type);
             MethodInfo m = target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);

@@ -1,10 +1,11 @@
 // Stand-in for the game's servers: the gate, world (connector/logic) and chat servers on loopback
 // TCP ports, speaking KClient's frames with the game's own KPersist/KRequest and the native
-// stand-in, and the HTTP service lookup. Each route answers the reply kept for it in replies.json
+// stand-in, and the HTTP service lookup. Each route answers the reply kept for it in replies/*.json
 // (code 200 unless SetCode says otherwise); it computes no game rules.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
@@ -73,12 +74,16 @@ namespace Server
             routeIds = JsonMapper.ToObject<Dictionary<string, int>>(File.ReadAllText(Path.Combine(dir, "routes.json")));
             foreach (KeyValuePair<string, int> r in routeIds)
                 routeNames[r.Value] = r.Key;
-            JsonData all = JsonMapper.ToObject(File.ReadAllText(Path.Combine(dir, "replies.json")));
-            foreach (string k in all.Keys)
-                replies[k] = all[k];
-            for (string d = AppContext.BaseDirectory; d != null && DataPath == null; d = Path.GetDirectoryName(d))
-                if (Directory.Exists(Path.Combine(d, "data")) && Directory.Exists(Path.Combine(d, "stubs")))
-                    DataPath = Path.Combine(d, "data");
+            foreach (string file in Directory.GetFiles(Path.Combine(dir, "replies"), "*.json").OrderBy(f => f, StringComparer.Ordinal))
+            {
+                JsonData all = JsonMapper.ToObject(File.ReadAllText(file));
+                foreach (string k in all.Keys)
+                    replies[k] = all[k];
+            }
+            foreach (string start in new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory })
+                for (string d = start; d != null && DataPath == null; d = Path.GetDirectoryName(d))
+                    if (Directory.Exists(Path.Combine(d, "data")) && Directory.Exists(Path.Combine(d, "stubs")))
+                        DataPath = Path.Combine(d, "data");
 
             GatePort = Listen(gatePort);
             WorldPort = Listen(worldPort);

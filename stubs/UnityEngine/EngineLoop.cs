@@ -91,6 +91,7 @@ namespace UnityEngine
 
         internal static void Register(GameObject g) { objects.Add(g); }
         internal static void Register(MonoBehaviour b) { behaviours.Add(b); }
+        internal static List<MonoBehaviour> Behaviours() { return behaviours; }
 
         // Awake/OnEnable/OnDisable as the object's state asks (also stops the coroutines of inactive objects).
         internal static void Sync(GameObject g)

@@ -116,6 +116,15 @@ namespace UnityEngine
             return g.transform;
         }
 
+        // A field's object stands in a holder of its own (a placeholder of the same name), as a scene's label or button
+        // stands in a panel: code that hides or asks the parent of a field's object reaches that holder.
+        static Transform Held(GameObject parent, string name)
+        {
+            Transform h = Child(parent, name);
+            h.go.depth = parent.depth;
+            return Child(h.go, name);
+        }
+
         // Gives each serialized field left null a value of its own, as a prefab would have: a placeholder child for
         // GameObject, Transform and component fields, a blank asset for other Objects, empty arrays, lists and strings.
         internal static void Fill(Component c)
@@ -129,11 +138,27 @@ namespace UnityEngine
                 else if (ft.IsGenericType && ft.GetGenericTypeDefinition() == typeof(List<>)) f.SetValue(c, Activator.CreateInstance(ft));
                 else if (ft == typeof(string)) f.SetValue(c, "");
                 else if (!typeof(Object).IsAssignableFrom(ft) || g.depth >= MaxDepth) continue;
-                else if (ft == typeof(GameObject)) f.SetValue(c, Child(g, f.Name).gameObject);
-                else if (ft == typeof(Transform)) f.SetValue(c, Child(g, f.Name));
-                else if (typeof(Component).IsAssignableFrom(ft)) { if (CanAdd(ft) && !OnPath(g, ft)) f.SetValue(c, Child(g, f.Name).gameObject.AddComponent(ft)); }
+                else if (IsPrefab(f) && (ft == typeof(GameObject) || CanAdd(ft))) f.SetValue(c, ft == typeof(GameObject) ? GameObject.Placeholder(f.Name) : GameObject.Placeholder(f.Name).AddComponent(ft));
+                else if (ft == typeof(GameObject)) f.SetValue(c, Held(g, f.Name).gameObject);
+                else if (ft == typeof(Transform)) f.SetValue(c, Held(g, f.Name));
+                else if (typeof(Component).IsAssignableFrom(ft)) { if (CanAdd(ft) && !OnPath(g, ft) && !InScene(ft)) f.SetValue(c, Held(g, f.Name).gameObject.AddComponent(ft)); }
                 else f.SetValue(c, Resources.Blank(ft, f.Name));
             }
+        }
+
+        // A prefab field (pfX, ...Prefab) holds a placeholder prefab outside the scene; other fields hold scene objects.
+        static bool IsPrefab(FieldInfo f)
+        {
+            return f.Name.StartsWith("pf") && f.Name.Length > 2 && char.IsUpper(f.Name[2]) || f.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0;
+        }
+
+        // A field of a game script's type whose object already stands in the scene (a page, a controller, a character)
+        // refers to that object, which the code sets: it stays null. The game's UI parts (KUI*: rows, icons, the
+        // header) and the engine's and NGUI's types are a prefab's own children.
+        static bool InScene(Type t)
+        {
+            return t.Assembly != typeof(Object).Assembly && t.Assembly.GetName().Name != "Plugins"
+                && !t.Name.StartsWith("KUI") && EngineLoop.Behaviours().Any(b => t.IsInstanceOfType(b) && !b.destroyed && b.go.inScene);
         }
 
         static bool OnPath(GameObject g, Type t)

@@ -93,6 +93,7 @@ namespace UnityEngine
     {
         static readonly HttpClient http = new HttpClient();
         volatile bool done;
+        readonly Task task;
         byte[] m_Bytes = new byte[0];
         string m_Error;
         Texture2D m_Texture;
@@ -103,11 +104,12 @@ namespace UnityEngine
         public WWW(string url, byte[] postData, Dictionary<string, string> headers)
         {
             this.url = url;
-            Task.Run(() => Fetch(postData, headers));
+            task = Task.Run(() => Fetch(postData, headers));
         }
 
         public string url { get; private set; }
-        public bool isDone { get { return done; } }
+        // A request to this machine ends within a frame: the first look at isDone waits for it, so runs repeat.
+        public bool isDone { get { if (!done) task.Wait(TimeSpan.FromSeconds(30)); return done; } }
         public float progress { get { return done ? 1f : 0f; } }
         public string error { get { return done ? m_Error : null; } }
         public byte[] bytes { get { return done ? m_Bytes : new byte[0]; } }

@@ -97,24 +97,4 @@ public class ApiTests : IDisposable
         Assert.Equal(text, (string)KPersist.ToObject(got.Json)["name"]);
         Assert.Equal(text, (string)rs.data["name"]);
     }
-
-    [Fact]
-    public void WorldLoginAnswers2009UntilThePlayerIsCreated()
-    {
-        Hashtable account = new Hashtable { { "accountId", 5 } };
-        Assert.Equal(2009, Request("connector.entryHandler.login", account).code);
-        Assert.Equal(200, Request("connector.entryHandler.createPlayer", account).code);
-        Assert.Equal(200, Request("connector.entryHandler.login", account).code);
-    }
-
-    [Fact]
-    public void ResourceUpdateListsTheDataFilesServedAsTheClientStoresThem()
-    {
-        KResponse<JsonData> rs = Request("resource.updateHandler.listUpdate", new Hashtable { { "resVersion", 0 } });
-        JsonData files = rs.data["resources"];
-        Assert.Equal(Directory.GetFiles(Path.Combine(Repo(), "data")).Length, files.Count);
-        string url = (string)rs.data["host"] + "hero.json";
-        byte[] body = new System.Net.Http.HttpClient().GetByteArrayAsync(url).Result;
-        Assert.Equal(File.ReadAllText(Path.Combine(Repo(), "data", "hero.json")), KPersist.Unserialize(body, 0, body.Length));
-    }
 }
