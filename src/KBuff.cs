@@ -134,7 +134,6 @@ public class KBuff : ICloneable
 	public int stackCount;
 	public float value;
 	public float baseValue;
-	public int expire;
 	public static class Category { public const int Guild = 0; }
 
 	public KBuff(int damageType)

@@ -35,6 +35,7 @@ public class KCharacterController : MonoBehaviour {
     public KCharacter character;
     public bool isVirtual;                                      // 是否是虚拟单位
 	public int side;
+    public bool isEnemy { set { isInBattle = value; side = value ? 1 : 0; } }  // an enemy unit is in the battle, on side 1
     public int battleMode;
     public bool isMarch;
     public bool isDead;                                         // 是否已经死亡

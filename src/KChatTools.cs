@@ -315,7 +315,7 @@ public class KChatTools : MonoBehaviour
                             LitJson.JsonData msg = rs.data["chatList"]["worldMsg"][i];
                             // Each message is turned into text and parsed again before its fields
                             // are read.
-                            msg = LitJson.JsonMapper.ToObject(msg.ToString());
+                            msg = LitJson.JsonMapper.ToObject(msg.ToJson());
                             AddChatDataToList(msg, "world");
                         }
                     }
@@ -331,7 +331,7 @@ public class KChatTools : MonoBehaviour
                         for (int i = 0; i < msgList.Count; i++)
                         {
                             LitJson.JsonData msg = rs.data["chatList"]["guildMsg"][i];
-                            msg = LitJson.JsonMapper.ToObject(msg.ToString());
+                            msg = LitJson.JsonMapper.ToObject(msg.ToJson());
                             AddChatDataToList(msg, "guild");
                         }
                     }
@@ -347,7 +347,7 @@ public class KChatTools : MonoBehaviour
                         for (int i = 0; i < msgList.Count; i++)
                         {
                             LitJson.JsonData msg = rs.data["chatList"]["offLineMsg"][i];
-                            msg = LitJson.JsonMapper.ToObject(msg.ToString());
+                            msg = LitJson.JsonMapper.ToObject(msg.ToJson());
                             // Offline messages are stored under the private channel.
                             AddChatDataToList(msg, "private");
                         }

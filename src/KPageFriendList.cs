@@ -82,8 +82,8 @@ public class KPageFriendList : KUIPage
 
 		// When the assist character id is not among the player's characters, the face is not
 		// created or updated.
-		if (KPlayer.Instance ().heroes.ContainsKey (KPlayer.Instance ().ghostId)) {
-			KCharacter selfShip = KPlayer.Instance ().heroes [KPlayer.Instance ().ghostId];
+		if (KPlayer.Instance ().heroes.ContainsKey (KPlayer.Instance ().currentFormationIdForAttack)) {
+			KCharacter selfShip = KPlayer.Instance ().heroes [KPlayer.Instance ().currentFormationIdForAttack];
 			// The assist face is built once under selfInfoBox and then re-initialised on each
 			// call; its frame sends clicks back to this page by method name, so renaming
 			// ChangeAssistButtonClicked breaks that link.

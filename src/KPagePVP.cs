@@ -14,7 +14,9 @@ public class KPagePVP : KUIPage
 	public static int lastBattleWin;
 	public static bool lastIsPvp3;
 
-	public KUIPVPPlayerRect[] playerRects;
+	public UIGrid playerGrid;
+	public GameObject pfPlayerRect;
+	System.Collections.Generic.List<KUIPVPPlayerRect> playerRects = new System.Collections.Generic.List<KUIPVPPlayerRect>();
 	public UILabel rankLabel;
 	public UILabel maxRankLabel;
 	public UILabel honorLabel;
@@ -52,14 +54,18 @@ public class KPagePVP : KUIPage
 		pvp3Button.SetActive(KConfig.enablePvp3);
 
 		JsonData rivals = tools.GetPVPPlayersData();
-		for (int i = 0; i < playerRects.Length; i++)
+		int count = rivals != null && KPersist.ContainsKey(rivals, "rivalList") ? rivals["rivalList"].Count : 0;
+		while (playerRects.Count < count)
+			playerRects.Add(NGUITools.AddChild(playerGrid.gameObject, pfPlayerRect).GetComponent<KUIPVPPlayerRect>());
+		for (int i = 0; i < playerRects.Count; i++)
 		{
 			JsonData info = null;
-			if (rivals != null && KPersist.ContainsKey(rivals, "rivalList") && i < rivals["rivalList"].Count)
+			if (i < count)
 				info = rivals["rivalList"][i];
 			playerRects[i].rectIndex = i;
 			playerRects[i].UpdateWithPlayerInfo(info, info != null ? KPersist.AsInt(info["rank"]) : 0);
 		}
+		playerGrid.Reposition();
 	}
 
 	public void PlayerRectSelect(int index)

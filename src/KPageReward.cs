@@ -468,7 +468,7 @@ public class KPageReward : KUIPage
         dailyContainer.SetActive(false);
         signContainer.SetActive(true);
 
-        KPlayer.Instance().todaySignLv = KPersist.AsInt(res.data["todaySignLv"]);
+        KPlayer.Instance().signTodayLeftCount = KPersist.AsInt(res.data["todaySignLv"]);
         // Sign table data is reloaded only when the server names a different bonus file.
         if (KPlayer.Instance().signFileName != res.data["bonusFile"].ToString())
         {
@@ -716,9 +716,9 @@ public class KPageReward : KUIPage
             achCountLabel.gameObject.SetActive(false);
         }
 
-        if (KPlayer.Instance().todaySignLv > 0)
+        if (KPlayer.Instance().signTodayLeftCount > 0)
         {
-            signCountLabel.text = KPlayer.Instance().todaySignLv.ToString();
+            signCountLabel.text = KPlayer.Instance().signTodayLeftCount.ToString();
             signCountLabel.gameObject.SetActive(true);
         }
         else
@@ -826,7 +826,7 @@ public class KPageReward : KUIPage
     void OnSignClick(KUISignRewardItem s)
     {
         // Signing is allowed only when exactly one sign remains today.
-        if (KPlayer.Instance().todaySignLv == 1)
+        if (KPlayer.Instance().signTodayLeftCount == 1)
         {
             StartCoroutine(Sign(s));
         }
@@ -843,7 +843,7 @@ public class KPageReward : KUIPage
             yield break;
         }
 
-        KPlayer.Instance().todaySignLv = KPersist.AsInt(res.data["todaySignLv"]);
+        KPlayer.Instance().signTodayLeftCount = KPersist.AsInt(res.data["todaySignLv"]);
         ReceiveBonuse(res.data["bonusList"], KPlayer.Instance().level, KPlayer.Instance().staminaMax);
 
         s.receivedSp.gameObject.SetActive(true);

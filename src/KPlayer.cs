@@ -68,6 +68,7 @@ public class KPlayer
 	public int arenaPoint;
 
 	public int todaySignLv;
+	public int signTodayLeftCount;
 
 	public int guideComplete;
 
@@ -495,7 +496,7 @@ public class KPlayer
 				buff.attribute = KPersist.AsInt(jsonData[i]["buffType"]);
 				buff.modifier = new KAttributeModifier( KPersist.AsInt(jsonData[i]["addValue"]),
 				                                       KPersist.AsFloat(jsonData[i]["addPercent"]));
-				buff.expire = KPersist.ContainsKey( jsonData[i],"expireTime" ) 
+				buff.endTime = KPersist.ContainsKey( jsonData[i],"expireTime" ) 
 					? KPersist.AsInt(jsonData[i]["expireTime"]) + 2 :  int.MaxValue;
 
 				guildBuffs.Add(buff);
@@ -864,7 +865,7 @@ public class KPlayer
 			// The loop walks backwards so that RemoveAt does not skip the next element.
 			for ( int i = guildBuffs.Count - 1; i >= 0; i-- ) {
 				KBuff buff = KPlayer.Instance().guildBuffs[i];
-				if ( KUtil.NowServerTimestamp() > buff.expire ) {
+				if ( KUtil.NowServerTimestamp() > buff.endTime ) {
 					guildBuffs.RemoveAt(i);
 				}
 			}

@@ -348,7 +348,7 @@ public class KPopConfirmBuild : KUIPopup
                     else
                         rewardStone = item;
                 }else{
-                    KPlayer.Instance().ConsumeItem(item);
+                    KPlayer.Instance().UpdateItem(item);
                 }
             }
         }

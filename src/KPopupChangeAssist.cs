@@ -54,7 +54,7 @@ public class KPopupChangeAssist : KUIPopup
 
 		// The current assist hero is selected by default. selectHeroId keeps its old value between
 		// opens, so if it already matches, SelectHero returns without marking it.
-		SelectHero(KPlayer.Instance().ghostId);
+		SelectHero(KPlayer.Instance().currentFormationIdForAttack);
 	}
 
     public void SelectHero( int hId)
@@ -79,7 +79,7 @@ public class KPopupChangeAssist : KUIPopup
 	{
 		// No request is sent when the choice is unchanged or the hero is no longer in the crew;
 		// the popup just closes.
-		if (selectHeroId != KPlayer.Instance().ghostId && KPlayer.Instance().heroes.ContainsKey(selectHeroId))
+		if (selectHeroId != KPlayer.Instance().currentFormationIdForAttack && KPlayer.Instance().heroes.ContainsKey(selectHeroId))
 			StartCoroutine(ChangeAssistHeroApi(selectHeroId));
 		else
 			Close();
@@ -99,7 +99,7 @@ public class KPopupChangeAssist : KUIPopup
 
 		if (rs.code == 200)
 		{
-			KPlayer.Instance().ghostId = hId;
+			KPlayer.Instance().currentFormationIdForAttack = hId;
 			KPageFriendList fl = GetComponentInParent<KPageFriendList>();
 			fl.UpdateSelfInfo();
 		}

@@ -130,7 +130,7 @@ public class KStage : MonoBehaviour
 				if( _enemyId != 0)
 				{
 					eCC = stageView.instanceEnemy (enemies[_enemyId].heroId).AddComponent<KCharacterController>();
-					eCC.isInBattle = true;
+					eCC.isEnemy = true;
 					initEnemyInBattle(eCC, _enemyId);
 
 					stageView.initEnemyInStageView(eCC);
@@ -167,7 +167,7 @@ public class KStage : MonoBehaviour
 	}
 
 	public void initEnemyInBattle(KCharacterController ec, int enemyId){
-		ec.isInBattle = true;
+		ec.isEnemy = true;
 		ec.characterView						= ec.gameObject.AddComponent<KCharacterView>();
 		ec.character 					= enemies[enemyId];
 		ec.changeStatus(ec.character.status);		

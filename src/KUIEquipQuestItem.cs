@@ -57,6 +57,7 @@ public class KUIEquipQuestItem : MonoBehaviour {
             questType = de.Key.ToString();
             switch (questType) {
                 case "item":
+                    itemId = KPersist.AsInt(data["itemId"]);
                     titleLabel.text = KConfig.Txt("ui_speq_17");
                     break;
                 case "quest":
@@ -87,7 +88,6 @@ public class KUIEquipQuestItem : MonoBehaviour {
             buttonLabel.text = KConfig.Txt("ui_build_34");
         
         } else if (status == QuestStatus.KEquipQuestAccepted) {
-            // itemId stays 0 here, so the lookup is always for id 0.
             if (questType == "item") {
                 if (KPlayer.Instance().items.ContainsKey(itemId)) {
                     percent = KPlayer.Instance().items[itemId].itemCount;

@@ -190,7 +190,7 @@ public class KItemStone : KItem
 
     public static int StoneForBuild(KEquipTemplate template)
     {
-        return template.stoneId;
+        return template.stoneCount;
     }
 
 }

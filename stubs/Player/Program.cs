@@ -17,12 +17,17 @@ namespace Player
         public static float Settle = 2f;
 
         public readonly Server.GameServer Server;
+        int routesShown;
 
         public Player(string scene = "Title")
         {
             Server = new Server.GameServer();
             EngineLoop.Reset();
-            EngineSettings.HostMap[new Uri(KConfig.serviceURL).Host] = global::Server.GameServer.Host + ":" + Server.HttpPort;
+            // The service host, and the production and test hosts that KPageTitle.ChangeServerAndRestart switches to.
+            foreach (string host in new[] { new Uri(KConfig.serviceURL).Host, "game.example", "test.example" })
+                EngineSettings.HostMap[host] = global::Server.GameServer.Host + ":" + Server.HttpPort;
+            // The password-reset page: nothing in the game's code sets this server-given address.
+            KConfig.forgetPwdURL = "http://" + global::Server.GameServer.Host + ":" + Server.HttpPort + "/forgetPwd/";
             Scenes.Register();
             Application.LoadLevel(scene);
             Wait(Settle);
@@ -62,18 +67,22 @@ namespace Player
                 switch (w[0])
                 {
                     case "screen": result = Screen(); break;
-                    case "click": Find(w[1]).SendMessage("OnClick", SendMessageOptions.DontRequireReceiver); break;
-                    case "call": Call(w[1], w[2]); break;
+                    case "click": Find(w.Length > 2 ? w[1] + " " + w[2] : w[1]).SendMessage("OnClick", SendMessageOptions.DontRequireReceiver); break;
+                    case "press": Press(Find(w.Length > 2 ? w[1] + " " + w[2] : w[1])); break;
+                    case "call": Call(w[1], w[2].Split(' ')[0], w[2].Contains(' ') ? w[2].Substring(w[2].IndexOf(' ') + 1) : null); break;
                     case "type": Find(w[1]).GetComponents<Component>().OfType<UIInput>().First().value = w.Length > 2 ? w[2] : ""; break;
                     case "wait": Wait(float.Parse(w[1], System.Globalization.CultureInfo.InvariantCulture)); return result;
+                    case "settle": Settle = float.Parse(w[1], System.Globalization.CultureInfo.InvariantCulture); return result;
                     case "reply": Server.SetReply(w[1], w[2]); return result;
                     case "code": Server.SetCode(w[1], int.Parse(w[2])); return result;
+                    case "routes": lock (Server.Requests) { result = string.Join("\n", Server.Requests.Skip(routesShown).Select(r => "route " + r.Route + " " + r.Json)); routesShown = Server.Requests.Count; } return result;
                     default: return "unknown command: " + w[0];
                 }
             }
             catch (Exception e)
             {
                 result = "error: " + (e is TargetInvocationException ? e.InnerException : e).Message;
+                Console.Error.WriteLine(e is TargetInvocationException ? e.InnerException : e);
             }
             Wait(Settle);
             return result;
@@ -105,11 +114,12 @@ namespace Player
             return p == null ? g.name : PathOf(p.gameObject) + "/" + g.name;
         }
 
-        /// <summary>The active object whose path is PATH, or ends with /PATH.</summary>
+        /// <summary>The active object whose path is PATH, or ends with /PATH, or else the button labelled PATH.</summary>
         public GameObject Find(string path)
         {
             GameObject g = ActiveObjects().FirstOrDefault(o => PathOf(o) == path)
-                ?? ActiveObjects().FirstOrDefault(o => PathOf(o).EndsWith("/" + path));
+                ?? ActiveObjects().FirstOrDefault(o => PathOf(o).EndsWith("/" + path))
+                ?? ActiveObjects().FirstOrDefault(o => IsButton(o) && o.GetComponentsInChildren<UILabel>().Any(l => l.text == path));
             if (g == null) throw new ArgumentException("no active object " + path);
             return g;
         }
@@ -127,23 +137,43 @@ namespace Player
                 if (label != null && !string.IsNullOrEmpty(label.text)) line += " \"" + label.text.Replace("\n", "\\n") + "\"";
                 UIInput input = cs.OfType<UIInput>().FirstOrDefault();
                 if (input != null) line += " input=\"" + input.value + "\"";
-                UIButton button = cs.OfType<UIButton>().FirstOrDefault();
-                if (button != null ? button.isEnabled : cs.Any(b => b is MonoBehaviour && b.GetType().GetMethod("OnClick", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) != null))
+                if (IsButton(g))
                     line += " [button]";
                 lines.Add(line);
             }
             return string.Join("\n", lines);
         }
 
-        /// <summary>Runs METHOD on the active TYPE component, as a button wired to it would.</summary>
-        public void Call(string type, string method)
+        // A UIButton, or a script that handles a touch's OnClick.
+        static bool IsButton(GameObject g)
+        {
+            Component[] cs = g.GetComponents<Component>();
+            UIButton button = cs.OfType<UIButton>().FirstOrDefault();
+            return button != null ? button.isEnabled : cs.Any(b => b is MonoBehaviour && b.GetType().GetMethod("OnClick", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) != null);
+        }
+
+        /// <summary>A touch held for one frame: OnPress(true) and UICamera.onPress, a frame, then the release and OnClick,
+        /// as NGUI sends them (a press-and-hold control counts the frames it is held).</summary>
+        public void Press(GameObject g)
+        {
+            g.SendMessage("OnPress", true, SendMessageOptions.DontRequireReceiver);
+            if (UICamera.onPress != null) UICamera.onPress(g, true);
+            EngineLoop.Step();
+            g.SendMessage("OnPress", false, SendMessageOptions.DontRequireReceiver);
+            if (UICamera.onPress != null) UICamera.onPress(g, false);
+            g.SendMessage("OnClick", SendMessageOptions.DontRequireReceiver);
+        }
+
+        /// <summary>Runs METHOD on the active TYPE component, as a button wired to it would; with ARG, a METHOD(string)
+        /// as a native plug-in's message would (UnitySendMessage). A static METHOD needs no active component.</summary>
+        public void Call(string type, string method, string arg = null)
         {
             MonoBehaviour target = ActiveObjects().SelectMany(g => g.GetComponents<Component>()).OfType<MonoBehaviour>()
                 .FirstOrDefault(b => b != null && b.GetType().Name == type);
-            if (target == null) throw new ArgumentException("no active " + type);
-            MethodInfo m = target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-            if (m == null) throw new ArgumentException(type + " has no method " + method + "()");
-            object r = m.Invoke(m.IsStatic ? null : target, null);
+            Type t = target != null ? target.GetType() : typeof(KPageTitle).Assembly.GetType(type);
+            MethodInfo m = t == null ? null : t.GetMethod(method, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, arg == null ? Type.EmptyTypes : new[] { typeof(string) }, null);
+            if (m == null || target == null && !m.IsStatic) throw new ArgumentException(m == null ? type + " has no method " + method + (arg == null ? "()" : "(string)") : "no active " + type);
+            object r = m.Invoke(m.IsStatic ? null : target, arg == null ? null : new object[] { arg });
             if (r is IEnumerator) target.StartCoroutine((IEnumerator)r);
         }
 

@@ -12,8 +12,10 @@ namespace Player
         {
             EngineLoop.RegisterScene("Title", Title);
             EngineLoop.RegisterScene("Loading", () => { UIRoot(false); Root("Loading").AddComponent<KLoading>(); });
-            EngineLoop.RegisterScene("MainUI", () => UIRoot(true).pgHome.name = "PageHome");
+            // The Android plug-in starts with the home (the in-app purchase and push start: KIAPManager).
+            EngineLoop.RegisterScene("MainUI", () => { UIRoot(true).pgHome.name = "PageHome"; KIAPManager.ShareManager(); });
             EngineLoop.RegisterScene("Battle", Battle);
+            EngineSettings.SceneOnly.Add(typeof(KBattleController));
         }
 
         static GameObject Root(string name, string tag = null)
@@ -30,20 +32,79 @@ namespace Player
             Root("Main Camera", "MainCamera").AddComponent<Camera>();
             GameObject root = Root("UIRoot", "UIRoot");
             root.AddComponent<UIRoot>();
-            root.AddComponent<KPrefabSet>();
+            KPrefabSet set = root.AddComponent<KPrefabSet>();
+            // The prefabs' first tabs are open: their other tabs' lists start hidden.
+            set.pfPageFriend.GetComponent<KPageFriendList>().applyListGrid.gameObject.SetActive(false);
+            HeroPages(set);
+            HomePages(set);
             KMainUI ui = root.AddComponent<KMainUI>();
             foreach (Component c in new Component[] { ui.pgHeroList, ui.pgMap, ui.pgDiscovery, ui.pgGuildDiscovery })
                 Object.DestroyImmediate(c.transform.parent.gameObject);
-            foreach (Component c in main ? new Component[0] : new Component[] { ui.pgHome, ui.uiHeader, ui.discoveryMap, ui.guildDiscoveryMap, ui.worldMap, ui.eventMap })
+            foreach (Component c in main ? new Component[0] : new Component[] { ui.pgHome, ui.uiHeader, ui.battlefield, ui.discoveryMap, ui.guildDiscoveryMap, ui.worldMap, ui.eventMap })
                 Object.DestroyImmediate(c.transform.parent.gameObject);
             foreach (Component c in title ? new Component[0] : new Component[] { ui.pgTitle, ui.uiDownload })
                 Object.DestroyImmediate(c.transform.parent.gameObject);
             return ui;
         }
 
+        // The reward row's parts stand under its first child, as in its prefab: the row adds its bonus entries after it.
+        // The settings page's toggles run its handlers; its hp-bar position toggles: bottom, left, right.
+        static void HomePages(KPrefabSet set)
+        {
+            GameObject row = set.pfReward.GetComponent<KPageReward>().pfRewardItem;
+            row.GetComponent<UIDragScrollView>();
+            Transform parts = row.GetComponent<KUIRewardItem>().transform.Find("parts");
+            foreach (Transform c in row.transform)
+                if (c != parts) c.parent = parts;
+            KPageConfig config = set.pfConfig.GetComponent<KPageConfig>();
+            config.togSE.onChange.Add(new EventDelegate(config, "OnTogSeChange"));
+            config.togBGM.onChange.Add(new EventDelegate(config, "OnTogBgmChange"));
+            config.togBGEffect.onChange.Add(new EventDelegate(config, "OnTogBgEffectChange"));
+            config.togSkillEffect.onChange.Add(new EventDelegate(config, "OnTogSkillEffectChange"));
+            config.togBloodPosition = new UIToggle[3];
+            for (int i = 0; i < 3; i++)
+                config.togBloodPosition[i] = config.transform.Find("togBloodPosition" + i).gameObject.AddComponent<UIToggle>();
+        }
+
+        // The hero page prefab: its tag, its crystal buttons (each holds its icon and reports its index) and the
+        // widgets of its skill rows; the summon result page's widgets, which it finds by name, and its confirm button.
+        static void HeroPages(KPrefabSet set)
+        {
+            set.pfPageHero.tag = "PageHero";
+            KPageHero hero = set.pfPageHero.GetComponent<KPageHero>();
+            UISprite[] buttons = { hero.crystalButton1, hero.crystalButton2, hero.crystalButton3, hero.crystalButton4, hero.crystalButton5, hero.crystalButton6, hero.crystalButton7, hero.crystalButton8 };
+            UISprite[] icons = { hero.crystalIcon1, hero.crystalIcon2, hero.crystalIcon3, hero.crystalIcon4, hero.crystalIcon5, hero.crystalIcon6, hero.crystalIcon7, hero.crystalIcon8 };
+            for (int i = 0; i < buttons.Length; i++)
+            {
+                buttons[i].gameObject.AddComponent<UIButton>();
+                buttons[i].gameObject.AddComponent<KUICrystalButton>().crystalIndex = i + 1;
+                icons[i].transform.parent.parent = buttons[i].transform;
+            }
+            foreach (string n in new[] { "skill_name", "skill_lv", "skill_gold" })
+                Named(hero.prefabSkillGrid, n).AddComponent<UILabel>();
+            Named(hero.prefabSkillGrid, "lvlup_btn").AddComponent<KUIHeroSkillLevelUpButton>();
+            GameObject summon = set.pfPageSummonResult;
+            foreach (string n in new[] { "Hero Name", "ToStoreLabel", "DesTitle", "DesLabel" })
+                Named(summon, n).AddComponent<UILabel>();
+            foreach (string n in new[] { "SpriteS1", "SpriteS2", "SpriteS3", "NewFlag" })
+                Named(summon, n).AddComponent<UISprite>();
+            Named(summon, "Button Confirm").AddComponent<UIButton>().onClick.Add(new EventDelegate(summon.GetComponent<KPageSummonResult>(), "OpenHero"));
+            GameObject classIcon = Named(summon, "ClassIcon");
+            classIcon.AddComponent<UISprite>();
+            Named(classIcon, "Label").AddComponent<UILabel>();
+        }
+
+        static GameObject Named(GameObject parent, string name)
+        {
+            GameObject g = parent.AddChild();
+            g.name = name;
+            return g;
+        }
+
         static void Title()
         {
             KPageTitle title = UIRoot(false, true).pgTitle;
+            title.refreshFrequence = 10f;
             Object.DestroyImmediate(title.currentPop.transform.parent.gameObject);
             foreach (UIButton b in new[] { title.btnFastCreate, title.btnAccountLogin, title.btnLogin, title.btnChangeAccount })
             {
@@ -53,16 +114,43 @@ namespace Player
             }
         }
 
+        // N placeholder children of PARENT named NAME0.., as a scene's list of objects (layers, containers) holds them.
+        static GameObject[] Children(GameObject parent, string name, int n)
+        {
+            GameObject[] children = new GameObject[n];
+            for (int i = 0; i < n; i++)
+            {
+                children[i] = Root(name + i);
+                children[i].transform.parent = parent.transform;
+            }
+            return children;
+        }
+
+        // The battle scene: the leader (the virtual character the camera follows), the background layers, and the
+        // UICore object with the stage, its view and the battle controller with its view, which the scene file links.
         static void Battle()
         {
             UIRoot(false);
+            new GameObject("Leader") { tag = "Leader" }.AddComponent<KCharacterController>();
+            GameObject background = Root("Background");
+            KBackGroudController bg = background.AddComponent<KBackGroudController>();
+            bg.BG = Children(background, "BG", 4);
             GameObject core = Root("UICore", "UICore");
-            core.AddComponent<KStage>();
+            KStage stage = core.AddComponent<KStage>();
             core.AddComponent<KTimeController>();
             core.AddComponent<KAudio>();
             core.AddComponent<AudioSource>();
-            core.AddComponent<KBattleController>();
-            core.AddComponent<KReplay>();
+            KBattleController bc = core.AddComponent<KBattleController>();
+            KReplay replay = core.AddComponent<KReplay>();
+            Object.DestroyImmediate(replay.characterReplay.transform.parent.gameObject);
+            replay.stage = stage;
+            bc.backgroundController = bg;
+            stage.stageView.stage = stage;
+            bc.battleView.battleController = bc;
+            bc.battleView.stage = stage;
+            bc.battleView.UIContainer = Children(bc.battleView.gameObject, "UIContainer", 3);
+            bc.battleView.charaterStatusBar = new GameObject[6];
+            bc.battleView.statusBarPrefab = new[] { GameObject.Placeholder("statusBarPrefab0"), GameObject.Placeholder("statusBarPrefab1") };
             Root("UIGold", "UIGold");
             Root("UITreasure", "UITreasure");
             Root("BattleTutorial", "battleTutorial").AddComponent<KBattleTutorialController>();

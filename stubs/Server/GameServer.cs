@@ -18,11 +18,12 @@ namespace Server
     /// <summary>
     /// In a reply a string "$req" stands for the request's parameters, "$req.KEY" for one of them,
     /// and "$host", "$gatePort", "$worldPort", "$chatPort", "$httpPort", "$webHost", "$osType",
-    /// "$serverTime" for the stand-in's own values, "$dataFiles" for the names of the files in
-    /// DataPath (the game's data tables, served over HTTP encoded with KPersist.Serialize as the
+    /// "$serverTime" for the stand-in's own values, "$dataFiles" for the names (paths) of the files in
+    /// DataPath and its folders (the game's data tables and the blank stand-ins of its asset bundles, served over HTTP encoded with KPersist.Serialize as the
     /// resource update downloads them). The entry "onChat" is the push sent to the chat
     /// clients that joined (chat.chatHandler.join / autoJoin) on each chat.chatHandler.send; the
-    /// entry "http:service" answers the HTTP service lookup. connector.entryHandler.login answers
+    /// entry "http:service" answers the HTTP service lookup, an entry "http:/PATH" an HTTP request whose path starts
+    /// with /PATH (SetCode on an "http:" entry gives its HTTP status). connector.entryHandler.login answers
     /// 2009 for an account with no player until connector.entryHandler.createPlayer makes one.
     /// </summary>
     public class GameServer : IDisposable
@@ -275,10 +276,20 @@ namespace Server
                     return;
                 }
                 byte[] b = new byte[0];
-                string file = DataPath == null ? "" : Path.Combine(DataPath, Path.GetFileName(Uri.UnescapeDataString(x.Request.Url.AbsolutePath)));
-                if (x.Request.QueryString["appVersion"] != null)
+                string file = DataPath == null ? "" : Path.Combine(DataPath, Uri.UnescapeDataString(x.Request.Url.AbsolutePath).TrimStart('/').Replace("..", ""));
+                string page;
+                lock (replies)
+                    page = x.Request.QueryString["appVersion"] != null ? "http:service"
+                        : replies.Keys.FirstOrDefault(k => k.StartsWith("http:/") && x.Request.Url.AbsolutePath.StartsWith(k.Substring(5)));
+                if (page != null)
                 {
-                    lock (replies) b = Encoding.UTF8.GetBytes(Fill(replies["http:service"], null).ToJson());
+                    int status;
+                    lock (replies)
+                    {
+                        if (!codes.TryGetValue(page, out status)) status = 200;
+                        b = Encoding.UTF8.GetBytes(Fill(replies[page], null).ToJson());
+                    }
+                    x.Response.StatusCode = status;
                 }
                 else if (File.Exists(file))
                 {
@@ -344,10 +355,10 @@ namespace Server
                 case "dataFiles":
                     JsonData files = new JsonData();
                     files.SetJsonType(JsonType.Array);
-                    string[] names = Directory.GetFiles(DataPath);
+                    string[] names = Directory.GetFiles(DataPath, "*", SearchOption.AllDirectories);
                     Array.Sort(names, StringComparer.Ordinal);
                     foreach (string f in names)
-                        files.Add(Path.GetFileName(f));
+                        files.Add(Path.GetRelativePath(DataPath, f).Replace('\\', '/'));
                     return files;
             }
             return null;

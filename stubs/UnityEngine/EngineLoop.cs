@@ -43,6 +43,8 @@ namespace UnityEngine
             stepping = true;
             try
             {
+                // What a command between frames destroyed (a touch runs inside a frame) is gone before the next frame.
+                //DestroyDue();
                 frameCount++;
                 realtime += FrameTime;
                 deltaTime = FrameTime * timeScale;
@@ -58,9 +60,7 @@ namespace UnityEngine
                 inEndOfFrame = true;
                 Coroutines.Resume(Coroutine.Wait.EndOfFrame);
                 inEndOfFrame = false;
-                var due = destroyQueue.Where(d => d.Value <= time + 1e-5).ToList();
-                destroyQueue.RemoveAll(d => d.Value <= time + 1e-5);
-                foreach (var d in due) DestroyNow(d.Key);
+                DestroyDue();
                 while (pendingLoads.Count > 0)
                 {
                     var l = pendingLoads[0]; pendingLoads.RemoveAt(0);
@@ -72,6 +72,12 @@ namespace UnityEngine
         }
 
         /// <summary>Runs n frames.</summary>
+        static void DestroyDue()
+        {
+            var due = destroyQueue.Where(d => d.Value <= time + 1e-5).ToList();
+            destroyQueue.RemoveAll(d => d.Value <= time + 1e-5);
+            foreach (var d in due) DestroyNow(d.Key);
+        }
         public static void Step(int frames) { for (int i = 0; i < frames; i++) Step(); }
 
         /// <summary>Destroys every object, forgets the loaded scene, time and cached resources
@@ -265,6 +271,8 @@ namespace UnityEngine
         public static readonly Dictionary<string, string> HostMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         /// <summary>SystemInfo.deviceUniqueIdentifier.</summary>
         public static string DeviceUniqueIdentifier = "0123456789abcdef0123456789abcdef01234567";
+        /// <summary>Game script types that only a scene file holds (a scene's controller), never a prefab: a placeholder's field of such a type stays null.</summary>
+        public static readonly HashSet<Type> SceneOnly = new HashSet<Type>();
 
         static string Seek(string dir)
         {

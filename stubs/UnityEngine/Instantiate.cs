@@ -23,6 +23,7 @@ namespace UnityEngine
             {
                 root = Copy(src, null, src.depth, map);
                 root.name = src.name + "(Clone)";
+                root.clone = true;
                 root.transform.position = position ?? src.transform.position;
                 root.transform.rotation = rotation ?? src.transform.rotation;
                 root.transform.localScale = src.transform.localScale;
@@ -134,14 +135,14 @@ namespace UnityEngine
             {
                 if (!(f.IsPublic || f.IsDefined(typeof(SerializeField))) || f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute)) || f.GetValue(c) != null) continue;
                 Type ft = f.FieldType;
-                if (ft.IsArray) f.SetValue(c, Array.CreateInstance(ft.GetElementType(), 0));
+                if (ft.IsArray) f.SetValue(c, Array.CreateInstance(ft.GetElementType(), new int[ft.GetArrayRank()]));
                 else if (ft.IsGenericType && ft.GetGenericTypeDefinition() == typeof(List<>)) f.SetValue(c, Activator.CreateInstance(ft));
                 else if (ft == typeof(string)) f.SetValue(c, "");
                 else if (!typeof(Object).IsAssignableFrom(ft) || g.depth >= MaxDepth) continue;
-                else if (IsPrefab(f) && (ft == typeof(GameObject) || CanAdd(ft))) f.SetValue(c, ft == typeof(GameObject) ? GameObject.Placeholder(f.Name) : GameObject.Placeholder(f.Name).AddComponent(ft));
+                else if (IsPrefab(f) && (ft == typeof(GameObject) || CanAdd(ft))) f.SetValue(c, ft == typeof(GameObject) ? GameObject.Placeholder(f.Name) : GameObject.Placeholder(f.Name).AddComponent(ft, true));
                 else if (ft == typeof(GameObject)) f.SetValue(c, Held(g, f.Name).gameObject);
                 else if (ft == typeof(Transform)) f.SetValue(c, Held(g, f.Name));
-                else if (typeof(Component).IsAssignableFrom(ft)) { if (CanAdd(ft) && !OnPath(g, ft) && !InScene(ft)) f.SetValue(c, Held(g, f.Name).gameObject.AddComponent(ft)); }
+                else if (typeof(Component).IsAssignableFrom(ft)) { if (CanAdd(ft) && !OnPath(g, ft) && !InScene(ft)) f.SetValue(c, Held(g, f.Name).gameObject.AddComponent(ft, true)); }
                 else f.SetValue(c, Resources.Blank(ft, f.Name));
             }
         }
@@ -154,16 +155,17 @@ namespace UnityEngine
 
         // A field of a game script's type whose object already stands in the scene (a page, a controller, a character)
         // refers to that object, which the code sets: it stays null. The game's UI parts (KUI*: rows, icons, the
-        // header) and the engine's and NGUI's types are a prefab's own children.
+        // header) and the engine's and NGUI's types are a prefab's own children. A scene-only type (a scene's controller) stays null too.
         static bool InScene(Type t)
         {
-            return t.Assembly != typeof(Object).Assembly && t.Assembly.GetName().Name != "Plugins"
+            return EngineSettings.SceneOnly.Contains(t) || t.Assembly != typeof(Object).Assembly && t.Assembly.GetName().Name != "Plugins"
                 && !t.Name.StartsWith("KUI") && EngineLoop.Behaviours().Any(b => t.IsInstanceOfType(b) && !b.destroyed && b.go.inScene);
         }
 
+        // True when T already stands on G's chain of placeholders, up to the root of the copy of one prefab.
         static bool OnPath(GameObject g, Type t)
         {
-            for (Transform x = g.transform; x != null && x.go.placeholder; x = x.parent)
+            for (Transform x = g.transform; x != null && x.go.placeholder; x = x.go.clone ? null : x.parent)
                 if (x.go.components.Any(k => k.GetType() == t)) return true;
             return false;
         }

@@ -57,7 +57,7 @@ namespace UnityEngine
     public class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
-        internal bool m_Active = true, keep, placeholder, asset;
+        internal bool m_Active = true, keep, placeholder, asset, clone;
         internal int depth;
         Transform m_Transform;
 
@@ -71,7 +71,7 @@ namespace UnityEngine
         }
 
         /// <summary>Stand-in only: a blank placeholder prefab (not in the scene). It yields what the code asks of it:
-        /// GetComponent&lt;T&gt;() adds T; a component added to it gets a placeholder child for each serialized
+        /// GetComponent&lt;T&gt;() adds T; a component so added (or added while a scene is built) gets a placeholder child for each serialized
         /// UnityEngine.Object field left null; Transform.Find/FindChild/GetChild make the child asked for.
         /// Instantiate copies it (and the placeholder mark) into the scene.</summary>
         public static GameObject Placeholder(string name) { GameObject g = new GameObject(name, true); g.placeholder = true; return g; }
@@ -97,11 +97,14 @@ namespace UnityEngine
 
         // Components
         public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
-        public Component AddComponent(Type type)
+        // On a placeholder, a component that GetComponent or a scene's build adds is filled as a prefab's would be; one that
+        // the game's code adds at run time keeps its defaults, as in Unity.
+        public Component AddComponent(Type type) { return AddComponent(type, EngineLoop.defer > 0); }
+        internal Component AddComponent(Type type, bool fill)
         {
             if (type == typeof(Transform) || type.IsAbstract || !typeof(Component).IsAssignableFrom(type)) { Debug.LogError("AddComponent: cannot add " + type); return null; }
             Component c = AddRaw(type);
-            if (placeholder) Placeholders.Fill(c);
+            if (placeholder && fill) Placeholders.Fill(c);
             EngineLoop.Sync(c as MonoBehaviour);
             return c;
         }
@@ -116,7 +119,7 @@ namespace UnityEngine
         public Component GetComponent(Type type)
         {
             foreach (Component c in components) if (!c.destroyed && type.IsInstanceOfType(c)) return c;
-            return placeholder && !destroyed && Placeholders.CanAdd(type) ? AddComponent(type) : null;
+            return placeholder && !destroyed && Placeholders.CanAdd(type) ? AddComponent(type, true) : null;
         }
         public T[] GetComponents<T>() { return components.Where(c => !c.destroyed && c is T).Cast<T>().ToArray(); }
         public T GetComponentInChildren<T>() { return (T)(object)GetComponentInChildren(typeof(T)); }
@@ -133,7 +136,7 @@ namespace UnityEngine
             for (Transform t = m_Transform; t != null; t = t.parent)
                 if (t.go.activeInHierarchy)
                     foreach (Component c in t.go.components) if (!c.destroyed && type.IsInstanceOfType(c)) return c;
-            return null;
+            return placeholder ? GetComponent(type) : null;
         }
         internal IEnumerable<GameObject> Subtree(bool includeInactive)
         {
