@@ -528,7 +528,7 @@ public class KCharacterController : MonoBehaviour {
                 {
                     // Units start running only in battle step 102, once the game has started and
                     // the formation has been fully created.
-                    if (battleController.battleState == 102 && battleController.isBattleStart() && battleController.stage.finishCreate) {
+                    if (battleController.battleState == 102 && battleController.isRunning && battleController.stage.finishCreate) {
                         isInFight = false;
                         characterState = CHARACTER_STATE_RUN;
                     }
@@ -559,7 +559,7 @@ public class KCharacterController : MonoBehaviour {
                                 battleController.stage.stageView.ShowLattice(battleController.stage.gridsOriginInbattle, battleController.stage.gridsOriginEnemyInBattle);
                             }
                             isFirstSkill = true;
-                            battleController.frontIdle = true;
+                            battleController.moveFinished = true;
                         }
                         else if (isVirtual) {
                             battleController.isToHit = false;

@@ -121,7 +121,7 @@ public class KMissile : UnityEngine.MonoBehaviour
 				simulatorTarget.animation.Play("hit");
 			}
 		}
-		else if (!KBattleController.getInstance().isBattleFinished)
+		else if (!isReplay && !KBattleController.getInstance().isBattleFinished)
 		{
 			KExplotion explosion = new UnityEngine.GameObject().AddComponent<KExplotion>();
 			explosion.skillLaunch = skillLaunch;

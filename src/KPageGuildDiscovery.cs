@@ -188,8 +188,8 @@ public class KPageGuildDiscovery : KUIPage
 			// Listeners are cleared first so repeated refreshes do not stack click handlers.
 			childButton.onClick.Clear();
 			
-			bool checkNodeHasUnlock = KDiscoveryNode.CheckNodeIsUnlock(childTF.name);
-			bool checkNodeHasClear = KDiscoveryNode.CheckNodeIsClear(childTF.name);
+			bool checkNodeHasUnlock = KDiscoveryNode.CheckNodeIsUnlock(childTF.name, 1);
+			bool checkNodeHasClear = KDiscoveryNode.CheckNodeIsClear(childTF.name, 1);
 			bool HasOpenBox = KGuildDiscoveryTools.CheckHasOpenBox(childTF.name);
 			bool CanOpenBox = KGuildDiscoveryTools.CheckCanOpenBox(childTF.name);
 				
@@ -408,7 +408,7 @@ public class KPageGuildDiscovery : KUIPage
 			// The progress marker only appears on unlocked, uncleared, non-box nodes that need it;
 			// otherwise any old marker is removed.
 			if(checkNodeHasUnlock && !checkNodeHasClear && type != 3 &&
-			   KUIDiscovery.CheckNeedAddPercent(childTF.name))
+			   KUIDiscovery.CheckNeedAddPercent(childTF.name, 1))
 			{
 				Transform perTF = childTF.transform.FindChild("percent");
 				GameObject perTmp = perTF==null? null:perTF.gameObject;
@@ -502,7 +502,7 @@ public class KPageGuildDiscovery : KUIPage
 		if (type == 3) {
 			// An opened box shows its stored bonus again; an unopened one sends an open request.
 			if (KGuildDiscoveryTools.CheckHasOpenBox (clickedQuestId)) {
-				KDiscoveryNode box = KDiscoveryNode.GetNodeWithId (clickedQuestId);
+				KDiscoveryNode box = KDiscoveryNode.GetNodeWithId (clickedQuestId, 1);
 				ShowBoxBonus (box.nodeBonus);
 			} else {
 				KGuildDiscoveryTools.OpenBox (clickedQuestId, gameObject, "GuildOpenBoxCallback");
@@ -521,7 +521,7 @@ public class KPageGuildDiscovery : KUIPage
 		if (clickedQuestId == null)
 			return;
 		
-		KDiscoveryNode node = KDiscoveryNode.GetNodeWithId (clickedQuestId);
+		KDiscoveryNode node = KDiscoveryNode.GetNodeWithId (clickedQuestId, 1);
 		
 		// Battle and Boss 
 		if (node.nodeType == 2 || node.nodeType == 3) {

@@ -70,7 +70,7 @@ namespace Player
                     case "click": Find(w.Length > 2 ? w[1] + " " + w[2] : w[1]).SendMessage("OnClick", SendMessageOptions.DontRequireReceiver); break;
                     case "press": Press(Find(w.Length > 2 ? w[1] + " " + w[2] : w[1])); break;
                     case "call": Call(w[1], w[2].Split(' ')[0], w[2].Contains(' ') ? w[2].Substring(w[2].IndexOf(' ') + 1) : null); break;
-                    case "type": Find(w[1]).GetComponents<Component>().OfType<UIInput>().First().value = w.Length > 2 ? w[2] : ""; break;
+                    case "type": Type(Find(w[1]), w.Length > 2 ? w[2] : ""); break;
                     case "wait": Wait(float.Parse(w[1], System.Globalization.CultureInfo.InvariantCulture)); return result;
                     case "settle": Settle = float.Parse(w[1], System.Globalization.CultureInfo.InvariantCulture); return result;
                     case "reply": Server.SetReply(w[1], w[2]); return result;
@@ -137,11 +137,21 @@ namespace Player
                 if (label != null && !string.IsNullOrEmpty(label.text)) line += " \"" + label.text.Replace("\n", "\\n") + "\"";
                 UIInput input = cs.OfType<UIInput>().FirstOrDefault();
                 if (input != null) line += " input=\"" + input.value + "\"";
+                UIToggle toggle = cs.OfType<UIToggle>().FirstOrDefault();
+                if (toggle != null) line += toggle.value ? " [on]" : " [off]";
                 if (IsButton(g))
                     line += " [button]";
                 lines.Add(line);
             }
             return string.Join("\n", lines);
+        }
+
+        // An input's value, or the text of a label that an input writes into (a script that reads the label).
+        static void Type(GameObject g, string text)
+        {
+            UIInput input = g.GetComponents<Component>().OfType<UIInput>().FirstOrDefault();
+            if (input != null) input.value = text;
+            else g.GetComponents<Component>().OfType<UILabel>().First().text = text;
         }
 
         // A UIButton, or a script that handles a touch's OnClick.
@@ -164,16 +174,17 @@ namespace Player
             g.SendMessage("OnClick", SendMessageOptions.DontRequireReceiver);
         }
 
-        /// <summary>Runs METHOD on the active TYPE component, as a button wired to it would; with ARG, a METHOD(string)
-        /// as a native plug-in's message would (UnitySendMessage). A static METHOD needs no active component.</summary>
+        /// <summary>Runs METHOD on the active TYPE component, as a button wired to it would; with ARG, a METHOD(ARG) of
+        /// one parameter (a string, a number), as a native plug-in's message or a button wired with a value would. A static METHOD needs no active component.</summary>
         public void Call(string type, string method, string arg = null)
         {
             MonoBehaviour target = ActiveObjects().SelectMany(g => g.GetComponents<Component>()).OfType<MonoBehaviour>()
                 .FirstOrDefault(b => b != null && b.GetType().Name == type);
             Type t = target != null ? target.GetType() : typeof(KPageTitle).Assembly.GetType(type);
-            MethodInfo m = t == null ? null : t.GetMethod(method, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, arg == null ? Type.EmptyTypes : new[] { typeof(string) }, null);
-            if (m == null || target == null && !m.IsStatic) throw new ArgumentException(m == null ? type + " has no method " + method + (arg == null ? "()" : "(string)") : "no active " + type);
-            object r = m.Invoke(m.IsStatic ? null : target, arg == null ? null : new object[] { arg });
+            MethodInfo m = t == null ? null : t.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
+                .FirstOrDefault(x => x.Name == method && x.GetParameters().Length == (arg == null ? 0 : 1));
+            if (m == null || target == null && !m.IsStatic) throw new ArgumentException(m == null ? type + " has no method " + method + (arg == null ? "()" : "(ARG)") : "no active " + type);
+            object r = m.Invoke(m.IsStatic ? null : target, arg == null ? null : new[] { Convert.ChangeType(arg, m.GetParameters()[0].ParameterType, System.Globalization.CultureInfo.InvariantCulture) });
             if (r is IEnumerator) target.StartCoroutine((IEnumerator)r);
         }
 

@@ -35,6 +35,10 @@ namespace Player
             KPrefabSet set = root.AddComponent<KPrefabSet>();
             // The prefabs' first tabs are open: their other tabs' lists start hidden.
             set.pfPageFriend.GetComponent<KPageFriendList>().applyListGrid.gameObject.SetActive(false);
+            // A mail's bonus labels start hidden: the popup shows one for each kind of attachment.
+            KPopupMailDetail mail = set.pfPageMail.GetComponent<KPageMails>().pfMailDetail.GetComponent<KPopupMailDetail>();
+            foreach (UILabel l in new[] { mail.bonusLabel1, mail.bonusLabel2, mail.bonusLabel3, mail.bonusLabel4, mail.bonusLabel5, mail.bonusLabel6 })
+                l.gameObject.SetActive(false);
             HeroPages(set);
             HomePages(set);
             KMainUI ui = root.AddComponent<KMainUI>();
@@ -44,16 +48,30 @@ namespace Player
                 Object.DestroyImmediate(c.transform.parent.gameObject);
             foreach (Component c in title ? new Component[0] : new Component[] { ui.pgTitle, ui.uiDownload })
                 Object.DestroyImmediate(c.transform.parent.gameObject);
+            if (main) DiscoveryMaps(ui);
             return ui;
         }
 
-        // The reward row's parts stand under its first child, as in its prefab: the row adds its bonus entries after it.
+        // The discovery maps' nodes, which the scene holds under questsGOBJ: each a sprite named by its node id, whose
+        // ten-thousands digit is its kind (3: a chest).
+        static void DiscoveryMaps(KMainUI ui)
+        {
+            foreach (string id in new[] { "40001", "40002", "20001", "30001" })
+                Named(ui.discoveryMap.questsGOBJ, id).AddComponent<UISprite>();
+            foreach (string id in new[] { "10501", "10502", "20501", "30001" })
+                Named(ui.guildDiscoveryMap.questsGOBJ, id).AddComponent<UISprite>();
+        }
+
+        // The reward row's parts stand under its first child, as in its prefab: the row adds its bonus entries after it;
+        // its go button opens the task's page.
         // The settings page's toggles run its handlers; its hp-bar position toggles: bottom, left, right.
         static void HomePages(KPrefabSet set)
         {
             GameObject row = set.pfReward.GetComponent<KPageReward>().pfRewardItem;
             row.GetComponent<UIDragScrollView>();
-            Transform parts = row.GetComponent<KUIRewardItem>().transform.Find("parts");
+            KUIRewardItem item = row.GetComponent<KUIRewardItem>();
+            item.goPageBtn.onClick.Add(new EventDelegate(item, "GOPageClicked"));
+            Transform parts = row.transform.Find("parts");
             foreach (Transform c in row.transform)
                 if (c != parts) c.parent = parts;
             KPageConfig config = set.pfConfig.GetComponent<KPageConfig>();

@@ -263,7 +263,7 @@ namespace UnityEngine
     public class AndroidJavaObject : IDisposable
     {
         public AndroidJavaObject(string className, params object[] args) { }
-        public void Call(string methodName, params object[] args) { }
+        public void Call(string methodName, params object[] args) { AndroidPlugin.Call(methodName, args); }
         public ReturnType Call<ReturnType>(string methodName, params object[] args) { return Empty<ReturnType>(); }
         public void CallStatic(string methodName, params object[] args) { }
         public ReturnType CallStatic<ReturnType>(string methodName, params object[] args) { return Empty<ReturnType>(); }

@@ -44,7 +44,7 @@ namespace UnityEngine
             try
             {
                 // What a command between frames destroyed (a touch runs inside a frame) is gone before the next frame.
-                //DestroyDue();
+                DestroyDue();
                 frameCount++;
                 realtime += FrameTime;
                 deltaTime = FrameTime * timeScale;

@@ -9,9 +9,29 @@ public static class Start
 {
     public static string Run(params string[] commands)
     {
+        return Runs(null, commands)[0];
+    }
+
+    /// <summary>The start with SCENE as its argument: the scene it starts with.</summary>
+    public static string RunScene(string scene, params string[] commands)
+    {
+        return Runs(scene, commands)[0];
+    }
+
+    /// <summary>The start run once for each list of commands, one after another in the same working folder, as the
+    /// program started again on the same device; gives what each run printed.</summary>
+    public static string[] Runs(string scene, params string[][] runs)
+    {
         string dir = Path.Combine(Repo(), "tests", "Game.Tests", "bin", "runs", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
-        ProcessStartInfo psi = new ProcessStartInfo("dotnet", "exec \"" + Path.Combine(AppContext.BaseDirectory, "Player.dll") + "\"")
+        string[] outputs = Array.ConvertAll(runs, commands => Once(dir, scene, commands));
+        Directory.Delete(dir, true);
+        return outputs;
+    }
+
+    static string Once(string dir, string scene, string[] commands)
+    {
+        ProcessStartInfo psi = new ProcessStartInfo("dotnet", "exec \"" + Path.Combine(AppContext.BaseDirectory, "Player.dll") + "\" " + scene)
         {
             WorkingDirectory = dir,
             RedirectStandardInput = true,
@@ -25,13 +45,12 @@ public static class Start
                 p.StandardInput.WriteLine(c);
             p.StandardInput.WriteLine("quit");
             if (!p.WaitForExit(180000)) p.Kill();
-            Directory.Delete(dir, true);
             return output.Result;
         }
     }
 
     /// <summary>The guest's way from the title to the home screen.</summary>
-    public static readonly string[] ToHome = { "call KPageTitle TouchToStart", "call KPageTitle Create", "click pfButton1(Clone)", "wait 10" };
+    public static readonly string[] ToHome = { "call KPageTitle TouchToStart", "wait 5", "call KPageTitle Create", "click pfButton1(Clone)", "wait 10" };
 
     public static string[] Then(this string[] first, params string[] more)
     {

@@ -25,7 +25,7 @@ public class StartTests
     [Fact]
     public void AnAccountLogsInAndReachesTheHomeScreenAfterTheEmptyNameIsRefused()
     {
-        string screen = Start.Run("call KPageTitle TouchToStart", "call KPageTitle OpenAccountLogin",
+        string screen = Start.Run("call KPageTitle TouchToStart", "wait 5", "call KPageTitle OpenAccountLogin",
             "call KPopAccountLogin Login", "screen", "click pfButton1(Clone)",
             "type nameInput alice", "type pwdInput secret", "call KPopAccountLogin Login", "call KPageTitle Login", "wait 10", "screen");
         Assert.Contains("labelContent \"Enter a name and a password.\"", screen);

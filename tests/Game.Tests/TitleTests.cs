@@ -6,7 +6,7 @@ using Xunit;
 public class TitleTests
 {
     const string Service = "reply http:service {\"maintenance\": {0}, \"webHost\": \"$webHost\", \"host\": \"$host\", \"port\": \"$gatePort\"}";
-    static readonly string[] ToTitle = Start.ToHome.Then("call KPageHome PlayerInfoClicked", "call KPopupPlayerInfo Logout");
+    static readonly string[] TouchToStart = { "call KPageTitle TouchToStart", "wait 5" };
 
     static string[] Screens(string output)
     {
@@ -38,9 +38,9 @@ public class TitleTests
     [Fact]
     public void ARegistrationWithABadEmailIsRefusedThenOneWithAGoodEmailReachesTheHomeScreen()
     {
-        string output = Start.Run("call KPageTitle TouchToStart", "call KPageTitle CreateAccountClicked", "type nameInput alice1",
+        string output = Start.Run(TouchToStart.Then("call KPageTitle CreateAccountClicked", "type nameInput alice1",
             "type pwdInput secret1", "type confirmPwdInput secret1", "type mailInput alice@", "call KPopAccountCreate ConfirmClicked",
-            "screen", "click OK", "type mailInput alice@example.com", "call KPopAccountCreate ConfirmClicked", "wait 10", "routes", "screen");
+            "screen", "click OK", "type mailInput alice@example.com", "call KPopAccountCreate ConfirmClicked", "wait 10", "routes", "screen"));
         Assert.Contains("labelContent \"That e-mail address is not valid.\"", Screens(output)[^2]);
         Assert.Single(Regex.Matches(output, "route account.accountHandler.createAccount "));
         Assert.Contains("\"email\":\"alice@example.com\"", output);
@@ -50,8 +50,8 @@ public class TitleTests
     [Fact]
     public void AForgottenPasswordAsksForTheNameThenTheServerSendsTheMail()
     {
-        string[] s = Screens(Start.Run("call KPageTitle TouchToStart", "call KPageTitle OpenAccountLogin", "call KPopAccountLogin ForgetClicked",
-            "call KPopFogetPassword ConfirmClicked", "screen", "type nameInput alice", "call KPopFogetPassword ConfirmClicked", "screen"));
+        string[] s = Screens(Start.Run(TouchToStart.Then("call KPageTitle OpenAccountLogin", "call KPopAccountLogin ForgetClicked",
+            "call KPopFogetPassword ConfirmClicked", "screen", "type nameInput alice", "call KPopFogetPassword ConfirmClicked", "screen")));
         Assert.Contains("labelContent \"Enter the account's name.\"", s[^2]);
         Assert.Contains("labelContent \"A mail to reset the password has been sent.\"", s[^1]);
         Assert.DoesNotContain("pfForgetPwd", s[^1]);
@@ -62,7 +62,7 @@ public class TitleTests
     {
         const string world = "{\"id\": {0}, \"name\": \"World {0}\", \"host\": \"$host\", \"port\": \"$worldPort\", \"chatHost\": \"$host\", \"chatPort\": \"$chatPort\", \"lastOsType\": \"$osType\", \"status\": 1, \"havePlayer\": 0, \"playerName\": \"\", \"playerLv\": 0}";
         string[] s = Screens(Start.Run("reply gate.gateHandler.listWorld {\"worldList\": [" + world.Replace("{0}", "1") + ", " + world.Replace("{0}", "2") + "]}",
-            "call KPageTitle TouchToStart", "call KPageTitle Create", "screen", "click World 2", "call KPopupServers ConfirmClicked", "screen",
+            "call KPageTitle TouchToStart", "wait 5", "call KPageTitle Create", "screen", "click World 2", "call KPopupServers ConfirmClicked", "screen",
             "click OK", "wait 10", "screen"));
         Assert.Contains("serverNameLabel \"World 1\"", s[^3]);
         Assert.Contains("serverNameLabel \"World 2\"", s[^3]);
@@ -74,7 +74,7 @@ public class TitleTests
     [Fact]
     public void TheOsChangeTipsShow()
     {
-        string screen = Start.Run("call KPageTitle TouchToStart", "call KPageTitle ChangeOSTipClicked", "screen");
+        string screen = Start.Run(TouchToStart.Then("call KPageTitle ChangeOSTipClicked", "screen"));
         Assert.Contains("lbContent \"Register an account on this device, then log in with it on the new one.\"", screen);
     }
 
@@ -91,7 +91,7 @@ public class TitleTests
     [Fact]
     public void SupportMailOpensAMailtoLink()
     {
-        string output = Start.Run("call KPageTitle TouchToStart", "call KPageTitle OpenMailApp");
+        string output = Start.Run(TouchToStart.Then("call KPageTitle OpenMailApp"));
         Assert.Contains("Application.OpenURL: mailto:support@service.example?subject=Support&body=", output);
     }
 
@@ -106,7 +106,8 @@ public class TitleTests
     [Fact]
     public void LoggingOutReturnsToTheTitle()
     {
-        string[] s = Screens(Start.Run(ToTitle.Then("screen", "call KPageTitle TouchToStart", "screen")));
+        string[] s = Screens(Start.Run(Start.ToHome.Then("call KPageHome PlayerInfoClicked", "call KPopupPlayerInfo Logout", "screen")
+            .Then(TouchToStart).Then("screen")));
         Assert.StartsWith("Title", s[^2]);
         Assert.Contains("btnTouchStart", s[^2]);
         Assert.Contains("btnFastCreate", s[^1]);
@@ -116,9 +117,9 @@ public class TitleTests
     public void NewsComesOverHttpBeforeLoginAndFromTheWorldAfterIt()
     {
         const string news = "{\"id\": {0}, \"title\": \"News {0}\", \"content\": \"Text {0}\", \"activityId\": 0, \"startTime\": 0, \"endTime\": 0, \"recordTime\": \"2024-02-0{0} 00:00:00\", \"banner\": \"\"}";
-        string output = Start.Run(new[] { "call KPageTitle TouchToStart", "call KPageTitle OpenNews", "screen",
-            "reply logic.newsHandler.listNews [" + news.Replace("{0}", "1") + ", " + news.Replace("{0}", "2") + "]" }
-            .Then(Start.ToHome).Then("screen", "call KPageNews NextClicked", "routes", "screen"));
+        string output = Start.Run(TouchToStart.Then("call KPageTitle OpenNews", "screen",
+            "reply logic.newsHandler.listNews [" + news.Replace("{0}", "1") + ", " + news.Replace("{0}", "2") + "]",
+            "call KPageTitle Create", "click pfButton1(Clone)", "wait 10", "screen", "call KPageNews NextClicked", "routes", "screen"));
         string[] s = Screens(output);
         Assert.Contains("titleLabel \"Welcome\"", s[^3]);
         Assert.Contains("pageLabel \"1/2\"", s[^3]);

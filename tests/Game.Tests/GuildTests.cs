@@ -1,0 +1,98 @@
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
+using Xunit;
+
+/// <summary>The guild jobs: create, manage, donate and bless, tasks, level-up, the guild shop, guild discovery and
+/// the guild battle (kept off by the code). The guild unlocks at level 20: the player's reply is the base one at
+/// that level.</summary>
+public class GuildTests
+{
+    const string Player = "\"honor\": 0, \"lastContributeTime\": 0, \"todayContributeCount\": 0, \"lastFinishTaskTime\": 0, \"lastClearCDTime\": 0, \"todayClearCDCount\": 0, \"lastTaskRefreshTime\": 0, \"todayTaskRefreshCount\": 0, \"lastBlessTime\": 0, \"lastGetOutTime\": 0";
+    const string NoGuild = "reply logic.guildHandler.getInfo {\"player\": {" + Player + "}}";
+    const string Created = "reply logic.guildHandler.getInfo {\"guild\": {\"id\": 7, \"name\": \"Lions\", \"avatar\": 3, \"level\": 1, \"guildGold\": 0, \"guildMaxGold\": 5000, \"personNumber\": 1, \"chairmanId\": 1, \"thresholdLv\": 0, \"codeId\": \"G7\"}, \"guildSagaSt\": {}, \"player\": {\"guildId\": 7, \"privileges\": 1, " + Player + "}}";
+
+    /// <summary>The base reply of logic.playerHandler.getPlayer with FROM replaced by TO (the player's level first).</summary>
+    public static string PlayerReply(string from = "\"level\": 5,", string to = "\"level\": 20,", [CallerFilePath] string file = "")
+    {
+        string replies = File.ReadAllText(Path.Combine(Path.GetDirectoryName(file), "..", "..", "stubs", "Server", "replies", "0-base.json"));
+        Regex first = new Regex(Regex.Escape(from));
+        return "reply logic.playerHandler.getPlayer " + first.Replace(Regex.Match(replies, "\"logic.playerHandler.getPlayer\": (.*),\n").Groups[1].Value, to, 1);
+    }
+
+    static string Run(params string[] commands)
+    {
+        return Start.Run(new[] { PlayerReply() }.Then(Start.ToHome).Then("call KUIHeader GoToGuild").Then(commands));
+    }
+
+    [Fact]
+    public void AGuildIsCreatedWithAnEmblemAndANameForItsSoul()
+    {
+        string screen = Start.Run(new[] { PlayerReply() }.Then(Start.ToHome).Then(NoGuild, "call KUIHeader GoToGuild", "call KPageGuild OpenCreateContainer", "call KPageGuild ChooseAvatarClicked",
+            "click grid/3", "call KPopGuildChooseAvatar ConfirmClicked", "type guildNameInput Lions", Created, "call KPageGuild CreateConfirmClicked", "screen"));
+        Assert.Contains("nameLabel \"Lions(LV1)\"", screen);
+        Assert.Contains("memCountLabel \"1/50\"", screen);
+        Assert.Contains("labelSoul \"0\"", screen);
+    }
+
+    [Fact]
+    public void CreatingAGuildWithoutTheSoulItCostsShowsTheMessageAndSendsNothing()
+    {
+        string screen = Start.Run(new[] { PlayerReply("\"soul\": 300,", "\"soul\": 100, \"level\": 20,") }.Then(Start.ToHome).Then(NoGuild,
+            "call KUIHeader GoToGuild", "call KPageGuild OpenCreateContainer", "call KPageGuild ChooseAvatarClicked", "click grid/3",
+            "call KPopGuildChooseAvatar ConfirmClicked", "type guildNameInput Lions", "call KPageGuild CreateConfirmClicked", "routes", "screen"));
+        Assert.Contains("labelContent \"Not enough soul. Buy some?\"", screen);
+        Assert.DoesNotContain("createGuild", screen);
+    }
+
+    [Fact]
+    public void TheChairmanMakesAMemberAnElder()
+    {
+        string screen = Run("call KPageGuild ManageClicked", "call KPopGuildManage AssignClicked", "call KUIGuildMemberItem ButtonLeftClicked",
+            "call KPopGuildRoleSelect ElderClicked", "screen");
+        Assert.Contains("nameLabel \"Rin\"\n        lv \"LV22\"\n        role \"Elder\"", screen);
+    }
+
+    [Fact]
+    public void ADonationRaisesTheGuildGoldAndABlessGivesItsBonusForHonour()
+    {
+        string screen = Run("screen", "call KPageGuild DonateClicked", "call KPopGuildDonate PlusClicked", "call KPopGuildDonate ConfirmClicked",
+            "call KPopGuildDonate Close", "call KPageGuild BlessClicked", "call KPopGuildBless Button1Clicked", "screen");
+        Assert.Contains("unionMoneyLabel \"Guild gold [00d000]500[-][00d000]/5000[-]\"", screen);
+        Assert.Contains("unionMoneyLabel \"Guild gold [00d000]510[-][00d000]/5000[-]\"", screen);
+        Assert.Contains("labelGold \"11345\"", screen);
+        Assert.Contains("button1 [button]\n      Child0 \"Blessed\"", screen);
+        Assert.Contains("honorLabel \"50\"", screen);
+        Assert.Contains("New Game Object \"100\"", screen);
+    }
+
+    [Fact]
+    public void AGuildTaskIsTakenAndFinishedForItsReward()
+    {
+        string screen = Run("call KPageGuild OpenQuest", "screen", "call KPopGuildQuest Finish", "screen");
+        Assert.Contains("reward \"Guild gold 30\"\n    rewardHonor \"20\"", screen);
+        Assert.Contains("countdownLabel \"ui_guild_101 00:20:00\"", screen);
+        Assert.Contains("title \"Guild gold\"\n        countLabel \"30\"", screen);
+    }
+
+    [Fact]
+    public void ALevelUpIsStartedSpedUpAndFinished()
+    {
+        string screen = Run("call KPageGuild ShowLvUpClicked", "call KPageGuild ConfirmLvUpClicked", "screen", "call KPageGuild SouldSpeedUp", "screen");
+        Assert.Contains("lvUpText \"Levelling up to LV2\"", screen);
+        Assert.Contains("progressLabel \"0/8000\"", screen);
+        Assert.Contains("unionMoneyLabel \"Guild gold [00d000]100[-][00d000]/5000[-]\"", screen);
+        Assert.Contains("lvLabel \"LV2ui_guild_132\"", screen);
+        Assert.Contains("pfGuildLvUp(Clone)", screen);
+        Assert.Contains("labelSoul \"290\"", screen);
+    }
+
+    [Fact]
+    public void AGuildShopPurchaseIsPaidInGuildHonour()
+    {
+        string screen = Run("call KPageGuild ShopButtonClicked", "screen", "click itemGrid/1", "call KPopupShopBuyConfirm ConfirmButtonClicked", "screen");
+        Assert.Contains("titleLabel \"Guild shop\"\n    typeIcon\n    goldLabel \"100\"", screen);
+        Assert.Contains("titleLabel \"Guild shop\"\n    typeIcon\n    goldLabel \"60\"", screen);
+        Assert.Contains("1 [button]\n        nameLabel \"Small potion\"", screen);
+    }
+}
