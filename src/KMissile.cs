@@ -66,13 +66,13 @@ public class KMissile : UnityEngine.MonoBehaviour
 			// in Start.
 			if ((movingRight && transform.position.x + arriveDistance >= targetPosition.x) || (!movingRight && transform.position.x - arriveDistance <= targetPosition.x))
 			{
-				skillLaunch.source.isHittingCharacterByMissile = true;
+				skillLaunch.source.isSkillEnd = true;
 				initExplosion();
 				Destroy(gameObject);
 			}
 			else if (!moveStarted)
 			{
-				skillLaunch.source.isHittingCharacterByMissile = true;
+				skillLaunch.source.isSkillEnd = true;
 				KMove.MissileMove(gameObject, moveType, transform.position, targetPosition, speed);
 				moveStarted = true;
 			}
@@ -82,7 +82,7 @@ public class KMissile : UnityEngine.MonoBehaviour
 		case 2:
 			if (!moveStarted)
 			{
-				skillLaunch.source.isHittingCharacterByMissile = true;
+				skillLaunch.source.isSkillEnd = true;
 				moveStarted = true;
 			}
 			elapsed += UnityEngine.Time.deltaTime;

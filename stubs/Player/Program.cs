@@ -115,13 +115,18 @@ namespace Player
         }
 
         /// <summary>The active object whose path is PATH, or ends with /PATH, or else the button labelled PATH.</summary>
+        /// A user waits for it: frames run while it is not there yet, for 30 simulated seconds at most.
         public GameObject Find(string path)
         {
-            GameObject g = ActiveObjects().FirstOrDefault(o => PathOf(o) == path)
-                ?? ActiveObjects().FirstOrDefault(o => PathOf(o).EndsWith("/" + path))
-                ?? ActiveObjects().FirstOrDefault(o => IsButton(o) && o.GetComponentsInChildren<UILabel>().Any(l => l.text == path));
-            if (g == null) throw new ArgumentException("no active object " + path);
-            return g;
+            for (float t = 0; ; t += EngineLoop.FrameTime)
+            {
+                GameObject g = ActiveObjects().FirstOrDefault(o => PathOf(o) == path)
+                    ?? ActiveObjects().FirstOrDefault(o => PathOf(o).EndsWith("/" + path))
+                    ?? ActiveObjects().FirstOrDefault(o => IsButton(o) && o.GetComponentsInChildren<UILabel>().Any(l => l.text == path));
+                if (g != null) return g;
+                if (t > 30) throw new ArgumentException("no active object " + path);
+                Wait(EngineLoop.FrameTime);
+            }
         }
 
         /// <summary>The active objects, one a line, indented by depth, with their labels' texts, inputs' values and
@@ -174,13 +179,21 @@ namespace Player
             g.SendMessage("OnClick", SendMessageOptions.DontRequireReceiver);
         }
 
-        /// <summary>Runs METHOD on the active TYPE component, as a button wired to it would; with ARG, a METHOD(ARG) of
+        /// <summary>Runs METHOD on the active TYPE component (waited for as Find waits), as a button wired to it would; with ARG, a METHOD(ARG) of
         /// one parameter (a string, a number), as a native plug-in's message or a button wired with a value would. A static METHOD needs no active component.</summary>
         public void Call(string type, string method, string arg = null)
         {
-            MonoBehaviour target = ActiveObjects().SelectMany(g => g.GetComponents<Component>()).OfType<MonoBehaviour>()
+            Func<MonoBehaviour> active = () => ActiveObjects().SelectMany(g => g.GetComponents<Component>()).OfType<MonoBehaviour>()
                 .FirstOrDefault(b => b != null && b.GetType().Name == type);
-            Type t = target != null ? target.GetType() : typeof(KPageTitle).Assembly.GetType(type);
+            Type st = typeof(KPageTitle).Assembly.GetType(type);
+            bool isStatic = st != null && st.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Any(x => x.Name == method);
+            MonoBehaviour target = active();
+            for (float w = 0; target == null && !isStatic && w <= 30; w += EngineLoop.FrameTime)
+            {
+                Wait(EngineLoop.FrameTime);
+                target = active();
+            }
+            Type t = target != null ? target.GetType() : st;
             MethodInfo m = t == null ? null : t.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
                 .FirstOrDefault(x => x.Name == method && x.GetParameters().Length == (arg == null ? 0 : 1));
             if (m == null || target == null && !m.IsStatic) throw new ArgumentException(m == null ? type + " has no method " + method + (arg == null ? "()" : "(ARG)") : "no active " + type);

@@ -41,6 +41,7 @@ namespace Player
                 l.gameObject.SetActive(false);
             HeroPages(set);
             HomePages(set);
+            Tutorial(set);
             KMainUI ui = root.AddComponent<KMainUI>();
             foreach (Component c in new Component[] { ui.pgHeroList, ui.pgMap, ui.pgDiscovery, ui.pgGuildDiscovery })
                 Object.DestroyImmediate(c.transform.parent.gameObject);
@@ -49,6 +50,7 @@ namespace Player
             foreach (Component c in title ? new Component[0] : new Component[] { ui.pgTitle, ui.uiDownload })
                 Object.DestroyImmediate(c.transform.parent.gameObject);
             if (main) DiscoveryMaps(ui);
+            if (main) TutorialTags(ui);
             return ui;
         }
 
@@ -64,7 +66,8 @@ namespace Player
 
         // The reward row's parts stand under its first child, as in its prefab: the row adds its bonus entries after it;
         // its go button opens the task's page.
-        // The settings page's toggles run its handlers; its hp-bar position toggles: bottom, left, right.
+        // The settings page's toggles run its handlers; its hp-bar position toggles: bottom, left, right. Its bind popup
+        // (the title's account popup) holds no title page: a prefab refers to no scene object.
         static void HomePages(KPrefabSet set)
         {
             GameObject row = set.pfReward.GetComponent<KPageReward>().pfRewardItem;
@@ -82,6 +85,9 @@ namespace Player
             config.togBloodPosition = new UIToggle[3];
             for (int i = 0; i < 3; i++)
                 config.togBloodPosition[i] = config.transform.Find("togBloodPosition" + i).gameObject.AddComponent<UIToggle>();
+            KPopAccountCreate bind = config.pfBind.GetComponent<KPopAccountCreate>();
+            Object.DestroyImmediate(bind.pageTitle.transform.parent.gameObject);
+            bind.pageTitle = null;
         }
 
         // The hero page prefab: its tag, its crystal buttons (each holds its icon and reports its index) and the
@@ -110,6 +116,43 @@ namespace Player
             GameObject classIcon = Named(summon, "ClassIcon");
             classIcon.AddComponent<UISprite>();
             Named(classIcon, "Label").AddComponent<UILabel>();
+        }
+
+        // The tutorial prefab: the touch blocker (a panel holding the layer that catches taps, whose skip button reports
+        // to it) and the highlight with its two particle effects. The dialog prefab and the gacha page's buttons carry the
+        // tags the tutorial looks for; the pages it tells apart by name have their prefabs' names.
+        static void Tutorial(KPrefabSet set)
+        {
+            GameObject blocker = Named(set.pfTutorial, "hideTouchPanel");
+            blocker.AddComponent<UIPanel>();
+            blocker.SetActive(false);
+            KForbidTouchLayer layer = Named(blocker, "clickLayer").AddComponent<KForbidTouchLayer>();
+            layer.button = Named(layer.gameObject, "btnSkip");
+            layer.button.AddComponent<UIButton>().onClick.Add(new EventDelegate(layer, "ButtonClicked"));
+            GameObject highlight = Named(set.pfTutorial, "tutorialSp");
+            Named(highlight, "effect0").AddComponent<ParticleSystem>();
+            Named(highlight, "effect1").AddComponent<ParticleSystem>();
+            set.pfDialog.tag = "panelConversation";
+            set.pfPageGacha.name = "PageGacha";
+            set.pfPageSummonResult.name = "PageSummonResult";
+            KPageGacha gacha = set.pfPageGacha.GetComponent<KPageGacha>();
+            gacha.btnOneGold.tag = "gachaGold";
+            gacha.btnOneSoul.tag = "gachaSoul";
+        }
+
+        // The objects the tutorial's highlights find by tag: the home page's buttons (each opens its page) and the
+        // header's back and friend buttons.
+        static void TutorialTags(KMainUI ui)
+        {
+            foreach (string[] b in new[] { new[] { "homeGacha", "GachaClicked" }, new[] { "homeHero", "HeroClicked" }, new[] { "homeMap", "MapClicked" }, new[] { "homeReward", "RewardClicked" } })
+            {
+                GameObject button = Named(ui.pgHome.gameObject, b[0]);
+                button.tag = b[0];
+                button.AddComponent<BoxCollider>();
+                button.AddComponent<UIButton>().onClick.Add(new EventDelegate(ui.pgHome, b[1]));
+            }
+            ui.uiHeader.backButton.tag = "headerButtonBack";
+            ui.uiHeader.friendBtn.tag = "friendBtn";
         }
 
         static GameObject Named(GameObject parent, string name)
@@ -162,6 +205,11 @@ namespace Player
             KReplay replay = core.AddComponent<KReplay>();
             Object.DestroyImmediate(replay.characterReplay.transform.parent.gameObject);
             replay.stage = stage;
+            // The win popup's level row stands in a panel of its own, which a replay's result hides (KPopBattleWin.SetPvp).
+            Transform level = bc.pfPopupWin.AddComponent<KPopBattleWin>().labelLv.transform.parent;
+            GameObject panel = GameObject.Placeholder("levelPanel");
+            panel.transform.parent = level.parent;
+            level.parent = panel.transform;
             bc.backgroundController = bg;
             stage.stageView.stage = stage;
             bc.battleView.battleController = bc;

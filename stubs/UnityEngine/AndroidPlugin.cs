@@ -1,6 +1,7 @@
 // Stand-in for the game's Android plug-in: the Java activity (UnityPlayer.currentActivity) that AndroidJavaObject
 // reaches. It answers as UnitySendMessage does, on a later frame, to the object that StartIabAndGcm names. No store
-// stands here: every AndroidPurchase is answered unpaid, with PurchaseError; nothing is ever bought.
+// stands here: every AndroidPurchase is answered unpaid, with PurchaseError; nothing is ever bought. Its openUrl opens
+// the page as Application.OpenURL does.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -14,6 +15,7 @@ namespace UnityEngine
         {
             if (method == "StartIabAndGcm") receiver = (string)args[0];
             else if (method == "AndroidPurchase") Answer("PurchaseError", "unpaid: no store");
+            else if (method == "openUrl") Application.OpenURL((string)args[0]);
         }
 
         static void Answer(string method, string message)

@@ -264,7 +264,8 @@ namespace UnityEngine
     {
         public AndroidJavaObject(string className, params object[] args) { }
         public void Call(string methodName, params object[] args) { AndroidPlugin.Call(methodName, args); }
-        public ReturnType Call<ReturnType>(string methodName, params object[] args) { return Empty<ReturnType>(); }
+        // No other app stands on this device: a package has no launch intent.
+        public ReturnType Call<ReturnType>(string methodName, params object[] args) { return methodName == "getLaunchIntentForPackage" ? default(ReturnType) : Empty<ReturnType>(); }
         public void CallStatic(string methodName, params object[] args) { }
         public ReturnType CallStatic<ReturnType>(string methodName, params object[] args) { return Empty<ReturnType>(); }
         public FieldType Get<FieldType>(string fieldName) { return Empty<FieldType>(); }

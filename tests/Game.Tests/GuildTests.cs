@@ -12,6 +12,8 @@ public class GuildTests
     const string NoGuild = "reply logic.guildHandler.getInfo {\"player\": {" + Player + "}}";
     const string Created = "reply logic.guildHandler.getInfo {\"guild\": {\"id\": 7, \"name\": \"Lions\", \"avatar\": 3, \"level\": 1, \"guildGold\": 0, \"guildMaxGold\": 5000, \"personNumber\": 1, \"chairmanId\": 1, \"thresholdLv\": 0, \"codeId\": \"G7\"}, \"guildSagaSt\": {}, \"player\": {\"guildId\": 7, \"privileges\": 1, " + Player + "}}";
 
+    const string Cleared = "reply logic.guildMazeExploreHandler.index {\"openTime\": 2000000000, \"gradeId\": 1, \"nodeInfos\": {\"10501\": {\"taskType\": 1, \"status\": 2, \"rival\": {\"questId\": 40001}}, \"10502\": {\"taskType\": 4, \"rival\": {\"questId\": 40002}}}, \"playerInfos\": {\"joined\": [\"10501\"]}}";
+
     /// <summary>The base reply of logic.playerHandler.getPlayer with FROM replaced by TO (the player's level first).</summary>
     public static string PlayerReply(string from = "\"level\": 5,", string to = "\"level\": 20,", [CallerFilePath] string file = "")
     {
@@ -94,5 +96,30 @@ public class GuildTests
         Assert.Contains("titleLabel \"Guild shop\"\n    typeIcon\n    goldLabel \"100\"", screen);
         Assert.Contains("titleLabel \"Guild shop\"\n    typeIcon\n    goldLabel \"60\"", screen);
         Assert.Contains("1 [button]\n        nameLabel \"Small potion\"", screen);
+    }
+
+    [Fact]
+    public void AGuildDiscoveryNodeIsTakenForItsBattleAndAClearedNodesBoxIsOpened()
+    {
+        string screen = Run("call KPageGuild OpenPageGuildDiscovery", "click gradeRects/pfGradeRect(Clone)", "screen", "click questsGOBJ/10501",
+            "call KPopupGuildDiscoveryQuest ConfirmButtonClicked", "routes", "screen");
+        Assert.Contains("20501 [button]\n        percent\n          barSp\n          perLabel \"0/10\"", screen);
+        Assert.Matches("route logic.guildMazeExploreHandler.getLock .*\"stageId\":\"10501\"", screen);
+        Assert.Contains("pfPageFormation(Clone)", screen);
+
+        screen = Run(Cleared, "call KPageGuild OpenPageGuildDiscovery", "click gradeRects/pfGradeRect(Clone)", "screen", "click questsGOBJ/10501",
+            "call KPopupGuildDiscoveryQuest ConfirmButtonClicked", "screen");
+        string[] s = screen.Split("\nscene ");
+        Assert.Contains("10501 [button]\n        box\n          pfDiscoveryBoxBGEffect(Clone)", s[^2]);
+        Assert.Contains("10501 [button]\n        box\n      10502 [button]", s[^1]);
+        Assert.Contains("pfDiscoveryBonusPopup(Clone)\n    title\n    guildGold\n    itemList\n      pfItemIcon(Clone) [button]\n        contentSp\n        countLabel \"300\"", s[^1]);
+    }
+
+    [Fact]
+    public void TheGuildBattleIsKeptOffByTheCodeAndSaysSo()
+    {
+        string screen = Run("settle 0.5", "call KPageGuild OpenGuildBattlePage", "screen");
+        Assert.Contains("pfFloatMsg(Clone)\n    label \"ui_guildbt_117\"", screen);
+        Assert.DoesNotContain("pfPageGuildBattleMap", screen);
     }
 }

@@ -50,9 +50,9 @@ public class ItemTests
     public void BreakingDownAnArmourGivesBackStonesAndADesign()
     {
         string[] s = Screens(Start.Run(Home().Then("call KUIHeader GoToBag", "call KPageBag ActivateEquipView", "call KPageBag ListArmourClicked",
-            "call KPageBag DecomposeClicked", "screen", "call KPopupDecompose ConfirmClicked", "call KPageBag ListMaterialClicked", "screen")));
+            "call KPageBag DecomposeClicked", "screen", "call KPopupDecompose ConfirmClicked", "call KPageBag ListMaterialClicked", "screen", "routes")));
         Assert.Contains("pfDecompose(Clone)", s[1]);
-        Assert.DoesNotContain("Leather armour", s[2]);
+        Assert.Contains("route logic.itemHandler.decomposeEquip {\"playerEquipId\":1}", s[2]);
         Assert.Contains("countLabel \"16\"", s[2]);
         Assert.Contains("countLabel \"7\"", s[2]);
     }
