@@ -229,7 +229,6 @@ public class KBattleController : MonoBehaviour
         {
             return;
         }
-        if (Time.frameCount % 60 == 0) System.Console.WriteLine("DBG t=" + Time.time + " state=" + battleState + " running=" + isRunning + " started=" + isBattleStart() + " moveFinished=" + moveFinished + " cam=" + cameraState + " wave=" + stage.currentWaveIndex + "/" + stage.waves.Count + " finished=" + isBattleFinished + " result=" + battleResult + " " + string.Join(",", new List<KCharacterController>(allCharacters.Values).ConvertAll(c => c.side + ":" + c.character.hp.Value + ":" + c.characterState + ":" + c.castingState + ":" + c.transform.position.x))); // DBGX
 
         if (isRunning)
         {

@@ -434,7 +434,7 @@ public class KCharacterController : MonoBehaviour {
             if (KPageFormation.battleType != KPageFormation.BattleType.pvp) {
                 if (battleController.stage.EnemyFormation().AllDie()) {
                     if (battleController.stage.isCleared()) {
-                        battleController.winBattle();
+                        battleController.showFinishTalk();
                     }
                 } else if (battleController.playerFormation.AllDie() && side == 0) {
                     characterTalkInBattle(2);

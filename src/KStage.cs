@@ -467,9 +467,9 @@ public class KStage : MonoBehaviour
 				int _id = EnemyFormation().Grids[c, r];
 				if(_id != 0 && EnemyFormation().IdCharacterDict.ContainsKey(_id) ){
 					eCC = EnemyFormation().IdCharacterDict[_id];
-					// Sums the max HP total of each living enemy; only enemies still in
+					// Sums the HP left of each living enemy; only enemies still in
 					// enemyCC are counted.
-					totalHpChangedRatio += eCC.character.Att_Max_Hp.Total();
+					totalHpChangedRatio += eCC.character.hp.Value;
 				}
 			}
 		}

@@ -23,8 +23,9 @@ namespace Player
         {
             Server = new Server.GameServer();
             EngineLoop.Reset();
-            // The service host, and the production and test hosts that KPageTitle.ChangeServerAndRestart switches to.
-            foreach (string host in new[] { new Uri(KConfig.serviceURL).Host, "game.example", "test.example" })
+            // The service host, the production and test hosts that KPageTitle.ChangeServerAndRestart switches to, and the
+            // developer tools' skill config server (KSimulatorController) and asset-bundle host (KAssetBundle).
+            foreach (string host in new[] { new Uri(KConfig.serviceURL).Host, "game.example", "test.example", "k3.config.example", "assets.example" })
                 EngineSettings.HostMap[host] = global::Server.GameServer.Host + ":" + Server.HttpPort;
             // The password-reset page: nothing in the game's code sets this server-given address.
             KConfig.forgetPwdURL = "http://" + global::Server.GameServer.Host + ":" + Server.HttpPort + "/forgetPwd/";
@@ -69,12 +70,13 @@ namespace Player
                     case "screen": result = Screen(); break;
                     case "click": Find(w.Length > 2 ? w[1] + " " + w[2] : w[1]).SendMessage("OnClick", SendMessageOptions.DontRequireReceiver); break;
                     case "press": Press(Find(w.Length > 2 ? w[1] + " " + w[2] : w[1])); break;
-                    case "call": Call(w[1], w[2].Split(' ')[0], w[2].Contains(' ') ? w[2].Substring(w[2].IndexOf(' ') + 1) : null); break;
+                    case "call": result = Call(w[1], w[2].Split(' ')[0], w[2].Contains(' ') ? w[2].Substring(w[2].IndexOf(' ') + 1) : null); break;
                     case "type": Type(Find(w[1]), w.Length > 2 ? w[2] : ""); break;
                     case "wait": Wait(float.Parse(w[1], System.Globalization.CultureInfo.InvariantCulture)); return result;
                     case "settle": Settle = float.Parse(w[1], System.Globalization.CultureInfo.InvariantCulture); return result;
                     case "reply": Server.SetReply(w[1], w[2]); return result;
                     case "code": Server.SetCode(w[1], int.Parse(w[2])); return result;
+                    case "inspect": result = Inspect(w[1]); break;
                     case "routes": lock (Server.Requests) { result = string.Join("\n", Server.Requests.Skip(routesShown).Select(r => "route " + r.Route + " " + r.Json)); routesShown = Server.Requests.Count; } return result;
                     default: return "unknown command: " + w[0];
                 }
@@ -181,7 +183,7 @@ namespace Player
 
         /// <summary>Runs METHOD on the active TYPE component (waited for as Find waits), as a button wired to it would; with ARG, a METHOD(ARG) of
         /// one parameter (a string, a number), as a native plug-in's message or a button wired with a value would. A static METHOD needs no active component.</summary>
-        public void Call(string type, string method, string arg = null)
+        public string Call(string type, string method, string arg = null)
         {
             Func<MonoBehaviour> active = () => ActiveObjects().SelectMany(g => g.GetComponents<Component>()).OfType<MonoBehaviour>()
                 .FirstOrDefault(b => b != null && b.GetType().Name == type);
@@ -194,11 +196,29 @@ namespace Player
                 target = active();
             }
             Type t = target != null ? target.GetType() : st;
+            // ARG is one value, or one value a parameter where METHOD takes several ("call TYPE METHOD 1 2.5").
+            string[] args = arg == null ? new string[0] : arg.Split(' ');
             MethodInfo m = t == null ? null : t.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
-                .FirstOrDefault(x => x.Name == method && x.GetParameters().Length == (arg == null ? 0 : 1));
+                .Where(x => x.Name == method).OrderBy(x => x.GetParameters().Length == args.Length ? 0 : 1)
+                .FirstOrDefault(x => x.GetParameters().Length == args.Length || arg != null && x.GetParameters().Length == 1);
+            if (m != null && m.GetParameters().Length != args.Length) args = new[] { arg };
             if (m == null || target == null && !m.IsStatic) throw new ArgumentException(m == null ? type + " has no method " + method + (arg == null ? "()" : "(ARG)") : "no active " + type);
-            object r = m.Invoke(m.IsStatic ? null : target, arg == null ? null : new[] { Convert.ChangeType(arg, m.GetParameters()[0].ParameterType, System.Globalization.CultureInfo.InvariantCulture) });
+            object r = m.Invoke(m.IsStatic ? null : target, args.Select((a, i) => Convert.ChangeType(a, m.GetParameters()[i].ParameterType, System.Globalization.CultureInfo.InvariantCulture)).ToArray());
             if (r is IEnumerator) target.StartCoroutine((IEnumerator)r);
+            // A value METHOD returns (a tool's result) is shown as JSON.
+            if (r == null || r is IEnumerator) return "";
+            try { return LitJson.JsonMapper.ToJson(r); } catch (Exception) { return r.ToString(); }
+        }
+
+        /// <summary>The public data fields (numbers, strings, data objects) of the active TYPE component, as Unity's inspector
+        /// shows them to a developer.</summary>
+        public string Inspect(string type)
+        {
+            MonoBehaviour target = ActiveObjects().SelectMany(g => g.GetComponents<Component>()).OfType<MonoBehaviour>().First(b => b != null && b.GetType().Name == type);
+            List<string> lines = new List<string>();
+            foreach (FieldInfo f in target.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public).Where(f => !typeof(UnityEngine.Object).IsAssignableFrom(f.FieldType)))
+                try { lines.Add(type + "." + f.Name + " = " + LitJson.JsonMapper.ToJson(f.GetValue(target))); } catch (Exception) { }
+            return string.Join("\n", lines);
         }
 
         public void Dispose()

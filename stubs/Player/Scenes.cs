@@ -15,6 +15,13 @@ namespace Player
             // The Android plug-in starts with the home (the in-app purchase and push start: KIAPManager).
             EngineLoop.RegisterScene("MainUI", () => { UIRoot(true).pgHome.name = "PageHome"; KIAPManager.ShareManager(); });
             EngineLoop.RegisterScene("Battle", Battle);
+            // The developer scenes: the test menu and the asset-bundle test (named on the command line), the prototype stage
+            // that the menu's exit loads, the character viewer that its character button loads, and the skill simulator.
+            EngineLoop.RegisterScene("Menu", () => { Root("Menu").AddComponent<KMenu>(); Root("DebugPanel").AddComponent<KDebugPanel>(); });
+            EngineLoop.RegisterScene("AssetBundle", () => Root("AssetBundle").AddComponent<KAssetBundle>());
+            EngineLoop.RegisterScene("NguiTest", NguiTest);
+            EngineLoop.RegisterScene("Character", Character);
+            EngineLoop.RegisterScene("simulator", Simulator);
             EngineSettings.SceneOnly.Add(typeof(KBattleController));
         }
 
@@ -175,6 +182,49 @@ namespace Player
             }
         }
 
+        // The prototype stage: its controller (tagged), the character buttons 1-3, the 3x3 formation grid and a stage button.
+        static void NguiTest()
+        {
+            Root("MainUIController", "MainUIController").AddComponent<KMainUIController>();
+            for (int i = 1; i <= 3; i++)
+                Root("Character" + i).AddComponent<KUICharacter>().index = i;
+            for (int r = 0; r < 3; r++)
+                for (int c = 0; c < 3; c++)
+                {
+                    KUIGrid g = Root("Grid" + r + c).AddComponent<KUIGrid>();
+                    g.gridRow = r;
+                    g.gridCol = c;
+                }
+            Root("Stage1").AddComponent<KUIStage>().myStageNumber = 1;
+        }
+
+        // The character viewer: the camera, the model with its hair point holding its hair (hair001), its bones and its
+        // label, and the viewer that turns it.
+        static void Character()
+        {
+            Root("Main Camera", "MainCamera").AddComponent<Camera>().gameObject.AddComponent<KCameraControl>();
+            GameObject model = Root("Character");
+            KCharacterCustomization custom = model.AddComponent<KCharacterCustomization>();
+            GameObject holder = custom.hair.parent.gameObject;
+            custom.hair.name = "hair001";
+            custom.hair.parent = custom.hairPoint;
+            Object.DestroyImmediate(holder);
+            KScaleBones bones = model.AddComponent<KScaleBones>();
+            bones.headScale = bones.handsScale = bones.bodyScale = bones.legsScale = 1f;
+            Root("Label").AddComponent<KCharacterLabel>().transform.parent = model.transform;
+            Root("Viewer").AddComponent<KLookCharacter>().character = model.transform;
+        }
+
+        // The skill simulator: its config reader, and a model with two effect points (tagged ePoint).
+        static void Simulator()
+        {
+            Root("Simulator").AddComponent<KSimulatorController>();
+            GameObject model = Root("Model");
+            foreach (GameObject point in Children(model, "ePoint", 2))
+                point.tag = "ePoint";
+            model.AddComponent<KCharacterSimulator>();
+        }
+
         // N placeholder children of PARENT named NAME0.., as a scene's list of objects (layers, containers) holds them.
         static GameObject[] Children(GameObject parent, string name, int n)
         {
@@ -211,6 +261,7 @@ namespace Player
             panel.transform.parent = level.parent;
             level.parent = panel.transform;
             bc.backgroundController = bg;
+            bc.timeController = core.GetComponent<KTimeController>();
             stage.stageView.stage = stage;
             bc.battleView.battleController = bc;
             bc.battleView.stage = stage;

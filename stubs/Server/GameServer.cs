@@ -23,7 +23,8 @@ namespace Server
     /// resource update downloads them). The entry "onChat" is the push sent to the chat
     /// clients that joined (chat.chatHandler.join / autoJoin) on each chat.chatHandler.send; the
     /// entry "http:service" answers the HTTP service lookup, an entry "http:/PATH" an HTTP request whose path starts
-    /// with /PATH (SetCode on an "http:" entry gives its HTTP status). connector.entryHandler.login answers
+    /// with /PATH, the longest such (SetCode on an "http:" entry gives its HTTP status; a form posted to it, data=JSON,
+    /// becomes its answer). connector.entryHandler.login answers
     /// 2009 for an account with no player until connector.entryHandler.createPlayer makes one.
     /// </summary>
     public class GameServer : IDisposable
@@ -280,13 +281,16 @@ namespace Server
                 string page;
                 lock (replies)
                     page = x.Request.QueryString["appVersion"] != null ? "http:service"
-                        : replies.Keys.FirstOrDefault(k => k.StartsWith("http:/") && x.Request.Url.AbsolutePath.StartsWith(k.Substring(5)));
+                        : replies.Keys.Where(k => k.StartsWith("http:/") && x.Request.Url.AbsolutePath.StartsWith(k.Substring(5))).OrderByDescending(k => k.Length).FirstOrDefault();
                 if (page != null)
                 {
                     int status;
                     lock (replies)
                     {
                         if (!codes.TryGetValue(page, out status)) status = 200;
+                        // A form posted to a page (data=JSON) is its answer from then on, as a settings server keeps what it is sent.
+                        if (x.Request.HttpMethod == "POST")
+                            replies[page] = JsonMapper.ToObject(System.Web.HttpUtility.ParseQueryString(new StreamReader(x.Request.InputStream).ReadToEnd())["data"]);
                         b = Encoding.UTF8.GetBytes(Fill(replies[page], null).ToJson());
                     }
                     x.Response.StatusCode = status;

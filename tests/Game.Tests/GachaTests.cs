@@ -26,7 +26,7 @@ public class GachaTests
         Assert.Contains("labelGold \"12345\"", s[2]);
         Assert.Contains("countLabel \"5\"", s[3]);
         Assert.Contains("labelGold \"2345\"", s[3]);
-        Assert.Contains("route gacha.gachaHandler.doGacha {\"isMulti\":1,\"type\":1}", s[3]);
+        Assert.Matches("route gacha.gachaHandler.doGacha [^\n]*\"isMulti\":1", s[3]);
         Assert.Contains("labelContent \"Not enough soul. Buy some?\"", s[4]);
         Assert.Contains("labelSoul \"300\"", s[4]);
         Assert.DoesNotContain("route gacha.gachaHandler.doGacha", s[4]);

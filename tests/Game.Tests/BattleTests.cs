@@ -1,0 +1,44 @@
+using Xunit;
+
+/// <summary>Quest battles: from the map to a quest, its formation and the battle scene, won or lost; sweeps.</summary>
+public class BattleTests
+{
+    static readonly string[] ToQuest1 = Start.ToHome.Then("call KPageHome MapClicked", "click pfChapterButton(Clone)", "click grid/1");
+
+    [Fact]
+    public void AQuestBattleFromTheMapEndsInTheWinPopupWithTheRewardsAndStarsThenTheMap()
+    {
+        string screen = Start.Run(ToQuest1.Then("call KPageQuest OpenFormation", "call KPageFormation SaveFormStartBattle",
+            "wait 40", "screen", "call KPopBattleWin ContinueButtonClicked", "wait 10", "screen"));
+        Assert.Contains("scene Battle", screen);
+        Assert.Contains("labelGold \"+120\"", screen);
+        Assert.Contains("star3", screen);
+        Assert.Contains("pfPageMap(Clone)", screen.Substring(screen.LastIndexOf("scene MainUI")));
+    }
+
+    [Fact]
+    public void ABattleWithAWeakFormationEndsInTheFailPopup()
+    {
+        string screen = Start.Run(Start.ToHome.Then("call KPageHome MapClicked", "click pfChapterButton(Clone)", "click grid/2",
+            "call KPageQuest OpenFormation", "call KPageFormation SaveFormStartBattle", "wait 60", "screen"));
+        Assert.Contains("pfPopupFail(Clone)", screen);
+        Assert.DoesNotContain("pfPopupWin(Clone)", screen);
+    }
+
+    [Fact]
+    public void SweepingAClearedQuestWithoutTicketsBuysTheRunAndShowsItsResult()
+    {
+        string screen = Start.Run(ToQuest1.Then("call KPageQuest MopUpOnce", "screen", "click OK", "wait 3", "screen"));
+        Assert.Contains("labelContent \"Not enough sweep tickets. Spend 2 soul?\"", screen);
+        Assert.Contains("pfMopUp(Clone)", screen);
+    }
+
+    [Fact]
+    public void SweepingWithoutTicketsOrSoulShowsTheMessageAndSendsNothing()
+    {
+        string screen = Start.Run(new[] { "reply logic.questHandler.listInstance {\"mopUpPrice\": 500, \"questList\": [{\"questId\": 1, \"grade\": 3}]}" }
+            .Then(ToQuest1).Then("call KPageQuest MopUpOnce", "click OK", "routes", "screen"));
+        Assert.Contains("labelContent \"Not enough soul. Buy some?\"", screen);
+        Assert.DoesNotContain("route logic.questHandler.startInstance", screen);
+    }
+}
