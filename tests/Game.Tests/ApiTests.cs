@@ -9,6 +9,7 @@ using Xunit;
 /// <summary>
 /// KConnectorApi.Request on a KClient connected to the game-server stand-in (issue 5).
 /// </summary>
+[Xunit.Collection("in-process")]
 public class ApiTests : IDisposable
 {
     public class Host : MonoBehaviour

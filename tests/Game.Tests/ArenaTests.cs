@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Runtime.CompilerServices;
 using LitJson;
@@ -8,12 +9,13 @@ using Xunit;
 /// 7 and 20 cleared (the shop and the arena unlock).</summary>
 public class ArenaTests
 {
-    /// <summary>The base reply of logic.playerHandler.getPlayer at that level.</summary>
-    public static string PlayerAt(int level, [CallerFilePath] string file = "")
+    /// <summary>The base reply of logic.playerHandler.getPlayer at that level, with EDIT's changes.</summary>
+    public static string PlayerAt(int level, Action<JsonData> edit = null, [CallerFilePath] string file = "")
     {
         JsonData replies = JsonMapper.ToObject(File.ReadAllText(Path.Combine(Path.GetDirectoryName(file), "..", "..", "stubs", "Server", "replies", "0-base.json")));
         JsonData player = replies["logic.playerHandler.getPlayer"];
         player["playerInfo"]["level"] = level;
+        if (edit != null) edit(player);
         return "reply logic.playerHandler.getPlayer " + player.ToJson();
     }
 

@@ -1,7 +1,7 @@
 using Xunit;
 
 /// <summary>The gacha: a free single draw for gold, a ten-draw that takes the gold off, the drawn hero in the hero
-/// list, and a ten-draw for soul that the player cannot pay.</summary>
+/// list, a ten-draw for soul that the player cannot pay, and a single draw of the event gacha.</summary>
 public class GachaTests
 {
     const string TenDraw = "reply gacha.gachaHandler.doGacha {\"fakeBonus\":[{\"heroes\":[{\"id\":4,\"heroId\":1,\"level\":1,\"exp\":0,\"rank\":0,\"rankLv\":0,\"classLv\":1}]},"
@@ -31,5 +31,19 @@ public class GachaTests
         Assert.Contains("labelSoul \"300\"", s[4]);
         Assert.DoesNotContain("route gacha.gachaHandler.doGacha", s[4]);
         Assert.Contains("Hero 3", s[5]);
+    }
+
+    [Fact]
+    public void TheEventGachaDrawsForSoulAndAddsTheHeroAndTheItemsDrawn()
+    {
+        string[] s = Start.Run(Start.ToHome.Then("call KUIHeader GoToGacha", "screen", "call KUIGachaRect GachaButtonClicked", "click Draw",
+            "click pfEffectGacha2(Clone)", "screen", "routes", "call KUIHeader GoToBag", "screen", "call KUIHeader GoToHeroList", "screen")).Split("\nscene ");
+        Assert.Contains("titleLabel \"Event Draw\"", s[1]);
+        Assert.Contains("priceLabel \"100\"", s[1]);
+        Assert.Contains("route gacha.gachaHandler.doEventGacha {\"eventId\":\"101\",\"isMulti\":0}", s[2]);
+        Assert.Contains("Hero Name \"Hero 3\"", s[2]);
+        Assert.Contains("labelSoul \"200\"", s[2]);
+        Assert.Contains("countLabel \"23\"", s[3]);
+        Assert.Contains("labelName \"Hero 3\"", s[4]);
     }
 }

@@ -1,6 +1,7 @@
 using System.IO;
 using Xunit;
 
+[Collection("in-process")]
 public class PersistTests
 {
     const string Json = "{\"id\":1001,\"name\":\"hero\",\"list\":[1,2,3]}";
