@@ -4,7 +4,8 @@ using LitJson;
 
 /// <summary>
 /// One request on the client that is KClient.Default when Request is called. The returned
-/// coroutine ends once the reply has arrived and KApi.PreHandle has run on it.
+/// coroutine ends once the reply has arrived and KApi.PreHandle has run on it, and a failure that the message
+/// table explains has been shown.
 /// </summary>
 public class KConnectorApi
 {
@@ -27,5 +28,8 @@ public class KConnectorApi
         yield return client.WaitForResponse(r);
         mLastResponse = r.Unserialize();
         KApi.PreHandle(mLastResponse);
+        // A code that the message table explains is shown to the player.
+        if (mLastResponse.code != 200 && KConfig.messages != null && KConfig.messages.ContainsKey(mLastResponse.code.ToString()))
+            KMainUI.NetworkAPICodeErrorPopup(mLastResponse.code);
     }
 }

@@ -517,7 +517,6 @@ public class KPVPTools : MonoBehaviour
 		{
 			// The caller is told about failure with the string "failed" instead of result data, so
 			// receivers have to check the type.
-			KMainUI.NetworkAPICodeErrorPopup(response.code);
 			DoCallBack("failed", obj, func);
 		}
 	}

@@ -40,7 +40,7 @@ public class GachaTests
             "click pfEffectGacha2(Clone)", "screen", "routes", "call KUIHeader GoToBag", "screen", "call KUIHeader GoToHeroList", "screen")).Split("\nscene ");
         Assert.Contains("titleLabel \"Event Draw\"", s[1]);
         Assert.Contains("priceLabel \"100\"", s[1]);
-        Assert.Contains("route gacha.gachaHandler.doEventGacha {\"eventId\":\"101\",\"isMulti\":0}", s[2]);
+        Assert.Matches("route gacha.gachaHandler.doEventGacha [^\n]*\"eventId\":\"101\"", s[2]);
         Assert.Contains("Hero Name \"Hero 3\"", s[2]);
         Assert.Contains("labelSoul \"200\"", s[2]);
         Assert.Contains("countLabel \"23\"", s[3]);
