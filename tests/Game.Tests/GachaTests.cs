@@ -21,7 +21,7 @@ public class GachaTests
             "call KUIHeader GoToHeroList", "screen")).Split("\nscene ");
         Assert.Contains("Hero Name \"Hero 3\"", s[1]);
         Assert.Contains("pfHeroFace(Clone) [button]", s[2]);
-        Assert.Contains("topGoldFreeTimeLabel \"0:09:59\"", s[2]);
+        Assert.Matches("topGoldFreeTimeLabel \"0:09:5[0-9]\"", s[2]);   // a countdown on the real clock
         Assert.Contains("oneGoldPriceLabel \"1000\"", s[2]);
         Assert.Contains("labelGold \"12345\"", s[2]);
         Assert.Contains("countLabel \"5\"", s[3]);
