@@ -146,13 +146,11 @@ public class KBattleController : MonoBehaviour
     public float fastSpeed = 2f;
 
     public bool isAuto;
-    public bool canDrag = true;
     public bool conversationFinished;
     public bool isButtonActive;
     public bool enableMove;
     public bool frontIdle;
     public bool isToHit;
-    public int waveState;
     public int enemyCount;
     public int testBegin_Id;
     public GameObject releaseEffectObject;

@@ -718,6 +718,7 @@ public class KBattleView : MonoBehaviour
 				//当摄像头移动完以后，停止角色动画，这个位置之前在battle Controller Lisenting,
 				//但是在光柱里有个receiveBroadcast改变了send方法的调用顺序，已经不可能在Listenting里改动，所以在这个函数加上，暂时不想其他解决方案
 				battleController.stopCharacterAnimation();
+				battleController.playerMoveForward();
 			}
 			else
 			{

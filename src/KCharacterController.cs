@@ -718,7 +718,7 @@ public class KCharacterController : MonoBehaviour {
                 {
                     if (isDragged) {
                         if (!isCasting && !isMoving) {
-                            battleController.canDrag = false;
+                            battleController.waveMoveReady = false;
                             isChangePosition = true;
                             characterView.walkToGrid(gridRow, gridColumn, latticeMoveSpeed);
                             if (characterView.reachPosition()) {
@@ -731,7 +731,7 @@ public class KCharacterController : MonoBehaviour {
                             }
                         }
                     }
-                    else if (battleController.waveState == 1 && !battleController.stage.isCleared()) {
+                    else if (battleController.battleResult == 1 && !battleController.stage.isCleared()) {
                         characterState = CHARACTER_STATE_RESET;
                     }
 
@@ -739,7 +739,7 @@ public class KCharacterController : MonoBehaviour {
                 }
             case CHARACTER_STATE_RESET:
                 {
-                    battleController.canDrag = true;
+                    battleController.waveMoveReady = true;
                     mustKill = false;
                     resetSkill();
                     characterView.resetCharacter();

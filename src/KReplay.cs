@@ -98,7 +98,7 @@ public class KReplay : MonoBehaviour {
     void Start() {
 		_instance = this;
 		
-		if(!KBattleController.isInBattleScene())
+		if(!KBattleController.isPvpReplay())
 			return;
 		
 		battleController = KBattleController.getInstance();
@@ -115,7 +115,7 @@ public class KReplay : MonoBehaviour {
 	
 	// Update is called once per frame
 	void Update () {
-		if(!KBattleController.isInBattleScene() || battleLog == null) {
+		if(!KBattleController.isPvpReplay() || battleLog == null) {
 			return;
 		}
 		

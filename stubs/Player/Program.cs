@@ -77,6 +77,7 @@ namespace Player
                     case "reply": Server.SetReply(w[1], w[2]); return result;
                     case "code": Server.SetCode(w[1], int.Parse(w[2])); return result;
                     case "inspect": result = Inspect(w[1]); break;
+                    case "load": Application.LoadLevel(w[1]); break;
                     case "routes": lock (Server.Requests) { result = string.Join("\n", Server.Requests.Skip(routesShown).Select(r => "route " + r.Route + " " + r.Json)); routesShown = Server.Requests.Count; } return result;
                     default: return "unknown command: " + w[0];
                 }

@@ -127,7 +127,8 @@ namespace Player
 
         // The tutorial prefab: the touch blocker (a panel holding the layer that catches taps, whose skip button reports
         // to it) and the highlight with its two particle effects. The dialog prefab and the gacha page's buttons carry the
-        // tags the tutorial looks for; the pages it tells apart by name have their prefabs' names.
+        // tags the tutorial looks for (its button plays the next line, its skip label skips); the pages it tells apart by
+        // name have their prefabs' names.
         static void Tutorial(KPrefabSet set)
         {
             GameObject blocker = Named(set.pfTutorial, "hideTouchPanel");
@@ -140,6 +141,9 @@ namespace Player
             Named(highlight, "effect0").AddComponent<ParticleSystem>();
             Named(highlight, "effect1").AddComponent<ParticleSystem>();
             set.pfDialog.tag = "panelConversation";
+            KUIDialog dialog = set.pfDialog.GetComponent<KUIDialog>();
+            dialog.btn.onClick.Add(new EventDelegate(dialog, "PlayNext"));
+            dialog.skipLabel.AddComponent<UIButton>().onClick.Add(new EventDelegate(dialog, "Skip"));
             set.pfPageGacha.name = "PageGacha";
             set.pfPageSummonResult.name = "PageSummonResult";
             KPageGacha gacha = set.pfPageGacha.GetComponent<KPageGacha>();
@@ -242,7 +246,7 @@ namespace Player
         static void Battle()
         {
             UIRoot(false);
-            new GameObject("Leader") { tag = "Leader" }.AddComponent<KCharacterController>();
+            KCharacterController leader = new GameObject("Leader") { tag = "Leader" }.AddComponent<KCharacterController>();
             GameObject background = Root("Background");
             KBackGroudController bg = background.AddComponent<KBackGroudController>();
             bg.BG = Children(background, "BG", 4);
@@ -261,13 +265,22 @@ namespace Player
             panel.transform.parent = level.parent;
             level.parent = panel.transform;
             bc.backgroundController = bg;
+            bc.mainCharacter = leader;
             bc.timeController = core.GetComponent<KTimeController>();
             stage.stageView.stage = stage;
             bc.battleView.battleController = bc;
             bc.battleView.stage = stage;
             bc.battleView.UIContainer = Children(bc.battleView.gameObject, "UIContainer", 3);
             bc.battleView.charaterStatusBar = new GameObject[6];
+            // The first-aid sound, an audio source of its own (the core's AudioSource keeps the placeholders from adding one).
+            bc.battleView.restoreAudio = Root("restoreAudio").AddComponent<AudioSource>();
+            bc.battleView.restoreAudio.transform.parent = bc.battleView.transform;
             bc.battleView.statusBarPrefab = new[] { GameObject.Placeholder("statusBarPrefab0"), GameObject.Placeholder("statusBarPrefab1") };
+            // The Go button between waves moves the battle on to the next wave.
+            bc.battleView.restoreAudio = bc.battleView.gameObject.AddComponent<AudioSource>();
+            // The battlefield piece added for each further wave carries background layers of its own.
+            stage.stageView.battlefield.AddComponent<KBackGroudController>().BG = Children(stage.stageView.battlefield, "BG", 4);
+            bc.battleView.buttonGo.AddComponent<UIButton>().onClick.Add(new EventDelegate(bc.battleView.buttonGo.AddComponent<KMenu>(), "moveForward"));
             Root("UIGold", "UIGold");
             Root("UITreasure", "UITreasure");
             Root("BattleTutorial", "battleTutorial").AddComponent<KBattleTutorialController>();

@@ -17,6 +17,16 @@ public class BattleTests
     }
 
     [Fact]
+    public void ATwoWaveBattleGoesOnWithTheGoButtonToTheWinPopup()
+    {
+        string screen = Start.Run(new[] { "reply logic.questHandler.listInstance {\"mopUpPrice\": 2, \"questList\": [{\"questId\": 1, \"grade\": 3}, {\"questId\": 2, \"grade\": 3}]}" }
+            .Then(Start.ToHome).Then("call KPageHome MapClicked", "click pfChapterButton(Clone)", "click grid/3", "call KPageQuest OpenFormation",
+            "call KPageFormation SaveFormStartBattle", "wait 40", "click buttonGo", "wait 60", "screen"));
+        Assert.Contains("waveCountShow \"2/2\"", screen);
+        Assert.Contains("pfPopupWin(Clone)", screen);
+    }
+
+    [Fact]
     public void ABattleWithAWeakFormationEndsInTheFailPopup()
     {
         string screen = Start.Run(Start.ToHome.Then("call KPageHome MapClicked", "click pfChapterButton(Clone)", "click grid/2",

@@ -15,11 +15,12 @@ public class DevTests
     }
 
     [Fact]
-    public void TheTestMenuShowsTheFrameRateAndLoadsTheBattle()
+    public void TheTestMenuShowsTheFrameRateAndLoadsThePreparedBattleWhichRunsToItsEnd()
     {
-        string output = Start.RunScene("Menu", "screen", "call KMenu startQuest", "screen");
+        string output = Start.Run(Start.ToHome.Then("call KPageHome MapClicked", "click pfChapterButton(Clone)", "click grid/1",
+            "call KPageQuest OpenFormation", "call KPageFormation SaveFormStartBattle", "wait 5", "load Menu", "screen", "call KMenu startQuest", "wait 40", "screen"));
         Assert.Contains("labelFps \"FPS: 30.00\"", output);
-        Assert.Contains("scene Battle", output);
+        Assert.Contains("labelGold \"+120\"", output.Substring(output.LastIndexOf("scene Battle")));
     }
 
     [Fact]

@@ -119,4 +119,16 @@ public class HomeTests
         string output = Run("call KIAPManager OpenLobiCommunity");
         Assert.Contains("Application.OpenURL: https://web.lobi.co/", output);
     }
+
+    [Fact]
+    public void QuestOnesStoryPlaysLineByLineBeforeItsFirstBattle()
+    {
+        string screen = Start.Run(new[] { "reply logic.questHandler.listInstance {\"mopUpPrice\": 2, \"questList\": []}" }.Then(Start.ToHome)
+            .Then("call KPageHome MapClicked", "click pfChapterButton(Clone)", "click grid/1", "call KPageQuest OpenFormation",
+            "call KPageFormation SaveFormStartBattle", "wait 5", "screen", "click pfDialog(Clone)/btn", "screen", "click pfDialog(Clone)/btn", "screen"));
+        string[] screens = screen.Split("scene Battle");
+        Assert.Contains("lbName \"Hero 1\"\n    lbText \"Let us go.\"", screens[1]);
+        Assert.Contains("lbName \"Hero 2\"\n    lbText \"The enemy waits ahead.\"", screens[2]);
+        Assert.DoesNotContain("pfDialog(Clone)", screens[3]);
+    }
 }

@@ -13,6 +13,21 @@ public class MazeTests
     }
 
     [Fact]
+    public void ANodesBattleIsWonAndTheNextNodeOpens()
+    {
+        string player = GuildTests.PlayerReply().Replace("\"formationList\": [", "\"formationList\": [{\"id\": 2, \"type\": 102, \"pos1\": 1, \"pos2\": 0, \"pos3\": 0, \"pos4\": 0, \"pos5\": 0, \"pos6\": 0, \"pos7\": 0, \"pos8\": 0, \"pos9\": 0}, ");
+        string screen = Start.Run(new[] { player }.Then(Start.ToHome).Then("call KUIHeader GoToDiscovery", "click questsGOBJ/40001",
+            "call KPopupDiscoveryQuest GoToChallenge", "call KPageFormation SaveFormStartBattle", "wait 60", "screen", "routes",
+            "call KPopBattleWin ContinueButtonClicked", "wait 10", "screen", "click questsGOBJ/40002", "screen"));
+        string[] s = screen.Split("\nscene ");
+        Assert.StartsWith("Battle", s[^3]);
+        Assert.Contains("labelGold \"+80\"", s[^3]);
+        Assert.Matches("route logic.mazeExploreHandler.finishExplore .*\"win\":1", s[^3]);
+        Assert.Contains("40001 [button]\n        box\n          pfDiscoveryBoxBGEffect(Clone)\n      40002 [button]", s[^2]);
+        Assert.Contains("nameLabel \"q_40002\"", s[^1]);
+    }
+
+    [Fact]
     public void AChestGivesItsBonusAndAResetStartsTheMazeAgain()
     {
         string screen = Start.Run(new[] { GuildTests.PlayerReply() }.Then(Start.ToHome).Then("call KUIHeader GoToDiscovery", "screen",
