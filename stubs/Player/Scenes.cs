@@ -272,14 +272,12 @@ namespace Player
             bc.battleView.stage = stage;
             bc.battleView.UIContainer = Children(bc.battleView.gameObject, "UIContainer", 3);
             bc.battleView.charaterStatusBar = new GameObject[6];
-            // The first-aid sound, an audio source of its own (the core's AudioSource keeps the placeholders from adding one).
-            bc.battleView.restoreAudio = Root("restoreAudio").AddComponent<AudioSource>();
-            bc.battleView.restoreAudio.transform.parent = bc.battleView.transform;
             bc.battleView.statusBarPrefab = new[] { GameObject.Placeholder("statusBarPrefab0"), GameObject.Placeholder("statusBarPrefab1") };
-            // The Go button between waves moves the battle on to the next wave.
+            // The first-aid sound (the core's AudioSource keeps the placeholders from adding one).
             bc.battleView.restoreAudio = bc.battleView.gameObject.AddComponent<AudioSource>();
             // The battlefield piece added for each further wave carries background layers of its own.
             stage.stageView.battlefield.AddComponent<KBackGroudController>().BG = Children(stage.stageView.battlefield, "BG", 4);
+            // The Go button between waves moves the battle on to the next wave.
             bc.battleView.buttonGo.AddComponent<UIButton>().onClick.Add(new EventDelegate(bc.battleView.buttonGo.AddComponent<KMenu>(), "moveForward"));
             Root("UIGold", "UIGold");
             Root("UITreasure", "UITreasure");

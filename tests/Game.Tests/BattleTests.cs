@@ -51,4 +51,40 @@ public class BattleTests
         Assert.Contains("labelContent \"Not enough soul. Buy some?\"", screen);
         Assert.DoesNotContain("route logic.questHandler.startInstance", screen);
     }
+
+    [Fact]
+    public void AnEditedFormationWithAHelperIsSavedAndTakenIntoTheBattle()
+    {
+        string screen = Start.Run(ToQuest1.Then("call KPageQuest OpenFormation", "click 1002/frame", "call KPageFormation TabFriendButtonClicked",
+            "screen", "click 1001/frame", "call KPageFormation SaveFormStartBattle", "routes", "screen"));
+        Assert.Contains("nameLabel \"Rover\"", screen);
+        Assert.Contains("route logic.playerHandler.saveFormation", screen);
+        Assert.Contains("\"pos2\":0", screen);
+        Assert.Contains("route logic.heroHandler.getFighterInfos", screen);
+        Assert.Contains("\"helperIds\":[501]", screen);
+        Assert.Contains("c3(Clone)", screen.Substring(screen.LastIndexOf("scene Battle")));
+    }
+
+    [Fact]
+    public void ResettingAQuestsDailyAttemptsRestoresThemForSoul()
+    {
+        string cleared = "{\"questId\": 1, \"grade\": 3}";
+        for (int i = 2; i <= 20; i++) cleared += ", {\"questId\": " + i + ", \"grade\": 3}";
+        string screen = Start.Run(new[] { "reply logic.questHandler.listInstance {\"mopUpPrice\": 2, \"questList\": [" + cleared
+            + ", {\"questId\": 30001, \"grade\": 3, \"challengeTimes\": 0, \"resetTimes\": 2}]}" }.Then(Start.ToHome).Then("call KPageHome MapClicked",
+            "call KPageMap ToggleMapLevel", "click pfChapterButton(Clone)", "click grid/30001", "call KPageQuest OpenFormation", "screen", "click OK", "routes", "screen"));
+        Assert.Contains("labelContent \"Reset today's attempts for 20 soul?\"", screen);
+        Assert.Contains("route logic.questHandler.resetClearTimes {\"questId\":30001}", screen);
+        Assert.Contains("labelQuota \"3\"", screen.Substring(screen.LastIndexOf("scene MainUI")));
+    }
+
+    [Fact]
+    public void AnEventQuestFromTheEventMapIsPlayedToTheWinPopup()
+    {
+        string screen = Start.Run(Start.ToHome.Then("call KPageHome MapClicked", "call KPageMap EventMapClicked", "click pfChapterButton(Clone)",
+            "click grid/90101", "call KPageQuest OpenFormation", "call KPageFormation SaveFormStartBattle", "wait 40", "routes", "screen"));
+        Assert.Contains("route logic.questHandler.getActChapterInfos", screen);
+        Assert.Contains("\"questId\":90101", screen);
+        Assert.Contains("pfPopupWin(Clone)", screen.Substring(screen.LastIndexOf("scene Battle")));
+    }
 }

@@ -99,20 +99,60 @@ public class GuildTests
     }
 
     [Fact]
-    public void AGuildDiscoveryNodeIsTakenForItsBattleAndAClearedNodesBoxIsOpened()
+    public void AGuildDiscoveryNodeIsFoughtAndWonAndItsBoxIsOpened()
     {
-        string screen = Run("call KPageGuild OpenPageGuildDiscovery", "click gradeRects/pfGradeRect(Clone)", "screen", "click questsGOBJ/10501",
-            "call KPopupGuildDiscoveryQuest ConfirmButtonClicked", "routes", "screen");
-        Assert.Contains("20501 [button]\n        percent\n          barSp\n          perLabel \"0/10\"", screen);
-        Assert.Matches("route logic.guildMazeExploreHandler.getLock .*\"stageId\":\"10501\"", screen);
-        Assert.Contains("pfPageFormation(Clone)", screen);
-
-        screen = Run(Cleared, "call KPageGuild OpenPageGuildDiscovery", "click gradeRects/pfGradeRect(Clone)", "screen", "click questsGOBJ/10501",
-            "call KPopupGuildDiscoveryQuest ConfirmButtonClicked", "screen");
+        string player = PlayerReply().Replace("\"formationList\": [", "\"formationList\": [{\"id\": 3, \"type\": 103, \"pos1\": 1, \"pos2\": 0, \"pos3\": 0, \"pos4\": 0, \"pos5\": 0, \"pos6\": 0, \"pos7\": 0, \"pos8\": 0, \"pos9\": 0}, ");
+        string screen = Start.Run(new[] { player }.Then(Start.ToHome).Then("call KUIHeader GoToGuild", "call KPageGuild OpenPageGuildDiscovery",
+            "click gradeRects/pfGradeRect(Clone)", "screen", "click questsGOBJ/10501", "call KPopupGuildDiscoveryQuest ConfirmButtonClicked",
+            "call KPageFormation SaveFormStartBattle", "wait 60", "screen", "routes", Cleared, "call KPopBattleWin ContinueButtonClicked", "wait 10",
+            "screen", "click questsGOBJ/10501", "call KPopupGuildDiscoveryQuest ConfirmButtonClicked", "screen"));
         string[] s = screen.Split("\nscene ");
+        Assert.Contains("20501 [button]\n        percent\n          barSp\n          perLabel \"0/10\"", s[^4]);
+        Assert.StartsWith("Battle", s[^3]);
+        Assert.Contains("labelGold \"+50\"", s[^3]);
+        Assert.Matches("route logic.guildMazeExploreHandler.getLock .*\"stageId\":\"10501\"", s[^3]);
+        Assert.Matches("route logic.guildMazeExploreHandler.finishExplore .*\"win\":1", s[^3]);
         Assert.Contains("10501 [button]\n        box\n          pfDiscoveryBoxBGEffect(Clone)", s[^2]);
         Assert.Contains("10501 [button]\n        box\n      10502 [button]", s[^1]);
         Assert.Contains("pfDiscoveryBonusPopup(Clone)\n    title\n    guildGold\n    itemList\n      pfItemIcon(Clone) [button]\n        contentSp\n        countLabel \"300\"", s[^1]);
+    }
+
+    /// <summary>The guild battle's index in status TYPE (1 sign-up, 2 formations, 4 battles) with the guild in area JOINED.</summary>
+    static string BattleIndex(int type, int joined)
+    {
+        const string area = "{\"guildBonus\": {\"top1\": {\"guildGold\": 1000}}, \"memberBonus\": {\"top1\": {\"gold\": 500}}}";
+        return "reply logic.guildBattleHandler.index {\"scheduleId\": 5, \"scheduleNumber\": 2, \"lastScheduleId\": 4, \"timeRange\": {\"start\": 1700000000, \"end\": 2000000000}, "
+            + "\"timeInfo\": {\"type\": " + type + ", \"start\": 1700000000, \"end\": 2000000000}, \"joinedAreaId\": " + joined + ", \"roundTime\": 600, \"joinNeedMemberCount\": 2, "
+            + "\"formationCountLimit\": 3, \"areaInfo\": {\"1\": " + area + ", \"2\": " + area + ", \"3\": " + area + ", \"4\": " + area + ", \"5\": " + area + ", \"6\": " + area + "}}";
+    }
+
+    [Fact]
+    public void TheGuildBattleSetOnIsJoinedGivenAFormationAndReplayed()
+    {
+        string player = PlayerReply().Replace("\"formationList\": [", "\"formationList\": [{\"id\": 4, \"type\": 301, \"pos1\": 1, \"pos2\": 2, \"pos3\": 0, \"pos4\": 0, \"pos5\": 0, \"pos6\": 0, \"pos7\": 0, \"pos8\": 0, \"pos9\": 0}, ");
+        const string registered = "reply logic.guildBattleHandler.listFormationInfo {\"myFormations\": {\"4\": {\"seqId\": 1}}, \"guildFormations\": {\"formationInfo\": [{\"playerId\": 1, \"heroInfo\": "
+            + "[{\"id\": 1, \"lv\": 5, \"r\": 0, \"rl\": 0, \"cl\": 1, \"clp\": 0, \"p\": 333, \"dbid\": 1}, {\"id\": 2, \"lv\": 3, \"r\": 0, \"rl\": 0, \"cl\": 1, \"clp\": 0, \"p\": 200, \"dbid\": 2}]}], "
+            + "\"playerInfo\": {\"1\": {\"name\": \"Tester\", \"level\": 20, \"avatar\": 1}}}, \"guildFormationCount\": 1}";
+        string screen = Start.Run(new[] { player }.Then(Start.ToHome).Then("set KConfig.enableGuildBattle true", BattleIndex(1, 0), "call KUIHeader GoToGuild",
+            "call KPageGuild OpenGuildBattlePage", "click nodesContainer/pfGuildMapNode(Clone)", "screen", "settle 0.5", "call KPopGuildBattleJoin ConfirmClicked", "screen", "settle 2",
+            BattleIndex(2, 1), "call KUIPage Back", "call KPageGuild OpenGuildBattlePage", "click nodesContainer/pfGuildMapNode(Clone)", registered,
+            "click scrollMine/verticalScrollBar/verticalScrollBar/Child2", "screen",
+            BattleIndex(4, 1), "call KUIPage Back", "call KUIPage Back", "call KPageGuild OpenGuildBattlePage", "click nodesContainer/pfGuildMapNode(Clone)", "wait 3", "screen",
+            "wait 20", "screen", "routes"));
+        string[] s = screen.Split("\nscene ");
+        Assert.Contains("statusLabel \"ui_guildbt_3\"", s[^5]);
+        Assert.Contains("guildGoldLabel \"1000\"\n        memberGoldLabel \"500\"", s[^5]);
+        Assert.Contains("pfJoinConfirm(Clone)", s[^5]);
+        Assert.Contains("pfFloatMsg(Clone)\n    label \"ui_guildbt_26\"", s[^4]);
+        Assert.Contains("Child3 [button]", s[^3]);
+        Assert.Contains("pfGuildFormation(Clone)\n          rankLabel \"1\"", s[^3]);
+        Assert.Contains("nameLabel \"Tester\"\n          powerLabel \"Power 533\"", s[^3]);
+        Assert.StartsWith("Battle", s[^2]);
+        Assert.Contains("Label \"500\"", s[^2]);
+        Assert.Contains("pfGuildResult(Clone)\n    icon1\n    icon2\n    nameLabel1 \"Lions\"\n    nameLabel2 \"Wolves\"", s[^1]);
+        Assert.Contains("route logic.guildBattleHandler.join {\"areaId\":1}", s[^1]);
+        Assert.Contains("route logic.guildBattleHandler.addFormation {\"type\":301}", s[^1]);
+        Assert.Matches("route logic.guildBattleHandler.getBattleProcess .*\"battleId\":1", s[^1]);
     }
 
     [Fact]
