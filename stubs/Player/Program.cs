@@ -52,8 +52,29 @@ namespace Player
         {
             for (float t = 0; t < seconds; t += EngineLoop.FrameTime)
             {
+                AwaitReplies();
                 EngineLoop.Step();
                 if (FrameSleep > 0) System.Threading.Thread.Sleep(FrameSleep);
+            }
+        }
+
+        static readonly FieldInfo pending = typeof(KClient).GetField("mRequests", BindingFlags.Instance | BindingFlags.NonPublic);
+        readonly HashSet<KRequest> unanswered = new HashSet<KRequest>();
+
+        // A reply over loopback comes within a frame: the next frame waits for the requests still unanswered (a
+        // second at most for each), so that simulated time does not run on while the machine is busy and runs repeat.
+        void AwaitReplies()
+        {
+            for (DateTime end = DateTime.Now.AddSeconds(1); ; System.Threading.Thread.Sleep(1))
+            {
+                List<KRequest> open = new List<KRequest>();
+                foreach (KClient c in EngineLoop.Roots().SelectMany(g => g.GetComponents<Component>()).OfType<KClient>())
+                {
+                    List<KRequest> list = (List<KRequest>)pending.GetValue(c);
+                    lock (((ICollection)list).SyncRoot) open.AddRange(list.Where(r => !unanswered.Contains(r)));
+                }
+                if (open.Count == 0) return;
+                if (DateTime.Now > end) { unanswered.UnionWith(open); return; }
             }
         }
 

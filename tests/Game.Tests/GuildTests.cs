@@ -73,7 +73,7 @@ public class GuildTests
     {
         string screen = Run("call KPageGuild OpenQuest", "screen", "call KPopGuildQuest Finish", "screen");
         Assert.Contains("reward \"Guild gold 30\"\n    rewardHonor \"20\"", screen);
-        Assert.Contains("countdownLabel \"ui_guild_101 00:20:00\"", screen);
+        Assert.Matches("countdownLabel \"ui_guild_101 00:(20:00|19:5[0-9])\"", screen);   // a countdown on the real clock
         Assert.Contains("title \"Guild gold\"\n        countLabel \"30\"", screen);
     }
 
