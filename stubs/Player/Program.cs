@@ -99,8 +99,7 @@ namespace Player
                     case "code": Server.SetCode(w[1], int.Parse(w[2])); return result;
                     case "inspect": result = Inspect(w[1]); break;
                     case "load": Application.LoadLevel(w[1]); break;
-                    case "set": { FieldInfo f = typeof(KPageTitle).Assembly.GetType(w[1].Substring(0, w[1].LastIndexOf('.'))).GetField(w[1].Substring(w[1].LastIndexOf('.') + 1), BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
-                        f.SetValue(null, Convert.ChangeType(w[2], f.FieldType, System.Globalization.CultureInfo.InvariantCulture)); return result; }
+                    case "set": if (w[1] != "KConfig.enableGuildBattle") return "set: only KConfig.enableGuildBattle"; KConfig.enableGuildBattle = bool.Parse(w[2]); return result;
                     case "routes": lock (Server.Requests) { result = string.Join("\n", Server.Requests.Skip(routesShown).Select(r => "route " + r.Route + " " + r.Json)); routesShown = Server.Requests.Count; } return result;
                     default: return "unknown command: " + w[0];
                 }

@@ -51,7 +51,9 @@ namespace Server
         readonly Dictionary<string, int> routeIds;
         readonly Dictionary<int, string> routeNames = new Dictionary<int, string>();
         readonly Dictionary<string, JsonData> replies = new Dictionary<string, JsonData>();
-        readonly Dictionary<string, int> codes = new Dictionary<string, int>();
+        // The purchase route checks a store receipt: here no receipt is ever paid, so it is refused with the code the
+        // client takes for a receipt that grants nothing (23004). Only a test's own SetCode can say otherwise.
+        readonly Dictionary<string, int> codes = new Dictionary<string, int> { { "logic.purchaseHandler.purchase", 23004 } };
         readonly List<Connection> connections = new List<Connection>();
         readonly List<Connection> joined = new List<Connection>();
         readonly List<TcpListener> listeners = new List<TcpListener>();
