@@ -140,7 +140,7 @@ public class KExplotion : UnityEngine.MonoBehaviour
 					{
 						// Mode 2 waits until the target stands within 1.25 units of its grid cell,
 						// polling every 0.02 s; effectIndex is never advanced in this mode.
-						float distance = UnityEngine.Vector3.Distance(target.transform.position, KBattleController.getInstance().stage.grids[cell.r, cell.c]);
+						float distance = UnityEngine.Vector3.Distance(target.transform.position, KBattleController.getInstance().stage.grids[result.targetGridCells[i].r, result.targetGridCells[i].c]);
 						if (distance <= 1.25f)
 						{
 							aliveHits++;

@@ -87,4 +87,14 @@ public class BattleTests
         Assert.Contains("\"questId\":90101", screen);
         Assert.Contains("pfPopupWin(Clone)", screen.Substring(screen.LastIndexOf("scene Battle")));
     }
+
+    [Fact]
+    public void ABattleWonWithAHelperOffersToAddTheHelperAsAFriend()
+    {
+        string screen = Start.Run(ToQuest1.Then("call KPageQuest OpenFormation", "click 1002/frame", "call KPageFormation TabFriendButtonClicked",
+            "click 1001/frame", "call KPageFormation SaveFormStartBattle", "wait 40", "call KPopBattleWin AddButtonClicked",
+            "call KPopupFriendDetail Button2Clicked", "routes", "screen"));
+        Assert.Contains("pfPopupWin(Clone)", screen);
+        Assert.Contains("route logic.friendHandler.sendRequest {\"receiver\":\"501\"", screen);
+    }
 }

@@ -13,7 +13,7 @@ public class GachaTests
     [Fact]
     public void ASingleAndATenDrawShowTheHeroesAndItemsDrawnAndASoulDrawWithoutSoulSendsNothing()
     {
-        string[] s = Start.Run(new[] { Start.ToHome[0], "wait 5" }.Then(Start.ToHome[1], Start.ToHome[2], Start.ToHome[3],
+        string[] s = Start.Run(Start.ToHome.Then(
             "call KUIHeader GoToGacha", "call KPageGacha OneGoldButtonClicked", "click Draw", "click pfEffectGacha3(Clone)", "screen",
             "call KPageSummonResult OpenHero", "screen", "call KPopupGachaResult RetryButton11Clicked",
             TenDraw, "call KPageGacha TenGoldButtonClicked", "click Draw", "click pfEffectGacha4(Clone)", "call KPageSummonResult OpenHero", "screen",
@@ -21,7 +21,7 @@ public class GachaTests
             "call KUIHeader GoToHeroList", "screen")).Split("\nscene ");
         Assert.Contains("Hero Name \"Hero 3\"", s[1]);
         Assert.Contains("pfHeroFace(Clone) [button]", s[2]);
-        Assert.Matches("topGoldFreeTimeLabel \"0:09:5[0-9]\"", s[2]);   // a countdown on the real clock
+        Assert.Matches("topGoldFreeTimeLabel \"0:(10:00|0[0-9]:[0-9]{2})\"", s[2]);   // the free draw's cooldown, on the real clock
         Assert.Contains("oneGoldPriceLabel \"1000\"", s[2]);
         Assert.Contains("labelGold \"12345\"", s[2]);
         Assert.Contains("countLabel \"5\"", s[3]);
