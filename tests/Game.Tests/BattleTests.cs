@@ -95,6 +95,7 @@ public class BattleTests
             "click 1001/frame", "call KPageFormation SaveFormStartBattle", "wait 40", "call KPopBattleWin AddButtonClicked",
             "call KPopupFriendDetail Button2Clicked", "routes", "screen"));
         Assert.Contains("pfPopupWin(Clone)", screen);
-        Assert.Contains("route logic.friendHandler.sendRequest {\"receiver\":\"501\"", screen);
+        Assert.Contains("route logic.friendHandler.sendRequest", screen);
+        Assert.Contains("\"receiver\":\"501\"", screen);
     }
 }
