@@ -1,7 +1,3 @@
-using System;
-using System.IO;
-using System.Runtime.CompilerServices;
-using LitJson;
 using Xunit;
 
 /// <summary>The arena jobs: a 1v1 challenge, its ranking and history, the 3v3 arena, a battle shared to chat and
@@ -9,17 +5,7 @@ using Xunit;
 /// 7 and 20 cleared (the shop and the arena unlock).</summary>
 public class ArenaTests
 {
-    /// <summary>The base reply of logic.playerHandler.getPlayer at that level, with EDIT's changes.</summary>
-    public static string PlayerAt(int level, Action<JsonData> edit = null, [CallerFilePath] string file = "")
-    {
-        JsonData replies = JsonMapper.ToObject(File.ReadAllText(Path.Combine(Path.GetDirectoryName(file), "..", "..", "stubs", "Server", "replies", "0-base.json")));
-        JsonData player = replies["logic.playerHandler.getPlayer"];
-        player["playerInfo"]["level"] = level;
-        if (edit != null) edit(player);
-        return "reply logic.playerHandler.getPlayer " + player.ToJson();
-    }
-
-    public static readonly string[] Home = new[] { PlayerAt(30), "reply logic.questHandler.listInstance {\"mopUpPrice\":2,\"questList\":[{\"questId\":7,\"grade\":3},{\"questId\":20,\"grade\":3}]}" }
+    public static readonly string[] Home = new[] { Start.PlayerAt(30), "reply logic.questHandler.listInstance {\"mopUpPrice\":2,\"questList\":[{\"questId\":7,\"grade\":3},{\"questId\":20,\"grade\":3}]}" }
         .Then(Start.ToHome).Then("call KPageNews Close", "call KUIHeader GoToPVP");
 
     static readonly string[] Challenge = { "click pfPlayerRect(Clone)", "call KPageFormation SaveFormStartBattle", "wait 30" };

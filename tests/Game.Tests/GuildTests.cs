@@ -1,6 +1,4 @@
-using System.IO;
-using System.Runtime.CompilerServices;
-using System.Text.RegularExpressions;
+using LitJson;
 using Xunit;
 
 /// <summary>The guild jobs: create, manage, donate and bless, tasks, level-up, the guild shop, guild discovery and
@@ -14,23 +12,15 @@ public class GuildTests
 
     const string Cleared = "reply logic.guildMazeExploreHandler.index {\"openTime\": 2000000000, \"gradeId\": 1, \"nodeInfos\": {\"10501\": {\"taskType\": 1, \"status\": 2, \"rival\": {\"questId\": 40001}}, \"10502\": {\"taskType\": 4, \"rival\": {\"questId\": 40002}}}, \"playerInfos\": {\"joined\": [\"10501\"]}}";
 
-    /// <summary>The base reply of logic.playerHandler.getPlayer with FROM replaced by TO (the player's level first).</summary>
-    public static string PlayerReply(string from = "\"level\": 5,", string to = "\"level\": 20,", [CallerFilePath] string file = "")
-    {
-        string replies = File.ReadAllText(Path.Combine(Path.GetDirectoryName(file), "..", "..", "stubs", "Server", "replies", "0-base.json"));
-        Regex first = new Regex(Regex.Escape(from));
-        return "reply logic.playerHandler.getPlayer " + first.Replace(Regex.Match(replies, "\"logic.playerHandler.getPlayer\": (.*),\n").Groups[1].Value, to, 1);
-    }
-
     static string Run(params string[] commands)
     {
-        return Start.Run(new[] { PlayerReply() }.Then(Start.ToHome).Then("call KUIHeader GoToGuild").Then(commands));
+        return Start.Run(new[] { Start.PlayerAt(20) }.Then(Start.ToHome).Then("call KUIHeader GoToGuild").Then(commands));
     }
 
     [Fact]
     public void AGuildIsCreatedWithAnEmblemAndANameForItsSoul()
     {
-        string screen = Start.Run(new[] { PlayerReply() }.Then(Start.ToHome).Then(NoGuild, "call KUIHeader GoToGuild", "call KPageGuild OpenCreateContainer", "call KPageGuild ChooseAvatarClicked",
+        string screen = Start.Run(new[] { Start.PlayerAt(20) }.Then(Start.ToHome).Then(NoGuild, "call KUIHeader GoToGuild", "call KPageGuild OpenCreateContainer", "call KPageGuild ChooseAvatarClicked",
             "click grid/3", "call KPopGuildChooseAvatar ConfirmClicked", "type guildNameInput Lions", Created, "call KPageGuild CreateConfirmClicked", "screen"));
         Assert.Contains("nameLabel \"Lions(LV1)\"", screen);
         Assert.Contains("memCountLabel \"1/50\"", screen);
@@ -40,7 +30,7 @@ public class GuildTests
     [Fact]
     public void CreatingAGuildWithoutTheSoulItCostsShowsTheMessageAndSendsNothing()
     {
-        string screen = Start.Run(new[] { PlayerReply("\"soul\": 300,", "\"soul\": 100, \"level\": 20,") }.Then(Start.ToHome).Then(NoGuild,
+        string screen = Start.Run(new[] { Start.PlayerAt(20, p => p["playerInfo"]["soul"] = 100) }.Then(Start.ToHome).Then(NoGuild,
             "call KUIHeader GoToGuild", "call KPageGuild OpenCreateContainer", "call KPageGuild ChooseAvatarClicked", "click grid/3",
             "call KPopGuildChooseAvatar ConfirmClicked", "type guildNameInput Lions", "call KPageGuild CreateConfirmClicked", "routes", "screen"));
         Assert.Contains("labelContent \"Not enough soul. Buy some?\"", screen);
@@ -101,7 +91,7 @@ public class GuildTests
     [Fact]
     public void AGuildDiscoveryNodeIsFoughtAndWonAndItsBoxIsOpened()
     {
-        string player = PlayerReply().Replace("\"formationList\": [", "\"formationList\": [{\"id\": 3, \"type\": 103, \"pos1\": 1, \"pos2\": 0, \"pos3\": 0, \"pos4\": 0, \"pos5\": 0, \"pos6\": 0, \"pos7\": 0, \"pos8\": 0, \"pos9\": 0}, ");
+        string player = Start.PlayerAt(20, p => p["formationList"].Add(JsonMapper.ToObject("{\"id\": 3, \"type\": 103, \"pos1\": 1, \"pos2\": 0, \"pos3\": 0, \"pos4\": 0, \"pos5\": 0, \"pos6\": 0, \"pos7\": 0, \"pos8\": 0, \"pos9\": 0}")));
         string screen = Start.Run(new[] { player }.Then(Start.ToHome).Then("call KUIHeader GoToGuild", "call KPageGuild OpenPageGuildDiscovery",
             "click gradeRects/pfGradeRect(Clone)", "screen", "click questsGOBJ/10501", "call KPopupGuildDiscoveryQuest ConfirmButtonClicked",
             "call KPageFormation SaveFormStartBattle", "wait 60", "screen", "routes", Cleared, "call KPopBattleWin ContinueButtonClicked", "wait 10",
@@ -129,7 +119,7 @@ public class GuildTests
     [Fact]
     public void TheGuildBattleSetOnIsJoinedGivenAFormationAndReplayed()
     {
-        string player = PlayerReply().Replace("\"formationList\": [", "\"formationList\": [{\"id\": 4, \"type\": 301, \"pos1\": 1, \"pos2\": 2, \"pos3\": 0, \"pos4\": 0, \"pos5\": 0, \"pos6\": 0, \"pos7\": 0, \"pos8\": 0, \"pos9\": 0}, ");
+        string player = Start.PlayerAt(20, p => p["formationList"].Add(JsonMapper.ToObject("{\"id\": 4, \"type\": 301, \"pos1\": 1, \"pos2\": 2, \"pos3\": 0, \"pos4\": 0, \"pos5\": 0, \"pos6\": 0, \"pos7\": 0, \"pos8\": 0, \"pos9\": 0}")));
         const string registered = "reply logic.guildBattleHandler.listFormationInfo {\"myFormations\": {\"4\": {\"seqId\": 1}}, \"guildFormations\": {\"formationInfo\": [{\"playerId\": 1, \"heroInfo\": "
             + "[{\"id\": 1, \"lv\": 5, \"r\": 0, \"rl\": 0, \"cl\": 1, \"clp\": 0, \"p\": 333, \"dbid\": 1}, {\"id\": 2, \"lv\": 3, \"r\": 0, \"rl\": 0, \"cl\": 1, \"clp\": 0, \"p\": 200, \"dbid\": 2}]}], "
             + "\"playerInfo\": {\"1\": {\"name\": \"Tester\", \"level\": 20, \"avatar\": 1}}}, \"guildFormationCount\": 1}";

@@ -1,3 +1,4 @@
+using LitJson;
 using Xunit;
 
 /// <summary>The personal maze (discovery): its nodes, a node's battle, a chest, a type-3 node's countdown, the reset,
@@ -15,7 +16,7 @@ public class MazeTests
     [Fact]
     public void ANodesBattleIsWonAndTheNextNodeOpens()
     {
-        string player = GuildTests.PlayerReply().Replace("\"formationList\": [", "\"formationList\": [{\"id\": 2, \"type\": 102, \"pos1\": 1, \"pos2\": 0, \"pos3\": 0, \"pos4\": 0, \"pos5\": 0, \"pos6\": 0, \"pos7\": 0, \"pos8\": 0, \"pos9\": 0}, ");
+        string player = Start.PlayerAt(20, p => p["formationList"].Add(JsonMapper.ToObject("{\"id\": 2, \"type\": 102, \"pos1\": 1, \"pos2\": 0, \"pos3\": 0, \"pos4\": 0, \"pos5\": 0, \"pos6\": 0, \"pos7\": 0, \"pos8\": 0, \"pos9\": 0}")));
         string screen = Start.Run(new[] { player }.Then(Start.ToHome).Then("call KUIHeader GoToDiscovery", "click questsGOBJ/40001",
             "call KPopupDiscoveryQuest GoToChallenge", "call KPageFormation SaveFormStartBattle", "wait 60", "screen", "routes",
             "call KPopBattleWin ContinueButtonClicked", "wait 10", "screen", "click questsGOBJ/40002", "screen"));
@@ -30,7 +31,7 @@ public class MazeTests
     [Fact]
     public void AChestGivesItsBonusAndAResetStartsTheMazeAgain()
     {
-        string screen = Start.Run(new[] { GuildTests.PlayerReply() }.Then(Start.ToHome).Then("call KUIHeader GoToDiscovery", "screen",
+        string screen = Start.Run(new[] { Start.PlayerAt(20) }.Then(Start.ToHome).Then("call KUIHeader GoToDiscovery", "screen",
             "click questsGOBJ/30001", "screen", "call KPageDiscovery ResetDiscoveryConfirmPopupOk", "screen"));
         string[] s = screen.Split("\nscene ");
         Assert.Contains("20001 [button]\n        percent\n          barSp\n          perLabel \"", s[^3]);

@@ -7,7 +7,7 @@ public class RaidTests
 {
     static string[] Home(int stamina)
     {
-        return new[] { ArenaTests.PlayerAt(30, p =>
+        return new[] { Start.PlayerAt(30, p =>
         {
             p["playerInfo"]["stamina"] = stamina;
             p["itemList"].Add(JsonMapper.ToObject("{\"itemId\":7,\"itemCount\":3,\"recordTime\":\"2024-01-01 00:00:00\"}"));

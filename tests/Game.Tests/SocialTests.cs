@@ -1,6 +1,3 @@
-using System.IO;
-using System.Runtime.CompilerServices;
-using System.Text.RegularExpressions;
 using Xunit;
 
 /// <summary>Friends, chat and mail. Friends and chat unlock at level 12: the player's reply is the base one at that
@@ -9,13 +6,6 @@ public class SocialTests
 {
     const string Mia = "{\"id\": 2, \"name\": \"Mia\", \"level\": 14, \"avatar\": 1, \"lastLoginTime\": 1700000000}";
     const string Ken = "{\"id\": 3, \"name\": \"Ken\", \"level\": 13, \"avatar\": 1}";
-
-    static string PlayerReply([CallerFilePath] string file = "")
-    {
-        string replies = File.ReadAllText(Path.Combine(Path.GetDirectoryName(file), "..", "..", "stubs", "Server", "replies", "0-base.json"));
-        string player = Regex.Match(replies, "\"logic.playerHandler.getPlayer\": (.*),\n").Groups[1].Value;
-        return "reply logic.playerHandler.getPlayer " + new Regex("\"level\": 5,").Replace(player, "\"level\": 12,", 1).Replace("\"curAHero\": 1,", "\"curAHero\": 2,");
-    }
 
     /// <summary>True when the stand-in received ROUTE with all the PARTS in its parameters (their order varies).</summary>
     public static bool Sent(string output, string route, params string[] parts)
@@ -27,7 +17,7 @@ public class SocialTests
 
     static string Run(params string[] commands)
     {
-        return Start.Run(new[] { PlayerReply() }.Then(Start.ToHome).Then(commands));
+        return Start.Run(new[] { Start.PlayerAt(12, p => p["playerInfo"]["curAHero"] = 2) }.Then(Start.ToHome).Then(commands));
     }
 
     [Fact]

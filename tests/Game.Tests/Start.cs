@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.CompilerServices;
+using LitJson;
 
 /// <summary>Runs the start (the Player) in a process of its own, in a new working folder, feeding it commands as a
 /// user types them; gives what it printed.</summary>
@@ -51,6 +52,16 @@ public static class Start
 
     /// <summary>The guest's way from the title to the home screen.</summary>
     public static readonly string[] ToHome = { "call KPageTitle TouchToStart", "wait 5", "call KPageTitle Create", "click pfButton1(Clone)", "wait 10" };
+
+    /// <summary>The base reply of logic.playerHandler.getPlayer at that level, with EDIT's changes.</summary>
+    public static string PlayerAt(int level, Action<JsonData> edit = null)
+    {
+        JsonData replies = JsonMapper.ToObject(File.ReadAllText(Path.Combine(Repo(), "stubs", "Server", "replies", "0-base.json")));
+        JsonData player = replies["logic.playerHandler.getPlayer"];
+        player["playerInfo"]["level"] = level;
+        if (edit != null) edit(player);
+        return "reply logic.playerHandler.getPlayer " + player.ToJson();
+    }
 
     public static string[] Then(this string[] first, params string[] more)
     {
