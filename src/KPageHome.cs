@@ -113,11 +113,6 @@ public class KPageHome : KUIPage
 			bannerTexture.mainTexture = t;
 	}
 
-	public void BannerClicked()
-	{
-		KMainUI.OpenPageNews();
-	}
-
 	public void MapClicked()
 	{
 		KMainUI.OpenMap();

@@ -160,11 +160,6 @@ public class KPageMap : KUIPage
 		UpdateWorldMap();
 	}
 
-	public void WorldMapClicked()
-	{
-		UpdateWorldMap();
-	}
-
 	public void EventMapClicked()
 	{
 		showEvent = true;
