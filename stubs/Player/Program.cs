@@ -139,8 +139,8 @@ namespace Player
             return p == null ? g.name : PathOf(p.gameObject) + "/" + g.name;
         }
 
-        /// <summary>The active object whose path is PATH, or ends with /PATH, or else the button labelled PATH.</summary>
-        /// A user waits for it: frames run while it is not there yet, for 30 simulated seconds at most.
+        /// <summary>The active object whose path is PATH, or ends with /PATH, or else the button labelled PATH.
+        /// A user waits for it: frames run while it is not there yet, for 30 simulated seconds at most.</summary>
         public GameObject Find(string path)
         {
             for (float t = 0; ; t += EngineLoop.FrameTime)
