@@ -16,6 +16,8 @@ namespace Player
         /// <summary>Simulated seconds run after each command.</summary>
         public static float Settle = 2f;
 
+        const string PurchaseRoute = "logic.purchaseHandler.purchase";
+
         public readonly Server.GameServer Server;
         int routesShown;
 
@@ -95,8 +97,9 @@ namespace Player
                     case "type": Type(Find(w[1]), w.Length > 2 ? w[2] : ""); break;
                     case "wait": Wait(float.Parse(w[1], System.Globalization.CultureInfo.InvariantCulture)); return result;
                     case "settle": Settle = float.Parse(w[1], System.Globalization.CultureInfo.InvariantCulture); return result;
-                    case "reply": Server.SetReply(w[1], w[2]); return result;
-                    case "code": Server.SetCode(w[1], int.Parse(w[2])); return result;
+                    // The purchase route checks a store receipt: nothing the Player is told makes it pay.
+                    case "reply": if (w[1] == PurchaseRoute) return "reply: not " + PurchaseRoute; Server.SetReply(w[1], w[2]); return result;
+                    case "code": if (w[1] == PurchaseRoute) return "code: not " + PurchaseRoute; Server.SetCode(w[1], int.Parse(w[2])); return result;
                     case "inspect": result = Inspect(w[1]); break;
                     case "load": Application.LoadLevel(w[1]); break;
                     case "set": if (w[1] != "KConfig.enableGuildBattle") return "set: only KConfig.enableGuildBattle"; KConfig.enableGuildBattle = bool.Parse(w[2]); return result;

@@ -52,6 +52,20 @@ public class ShopTests
     }
 
     [Fact]
+    public void InThePurchaseTestModeThePlayerCannotMakeThePurchasePayAndTheServerRefusesIt()
+    {
+        string screen = Start.Run(new[] { "call KPageTitle ChangeServerAndRestart", "wait 3" }.Then(Start.ToHome).Then(
+            "code logic.purchaseHandler.purchase 200", "reply logic.purchaseHandler.purchase {\"soul\": 900}",
+            "call KUIHeader SoulAddButtonClicked", "call KPopupPurchaseSelectAge Button1Clicked", "click pfProductItem(Clone)",
+            "click ui_shop_52", "wait 5", "routes", "screen"));
+        Assert.Contains("code: not logic.purchaseHandler.purchase", screen);
+        Assert.Contains("reply: not logic.purchaseHandler.purchase", screen);
+        Assert.True(SocialTests.Sent(screen, "logic.purchaseHandler.purchase", "\"productId\":\"soul_60\""));
+        Assert.Contains("labelContent \"Error Code 23004: This purchase was already delivered. Please try again.\"", Last(screen));
+        Assert.Contains("labelSoul \"300\"", Last(screen));
+    }
+
+    [Fact]
     public void APurchaseOverTheMonthsLimitForTheAgeIsRefused()
     {
         string screen = Run("reply logic.purchaseHandler.index {\"ageType\": 1, \"lastPurchaseTime\": \"$serverTime\", \"monthlyPurchaseValue\": 4950, \"purchaseLimit\": {\"1\": 5000}}",
