@@ -444,6 +444,20 @@ public class KConfig
         }
     }
 
+    /// <summary>
+    /// Reads the world data file, downloaded with the other tables: the addresses of the banners, the
+    /// password page and the stores. Then loads the texts as LoadTexts does.
+    /// </summary>
+    public static void ReadWorldDataFile(bool skipBase)
+    {
+        JsonData world = KResManager.LoadJsonData("world.json");
+        bannerURL = (string)world["bannerURL"];
+        forgetPwdURL = (string)world["forgetPwdURL"];
+        appStoreURL = (string)world["appStoreURL"];
+        googlePlayURL = (string)world["googlePlayURL"];
+        LoadTexts(skipBase);
+    }
+
     public static void LoadTexts(bool skipBase)
     {
         string[] fileBases = new string[]{"textBase","textHero","textQuest","textItem","textSkill","textStory","textGuild","textTips","textGacha"};

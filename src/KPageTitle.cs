@@ -538,7 +538,7 @@ public class KPageTitle : MonoBehaviour
 		KResManager.Upgrade (rs.data);
 		yield return KResManager.DownloadAll();
 		
-		KConfig.LoadTexts(true);
+		KConfig.ReadWorldDataFile(true);
 		
 		changeOSTipLabel.text = KConfig.Txt("ui_title_5");
 		changeServerLabel.text = KConfig.Txt("ui_login_2");

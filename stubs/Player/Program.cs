@@ -29,8 +29,6 @@ namespace Player
             // developer tools' skill config server (KSimulatorController) and asset-bundle host (KAssetBundle).
             foreach (string host in new[] { new Uri(KConfig.serviceURL).Host, "game.example", "test.example", "k3.config.example", "assets.example" })
                 EngineSettings.HostMap[host] = global::Server.GameServer.Host + ":" + Server.HttpPort;
-            // The password-reset page: nothing in the game's code sets this server-given address.
-            KConfig.forgetPwdURL = "http://" + global::Server.GameServer.Host + ":" + Server.HttpPort + "/forgetPwd/";
             Scenes.Register();
             Application.LoadLevel(scene);
             Wait(Settle);
@@ -157,7 +155,7 @@ namespace Player
             }
         }
 
-        /// <summary>The active objects, one a line, indented by depth, with their labels' texts, inputs' values and
+        /// <summary>The active objects, one a line, indented by depth, with their labels' texts, inputs' values, textures and
         /// buttons (a UIButton, or a script that handles a touch's OnClick).</summary>
         public string Screen()
         {
@@ -170,6 +168,8 @@ namespace Player
                 if (label != null && !string.IsNullOrEmpty(label.text)) line += " \"" + label.text.Replace("\n", "\\n") + "\"";
                 UIInput input = cs.OfType<UIInput>().FirstOrDefault();
                 if (input != null) line += " input=\"" + input.value + "\"";
+                UITexture texture = cs.OfType<UITexture>().FirstOrDefault();
+                if (texture != null && texture.mainTexture != null) line += " texture=\"" + texture.mainTexture.name + "\"";
                 UIToggle toggle = cs.OfType<UIToggle>().FirstOrDefault();
                 if (toggle != null) line += toggle.value ? " [on]" : " [off]";
                 if (IsButton(g))

@@ -23,7 +23,7 @@ namespace Server
     /// resource update downloads them). The entry "onChat" is the push sent to the chat
     /// clients that joined (chat.chatHandler.join / autoJoin) on each chat.chatHandler.send; the
     /// entry "http:service" answers the HTTP service lookup, an entry "http:/PATH" an HTTP request whose path starts
-    /// with /PATH, the longest such (SetCode on an "http:" entry gives its HTTP status; a form posted to it, data=JSON,
+    /// with /PATH, the longest such, and /banner/FILE a blank image (SetCode on an "http:" entry gives its HTTP status; a form posted to it, data=JSON,
     /// becomes its answer). connector.entryHandler.login answers
     /// 2009 for an account with no player until connector.entryHandler.createPlayer makes one.
     /// </summary>
@@ -233,7 +233,8 @@ namespace Server
             JsonData env = new JsonData();
             env["code"] = code;
             env["appVersion"] = 11;
-            env["forceUpgrade"] = false;
+            // A reply kept for a route may ask for the app's upgrade (forceUpgrade), as the server does for an old version.
+            env["forceUpgrade"] = data.IsObject && data.ContainsKey("forceUpgrade") && (bool)data["forceUpgrade"];
             env["resVersion"] = 0;
             env["data"] = data;
             env["serverTime"] = Now();
@@ -301,6 +302,10 @@ namespace Server
                 {
                     b = KPersist.Serialize(File.ReadAllText(file));
                 }
+                else if (x.Request.Url.AbsolutePath.StartsWith("/banner/"))
+                {
+                    b = BlankImage;
+                }
                 else
                 {
                     x.Response.StatusCode = 404;
@@ -313,6 +318,9 @@ namespace Server
                 catch (Exception) { }
             }
         }
+
+        // What the banner host (KConfig.bannerURL) answers for every banner: a blank 1x1 PNG.
+        static readonly byte[] BlankImage = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg==");
 
         JsonData Fill(JsonData t, JsonData req)
         {

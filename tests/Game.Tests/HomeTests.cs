@@ -99,9 +99,10 @@ public class HomeTests
     }
 
     [Fact]
-    public void TheReviewPromptThanksTheReviewer()
+    public void TheReviewPromptOpensTheStoreAndThanksTheReviewer()
     {
         string screen = Run("call KUIHeader GoToConfig", "call KPageConfig OpenReview", "call KPopReview Review", "screen");
+        Assert.Contains("Application.OpenURL: http://service.example/googlePlay", screen);
         Assert.Contains("labelContent \"Thank you for your review!\"", screen);
     }
 

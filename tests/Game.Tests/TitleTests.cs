@@ -72,6 +72,28 @@ public class TitleTests
     }
 
     [Fact]
+    public void AWorldLastPlayedOnAnotherKindOfDeviceAsksTwiceThenLogsIn()
+    {
+        string[] s = Screens(Start.Run("reply gate.gateHandler.listWorld {\"worldList\": [{\"id\": 1, \"name\": \"World 1\", \"host\": \"$host\", \"port\": \"$worldPort\", \"chatHost\": \"$host\", \"chatPort\": \"$chatPort\", \"lastOsType\": 2, \"status\": 1}]}",
+            "call KPageTitle TouchToStart", "wait 5", "call KPageTitle Create", "click pfButton1(Clone)", "screen",
+            "call KPopupChangeOSNotice ConfirmButtonClicked", "screen", "click OK", "wait 10", "screen"));
+        Assert.Contains("lbContent \"This world was last played on another kind of device. What was bought there stays there. Log in here?\"", s[^3]);
+        Assert.StartsWith("Title", s[^2]);
+        Assert.Contains("labelContent \"Log in on this device now?\"", s[^2]);
+        Assert.StartsWith("MainUI", s[^1]);
+    }
+
+    [Fact]
+    public void AGateThatAsksForAnUpgradeShowsTheUpdatePopupWhoseOkOpensTheStore()
+    {
+        string output = Start.Run(Start.ToHome.Then("reply gate.gateHandler.login {\"forceUpgrade\": true}", "call KPageHome PlayerInfoClicked",
+            "call KPopupPlayerInfo Logout", "screen", "click OK"));
+        Assert.Contains("labelContent \"A new version is available.\"", output);
+        Assert.DoesNotContain("btnTouchStart", output.Substring(output.LastIndexOf("scene Title")));
+        Assert.Contains("Application.OpenURL: http://service.example/googlePlay", output);
+    }
+
+    [Fact]
     public void TheOsChangeTipsShow()
     {
         string screen = Start.Run(TouchToStart.Then("call KPageTitle ChangeOSTipClicked", "screen"));
@@ -114,11 +136,12 @@ public class TitleTests
     }
 
     [Fact]
-    public void NewsComesOverHttpBeforeLoginAndFromTheWorldAfterIt()
+    public void NewsComesOverHttpBeforeLoginAndFromTheWorldAfterItWithTheHomeBanner()
     {
         const string news = "{\"id\": {0}, \"title\": \"News {0}\", \"content\": \"Text {0}\", \"activityId\": 0, \"startTime\": 0, \"endTime\": 0, \"recordTime\": \"2024-02-0{0} 00:00:00\", \"banner\": \"\"}";
         string output = Start.Run(TouchToStart.Then("call KPageTitle OpenNews", "screen",
             "reply logic.newsHandler.listNews [" + news.Replace("{0}", "1") + ", " + news.Replace("{0}", "2") + "]",
+            "reply logic.newsHandler.listBanner [{\"banner\": \"home1.png\", \"link\": 0, \"startTime\": 0, \"endTime\": 2000000000}]",
             "call KPageTitle Create", "click pfButton1(Clone)", "wait 10", "screen", "call KPageNews NextClicked", "routes", "screen"));
         string[] s = Screens(output);
         Assert.Contains("titleLabel \"Welcome\"", s[^3]);
@@ -128,6 +151,6 @@ public class TitleTests
         Assert.Contains("titleLabel \"News 2\"", s[^1]);
         Assert.Contains("timeLabel \"2024-02-02\"", s[^1]);
         Assert.Contains("route logic.newsHandler.listMarquee", output);
-        Assert.Contains("route logic.newsHandler.listBanner", output);
+        Assert.Contains("bannerTexture texture=\"http://service.example/banner/home1.png\"", s[^1]);
     }
 }
