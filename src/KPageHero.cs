@@ -519,10 +519,10 @@ public partial class KPageHero : KUIPage
 		labelHeroDesTitle.text = KConfig.Txt("ui_hero_37");
 		labelHeroAtrTitle.text = KConfig.Txt("ui_hero_38");
 
-		KHeroTemplate tem = KHeroTemplate.GetHeroTemplate(pageShowHero.heroId);
+		KHeroTemplate tem = KHeroTemplate.GetHeroTemplate(pageShowHero.heroTemplate.id);
 		labelHeroName.text = tem.name + (pageShowHero._rankLv > 0 ? "+" + pageShowHero._rankLv.ToString () : string.Empty);
 		labelHeroName.color = KUtil.ColorForRarity(pageShowHero._heroRank);
-		labelHeroDes.text = KConfig.Txt ("hd_" + pageShowHero.heroId.ToString ());
+		labelHeroDes.text = KConfig.Txt ("hd_" + pageShowHero.heroTemplate.id.ToString ());
 
 		storeHeadSprite.atlas = KPrefabSet.Instance().pfHeroFaceAtlas;
 		storeHeadSprite.spriteName = "pIcon_" + tem.id.ToString();
@@ -699,7 +699,7 @@ public partial class KPageHero : KUIPage
 
 	public void UpdateAttrs(KCharacter hero)
 	{
-		KHeroTemplate tmp = KHeroTemplate.GetHeroTemplate(hero.heroId);
+		KHeroTemplate tmp = KHeroTemplate.GetHeroTemplate(hero.heroTemplate.id);
 		if (tmp.attackType != 0) {
 			labelAttackTitle.text = KConfig.Txt ("ui_hero_16");
 			labelAttack.text = hero.Att_MD.Total().ToString();
@@ -747,7 +747,7 @@ public partial class KPageHero : KUIPage
             KUIWindow.EmptyGrid(gridSkills);
         }
 
-		string key = hero.heroId.ToString() + "+" + hero._classLv.ToString();
+		string key = hero.heroTemplate.id.ToString() + "+" + hero._classLv.ToString();
         int[] skillIds = new int[6];
 		if (KPersist.ContainsKey(KConfig.heroSkillData, key)) {
 			JsonData data = KConfig.heroSkillData[key];
@@ -1061,12 +1061,12 @@ public partial class KPageHero : KUIPage
                 {
                     if (type == 2)
                     {
-                        KPassiveSkill passiveTemp = KPassiveSkill.Create(skillId, skillLv, pageShowHero.heroId);
+                        KPassiveSkill passiveTemp = KPassiveSkill.Create(skillId, skillLv, pageShowHero.heroTemplate.id);
                         iconId = passiveTemp.iconId;
                     }
                     else
                     {
-                        KActiveSkill activeTemp = KActiveSkill.Build(skillId, skillLv, pageShowHero.heroId);
+                        KActiveSkill activeTemp = KActiveSkill.Build(skillId, skillLv, pageShowHero.heroTemplate.id);
                         iconId = activeTemp.iconId;
                     }
                     if (iconId == -1)
@@ -1133,7 +1133,7 @@ public partial class KPageHero : KUIPage
 		
 		EventDelegate cb = new EventDelegate(this, "ShowHeroCallBack");
 		cb.parameters[1] = new EventDelegate.Parameter(hero);
-		KAssetLoader.LoadCharacter(hero.heroId, cb, 0.05f);
+		KAssetLoader.LoadCharacter(hero.heroTemplate.id, cb, 0.05f);
 	}
 	
 	private void ShowHeroCallBack(GameObject prefabHero, KCharacter hero)
@@ -1492,7 +1492,7 @@ public partial class KPageHero : KUIPage
 		
 		
 		JsonData heroRankData = KConfig.heroRankData;
-		string key = hero.heroId.ToString() + "+" + hero._heroRank.ToString() + "+" + (hero._rankLv + 1).ToString();
+		string key = hero.heroTemplate.id.ToString() + "+" + hero._heroRank.ToString() + "+" + (hero._rankLv + 1).ToString();
 		if (KPersist.ContainsKey(heroRankData, key) && heroRankData[key] != null)
 		{
 			if (heroRankData[key]["requireLv"] != null && KPersist.AsInt(heroRankData[key]["requireLv"]) > 0)
@@ -1500,7 +1500,7 @@ public partial class KPageHero : KUIPage
 				reqLv = KPersist.AsInt(heroRankData[key]["requireLv"]);
 			}
 		} else {
-			key = hero.heroId.ToString() + "+" + (hero._heroRank + 1).ToString() + "+" + 0.ToString();
+			key = hero.heroTemplate.id.ToString() + "+" + (hero._heroRank + 1).ToString() + "+" + 0.ToString();
 			if (KPersist.ContainsKey(heroRankData, key) && heroRankData[key] != null &&
 			    heroRankData[key]["requireLv"] != null && KPersist.AsInt(heroRankData[key]["requireLv"]) > 0)
 			{
@@ -1540,7 +1540,7 @@ public partial class KPageHero : KUIPage
 	
 	public static int showCrystalIdWithIndex(int index, KCharacter hero) {
 		JsonData data = KConfig.heroRankData;
-		string key = hero.heroId.ToString() + "+" + hero._heroRank.ToString() + "+" + hero._rankLv.ToString();
+		string key = hero.heroTemplate.id.ToString() + "+" + hero._heroRank.ToString() + "+" + hero._rankLv.ToString();
 		
 		if (KPersist.ContainsKey(data, key) && data[key] != null)
 		{
@@ -1686,8 +1686,8 @@ public partial class KPageHero : KUIPage
 		int cur = 0;
 
 		KItem existA = null;
-		if (KPlayer.Instance().items.ContainsKey(KItem.FragmentId(hero.heroId))) {
-			existA = KPlayer.Instance().items[KItem.FragmentId(hero.heroId)];
+		if (KPlayer.Instance().items.ContainsKey(KItem.FragmentId(hero.heroTemplate.id))) {
+			existA = KPlayer.Instance().items[KItem.FragmentId(hero.heroTemplate.id)];
 		}
 		if (existA != null) {
 			cur = existA.itemCount;
@@ -1707,7 +1707,7 @@ public partial class KPageHero : KUIPage
 		} else {
 			starUpButton.GetComponentInChildren<UILabel>().text = KConfig.Txt("ui_hero_11");			
 			JsonData data = KConfig.heroClassLvData;
-			string key = hero.heroId.ToString() + "+" + (pageShowHero.heroId == -1 ? hero._classLv.ToString() : (hero._classLv + 1).ToString());
+			string key = hero.heroTemplate.id.ToString() + "+" + (pageShowHero.heroId == -1 ? hero._classLv.ToString() : (hero._classLv + 1).ToString());
 	        if (KPersist.ContainsKey(data, key) && data[key] != null && data[key]["fragment"] != null
 	             && KPersist.AsInt(data[key]["fragment"]) > 0)
 	        {
@@ -1739,7 +1739,7 @@ public partial class KPageHero : KUIPage
 		if (rs.code == 200) {
 			Hashtable showData = new Hashtable();
 			showData["level"] = pageShowHero._heroLvl;
-			showData["templateId"] = pageShowHero.heroId;
+			showData["templateId"] = pageShowHero.heroTemplate.id;
 			showData["rank"] = pageShowHero._heroRank;
 			showData["rankLv"] = pageShowHero._rankLv;
 			showData["oclassLv"] = pageShowHero._classLv;
@@ -1795,7 +1795,7 @@ public partial class KPageHero : KUIPage
 	public void getStoreButtonClicked() {
 		KPopupWhereGetStore popup =NGUITools.AddChild(gameObject, pfPopupWhereGetStore).GetComponent<KPopupWhereGetStore>();
 		
-		popup.OpenWithHeroTemplateId(pageShowHero.heroId);
+		popup.OpenWithHeroTemplateId(pageShowHero.heroTemplate.id);
 	}
 
 
@@ -1833,12 +1833,12 @@ public partial class KPageHero : KUIPage
 
 			Hashtable showData = new Hashtable();
 			showData["level"] = pageShowHero._heroLvl;
-			showData["templateId"] = pageShowHero.heroId;
+			showData["templateId"] = pageShowHero.heroTemplate.id;
 			showData["orank"] = pageShowHero._heroRank;
 			showData["orankLv"] = pageShowHero._rankLv;
 			showData["classLv"] = pageShowHero._classLv;
 			showData["classLvPlus"] = pageShowHero._classLvPlus;
-			KHeroTemplate temptmp = KHeroTemplate.GetHeroTemplate(pageShowHero.heroId);
+			KHeroTemplate temptmp = KHeroTemplate.GetHeroTemplate(pageShowHero.heroTemplate.id);
 			showData["rarity"] = temptmp.rarity;
 			showData["opower"] = pageShowHero._heroPower;
 			string kstarLv = pageShowHero.GetUnlockSkills();
@@ -2612,7 +2612,7 @@ public partial class KPageHero : KUIPage
 			where.ShowHeroDescription();
 		}
 		
-		where.UpdateListWithHeroTemplateId(pageShowHero.heroId);
+		where.UpdateListWithHeroTemplateId(pageShowHero.heroTemplate.id);
 	}
 	
 	public void DisShowContainerWhereGetStore() {

@@ -45,8 +45,6 @@ public class KPageHome : KUIPage
 		base.Show();
 		UpdateData();
 		KMainUI.Instance().homeHeroCamera.gameObject.SetActive(true);
-		if (heroObjects.Count == 0 && AvatarHero() != null)
-			KAssetLoader.LoadCharacter(AvatarHero().type, new EventDelegate(this, "DisplayHero"));
 		foreach (GameObject go in heroObjects)
 			go.SetActive(true);
 	}
@@ -66,16 +64,23 @@ public class KPageHome : KUIPage
 		levelLabel.text = player.level.ToString();
 		avatarIcon.SetIcon(player.avatar);
 		mailBadge.SetActive(KMailTools.GetUnReadMailCount() > 0);
+		// The avatar hero stands on the home ground: a changed avatar takes the place of the hero shown.
+		if (heroObjects.Count > 0 && heroObjects[0].GetComponent<KCharacterController>().character != AvatarHero())
+		{
+			foreach (GameObject go in heroObjects)
+				Destroy(go);
+			heroObjects.Clear();
+		}
+		if (heroObjects.Count == 0 && AvatarHero() != null)
+			KAssetLoader.LoadCharacter(AvatarHero().heroTemplate.id, new EventDelegate(this, "DisplayHero"));
 	}
 
+	// The avatar is the id of one of the player's heroes (KPopChangeAvatar).
 	KCharacter AvatarHero()
 	{
-		foreach (KCharacter hero in KPlayer.Instance().heroes.Values)
-		{
-			if (hero.type == KPlayer.Instance().avatar)
-				return hero;
-		}
-		return null;
+		KCharacter hero;
+		KPlayer.Instance().heroes.TryGetValue(KPlayer.Instance().avatar, out hero);
+		return hero;
 	}
 
 	void DisplayHero(GameObject prefab)

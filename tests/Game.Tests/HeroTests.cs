@@ -42,6 +42,16 @@ public class HeroTests
     }
 
     [Fact]
+    public void AHeroWithTooFewFragmentsOpensItsPage()
+    {
+        string screen = Start.Run(new[] { Start.PlayerAt(5, p => p["itemList"][2]["itemCount"] = 3) }.Then(Start.ToHome).Then(
+            "call KUIHeader GoToHeroList", "call KPageHeroList ShowTabOtherHeroes", "click gridOtherHeroes/1001", "screen"));
+        Assert.Contains("labelHeroName \"Hero 3", screen);
+        Assert.Contains("labelHeroDes \"A healer.\"", screen);
+        Assert.DoesNotContain("Exception", screen);
+    }
+
+    [Fact]
     public void ARankUpShowsTheNewRankAndTheGoldLeft()
     {
         string screen = Start.Run(ToHero1.Then("call KPageHero crystalUp", "wait 6", "screen"));

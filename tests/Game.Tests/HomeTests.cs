@@ -50,11 +50,13 @@ public class HomeTests
     }
 
     [Fact]
-    public void TheAvatarChangesToTheChosenHero()
+    public void TheAvatarChangesToTheChosenHeroWhoStandsOnHome()
     {
         string screen = Run("call KPageHome PlayerInfoClicked", "call KPopupPlayerInfo EditAvatar", "call KPopChangeAvatar Select 2",
             "call KPopChangeAvatar ConfirmChange", "call KPopupPlayerInfo EditAvatar", "screen");
         Assert.Matches("\n        1 \\[button\\]\n(.*\n)*        0 \\[button\\]\n          face\n          mark", screen);
+        Assert.Contains("\nc2(Clone)", screen);
+        Assert.DoesNotContain("\nc1(Clone)", screen);
     }
 
     [Fact]
