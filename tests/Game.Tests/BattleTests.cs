@@ -4,6 +4,9 @@ using Xunit;
 public class BattleTests
 {
     static readonly string[] ToQuest1 = Start.ToHome.Then("call KPageHome MapClicked", "click pfChapterButton(Clone)", "click grid/1");
+    // The formation of the event quest, where the helper tabs show (quests under 41 hide them).
+    static readonly string[] ToEventQuest = Start.ToHome.Then("call KPageHome MapClicked", "call KPageMap EventMapClicked", "click pfChapterButton(Clone)",
+        "click grid/90101", "call KPageQuest OpenFormation");
 
     [Fact]
     public void AQuestBattleFromTheMapEndsInTheWinPopupWithTheRewardsAndStarsThenTheMap()
@@ -55,8 +58,9 @@ public class BattleTests
     [Fact]
     public void AnEditedFormationWithAHelperIsSavedAndTakenIntoTheBattle()
     {
-        string screen = Start.Run(ToQuest1.Then("call KPageQuest OpenFormation", "click 1002/frame", "call KPageFormation TabFriendButtonClicked",
+        string screen = Start.Run(ToEventQuest.Then("click 1002/frame", "call KPageFormation TabFriendButtonClicked",
             "screen", "click 1001/frame", "call KPageFormation SaveFormStartBattle", "routes", "screen"));
+        Assert.Contains("tabFriendButton [button]", screen);
         Assert.Contains("nameLabel \"Rover\"", screen);
         Assert.Contains("route logic.playerHandler.saveFormation", screen);
         Assert.Contains("\"pos2\":0", screen);
@@ -81,8 +85,7 @@ public class BattleTests
     [Fact]
     public void AnEventQuestFromTheEventMapIsPlayedToTheWinPopup()
     {
-        string screen = Start.Run(Start.ToHome.Then("call KPageHome MapClicked", "call KPageMap EventMapClicked", "click pfChapterButton(Clone)",
-            "click grid/90101", "call KPageQuest OpenFormation", "call KPageFormation SaveFormStartBattle", "wait 40", "routes", "screen"));
+        string screen = Start.Run(ToEventQuest.Then("call KPageFormation SaveFormStartBattle", "wait 40", "routes", "screen"));
         Assert.Contains("route logic.questHandler.getActChapterInfos", screen);
         Assert.Contains("\"questId\":90101", screen);
         Assert.Contains("pfPopupWin(Clone)", screen.Substring(screen.LastIndexOf("scene Battle")));
@@ -91,10 +94,12 @@ public class BattleTests
     [Fact]
     public void ABattleWonWithAHelperOffersToAddTheHelperAsAFriend()
     {
-        string screen = Start.Run(ToQuest1.Then("call KPageQuest OpenFormation", "click 1002/frame", "call KPageFormation TabFriendButtonClicked",
-            "click 1001/frame", "call KPageFormation SaveFormStartBattle", "wait 40", "call KPopBattleWin AddButtonClicked",
+        // Friends unlock at level 12; Rover, the helper, is no friend yet.
+        string screen = Start.Run(new[] { Start.PlayerAt(12) }.Then(ToEventQuest).Then("click 1002/frame", "call KPageFormation TabFriendButtonClicked",
+            "click 1001/frame", "call KPageFormation SaveFormStartBattle", "wait 40", "screen", "call KPopBattleWin AddButtonClicked",
             "call KPopupFriendDetail Button2Clicked", "routes", "screen"));
         Assert.Contains("pfPopupWin(Clone)", screen);
+        Assert.Matches("\n      btnAddFriend\n", screen);
         Assert.Contains("route logic.friendHandler.sendRequest", screen);
         Assert.Contains("\"receiver\":\"501\"", screen);
     }
