@@ -73,7 +73,7 @@ namespace Player
 
         // The reward row's parts stand under its first child, as in its prefab: the row adds its bonus entries after it;
         // its go button opens the task's page.
-        // The settings page's toggles run its handlers; its hp-bar position toggles: bottom, left, right. Its bind popup
+        // The settings page's toggles run its handlers; its hp-bar position toggles, one group: bottom, left, right. Its bind popup
         // (the title's account popup) holds no title page: a prefab refers to no scene object.
         static void HomePages(KPrefabSet set)
         {
@@ -91,7 +91,10 @@ namespace Player
             config.togSkillEffect.onChange.Add(new EventDelegate(config, "OnTogSkillEffectChange"));
             config.togBloodPosition = new UIToggle[3];
             for (int i = 0; i < 3; i++)
+            {
                 config.togBloodPosition[i] = config.transform.Find("togBloodPosition" + i).gameObject.AddComponent<UIToggle>();
+                config.togBloodPosition[i].group = 1;
+            }
             KPopAccountCreate bind = config.pfBind.GetComponent<KPopAccountCreate>();
             Object.DestroyImmediate(bind.pageTitle.transform.parent.gameObject);
             bind.pageTitle = null;

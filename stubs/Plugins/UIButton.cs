@@ -69,11 +69,30 @@ public class UIToggle : UIWidgetContainer
 {
     public List<EventDelegate> onChange = new List<EventDelegate>();
 
+    /// <summary>Toggles of one group other than 0: turning one on turns the others off; a click leaves it on.</summary>
+    public int group;
+    static readonly List<UIToggle> list = new List<UIToggle>();
+
     [SerializeField] private bool mIsActive;
 
-    public bool value { get { return mIsActive; } set { if (mIsActive == value) return; mIsActive = value; EventDelegate.Execute(onChange); } }
+    public bool value
+    {
+        get { return mIsActive; }
+        set
+        {
+            if (mIsActive == value) return;
+            if (value && group != 0)
+                foreach (UIToggle t in list.ToArray())
+                    if (t != this && t.group == group) t.value = false;
+            mIsActive = value;
+            EventDelegate.Execute(onChange);
+        }
+    }
 
-    protected void OnClick() { if (enabled) value = !value; }
+    void OnEnable() { list.Add(this); }
+    void OnDisable() { list.Remove(this); }
+
+    protected void OnClick() { if (enabled && (group == 0 || !mIsActive)) value = !value; }
 }
 
 public class UIPopupList : UIWidgetContainer

@@ -89,9 +89,9 @@ public class GuildTests
     }
 
     [Fact]
-    public void AGuildDiscoveryNodeIsFoughtAndWonAndItsBoxIsOpened()
+    public void AGuildDiscoveryNodeIsFoughtAndWonByTwoHeroesAndItsBoxIsOpened()
     {
-        string player = Start.PlayerAt(20, p => p["formationList"].Add(JsonMapper.ToObject("{\"id\": 3, \"type\": 103, \"pos1\": 1, \"pos2\": 0, \"pos3\": 0, \"pos4\": 0, \"pos5\": 0, \"pos6\": 0, \"pos7\": 0, \"pos8\": 0, \"pos9\": 0}")));
+        string player = Start.PlayerAt(20, p => p["formationList"].Add(JsonMapper.ToObject("{\"id\": 3, \"type\": 103, \"pos1\": 1, \"pos2\": 2, \"pos3\": 0, \"pos4\": 0, \"pos5\": 0, \"pos6\": 0, \"pos7\": 0, \"pos8\": 0, \"pos9\": 0}")));
         string screen = Start.Run(new[] { player }.Then(Start.ToHome).Then("call KUIHeader GoToGuild", "call KPageGuild OpenPageGuildDiscovery",
             "click gradeRects/pfGradeRect(Clone)", "screen", "click questsGOBJ/10501", "call KPopupGuildDiscoveryQuest ConfirmButtonClicked",
             "call KPageFormation SaveFormStartBattle", "wait 60", "screen", "routes", Cleared, "call KPopBattleWin ContinueButtonClicked", "wait 10",
@@ -100,11 +100,22 @@ public class GuildTests
         Assert.Contains("20501 [button]\n        percent\n          barSp\n          perLabel \"0/10\"", s[^4]);
         Assert.StartsWith("Battle", s[^3]);
         Assert.Contains("labelGold \"+50\"", s[^3]);
+        Assert.Contains("lbExp \"+30\"", s[^3]);
+        Assert.Contains("lbExp \"+20\"", s[^3]);
         Assert.Matches("route logic.guildMazeExploreHandler.getLock .*\"stageId\":\"10501\"", s[^3]);
         Assert.Matches("route logic.guildMazeExploreHandler.finishExplore .*\"win\":1", s[^3]);
         Assert.Contains("10501 [button]\n        box\n          pfDiscoveryBoxBGEffect(Clone)", s[^2]);
         Assert.Contains("10501 [button]\n        box\n      10502 [button]", s[^1]);
         Assert.Contains("pfDiscoveryBonusPopup(Clone)\n    title\n    guildGold\n    itemList\n      pfItemIcon(Clone) [button]\n        contentSp\n        countLabel \"300\"", s[^1]);
+    }
+
+    [Fact]
+    public void AGuildDiscoveryNodesDamageRankingListsThePlayersInOrder()
+    {
+        string screen = Run("call KPageGuild OpenPageGuildDiscovery", "click gradeRects/pfGradeRect(Clone)", "click questsGOBJ/10501",
+            "call KPopupGuildDiscoveryQuest DetailButtonClicked", "screen");
+        Assert.Contains("rectList\n      1\n        rank \"1\"\n        namelabel \"Rin\"\n        number \"500\"", screen);
+        Assert.Contains("      2\n        rank \"2\"\n        namelabel \"Tester\"\n        number \"300\"", screen);
     }
 
     /// <summary>The guild battle's index in status TYPE (1 sign-up, 2 formations, 4 battles) with the guild in area JOINED.</summary>

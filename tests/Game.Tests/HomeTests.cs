@@ -43,10 +43,11 @@ public class HomeTests
     }
 
     [Fact]
-    public void TheRandomNameComesFromTheNamesTable()
+    public void TheRandomNameComesFromTheNamesTableAndIsAccepted()
     {
-        string screen = Run("call KPageHome PlayerInfoClicked", "call KPopupPlayerInfo OnChangeNameClicked", "call KPopupChangeName RandomClicked", "screen");
-        Assert.Matches("inputName input=\"(Brave|Swift)(Fox|Hawk)\"", screen);
+        string screen = Run("call KPageHome PlayerInfoClicked", "call KPopupPlayerInfo OnChangeNameClicked", "call KPopupChangeName RandomClicked",
+            "call KPopupChangeName OnSubmitClick", "screen");
+        Assert.Matches("lbName \"(Brave|Swift)(Fox|Owl)\"", screen);
     }
 
     [Fact]
@@ -60,8 +61,9 @@ public class HomeTests
     [Fact]
     public void TheSettingsSurviveARestart()
     {
-        string[] runs = Start.Runs(null, Start.ToHome.Then("call KUIHeader GoToConfig", "click togSE", "call KPageConfig OnChangeBloodPosition 2", "call KUIPage Back"),
+        string[] runs = Start.Runs(null, Start.ToHome.Then("call KUIHeader GoToConfig", "click togSE", "call KPageConfig OnChangeBloodPosition 2", "screen", "call KUIPage Back"),
             Start.ToHome.Then("call KUIHeader GoToConfig", "screen"));
+        Assert.Contains("togBloodPosition0 [off]", runs[0]);
         Assert.Contains("togSE [off]", runs[1]);
         Assert.Contains("togBGM [on]", runs[1]);
         Assert.Contains("togBloodPosition0 [off]", runs[1]);

@@ -108,6 +108,15 @@ public class ItemTests
     }
 
     [Fact]
+    public void AnEnhanceWithTheMonthCardsGuaranteeSendsUseSoul()
+    {
+        string output = Start.Run(Home(Player.Replace("\"vipLv\":0,", "\"vipLv\":0,\"monthCardExpireTime\":2000000000,")).Then("call KUIHeader GoToBag",
+            "call KPageBag ActivateEquipView", "call KPageBag ListArmourClicked", "call KPageBag UseClicked", "call KUIUpgradeView OnUpgardeCheckboxClicked",
+            "call KUIUpgradeView UpgradeEquipClicked", "routes"));
+        Assert.Matches("route logic.itemHandler.equipUpgradeLevel [^\n]*\"useSoul\":1", output);
+    }
+
+    [Fact]
     public void TheSpecialEquipmentQuestsEndInTheHerosBladeWhoseLevelThenRises()
     {
         string[] s = Screens(Start.Run(Home().Then("call KUIHeader GoToBuild", "call KPageUpgrade SpecialEquipClicked",

@@ -77,7 +77,7 @@ public class ShopTests
         string screen = Run("call KUIHeader StaminaAddButtonClicked", "screen",
             "reply logic.playerHandler.getBuyStaminaParam {\"todayRemainTimes\": 2, \"needSoul\": 50, \"restoreStamina\": 60, \"soul\": 250, \"stamina\": 105, \"staminaUpTime\": \"$serverTime\", \"vipLv\": 0, \"todayBuyTimes\": 1}",
             "click OK", "routes", "screen");
-        Assert.Contains("labelTitle \"ui_stam_1\"", screen);
+        Assert.Contains("labelContent \"Spend 50 soul to restore 60 stamina? (3 left today)\"", screen);
         Assert.Contains("route logic.playerHandler.buyStamina", screen);
         Assert.Contains("labelStamina \"105/60\"", Last(screen));
         Assert.Contains("labelSoul \"250\"", Last(screen));
