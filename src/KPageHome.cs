@@ -33,9 +33,9 @@ public class KPageHome : KUIPage
 	public override void Open()
 	{
 		base.Open();
+		// The news page sets isNewsShown once it shows over the home; the tutorials wait for it.
 		if (!isNewsShown)
 		{
-			isNewsShown = true;
 			KMainUI.OpenPageNews();
 		}
 	}

@@ -32,6 +32,8 @@ public class KPageNews : KUIPopup
 
 	public override void Open()
 	{
+		if (KUIPage.navigator.Count > 0 && KUIPage.navigator.Peek() is KPageHome)
+			KPageHome.isNewsShown = true;
 		base.Open();
 		ShowNews(0);
 	}

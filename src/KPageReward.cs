@@ -56,7 +56,7 @@ public class KPageReward : KUIPage
     public JsonData boxData;
 
     GameObject[] containers;
-    bool popEnd = true;
+    bool popEnd = false;
     int lastVipLv; //记录最近一次领取奖励时的vip等级
 
     public override void Init()

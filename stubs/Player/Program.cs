@@ -89,7 +89,7 @@ namespace Player
                 switch (w[0])
                 {
                     case "screen": result = Screen(); break;
-                    case "click": Find(w.Length > 2 ? w[1] + " " + w[2] : w[1]).SendMessage("OnClick", SendMessageOptions.DontRequireReceiver); break;
+                    case "click": Touch(Find(w.Length > 2 ? w[1] + " " + w[2] : w[1])); break;
                     case "press": Press(Find(w.Length > 2 ? w[1] + " " + w[2] : w[1])); break;
                     case "call": result = Call(w[1], w[2].Split(' ')[0], w[2].Contains(' ') ? w[2].Substring(w[2].IndexOf(' ') + 1) : null); break;
                     case "type": Type(Find(w[1]), w.Length > 2 ? w[2] : ""); break;
@@ -193,6 +193,24 @@ namespace Player
             Component[] cs = g.GetComponents<Component>();
             UIButton button = cs.OfType<UIButton>().FirstOrDefault();
             return button != null ? button.isEnabled : cs.Any(b => b is MonoBehaviour && b.GetType().GetMethod("OnClick", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) != null);
+        }
+
+        /// <summary>A touch on G at its point on the screen (NGUI's current touch, through the UI camera). The tutorial's touch
+        /// blocker lies above G's UI: where its layer is under that point, it takes the touch (but for one on the blocker itself).</summary>
+        public void Touch(GameObject g)
+        {
+            Camera camera = UICamera.currentCamera;
+            if (camera != null) UICamera.currentTouch.pos = camera.WorldToScreenPoint(g.transform.position);
+            KForbidTouchLayer layer = ActiveObjects().SelectMany(o => o.GetComponents<KTutorialController>()).Select(t => t.clickLayer).FirstOrDefault();
+            RaycastHit hit;
+            bool blocked = camera != null && layer != null && layer.gameObject.activeInHierarchy && layer.transform.root == g.transform.root
+                && !Within(g.transform, layer.transform.parent) && layer.GetComponent<BoxCollider>().Raycast(camera.ScreenPointToRay(UICamera.currentTouch.pos), out hit, 100f);
+            (blocked ? layer.gameObject : g).SendMessage("OnClick", SendMessageOptions.DontRequireReceiver);
+        }
+
+        static bool Within(Transform t, Transform parent)
+        {
+            return t != null && (t == parent || Within(t.parent, parent));
         }
 
         /// <summary>A touch held for one frame: OnPress(true) and UICamera.onPress, a frame, then the release and OnClick,

@@ -50,6 +50,7 @@ namespace Player
             HomePages(set);
             Tutorial(set);
             KMainUI ui = root.AddComponent<KMainUI>();
+            ui.uiCamera.gameObject.AddComponent<UICamera>();
             foreach (Component c in new Component[] { ui.pgHeroList, ui.pgMap, ui.pgDiscovery, ui.pgGuildDiscovery })
                 Object.DestroyImmediate(c.transform.parent.gameObject);
             foreach (Component c in main ? new Component[0] : new Component[] { ui.pgHome, ui.uiHeader, ui.battlefield, ui.discoveryMap, ui.guildDiscoveryMap, ui.worldMap, ui.eventMap })
@@ -102,6 +103,8 @@ namespace Player
 
         // The hero page prefab: its tag, its crystal buttons (each holds its icon and reports its index) and the
         // widgets of its skill rows; the summon result page's widgets, which it finds by name, and its confirm button.
+        // The tutorials' tags on the hero list's grid, the hero page's crystal buttons, weapon slot and close (back)
+        // button, and the gem popup's add button.
         static void HeroPages(KPrefabSet set)
         {
             set.pfPageHero.tag = "PageHero";
@@ -113,7 +116,15 @@ namespace Player
                 buttons[i].gameObject.AddComponent<UIButton>();
                 buttons[i].gameObject.AddComponent<KUICrystalButton>().crystalIndex = i + 1;
                 icons[i].transform.parent.parent = buttons[i].transform;
+                buttons[i].tag = "heroCrystal" + (i + 1);
             }
+            set.pfPageHeroList.GetComponent<KPageHeroList>().gridMyHeroes.tag = "heroListGrid";
+            KPopupAddCrystal gem = set.pfAssemblyGem.GetComponent<KPopupAddCrystal>();
+            gem.addCrystalButton.tag = "gemAddBtn";
+            gem.addCrystalButton.onClick.Add(new EventDelegate(gem, "addButtonClicked"));
+            hero.equipSlotWeapon.tag = "heroWeapRect";
+            hero.closeButton.tag = "heroCloseBtn";
+            hero.closeButton.AddComponent<KUIBackButton>();
             foreach (string n in new[] { "skill_name", "skill_lv", "skill_gold" })
                 Named(hero.prefabSkillGrid, n).AddComponent<UILabel>();
             Named(hero.prefabSkillGrid, "lvlup_btn").AddComponent<KUIHeroSkillLevelUpButton>();
@@ -122,7 +133,10 @@ namespace Player
                 Named(summon, n).AddComponent<UILabel>();
             foreach (string n in new[] { "SpriteS1", "SpriteS2", "SpriteS3", "NewFlag" })
                 Named(summon, n).AddComponent<UISprite>();
-            Named(summon, "Button Confirm").AddComponent<UIButton>().onClick.Add(new EventDelegate(summon.GetComponent<KPageSummonResult>(), "OpenHero"));
+            GameObject confirm = Named(summon, "Button Confirm");
+            confirm.tag = "resultButton";
+            confirm.AddComponent<BoxCollider>();
+            confirm.AddComponent<UIButton>().onClick.Add(new EventDelegate(summon.GetComponent<KPageSummonResult>(), "OpenHero"));
             GameObject classIcon = Named(summon, "ClassIcon");
             classIcon.AddComponent<UISprite>();
             Named(classIcon, "Label").AddComponent<UILabel>();
@@ -130,14 +144,18 @@ namespace Player
 
         // The tutorial prefab: the touch blocker (a panel holding the layer that catches taps, whose skip button reports
         // to it) and the highlight with its two particle effects. The dialog prefab and the gacha page's buttons carry the
-        // tags the tutorial looks for (its button plays the next line, its skip label skips); the pages it tells apart by
-        // name have their prefabs' names.
+        // tags the tutorial looks for (its button plays the next line, its skip label skips); the pages and popups it
+        // tells apart by name have their prefabs' names. The buttons its steps highlight (the draws, the gacha result's
+        // confirm, the forge's build, its confirmation and the equip button) and the rename popup's confirm run their
+        // handlers.
         static void Tutorial(KPrefabSet set)
         {
             GameObject blocker = Named(set.pfTutorial, "hideTouchPanel");
             blocker.AddComponent<UIPanel>();
             blocker.SetActive(false);
             KForbidTouchLayer layer = Named(blocker, "clickLayer").AddComponent<KForbidTouchLayer>();
+            // The layer covers the screen, 960 x 640 in the UI's units (pixels).
+            layer.gameObject.AddComponent<BoxCollider>().size = new Vector3(960f, 640f, 1f);
             layer.button = Named(layer.gameObject, "btnSkip");
             layer.button.AddComponent<UIButton>().onClick.Add(new EventDelegate(layer, "ButtonClicked"));
             GameObject highlight = Named(set.pfTutorial, "tutorialSp");
@@ -147,15 +165,36 @@ namespace Player
             KUIDialog dialog = set.pfDialog.GetComponent<KUIDialog>();
             dialog.btn.onClick.Add(new EventDelegate(dialog, "PlayNext"));
             dialog.skipLabel.AddComponent<UIButton>().onClick.Add(new EventDelegate(dialog, "Skip"));
-            set.pfPageGacha.name = "PageGacha";
-            set.pfPageSummonResult.name = "PageSummonResult";
+            GameObject[] pages = { set.pfPageGacha, set.pfPageSummonResult, set.pfPageHero, set.pfPageHeroList, set.pfPageMap, set.pfPageFormation, set.pfReward,
+                set.pfPageFriend, set.pfAssemblyGem, set.pfPageQuest, set.pfPageQuest.GetComponent<KPageQuest>().pfMopUp, set.pfPlayerLvUp };
+            string[] names = { "PageGacha", "PageSummonResult", "PageHero", "PageHeroList", "PageMap", "PageFormation", "PageReward",
+                "PageFriendList", "PageAssemblyGem", "PageQuest", "PopMopUp", "PopupPlayerLvUp" };
+            for (int i = 0; i < pages.Length; i++)
+                pages[i].name = names[i];
             KPageGacha gacha = set.pfPageGacha.GetComponent<KPageGacha>();
             gacha.btnOneGold.tag = "gachaGold";
             gacha.btnOneSoul.tag = "gachaSoul";
+            gacha.btnOneGold.onClick.Add(new EventDelegate(gacha, "OneGoldButtonClicked"));
+            gacha.btnOneSoul.onClick.Add(new EventDelegate(gacha, "OneSoulButtonClicked"));
+            KPopupGachaResult result = gacha.popupGachaResultPrefab.GetComponent<KPopupGachaResult>();
+            result.retryBtn11.tag = "gachaBack";
+            result.retryBtn11.onClick.Add(new EventDelegate(result, "RetryButton11Clicked"));
+            KPageUpgrade upgrade = set.pfPageUpgrade.GetComponent<KPageUpgrade>();
+            upgrade.equipButton.tag = "buildBtn";
+            upgrade.equipButton.onClick.Add(new EventDelegate(upgrade, "BuildClicked"));
+            KPopConfirmBuild build = upgrade.prefabConfirmPopup.GetComponent<KPopConfirmBuild>();
+            build.buildButton.tag = "confirmBuildBtn";
+            build.buildButton.onClick.Add(new EventDelegate(build, "BuildClicked"));
+            KPopupBuildSuccess built = build.prefabBuildSuccess.GetComponent<KPopupBuildSuccess>();
+            built.equipBtn.tag = "equipOnBtn";
+            built.equipBtn.GetComponent<UIButton>().onClick.Add(new EventDelegate(built, "EquipClicked"));
+            KPopupChangeName rename = set.pfPopupName.GetComponent<KPopupChangeName>();
+            rename.confirmBtn.onClick.Add(new EventDelegate(rename, "OnSubmitClick"));
         }
 
-        // The objects the tutorial's highlights find by tag: the home page's buttons (each opens its page) and the
-        // header's back and friend buttons.
+        // The objects the tutorial's highlights find by tag: the home page's buttons (each opens its page), the
+        // header's back (it goes back a page) and friend buttons, the map camera and the world map's quest 1 (it opens
+        // the quest).
         static void TutorialTags(KMainUI ui)
         {
             foreach (string[] b in new[] { new[] { "homeGacha", "GachaClicked" }, new[] { "homeHero", "HeroClicked" }, new[] { "homeMap", "MapClicked" }, new[] { "homeReward", "RewardClicked" } })
@@ -166,6 +205,12 @@ namespace Player
                 button.AddComponent<UIButton>().onClick.Add(new EventDelegate(ui.pgHome, b[1]));
             }
             ui.uiHeader.backButton.tag = "headerButtonBack";
+            ui.uiHeader.backButton.AddComponent<KUIBackButton>();
+            ui.mapCamera.tag = "mapCamera";
+            GameObject quest1 = Named(ui.worldMap.gameObject, "questBtn1");
+            quest1.tag = "questBtn1";
+            quest1.AddComponent<BoxCollider>();
+            quest1.AddComponent<UIButton>().onClick.Add(new EventDelegate(() => KMainUI.OpenQuest(1)));
             ui.uiHeader.friendBtn.tag = "friendBtn";
         }
 

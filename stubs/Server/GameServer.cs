@@ -59,6 +59,7 @@ namespace Server
         readonly List<TcpListener> listeners = new List<TcpListener>();
         readonly HttpListener http = new HttpListener();
         readonly HashSet<string> players = new HashSet<string>();
+        int guideStep;
 
         /// <summary>Every request received, in order.</summary>
         public readonly List<Received> Requests = new List<Received>();
@@ -206,6 +207,12 @@ namespace Server
                 if (!codes.TryGetValue(name ?? "", out code))
                     code = name == null ? UnknownRouteCode : name == "connector.entryHandler.login" && !players.Contains(account) ? 2009 : 200;
                 data = Fill(data, req);
+                // The record of the finished tutorials: the flags last sent (the player's guideStep), with the bit of each
+                // step reported set (step N is bit N-1; step 0 has none).
+                if (name == "logic.playerHandler.getPlayer")
+                    guideStep = (int)data["playerInfo"]["guideStep"];
+                else if (name == "logic.guideHandler.setCurrent")
+                    data["guideStep"] = guideStep |= (1 << (int)req["step"]) >> 1;
             }
             Send(c, id, route, code, data);
 

@@ -213,7 +213,20 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public virtual Bounds bounds { get { return new Bounds(transform.position, Vector3.zero); } }
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) { hitInfo = new RaycastHit(); return false; }
+        // The ray against the bounds, axis by axis (a ray that starts inside hits where it starts), within maxDistance.
+        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
+        {
+            Vector3 o = ray.origin - bounds.center, d = ray.direction, e = bounds.size * 0.5f;
+            float near = 0f, far = maxDistance;
+            foreach (float[] a in new[] { new[] { o.x, d.x, e.x }, new[] { o.y, d.y, e.y }, new[] { o.z, d.z, e.z } })
+            {
+                if (a[1] == 0f) { if (Math.Abs(a[0]) > a[2]) near = float.PositiveInfinity; continue; }
+                near = Math.Max(near, Math.Min((-a[2] - a[0]) / a[1], (a[2] - a[0]) / a[1]));
+                far = Math.Min(far, Math.Max((-a[2] - a[0]) / a[1], (a[2] - a[0]) / a[1]));
+            }
+            hitInfo = enabled && near <= far ? new RaycastHit { collider = this, point = ray.origin + d * near } : new RaycastHit();
+            return enabled && near <= far;
+        }
     }
 
     public class BoxCollider : Collider

@@ -16,7 +16,7 @@ public class BattleTests
         Assert.Contains("scene Battle", screen);
         Assert.Contains("labelGold \"+120\"", screen);
         Assert.Contains("star3", screen);
-        Assert.Contains("pfPageMap(Clone)", screen.Substring(screen.LastIndexOf("scene MainUI")));
+        Assert.Contains("PageMap(Clone)", screen.Substring(screen.LastIndexOf("scene MainUI")));
     }
 
     [Fact]
@@ -43,7 +43,7 @@ public class BattleTests
     {
         string screen = Start.Run(ToQuest1.Then("call KPageQuest MopUpOnce", "screen", "click OK", "wait 3", "screen"));
         Assert.Contains("labelContent \"Not enough sweep tickets. Spend 2 soul?\"", screen);
-        Assert.Contains("pfMopUp(Clone)", screen);
+        Assert.Contains("PopMopUp(Clone)", screen);
     }
 
     [Fact]

@@ -15,7 +15,7 @@ public class HeroTests
         Assert.Contains("title \"My heroes\"", screen);
         string home = screen.Substring(screen.LastIndexOf("scene MainUI"));
         Assert.Contains("PageHome\n      nameLabel \"Tester\"", home);
-        Assert.DoesNotContain("pfPageHeroList(Clone)", home);
+        Assert.DoesNotContain("PageHeroList(Clone)", home);
     }
 
     [Fact]
@@ -137,7 +137,7 @@ public class HeroTests
     {
         string screen = Start.Run(ToHero1.Then("call KPageHero getStoreButtonClicked", "screen", "click pfWhereRect(Clone)", "screen"));
         Assert.Contains("chapterLabel \"Chapter 1\"\n            questLabel \"Quest 1\"", screen);
-        Assert.Contains("pfPageQuest(Clone)", screen);
+        Assert.Contains("PageQuest(Clone)", screen);
         Assert.Contains("labelTitle \"Quest 1\"", screen);
     }
 }

@@ -1,8 +1,10 @@
 using System;
+using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
-/// <summary>The tutorials: a new player's tutorial battle, then the guided tutorials' texts and highlights on home,
-/// gacha and the header, and Skip.</summary>
+/// <summary>The tutorials: a new player's tutorial battle, then the guided tutorials run by touches on what they highlight,
+/// each reported once, and Skip.</summary>
 public class TutorialTests
 {
     // The getPlayer reply of a player whose finished tutorials are the set bits of GUIDESTEP (0: a new player) and who
@@ -17,6 +19,23 @@ public class TutorialTests
             + " \"itemList\": [], \"equipList\": []}";
     }
 
+    // The base player at level 10 whose finished tutorials are the set bits of GUIDESTEP, with EDIT's changes.
+    static string Guided(int guideStep, Action<LitJson.JsonData> edit = null)
+    {
+        return Start.PlayerAt(10, p =>
+        {
+            p["playerInfo"]["guideStep"] = guideStep;
+            p["playerInfo"]["guideComplete"] = null;
+            if (edit != null) edit(p);
+        });
+    }
+
+    // The tutorial steps reported in OUTPUT.
+    static string[] Reported(string output)
+    {
+        return Regex.Matches(output, "route logic.guideHandler.setCurrent (.*)").Select(m => m.Groups[1].Value).ToArray();
+    }
+
     // The object shown right under the line of PARENT on a screen (what the tutorial's highlight stands in).
     static string Under(string screen, string parent)
     {
@@ -29,7 +48,7 @@ public class TutorialTests
     public void ANewPlayerFightsTheTutorialBattleToItsEndThenHomeShowsTheGachaTutorial()
     {
         string[] s = Start.Run(new[] { NewPlayer(0, 1) }.Then(Start.ToHome).Then("wait 20", "screen", "call KUIDialog PlayNext", "wait 5",
-            "routes", "screen")).Split("\nscene ");
+            "routes", "call KPageNews Close", "screen")).Split("\nscene ");
         Assert.StartsWith("Battle", s[1]);
         Assert.Contains("lbText \"Too strong... We must fall back and gather more heroes.\"", s[1]);
         Assert.Contains("route logic.guideHandler.setCurrent {\"step\":1}", s[1]);
@@ -38,21 +57,73 @@ public class TutorialTests
     }
 
     [Fact]
-    public void TheGachaTutorialTellsOfTheGachaOnHomeAndPointsAtTheGoldDrawOnTheGachaPage()
+    public void TheGachaTutorialRunsByTouchesFromHomeThroughBothDrawsAndTheNewNameToTheMap()
     {
-        string[] s = Start.Run(new[] { NewPlayer(1, 5) }.Then(Start.ToHome).Then("screen", "call KUIDialog PlayNext", "screen",
-            "call KPageNews Close", "click homeGacha", "screen")).Split("\nscene ");
-        Assert.Contains("lbText \"Heroes answer the summoning circle. Let us call some to our side.\"", s[1]);
-        Assert.Equal("tutorialSp", Under(s[2], "homeGacha [button]"));
-        Assert.DoesNotContain("btnSkip", s[2]);
-        Assert.Equal("tutorialSp", Under(s[3], "btnOneGold [button]"));
+        string output = Start.Run(new[] { NewPlayer(1, 5) }.Then(Start.ToHome).Then("call KPageNews Close", "click btn", "screen", "click homeGacha",
+            "click btnOneGold", "click pfEffectGacha3(Clone)", "screen", "click Button Confirm", "click retryBtn11", "click btnOneSoul",
+            "click pfEffectGacha(Clone)", "click Button Confirm", "click retryBtn11", "click backButton", "click btn", "click homeMap",
+            "type inputName Hero", "click confirmBtn", "routes", "screen"));
+        string[] s = output.Split("\nscene ");
+        Assert.Equal("tutorialSp", Under(s[1], "homeGacha [button]"));
+        Assert.DoesNotContain("btnSkip", s[1]);
+        Assert.Contains("Hero Name \"Hero 3\"", s[2]);
+        Assert.Equal("tutorialSp", Under(s[2], "Button Confirm [button]"));
+        Assert.Matches("route logic.playerHandler.changeName [^\n]*\"name\":\"Hero\"", s[2]);
+        Assert.Equal(new[] { "{\"step\":2}" }, Reported(output));
+        Assert.Equal("tutorialSp", Under(s[3], "questBtn1 [button]"));
+        Assert.DoesNotContain("Exception", output);
+    }
+
+    [Fact]
+    public void TheGemTutorialSetsTwoGemsIntoHero37AndEndsBackHomeWhereTheNextTutorialFollows()
+    {
+        string output = Start.Run(new[] { Guided(3, p =>
+        {
+            p["heroList"].Add(LitJson.JsonMapper.ToObject("{\"id\": 37, \"heroId\": 37, \"level\": 5, \"exp\": 0, \"rank\": 0, \"rankLv\": 0, \"classLv\": 1, \"skill1Lv\": 1, \"skill2Lv\": 1, \"mkskillLv\": 1}"));
+            p["itemList"].Add(LitJson.JsonMapper.ToObject("{\"itemId\": 20104, \"itemCount\": 2, \"recordTime\": \"2024-01-01 00:00:00\"}"));
+        }) }.Then(Start.ToHome).Then("call KPageNews Close", "click btn", "click homeHero", "click Hero 37", "click crystalButton1", "click addCrystalButton",
+            "click crystalButton6", "click addCrystalButton", "click closeButton", "click backButton", "screen", "click btn", "routes", "screen"));
+        Assert.Contains("lbText \"Well done. Now on to the map for the next quest.\"", output);
+        // The record of the finished tutorials moves on to the next one (the gem slots' tutorial), not back to the gacha's.
+        Assert.Contains("lbText \"Each empty gem slot can take a gem. Fill them, then raise the hero's class.\"", output.Substring(output.LastIndexOf("\nscene ")));
+        Assert.Matches("route logic.heroHandler.setCrystal [^\n]*\"position\":6", output);
+        Assert.Equal(new[] { "{\"step\":3}" }, Reported(output));
+        Assert.DoesNotContain("Exception", output);
+    }
+
+    [Fact]
+    public void TheForgeTutorialBuildsTheSteelSwordAndPointsAtItsEquipButton()
+    {
+        string output = Start.Run(new[] { Guided(63, p =>
+        {
+            p["equipList"].Clear();
+            p["itemList"][4]["itemCount"] = 15;
+        }) }.Then(Start.ToHome).Then("call KPageNews Close", "click btn", "click homeHero", "click Hero 1", "click equipSlotWeapon",
+            "click prefabEquibmentGrid(Clone)", "click 29990105", "click equipButton", "click btn", "click buildButton", "routes", "screen"));
+        Assert.Contains("route logic.itemHandler.mergeEquip {\"targetEquipId\":105}", output);
+        Assert.Equal(new[] { "{\"step\":7}" }, Reported(output));
+        Assert.Equal("tutorialSp", Under(output.Substring(output.LastIndexOf("\nscene ")), "equipBtn [button]"));
+        Assert.DoesNotContain("Exception", output);
+    }
+
+    [Fact]
+    public void TheRewardTutorialPointsAtTheRewardsAndTellsOfThemOnTheirPage()
+    {
+        string output = Start.Run(new[] { Guided(255), "reply logic.questHandler.listInstance {\"mopUpPrice\": 2, \"questList\": [{\"questId\": 4, \"grade\": 3}]}" }
+            .Then(Start.ToHome).Then("call KPageNews Close", "screen", "click homeReward", "screen", "click btn", "routes"));
+        string[] s = output.Split("\nscene ");
+        Assert.Equal("tutorialSp", Under(s[1], "homeReward [button]"));
+        Assert.Contains("PageReward(Clone)", s[2]);
+        Assert.Contains("lbText \"Collect your rewards here whenever a task is done.\"", s[2]);
+        Assert.Equal(new[] { "{\"step\":9}" }, Reported(output));
+        Assert.DoesNotContain("Exception", output);
     }
 
     [Fact]
     public void TheFriendsTutorialPointsAtTheFriendButtonAndSkipEndsIt()
     {
-        string[] s = Start.Run(new[] { NewPlayer(7, 12), "reply logic.guideHandler.setCurrent {\"guideStep\": 23}" }.Then(Start.ToHome)
-            .Then("screen", "call KUIDialog PlayNext", "screen", "click btnSkip", "routes", "screen")).Split("\nscene ");
+        string[] s = Start.Run(new[] { NewPlayer(7, 12) }.Then(Start.ToHome)
+            .Then("call KPageNews Close", "screen", "call KUIDialog PlayNext", "screen", "click btnSkip", "routes", "screen")).Split("\nscene ");
         Assert.Contains("lbText \"Friends lend their heroes in battle. Let us look at your assist hero.\"", s[1]);
         Assert.Equal("tutorialSp", Under(s[2], "friendBtn [button]"));
         Assert.Contains("btnSkip [button]", s[2]);
