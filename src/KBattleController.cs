@@ -1799,9 +1799,9 @@ public class KBattleController : MonoBehaviour
                 foreach (KeyValuePair<int, KCharacterController> p in casts)
                 {
                     character = p.Value.character;
-                    // Only owned heroes get a snapshot. The face loop below reads preStatus for
-                    // every face, so a helper face would throw.
-                    if (KPlayer.GetInstance().heroes.ContainsKey(character.heroId))
+                    // Only owned heroes on the player's side get a snapshot. The face loop below
+                    // reads preStatus for every face, so a helper face would throw.
+                    if (p.Value.side == 0 && KPlayer.GetInstance().heroes.ContainsKey(character.heroId))
                     {
                         KBattleController.HeroStatus hs = new KBattleController.HeroStatus();
                         hs.lv = character._heroLvl;

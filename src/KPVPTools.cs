@@ -647,6 +647,7 @@ public class KPVPTools : MonoBehaviour
 				_lastBattleProcess = BattleProcess;
 				KPageFormation.battleType = KPageFormation.BattleType.pvp;
 				KReplay.battleLog = JsonMapper.ToObject(_lastBattleProcess);
+				KReplay.apiResult = null;
 
 				// isAttack 0 means this player was challenged. winFlag 1 means this player won.
 				KReplay.beChallenged = isAttack == 0;

@@ -472,7 +472,7 @@ public class KPageRaidDetail : KUIPage
 			loseSp.SetActive (false);
 
 			mopBtn.gameObject.SetActive(raid.boss.canMop);
-			mopItemCount.text = "×" + KPlayer.Instance().MopUpItem().itemCount;
+			mopItemCount.text = "×" + (KPlayer.Instance().MopUpItem() == null ? 0 : KPlayer.Instance().MopUpItem().itemCount);
 
 			if (raid.boss.type == KRaidBoss.RaidType.Union || raid.summonPlayerId != KPlayer.Instance().id) {
 				cheerBtn.gameObject.SetActive (true);

@@ -142,7 +142,7 @@ public class KTimeController : MonoBehaviour
         if (!KBattleController.isPvpReplay())
         {
             bc.battleResult = 2;
-            bc.updateBattleResult();
+            bc.battleFailed();
         }
         else
         {

@@ -75,13 +75,17 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         Rect? m_PixelRect;
+        // The camera found last, kept while it is still the main one: a battle leaves thousands of labels behind, and
+        // a search of every object at each of its calls slows the frames down.
+        static Camera found;
         public static Camera main
         {
             get
             {
+                if (found != null && found.enabled && found.gameObject.activeInHierarchy && found.gameObject.tag == "MainCamera") return found;
                 foreach (GameObject g in EngineLoop.Objects())
                     if (g.activeInHierarchy && g.tag == "MainCamera")
-                        foreach (Component c in g.components) if (c is Camera && ((Camera)c).enabled && !c.destroyed) return (Camera)c;
+                        foreach (Component c in g.components) if (c is Camera && ((Camera)c).enabled && !c.destroyed) return found = (Camera)c;
                 return null;
             }
         }

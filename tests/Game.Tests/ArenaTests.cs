@@ -33,11 +33,13 @@ public class ArenaTests
     }
 
     [Fact]
-    public void A3v3ChallengeWithItsThreeFormationsEndsInItsResult()
+    public void A3v3ChallengeWithItsThreeFormationsEndsInItsResultWhoseRoundIsReplayed()
     {
-        string screen = Start.Run(Home.Then("call KPagePVP Pvp3Clicked", "click pfPlayerRect(Clone)", "screen", "call KPopupMultiFormations Confirm", "screen"));
+        string screen = Start.Run(Home.Then("call KPagePVP Pvp3Clicked", "click pfPlayerRect(Clone)", "screen", "call KPopupMultiFormations Confirm", "screen",
+            "call KPopupPvp3Result ReplayRoundClicked 1", "wait 30", "call KPopBattleWin ContinueButtonClicked", "wait 10", "screen"));
         Assert.Contains("lbTitle \"ui_pvp_47\"", screen);
         Assert.Contains("pfPopupPvp3Result(Clone)\n    rivalNameLabel \"Trio A\"\n    resultSprite\n    rankLabel \"51\"", screen);
+        Assert.Matches("^scene MainUI(.|\n)*pfPagePVP\\(Clone\\)", screen.Substring(screen.LastIndexOf("scene ")));
     }
 
     [Fact]

@@ -1,16 +1,17 @@
 using LitJson;
 using Xunit;
 
-/// <summary>The raid: a boss summoned, joined and fought, its ranking and its reward; and a fight without stamina.
-/// The player is the base one at level 30 (raids unlock at 12) with three sweep tickets (item 7).</summary>
+/// <summary>The raid: a boss summoned, joined and fought, its ranking and its reward; a fight that runs out of time; a
+/// fight without stamina; the cheers without sweep tickets. The player is the base one at level 30 (raids unlock at
+/// 12) with three sweep tickets (item 7), or none.</summary>
 public class RaidTests
 {
-    static string[] Home(int stamina)
+    static string[] Home(int stamina, bool tickets = true)
     {
         return new[] { Start.PlayerAt(30, p =>
         {
             p["playerInfo"]["stamina"] = stamina;
-            p["itemList"].Add(JsonMapper.ToObject("{\"itemId\":7,\"itemCount\":3,\"recordTime\":\"2024-01-01 00:00:00\"}"));
+            if (tickets) p["itemList"].Add(JsonMapper.ToObject("{\"itemId\":7,\"itemCount\":3,\"recordTime\":\"2024-01-01 00:00:00\"}"));
         }) }.Then(Start.ToHome).Then("call KPageNews Close", "call KUIHeader GoToRaid", "click grid/11", "call KPopSummonConfirm ConfirmClicked");
     }
 
@@ -38,11 +39,30 @@ public class RaidTests
     }
 
     [Fact]
+    public void AFightThatRunsOutOfTimeIsLostAndReported()
+    {
+        string screen = Start.Run(Home(45).Then(Listed, "reply logic.sagaHandler.startSaga {\"stamina\":40,\"staminaUpTime\":\"$serverTime\",\"battleId\":601,\"hp\":10000000,"
+            + "\"bonusList\":{\"gold\":200,\"exp\":30,\"heroExp\":{\"1\":10,\"2\":10},\"items\":{}}}", "call KPageRaidDetail JoinClicked",
+            "call KPageFormation SaveFormStartBattle", "wait 95", "routes", "screen"));
+        Assert.Contains("Time is up!", screen);
+        Assert.Contains("route logic.sagaHandler.finishSaga", screen);
+        Assert.Contains("pfPopupWin(Clone)", screen);
+    }
+
+    [Fact]
     public void AFightWithoutStaminaOpensTheStaminaPurchase()
     {
         string screen = Start.Run(Home(2).Then("call KPageRaidDetail JoinClicked", "routes", "screen"));
         Assert.Contains("route logic.playerHandler.getBuyStaminaParam", screen);
         Assert.DoesNotContain("route logic.sagaHandler.join", screen);
         Assert.Contains("pfPopupMessage(Clone)", screen);
+    }
+
+    [Fact]
+    public void WithoutSweepTicketsTheRaidShowsNoneAndItsCheersOpen()
+    {
+        string screen = Start.Run(Home(45, false).Then("call KPageRaidDetail ShowCheerClicked", "screen"));
+        Assert.Contains("mopItemCount \"×0\"", screen);
+        Assert.Contains("pfShowCheer(Clone)", screen);
     }
 }
