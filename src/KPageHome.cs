@@ -65,14 +65,15 @@ public class KPageHome : KUIPage
 		avatarIcon.SetIcon(player.avatar);
 		mailBadge.SetActive(KMailTools.GetUnReadMailCount() > 0);
 		// The avatar hero stands on the home ground: a changed avatar takes the place of the hero shown.
-		if (heroObjects.Count > 0 && heroObjects[0].GetComponent<KCharacterController>().character != AvatarHero())
+		KCharacter avatar = AvatarHero();
+		if (heroObjects.Count > 0 && heroObjects[0].GetComponent<KCharacterController>().character != avatar)
 		{
 			foreach (GameObject go in heroObjects)
 				Destroy(go);
 			heroObjects.Clear();
 		}
-		if (heroObjects.Count == 0 && AvatarHero() != null)
-			KAssetLoader.LoadCharacter(AvatarHero().heroTemplate.id, new EventDelegate(this, "DisplayHero"));
+		if (heroObjects.Count == 0 && avatar != null)
+			KAssetLoader.LoadCharacter(avatar.heroTemplate.id, new EventDelegate(this, "DisplayHero"));
 	}
 
 	// The avatar is the id of one of the player's heroes (KPopChangeAvatar).
