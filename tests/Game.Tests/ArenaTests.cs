@@ -37,7 +37,7 @@ public class ArenaTests
     {
         string screen = Start.Run(Home.Then("call KPagePVP Pvp3Clicked", "click pfPlayerRect(Clone)", "screen", "call KPopupMultiFormations Confirm", "screen",
             "call KPopupPvp3Result ReplayRoundClicked 1", "wait 30", "call KPopBattleWin ContinueButtonClicked", "wait 10", "screen"));
-        Assert.Contains("lbTitle \"ui_pvp_47\"", screen);
+        Assert.Contains("lbTitle \"3v3 formations\"", screen);
         Assert.Contains("pfPopupPvp3Result(Clone)\n    rivalNameLabel \"Trio A\"\n    resultSprite\n    rankLabel \"51\"", screen);
         Assert.Matches("^scene MainUI(.|\n)*pfPagePVP\\(Clone\\)", screen.Substring(screen.LastIndexOf("scene ")));
     }
@@ -47,8 +47,8 @@ public class ArenaTests
     {
         string screen = Start.Run(Home.Then(Challenge).Then("call KPopBattleWin ShareButtonClicked", "wait 5", "call KPopupInputToShare ButtonOkClicked",
             "call KPopBattleWin ContinueButtonClicked", "wait 10", "call KMainUI OpenChatRoom 1", "wait 5", "screen", "click chatList/9997",
-            "click ui_pvp_39", "wait 40", "routes", "screen"));
-        Assert.Contains("contentLabel \"ui_pvp_01 [u][EDC06D]Tester(36_wn) VS Rival A[-][/u] \"", screen);
+            "click Watch", "wait 40", "routes", "screen"));
+        Assert.Contains("contentLabel \"Arena replay: [u][EDC06D]Tester(Win) VS Rival A[-][/u] \"", screen);
         Assert.Contains("route logic.arenaHandler.battleLog {\"battlesId\":[77]}", screen);
         Assert.Matches("scene Battle(.|\n)*pfPopupWin\\(Clone\\)", screen);
     }
@@ -57,8 +57,8 @@ public class ArenaTests
     public void AnArenaShopPurchaseIsPaidInHonour()
     {
         string screen = Start.Run(Home.Then("call KPagePVP ShopClicked", "screen", "click itemGrid/1", "call KPopupShopBuyConfirm ConfirmButtonClicked", "screen"));
-        Assert.Contains("titleLabel \"ui_shop_03\"\n    typeIcon\n    goldLabel \"500\"", screen);
-        Assert.Contains("titleLabel \"ui_shop_03\"\n    typeIcon\n    goldLabel \"460\"", screen);
+        Assert.Contains("titleLabel \"Arena shop\"\n    typeIcon\n    goldLabel \"500\"", screen);
+        Assert.Contains("titleLabel \"Arena shop\"\n    typeIcon\n    goldLabel \"460\"", screen);
     }
 
     [Fact]

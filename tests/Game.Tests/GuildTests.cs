@@ -63,7 +63,7 @@ public class GuildTests
     {
         string screen = Run("call KPageGuild OpenQuest", "screen", "call KPopGuildQuest Finish", "screen");
         Assert.Contains("reward \"Guild gold 30\"\n    rewardHonor \"20\"", screen);
-        Assert.Matches("countdownLabel \"ui_guild_101 00:(20:00|19:5[0-9])\"", screen);   // a countdown on the real clock
+        Assert.Matches("countdownLabel \"Next quest in 00:(20:00|19:5[0-9])\"", screen);   // a countdown on the real clock
         Assert.Contains("title \"Guild gold\"\n        countLabel \"30\"", screen);
     }
 
@@ -74,7 +74,7 @@ public class GuildTests
         Assert.Contains("lvUpText \"Levelling up to LV2\"", screen);
         Assert.Contains("progressLabel \"0/8000\"", screen);
         Assert.Contains("unionMoneyLabel \"Guild gold [00d000]100[-][00d000]/5000[-]\"", screen);
-        Assert.Contains("lvLabel \"LV2ui_guild_132\"", screen);
+        Assert.Contains("lvLabel \"LV2 (MAX)\"", screen);
         Assert.Contains("pfGuildLvUp(Clone)", screen);
         Assert.Contains("labelSoul \"290\"", screen);
     }
@@ -141,10 +141,10 @@ public class GuildTests
             BattleIndex(4, 1), "call KUIPage Back", "call KUIPage Back", "call KPageGuild OpenGuildBattlePage", "click nodesContainer/pfGuildMapNode(Clone)", "wait 3", "screen",
             "wait 20", "screen", "routes"));
         string[] s = screen.Split("\nscene ");
-        Assert.Contains("statusLabel \"ui_guildbt_3\"", s[^5]);
+        Assert.Contains("statusLabel \"Sign-up\"", s[^5]);
         Assert.Contains("guildGoldLabel \"1000\"\n        memberGoldLabel \"500\"", s[^5]);
         Assert.Contains("pfJoinConfirm(Clone)", s[^5]);
-        Assert.Contains("pfFloatMsg(Clone)\n    label \"ui_guildbt_26\"", s[^4]);
+        Assert.Contains("pfFloatMsg(Clone)\n    label \"Signed up for the guild battle.\"", s[^4]);
         Assert.Contains("Child3 [button]", s[^3]);
         Assert.Contains("pfGuildFormation(Clone)\n          rankLabel \"1\"", s[^3]);
         Assert.Contains("nameLabel \"Tester\"\n          powerLabel \"Power 533\"", s[^3]);
@@ -160,7 +160,7 @@ public class GuildTests
     public void TheGuildBattleIsKeptOffByTheCodeAndSaysSo()
     {
         string screen = Run("settle 0.5", "call KPageGuild OpenGuildBattlePage", "screen");
-        Assert.Contains("pfFloatMsg(Clone)\n    label \"ui_guildbt_117\"", screen);
+        Assert.Contains("pfFloatMsg(Clone)\n    label \"Guild battles are not open yet.\"", screen);
         Assert.DoesNotContain("pfPageGuildBattleMap", screen);
     }
 }

@@ -25,7 +25,7 @@ public class MazeTests
         Assert.Contains("labelGold \"+80\"", s[^3]);
         Assert.Matches("route logic.mazeExploreHandler.finishExplore .*\"win\":1", s[^3]);
         Assert.Contains("40001 [button]\n        box\n          pfDiscoveryBoxBGEffect(Clone)\n      40002 [button]", s[^2]);
-        Assert.Contains("nameLabel \"q_40002\"", s[^1]);
+        Assert.Contains("nameLabel \"Maze fight 2\"", s[^1]);
     }
 
     [Fact]

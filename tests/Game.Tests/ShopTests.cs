@@ -42,9 +42,9 @@ public class ShopTests
     public void APurchaseEndsInTheStoresErrorWithNoSoulAndNoPurchaseSent()
     {
         string screen = Run("call KUIHeader SoulAddButtonClicked", "screen", "call KPopupPurchaseSelectAge Button1Clicked", "click pfProductItem(Clone)",
-            "settle 0.5", "click ui_shop_52", "screen", "settle 2", "wait 5", "routes", "screen");
+            "settle 0.5", "click Buy", "screen", "settle 2", "wait 5", "routes", "screen");
         Assert.Contains("nameLabel \"60 soul\"", screen);
-        Assert.Contains("titleLabel \"ui_shop_31\"", screen);
+        Assert.Contains("titleLabel \"Age check\"", screen);
         Assert.True(SocialTests.Sent(screen, "logic.purchaseHandler.chooseAgeType", "\"ageType\":1"));
         Assert.Contains("label \"The purchase failed.\"", screen);
         Assert.DoesNotContain("purchaseHandler.purchase", screen);
@@ -57,7 +57,7 @@ public class ShopTests
         string screen = Start.Run(new[] { "call KPageTitle ChangeServerAndRestart", "wait 3" }.Then(Start.ToHome).Then(
             "code logic.purchaseHandler.purchase 200", "reply logic.purchaseHandler.purchase {\"soul\": 900}",
             "call KUIHeader SoulAddButtonClicked", "call KPopupPurchaseSelectAge Button1Clicked", "click pfProductItem(Clone)",
-            "click ui_shop_52", "wait 5", "routes", "screen"));
+            "click Buy", "wait 5", "routes", "screen"));
         Assert.Contains("code: not logic.purchaseHandler.purchase", screen);
         Assert.Contains("reply: not logic.purchaseHandler.purchase", screen);
         Assert.True(SocialTests.Sent(screen, "logic.purchaseHandler.purchase", "\"productId\":\"soul_60\""));
