@@ -102,9 +102,10 @@ namespace Player
         }
 
         // The hero page prefab: its tag, its crystal buttons (each holds its icon and reports its index) and the
-        // widgets of its skill rows; the summon result page's widgets, which it finds by name, and its confirm button.
-        // The tutorials' tags on the hero list's grid, the hero page's crystal buttons, weapon slot and close (back)
-        // button, and the gem popup's add button.
+        // widgets of its skill rows (the level-up button first); the summon result page's widgets, which it finds by name,
+        // and its confirm button. The tutorials' tags on the hero list's grid, the hero page's crystal buttons, weapon slot,
+        // close (back) button, rank-up and EXP buttons, skill tab (it shows the skills) and skill grid, the gem popup's add
+        // button, and the EXP popup's item grid (each row's add button) and close button.
         static void HeroPages(KPrefabSet set)
         {
             set.pfPageHero.tag = "PageHero";
@@ -125,9 +126,21 @@ namespace Player
             hero.equipSlotWeapon.tag = "heroWeapRect";
             hero.closeButton.tag = "heroCloseBtn";
             hero.closeButton.AddComponent<KUIBackButton>();
+            Wire(hero.crystalUpButton, "crystalUpBtn", hero, "crystalUp");
+            Wire(hero.addExpButton, "heroExpBtn", hero, "AddExpButtonClicked");
+            hero.skillTabButton.tag = "skillTab";
+            hero.skillTabButton.tabType = 3;
+            hero.gridSkills.tag = "skillGrid";
+            KPopupHeroAddExp exp = hero.pfPopupAddExp.GetComponent<KPopupHeroAddExp>();
+            exp.itemList.tag = "expGrid";
+            UIButton add = exp.pfAddExpRect.GetComponent<KUIItemHeroAddExpRect>().addButton;
+            add.name = add.transform.parent.name = "AddButton";
+            GameObject close = Named(exp.gameObject, "closeButton");
+            close.AddComponent<BoxCollider>();
+            Wire(close.AddComponent<UIButton>(), "expCloseBtn", exp, "Close");
+            Named(hero.prefabSkillGrid, "lvlup_btn").AddComponent<KUIHeroSkillLevelUpButton>().gameObject.AddComponent<BoxCollider>();
             foreach (string n in new[] { "skill_name", "skill_lv", "skill_gold" })
                 Named(hero.prefabSkillGrid, n).AddComponent<UILabel>();
-            Named(hero.prefabSkillGrid, "lvlup_btn").AddComponent<KUIHeroSkillLevelUpButton>();
             GameObject summon = set.pfPageSummonResult;
             foreach (string n in new[] { "Hero Name", "ToStoreLabel", "DesTitle", "DesLabel" })
                 Named(summon, n).AddComponent<UILabel>();
@@ -146,8 +159,9 @@ namespace Player
         // to it) and the highlight with its two particle effects. The dialog prefab and the gacha page's buttons carry the
         // tags the tutorial looks for (its button plays the next line, its skip label skips); the pages and popups it
         // tells apart by name have their prefabs' names. The buttons its steps highlight (the draws, the gacha result's
-        // confirm, the forge's build, its confirmation and the equip button) and the rename popup's confirm run their
-        // handlers.
+        // confirm, the forge's build, its confirmation and the equip button, the quest's start, the formation's start and
+        // the friend page's own assist hero) and the rename popup's confirm run their handlers. The formation's hero grid is
+        // tagged too.
         static void Tutorial(KPrefabSet set)
         {
             GameObject blocker = Named(set.pfTutorial, "hideTouchPanel");
@@ -190,10 +204,32 @@ namespace Player
             built.equipBtn.GetComponent<UIButton>().onClick.Add(new EventDelegate(built, "EquipClicked"));
             KPopupChangeName rename = set.pfPopupName.GetComponent<KPopupChangeName>();
             rename.confirmBtn.onClick.Add(new EventDelegate(rename, "OnSubmitClick"));
+            KPageFriendList friends = set.pfPageFriend.GetComponent<KPageFriendList>();
+            Wire(friends.selfAssist.frame, "myAssistBtn", friends, "ChangeAssistButtonClicked");
+            KPageQuest quest = set.pfPageQuest.GetComponent<KPageQuest>();
+            Wire(quest.btnGo, "questStartBtn", quest, "OpenFormation");
+            KPageFormation form = set.pfPageFormation.GetComponent<KPageFormation>();
+            // The hero list's grid stands in its scroll view and holds only the hero cards.
+            form.gridHeroList.tag = "formHeroGrid";
+            form.gridHeroList.transform.parent.parent = form.listScroll.transform;
+            Wire(form.okButton, "formStartBtn", form, "SaveFormStartBattle");
+            // A hero card's first child is its frame, which takes the touch.
+            Transform card = form.prefabHeroFace.transform, frame = card.GetComponent<KUIHeroFace>().frame.transform, holder = frame.parent;
+            frame.parent = card;
+            Object.DestroyImmediate(holder.gameObject);
+            foreach (Transform c in card)
+                if (c != frame) { c.parent = null; c.parent = card; }
+        }
+
+        // A button that a tutorial highlights by TAG and that runs METHOD of TARGET, as its prefab wires it.
+        static void Wire(Component button, string tag, MonoBehaviour target, string method)
+        {
+            button.tag = tag;
+            button.GetComponent<UIButton>().onClick.Add(new EventDelegate(target, method));
         }
 
         // The objects the tutorial's highlights find by tag: the home page's buttons (each opens its page), the
-        // header's back (it goes back a page) and friend buttons, the map camera and the world map's quest 1 (it opens
+        // header's back (it goes back a page) and friend (it opens the friends) buttons, the map camera and the world map's quest 1 (it opens
         // the quest).
         static void TutorialTags(KMainUI ui)
         {
@@ -211,7 +247,7 @@ namespace Player
             quest1.tag = "questBtn1";
             quest1.AddComponent<BoxCollider>();
             quest1.AddComponent<UIButton>().onClick.Add(new EventDelegate(() => KMainUI.OpenQuest(1)));
-            ui.uiHeader.friendBtn.tag = "friendBtn";
+            Wire(ui.uiHeader.friendBtn, "friendBtn", ui.uiHeader, "GoToFriend");
         }
 
         static GameObject Named(GameObject parent, string name)

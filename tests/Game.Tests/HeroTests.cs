@@ -108,7 +108,7 @@ public class HeroTests
     [Fact]
     public void AnExpItemHeldOnTheHeroRaisesItsLevel()
     {
-        string screen = Start.Run(ToHero1.Then("call KPageHero AddExpButtonClicked", "press itemList/1/addButton", "call KPopupHeroAddExp Close", "screen"));
+        string screen = Start.Run(ToHero1.Then("call KPageHero AddExpButtonClicked", "press itemList/1/AddButton", "call KPopupHeroAddExp Close", "screen"));
         Assert.Contains("labelLv \"6\"", screen);
     }
 

@@ -8,15 +8,15 @@ using Xunit;
 public class TutorialTests
 {
     // The getPlayer reply of a player whose finished tutorials are the set bits of GUIDESTEP (0: a new player) and who
-    // has not completed the guide.
+    // has not completed the guide: a new player's hero 37 at level 1, an empty formation and five EXP potions.
     static string NewPlayer(int guideStep, int level)
     {
         return "reply logic.playerHandler.getPlayer {\"playerInfo\": {\"id\": 1, \"inviteCode\": \"A1B2C3\", \"name\": \"Tester\", \"level\": " + level
-            + ", \"vipLv\": 0, \"exp\": 0, \"gold\": 12345, \"soul\": 300, \"stamina\": 45, \"maxStamina\": 60, \"staminaUpTime\": 0, \"avatar\": 1,"
-            + " \"curAHero\": 1, \"curAformation\": 100, \"curDformation\": 100, \"guildId\": 0, \"review\": 2, \"guideStep\": " + guideStep + "},"
-            + " \"heroList\": [{\"id\": 1, \"heroId\": 1, \"level\": 5, \"exp\": 10, \"rank\": 0, \"rankLv\": 0, \"classLv\": 1, \"skill1Lv\": 5, \"skill2Lv\": 1, \"mkskillLv\": 1}],"
-            + " \"formationList\": [{\"id\": 1, \"type\": 100, \"pos1\": 1, \"pos2\": 0, \"pos3\": 0, \"pos4\": 0, \"pos5\": 0, \"pos6\": 0, \"pos7\": 0, \"pos8\": 0, \"pos9\": 0}],"
-            + " \"itemList\": [], \"equipList\": []}";
+            + ", \"vipLv\": 0, \"exp\": 0, \"gold\": 12345, \"soul\": 300, \"stamina\": 45, \"maxStamina\": 60, \"staminaUpTime\": 0, \"avatar\": 37,"
+            + " \"curAHero\": 37, \"curAformation\": 100, \"curDformation\": 100, \"guildId\": 0, \"review\": 2, \"guideStep\": " + guideStep + "},"
+            + " \"heroList\": [{\"id\": 37, \"heroId\": 37, \"level\": 1, \"exp\": 0, \"rank\": 0, \"rankLv\": 0, \"classLv\": 1, \"skill1Lv\": 1, \"skill2Lv\": 1, \"mkskillLv\": 1, \"pskillLv\": 1}],"
+            + " \"formationList\": [{\"id\": 1, \"type\": 100, \"pos1\": 0, \"pos2\": 0, \"pos3\": 0, \"pos4\": 0, \"pos5\": 0, \"pos6\": 0, \"pos7\": 0, \"pos8\": 0, \"pos9\": 0}],"
+            + " \"itemList\": [{\"itemId\": 1, \"itemCount\": 5, \"recordTime\": \"2024-01-01 00:00:00\"}], \"equipList\": []}";
     }
 
     // The base player at level 10 whose finished tutorials are the set bits of GUIDESTEP, with EDIT's changes.
@@ -57,20 +57,28 @@ public class TutorialTests
     }
 
     [Fact]
-    public void TheGachaTutorialRunsByTouchesFromHomeThroughBothDrawsAndTheNewNameToTheMap()
+    public void TheGachaTutorialRunsByTouchesFromHomeThroughBothDrawsTheNewNameAndTheFormationToItsBattle()
     {
-        string output = Start.Run(new[] { NewPlayer(1, 5) }.Then(Start.ToHome).Then("call KPageNews Close", "click btn", "screen", "click homeGacha",
+        string output = Start.Run(new[] { NewPlayer(1, 5), "reply logic.guideHandler.setCurrent {\"bonusList\": {\"heroes\": [{\"id\": 10, \"heroId\": 10}, {\"id\": 22, \"heroId\": 22}]}}" }
+            .Then(Start.ToHome).Then("call KPageNews Close", "click btn", "screen", "click homeGacha",
             "click btnOneGold", "click pfEffectGacha3(Clone)", "screen", "click Button Confirm", "click retryBtn11", "click btnOneSoul",
             "click pfEffectGacha(Clone)", "click Button Confirm", "click retryBtn11", "click backButton", "click btn", "click homeMap",
-            "type inputName Hero", "click confirmBtn", "routes", "screen"));
+            "type inputName Hero", "click confirmBtn", "routes", "screen", "click questBtn1", "click btnGo", "click 1001/frame", "click 1002/frame",
+            "click 1003/frame", "screen", "click okButton", "wait 60", "routes", "screen"));
         string[] s = output.Split("\nscene ");
         Assert.Equal("tutorialSp", Under(s[1], "homeGacha [button]"));
         Assert.DoesNotContain("btnSkip", s[1]);
-        Assert.Contains("Hero Name \"Hero 3\"", s[2]);
+        Assert.Contains("Hero Name \"Hero 10\"", s[2]);
         Assert.Equal("tutorialSp", Under(s[2], "Button Confirm [button]"));
         Assert.Matches("route logic.playerHandler.changeName [^\n]*\"name\":\"Hero\"", s[2]);
         Assert.Equal(new[] { "{\"step\":2}" }, Reported(output));
         Assert.Equal("tutorialSp", Under(s[3], "questBtn1 [button]"));
+        // The formation's hints for heroes 10, 22 and 37, placed in that order, and its start button.
+        Assert.Contains("pfTutorialText(Clone) \"A warrior fights up close. Put them in the front row.\"", s[4]);
+        Assert.Equal("tutorialSp", Under(s[4], "okButton [button]"));
+        Assert.Matches("route logic.playerHandler.saveFormation [^\n]*:37[,}]", s[4]);
+        Assert.StartsWith("Battle", s[5]);
+        Assert.Contains("pfPopupWin(Clone)", s[5]);
         Assert.DoesNotContain("Exception", output);
     }
 
@@ -88,6 +96,35 @@ public class TutorialTests
         Assert.Contains("lbText \"Each empty gem slot can take a gem. Fill them, then raise the hero's class.\"", output.Substring(output.LastIndexOf("\nscene ")));
         Assert.Matches("route logic.heroHandler.setCrystal [^\n]*\"position\":6", output);
         Assert.Equal(new[] { "{\"step\":3}" }, Reported(output));
+        Assert.DoesNotContain("Exception", output);
+    }
+
+    [Fact]
+    public void TheCrystalTutorialFillsHero37sGemSlotsThenRaisesItsRank()
+    {
+        string output = Start.Run(new[] { Guided(7, p =>
+        {
+            p["heroList"].Add(LitJson.JsonMapper.ToObject("{\"id\": 37, \"heroId\": 37, \"level\": 5, \"exp\": 0, \"rank\": 0, \"rankLv\": 0, \"classLv\": 1, \"skill1Lv\": 1, \"skill2Lv\": 1, \"mkskillLv\": 1}"));
+            p["itemList"].Add(LitJson.JsonMapper.ToObject("{\"itemId\": 20104, \"itemCount\": 2, \"recordTime\": \"2024-01-01 00:00:00\"}"));
+        }) }.Then(Start.ToHome).Then("call KPageNews Close", "click btn", "click crystalButton1", "click addCrystalButton", "click crystalButton6",
+            "click addCrystalButton", "screen", "click crystalUpButton", "routes"));
+        Assert.Equal("tutorialSp", Under(output.Split("\nscene ")[1], "crystalUpButton [button]"));
+        Assert.Matches("route logic.heroHandler.setCrystal [^\n]*\"position\":6", output);
+        Assert.Contains("route logic.heroHandler.rankLvUp {\"heroId\":37}", output);
+        Assert.Single(Reported(output), "{\"step\":4}");
+        Assert.DoesNotContain("Exception", output);
+    }
+
+    [Fact]
+    public void TheTrainingTutorialFeedsAPotionAndLevelsASkillThriceThenEndsOnTheMap()
+    {
+        string output = Start.Run(new[] { NewPlayer(15, 10), "reply logic.questHandler.listInstance {\"mopUpPrice\": 2, \"questList\": [{\"questId\": 15, \"grade\": 3}]}" }
+            .Then(Start.ToHome).Then("call KPageNews Close", "click btn", "click homeHero", "click 1001", "click addExpButton", "click AddButton",
+            "click pfPopupAddExp(Clone)/closeButton", "click skillTabButton", "click lvlup_btn", "click lvlup_btn", "click lvlup_btn", "click closeButton",
+            "click backButton", "click homeMap", "routes"));
+        Assert.Contains("route logic.itemHandler.useItem", output);
+        Assert.Equal(3, Regex.Matches(output, "route logic.heroHandler.skillLvUp").Count);
+        Assert.Equal(new[] { "{\"step\":6}" }, Reported(output));
         Assert.DoesNotContain("Exception", output);
     }
 
@@ -116,6 +153,17 @@ public class TutorialTests
         Assert.Contains("PageReward(Clone)", s[2]);
         Assert.Contains("lbText \"Collect your rewards here whenever a task is done.\"", s[2]);
         Assert.Equal(new[] { "{\"step\":9}" }, Reported(output));
+        Assert.DoesNotContain("Exception", output);
+    }
+
+    [Fact]
+    public void TheFriendsTutorialRunsByTouchesThroughTheAssistHeroAndBackHomeToTheMap()
+    {
+        string output = Start.Run(new[] { NewPlayer(7, 12) }.Then(Start.ToHome).Then("call KPageNews Close", "click btn", "click friendBtn",
+            "click selfAssist/frame", "click pfHead(Clone)/frame", "call KPopupChangeAssist OkButtonClicked", "click backButton", "click homeMap", "routes", "screen"));
+        Assert.Contains("route logic.friendHandler.friendIndex", output);
+        Assert.Equal(new[] { "{\"step\":5}" }, Reported(output));
+        Assert.Contains("PageMap(Clone)", output.Substring(output.LastIndexOf("\nscene ")));
         Assert.DoesNotContain("Exception", output);
     }
 
