@@ -103,4 +103,20 @@ public class BattleTests
         Assert.Contains("route logic.friendHandler.sendRequest", screen);
         Assert.Contains("\"receiver\":\"501\"", screen);
     }
+
+    [Fact]
+    public void Quest4AndEliteQuest30001WithTheirBossesAreFoughtToTheWinPopup()
+    {
+        string cleared = "{\"questId\": 1, \"grade\": 3}";
+        for (int i = 2; i <= 20; i++) cleared += ", {\"questId\": " + i + ", \"grade\": 3}";
+        string output = Start.Run(new[] { "reply logic.questHandler.listInstance {\"mopUpPrice\": 2, \"questList\": [" + cleared + "]}" }.Then(Start.ToHome)
+            .Then("call KPageHome MapClicked", "click pfChapterButton(Clone)", "click grid/4", "call KPageQuest OpenFormation", "call KPageFormation SaveFormStartBattle",
+            "wait 60", "click buttonGo", "wait 90", "screen", "call KPopBattleWin ContinueButtonClicked", "wait 10", "call KPageMap ToggleMapLevel",
+            "click pfChapterButton(Clone)", "click grid/30001", "call KPageQuest OpenFormation", "call KPageFormation SaveFormStartBattle", "wait 120", "routes", "screen"));
+        string[] battles = output.Split("\nscene Battle");
+        Assert.Contains("pfPopupWin(Clone)", battles[1]);
+        Assert.Contains("\"questId\":30001", battles[1]);
+        Assert.Contains("pfPopupWin(Clone)", battles[2]);
+        Assert.DoesNotContain("Exception", output);
+    }
 }
