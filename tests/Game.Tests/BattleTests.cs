@@ -119,4 +119,21 @@ public class BattleTests
         Assert.Contains("pfPopupWin(Clone)", battles[2]);
         Assert.DoesNotContain("Exception", output);
     }
+
+    [Fact]
+    public void Hero37StandsOnHomeAsTheAvatarAndFightsAQuestToTheWinPopup()
+    {
+        string output = Start.Run(new[] { Start.PlayerAt(5, p =>
+        {
+            p["heroList"].Add(LitJson.JsonMapper.ToObject("{\"id\": 37, \"heroId\": 37, \"level\": 5, \"exp\": 0, \"rank\": 0, \"rankLv\": 0, \"classLv\": 1, \"skill1Lv\": 1, \"skill2Lv\": 1, \"mkskillLv\": 1}"));
+            p["formationList"][0]["pos3"] = 37;
+            p["playerInfo"]["avatar"] = 37;
+        }) }.Then(Start.ToHome).Then("screen", "call KPageHome MapClicked", "click pfChapterButton(Clone)", "click grid/1", "call KPageQuest OpenFormation",
+            "call KPageFormation SaveFormStartBattle", "wait 60", "screen"));
+        string[] scenes = output.Split("\nscene Battle");
+        Assert.Contains("\nc37(Clone)", scenes[0]);
+        Assert.Contains("\nc37(Clone)", scenes[1]);
+        Assert.Contains("pfPopupWin(Clone)", scenes[1]);
+        Assert.DoesNotContain("Exception", output);
+    }
 }
