@@ -73,7 +73,7 @@ namespace Player
         }
 
         // The reward row's parts stand under its first child, as in its prefab: the row adds its bonus entries after it;
-        // its go button opens the task's page.
+        // its go button opens the task's page. The bag's hero popup is a prefab of its own, with the tag the bag finds it by.
         // The settings page's toggles run its handlers; its hp-bar position toggles, one group: bottom, left, right. Its bind popup
         // (the title's account popup) holds no title page: a prefab refers to no scene object.
         static void HomePages(KPrefabSet set)
@@ -85,6 +85,10 @@ namespace Player
             Transform parts = row.transform.Find("parts");
             foreach (Transform c in row.transform)
                 if (c != parts) c.parent = parts;
+            KPageBag bag = set.pfPageBag.GetComponent<KPageBag>();
+            Object.DestroyImmediate(bag.popupSelectHero.transform.parent.gameObject);
+            bag.popupSelectHero = GameObject.Placeholder("popupSelectHero");
+            bag.popupSelectHero.tag = "PopSelectHero";
             KPageConfig config = set.pfConfig.GetComponent<KPageConfig>();
             config.togSE.onChange.Add(new EventDelegate(config, "OnTogSeChange"));
             config.togBGM.onChange.Add(new EventDelegate(config, "OnTogBgmChange"));

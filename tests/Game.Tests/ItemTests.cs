@@ -32,6 +32,7 @@ public class ItemTests
         Assert.Contains("labelGold \"12445\"", s[1]);
         Assert.DoesNotContain("title \"Stone\"", s[1]);
         Assert.Contains("countLabel \"4\"", s[2]);
+        Assert.Matches("popupSelectHero\\(Clone\\)(.|\n)*\n      countLabel \"4\"", s[2]);
         Assert.Contains("lv \"6\"", s[2]);
         Assert.Contains("route logic.bagHandler.sellItems {\"itemList\":[{", s[2]);
         Assert.Contains("route logic.bagHandler.sellEquips {\"equipList\":[1]}", s[2]);
