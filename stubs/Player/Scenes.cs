@@ -74,7 +74,8 @@ namespace Player
 
         // The reward row's parts stand under its first child, as in its prefab: the row adds its bonus entries after it;
         // its go button opens the task's page. The bag's hero popup is a prefab of its own, with the tag the bag finds it by.
-        // The settings page's toggles run its handlers; its hp-bar position toggles, one group: bottom, left, right. Its bind popup
+        // The settings page's toggles run its handlers; its hp-bar position toggles, one group: bottom, left, right, each
+        // touch reports its position (the handler turns that toggle on). Its bind popup
         // (the title's account popup) holds no title page: a prefab refers to no scene object.
         static void HomePages(KPrefabSet set)
         {
@@ -99,6 +100,9 @@ namespace Player
             {
                 config.togBloodPosition[i] = config.transform.Find("togBloodPosition" + i).gameObject.AddComponent<UIToggle>();
                 config.togBloodPosition[i].group = 1;
+                EventDelegate blood = new EventDelegate(config, "OnChangeBloodPosition");
+                blood.parameters[0].value = i;
+                config.togBloodPosition[i].gameObject.AddComponent<UIButton>().onClick.Add(blood);
             }
             KPopAccountCreate bind = config.pfBind.GetComponent<KPopAccountCreate>();
             Object.DestroyImmediate(bind.pageTitle.transform.parent.gameObject);

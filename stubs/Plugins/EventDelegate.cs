@@ -8,6 +8,7 @@ using UnityEngine;
 [System.Serializable]
 public class EventDelegate
 {
+    [System.Serializable]
     public class Parameter
     {
         public object value;
@@ -22,7 +23,7 @@ public class EventDelegate
     [SerializeField] private MonoBehaviour mTarget;
     [SerializeField] private string mMethodName;
     private Callback mCallback;
-    private Parameter[] mParameters;
+    [SerializeField] private Parameter[] mParameters;
 
     public EventDelegate() { }
 

@@ -63,7 +63,7 @@ public class HomeTests
     [Fact]
     public void TheSettingsSurviveARestart()
     {
-        string[] runs = Start.Runs(null, Start.ToHome.Then("call KUIHeader GoToConfig", "click togSE", "call KPageConfig OnChangeBloodPosition 2", "screen", "call KUIPage Back"),
+        string[] runs = Start.Runs(null, Start.ToHome.Then("call KUIHeader GoToConfig", "click togSE", "click togBloodPosition2", "screen", "call KUIPage Back"),
             Start.ToHome.Then("call KUIHeader GoToConfig", "screen"));
         Assert.Contains("togBloodPosition0 [off]", runs[0]);
         Assert.Contains("togSE [off]", runs[1]);
