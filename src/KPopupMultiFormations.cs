@@ -19,7 +19,7 @@ public class KPopupMultiFormations : KUIPopup
 
     public void InitAsPvp3()
     {
-        // The pvp3 line-ups use fixed ids 201–203. Missing ones are created empty and added to the
+        // The pvp3 line-ups are of fixed types 201–203. Missing ones are created empty and added to the
         // player's own formations, so later calls reuse them.
         formations = new List<KFormation>(3);
         for (int i = 0; i < 3; i++)
@@ -32,7 +32,7 @@ public class KPopupMultiFormations : KUIPopup
             else
             {
                 KFormation f = new KFormation(0);
-                f.formationId = formNum;
+                f.type = formNum;
                 formations.Add(f);
                 KPlayer.Instance().formations.Add(formNum, f);
             }
@@ -44,7 +44,7 @@ public class KPopupMultiFormations : KUIPopup
     public void InitAsGuildBattle(KGuildBattle battle)
     {
         lbTip.gameObject.SetActive(false);
-        // Guild line-ups use ids 301 upward, one per formationCountLimit. Missing ones are created
+        // Guild line-ups are of types 301 upward, one per formationCountLimit. Missing ones are created
         // the same way as for pvp3.
         formations = new List<KFormation>(battle.formationCountLimit);
         for (int i = 0; i < battle.formationCountLimit; i++)
@@ -57,7 +57,7 @@ public class KPopupMultiFormations : KUIPopup
             else
             {
                 KFormation f = new KFormation(0);
-                f.formationId = formNum;
+                f.type = formNum;
                 formations.Add(f);
                 KPlayer.Instance().formations.Add(formNum, f);
             }
@@ -114,9 +114,8 @@ public class KPopupMultiFormations : KUIPopup
         UIGrid grid = unit.GetComponentInChildren<UIGrid>();
         UIButton button = unit.GetComponentInChildren<UIButton>();
         EventDelegate ed = new EventDelegate(this, "OpenFormation");
-        // OpenFormation receives the formation id as its first parameter, which it passes on as
-        // type.
-        ed.parameters[0] = new EventDelegate.Parameter(form.formationId);
+        // OpenFormation receives the formation's type as its first parameter.
+        ed.parameters[0] = new EventDelegate.Parameter(form.type);
         ed.parameters[1] = new EventDelegate.Parameter(unit);
         button.onClick.Clear();
         button.onClick.Add(ed);
@@ -140,11 +139,11 @@ public class KPopupMultiFormations : KUIPopup
                 }
             }
             grid.Reposition();
-            // Replaces the cached formation with the same id when its contents differ, so
+            // Replaces the cached formation of the same type when its contents differ, so
             // UpdateTotalPower uses the edited line-up.
             for (int i = 0; i < formations.Count; i++)
             {
-                if (formations[i] != null && form.formationId == formations[i].formationId && !form.SameAs(formations[i]))
+                if (formations[i] != null && form.type == formations[i].type && !form.SameAs(formations[i]))
                 {
                     formations[i] = form;
                     break;

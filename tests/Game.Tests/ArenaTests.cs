@@ -68,4 +68,14 @@ public class ArenaTests
         Assert.Contains("labelContent \"Error Code 13001: No challenges left today.\"", screen);
         Assert.DoesNotContain("scene Battle", screen);
     }
+
+    [Fact]
+    public void TheThree3v3TeamsAreSavedEachWithItsType()
+    {
+        string[] save = { "call KPageFormation SaveFormStartBattle", "call KPageFormation CloseButtonClicked" };
+        string screen = Start.Run(Home.Then("call KPagePVP Pvp3Clicked", "click pfPlayerRect(Clone)", "click 1", "click 1001/frame").Then(save)
+            .Then("click 2", "click 1001/frame").Then(save).Then("click 3", "click 1002/frame").Then(save).Then("routes"));
+        for (int type = 201; type <= 203; type++)
+            Assert.Matches("route logic.playerHandler.saveFormation [^\n]*\"type\":" + type, screen);
+    }
 }
