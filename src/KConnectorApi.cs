@@ -28,6 +28,9 @@ public class KConnectorApi
         yield return client.WaitForResponse(r);
         mLastResponse = r.Unserialize();
         KApi.PreHandle(mLastResponse);
+        // The route's last reply, from which KAPITimeManager counts when its data is due again.
+        if (mLastResponse.code == 200)
+            KAPITimeManager.SetUpdateServerTimeWithApiKey(route, mLastResponse.serverTime);
         // A code that the message table explains is shown to the player.
         if (mLastResponse.code != 200 && KConfig.messages != null && KConfig.messages.ContainsKey(mLastResponse.code.ToString()))
             KMainUI.NetworkAPICodeErrorPopup(mLastResponse.code);
