@@ -129,8 +129,7 @@ namespace Player
             }
             set.pfPageHeroList.GetComponent<KPageHeroList>().gridMyHeroes.tag = "heroListGrid";
             KPopupAddCrystal gem = set.pfAssemblyGem.GetComponent<KPopupAddCrystal>();
-            gem.addCrystalButton.tag = "gemAddBtn";
-            gem.addCrystalButton.onClick.Add(new EventDelegate(gem, "addButtonClicked"));
+            Wire(gem.addCrystalButton, "gemAddBtn", gem, "addButtonClicked");
             hero.equipSlotWeapon.tag = "heroWeapRect";
             hero.closeButton.tag = "heroCloseBtn";
             hero.closeButton.AddComponent<KUIBackButton>();
@@ -194,22 +193,16 @@ namespace Player
             for (int i = 0; i < pages.Length; i++)
                 pages[i].name = names[i];
             KPageGacha gacha = set.pfPageGacha.GetComponent<KPageGacha>();
-            gacha.btnOneGold.tag = "gachaGold";
-            gacha.btnOneSoul.tag = "gachaSoul";
-            gacha.btnOneGold.onClick.Add(new EventDelegate(gacha, "OneGoldButtonClicked"));
-            gacha.btnOneSoul.onClick.Add(new EventDelegate(gacha, "OneSoulButtonClicked"));
+            Wire(gacha.btnOneGold, "gachaGold", gacha, "OneGoldButtonClicked");
+            Wire(gacha.btnOneSoul, "gachaSoul", gacha, "OneSoulButtonClicked");
             KPopupGachaResult result = gacha.popupGachaResultPrefab.GetComponent<KPopupGachaResult>();
-            result.retryBtn11.tag = "gachaBack";
-            result.retryBtn11.onClick.Add(new EventDelegate(result, "RetryButton11Clicked"));
+            Wire(result.retryBtn11, "gachaBack", result, "RetryButton11Clicked");
             KPageUpgrade upgrade = set.pfPageUpgrade.GetComponent<KPageUpgrade>();
-            upgrade.equipButton.tag = "buildBtn";
-            upgrade.equipButton.onClick.Add(new EventDelegate(upgrade, "BuildClicked"));
+            Wire(upgrade.equipButton, "buildBtn", upgrade, "BuildClicked");
             KPopConfirmBuild build = upgrade.prefabConfirmPopup.GetComponent<KPopConfirmBuild>();
-            build.buildButton.tag = "confirmBuildBtn";
-            build.buildButton.onClick.Add(new EventDelegate(build, "BuildClicked"));
+            Wire(build.buildButton, "confirmBuildBtn", build, "BuildClicked");
             KPopupBuildSuccess built = build.prefabBuildSuccess.GetComponent<KPopupBuildSuccess>();
-            built.equipBtn.tag = "equipOnBtn";
-            built.equipBtn.GetComponent<UIButton>().onClick.Add(new EventDelegate(built, "EquipClicked"));
+            Wire(built.equipBtn.transform, "equipOnBtn", built, "EquipClicked");
             KPopupChangeName rename = set.pfPopupName.GetComponent<KPopupChangeName>();
             rename.confirmBtn.onClick.Add(new EventDelegate(rename, "OnSubmitClick"));
             KPageFriendList friends = set.pfPageFriend.GetComponent<KPageFriendList>();

@@ -30,6 +30,17 @@ public class TutorialTests
         });
     }
 
+    // The base player at level 10 with GUIDESTEP's finished tutorials, who also owns hero 37 at level 5 and the two gems
+    // of its gem slots.
+    static string WithHero37AndTwoGems(int guideStep)
+    {
+        return Guided(guideStep, p =>
+        {
+            p["heroList"].Add(LitJson.JsonMapper.ToObject("{\"id\": 37, \"heroId\": 37, \"level\": 5, \"exp\": 0, \"rank\": 0, \"rankLv\": 0, \"classLv\": 1, \"skill1Lv\": 1, \"skill2Lv\": 1, \"mkskillLv\": 1}"));
+            p["itemList"].Add(LitJson.JsonMapper.ToObject("{\"itemId\": 20104, \"itemCount\": 2, \"recordTime\": \"2024-01-01 00:00:00\"}"));
+        });
+    }
+
     // The tutorial steps reported in OUTPUT.
     static string[] Reported(string output)
     {
@@ -85,11 +96,7 @@ public class TutorialTests
     [Fact]
     public void TheGemTutorialSetsTwoGemsIntoHero37AndEndsBackHomeWhereTheNextTutorialFollows()
     {
-        string output = Start.Run(new[] { Guided(3, p =>
-        {
-            p["heroList"].Add(LitJson.JsonMapper.ToObject("{\"id\": 37, \"heroId\": 37, \"level\": 5, \"exp\": 0, \"rank\": 0, \"rankLv\": 0, \"classLv\": 1, \"skill1Lv\": 1, \"skill2Lv\": 1, \"mkskillLv\": 1}"));
-            p["itemList"].Add(LitJson.JsonMapper.ToObject("{\"itemId\": 20104, \"itemCount\": 2, \"recordTime\": \"2024-01-01 00:00:00\"}"));
-        }) }.Then(Start.ToHome).Then("call KPageNews Close", "click btn", "click homeHero", "click Hero 37", "click crystalButton1", "click addCrystalButton",
+        string output = Start.Run(new[] { WithHero37AndTwoGems(3) }.Then(Start.ToHome).Then("call KPageNews Close", "click btn", "click homeHero", "click Hero 37", "click crystalButton1", "click addCrystalButton",
             "click crystalButton6", "click addCrystalButton", "click closeButton", "click backButton", "screen", "click btn", "routes", "screen"));
         Assert.Contains("lbText \"Well done. Now on to the map for the next quest.\"", output);
         // The record of the finished tutorials moves on to the next one (the gem slots' tutorial), not back to the gacha's.
@@ -102,11 +109,7 @@ public class TutorialTests
     [Fact]
     public void TheCrystalTutorialFillsHero37sGemSlotsThenRaisesItsRank()
     {
-        string output = Start.Run(new[] { Guided(7, p =>
-        {
-            p["heroList"].Add(LitJson.JsonMapper.ToObject("{\"id\": 37, \"heroId\": 37, \"level\": 5, \"exp\": 0, \"rank\": 0, \"rankLv\": 0, \"classLv\": 1, \"skill1Lv\": 1, \"skill2Lv\": 1, \"mkskillLv\": 1}"));
-            p["itemList"].Add(LitJson.JsonMapper.ToObject("{\"itemId\": 20104, \"itemCount\": 2, \"recordTime\": \"2024-01-01 00:00:00\"}"));
-        }) }.Then(Start.ToHome).Then("call KPageNews Close", "click btn", "click crystalButton1", "click addCrystalButton", "click crystalButton6",
+        string output = Start.Run(new[] { WithHero37AndTwoGems(7) }.Then(Start.ToHome).Then("call KPageNews Close", "click btn", "click crystalButton1", "click addCrystalButton", "click crystalButton6",
             "click addCrystalButton", "screen", "click crystalUpButton", "routes"));
         Assert.Equal("tutorialSp", Under(output.Split("\nscene ")[1], "crystalUpButton [button]"));
         Assert.Matches("route logic.heroHandler.setCrystal [^\n]*\"position\":6", output);
