@@ -212,7 +212,18 @@ namespace Server
                 if (name == "logic.playerHandler.getPlayer")
                     guideStep = (int)data["playerInfo"]["guideStep"];
                 else if (name == "logic.guideHandler.setCurrent")
+                {
                     data["guideStep"] = guideStep |= (1 << (int)req["step"]) >> 1;
+                    // A step's report grants that step's bonus of data/guide.json (step 2: the heroes of the tutorial's
+                    // draws), each hero's id its template id.
+                    JsonData guide = JsonMapper.ToObject(File.ReadAllText(Path.Combine(DataPath, "guide.json")));
+                    if (guide.ContainsKey(req["step"].ToString()))
+                    {
+                        data["bonusList"] = guide[req["step"].ToString()]["bonus"];
+                        foreach (JsonData h in data["bonusList"]["heroes"])
+                            h["id"] = h["heroId"];
+                    }
+                }
             }
             Send(c, id, route, code, data);
 

@@ -70,7 +70,7 @@ public class TutorialTests
     [Fact]
     public void TheGachaTutorialRunsByTouchesFromHomeThroughBothDrawsTheNewNameAndTheFormationToItsBattle()
     {
-        string output = Start.Run(new[] { NewPlayer(1, 5), "reply logic.guideHandler.setCurrent {\"bonusList\": {\"heroes\": [{\"id\": 10, \"heroId\": 10}, {\"id\": 22, \"heroId\": 22}]}}" }
+        string output = Start.Run(new[] { NewPlayer(1, 5) }
             .Then(Start.ToHome).Then("call KPageNews Close", "click btn", "screen", "click homeGacha",
             "click btnOneGold", "click pfEffectGacha3(Clone)", "screen", "click Button Confirm", "click retryBtn11", "click btnOneSoul",
             "click pfEffectGacha(Clone)", "click Button Confirm", "click retryBtn11", "click backButton", "click btn", "click homeMap",
