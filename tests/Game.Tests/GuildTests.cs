@@ -151,6 +151,8 @@ public class GuildTests
         Assert.StartsWith("Battle", s[^2]);
         Assert.Contains("Label \"500\"", s[^2]);
         Assert.Contains("pfGuildResult(Clone)\n    icon1\n    icon2\n    nameLabel1 \"Lions\"\n    nameLabel2 \"Wolves\"", s[^1]);
+        Assert.Contains("winLabel \"Lions wins!\"", s[^1]);
+        Assert.Contains("loseLabel \"Wolves loses.\"", s[^1]);
         Assert.Contains("route logic.guildBattleHandler.join {\"areaId\":1}", s[^1]);
         Assert.Contains("route logic.guildBattleHandler.addFormation {\"type\":301}", s[^1]);
         Assert.Matches("route logic.guildBattleHandler.getBattleProcess .*\"battleId\":1", s[^1]);
