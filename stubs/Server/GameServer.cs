@@ -217,9 +217,10 @@ namespace Server
                     // A step's report grants that step's bonus of data/guide.json (step 2: the heroes of the tutorial's
                     // draws), each hero's id its template id.
                     JsonData guide = JsonMapper.ToObject(File.ReadAllText(Path.Combine(DataPath, "guide.json")));
-                    if (guide.ContainsKey(req["step"].ToString()))
+                    string step = req["step"].ToString();
+                    if (guide.ContainsKey(step))
                     {
-                        data["bonusList"] = guide[req["step"].ToString()]["bonus"];
+                        data["bonusList"] = guide[step]["bonus"];
                         foreach (JsonData h in data["bonusList"]["heroes"])
                             h["id"] = h["heroId"];
                     }
