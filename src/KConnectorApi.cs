@@ -9,7 +9,8 @@ using LitJson;
 /// </summary>
 public class KConnectorApi
 {
-    private KResponse<JsonData> mLastResponse;
+    // An empty reply (code 0) until the first request's reply arrives.
+    private KResponse<JsonData> mLastResponse = new KResponse<JsonData>();
 
     public Coroutine Request(string route, object param = null)
     {

@@ -77,5 +77,6 @@ public class ArenaTests
             .Then("click 2", "click 1001/frame").Then(save).Then("click 3", "click 1002/frame").Then(save).Then("routes"));
         for (int type = 201; type <= 203; type++)
             Assert.Matches("route logic.playerHandler.saveFormation [^\n]*\"type\":" + type, screen);
+        Assert.DoesNotContain("Exception", screen);
     }
 }
