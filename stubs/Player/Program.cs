@@ -62,10 +62,10 @@ namespace Player
         readonly HashSet<KRequest> unanswered = new HashSet<KRequest>();
 
         // A reply over loopback comes within a frame: the next frame waits for the requests still unanswered (a
-        // second at most for each), so that simulated time does not run on while the machine is busy and runs repeat.
+        // ten seconds at most for each), so that simulated time does not run on while the machine is busy and runs repeat.
         void AwaitReplies()
         {
-            for (DateTime end = DateTime.Now.AddSeconds(1); ; System.Threading.Thread.Sleep(1))
+            for (DateTime end = DateTime.Now.AddSeconds(10); ; System.Threading.Thread.Sleep(1))
             {
                 List<KRequest> open = new List<KRequest>();
                 foreach (KClient c in EngineLoop.Roots().SelectMany(g => g.GetComponents<Component>()).OfType<KClient>())
