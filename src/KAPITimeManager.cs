@@ -218,6 +218,11 @@ public class KAPITimeManager : MonoBehaviour {
 				{
 					return true;
 				}
+				// Before today's point, yesterday's point is due if the last fetch came before it.
+				else if(tTodayTime + tPoint + tTimeZoneOffset > tNowTime && tTodayTime + tPoint + tTimeZoneOffset - 86400 > tApiLastUpdateServerTime)
+				{
+					return true;
+				}
 			}
 		}
 		return false;
