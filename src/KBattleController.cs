@@ -2734,7 +2734,7 @@ public class KBattleController : MonoBehaviour
                         {
                             initRestoreEffect(character);
                             restoreCharacter = character;
-                            Invoke("destroyRestoreEffect", 1f);
+                            Destroy(character.restoreEffectObject, 1f);
                         }
                     }
                 }
@@ -2766,7 +2766,7 @@ public class KBattleController : MonoBehaviour
                     {
                         initRestoreEffect(character);
                         restoreCharacter = character;
-                        Invoke("destroyRestoreEffect", 1f);
+                        Destroy(character.restoreEffectObject, 1f);
                     }
                 }
             }
