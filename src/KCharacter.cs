@@ -1225,7 +1225,7 @@ public class KCharacter
 
 	public bool isChangeGroundWithCharacter(KCharacter allyCharacter)
 	{
-		if (this.isAttackType() && (this.heroIndexOnTeam - allyCharacter.heroIndexOnTeam == 1 || this.heroIndexOnTeam - allyCharacter.heroIndexOnTeam == -1) && (this.posx - allyCharacter.posx <= 1 || this.posx - allyCharacter.posx >= -1))
+		if (this.isAttackType() && (this.heroIndexOnTeam - allyCharacter.heroIndexOnTeam == 1 || this.heroIndexOnTeam - allyCharacter.heroIndexOnTeam == -1) && (this.posx - allyCharacter.posx <= 1 && this.posx - allyCharacter.posx >= -1))
 		{
 			this.lockedTargetId = allyCharacter.id;
 			return true;
