@@ -36,6 +36,8 @@ public class KCharacterCustomization : MonoBehaviour {
 		// Expects the mount point to hold exactly one child, the current hair. DetachChildren
 		// frees it so the other hair can be attached as the only child.
 		Transform tempHair = hairPoint.GetChild (0);
+		Vector3 localPos = tempHair.localPosition;
+		Quaternion localRot = tempHair.localRotation;
 
 		hairPoint.DetachChildren () ;
 		
@@ -46,6 +48,8 @@ public class KCharacterCustomization : MonoBehaviour {
 			hair1.gameObject.SetActive(true);
 			
 			hair1.parent = hairPoint;					
+			hair1.localPosition = localPos;
+			hair1.localRotation = localRot;
 
 			hair.gameObject.SetActive(false);
 			
@@ -54,6 +58,8 @@ public class KCharacterCustomization : MonoBehaviour {
 			hair.gameObject.SetActive(true);
 			
 			hair.parent = hairPoint;
+			hair.localPosition = localPos;
+			hair.localRotation = localRot;
 
 			hair1.gameObject.SetActive(false);
 		}
