@@ -170,6 +170,7 @@ public class KCharacterReplay : MonoBehaviour
 		// Period is reset so each new skill starts again with facing the target and the sing
 		// phase.
 		Period = 0;
+		timeCountSing = 0f;
 	}
 
 	public void ReplaySkill(Vector3 _target, int _releaseEId, int _missileEId, int _hitEId, int _actSing_id, float _singTime, int _actAtk_id, float _releaseTime, float _speed, float _offset, int _curve, float _missileTime, int _releaseEPoint, int _missileEPoint, bool _isMustSkill)
@@ -259,6 +260,7 @@ public class KCharacterReplay : MonoBehaviour
 					// With zero sing time, a must-skill goes straight to the attack phase and
 					// creates no release effect.
 					GetComponent<Animation>().Stop();
+					hasLaunchMissile = false;
 					Period = 2;
 					lastRealTime = Time.realtimeSinceStartup;
 				}
