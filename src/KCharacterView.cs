@@ -627,6 +627,7 @@ public class KCharacterView : MonoBehaviour {
 						DestroySkillObject();
 					}
 					AttackEffect=Instantiate(releaseEffect,transform.position,transform.rotation)as GameObject;
+					CancelInvoke("DestroySkillObject");
 					Invoke("DestroySkillObject",2.2f);
 					//mustskill animation speed
 					if(isMustSkill){
