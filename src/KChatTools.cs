@@ -138,7 +138,10 @@ public class KChatTools : MonoBehaviour
         else
         {
             // Already connected: only swaps the default client, with no new login.
-            _mNormalClient = KClient.Default;
+            if (KClient.Default != _mChatClient)
+            {
+                _mNormalClient = KClient.Default;
+            }
             KClient.Default = _mChatClient;
         }
     }
@@ -146,7 +149,10 @@ public class KChatTools : MonoBehaviour
     public static void ClosePageChatRoom()
     {
         // Restores whatever default was saved by the last OpenPageChatRoom call.
-        KClient.Default = _mNormalClient;
+        if (_mChatClient != null && KClient.Default == _mChatClient)
+        {
+            KClient.Default = _mNormalClient;
+        }
     }
 
     // ------------------------------------------------------------------
@@ -704,7 +710,7 @@ public class KChatTools : MonoBehaviour
         // Borrows the chat connection without a room page; the null argument keeps the current
         // pageChatRoom.
         OpenPageChatRoom(null);
-        while (!joinFinish)
+        while (!joinFinish && _mChatClient != null)
         {
             yield return (null);
         }
@@ -729,7 +735,7 @@ public class KChatTools : MonoBehaviour
     System.Collections.IEnumerator LoginChatWithOutOpenRoomApi(GameObject callback, string func)
     {
         OpenPageChatRoom(null);
-        while (!joinFinish)
+        while (!joinFinish && _mChatClient != null)
         {
             yield return (null);
         }
