@@ -308,10 +308,10 @@ public class KDiscoveryTools : MonoBehaviour
               // at rate 0.16, the cost is (int)(1200*0.16) = 192.
               int consumeHp=(int)((mCurrentHP+mMaxChP)*rate);
               // The condition reduces to consumeHp >= mCurrentHP. When the cost would reach the
-              // current HP, the value sent is mMaxChP-1.
+              // current HP, the value sent is mCurrentHP-1.
               if(consumeHp+mMaxChP>=mCurrentHP+mMaxChP)
               {
-                consumeHp = mMaxChP-1;
+                consumeHp = mCurrentHP-1;
               }
               Hashtable consumeMyHp = new Hashtable();
               consumeMyHp[usedCId.ToString()] = consumeHp;
