@@ -68,11 +68,16 @@ public class KExplotion : UnityEngine.MonoBehaviour
 			{
 				if (skillLaunch.FindTargetCells(effectIndex) == null)
 				{
+					effectIndex++;
 					return;
 				}
 			}
 			else if (skillLaunch.results[effectIndex] == null)
 			{
+				if (skillLaunch.skill.missileCurve != 2)
+				{
+					effectIndex++;
+				}
 				return;
 			}
 		}
@@ -85,6 +90,7 @@ public class KExplotion : UnityEngine.MonoBehaviour
 		}
 		KCharacterController target = null;
 		int aliveHits = 0;
+		bool retry = false;
 		// effectIndex is read before the increment at the end, so it still names the effect now
 		// running.
 		if (isUltimate && skill.effects[effectIndex].opponentTarget)
@@ -111,8 +117,8 @@ public class KExplotion : UnityEngine.MonoBehaviour
 				if (result.targetGridCells[i] != null)
 				{
 					KCell cell = KBattleController.getInstance().FormationToGrid(skillLaunch.EffectTargetFormation(effectIndex).SideIndex, result.targetGridCells[i].r, result.targetGridCells[i].c);
-					// Cells outside the 3x3 grid leave target as it was, which can be the
-					// character found for an earlier cell.
+					// Cells outside the 3x3 grid have no target.
+					target = null;
 					if (cell.r >= 0 && cell.r <= 2 && cell.c >= 0 && cell.c <= 2)
 					{
 						target = skillLaunch.EffectTargetFormation(effectIndex).GetCharacterWithPosIndex(KFormation.GridToPosIndex(cell.r, cell.c));
@@ -132,6 +138,7 @@ public class KExplotion : UnityEngine.MonoBehaviour
 				if (result.targetGridCells[i] != null)
 				{
 					KCell cell = KBattleController.getInstance().FormationToGrid(skillLaunch.EffectTargetFormation(effectIndex).SideIndex, result.targetGridCells[i].r, result.targetGridCells[i].c);
+					target = null;
 					if (cell.r >= 0 && cell.r <= 2 && cell.c >= 0 && cell.c <= 2)
 					{
 						target = skillLaunch.EffectTargetFormation(effectIndex).GetCharacterWithPosIndex(KFormation.GridToPosIndex(cell.r, cell.c));
@@ -153,14 +160,18 @@ public class KExplotion : UnityEngine.MonoBehaviour
 						}
 						else
 						{
-							Invoke("ExecuteEffect", 0.02f);
+							retry = true;
 						}
 					}
 					else
 					{
-						Invoke("ExecuteEffect", 0.02f);
+						retry = true;
 					}
 				}
+			}
+			if (retry)
+			{
+				Invoke("ExecuteEffect", 0.02f);
 			}
 		}
 		// In raid battles, when no living target was hit on side 1, the hit goes to the character
