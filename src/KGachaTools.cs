@@ -475,11 +475,15 @@ public class KGachaTools : MonoBehaviour {
 			if (KPersist.ContainsKey(rs.data,"remainDailyDoCount")) {
 				int left = KPersist.AsInt(rs.data["remainDailyDoCount"]);
 				if (type == 1) {
-					// These quotas are created only when dailyLimitInfo arrived; if not, this
-					// would dereference null.
-					nGoldLeftDoCount.SetQuota(left, KUtil.NowServerTimestamp());
+					// These quotas are created only when dailyLimitInfo arrived; if not, the
+					// update is skipped.
+					if (nGoldLeftDoCount != null) {
+						nGoldLeftDoCount.SetQuota(left, KUtil.NowServerTimestamp());
+					}
 				} else if (type == 2) {
-					nSoulLeftDoCount.SetQuota(left, KUtil.NowServerTimestamp());
+					if (nSoulLeftDoCount != null) {
+						nSoulLeftDoCount.SetQuota(left, KUtil.NowServerTimestamp());
+					}
 				}
 			}
 

@@ -300,7 +300,7 @@ public class KPageGacha : KUIPage
 					requireCount = 10;
 				}
 				
-				leftCount = KGachaTools.nGoldLeftDoCount.Quota();
+				leftCount = KGachaTools.nGoldLeftDoCount != null ? KGachaTools.nGoldLeftDoCount.Quota() : requireCount;
 			}
 			else if (selectedGachaType == 2)
 			{
