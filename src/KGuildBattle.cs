@@ -402,7 +402,7 @@ public class KGuildBattle
             // Running past the last loaded loop ends this round: either move on to the next
             // playable round and recurse from line 1, or step back to the last real loop and
             // report no more battles with a null callback.
-            if (!liveData.ContainsKey(liveLoop))
+            if (liveData == null || !liveData.ContainsKey(liveLoop))
             {
                 bool battleFinished = joinedAreaId != enterAreaId || liveRound == liveFinalMatchRoundId;
                 if (!battleFinished && CheckCanPlayNextRound())
@@ -566,6 +566,10 @@ public class KGuildBattle
     /// </summary>
     private void BattleInfoDefaultCallback(JsonData data)
     {
+        if ((object)data == null)
+        {
+            return;
+        }
         if (KPersist.ContainsKey(data, "guildInfo"))
         {
             liveGuildInfo = data["guildInfo"];

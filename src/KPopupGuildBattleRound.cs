@@ -39,6 +39,9 @@ public class KPopupGuildBattleRound : KUIPopup {
     }
 
     void RequestDone(JsonData data) {
+        if ((object)data == null) {
+            return;
+        }
         // The response is stored so that reopening this round uses the cache instead of sending a
         // new request.
         battle.historyData[roundId] = data;
