@@ -1173,8 +1173,10 @@ public class KMainUI : MonoBehaviour
 			return;
 		
 		_instance.StartCoroutine(_instance.ShowMapUnlockEffect(txt));
-		// chapsShowedMapUnlockTxt is only created in Awake when the map page is built there, so
-		// this Add depends on that having happened.
+		// chapsShowedMapUnlockTxt is created in Awake when the map page is built there, or here
+		// on first use.
+		if (_instance.chapsShowedMapUnlockTxt == null)
+			_instance.chapsShowedMapUnlockTxt = new List<int>();
 		_instance.chapsShowedMapUnlockTxt.Add(chapId);
 	}
 	
