@@ -17,9 +17,12 @@ public class KMainUIController : MonoBehaviour {
 
 		string path = GetFullPath("config.json");
 		if (System.IO.File.Exists(path)) {
-			// readConfig returns null when no formation was stored, which replaces the empty grid
-			// created just above.
-			characterFormation = readConfig();
+			// readConfig returns null when no formation was stored; the empty grid created just
+			// above is kept in that case.
+			int[,] stored = readConfig();
+			if (stored != null) {
+				characterFormation = stored;
+			}
 		}
 	}
 

@@ -30,6 +30,9 @@ public class DevTests
             new[] { "screen" });
         Assert.Contains("Grid11 [button]\n  Label \"2\"", runs[1]);
         Assert.Contains("Grid02 [button]\n  Label \"3\"", runs[1]);
+        // The game's own settings saved at the title hold no formation: the stage starts from an empty one.
+        string screen = Start.Run("call KPageTitle TouchToStart", "load NguiTest", "click Character2", "click Grid11", "screen");
+        Assert.Contains("Grid11 [button]\n  Label \"2\"", screen);
     }
 
     [Fact]
