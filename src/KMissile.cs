@@ -109,7 +109,7 @@ public class KMissile : UnityEngine.MonoBehaviour
 			if (explosionPrefab != null)
 			{
 				explosionEffect = Instantiate(explosionPrefab, targetPosition, UnityEngine.Quaternion.identity) as UnityEngine.GameObject;
-				Invoke("destroyExplotionEffect", 2f);
+				Destroy(explosionEffect, 2f);
 				if (UnityEngine.Application.loadedLevelName == "simulator")
 				{
 					// In the simulator a fixed label is shown in place of real combat results.
