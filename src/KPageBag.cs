@@ -1240,7 +1240,7 @@ public class KPageBag : KUIPage
 	public void DecomposeClicked()
 	{
 		// Equipment worn by a hero needs a confirmation before it is broken down.
-		if (selectedItemRect.equip.heroId > 0)
+		if (itemRect.equip.heroId > 0)
 		{
 			KPopupMessage.Create(KConfig.Txt("ui_hero_18"), KConfig.Txt("ui_bag_49"), true, this, "DecomposeConfirmed", null);
 		}
@@ -1255,7 +1255,7 @@ public class KPageBag : KUIPage
 		KPopupDecompose decompose = NGUITools.AddChild(base.gameObject, pfDecompose).GetComponent<KPopupDecompose>();
 		// CheckItemCount runs as the completion callback; in the equipment view it always removes
 		// the broken-down equipment from the list.
-		decompose.InitWithEquip(selectedItemRect.equip, new Action(CheckItemCount));
+		decompose.InitWithEquip(itemRect.equip, new Action(CheckItemCount));
 		decompose.Open();
 	}
 }
