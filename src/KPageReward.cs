@@ -101,6 +101,10 @@ public class KPageReward : KUIPage
 
     void SwitchType(RewardType type)
     {
+        if (type == RewardType.RewardOther)
+        {
+            return;
+        }
         currentType = type;
         // All tabs are reset to the unselected look first, and then only the current one is
         // restyled below.
