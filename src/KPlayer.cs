@@ -328,9 +328,8 @@ public class KPlayer
 					int maxRank = KPersist.AsInt(jsonData["otherInfo"]["arenaRank"]["maxRank"]);
 					KPVPTools.ShareTools().SetSelfMaxRank( maxRank );
 				}
-				// This checks for the key "arenaRank" but reads "rankNow", so the current rank is
-				// only set when both keys exist.
-				if (KPersist.ContainsKey(jsonData["otherInfo"]["arenaRank"], "arenaRank") ) {
+				// The current rank is set only when the "rankNow" key exists.
+				if (KPersist.ContainsKey(jsonData["otherInfo"]["arenaRank"], "rankNow") ) {
 					int currRank = KPersist.AsInt(jsonData["otherInfo"]["arenaRank"]["rankNow"]);
 					KPVPTools.ShareTools().SetSelfRank( currRank );
 				}
