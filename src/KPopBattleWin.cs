@@ -51,6 +51,7 @@ public class KPopBattleWin : KUIPopup
 
     public UIButton mopButton;
     public bool isRaidOver = false;
+    private bool raidStarted = false;
     
     /// <summary>
     /// Builds one level-up face for each of up to five of the player's own heroes in the battle.
@@ -320,6 +321,7 @@ public class KPopBattleWin : KUIPopup
         raid.InitBuffs();
         KStage.raidBossHp = new KEInt(KPersist.AsInt(rs.data["hp"]));
         KPageFormation.isRepeatRaid = true;
+        raidStarted = true;
     }
     
     /// <summary>
@@ -328,12 +330,14 @@ public class KPopBattleWin : KUIPopup
     /// </summary>
     public IEnumerator StartRaid()
     {
+        raidStarted = false;
         yield return StartCoroutine(LoadRaidData());
         if(!isRaidOver){
-            // A start that failed with a code other than 16006 still reaches this branch and loads
-            // the scene.
-            KBattleController.instance = null;
-            Application.LoadLevel("Battle");
+            // A start that failed with a code other than 16006 does not load the scene.
+            if(raidStarted){
+                KBattleController.instance = null;
+                Application.LoadLevel("Battle");
+            }
         }else{
             raidDeadMessage();
         }

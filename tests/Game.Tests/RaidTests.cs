@@ -43,10 +43,12 @@ public class RaidTests
     {
         string screen = Start.Run(Home(45).Then(Listed, "reply logic.sagaHandler.startSaga {\"stamina\":40,\"staminaUpTime\":\"$serverTime\",\"battleId\":601,\"hp\":10000000,"
             + "\"bonusList\":{\"gold\":200,\"exp\":30,\"heroExp\":{\"1\":10,\"2\":10},\"items\":{}}}", "call KPageRaidDetail JoinClicked",
-            "call KPageFormation SaveFormStartBattle", "wait 95", "routes", "screen"));
+            "call KPageFormation SaveFormStartBattle", "wait 95", "routes", "screen", "code logic.sagaHandler.startSaga 500", "call KPopBattleWin RaidAgain", "wait 5", "screen"));
         Assert.Contains("Time is up!", screen);
         Assert.Contains("route logic.sagaHandler.finishSaga", screen);
         Assert.Contains("pfPopupWin(Clone)", screen);
+        // A retry the server refuses keeps the result popup instead of loading the battle again.
+        Assert.Contains("pfPopupWin(Clone)", screen.Substring(screen.LastIndexOf("scene Battle")));
     }
 
     [Fact]
