@@ -440,7 +440,7 @@ public class KQuest
 		
 		// Matches waves written as "(wave,start,frequency,(pos,pos,...))", for example
 		// "(1,2.5,3,(0,2))". Groups 3 and 5 are the optional decimal parts, so group 4 is the
-		// frequency and group 7 holds the position list.
+		// frequency and group 6 holds the position list.
 		filter = @"\((\d+)\,(\d+(\.\d+)?)\,(\d+(\.\d+)?)\,\(((\d+\,?)+)\)\)";
 		reg = new Regex(filter, RegexOptions.IgnoreCase);
 		match = reg.Matches(seg);
@@ -455,7 +455,7 @@ public class KQuest
 			outputSkillWaves[j].startTime = float.Parse(match[j].Groups[2].Value);
 			outputSkillWaves[j].frequency = float.Parse(match[j].Groups[4].Value);
 			
-			string[] poses = match[j].Groups[7].Value.Split(',');
+			string[] poses = match[j].Groups[6].Value.Split(',');
 			
 			outputSkillWaves[j].pos = new int[poses.Length];
 			for (int k = 0; k < poses.Length; k++)
