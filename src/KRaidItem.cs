@@ -341,6 +341,7 @@ public class KRaidItem : MonoBehaviour
             if (isWin)
             {
                 win.SetActive(true);
+                lose.SetActive(false);
                 if (raid.status == KRaid.RaidStat.Calculating || raid.status == KRaid.RaidStat.Shutdowned)
                 {
                     calculating.SetActive(true);
