@@ -657,8 +657,7 @@ public class KReplay : MonoBehaviour {
 	public void celebratePVP() {
 		// Winners are the living heroes of the side that the result code favours, with the same
 		// mapping as showFinalResult.
-		if((beChallenged && _logPvpResultdData.result == 2) ||
-			(!beChallenged && _logPvpResultdData.result == 1)) {
+		if(_logPvpResultdData.result == 1) {
 			foreach(KCharacterController k in heroList.Values) {
 				// initValue is the starting hp set in initCharacter, not the hp left at the end of
 				// the replay.
