@@ -42,7 +42,7 @@ public class KSimulatorController : MonoBehaviour {
     }
 
     /// <summary>
-    /// Reads every field except hitSound, so that field keeps whatever value it had before.
+    /// Reads every field, including hitSound.
     /// </summary>
     public IEnumerator getSkillActConfig(int _cid, int _skill)
     {
@@ -60,6 +60,7 @@ public class KSimulatorController : MonoBehaviour {
         this.SkillActConfig.releaseEPoint = KPersist.AsInt(temp["releaseEPoint"]);
         this.SkillActConfig.missileEPoint = KPersist.AsInt(temp["missileEPoint"]);
         this.SkillActConfig.releaseSound = KPersist.AsInt(temp["releaseSound"]);
+        this.SkillActConfig.hitSound = KPersist.AsInt(temp["hitSound"]);
     }
 
     /// <summary>
@@ -140,7 +141,7 @@ public class KSimulatorController : MonoBehaviour {
     }
 
     /// <summary>
-    /// Unlike the read path, this also sends hitSound.
+    /// Like the read path, this also covers hitSound.
     /// </summary>
     public IEnumerator postSkillActConfig(
         int _skill,
