@@ -92,6 +92,10 @@ public class KSkillLaunch
 		}
 		if (effectIndex > 0 && effect.sameTarget)
 		{
+			if (results[effectIndex - 1].targetCells == null)
+			{
+				return null;
+			}
 			// Copied so that changing this effect's cells leaves the previous result intact.
 			result.targetCells = (int[])results[effectIndex - 1].targetCells.Clone();
 			if (!byCharacter)
