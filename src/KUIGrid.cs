@@ -65,7 +65,7 @@ public class KUIGrid : MonoBehaviour
     //load AssetBundle from specific directory, and instantiate the object
     IEnumerator LoadAssetBundle(string nameAssetBundle, string nameModel)
     {
-        string path = Application.persistentDataPath + "/" + nameAssetBundle;
+        string path = "file://" + Application.persistentDataPath + "/" + nameAssetBundle;
         print("Path  " + path);
         WWW www = new WWW(path);
 
