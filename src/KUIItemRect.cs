@@ -168,7 +168,7 @@ public class KUIItemRect : MonoBehaviour
 
 	public void UpdateWithItem(KItem item)
 	{
-		this.item = item; this.equip = null;
+		this.item = item; this.equip = null; this.template = null;
 		RemovePaperLv();
 		if (equipMark != null)
 		{
@@ -361,6 +361,7 @@ public class KUIItemRect : MonoBehaviour
 	public void UpdateWithEquipTemplate(KEquipTemplate templ)
 	{
 		this.equip = null;
+		this.item = null;
 		this.template = templ;
 
 		contentSp.atlas = KPrefabSet.Instance().pfEquipAtlas;
