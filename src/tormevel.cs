@@ -142,8 +142,11 @@ public class KItemPaper : KItem
 
                 case PaperColor.Purple:
                     return new Color(0.8392157f, 0.5803922f, 0.8666667f);
+
+                case PaperColor.White:
+                    return Color.white;
             }
-            // Unmatched colours, including White, fall back to the Green colour.
+            // Unmatched colours fall back to the Green colour.
             return new Color(0.6980392f, 1f, 0.7490196f);
         }
     }
