@@ -48,9 +48,9 @@ public class KFormation
 	}
 
 	/// <summary>
-	/// Returns {number of front ranks with no living character, aix of the first living character
+	/// Returns {number of front ranks with no living character, posx of the first living character
 	/// found}. For example, if rank 2 is dead and rank 1 has a living character, the result is {1,
-	/// its aix}. An all-dead grid gives {3, 0}.
+	/// its posx}. An all-dead grid gives {3, 0}.
 	/// </summary>
 	public int[] frontEmptyColCount()
 	{
@@ -353,7 +353,7 @@ public class KFormation
 
 	/// <summary>
 	/// Fills the first free cell, starting from the front rank, and tries index 1, then 0, then 2
-	/// within each rank. When akm() is false the front rank is skipped. Returns {index, rank}, or
+	/// within each rank. When isAttackType() is false the front rank is skipped. Returns {index, rank}, or
 	/// null if no cell is free.
 	/// </summary>
 	public int[] Add(KCharacter characterData)

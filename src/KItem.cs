@@ -37,7 +37,7 @@ public class KItem
 		}
 		string key = "itemdes_" + this.itemId;
 
-		// ari appears to echo the key back when no text exists, in which case the description is
+		// Txt appears to echo the key back when no text exists, in which case the description is
 		// left empty.
 		this.itemMsg = (key == KConfig.Txt(key)) ? string.Empty : KConfig.Txt(key);
 		if (((IDictionary)KConfig.itemData).Contains (itemId.ToString()) && KConfig.itemData[itemId.ToString()] != null) {

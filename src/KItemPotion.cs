@@ -32,7 +32,7 @@ public class KItemPotion : KItem
 			KPlayer.Instance ().SetStamina (KPersist.AsInt (res.data ["stamina"]), KPersist.AsInt (res.data ["staminaUpTime"]));
 		}
 		// The hero's level and exp are updated only when both keys are present, and heroId must
-		// then be a key in dxs.
+		// then be a key in heroes.
 		if (KPersist.ContainsKey (res.data, "level")
 			&& KPersist.ContainsKey (res.data, "exp")) {
 			KCharacter characterData = KPlayer.Instance ().heroes [heroId];

@@ -32,7 +32,7 @@ public class KPreLoad : UnityEngine.MonoBehaviour {
             yield break;
         }
         // Walks the 3x3 grid column by column; a cell value of 0 means an empty slot and any other
-        // value is a key into dxs.
+        // value is a key into heroes.
         for (int col = 0; col < 3; col++) {
             for (int row = 0; row < 3; row++) {
                 if (playerFormation.Grids[row, col] != 0) {
@@ -102,7 +102,7 @@ public class KPreLoad : UnityEngine.MonoBehaviour {
                         setProgressValue(loadingProgress);
                     }
                     if (myEnemyFormation.Grids[_row, _col] != 0) {
-                        // Both skill arrays, ࡠ and aja, are loaded; null entries mean an empty
+                        // Both skill arrays, activeSkills and mustKillSkills, are loaded; null entries mean an empty
                         // skill slot.
                         for (int i = 0; i < enemies[myEnemyFormation.Grids[_row, _col]].activeSkills.Length; i++) {
                             if (enemies[myEnemyFormation.Grids[_row, _col]].activeSkills[i] != null) {

@@ -200,7 +200,7 @@ public class KUIDragPlayer : MonoBehaviour {
 				tempForm.Grids[row,col]=PageFormation.tempForm.Grids[row,col];
 			}
 		}
-			// The player map is shared with PageFormation.tempForm, not copied. Only the dut grid
+			// The player map is shared with PageFormation.tempForm, not copied. Only the Grids array
 			// is copied.
 			tempForm.IdCharacterDict = PageFormation.tempForm.IdCharacterDict;
 			

@@ -313,7 +313,7 @@ public class KUIGachaRect : MonoBehaviour
 		this.descriptionLabel.text = KConfig.Txt("ui_gacha_" + gachaEventId + "_des");
 		
 		String buttonLabel = "ui_gacha_" + gachaEventId + "_btnone";
-		// ari returns the key itself when no text exists, so the button falls back to the generic
+		// Txt returns the key itself when no text exists, so the button falls back to the generic
 		// one-draw label.
 		if (KConfig.Txt(buttonLabel).CompareTo(buttonLabel) == 0)
 		{

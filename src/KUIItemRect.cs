@@ -383,7 +383,7 @@ public class KUIItemRect : MonoBehaviour
 				contentSp.spriteName = templ.baseIcon;
 			}
 			equipBg.spriteName = templ.bgIcon;
-			// Only templates whose asb is 0 show a level; others pass 0, which blanks the level
+			// Only templates whose heroId is 0 show a level; others pass 0, which blanks the level
 			// text.
 			int lv = (templ.heroId == 0 ? templ.lv : 0);
 			ShowEquipEnchanceLv (lv, 0);
@@ -416,7 +416,7 @@ public class KUIItemRect : MonoBehaviour
 	{
 		if (OnClickNotify != null)
 		{
-			// Clicking clears the new mark and sets equip.asv to false, but only when a click
+			// Clicking clears the new mark and sets equip.isNew to false, but only when a click
 			// listener is attached.
 			RemoveNewMark(true);
 			OnClickNotify(this);

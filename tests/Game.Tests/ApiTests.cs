@@ -7,7 +7,7 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// KConnectorApi.Request on a KClient connected to the game-server stand-in (issue 5).
+/// KConnectorApi.Request on a KClient connected to the game-server stand-in.
 /// </summary>
 [Xunit.Collection("in-process")]
 public class ApiTests : IDisposable
