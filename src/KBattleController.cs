@@ -115,8 +115,6 @@ public class KBattleController : MonoBehaviour
     public GameObject pfPopupGuildBattle;
     public KPopupGuildBattlePanel guildBattlePanel;
 
-    private KCharacterController restoreCharacter;
-
     public GameObject trapObject; //trap
     public GameObject pfTrap;
     public GameObject trapPoint;
@@ -2733,7 +2731,6 @@ public class KBattleController : MonoBehaviour
                         if (KLocalConfig.Instance().skillEffectOn)
                         {
                             initRestoreEffect(character);
-                            restoreCharacter = character;
                             Destroy(character.restoreEffectObject, 1f);
                         }
                     }
@@ -2765,7 +2762,6 @@ public class KBattleController : MonoBehaviour
                     if (KLocalConfig.Instance().skillEffectOn)
                     {
                         initRestoreEffect(character);
-                        restoreCharacter = character;
                         Destroy(character.restoreEffectObject, 1f);
                     }
                 }
@@ -2797,15 +2793,6 @@ public class KBattleController : MonoBehaviour
     {
         character.restoreEffectObject = Instantiate(restoreEffect, character.transform.position, character.transform.rotation) as GameObject;
         character.restoreEffectObject.transform.parent = character.transform;
-    }
-
-    /// <summary>
-    /// Only the last character stored is tracked, so with several heroes earlier effects are not
-    /// destroyed by these calls.
-    /// </summary>
-    public void destroyRestoreEffect()
-    {
-        DestroyImmediate(restoreCharacter.restoreEffectObject.gameObject);
     }
 
     /// <summary>

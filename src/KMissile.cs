@@ -133,9 +133,4 @@ public class KMissile : UnityEngine.MonoBehaviour
 			}
 		}
 	}
-
-	public void destroyExplotionEffect()
-	{
-		DestroyImmediate(explosionEffect.gameObject);
-	}
 }
