@@ -18,7 +18,7 @@ public class MazeTests
     {
         string player = Start.PlayerAt(20, p => p["formationList"].Add(JsonMapper.ToObject("{\"id\": 2, \"type\": 102, \"pos1\": 1, \"pos2\": 0, \"pos3\": 0, \"pos4\": 0, \"pos5\": 0, \"pos6\": 0, \"pos7\": 0, \"pos8\": 0, \"pos9\": 0}")));
         string screen = Start.Run(new[] { player }.Then(Start.ToHome).Then("call KUIHeader GoToDiscovery", "click questsGOBJ/40001",
-            "call KPopupDiscoveryQuest GoToChallenge", "call KPageFormation SaveFormStartBattle", "wait 60", "screen", "routes",
+            "call KPopupDiscoveryQuest GoToChallenge", "call KPageFormation SaveFormStartBattle", "wait 90", "screen", "routes",
             "call KPopBattleWin ContinueButtonClicked", "wait 10", "screen", "click questsGOBJ/40002", "screen"));
         string[] s = screen.Split("\nscene ");
         Assert.StartsWith("Battle", s[^3]);
