@@ -974,15 +974,10 @@ public class KCharacterController : MonoBehaviour {
                         isCasting = true;
                         isSkillAnimating = true;
                         PrepareMissile(triggeredActiveSkill);
-                        // PrepareMissile returns early without touching targetCells when the skill
-                        // has no projectiles. In that case the previous targets are still used
-                        // here.
                         if (targetCells != null) {
                             WriteSkillLog(battleController.battleLog, Time.realtimeSinceStartup, character.id, triggeredActiveSkill.id, targetCells[0],
                                       character.GetLockedTarget(), 0, mustKill);
                             int[] targetXY = KFormation.PosIndexToRowCol(targetCells[0]);
-                            // The projectiles array must have at least one entry here. That holds
-                            // whenever PrepareMissile got past its early return.
                             if (targetXY != null && triggeredActiveSkill.effects[0].opponentTarget) {
                                 characterView.rotateToTarget(this, targetXY);
                             }
@@ -1271,7 +1266,7 @@ public class KCharacterController : MonoBehaviour {
                             }
                         }
                     }
-                    else if (elapsed - lastAttackTime >= triggeredActiveSkill.animTotalTime + 0.2f && character.canSelfAction()) {
+                    else if ((triggeredActiveSkill == null || elapsed - lastAttackTime >= triggeredActiveSkill.animTotalTime + 0.2f) && character.canSelfAction()) {
                         attackDelay = 0f;
                         triggeredActiveSkill = character.GetNextActiveSkill();
                         if (triggeredActiveSkill != null) {
@@ -1509,6 +1504,7 @@ public class KCharacterController : MonoBehaviour {
 	 */
     public void PrepareMissile(KActiveSkill skill) {
         if (skill == null || skill.effects == null || skill.effects.Length == 0) {
+            targetCells = null;
             return;
         }
         mainTargetCharacter = null;

@@ -496,7 +496,11 @@ public class KEquipment
             var hero = KPlayer.Instance().heroes[heroId];
             foreach (var pair in Attributes)
             {
-                hero.GetAttrWithIndex(pair.Key).modifier.Minus(pair.Value);
+                var attribute = hero.GetAttrWithIndex(pair.Key);
+                if (attribute != null)
+                {
+                    attribute.modifier.Minus(pair.Value);
+                }
             }
 
             hero.equips.Remove(this);
@@ -526,6 +530,10 @@ public class KEquipment
         foreach (var pair in equipAttributes)
         {
             var current = hero.GetAttrWithIndex(pair.Key); // 当前人物属性
+            if (current == null)
+            {
+                continue;
+            }
             var hasReturn = current.Total();
             temp.baseValue.Value = current.baseValue.Value;
             temp.modifier.flat.Value = current.modifier.flat.Value;

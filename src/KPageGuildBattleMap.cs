@@ -206,7 +206,7 @@ public class KPageGuildBattleMap : KUIPage
                 BattleClicked(restoreArea);
                 restoreArea = 0;
             }
-            else if (KGuildBattle.replaySceduleId == KPlayer.Instance().guild.lastGuildBattle.scheduleId)
+            else if (KPlayer.Instance().guild.lastGuildBattle != null && KGuildBattle.replaySceduleId == KPlayer.Instance().guild.lastGuildBattle.scheduleId)
             {
                 if (!showingLast)
                 {

@@ -433,6 +433,8 @@ public partial class KPageHero : KUIPage
 	public void UpdatePage() {
 		if (nowDisplayHeroId != pageShowHero.heroId) {
 			needChangeDisplay = true;
+		} else {
+			isChangingDisplay = false;
 		}
 
 		if (KPageHeroList.instance != null) {
@@ -1055,7 +1057,7 @@ public partial class KPageHero : KUIPage
 					tex.color = new Color(1f, 1f, 1f);
 				}
 			} else if (skillGridObj.transform.GetChild(i).name == "skill_icon_img") {
-				UITexture tex = skillGridObj.transform.GetChild(i).gameObject.AddComponent<UITexture>();
+				UITexture tex = skillGridObj.transform.GetChild(i).gameObject.AddMissingComponent<UITexture>();
                 int iconId = skill != null ? skill.iconId : -1;
                 if (iconId == -1)
                 {

@@ -15,8 +15,8 @@ public class KPopSelectChairman : KUIPopup
 		if (data.IsArray) {
 
 			for (int i = 0; i < data.Count; i ++) {
-				// Skips the entry whose id equals the current guildId.
-				if (KPersist.AsInt(data[i]["id"]) == KPlayer.Instance().guildId)
+				// Skips the current player's own entry.
+				if (KPersist.AsInt(data[i]["id"]) == KPlayer.Instance().id)
 					continue;
 				var temp = NGUITools.AddChild (grid.gameObject, pfMemberItem).GetComponent <KUIGuildMemberItem>();
 				temp.InitWithJson(data[i], KPopGuildManageDetail.GuildManageType.SelectChairman, null, null);

@@ -53,7 +53,7 @@ public class KPopupGuildDiscoveryQuest : KUIPopup
 
     public void ConfirmButtonClicked()
     {
-        if(dNode.nodeStatus == 0)
+        if(dNode.nodeStatus == 0 || (dNode.nodeStatus == 1 && dNode.nodeType != 3))
         {
             if(dNode.nodeType == 1)
             {
@@ -501,25 +501,37 @@ public class KPopupGuildDiscoveryQuest : KUIPopup
                     {
                         mi = Int32.Parse(kv.Value.ToString());
                         ma = hero.Att_Str.Total();
-                        return ma > mi;
+                        if(ma < mi)
+                        {
+                            return false;
+                        }
                     }
                     else if(key.Equals("dexterity"))
                     {
                         mi = Int32.Parse(kv.Value.ToString());
                         ma = hero.Att_Dex.Total();
-                        return ma > mi;
+                        if(ma < mi)
+                        {
+                            return false;
+                        }
                     }
                     else if(key.Equals("intelligence"))
                     {
                         mi = Int32.Parse(kv.Value.ToString());
                         ma = hero.Att_Int.Total();
-                        return ma > mi;
+                        if(ma < mi)
+                        {
+                            return false;
+                        }
                     }
                     else if(key.Equals("constitution"))
                     {
                         mi = Int32.Parse(kv.Value.ToString());
                         ma = hero.Att_Con.Total();
-                        return ma > mi;
+                        if(ma < mi)
+                        {
+                            return false;
+                        }
                     }
                     else if(key.Equals("heroLv"))
                     {

@@ -50,7 +50,7 @@ public class KUIDownload : MonoBehaviour
         // when k is odd. The texture that was shown before it is the other one.
         if(opTexList!=null && (i<opTexList.Count)){
             UITexture currentTex,NextTex;
-            if(i%2==0){
+            if(i%2==1){
                 currentTex=bgTex1;
             }else{
                 currentTex=bgTex2;

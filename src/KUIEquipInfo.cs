@@ -80,8 +80,8 @@ public class KUIEquipInfo : MonoBehaviour
             }
             else
             {
-                // When there is a compare list but no entry of the same id and kind, InitWithPair
-                // is never called for that row.
+                // A row with no compare entry of the same id and kind shows its value alone.
+                detail.InitWithPair(kv.Key, kv.Value, null);
                 if (kv.Value.flat.Value == 0)
                 {
                     foreach (var value in compareList)
@@ -200,8 +200,7 @@ public class KUIEquipInfo : MonoBehaviour
             title.text = "??";
             description.text = string.Empty;
         }
-        // When showCount is true, item.count is read even though item may be null.
-        if (showCount)
+        if (showCount && item != null)
         {
             lv.gameObject.SetActive(true);
             lv.transform.GetChild(0).GetComponent<UILabel>().text = KConfig.Txt("26_count");

@@ -237,7 +237,7 @@ public class KUIHeroUseItemRect : MonoBehaviour {
                     // heroExpData["<lv>"]["exp"] is the exp needed to leave that level, and the
                     // surplus carries over. Needing 100 with 80 held and 50 added gives one level
                     // and 30 exp. Every level up to one past the cap must be in the table.
-                    int itemExpAll = item.effectValue;
+                    int itemExpAll = item.effectValue * (useCount - lastUseCount);
                     int playerNextLvExp;
                     while (true) {
                         playerNextLvExp = int.Parse(KConfig.heroExpData[curLv.ToString()]["exp"].ToString());
@@ -264,7 +264,7 @@ public class KUIHeroUseItemRect : MonoBehaviour {
                         isMax = true;
                     }
 
-                    ShowEffect(temp, curLv, item.effectValue,0, (float)(curExp) / playerNextLvExp);
+                    ShowEffect(temp, curLv, item.effectValue * (useCount - lastUseCount),0, (float)(curExp) / playerNextLvExp);
                     SetFaceLv(curLv);
                     lastUseCount = useCount;
                 }

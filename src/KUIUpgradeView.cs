@@ -217,6 +217,9 @@ public class KUIUpgradeView : MonoBehaviour
 					}
 				}
 			}
+			if (forgeHero == null) {
+				return false;
+			}
 			UpdateTipLabel (currentMax, nextUpLv);
 			// Rank 7 is treated as the top, so no next-rank bonus is offered beyond it.
 			if (forgeHero._heroRank < 7) {

@@ -46,6 +46,14 @@ public class GuildTests
     }
 
     [Fact]
+    public void TheSuccessorListLeavesOutTheChairmanHimself()
+    {
+        string screen = Run("call KPageGuild ManageClicked", "call KPopGuildManage SelectNextClicked", "screen");
+        Assert.Contains("nameLabel \"Rin\"", screen.Substring(screen.IndexOf("pfSelectChairman(Clone)")));
+        Assert.DoesNotContain("nameLabel \"Tester\"", screen.Substring(screen.IndexOf("pfSelectChairman(Clone)")));
+    }
+
+    [Fact]
     public void ADonationRaisesTheGuildGoldAndABlessGivesItsBonusForHonour()
     {
         string screen = Run("screen", "call KPageGuild DonateClicked", "call KPopGuildDonate PlusClicked", "call KPopGuildDonate ConfirmClicked",
@@ -116,6 +124,32 @@ public class GuildTests
             "call KPopupGuildDiscoveryQuest DetailButtonClicked", "screen");
         Assert.Contains("rectList\n      1\n        rank \"1\"\n        namelabel \"Rin\"\n        number \"500\"", screen);
         Assert.Contains("      2\n        rank \"2\"\n        namelabel \"Tester\"\n        number \"300\"", screen);
+    }
+
+    /// <summary>The guild discovery's index with one node of NODE's JSON; the player has the stamina to challenge.</summary>
+    static string DiscoveryIndex(string node)
+    {
+        return "reply logic.guildMazeExploreHandler.index {\"openTime\": 2000000000, \"gradeId\": 1, \"nodeInfos\": {" + node
+            + "}, \"playerInfos\": {\"exploreStamina\": 8, \"lastExpStaminaTime\": 0, \"joined\": []}}";
+    }
+
+    [Fact]
+    public void AGuildDiscoveryNodeThatOthersHaveBegunIsStillChallenged()
+    {
+        string screen = Run(DiscoveryIndex("\"10501\": {\"taskType\": 1, \"status\": 1, \"rival\": {\"questId\": 40001}}"), "call KPageGuild OpenPageGuildDiscovery",
+            "click gradeRects/pfGradeRect(Clone)", "click questsGOBJ/10501", "call KPopupGuildDiscoveryQuest ConfirmButtonClicked", "routes", "screen");
+        Assert.Matches("route logic.guildMazeExploreHandler.getLock .*\"stageId\":\"10501\"", screen);
+        Assert.Contains("PageFormation(Clone)", screen);
+    }
+
+    [Fact]
+    public void AGuildDiscoveryDispatchOffersOnlyTheHeroesThatMeetEveryCondition()
+    {
+        string screen = Run(DiscoveryIndex("\"20501\": {\"taskType\": 2, \"heroCount\": 0, \"rival\": {\"task\": {\"condition\": {\"strength\": 1, \"heroLv\": 5}}}}"),
+            "call KPageGuild OpenPageGuildDiscovery", "click gradeRects/pfGradeRect(Clone)", "click questsGOBJ/20501", "call KPopupGuildDiscoveryQuest ConfirmButtonClicked", "screen");
+        string grid = screen.Substring(screen.LastIndexOf("heroGrid"));
+        Assert.Contains("pfHeroFace(Clone)\n        lv \"5\"", grid);
+        Assert.DoesNotContain("lv \"3\"", grid);
     }
 
     /// <summary>The guild battle's index in status TYPE (1 sign-up, 2 formations, 4 battles) with the guild in area JOINED.</summary>

@@ -33,6 +33,14 @@ public class HeroTests
     }
 
     [Fact]
+    public void WithOneHeroTheNextHeroButtonStaysOnItAndThePageStillCloses()
+    {
+        string player = Start.PlayerAt(5, p => { ((System.Collections.IList)p["heroList"]).RemoveAt(1); p["formationList"][0]["pos2"] = 0; });
+        string screen = Start.Run(new[] { player }.Then(ToHero1).Then("call KPageHero nextHero", "call KPageHero Close", "screen"));
+        Assert.DoesNotContain("PageHero(Clone)", screen);
+    }
+
+    [Fact]
     public void AHeroIsSummonedFromItsFragments()
     {
         string screen = Start.Run(Start.ToHome.Then("call KUIHeader GoToHeroList", "call KPageHeroList ShowTabOtherHeroes",

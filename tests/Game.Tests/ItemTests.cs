@@ -139,4 +139,14 @@ public class ItemTests
         Assert.Contains("route logic.specialEquipHandler.collectionItem", s[4]);
         Assert.Contains("route logic.specialEquipHandler.equipRequiredLvUp {\"playerEquipId\":4}", s[4]);
     }
+
+    [Fact]
+    public void AHerosBladeAtALevelTheTableLacksOpensItsEnhanceViewUnableToEnhance()
+    {
+        string output = Start.Run(Home(Player.Replace("{\"id\":1,\"equipId\":101,\"slotPos\":2", "{\"id\":9,\"equipId\":104,\"slotPos\":5")).Then("call KUIHeader GoToBag",
+            "call KPageBag ActivateEquipView", "call KPageBag ListWeaponClicked", "call KPageBag UseClicked", "screen", "call KUIUpgradeView UpgradeEquipClicked", "routes"));
+        Assert.Contains("title \"Blade of Hero 1\"", output);
+        Assert.DoesNotContain("error:", output);
+        Assert.DoesNotContain("equipUpgradeLevel", output);
+    }
 }
