@@ -49,8 +49,9 @@ public class GuildTests
     public void TheSuccessorListLeavesOutTheChairmanHimself()
     {
         string screen = Run("call KPageGuild ManageClicked", "call KPopGuildManage SelectNextClicked", "screen");
-        Assert.Contains("nameLabel \"Rin\"", screen.Substring(screen.IndexOf("pfSelectChairman(Clone)")));
-        Assert.DoesNotContain("nameLabel \"Tester\"", screen.Substring(screen.IndexOf("pfSelectChairman(Clone)")));
+        string list = screen.Substring(screen.IndexOf("pfSelectChairman(Clone)"));
+        Assert.Contains("nameLabel \"Rin\"", list);
+        Assert.DoesNotContain("nameLabel \"Tester\"", list);
     }
 
     [Fact]
